@@ -1,0 +1,17 @@
+namespace LicenseManager
+{
+    /// <summary>
+    /// Gives the reason behind a license status; NONE is the default value of the enum.
+    /// </summary>
+    public enum LicenseReason
+    {
+        NONE,
+        MISSING_TOKEN,
+        REMAINING_DAYS,
+        UNVERIFIED,
+        MISSING_MANDATORY,
+        START_INVALID,
+        EXPIRED,
+        UNTRUSTED,
+    }
+}

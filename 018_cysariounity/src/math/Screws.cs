@@ -1,0 +1,62 @@
+using UnityEngine;
+
+namespace cysario.unity.math
+{
+    /// <summary>A velocity screw: angular velocity then linear velocity.</summary>
+    public struct Twist
+    {
+        public Vector3 angularVelocity;
+        public Vector3 linearVelocity;
+
+        public Twist(Vector3 angularVelocity, Vector3 linearVelocity)
+        {
+            this.angularVelocity = angularVelocity;
+            this.linearVelocity = linearVelocity;
+        }
+
+        public Twist(float rx, float ry, float rz, float vx, float vy, float vz)
+            : this(new Vector3(rx, ry, rz), new Vector3(vx, vy, vz)) { }
+    }
+
+    /// <summary>Double-precision velocity screw: angular velocity then linear velocity.</summary>
+    public struct Twistd
+    {
+        public Vector3d angularVelocity;
+        public Vector3d linearVelocity;
+
+        public Twistd(Vector3d angularVelocity, Vector3d linearVelocity)
+        {
+            this.angularVelocity = angularVelocity;
+            this.linearVelocity = linearVelocity;
+        }
+    }
+
+    /// <summary>A force screw: torque then force.</summary>
+    public struct Wrench
+    {
+        public Vector3 torque;
+        public Vector3 force;
+
+        public Wrench(Vector3 torque, Vector3 force)
+        {
+            this.torque = torque;
+            this.force = force;
+        }
+
+        public Wrench(float tx, float ty, float tz, float fx, float fy, float fz)
+            : this(new Vector3(tx, ty, tz), new Vector3(fx, fy, fz)) { }
+    }
+
+    /// <summary>Double-precision force screw: torque then force.</summary>
+    public struct Wrenchd
+    {
+        public Vector3d torque;
+        public Vector3d force;
+
+        public Wrenchd(Vector3d torque, Vector3d force)
+        {
+            this.torque = torque;
+            this.force = force;
+        }
+    }
+}

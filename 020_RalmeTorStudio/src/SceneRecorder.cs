@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Serialization;
-using xde_types = xde.unity3d.SerializationBits;
 
 namespace RalmeTor.Studio {
 	/// <summary>

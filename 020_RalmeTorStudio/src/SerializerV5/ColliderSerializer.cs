@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using RalmeTor.Studio.SerializerV8;
 
-using static xde_types;
+using xde_types;
 
 namespace RalmeTor.Studio.SerializerV5
 {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using static xde_types;
+using xde_types;
 
 namespace RalmeTor.Studio.SerializerV5 {
     public class MaterialSerializer {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using RalmeTor.Studio.SerializerV8;
-using static xde_types;
+using xde_types;
 
 namespace RalmeTor.Studio.SerializerV5 {
     public class MeshRendererSerializer : ComponentSerializer<MeshRenderer> {

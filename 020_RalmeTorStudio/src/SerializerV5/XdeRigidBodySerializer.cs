@@ -4,7 +4,7 @@ using UnityEngine;
 using RalmeTor.Core;
 using RalmeTor.Core.Collision;
 using RalmeTor.Studio.SerializerV8;
-using static xde_types;
+using xde_types;
 
 namespace RalmeTor.Studio.SerializerV5
 {

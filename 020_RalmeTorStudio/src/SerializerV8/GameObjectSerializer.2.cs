@@ -3,7 +3,6 @@ using UnityEngine;
 using uSerializer;
 using RalmeTor.Studio.Actions;
 using msgpack = xsm.serialization.msgpack;
-using xde_types = RalmeTor.Serialization.primitives;
 
 namespace RalmeTor.Studio.SerializerV8
 {

@@ -46,10 +46,19 @@ namespace xde_types
     public sealed class xde_vector_double : xde_primitive<vector_double, VectorDoubleCodec> { }
 
     /// <summary>Twists as six float64 (angular then linear); takes the engine's Twistd and the float Twist.</summary>
-    public sealed class xde_twistd : xde_primitive<Twistd, TwistdCodec>
+    public sealed class xde_twistd : xde_twistd_out
     {
         public static int size(ref Twist v) => default(TwistAsDoubleCodec).Size(ref v);
         public static int serialize(byte[] dest, Twist v, int offset) => default(TwistAsDoubleCodec).Write(dest, v, offset);
         public static int deserialize(byte[] src, ref Twist v, int offset) => default(TwistAsDoubleCodec).Read(src, ref v, offset);
+    }
+
+    public class xde_twistd_out : xde_primitive<Twistd, TwistdCodec>
+    {
+        public static int deserialize(byte[] src, out Twist v, int offset)
+        {
+            v = default(Twist);
+            return default(TwistAsDoubleCodec).Read(src, ref v, offset);
+        }
     }
 }

@@ -9,11 +9,17 @@ using UnityEngine;
 namespace xsm.serialization.msgpack
 {
     /// <summary>MessagePack array headers written at a fixed width (array16: 3 bytes), so a size can be computed before the count is final.</summary>
-    public static class xsm_headers
+    public class xsm_headers : xsm_headers_out
     {
         public static int headerSize3(int n) => n < 65536 ? 3 : 5;
         public static int serializeArrayHeader(byte[] dest, int n, int offset) => mp.WriteArrayHeader3(dest, offset, n);
         public static int deserializeArrayHeader(byte[] src, int offset, ref int n) => mp.ReadArrayHeader(src, offset, out n);
+    }
+
+    /// <summary>The `out` form of deserializeArrayHeader, on a base class: C# cannot overload ref against out in one type.</summary>
+    public class xsm_headers_out
+    {
+        public static int deserializeArrayHeader(byte[] src, int offset, out int n) => mp.ReadArrayHeader(src, offset, out n);
     }
 
     public static class xmp_nil

@@ -115,7 +115,7 @@ namespace RalmeTor.Studio
         {
             // Notify clients that the stop operation was requested,
             // and wait for the signal to continue.
-            xdeIdentity.CallRPC(StopSimulationLocally, XdeRPCMode.AUTHORITY);
+            xdeIdentity.CallRPC(nameof(StopSimulationLocally), XdeRPCMode.AUTHORITY);
 
             // Polls the state roughly every 0.1 s, yielding frames in between, until the stop RPC
             // has run; never returns if the state never reaches STOP.

@@ -56,7 +56,5 @@ namespace cysario.unity.math
             t.localPosition = position;
             t.localRotation = rotation;
         }
-
-        public override string ToString() => $"({position}, {rotation})";
     }
 }

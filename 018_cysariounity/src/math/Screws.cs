@@ -23,12 +23,6 @@ namespace cysario.unity.math
     {
         public Vector3d angularVelocity;
         public Vector3d linearVelocity;
-
-        public Twistd(Vector3d angularVelocity, Vector3d linearVelocity)
-        {
-            this.angularVelocity = angularVelocity;
-            this.linearVelocity = linearVelocity;
-        }
     }
 
     /// <summary>A force screw: torque then force.</summary>
@@ -52,11 +46,5 @@ namespace cysario.unity.math
     {
         public Vector3d torque;
         public Vector3d force;
-
-        public Wrenchd(Vector3d torque, Vector3d force)
-        {
-            this.torque = torque;
-            this.force = force;
-        }
     }
 }

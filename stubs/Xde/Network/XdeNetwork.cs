@@ -159,13 +159,6 @@ namespace XdeNetwork
         public event Action<string> OnOperationStarted;
         public event Action<string> OnOperationEnded;
         public xsm.XsmSession xsmClient = new xsm.XsmSession();
-
-        /// <summary>Raises OnServerConnection, as a successful connection does.</summary>
-        public async Task ConnectAsync()
-        {
-            if (OnServerConnection != null)
-                foreach (Func<Task> h in OnServerConnection.GetInvocationList()) await h();
-        }
     }
 
     /// <summary>Starts or joins the engine server. The stand-in has no server process: both report failure.</summary>

@@ -330,14 +330,6 @@ namespace xsm.serialization.msgpack
         public int Read(byte[] s, ref vector_bool v, int o) { v = v ?? new vector_bool(); return default(ListCodec<bool, BoolCodec>).Read(s, out v.data, o); }
     }
 
-    public struct VectorDoubleCodec : IXdeCodec<vector_double>
-    {
-        public int FixedSize => -1;
-        public int Size(ref vector_double v) => default(ListCodec<double, DoubleCodec>).Size(v?.data);
-        public int Write(byte[] d, vector_double v, int o) => default(ListCodec<double, DoubleCodec>).Write(d, v?.data, o);
-        public int Read(byte[] s, ref vector_double v, int o) { v = v ?? new vector_double(); return default(ListCodec<double, DoubleCodec>).Read(s, out v.data, o); }
-    }
-
     /// <summary>A matrix is the array [rows, cols, [values row by row]].</summary>
     public struct MatrixDoubleCodec : IXdeCodec<matrix_double>
     {

@@ -43,7 +43,6 @@ namespace xde_types
     public sealed class xde_matrix_double : xde_primitive<matrix_double, MatrixDoubleCodec> { }
     public sealed class xde_vector_int : xde_primitive<vector_int, VectorIntCodec> { }
     public sealed class xde_vector_bool : xde_primitive<vector_bool, VectorBoolCodec> { }
-    public sealed class xde_vector_double : xde_primitive<vector_double, VectorDoubleCodec> { }
 
     /// <summary>Twists as six float64 (angular then linear); takes the engine's Twistd and the float Twist.</summary>
     public sealed class xde_twistd : xde_twistd_out

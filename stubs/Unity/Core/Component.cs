@@ -1,5 +1,9 @@
-// Stands in for UnityEngine.Component, Behaviour and MonoBehaviour: parts attached to a GameObject.
+// Stands in for UnityEngine.Component, Behaviour and MonoBehaviour: parts attached to a GameObject;
+// MonoBehaviours get Awake/OnEnable/Start/Update/LateUpdate/FixedUpdate/OnDisable/OnDestroy,
+// coroutines and Invoke from the stand-in's frame loop.
 using System;
+using System.Collections;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -10,14 +14,92 @@ namespace UnityEngine
         public Transform transform => m_GameObject?.transform;
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
+        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
+
+        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
+        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
+        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
+        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type) => m_GameObject.GetComponentInChildren(type);
+        public Component GetComponentInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
+        public Component[] GetComponentsInChildren(Type type) => m_GameObject.GetComponentsInChildren(type);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentsInChildren(type, includeInactive);
+        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type) => m_GameObject.GetComponentInParent(type);
+        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
+        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
+        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
+        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
+        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value, options);
     }
 
     public partial class Behaviour : Component
     {
         internal bool m_Enabled = true;
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value) return;
+                bool before = Engine.IsRunning(this);
+                m_Enabled = value;
+                Engine.ApplyEnabled(this, before);
+            }
+        }
+        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.IsRunning;
     }
 
     public partial class MonoBehaviour : Behaviour
     {
+        internal bool m_Awoken, m_Started;
+        internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
+        internal readonly List<Engine.Invocation> m_Invokes = new List<Engine.Invocation>();
+
+        public bool useGUILayout { get; set; } = true;
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!m_GameObject.IsRunning)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            var c = new Coroutine(this, routine);
+            m_Coroutines.Add(c);
+            c.Advance();
+            return c;
+        }
+        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
+        public Coroutine StartCoroutine(string methodName, object value)
+        {
+            var m = Engine.FindMethod(GetType(), methodName);
+            return StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
+        }
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
+        public void StopCoroutine(IEnumerator routine) { foreach (var c in m_Coroutines.ToArray()) if (c.Root == routine) c.Stop(); }
+        public void StopCoroutine(string methodName) { foreach (var c in m_Coroutines.ToArray()) if (c.MethodName == methodName) c.Stop(); }
+        public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) c.Stop(); }
+
+        public void Invoke(string methodName, float time) => m_Invokes.Add(new Engine.Invocation(methodName, Time.time + time, -1f));
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_Invokes.Add(new Engine.Invocation(methodName, Time.time + time, repeatRate));
+        public void CancelInvoke() => m_Invokes.Clear();
+        public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(i => i.Method == methodName);
+        public bool IsInvoking() => m_Invokes.Count > 0;
+        public bool IsInvoking(string methodName) => m_Invokes.Exists(i => i.Method == methodName);
+
+        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -1,0 +1,123 @@
+// Stands in for UnityEngine.Application, PlayerPrefs and Resources: paths set by the host, preferences
+// kept in memory, resources registered by the host (UnityStandIn.Host.RegisterResource).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
+    public enum SystemLanguage { English = 10, French = 14, German = 15, Unknown = 43 }
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+
+    public static partial class Application
+    {
+        public static string dataPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Data");
+        public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "PersistentData");
+        public static string streamingAssetsPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Data", "StreamingAssets");
+        public static string temporaryCachePath { get; internal set; } = System.IO.Path.GetTempPath();
+        public static string consoleLogPath => "";
+        public static bool isPlaying { get; internal set; } = true;
+        public static bool isEditor => false;
+        public static bool isFocused => true;
+        public static bool isBatchMode => true;
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = -1;
+        public static string productName { get; internal set; } = "XRTwin";
+        public static string companyName { get; internal set; } = "";
+        public static string identifier { get; internal set; } = "";
+        public static string version { get; internal set; } = "1.0";
+        public static string unityVersion => "2022.3.0f1";
+        public static string absoluteURL => "";
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static SystemLanguage systemLanguage => SystemLanguage.English;
+        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
+        public static bool QuitRequested { get; internal set; }
+        public static List<string> OpenedURLs { get; } = new List<string>();
+
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+        public static event Func<bool> wantsToQuit;
+        public static event Action<bool> focusChanged;
+        internal static void RaiseLog(string text, string stack, LogType type) { logMessageReceived?.Invoke(text, stack, type); logMessageReceivedThreaded?.Invoke(text, stack, type); }
+
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
+            QuitRequested = true;
+            foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true)) Engine.Call(mb, "OnApplicationQuit");
+            quitting?.Invoke();
+        }
+        public static void OpenURL(string url) => OpenedURLs.Add(url);
+        internal static void ResetEvents() { logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; wantsToQuit = null; focusChanged = null; QuitRequested = false; OpenedURLs.Clear(); }
+    }
+
+    public static partial class PlayerPrefs
+    {
+        static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
+        public static void SetInt(string key, int value) => s_Values[key] = value;
+        public static int GetInt(string key) => GetInt(key, 0);
+        public static int GetInt(string key, int defaultValue) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+        public static void SetFloat(string key, float value) => s_Values[key] = value;
+        public static float GetFloat(string key) => GetFloat(key, 0f);
+        public static float GetFloat(string key, float defaultValue) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+        public static void SetString(string key, string value) => s_Values[key] = value;
+        public static string GetString(string key) => GetString(key, "");
+        public static string GetString(string key, string defaultValue) => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+        public static bool HasKey(string key) => s_Values.ContainsKey(key);
+        public static void DeleteKey(string key) => s_Values.Remove(key);
+        public static void DeleteAll() => s_Values.Clear();
+        public static void Save() { }
+    }
+
+    public partial class ResourceRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+    }
+
+    public static partial class Resources
+    {
+        internal static readonly Dictionary<string, Func<Object>> s_Registered = new Dictionary<string, Func<Object>>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+        static string Key(string path) => path.Replace('\\', '/').Trim('/');
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            string k = Key(path);
+            if (!s_Loaded.TryGetValue(k, out var o) || o == null)
+            {
+                if (!s_Registered.TryGetValue(k, out var make)) return null;
+                s_Loaded[k] = o = make();
+            }
+            if (o != null && !systemTypeInstance.IsInstanceOfType(o))
+                return (o as GameObject)?.GetComponent(systemTypeInstance);
+            return o;
+        }
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            string k = Key(path);
+            return s_Registered.Keys.Where(p => k.Length == 0 || p.StartsWith(k + "/", StringComparison.OrdinalIgnoreCase)).ToArray()
+                .Select(Load<T>).Where(o => o != null).ToArray();
+        }
+        public static Object[] LoadAll(string path) => LoadAll<Object>(path);
+        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
+        public static ResourceRequest LoadAsync(string path, Type type)
+        {
+            var r = new ResourceRequest();
+            r.m_OnActivate = () => r.asset = Load(path, type);
+            Engine.s_Operations.Add(r);
+            return r;
+        }
+        public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
+        public static Object GetBuiltinResource(Type type, string path) => Load(path, type);
+        public static void UnloadAsset(Object assetToUnload) { }
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.CompleteNow(); return op; }
+        internal static void Reset() { s_Registered.Clear(); s_Loaded.Clear(); }
+    }
+}

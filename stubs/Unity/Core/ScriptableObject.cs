@@ -1,0 +1,40 @@
+// Stands in for UnityEngine.ScriptableObject: data assets created with CreateInstance (Awake/OnEnable run).
+using System;
+
+namespace UnityEngine
+{
+    public partial class ScriptableObject : Object
+    {
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            so.Created();
+            return so;
+        }
+        public static ScriptableObject CreateInstance(string className)
+        {
+            foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (var t in SafeTypes(a))
+                    if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
+            return null;
+        }
+        static Type[] SafeTypes(System.Reflection.Assembly a) { try { return a.GetTypes(); } catch { return new Type[0]; } }
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        internal void Created()
+        {
+            Engine.s_Assets.Add(this);
+            Invoke("Awake"); Invoke("OnEnable");
+        }
+        internal override void DestroyNow() { Invoke("OnDisable"); Invoke("OnDestroy"); base.DestroyNow(); }
+        void Invoke(string method)
+        {
+            for (Type t = GetType(); t != null && t != typeof(ScriptableObject); t = t.BaseType)
+            {
+                var m = t.GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) { m.Invoke(this, null); return; }
+            }
+        }
+        public void SetDirty() { }
+    }
+}

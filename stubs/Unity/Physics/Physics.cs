@@ -1,0 +1,133 @@
+// Stands in for UnityEngine's physics module (Collider types, Rigidbody, Physics queries, RaycastHit,
+// LayerMask): colliders hold their shape settings and bounds; queries hit nothing.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public PhysicMaterial sharedMaterial { get; set; }
+        public PhysicMaterial material { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        protected virtual Bounds LocalBounds => default;
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds lb = LocalBounds; Matrix4x4 m = transform.localToWorldMatrix; Vector3 c = lb.center, e = lb.extents;
+                var b = new Bounds(m.MultiplyPoint3x4(c), Vector3.zero);
+                for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+    }
+    public partial class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        protected override Bounds LocalBounds => new Bounds(center, size);
+    }
+    public partial class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        protected override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
+    }
+    public partial class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        protected override Bounds LocalBounds { get { var s = Vector3.one * radius * 2f; s[direction] = Math.Max(height, radius * 2f); return new Bounds(center, s); } }
+    }
+    public partial class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        public MeshColliderCookingOptions cookingOptions { get; set; }
+        protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
+    }
+    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
+    public partial class PhysicMaterial : Object { public float dynamicFriction { get; set; } = 0.6f; public float staticFriction { get; set; } = 0.6f; public float bounciness { get; set; } }
+
+    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public partial class Rigidbody : Component
+    {
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 p) => transform.position = p;
+        public void MoveRotation(Quaternion r) => transform.rotation = r;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
+        public void Sleep() { }
+        public void WakeUp() { }
+    }
+
+    public partial struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider?.transform;
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+        public int triangleIndex { get; set; }
+        public Vector2 textureCoord { get; set; }
+        public Vector3 barycentricCoordinate { get; set; }
+    }
+
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public static partial class Physics
+    {
+        public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool autoSimulation { get; set; } = true;
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool Raycast(Ray ray) => false;
+        public static bool Raycast(Ray ray, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = default; return false; }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
+        public static void BakeMesh(int meshID, bool convex) { }
+        public static void Simulate(float step) { }
+        public static void SyncTransforms() { }
+    }
+
+    public partial struct LayerMask
+    {
+        static readonly Dictionary<int, string> s_Names = new Dictionary<int, string> { { 0, "Default" }, { 1, "TransparentFX" }, { 2, "Ignore Raycast" }, { 4, "Water" }, { 5, "UI" } };
+        int m_Mask;
+        public int value { get => m_Mask; set => m_Mask = value; }
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+        public static string LayerToName(int layer) => s_Names.TryGetValue(layer, out var n) ? n : "";
+        public static int NameToLayer(string layerName) { foreach (var kv in s_Names) if (kv.Value == layerName) return kv.Key; return -1; }
+        public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
+        // Lets the host name the project's user layers (8..31).
+        internal static void SetName(int layer, string name) => s_Names[layer] = name;
+    }
+}

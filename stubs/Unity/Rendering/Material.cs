@@ -1,0 +1,131 @@
+// Stands in for UnityEngine.Shader and Material: a named shader with its property names, and a
+// material holding property values (colours, floats, ints, vectors, textures) and keywords.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public sealed partial class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
+        static readonly List<string> s_Names = new List<string>();
+        internal static readonly Dictionary<int, object> s_Globals = new Dictionary<int, object>();
+        static readonly HashSet<string> s_Keywords = new HashSet<string>();
+        // Properties every stand-in shader declares (built-in Standard/Legacy, URP/HDRP Lit, Unlit).
+        internal static readonly string[] CommonProperties = { "_Color", "_MainTex", "_BaseColor", "_BaseMap", "_Glossiness", "_Smoothness", "_Metallic", "_BumpMap", "_BumpScale",
+            "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cutoff", "_Cull", "_CullMode", "_Surface", "_SurfaceType", "_Blend", "_AlphaClip", "_OcclusionMap", "_MetallicGlossMap" };
+
+        Shader(string name) { this.name = name; }
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (!s_Shaders.TryGetValue(name, out var s)) s_Shaders[name] = s = new Shader(name);
+            return s;
+        }
+        public bool isSupported => true;
+        public int renderQueue { get; set; } = 2000;
+        public int GetPropertyCount() => CommonProperties.Length;
+        public string GetPropertyName(int index) => CommonProperties[index];
+        public int FindPropertyIndex(string name) => Array.IndexOf(CommonProperties, name);
+
+        public static int PropertyToID(string name)
+        {
+            if (!s_Ids.TryGetValue(name, out int id)) { id = s_Names.Count; s_Names.Add(name); s_Ids[name] = id; }
+            return id;
+        }
+        internal static string IdToName(int id) => s_Names[id];
+        public static void SetGlobalColor(string name, Color c) => s_Globals[PropertyToID(name)] = c;
+        public static void SetGlobalColor(int id, Color c) => s_Globals[id] = c;
+        public static Color GetGlobalColor(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Color c ? c : default;
+        public static Color GetGlobalColor(int id) => s_Globals.TryGetValue(id, out var v) && v is Color c ? c : default;
+        public static void SetGlobalFloat(string name, float f) => s_Globals[PropertyToID(name)] = f;
+        public static void SetGlobalFloat(int id, float f) => s_Globals[id] = f;
+        public static void SetGlobalInt(string name, int i) => s_Globals[PropertyToID(name)] = (float)i;
+        public static void SetGlobalInt(int id, int i) => s_Globals[id] = (float)i;
+        public static void SetGlobalVector(string name, Vector4 v) => s_Globals[PropertyToID(name)] = v;
+        public static void SetGlobalVector(int id, Vector4 v) => s_Globals[id] = v;
+        public static void SetGlobalTexture(string name, Texture t) => s_Globals[PropertyToID(name)] = t;
+        public static void SetGlobalTexture(int id, Texture t) => s_Globals[id] = t;
+        public static void EnableKeyword(string keyword) => s_Keywords.Add(keyword);
+        public static void DisableKeyword(string keyword) => s_Keywords.Remove(keyword);
+        public static bool IsKeywordEnabled(string keyword) => s_Keywords.Contains(keyword);
+    }
+
+    public partial class Material : Object
+    {
+        Dictionary<string, object> m_Props = new Dictionary<string, object>();
+        HashSet<string> m_Keywords = new HashSet<string>();
+        Shader m_Shader;
+
+        public Material(Shader shader) { m_Shader = shader; name = ""; }
+        public Material(Material source) { CopyPropertiesFromMaterial(source); m_Shader = source.m_Shader; name = source.name; renderQueue = source.renderQueue; enableInstancing = source.enableInstancing; }
+
+        public Shader shader { get => m_Shader; set => m_Shader = value; }
+        public int renderQueue { get; set; } = -1;
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
+        public int passCount => 1;
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+
+        public bool HasProperty(string name) => m_Props.ContainsKey(name) || Array.IndexOf(Shader.CommonProperties, name) >= 0;
+        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
+        T Get<T>(string name, T fallback) => m_Props.TryGetValue(name, out var v) && v is T t ? t : fallback;
+        public void SetColor(string name, Color c) => m_Props[name] = c;
+        public void SetColor(int id, Color c) => SetColor(Shader.IdToName(id), c);
+        public Color GetColor(string name) => Get(name, name == "_Color" || name == "_BaseColor" ? Color.white : default(Color));
+        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
+        public void SetFloat(string name, float f) => m_Props[name] = f;
+        public void SetFloat(int id, float f) => SetFloat(Shader.IdToName(id), f);
+        public float GetFloat(string name) => Get(name, 0f);
+        public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
+        public void SetInt(string name, int i) => m_Props[name] = (float)i;
+        public void SetInt(int id, int i) => SetInt(Shader.IdToName(id), i);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int id) => GetInt(Shader.IdToName(id));
+        public void SetInteger(string name, int i) => SetInt(name, i);
+        public int GetInteger(string name) => GetInt(name);
+        public void SetVector(string name, Vector4 v) => m_Props[name] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
+        public Vector4 GetVector(string name) => Get(name, m_Props.TryGetValue(name, out var c) && c is Color col ? (Vector4)col : default(Vector4));
+        public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
+        public void SetTexture(string name, Texture t) => m_Props[name] = t;
+        public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
+        public Texture GetTexture(string name) => Get<Texture>(name, null);
+        public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
+        public void SetTextureScale(string name, Vector2 s) => m_Props[name + "_ST.scale"] = s;
+        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
+        public void SetTextureOffset(string name, Vector2 o) => m_Props[name + "_ST.offset"] = o;
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
+        public void SetFloatArray(string name, float[] values) => m_Props[name] = values;
+        public void SetVectorArray(string name, Vector4[] values) => m_Props[name] = values;
+        public void SetMatrix(string name, Matrix4x4 m) => m_Props[name] = m;
+        public Matrix4x4 GetMatrix(string name) => Get(name, Matrix4x4.identity);
+        public void SetOverrideTag(string tag, string value) => m_Props["tag:" + tag] = value;
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Get("tag:" + tag, defaultValue);
+
+        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
+        public void SetPass(int pass) { }
+        public void CopyPropertiesFromMaterial(Material mat) { m_Props = new Dictionary<string, object>(mat.m_Props); m_Keywords = new HashSet<string>(mat.m_Keywords); }
+        public void Lerp(Material start, Material end, float t) { foreach (var k in start.m_Props.Keys) if (start.m_Props[k] is Color a && end.m_Props.TryGetValue(k, out var b) && b is Color bc) SetColor(k, Color.Lerp(a, bc, t)); }
+
+        internal override Object CloneObject()
+        {
+            var m = (Material)base.CloneObject();
+            m.m_Props = new Dictionary<string, object>(m_Props);
+            m.m_Keywords = new HashSet<string>(m_Keywords);
+            return m;
+        }
+    }
+
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+}

@@ -1,0 +1,88 @@
+// Stands in for UnityEngine.MeshFilter, Renderer, MeshRenderer and SkinnedMeshRenderer: they hold the
+// mesh and materials; bounds are the mesh bounds carried into world space. Nothing is drawn.
+using System;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public sealed partial class MeshFilter : Component
+    {
+        Mesh m_Mesh;
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        // Unity hands out a per-filter copy the first time a shared mesh is read through .mesh.
+        public Mesh mesh
+        {
+            get { if (m_Mesh != null && !m_Owned) { m_Mesh = Object.Instantiate(m_Mesh); m_Mesh.name = m_Mesh.name.Replace("(Clone)", "") + " Instance"; m_Owned = true; } else if (m_Mesh == null) { m_Mesh = new Mesh(); m_Owned = true; } return m_Mesh; }
+            set { m_Mesh = value; m_Owned = true; }
+        }
+        bool m_Owned;
+    }
+
+    public partial class Renderer : Component
+    {
+        Material[] m_Materials = new Material[0];
+        bool m_Owned;
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public uint renderingLayerMask { get; set; } = 1;
+        public bool forceRenderingOff { get; set; }
+
+        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
+        // .material/.materials give this renderer its own copies, as Unity does.
+        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+        public Material[] materials
+        {
+            get
+            {
+                if (!m_Owned) { m_Materials = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); m_Owned = true; }
+                return (Material[])m_Materials.Clone();
+            }
+            set { sharedMaterials = value; m_Owned = true; }
+        }
+        public void GetSharedMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
+        public void GetMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(materials); }
+
+        protected virtual Bounds LocalBounds => default;
+        public Bounds localBounds => LocalBounds;
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds lb = LocalBounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                Vector3 c = lb.center, e = lb.extents;
+                var b = new Bounds(m.MultiplyPoint3x4(c), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+    }
+
+    public partial class MeshRenderer : Renderer
+    {
+        protected override Bounds LocalBounds { get { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : default; } }
+        public Mesh additionalVertexStreams { get; set; }
+    }
+
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+        protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
+        public void BakeMesh(Mesh mesh) { if (sharedMesh == null) return; mesh.Clear(); mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; for (int s = 0; s < sharedMesh.subMeshCount; s++) mesh.SetTriangles(sharedMesh.GetTriangles(s), s); }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}

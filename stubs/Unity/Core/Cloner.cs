@@ -90,7 +90,7 @@ namespace UnityEngine
                 bool own = t.Assembly == s_Self;
                 foreach (var f in t.GetFields(Fields))
                 {
-                    if (f.IsLiteral || (f.IsInitOnly && !own) || f.IsNotSerialized && !own) continue;
+                    if (f.IsLiteral || (f.IsInitOnly && !own) || f.IsNotSerialized) continue;
                     if (!own && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
                     object v = f.GetValue(src);
                     if (TryCopy(v, map, depth, own, out object copy)) f.SetValue(dst, copy);

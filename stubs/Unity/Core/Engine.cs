@@ -209,6 +209,7 @@ namespace UnityEngine
                 foreach (var mb in behaviours) foreach (var c in mb.m_Coroutines.ToArray()) c.Tick(true);
                 var end = s_EndOfFrame.ToArray(); s_EndOfFrame.Clear();
                 foreach (var a in end) a();
+                Input.EndFrame();
                 foreach (var p in s_PendingDestroy.Where(p => p.Value <= Time.time).ToArray())
                 {
                     s_PendingDestroy.Remove(p);

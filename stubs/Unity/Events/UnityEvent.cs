@@ -1,0 +1,70 @@
+// Stands in for UnityEngine.Events (UnityEvent, UnityEvent<T..>, UnityAction): runtime listeners only
+// (the inspector's persistent listeners do not exist here).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
+    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
+    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
+
+    [Serializable]
+    public abstract partial class UnityEventBase
+    {
+        [NonSerialized] internal List<Delegate> m_Calls = new List<Delegate>();
+        internal void Add(Delegate d) { if (d != null) m_Calls.Add(d); }
+        internal void Remove(Delegate d) { int i = m_Calls.LastIndexOf(d); if (i >= 0) m_Calls.RemoveAt(i); }
+        // Listeners are called in order; one that throws is logged and the others still run, as in Unity.
+        internal void Each<T>(Action<T> call) where T : Delegate
+        {
+            foreach (var d in m_Calls.ToArray())
+                try { call((T)d); } catch (Exception e) { Debug.LogException(e); }
+        }
+        public void RemoveAllListeners() => m_Calls.Clear();
+        public int GetPersistentEventCount() => 0;
+        public string GetPersistentMethodName(int index) => "";
+        public Object GetPersistentTarget(int index) => null;
+        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
+        internal int ListenerCount => m_Calls.Count;
+    }
+
+    [Serializable]
+    public partial class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => Add(call);
+        public void RemoveListener(UnityAction call) => Remove(call);
+        public void Invoke() => Each<UnityAction>(a => a());
+    }
+    [Serializable]
+    public partial class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => Add(call);
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
+        public void Invoke(T0 arg0) => Each<UnityAction<T0>>(a => a(arg0));
+    }
+    [Serializable]
+    public partial class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
+        public void Invoke(T0 arg0, T1 arg1) => Each<UnityAction<T0, T1>>(a => a(arg0, arg1));
+    }
+    [Serializable]
+    public partial class UnityEvent<T0, T1, T2> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
+        public void Invoke(T0 arg0, T1 arg1, T2 arg2) => Each<UnityAction<T0, T1, T2>>(a => a(arg0, arg1, arg2));
+    }
+    [Serializable]
+    public partial class UnityEvent<T0, T1, T2, T3> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2, T3> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => Remove(call);
+        public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3) => Each<UnityAction<T0, T1, T2, T3>>(a => a(arg0, arg1, arg2, arg3));
+    }
+}

@@ -1,0 +1,178 @@
+// Stands in for UnityEngine.Camera, Light, Screen, Input, KeyCode and Cursor: cameras keep their
+// settings and do the projection math (world <-> screen, rays); nothing is rendered; input reports
+// what the host sets (UnityStandIn.Host.Input*), nothing by default.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
+
+    public partial class Camera : Behaviour
+    {
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public RenderTexture targetTexture { get; set; }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
+        public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
+        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
+        public float aspect { get => m_Aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_Aspect = value; }
+        float? m_Aspect;
+
+        public static Camera main => All().FirstOrDefault(c => c.CompareTag("MainCamera"));
+        public static Camera current => main;
+        public static Camera[] allCameras => All().ToArray();
+        public static int allCamerasCount => All().Count();
+        static IEnumerable<Camera> All() => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled);
+
+        // View space is right-handed looking down -z, as in Unity.
+        public Matrix4x4 worldToCameraMatrix { get => m_View ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix; set => m_View = value; }
+        Matrix4x4? m_View, m_Proj;
+        public Matrix4x4 projectionMatrix
+        {
+            get
+            {
+                if (m_Proj.HasValue) return m_Proj.Value;
+                var m = new Matrix4x4();
+                float n = nearClipPlane, f = farClipPlane;
+                if (orthographic)
+                {
+                    m.m00 = 1f / (orthographicSize * aspect); m.m11 = 1f / orthographicSize; m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n); m.m33 = 1f;
+                }
+                else
+                {
+                    float t = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+                    m.m00 = t / aspect; m.m11 = t; m.m22 = -(f + n) / (f - n); m.m23 = -2f * f * n / (f - n); m.m32 = -1f;
+                }
+                return m;
+            }
+            set => m_Proj = value;
+        }
+        public void ResetProjectionMatrix() => m_Proj = null;
+        public void ResetWorldToCameraMatrix() => m_View = null;
+
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            Vector3 v = worldToCameraMatrix.MultiplyPoint3x4(p);
+            Vector4 c = projectionMatrix * new Vector4(v.x, v.y, v.z, 1f);
+            float w = c.w == 0f ? 1f : c.w;
+            return new Vector3((c.x / w + 1f) / 2f, (c.y / w + 1f) / 2f, -v.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 p) { Vector3 v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
+        public Vector3 ViewportToWorldPoint(Vector3 p)
+        {
+            Matrix4x4 inv = (projectionMatrix * worldToCameraMatrix).inverse;
+            Vector3 near = inv.MultiplyPoint(new Vector3(p.x * 2f - 1f, p.y * 2f - 1f, -1f)), far = inv.MultiplyPoint(new Vector3(p.x * 2f - 1f, p.y * 2f - 1f, 1f));
+            Vector3 dir = (far - near).normalized, fwd = transform.forward;
+            float along = Vector3.Dot(dir, fwd);
+            Vector3 origin = orthographic ? near : transform.position;
+            float start = orthographic ? Vector3.Dot(near - transform.position, fwd) : 0f;
+            return origin + dir * ((p.z - start) / (along == 0f ? 1f : along));
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
+        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / Math.Max(1, pixelWidth), p.y / Math.Max(1, pixelHeight), p.z);
+        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
+        public Ray ViewportPointToRay(Vector3 p)
+        {
+            Vector3 a = ViewportToWorldPoint(new Vector3(p.x, p.y, nearClipPlane)), b = ViewportToWorldPoint(new Vector3(p.x, p.y, farClipPlane));
+            return new Ray(a, b - a);
+        }
+        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
+
+        public void Render() { }
+        public void SetReplacementShader(Shader shader, string replacementTag) { }
+        public void ResetReplacementShader() { }
+        public void RemoveAllCommandBuffers() { }
+        public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; }
+    }
+
+    public enum LightType { Spot, Directional, Point, Area = 3, Rectangle = 3, Disc = 4 }
+    public enum LightShadows { None, Hard, Soft }
+    public partial class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public int cullingMask { get; set; } = -1;
+    }
+
+    public partial struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public static partial class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static Resolution[] resolutions => new[] { currentResolution };
+        public static int sleepTimeout { get; set; }
+        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
+        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+    public static partial class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+    }
+    public enum CursorMode { Auto, ForceSoftware }
+
+    public static partial class Input
+    {
+        internal static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+        internal static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
+        public static Vector3 mousePosition { get; internal set; }
+        public static Vector2 mouseScrollDelta { get; internal set; }
+        public static bool anyKey => s_Held.Count > 0;
+        public static bool anyKeyDown => s_Down.Count > 0;
+        public static string inputString { get; internal set; } = "";
+        public static bool mousePresent => true;
+        public static int touchCount => 0;
+        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
+        public static bool GetKey(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
+        public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
+        public static bool GetButtonDown(string buttonName) => GetAxis(buttonName) != 0f;
+        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+        internal static void Reset() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); mousePosition = Vector3.zero; }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127, Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, RightCommand = 309, LeftCommand = 310,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+    }
+}

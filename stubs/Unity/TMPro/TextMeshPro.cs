@@ -1,0 +1,196 @@
+// Stands in for TextMesh Pro (TMPro): text components, TMP_InputField and TMP_Dropdown with real text,
+// value and event state; nothing is laid out or drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Justified = 528, Midline = 4610, Converted = 65535 }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
+    public partial class TMP_FontAsset : ScriptableObject { }
+    public partial class TMP_SpriteAsset : ScriptableObject { }
+    public partial struct TMP_CharacterInfo { public char character; public int index; public bool isVisible; }
+    public partial class TMP_TextInfo
+    {
+        public int characterCount, wordCount, lineCount, pageCount = 1;
+        public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
+    }
+
+    public abstract partial class TMP_Text : MaskableGraphic
+    {
+        [SerializeField] protected string m_text = "";
+        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public bool richText { get; set; } = true;
+        public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode { get; set; }
+        public Vector4 margin { get; set; }
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public int maxVisibleLines { get; set; } = 99999;
+        public bool isRightToLeftText { get; set; }
+        public float characterSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
+        public Color outlineColor { get; set; } = Color.black;
+        public float outlineWidth { get; set; }
+        public bool havePropertiesChanged { get; set; }
+        public TMP_TextInfo textInfo
+        {
+            get
+            {
+                string t = GetParsedText();
+                return new TMP_TextInfo
+                {
+                    characterCount = t.Length, lineCount = t.Length == 0 ? 0 : t.Split('\n').Length,
+                    wordCount = t.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length,
+                    characterInfo = t.Select((c, i) => new TMP_CharacterInfo { character = c, index = i, isVisible = !char.IsWhiteSpace(c) }).ToArray()
+                };
+            }
+        }
+        public void SetText(string sourceText) => text = sourceText;
+        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
+        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
+        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1);
+        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
+        // TMP's {0:2} means argument 0 with 2 decimals.
+        static string Format(string s, params float[] args) =>
+            System.Text.RegularExpressions.Regex.Replace(s, @"\{(\d)(?::(\d))?\}", m => args[int.Parse(m.Groups[1].Value)].ToString("F" + (m.Groups[2].Success ? m.Groups[2].Value : "0"), System.Globalization.CultureInfo.InvariantCulture));
+        public string GetParsedText() => richText ? System.Text.RegularExpressions.Regex.Replace(m_text, "<[^>]*>", "") : m_text;
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
+        public void UpdateMeshPadding() { }
+        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
+        public Vector2 GetPreferredValues(string text) => new Vector2(text.Split('\n').Max(l => l.Length) * fontSize * 0.5f, text.Split('\n').Length * fontSize * 1.2f);
+        public float preferredWidth => GetPreferredValues(GetParsedText()).x;
+        public float preferredHeight => GetPreferredValues(GetParsedText()).y;
+    }
+    public partial class TextMeshProUGUI : TMP_Text { }
+    public partial class TextMeshPro : TMP_Text { }
+
+    public partial class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum InputType { Standard, AutoCorrect, Password }
+        public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, Regex, EmailAddress, CustomValidator }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
+        [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
+        [Serializable] public partial class SelectionEvent : UnityEvent<string> { }
+        [Serializable] public partial class TextSelectionEvent : UnityEvent<string, int, int> { }
+
+        [SerializeField] protected string m_Text = "";
+        [SerializeField] int m_CharacterLimit;
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public ContentType contentType { get; set; }
+        public InputType inputType { get; set; }
+        public LineType lineType { get; set; }
+        public CharacterValidation characterValidation { get; set; }
+        public bool readOnly { get; set; }
+        public bool richText { get; set; } = true;
+        public bool multiLine => lineType != LineType.SingleLine;
+        public int caretPosition { get; set; }
+        public int stringPosition { get => caretPosition; set => caretPosition = value; }
+        public int selectionAnchorPosition { get; set; }
+        public int selectionFocusPosition { get; set; }
+        public float pointSize { get; set; } = 14f;
+        public bool isFocused { get; private set; }
+        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
+        public string text { get => m_Text; set => SetText(value, true); }
+        public void SetTextWithoutNotify(string input) => SetText(input, false);
+        void SetText(string value, bool sendCallback)
+        {
+            value = value ?? "";
+            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
+            if (value == m_Text) return;
+            m_Text = value;
+            if (textComponent != null) textComponent.text = value;
+            caretPosition = Math.Min(caretPosition, value.Length);
+            if (sendCallback) onValueChanged.Invoke(value);
+        }
+        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
+        public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); }
+        public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
+        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
+        public void MoveTextStart(bool shift) => caretPosition = 0;
+        public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); onSelect.Invoke(m_Text); ActivateInputField(); }
+        public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); onDeselect.Invoke(m_Text); base.OnDeselect(eventData); }
+        public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
+        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) { onSubmit.Invoke(m_Text); DeactivateInputField(); } }
+    }
+
+    public partial class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable]
+        public partial class OptionData
+        {
+            [SerializeField] string m_Text; [SerializeField] Sprite m_Image; [SerializeField] Color m_Color = Color.white;
+            public OptionData() { }
+            public OptionData(string text) { m_Text = text; }
+            public OptionData(Sprite image) { m_Image = image; }
+            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
+            public OptionData(string text, Sprite image, Color color) { m_Text = text; m_Image = image; m_Color = color; }
+            public string text { get => m_Text; set => m_Text = value; }
+            public Sprite image { get => m_Image; set => m_Image = value; }
+            public Color color { get => m_Color; set => m_Color = value; }
+        }
+        [Serializable] public partial class OptionDataList { [SerializeField] List<OptionData> m_Options = new List<OptionData>(); public List<OptionData> options { get => m_Options; set => m_Options = value; } }
+        [Serializable] public partial class DropdownEvent : UnityEvent<int> { }
+
+        [SerializeField] OptionDataList m_Options = new OptionDataList();
+        [SerializeField] int m_Value;
+        [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
+        public RectTransform template { get; set; }
+        public TMP_Text captionText { get; set; }
+        public Image captionImage { get; set; }
+        public TMP_Text placeholder { get; set; }
+        public TMP_Text itemText { get; set; }
+        public Image itemImage { get; set; }
+        public float alphaFadeSpeed { get; set; } = 0.15f;
+        public bool IsExpanded { get; private set; }
+        public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
+        public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public int value { get => m_Value; set => Set(value, true); }
+        public void SetValueWithoutNotify(int input) => Set(input, false);
+        void Set(int v, bool sendCallback)
+        {
+            if (Application.isPlaying && (v == m_Value || options.Count == 0)) return;
+            m_Value = Mathf.Clamp(v, 0, options.Count - 1);
+            RefreshShownValue();
+            if (sendCallback) m_OnValueChanged.Invoke(m_Value);
+        }
+        public void RefreshShownValue()
+        {
+            OptionData d = options.Count > 0 && m_Value >= 0 && m_Value < options.Count ? options[m_Value] : new OptionData();
+            if (captionText != null) captionText.text = d.text ?? "";
+            if (captionImage != null) { captionImage.sprite = d.image; captionImage.enabled = d.image != null; }
+        }
+        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
+        public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
+        public void AddOptions(List<Sprite> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
+        public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
+        public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
+        public void Hide() => IsExpanded = false;
+        public virtual void OnPointerClick(PointerEventData eventData) => Show();
+        public virtual void OnSubmit(BaseEventData eventData) => Show();
+    }
+}

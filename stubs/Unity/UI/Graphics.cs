@@ -1,0 +1,123 @@
+// Stands in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage, Text, Mask,
+// Shadow/Outline): they keep colour, sprite/texture and text state; nothing is drawn.
+using System;
+using System.Linq;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public abstract partial class Graphic : UIBehaviour
+    {
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+        [SerializeField] Material m_Material;
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public virtual Material material { get => m_Material ?? defaultMaterial; set => m_Material = value; }
+        public virtual Material materialForRendering => material;
+        public static Material defaultGraphicMaterial => s_Default ?? (s_Default = new Material(Shader.Find("UI/Default")));
+        static Material s_Default;
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Texture mainTexture => null;
+        public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+        public int depth => transform.GetSiblingIndex();
+        public virtual void SetAllDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetNativeSize() { }
+        public virtual void Rebuild(CanvasUpdate update) { }
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB) => canvasRenderer.SetColor(targetColor);
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
+        public virtual bool Raycast(Vector2 sp, Camera eventCamera) => raycastTarget && isActiveAndEnabled;
+    }
+    public enum CanvasUpdate { Prelayout, Layout, PostLayout, PreRender, LatePreRender, MaxUpdateValue }
+
+    public abstract partial class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+        public bool isMaskingGraphic { get; set; }
+    }
+
+    public partial class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum OriginHorizontal { Left, Right }
+        public enum OriginVertical { Bottom, Top }
+        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
+        public enum Origin180 { Bottom, Left, Top, Right }
+        public enum Origin360 { Bottom, Right, Top, Left }
+
+        [SerializeField] Sprite m_Sprite;
+        [SerializeField] float m_FillAmount = 1f;
+        public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
+        public Sprite overrideSprite { get => m_Override ?? m_Sprite; set => m_Override = value; }
+        Sprite m_Override;
+        public Type type { get; set; }
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
+        public bool fillClockwise { get; set; } = true;
+        public int fillOrigin { get; set; }
+        public bool fillCenter { get; set; } = true;
+        public bool preserveAspect { get; set; }
+        public bool useSpriteMesh { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float alphaHitTestMinimumThreshold { get; set; }
+        public override Texture mainTexture => overrideSprite?.texture;
+        public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
+        public override void SetNativeSize() { if (overrideSprite != null) rectTransform.sizeDelta = overrideSprite.rect.size; }
+    }
+
+    public partial class RawImage : MaskableGraphic
+    {
+        [SerializeField] Texture m_Texture;
+        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
+        public Texture texture { get => m_Texture; set => m_Texture = value; }
+        public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
+        public override Texture mainTexture => m_Texture;
+        public override void SetNativeSize() { if (m_Texture != null) rectTransform.sizeDelta = new Vector2(m_Texture.width * m_UVRect.width, m_Texture.height * m_UVRect.height); }
+    }
+
+    public partial class Text : MaskableGraphic
+    {
+        [SerializeField] string m_Text = "";
+        public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool alignByGeometry { get; set; }
+        public bool supportRichText { get; set; } = true;
+        public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; } = 10;
+        public int resizeTextMaxSize { get; set; } = 40;
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public float lineSpacing { get; set; } = 1f;
+        // Rough metrics: half the font size per character, one line height per line.
+        public virtual float preferredWidth => (m_Text.Split('\n').Max(l => l.Length)) * fontSize * 0.5f;
+        public virtual float preferredHeight => m_Text.Split('\n').Length * fontSize * lineSpacing * 1.15f;
+    }
+
+    public partial class Mask : UIBehaviour
+    {
+        public bool showMaskGraphic { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+        public Graphic graphic => GetComponent<Graphic>();
+    }
+    public partial class RectMask2D : UIBehaviour { public Vector4 padding { get; set; } }
+
+    public abstract partial class BaseMeshEffect : UIBehaviour { }
+    public partial class Shadow : BaseMeshEffect
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+        public bool useGraphicAlpha { get; set; } = true;
+    }
+    public partial class Outline : Shadow { }
+}

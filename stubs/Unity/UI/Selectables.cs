@@ -1,0 +1,362 @@
+// Stands in for UnityEngine.UI's controls (Selectable, Button, Toggle, ToggleGroup, Slider, Scrollbar,
+// InputField, Dropdown, ScrollRect): real value state and events; pointer events come through
+// ExecuteEvents (the host clicks with it); nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public partial struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
+            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f
+        };
+    }
+    [Serializable]
+    public partial struct Navigation
+    {
+        [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public bool wrapAround { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
+        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+    }
+    [Serializable]
+    public partial struct SpriteState
+    {
+        public Sprite highlightedSprite { get; set; }
+        public Sprite pressedSprite { get; set; }
+        public Sprite selectedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
+    }
+
+    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        [SerializeField] bool m_Interactable = true;
+        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] Graphic m_TargetGraphic;
+        public static Selectable[] allSelectablesArray => Object.FindObjectsOfType<Selectable>();
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
+        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
+        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
+        public SpriteState spriteState { get; set; }
+        protected bool IsPressed() => m_Pressed;
+        bool m_Pressed;
+
+        // Interactable, and no CanvasGroup above it forbids interaction.
+        public virtual bool IsInteractable()
+        {
+            if (!m_Interactable) return false;
+            foreach (var g in GetComponentsInParent<CanvasGroup>())
+            {
+                if (g.enabled && !g.interactable) return false;
+                if (g.ignoreParentGroups) break;
+            }
+            return true;
+        }
+        public virtual void Select()
+        {
+            var es = EventSystem.current;
+            if (es != null && !es.alreadySelecting) es.SetSelectedGameObject(gameObject);
+        }
+        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
+        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
+        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
+        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
+        public virtual void OnPointerDown(PointerEventData eventData) { if (IsInteractable()) { m_Pressed = true; Select(); } }
+        public virtual void OnPointerUp(PointerEventData eventData) => m_Pressed = false;
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
+    }
+
+    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable] public partial class ButtonClickedEvent : UnityEvent { }
+        [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+        void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
+        public virtual void OnSubmit(BaseEventData eventData) => Press();
+    }
+
+    public partial class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public enum ToggleTransition { None, Fade }
+        [Serializable] public partial class ToggleEvent : UnityEvent<bool> { }
+        [SerializeField] bool m_IsOn;
+        [SerializeField] ToggleGroup m_Group;
+        public ToggleTransition toggleTransition = ToggleTransition.Fade;
+        public Graphic graphic;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+
+        public bool isOn { get => m_IsOn; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set { m_Group?.UnregisterToggle(this); m_Group = value; if (value != null && IsActive()) { value.RegisterToggle(this); if (m_IsOn) value.NotifyToggleOn(this); } }
+        }
+        protected override void OnEnable() { base.OnEnable(); if (m_Group != null) { m_Group.RegisterToggle(this); if (m_IsOn) m_Group.NotifyToggleOn(this); } }
+        protected override void OnDisable() { m_Group?.UnregisterToggle(this); base.OnDisable(); }
+
+        void Set(bool value, bool sendCallback)
+        {
+            if (m_IsOn == value) return;
+            m_IsOn = value;
+            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive())
+            {
+                if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
+                {
+                    m_IsOn = true;
+                    m_Group.NotifyToggleOn(this, sendCallback);
+                }
+            }
+            graphic?.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
+            if (sendCallback) onValueChanged.Invoke(m_IsOn);
+        }
+        void InternalToggle() { if (IsActive() && IsInteractable()) isOn = !isOn; }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
+        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
+    }
+
+    public partial class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] bool m_AllowSwitchOff;
+        readonly List<Toggle> m_Toggles = new List<Toggle>();
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+        public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
+        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
+        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            foreach (var t in m_Toggles.ToArray())
+                if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
+        }
+        public void EnsureValidState()
+        {
+            if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count > 0) { m_Toggles[0].isOn = true; NotifyToggleOn(m_Toggles[0]); }
+        }
+        public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
+        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
+        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
+        public void SetAllTogglesOff(bool sendCallback = true)
+        {
+            bool old = m_AllowSwitchOff; m_AllowSwitchOff = true;
+            foreach (var t in m_Toggles.ToArray()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
+            m_AllowSwitchOff = old;
+        }
+    }
+
+    public partial class Slider : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [Serializable] public partial class SliderEvent : UnityEvent<float> { }
+        [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
+        [SerializeField] bool m_WholeNumbers;
+        [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
+        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
+        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
+        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
+        public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
+        public float normalizedValue { get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value); set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value); }
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        protected virtual void Set(float input, bool sendCallback)
+        {
+            float v = Mathf.Clamp(input, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
+            if (m_WholeNumbers) v = Mathf.Round(v);
+            if (m_Value == v) return;
+            m_Value = v;
+            if (sendCallback) m_OnValueChanged.Invoke(v);
+        }
+    }
+
+    public partial class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [Serializable] public partial class ScrollEvent : UnityEvent<float> { }
+        [SerializeField] float m_Value, m_Size = 0.2f;
+        [SerializeField] int m_NumberOfSteps;
+        [SerializeField] ScrollEvent m_OnValueChanged = new ScrollEvent();
+        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
+        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
+        public float value
+        {
+            get { float v = m_Value; if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1); return v; }
+            set => Set(value, true);
+        }
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        void Set(float input, bool sendCallback)
+        {
+            float old = m_Value;
+            m_Value = Mathf.Clamp01(input);
+            if (old != m_Value && sendCallback) m_OnValueChanged.Invoke(value);
+        }
+    }
+
+    public partial class InputField : Selectable, ISubmitHandler, IPointerClickHandler
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum InputType { Standard, AutoCorrect, Password }
+        public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+        [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
+        [Serializable] public partial class EndEditEvent : UnityEvent<string> { }
+        [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
+
+        [SerializeField] string m_Text = "";
+        [SerializeField] int m_CharacterLimit;
+        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
+        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
+        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
+        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
+        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public OnValidateInput onValidateInput { get; set; }
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public ContentType contentType { get; set; }
+        public InputType inputType { get; set; }
+        public LineType lineType { get; set; }
+        public CharacterValidation characterValidation { get; set; }
+        public bool readOnly { get; set; }
+        public bool multiLine => lineType != LineType.SingleLine;
+        public char asteriskChar { get; set; } = '*';
+        public int caretPosition { get; set; }
+        public int selectionAnchorPosition { get; set; }
+        public int selectionFocusPosition { get; set; }
+        public bool isFocused { get; private set; }
+        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
+        public string text { get => m_Text; set => SetText(value, true); }
+        public void SetTextWithoutNotify(string input) => SetText(input, false);
+        void SetText(string value, bool sendCallback)
+        {
+            value = value ?? "";
+            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
+            if (value == m_Text) return;
+            m_Text = value;
+            if (textComponent != null) textComponent.text = value;
+            caretPosition = Math.Min(caretPosition, value.Length);
+            if (sendCallback) m_OnValueChanged.Invoke(value);
+        }
+        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
+        public void DeactivateInputField() { if (!isFocused) return; isFocused = false; m_OnEndEdit.Invoke(m_Text); }
+        public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
+        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
+        public void MoveTextStart(bool shift) => caretPosition = 0;
+        public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
+        public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
+        public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
+        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) { m_OnSubmit.Invoke(m_Text); DeactivateInputField(); } }
+    }
+
+    public partial class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable]
+        public partial class OptionData
+        {
+            [SerializeField] string m_Text; [SerializeField] Sprite m_Image;
+            public OptionData() { }
+            public OptionData(string text) { m_Text = text; }
+            public OptionData(Sprite image) { m_Image = image; }
+            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
+            public string text { get => m_Text; set => m_Text = value; }
+            public Sprite image { get => m_Image; set => m_Image = value; }
+        }
+        [Serializable] public partial class OptionDataList { [SerializeField] List<OptionData> m_Options = new List<OptionData>(); public List<OptionData> options { get => m_Options; set => m_Options = value; } }
+        [Serializable] public partial class DropdownEvent : UnityEvent<int> { }
+
+        [SerializeField] OptionDataList m_Options = new OptionDataList();
+        [SerializeField] int m_Value;
+        [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
+        public RectTransform template { get; set; }
+        public Text captionText { get; set; }
+        public Image captionImage { get; set; }
+        public Text itemText { get; set; }
+        public Image itemImage { get; set; }
+        public float alphaFadeSpeed { get; set; } = 0.15f;
+        public bool IsExpanded { get; private set; }
+        public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
+        public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public int value { get => m_Value; set => Set(value, true); }
+        public void SetValueWithoutNotify(int input) => Set(input, false);
+        void Set(int v, bool sendCallback)
+        {
+            if (Application.isPlaying && (v == m_Value || options.Count == 0)) return;
+            m_Value = Mathf.Clamp(v, 0, options.Count - 1);
+            RefreshShownValue();
+            if (sendCallback) m_OnValueChanged.Invoke(m_Value);
+        }
+        public void RefreshShownValue()
+        {
+            OptionData d = options.Count > 0 && m_Value >= 0 && m_Value < options.Count ? options[m_Value] : new OptionData();
+            if (captionText != null) captionText.text = d.text ?? "";
+            if (captionImage != null) { captionImage.sprite = d.image; captionImage.enabled = d.image != null; }
+        }
+        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
+        public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
+        public void AddOptions(List<Sprite> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
+        public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
+        public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
+        public void Hide() => IsExpanded = false;
+        public virtual void OnPointerClick(PointerEventData eventData) => Show();
+        public virtual void OnSubmit(BaseEventData eventData) => Show();
+    }
+
+    public partial class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        [Serializable] public partial class ScrollRectEvent : UnityEvent<Vector2> { }
+        [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
+        Vector2 m_Normalized = new Vector2(0f, 1f);
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float elasticity { get; set; } = 0.1f;
+        public bool inertia { get; set; } = true;
+        public float decelerationRate { get; set; } = 0.135f;
+        public float scrollSensitivity { get; set; } = 1f;
+        public Scrollbar horizontalScrollbar { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public Vector2 velocity { get; set; }
+        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public Vector2 normalizedPosition { get => m_Normalized; set { if (m_Normalized == value) return; m_Normalized = value; m_OnValueChanged.Invoke(value); } }
+        public float horizontalNormalizedPosition { get => m_Normalized.x; set => normalizedPosition = new Vector2(value, m_Normalized.y); }
+        public float verticalNormalizedPosition { get => m_Normalized.y; set => normalizedPosition = new Vector2(m_Normalized.x, value); }
+        public void StopMovement() => velocity = Vector2.zero;
+        public void Rebuild(CanvasUpdate executing) { }
+    }
+}

@@ -186,10 +186,11 @@ namespace XdeNetwork
         public void Connect() { }
     }
 
-    /// <summary>The other clients of the session: none when running alone.</summary>
+    /// <summary>The session's other clients (none when running alone) and its engine servers (the stand-in's own).</summary>
     public class XdePeersMonitor : MonoBehaviour
     {
         public string[] peerList = new string[0];
+        public string[] serverList = { "xde_server" };
         public event Action OnPeersChanged;
     }
 

@@ -162,7 +162,7 @@ namespace EvteTix.CircleFitting
                         // Hexagon detection keys on loop.Count == 6, the raw index count, so a
                         // six-index loop with a dropped vertex still enters this path with 5
                         // points.
-                        var circleFit = CircleFitter.FitCircleHyper(points2D, numIterations: 6, useAlgebraicAdjustment: false);
+                        var circleFit = CircleFitter.FitCircleHyper(points2D, minCircleVertices: 6, sampleEdges: false);
                         if (CircleResidualAccepted(circleFit, options) &&
                             CircleRadiusBboxAccepted(circleFit, points2D, options) &&
                             CircleArcCoverageAccepted(circleFit, points2D, options))
@@ -182,7 +182,7 @@ namespace EvteTix.CircleFitting
                     }
                     
                     // Fall back to specific circle fit
-                    var circleFit2 = CircleFitter.FitCircleHyper(points2D, numIterations: 6, useAlgebraicAdjustment: true);
+                    var circleFit2 = CircleFitter.FitCircleHyper(points2D, minCircleVertices: 6, sampleEdges: true);
                     // Reached for loops of 6 or more points, including six-point loops whose first
                     // fit failed the checks, now refit with the algebraic adjustment.
                     if (CircleResidualAccepted(circleFit2, options) &&

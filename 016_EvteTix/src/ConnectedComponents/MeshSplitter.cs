@@ -164,11 +164,11 @@ public static class MeshSplitter
 
         // A null attribute gives an empty span; it is never indexed because the matching output
         // array is also null.
-        var nspan = normals?.AsSpan() ?? default;
-        var t0span = texCoords0?.AsSpan() ?? default;
-        var t1span = texCoords1?.AsSpan() ?? default;
-        var tanspan = tangents?.AsSpan() ?? default;
-        var colspan = colors0?.AsSpan() ?? default;
+        var nspan = normals != null ? normals.AsSpan() : default;
+        var t0span = texCoords0 != null ? texCoords0.AsSpan() : default;
+        var t1span = texCoords1 != null ? texCoords1.AsSpan() : default;
+        var tanspan = tangents != null ? tangents.AsSpan() : default;
+        var colspan = colors0 != null ? colors0.AsSpan() : default;
 
         // originalVertexLocalIndex is filled for every vertex before any index is translated
         // below; triangle remapping depends on that order.
@@ -426,11 +426,11 @@ public static class MeshSplitter
         int[] indices,
         GeoMesh source)
     {
-        var nSpan = source.Normals?.AsSpan() ?? default;
-        var uvSpan = source.TexCoords0?.AsSpan() ?? default;
-        var uv1Span = source.TexCoords1?.AsSpan() ?? default;
-        var tanSpan = source.Tangents?.AsSpan() ?? default;
-        var colSpan = source.Colors0?.AsSpan() ?? default;
+        var nSpan = source.Normals != null ? source.Normals.AsSpan() : default;
+        var uvSpan = source.TexCoords0 != null ? source.TexCoords0.AsSpan() : default;
+        var uv1Span = source.TexCoords1 != null ? source.TexCoords1.AsSpan() : default;
+        var tanSpan = source.Tangents != null ? source.Tangents.AsSpan() : default;
+        var colSpan = source.Colors0 != null ? source.Colors0.AsSpan() : default;
 
         var result = new List<GeoMesh>(groupTris.Count);
 

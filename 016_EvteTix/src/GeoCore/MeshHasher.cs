@@ -7,7 +7,7 @@ namespace EvteTix.GeoCore;
 /// <summary>
 /// Computes deterministic 128-bit hashes of geometry content via XxHash128.
 /// </summary>
-internal static class MeshHasher
+internal static partial class MeshHasher
 {
     /// <summary>
     /// Hashes a single <see cref="GeoPrimitive"/>, including its optional <see cref="GeoMaterial"/>.

@@ -13,7 +13,7 @@ namespace EvteTix.Intersection
     /// Mesh wrapper that adapts a <see cref="GeoMesh"/> for BVH acceleration
     /// and intersection detection.
     /// </summary>
-    public sealed class IntersectionMesh
+    public sealed partial class IntersectionMesh
     {
         /// <summary>
         /// Gets the mesh index within the engine's mesh collection.

@@ -24,7 +24,12 @@ namespace EvteTix.CircleFitting
             CIRCLE,
             
             /// <summary>Hexagonal nut shape fitted and measured against standard sizes.</summary>
-            HEXAGON
+            HEXAGON,
+
+            // The names EvteTix.Unity's ShapeDetectionUtils uses for the same values.
+            PlanarPolygon = PLANE,
+            Circle = CIRCLE,
+            HexagonalPrism = HEXAGON
         }
         
         /// <summary>The type of shape detected.</summary>

@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using EvteTix.CircleFitting;
+using EvteTix.GeoCore;
+using EvteTix.Intersection;
+using EvteTix.IO;
+using EvteTix.MassProperties;
+using EvteTix.MedialAxis;
+using EvteTix.MeshOptimization;
+using EvteTix.Slicing;
+using EvteTix.Topology;
+using Xunit;
+
+namespace EvteTix.Tests
+{
+    /// <summary>The rules the jobs rest on: closed vs open meshes, degenerate input, tolerances.</summary>
+    public class RuleTests
+    {
+        [Fact]
+        public void Closed_and_open_meshes_and_their_boundary_loops()
+        {
+            GeoMesh l_cube = Meshes.Cube();
+            Assert.True(MeshTopologyUtils.IsMeshClosed(l_cube));
+            Assert.Empty(MeshBoundaryEdgeFinder.FindAndOrderBoundaryLoops(l_cube));
+
+            GeoMesh l_holed = GeoMesh.FromArrays(l_cube.Positions!.AsSpan().ToArray(), l_cube.Indices!.Skip(3).ToArray());
+            Assert.False(MeshTopologyUtils.IsMeshClosed(l_holed));
+            Assert.Equal(3, Assert.Single(MeshBoundaryEdgeFinder.FindAndOrderBoundaryLoops(l_holed)).Count);
+
+            // A 3x3 grid has one boundary loop through its 12 rim vertices, each next to the one before.
+            GeoMesh l_grid = Meshes.Grid(3);
+            Assert.False(MeshTopologyUtils.IsMeshClosed(l_grid));
+            var l_loop = Assert.Single(MeshBoundaryEdgeFinder.FindAndOrderBoundaryLoops(l_grid));
+            Assert.Equal(12, l_loop.Count);
+            var l_pos = l_grid.Positions!.AsVector3Span().ToArray();
+            for (int i = 0; i < l_loop.Count; i++)
+                Assert.Equal(1f, Vector3.Distance(l_pos[l_loop[i]], l_pos[l_loop[(i + 1) % l_loop.Count]]), 5);
+            Assert.Equal(24, Assert.Single(MeshBoundaryEdgeFinder.FindAndGroupBoundaryEdges(l_grid)).Count);
+        }
+
+        [Fact]
+        public void Weld_keeps_signed_zeros_apart_drops_unused_vertices_and_rejects_bad_indices()
+        {
+            float[] l_floats = { 0f, 1f, 2f, -0f, 1f, 2f, 0f, 1f, 2f, 9f, 9f, 9f };
+            byte[] l_bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(l_floats.AsSpan()).ToArray();
+
+            WeldResult l_result = VertexWelder.Weld(l_bytes, 12, new uint[] { 0, 1, 2 });
+
+            Assert.Equal(2, l_result.UniqueVertexCount);            // 0 and 2 merge, -0 stays, 3 unused
+            Assert.Equal(new uint[] { 0, 1, 0 }, l_result.Indices);
+            Assert.Equal(24, l_result.Vertices.Length);
+            Assert.Throws<ArgumentOutOfRangeException>(() => VertexWelder.Weld(l_bytes, 12, new uint[] { 0, 1, 4 }));
+        }
+
+        [Fact]
+        public void Intersection_counts_touching_and_respects_the_gap()
+        {
+            var l_touching = new IntersectionEngine(new[] { Meshes.Cube(), Meshes.Cube(1, 0, 0) });
+            l_touching.BuildAccelerators();
+            Assert.Equal(2, l_touching.GetIntersectingMeshes(0f).Count);
+
+            var l_apart = new IntersectionEngine(new[] { Meshes.Cube(), Meshes.Cube(1.05f, 0.2f, 0.2f) });
+            l_apart.BuildAccelerators();
+            Assert.Empty(l_apart.GetIntersectingMeshes(0f));
+            Assert.Equal(2, l_apart.GetIntersectingMeshes(0.1f).Count);
+        }
+
+        [Fact]
+        public void Closed_meshes_give_no_shapes_and_are_not_cables()
+        {
+            Assert.Empty(ShapeDetection.DetectShapes(Meshes.Cube()));
+
+            MedialAxisResult l_result = new CableMedialAxis(Meshes.Cube()).Trace();
+            Assert.False(l_result.IsCable);
+            Assert.NotEqual(CableRejectionCode.None, l_result.RejectionCode);
+        }
+
+        [Fact]
+        public void Mass_properties_do_not_depend_on_placement_and_reject_bad_input()
+        {
+            SolidProperties l_far = SolidPropertiesComputer.Compute(Meshes.Cube(100, -50, 7, 2), 8.0);
+            Assert.Equal(8.0, l_far.Volume, 4);
+            Assert.Equal(new Vector3(101, -49, 8), l_far.CenterOfMass);
+
+            var l_bad = GeoMesh.FromArrays(new float[9], new[] { 0, 1 });
+            Assert.Throws<ArgumentException>(() => SolidPropertiesComputer.Compute(l_bad, 1));
+            Assert.Throws<ArgumentOutOfRangeException>(() => SolidPropertiesComputer.Compute(Meshes.Cube(), 0));
+        }
+
+        [Fact]
+        public void Stl_import_rejects_truncated_files_and_accepts_empty_ones()
+        {
+            byte[] l_full = Stl.Binary(Meshes.Cube());
+            using (var l_cut = new MemoryStream(l_full, 0, l_full.Length - 10))
+                Assert.Throws<InvalidDataException>(() => StlImporter.Import(l_cut));
+
+            byte[] l_empty = new byte[84];
+            using var l_stream = new MemoryStream(l_empty);
+            Assert.Equal(0, Assert.Single(StlImporter.Import(l_stream)).Mesh!.VertexCount);
+        }
+
+        [Fact]
+        public void Slice_plane_that_misses_the_mesh_gives_nothing()
+        {
+            MeshSliceResult l_slice = MeshSlicer.Slice(Meshes.Cube(), new Plane3D(Vector3.UnitZ, -5f, new Vector3(0, 0, 5)));
+
+            Assert.Empty(l_slice.Segments);
+            Assert.Empty(l_slice.GetWeldedGraph().Vertices);
+        }
+    }
+}

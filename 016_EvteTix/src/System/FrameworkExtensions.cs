@@ -75,3 +75,22 @@ namespace System.Runtime.InteropServices
         }
     }
 }
+
+namespace System.Runtime.InteropServices
+{
+    internal static class MarshalPolyfills
+    {
+        extension(Marshal)
+        {
+            /// <summary>Marshal.PtrToStringUTF8: a null-terminated UTF-8 string; null for a null pointer.</summary>
+            public static unsafe string? PtrToStringUTF8(IntPtr ptr)
+            {
+                if (ptr == IntPtr.Zero) return null;
+                byte* l_bytes = (byte*)ptr;
+                int l_length = 0;
+                while (l_bytes[l_length] != 0) l_length++;
+                return Text.Encoding.UTF8.GetString(l_bytes, l_length);
+            }
+        }
+    }
+}

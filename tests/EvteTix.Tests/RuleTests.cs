@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using EvteTix.Algorithms;
 using EvteTix.CircleFitting;
 using EvteTix.GeoCore;
 using EvteTix.Intersection;
@@ -108,6 +109,29 @@ namespace EvteTix.Tests
 
             Assert.Empty(l_slice.Segments);
             Assert.Empty(l_slice.GetWeldedGraph().Vertices);
+        }
+    
+        [Fact]
+        public void Rigid_instancing_matches_rotated_copies_but_not_mirror_images()
+        {
+            Vector3[] l_tetra = { new Vector3(0, 0, 0), new Vector3(2, 0, 0), new Vector3(0.3f, 1, 0), new Vector3(0.5f, 0.4f, 1.5f) };
+            int[] l_idx = { 0, 2, 1, 0, 1, 3, 1, 2, 3, 0, 3, 2 };
+            GeoMesh Make(Func<Vector3, Vector3> f) =>
+                GeoMesh.FromArrays(l_tetra.Select(f).SelectMany(v => new[] { v.X, v.Y, v.Z }).ToArray(), l_idx);
+            var l_rotation = Quaternion.CreateFromYawPitchRoll(0.7f, -0.3f, 1.1f);
+            var l_nodes = new System.Collections.Generic.List<GeoNode>
+            {
+                new GeoNode { Mesh = Make(v => v) },
+                new GeoNode { Mesh = Make(v => Vector3.Transform(v, l_rotation) + new Vector3(4, 5, 6)) },
+                new GeoNode { Mesh = Make(v => new Vector3(-v.X, v.Y, v.Z)) }
+            };
+
+            InstancingResult l_result = InstanceDetector.DetectInstances(l_nodes, new InstanceDetectorOptions { UseRigidTransform = true });
+
+            Assert.Equal(2, l_result.UniqueMeshCount);
+            InstanceGroup l_group = l_result.Groups.Single(g => g.Nodes.Count == 2);
+            Assert.Contains(l_nodes[1], l_group.Nodes);
+            Assert.DoesNotContain(l_nodes[2], l_group.Nodes);
         }
     }
 }

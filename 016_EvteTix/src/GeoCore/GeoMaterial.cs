@@ -34,7 +34,8 @@ namespace EvteTix.GeoCore
     }
 
     /// <summary>
-    /// PBR metallic-roughness material (glTF model). Equality is structural: Dedup and
+    /// PBR metallic-roughness material (glTF model). Equality is structural over the rendering
+    /// properties (the name is left out, as MaterialMerger's comparisons leave it out): Dedup and
     /// MaterialMerger merge deep-equal materials.
     /// </summary>
     public sealed class GeoMaterial : IEquatable<GeoMaterial>
@@ -68,8 +69,7 @@ namespace EvteTix.GeoCore
         {
             if (other is null) return false;
             if (ReferenceEquals(this, other)) return true;
-            return Name == other.Name
-                && BaseColorFactor == other.BaseColorFactor
+            return BaseColorFactor == other.BaseColorFactor
                 && MetallicFactor == other.MetallicFactor
                 && RoughnessFactor == other.RoughnessFactor
                 && NormalScale == other.NormalScale
@@ -92,7 +92,6 @@ namespace EvteTix.GeoCore
         public override int GetHashCode()
         {
             HashCode l_hash = default;
-            l_hash.Add(Name);
             l_hash.Add(BaseColorFactor);
             l_hash.Add(MetallicFactor);
             l_hash.Add(RoughnessFactor);

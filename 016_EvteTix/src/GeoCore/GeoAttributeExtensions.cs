@@ -39,11 +39,3 @@ namespace EvteTix.GeoCore
         }
     }
 }
-
-namespace EvteTix.GeoCore.Attributes
-{
-    /// <summary>Namespace imported by GlbExporter; the attribute types live in EvteTix.GeoCore.</summary>
-    internal static class AttributesNamespace
-    {
-    }
-}

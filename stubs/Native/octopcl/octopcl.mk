@@ -1,0 +1,9 @@
+# octopcl primitive detection (cysario 018 PrimitiveDetection imports "octopclprimitivedetect").
+TARGETS += $(BUILD)/liboctopclprimitivedetect.so
+
+octopcl: $(BUILD)/liboctopclprimitivedetect.so
+
+$(BUILD)/liboctopclprimitivedetect.so: octopcl/primitivedetect.c | $(BUILD)
+	$(CC) $(CFLAGS) -shared -o $@ $<
+
+.PHONY: octopcl

@@ -11,6 +11,7 @@ using UnityEngine.Rendering;
 
 namespace cysario.unity.combinedmesh
 {
+    using math = Unity.Mathematics.math; // else `math` is the namespace cysario.unity.math of this assembly
     public class CombinedMesh : MonoBehaviour
     {
         [System.Serializable]
@@ -1052,7 +1053,7 @@ namespace cysario.unity.combinedmesh
                     instances[i].AddComponent<MeshRenderer>();
                 }
                 var meshFilter = instances[i].GetComponent<MeshFilter>();
-                var meshRenderer = instances[i].GetComponent<MeshRenderer>();
+                meshRenderer = instances[i].GetComponent<MeshRenderer>(); // the method's meshRenderer, whose component is gone (a second declaration does not compile)
 
                 meshFilter.sharedMesh = combinedMeshes[i].mesh;
                 var meshMaterial = meshMaterials[i];

@@ -14,6 +14,7 @@ using cysario.unity.combinedmesh.utilities;
 namespace cysario.unity.combinedmesh
 {
 using cysario.unity.combinedmesh.utilities; // inside the namespace, so Progress<T> is this one, not System.Progress<T>
+using math = Unity.Mathematics.math; // else `math` is the namespace cysario.unity.math of this assembly
 /// <summary>
 /// Combined mesh whose node list keeps the source hierarchy. Node 0 is the top node. Its first
 /// child is the "empty branch", which mirrors every source object. Each further child k+1 is the

@@ -107,6 +107,15 @@ namespace Unity.Collections
             }
         }
 
+        public void CopyFrom(NativeArray<T> array)
+        {
+            if (array.Length != m_length)
+            {
+                throw new ArgumentException("Both arrays must have the same length.");
+            }
+            Buffer.MemoryCopy(array.m_buffer, m_buffer, (long)m_length * sizeof(T), (long)m_length * sizeof(T));
+        }
+
         public T[] ToArray()
         {
             T[] l_array = new T[m_length];

@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.Mesh with Unity's data model: vertex attributes, one shared index
-// buffer and sub-mesh descriptors over it; and for Mesh.MeshData / MeshDataArray, the raw vertex
-// streams and index buffer that the combined mesh (cysario 001) reads and writes from its jobs.
+// Stand-in for UnityEngine.Mesh.MeshData / MeshDataArray (the Mesh API for jobs): a mesh's raw
+// vertex streams and index buffer, which the combined mesh (cysario 001) reads and writes from its
+// jobs, copied from and applied back to the Mesh stand-in through its public members.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -8,135 +8,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public partial class Mesh : Object
+    public sealed partial class Mesh
     {
-        private Vector3[] m_vertices = new Vector3[0];
-        private Vector3[] m_normals = new Vector3[0];
-        private Vector2[] m_uv = new Vector2[0];
-        private uint[] m_indices = new uint[0];
-        private List<SubMeshDescriptor> m_subMeshes = new List<SubMeshDescriptor>();
-
-        public IndexFormat indexFormat { get; set; }
-
-        public Bounds bounds { get; set; }
-
-        public int vertexCount => m_vertices.Length;
-
-        public Vector3[] vertices
-        {
-            get => (Vector3[])m_vertices.Clone();
-            set => m_vertices = (Vector3[])value.Clone();
-        }
-
-        public Vector3[] normals
-        {
-            get => (Vector3[])m_normals.Clone();
-            set => m_normals = (Vector3[])value.Clone();
-        }
-
-        public Vector2[] uv
-        {
-            get => (Vector2[])m_uv.Clone();
-            set => m_uv = (Vector2[])value.Clone();
-        }
-
-        /// <summary>The triangles of every sub mesh; setting them makes one sub mesh of them all.</summary>
-        public int[] triangles
-        {
-            get
-            {
-                var l_triangles = new List<int>();
-                for (int l_i = 0; l_i < m_subMeshes.Count; l_i++)
-                {
-                    l_triangles.AddRange(GetIndices(l_i));
-                }
-                return l_triangles.ToArray();
-            }
-            set
-            {
-                m_indices = Array.ConvertAll(value, p_index => (uint)p_index);
-                m_subMeshes = new List<SubMeshDescriptor>();
-                SetSubMesh(0, new SubMeshDescriptor(0, value.Length));
-                RecalculateBounds();
-            }
-        }
-
-        public int subMeshCount
-        {
-            get => m_subMeshes.Count;
-            set
-            {
-                while (m_subMeshes.Count > value)
-                {
-                    m_subMeshes.RemoveAt(m_subMeshes.Count - 1);
-                }
-                while (m_subMeshes.Count < value)
-                {
-                    m_subMeshes.Add(new SubMeshDescriptor(m_indices.Length, 0));
-                }
-            }
-        }
-
-        public bool isReadable => true;
-
-        public bool HasVertexAttribute(VertexAttribute attr)
-        {
-            return attr switch
-            {
-                VertexAttribute.Position => m_vertices.Length > 0,
-                VertexAttribute.Normal => m_normals.Length > 0,
-                VertexAttribute.TexCoord0 => m_uv.Length > 0,
-                _ => false
-            };
-        }
-
-        public SubMeshDescriptor GetSubMesh(int index) => m_subMeshes[index];
-
-        /// <summary>Sets a sub mesh; unless told not to, its vertex range and bounds are computed from its indices.</summary>
-        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0)
-            {
-                desc = MeshDataStore.WithVertexRange(desc, l_i => m_indices[l_i], l_v => m_vertices[l_v]);
-            }
-            if (index >= m_subMeshes.Count)
-            {
-                subMeshCount = index + 1;
-            }
-            m_subMeshes[index] = desc;
-        }
-
-        public uint GetIndexCount(int submesh) => (uint)m_subMeshes[submesh].indexCount;
-
-        /// <summary>The sub mesh's indices, with its base vertex added.</summary>
-        public int[] GetIndices(int submesh)
-        {
-            SubMeshDescriptor l_sub = m_subMeshes[submesh];
-            int[] l_indices = new int[l_sub.indexCount];
-            for (int l_i = 0; l_i < l_indices.Length; l_i++)
-            {
-                l_indices[l_i] = (int)m_indices[l_sub.indexStart + l_i] + l_sub.baseVertex;
-            }
-            return l_indices;
-        }
-
-        public int[] GetTriangles(int submesh) => GetIndices(submesh);
-
-        public void RecalculateBounds()
-        {
-            if (m_vertices.Length == 0)
-            {
-                bounds = default;
-                return;
-            }
-            var l_bounds = new Bounds(m_vertices[0], Vector3.zero);
-            foreach (Vector3 l_vertex in m_vertices)
-            {
-                l_bounds.Encapsulate(l_vertex);
-            }
-            bounds = l_bounds;
-        }
-
         public static MeshDataArray AcquireReadOnlyMeshData(Mesh mesh) => AcquireReadOnlyMeshData(new[] { mesh });
 
         public static MeshDataArray AcquireReadOnlyMeshData(List<Mesh> meshes) => AcquireReadOnlyMeshData(meshes.ToArray());
@@ -178,20 +51,6 @@ namespace UnityEngine
             }
             data.Dispose();
         }
-
-        internal void SetData(Vector3[] p_vertices, Vector3[] p_normals, Vector2[] p_uv, uint[] p_indices, IndexFormat p_format, List<SubMeshDescriptor> p_subMeshes)
-        {
-            m_vertices = p_vertices;
-            m_normals = p_normals;
-            m_uv = p_uv;
-            m_indices = p_indices;
-            indexFormat = p_format;
-            m_subMeshes = p_subMeshes;
-        }
-
-        internal uint[] Indices => m_indices;
-
-        internal List<SubMeshDescriptor> SubMeshes => m_subMeshes;
 
         /// <summary>A mesh's data as seen by jobs: its vertex streams, index buffer and sub meshes.</summary>
         public partial struct MeshData
@@ -421,32 +280,52 @@ namespace UnityEngine
             {
                 l_store.streams[2].Reinterpret<Vector2>().CopyFrom(l_uv);
             }
-            uint[] l_indices = p_mesh.Indices;
-            l_store.SetIndexBufferParams(l_indices.Length, p_mesh.indexFormat);
-            for (int l_i = 0; l_i < l_indices.Length; l_i++)
+            // The shared index buffer, rebuilt from each sub mesh's range of it.
+            int l_indexCount = 0;
+            for (int l_s = 0; l_s < p_mesh.subMeshCount; l_s++)
             {
-                if (p_mesh.indexFormat == IndexFormat.UInt16)
+                SubMeshDescriptor l_sub = p_mesh.GetSubMesh(l_s);
+                l_indexCount = Math.Max(l_indexCount, l_sub.indexStart + l_sub.indexCount);
+                l_store.subMeshes.Add(l_sub);
+            }
+            l_store.SetIndexBufferParams(l_indexCount, p_mesh.indexFormat);
+            for (int l_s = 0; l_s < p_mesh.subMeshCount; l_s++)
+            {
+                int[] l_indices = p_mesh.GetIndices(l_s, false);
+                int l_start = l_store.subMeshes[l_s].indexStart;
+                for (int l_i = 0; l_i < l_indices.Length; l_i++)
                 {
-                    ((ushort*)l_store.indices.Pointer)[l_i] = (ushort)l_indices[l_i];
-                }
-                else
-                {
-                    ((uint*)l_store.indices.Pointer)[l_i] = l_indices[l_i];
+                    if (p_mesh.indexFormat == IndexFormat.UInt16)
+                    {
+                        ((ushort*)l_store.indices.Pointer)[l_start + l_i] = (ushort)l_indices[l_i];
+                    }
+                    else
+                    {
+                        ((uint*)l_store.indices.Pointer)[l_start + l_i] = (uint)l_indices[l_i];
+                    }
                 }
             }
-            l_store.subMeshes = new List<SubMeshDescriptor>(p_mesh.SubMeshes);
             return l_store;
         }
 
         public void ApplyTo(Mesh p_mesh, MeshUpdateFlags p_flags)
         {
-            uint[] l_indices = new uint[IndexCount];
+            int[] l_indices = new int[IndexCount];
             for (int l_i = 0; l_i < l_indices.Length; l_i++)
             {
-                l_indices[l_i] = ReadIndex(l_i);
+                l_indices[l_i] = (int)ReadIndex(l_i);
             }
-            p_mesh.SetData(ReadVector3(VertexAttribute.Position), ReadVector3(VertexAttribute.Normal), ReadVector2(VertexAttribute.TexCoord0),
-                l_indices, indexFormat, new List<SubMeshDescriptor>(subMeshes));
+            p_mesh.Clear();
+            p_mesh.vertices = ReadVector3(VertexAttribute.Position);
+            p_mesh.normals = ReadVector3(VertexAttribute.Normal);
+            p_mesh.uv = ReadVector2(VertexAttribute.TexCoord0);
+            p_mesh.SetIndexBufferParams(l_indices.Length, indexFormat);
+            p_mesh.SetIndexBufferData(l_indices, 0, 0, l_indices.Length);
+            p_mesh.subMeshCount = subMeshes.Count;
+            for (int l_s = 0; l_s < subMeshes.Count; l_s++)
+            {
+                p_mesh.SetSubMesh(l_s, subMeshes[l_s], MeshUpdateFlags.DontRecalculateBounds);
+            }
             if ((p_flags & MeshUpdateFlags.DontRecalculateBounds) == 0)
             {
                 p_mesh.RecalculateBounds();

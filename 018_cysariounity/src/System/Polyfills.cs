@@ -1,6 +1,6 @@
 // The few .NET Standard 2.1 APIs the combined mesh (cysario 001) uses that .NET Framework 4.8
-// lacks, as internal polyfills: System.Index (for `list[^1]`), Dictionary.GetValueOrDefault and
-// KeyValuePair deconstruction.
+// lacks, as internal polyfills: System.Index (for `list[^1]`), Dictionary.GetValueOrDefault,
+// KeyValuePair deconstruction and BitConverter.SingleToInt32Bits.
 namespace System
 {
     internal readonly struct Index
@@ -39,6 +39,17 @@ namespace System.Collections.Generic
         {
             key = pair.Key;
             value = pair.Value;
+        }
+    }
+}
+
+namespace System
+{
+    internal static class BitConverterPolyfills
+    {
+        extension(BitConverter)
+        {
+            public static int SingleToInt32Bits(float value) => BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
         }
     }
 }

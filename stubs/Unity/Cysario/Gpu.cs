@@ -1,5 +1,5 @@
 // Stand-in for the GPU pieces the combined mesh's GPU picking (cysario 001
-// CombinedMeshNodeRaycast) uses: compute buffers and command buffers. Plain: a compute buffer
+// CombinedMeshNodeRaycast and its demo) uses: compute buffers, command buffers, Graphics. Plain: a compute buffer
 // keeps the data set on it, and executing a command buffer draws nothing.
 using System;
 
@@ -52,6 +52,10 @@ namespace UnityEngine
     public static partial class Graphics
     {
         public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer)
+        {
+        }
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer)
         {
         }
     }

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace GARTATRO.RuntimeEditor
+{
+    /// <summary>Opens the application's popups by name and lays its windows out.</summary>
+    public interface IWindowManager
+    {
+        /// <summary>The dialog registered under p_type with its content, or null if unknown.</summary>
+        Dialog CreateDialogWindow(string p_type);
+        void SetDefaultLayout();
+        GameObject ActiveWindowGameObject { get; }
+    }
+
+    /// <summary>A popup the window manager can open: its name and content prefab.</summary>
+    [Serializable]
+    public class WindowDescriptor
+    {
+        public string TypeName;
+        public string Header;
+        public GameObject ContentPrefab;
+    }
+
+    /// <summary>
+    /// The editor's window manager. Each popup is a Dialog frame (m_dialogPrefab) holding an
+    /// instance of the content prefab registered under its name; names compare without case.
+    /// </summary>
+    public class MainWindow : MonoBehaviour, IWindowManager
+    {
+        [SerializeField] private Dialog m_dialogPrefab = null;
+        [SerializeField] private Transform m_popupRoot = null;
+        [SerializeField] private List<WindowDescriptor> m_windows = new List<WindowDescriptor>();
+        [SerializeField] private GameObject m_defaultLayout = null;
+        [SerializeField] private GameObject m_launcherLayout = null;
+
+        private readonly List<Dialog> m_openDialogs = new List<Dialog>();
+
+        /// <summary>Raised for each popup opened, after its content is in place.</summary>
+        public event Action<Dialog> OnOpenPopup;
+        /// <summary>Raised after a layout (default or launcher) is applied.</summary>
+        public event Action<IWindowManager> AfterLayout;
+
+        public bool IsUpdateDeferred { get; private set; }
+        public bool AreRaycastsEnabled { get; private set; } = true;
+
+        public GameObject ActiveWindowGameObject
+        {
+            get
+            {
+                m_openDialogs.RemoveAll(d => d == null || d.IsClosed);
+                return m_openDialogs.Count > 0 ? m_openDialogs[m_openDialogs.Count - 1].gameObject : null;
+            }
+        }
+
+        public void RegisterWindow(WindowDescriptor p_descriptor) => m_windows.Add(p_descriptor);
+
+        public Dialog CreateDialogWindow(string p_type)
+        {
+            WindowDescriptor descriptor = m_windows.Find(w => string.Equals(w.TypeName, p_type, StringComparison.OrdinalIgnoreCase));
+            if (descriptor == null || m_dialogPrefab == null)
+            {
+                Debug.LogWarning($"[{nameof(MainWindow)}] No dialog registered for '{p_type}'");
+                return null;
+            }
+            Dialog dialog = Instantiate(m_dialogPrefab, m_popupRoot != null ? m_popupRoot : transform);
+            dialog.gameObject.SetActive(true);
+            dialog.HeaderText = descriptor.Header ?? descriptor.TypeName;
+            GameObject content = Instantiate(descriptor.ContentPrefab);
+            content.SetActive(true);
+            dialog.SetContent(content);
+            m_openDialogs.Add(dialog);
+            OnOpenPopup?.Invoke(dialog);
+            return dialog;
+        }
+
+        public void SetDefaultLayout() => ApplyLayout(m_defaultLayout, m_launcherLayout);
+
+        public void LoadLauncher() => ApplyLayout(m_launcherLayout, m_defaultLayout);
+
+        private void ApplyLayout(GameObject p_shown, GameObject p_hidden)
+        {
+            if (p_hidden != null) p_hidden.SetActive(false);
+            if (p_shown != null) p_shown.SetActive(true);
+            AfterLayout?.Invoke(this);
+        }
+
+        /// <summary>Holds UI updates back (true) or lets them run again (false).</summary>
+        public void DeferUpdate(bool p_defer = true)
+        {
+            IsUpdateDeferred = p_defer;
+            if (!p_defer)
+                AreRaycastsEnabled = true;
+        }
+
+        /// <summary>Stops UI raycasts until updates are let run again.</summary>
+        public void DisableRaycasts() => AreRaycastsEnabled = false;
+    }
+}

@@ -2,6 +2,7 @@ using System;
 using System.Linq.Expressions;
 using System.Reflection;
 using TMPro;
+using Battlehub.RTEditor;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -82,7 +83,7 @@ namespace GARTATRO.RuntimeEditor
             PickerModeChanged?.Invoke(p_isPicking);
         }
 
-        protected override void Show(object p_value)
+        protected override void SetInputField(object p_value)
         {
             if (m_label == null)
                 return;

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using TMPro;
+using Battlehub.RTEditor;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -42,7 +43,7 @@ namespace GARTATRO.RuntimeEditor
                 Reload(true);
         }
 
-        protected override void Show(T p_value)
+        protected override void SetInputField(T p_value)
         {
             if (m_input != null)
                 m_input.SetTextWithoutNotify(Format(p_value));
@@ -100,9 +101,9 @@ namespace GARTATRO.RuntimeEditor
             return parsed;
         }
 
-        protected override void Show(float p_value)
+        protected override void SetInputField(float p_value)
         {
-            base.Show(p_value);
+            base.SetInputField(p_value);
             if (m_slider != null)
             {
                 m_slider.minValue = m_min;
@@ -129,7 +130,7 @@ namespace GARTATRO.RuntimeEditor
                 m_toggle.onValueChanged.AddListener(p_value => Edit(p_value));
         }
 
-        protected override void Show(bool p_value)
+        protected override void SetInputField(bool p_value)
         {
             if (m_toggle != null)
                 m_toggle.SetIsOnWithoutNotify(p_value);
@@ -174,7 +175,7 @@ namespace GARTATRO.RuntimeEditor
             return true;
         }
 
-        protected override void Show(Vector3 p_value)
+        protected override void SetInputField(Vector3 p_value)
         {
             if (m_x != null) m_x.SetTextWithoutNotify(EditorText.Format(p_value.x));
             if (m_y != null) m_y.SetTextWithoutNotify(EditorText.Format(p_value.y));

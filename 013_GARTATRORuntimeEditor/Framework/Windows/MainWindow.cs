@@ -23,7 +23,8 @@ namespace GARTATRO.RuntimeEditor
     }
 
     /// <summary>
-    /// The editor's window manager. Each popup is a Dialog frame (m_dialogPrefab) holding an
+    /// The editor's window manager. It routes named commands to the registered ICommandHandlers
+    /// (ValidateCommand, ExecuteCommand). Each popup is a Dialog frame (m_dialogPrefab) holding an
     /// instance of the content prefab registered under its name; names compare without case.
     /// </summary>
     public class MainWindow : MonoBehaviour, IWindowManager
@@ -35,6 +36,7 @@ namespace GARTATRO.RuntimeEditor
         [SerializeField] private GameObject m_launcherLayout = null;
 
         private readonly List<Dialog> m_openDialogs = new List<Dialog>();
+        private readonly List<ICommandHandler> m_handlers = new List<ICommandHandler>();
 
         /// <summary>Raised for each popup opened, after its content is in place.</summary>
         public event Action<Dialog> OnOpenPopup;
@@ -52,6 +54,39 @@ namespace GARTATRO.RuntimeEditor
                 return m_openDialogs.Count > 0 ? m_openDialogs[m_openDialogs.Count - 1].gameObject : null;
             }
         }
+
+        public IReadOnlyList<ICommandHandler> CommandHandlers => m_handlers;
+
+        public void RegisterHandler(ICommandHandler p_handler)
+        {
+            if (!m_handlers.Contains(p_handler))
+                m_handlers.Add(p_handler);
+        }
+
+        public void UnregisterHandler(ICommandHandler p_handler) => m_handlers.Remove(p_handler);
+
+        /// <summary>True when a handler of the command (names compare without case) validates it.</summary>
+        public bool ValidateCommand(string p_command)
+        {
+            ICommandHandler handler = FindHandler(p_command);
+            return handler != null && handler.Validate(new MenuItemValidationArgs(FindCommand(handler, p_command)));
+        }
+
+        /// <summary>Runs the command on its handler if the handler validates it.</summary>
+        public bool ExecuteCommand(string p_command)
+        {
+            if (!ValidateCommand(p_command))
+                return false;
+            ICommandHandler handler = FindHandler(p_command);
+            handler.Execute(FindCommand(handler, p_command));
+            return true;
+        }
+
+        private ICommandHandler FindHandler(string p_command) =>
+            m_handlers.FindLast(h => FindCommand(h, p_command) != null);
+
+        private static string FindCommand(ICommandHandler p_handler, string p_command) =>
+            Array.Find(p_handler.Commands ?? new string[0], c => string.Equals(c, p_command, StringComparison.OrdinalIgnoreCase));
 
         public void RegisterWindow(WindowDescriptor p_descriptor) => m_windows.Add(p_descriptor);
 

@@ -1,3 +1,6 @@
+// Stand-in for Battlehub.RTEditor.PropertyEditor<T> (Battlehub Runtime Editor): the base of the
+// inspector's value editors, written from the suite's calls (Init forms, GetValue(index),
+// SetValue, HasMixedValues(), SetInputField, EndEdit, SetState).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,7 +9,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using UnityEngine;
 
-namespace GARTATRO.RuntimeEditor
+namespace Battlehub.RTEditor
 {
     /// <summary>
     /// Base of the inspector's value editors. An editor is bound to one member (field or
@@ -31,15 +34,12 @@ namespace GARTATRO.RuntimeEditor
         public bool IsInteractable => m_isInteractable;
 
         /// <summary>True when the targets do not all hold the same value.</summary>
-        public bool HasMixedValues
+        public bool HasMixedValues()
         {
-            get
-            {
-                if (m_targets.Length < 2)
-                    return false;
-                T first = GetValue(0);
-                return Enumerable.Range(1, m_targets.Length - 1).Any(i => !EqualityComparer<T>.Default.Equals(first, GetValue(i)));
-            }
+            if (m_targets.Length < 2)
+                return false;
+            T first = GetValue(0);
+            return Enumerable.Range(1, m_targets.Length - 1).Any(i => !EqualityComparer<T>.Default.Equals(first, GetValue(i)));
         }
 
         public void Init(object p_target, MemberInfo p_memberInfo, string placeholder = null)
@@ -86,11 +86,11 @@ namespace GARTATRO.RuntimeEditor
             return value == null ? default(T) : (T)value;
         }
 
-        /// <summary>Writes p_value to every target and shows it.</summary>
-        public void SetValue(T p_value)
+        /// <summary>Writes p_value to target p_index (every target for -1) and shows it.</summary>
+        public void SetValue(T p_value, int p_index = -1)
         {
             m_onValueChanging?.Invoke();
-            foreach (object target in m_targets)
+            foreach (object target in p_index < 0 ? m_targets : new[] { m_targets[p_index] })
             {
                 if (m_commitChanges != null)
                     m_commitChanges(target, p_value);
@@ -119,7 +119,14 @@ namespace GARTATRO.RuntimeEditor
                 return;
             }
             SetValue(p_value);
-            m_onEndEdit?.Invoke();
+            EndEdit(true);
+        }
+
+        /// <summary>Ends an edit: onEndEdit runs when the value was committed.</summary>
+        protected void EndEdit(bool p_commit)
+        {
+            if (p_commit)
+                m_onEndEdit?.Invoke();
         }
 
         /// <summary>Follows changes made to the targets elsewhere.</summary>
@@ -134,11 +141,11 @@ namespace GARTATRO.RuntimeEditor
                 return;
             m_hasShown = true;
             m_shown = value;
-            Show(value);
+            SetInputField(value);
         }
 
         protected virtual void OnInit() { }
-        protected abstract void Show(T p_value);
+        protected abstract void SetInputField(T p_value);
         protected abstract void SetInteractable(bool p_isInteractable);
 
         private static object[] ToArray(object p_targets)

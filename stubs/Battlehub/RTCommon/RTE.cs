@@ -1,0 +1,225 @@
+// Stand-in for Battlehub.RTCommon's editor core (Battlehub Runtime Editor): the IRTE service with
+// its tools, selection, object events, windows and input, written from the suite's calls. RTEBase
+// registers itself as IRTE/IRuntimeEditor in IOC when it wakes.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Battlehub.RTEditor;
+using UnityEngine;
+
+namespace Battlehub.RTCommon
+{
+    public enum RuntimeTool { None, Move, Rotate, Scale, View, Rect, Custom }
+
+    public enum RuntimePivotMode { Center, Pivot }
+
+    public enum RuntimeWindowType { None, Game, Scene, Hierarchy, Project, Inspector, Console, Custom }
+
+    /// <summary>The active transform tool and pivot settings.</summary>
+    public class RuntimeTools
+    {
+        public RuntimeTool Current { get; set; } = RuntimeTool.Move;
+        public object ActiveTool { get; set; }
+        public RuntimePivotMode PivotMode { get; set; }
+        public Vector3 CustomPivotPosition { get; set; }
+    }
+
+    /// <summary>The selected scene objects.</summary>
+    public class RuntimeSelection
+    {
+        private GameObject[] m_gameObjects = new GameObject[0];
+
+        public event Action<GameObject[]> SelectionChanged;
+
+        public GameObject[] gameObjects
+        {
+            get => m_gameObjects;
+            set
+            {
+                GameObject[] old = m_gameObjects;
+                m_gameObjects = value ?? new GameObject[0];
+                SelectionChanged?.Invoke(old);
+            }
+        }
+
+        public GameObject activeGameObject => m_gameObjects.FirstOrDefault();
+    }
+
+    /// <summary>Events about the objects the editor exposes.</summary>
+    public class RuntimeObjects
+    {
+        public event Action<ExposeToEditor, Component> ComponentAdded;
+
+        public void RaiseComponentAdded(ExposeToEditor p_object, Component p_component) => ComponentAdded?.Invoke(p_object, p_component);
+    }
+
+    /// <summary>Pointer buttons as the editor reads them (set by the input layer).</summary>
+    public class RuntimeInput
+    {
+        private readonly HashSet<int> m_pointersDown = new HashSet<int>();
+
+        public void SetPointerDown(int p_button, bool p_down)
+        {
+            if (p_down) m_pointersDown.Add(p_button);
+            else m_pointersDown.Remove(p_button);
+        }
+
+        public bool GetPointerDown(int p_button) => m_pointersDown.Contains(p_button);
+    }
+
+    /// <summary>Cursor shapes requested by tools.</summary>
+    public class CursorHelper
+    {
+        public object Owner { get; private set; }
+        public Texture2D Texture { get; private set; }
+
+        public void SetCursor(object p_owner, Texture2D p_texture)
+        {
+            Owner = p_owner;
+            Texture = p_texture;
+        }
+
+        public void ResetCursor(object p_owner)
+        {
+            if (Owner == p_owner)
+                SetCursor(null, null);
+        }
+    }
+
+    public interface IRTE
+    {
+        RuntimeTools Tools { get; }
+        RuntimeSelection Selection { get; }
+        RuntimeObjects Object { get; }
+        RuntimeInput Input { get; }
+        CursorHelper CursorHelper { get; }
+        RuntimeWindow PointerOverWindow { get; }
+        RuntimeWindow ActiveWindow { get; }
+        bool IsInputFieldFocused { get; }
+        event Action<RuntimeWindow> ActiveWindowChanged;
+        RuntimeWindow GetWindow(RuntimeWindowType p_type);
+        void Delete(GameObject[] p_gameObjects);
+    }
+
+    /// <summary>The editor core; windows register with it as they wake.</summary>
+    public class RTEBase : MonoBehaviour, IRuntimeEditor
+    {
+        private readonly List<RuntimeWindow> m_windows = new List<RuntimeWindow>();
+        private RuntimeWindow m_activeWindow;
+
+        public RuntimeTools Tools { get; } = new RuntimeTools();
+        public RuntimeSelection Selection { get; } = new RuntimeSelection();
+        public RuntimeObjects Object { get; } = new RuntimeObjects();
+        public RuntimeInput Input { get; } = new RuntimeInput();
+        public CursorHelper CursorHelper { get; } = new CursorHelper();
+        public RuntimeWindow PointerOverWindow { get; set; }
+        public bool IsInputFieldFocused { get; set; }
+        public RuntimeWindow ActiveWindow => m_activeWindow;
+
+        public event Action<RuntimeWindow> ActiveWindowChanged;
+
+        protected virtual void Awake()
+        {
+            IOC.Register<IRTE>(this);
+            IOC.Register<IRuntimeEditor>(this);
+        }
+
+        protected virtual void OnDestroy()
+        {
+            IOC.Unregister<IRTE>(this);
+            IOC.Unregister<IRuntimeEditor>(this);
+        }
+
+        public void RegisterWindow(RuntimeWindow p_window)
+        {
+            if (!m_windows.Contains(p_window))
+                m_windows.Add(p_window);
+        }
+
+        public void UnregisterWindow(RuntimeWindow p_window)
+        {
+            m_windows.Remove(p_window);
+            if (m_activeWindow == p_window)
+                ActivateWindow(null);
+        }
+
+        public RuntimeWindow GetWindow(RuntimeWindowType p_type) => m_windows.FirstOrDefault(w => w.WindowType == p_type);
+
+        public void ActivateWindow(RuntimeWindow p_window)
+        {
+            if (m_activeWindow == p_window)
+                return;
+            RuntimeWindow previous = m_activeWindow;
+            m_activeWindow = p_window;
+            if (previous != null)
+                previous.Deactivate();
+            if (p_window != null)
+                p_window.Activate();
+            ActiveWindowChanged?.Invoke(p_window);
+        }
+
+        /// <summary>Destroys the objects and drops them from the selection.</summary>
+        public void Delete(GameObject[] p_gameObjects)
+        {
+            Selection.gameObjects = Selection.gameObjects.Except(p_gameObjects).ToArray();
+            foreach (GameObject go in p_gameObjects)
+                Destroy(go);
+        }
+    }
+
+    /// <summary>An editor window (scene view, hierarchy, ...).</summary>
+    public class RuntimeWindow : MonoBehaviour
+    {
+        [SerializeField] private RuntimeWindowType m_windowType = RuntimeWindowType.Scene;
+
+        public RuntimeWindowType WindowType
+        {
+            get => m_windowType;
+            set => m_windowType = value;
+        }
+
+        public bool IsPointerOver { get; set; }
+        public bool IsActive { get; private set; }
+
+        protected IRTE Editor => IOC.Resolve<IRTE>();
+
+        private void Awake()
+        {
+            AwakeOverride();
+        }
+
+        protected virtual void AwakeOverride()
+        {
+            (Editor as RTEBase)?.RegisterWindow(this);
+        }
+
+        protected virtual void OnDestroy()
+        {
+            (Editor as RTEBase)?.UnregisterWindow(this);
+        }
+
+        internal void Activate()
+        {
+            IsActive = true;
+            OnActivated();
+        }
+
+        internal void Deactivate()
+        {
+            IsActive = false;
+            OnDeactivated();
+        }
+
+        protected virtual void OnActivated() { }
+        protected virtual void OnDeactivated() { }
+    }
+
+    /// <summary>Marks a scene object as editable in the runtime editor.</summary>
+    public class ExposeToEditor : MonoBehaviour { }
+}
+
+namespace Battlehub.RTEditor
+{
+    /// <summary>The runtime editor service (IRTE plus the editor's own commands).</summary>
+    public interface IRuntimeEditor : Battlehub.RTCommon.IRTE { }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+
+namespace GARTATRO.RuntimeEditor.Tests
+{
+    public class CommandTests
+    {
+        private class Handler : ICommandHandler
+        {
+            public bool Enabled;
+            public readonly List<string> Executed = new List<string>();
+            public string[] Commands => new[] { "startrecording", "stoprecording" };
+            public bool Validate(MenuItemValidationArgs p_args) => Enabled || p_args.Command == "stoprecording";
+            public void Execute(string p_cmd) => Executed.Add(p_cmd);
+        }
+
+        [Fact]
+        public void RegisteredHandlerReceivesItsValidatedCommandsOnly()
+        {
+            var window = new UnityEngine.GameObject("MainWindow").AddComponent<MainWindow>();
+            var handler = new Handler();
+            window.RegisterHandler(handler);
+
+            Assert.False(window.ExecuteCommand("StartRecording"));
+            Assert.True(window.ExecuteCommand("stoprecording"));
+            handler.Enabled = true;
+            Assert.True(window.ValidateCommand("startrecording"));
+            Assert.True(window.ExecuteCommand("StartRecording"));
+            window.UnregisterHandler(handler);
+            Assert.False(window.ExecuteCommand("startrecording"));
+
+            Assert.Equal(new[] { "stoprecording", "startrecording" }, handler.Executed);
+        }
+
+        [Fact]
+        public void ContextMenuItemRunsOnlyWhileItsValidatorAllows()
+        {
+            bool allowed = false;
+            int runs = 0;
+            IMenuItem item = MenuCreator.CreateContextMenuItem("Merge", () => runs++, () => allowed, "You can merge only 3D models");
+
+            Assert.False(item.Validate());
+            item.Execute();
+            allowed = true;
+            item.Execute();
+
+            Assert.Equal(1, runs);
+            Assert.Equal("Merge", item.Info.Text);
+            Assert.Equal("You can merge only 3D models", item.Info.m_disabledMessage);
+        }
+
+        [Fact]
+        public void MenuItemWithoutValidatorIsEnabledAndPassesItself()
+        {
+            var info = new MenuItemInfo { m_path = "Move to.../Series 2", m_action = new MenuItemEvent() };
+            IMenuItem received = null;
+            info.m_action.AddListener(p_item => received = p_item);
+            var item = new MenuItem { Info = info };
+
+            item.Execute();
+
+            Assert.Same(item, received);
+            Assert.Equal("Series 2", info.Text);
+        }
+    }
+}

@@ -9,7 +9,11 @@ namespace GARTATRO.RuntimeEditor.Tests
     public class ProjectTaskTests
     {
         // Without a synchronization context the Worker runs the task at once on this thread.
-        public ProjectTaskTests() => System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        private static DesktopProjectManager Manager()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            return new GameObject("Projects").AddComponent<DesktopProjectManager>();
+        }
 
         private class CreateTask : DesktopProjectTask<string>
         {
@@ -28,7 +32,7 @@ namespace GARTATRO.RuntimeEditor.Tests
         [Fact]
         public void TaskRunsAndReportsProgressAndItsEnd()
         {
-            var manager = new GameObject("Projects").AddComponent<DesktopProjectManager>();
+            var manager = Manager();
             var progress = new List<float>();
             ProjectTaskEventArgs ended = null;
             manager.ProjectTaskProgressChanged += (s, e) => progress.Add(e.Progress);
@@ -45,7 +49,7 @@ namespace GARTATRO.RuntimeEditor.Tests
         [Fact]
         public void FailingTaskEndsWithItsError()
         {
-            var manager = new GameObject("Projects").AddComponent<DesktopProjectManager>();
+            var manager = Manager();
             ProjectTaskEventArgs ended = null;
             manager.ProjectTaskEnded += (s, e) => ended = e;
 

@@ -38,7 +38,7 @@ namespace GARTATRO.RuntimeEditor
         public float ReferenceOffset { get; set; }
     }
 
-    /// <summary>Holds the gizmos a tool shows, drawn in m_lineColor each frame.</summary>
+    /// <summary>Holds the gizmos a tool shows and the colour of their lines.</summary>
     public class GizmoController : MonoBehaviour
     {
         public Color m_lineColor = Color.yellow;

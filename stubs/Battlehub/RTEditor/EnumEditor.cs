@@ -1,5 +1,6 @@
 // Stand-in for Battlehub.RTEditor.EnumEditor and RangeOptions.Option (Battlehub Runtime Editor):
-// an enum property editor over a dropdown, and the text/value pairs of option editors.
+// an enum property editor over a dropdown, the text/value pairs of option editors, and the time
+// marks of the timeline ruler.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -46,17 +47,8 @@ namespace Battlehub.RTEditor
         }
     }
 
-    /// <summary>A label in the ruler of a timeline.</summary>
-    public class TimelineText : MonoBehaviour
-    {
-        [SerializeField] private TMP_Text m_text = null;
-
-        public string Text
-        {
-            get => m_text != null ? m_text.text : null;
-            set { if (m_text != null) m_text.text = value; }
-        }
-    }
+    /// <summary>A time mark in the ruler of a timeline.</summary>
+    public class TimelineText : TextMeshProUGUI { }
 }
 
 namespace Battlehub.RTEditor.RangeOptions

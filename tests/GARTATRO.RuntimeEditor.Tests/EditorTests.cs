@@ -32,6 +32,32 @@ namespace GARTATRO.RuntimeEditor.Tests
         }
 
         [Fact]
+        public void TypedTextIsParsedWithEitherSeparatorAndBadOrLockedInputRestoresTheValue()
+        {
+            var handler = new Handler { Speed = 2f };
+            var go = new GameObject("Speed");
+            go.SetActive(false);
+            var editor = go.AddComponent<FloatEditor>();
+            var field = new GameObject("Input").AddComponent<TMPro.TMP_InputField>();
+            TestUtil.Set(editor, "m_input", field);
+            go.SetActive(true);
+            editor.Init(handler, Strong.MemberInfo((Handler h) => h.Speed));
+            Assert.Equal("2", field.text);
+
+            field.onEndEdit.Invoke("1,5");
+            Assert.Equal(1.5f, handler.Speed);
+
+            field.onEndEdit.Invoke("abc");
+            Assert.Equal(1.5f, handler.Speed);
+            Assert.Equal("1.5", field.text);
+
+            editor.SetState(false);
+            field.onEndEdit.Invoke("7");
+            Assert.Equal(1.5f, handler.Speed);
+            Assert.False(field.interactable);
+        }
+
+        [Fact]
         public void LambdaBoundBoolEditorWritesFieldAndCallsBack()
         {
             var handlers = new[] { new Handler() };

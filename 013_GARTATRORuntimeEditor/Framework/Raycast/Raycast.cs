@@ -92,7 +92,7 @@ namespace GARTATRO.RuntimeEditor
 
         public List<UniversalRaycastHit> RaycastAll(Vector3 p_origin, Vector3 p_direction, float p_maxDistance = float.PositiveInfinity)
         {
-            return Physics.RaycastAll(p_origin, p_direction, p_maxDistance, m_layerMask, m_queryTriggerInteraction)
+            return Physics.RaycastAll(new Ray(p_origin, p_direction), p_maxDistance, m_layerMask, m_queryTriggerInteraction)
                 .Select(h => ToHit(p_origin, p_direction, h))
                 .ToList();
         }

@@ -1,6 +1,6 @@
-// Stand-in for the GPU pieces the combined mesh's GPU picking (cysario 001
-// CombinedMeshNodeRaycast and its demo) uses: compute buffers, command buffers, Graphics. Plain: a compute buffer
-// keeps the data set on it, and executing a command buffer draws nothing.
+// Stand-in for the GPU pieces the combined mesh's GPU picking (cysario 001 CombinedMeshNodeRaycast
+// and its demo) uses: compute buffers, command buffers, Graphics, render-texture flags. Plain: a
+// compute buffer keeps the data set on it, and nothing is drawn.
 using System;
 
 namespace UnityEngine
@@ -95,13 +95,5 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
 
         public bool autoGenerateMips { get; set; } = true;
-    }
-
-    public sealed partial class Texture2D
-    {
-        /// <summary>Reads from the active render target, which the stand-in never draws into: pixels are left as they are.</summary>
-        public void ReadPixels(Rect source, int destX, int destY)
-        {
-        }
     }
 }

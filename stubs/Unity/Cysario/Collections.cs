@@ -25,11 +25,12 @@ namespace Unity.Collections
     /// A fixed-length array in unmanaged memory. Only the array that allocated the memory frees it
     /// on Dispose; sub-arrays and reinterpreted views share it.
     /// </summary>
-    public unsafe struct NativeArray<T> : IDisposable where T : unmanaged
+    public unsafe struct NativeArray<T> : IDisposable, ITempMemory where T : unmanaged
     {
         private T* m_buffer;
         private int m_length;
         private bool m_owner;
+        private Allocator m_allocator;
 
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
         {
@@ -37,6 +38,7 @@ namespace Unity.Collections
             m_buffer = (T*)Marshal.AllocHGlobal(new IntPtr(l_bytes));
             m_length = length;
             m_owner = true;
+            m_allocator = allocator;
             if (options == NativeArrayOptions.ClearMemory)
             {
                 for (long l_i = 0; l_i < l_bytes; l_i++)
@@ -56,6 +58,7 @@ namespace Unity.Collections
             m_buffer = (T*)buffer;
             m_length = length;
             m_owner = false;
+            m_allocator = Allocator.None;
         }
 
         public bool IsCreated => m_buffer != null;
@@ -126,6 +129,8 @@ namespace Unity.Collections
             return l_array;
         }
 
+        bool ITempMemory.IsTemp => m_owner && m_buffer != null && m_allocator == Allocator.Temp;
+
         public void Dispose()
         {
             if (m_owner && m_buffer != null)
@@ -135,6 +140,12 @@ namespace Unity.Collections
             m_buffer = null;
             m_length = 0;
         }
+    }
+
+    /// <summary>A container that owns memory allocated with Allocator.Temp, freed when its job ends.</summary>
+    internal interface ITempMemory : IDisposable
+    {
+        bool IsTemp { get; }
     }
 
     /// <summary>A growable list in unmanaged memory.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for Unity's job system (Unity.Jobs), Burst (Unity.Burst) and profiler markers
 // (Unity.Profiling): a parallel-for job runs at once on the calling thread when scheduled, then
-// its [DeallocateOnJobCompletion] containers are disposed; Burst and profiling do nothing.
+// its [DeallocateOnJobCompletion] containers and the Temp memory it kept are freed; Burst and
+// profiling do nothing.
 using System;
 using System.Reflection;
 using Unity.Collections;
@@ -32,9 +33,15 @@ namespace Unity.Jobs
             }
             foreach (FieldInfo l_field in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                if (l_field.IsDefined(typeof(DeallocateOnJobCompletionAttribute)) && l_field.GetValue(jobData) is IDisposable l_container)
+                object l_value = l_field.GetValue(jobData);
+                if (l_field.IsDefined(typeof(DeallocateOnJobCompletionAttribute)) && l_value is IDisposable l_container)
                 {
                     l_container.Dispose();
+                }
+                else if (l_value is ITempMemory l_temp && l_temp.IsTemp)
+                {
+                    // Temp memory lives as long as the job that allocated it.
+                    l_temp.Dispose();
                 }
             }
             return default;

@@ -123,16 +123,24 @@ namespace UnityEngine
             if (IsRunning(mb)) Call(mb, "OnEnable");
         }
 
-        // Runs lifecycle for a freshly built tree (clone or loaded scene).
-        internal static void StartTree(GameObject go)
+        // Runs Awake/OnEnable for freshly built trees (clone or loaded scene), in [DefaultExecutionOrder].
+        internal static void StartTree(params GameObject[] roots)
         {
-            if (!go.IsRunning) return;
-            foreach (var mb in AllBehaviours(go).ToArray())
+            foreach (var mb in roots.Where(r => r.IsRunning).SelectMany(AllBehaviours).OrderBy(Order).ToArray())
             {
                 if (!mb.m_GameObject.IsRunning || mb.m_Destroyed) continue;
                 Awake(mb);
                 if (IsRunning(mb)) Call(mb, "OnEnable");
             }
+        }
+
+        static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
+        internal static int Order(MonoBehaviour mb)
+        {
+            Type t = mb.GetType();
+            if (!s_Order.TryGetValue(t, out int o))
+                s_Order[t] = o = t.GetCustomAttributes(typeof(DefaultExecutionOrder), true).Cast<DefaultExecutionOrder>().FirstOrDefault()?.order ?? 0;
+            return o;
         }
 
         // ---- destroy ----------------------------------------------------------------------------
@@ -194,7 +202,7 @@ namespace UnityEngine
                 Time.fixedTime = Time.time;
 
                 foreach (var op in s_Operations.ToArray()) if (op.TryComplete()) s_Operations.Remove(op);
-                var behaviours = Live().SelectMany(g => g.m_Components.OfType<MonoBehaviour>()).ToArray();
+                var behaviours = Live().SelectMany(g => g.m_Components.OfType<MonoBehaviour>()).OrderBy(Order).ToArray();
                 foreach (var mb in behaviours)
                     if (!mb.m_Started && IsRunning(mb))
                     {

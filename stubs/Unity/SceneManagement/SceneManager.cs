@@ -168,7 +168,7 @@ namespace UnityEngine.SceneManagement
             d.Building = true;
             try { r.Build?.Invoke(scene); }
             finally { SceneData.Loading = before; d.Building = false; }
-            foreach (var root in d.Roots().ToArray()) Engine.StartTree(root);
+            Engine.StartTree(d.Roots().ToArray());
             if (mode == LoadSceneMode.Single) Time.LevelLoadTime = Time.time;
             sceneLoaded?.Invoke(scene, mode);
         }

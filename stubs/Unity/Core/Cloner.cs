@@ -22,7 +22,7 @@ namespace UnityEngine
             if (go == null)
             {
                 Object copy = original.CloneObject();
-                if (original is ScriptableObject) CopyFields(original, copy, new Dictionary<object, object>());
+                if (original is ScriptableObject) { CopyFields(original, copy, new Dictionary<object, object>()); AfterDeserialize(copy, 0); }
                 copy.name = original.name + "(Clone)";
                 (copy as ScriptableObject)?.Created();
                 return copy;
@@ -36,6 +36,7 @@ namespace UnityEngine
             try { root = CloneTree(go, map); }
             finally { SceneData.Loading = saved; }
             foreach (var kv in map) if (kv.Key is Component c && !(c is Transform)) CopyFields(c, kv.Value, map);
+            foreach (var kv in map) if (kv.Value is Component c && !(c is Transform)) AfterDeserialize(c, 0);
 
             Transform src = go.transform, t = root.transform;
             root.name = go.name + "(Clone)";
@@ -79,6 +80,22 @@ namespace UnityEngine
                 dst.transform.m_Children.Add(cc.transform);
             }
             return dst;
+        }
+
+        // Calls ISerializationCallbackReceiver.OnAfterDeserialize on o and on the serializable
+        // objects held in its fields (nested ones first).
+        internal static void AfterDeserialize(object o, int depth)
+        {
+            if (o == null || depth > 10) return;
+            for (Type t = o.GetType(); !StopAt(t); t = t.BaseType)
+                foreach (var f in t.GetFields(Fields))
+                {
+                    if (f.IsNotSerialized || f.FieldType.IsValueType || typeof(Object).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(string)) continue;
+                    object v = f.GetValue(o);
+                    if (v is System.Collections.IEnumerable items && !(v is string)) { foreach (var item in items) if (item != null && !(item is Object) && !item.GetType().IsValueType && item.GetType().IsSerializable) AfterDeserialize(item, depth + 1); }
+                    else if (v != null && !(v is Object) && v.GetType().IsSerializable && !(v.GetType().Namespace ?? "").StartsWith("System")) AfterDeserialize(v, depth + 1);
+                }
+            (o as ISerializationCallbackReceiver)?.OnAfterDeserialize();
         }
 
         static bool StopAt(Type t) => t == null || t == typeof(object) || t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform) || t == typeof(ScriptableObject);

@@ -214,6 +214,7 @@ namespace UnityEngine
                 foreach (var mb in behaviours) RunInvokes(mb);
                 foreach (var mb in behaviours) foreach (var c in mb.m_Coroutines.ToArray()) c.Tick(false);
                 Phase(behaviours, "LateUpdate");
+                ImGuiLoop.Run(behaviours);
                 foreach (var mb in behaviours) foreach (var c in mb.m_Coroutines.ToArray()) c.Tick(true);
                 var end = s_EndOfFrame.ToArray(); s_EndOfFrame.Clear();
                 foreach (var a in end) a();

@@ -1,0 +1,250 @@
+// Stands in for Unity's immediate-mode GUI (GUI, GUILayout, GUILayoutUtility, GUIUtility, GUIStyle,
+// GUISkin, GUIContent, Event): OnGUI runs each frame (a Layout then a Repaint pass, and a pass per
+// event the host queues); GUILayout stacks rects top-down in the current area; nothing is drawn and
+// text fields return their text unchanged.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
+    public enum FocusType { Keyboard = 1, Passive = 2 }
+
+    public sealed partial class Event
+    {
+        public static Event current { get; set; }
+        public EventType type { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+        public KeyCode keyCode { get; set; }
+        public char character { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public bool shift => (modifiers & EventModifiers.Shift) != 0;
+        public bool control => (modifiers & EventModifiers.Control) != 0;
+        public bool alt => (modifiers & EventModifiers.Alt) != 0;
+        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
+        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+        public EventType rawType { get; private set; }
+        public Event() { }
+        public Event(Event other) { type = other.type; mousePosition = other.mousePosition; button = other.button; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; }
+        public void Use() { rawType = type; type = EventType.Used; }
+        public EventType GetTypeForControl(int controlID) => type;
+    }
+
+    public partial class GUIContent
+    {
+        public static GUIContent none => new GUIContent("");
+        public string text { get; set; }
+        public Texture image { get; set; }
+        public string tooltip { get; set; }
+        public GUIContent() { text = ""; }
+        public GUIContent(string text) { this.text = text; }
+        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
+        public GUIContent(Texture image) { this.image = image; text = ""; }
+        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
+    }
+    public partial class GUIStyleState { public Texture2D background { get; set; } public Color textColor { get; set; } = Color.black; }
+    public partial class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { normal = other.normal; hover = other.hover; active = other.active; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; fontSize = other.fontSize; alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText; }
+        public static GUIStyle none => new GUIStyle();
+        public string name { get; set; } = "";
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState hover { get; set; } = new GUIStyleState();
+        public GUIStyleState active { get; set; } = new GUIStyleState();
+        public GUIStyleState focused { get; set; } = new GUIStyleState();
+        public float fixedWidth { get; set; }
+        public float fixedHeight { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; }
+        public bool stretchWidth { get; set; } = true;
+        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset margin { get; set; } = new RectOffset();
+        public float lineHeight => fontSize > 0 ? fontSize * 1.25f : 18f;
+        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * (fontSize > 0 ? fontSize : 12) * 0.6f + padding.horizontal, lineHeight + padding.vertical);
+        public float CalcHeight(GUIContent content, float width) => lineHeight + padding.vertical;
+        public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
+    }
+    public sealed partial class GUISkin : ScriptableObject
+    {
+        public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
+        public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
+        public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
+        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
+        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
+        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
+        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
+        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
+        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
+    }
+    public sealed partial class GUILayoutOption
+    {
+        internal enum Kind { Width, Height, MinWidth, MaxWidth, MinHeight, MaxHeight, ExpandWidth, ExpandHeight }
+        internal readonly Kind kind; internal readonly float value;
+        internal GUILayoutOption(Kind kind, float value) { this.kind = kind; this.value = value; }
+    }
+
+    public partial class GUI
+    {
+        public static bool enabled { get; set; } = true;
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static int depth { get; set; }
+        public static bool changed { get; set; }
+        public static string tooltip { get; set; } = "";
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static GUISkin skin { get => s_Skin ?? (s_Skin = ScriptableObject.CreateInstance<GUISkin>()); set => s_Skin = value; }
+        static GUISkin s_Skin;
+
+        public static void Box(Rect position, string text) { }
+        public static void Box(Rect position, string text, GUIStyle style) { }
+        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static string TextField(Rect position, string text) => text;
+        public static string TextField(Rect position, string text, GUIStyle style) => text;
+        public static string TextField(Rect position, string text, int maxLength) => text;
+        public static string TextArea(Rect position, string text) => text;
+        public static bool Button(Rect position, string text) => Clicked(position);
+        public static bool Button(Rect position, string text, GUIStyle style) => Clicked(position);
+        public static bool Button(Rect position, GUIContent content) => Clicked(position);
+        public static bool Toggle(Rect position, bool value, string text) => Clicked(position) ? !value : value;
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
+        public static void Window(int id, Rect clientRect, GUI.WindowFunction func, string text) => func?.Invoke(id);
+        public delegate void WindowFunction(int id);
+        public static void FocusControl(string name) { }
+        public static void SetNextControlName(string name) { }
+        public static string GetNameOfFocusedControl() => "";
+        public static void BeginGroup(Rect position) => GUILayoutUtility.PushArea(position);
+        public static void EndGroup() => GUILayoutUtility.PopArea();
+
+        // A button reports a click on mouse-up over it, as Unity's does.
+        internal static bool Clicked(Rect r)
+        {
+            var e = Event.current;
+            if (e == null || !enabled || e.type != EventType.MouseUp || e.button != 0 || !r.Contains(e.mousePosition)) return false;
+            e.Use(); changed = true;
+            return true;
+        }
+    }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+
+    public partial class GUILayout
+    {
+        public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
+        public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
+        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, w);
+        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, w);
+        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, h);
+        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, h);
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1 : 0);
+        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1 : 0);
+
+        public static void Box(string text, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.box, options);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), style, options);
+        public static void Label(string text, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.label, options);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), style, options);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(content, GUI.skin.label, options);
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.button, options));
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), style, options));
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.toggle, options)) ? !value : value;
+        public static string TextField(string text, params GUILayoutOption[] options) { GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.textField, options); return text; }
+        public static void Space(float pixels) => GUILayoutUtility.GetRect(0f, pixels);
+        public static void FlexibleSpace() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static void BeginArea(Rect screenRect) => GUILayoutUtility.PushArea(screenRect);
+        public static void EndArea() => GUILayoutUtility.PopArea();
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static void EndScrollView() { }
+    }
+
+    public partial class GUILayoutUtility
+    {
+        sealed class Area { public Rect rect; public float cursor; }
+        static readonly Stack<Area> s_Areas = new Stack<Area>();
+        static Rect s_Last;
+        internal static void BeginPass() { s_Areas.Clear(); s_Areas.Push(new Area { rect = new Rect(0, 0, Screen.width, Screen.height) }); s_Last = default; }
+        internal static void PushArea(Rect r) => s_Areas.Push(new Area { rect = r });
+        internal static void PopArea() { if (s_Areas.Count > 1) s_Areas.Pop(); }
+        static Area Current { get { if (s_Areas.Count == 0) BeginPass(); return s_Areas.Peek(); } }
+
+        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
+        {
+            Area a = Current;
+            float w = style?.fixedWidth > 0 ? style.fixedWidth : a.rect.width, h = style?.fixedHeight > 0 ? style.fixedHeight : (style ?? GUIStyle.none).lineHeight;
+            foreach (var o in options ?? new GUILayoutOption[0])
+                switch (o.kind)
+                {
+                    case GUILayoutOption.Kind.Width: w = o.value; break;
+                    case GUILayoutOption.Kind.Height: h = o.value; break;
+                    case GUILayoutOption.Kind.MinWidth: w = Math.Max(w, o.value); break;
+                    case GUILayoutOption.Kind.MaxWidth: w = Math.Min(w, o.value); break;
+                    case GUILayoutOption.Kind.MinHeight: h = Math.Max(h, o.value); break;
+                    case GUILayoutOption.Kind.MaxHeight: h = Math.Min(h, o.value); break;
+                }
+            s_Last = new Rect(a.rect.x, a.rect.y + a.cursor, w, h);
+            a.cursor += h;
+            return s_Last;
+        }
+        public static Rect GetRect(float width, float height) => GetRect(GUIContent.none, GUIStyle.none, GUILayout.Width(width), GUILayout.Height(height));
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GetRect(GUIContent.none, GUIStyle.none, new[] { GUILayout.Width(width), GUILayout.Height(height) }.Concat(options).ToArray());
+        public static Rect GetLastRect() => s_Last;
+    }
+
+    public partial class GUIUtility
+    {
+        static int s_NextId;
+        internal static void BeginPass() => s_NextId = 1;
+        public static int GetControlID(FocusType focus) => s_NextId++;
+        public static int GetControlID(FocusType focus, Rect position) => s_NextId++;
+        public static int GetControlID(int hint, FocusType focus) => s_NextId++;
+        public static int GetControlID(int hint, FocusType focus, Rect position) => s_NextId++;
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
+        public static string systemCopyBuffer { get; set; } = "";
+        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
+        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
+        public static void ExitGUI() { }
+    }
+
+    internal static partial class ImGuiLoop
+    {
+        internal static readonly List<Event> s_Queued = new List<Event>();
+        // One Layout pass before each queued event, then Layout and Repaint, each calling OnGUI.
+        internal static void Run(MonoBehaviour[] behaviours)
+        {
+            var withGui = behaviours.Where(b => Engine.FindMethod(b.GetType(), "OnGUI") != null).ToArray();
+            var events = s_Queued.ToArray(); s_Queued.Clear();
+            if (withGui.Length == 0) return;
+            foreach (var e in events) { Pass(withGui, new Event { type = EventType.Layout, mousePosition = e.mousePosition }); Pass(withGui, e); }
+            Pass(withGui, new Event { type = EventType.Layout });
+            Pass(withGui, new Event { type = EventType.Repaint });
+            Event.current = null;
+        }
+        static void Pass(MonoBehaviour[] behaviours, Event e)
+        {
+            foreach (var mb in behaviours)
+            {
+                if (!Engine.IsRunning(mb)) continue;
+                Event.current = e;
+                GUILayoutUtility.BeginPass(); GUIUtility.BeginPass();
+                Engine.Call(mb, "OnGUI");
+            }
+        }
+    }
+}

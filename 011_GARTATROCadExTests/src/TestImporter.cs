@@ -155,7 +155,7 @@ namespace GARTATRO.CadEx.Tests
             this.m_observer.SetAllNotifyingThreads();
             this.m_reader = new FileReader();
 
-            this.m_creator = new T {Observer = this.m_observer};
+            this.m_creator = new T {Observer = this.m_observer, ImportData = ImportData.Model};
             this.m_creator.CreationSucceed += this.OnImportSucceed;
             this.m_creator.CreationFailed += this.OnImportFailed;
 

@@ -96,11 +96,11 @@ namespace GARTATRO.CadExchanger.Reader
             var drawing = m_model.Drawing();
             if (drawing is null)
             {
+                m_failedCallback?.Invoke(new ExceptionResponse("No drawing found in model"));
                 return;
             }
 
-            // Each drawing layer counts as one step of the progress range; with no drawing nothing
-            // starts and no callback is raised.
+            // Each drawing layer counts as one step of the progress range.
             m_progressScope.SetRange(0, drawing.NumberOfLayers());
 
             // Parsing runs on a background thread; the completion handler runs afterwards and

@@ -89,6 +89,11 @@ namespace GARTATRO.CadExchanger.Reader
                     }
                 }
             }
+            else if (readerOutput == null)
+            {
+                p_response = new ExceptionResponse("No reader for file " + p_cadFileName);
+                return false;
+            }
             else
             {
                 // read file

@@ -306,6 +306,7 @@ namespace GARTATRO.CadExchanger.Reader
         /// </summary>
         protected void OnCreationCanceled()
         {
+            CreationCanceled?.Invoke();
             Cleanup();
         }
 

@@ -86,6 +86,11 @@ namespace GARTATRO.CadExchanger.Reader
         }
 
         /// <summary>
+        /// Extensions with a dot (".stl"), as in GetSupportedFormats.
+        /// </summary>
+        public static string[] GetSupportedExtensions() => GetSupportedFormats().Select(p_format => p_format.Substring(1)).ToArray();
+
+        /// <summary>
         /// Opens a CAD reader based on a file extension
         /// In case of a LookOut parent file, bypass read operation.
         /// </summary>

@@ -81,7 +81,11 @@ void destroy_sdk(void *p)
 {
     sdk_t *s = p;
     if (!s) return;
-    if (s->has_thread) pthread_join(s->thread, NULL);
+    /* Destroyed from the ended callback itself: the thread touches nothing after it returns. */
+    if (s->has_thread) {
+        if (pthread_equal(s->thread, pthread_self())) pthread_detach(s->thread);
+        else pthread_join(s->thread, NULL);
+    }
     free_scene(s);
     free(s);
 }

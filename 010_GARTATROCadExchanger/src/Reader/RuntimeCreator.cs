@@ -76,7 +76,7 @@ namespace GARTATRO.CadExchanger.Reader
                 var visibleVisitor = new VisiblityVisitor();
                 Model.Accept(visibleVisitor);
                 // Copied so later visitor changes cannot alter the states applied after creation.
-                m_partHiddenStates = new Dictionary<cadex.ModelData_Part, bool>(visibleVisitor.PartVisiblityStates);
+                m_partHiddenStates = new Dictionary<cadex.ModelData_Part, bool>((IDictionary<cadex.ModelData_Part, bool>)visibleVisitor.PartVisiblityStates);
             };
 
             prepareWorker.RunWorkerCompleted += (p_sender, p_args) =>

@@ -85,6 +85,25 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
+        public void C1_CancelDuringCreation_EndsInACanceledFailure()
+        {
+            // The file is read; the cancel reaches the creator before its objects are built. The
+            // creator once ended silently (CreationCanceled never raised) and the import hung.
+            var l_importer = new CadexModelImporter<RuntimeCreator, RuntimeInitializer>();
+            ExceptionResponse l_failure = null;
+            bool l_succeeded = false;
+            l_importer.ImportFailed += f => l_failure = f;
+            l_importer.ImportSucceed += r => l_succeeded = true;
+            using (var l_pump = Pump.Install())
+            {
+                l_importer.Import(Files.AsciiStl(), ImportData.MESH);
+                l_importer.CancelImport();
+                l_pump.RunUntil(() => l_failure != null || l_succeeded);
+            }
+            Assert.Equal("Import canceled", l_failure?.Message);
+        }
+
+        [Fact]
         public void C2_DrawingOfAModelWithoutDrawing_FailsInsteadOfHanging()
         {
             // DWG files are imported as ASSEMBLY: the model, then the drawing. An STL has no drawing.

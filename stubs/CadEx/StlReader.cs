@@ -30,6 +30,7 @@ namespace cadex
             var l_lookup = new Dictionary<Vector3, int>();
             void AddPoint(Vector3 p_point)
             {
+                p_point += Vector3.zero; // -0 becomes 0, so equal points share one hash
                 if (!l_lookup.TryGetValue(p_point, out int l_index))
                 {
                     l_index = m_points.Count;

@@ -29,7 +29,6 @@ namespace cadex
             internal void Detach(Base_ProgressStatus p_status) { lock (Statuses) Statuses.Remove(p_status); }
             public virtual void ChangedValue(Base_ProgressStatus p_status) { }
             public virtual void Completed(Base_ProgressStatus p_status) { }
-            public virtual void Canceled(Base_ProgressStatus p_status) { }
             /// <summary>Lets observers be notified from any thread (the stand-in always does).</summary>
             public void SetAllNotifyingThreads() { }
         }
@@ -53,11 +52,7 @@ namespace cadex
             p_observer.Detach(this);
         }
 
-        public void Cancel()
-        {
-            m_canceled = true;
-            foreach (var l_observer in Observers()) l_observer.Canceled(this);
-        }
+        public void Cancel() { m_canceled = true; }
 
         internal void SetValue(float p_value)
         {

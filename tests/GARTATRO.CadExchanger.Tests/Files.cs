@@ -6,6 +6,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+// The tests build objects in the one Unity stand-in scene; run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GARTATRO.CadExchanger.Tests
 {
     /// <summary>Test files written on the fly, and a context that runs posted work on the test thread.</summary>

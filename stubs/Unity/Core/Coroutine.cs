@@ -114,6 +114,7 @@ namespace UnityEngine
     {
         bool m_IsDone, m_Allow = true;
         internal Action m_OnActivate;
+        internal Func<bool> m_Ready;
         public bool isDone => m_IsDone;
         public float progress => m_IsDone ? 1f : m_Allow ? 0f : 0.9f;
         public int priority { get; set; }
@@ -128,7 +129,7 @@ namespace UnityEngine
         internal bool TryComplete()
         {
             if (m_IsDone) return true;
-            if (!m_Allow) return false;
+            if (!m_Allow || (m_Ready != null && !m_Ready())) return false;
             m_OnActivate?.Invoke();
             m_IsDone = true;
             m_Completed?.Invoke(this);

@@ -93,7 +93,7 @@ namespace UnityEngine
         public void Render() { }
         public void SetReplacementShader(Shader shader, string replacementTag) { }
         public void ResetReplacementShader() { }
-        public void RemoveAllCommandBuffers() { }
+        public void RemoveAllCommandBuffers() => m_Buffers.Clear();
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; }
     }
 

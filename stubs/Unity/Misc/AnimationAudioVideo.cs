@@ -1,0 +1,203 @@
+// Stands in for Unity's Gradient, AnimationCurve/Keyframe (evaluated for real), Animator, Animation,
+// AudioSource/AudioClip and UnityEngine.Video.VideoPlayer (plain players that keep their state).
+using System;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum GradientMode { Blend, Fixed }
+    [Serializable] public partial struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
+    [Serializable] public partial struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
+
+    [Serializable]
+    public partial class Gradient : IEquatable<Gradient>
+    {
+        [SerializeField] GradientColorKey[] m_Color = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        [SerializeField] GradientAlphaKey[] m_Alpha = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public GradientMode mode { get; set; }
+        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_Color.Clone(); set => m_Color = value.OrderBy(k => k.time).ToArray(); }
+        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_Alpha.Clone(); set => m_Alpha = value.OrderBy(k => k.time).ToArray(); }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+
+        public Color Evaluate(float time)
+        {
+            Color c = Sample(m_Color.Select(k => (k.time, (Vector4)k.color)).ToArray(), time);
+            c.a = Sample(m_Alpha.Select(k => (k.time, new Vector4(k.alpha, 0, 0, 0))).ToArray(), time).x;
+            return c;
+        }
+        Vector4 Sample((float t, Vector4 v)[] keys, float time)
+        {
+            if (keys.Length == 0) return Vector4.one;
+            if (time <= keys[0].t) return keys[0].v;
+            for (int i = 1; i < keys.Length; i++)
+                if (time <= keys[i].t)
+                    return mode == GradientMode.Fixed ? keys[i].v : Vector4.Lerp(keys[i - 1].v, keys[i].v, (time - keys[i - 1].t) / Math.Max(1e-6f, keys[i].t - keys[i - 1].t));
+            return keys[keys.Length - 1].v;
+        }
+        public bool Equals(Gradient o) => o != null && mode == o.mode && m_Color.SequenceEqual(o.m_Color) && m_Alpha.SequenceEqual(o.m_Alpha);
+        public override bool Equals(object o) => Equals(o as Gradient);
+        public override int GetHashCode() => m_Color.Length ^ (m_Alpha.Length << 4);
+    }
+
+    [Serializable]
+    public partial struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+    }
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+
+    [Serializable]
+    public partial class AnimationCurve
+    {
+        [SerializeField] Keyframe[] m_Keys;
+        public AnimationCurve() { m_Keys = new Keyframe[0]; }
+        public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToArray(); }
+        public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = value.OrderBy(k => k.time).ToArray(); }
+        public int length => m_Keys.Length;
+        public Keyframe this[int index] => m_Keys[index];
+        public WrapMode preWrapMode { get; set; }
+        public WrapMode postWrapMode { get; set; }
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key) { var l = m_Keys.ToList(); l.Add(key); m_Keys = l.OrderBy(k => k.time).ToArray(); return Array.IndexOf(m_Keys, key); }
+        public void RemoveKey(int index) { var l = m_Keys.ToList(); l.RemoveAt(index); m_Keys = l.ToArray(); }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float t = (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
+        }
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+
+        // Cubic Hermite between neighbouring keys, clamped outside the key range.
+        public float Evaluate(float time)
+        {
+            if (m_Keys.Length == 0) return 0f;
+            if (time <= m_Keys[0].time) return m_Keys[0].value;
+            for (int i = 1; i < m_Keys.Length; i++)
+            {
+                Keyframe a = m_Keys[i - 1], b = m_Keys[i];
+                if (time > b.time) continue;
+                float dt = b.time - a.time;
+                if (dt <= 0f) return b.value;
+                if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
+                float s = (time - a.time) / dt, s2 = s * s, s3 = s2 * s;
+                return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * dt * a.outTangent + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * dt * b.inTangent;
+            }
+            return m_Keys[m_Keys.Length - 1].value;
+        }
+    }
+
+    public partial class RuntimeAnimatorController : Object { }
+    public partial class Avatar : Object { }
+    public partial class Animator : Behaviour
+    {
+        readonly System.Collections.Generic.Dictionary<string, object> m_Params = new System.Collections.Generic.Dictionary<string, object>();
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public Avatar avatar { get; set; }
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+        public void SetBool(string name, bool value) => m_Params[name] = value;
+        public bool GetBool(string name) => m_Params.TryGetValue(name, out var v) && v is bool b && b;
+        public void SetFloat(string name, float value) => m_Params[name] = value;
+        public float GetFloat(string name) => m_Params.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public void SetInteger(string name, int value) => m_Params[name] = value;
+        public int GetInteger(string name) => m_Params.TryGetValue(name, out var v) && v is int i ? i : 0;
+        public void SetTrigger(string name) => m_Params[name] = true;
+        public void ResetTrigger(string name) => m_Params.Remove(name);
+        public void Play(string stateName) { }
+        public void Play(string stateName, int layer) { }
+        public void Rebind() { }
+        public void Update(float deltaTime) { }
+        public static int StringToHash(string name) => name.GetHashCode();
+    }
+    public partial class AnimationClip : Object { public float length { get; set; } public bool legacy { get; set; } }
+    public partial class Animation : Behaviour
+    {
+        public AnimationClip clip { get; set; }
+        public bool playAutomatically { get; set; } = true;
+        public bool isPlaying { get; private set; }
+        public bool Play() { isPlaying = clip != null; return isPlaying; }
+        public bool Play(string animation) { isPlaying = true; return true; }
+        public void Stop() => isPlaying = false;
+    }
+
+    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
+    public sealed partial class AudioClip : Object
+    {
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+        public int samples { get; private set; }
+        public int channels { get; private set; } = 1;
+        public int frequency { get; private set; } = 44100;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+    }
+    public partial class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool mute { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float time { get; set; }
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = clip != null;
+        public void Play(ulong delay) => Play();
+        public void PlayOneShot(AudioClip clip) { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public void Pause() => isPlaying = false;
+        public void UnPause() => isPlaying = clip != null;
+        public void Stop() { isPlaying = false; time = 0f; }
+    }
+    public partial class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
+}
+
+namespace UnityEngine.Video
+{
+    public enum VideoSource { VideoClip, Url }
+    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
+    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public sealed partial class VideoClip : Object { public ulong frameCount { get; set; } public double frameRate { get; set; } = 30; public double length => frameRate > 0 ? frameCount / frameRate : 0; }
+
+    // No decoding: a URL or clip "prepares" at once with no frames.
+    public sealed partial class VideoPlayer : Behaviour
+    {
+        public delegate void EventHandler(VideoPlayer source);
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
+        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
+        public event EventHandler prepareCompleted, started, loopPointReached, seekCompleted;
+        public event ErrorEventHandler errorReceived;
+        public VideoSource source { get; set; }
+        public string url { get; set; }
+        public VideoClip clip { get; set; }
+        public VideoRenderMode renderMode { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public Renderer targetMaterialRenderer { get; set; }
+        public string targetMaterialProperty { get; set; }
+        public Camera targetCamera { get; set; }
+        public VideoAudioOutputMode audioOutputMode { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool isLooping { get; set; }
+        public bool skipOnDrop { get; set; } = true;
+        public bool waitForFirstFrame { get; set; } = true;
+        public float playbackSpeed { get; set; } = 1f;
+        public long frame { get; set; } = -1;
+        public ulong frameCount => clip?.frameCount ?? 0;
+        public float frameRate => (float)(clip?.frameRate ?? 0);
+        public double time { get; set; }
+        public double length => clip?.length ?? 0;
+        public bool isPrepared { get; private set; }
+        public bool isPlaying { get; private set; }
+        public bool isPaused { get; private set; }
+        public Texture texture => targetTexture;
+        public void Prepare() { isPrepared = true; prepareCompleted?.Invoke(this); }
+        public void Play() { if (!isPrepared) Prepare(); isPlaying = true; isPaused = false; started?.Invoke(this); }
+        public void Pause() { isPlaying = false; isPaused = true; }
+        public void Stop() { isPlaying = false; isPaused = false; isPrepared = false; frame = -1; time = 0; }
+        public void StepForward() => frame++;
+        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
+        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
+    }
+}

@@ -1,0 +1,277 @@
+// Stands in for more of Unity's rendering types: LODGroup/LOD, LineRenderer, SpriteRenderer,
+// TextMesh, MaterialPropertyBlock, ComputeBuffer, Graphics, Gizmos, GL, CommandBuffer, ScreenCapture,
+// SystemInfo, Skybox. They keep their settings and data; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public partial struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public float fadeTransitionWidth;
+        public Renderer[] renderers;
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f; }
+    }
+    public partial class LODGroup : Component
+    {
+        LOD[] m_LODs = new LOD[0];
+        public bool enabled { get; set; } = true;
+        public Vector3 localReferencePoint { get; set; }
+        public float size { get; set; } = 1f;
+        public int lodCount => m_LODs.Length;
+        public LODFadeMode fadeMode { get; set; }
+        public bool animateCrossFading { get; set; }
+        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
+        public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
+        public void ForceLOD(int index) { }
+        // Reference point and size from the union of the LOD renderers' bounds, in local space.
+        public void RecalculateBounds()
+        {
+            bool any = false; Bounds b = default;
+            foreach (var lod in m_LODs)
+                foreach (var r in lod.renderers ?? new Renderer[0])
+                    if (r != null) { if (any) b.Encapsulate(r.bounds); else { b = r.bounds; any = true; } }
+            if (!any) return;
+            localReferencePoint = transform.InverseTransformPoint(b.center);
+            size = Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z));
+        }
+    }
+
+    public enum LineAlignment { View, TransformZ }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public partial class LineRenderer : Renderer
+    {
+        Vector3[] m_Positions = new Vector3[0];
+        public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, value); }
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; }
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public Gradient colorGradient { get; set; }
+        public int numCornerVertices { get; set; }
+        public int numCapVertices { get; set; }
+        public LineAlignment alignment { get; set; }
+        public LineTextureMode textureMode { get; set; }
+        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
+        public Vector3 GetPosition(int index) => m_Positions[index];
+        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
+        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
+        protected override Bounds LocalBounds
+        {
+            get
+            {
+                if (m_Positions.Length == 0) return default;
+                var b = new Bounds(ToLocal(m_Positions[0]), Vector3.zero);
+                foreach (var p in m_Positions) b.Encapsulate(ToLocal(p));
+                return b;
+            }
+        }
+        Vector3 ToLocal(Vector3 p) => useWorldSpace ? transform.InverseTransformPoint(p) : p;
+    }
+
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public partial class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+        public SpriteDrawMode drawMode { get; set; }
+        public Vector2 size { get; set; } = Vector2.one;
+        protected override Bounds LocalBounds => sprite != null ? sprite.bounds : default;
+    }
+
+    public enum TextAlignment { Left, Center, Right }
+    public partial class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public float lineSpacing { get; set; } = 1f;
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor anchor { get; set; }
+        public TextAlignment alignment { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool richText { get; set; } = true;
+    }
+
+    public sealed partial class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
+        public bool isEmpty => m_Values.Count == 0;
+        public void Clear() => m_Values.Clear();
+        public void SetColor(string name, Color value) => m_Values[name] = value;
+        public void SetColor(int id, Color value) => m_Values["#" + id] = value;
+        public void SetFloat(string name, float value) => m_Values[name] = value;
+        public void SetFloat(int id, float value) => m_Values["#" + id] = value;
+        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
+        public void SetVector(int id, Vector4 value) => m_Values["#" + id] = value;
+        public void SetTexture(string name, Texture value) => m_Values[name] = value;
+        public void SetTexture(int id, Texture value) => m_Values["#" + id] = value;
+        public void SetMatrix(string name, Matrix4x4 value) => m_Values[name] = value;
+        public void SetVectorArray(string name, Vector4[] values) => m_Values[name] = values;
+        public void SetFloatArray(string name, float[] values) => m_Values[name] = values;
+        public void SetBuffer(string name, ComputeBuffer value) => m_Values[name] = value;
+        public Color GetColor(string name) => m_Values.TryGetValue(name, out var v) && v is Color c ? c : default;
+        public float GetFloat(string name) => m_Values.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public Vector4 GetVector(string name) => m_Values.TryGetValue(name, out var v) && v is Vector4 x ? x : default;
+        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
+    }
+    public partial class Renderer
+    {
+        MaterialPropertyBlock m_Block;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = properties;
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { }
+        public bool HasPropertyBlock() => m_Block != null;
+    }
+
+    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
+    public sealed partial class ComputeBuffer : IDisposable
+    {
+        Array m_Data;
+        public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default) { }
+        public ComputeBuffer(int count, int stride, ComputeBufferType type) { this.count = count; this.stride = stride; }
+        public int count { get; }
+        public int stride { get; }
+        public string name { get; set; }
+        public bool IsValid() => !m_Released;
+        bool m_Released;
+        public void SetData(Array data) => m_Data = (Array)data.Clone();
+        public void SetData<T>(List<T> data) where T : struct => m_Data = data.ToArray();
+        public void GetData(Array data) { if (m_Data != null) Array.Copy(m_Data, data, Math.Min(m_Data.Length, data.Length)); }
+        public void Release() => m_Released = true;
+        public void Dispose() => Release();
+    }
+
+    public static partial class Graphics
+    {
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties) { }
+        public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
+        public static void CopyTexture(Texture src, Texture dst) { }
+    }
+
+    public static partial class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawRay(Vector3 from, Vector3 direction) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
+        public static void DrawWireMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
+        public static void DrawIcon(Vector3 center, string name) { }
+    }
+
+    public static partial class ScreenCapture
+    {
+        public static List<string> Captured { get; } = new List<string>();
+        // Writes an empty image of the screen size, as the screen holds nothing drawn.
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            Captured.Add(filename);
+            System.IO.File.WriteAllBytes(filename, new Texture2D(Screen.width * superSize, Screen.height * superSize).EncodeToPNG());
+        }
+        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
+    }
+
+    public enum DeviceType { Unknown, Handheld, Console, Desktop }
+    public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
+    public static partial class SystemInfo
+    {
+        public static int graphicsMemorySize => 4096;
+        public static long maxGraphicsBufferSize => 2147483648L;
+        public static int systemMemorySize => 16384;
+        public static string graphicsDeviceName => "Null Device";
+        public static string graphicsDeviceVendor => "";
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static OperatingSystemFamily operatingSystemFamily => OperatingSystemFamily.Linux;
+        public static string deviceName => Environment.MachineName;
+        public static string deviceUniqueIdentifier => Environment.MachineName;
+        public static DeviceType deviceType => DeviceType.Desktop;
+        public static int processorCount => Environment.ProcessorCount;
+        public static string processorType => "";
+        public static bool supportsComputeShaders => false;
+        public static bool supportsInstancing => true;
+        public static int maxTextureSize => 16384;
+    }
+
+    public partial class Skybox : Behaviour { public Material material { get; set; } }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeForwardOpaque = 6, AfterForwardOpaque, BeforeImageEffects = 18, AfterImageEffects = 19, AfterEverything = 20, BeforeForwardAlpha = 12, AfterForwardAlpha = 13 }
+    public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2, None = 0 }
+    public partial struct RenderTargetIdentifier
+    {
+        readonly object m_Target;
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { m_Target = type; }
+        public RenderTargetIdentifier(Texture tex) { m_Target = tex; }
+        public RenderTargetIdentifier(int nameID) { m_Target = nameID; }
+        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
+        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
+        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
+    }
+    // Records nothing: commands are accepted and dropped.
+    public partial class CommandBuffer : IDisposable
+    {
+        public string name { get; set; } = "";
+        public int sizeInBytes => 0;
+        public void Clear() { }
+        public void Release() { }
+        public void Dispose() { }
+        public void Blit(Texture source, RenderTargetIdentifier dest) { }
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
+        public void DrawRenderer(Renderer renderer, Material material) { }
+        public void SetRenderTarget(RenderTargetIdentifier rt) { }
+        public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) { }
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth) { }
+        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
+        public void SetGlobalFloat(string name, float value) { }
+        public void SetGlobalColor(string name, Color value) { }
+        public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
+        public void GetTemporaryRT(int nameID, int width, int height) { }
+        public void ReleaseTemporaryRT(int nameID) { }
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class Camera
+    {
+        readonly Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (!m_Buffers.TryGetValue(evt, out var l)) m_Buffers[evt] = l = new List<CommandBuffer>(); l.Add(buffer); }
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (m_Buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
+        public void RemoveCommandBuffers(CameraEvent evt) => m_Buffers.Remove(evt);
+        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => m_Buffers.TryGetValue(evt, out var l) ? l.ToArray() : new CommandBuffer[0];
+        public int commandBufferCount { get { int n = 0; foreach (var l in m_Buffers.Values) n += l.Count; return n; } }
+    }
+}

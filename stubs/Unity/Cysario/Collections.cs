@@ -232,6 +232,11 @@ namespace Unity.Collections
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
+    public static class NativeArrayUnsafeUtility
+    {
+        public static unsafe void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : unmanaged => nativeArray.Pointer;
+    }
+
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
 }

@@ -57,30 +57,3 @@ namespace Unity.Burst
         public bool CompileSynchronously { get; set; }
     }
 }
-
-namespace Unity.Profiling
-{
-    public struct ProfilerMarker
-    {
-        public ProfilerMarker(string name)
-        {
-        }
-
-        public void Begin()
-        {
-        }
-
-        public void End()
-        {
-        }
-
-        public AutoScope Auto() => default;
-
-        public struct AutoScope : IDisposable
-        {
-            public void Dispose()
-            {
-            }
-        }
-    }
-}

@@ -85,6 +85,10 @@ namespace UnityEngine
 
             public void SetIndexBufferParams(int indexCount, IndexFormat format) => Store.SetIndexBufferParams(indexCount, format);
 
+            public int GetVertexBufferStride(int stream) => Store.strides[stream];
+
+            public int GetVertexAttributeOffset(VertexAttribute attr) => Store.Offset(Store.Find(attr));
+
             public NativeArray<T> GetVertexData<T>(int stream = 0) where T : unmanaged => Store.streams[stream].Reinterpret<T>();
 
             public NativeArray<T> GetIndexData<T>() where T : unmanaged => Store.indices.Reinterpret<T>();
@@ -191,17 +195,28 @@ namespace UnityEngine
             {
                 throw new NotSupportedException("Only Float32 vertex attributes are supported.");
             }
-            int l_offset = 0;
-            for (int l_i = 0; l_i < l_index; l_i++)
+            int l_offset = Offset(l_index);
+            p_stride = strides[l_attribute.stream];
+            p_dimension = l_attribute.dimension;
+            return (float*)((byte*)streams[l_attribute.stream].Pointer + l_offset);
+        }
+
+        /// <summary>Where the attribute at index p_index of the layout starts within a vertex of its stream, or -1.</summary>
+        public int Offset(int p_index)
+        {
+            if (p_index < 0)
             {
-                if (layout[l_i].stream == l_attribute.stream)
+                return -1;
+            }
+            int l_offset = 0;
+            for (int l_i = 0; l_i < p_index; l_i++)
+            {
+                if (layout[l_i].stream == layout[p_index].stream)
                 {
                     l_offset += layout[l_i].ComponentSize * layout[l_i].dimension;
                 }
             }
-            p_stride = strides[l_attribute.stream];
-            p_dimension = l_attribute.dimension;
-            return (float*)((byte*)streams[l_attribute.stream].Pointer + l_offset);
+            return l_offset;
         }
 
         public void CopyVector3(VertexAttribute p_attribute, NativeArray<Vector3> p_target)
@@ -248,6 +263,18 @@ namespace UnityEngine
             Vector2[] l_array = l_values.ToArray();
             l_values.Dispose();
             return l_array;
+        }
+
+        private Vector4[] ReadVector4(VertexAttribute p_attribute)
+        {
+            float* l_start = Start(p_attribute, out int l_stride, out int l_dimension);
+            var l_values = new Vector4[l_start == null ? 0 : vertexCount];
+            for (int l_v = 0; l_v < l_values.Length; l_v++)
+            {
+                float* l_p = (float*)((byte*)l_start + l_v * l_stride);
+                l_values[l_v] = new Vector4(l_p[0], l_dimension > 1 ? l_p[1] : 0f, l_dimension > 2 ? l_p[2] : 0f, l_dimension > 3 ? l_p[3] : 0f);
+            }
+            return l_values;
         }
 
         public uint ReadIndex(int p_i) => indexFormat == IndexFormat.UInt16 ? ((ushort*)indices.Pointer)[p_i] : ((uint*)indices.Pointer)[p_i];
@@ -319,6 +346,15 @@ namespace UnityEngine
             p_mesh.vertices = ReadVector3(VertexAttribute.Position);
             p_mesh.normals = ReadVector3(VertexAttribute.Normal);
             p_mesh.uv = ReadVector2(VertexAttribute.TexCoord0);
+            p_mesh.tangents = ReadVector4(VertexAttribute.Tangent);
+            p_mesh.colors = Array.ConvertAll(ReadVector4(VertexAttribute.Color), l_c => new Color(l_c.x, l_c.y, l_c.z, l_c.w));
+            for (int l_channel = 1; l_channel < 8; l_channel++)
+            {
+                if (Find(VertexAttribute.TexCoord0 + l_channel) >= 0)
+                {
+                    p_mesh.SetUVs(l_channel, ReadVector4(VertexAttribute.TexCoord0 + l_channel));
+                }
+            }
             p_mesh.SetIndexBufferParams(l_indices.Length, indexFormat);
             p_mesh.SetIndexBufferData(l_indices, 0, 0, l_indices.Length);
             p_mesh.subMeshCount = subMeshes.Count;

@@ -105,17 +105,11 @@ namespace EvteTix.Tests
         }
 
         [Fact]
-        public void Import_refuses_broken_files_and_files_requiring_meshopt()
+        public void Import_refuses_broken_files()
         {
             string l_path = Path.Combine(m_dir, "broken.glb");
             File.WriteAllBytes(l_path, new byte[] { 0x67, 0x6C, 0x54, 0x46, 2, 0, 0, 0, 12, 0, 0, 0 });
             Assert.Throws<InvalidOperationException>(() => GlbImporter.Import(l_path));
-
-            string l_gltf = Path.Combine(m_dir, "meshopt.gltf");
-            GlbExporter.Export(new GeoNode { Name = "n", Mesh = Meshes.Cube() }, l_gltf, new GlbExportOptions { Format = ExportFormat.Gltf, Quantize = false });
-            string l_json = File.ReadAllText(l_gltf);
-            File.WriteAllText(l_gltf, "{\"extensionsUsed\":[\"EXT_meshopt_compression\"],\"extensionsRequired\":[\"EXT_meshopt_compression\"]," + l_json.Substring(1));
-            Assert.Throws<InvalidOperationException>(() => GlbImporter.Import(l_gltf));
         }
     }
 }

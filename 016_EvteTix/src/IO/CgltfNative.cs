@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using EvteTix.MeshOptimization;
 using SharpGLTF.Schema2;
 
 namespace EvteTix.IO
@@ -15,8 +18,9 @@ namespace EvteTix.IO
     /// The document structure (scene, nodes, meshes, materials, textures, images, samplers and raw
     /// node extensions) is read from the glTF JSON; accessor data and embedded image bytes are
     /// decoded by SharpGLTF. Handles and strings live until cgltf_wrapper_free.
-    /// Files that require EXT_meshopt_compression are refused (load returns 0): SharpGLTF cannot
-    /// read them and the meshopt decoder is not built yet.
+    /// Files that use EXT_meshopt_compression are decoded first (DecodeMeshopt below): the
+    /// compressed views are decoded with MeshEncoder into their fallback buffers, which are handed
+    /// to SharpGLTF as data URIs with the extension removed, so every accessor reads plainly.
     /// </summary>
     internal static unsafe class CgltfNative
     {
@@ -164,8 +168,9 @@ namespace EvteTix.IO
                     json = new byte[jsonLength];
                     Array.Copy(file, 20, json, 0, jsonLength);
                 }
-                var doc = new Doc { Json = JsonDocument.Parse(json) };
-                doc.Model = ModelRoot.Load(path, new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.TryFix });
+                string? decoded = DecodeMeshopt(json, file, path);
+                var doc = new Doc { Json = decoded != null ? JsonDocument.Parse(decoded) : JsonDocument.Parse(json) };
+                doc.Model = ModelRoot.Load(path, new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.TryFix, JsonPreprocessor = decoded != null ? _ => decoded : null });
                 return Handle(doc, KindDoc, 0);
             }
             catch (Exception e) when (e is IOException || e is JsonException || e is InvalidDataException
@@ -175,6 +180,78 @@ namespace EvteTix.IO
             {
                 return IntPtr.Zero;
             }
+        }
+
+        private const string c_meshopt = "EXT_meshopt_compression";
+
+        /// <summary>
+        /// Pre-pass for EXT_meshopt_compression: returns the glTF JSON with every compressed view
+        /// decoded (vertex/index codec, then oct/exp filter) into its target buffer, which becomes a
+        /// data: URI; null when the file does not use the extension.
+        /// </summary>
+        private static string? DecodeMeshopt(byte[] json, byte[] file, string path)
+        {
+            var root = JsonNode.Parse(json)!.AsObject();
+            if (!(root["extensionsUsed"] is JsonArray used) || !used.Any(e => (string?)e == c_meshopt)) return null;
+            var buffers = root["buffers"]!.AsArray();
+            var bytes = new byte[buffers.Count][];
+            var changed = new HashSet<int>();
+            byte[] Buffer(int i)
+            {
+                if (bytes[i] != null) return bytes[i];
+                JsonNode b = buffers[i]!;
+                string? uri = (string?)b["uri"];
+                if (uri == null && b["extensions"]?[c_meshopt]?["fallback"] != null) return bytes[i] = new byte[(int)b["byteLength"]!];
+                if (uri == null) return bytes[i] = file.AsSpan(28 + BitConverter.ToInt32(file, 12), (int)b["byteLength"]!).ToArray();
+                if (IsDataUri(uri)) return bytes[i] = Convert.FromBase64String(uri.Substring(uri.IndexOf(',') + 1));
+                return bytes[i] = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, Uri.UnescapeDataString(uri)));
+            }
+            foreach (JsonNode? view in root["bufferViews"]!.AsArray())
+            {
+                if (!(view!["extensions"] is JsonObject exts) || !(exts[c_meshopt] is JsonNode ext)) continue;
+                int count = (int)ext["count"]!, stride = (int)ext["byteStride"]!;
+                var src = Buffer((int)ext["buffer"]!).AsSpan((int?)ext["byteOffset"] ?? 0, (int)ext["byteLength"]!);
+                byte[] data;
+                switch ((string?)ext["mode"])
+                {
+                    case "ATTRIBUTES":
+                        data = MeshEncoder.DecodeVertexBuffer(src, count, stride);
+                        switch ((string?)ext["filter"] ?? "NONE")
+                        {
+                            case "NONE": break;
+                            case "OCTAHEDRAL": MeshEncoder.DecodeFilterOct(data, count, stride); break;
+                            case "EXPONENTIAL": MeshEncoder.DecodeFilterExp(data, count, stride); break;
+                            default: throw new NotSupportedException("meshopt filter " + ext["filter"]);
+                        }
+                        break;
+                    case "TRIANGLES":
+                        uint[] idx = MeshEncoder.DecodeIndexBuffer(src, count);
+                        data = new byte[count * stride];
+                        for (int i = 0; i < count; i++)
+                            if (stride == 2) BitConverter.GetBytes((ushort)idx[i]).CopyTo(data, i * 2);
+                            else BitConverter.GetBytes(idx[i]).CopyTo(data, i * 4);
+                        break;
+                    default:
+                        throw new NotSupportedException("meshopt mode " + ext["mode"]);
+                }
+                int target = (int)view["buffer"]!;
+                data.CopyTo(Buffer(target), (int?)view["byteOffset"] ?? 0);
+                changed.Add(target);
+                exts.Remove(c_meshopt);
+                if (exts.Count == 0) view.AsObject().Remove("extensions");
+            }
+            foreach (int i in changed)
+            {
+                buffers[i]!["uri"] = "data:application/octet-stream;base64," + Convert.ToBase64String(bytes[i]);
+                if (buffers[i]!["extensions"] is JsonObject e) { e.Remove(c_meshopt); if (e.Count == 0) buffers[i]!.AsObject().Remove("extensions"); }
+            }
+            foreach (string list in new[] { "extensionsUsed", "extensionsRequired" })
+                if (root[list] is JsonArray a)
+                {
+                    foreach (JsonNode? e in a.Where(e => (string?)e == c_meshopt).ToList()) a.Remove(e);
+                    if (a.Count == 0) root.Remove(list);
+                }
+            return root.ToJsonString();
         }
 
         public static void cgltf_wrapper_free(IntPtr data)
@@ -421,7 +498,7 @@ namespace EvteTix.IO
             }
         }
 
-        /// <summary>Always 0: files that use EXT_meshopt_compression are refused at load.</summary>
+        /// <summary>Always 0: EXT_meshopt_compression views are decoded at load (DecodeMeshopt).</summary>
         public static int cgltf_wrapper_accessor_has_meshopt(IntPtr accessor) => 0;
 
         public static void cgltf_wrapper_accessor_get_meshopt_info(IntPtr accessor, out MeshoptInfo info) => info = default;

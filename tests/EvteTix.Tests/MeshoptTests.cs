@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Linq;
+using EvteTix.GeoCore;
+using EvteTix.IO;
+using Xunit;
+
+namespace EvteTix.Tests
+{
+    /// <summary>EXT_meshopt_compression: GlbExporter writes it (MeshEncoder over libmeshoptimizer), GlbImporter reads it back.</summary>
+    public class MeshoptTests : IDisposable
+    {
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "evtetix-" + Guid.NewGuid().ToString("N"));
+
+        public MeshoptTests() => Directory.CreateDirectory(m_dir);
+
+        public void Dispose() => Directory.Delete(m_dir, true);
+
+        /// <summary>Textured tube with radial normals and UVs, so the oct (normals) and exp (positions, UVs) filters run.</summary>
+        private static GeoMesh Tube()
+        {
+            GeoMesh l_tube = Meshes.Tube(0.5f, 2f, 12, 3);
+            float[] l_pos = l_tube.Positions!.AsSpan().ToArray();
+            int l_n = l_pos.Length / 3;
+            var l_normals = new float[l_n * 3];
+            var l_uv = new float[l_n * 2];
+            for (int i = 0; i < l_n; i++)
+            {
+                double a = Math.Atan2(l_pos[i * 3 + 1], l_pos[i * 3]);
+                l_normals[i * 3] = (float)Math.Cos(a);
+                l_normals[i * 3 + 1] = (float)Math.Sin(a);
+                l_uv[i * 2] = (float)((a + Math.PI) / (2 * Math.PI));
+                l_uv[i * 2 + 1] = l_pos[i * 3 + 2] / 2f;
+            }
+            GeoMesh l_mesh = GeoMesh.FromArrays(l_pos, l_tube.Indices!, l_normals, l_uv);
+            // UVs are written only for a material that samples them.
+            l_mesh.Material = new GeoMaterial { BaseColorTexture = new GeoTexture { ImageData = Images.Png(2, 2), MimeType = "image/png" } };
+            return l_mesh;
+        }
+
+        private static void Near(float[] expected, float[] actual, double tolerance)
+        {
+            Assert.Equal(expected.Length, actual.Length);
+            for (int i = 0; i < expected.Length; i++) Assert.True(Math.Abs(expected[i] - actual[i]) <= tolerance, $"[{i}] {expected[i]} vs {actual[i]}");
+        }
+
+        private static int[][] Triangles(int[] indices) =>
+            Enumerable.Range(0, indices.Length / 3).Select(t =>
+            {
+                int[] c = { indices[t * 3], indices[t * 3 + 1], indices[t * 3 + 2] };
+                int r = Array.IndexOf(c, c.Min());
+                return new[] { c[r], c[(r + 1) % 3], c[(r + 2) % 3] };
+            }).ToArray();
+
+        [Theory]
+        [InlineData(ExportFormat.Glb, true)]
+        [InlineData(ExportFormat.Gltf, false)]
+        public void Meshopt_export_imports_back_within_quantisation(ExportFormat format, bool quantize)
+        {
+            GeoMesh l_mesh = Tube();
+            string l_path = Path.Combine(m_dir, format == ExportFormat.Glb ? "tube.glb" : "tube.gltf");
+            GlbExporter.Export(new GeoNode { Name = "tube", Mesh = l_mesh }, l_path,
+                new GlbExportOptions { Format = format, Quantize = quantize, MeshoptCompression = true });
+            Assert.Contains("EXT_meshopt_compression", File.ReadAllText(l_path));
+
+            GeoNode l_node = Assert.Single(GlbImporter.Import(l_path));
+
+            GeoMesh l_back = l_node.Mesh!;
+            Assert.Equal("tube", l_node.Name);
+            // The index codec may rotate a triangle's corners; it keeps the triangles and their winding.
+            Assert.Equal(Triangles(l_mesh.Indices!), Triangles(l_back.Indices!));
+            double l_tol = quantize ? 1e-3 : 0;
+            Near(l_mesh.Positions!.AsSpan().ToArray(), l_back.Positions!.AsSpan().ToArray(), l_tol);
+            Near(l_mesh.TexCoords0!.AsSpan().ToArray(), l_back.TexCoords0!.AsSpan().ToArray(), l_tol);
+            Near(l_mesh.Normals!.AsSpan().ToArray(), l_back.Normals!.AsSpan().ToArray(), quantize ? 0.02 : 0);
+        }
+    }
+}

@@ -15,6 +15,23 @@ namespace System
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         }
 
+        extension(BitConverter)
+        {
+            /// <summary>BitConverter.TryWriteBytes: value's 4 bytes at the span's start; false when it is too short.</summary>
+            public static bool TryWriteBytes(Span<byte> destination, float value)
+            {
+                if (destination.Length < 4) return false;
+                BitConverter.GetBytes(value).CopyTo(destination);
+                return true;
+            }
+        }
+
+        extension(nint)
+        {
+            /// <summary>nint.Zero (net48's compiler hides IntPtr.Zero behind nint).</summary>
+            public static nint Zero => 0;
+        }
+
         extension(Array)
         {
             /// <summary>Array.Fill: sets every element to value.</summary>

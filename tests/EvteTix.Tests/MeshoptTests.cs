@@ -74,5 +74,19 @@ namespace EvteTix.Tests
             Near(l_mesh.TexCoords0!.AsSpan().ToArray(), l_back.TexCoords0!.AsSpan().ToArray(), l_tol);
             Near(l_mesh.Normals!.AsSpan().ToArray(), l_back.Normals!.AsSpan().ToArray(), quantize ? 0.02 : 0);
         }
+
+        [Fact]
+        public void Meshopt_import_refuses_a_corrupt_compressed_stream()
+        {
+            string l_path = Path.Combine(m_dir, "bad.glb");
+            GlbExporter.Export(new GeoNode { Name = "tube", Mesh = Tube() }, l_path, new GlbExportOptions { MeshoptCompression = true });
+            byte[] l_file = File.ReadAllBytes(l_path);
+            int l_bin = 28 + BitConverter.ToInt32(l_file, 12);
+            Assert.Equal(0xA0, l_file[l_bin]);   // vertex codec header of the first compressed view
+            l_file[l_bin] ^= 0xFF;
+            File.WriteAllBytes(l_path, l_file);
+
+            Assert.Throws<InvalidOperationException>(() => GlbImporter.Import(l_path));
+        }
     }
 }

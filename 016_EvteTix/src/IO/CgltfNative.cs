@@ -196,7 +196,7 @@ namespace EvteTix.IO
             var buffers = root["buffers"]!.AsArray();
             var bytes = new byte[buffers.Count][];
             var changed = new HashSet<int>();
-            byte[] Buffer(int i)
+            byte[] BufferBytes(int i)
             {
                 if (bytes[i] != null) return bytes[i];
                 JsonNode b = buffers[i]!;
@@ -210,7 +210,7 @@ namespace EvteTix.IO
             {
                 if (!(view!["extensions"] is JsonObject exts) || !(exts[c_meshopt] is JsonNode ext)) continue;
                 int count = (int)ext["count"]!, stride = (int)ext["byteStride"]!;
-                var src = Buffer((int)ext["buffer"]!).AsSpan((int?)ext["byteOffset"] ?? 0, (int)ext["byteLength"]!);
+                var src = BufferBytes((int)ext["buffer"]!).AsSpan((int?)ext["byteOffset"] ?? 0, (int)ext["byteLength"]!);
                 byte[] data;
                 switch ((string?)ext["mode"])
                 {
@@ -235,7 +235,7 @@ namespace EvteTix.IO
                         throw new NotSupportedException("meshopt mode " + ext["mode"]);
                 }
                 int target = (int)view["buffer"]!;
-                data.CopyTo(Buffer(target), (int?)view["byteOffset"] ?? 0);
+                data.CopyTo(BufferBytes(target), (int?)view["byteOffset"] ?? 0);
                 changed.Add(target);
                 exts.Remove(c_meshopt);
                 if (exts.Count == 0) view.AsObject().Remove("extensions");

@@ -28,6 +28,9 @@ namespace RalmeTor.Core
 
         public IReadOnlyList<IUnityComponent> Components => m_components;
 
+        /// <summary>This client's connection to the engine server.</summary>
+        public XdeNetwork.XsmClient Client { get; } = new XdeNetwork.XsmClient();
+
         internal XdeScene Scene { get => m_scene; set => m_scene = value; }
 
         private bool Running => m_scene != null && (m_scene.SimulationState == SIMULATION_STATE.INITIALIZED || m_scene.SimulationState == SIMULATION_STATE.ACTIVE);

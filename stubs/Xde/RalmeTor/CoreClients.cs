@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace xde.client.core
 {
-    public class RigidBody
+    public class RigidBody : ClientComponent
     {
         public string p_name;
         public double p_mass;
@@ -21,7 +21,7 @@ namespace xde.client.core
         public void write_position(Displacement value, bool immediate) { position = value; }
     }
 
-    public class Joint
+    public class Joint : ClientComponent
     {
         public string p_name;
         public string p_type;

@@ -58,7 +58,7 @@ namespace RalmeTor.Core.Tests
             hinge.useMax = true;
             hinge.maxValue = 90;
             m_container.InjectGameObject(m_root);
-            Host.Frame();
+            Host.Step();
 
             var events = new List<string>();
             m_scene.SimulationStateChangedEvent += s => events.Add("state " + (int)s);
@@ -85,7 +85,7 @@ namespace RalmeTor.Core.Tests
             arm.position = new Displacement(new Vector3(1, 2, 3), Quaternion.identity);
             joint.position = Math.PI / 4;
             baseBody.transform.position = new Vector3(0, 0, 5);
-            Host.Frame();
+            Host.Step();
 
             Assert.Equal(new Vector3(1, 2, 3), armBody.transform.position);
             Assert.Equal(45, hinge.Component.Position, 6);
@@ -126,14 +126,14 @@ namespace RalmeTor.Core.Tests
             await m_scene.StartPhysicAsync();
 
             body.transform.position = new Vector3(5, 0, 0);
-            Host.Frame();
+            Host.Step();
             // Not written: the engine's pose is read back over the move.
             Assert.Equal(Vector3.zero, body.Component.ClientComponent.position.position);
             Assert.Equal(Vector3.zero, body.transform.position);
 
             permission.allow = true;
             body.transform.position = new Vector3(5, 0, 0);
-            Host.Frame();
+            Host.Step();
             Assert.Equal(new Vector3(5, 0, 0), body.Component.ClientComponent.position.position);
         }
 

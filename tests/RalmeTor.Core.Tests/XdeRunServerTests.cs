@@ -34,7 +34,7 @@ namespace RalmeTor.Core.Tests
             config.desc.connection.serverAddress = "127.0.0.1";
             config.desc.connection.serverPort = 5000;
             config.desc.connection.serverRealm = "realm";
-            Host.Frame();
+            Host.Step();
 
             Assert.Null(Process(server));
             string persistence = " -P \"" + Application.dataPath + "/../.xde-persistence/\"";

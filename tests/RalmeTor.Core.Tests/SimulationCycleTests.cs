@@ -20,21 +20,29 @@ namespace RalmeTor.Core.Tests
     [Collection("Unity host")]
     public class SimulationCycleTests : IDisposable
     {
-        private readonly DiContainer m_container = new DiContainer();
-        private readonly GameObject m_root;
-        private readonly XdeScene m_scene;
+        private GameObject m_root;
+        private XdeScene m_scene;
+        private DiContainer m_container;
 
-        public SimulationCycleTests()
-        {
-            Host.Reset();
-            var installer = new GameObject("Installers").AddComponent<XdeCoreInstaller>();
-            m_container.Inject(installer);
-            installer.InstallBindings();
-            m_root = new GameObject("Scene");
-            m_scene = m_root.AddComponent<XdeScene>();
-        }
+        public SimulationCycleTests() => Host.Reset();
 
         public void Dispose() => Host.Reset();
+
+        /// <summary>Loads a scene holding an XdeScene, the objects build adds under it, and a SceneContext running XdeCoreInstaller.</summary>
+        private void Load(Action build)
+        {
+            Host.RegisterScene("Simulation", _ =>
+            {
+                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
+                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>() };
+                m_root = new GameObject("Scene");
+                m_scene = m_root.AddComponent<XdeScene>();
+                build();
+            });
+            Host.LoadScene("Simulation");
+            m_container = UnityEngine.Object.FindObjectOfType<SceneContext>().Container;
+            Host.Step();
+        }
 
         private T Add<T>(string name) where T : UnityEngine.Component
         {
@@ -46,19 +54,22 @@ namespace RalmeTor.Core.Tests
         [Fact]
         public async Task RigidBodiesAndHingeRunThroughStartStepsAndStop()
         {
-            var baseBody = Add<XdeRigidBody>("Base");
-            var armBody = Add<XdeRigidBody>("Arm");
-            armBody.mass = 2.5;
-            armBody.transform.position = new Vector3(0, 1, 0);
-            var hinge = armBody.gameObject.AddComponent<XdeHingeJoint>();
-            hinge.parentBody = baseBody;
-            hinge.childBody = armBody;
-            hinge.axis = Vector3.up;
-            hinge.initialAngle = 30;
-            hinge.useMax = true;
-            hinge.maxValue = 90;
-            m_container.InjectGameObject(m_root);
-            Host.Step();
+            XdeRigidBody baseBody = null, armBody = null;
+            XdeHingeJoint hinge = null;
+            Load(() =>
+            {
+                baseBody = Add<XdeRigidBody>("Base");
+                armBody = Add<XdeRigidBody>("Arm");
+                armBody.mass = 2.5;
+                armBody.transform.position = new Vector3(0, 1, 0);
+                hinge = armBody.gameObject.AddComponent<XdeHingeJoint>();
+                hinge.parentBody = baseBody;
+                hinge.childBody = armBody;
+                hinge.axis = Vector3.up;
+                hinge.initialAngle = 30;
+                hinge.useMax = true;
+                hinge.maxValue = 90;
+            });
 
             var events = new List<string>();
             m_scene.SimulationStateChangedEvent += s => events.Add("state " + (int)s);
@@ -102,12 +113,15 @@ namespace RalmeTor.Core.Tests
         [Fact]
         public async Task DisabledBehaviourIsNotRegistered()
         {
-            var on = Add<XdeRigidBody>("On");
-            var off = Add<XdeRigidBody>("Off");
-            off.enabled = false;
-            var inactive = Add<XdeRigidBody>("Inactive");
-            inactive.gameObject.SetActive(false);
-            m_container.InjectGameObject(m_root);
+            XdeRigidBody on = null, off = null, inactive = null;
+            Load(() =>
+            {
+                on = Add<XdeRigidBody>("On");
+                off = Add<XdeRigidBody>("Off");
+                off.enabled = false;
+                inactive = Add<XdeRigidBody>("Inactive");
+                inactive.gameObject.SetActive(false);
+            });
 
             await m_scene.StartPhysicAsync();
 
@@ -120,9 +134,13 @@ namespace RalmeTor.Core.Tests
         [Fact]
         public async Task OnlyPermittedBehavioursWrite()
         {
-            var body = Add<XdeRigidBody>("Shared");
-            var permission = body.gameObject.AddComponent<TestPermission>();
-            m_container.InjectGameObject(m_root);
+            XdeRigidBody body = null;
+            TestPermission permission = null;
+            Load(() =>
+            {
+                body = Add<XdeRigidBody>("Shared");
+                permission = body.gameObject.AddComponent<TestPermission>();
+            });
             await m_scene.StartPhysicAsync();
 
             body.transform.position = new Vector3(5, 0, 0);
@@ -140,7 +158,7 @@ namespace RalmeTor.Core.Tests
         [Fact]
         public async Task ObjectBroughtInWhileRunningJoinsAndLeaves()
         {
-            m_container.InjectGameObject(m_root);
+            Load(() => { });
             await m_scene.StartPhysicAsync();
             var late = Add<XdeRigidBody>("Late");
             late.transform.position = new Vector3(0, 3, 0);

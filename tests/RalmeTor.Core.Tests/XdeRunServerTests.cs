@@ -4,19 +4,37 @@ using UnityEngine;
 using UnityStandIn;
 using XdeNetwork;
 using Xunit;
+using Zenject;
 
 namespace RalmeTor.Core.Tests
 {
+    /// <summary>Binds the client configuration the server is started with.</summary>
+    public class TestConfigInstaller : MonoInstaller
+    {
+        public ClientConfig config;
+        public override void InstallBindings() => Container.BindInstance(config);
+    }
+
     [Collection("Unity host")]
     public class XdeRunServerTests
     {
-        private static (XdeRunServer, ClientConfig) NewServer()
+        /// <summary>Loads a scene with the server component (told not to run at start) and steps one frame.</summary>
+        private static XdeRunServer Load(ClientConfig config)
         {
             Host.Reset();
-            var config = new ClientConfig();
-            var server = new GameObject("Server").AddComponent<XdeRunServer>();
-            typeof(XdeRunServer).GetField("clientSettings", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(server, config);
-            return (server, config);
+            XdeRunServer server = null;
+            Host.RegisterScene("Server", _ =>
+            {
+                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
+                var installer = context.gameObject.AddComponent<TestConfigInstaller>();
+                installer.config = config;
+                context.Installers = new MonoInstaller[] { installer };
+                server = new GameObject("Server").AddComponent<XdeRunServer>();
+                server.runAtStart = false;
+            });
+            Host.LoadScene("Server");
+            Host.Step();
+            return server;
         }
 
         private static string CommandLine(XdeRunServer server) =>
@@ -28,13 +46,12 @@ namespace RalmeTor.Core.Tests
         [Fact]
         public void BuildsTheServerCommandLineWithoutStartingIt()
         {
-            var (server, config) = NewServer();
-            server.runAtStart = false;
-            server.verbose = true;
+            var config = new ClientConfig();
             config.desc.connection.serverAddress = "127.0.0.1";
             config.desc.connection.serverPort = 5000;
             config.desc.connection.serverRealm = "realm";
-            Host.Step();
+            var server = Load(config);
+            server.verbose = true;
 
             Assert.Null(Process(server));
             string persistence = " -P \"" + Application.dataPath + "/../.xde-persistence/\"";
@@ -51,9 +68,9 @@ namespace RalmeTor.Core.Tests
         [Fact]
         public void OnlyThePrimaryClientRunsTheServer()
         {
-            var (server, config) = NewServer();
-            server.runAtStart = false;
+            var config = new ClientConfig();
             config.desc.isPrimary = false;
+            var server = Load(config);
 
             server.RunServer();
             Assert.Null(Process(server));

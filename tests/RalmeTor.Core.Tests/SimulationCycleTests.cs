@@ -156,6 +156,25 @@ namespace RalmeTor.Core.Tests
         }
 
         [Fact]
+        public async Task FailedStartIsUninitializedAndStopRecovers()
+        {
+            XdeRigidBody body = null;
+            Load(() => body = Add<XdeRigidBody>("Body"));
+            var log = new List<string>();
+            m_scene.Manager.OnPostConfiguration += () => throw new InvalidOperationException("no engine");
+            m_scene.Manager.SimulationLoadingEnd += () => log.Add("loading end " + (int)m_scene.SimulationState);
+            m_scene.Manager.LogReport += log.Add;
+
+            await m_scene.StartPhysicAsync();
+
+            Assert.Equal(new[] { "no engine", "loading end " + (int)SIMULATION_STATE.UNINITIALIZED }, log);
+            Host.Step();
+            await m_scene.StopPhysicAsync();
+            Assert.Equal(SIMULATION_STATE.STOPPED, m_scene.SimulationState);
+            Assert.Null(body.Component.ClientComponent);
+        }
+
+        [Fact]
         public async Task ObjectBroughtInWhileRunningJoinsAndLeaves()
         {
             Load(() => { });

@@ -2,6 +2,7 @@
 // joint unity components: the parameters the unity component sets before the simulation starts,
 // and the body pose / joint value the engine would integrate, kept in memory (nothing moves them
 // but a write).
+using System.Threading.Tasks;
 using cysario.unity.math;
 using UnityEngine;
 
@@ -19,6 +20,9 @@ namespace xde.client.core
 
         public void read_position(ref Displacement value) { value = position; }
         public void write_position(Displacement value, bool immediate) { position = value; }
+
+        /// <summary>Stores the body's composite collision shape; the stand-in engine computes none.</summary>
+        public Task call_save_persistenceAsync(string fileName) => Task.CompletedTask;
     }
 
     public class Joint : ClientComponent

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using UnityEngine;
 using Zenject;
 using RalmeTor.Core.Component;
@@ -39,6 +40,19 @@ namespace RalmeTor.Core
 
         /// <summary>Name of the file the engine keeps the composite collision shape of this body in.</summary>
         public string PersistenceFilename => name + "_" + GetInstanceID() + ".xpc";
+
+        /// <summary>
+        /// Has the engine store the composite collision shape of this body (PersistenceFilename in
+        /// the scene's persistence folder); only a body the engine simulates has one.
+        /// </summary>
+        public Task GenerateCompositePersistenceFileAsync()
+        {
+            var client = m_component?.ClientComponent;
+            if (client == null)
+                return Task.CompletedTask;
+            deprecatedPersistence = false;
+            return client.call_save_persistenceAsync(PersistenceFilename);
+        }
 
         public void MarkPersistenceAsDeprecated(bool value)
         {

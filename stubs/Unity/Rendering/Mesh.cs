@@ -14,7 +14,8 @@ namespace UnityEngine
         Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
         Vector4[] m_Tangents = new Vector4[0];
         Color[] m_Colors = new Color[0];
-        readonly Vector4[][] m_UV = Enumerable.Range(0, 8).Select(_ => new Vector4[0]).ToArray();
+        Vector4[][] m_UV = Enumerable.Range(0, 8).Select(_ => new Vector4[0]).ToArray();
+        int[] m_UVDim = Enumerable.Repeat(2, 8).ToArray();
         int[] m_Indices = new int[0];
         List<SubMeshDescriptor> m_SubMeshes = new List<SubMeshDescriptor>();
 
@@ -29,12 +30,12 @@ namespace UnityEngine
         public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = value == null ? new Vector4[0] : (Vector4[])value.Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }
         public Color32[] colors32 { get => m_Colors.Select(c => (Color32)c).ToArray(); set => m_Colors = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray(); }
-        public Vector2[] uv { get => GetUV2(0); set => SetUV(0, value?.Select(v => (Vector4)v)); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV(1, value?.Select(v => (Vector4)v)); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUV(2, value?.Select(v => (Vector4)v)); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV(3, value?.Select(v => (Vector4)v)); }
+        public Vector2[] uv { get => GetUV2(0); set => SetUV(0, value?.Select(v => (Vector4)v), 2); }
+        public Vector2[] uv2 { get => GetUV2(1); set => SetUV(1, value?.Select(v => (Vector4)v), 2); }
+        public Vector2[] uv3 { get => GetUV2(2); set => SetUV(2, value?.Select(v => (Vector4)v), 2); }
+        public Vector2[] uv4 { get => GetUV2(3); set => SetUV(3, value?.Select(v => (Vector4)v), 2); }
         Vector2[] GetUV2(int ch) => m_UV[ch].Select(v => (Vector2)v).ToArray();
-        void SetUV(int ch, IEnumerable<Vector4> v) => m_UV[ch] = v == null ? new Vector4[0] : v.ToArray();
+        void SetUV(int ch, IEnumerable<Vector4> v, int dim) { m_UV[ch] = v == null ? new Vector4[0] : v.ToArray(); m_UVDim[ch] = dim; }
 
         public int subMeshCount
         {
@@ -81,12 +82,12 @@ namespace UnityEngine
         public void SetColors(Color32[] c) => colors32 = c;
         public void GetColors(List<Color> c) { c.Clear(); c.AddRange(m_Colors); }
         public void GetColors(List<Color32> c) { c.Clear(); c.AddRange(colors32); }
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v));
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v));
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs);
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v));
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v));
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs);
+        public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
+        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
+        public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
+        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
+        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
+        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector2)v)); }
         public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector3)v)); }
         public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel]); }
@@ -236,7 +237,8 @@ namespace UnityEngine
         internal override Object CloneObject()
         {
             var m = (Mesh)base.CloneObject();
-            for (int i = 0; i < 8; i++) m.m_UV[i] = (Vector4[])m_UV[i].Clone();
+            m.m_UV = m_UV.Select(a => (Vector4[])a.Clone()).ToArray(); m.m_UVDim = (int[])m_UVDim.Clone();
+            m.m_Layout = m_Layout;
             m.m_Vertices = (Vector3[])m_Vertices.Clone(); m.m_Normals = (Vector3[])m_Normals.Clone(); m.m_Tangents = (Vector4[])m_Tangents.Clone();
             m.m_Colors = (Color[])m_Colors.Clone(); m.m_Indices = (int[])m_Indices.Clone(); m.m_SubMeshes = new List<SubMeshDescriptor>(m_SubMeshes);
             return m;

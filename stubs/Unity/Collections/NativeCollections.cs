@@ -1,0 +1,221 @@
+// Stands in for Unity.Collections (NativeArray, NativeList, Allocator and the container attributes),
+// Unity.Jobs (IJob, IJobParallelFor, JobHandle: jobs run at once, in order, on the calling thread)
+// and Unity.Burst (BurstCompile, a marker). Native arrays live in unmanaged memory, so views of one
+// buffer under another element type (Reinterpret, mesh data) share it.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
+    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
+
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)] public sealed partial class ReadOnlyAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)] public sealed partial class WriteOnlyAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class DeallocateOnJobCompletionAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class NativeDisableParallelForRestrictionAttribute : Attribute { }
+
+    public unsafe partial struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+    {
+        internal IntPtr m_Buffer;
+        internal int m_Length;
+        internal Allocator m_AllocatorLabel;
+        internal static readonly int s_Size = Marshal.SizeOf(typeof(T));
+
+        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
+        {
+            if (length < 0) throw new ArgumentOutOfRangeException(nameof(length), "Length must be >= 0");
+            m_Length = length;
+            m_AllocatorLabel = allocator;
+            m_Buffer = Marshal.AllocHGlobal(Math.Max(1, length * s_Size));
+            if (options == NativeArrayOptions.ClearMemory) new Span(m_Buffer, length * s_Size).Clear();
+        }
+        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator, NativeArrayOptions.UninitializedMemory) { CopyFrom(array); }
+        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.Length, allocator, NativeArrayOptions.UninitializedMemory) { CopyFrom(array); }
+        internal NativeArray(IntPtr buffer, int length) { m_Buffer = buffer; m_Length = length; m_AllocatorLabel = Allocator.None; }
+
+        public int Length => m_Length;
+        public bool IsCreated => m_Buffer != IntPtr.Zero;
+        public T this[int index]
+        {
+            get { Check(index); return (T)Marshal.PtrToStructure(m_Buffer + index * s_Size, typeof(T)); }
+            set { Check(index); Marshal.StructureToPtr(value, m_Buffer + index * s_Size, false); }
+        }
+        void Check(int index) { if (m_Buffer == IntPtr.Zero) throw new ObjectDisposedException("NativeArray"); if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length."); }
+
+        public void Dispose()
+        {
+            if (m_Buffer != IntPtr.Zero && m_AllocatorLabel > Allocator.None) Marshal.FreeHGlobal(m_Buffer);
+            m_Buffer = IntPtr.Zero; m_Length = 0;
+        }
+        public Unity.Jobs.JobHandle Dispose(Unity.Jobs.JobHandle inputDeps) { Dispose(); return default; }
+
+        public void CopyFrom(T[] array) { for (int i = 0; i < array.Length && i < m_Length; i++) this[i] = array[i]; }
+        public void CopyFrom(NativeArray<T> array) => Copy(array.m_Buffer, m_Buffer, Math.Min(array.m_Length, m_Length) * s_Size);
+        public void CopyTo(T[] array) { for (int i = 0; i < array.Length && i < m_Length; i++) array[i] = this[i]; }
+        public void CopyTo(NativeArray<T> array) => array.CopyFrom(this);
+        public T[] ToArray() { var a = new T[m_Length]; CopyTo(a); return a; }
+        public static void Copy(NativeArray<T> src, NativeArray<T> dst) => dst.CopyFrom(src);
+        public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) => Copy(src.m_Buffer, dst.m_Buffer, length * s_Size);
+        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) => Copy(src.m_Buffer + srcIndex * s_Size, dst.m_Buffer + dstIndex * s_Size, length * s_Size);
+        public static void Copy(T[] src, NativeArray<T> dst) => dst.CopyFrom(src);
+        public static void Copy(NativeArray<T> src, T[] dst) => src.CopyTo(dst);
+        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) { for (int i = 0; i < length; i++) dst[dstIndex + i] = src[srcIndex + i]; }
+        public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length) { for (int i = 0; i < length; i++) dst[dstIndex + i] = src[srcIndex + i]; }
+        static void Copy(IntPtr from, IntPtr to, int bytes) => Buffer.MemoryCopy((void*)from, (void*)to, bytes, bytes);
+
+        public NativeArray<T> GetSubArray(int start, int length)
+        {
+            if (start < 0 || length < 0 || start + length > m_Length) throw new ArgumentOutOfRangeException(nameof(length));
+            return new NativeArray<T>(m_Buffer + start * s_Size, length);
+        }
+        public NativeArray<U> Reinterpret<U>() where U : struct
+        {
+            int bytes = m_Length * s_Size, us = NativeArray<U>.s_Size;
+            if (bytes % us != 0) throw new InvalidOperationException("Types " + typeof(T) + " and " + typeof(U) + " cannot be aliased: the buffer size is not a multiple of the new element size.");
+            return new NativeArray<U>(m_Buffer, bytes / us);
+        }
+        public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct => Reinterpret<U>();
+        public ReadOnly AsReadOnly() => new ReadOnly(this);
+
+        public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_Length; i++) yield return this[i]; }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public bool Equals(NativeArray<T> other) => m_Buffer == other.m_Buffer && m_Length == other.m_Length;
+        public override bool Equals(object obj) => obj is NativeArray<T> o && Equals(o);
+        public override int GetHashCode() => m_Buffer.GetHashCode() ^ m_Length;
+        public static bool operator ==(NativeArray<T> a, NativeArray<T> b) => a.Equals(b);
+        public static bool operator !=(NativeArray<T> a, NativeArray<T> b) => !a.Equals(b);
+
+        public partial struct ReadOnly : IEnumerable<T>
+        {
+            readonly NativeArray<T> m_Array;
+            internal ReadOnly(NativeArray<T> array) { m_Array = array; }
+            public int Length => m_Array.Length;
+            public T this[int index] => m_Array[index];
+            public T[] ToArray() => m_Array.ToArray();
+            public IEnumerator<T> GetEnumerator() => m_Array.GetEnumerator();
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        }
+
+        // Zeroes a byte range (net48 has no Span in mscorlib).
+        readonly struct Span
+        {
+            readonly IntPtr p; readonly int n;
+            public Span(IntPtr p, int n) { this.p = p; this.n = n; }
+            public void Clear() { byte* b = (byte*)p; for (int i = 0; i < n; i++) b[i] = 0; }
+        }
+    }
+
+    public partial struct NativeList<T> : IDisposable, IEnumerable<T> where T : struct
+    {
+        List<T> m_List;
+        public NativeList(Allocator allocator) { m_List = new List<T>(); }
+        public NativeList(int initialCapacity, Allocator allocator) { m_List = new List<T>(initialCapacity); }
+        public int Length => m_List.Count;
+        public int Capacity { get => m_List.Capacity; set => m_List.Capacity = value; }
+        public bool IsCreated => m_List != null;
+        public T this[int index] { get => m_List[index]; set => m_List[index] = value; }
+        public void Add(T value) => m_List.Add(value);
+        public void AddRange(NativeArray<T> values) => m_List.AddRange(values);
+        public void RemoveAt(int index) => m_List.RemoveAt(index);
+        public void RemoveAtSwapBack(int index) { m_List[index] = m_List[m_List.Count - 1]; m_List.RemoveAt(m_List.Count - 1); }
+        public void Clear() => m_List.Clear();
+        public T[] ToArray() => m_List.ToArray();
+        public NativeArray<T> ToArray(Allocator allocator) => new NativeArray<T>(m_List.ToArray(), allocator);
+        public void Dispose() => m_List = null;
+        public IEnumerator<T> GetEnumerator() => m_List.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Unity.Collections.LowLevel.Unsafe
+{
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed partial class NativeDisableUnsafePtrRestrictionAttribute : Attribute { }
+
+    public static unsafe partial class NativeArrayUnsafeUtility
+    {
+        public static void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : struct => (void*)nativeArray.m_Buffer;
+        public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct => (void*)nativeArray.m_Buffer;
+        public static void* GetUnsafeBufferPointerWithoutChecks<T>(NativeArray<T> nativeArray) where T : struct => (void*)nativeArray.m_Buffer;
+        public static NativeArray<T> ConvertExistingDataToNativeArray<T>(void* dataPointer, int length, Allocator allocator) where T : struct => new NativeArray<T>((IntPtr)dataPointer, length);
+    }
+    public static unsafe partial class UnsafeUtility
+    {
+        public static int SizeOf<T>() where T : struct => Marshal.SizeOf(typeof(T));
+        public static void MemCpy(void* destination, void* source, long size) => Buffer.MemoryCopy(source, destination, size, size);
+        public static void MemClear(void* destination, long size) { byte* b = (byte*)destination; for (long i = 0; i < size; i++) b[i] = 0; }
+    }
+}
+
+namespace Unity.Jobs
+{
+    public partial struct JobHandle
+    {
+        public void Complete() { }
+        public bool IsCompleted => true;
+        public static void CompleteAll(ref JobHandle job0, ref JobHandle job1) { }
+        public static void CompleteAll(Unity.Collections.NativeArray<JobHandle> jobs) { }
+        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
+        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;
+        public static JobHandle CombineDependencies(Unity.Collections.NativeArray<JobHandle> jobs) => default;
+        public static void ScheduleBatchedJobs() { }
+        public static bool CheckFenceIsDependencyOrDidSyncFence(JobHandle jobHandle, JobHandle dependsOn) => true;
+    }
+
+    public partial interface IJob { void Execute(); }
+    public partial interface IJobParallelFor { void Execute(int index); }
+    public partial interface IJobFor { void Execute(int index); }
+
+    internal static class JobRunner
+    {
+        // Disposes the native containers a job marks [DeallocateOnJobCompletion], as Unity does.
+        internal static void Finish(object job)
+        {
+            foreach (var f in job.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (f.IsDefined(typeof(Unity.Collections.DeallocateOnJobCompletionAttribute), false) && f.GetValue(job) is IDisposable d) d.Dispose();
+        }
+    }
+    public static partial class IJobExtensions
+    {
+        public static JobHandle Schedule<T>(this T jobData, JobHandle dependsOn = default) where T : struct, IJob { jobData.Execute(); JobRunner.Finish(jobData); return default; }
+        public static void Run<T>(this T jobData) where T : struct, IJob { jobData.Execute(); JobRunner.Finish(jobData); }
+    }
+    public static partial class IJobParallelForExtensions
+    {
+        public static JobHandle Schedule<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependsOn = default) where T : struct, IJobParallelFor
+        {
+            for (int i = 0; i < arrayLength; i++) jobData.Execute(i);
+            JobRunner.Finish(jobData);
+            return default;
+        }
+        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor => Schedule(jobData, arrayLength, 1);
+    }
+    public static partial class IJobForExtensions
+    {
+        public static JobHandle Schedule<T>(this T jobData, int arrayLength, JobHandle dependency) where T : struct, IJobFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobRunner.Finish(jobData); return default; }
+        public static JobHandle ScheduleParallel<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependency) where T : struct, IJobFor => Schedule(jobData, arrayLength, dependency);
+        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobFor => Schedule(jobData, arrayLength, default);
+    }
+}
+
+namespace Unity.Burst
+{
+    public enum FloatMode { Default, Strict, Deterministic, Fast }
+    public enum FloatPrecision { Standard, High, Medium, Low }
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
+    public partial class BurstCompileAttribute : Attribute
+    {
+        public BurstCompileAttribute() { }
+        public BurstCompileAttribute(FloatPrecision floatPrecision, FloatMode floatMode) { FloatPrecision = floatPrecision; FloatMode = floatMode; }
+        public bool CompileSynchronously { get; set; }
+        public FloatMode FloatMode { get; set; }
+        public FloatPrecision FloatPrecision { get; set; }
+        public bool DisableSafetyChecks { get; set; }
+        public bool Debug { get; set; }
+    }
+}

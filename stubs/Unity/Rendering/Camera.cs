@@ -7,6 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    [Flags] public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
 
@@ -91,6 +92,9 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
 
         public void Render() { }
+        public void RenderWithShader(Shader shader, string replacementTag) { }
+        public int targetDisplay { get; set; }
+        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public void SetReplacementShader(Shader shader, string replacementTag) { }
         public void ResetReplacementShader() { }
         public void RemoveAllCommandBuffers() => m_Buffers.Clear();

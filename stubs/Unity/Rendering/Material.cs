@@ -115,6 +115,19 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetPass(int pass) { }
+        public void SetBuffer(string name, ComputeBuffer value) => m_Props[name] = value;
+        public void SetBuffer(int id, ComputeBuffer value) => SetBuffer(Shader.IdToName(id), value);
+        // A checksum of the shader name, keywords and property values.
+        public int ComputeCRC()
+        {
+            unchecked
+            {
+                int h = (m_Shader?.name ?? "").GetHashCode();
+                foreach (var k in m_Keywords.OrderBy(x => x)) h = h * 31 + k.GetHashCode();
+                foreach (var kv in m_Props.OrderBy(x => x.Key)) h = h * 31 + kv.Key.GetHashCode() * 17 + (kv.Value?.GetHashCode() ?? 0);
+                return h;
+            }
+        }
         public void CopyPropertiesFromMaterial(Material mat) { m_Props = new Dictionary<string, object>(mat.m_Props); m_Keywords = new HashSet<string>(mat.m_Keywords); }
         public void Lerp(Material start, Material end, float t) { foreach (var k in start.m_Props.Keys) if (start.m_Props[k] is Color a && end.m_Props.TryGetValue(k, out var b) && b is Color bc) SetColor(k, Color.Lerp(a, bc, t)); }
 

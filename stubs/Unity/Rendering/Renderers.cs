@@ -50,12 +50,17 @@ namespace UnityEngine
         public void GetMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         protected virtual Bounds LocalBounds => default;
-        public Bounds localBounds => LocalBounds;
+        Bounds? m_CustomBounds, m_CustomLocalBounds;
+        public Bounds localBounds { get => m_CustomLocalBounds ?? LocalBounds; set => m_CustomLocalBounds = value; }
+        public void ResetBounds() => m_CustomBounds = null;
+        public void ResetLocalBounds() => m_CustomLocalBounds = null;
         public Bounds bounds
         {
+            set => m_CustomBounds = value;
             get
             {
-                Bounds lb = LocalBounds;
+                if (m_CustomBounds.HasValue) return m_CustomBounds.Value;
+                Bounds lb = localBounds;
                 Matrix4x4 m = transform.localToWorldMatrix;
                 Vector3 c = lb.center, e = lb.extents;
                 var b = new Bounds(m.MultiplyPoint3x4(c), Vector3.zero);

@@ -80,6 +80,12 @@ namespace UnityEngine
             try { System.Runtime.InteropServices.Marshal.Copy(h.AddrOfPinnedObject() + start * size, bytes, 0, bytes.Length); } finally { h.Free(); }
             return bytes;
         }
+        // Nothing is rendered, so what is read is transparent black.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, Color.clear);
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -174,6 +180,8 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
         public bool enableRandomWrite { get; set; }
         public static RenderTexture active { get; set; }
         public bool Create() => true;

@@ -18,10 +18,21 @@ namespace TMPro
     public partial class TMP_FontAsset : ScriptableObject { }
     public partial class TMP_SpriteAsset : ScriptableObject { }
     public partial struct TMP_CharacterInfo { public char character; public int index; public bool isVisible; }
+    public partial struct TMP_MeshInfo
+    {
+        public Mesh mesh;
+        public int vertexCount;
+        public Vector3[] vertices;
+        public Vector4[] uvs0;
+        public Vector2[] uvs2;
+        public Color32[] colors32;
+        public int[] triangles;
+    }
     public partial class TMP_TextInfo
     {
         public int characterCount, wordCount, lineCount, pageCount = 1;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
+        public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[1];
     }
 
     public abstract partial class TMP_Text : MaskableGraphic
@@ -58,10 +69,51 @@ namespace TMPro
                 {
                     characterCount = t.Length, lineCount = t.Length == 0 ? 0 : t.Split('\n').Length,
                     wordCount = t.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length,
-                    characterInfo = t.Select((c, i) => new TMP_CharacterInfo { character = c, index = i, isVisible = !char.IsWhiteSpace(c) }).ToArray()
+                    characterInfo = t.Select((c, i) => new TMP_CharacterInfo { character = c, index = i, isVisible = !char.IsWhiteSpace(c) }).ToArray(),
+                    meshInfo = new[] { BuildMesh(t) }
                 };
             }
         }
+        // Glyph size in the text's own units: the world-space TextMeshPro draws 10 times smaller
+        // than the UI one, whose units are canvas pixels.
+        protected virtual float GlyphScale => 1f;
+        // One quad per visible character on a fixed-width grid, lines going down from the origin.
+        TMP_MeshInfo BuildMesh(string t)
+        {
+            float h = fontSize * GlyphScale, w = h * 0.5f, lh = h * 1.2f;
+            var v = new List<Vector3>(); var uv = new List<Vector4>(); var tri = new List<int>(); var col = new List<Color32>();
+            int line = 0, column = 0;
+            foreach (char c in t)
+            {
+                if (c == '\n') { line++; column = 0; continue; }
+                if (!char.IsWhiteSpace(c))
+                {
+                    int k = v.Count; float x = column * w, y = -line * lh;
+                    v.Add(new Vector3(x, y - h, 0)); v.Add(new Vector3(x, y, 0)); v.Add(new Vector3(x + w, y, 0)); v.Add(new Vector3(x + w, y - h, 0));
+                    uv.Add(new Vector4(0, 0)); uv.Add(new Vector4(0, 1)); uv.Add(new Vector4(1, 1)); uv.Add(new Vector4(1, 0));
+                    tri.AddRange(new[] { k, k + 1, k + 2, k + 2, k + 3, k });
+                    for (int i = 0; i < 4; i++) col.Add(color);
+                }
+                column++;
+            }
+            return new TMP_MeshInfo { vertices = v.ToArray(), uvs0 = uv.ToArray(), uvs2 = new Vector2[v.Count], colors32 = col.ToArray(), triangles = tri.ToArray(), vertexCount = v.Count };
+        }
+        public Vector2 GetRenderedValues() => GetRenderedValues(true);
+        public Vector2 GetRenderedValues(bool onlyVisibleCharacters) { Bounds b = textBounds; return new Vector2(b.size.x, b.size.y); }
+        public Bounds textBounds
+        {
+            get
+            {
+                var m = BuildMesh(GetParsedText());
+                if (m.vertices.Length == 0) return new Bounds();
+                var b = new Bounds(m.vertices[0], Vector3.zero);
+                foreach (var p in m.vertices) b.Encapsulate(p);
+                return b;
+            }
+        }
+        public Bounds bounds => textBounds;
+        public Material fontSharedMaterial { get => material; set => material = value; }
+        public Material fontMaterial { get => material; set => material = value; }
         public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
@@ -79,7 +131,7 @@ namespace TMPro
         public float preferredHeight => GetPreferredValues(GetParsedText()).y;
     }
     public partial class TextMeshProUGUI : TMP_Text { }
-    public partial class TextMeshPro : TMP_Text { }
+    public partial class TextMeshPro : TMP_Text { protected override float GlyphScale => 0.1f; }
 
     public partial class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
@@ -100,6 +152,8 @@ namespace TMPro
         public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public TMP_Text textComponent { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public RectTransform textViewport { get; set; }
         public Graphic placeholder { get; set; }
         public ContentType contentType { get; set; }
         public InputType inputType { get; set; }

@@ -22,6 +22,10 @@ namespace UnityEngine.UI
         public RectOffset padding { get => m_Padding; set => m_Padding = value; }
         public TextAnchor childAlignment { get; set; }
         protected RectTransform rectTransform => transform as RectTransform;
+        public virtual void SetLayoutHorizontal() { }
+        public virtual void SetLayoutVertical() { }
+        public virtual void CalculateLayoutInputHorizontal() { }
+        public virtual void CalculateLayoutInputVertical() { }
     }
     public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {

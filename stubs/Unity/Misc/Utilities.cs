@@ -1,0 +1,90 @@
+// Stands in for UnityEngine.ColorUtility (real HTML colour parsing and formatting), Physics2D (finds
+// nothing), AssetBundle (no bundle can be read), GlobalKeyword and GraphicsSettings (plain).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    public static partial class ColorUtility
+    {
+        static readonly (string name, Color32 c)[] s_Names = { ("red", new Color32(255, 0, 0, 255)), ("cyan", new Color32(0, 255, 255, 255)), ("blue", new Color32(0, 0, 255, 255)), ("darkblue", new Color32(0, 0, 160, 255)), ("lightblue", new Color32(173, 216, 230, 255)), ("purple", new Color32(128, 0, 128, 255)), ("yellow", new Color32(255, 255, 0, 255)), ("lime", new Color32(0, 255, 0, 255)), ("fuchsia", new Color32(255, 0, 255, 255)), ("white", new Color32(255, 255, 255, 255)), ("silver", new Color32(192, 192, 192, 255)), ("grey", new Color32(128, 128, 128, 255)), ("gray", new Color32(128, 128, 128, 255)), ("black", new Color32(0, 0, 0, 255)), ("orange", new Color32(255, 165, 0, 255)), ("brown", new Color32(165, 42, 42, 255)), ("maroon", new Color32(128, 0, 0, 255)), ("green", new Color32(0, 128, 0, 255)), ("olive", new Color32(128, 128, 0, 255)), ("navy", new Color32(0, 0, 128, 255)), ("teal", new Color32(0, 128, 128, 255)), ("aqua", new Color32(0, 255, 255, 255)), ("magenta", new Color32(255, 0, 255, 255)) };
+
+        // "#RGB", "#RRGGBB", "#RGBA", "#RRGGBBAA" or a colour name.
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = new Color(1, 1, 1, 1);
+            if (string.IsNullOrEmpty(htmlString)) return false;
+            if (htmlString[0] != '#')
+            {
+                foreach (var (name, c) in s_Names) if (string.Equals(name, htmlString, StringComparison.OrdinalIgnoreCase)) { color = c; return true; }
+                return false;
+            }
+            string h = htmlString.Substring(1);
+            if (h.Length == 3 || h.Length == 4) { var x = ""; foreach (char ch in h) x += new string(ch, 2); h = x; }
+            if (h.Length != 6 && h.Length != 8) return false;
+            if (!uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            if (h.Length == 6) v = (v << 8) | 0xff;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+        public static string ToHtmlStringRGB(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}"; }
+        public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}"; }
+    }
+
+    public partial class Collider2D : Behaviour { }
+    public static partial class Physics2D
+    {
+        public static Collider2D OverlapPoint(Vector2 point) => null;
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask) => null;
+    }
+
+    public sealed partial class AssetBundle : Object
+    {
+        public static AssetBundle LoadFromFile(string path) => null;
+        public static AssetBundle LoadFromMemory(byte[] binary) => null;
+        public string[] GetAllAssetNames() => new string[0];
+        public T[] LoadAllAssets<T>() where T : Object => new T[0];
+        public T LoadAsset<T>(string name) where T : Object => null;
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public partial struct GlobalKeyword
+    {
+        public readonly string name;
+        GlobalKeyword(string name) { this.name = name; }
+        public static GlobalKeyword Create(string name) => new GlobalKeyword(name);
+        public override string ToString() => name;
+    }
+    public static partial class GraphicsSettings
+    {
+        public static RenderPipelineAsset renderPipelineAsset { get; set; }
+        public static RenderPipelineAsset currentRenderPipeline => renderPipelineAsset;
+    }
+    public abstract partial class RenderPipelineAsset : ScriptableObject { }
+}
+
+namespace UnityEngine
+{
+    public partial class Shader
+    {
+        public static void EnableKeyword(in UnityEngine.Rendering.GlobalKeyword keyword) => EnableKeyword(keyword.name);
+        public static void DisableKeyword(in UnityEngine.Rendering.GlobalKeyword keyword) => DisableKeyword(keyword.name);
+        public static void SetKeyword(in UnityEngine.Rendering.GlobalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
+        public static bool IsKeywordEnabled(in UnityEngine.Rendering.GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum CullMode { Off, Front, Back }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+}
+// Namespaces that files name in a using without calling anything from them.
+namespace UnityEngine.Rendering.VirtualTexturing { public static partial class Debugging { } }
+namespace UnityEngine.Analytics { public static partial class Analytics { public static bool enabled { get; set; } } }
+namespace UnityEngine.Animations { public enum Axis { None = 0, X = 1, Y = 2, Z = 4 } }

@@ -110,24 +110,42 @@ namespace Unity.Collections
         }
     }
 
+    // Copies of a list share its storage, as Unity's do.
     public partial struct NativeList<T> : IDisposable, IEnumerable<T> where T : struct
     {
-        List<T> m_List;
-        public NativeList(Allocator allocator) { m_List = new List<T>(); }
-        public NativeList(int initialCapacity, Allocator allocator) { m_List = new List<T>(initialCapacity); }
-        public int Length => m_List.Count;
-        public int Capacity { get => m_List.Capacity; set => m_List.Capacity = value; }
-        public bool IsCreated => m_List != null;
-        public T this[int index] { get => m_List[index]; set => m_List[index] = value; }
-        public void Add(T value) => m_List.Add(value);
-        public void AddRange(NativeArray<T> values) => m_List.AddRange(values);
-        public void RemoveAt(int index) => m_List.RemoveAt(index);
-        public void RemoveAtSwapBack(int index) { m_List[index] = m_List[m_List.Count - 1]; m_List.RemoveAt(m_List.Count - 1); }
-        public void Clear() => m_List.Clear();
-        public T[] ToArray() => m_List.ToArray();
-        public NativeArray<T> ToArray(Allocator allocator) => new NativeArray<T>(m_List.ToArray(), allocator);
-        public void Dispose() => m_List = null;
-        public IEnumerator<T> GetEnumerator() => m_List.GetEnumerator();
+        sealed class Data { public NativeArray<T> Buffer; public int Length; }
+        Data m_Data;
+        public NativeList(Allocator allocator) : this(4, allocator) { }
+        public NativeList(int initialCapacity, Allocator allocator) { m_Data = new Data { Buffer = new NativeArray<T>(Math.Max(1, initialCapacity), Allocator.Persistent) }; }
+        public int Length { get => m_Data.Length; set { Capacity = Math.Max(Capacity, value); m_Data.Length = value; } }
+        public int Capacity
+        {
+            get => m_Data.Buffer.Length;
+            set
+            {
+                if (value <= m_Data.Buffer.Length) return;
+                var n = new NativeArray<T>(value, Allocator.Persistent);
+                NativeArray<T>.Copy(m_Data.Buffer, n, m_Data.Length);
+                m_Data.Buffer.Dispose(); m_Data.Buffer = n;
+            }
+        }
+        public bool IsCreated => m_Data != null;
+        public bool IsEmpty => m_Data.Length == 0;
+        public T this[int index]
+        {
+            get { if ((uint)index >= (uint)m_Data.Length) throw new IndexOutOfRangeException(); return m_Data.Buffer[index]; }
+            set { if ((uint)index >= (uint)m_Data.Length) throw new IndexOutOfRangeException(); m_Data.Buffer[index] = value; }
+        }
+        public void Add(T value) { if (m_Data.Length == Capacity) Capacity = Capacity * 2; m_Data.Buffer[m_Data.Length++] = value; }
+        public void AddRange(NativeArray<T> values) { foreach (var v in values) Add(v); }
+        public void RemoveAt(int index) { for (int i = index; i < m_Data.Length - 1; i++) m_Data.Buffer[i] = m_Data.Buffer[i + 1]; m_Data.Length--; }
+        public void RemoveAtSwapBack(int index) { m_Data.Buffer[index] = m_Data.Buffer[m_Data.Length - 1]; m_Data.Length--; }
+        public void Clear() => m_Data.Length = 0;
+        public NativeArray<T> AsArray() => m_Data.Buffer.GetSubArray(0, m_Data.Length);
+        public T[] ToArray() => AsArray().ToArray();
+        public NativeArray<T> ToArray(Allocator allocator) => new NativeArray<T>(ToArray(), allocator);
+        public void Dispose() { if (m_Data != null) m_Data.Buffer.Dispose(); m_Data = null; }
+        public IEnumerator<T> GetEnumerator() => AsArray().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

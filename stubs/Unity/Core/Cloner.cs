@@ -1,6 +1,7 @@
 // Stands in for Unity's Instantiate: clones a GameObject tree (or an asset) by copying the fields Unity
-// serializes (public or [SerializeField]; all fields of the stand-in's own components) and remapping
-// references to objects inside the clone.
+// serializes (public or [SerializeField]; in the stand-in's own components every field not marked
+// [NonSerialized]) and remapping references to objects inside the clone. Other fields keep the values
+// the new component's constructor gives them, as in Unity.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -123,7 +124,7 @@ namespace UnityEngine
                 case null: return true;
                 case Object o: copy = map.TryGetValue(o, out var m) ? m : o; return true;
                 case string _: return true;
-                case Delegate _: return own;
+                case Delegate _: return false;
             }
             Type type = v.GetType();
             if (type.IsValueType) return true;
@@ -147,7 +148,7 @@ namespace UnityEngine
                 CopyFields(v, n, map, depth + 1);
                 copy = n; return true;
             }
-            return own;
+            return false;
         }
     }
 }

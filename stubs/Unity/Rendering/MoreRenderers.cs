@@ -267,7 +267,7 @@ namespace UnityEngine
 {
     public partial class Camera
     {
-        readonly Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+        [NonSerialized] readonly Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (!m_Buffers.TryGetValue(evt, out var l)) m_Buffers[evt] = l = new List<CommandBuffer>(); l.Add(buffer); }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (m_Buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
         public void RemoveCommandBuffers(CameraEvent evt) => m_Buffers.Remove(evt);

@@ -16,13 +16,13 @@ namespace UnityEngine
             get { if (m_Mesh != null && !m_Owned) { m_Mesh = Object.Instantiate(m_Mesh); m_Mesh.name = m_Mesh.name.Replace("(Clone)", "") + " Instance"; m_Owned = true; } else if (m_Mesh == null) { m_Mesh = new Mesh(); m_Owned = true; } return m_Mesh; }
             set { m_Mesh = value; m_Owned = true; }
         }
-        bool m_Owned;
+        [NonSerialized] bool m_Owned;
     }
 
     public partial class Renderer : Component
     {
         Material[] m_Materials = new Material[0];
-        bool m_Owned;
+        [NonSerialized] bool m_Owned;
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;

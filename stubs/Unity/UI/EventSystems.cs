@@ -22,7 +22,7 @@ namespace UnityEngine.EventSystems
     public partial class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> s_Systems = new List<EventSystem>();
-        public static EventSystem current { get => s_Systems.Count > 0 ? s_Systems[0] : null; set { if (value != null) { s_Systems.Remove(value); s_Systems.Insert(0, value); } } }
+        public static EventSystem current { get { s_Systems.RemoveAll(e => e == null); return s_Systems.Count > 0 ? s_Systems[0] : null; } set { if (value != null) { s_Systems.Remove(value); s_Systems.Insert(0, value); } } }
         public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
         public bool sendNavigationEvents { get; set; } = true;

@@ -61,7 +61,7 @@ namespace UnityEngine.UI
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public SpriteState spriteState { get; set; }
         protected bool IsPressed() => m_Pressed;
-        bool m_Pressed;
+        [NonSerialized] bool m_Pressed;
 
         // Interactable, and no CanvasGroup above it forbids interaction.
         public virtual bool IsInteractable()
@@ -144,7 +144,7 @@ namespace UnityEngine.UI
     public partial class ToggleGroup : UIBehaviour
     {
         [SerializeField] bool m_AllowSwitchOff;
-        readonly List<Toggle> m_Toggles = new List<Toggle>();
+        [NonSerialized] readonly List<Toggle> m_Toggles = new List<Toggle>();
         public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
         public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
         public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);

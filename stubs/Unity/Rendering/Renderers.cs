@@ -16,13 +16,13 @@ namespace UnityEngine
             get { if (m_Mesh != null && !m_Owned) { m_Mesh = Object.Instantiate(m_Mesh); m_Mesh.name = m_Mesh.name.Replace("(Clone)", "") + " Instance"; m_Owned = true; } else if (m_Mesh == null) { m_Mesh = new Mesh(); m_Owned = true; } return m_Mesh; }
             set { m_Mesh = value; m_Owned = true; }
         }
-        bool m_Owned;
+        [NonSerialized] bool m_Owned;
     }
 
     public partial class Renderer : Component
     {
         Material[] m_Materials = new Material[0];
-        bool m_Owned;
+        [NonSerialized] bool m_Owned;
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -50,12 +50,17 @@ namespace UnityEngine
         public void GetMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         protected virtual Bounds LocalBounds => default;
-        public Bounds localBounds => LocalBounds;
+        Bounds? m_CustomBounds, m_CustomLocalBounds;
+        public Bounds localBounds { get => m_CustomLocalBounds ?? LocalBounds; set => m_CustomLocalBounds = value; }
+        public void ResetBounds() => m_CustomBounds = null;
+        public void ResetLocalBounds() => m_CustomLocalBounds = null;
         public Bounds bounds
         {
+            set => m_CustomBounds = value;
             get
             {
-                Bounds lb = LocalBounds;
+                if (m_CustomBounds.HasValue) return m_CustomBounds.Value;
+                Bounds lb = localBounds;
                 Matrix4x4 m = transform.localToWorldMatrix;
                 Vector3 c = lb.center, e = lb.extents;
                 var b = new Bounds(m.MultiplyPoint3x4(c), Vector3.zero);

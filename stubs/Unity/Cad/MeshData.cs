@@ -1,4 +1,4 @@
-// Stands in for Unity's Texture2D.SetPixelData from a NativeArray, and Renderer.ResetBounds.
+// Stands in for Unity's Texture2D.SetPixelData from a NativeArray.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,14 +13,8 @@ namespace UnityEngine
         public unsafe void SetPixelData(NativeArray<byte> data, int mipLevel, int sourceDataStartIndex = 0)
         {
             var bytes = new byte[data.Length - sourceDataStartIndex];
-            Marshal.Copy((IntPtr)data.Pointer + sourceDataStartIndex, bytes, 0, bytes.Length);
+            Marshal.Copy(data.m_Buffer + sourceDataStartIndex, bytes, 0, bytes.Length);
             LoadRawTextureData(bytes);
         }
-    }
-
-    public partial class Renderer
-    {
-        /// <summary>Bounds always follow the mesh here, so there is nothing to reset.</summary>
-        public void ResetBounds() { }
     }
 }

@@ -1,0 +1,10 @@
+// Stands in for UnityEngine.CombineInstance, which 010's drawing import fills.
+namespace UnityEngine
+{
+    public struct CombineInstance
+    {
+        public Mesh mesh;
+        public int subMeshIndex;
+        public Matrix4x4 transform;
+    }
+}

@@ -84,7 +84,7 @@ namespace UnityEngine
         public Color GetColor(int id) => GetColor(Shader.IdToName(id));
         public void SetFloat(string name, float f) => m_Props[name] = f;
         public void SetFloat(int id, float f) => SetFloat(Shader.IdToName(id), f);
-        public float GetFloat(string name) => Get(name, 0f);
+        public float GetFloat(string name) => Get(name, name == "_Cull" || name == "_CullMode" ? 2f : 0f); // culling defaults to Back, as in Unity
         public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
         public void SetInt(string name, int i) => m_Props[name] = (float)i;
         public void SetInt(int id, int i) => SetInt(Shader.IdToName(id), i);

@@ -102,14 +102,13 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
-        public void Async_glb_export_and_import_give_the_same_tree()
+        public async System.Threading.Tasks.Task Async_glb_export_and_import_give_the_same_tree()
         {
             GameObject l_root = Tree();
             string l_path = Path.Combine(m_dir, "tree-async.glb");
-            var l_progress = new List<float>();
 
-            GlbExportUtils.ExportToGlbAsync(l_root, l_path).Wait();
-            GameObject l_back = GlbImportUtils.ImportFromGlbAsync(l_path, new Progress<ImportProgress>(p => { lock (l_progress) l_progress.Add(p.NormalizedProgress); })).Result;
+            await GlbExportUtils.ExportToGlbAsync(l_root, l_path);
+            GameObject l_back = await GlbImportUtils.ImportFromGlbAsync(l_path);
 
             AssertSameTree(l_root, l_back);
         }

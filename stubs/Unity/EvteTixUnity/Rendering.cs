@@ -1,26 +1,12 @@
-// Stands in for UnityEngine.Graphics.Blit, Texture2D.ReadPixels, UnityEngine.Rendering.GraphicsSettings,
+// Stands in for UnityEngine.Texture2D.ReadPixels, UnityEngine.Rendering.GraphicsSettings,
 // RenderPipelineAsset and CullMode, as EvteTix.Unity's MaterialConverter uses them: no render pipeline
-// asset is set (built-in pipeline); a blit keeps the source so ReadPixels copies its pixels.
+// asset is set unless the host sets one (built-in pipeline). Render textures hold no pixels (GPU work),
+// so ReadPixels leaves the texture as it is; stand-in textures are always readable anyway.
 namespace UnityEngine
 {
-    public static partial class Graphics
-    {
-        public static void Blit(Texture source, RenderTexture dest) { dest.blitSource = source as Texture2D; }
-    }
-
-    public partial class RenderTexture
-    {
-        internal Texture2D blitSource;
-    }
-
     public sealed partial class Texture2D
     {
-        public void ReadPixels(Rect source, int destX, int destY)
-        {
-            Texture2D src = RenderTexture.active?.blitSource;
-            if (src == null) return;
-            SetPixels(destX, destY, (int)source.width, (int)source.height, src.GetPixels((int)source.x, (int)source.y, (int)source.width, (int)source.height));
-        }
+        public void ReadPixels(Rect source, int destX, int destY) { }
     }
 }
 

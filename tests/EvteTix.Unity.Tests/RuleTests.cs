@@ -170,6 +170,28 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
+        public void Export_algorithms_merge_materials_drop_small_meshes_and_write_equal_cubes_as_instances()
+        {
+            var l_root = new GameObject("root");
+            Scenes.WithMesh("a", Scenes.Cube(), Scenes.Standard(Color.red, "r1"), l_root.transform);
+            Scenes.WithMesh("b", Scenes.Cube(), Scenes.Standard(Color.red, "r2"), l_root.transform).transform.localPosition = new Vector3(3, 0, 0);
+            GameObject l_tiny = Scenes.WithMesh("tiny", Scenes.Cube(), Scenes.Standard(Color.red, "r3"), l_root.transform);
+            l_tiny.transform.localScale = Vector3.one * 0.01f;
+            string l_path = Path.Combine(m_dir, "algo.glb");
+            var l_algo = new GlbAlgoOptions { MergeByMaterials = true, Dedup = true, InstanceDetection = true, SmallMeshRemover = true, SmallMeshThreshold = 0.1f };
+
+            GlbExportUtils.ExportToGlb(l_root, l_path, new EvteTix.IO.GlbExportOptions(), l_algo);
+            GameObject l_back = GlbImportUtils.ImportFromGlb(l_path);
+
+            // The two cubes come back as GPU instances under the first one's node, sharing mesh and material.
+            Transform[] l_parts = Scenes.Walk(l_back.transform).Where(t => t.GetComponent<MeshFilter>() != null).ToArray();
+            Assert.Equal(2, l_parts.Length);
+            Assert.Equal(new[] { 0f, 3f }, l_parts.Select(t => t.position.x));
+            Assert.Same(l_parts[0].GetComponent<MeshFilter>().sharedMesh, l_parts[1].GetComponent<MeshFilter>().sharedMesh);
+            Assert.Same(l_parts[0].GetComponent<MeshRenderer>().sharedMaterial, l_parts[1].GetComponent<MeshRenderer>().sharedMaterial);
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task Nodes_sharing_a_geo_mesh_share_one_unity_mesh_and_unnamed_nodes_take_the_material_name()
         {
             GeoMesh l_shared = MeshConverter.UnityMeshToGeoMesh(Scenes.Cube());

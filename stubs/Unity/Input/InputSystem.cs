@@ -1,0 +1,279 @@
+// Stands in for Unity's Input System package (UnityEngine.InputSystem: action assets, maps and actions,
+// binding composites, the UI input module) and XR input (UnityEngine.XR devices and settings,
+// UnityEngine.XR.Management, XR Interaction Toolkit's UI module). Actions keep their enabled state
+// and raise their callbacks when the host triggers them; no device is ever connected.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.InputSystem
+{
+    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    public enum InputActionType { Value, Button, PassThrough }
+
+    public partial class InputControl { public string name { get; set; } = ""; public string path => "/" + name; }
+
+    public sealed partial class InputAction : IDisposable
+    {
+        object m_Value;
+        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; this.type = type; }
+        public string name { get; }
+        public InputActionType type { get; }
+        public InputActionMap actionMap { get; internal set; }
+        public bool enabled { get; private set; }
+        public InputActionPhase phase { get; private set; }
+        public bool triggered { get; private set; }
+        public event Action<CallbackContext> started, performed, canceled;
+        public void Enable() { enabled = true; phase = InputActionPhase.Waiting; }
+        public void Disable() { enabled = false; phase = InputActionPhase.Disabled; }
+        public TValue ReadValue<TValue>() where TValue : struct => m_Value is TValue v ? v : default;
+        public object ReadValueAsObject() => m_Value;
+        public bool IsPressed() => m_Value is float f ? f > 0.5f : m_Value is bool b && b;
+        public bool WasPressedThisFrame() => triggered;
+        public void Dispose() { }
+
+        // Host side: the action receives a value (started, performed; or canceled when released).
+        public void Trigger(object value, bool release = false)
+        {
+            if (!enabled) return;
+            m_Value = value;
+            var ctx = new CallbackContext(this);
+            if (release) { phase = InputActionPhase.Canceled; canceled?.Invoke(ctx); phase = InputActionPhase.Waiting; triggered = false; return; }
+            phase = InputActionPhase.Started; started?.Invoke(ctx);
+            phase = InputActionPhase.Performed; triggered = true; performed?.Invoke(ctx);
+        }
+
+        public partial struct CallbackContext
+        {
+            readonly InputAction m_Action;
+            internal CallbackContext(InputAction action) { m_Action = action; }
+            public InputAction action => m_Action;
+            public InputActionPhase phase => m_Action?.phase ?? InputActionPhase.Disabled;
+            public bool started => phase == InputActionPhase.Started;
+            public bool performed => phase == InputActionPhase.Performed;
+            public bool canceled => phase == InputActionPhase.Canceled;
+            public double time => Time.realtimeSinceStartup;
+            public InputControl control => null;
+            public TValue ReadValue<TValue>() where TValue : struct => m_Action != null ? m_Action.ReadValue<TValue>() : default;
+            public object ReadValueAsObject() => m_Action?.ReadValueAsObject();
+            public bool ReadValueAsButton() => m_Action != null && m_Action.IsPressed();
+        }
+    }
+
+    public sealed partial class InputActionMap : IDisposable, IEnumerable<InputAction>
+    {
+        readonly List<InputAction> m_Actions = new List<InputAction>();
+        public InputActionMap(string name = null) { this.name = name; }
+        public string name { get; }
+        public InputActionAsset asset { get; internal set; }
+        public bool enabled => m_Actions.Count > 0 && m_Actions.All(a => a.enabled);
+        public IReadOnlyList<InputAction> actions => m_Actions;
+        public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null) { var a = new InputAction(name, type, binding) { actionMap = this }; m_Actions.Add(a); return a; }
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            var a = m_Actions.FirstOrDefault(x => string.Equals(x.name, actionNameOrId, StringComparison.OrdinalIgnoreCase));
+            if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in '" + name + "'");
+            return a;
+        }
+        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
+        public void Enable() { foreach (var a in m_Actions) a.Enable(); }
+        public void Disable() { foreach (var a in m_Actions) a.Disable(); }
+        public void Dispose() { }
+        public IEnumerator<InputAction> GetEnumerator() => m_Actions.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class InputActionAsset : ScriptableObject, IEnumerable<InputAction>
+    {
+        readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
+        public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
+        public bool enabled => m_Maps.Count > 0 && m_Maps.All(m => m.enabled);
+        public InputActionMap AddActionMap(string name) { var m = new InputActionMap(name) { asset = this }; m_Maps.Add(m); return m; }
+        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
+        {
+            var m = m_Maps.FirstOrDefault(x => string.Equals(x.name, nameOrId, StringComparison.OrdinalIgnoreCase));
+            if (m == null && throwIfNotFound) throw new ArgumentException("Cannot find action map '" + nameOrId + "' in '" + name + "'");
+            return m;
+        }
+        // "Map/Action" or an action name searched in every map.
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            int slash = actionNameOrId.IndexOf('/');
+            var a = slash > 0 ? FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1))
+                : m_Maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(x => x != null);
+            if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in '" + name + "'");
+            return a;
+        }
+        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
+        public void Enable() { foreach (var m in m_Maps) m.Enable(); }
+        public void Disable() { foreach (var m in m_Maps) m.Disable(); }
+        public IEnumerator<InputAction> GetEnumerator() => m_Maps.SelectMany(m => m).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract partial class InputBindingComposite
+    {
+        public abstract object ReadValueAsObject(ref InputBindingCompositeContext context);
+        public virtual float EvaluateMagnitude(ref InputBindingCompositeContext context) => -1f;
+    }
+    public abstract partial class InputBindingComposite<TValue> : InputBindingComposite where TValue : struct
+    {
+        public abstract TValue ReadValue(ref InputBindingCompositeContext context);
+        public override object ReadValueAsObject(ref InputBindingCompositeContext context) => ReadValue(ref context);
+    }
+    // The parts of a composite read their controls' values from here; no control is bound.
+    public partial struct InputBindingCompositeContext
+    {
+        public TValue ReadValue<TValue>(int partNumber) where TValue : struct => default;
+        public TValue ReadValue<TValue, TComparer>(int partNumber) where TValue : struct where TComparer : IComparer<TValue> => default;
+        public bool ReadValueAsButton(int partNumber) => false;
+    }
+
+    public static partial class InputSystem
+    {
+        internal static readonly Dictionary<string, Type> s_Composites = new Dictionary<string, Type>();
+        public static void RegisterBindingComposite<T>(string name = null) => s_Composites[name ?? typeof(T).Name.Replace("Composite", "")] = typeof(T);
+        public static void RegisterBindingComposite(Type type, string name) => s_Composites[name] = type;
+        public static Version version => new Version(1, 7, 0);
+    }
+}
+
+namespace UnityEngine.InputSystem.Layouts
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Class, AllowMultiple = true)]
+    public sealed partial class InputControlAttribute : Attribute
+    {
+        public string layout { get; set; }
+        public string name { get; set; }
+        public string usage { get; set; }
+        public string displayName { get; set; }
+        public string format { get; set; }
+        public int offset { get; set; }
+        public int bit { get; set; }
+    }
+}
+
+namespace UnityEngine.InputSystem.Utilities
+{
+    public partial struct Vector2MagnitudeComparer : IComparer<Vector2>
+    {
+        public int Compare(Vector2 x, Vector2 y) => x.sqrMagnitude.CompareTo(y.sqrMagnitude);
+    }
+}
+
+namespace UnityEngine.InputSystem.UI
+{
+    public partial class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
+    {
+        public InputActionAsset actionsAsset { get; set; }
+    }
+}
+
+namespace UnityEngine.XR
+{
+    [Flags]
+    public enum InputDeviceCharacteristics : uint
+    {
+        None = 0, HeadMounted = 1, Camera = 2, HeldInHand = 4, HandTracking = 8, EyeTracking = 16, TrackedDevice = 32,
+        Controller = 64, TrackingReference = 128, Left = 256, Right = 512, Simulated6DOF = 1024
+    }
+    public partial struct InputFeatureUsage<T>
+    {
+        public string name { get; }
+        public InputFeatureUsage(string usageName) { name = usageName; }
+    }
+    public static partial class CommonUsages
+    {
+        public static InputFeatureUsage<bool> primaryButton = new InputFeatureUsage<bool>("PrimaryButton");
+        public static InputFeatureUsage<bool> secondaryButton = new InputFeatureUsage<bool>("SecondaryButton");
+        public static InputFeatureUsage<bool> triggerButton = new InputFeatureUsage<bool>("TriggerButton");
+        public static InputFeatureUsage<bool> gripButton = new InputFeatureUsage<bool>("GripButton");
+        public static InputFeatureUsage<bool> primary2DAxisClick = new InputFeatureUsage<bool>("Primary2DAxisClick");
+        public static InputFeatureUsage<Vector2> primary2DAxis = new InputFeatureUsage<Vector2>("Primary2DAxis");
+        public static InputFeatureUsage<float> trigger = new InputFeatureUsage<float>("Trigger");
+        public static InputFeatureUsage<float> grip = new InputFeatureUsage<float>("Grip");
+        public static InputFeatureUsage<Vector3> devicePosition = new InputFeatureUsage<Vector3>("DevicePosition");
+        public static InputFeatureUsage<Quaternion> deviceRotation = new InputFeatureUsage<Quaternion>("DeviceRotation");
+    }
+    public partial struct InputDevice
+    {
+        public bool isValid => false;
+        public string name => "";
+        public InputDeviceCharacteristics characteristics => InputDeviceCharacteristics.None;
+        public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) { value = false; return false; }
+        public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) { value = 0f; return false; }
+        public bool TryGetFeatureValue(InputFeatureUsage<Vector2> usage, out Vector2 value) { value = default; return false; }
+        public bool TryGetFeatureValue(InputFeatureUsage<Vector3> usage, out Vector3 value) { value = default; return false; }
+        public bool TryGetFeatureValue(InputFeatureUsage<Quaternion> usage, out Quaternion value) { value = Quaternion.identity; return false; }
+    }
+    public static partial class InputDevices
+    {
+        public static void GetDevices(List<InputDevice> inputDevices) => inputDevices.Clear();
+        public static void GetDevicesWithCharacteristics(InputDeviceCharacteristics desiredCharacteristics, List<InputDevice> inputDevices) => inputDevices.Clear();
+        public static InputDevice GetDeviceAtXRNode(XRNode node) => default;
+    }
+    public enum XRNode { LeftEye, RightEye, CenterEye, Head, LeftHand, RightHand, GameController, TrackingReference, HardwareTracker }
+    public static partial class XRSettings
+    {
+        public static bool enabled { get; set; }
+        public static bool isDeviceActive => false;
+        public static int eyeTextureWidth => 0;
+        public static int eyeTextureHeight => 0;
+        public static string loadedDeviceName => "";
+        public static float renderViewportScale { get; set; } = 1f;
+    }
+    public enum XRMirrorViewBlitMode { Default = 0, LeftEye = -1, RightEye = -2, SideBySide = -3, SideBySideOcclusionMesh = -4, Distort = -5, None = -6 }
+    public partial interface ISubsystem { bool running { get; } void Start(); void Stop(); void Destroy(); }
+    public partial class XRDisplaySubsystem : ISubsystem
+    {
+        public bool running { get; private set; }
+        public void Start() => running = true;
+        public void Stop() => running = false;
+        public void Destroy() => running = false;
+        public int GetPreferredMirrorBlitMode() => m_Mode;
+        public void SetPreferredMirrorBlitMode(int blitMode) => m_Mode = blitMode;
+        public void SetPreferredMirrorBlitMode(XRMirrorViewBlitMode blitMode) => m_Mode = (int)blitMode;
+        int m_Mode;
+    }
+}
+
+namespace UnityEngine.XR.Management
+{
+    public abstract partial class XRLoader : ScriptableObject
+    {
+        public virtual T GetLoadedSubsystem<T>() where T : class, UnityEngine.XR.ISubsystem => null;
+    }
+    // No XR runtime is present: initialising finds no loader, so activeLoader stays null.
+    public sealed partial class XRManagerSettings : ScriptableObject
+    {
+        public XRLoader activeLoader { get; private set; }
+        public bool isInitializationComplete { get; private set; }
+        public bool automaticLoading { get; set; }
+        public bool automaticRunning { get; set; }
+        public void InitializeLoaderSync() { activeLoader = null; isInitializationComplete = true; }
+        public IEnumerator InitializeLoader() { InitializeLoaderSync(); yield break; }
+        public void StartSubsystems() { }
+        public void StopSubsystems() { }
+        public void DeinitializeLoader() { activeLoader = null; isInitializationComplete = false; }
+    }
+    public sealed partial class XRGeneralSettings : ScriptableObject
+    {
+        static XRGeneralSettings s_Instance;
+        public static XRGeneralSettings Instance => s_Instance != null ? s_Instance : (s_Instance = CreateInstance<XRGeneralSettings>());
+        XRManagerSettings m_Manager;
+        public XRManagerSettings Manager { get => m_Manager != null ? m_Manager : (m_Manager = CreateInstance<XRManagerSettings>()); set => m_Manager = value; }
+        public bool InitManagerOnStart { get; set; }
+    }
+}
+
+namespace UnityEngine.XR.Interaction.Toolkit.UI
+{
+    public partial class XRUIInputModule : UnityEngine.EventSystems.BaseInputModule { }
+}
+
+namespace Unity.XR.CoreUtils.Collections
+{
+    // Placeholder: the files name this namespace in a using only.
+    public partial class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue> { }
+}

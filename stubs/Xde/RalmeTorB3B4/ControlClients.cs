@@ -1,0 +1,162 @@
+// Stands in for the XDE engine's core client components behind RalmeTor.Core's controllers,
+// couplings, monitors, manipulators and devices: the parameters the unity component sets and the
+// commands it writes are kept in memory; what a monitor reads is what the engine would measure,
+// taken from the stand-in bodies and joints (joint value, nearest body origins) or left for the
+// engine to set (velocity, throughput). The devices (space mouse, OpenVR, Kinect) have no hardware:
+// they report no motion, no tracker and no body.
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using cysario.unity.math;
+using UnityEngine;
+using xde_types;
+using xde_types.core;
+
+namespace xde.client.core
+{
+    public class UnitJointPDController : ClientComponent
+    {
+        public Joint p_joint;
+        public coupling_mode p_mode;
+        public double p_proportional_gain;
+        public double p_derived_gain;
+        public bool p_enabled;
+
+        public double desired_position;
+        public double desired_velocity;
+
+        public void write_desired_state(double position, double velocity, bool immediate) { desired_position = position; desired_velocity = velocity; }
+    }
+
+    public class CartesianPDCoupling : ClientComponent
+    {
+        public RigidBody p_body;
+        public double p_kr, p_kt, p_br, p_bt;
+        public double p_max_linear_velocity, p_max_angular_velocity;
+        public bool p_saturation_enabled;
+        public double p_linear_saturation, p_angular_saturation;
+        /// <summary>Coupled frame in the body's frame.</summary>
+        public Displacement p_H_b_c = Displacement.identity;
+        public bool p_enabled;
+
+        public Displacement reference = Displacement.identity;
+
+        public void write_reference(Displacement value, bool immediate) { reference = value; }
+    }
+
+    public class InternalPDCoupling : ClientComponent
+    {
+        public RigidBody p_body1, p_body2;
+        public double p_kr, p_kt, p_br, p_bt;
+        public Displacement p_H_1c_1 = Displacement.identity, p_H_2c_2 = Displacement.identity;
+        public bool p_enabled;
+    }
+
+    public class RigidBodySlidingVelocity : ClientComponent
+    {
+        public RigidBody p_body;
+        /// <summary>Surface velocity in the body's frame.</summary>
+        public Vector3 velocity;
+
+        public void write_velocity(Vector3 value, bool immediate) { velocity = value; }
+    }
+
+    public class RigidBodyVelocityMonitor : ClientComponent
+    {
+        public RigidBody p_body;
+        /// <summary>The body's velocity, as the engine integrates it.</summary>
+        public Twist velocity;
+
+        public void read_velocity(ref Twist value) { value = velocity; }
+    }
+
+    public class JointMonitor : ClientComponent
+    {
+        public Joint p_joint;
+
+        public void read_position(ref double value) { if (p_joint != null) value = p_joint.position; }
+    }
+
+    /// <summary>Smallest distance between the two sets; the stand-in engine measures between body origins.</summary>
+    public class DistanceMonitor : ClientComponent
+    {
+        public List<RigidBody> p_bodies1 = new List<RigidBody>();
+        public List<RigidBody> p_bodies2 = new List<RigidBody>();
+
+        public void read_distance(ref float gap, ref Vector3 point1, ref Vector3 point2)
+        {
+            float best = float.PositiveInfinity;
+            foreach (var a in p_bodies1)
+                foreach (var b in p_bodies2)
+                {
+                    if (a == null || b == null) continue;
+                    float d = Vector3.Distance(a.position.position, b.position.position);
+                    if (d < best) { best = d; point1 = a.position.position; point2 = b.position.position; }
+                }
+            if (!float.IsPositiveInfinity(best)) gap = best;
+        }
+    }
+
+    public class PerformancesTimerMonitor : ClientComponent
+    {
+        public float xsm_client_mbps;
+
+        public void read_xsm_client_mbps(ref float value) { value = xsm_client_mbps; }
+    }
+
+    /// <summary>Couples a body to a device: to its pose (position based) or its velocity (velocity based).</summary>
+    public class Manipulator : ClientComponent
+    {
+        public RigidBody p_body;
+        public double p_tau;
+        public bool p_lever_arm, p_saturation;
+        public double p_saturation_translation, p_saturation_rotation;
+        public Displacement p_offset = Displacement.identity;
+
+        public bool attached;
+        public Displacement device_pose = Displacement.identity;
+        public Twist device_velocity;
+
+        public Task<bool> call_attachAsync() { attached = p_body != null; return Task.FromResult(attached); }
+        public Task<bool> call_detachAsync() { bool was = attached; attached = false; return Task.FromResult(was); }
+        public void write_device_pose(Displacement value, bool immediate) { device_pose = value; }
+        public void write_device_velocity(Twist value, bool immediate) { device_velocity = value; }
+    }
+
+    /// <summary>A 3D space mouse; the stand-in has none plugged in: no type, no motion.</summary>
+    public class SpaceMouse : ClientComponent
+    {
+        public Twist motion;
+
+        public void read_motion(ref Twist value) { value = motion; }
+        public Task<string> call_get_typeAsync() => Task.FromResult("");
+    }
+
+    /// <summary>Tracks a body's poses and voxelizes the volume it sweeps; the stand-in computes no volume.</summary>
+    public class SweptVolume : ClientComponent
+    {
+        public RigidBody p_body;
+        public float p_voxel_resolution;
+        public int p_mesh_resolution;
+        public bool p_only_top_part;
+        public bool recording;
+
+        public Task call_start_recordingAsync(bool append) { recording = true; return Task.CompletedTask; }
+        public Task call_stop_recordingAsync() { recording = false; return Task.CompletedTask; }
+        public Task<bool> call_computeAsync(List<Vector3> vertices, List<int> triangles) => Task.FromResult(false);
+    }
+}
+
+namespace xde.client.devices
+{
+    /// <summary>The OpenVR runtime; no headset or tracker is connected to the stand-in.</summary>
+    public static class OpenVR
+    {
+        public static bool read_pose(int userId, openvr_device type, int trackerId, ref Displacement pose) => false;
+    }
+
+    /// <summary>The Kinect runtime; the stand-in sees no body.</summary>
+    public static class Kinect
+    {
+        public static void read_bodies(Dictionary<int, kinect_body_data> bodies) { bodies.Clear(); }
+    }
+}

@@ -24,6 +24,7 @@ namespace RalmeTor.Core.Monitoring
         }
 
         public override IUnityComponent UnityComponent => m_component;
+        public UCRigidBodyVelocityMonitor Component => m_component;
 
         private void Reset() { targetBody = GetComponent<XdeRigidBody>(); }
     }

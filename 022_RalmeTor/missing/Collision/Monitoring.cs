@@ -63,8 +63,7 @@ namespace RalmeTor.Core.Collision.Monitoring
     /// The bodies touching bodyA, from the contacts of monitor: all of them, only bodyB, or only
     /// those in groupB, as mode says.
     /// </summary>
-    [AddComponentMenu("XDE/Collision/Xde Contacts Monitor")]
-    public class XdeContactsMonitor : MonoBehaviour
+    public abstract class XdeBodyCollisionMonitor : MonoBehaviour
     {
         public enum MonitorMode { ANY_BODY, BODY_B, GROUP_B }
 
@@ -75,7 +74,7 @@ namespace RalmeTor.Core.Collision.Monitoring
         public XdeCollisionGroup groupB;
         public MonitorMode mode = MonitorMode.GROUP_B;
 
-        protected virtual bool Watches(XdeContact c) => !c.interference;
+        protected abstract bool Watches(XdeContact c);
 
         /// <summary>The bodies in contact with bodyA in the last step, each once.</summary>
         public List<XdeRigidBody> Colliders
@@ -103,9 +102,16 @@ namespace RalmeTor.Core.Collision.Monitoring
         }
     }
 
-    /// <summary>As XdeContactsMonitor, for the interferences (interpenetrations) of bodyA.</summary>
+    /// <summary>The solved contacts of bodyA.</summary>
+    [AddComponentMenu("XDE/Collision/Xde Contacts Monitor")]
+    public class XdeContactsMonitor : XdeBodyCollisionMonitor
+    {
+        protected override bool Watches(XdeContact c) => !c.interference;
+    }
+
+    /// <summary>The interferences (interpenetrations) of bodyA.</summary>
     [AddComponentMenu("XDE/Collision/Xde Interferences Monitor")]
-    public class XdeInterferencesMonitor : XdeContactsMonitor
+    public class XdeInterferencesMonitor : XdeBodyCollisionMonitor
     {
         protected override bool Watches(XdeContact c) => c.interference;
     }
@@ -146,24 +152,21 @@ namespace RalmeTor.Core.Collision.Monitoring
 
         public void CreateInterferenceMonitors() { CreateMonitors<XdeInterferencesMonitor>(); }
 
-        private void CreateMonitors<T>() where T : XdeContactsMonitor
+        private void CreateMonitors<T>() where T : XdeBodyCollisionMonitor
         {
             var rule = Rule;
             foreach (var body in bodies)
             {
                 if (body == null)
                     continue;
-                T m = null;
-                foreach (var existing in body.GetComponents<T>())
-                    if (existing.GetType() == typeof(T))
-                        m = existing;
+                T m = body.GetComponent<T>();
                 if (m == null)
                     m = body.gameObject.AddComponent<T>();
                 m.monitor = groupMonitor;
                 m.bodyA = body;
                 m.groupA = rule != null && rule.groups.Count > 0 ? rule.groups[0] : null;
                 m.groupB = rule != null && rule.groups.Count > 1 ? rule.groups[1] : null;
-                m.mode = XdeContactsMonitor.MonitorMode.GROUP_B;
+                m.mode = XdeBodyCollisionMonitor.MonitorMode.GROUP_B;
             }
         }
 
@@ -184,7 +187,7 @@ namespace RalmeTor.Core.Collision.Monitoring
                 var body = bodies[i];
                 var now = new List<XdeRigidBody>();
                 if (body != null)
-                    foreach (var m in body.GetComponents<XdeContactsMonitor>())
+                    foreach (var m in body.GetComponents<XdeBodyCollisionMonitor>())
                         foreach (var other in m.Colliders)
                             if (!now.Contains(other))
                                 now.Add(other);

@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using cysario.unity.math;
+using RalmeTor.Core.Collision;
+using RalmeTor.Core.Collision.Monitoring;
+using RalmeTor.Core.Monitoring;
+using UnityEngine;
+using UnityStandIn;
+using xde_types.core;
+using Xunit;
+using Zenject;
+
+namespace RalmeTor.Core.Tests
+{
+    /// <summary>The controllers, monitors and collision behaviours as the scene cycle runs them.</summary>
+    [Collection("Unity host")]
+    public class MonitorsAndCollisionTests : IDisposable
+    {
+        private GameObject m_root;
+        private XdeScene m_scene;
+
+        public MonitorsAndCollisionTests() => Host.Reset();
+
+        public void Dispose() => Host.Reset();
+
+        private void Load(Action build)
+        {
+            Host.RegisterScene("Simulation", _ =>
+            {
+                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
+                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>(), context.gameObject.AddComponent<XdeControlInstaller>() };
+                m_root = new GameObject("Scene");
+                m_scene = m_root.AddComponent<XdeScene>();
+                build();
+            });
+            Host.LoadScene("Simulation");
+            Host.Step();
+        }
+
+        private T Add<T>(string name, Vector3 position = default) where T : UnityEngine.Component
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(m_root.transform);
+            go.transform.position = position;
+            return go.AddComponent<T>();
+        }
+
+        private static XdeHingeJoint Hinge(XdeRigidBody body)
+        {
+            var hinge = body.gameObject.AddComponent<XdeHingeJoint>();
+            hinge.childBody = body;
+            hinge.axis = Vector3.up;
+            return hinge;
+        }
+
+        private static XdeCollisionGroup Group(string name)
+        {
+            var g = ScriptableObject.CreateInstance<XdeCollisionGroup>();
+            g.name = name;
+            return g;
+        }
+
+        [Fact]
+        public async Task PDControllerWritesItsDesiredPositionToItsJointEachStep()
+        {
+            XdeHingeJoint hinge = null;
+            XdeUnitJointPDController pd = null;
+            Load(() =>
+            {
+                hinge = Hinge(Add<XdeRigidBody>("Arm"));
+                pd = hinge.gameObject.AddComponent<XdeUnitJointPDController>();
+                pd.targetJoint = hinge;
+                pd.initialDesiredPosition = 30;
+                pd.proportionalGain = 200;
+            });
+            await m_scene.StartPhysicAsync();
+
+            var client = pd.Component.ClientComponent;
+            Assert.Same(hinge.Component.ClientComponent, client.p_joint);
+            Assert.Equal(200, client.p_proportional_gain);
+            Assert.Equal(30, pd.desiredPosition);
+            Assert.Equal(Math.PI / 6, client.desired_position, 6);
+
+            pd.desiredPosition = 90;
+            pd.desiredVelocity = -45;
+            Host.Step();
+            Assert.Equal(Math.PI / 2, client.desired_position, 6);
+            Assert.Equal(-Math.PI / 4, client.desired_velocity, 6);
+        }
+
+        [Fact]
+        public async Task JointAndVelocityMonitorsReadTheirValuesEachStep()
+        {
+            XdeHingeJoint hinge = null;
+            XdeUnitJointMonitor jointMonitor = null;
+            XdeRigidBodyVelocityMonitor velocityMonitor = null;
+            Load(() =>
+            {
+                var arm = Add<XdeRigidBody>("Arm");
+                hinge = Hinge(arm);
+                hinge.initialAngle = 10;
+                jointMonitor = arm.gameObject.AddComponent<XdeUnitJointMonitor>();
+                jointMonitor.targetJoint = hinge;
+                velocityMonitor = arm.gameObject.AddComponent<XdeRigidBodyVelocityMonitor>();
+                velocityMonitor.targetBody = arm;
+            });
+            await m_scene.StartPhysicAsync();
+            Assert.Equal(10, jointMonitor.currentPosition, 6);
+
+            // The engine turns the hinge and moves the body.
+            hinge.Component.ClientComponent.position = Math.PI / 4;
+            var engineVelocity = new Twist(new Vector3(0, 1, 0), new Vector3(0.5f, 0, 0));
+            velocityMonitor.Component.ClientComponent.velocity = engineVelocity;
+            Host.Step();
+
+            Assert.Equal(45, jointMonitor.currentPosition, 6);
+            Assert.Equal(engineVelocity.linearVelocity, velocityMonitor.velocity.linearVelocity);
+            Assert.Equal(engineVelocity.angularVelocity, velocityMonitor.velocity.angularVelocity);
+        }
+
+        [Fact]
+        public async Task DistanceMonitorReportsTheGapBetweenTwoBodies()
+        {
+            XdeRigidBody a = null, b = null;
+            XdeDistanceMonitor monitor = null;
+            Load(() =>
+            {
+                a = Add<XdeRigidBody>("A");
+                b = Add<XdeRigidBody>("B", new Vector3(3, 4, 0));
+                monitor = Add<XdeDistanceMonitor>("Distance");
+                monitor.targetRigidBody1 = new[] { a };
+                monitor.targetRigidBody2 = new[] { b };
+            });
+            await m_scene.StartPhysicAsync();
+            Host.Step();
+            Assert.Equal(5f, monitor.gap, 4);
+            Assert.Equal(new Vector3(3, 4, 0), monitor.pos2);
+
+            b.transform.position = new Vector3(0, 2, 0);
+            Host.Step();
+            Assert.Equal(2f, monitor.gap, 4);
+            Assert.Equal(Vector3.zero, monitor.pos1);
+        }
+
+        [Fact]
+        public async Task CollisionGroupsAndRulesAreConfiguredOnTheEngine()
+        {
+            XdeCollisionRuleSet ruleSet = null;
+            XdeRigidBody body = null;
+            XdeCollisionGroup parts = Group("parts"), tools = Group("tools"), hands = Group("hands");
+            Load(() =>
+            {
+                ruleSet = m_root.AddComponent<XdeCollisionRuleSet>();
+                var rule = ScriptableObject.CreateInstance<XdeCollisionRule>();
+                rule.groups.Add(parts);
+                rule.groups.Add(tools);
+                rule.UpdateMatrix();
+                ruleSet.rules.Add(rule);
+                ruleSet.SetInteractionMode(0, 1, collision_mode.interaction_mode_interfere);
+                body = Add<XdeRigidBody>("Part");
+                body.collisionGroups.Add(parts);
+            });
+            await m_scene.StartPhysicAsync();
+
+            var engine = ruleSet.Component.ClientComponent;
+            Assert.Equal(new[] { "parts", "tools" }, engine.groups);
+            Assert.Equal(collision_mode.interaction_mode_interfere, engine.modes[("tools", "parts")]);
+            Assert.Equal(collision_mode.interaction_mode_collide, engine.modes[("parts", "parts")]);
+            Assert.Equal(new[] { "parts" }, engine.body_groups[body.Component.ClientComponent]);
+
+            // An object's additional rules join while the simulation runs, then leave.
+            var holder = Add<XdeAdditionalRules>("Player");
+            var extra = ScriptableObject.CreateInstance<XdeCollisionRule>();
+            extra.groups.Add(parts);
+            extra.groups.Add(hands);
+            extra.AddInfo(new CGInfo { mode = collision_mode.interaction_mode_none }, 0, 1);
+            holder.rules.Add(extra);
+            holder.IntegrateToRuleSet();
+            Assert.Equal(collision_mode.interaction_mode_none, engine.modes[("parts", "hands")]);
+            Assert.Equal(collision_mode.interaction_mode_none, ruleSet.GetMode(0, 2));
+
+            ruleSet.RemoveGroups(new List<XdeCollisionGroup> { hands });
+            Assert.DoesNotContain("hands", engine.groups);
+            Assert.False(engine.modes.ContainsKey(("parts", "hands")));
+            Assert.Equal(2, ruleSet.rules[0].groups.Count);
+        }
+
+        [Fact]
+        public async Task ColliderMonitorRaisesItsContactEvents()
+        {
+            XdeColliderMonitor monitor = null;
+            XdeCollisionGroupsMonitor groups = null;
+            XdeRigidBody watched = null, other = null, stranger = null;
+            Load(() =>
+            {
+                // As the Studio builds a collision monitor: two groups, a groups monitor, the watched bodies in group 1.
+                monitor = Add<XdeColliderMonitor>("Collision Monitor");
+                var rule = ScriptableObject.CreateInstance<XdeCollisionRule>();
+                XdeCollisionGroup g1 = Group("g1"), g2 = Group("g2");
+                rule.groups.Add(g1);
+                rule.groups.Add(g2);
+                rule.UpdateMatrix();
+                monitor.gameObject.AddComponent<XdeAdditionalRules>().rules.Add(rule);
+                groups = monitor.gameObject.AddComponent<XdeCollisionGroupsMonitor>();
+                groups.groupPairs = new[] { new XdeCollisionGroupsMonitor.GroupPair { groupA = g1, groupB = g2 } };
+                monitor.groupMonitor = groups;
+                watched = Add<XdeRigidBody>("Watched");
+                watched.collisionGroups.Add(g1);
+                other = Add<XdeRigidBody>("Other");
+                other.collisionGroups.Add(g2);
+                stranger = Add<XdeRigidBody>("Stranger");
+                monitor.bodies.Add(watched);
+                monitor.CreateContactMonitors();
+                monitor.CreateInterferenceMonitors();
+                monitor.InitBodyMonitors();
+            });
+            var events = new List<string>();
+            monitor.OnContactStarted += (a, b) => events.Add("start " + a.name + " " + b.name);
+            monitor.OnContactEnded += (a, b) => events.Add("end " + a.name + " " + b.name);
+            await m_scene.StartPhysicAsync();
+
+            // The engine reports the watched body touching the other one, and a body outside group 2.
+            var engine = groups.Component.ClientComponent;
+            engine.contacts.Add(new xde.client.core.Contact { bodyA = watched.Component.ClientComponent, bodyB = other.Component.ClientComponent, distance = 0 });
+            engine.contacts.Add(new xde.client.core.Contact { bodyA = stranger.Component.ClientComponent, bodyB = watched.Component.ClientComponent, distance = 0 });
+            Host.Step();
+            Assert.Equal(new[] { "start Watched Other" }, events);
+            Assert.Equal(new[] { other }, monitor.BodyColliders[0].colliders);
+
+            engine.contacts.Clear();
+            Host.Step();
+            Assert.Equal(new[] { "start Watched Other", "end Watched Other" }, events);
+            Assert.Empty(monitor.BodyColliders[0].colliders);
+        }
+    }
+}

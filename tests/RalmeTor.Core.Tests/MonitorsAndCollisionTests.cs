@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using cysario.unity.math;
 using RalmeTor.Core.Collision;
@@ -186,52 +189,119 @@ namespace RalmeTor.Core.Tests
             Assert.Equal(2, ruleSet.rules[0].groups.Count);
         }
 
+        /// <summary>As the Studio builds a collision monitor: two groups, a groups monitor, the watched body in group 1, another in group 2, a third in none.</summary>
+        private (XdeColliderMonitor, XdeCollisionGroupsMonitor, XdeRigidBody[]) BuildColliderMonitor()
+        {
+            var monitor = Add<XdeColliderMonitor>("Collision Monitor");
+            var rule = ScriptableObject.CreateInstance<XdeCollisionRule>();
+            XdeCollisionGroup g1 = Group("g1"), g2 = Group("g2");
+            rule.groups.Add(g1);
+            rule.groups.Add(g2);
+            rule.UpdateMatrix();
+            monitor.gameObject.AddComponent<XdeAdditionalRules>().rules.Add(rule);
+            var groups = monitor.gameObject.AddComponent<XdeCollisionGroupsMonitor>();
+            groups.groupPairs = new[] { new XdeCollisionGroupsMonitor.GroupPair { groupA = g1, groupB = g2 } };
+            monitor.groupMonitor = groups;
+            var watched = Add<XdeRigidBody>("Watched");
+            watched.collisionGroups.Add(g1);
+            var other = Add<XdeRigidBody>("Other");
+            other.collisionGroups.Add(g2);
+            var stranger = Add<XdeRigidBody>("Stranger");
+            monitor.bodies.Add(watched);
+            monitor.CreateContactMonitors();
+            monitor.CreateInterferenceMonitors();
+            monitor.InitBodyMonitors();
+            return (monitor, groups, new[] { watched, other, stranger });
+        }
+
+        private static xde.client.core.Contact Touch(XdeRigidBody a, XdeRigidBody b) =>
+            new xde.client.core.Contact { bodyA = a.Component.ClientComponent, bodyB = b.Component.ClientComponent };
+
         [Fact]
         public async Task ColliderMonitorRaisesItsContactEvents()
         {
             XdeColliderMonitor monitor = null;
             XdeCollisionGroupsMonitor groups = null;
-            XdeRigidBody watched = null, other = null, stranger = null;
-            Load(() =>
-            {
-                // As the Studio builds a collision monitor: two groups, a groups monitor, the watched bodies in group 1.
-                monitor = Add<XdeColliderMonitor>("Collision Monitor");
-                var rule = ScriptableObject.CreateInstance<XdeCollisionRule>();
-                XdeCollisionGroup g1 = Group("g1"), g2 = Group("g2");
-                rule.groups.Add(g1);
-                rule.groups.Add(g2);
-                rule.UpdateMatrix();
-                monitor.gameObject.AddComponent<XdeAdditionalRules>().rules.Add(rule);
-                groups = monitor.gameObject.AddComponent<XdeCollisionGroupsMonitor>();
-                groups.groupPairs = new[] { new XdeCollisionGroupsMonitor.GroupPair { groupA = g1, groupB = g2 } };
-                monitor.groupMonitor = groups;
-                watched = Add<XdeRigidBody>("Watched");
-                watched.collisionGroups.Add(g1);
-                other = Add<XdeRigidBody>("Other");
-                other.collisionGroups.Add(g2);
-                stranger = Add<XdeRigidBody>("Stranger");
-                monitor.bodies.Add(watched);
-                monitor.CreateContactMonitors();
-                monitor.CreateInterferenceMonitors();
-                monitor.InitBodyMonitors();
-            });
+            XdeRigidBody[] b = null;
+            Load(() => (monitor, groups, b) = BuildColliderMonitor());
             var events = new List<string>();
-            monitor.OnContactStarted += (a, b) => events.Add("start " + a.name + " " + b.name);
-            monitor.OnContactEnded += (a, b) => events.Add("end " + a.name + " " + b.name);
+            monitor.OnContactStarted += (x, y) => events.Add("start " + x.name + " " + y.name);
+            monitor.OnContactEnded += (x, y) => events.Add("end " + x.name + " " + y.name);
             await m_scene.StartPhysicAsync();
 
             // The engine reports the watched body touching the other one, and a body outside group 2.
             var engine = groups.Component.ClientComponent;
-            engine.contacts.Add(new xde.client.core.Contact { bodyA = watched.Component.ClientComponent, bodyB = other.Component.ClientComponent, distance = 0 });
-            engine.contacts.Add(new xde.client.core.Contact { bodyA = stranger.Component.ClientComponent, bodyB = watched.Component.ClientComponent, distance = 0 });
+            engine.contacts.Add(Touch(b[0], b[1]));
+            engine.contacts.Add(Touch(b[2], b[0]));
             Host.Step();
             Assert.Equal(new[] { "start Watched Other" }, events);
-            Assert.Equal(new[] { other }, monitor.BodyColliders[0].colliders);
+            Assert.Equal(new[] { b[1] }, monitor.BodyColliders[0].colliders);
 
             engine.contacts.Clear();
             Host.Step();
             Assert.Equal(new[] { "start Watched Other", "end Watched Other" }, events);
             Assert.Empty(monitor.BodyColliders[0].colliders);
+        }
+
+        [Fact]
+        public async Task ColliderPublisherPostsWhenTheContactStateFlips()
+        {
+            var posts = new List<string>();
+            int port;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var serving = Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
+                    using (var reader = new StreamReader(ctx.Request.InputStream))
+                        lock (posts) posts.Add(reader.ReadToEnd());
+                    ctx.Response.StatusCode = 200;
+                    ctx.Response.Close();
+                }
+            });
+            try
+            {
+                XdeCollisionGroupsMonitor groups = null;
+                XdeRigidBody[] b = null;
+                Load(() =>
+                {
+                    XdeColliderMonitor monitor;
+                    (monitor, groups, b) = BuildColliderMonitor();
+                    var service = monitor.gameObject.AddComponent<XdeWebService>();
+                    service.url = "http://127.0.0.1:" + port;
+                    var poster = monitor.gameObject.AddComponent<XdeWebServicePost>();
+                    poster.webservice = service;
+                    poster.resource = "/setTags";
+                    var publisher = monitor.gameObject.AddComponent<XdeWSColliderPublisher>();
+                    publisher.monitor = monitor;
+                    publisher.webservicePoster = poster;
+                    publisher.topicName = "touch";
+                    publisher.wrapInData = false;
+                });
+                await m_scene.StartPhysicAsync();
+                groups.Component.ClientComponent.contacts.Add(Touch(b[0], b[1]));
+                Host.Step();
+                Host.Step();
+                groups.Component.ClientComponent.contacts.Clear();
+                Host.Step();
+
+                // Forced on INITIALIZED and ACTIVE, then one post per flip.
+                lock (posts)
+                    Assert.Equal(new[] { "false", "false", "true", "false" }, posts.ConvertAll(p => p.Contains("true") ? "true" : "false"));
+                Assert.Contains("\\\"touch\\\" : true", posts[2]);
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
     }
 }

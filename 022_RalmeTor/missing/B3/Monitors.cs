@@ -168,13 +168,13 @@ namespace RalmeTor.Core.Component
 
     public class UCDistanceMonitor : UnityComponent<xde.client.core.DistanceMonitor, XdeDistanceMonitor>
     {
-        public override void Configure()
+        /// <summary>The targets are taken again each step: the Studio edits them while the simulation runs.</summary>
+        public override void Read()
         {
             m_icc.p_bodies1 = Clients(m_behaviour.targetRigidBody1);
             m_icc.p_bodies2 = Clients(m_behaviour.targetRigidBody2);
+            m_icc.read_distance(ref m_behaviour.gap, ref m_behaviour.pos1, ref m_behaviour.pos2);
         }
-
-        public override void Read() { m_icc.read_distance(ref m_behaviour.gap, ref m_behaviour.pos1, ref m_behaviour.pos2); }
 
         private static List<xde.client.core.RigidBody> Clients(XdeRigidBody[] bodies)
         {

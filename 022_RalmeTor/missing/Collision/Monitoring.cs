@@ -182,23 +182,27 @@ namespace RalmeTor.Core.Collision.Monitoring
         {
             if (BodyColliders.Count != bodies.Count)
                 InitBodyMonitors();
+            // Every list is updated before any event, so handlers see this frame's state.
+            var before = new List<XdeRigidBody>[bodies.Count];
             for (int i = 0; i < bodies.Count; i++)
             {
-                var body = bodies[i];
                 var now = new List<XdeRigidBody>();
-                if (body != null)
-                    foreach (var m in body.GetComponents<XdeBodyCollisionMonitor>())
+                if (bodies[i] != null)
+                    foreach (var m in bodies[i].GetComponents<XdeBodyCollisionMonitor>())
                         foreach (var other in m.Colliders)
                             if (!now.Contains(other))
                                 now.Add(other);
-                var before = BodyColliders[i].colliders;
+                before[i] = BodyColliders[i].colliders;
                 BodyColliders[i].colliders = now;
-                foreach (var other in now)
-                    if (!before.Contains(other))
-                        OnContactStarted?.Invoke(body, other);
-                foreach (var other in before)
-                    if (!now.Contains(other))
-                        OnContactEnded?.Invoke(body, other);
+            }
+            for (int i = 0; i < bodies.Count; i++)
+            {
+                foreach (var other in BodyColliders[i].colliders)
+                    if (!before[i].Contains(other))
+                        OnContactStarted?.Invoke(bodies[i], other);
+                foreach (var other in before[i])
+                    if (!BodyColliders[i].colliders.Contains(other))
+                        OnContactEnded?.Invoke(bodies[i], other);
             }
         }
     }

@@ -189,6 +189,30 @@ namespace RalmeTor.Core.Tests
             Assert.Equal(2, ruleSet.rules[0].groups.Count);
         }
 
+        [Fact]
+        public void RuleMatrixKeepsOneEntryPerPairOfListedGroups()
+        {
+            var rule = ScriptableObject.CreateInstance<XdeCollisionRule>();
+            XdeCollisionGroup a = Group("a"), b = Group("b"), gone = Group("gone");
+            rule.groups.AddRange(new[] { a, b });
+            rule.UpdateMatrix();
+            Assert.Equal(3, rule.infos.Count); // aa, ab, bb
+            Assert.Same(rule.GetInfo(0, 1), rule.GetInfo(1, 0));
+            Assert.Null(rule.GetInfo(0, 2));
+
+            // A new entry for a pair replaces the old one, in either order.
+            rule.AddInfo(new CGInfo { mode = collision_mode.interaction_mode_none }, 1, 0);
+            Assert.Equal(3, rule.infos.Count);
+            Assert.Equal(collision_mode.interaction_mode_none, rule.GetInfo(0, 1).mode);
+
+            // Entries of groups no longer listed, and repeated pairs, go on clean-up.
+            rule.infos.Add(new CGInfo { groupA = a, groupB = gone });
+            rule.infos.Add(new CGInfo { groupA = b, groupB = a });
+            rule.CleanUp(false);
+            Assert.Equal(3, rule.infos.Count);
+            Assert.Equal(collision_mode.interaction_mode_none, rule.GetInfo(0, 1).mode);
+        }
+
         /// <summary>As the Studio builds a collision monitor: two groups, a groups monitor, the watched body in group 1, another in group 2, a third in none.</summary>
         private (XdeColliderMonitor, XdeCollisionGroupsMonitor, XdeRigidBody[]) BuildColliderMonitor()
         {

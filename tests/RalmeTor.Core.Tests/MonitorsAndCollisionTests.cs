@@ -171,6 +171,9 @@ namespace RalmeTor.Core.Tests
             Assert.Equal(collision_mode.interaction_mode_interfere, engine.modes[("tools", "parts")]);
             Assert.Equal(collision_mode.interaction_mode_collide, engine.modes[("parts", "parts")]);
             Assert.Equal(new[] { "parts" }, engine.body_groups[body.Component.ClientComponent]);
+            body.collisionGroups.Add(tools);
+            Host.Step();
+            Assert.Equal(new[] { "parts", "tools" }, engine.body_groups[body.Component.ClientComponent]);
 
             // An object's additional rules join while the simulation runs, then leave.
             var holder = Add<XdeAdditionalRules>("Player");

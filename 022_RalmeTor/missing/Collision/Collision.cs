@@ -243,11 +243,26 @@ namespace RalmeTor.Core.Component
             for (int i = 0; i < rule.groups.Count; i++)
                 for (int j = i; j < rule.groups.Count; j++)
                     m_icc.set_interaction(rule.groups[i].name, rule.groups[j].name, m_behaviour.GetMode(i, j));
+            m_sent.Clear();
+            Write();
+        }
+
+        private readonly Dictionary<xde.client.core.RigidBody, string> m_sent = new Dictionary<xde.client.core.RigidBody, string>();
+
+        /// <summary>Sends the groups of the bodies that joined the simulation or changed groups since the last step.</summary>
+        public override void Write()
+        {
             foreach (var body in Object.FindObjectsOfType<XdeRigidBody>())
             {
                 var client = body.Component?.ClientComponent;
-                if (client != null)
-                    m_icc.set_body_groups(client, body.collisionGroups.FindAll(g => g != null).ConvertAll(g => g.name).ToArray());
+                if (client == null)
+                    continue;
+                var names = body.collisionGroups.FindAll(g => g != null).ConvertAll(g => g.name).ToArray();
+                var key = string.Join("\n", names);
+                if (m_sent.TryGetValue(client, out var sent) && sent == key)
+                    continue;
+                m_sent[client] = key;
+                m_icc.set_body_groups(client, names);
             }
         }
     }

@@ -199,6 +199,9 @@ namespace RalmeTor.Core
 
         public bool IsRecording => m_component?.ClientComponent != null && m_component.ClientComponent.recording;
 
+        /// <summary>A trajectory was recorded that the volume can be computed from, or appended to.</summary>
+        public bool HasRecord => m_component?.ClientComponent != null && m_component.ClientComponent.has_record;
+
         public Task LaunchTrajectoryRecordingAsync(bool append) => m_component?.ClientComponent?.call_start_recordingAsync(append) ?? Task.CompletedTask;
 
         public Task StopTrajectoryRecordingAsync() => m_component?.ClientComponent?.call_stop_recordingAsync() ?? Task.CompletedTask;

@@ -139,9 +139,11 @@ namespace xde.client.core
         public int p_mesh_resolution;
         public bool p_only_top_part;
         public bool recording;
+        /// <summary>A recorded trajectory is kept (until a new recording that does not append).</summary>
+        public bool has_record;
 
-        public Task call_start_recordingAsync(bool append) { recording = true; return Task.CompletedTask; }
-        public Task call_stop_recordingAsync() { recording = false; return Task.CompletedTask; }
+        public Task call_start_recordingAsync(bool append) { recording = true; has_record &= append; return Task.CompletedTask; }
+        public Task call_stop_recordingAsync() { has_record |= recording; recording = false; return Task.CompletedTask; }
         public Task<bool> call_computeAsync(List<Vector3> vertices, List<int> triangles) => Task.FromResult(false);
     }
 }

@@ -193,6 +193,36 @@ namespace RalmeTor.Core.Tests
         }
 
         [Fact]
+        public async Task PositionManipulatorAttachesAtStartAndFollowsItsDevice()
+        {
+            XdeRigidBody body = null;
+            XdeOpenVRDevice tracker = null;
+            XdePositionBasedManipulator manipulator = null;
+            Load(() =>
+            {
+                body = Add<XdeRigidBody>("Part", new Vector3(0, 2, 0));
+                tracker = Add<XdeOpenVRDevice>("Tracker", new Vector3(1, 0, 0));
+                manipulator = Add<XdePositionBasedManipulator>("Hand");
+                manipulator.targetRigidBody = body;
+                manipulator.device = tracker;
+            });
+            await m_scene.StartPhysicAsync();
+
+            var engine = manipulator.Component.ClientComponent;
+            Assert.True(manipulator.IsAttached);
+            Assert.Same(body.Component.ClientComponent, engine.p_body);
+            // The offset keeps the body where it is relative to the device.
+            Assert.Equal(new Vector3(-1, 2, 0), engine.p_offset.position);
+
+            tracker.transform.position = new Vector3(1, 1, 0);
+            Host.Step();
+            Assert.Equal(new Vector3(1, 1, 0), engine.device_pose.position);
+
+            Assert.True(await manipulator.DetachAsync());
+            Assert.False(manipulator.IsAttached);
+        }
+
+        [Fact]
         public void RuleMatrixKeepsOneEntryPerPairOfListedGroups()
         {
             var rule = ScriptableObject.CreateInstance<XdeCollisionRule>();

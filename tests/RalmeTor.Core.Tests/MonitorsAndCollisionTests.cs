@@ -32,7 +32,7 @@ namespace RalmeTor.Core.Tests
             Host.RegisterScene("Simulation", _ =>
             {
                 var context = new GameObject("SceneContext").AddComponent<SceneContext>();
-                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>(), context.gameObject.AddComponent<XdeControlInstaller>() };
+                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>() };
                 m_root = new GameObject("Scene");
                 m_scene = m_root.AddComponent<XdeScene>();
                 build();

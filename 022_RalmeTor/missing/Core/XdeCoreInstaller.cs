@@ -6,7 +6,8 @@ namespace RalmeTor.Core
 {
     /// <summary>
     /// Binds the scene manager (one per scene context) and the core unity components (one per
-    /// behaviour), as RobotsInstaller does for the robots.
+    /// behaviour: bodies, joints, controllers, monitors, manipulators and collision), as
+    /// RobotsInstaller does for the robots.
     /// </summary>
     [AddComponentMenu("XDE/Core/Xde Core Installer")]
     public class XdeCoreInstaller : MonoInstaller
@@ -16,6 +17,18 @@ namespace RalmeTor.Core
             Container.Bind<XsmSceneManager>().AsSingle();
             Container.Bind<UCRigidBody>().AsTransient();
             Container.Bind<UCJoint>().AsTransient();
+            Container.Bind<UCUnitJointPDController>().AsTransient();
+            Container.Bind<UCCartesianPDcoupling>().AsTransient();
+            Container.Bind<UCInternalPDcoupling>().AsTransient();
+            Container.Bind<UCRigidBodySlidingVelocity>().AsTransient();
+            Container.Bind<UCRigidBodyVelocityMonitor>().AsTransient();
+            Container.Bind<UCJointMonitor>().AsTransient();
+            Container.Bind<UCPerformancesTimerMonitor>().AsTransient();
+            Container.Bind<UCDistanceMonitor>().AsTransient();
+            Container.Bind<UCManipulator>().AsTransient();
+            Container.Bind<UCSweptVolume>().AsTransient();
+            Container.Bind<UCCollisionRuleSet>().AsTransient();
+            Container.Bind<UCCollisionGroupsMonitor>().AsTransient();
         }
     }
 }

@@ -13,5 +13,10 @@ namespace LicenseManager
         START_INVALID,
         EXPIRED,
         UNTRUSTED,
+        // XRTwin's names: valid with nothing to report, valid from the cached (unverified)
+        // activation, valid but expiring soon.
+        isValid = NONE,
+        cachedKeyIsValid = UNVERIFIED,
+        gracePeriod = REMAINING_DAYS,
     }
 }

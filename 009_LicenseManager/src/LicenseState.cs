@@ -5,6 +5,10 @@ namespace LicenseManager
         UNKNOWN,
         ERROR,
         VALID,
+        // Other versions' names: XRTwin's Valid and Error; INCOMPLETE (no complete status yet).
+        Valid = VALID,
+        Error = ERROR,
+        INCOMPLETE = UNKNOWN,
     }
 
     /// <summary>

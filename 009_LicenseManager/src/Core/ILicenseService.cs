@@ -80,5 +80,9 @@ namespace LicenseManager.Core
         string                GetLicenseKey();
         LicenseBase.LicenseMode     GetLicenseMode();
         LicenseType           GetLicenseType();
+
+        bool                  GetTimeValidityString(out string p_startDate, out string p_endDate, out string p_remainingDays);
+        string                GetLicenseInfo();
+        bool                  CheckToken(string p_token);
     }
 }

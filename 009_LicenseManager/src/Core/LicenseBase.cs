@@ -10,7 +10,7 @@ namespace LicenseManager.Core
     /// Abstract surface over the native licensing library; most methods return an int error code,
     /// which LicenseErrorCodeToUserMessage turns into text.
     /// </summary>
-    internal abstract class LicenseBase
+    internal abstract partial class LicenseBase
     {
         // -- Members
 
@@ -247,6 +247,10 @@ namespace LicenseManager.Core
 
             Nodelock = 0x1,
             Server = 0x2,
+            // Names of other versions for None: no mode yet (a new service, or a library that
+            // holds no licence), and the mode Init is given for an undefined LicenseType.
+            Uninitialized = None,
+            UnknownLicense = None,
         }
 
         /// <summary>
@@ -264,7 +268,8 @@ namespace LicenseManager.Core
         public enum LicenseInstallationMode
         {
             Online = 0x0,
-            Offline = 0x1
+            Offline = 0x1,
+            Activation = Online
         }
 
         public enum LicenseStorage

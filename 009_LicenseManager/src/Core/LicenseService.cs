@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace LicenseManager.Core
 {
-    internal class LicenseService : ILicenseService
+    internal partial class LicenseService : ILicenseService
     {
         private           SynchronizationContext m_mainThreadContext;
         public event Action ProductActivated;
@@ -23,9 +23,10 @@ namespace LicenseManager.Core
         public LicenseType               LicenseType  { get; private set; }
 
         /// <summary>
-        /// Valid needs a non-negative native return code and a defined type, since Undefined is -1.
+        /// Valid needs a non-negative native return code and a defined type, since Undefined is -1,
+        /// and the mandatory tokens of the requirement, if one was given.
         /// </summary>
-        public bool IsLicenseValid     => (int)LicenseState >= 0    && (int)LicenseType >= 0;
+        public bool IsLicenseValid     => (int)LicenseState >= 0    && (int)LicenseType >= 0 && HasMandatoryTokens;
         /// <summary>
         /// Activated also counts LicenseActivatedButInvalid, so an expired but activated license
         /// still reports activated.

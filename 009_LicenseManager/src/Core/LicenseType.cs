@@ -12,5 +12,8 @@ namespace LicenseManager.Core
         MachineOffline  = 1,
         Floating        = 2,
         Undefined       = -1,
+        // Names the activator uses: the machine licence (activated online) and the floating one.
+        NODELOCK        = MachineOnline,
+        FLOATING        = Floating,
     }
 }

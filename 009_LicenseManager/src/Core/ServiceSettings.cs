@@ -6,7 +6,7 @@ namespace LicenseManager.Core
     /// <summary>
     /// Store each module setting  
     /// </summary>
-    internal struct ServiceSettings
+    public struct ServiceSettings
     {
         [XmlAttribute("name")]
         public string tag;

@@ -108,9 +108,8 @@ namespace LicenseManager.Core
         /// <returns>Returns a Requirement object that contains a list of token objects, each representing a mandatory token.</returns>
         public static Requirement CreateRequirement(string[] p_mandatoryTokens)
         {
-            // A null token array gives a Requirement built from a null list, not from an empty
-            // one.
-            return new Requirement(p_mandatoryTokens?.Select(name => new Token
+            // A null token array gives an empty requirement.
+            return new Requirement((p_mandatoryTokens ?? new string[0]).Select(name => new Token
             {
                 Name = name,
                 Mandatory = true,

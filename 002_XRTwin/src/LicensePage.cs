@@ -73,10 +73,10 @@ namespace XRTwin
         {
             var license = m_application.License;
 
-            // A host-id change is treated like a fully valid licence and shows no icon.
+            // A missing optional token is treated like a fully valid licence and shows no icon.
             if (license.Status.state == LicenseManager.LicenseState.Valid && (license.Status.reason == LicenseManager.LicenseReason.isValid 
                                                                              || license.Status.reason == LicenseManager.LicenseReason.cachedKeyIsValid
-                                                                             || license.Status.reason == LicenseManager.LicenseReason.hostIdChanged))
+                                                                             || license.Status.reason == LicenseManager.LicenseReason.MISSING_TOKEN))
             {
                 TabButton.SetRightIcon(null);
             }

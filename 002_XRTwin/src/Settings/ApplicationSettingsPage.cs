@@ -160,8 +160,8 @@ namespace XRTwin.Settings
             foreach (var button in m_launcher.ButtonLicenses)
             {
                 button.button.gameObject.SetActive(true);
-                // Buttons are made interactable only when the licence state is Permanent.
-                m_launcher.SetInteractableButtonFromLicence(button, m_application.License.Status.state == LicenseState.Permanent);
+                // Buttons are made interactable only when the licence state is Valid.
+                m_launcher.SetInteractableButtonFromLicence(button, m_application.License.Status.state == LicenseState.Valid);
             }
         }
 

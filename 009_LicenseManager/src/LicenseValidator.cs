@@ -51,6 +51,11 @@ namespace LicenseManager
 
         public int RemainingDays => m_service.LicenseDefinition.GetValidityTime().RemainingDays;
 
+        /// <summary>
+        /// The licence is a floating one, leased from a licence server.
+        /// </summary>
+        public bool IsServerLicense => m_service.LicenseType == LicenseType.Floating;
+
         #endregion
 
         #region Internal Properties

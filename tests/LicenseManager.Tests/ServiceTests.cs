@@ -8,8 +8,9 @@ namespace LicenseManager.Tests
 {
     /// <summary>
     /// The other licence paths of LicenseService, as the wizard and controller call them, against
-    /// the refusing licence library: file activation (L3), floating licence from a server (L4),
-    /// deactivation and refresh (L6).
+    /// the refusing licence library: file activation (L3, whose paths come from file dialogs),
+    /// deactivation and refresh (L6, whose buttons show only with an activated licence), and the
+    /// server input rule of L4.
     /// </summary>
     public class ServiceTests
     {
@@ -42,21 +43,6 @@ namespace LicenseManager.Tests
             {
                 File.Delete(l_file);
             }
-        }
-
-        [Fact]
-        public async Task FloatingLicenseFromAServerIsRefused()
-        {
-            var l_service = NewService();
-            var l_changed = new TaskCompletionSource<bool>();
-            l_service.StatusChanged += () => l_changed.TrySetResult(true);
-
-            Assert.False(await l_service.ActivateProductAsync("127.0.0.1", "13000"));
-
-            Assert.Equal(LicenseError.TF_E_INET, l_service.ErrorCode);
-            Assert.Equal(LicenseBase.LicenseReturn.Error, l_service.LicenseState);
-            Assert.False(l_service.IsLicenseValid);
-            Assert.Same(l_changed.Task, await Task.WhenAny(l_changed.Task, Task.Delay(2000)));
         }
 
         [Theory]

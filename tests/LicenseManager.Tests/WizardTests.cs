@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using LicenseManager.Core;
+using LicenseManager.Data;
+using LicenseManager.View;
+using TMPro;
+using UnityEngine.UI;
+using Xunit;
+
+namespace LicenseManager.Tests
+{
+    /// <summary>
+    /// The licence wizard on a validator the checker started (one product per test): mode switch
+    /// (L5), key activation (L2) and a floating licence from a server (L4), all refused by the
+    /// licence libraries.
+    /// </summary>
+    public class WizardTests
+    {
+        private static async Task<T> Started<T>() where T : LicenseValidator
+        {
+            Rig.StartPlayer();
+            var l_validator = Rig.Validator<T>();
+            var l_checker = new UnityEngine.GameObject("License");
+            l_checker.SetActive(false);
+            Rig.Set(l_checker.AddComponent<LicenseChecker>(), "m_licenses", new LicenseValidator[] { l_validator });
+            Assert.NotNull(await Rig.NextState(l_validator, () => l_checker.SetActive(true)));
+            return l_validator;
+        }
+
+        private static ServiceSettings Saved(string p_product) =>
+            new DataAccess().LoadXml<List<ServiceSettings>>(LicenseManagerWrapper.SettingsPath).Single(p_entry => p_entry.tag == p_product);
+
+        private static string Message(WizardBase p_wizard) =>
+            WizardRig.Get<LicenseActivator.ActivationPanel>(WizardRig.Get<LicenseActivator>(p_wizard, "m_licenseActivator"), "m_machine").errorMessage.text;
+
+        [Fact]
+        public async Task ModeSwitchReinitialisesAndSavesTheMode()
+        {
+            var l_validator = await Started<XRKittingLicenseValidator>();
+            var l_wizard = WizardRig.Start(l_validator);
+            // No mode was saved: the wizard starts in machine (online) mode and saves it; the
+            // library then reports no licence mode, so the type is undefined.
+            Assert.Equal((int)LicenseType.MachineOnline, Saved("XRKitting").mode);
+            Assert.Equal(LicenseType.Undefined, l_validator.Service.LicenseType);
+            Toggle l_machine = WizardRig.Get<LicenseActivator.ActivationPanel>(WizardRig.Get<LicenseActivator>(l_wizard, "m_licenseActivator"), "m_machine").check;
+            l_machine.isOn = true;
+
+            l_machine.isOn = false;
+
+            Assert.Equal(LicenseType.Floating, l_validator.Service.LicenseType);
+            Assert.True(l_validator.IsServerLicense);
+            Assert.Equal((int)LicenseType.Floating, Saved("XRKitting").mode);
+            Assert.Equal(LicenseState.ERROR, l_validator.Status.state);
+        }
+
+        [Fact]
+        public async Task KeyActivationIsRefused()
+        {
+            var l_validator = await Started<XRPaintLicenseValidator>();
+            var l_wizard = WizardRig.Start(l_validator);
+            var l_activator = WizardRig.Get<LicenseActivator>(l_wizard, "m_licenseActivator");
+            TMP_InputField l_key = WizardRig.Get<TMP_InputField>(l_activator, "m_inputKey");
+            Button l_activate = WizardRig.Get<Button>(l_activator, "m_activateNodelockButton");
+            // Nothing is activated: the activator shows, the licence controller is hidden.
+            Assert.True(WizardRig.Get<UnityEngine.GameObject>(l_activator, "m_activatorView").activeSelf);
+            Assert.False(WizardRig.Get<LicenseController>(l_wizard, "m_licenceController").gameObject.activeSelf);
+
+            l_key.text = "abcd-1234-efgh-5678-ijkl-9012-mnop";
+            Assert.False(l_activate.interactable);
+            l_activator.OnClickActivateNodelockOnline();
+            Assert.StartsWith("Activation key entered is in an invalid format", Message(l_wizard));
+
+            l_key.text = " ABCD-1234-EFGH-5678-IJKL-9012-MNOP ";
+            Assert.True(l_activate.interactable);
+            l_activator.OnClickActivateNodelockOnline();
+            Assert.StartsWith("Activation key is not recognized", Message(l_wizard));
+            Assert.Equal(LicenseError.LS_E_CHECK_SAVE_KEY, l_validator.Service.ErrorCode);
+            Assert.Equal(LicenseState.ERROR, l_validator.Status.state);
+        }
+
+        [Fact]
+        public async Task FloatingLicenseFromAServerIsRefused()
+        {
+            var l_validator = await Started<MocapLicenseValidator>();
+            var l_wizard = WizardRig.Start(l_validator);
+            var l_activator = WizardRig.Get<LicenseActivator>(l_wizard, "m_licenseActivator");
+            WizardRig.Get<TMP_InputField>(l_activator, "m_serverIPField_ipf").text = "127.0.0.1";
+            WizardRig.Get<TMP_InputField>(l_activator, "m_serverPortField_ipf").text = "13000";
+
+            l_activator.OnClickConnectToServer();
+
+            Assert.True(SpinWait.SpinUntil(() => Message(l_wizard) != "", 5000));
+            Assert.StartsWith("Server entered is not accessible", Message(l_wizard));
+            Assert.Equal(LicenseError.TF_E_INET, l_validator.Service.ErrorCode);
+            Assert.Equal("127.0.0.1", Saved("Mocap").server);
+            Assert.Equal("13000", Saved("Mocap").port);
+            Assert.Equal(LicenseState.ERROR, l_validator.Status.state);
+        }
+    }
+}

@@ -11,9 +11,9 @@ using UnityStandIn;
 namespace LicenseManager.Tests
 {
     /// <summary>
-    /// The licence wizard prefab as the editor holds it: a WizardBase whose serialized references
-    /// (controller, activator, their texts, buttons, toggles, fields and configurators) are each
-    /// filled with a fresh child object, then started as WizardFactory starts it.
+    /// The licence views as the editor's prefabs hold them: e.g. a WizardBase whose serialized
+    /// references (controller, activator, their texts, buttons, toggles, fields and configurators)
+    /// are each filled with a fresh child object, then started as WizardFactory starts it.
     /// </summary>
     internal static class WizardRig
     {
@@ -21,14 +21,24 @@ namespace LicenseManager.Tests
 
         public static WizardBase Start(LicenseValidator p_validator)
         {
-            var l_object = new GameObject("Wizard");
-            l_object.SetActive(false);
-            Fill(l_object.AddComponent<WizardBase>(), l_object, 0);
-            l_object.SetActive(true);
-            var l_wizard = l_object.GetComponent<WizardBase>();
+            var l_wizard = Build<WizardBase>();
             l_wizard.InitService(p_validator);
             Host.Step();
             return l_wizard;
+        }
+
+        /// <summary>
+        /// A licence view with its references filled (p_preset sets the others first), enabled.
+        /// </summary>
+        public static T Build<T>(Action<T> p_preset = null) where T : MonoBehaviour
+        {
+            var l_object = new GameObject(typeof(T).Name);
+            l_object.SetActive(false);
+            var l_view = l_object.AddComponent<T>();
+            p_preset?.Invoke(l_view);
+            Fill(l_view, l_object, 0);
+            l_object.SetActive(true);
+            return l_view;
         }
 
         public static T Get<T>(object p_target, string p_field)

@@ -13,8 +13,8 @@ namespace LicenseManager.Tests
 {
     /// <summary>
     /// The licence wizard on a validator the checker started (one product per test): mode switch
-    /// (L5), key activation (L2) and a floating licence from a server (L4), all refused by the
-    /// licence libraries.
+    /// (L5), key activation (L2), a floating licence from a server (L4), all refused by the licence
+    /// libraries, and the banner view (L7) showing the refusal.
     /// </summary>
     public class WizardTests
     {
@@ -97,6 +97,24 @@ namespace LicenseManager.Tests
             Assert.Equal("127.0.0.1", Saved("Mocap").server);
             Assert.Equal("13000", Saved("Mocap").port);
             Assert.Equal(LicenseState.ERROR, l_validator.Status.state);
+        }
+
+        [Fact]
+        public async Task BannerShowsTheRefusalAndRefreshes()
+        {
+            var l_validator = await Started<XRErgoLicenseValidator>();
+            var l_banner = WizardRig.Build<LicenseBanner>(p_banner => Rig.Set(p_banner, "m_licenseValidator", l_validator));
+            TMP_Text l_message = WizardRig.Get<TextMeshProUGUI>(l_banner, "m_messageLabel");
+            UnityStandIn.Host.Step();
+            Assert.Equal("Error 17: The license is not activated.", l_message.text);
+
+            l_banner.RefreshLicense();
+
+            Assert.True(SpinWait.SpinUntil(() => l_message.text != "", 5000));
+            Assert.Equal("Error 17: The license is not activated.", l_message.text);
+            Assert.Equal("XRErgo", WizardRig.Get<TextMeshProUGUI>(l_banner, "m_titleLabel").text);
+            Assert.Equal(StatusConfigurator.State.ERROR,
+                WizardRig.Get<StatusConfigurator.PrefabConfigurator>(WizardRig.Get<StatusConfigurator>(l_banner, "m_viewConfigurator"), "m_configurator").CurrentState);
         }
     }
 }

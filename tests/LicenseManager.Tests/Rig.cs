@@ -20,6 +20,7 @@ namespace LicenseManager.Tests
         static Rig()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(s_root, "config"));
+            AppDomain.CurrentDomain.ProcessExit += (p_sender, p_args) => { try { Directory.Delete(s_root, true); } catch (IOException) { } };
         }
 
         public static void StartPlayer()

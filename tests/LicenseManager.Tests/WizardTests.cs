@@ -1,9 +1,6 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LicenseManager.Core;
-using LicenseManager.Data;
 using LicenseManager.View;
 using TMPro;
 using UnityEngine.UI;
@@ -29,8 +26,8 @@ namespace LicenseManager.Tests
             return l_validator;
         }
 
-        private static ServiceSettings Saved(string p_product) =>
-            new DataAccess().LoadXml<List<ServiceSettings>>(LicenseManagerWrapper.SettingsPath).Single(p_entry => p_entry.tag == p_product);
+        // The settings as the licence library reads them back.
+        private static LicenseBase.LicenseSettings Saved(LicenseValidator p_validator) => p_validator.Service.GetXMLConfiguration();
 
         private static string Message(WizardBase p_wizard) =>
             WizardRig.Get<LicenseActivator.ActivationPanel>(WizardRig.Get<LicenseActivator>(p_wizard, "m_licenseActivator"), "m_machine").errorMessage.text;
@@ -42,7 +39,7 @@ namespace LicenseManager.Tests
             var l_wizard = WizardRig.Start(l_validator);
             // No mode was saved: the wizard starts in machine (online) mode and saves it; the
             // library then reports no licence mode, so the type is undefined.
-            Assert.Equal((int)LicenseType.MachineOnline, Saved("XRKitting").mode);
+            Assert.Equal((int)LicenseType.MachineOnline, Saved(l_validator).mode);
             Assert.Equal(LicenseType.Undefined, l_validator.Service.LicenseType);
             Toggle l_machine = WizardRig.Get<LicenseActivator.ActivationPanel>(WizardRig.Get<LicenseActivator>(l_wizard, "m_licenseActivator"), "m_machine").check;
             l_machine.isOn = true;
@@ -51,7 +48,7 @@ namespace LicenseManager.Tests
 
             Assert.Equal(LicenseType.Floating, l_validator.Service.LicenseType);
             Assert.True(l_validator.IsServerLicense);
-            Assert.Equal((int)LicenseType.Floating, Saved("XRKitting").mode);
+            Assert.Equal((int)LicenseType.Floating, Saved(l_validator).mode);
             Assert.Equal(LicenseState.ERROR, l_validator.Status.state);
         }
 
@@ -94,8 +91,8 @@ namespace LicenseManager.Tests
             Assert.True(SpinWait.SpinUntil(() => Message(l_wizard) != "", 5000));
             Assert.StartsWith("Server entered is not accessible", Message(l_wizard));
             Assert.Equal(LicenseError.TF_E_INET, l_validator.Service.ErrorCode);
-            Assert.Equal("127.0.0.1", Saved("Mocap").server);
-            Assert.Equal("13000", Saved("Mocap").port);
+            Assert.Equal("127.0.0.1", Saved(l_validator).server);
+            Assert.Equal(13000, Saved(l_validator).port);
             Assert.Equal(LicenseState.ERROR, l_validator.Status.state);
         }
 

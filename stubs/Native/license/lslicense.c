@@ -3,10 +3,13 @@
  * Built once per product with -DPRODUCT=<Product>. It is a licence server that always
  * refuses: no call ever reports a valid licence or accepts a key, the async check calls back
  * later, from a thread, with an error, and nothing here opens a socket or reads a switch.
+ * LoadConfiguration reads back the product's entry of the settings file that the licence
+ * manager (LicenseManagerWrapper) saves: <config>/ZENRENIX/LicenseSettings.xml.
  * Layouts follow LicenseBase's P/Invoke declarations: UTF-16 char16_t[256], 1-byte bools. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
 #include <uchar.h>
@@ -63,11 +66,46 @@ static void put(char16_t *dst, const char *src, size_t max)
 
 int32_t API(Init)(int32_t mode, VoidCallback expired) { (void)mode; (void)expired; return S_OK; }
 
+/* The text of <tag>...</tag> inside [from, to), or NULL (an empty <tag /> gives NULL too). */
+static const char *element(const char *from, const char *to, const char *tag, char *out, size_t max)
+{
+    char open[32];
+    snprintf(open, sizeof open, "<%s>", tag);
+    const char *start = strstr(from, open), *end;
+    if (!start || start >= to) return NULL;
+    start += strlen(open);
+    end = strchr(start, '<');
+    if (!end || end > to || (size_t)(end - start) >= max) return NULL;
+    memcpy(out, start, end - start);
+    out[end - start] = 0;
+    return out;
+}
+
 int32_t API(LoadConfiguration)(LicenseSettings *settings)
 {
+    char path[1024], *xml = NULL, value[STRING_LENGTH];
+    const char *config = getenv("XDG_CONFIG_HOME"), *home = getenv("HOME"), *entry, *end;
+    FILE *file;
+    long size;
+
     memset(settings, 0, sizeof *settings);
     put(settings->name, STR(PRODUCT), STRING_LENGTH);
     settings->mode = -1; /* no mode saved */
+    if (config && *config) snprintf(path, sizeof path, "%s/ZENRENIX/LicenseSettings.xml", config);
+    else snprintf(path, sizeof path, "%s/.config/ZENRENIX/LicenseSettings.xml", home ? home : ".");
+    if (!(file = fopen(path, "rb"))) return S_OK;
+    if (fseek(file, 0, SEEK_END) == 0 && (size = ftell(file)) > 0 && size < 1 << 20 && (xml = malloc(size + 1))) {
+        rewind(file);
+        xml[fread(xml, 1, size, file)] = 0;
+        entry = strstr(xml, "name=\"" STR(PRODUCT) "\"");
+        if (entry && (end = strstr(entry, "</ServiceSettings>"))) {
+            if (element(entry, end, "server", value, sizeof value)) put(settings->server, value, STRING_LENGTH);
+            if (element(entry, end, "port", value, sizeof value)) settings->port = (int16_t)atoi(value);
+            if (element(entry, end, "mode", value, sizeof value)) settings->mode = atoi(value);
+        }
+        free(xml);
+    }
+    fclose(file);
     return S_OK;
 }
 

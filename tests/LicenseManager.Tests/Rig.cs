@@ -20,7 +20,9 @@ namespace LicenseManager.Tests
         static Rig()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(s_root, "config"));
-            AppDomain.CurrentDomain.ProcessExit += (p_sender, p_args) => { try { Directory.Delete(s_root, true); } catch (IOException) { } };
+            EventHandler l_clean = (p_sender, p_args) => { try { Directory.Delete(s_root, true); } catch (Exception) { } };
+            AppDomain.CurrentDomain.DomainUnload += l_clean;
+            AppDomain.CurrentDomain.ProcessExit += l_clean;
         }
 
         public static void StartPlayer()

@@ -11,7 +11,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <unistd.h>
 #include <uchar.h>
 
 #define CAT2(a, b) a##b
@@ -145,7 +144,6 @@ static void *check_later(void *arg)
     CheckLicenseCallback callback = (CheckLicenseCallback)arg;
     LicenseDefinition definition;
     memset(&definition, 0, sizeof definition);
-    usleep(20000);
     if (server_set) callback(TF_E_INET, RC_ERROR, definition);
     else callback(LS_E_TA_LICENSE_NOT_ACTIVATED, RC_NOT_ACTIVATED, definition);
     return NULL;

@@ -22,6 +22,8 @@ namespace Battlehub.RTCommon
         public object ActiveTool { get; set; }
         public RuntimePivotMode PivotMode { get; set; }
         public Vector3 CustomPivotPosition { get; set; }
+        /// <summary>True while the camera is being navigated (tools ignore the pointer then).</summary>
+        public bool IsViewing { get; set; }
     }
 
     /// <summary>The selected scene objects.</summary>
@@ -117,6 +119,8 @@ namespace Battlehub.RTCommon
         public RuntimeWindow ActiveWindow => m_activeWindow;
 
         public event Action<RuntimeWindow> ActiveWindowChanged;
+        /// <summary>Raised with the window about to become active, before ActiveWindowChanged.</summary>
+        public event Action<RuntimeWindow> ActiveWindowChanging;
 
         protected virtual void Awake()
         {
@@ -149,6 +153,7 @@ namespace Battlehub.RTCommon
         {
             if (m_activeWindow == p_window)
                 return;
+            ActiveWindowChanging?.Invoke(p_window);
             RuntimeWindow previous = m_activeWindow;
             m_activeWindow = p_window;
             if (previous != null)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace GARTATRO.RuntimeEditor.Tests
@@ -16,17 +17,25 @@ namespace GARTATRO.RuntimeEditor.Tests
         }
 
         [Fact]
-        public void RegisteredHandlerReceivesItsValidatedCommandsOnly()
+        public void RegisteredHandlerReceivesItsValidatedMenuCommandsOnly()
         {
             var window = new UnityEngine.GameObject("MainWindow").AddComponent<MainWindow>();
             var handler = new Handler();
             window.RegisterHandler(handler);
+            var menu = new UnityEngine.GameObject("Menu").AddComponent<MenuCreator>();
+            menu.Entries.Add(new MenuItemInfo { m_path = "Record/Start", m_command = "startrecording" });
+            menu.Entries.Add(new MenuItemInfo { m_path = "Record/Hidden", m_command = "stoprecording", m_isVisible = false });
+            menu.InitMenu(window);
+            IMenuItem start = menu.Menu.Single();
 
-            Assert.False(window.ExecuteCommand("StartRecording"));
+            Assert.False(start.Validate());
+            start.Execute();
+            Assert.Empty(handler.Executed);
+
             Assert.True(window.ExecuteCommand("stoprecording"));
             handler.Enabled = true;
-            Assert.True(window.ValidateCommand("startrecording"));
-            Assert.True(window.ExecuteCommand("StartRecording"));
+            Assert.True(start.Validate());
+            start.Execute();
             window.UnregisterHandler(handler);
             Assert.False(window.ExecuteCommand("startrecording"));
 

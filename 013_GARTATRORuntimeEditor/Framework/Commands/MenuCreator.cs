@@ -1,11 +1,58 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace GARTATRO.RuntimeEditor
 {
-    /// <summary>Builds menu entries from code (the entity context menus).</summary>
+    /// <summary>What runs the menu's commands: the application (or the window manager).</summary>
+    public interface ICommandManager
+    {
+        bool ValidateCommand(string p_command);
+        void OnExecuteCommand(string p_command);
+    }
+
+    /// <summary>
+    /// Builds the main menu from its entries (path and command each): an entry is enabled while
+    /// the command manager validates its command and runs that command when chosen. Also builds
+    /// context-menu entries from code.
+    /// </summary>
     public class MenuCreator : MonoBehaviour
     {
+        [SerializeField] private List<MenuItemInfo> m_entries = new List<MenuItemInfo>();
+
+        private readonly List<IMenuItem> m_menu = new List<IMenuItem>();
+
+        /// <summary>The visible entries of the menu as last built.</summary>
+        public IReadOnlyList<IMenuItem> Menu => m_menu;
+
+        public List<MenuItemInfo> Entries => m_entries;
+
+        public void InitMenu(ICommandManager p_commands) => RecreateMenu(p_commands);
+
+        /// <summary>Rebuilds the menu (e.g. after the enabled features changed).</summary>
+        public void RecreateMenu(ICommandManager p_commands)
+        {
+            m_menu.Clear();
+            foreach (MenuItemInfo entry in m_entries)
+            {
+                if (!entry.m_isVisible)
+                    continue;
+                string command = entry.m_command;
+                var info = new MenuItemInfo
+                {
+                    m_path = entry.m_path,
+                    m_command = command,
+                    m_isOn = entry.m_isOn,
+                    m_disabledMessage = entry.m_disabledMessage,
+                    m_action = new MenuItemEvent(),
+                    m_validate = new MenuItemValidationEvent()
+                };
+                info.m_action.AddListener(_ => p_commands.OnExecuteCommand(command));
+                info.m_validate.AddListener(args => args.IsValid = p_commands.ValidateCommand(command));
+                m_menu.Add(new MenuItem { Info = info });
+            }
+        }
+
         /// <summary>
         /// An entry named p_text that runs p_action. With p_validate, the entry is enabled only
         /// while it returns true, and p_disabledMessage says why it is not.

@@ -27,7 +27,7 @@ namespace GARTATRO.RuntimeEditor
     /// (ValidateCommand, ExecuteCommand). Each popup is a Dialog frame (m_dialogPrefab) holding an
     /// instance of the content prefab registered under its name; names compare without case.
     /// </summary>
-    public class MainWindow : MonoBehaviour, IWindowManager
+    public class MainWindow : MonoBehaviour, IWindowManager, ICommandManager
     {
         [SerializeField] private Dialog m_dialogPrefab = null;
         [SerializeField] private Transform m_popupRoot = null;
@@ -81,6 +81,8 @@ namespace GARTATRO.RuntimeEditor
             handler.Execute(FindCommand(handler, p_command));
             return true;
         }
+
+        void ICommandManager.OnExecuteCommand(string p_command) => ExecuteCommand(p_command);
 
         private ICommandHandler FindHandler(string p_command) =>
             m_handlers.FindLast(h => FindCommand(h, p_command) != null);

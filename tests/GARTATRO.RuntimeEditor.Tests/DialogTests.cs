@@ -70,5 +70,36 @@ namespace GARTATRO.RuntimeEditor.Tests
             Assert.Equal(new[] { "closed" }, results);
             Assert.Null(window.CreateDialogWindow("unknown"));
         }
+
+        [Fact]
+        public void ColorEditorTakesTheColourChosenInItsDialogOnOk()
+        {
+            var content = new GameObject("SelectColor");
+            content.SetActive(false);
+            var slider = TestUtil.Child(content, "Red").AddComponent<UnityEngine.UI.Slider>();
+            var colorDialog = content.AddComponent<ColorDialog>();
+            TestUtil.Set(colorDialog, "m_red", slider);
+            var window = new GameObject("MainWindow").AddComponent<MainWindow>();
+            TestUtil.Set(window, "m_dialogPrefab", new GameObject("Frame").AddComponent<Dialog>());
+            window.RegisterWindow(new WindowDescriptor { TypeName = "selectcolor", ContentPrefab = content });
+            var editor = new GameObject("Outfit").AddComponent<ColorEditor>();
+            editor.SetColorWithoutNotify(new Color(0f, 0.5f, 1f, 1f));
+            Dialog opened = null;
+            editor.Dialog = (out IColorDialog p_content) =>
+            {
+                opened = window.CreateDialogWindow("selectcolor");
+                p_content = opened.Content.GetComponentInChildren<IColorDialog>();
+                return opened;
+            };
+            var changes = new List<Color>();
+            editor.ColorChanged += changes.Add;
+
+            editor.OpenDialog();
+            opened.GetDialogContent<ColorDialog>().Single().GetComponentInChildren<UnityEngine.UI.Slider>().value = 1f;
+            opened.Ok();
+
+            Assert.Equal(new[] { new Color(1f, 0.5f, 1f, 1f) }, changes);
+            Assert.Equal(changes[0], editor.Color);
+        }
     }
 }

@@ -43,3 +43,24 @@ namespace GARTATRO.RuntimeEditor
         internal void RaiseClosed() => Closed?.Invoke(this);
     }
 }
+
+namespace GARTATRO.RuntimeEditor
+{
+    /// <summary>Content with its own confirm button; the owner attaches what confirming does.</summary>
+    public interface IDialogConfirmable
+    {
+        void AttachConfirmationAction(System.Action p_action);
+    }
+
+    /// <summary>Content with its own close button.</summary>
+    public interface IDialogCloseable
+    {
+        void AttachCloseAction(System.Action p_action);
+    }
+
+    /// <summary>Content with its own cancel button.</summary>
+    public interface IDialogCancelable
+    {
+        void AttachCancelAction(System.Action p_action);
+    }
+}

@@ -1,0 +1,63 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace GARTATRO.RuntimeEditor
+{
+    /// <summary>
+    /// The "selectcolor" dialog: red, green, blue and alpha sliders (0..1) and a preview of the
+    /// colour they make.
+    /// </summary>
+    public class ColorDialog : DialogContent, IColorDialog
+    {
+        [SerializeField] private Slider m_red = null;
+        [SerializeField] private Slider m_green = null;
+        [SerializeField] private Slider m_blue = null;
+        [SerializeField] private Slider m_alpha = null;
+        [SerializeField] private Graphic m_preview = null;
+
+        private Color m_color = Color.white;
+
+        public Color SelectedColor
+        {
+            get => m_color;
+            set
+            {
+                m_color = value;
+                Show(m_red, value.r);
+                Show(m_green, value.g);
+                Show(m_blue, value.b);
+                Show(m_alpha, value.a);
+                if (m_preview != null)
+                    m_preview.color = value;
+            }
+        }
+
+        private static void Show(Slider p_slider, float p_value)
+        {
+            if (p_slider != null)
+                p_slider.SetValueWithoutNotify(p_value);
+        }
+
+        private void Awake()
+        {
+            foreach (Slider slider in new[] { m_red, m_green, m_blue, m_alpha })
+                if (slider != null)
+                    slider.onValueChanged.AddListener(_ => OnSliderChanged());
+        }
+
+        private void OnSliderChanged()
+        {
+            SelectedColor = new Color(
+                m_red != null ? m_red.value : m_color.r,
+                m_green != null ? m_green.value : m_color.g,
+                m_blue != null ? m_blue.value : m_color.b,
+                m_alpha != null ? m_alpha.value : m_color.a);
+        }
+
+        protected override void InitDialog()
+        {
+            m_parent.IsOkVisible = true;
+            m_parent.IsCancelVisible = true;
+        }
+    }
+}

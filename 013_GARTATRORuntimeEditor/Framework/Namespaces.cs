@@ -1,4 +1,4 @@
-// Namespaces of the runtime editor that XRTwin's files import but take no type from; one
+// Namespaces of the runtime editor (and the GARTATRO utility namespaces) that XRTwin's files import but take no type from; one
 // placeholder each so the imports resolve.
 namespace GARTATRO.RuntimeEditor.Controllers { internal static class NamespacePlaceholder { } }
 namespace GARTATRO.RuntimeEditor.DialogWindow { internal static class NamespacePlaceholder { } }
@@ -12,3 +12,7 @@ namespace GARTATRO.RuntimeEditor.RecordActions { internal static class Namespace
 namespace GARTATRO.RuntimeEditor.SceneView { internal static class NamespacePlaceholder { } }
 namespace GARTATRO.RuntimeEditor.Window.Common.DialogWindow { internal static class NamespacePlaceholder { } }
 namespace GARTATRO.RuntimeEditor.Window.Utilities { internal static class NamespacePlaceholder { } }
+namespace GARTATRO.Utility { internal static class NamespacePlaceholder { } }
+namespace GARTATRO.Utility.Unity { internal static class NamespacePlaceholder { } }
+namespace GARTATRO.ModelView { internal static class NamespacePlaceholder { } }
+namespace GARTATRO.Foundation.Extensions { internal static class NamespacePlaceholder { } }

@@ -19,7 +19,7 @@ namespace GARTATRO.RuntimeEditor.Tests
 
             view.Expand(a);
             Assert.Equal(new[] { "A", "A1", "B" }, view.Rows.Select(r => ((GameObject)r.Item).name));
-            Assert.Equal(1, view.GetTreeViewItem(a1).Indent);
+            Assert.Equal(1, view.GetTreeViewItem(a1).Depth);
 
             view.Drop(new object[] { b }, a1, ItemDropAction.SetLastChild);
             Assert.Same(a1.transform, b.transform.parent);

@@ -7,17 +7,23 @@ using UnityEngine.UI;
 
 namespace GARTATRO.RuntimeEditor
 {
-    /// <summary>One row of a TreeView: the item, its depth, whether it is expanded, its UI.</summary>
-    public class TreeViewItem
+    /// <summary>The look of one tree row: selection and hover highlight.</summary>
+    public interface IItemDelegate
     {
-        public object Item;
-        public int Indent;
-        public bool IsExpanded;
-        public TreeViewItemDelegate ItemDelegate;
+        void ShowSelection();
+        void HideSelection();
+        void SetHighlightColor(Color p_color);
     }
 
-    /// <summary>UI of one tree row: selection and hover highlight.</summary>
-    public class TreeViewItemDelegate : MonoBehaviour
+    /// <summary>Row state the tree view sets: depth in the tree and expansion.</summary>
+    public class TreeViewItemData
+    {
+        public int Depth;
+        public bool IsExpanded;
+    }
+
+    /// <summary>Default row look: a background coloured for selection and hover.</summary>
+    public class TreeViewItemDelegate : MonoBehaviour, IItemDelegate
     {
         [SerializeField] protected Graphic m_background;
         [SerializeField] protected Color m_normalColor = Color.clear;
@@ -49,15 +55,72 @@ namespace GARTATRO.RuntimeEditor
     }
 
     /// <summary>
-    /// Shows a tree of items as rows (depth first, children of expanded items only). Its
-    /// controller fills it through Expanding; Drop asks the controller to move items.
+    /// One row of a TreeView: the item it shows, its depth (indent) and expansion, whether it
+    /// can be selected, and its look (ItemDelegate).
+    /// </summary>
+    public abstract class AbstractTreeViewItem : MonoBehaviour
+    {
+        [SerializeField] private float m_indentWidth = 15f;
+        [SerializeField] private RectTransform m_indented = null;
+
+        protected TreeViewItemData m_treeViewItemData = new TreeViewItemData();
+        private object m_item;
+
+        public virtual object Item
+        {
+            get => m_item;
+            set
+            {
+                m_item = value;
+                UpdateIndent();
+            }
+        }
+
+        public abstract IItemDelegate ItemDelegate { get; }
+        public bool CanBeSelected { get; set; } = true;
+        public int Depth => m_treeViewItemData.Depth;
+        public bool IsExpanded => m_treeViewItemData.IsExpanded;
+
+        private void Awake() => AwakeOverride();
+
+        protected virtual void AwakeOverride() { }
+
+        internal void SetState(int p_depth, bool p_isExpanded)
+        {
+            m_treeViewItemData.Depth = p_depth;
+            m_treeViewItemData.IsExpanded = p_isExpanded;
+        }
+
+        /// <summary>Moves the row's indented part right by Depth indent widths.</summary>
+        protected void UpdateIndent()
+        {
+            if (m_indented == null)
+                return;
+            Vector2 offset = m_indented.offsetMin;
+            offset.x = m_treeViewItemData.Depth * m_indentWidth;
+            m_indented.offsetMin = offset;
+        }
+    }
+
+    /// <summary>A row with a TreeViewItemDelegate look.</summary>
+    public class TreeViewItem : AbstractTreeViewItem
+    {
+        [SerializeField] private TreeViewItemDelegate m_itemDelegate = null;
+
+        public override IItemDelegate ItemDelegate => m_itemDelegate;
+    }
+
+    /// <summary>
+    /// Shows a tree of items as rows (depth first, children of expanded items only), one row
+    /// object each from m_itemPrefab. Its controller fills it through ItemExpanding; Drop asks the
+    /// controller to move items.
     /// </summary>
     public class TreeView : MonoBehaviour
     {
-        [SerializeField] private TreeViewItemDelegate m_itemPrefab = null;
+        [SerializeField] private AbstractTreeViewItem m_itemPrefab = null;
         [SerializeField] private Transform m_content = null;
 
-        private readonly List<TreeViewItem> m_rows = new List<TreeViewItem>();
+        private readonly List<AbstractTreeViewItem> m_rows = new List<AbstractTreeViewItem>();
         private readonly HashSet<object> m_expanded = new HashSet<object>();
         private readonly List<object> m_selection = new List<object>();
 
@@ -68,10 +131,10 @@ namespace GARTATRO.RuntimeEditor
         public event EventHandler<ItemArgs> ItemEnter;
         public event EventHandler<ItemArgs> SelectionChanged;
 
-        public IReadOnlyList<TreeViewItem> Rows => m_rows;
+        public IReadOnlyList<AbstractTreeViewItem> Rows => m_rows;
         public IReadOnlyList<object> SelectedItems => m_selection;
 
-        public TreeViewItem GetTreeViewItem(object p_item) => m_rows.FirstOrDefault(r => Equals(r.Item, p_item));
+        public AbstractTreeViewItem GetTreeViewItem(object p_item) => m_rows.FirstOrDefault(r => Equals(r.Item, p_item));
 
         public bool IsExpanded(object p_item) => m_expanded.Contains(p_item);
 
@@ -90,18 +153,17 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>Rebuilds the rows from the controller's answer to ItemExpanding.</summary>
         public void Refresh()
         {
-            foreach (TreeViewItem row in m_rows)
-                if (row.ItemDelegate != null)
-                    Destroy(row.ItemDelegate.gameObject);
+            foreach (AbstractTreeViewItem row in m_rows)
+                DestroyImmediate(row.gameObject);
             m_rows.Clear();
             AddRows(null, 0);
             m_selection.RemoveAll(item => GetTreeViewItem(item) == null);
-            foreach (TreeViewItem row in m_rows)
-                if (row.ItemDelegate != null && m_selection.Contains(row.Item))
-                    row.ItemDelegate.ShowSelection();
+            foreach (AbstractTreeViewItem row in m_rows)
+                if (m_selection.Contains(row.Item))
+                    row.ItemDelegate?.ShowSelection();
         }
 
-        private void AddRows(object p_parent, int p_indent)
+        private void AddRows(object p_parent, int p_depth)
         {
             var args = new VirtualizingItemExpandingArgs(p_parent);
             ItemExpanding?.Invoke(this, args);
@@ -109,26 +171,32 @@ namespace GARTATRO.RuntimeEditor
                 return;
             foreach (object child in args.Children)
             {
-                var row = new TreeViewItem { Item = child, Indent = p_indent, IsExpanded = m_expanded.Contains(child) };
-                if (m_itemPrefab != null)
-                    row.ItemDelegate = Instantiate(m_itemPrefab, m_content != null ? m_content : transform);
+                AbstractTreeViewItem row = m_itemPrefab != null
+                    ? Instantiate(m_itemPrefab, m_content != null ? m_content : transform)
+                    : new GameObject("TreeViewItem").AddComponent<TreeViewItem>();
+                if (m_itemPrefab == null)
+                    row.transform.SetParent(m_content != null ? m_content : transform, false);
+                row.gameObject.SetActive(true);
+                row.SetState(p_depth, m_expanded.Contains(child));
+                row.Item = child;
                 m_rows.Add(row);
                 if (row.IsExpanded)
-                    AddRows(child, p_indent + 1);
+                    AddRows(child, p_depth + 1);
             }
         }
 
+        /// <summary>Selects the items whose rows can be selected.</summary>
         public void Select(params object[] p_items)
         {
-            foreach (TreeViewItem row in m_rows)
-                if (row.ItemDelegate != null)
-                {
-                    if (p_items.Contains(row.Item)) row.ItemDelegate.ShowSelection();
-                    else row.ItemDelegate.HideSelection();
-                }
+            object[] selectable = p_items.Where(item => GetTreeViewItem(item)?.CanBeSelected ?? true).ToArray();
+            foreach (AbstractTreeViewItem row in m_rows)
+            {
+                if (selectable.Contains(row.Item)) row.ItemDelegate?.ShowSelection();
+                else row.ItemDelegate?.HideSelection();
+            }
             m_selection.Clear();
-            m_selection.AddRange(p_items);
-            SelectionChanged?.Invoke(this, new ItemArgs(p_items));
+            m_selection.AddRange(selectable);
+            SelectionChanged?.Invoke(this, new ItemArgs(selectable));
         }
 
         public void PointerEnter(object p_item) => ItemEnter?.Invoke(this, new ItemArgs(new[] { p_item }));

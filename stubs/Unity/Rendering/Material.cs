@@ -84,7 +84,7 @@ namespace UnityEngine
         public Color GetColor(int id) => GetColor(Shader.IdToName(id));
         public void SetFloat(string name, float f) => m_Props[name] = f;
         public void SetFloat(int id, float f) => SetFloat(Shader.IdToName(id), f);
-        public float GetFloat(string name) => Get(name, 0f);
+        public float GetFloat(string name) => Get(name, name == "_Cull" || name == "_CullMode" ? 2f : 0f); // culling defaults to Back, as in Unity
         public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
         public void SetInt(string name, int i) => m_Props[name] = (float)i;
         public void SetInt(int id, int i) => SetInt(Shader.IdToName(id), i);
@@ -115,6 +115,19 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetPass(int pass) { }
+        public void SetBuffer(string name, ComputeBuffer value) => m_Props[name] = value;
+        public void SetBuffer(int id, ComputeBuffer value) => SetBuffer(Shader.IdToName(id), value);
+        // A checksum of the shader name, keywords and property values.
+        public int ComputeCRC()
+        {
+            unchecked
+            {
+                int h = (m_Shader?.name ?? "").GetHashCode();
+                foreach (var k in m_Keywords.OrderBy(x => x)) h = h * 31 + k.GetHashCode();
+                foreach (var kv in m_Props.OrderBy(x => x.Key)) h = h * 31 + kv.Key.GetHashCode() * 17 + (kv.Value?.GetHashCode() ?? 0);
+                return h;
+            }
+        }
         public void CopyPropertiesFromMaterial(Material mat) { m_Props = new Dictionary<string, object>(mat.m_Props); m_Keywords = new HashSet<string>(mat.m_Keywords); }
         public void Lerp(Material start, Material end, float t) { foreach (var k in start.m_Props.Keys) if (start.m_Props[k] is Color a && end.m_Props.TryGetValue(k, out var b) && b is Color bc) SetColor(k, Color.Lerp(a, bc, t)); }
 

@@ -33,8 +33,8 @@ namespace UnityEngine.InputSystem
         public bool WasPressedThisFrame() => triggered;
         public void Dispose() { }
 
-        // Host side: the action receives a value (started, performed; or canceled when released).
-        public void Trigger(object value, bool release = false)
+        // Host side (UnityStandIn.Host.Trigger): the action receives a value.
+        internal void Trigger(object value, bool release)
         {
             if (!enabled) return;
             m_Value = value;

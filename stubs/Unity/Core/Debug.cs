@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public struct Entry { public LogType Type; public string Message; public override string ToString() => Type + ": " + Message; }
+        public partial struct Entry { public LogType Type; public string Message; public override string ToString() => Type + ": " + Message; }
         public static readonly List<Entry> Logs = new List<Entry>();
         public static bool isDebugBuild => true;
         public static bool developerConsoleVisible { get; set; }

@@ -86,6 +86,7 @@ namespace UnityEngine
             for (int y = 0; y < (int)source.height; y++)
                 for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, Color.clear);
         }
+        internal override Object CloneObject() { var t = (Texture2D)base.CloneObject(); t.m_Pixels = (Color32[])m_Pixels.Clone(); return t; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }

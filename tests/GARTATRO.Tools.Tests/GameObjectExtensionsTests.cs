@@ -64,6 +64,7 @@ namespace GARTATRO.Tools.Tests
             Assert.Equal(source.transform.rotation, clone.transform.rotation);
             var copy = clone.GetComponent<Tag>();
             Assert.NotSame(tag, copy);
+            Assert.Same(clone, copy.gameObject);
             Assert.Equal(4, copy.count);
             Assert.Equal("part", copy.Label);
             Assert.Equal(0, clone.transform.childCount);

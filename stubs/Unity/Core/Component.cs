@@ -9,7 +9,8 @@ namespace UnityEngine
 {
     public partial class Component : Object
     {
-        internal GameObject m_GameObject;
+        GameObject _gameObject;
+        internal GameObject m_GameObject { get => _gameObject; set => _gameObject = value; }
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
@@ -46,7 +47,8 @@ namespace UnityEngine
 
     public partial class Behaviour : Component
     {
-        internal bool m_Enabled = true;
+        bool _enabled = true;
+        internal bool m_Enabled { get => _enabled; set => _enabled = value; }
         public bool enabled
         {
             get => m_Enabled;
@@ -63,9 +65,13 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        internal bool m_Awoken, m_Started;
-        internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
-        internal readonly List<Engine.Invocation> m_Invokes = new List<Engine.Invocation>();
+        bool _awoken, _started;
+        readonly List<Coroutine> _coroutines = new List<Coroutine>();
+        readonly List<Engine.Invocation> _invokes = new List<Engine.Invocation>();
+        internal bool m_Awoken { get => _awoken; set => _awoken = value; }
+        internal bool m_Started { get => _started; set => _started = value; }
+        internal List<Coroutine> m_Coroutines => _coroutines;
+        internal List<Engine.Invocation> m_Invokes => _invokes;
 
         public bool useGUILayout { get; set; } = true;
 

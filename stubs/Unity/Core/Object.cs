@@ -10,7 +10,10 @@ namespace UnityEngine
     {
         static int s_NextId;
         int m_InstanceID = System.Threading.Interlocked.Increment(ref s_NextId);
-        internal bool m_Destroyed;
+        bool _destroyed;
+        // Engine state is kept in private fields behind internal properties: reflection over a derived
+        // type's fields sees only that type's own fields, as in Unity where this state is native.
+        internal bool m_Destroyed { get => _destroyed; set => _destroyed = value; }
         string m_Name;
 
         public virtual string name { get => m_Name ?? ""; set => m_Name = value; }

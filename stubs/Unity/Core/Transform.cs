@@ -9,8 +9,10 @@ namespace UnityEngine
 {
     public partial class Transform : Component, IEnumerable
     {
-        internal Transform m_Parent;
-        internal readonly List<Transform> m_Children = new List<Transform>();
+        Transform _parent;
+        readonly List<Transform> _children = new List<Transform>();
+        internal Transform m_Parent { get => _parent; set => _parent = value; }
+        internal List<Transform> m_Children => _children;
         Vector3 m_LocalPosition;
         Quaternion m_LocalRotation = Quaternion.identity;
         Vector3 m_LocalScale = Vector3.one;

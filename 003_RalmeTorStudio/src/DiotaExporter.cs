@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 using UnityEngine;
 using xde.commands.studio;
 using xde.runtime.timeline;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;

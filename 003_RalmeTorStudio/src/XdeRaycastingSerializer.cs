@@ -4,7 +4,6 @@ using UnityEngine;
 using RalmeTor.Core;
 using RalmeTor.Studio;
 using RalmeTor.Studio.SerializerV8;
-using RalmeTor.Studio.Utils;
 using RalmeTor.Tools;
 
 namespace RalmeTor.Studio

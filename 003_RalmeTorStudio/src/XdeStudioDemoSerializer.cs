@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using RalmeTor.Studio;
 using RalmeTor.Studio.SerializerV8;
-using RalmeTor.Studio.Utils;
 using RalmeTor.Tools;
 
 namespace RalmeTor.Studio

@@ -2229,7 +2229,7 @@ namespace RalmeTor.Studio
 
             // Ground parts export only name, full name and type; mass, weight and kinematic parent
             // are skipped.
-            if (type != KinematicsManager.PartType.GROUND)
+            if (type != KinematicsManager.PartType.NONE)
             {
                 part.AddMetadata(RigidBodyManager.GetMassValue(target), BasicKeyword.PartMass.ToString());
                 if (RigidBodyManager.GetOverwriteCog(target)) { part.AddMetadata(RigidBodyManager.GetCog(target), BasicKeyword.PartCom.ToString()); }

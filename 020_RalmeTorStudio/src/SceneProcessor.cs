@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using RalmeTor.Studio.SerializerV8;
-using RalmeTor.Studio.Metadata;
+using static RalmeTor.Studio.Metadata;
 using UnityEngine;
 
 namespace RalmeTor.Studio {

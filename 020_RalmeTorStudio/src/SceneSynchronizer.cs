@@ -100,7 +100,7 @@ namespace RalmeTor.Studio {
         {
             // The serializer check runs first. Then a sync, a wait or a check already under way
             // turns the request down, so two runs never share the batch and counter fields.
-            if ((await CheckSceneSerializerAsync(false, false, true)) != SerializerCheckResult.SUCCESS) { return false; }
+            if ((await CheckSceneSerializerAsync(false, false, true)) != SerializerState.READY) { return false; }
             if (IsWaitingOrOperating) { return false; }
             if (sceneObjects == null) { Debug.Log("Scene Synchronizer scene is not specified."); return false; }
             return true;

@@ -33,7 +33,7 @@ namespace RalmeTor.Studio {
 
         private async Task<bool> CheckToolsLoader(int toolId)
         {
-            if ((await CheckSceneSerializerAsync(false, false, false, false)) != SerializerCheckResult.SUCCESS) { return false; }
+            if ((await CheckSceneSerializerAsync(false, false, false, false)) != SerializerState.READY) { return false; }
             // Only an active tool and a file that already exists are saved. Otherwise the tool is
             // skipped with a log message.
             if ((tools[toolId].tool == null) || (!tools[toolId].tool.activeInHierarchy))

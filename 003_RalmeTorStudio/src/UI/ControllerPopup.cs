@@ -175,10 +175,10 @@ namespace RalmeTor.Studio.UI
 
                 // HINGE and HINGE2 share the hinge fields; a type that is neither hinge nor slider
                 // shows no value field.
-                controllerPositionHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HINGE2);
-                controllerPositionPrismaticPanel.SetActive(type == KinematicsManager.PartType.SLIDER);
-                controllerVelocityHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HINGE2);
-                controllerVelocityPrismaticPanel.SetActive(type == KinematicsManager.PartType.SLIDER);
+                controllerPositionHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HINGE);
+                controllerPositionPrismaticPanel.SetActive(type == KinematicsManager.PartType.PRISMATIC);
+                controllerVelocityHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HINGE);
+                controllerVelocityPrismaticPanel.SetActive(type == KinematicsManager.PartType.PRISMATIC);
 
                 // Both the scaled and the unscaled texts are always written; only the sub-panel
                 // that matches the joint type is visible.

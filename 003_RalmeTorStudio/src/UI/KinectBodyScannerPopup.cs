@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 using System.Threading.Tasks;
 
 using RalmeTor.Studio;

@@ -562,7 +562,7 @@ namespace RalmeTor.Studio.UI {
         {
             switch (KinematicsManager.GetPartType(target))
             {
-                case KinematicsManager.PartType.REVOLUTE:
+                case KinematicsManager.PartType.HINGE:
                 case KinematicsManager.PartType.HELICAL:
                     axisParamsHingePanel.SetActive(true);
                     axisMinValueHinge.text =

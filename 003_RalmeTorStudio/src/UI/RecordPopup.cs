@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;

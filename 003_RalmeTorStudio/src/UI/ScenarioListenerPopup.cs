@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 using UnityEngine;
 using UnityEngine.UI;
 

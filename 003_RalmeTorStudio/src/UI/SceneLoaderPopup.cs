@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
+using Application = UnityEngine.Application;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using uSerializer;
 using RalmeTor.Studio.Actions;
 using msgpack = xsm.serialization.msgpack;
 

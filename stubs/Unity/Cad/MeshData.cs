@@ -1,0 +1,26 @@
+// Stands in for Unity's Texture2D.SetPixelData from a NativeArray, and Renderer.ResetBounds.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Unity.Collections;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public sealed partial class Texture2D
+    {
+        public unsafe void SetPixelData(NativeArray<byte> data, int mipLevel, int sourceDataStartIndex = 0)
+        {
+            var bytes = new byte[data.Length - sourceDataStartIndex];
+            Marshal.Copy((IntPtr)data.Pointer + sourceDataStartIndex, bytes, 0, bytes.Length);
+            LoadRawTextureData(bytes);
+        }
+    }
+
+    public partial class Renderer
+    {
+        /// <summary>Bounds always follow the mesh here, so there is nothing to reset.</summary>
+        public void ResetBounds() { }
+    }
+}

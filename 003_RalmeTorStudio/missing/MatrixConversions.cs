@@ -1,11 +1,13 @@
 using xde_types;
+using cysario.unity.utils;
 
-namespace cysario.unity.utils
+namespace RalmeTor.Studio
 {
     /// <summary>
     /// Conversions between the 3x3 matrices of the engine's Unity layer and the engine's
     /// matrix_double (rows x cols, row-major data), as the Studio's serializers write them.
-    /// A Matrix3s goes out as the full symmetric 3x3 matrix.
+    /// A Matrix3s goes out as the full symmetric 3x3 matrix. (In RalmeTor.Studio so that the
+    /// serializers, all nested in it, find the extensions.)
     /// </summary>
     public static class MatrixConversions
     {

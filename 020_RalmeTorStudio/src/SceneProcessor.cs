@@ -315,7 +315,7 @@ namespace RalmeTor.Studio {
                     // position.
                     long frameHeadPos = srcHeadPos + (long)(Mathf.Max(0, infos.numFrames - 1)) * header.frameSize;
                     SceneRecorder.Frame frame = new SceneRecorder.Frame();
-                    XrfFrameSerializer.Deserialize(src, frame, frameHeadPos, XrfFrameSerializer.DeserializeMode.TIMESTAMP, skipNestedData: true, skipFrameLength: true);
+                    XrfFrameSerializer.Deserialize(src, frame, frameHeadPos, XrfFrameSerializer.DeserializeMode.TIMESTAMP);
                     infos.duration = frame.timestamp;
                 }
                 // If no bytes follow the header, there are no frames to inspect. The method then
@@ -325,7 +325,7 @@ namespace RalmeTor.Studio {
 
                 if (getComponentsInfos) {
                     // Read a single frame.
-                    XrfFrameSerializer.Deserialize(src, null, srcHeadPos, XrfFrameSerializer.DeserializeMode.INFOS, skipNestedData: true, skipFrameLength: true);
+                    XrfFrameSerializer.Deserialize(src, null, srcHeadPos, XrfFrameSerializer.DeserializeMode.INFOS);
                     // Infos is read from XrfFrameSerializer itself rather than from the frame
                     // passed in, so it must be taken right after the INFOS deserialize call.
                     infos.frameComponents = XrfFrameSerializer.Infos;

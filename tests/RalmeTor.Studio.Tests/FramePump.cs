@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityStandIn;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>
+    /// Runs the program's async code on the test thread, as Unity's main thread does: awaited
+    /// continuations are queued and run between frames.
+    /// </summary>
+    sealed class FramePump : SynchronizationContext
+    {
+        readonly Queue<(SendOrPostCallback, object)> m_Queue = new Queue<(SendOrPostCallback, object)>();
+
+        public override void Post(SendOrPostCallback d, object state) { lock (m_Queue) m_Queue.Enqueue((d, state)); }
+
+        /// <summary>Starts the call on the frame thread and steps frames until it and done() hold.</summary>
+        public static T Run<T>(Func<Task<T>> call, Func<bool> done = null, int maxFrames = 5000)
+        {
+            var previous = Current;
+            var pump = new FramePump();
+            SetSynchronizationContext(pump);
+            try
+            {
+                Task<T> task = call();
+                for (int i = 0; i < maxFrames && !(task.IsCompleted && (done == null || done())); i++)
+                {
+                    while (true)
+                    {
+                        (SendOrPostCallback, object) next;
+                        lock (pump.m_Queue) { if (pump.m_Queue.Count == 0) break; next = pump.m_Queue.Dequeue(); }
+                        next.Item1(next.Item2);
+                    }
+                    Host.Step();
+                    if (!task.IsCompleted || (done != null && !done())) Thread.Sleep(1);
+                }
+                if (!task.IsCompleted || (done != null && !done())) throw new TimeoutException("the program did not finish");
+                return task.Result;
+            }
+            finally { SetSynchronizationContext(previous); }
+        }
+    }
+}

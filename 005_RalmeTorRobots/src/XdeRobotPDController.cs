@@ -140,9 +140,8 @@ namespace RalmeTor.Robots
             if (robot != null)
             {
                 robot.SyncJointInitialPositions();
-                // Takes the robot's array itself, not a copy; later edits to desiredPosition also
-                // change InitialPosition.
-                desiredPosition = robot.InitialPosition;
+                // A copy, so that later edits to desiredPosition leave InitialPosition as it is.
+                desiredPosition = (double[])robot.InitialPosition.Clone();
             }
         }
 

@@ -32,10 +32,10 @@ namespace RalmeTor.Robots.Component {
 					m_icc.robots.Add(r.Component);
 
 			jointScales = new List<double>();
-			// This loop covers all robots, including disabled ones skipped above, so the scale
-			// list can be longer than the joints of the robots sent to the engine.
+			// Only the robots sent to the engine, so index i of a target maps to their joint i.
 			foreach (XdeRobot rob in m_behaviour.robots)
 			{
+				if (XdeBehaviour.EnabledInHierarchy(rob))
 				jointScales.AddRange((rob.UnityComponent as UCRobot).JointScales);
 			}
 

@@ -102,12 +102,12 @@ namespace RalmeTor.Robots.Component {
 			if (m_icc == null)
 				return;
 
-			// Here scales multiply the desired values. desiredPosition and desiredVelocity need at
-			// least scales.Count entries.
+			// Desired values are divided by the scales (degrees to radians), as for a move.
+			// desiredPosition and desiredVelocity need at least scales.Count entries.
 			for (int i = 0; i < scales.Count; ++i)
-				desired_state.data[i] = scales[i] * m_behaviour.desiredPosition[i];
+				desired_state.data[i] = m_behaviour.desiredPosition[i] / scales[i];
 			for (int i = 0; i < scales.Count; ++i)
-				desired_velocity.data[i] = scales[i] * m_behaviour.desiredVelocity[i];
+				desired_velocity.data[i] = m_behaviour.desiredVelocity[i] / scales[i];
 
 			// Both vectors are written every frame, even when the desired values have not changed.
 			m_icc.write_desired_state(desired_state, false);

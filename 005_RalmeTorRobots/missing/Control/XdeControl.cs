@@ -11,8 +11,8 @@ using RalmeTor.Robots;
 namespace RalmeTor.Control
 {
     /// <summary>Binds the control unit components, one per behaviour, as RobotsInstaller does for the robots.</summary>
-    [AddComponentMenu("XDE/Control/Xde Control Installer")]
-    public class XdeControlInstaller : MonoInstaller
+    [AddComponentMenu("XDE/Control/Robot Control Installer")]
+    public class RobotControlInstaller : MonoInstaller
     {
         public override void InstallBindings()
         {

@@ -219,6 +219,7 @@ namespace RalmeTor.Robots.Tests
                 Assert.True(player.isPlaying);
                 Host.Step();
                 Assert.Equal(3, player.total);
+                Assert.Equal(1, player.index);
             }
             finally
             {

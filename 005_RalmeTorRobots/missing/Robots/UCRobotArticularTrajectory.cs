@@ -55,8 +55,8 @@ namespace RalmeTor.Robots.Component
 
     /// <summary>
     /// Engine side of an XdeRobotArticularTrajectoryPlayer: the engine plays the keypoints (engine
-    /// units) on the controller's robot. Keypoints loaded in the engine are copied back to the
-    /// behaviour.
+    /// units) on the controller's robot, and gives back the keypoint reached each step. Keypoints
+    /// loaded in the engine are copied back to the behaviour.
     /// </summary>
     internal class UCRobotArticularTrajectoryPlayer : UnityComponent<RobotArticularTrajectoryPlayer, XdeRobotArticularTrajectoryPlayer>
     {
@@ -72,6 +72,12 @@ namespace RalmeTor.Robots.Component
                 LoadTrajectoryAsync(m_behaviour.filename);
             if (m_behaviour.enableAtStartup)
                 m_icc.call_playAsync();
+        }
+
+        /// <summary>Lets the engine play one step.</summary>
+        public override void Write()
+        {
+            m_icc.step(XdeScene.Instance != null ? XdeScene.Instance.timeStep : 0.01);
         }
 
         public override void Read()

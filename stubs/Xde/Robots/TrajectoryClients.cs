@@ -2,8 +2,9 @@
 // (xde.client.robots). Plain stand-in: the engine does not integrate the robot, so the recorder's
 // unity component hands it each step's time and joint values (engine units), which it samples every
 // period; recordings are saved to and loaded from a text file of this stand-in's own (one keypoint a
-// line: timing; positions; velocities). The player keeps its keypoints and play state; time does not
-// run in it.
+// line: timing; positions; velocities). The player's unity component hands it each step's duration:
+// while playing, its time runs through the keypoints (and wraps when looping, stops at the end
+// otherwise); it does not move the robot.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -112,9 +113,9 @@ namespace xde.client.robots
 
         public Task call_enable_loopAsync(bool value) { p_loop = value; return Task.CompletedTask; }
         public Task call_enable_smoothingAsync(bool value) { p_smoothing = value; return Task.CompletedTask; }
-        public Task call_playAsync() { playing = true; paused = false; return Task.CompletedTask; }
+        public Task call_playAsync() { if (!paused) m_time = 0; playing = true; paused = false; return Task.CompletedTask; }
         public Task call_pauseAsync() { paused = true; return Task.CompletedTask; }
-        public Task call_stopAsync() { playing = paused = false; return Task.CompletedTask; }
+        public Task call_stopAsync() { playing = paused = false; m_time = 0; return Task.CompletedTask; }
 
         public Task<bool> call_set_keypointsAsync(List<ArticularKeypoint> value)
         {
@@ -154,14 +155,35 @@ namespace xde.client.robots
             return call_set_keypointsAsync(loaded);
         }
 
+        double m_time;
+
+        /// <summary>One step of dt seconds.</summary>
+        public void step(double dt)
+        {
+            if (!playing || paused || keypoints.Count == 0)
+                return;
+            m_time += dt;
+            double duration = keypoints[keypoints.Count - 1].timing;
+            if (m_time > duration + 1e-9)
+            {
+                if (p_loop && duration > 0)
+                    m_time %= duration;
+                else
+                    call_stopAsync();
+            }
+        }
+
         /// <summary>Playback state: keypoint reached, keypoint count, time in the trajectory and its duration.</summary>
         public void read_state(ref int index, ref int total, ref double timing, ref double duration)
         {
             total = keypoints.Count;
             duration = total > 0 ? keypoints[total - 1].timing : 0;
             if (!playing)
-                index = 0;
-            timing = total > 0 ? keypoints[Math.Min(index, total - 1)].timing : 0;
+                m_time = 0;
+            timing = m_time;
+            index = 0;
+            while (index + 1 < total && keypoints[index + 1].timing <= m_time + 1e-9)
+                index++;
         }
 
         static double Parse(string s) => double.Parse(s, CultureInfo.InvariantCulture);

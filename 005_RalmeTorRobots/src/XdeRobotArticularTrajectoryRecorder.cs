@@ -73,7 +73,7 @@ namespace RalmeTor.Robots
             await StartRecordingAsync(append);
         }
 
-        public async Task StartRecordingAsync(bool append)
+        public async Task StartRecordingAsync(bool append = false)
         {
             if (HasComponent)
             {

@@ -134,10 +134,10 @@ namespace RalmeTor.Control
         public XdeControlRobotMonitor monitor;
         public bool manipDisplay, massDisplay, effortDisplay, projectedMassDisplay, kineticEnergyDisplay, toolFrameVelocityDisplay;
         public float manipScale = 1, massScale = 1, effortScale = 0.01f, projectedMassScale = 1, kineticEnergyScale = 1, toolFrameVelocityScale = 1;
-        public Color manipColor = Color.blue, massColor = Color.magenta, projectedMassColor = Color.cyan;
-        public Color effortSafetyColor = Color.green, effortDangerousColor = Color.red;
-        public Color energySafetyColor = Color.green, energyDangerousColor = Color.red;
-        public Color speedSafetyColor = Color.green, speedDangerousColor = Color.red;
+        public Color32 manipColor = Color.blue, massColor = Color.magenta, projectedMassColor = Color.cyan;
+        public Color32 effortSafetyColor = Color.green, effortDangerousColor = Color.red;
+        public Color32 energySafetyColor = Color.green, energyDangerousColor = Color.red;
+        public Color32 speedSafetyColor = Color.green, speedDangerousColor = Color.red;
         public MeshRenderer manipIndicator, massIndicator, effortIndicator;
 
         void Reset()

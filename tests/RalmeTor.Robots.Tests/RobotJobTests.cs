@@ -271,6 +271,7 @@ namespace RalmeTor.Robots.Tests
 
             Assert.Equal(Math.PI / 4, client.desired_state.data[0], 6);
             Assert.Equal(0.5, client.desired_state.data[1], 6);
+            Assert.Equal(new[] { 30, 0.1 }, m_robot.InitialPosition);
         }
     }
 }

@@ -6,6 +6,7 @@ namespace XRTwin.Data {
 [System.Serializable]
 [System.Flags]
 public enum EntityType {
+    NONE                    = 0,
     NODE                    = 1 << 0x00,
     ENVIRONMENT             = 1 << 0x01,
     MODEL                   = 1 << 0x02,

@@ -1,0 +1,202 @@
+// XRTwin's own data-model code, missing from the first commit: the behaviour family, one
+// behaviour per entity feature, holding the feature's saved values.
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace XRTwin.Data
+{
+    /// <summary>
+    /// The saved values of one entity feature. Entity.AddFeature asks CreateBehaviour for the
+    /// behaviour of a feature; features without values get none.
+    /// </summary>
+    [Serializable]
+    public abstract partial class Behaviour
+    {
+        public Feature Feature { get; }
+
+        protected Behaviour(Feature p_feature)
+        {
+            Feature = p_feature;
+        }
+
+        protected Behaviour(Behaviour p_behaviour)
+        {
+            Feature = p_behaviour.Feature;
+        }
+
+        /// <summary>Takes the values of another behaviour of the same kind; others are ignored.</summary>
+        public abstract void Copy(Behaviour p_behaviour);
+
+        public abstract Behaviour Clone();
+
+        /// <summary>Called once the entity is bound to its scene object and its handlers exist.</summary>
+        public virtual void Init(SceneEntity p_entity)
+        {
+        }
+
+        public static Behaviour CreateBehaviour(Feature p_feature, EntityType p_entityType)
+        {
+            Behaviour l_behaviour = null;
+            switch (p_feature)
+            {
+                case Feature.IDENTITY: l_behaviour = new IdentityBehaviour(p_feature); break;
+                case Feature.TRANSFORM: l_behaviour = new TransformBehaviour(p_feature); break;
+                case Feature.APPEARANCE:
+                    if (p_entityType != EntityType.POINTCLOUD)
+                        l_behaviour = new MeshAppearanceBehaviour(p_feature);
+                    break;
+                case Feature.STATISTICS: l_behaviour = new StatisticsBehaviour(p_feature); break;
+                case Feature.MEDIA: l_behaviour = new MediaBehaviour(p_feature); break;
+            }
+            CreateOtherBehaviour(p_feature, p_entityType, ref l_behaviour);
+            return l_behaviour;
+        }
+
+        /// <summary>Behaviours whose types are built with the parts they need (physics, point clouds, users).</summary>
+        static partial void CreateOtherBehaviour(Feature p_feature, EntityType p_entityType, ref Behaviour p_behaviour);
+    }
+
+    /// <summary>Name, own visibility and bound scene object (instance id, -1 when unbound).</summary>
+    [Serializable]
+    public class IdentityBehaviour : Behaviour
+    {
+        public string name;
+        public bool isSelfVisible = true;
+        public int scenePart = -1;
+
+        public IdentityBehaviour(Feature p_feature) : base(p_feature) { }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is not IdentityBehaviour l_other)
+                return;
+            name = l_other.name;
+            isSelfVisible = l_other.isSelfVisible;
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new IdentityBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>Local position, rotation (Euler degrees) and scale.</summary>
+    [Serializable]
+    public class TransformBehaviour : Behaviour
+    {
+        public Vector3 position = Vector3.zero;
+        public Vector3 rotation = Vector3.zero;
+        public Vector3 scale = Vector3.one;
+
+        public TransformBehaviour(Feature p_feature) : base(p_feature) { }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is not TransformBehaviour l_other)
+                return;
+            position = l_other.position;
+            rotation = l_other.rotation;
+            scale = l_other.scale;
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new TransformBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>The colours of a model's materials, one per material of its renderer.</summary>
+    [Serializable]
+    public class MeshAppearanceBehaviour : Behaviour
+    {
+        public Color[] Colors = new Color[0];
+
+        public MeshAppearanceBehaviour(Feature p_feature) : base(p_feature) { }
+
+        /// <summary>Reads the colours from the bound object's renderer when none are stored.</summary>
+        public override void Init(SceneEntity p_entity)
+        {
+            if (Colors.Length != 0 || p_entity.ScenePart == null)
+                return;
+            var l_renderer = p_entity.ScenePart.GetComponent<MeshRenderer>();
+            if (l_renderer != null && l_renderer.sharedMaterials != null)
+                Colors = l_renderer.sharedMaterials.Where(p_material => p_material != null).Select(p_material => p_material.color).ToArray();
+        }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is not MeshAppearanceBehaviour l_other)
+                return;
+            Colors = (Color[])l_other.Colors.Clone();
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new MeshAppearanceBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>Polygon count of the bound object's meshes (children included).</summary>
+    [Serializable]
+    public class StatisticsBehaviour : Behaviour
+    {
+        public int polygonCount;
+
+        public StatisticsBehaviour(Feature p_feature) : base(p_feature) { }
+
+        /// <summary>Counts the triangles of every mesh under p_scenePart; null counts 0.</summary>
+        public void ComputePolygoneCount(GameObject p_scenePart)
+        {
+            polygonCount = 0;
+            if (p_scenePart == null)
+                return;
+            foreach (MeshFilter l_filter in p_scenePart.GetComponentsInChildren<MeshFilter>(true))
+            {
+                if (l_filter.sharedMesh != null)
+                    polygonCount += l_filter.sharedMesh.triangles.Length / 3;
+            }
+        }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is StatisticsBehaviour l_other)
+                polygonCount = l_other.polygonCount;
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new StatisticsBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>Path of the media file (image, video or sound) shown by the entity.</summary>
+    [Serializable]
+    public class MediaBehaviour : Behaviour
+    {
+        public string path;
+
+        public MediaBehaviour(Feature p_feature) : base(p_feature) { }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is MediaBehaviour l_other)
+                path = l_other.path;
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new MediaBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+}

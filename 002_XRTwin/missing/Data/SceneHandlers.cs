@@ -1,0 +1,41 @@
+// XRTwin's own data-model code, missing from the first commit: the per-entity handlers every
+// bound scene entity builds (web-service subscriber and publisher, part source).
+namespace XRTwin.Data
+{
+    /// <summary>Receives web-service values for an entity and applies them through its transform handler.</summary>
+    public class NetworkSubscriberHandler
+    {
+        protected readonly SceneEntity m_entity;
+        protected readonly ITransformHandler m_transformHandler;
+
+        public NetworkSubscriberHandler(SceneEntity p_entity, ITransformHandler p_transformHandler)
+        {
+            m_entity = p_entity;
+            m_transformHandler = p_transformHandler;
+        }
+    }
+
+    /// <summary>Publishes an entity's values to the web services.</summary>
+    public class NetworkPublisherHandler
+    {
+        protected readonly SceneEntity m_entity;
+        protected readonly ITransformHandler m_transformHandler;
+
+        public NetworkPublisherHandler(SceneEntity p_entity, ITransformHandler p_transformHandler)
+        {
+            m_entity = p_entity;
+            m_transformHandler = p_transformHandler;
+        }
+    }
+
+    /// <summary>Makes an entity a source of parts spawned during simulation.</summary>
+    public class PartSourceHandler
+    {
+        protected readonly ITransformHandler m_transformHandler;
+
+        public PartSourceHandler(ITransformHandler p_transformHandler)
+        {
+            m_transformHandler = p_transformHandler;
+        }
+    }
+}

@@ -15,6 +15,8 @@ namespace XRTwin.Data
         public ModelManager Models { get; }
         public NodeManager Nodes { get; }
         public GroupEntityManager Groups { get; }
+        public ImageEntityManager Images { get; }
+        public AudioEntityManager Audios { get; }
 
         /// <summary>Every manager, in creation order.</summary>
         public List<IEntityManager> All { get; } = new List<IEntityManager>();
@@ -24,6 +26,8 @@ namespace XRTwin.Data
             All.Add(Models = new ModelManager("Model", p_configuration));
             All.Add(Nodes = new NodeManager("Node", p_configuration));
             All.Add(Groups = new GroupEntityManager("Group", p_configuration));
+            All.Add(Images = new ImageEntityManager("Image", p_configuration));
+            All.Add(Audios = new AudioEntityManager("Audio", p_configuration));
             Models.NodeManager = Nodes;
             CreateOtherManagers(p_configuration);
         }

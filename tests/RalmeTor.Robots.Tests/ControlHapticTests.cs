@@ -26,7 +26,7 @@ namespace RalmeTor.Robots.Tests
             {
                 var context = new GameObject("SceneContext").AddComponent<SceneContext>();
                 var go = context.gameObject;
-                context.Installers = new MonoInstaller[] { go.AddComponent<XdeCoreInstaller>(), go.AddComponent<Core.XdeControlInstaller>(), go.AddComponent<RobotsInstaller>(), go.AddComponent<RobotControlInstaller>(), go.AddComponent<HapticInstaller>() };
+                context.Installers = new MonoInstaller[] { go.AddComponent<XdeCoreInstaller>(), go.AddComponent<RobotsInstaller>(), go.AddComponent<RobotControlInstaller>(), go.AddComponent<HapticInstaller>() };
                 var root = new GameObject("Scene");
                 m_scene = root.AddComponent<XdeScene>();
                 build(root);

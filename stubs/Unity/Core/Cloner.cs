@@ -36,6 +36,7 @@ namespace UnityEngine
             GameObject root;
             try { root = CloneTree(go, map); }
             finally { SceneData.Loading = saved; }
+            foreach (var kv in map) if (kv.Key is Component c) ((Component)kv.Value).CopyNative(c, v => CopyNativeValue(v, map));
             foreach (var kv in map) if (kv.Key is Component c && !(c is Transform)) CopyFields(c, kv.Value, map);
             foreach (var kv in map) if (kv.Value is Component c && !(c is Transform)) AfterDeserialize(c, 0);
 
@@ -81,6 +82,22 @@ namespace UnityEngine
                 dst.transform.m_Children.Add(cc.transform);
             }
             return dst;
+        }
+
+        // Engine-held values: references into the clone are remapped, arrays copied, the rest shared
+        // (renderers' materials, a filter's mesh) or, for runtime-only tables, left out.
+        static object CopyNativeValue(object v, Dictionary<object, object> map)
+        {
+            switch (v)
+            {
+                case Object o: return map.TryGetValue(o, out var m) ? m : o;
+                case Array a:
+                    var n = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                    for (int i = 0; i < a.Length; i++) n.SetValue(CopyNativeValue(a.GetValue(i), map), i);
+                    return n;
+                case IDictionary _: return null;
+                default: return v;
+            }
         }
 
         // Calls ISerializationCallbackReceiver.OnAfterDeserialize on o and on the serializable

@@ -4,6 +4,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -16,6 +18,17 @@ namespace UnityEngine
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
+
+        // State Unity keeps in native code (engine components: renderers, colliders, cameras...) is
+        // stored here rather than in fields of the component's own type, so reflection over those
+        // fields sees none of it, as in Unity; Instantiate copies it.
+        Dictionary<string, object> _native;
+        internal T Native<T>(T fallback, [CallerMemberName] string key = null) => _native != null && _native.TryGetValue(key, out var v) ? (T)v : fallback;
+        internal void SetNative(object value, [CallerMemberName] string key = null) => (_native ?? (_native = new Dictionary<string, object>()))[key] = value;
+        internal void CopyNative(Component from, Func<object, object> copy)
+        {
+            if (from._native != null) _native = from._native.ToDictionary(kv => kv.Key, kv => copy(kv.Value));
+        }
 
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();

@@ -93,11 +93,11 @@ namespace UnityEngine
     public partial class Avatar : Object { }
     public partial class Animator : Behaviour
     {
-        readonly System.Collections.Generic.Dictionary<string, object> m_Params = new System.Collections.Generic.Dictionary<string, object>();
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public Avatar avatar { get; set; }
-        public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
+        System.Collections.Generic.Dictionary<string, object> m_Params { get { var p = Native<System.Collections.Generic.Dictionary<string, object>>(null); if (p == null) SetNative(p = new System.Collections.Generic.Dictionary<string, object>()); return p; } }
+        public RuntimeAnimatorController runtimeAnimatorController { get => Native<RuntimeAnimatorController>(default(RuntimeAnimatorController)); set => SetNative(value); }
+        public Avatar avatar { get => Native<Avatar>(default(Avatar)); set => SetNative(value); }
+        public float speed { get => Native<float>(1f); set => SetNative(value); }
+        public bool applyRootMotion { get => Native<bool>(default(bool)); set => SetNative(value); }
         public void SetBool(string name, bool value) => m_Params[name] = value;
         public bool GetBool(string name) => m_Params.TryGetValue(name, out var v) && v is bool b && b;
         public void SetFloat(string name, float value) => m_Params[name] = value;
@@ -115,9 +115,9 @@ namespace UnityEngine
     public partial class AnimationClip : Object { public float length { get; set; } public bool legacy { get; set; } }
     public partial class Animation : Behaviour
     {
-        public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
-        public bool isPlaying { get; private set; }
+        public AnimationClip clip { get => Native<AnimationClip>(default(AnimationClip)); set => SetNative(value); }
+        public bool playAutomatically { get => Native<bool>(true); set => SetNative(value); }
+        public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public bool Play() { isPlaying = clip != null; return isPlaying; }
         public bool Play(string animation) { isPlaying = true; return true; }
         public void Stop() => isPlaying = false;
@@ -134,15 +134,15 @@ namespace UnityEngine
     }
     public partial class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
-        public float time { get; set; }
-        public bool isPlaying { get; private set; }
+        public AudioClip clip { get => Native<AudioClip>(default(AudioClip)); set => SetNative(value); }
+        public float volume { get => Native<float>(1f); set => SetNative(value); }
+        public float pitch { get => Native<float>(1f); set => SetNative(value); }
+        public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public bool mute { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public bool playOnAwake { get => Native<bool>(true); set => SetNative(value); }
+        public float spatialBlend { get => Native<float>(default(float)); set => SetNative(value); }
+        public float time { get => Native<float>(default(float)); set => SetNative(value); }
+        public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public void Play() => isPlaying = clip != null;
         public void Play(ulong delay) => Play();
         public void PlayOneShot(AudioClip clip) { }
@@ -169,28 +169,28 @@ namespace UnityEngine.Video
         public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
         public event EventHandler prepareCompleted, started, loopPointReached, seekCompleted;
         public event ErrorEventHandler errorReceived;
-        public VideoSource source { get; set; }
-        public string url { get; set; }
-        public VideoClip clip { get; set; }
-        public VideoRenderMode renderMode { get; set; }
-        public RenderTexture targetTexture { get; set; }
-        public Renderer targetMaterialRenderer { get; set; }
-        public string targetMaterialProperty { get; set; }
-        public Camera targetCamera { get; set; }
-        public VideoAudioOutputMode audioOutputMode { get; set; }
-        public bool playOnAwake { get; set; } = true;
-        public bool isLooping { get; set; }
-        public bool skipOnDrop { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
-        public float playbackSpeed { get; set; } = 1f;
-        public long frame { get; set; } = -1;
+        public VideoSource source { get => Native<VideoSource>(default(VideoSource)); set => SetNative(value); }
+        public string url { get => Native<string>(default(string)); set => SetNative(value); }
+        public VideoClip clip { get => Native<VideoClip>(default(VideoClip)); set => SetNative(value); }
+        public VideoRenderMode renderMode { get => Native<VideoRenderMode>(default(VideoRenderMode)); set => SetNative(value); }
+        public RenderTexture targetTexture { get => Native<RenderTexture>(default(RenderTexture)); set => SetNative(value); }
+        public Renderer targetMaterialRenderer { get => Native<Renderer>(default(Renderer)); set => SetNative(value); }
+        public string targetMaterialProperty { get => Native<string>(default(string)); set => SetNative(value); }
+        public Camera targetCamera { get => Native<Camera>(default(Camera)); set => SetNative(value); }
+        public VideoAudioOutputMode audioOutputMode { get => Native<VideoAudioOutputMode>(default(VideoAudioOutputMode)); set => SetNative(value); }
+        public bool playOnAwake { get => Native<bool>(true); set => SetNative(value); }
+        public bool isLooping { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public bool skipOnDrop { get => Native<bool>(true); set => SetNative(value); }
+        public bool waitForFirstFrame { get => Native<bool>(true); set => SetNative(value); }
+        public float playbackSpeed { get => Native<float>(1f); set => SetNative(value); }
+        public long frame { get => Native<long>(-1); set => SetNative(value); }
         public ulong frameCount => clip?.frameCount ?? 0;
         public float frameRate => (float)(clip?.frameRate ?? 0);
-        public double time { get; set; }
+        public double time { get => Native<double>(default(double)); set => SetNative(value); }
         public double length => clip?.length ?? 0;
-        public bool isPrepared { get; private set; }
-        public bool isPlaying { get; private set; }
-        public bool isPaused { get; private set; }
+        public bool isPrepared { get => Native<bool>(default(bool)); private set => SetNative(value); }
+        public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
+        public bool isPaused { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public Texture texture => targetTexture;
         public void Prepare() { isPrepared = true; prepareCompleted?.Invoke(this); }
         public void Play() { if (!isPrepared) Prepare(); isPlaying = true; isPaused = false; started?.Invoke(this); }

@@ -7,10 +7,10 @@ namespace UnityEngine
 {
     public partial class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get; set; }
+        public bool enabled { get => Native<bool>(true); set => SetNative(value); }
+        public bool isTrigger { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public PhysicMaterial sharedMaterial { get => Native<PhysicMaterial>(default(PhysicMaterial)); set => SetNative(value); }
+        public PhysicMaterial material { get => Native<PhysicMaterial>(default(PhysicMaterial)); set => SetNative(value); }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         protected virtual Bounds LocalBounds => default;
         public Bounds bounds
@@ -28,29 +28,29 @@ namespace UnityEngine
     }
     public partial class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 center { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public Vector3 size { get => Native<Vector3>(Vector3.one); set => SetNative(value); }
         protected override Bounds LocalBounds => new Bounds(center, size);
     }
     public partial class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        public Vector3 center { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public float radius { get => Native<float>(0.5f); set => SetNative(value); }
         protected override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
     }
     public partial class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        public Vector3 center { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public float radius { get => Native<float>(0.5f); set => SetNative(value); }
+        public float height { get => Native<float>(2f); set => SetNative(value); }
+        public int direction { get => Native<int>(1); set => SetNative(value); }
         protected override Bounds LocalBounds { get { var s = Vector3.one * radius * 2f; s[direction] = Math.Max(height, radius * 2f); return new Bounds(center, s); } }
     }
     public partial class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
+        public Mesh sharedMesh { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
+        public bool convex { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public MeshColliderCookingOptions cookingOptions { get => Native<MeshColliderCookingOptions>(default(MeshColliderCookingOptions)); set => SetNative(value); }
         protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
     }
     [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
@@ -60,16 +60,16 @@ namespace UnityEngine
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public partial class Rigidbody : Component
     {
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public RigidbodyConstraints constraints { get; set; }
+        public float mass { get => Native<float>(1f); set => SetNative(value); }
+        public float drag { get => Native<float>(default(float)); set => SetNative(value); }
+        public float angularDrag { get => Native<float>(0.05f); set => SetNative(value); }
+        public bool isKinematic { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public bool useGravity { get => Native<bool>(true); set => SetNative(value); }
+        public Vector3 velocity { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public Vector3 angularVelocity { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public Vector3 centerOfMass { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public Vector3 inertiaTensor { get => Native<Vector3>(Vector3.one); set => SetNative(value); }
+        public RigidbodyConstraints constraints { get => Native<RigidbodyConstraints>(default(RigidbodyConstraints)); set => SetNative(value); }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 p) => transform.position = p;

@@ -13,23 +13,23 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public RenderTexture targetTexture { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
-        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public float fieldOfView { get => Native<float>(60f); set => SetNative(value); }
+        public float nearClipPlane { get => Native<float>(0.3f); set => SetNative(value); }
+        public float farClipPlane { get => Native<float>(1000f); set => SetNative(value); }
+        public bool orthographic { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public float orthographicSize { get => Native<float>(5f); set => SetNative(value); }
+        public float depth { get => Native<float>(default(float)); set => SetNative(value); }
+        public int cullingMask { get => Native<int>(-1); set => SetNative(value); }
+        public CameraClearFlags clearFlags { get => Native<CameraClearFlags>(CameraClearFlags.Skybox); set => SetNative(value); }
+        public Color backgroundColor { get => Native<Color>(new Color(0.19f, 0.3f, 0.47f, 0f)); set => SetNative(value); }
+        public RenderTexture targetTexture { get => Native<RenderTexture>(default(RenderTexture)); set => SetNative(value); }
+        public RenderingPath renderingPath { get => Native<RenderingPath>(RenderingPath.UsePlayerSettings); set => SetNative(value); }
+        public Rect rect { get => Native<Rect>(new Rect(0, 0, 1, 1)); set => SetNative(value); }
         public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
         public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
         public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
         public float aspect { get => m_Aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_Aspect = value; }
-        float? m_Aspect;
+        float? m_Aspect { get => Native<float?>(null); set => SetNative(value); }
 
         public static Camera main => All().FirstOrDefault(c => c.CompareTag("MainCamera"));
         public static Camera current => main;
@@ -39,7 +39,8 @@ namespace UnityEngine
 
         // View space is right-handed looking down -z, as in Unity.
         public Matrix4x4 worldToCameraMatrix { get => m_View ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix; set => m_View = value; }
-        Matrix4x4? m_View, m_Proj;
+        Matrix4x4? m_View { get => Native<Matrix4x4?>(null); set => SetNative(value); }
+        Matrix4x4? m_Proj { get => Native<Matrix4x4?>(null); set => SetNative(value); }
         public Matrix4x4 projectionMatrix
         {
             get
@@ -93,8 +94,8 @@ namespace UnityEngine
 
         public void Render() { }
         public void RenderWithShader(Shader shader, string replacementTag) { }
-        public int targetDisplay { get; set; }
-        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+        public int targetDisplay { get => Native<int>(default(int)); set => SetNative(value); }
+        public StereoTargetEyeMask stereoTargetEye { get => Native<StereoTargetEyeMask>(StereoTargetEyeMask.Both); set => SetNative(value); }
         public void SetReplacementShader(Shader shader, string replacementTag) { }
         public void ResetReplacementShader() { }
         public void RemoveAllCommandBuffers() => m_Buffers.Clear();
@@ -105,14 +106,14 @@ namespace UnityEngine
     public enum LightShadows { None, Hard, Soft }
     public partial class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
+        public LightType type { get => Native<LightType>(LightType.Point); set => SetNative(value); }
+        public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
+        public float intensity { get => Native<float>(1f); set => SetNative(value); }
+        public float range { get => Native<float>(10f); set => SetNative(value); }
+        public float spotAngle { get => Native<float>(30f); set => SetNative(value); }
+        public LightShadows shadows { get => Native<LightShadows>(default(LightShadows)); set => SetNative(value); }
+        public float shadowStrength { get => Native<float>(1f); set => SetNative(value); }
+        public int cullingMask { get => Native<int>(-1); set => SetNative(value); }
     }
 
     public partial struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } }

@@ -17,13 +17,13 @@ namespace UnityEngine
     }
     public partial class LODGroup : Component
     {
-        LOD[] m_LODs = new LOD[0];
-        public bool enabled { get; set; } = true;
-        public Vector3 localReferencePoint { get; set; }
-        public float size { get; set; } = 1f;
+        LOD[] m_LODs { get => Native(new LOD[0]); set => SetNative(value); }
+        public bool enabled { get => Native<bool>(true); set => SetNative(value); }
+        public Vector3 localReferencePoint { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
+        public float size { get => Native<float>(1f); set => SetNative(value); }
         public int lodCount => m_LODs.Length;
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
+        public LODFadeMode fadeMode { get => Native<LODFadeMode>(default(LODFadeMode)); set => SetNative(value); }
+        public bool animateCrossFading { get => Native<bool>(default(bool)); set => SetNative(value); }
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
         public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
         public void ForceLOD(int index) { }
@@ -44,21 +44,21 @@ namespace UnityEngine
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public partial class LineRenderer : Renderer
     {
-        Vector3[] m_Positions = new Vector3[0];
-        public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, value); }
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
+        Vector3[] m_Positions { get => Native(new Vector3[0]); set => SetNative(value); }
+        public int positionCount { get => m_Positions.Length; set { var p = m_Positions; Array.Resize(ref p, value); m_Positions = p; } }
+        public bool useWorldSpace { get => Native<bool>(true); set => SetNative(value); }
+        public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public float startWidth { get => Native<float>(1f); set => SetNative(value); }
+        public float endWidth { get => Native<float>(1f); set => SetNative(value); }
+        public float widthMultiplier { get => Native<float>(1f); set => SetNative(value); }
+        public AnimationCurve widthCurve { get => Native<AnimationCurve>(default(AnimationCurve)); set => SetNative(value); }
+        public Color startColor { get => Native<Color>(Color.white); set => SetNative(value); }
+        public Color endColor { get => Native<Color>(Color.white); set => SetNative(value); }
+        public Gradient colorGradient { get => Native<Gradient>(default(Gradient)); set => SetNative(value); }
+        public int numCornerVertices { get => Native<int>(default(int)); set => SetNative(value); }
+        public int numCapVertices { get => Native<int>(default(int)); set => SetNative(value); }
+        public LineAlignment alignment { get => Native<LineAlignment>(default(LineAlignment)); set => SetNative(value); }
+        public LineTextureMode textureMode { get => Native<LineTextureMode>(default(LineTextureMode)); set => SetNative(value); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
@@ -79,28 +79,28 @@ namespace UnityEngine
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
     public partial class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
-        public Vector2 size { get; set; } = Vector2.one;
+        public Sprite sprite { get => Native<Sprite>(default(Sprite)); set => SetNative(value); }
+        public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
+        public bool flipX { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public bool flipY { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public SpriteDrawMode drawMode { get => Native<SpriteDrawMode>(default(SpriteDrawMode)); set => SetNative(value); }
+        public Vector2 size { get => Native<Vector2>(Vector2.one); set => SetNative(value); }
         protected override Bounds LocalBounds => sprite != null ? sprite.bounds : default;
     }
 
     public enum TextAlignment { Left, Center, Right }
     public partial class TextMesh : Component
     {
-        public string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; }
-        public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool richText { get; set; } = true;
+        public string text { get => Native<string>(""); set => SetNative(value); }
+        public Font font { get => Native<Font>(default(Font)); set => SetNative(value); }
+        public int fontSize { get => Native<int>(default(int)); set => SetNative(value); }
+        public float characterSize { get => Native<float>(1f); set => SetNative(value); }
+        public float lineSpacing { get => Native<float>(1f); set => SetNative(value); }
+        public FontStyle fontStyle { get => Native<FontStyle>(default(FontStyle)); set => SetNative(value); }
+        public TextAnchor anchor { get => Native<TextAnchor>(default(TextAnchor)); set => SetNative(value); }
+        public TextAlignment alignment { get => Native<TextAlignment>(default(TextAlignment)); set => SetNative(value); }
+        public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
+        public bool richText { get => Native<bool>(true); set => SetNative(value); }
     }
 
     public sealed partial class MaterialPropertyBlock
@@ -127,7 +127,7 @@ namespace UnityEngine
     }
     public partial class Renderer
     {
-        MaterialPropertyBlock m_Block;
+        MaterialPropertyBlock m_Block { get => Native<MaterialPropertyBlock>(null); set => SetNative(value); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = properties;
         public void GetPropertyBlock(MaterialPropertyBlock dest) { }
         public bool HasPropertyBlock() => m_Block != null;
@@ -218,7 +218,7 @@ namespace UnityEngine
         public static int maxTextureSize => 16384;
     }
 
-    public partial class Skybox : Behaviour { public Material material { get; set; } }
+    public partial class Skybox : Behaviour { public Material material { get => Native<Material>(default(Material)); set => SetNative(value); } }
 }
 
 namespace UnityEngine.Rendering
@@ -267,7 +267,7 @@ namespace UnityEngine
 {
     public partial class Camera
     {
-        [NonSerialized] readonly Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+        Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers { get { var b = Native<Dictionary<CameraEvent, List<CommandBuffer>>>(null); if (b == null) SetNative(b = new Dictionary<CameraEvent, List<CommandBuffer>>()); return b; } }
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (!m_Buffers.TryGetValue(evt, out var l)) m_Buffers[evt] = l = new List<CommandBuffer>(); l.Add(buffer); }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (m_Buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
         public void RemoveCommandBuffers(CameraEvent evt) => m_Buffers.Remove(evt);

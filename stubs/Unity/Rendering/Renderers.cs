@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public sealed partial class MeshFilter : Component
     {
-        Mesh m_Mesh;
+        Mesh m_Mesh { get => Native<Mesh>(null); set => SetNative(value); }
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         // Unity hands out a per-filter copy the first time a shared mesh is read through .mesh.
         public Mesh mesh
@@ -16,22 +16,22 @@ namespace UnityEngine
             get { if (m_Mesh != null && !m_Owned) { m_Mesh = Object.Instantiate(m_Mesh); m_Mesh.name = m_Mesh.name.Replace("(Clone)", "") + " Instance"; m_Owned = true; } else if (m_Mesh == null) { m_Mesh = new Mesh(); m_Owned = true; } return m_Mesh; }
             set { m_Mesh = value; m_Owned = true; }
         }
-        [NonSerialized] bool m_Owned;
+        bool m_Owned { get => Native(false); set => SetNative(value); }
     }
 
     public partial class Renderer : Component
     {
-        Material[] m_Materials = new Material[0];
-        [NonSerialized] bool m_Owned;
-        public bool enabled { get; set; } = true;
+        Material[] m_Materials { get => Native(new Material[0]); set => SetNative(value); }
+        bool m_Owned { get => Native(false); set => SetNative(value); }
+        public bool enabled { get => Native<bool>(true); set => SetNative(value); }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public bool forceRenderingOff { get; set; }
+        public ShadowCastingMode shadowCastingMode { get => Native<ShadowCastingMode>(ShadowCastingMode.On); set => SetNative(value); }
+        public bool receiveShadows { get => Native<bool>(true); set => SetNative(value); }
+        public int sortingOrder { get => Native<int>(default(int)); set => SetNative(value); }
+        public int sortingLayerID { get => Native<int>(default(int)); set => SetNative(value); }
+        public string sortingLayerName { get => Native<string>("Default"); set => SetNative(value); }
+        public uint renderingLayerMask { get => Native<uint>(1); set => SetNative(value); }
+        public bool forceRenderingOff { get => Native<bool>(default(bool)); set => SetNative(value); }
 
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
@@ -50,7 +50,8 @@ namespace UnityEngine
         public void GetMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         protected virtual Bounds LocalBounds => default;
-        Bounds? m_CustomBounds, m_CustomLocalBounds;
+        Bounds? m_CustomBounds { get => Native<Bounds?>(null); set => SetNative(value); }
+        Bounds? m_CustomLocalBounds { get => Native<Bounds?>(null); set => SetNative(value); }
         public Bounds localBounds { get => m_CustomLocalBounds ?? LocalBounds; set => m_CustomLocalBounds = value; }
         public void ResetBounds() => m_CustomBounds = null;
         public void ResetLocalBounds() => m_CustomLocalBounds = null;
@@ -74,14 +75,14 @@ namespace UnityEngine
     public partial class MeshRenderer : Renderer
     {
         protected override Bounds LocalBounds { get { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : default; } }
-        public Mesh additionalVertexStreams { get; set; }
+        public Mesh additionalVertexStreams { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
     }
 
     public partial class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
+        public Mesh sharedMesh { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
+        public Transform[] bones { get => Native<Transform[]>(new Transform[0]); set => SetNative(value); }
+        public Transform rootBone { get => Native<Transform>(default(Transform)); set => SetNative(value); }
         protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
         public void BakeMesh(Mesh mesh) { if (sharedMesh == null) return; mesh.Clear(); mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; for (int s = 0; s < sharedMesh.subMeshCount; s++) mesh.SetTriangles(sharedMesh.GetTriangles(s), s); }
     }

@@ -9,7 +9,10 @@ namespace UnityEngine
         public enum Edge { Left, Right, Top, Bottom }
         public enum Axis { Horizontal, Vertical }
 
-        Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
+        Vector2 m_AnchorMin { get => Native(new Vector2(0.5f, 0.5f)); set => SetNative(value); }
+        Vector2 m_AnchorMax { get => Native(new Vector2(0.5f, 0.5f)); set => SetNative(value); }
+        Vector2 m_SizeDelta { get => Native(new Vector2(100f, 100f)); set => SetNative(value); }
+        Vector2 m_Pivot { get => Native(new Vector2(0.5f, 0.5f)); set => SetNative(value); }
 
         Rect ParentRect => parent is RectTransform p ? p.rect : default;
         // Point in the parent's space that anchoredPosition is measured from.
@@ -80,16 +83,16 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
+        public RenderMode renderMode { get => Native<RenderMode>(default(RenderMode)); set => SetNative(value); }
+        public Camera worldCamera { get => Native<Camera>(default(Camera)); set => SetNative(value); }
+        public float planeDistance { get => Native<float>(100f); set => SetNative(value); }
+        public int sortingOrder { get => Native<int>(default(int)); set => SetNative(value); }
+        public int sortingLayerID { get => Native<int>(default(int)); set => SetNative(value); }
+        public string sortingLayerName { get => Native<string>("Default"); set => SetNative(value); }
+        public bool overrideSorting { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public bool pixelPerfect { get => Native<bool>(default(bool)); set => SetNative(value); }
+        public float scaleFactor { get => Native<float>(1f); set => SetNative(value); }
+        public float referencePixelsPerUnit { get => Native<float>(100f); set => SetNative(value); }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { Canvas c = this; foreach (var p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
         public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
@@ -98,17 +101,17 @@ namespace UnityEngine
 
     public sealed partial class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
+        public float alpha { get => Native<float>(1f); set => SetNative(value); }
+        public bool interactable { get => Native<bool>(true); set => SetNative(value); }
+        public bool blocksRaycasts { get => Native<bool>(true); set => SetNative(value); }
+        public bool ignoreParentGroups { get => Native<bool>(default(bool)); set => SetNative(value); }
     }
 
     public sealed partial class CanvasRenderer : Component
     {
-        float m_Alpha = 1f;
-        Color m_Color = Color.white;
-        public bool cull { get; set; }
+        float m_Alpha { get => Native(1f); set => SetNative(value); }
+        Color m_Color { get => Native(Color.white); set => SetNative(value); }
+        public bool cull { get => Native<bool>(default(bool)); set => SetNative(value); }
         public void SetAlpha(float alpha) => m_Alpha = alpha;
         public float GetAlpha() => m_Alpha;
         public void SetColor(Color color) => m_Color = color;

@@ -36,7 +36,16 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
+        // The world matrix seen in the object's own rotated axes, diagonal kept (skew dropped), as Unity.
+        public Vector3 lossyScale
+        {
+            get
+            {
+                if (m_Parent == null) return m_LocalScale;
+                Matrix4x4 m = Matrix4x4.Rotate(Quaternion.Inverse(rotation)) * localToWorldMatrix;
+                return new Vector3(m.m00, m.m11, m.m22);
+            }
+        }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -117,13 +126,19 @@ namespace UnityEngine
             {
                 rotation = wr;
                 position = wp;
-                Vector3 ps = p == null ? Vector3.one : p.lossyScale;
-                localScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
+                // Local scale: the old world rotation-scale expressed under the new parent, in the
+                // local axes, diagonal kept (a skew cannot be represented, as in Unity).
+                if (p == null) localScale = ws;
+                else
+                {
+                    Matrix4x4 parentRS = p.localToWorldMatrix; parentRS.m03 = parentRS.m13 = parentRS.m23 = 0f;
+                    Matrix4x4 m = Matrix4x4.Rotate(Quaternion.Inverse(m_LocalRotation)) * parentRS.inverse * Matrix4x4.TRS(Vector3.zero, wr, ws);
+                    localScale = new Vector3(m.m00, m.m11, m.m22);
+                }
             }
             hasChanged = true;
             Engine.ApplyActivation(gameObject, before);
         }
-        static float Div(float a, float b) => b == 0f ? a : a / b;
 
         public Transform Find(string n)
         {

@@ -201,6 +201,7 @@ namespace UnityEngine
                 Time.realtimeSinceStartup += dt;
                 Time.fixedTime = Time.time;
 
+                MainThreadContext.Pump();
                 foreach (var op in s_Operations.ToArray()) if (op.TryComplete()) s_Operations.Remove(op);
                 var behaviours = Live().SelectMany(g => g.m_Components.OfType<MonoBehaviour>()).OrderBy(Order).ToArray();
                 foreach (var mb in behaviours)

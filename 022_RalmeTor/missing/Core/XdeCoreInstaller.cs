@@ -29,6 +29,18 @@ namespace RalmeTor.Core
             Container.Bind<UCSweptVolume>().AsTransient();
             Container.Bind<UCCollisionRuleSet>().AsTransient();
             Container.Bind<UCCollisionGroupsMonitor>().AsTransient();
+            Container.Bind<UCWebServiceGet>().AsTransient();
+            Container.Bind<UCWSExtract>().AsTransient();
+            Container.Bind<UCWSToBool>().AsTransient();
+            Container.Bind<UCWSToInt>().AsTransient();
+            Container.Bind<UCWSToUnitJointController>().AsTransient();
+            Container.Bind<UCWSToRigidBodySlidingVelocity>().AsTransient();
+            Container.Bind<UCWSToWeldableJoint>().AsTransient();
+            Container.Bind<UCWSToGraspManipulator>().AsTransient();
+            Container.Bind<UCWSToSetPosition>().AsTransient();
+            Container.Bind<UCCircularBeam>().AsTransient();
+            Container.Bind<EFlexible.Component.UCWireInteraction>().AsTransient();
+            Container.Bind<EFlexible.Component.UCWireInteractionStretcher>().AsTransient();
         }
     }
 }

@@ -130,7 +130,7 @@ namespace xde.client.eflexible
 {
     using xde.client.core;
 
-    public class WireInteraction : ClientComponent
+    public partial class WireInteraction : ClientComponent
     {
         public bool enabled = true;
         public double restLength, minimumBreakingForce;
@@ -141,5 +141,5 @@ namespace xde.client.eflexible
         public Task call_setMinimumBreakingForceAsync(double v) { minimumBreakingForce = v; return Task.CompletedTask; }
     }
 
-    public class WireInteractionStretcher : WireInteraction { }
+    public partial class WireInteractionStretcher : WireInteraction { }
 }

@@ -220,6 +220,27 @@ namespace RalmeTor.Core.Tests
         }
 
         [Fact]
+        public async Task GetSideLogsABadAnswerOnceAndKeepsItsLastValue()
+        {
+            XdeWSToInt toInt = null;
+            m_service.Answer = "{\"pos\":3}";
+            Load(() =>
+            {
+                var getter = Getter("/state");
+                toInt = Add<XdeWSToInt>("Counter");
+                toInt.webserviceGetter = getter;
+                toInt.intPointer = "/pos";
+            });
+            await m_scene.StartPhysicAsync();
+            Assert.True(Host.RunUntil(() => toInt.intState == 3, 10));
+
+            m_service.Answer = "not json";
+            Host.Step(5);
+            Assert.Equal(3, toInt.intState);
+            Assert.Single(Debug.Logs, l => l.Type == LogType.Error);
+        }
+
+        [Fact]
         public async Task CullerLetsItsComponentsActOnlyWhenTheServiceSelectsItsId()
         {
             XdeWSToInt toInt = null;

@@ -4,17 +4,31 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
     public partial class Component : Object
     {
-        internal GameObject m_GameObject;
+        GameObject _gameObject;
+        internal GameObject m_GameObject { get => _gameObject; set => _gameObject = value; }
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
+
+        // State Unity keeps in native code (engine components: renderers, colliders, cameras...) is
+        // stored here rather than in fields of the component's own type, so reflection over those
+        // fields sees none of it, as in Unity; Instantiate copies it.
+        Dictionary<string, object> _native;
+        internal T Native<T>(T fallback, [CallerMemberName] string key = null) => _native != null && _native.TryGetValue(key, out var v) ? (T)v : fallback;
+        internal void SetNative(object value, [CallerMemberName] string key = null) => (_native ?? (_native = new Dictionary<string, object>()))[key] = value;
+        internal void CopyNative(Component from, Func<object, object> copy)
+        {
+            if (from._native != null) _native = from._native.ToDictionary(kv => kv.Key, kv => copy(kv.Value));
+        }
 
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
@@ -46,7 +60,8 @@ namespace UnityEngine
 
     public partial class Behaviour : Component
     {
-        internal bool m_Enabled = true;
+        bool _enabled = true;
+        internal bool m_Enabled { get => _enabled; set => _enabled = value; }
         public bool enabled
         {
             get => m_Enabled;
@@ -63,9 +78,13 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        internal bool m_Awoken, m_Started;
-        internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
-        internal readonly List<Engine.Invocation> m_Invokes = new List<Engine.Invocation>();
+        bool _awoken, _started;
+        readonly List<Coroutine> _coroutines = new List<Coroutine>();
+        readonly List<Engine.Invocation> _invokes = new List<Engine.Invocation>();
+        internal bool m_Awoken { get => _awoken; set => _awoken = value; }
+        internal bool m_Started { get => _started; set => _started = value; }
+        internal List<Coroutine> m_Coroutines => _coroutines;
+        internal List<Engine.Invocation> m_Invokes => _invokes;
 
         public bool useGUILayout { get; set; } = true;
 

@@ -57,7 +57,9 @@ namespace RalmeTor.Core.Component
     /// <summary>
     /// Polls url+resource of an XdeWebServiceGet while the simulation runs: each step takes the
     /// answer of the previous request (a JSON document) and sends the next one. Its readers pick
-    /// values in the last document with JSON pointers ("/pos", "/parts/2", also "/parts[2]").
+    /// values in the last document with JSON pointers ("/pos", "/parts/2", also "/parts[2]"). A
+    /// failed request or an answer that is not JSON is logged (once until the error changes) and
+    /// the last good document stays.
     /// </summary>
     public class UCWebServiceGet : UnityComponent<xde.client.core.WebServiceGet, XdeWebServiceGet>
     {

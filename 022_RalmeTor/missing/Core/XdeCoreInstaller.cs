@@ -26,6 +26,7 @@ namespace RalmeTor.Core
             Container.Bind<UCPerformancesTimerMonitor>().AsTransient();
             Container.Bind<UCDistanceMonitor>().AsTransient();
             Container.Bind<UCManipulator>().AsTransient();
+            Container.Bind<UCSkeletonTracker>().AsTransient();
             Container.Bind<UCSweptVolume>().AsTransient();
             Container.Bind<UCCollisionRuleSet>().AsTransient();
             Container.Bind<UCCollisionGroupsMonitor>().AsTransient();

@@ -3,7 +3,7 @@
 // commands it writes are kept in memory; what a monitor reads is what the engine would measure,
 // taken from the stand-in bodies and joints (joint value, nearest body origins) or left for the
 // engine to set (velocity, throughput). The devices (space mouse, OpenVR, Kinect) have no hardware:
-// they report no motion, no tracker and no body.
+// they report no motion and no tracker; the Kinect sees only the bodies the host stands before it.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using cysario.unity.math;
@@ -156,9 +156,11 @@ namespace xde.client.devices
         public static bool read_pose(int userId, openvr_device type, int trackerId, ref Displacement pose) => false;
     }
 
-    /// <summary>The Kinect runtime; the stand-in sees no body.</summary>
+    /// <summary>The Kinect runtime; the stand-in sees the bodies the host stands before it (none by default).</summary>
     public static class Kinect
     {
-        public static void read_bodies(Dictionary<int, kinect_body_data> bodies) { bodies.Clear(); }
+        public static readonly Dictionary<int, kinect_body_data> bodies = new Dictionary<int, kinect_body_data>();
+
+        public static void read_bodies(Dictionary<int, kinect_body_data> result) { result.Clear(); foreach (var b in bodies) result.Add(b.Key, b.Value); }
     }
 }

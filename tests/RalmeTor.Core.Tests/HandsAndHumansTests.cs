@@ -43,6 +43,7 @@ namespace RalmeTor.Core.Tests
         public void Dispose()
         {
             xde.client.devices.Kinect.bodies.Clear();
+            Host.DeltaTime = 1f / 60f;
             Host.Reset();
         }
 

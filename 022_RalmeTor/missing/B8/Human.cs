@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
 using xde_types.human;
+using RalmeTor.Core;
 using RalmeTor.Hand;
 
 namespace RalmeTor.Human
@@ -81,16 +82,16 @@ namespace RalmeTor.Human
         private XdeMorphologicalParameters Parameters => GetComponent<XdeMorphologicalParameters>();
 
         /// <summary>
-        /// Builds the joint nodes from the morphology (after generating it in NORMAL mode):
-        /// fromScratch rebuilds existing nodes, cleanAfterGeneration removes the children that are
-        /// not joint nodes (left from an earlier model).
+        /// Builds the joint nodes (engine-shared transforms) from the morphology, after generating
+        /// it in NORMAL mode: fromScratch rebuilds existing nodes, cleanAfterGeneration removes the
+        /// engine-shared children that are not joint nodes (left from an earlier model).
         /// </summary>
         public Task GenerateSubComponentsAsync(bool fromScratch, bool cleanAfterGeneration)
         {
             var nodes = Generate(fromScratch);
             if (cleanAfterGeneration)
                 foreach (Transform child in new List<Transform>(ChildList()))
-                    if (!nodes.Contains(child))
+                    if (!nodes.Contains(child) && child.GetComponent<XdeTransform>() != null)
                         DestroyImmediate(child.gameObject);
             return Task.CompletedTask;
         }
@@ -136,7 +137,7 @@ namespace RalmeTor.Human
                 }
                 if (t == null)
                 {
-                    t = new GameObject(node.Key).transform;
+                    t = new GameObject(node.Key, typeof(XdeTransform)).transform;
                     t.SetParent(transform, false);
                 }
                 t.localPosition = node.Value;

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using TMPro;
 using UnityEngine;
 
 namespace GARTATRO.RuntimeEditor
@@ -24,9 +26,23 @@ namespace GARTATRO.RuntimeEditor
                 m_parent = GetComponentInParent<Dialog>();
             if (m_parent != null)
                 InitDialog();
+            if (NeedValidation)
+                foreach (TMP_InputField field in GetComponentsInChildren<TMP_InputField>(true))
+                    field.onValueChanged.AddListener(_ => ValidateContent());
         }
 
         protected virtual void InitDialog() { }
+
+        /// <summary>True for contents whose OK must wait until every input field is filled.</summary>
+        protected virtual bool NeedValidation => false;
+
+        /// <summary>With NeedValidation, makes OK usable only while no input field is empty.</summary>
+        protected void ValidateContent()
+        {
+            if (!NeedValidation || m_parent == null)
+                return;
+            m_parent.IsOkInteractable = GetComponentsInChildren<TMP_InputField>(true).All(f => !string.IsNullOrEmpty(f.text));
+        }
 
         protected virtual void OnDestroy() { }
 
@@ -35,6 +51,12 @@ namespace GARTATRO.RuntimeEditor
         {
             if (m_parent != null)
                 m_parent.Close();
+        }
+
+        /// <summary>Re-lays the dialog out at once after the content shows or hides parts.</summary>
+        protected void ForceRebuildDialogLayout()
+        {
+            UIUtils.ForceRebuildLayoutsRecursive(m_parent != null ? m_parent.transform : transform);
         }
 
         internal void Attach(Dialog p_parent) => m_parent = p_parent;

@@ -38,7 +38,7 @@ namespace GARTATRO.RuntimeEditor
     /// <summary>
     /// Dialog content listing the entries of a Library asset, one LibraryItem each (ItemCreated
     /// lets the caller dress them). One entry is selected at a time (SelectionChanged);
-    /// double-clicking an entry raises DoubleClicked.
+    /// double-clicking an entry raises DoubleClicked, OK raises OkButtonClicked (and Accepted).
     /// </summary>
     public class LibraryDialog : DialogContent
     {
@@ -53,9 +53,13 @@ namespace GARTATRO.RuntimeEditor
         public event Action DoubleClicked;
         public event Action<int, LibraryItem> ItemCreated;
         public event Action FinishedInitDialog;
+        /// <summary>Raised when the dialog's OK accepts the selection.</summary>
+        public event Action OkButtonClicked;
 
         public Library Library => m_library;
         public int SelectedItemID => m_selected;
+
+        private void Awake() => Accepted += _ => OkButtonClicked?.Invoke();
 
         protected override void InitDialog()
         {

@@ -95,12 +95,37 @@ namespace GARTATRO.RuntimeEditor
             return (p_target, p_value, p_t, p_completed) => p_apply(p_target, p_value);
         }
 
+        /// <summary>Moves a RectTransform to p_position (anchored position).</summary>
+        public static void ChangePosition(object p_target, Vector2 p_position)
+        {
+            if (p_target is RectTransform rect)
+                rect.anchoredPosition = p_position;
+        }
+
         /// <summary>Sets a Transform's z rotation (degrees).</summary>
         public static void RotateZ(object p_target, float p_angle)
         {
             if (p_target is Transform transform)
                 transform.localRotation = Quaternion.Euler(0f, 0f, p_angle);
         }
+    }
+
+    /// <summary>A float animated between two values.</summary>
+    public class FloatAnimationInfo : AnimationInfo<object, float>
+    {
+        public FloatAnimationInfo(float p_from, float p_to, float p_duration, Func<float, float> p_ease, AnimationCallback p_callback, object p_target)
+            : base(p_from, p_to, p_duration, p_ease, p_callback, p_target) { }
+
+        protected override float Lerp(float p_from, float p_to, float p_t) => Mathf.LerpUnclamped(p_from, p_to, p_t);
+    }
+
+    /// <summary>A 2D position animated between two points.</summary>
+    public class Vector2AnimationInfo : AnimationInfo<object, Vector2>
+    {
+        public Vector2AnimationInfo(Vector2 p_from, Vector2 p_to, float p_duration, Func<float, float> p_ease, AnimationCallback p_callback, object p_target)
+            : base(p_from, p_to, p_duration, p_ease, p_callback, p_target) { }
+
+        protected override Vector2 Lerp(Vector2 p_from, Vector2 p_to, float p_t) => Vector2.LerpUnclamped(p_from, p_to, p_t);
     }
 
     /// <summary>Advances the running UIAnimations once per frame.</summary>

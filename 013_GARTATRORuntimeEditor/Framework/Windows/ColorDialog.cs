@@ -1,11 +1,28 @@
+using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace GARTATRO.RuntimeEditor
 {
+    /// <summary>Picks a colour from the screen for a colour dialog.</summary>
+    public interface IEyeDropper
+    {
+        delegate void EyeDropperHandler(Color p_color);
+
+        event Action PickStarted;
+        event Action PickEnded;
+        event Action PickCanceled;
+        event EyeDropperHandler ColorChanged;
+
+        void StartPicking();
+        void StopPicking();
+        void CancelPicking();
+    }
+
     /// <summary>
     /// The "selectcolor" dialog: red, green, blue and alpha sliders (0..1) and a preview of the
-    /// colour they make.
+    /// colour they make. Its eye-dropper button lets the scene's IEyeDropper pick the colour.
     /// </summary>
     public class ColorDialog : DialogContent, IColorDialog
     {
@@ -14,6 +31,9 @@ namespace GARTATRO.RuntimeEditor
         [SerializeField] private Slider m_blue = null;
         [SerializeField] private Slider m_alpha = null;
         [SerializeField] private Graphic m_preview = null;
+        [SerializeField] private Button m_eyeDropperButton = null;
+
+        private IEyeDropper m_eyeDropper;
 
         private Color m_color = Color.white;
 
@@ -43,6 +63,30 @@ namespace GARTATRO.RuntimeEditor
             foreach (Slider slider in new[] { m_red, m_green, m_blue, m_alpha })
                 if (slider != null)
                     slider.onValueChanged.AddListener(_ => OnSliderChanged());
+            if (m_eyeDropperButton != null)
+                m_eyeDropperButton.onClick.AddListener(StartEyeDropper);
+        }
+
+        /// <summary>Lets the scene's eye dropper set the colour until its pick ends.</summary>
+        public void StartEyeDropper()
+        {
+            m_eyeDropper = FindObjectsOfType<MonoBehaviour>().OfType<IEyeDropper>().FirstOrDefault();
+            if (m_eyeDropper == null)
+                return;
+            m_eyeDropper.ColorChanged += OnEyeDropperColor;
+            m_eyeDropper.PickEnded += StopEyeDropper;
+            m_eyeDropper.PickCanceled += StopEyeDropper;
+            m_eyeDropper.StartPicking();
+        }
+
+        private void OnEyeDropperColor(Color p_color) => SelectedColor = p_color;
+
+        private void StopEyeDropper()
+        {
+            m_eyeDropper.ColorChanged -= OnEyeDropperColor;
+            m_eyeDropper.PickEnded -= StopEyeDropper;
+            m_eyeDropper.PickCanceled -= StopEyeDropper;
+            m_eyeDropper = null;
         }
 
         private void OnSliderChanged()

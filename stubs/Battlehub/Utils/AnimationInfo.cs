@@ -1,4 +1,4 @@
-// Stand-in for Battlehub.Utils' animation infos (Battlehub Runtime Editor): a value animated from
+// Stand-in for Battlehub.Utils.AnimationInfo (Battlehub Runtime Editor): a value animated from
 // one end to the other over a duration with an easing, handed to a callback at each step.
 using System;
 using UnityEngine;
@@ -43,13 +43,5 @@ namespace Battlehub.Utils
         }
 
         protected abstract TValue Lerp(TValue p_from, TValue p_to, float p_t);
-    }
-
-    public class FloatAnimationInfo : AnimationInfo<object, float>
-    {
-        public FloatAnimationInfo(float p_from, float p_to, float p_duration, Func<float, float> p_ease, AnimationCallback p_callback, object p_target)
-            : base(p_from, p_to, p_duration, p_ease, p_callback, p_target) { }
-
-        protected override float Lerp(float p_from, float p_to, float p_t) => p_from + (p_to - p_from) * p_t;
     }
 }

@@ -16,3 +16,4 @@ namespace GARTATRO.Utility { internal static class NamespacePlaceholder { } }
 namespace GARTATRO.Utility.Unity { internal static class NamespacePlaceholder { } }
 namespace GARTATRO.ModelView { internal static class NamespacePlaceholder { } }
 namespace GARTATRO.Foundation.Extensions { internal static class NamespacePlaceholder { } }
+namespace RuntimeEditor { internal static class NamespacePlaceholder { } }

@@ -80,6 +80,8 @@ namespace RalmeTor.Core.Tests
                 first = Placing(scenario, a, onA);
                 second = Placing(scenario, b, onB, first);
             });
+            // As ScenarioManager.InitAssemblyScenario starts it.
+            scenario.Initialise();
             Assert.True(first.IsActive);
             Assert.False(second.IsActive);
 
@@ -145,6 +147,7 @@ namespace RalmeTor.Core.Tests
                 retry.nbMaxRetry = 1;
             });
             await m_scene.StartPhysicAsync();
+            scenario.Initialise();
             Host.Step();
             var body = part.GetComponent<XdeRigidBody>().Component.ClientComponent;
             var engine = monitor.Component.ClientComponent;
@@ -194,6 +197,7 @@ namespace RalmeTor.Core.Tests
                 taskList.InstantiateTaskListGenerator();
                 scenario.InitialiseVisualHelpers();
             });
+            scenario.Initialise();
             Host.Step();
             XdeAsbTaskListGenerator generator = taskList.taskListGenerator;
             Assert.Equal(new[] { "Wait 1", "Wait 2" }, generator.Lines.ConvertAll(l => l.Key));

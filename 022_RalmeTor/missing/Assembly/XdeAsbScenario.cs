@@ -4,8 +4,8 @@ using UnityEngine;
 namespace RalmeTor.Assembly
 {
     /// <summary>
-    /// An assembly scenario: runs its steps in dependency order. Once initialised, every fixed
-    /// update activates the steps whose dependencies are completed; when all enabled steps are
+    /// An assembly scenario: runs its steps in dependency order. Once initialised (and enabled),
+    /// every fixed update activates the steps whose dependencies are completed; when all enabled steps are
     /// completed the scenario is solved, and starts again when loop is set. A completed step stays
     /// active (a looping one may go on) until the scenario stops. Being a step itself,
     /// a scenario can be a step of another one. Its visual guides (the XdeAsbVisualGuide
@@ -24,34 +24,35 @@ namespace RalmeTor.Assembly
         /// <summary>Completed steps, in the order they completed: going back undoes the last ones.</summary>
         private readonly List<XdeAsbStep> m_done = new List<XdeAsbStep>();
 
-        private void Start()
-        {
-            Initialise();
-        }
-
         protected override void FixedUpdate()
         {
             Advance();
         }
 
+        /// <summary>Enables the scenario and starts it.</summary>
         public override void Activate(bool delayed = false)
         {
+            enabled = true;
             Initialise();
         }
 
-        /// <summary>Starts the scenario: enables it, activates the steps ready to run and the guides.</summary>
+        /// <summary>
+        /// Takes the steps (from the children when setStepsFromHierarchy) and rebuilds the guides;
+        /// an enabled scenario (active at start) then runs: the steps ready to run are activated.
+        /// </summary>
         public void Initialise()
         {
             if (setStepsFromHierarchy)
             {
                 steps.Clear();
                 foreach (XdeAsbStep step in GetComponentsInChildren<XdeAsbStep>())
-                    if (step != this && step.GetComponentInParent<XdeAsbScenario>() == this)
+                    if (step != this && (step is XdeAsbScenario ? step.transform.parent?.GetComponentInParent<XdeAsbScenario>() : step.GetComponentInParent<XdeAsbScenario>()) == this)
                         steps.Add(step);
             }
-            enabled = true;
-            base.Activate();
             InitialiseVisualHelpers();
+            if (!enabled)
+                return;
+            base.Activate();
             Advance();
         }
 

@@ -185,7 +185,7 @@ namespace RalmeTor.Assembly
             switch (type)
             {
                 case XdeAsbActionType.Activate:
-                    scenario?.Initialise();
+                    scenario?.Activate();
                     break;
                 case XdeAsbActionType.Deactivate:
                     scenario?.Deactivate();

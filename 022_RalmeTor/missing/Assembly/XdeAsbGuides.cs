@@ -51,7 +51,7 @@ namespace RalmeTor.Assembly
         public float LineThickness { get; set; } = 2f;
 
         /// <summary>The parts outlined now.</summary>
-        public List<XdeAsbPart> Targets { get; } = new List<XdeAsbPart>();
+        protected List<XdeAsbPart> Targets { get; } = new List<XdeAsbPart>();
 
         public override void Clear()
         {
@@ -92,12 +92,9 @@ namespace RalmeTor.Assembly
     public class XdeAsbGuidingLine : XdeAsbVisualGuide
     {
         public Color color = Color.blue;
-        public float width = 0.005f;
+        private const float Width = 0.005f;
         private readonly Dictionary<(XdeAsbInterestPoint, XdeAsbKeypoint), LineRenderer> m_lines = new Dictionary<(XdeAsbInterestPoint, XdeAsbKeypoint), LineRenderer>();
         private readonly Dictionary<(XdeAsbInterestPoint, XdeAsbKeypoint), GameObject> m_destinations = new Dictionary<(XdeAsbInterestPoint, XdeAsbKeypoint), GameObject>();
-
-        /// <summary>The lines drawn now.</summary>
-        public IEnumerable<LineRenderer> Lines => m_lines.Values;
 
         public override void Clear()
         {
@@ -129,7 +126,7 @@ namespace RalmeTor.Assembly
                         line.SetPosition(0, point.transform.position);
                         line.SetPosition(1, keypoint.transform.position);
                         line.startColor = line.endColor = color;
-                        line.startWidth = line.endWidth = width;
+                        line.startWidth = line.endWidth = Width;
                     }
             foreach (var key in new List<(XdeAsbInterestPoint, XdeAsbKeypoint)>(m_lines.Keys))
                 if (!live.Contains(key))
@@ -159,9 +156,6 @@ namespace RalmeTor.Assembly
         public float speed = 0.2f;
         private readonly Dictionary<XdeAsbInterestPoint, GameObject> m_markers = new Dictionary<XdeAsbInterestPoint, GameObject>();
         private float m_runTime;
-
-        /// <summary>The markers shown now, by interest point.</summary>
-        public IReadOnlyDictionary<XdeAsbInterestPoint, GameObject> Markers => m_markers;
 
         public override void Clear()
         {
@@ -219,9 +213,7 @@ namespace RalmeTor.Assembly
                 Destroy(taskListGenerator.gameObject);
             var go = new GameObject("Task List");
             go.transform.SetParent(referential != null ? referential : transform, false);
-            taskListGenerator = go.AddComponent<XdeAsbTaskListGenerator>();
-            taskListGenerator.taskList = this;
-            return taskListGenerator;
+            return taskListGenerator = go.AddComponent<XdeAsbTaskListGenerator>();
         }
 
         public override void Initialise(XdeAsbScenario owner)
@@ -256,7 +248,6 @@ namespace RalmeTor.Assembly
     public class XdeAsbTaskListGenerator : MonoBehaviour
     {
         public Transform frame;
-        public XdeAsbTaskList taskList;
 
         /// <summary>The lines shown: step name, and whether it is done.</summary>
         public List<KeyValuePair<string, bool>> Lines { get; } = new List<KeyValuePair<string, bool>>();

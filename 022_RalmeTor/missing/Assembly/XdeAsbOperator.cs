@@ -120,7 +120,7 @@ namespace RalmeTor.Assembly
     [AddComponentMenu("XDE/Assembly/Xde Asb Operator Grasp Manipulator")]
     public class XdeAsbOperatorGraspManipulator : MonoBehaviour
     {
-        public XdeManipulator manipulator;
+        private XdeManipulator m_manipulator;
 
         /// <summary>The parts the hand may grasp: the scene's grabbable parts with a rigid body.</summary>
         public List<XdeAsbPart> Parts { get; } = new List<XdeAsbPart>();
@@ -130,17 +130,16 @@ namespace RalmeTor.Assembly
         {
             get
             {
-                if (manipulator == null || !manipulator.IsAttached || manipulator.targetRigidBody == null)
+                if (m_manipulator == null || !m_manipulator.IsAttached || m_manipulator.targetRigidBody == null)
                     return null;
-                XdeAsbPart part = manipulator.targetRigidBody.GetComponent<XdeAsbPart>();
+                XdeAsbPart part = m_manipulator.targetRigidBody.GetComponent<XdeAsbPart>();
                 return Parts.Contains(part) ? part : null;
             }
         }
 
         private void Awake()
         {
-            if (manipulator == null)
-                manipulator = GetComponent<XdeManipulator>();
+            m_manipulator = GetComponent<XdeManipulator>();
         }
 
         public void UpdateParts()
@@ -153,8 +152,8 @@ namespace RalmeTor.Assembly
 
         public void Release()
         {
-            if (manipulator != null && manipulator.IsAttached)
-                manipulator.DetachAsync();
+            if (m_manipulator != null && m_manipulator.IsAttached)
+                m_manipulator.DetachAsync();
         }
     }
 

@@ -179,7 +179,7 @@ namespace RalmeTor.Assembly
         public Transform parent;
         /// <summary>Take parent from the hierarchy: the first part above the keypoint.</summary>
         public bool setParentFromHierarchy = true;
-        /// <summary>Show the keypoint (a ghost of the part) while its placing runs.</summary>
+        /// <summary>The keypoint is shown as a preview (a ghost of the part) by the application; saved with the scene.</summary>
         public bool showPreview = true;
         public MainAxis mainAxis = MainAxis.Z;
         public PositionAlignment positionAlignment = PositionAlignment.Position;

@@ -268,14 +268,13 @@ namespace RalmeTor.Assembly
         }
     }
 
-    /// <summary>Gives a joint controller its targets (joint units); solved once the joint is within tolerance of desiredPosition.</summary>
+    /// <summary>Gives a joint controller its targets (joint units); solved once the joint is within 0.5 degree or 1 mm of desiredPosition.</summary>
     [AddComponentMenu("XDE/Assembly/Xde Asb Joint Controller Step")]
     public class XdeAsbJointControllerStep : XdeAsbStep
     {
         public XdeUnitJointPDController controller;
         public double desiredPosition;
         public double desiredVelocity;
-        public double tolerance = 0.5;
 
         public override void Activate(bool delayed = false)
         {
@@ -292,7 +291,7 @@ namespace RalmeTor.Assembly
         {
             if (!isActive || isCompleted || controller == null || controller.targetJoint?.Component?.ClientComponent == null)
                 return;
-            if (Math.Abs(controller.targetJoint.Component.Position - desiredPosition) <= tolerance)
+            if (Math.Abs(controller.targetJoint.Component.Position - desiredPosition) <= (controller.targetJoint.Scale == 1 ? 1e-3 : 0.5))
                 Solve();
         }
     }

@@ -48,6 +48,7 @@ namespace XRTwin.Data
                     break;
                 case Feature.STATISTICS: l_behaviour = new StatisticsBehaviour(p_feature); break;
                 case Feature.MEDIA: l_behaviour = new MediaBehaviour(p_feature); break;
+                case Feature.ENVIRONMENT: l_behaviour = new EnvironmentBehaviour(p_feature); break;
             }
             CreateOtherBehaviour(p_feature, p_entityType, ref l_behaviour);
             return l_behaviour;
@@ -195,6 +196,28 @@ namespace XRTwin.Data
         public override Behaviour Clone()
         {
             var l_clone = new MediaBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>Which environment of the library the environment entity shows.</summary>
+    [Serializable]
+    public class EnvironmentBehaviour : Behaviour
+    {
+        public ushort identifier;
+
+        public EnvironmentBehaviour(Feature p_feature) : base(p_feature) { }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is EnvironmentBehaviour l_other)
+                identifier = l_other.identifier;
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new EnvironmentBehaviour(Feature);
             l_clone.Copy(this);
             return l_clone;
         }

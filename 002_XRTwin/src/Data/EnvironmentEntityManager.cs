@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GARTATRO.RuntimeEditor;
-using XRTwin.UI.EnvironmentLibrary;
+using static XRTwin.UI.EnvironmentLibrary;
 using Action = System.Action;
 using Environment = XRTwin.UI.EnvironmentLibrary.Environment;
 

@@ -12,7 +12,7 @@ using RalmeTor.Core.Collision;
 using RalmeTor.Studio;
 using XRTwin.Data;
 using XRTwin.UI;
-using XRTwin.UI.EnvironmentLibrary;
+using static XRTwin.UI.EnvironmentLibrary;
 using XRTwin.UI.MeshLibrary;
 using XRTwin.Utilities;
 using Environment = XRTwin.UI.EnvironmentLibrary.Environment;

@@ -1,0 +1,35 @@
+using System.IO;
+using System.Linq;
+
+namespace XRTwin
+{
+    /// <summary>
+    /// One XRTwin project: a folder named by the project's Guid under the projects root, holding
+    /// the scene (.xrscene) and its data (.xrdata), and the Screenshots, Assets and Replays
+    /// folders. Its metadata is joined in XRTwinProject.Metadata.cs.
+    /// </summary>
+    public partial class XRTwinProject
+    {
+        public XRTwinProject(string p_rootDirectory, string p_guid)
+        {
+            Guid = p_guid;
+            Path = System.IO.Path.Combine(p_rootDirectory, p_guid);
+        }
+
+        public string Guid { get; }
+        public string Path { get; }
+        public string ScenePath => System.IO.Path.Combine(Path, "scene.xrscene");
+        public string DataPath => System.IO.Path.Combine(Path, "scene.xrdata");
+        public string ScreenshotsPath => System.IO.Path.Combine(Path, "Screenshots");
+        public string AssetsPath => System.IO.Path.Combine(Path, "Assets");
+        public string ReplaysPath => System.IO.Path.Combine(Path, "Replays");
+
+        /// <summary>The application version the project was last saved with.</summary>
+        public string Version { get; set; } = UnityEngine.Application.version;
+
+        /// <summary>Bytes taken by every file of the project.</summary>
+        public long ProjectSize => Directory.Exists(Path)
+            ? new DirectoryInfo(Path).GetFiles("*", SearchOption.AllDirectories).Sum(p_file => p_file.Length)
+            : 0;
+    }
+}

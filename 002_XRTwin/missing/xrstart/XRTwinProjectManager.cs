@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using GARTATRO.RuntimeEditor;
+using LS.Tasks;
+
+namespace XRTwin
+{
+    /// <summary>
+    /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid), the
+    /// current one, and project creation through CreateTask (a CreateXRTwinProjectTask).
+    /// </summary>
+    public class XRTwinProjectManager : DesktopProjectManager
+    {
+        private readonly Dictionary<string, XRTwinProject> m_projects = new Dictionary<string, XRTwinProject>();
+        private string m_currentProjectId;
+        private bool m_isDirty;
+
+        /// <summary>Raised with true when the current project gets unsaved changes, false once saved.</summary>
+        public event Action<bool> ProjectStatusChanged;
+
+        /// <summary>The Guids of the projects found under RootDirectory.</summary>
+        public ICollection<string> Projects => m_projects.Keys;
+        public IEnumerable<XRTwinProject> XRTwinProjects => m_projects.Values;
+
+        public string CurrentProjectID
+        {
+            get => m_currentProjectId;
+            set => m_currentProjectId = value;
+        }
+
+        public XRTwinProject CurrentProject => m_currentProjectId != null && m_projects.TryGetValue(m_currentProjectId, out var l_project) ? l_project : null;
+
+        public bool IsDirty
+        {
+            get => m_isDirty;
+            set
+            {
+                if (m_isDirty == value) return;
+                m_isDirty = value;
+                ProjectStatusChanged?.Invoke(value);
+            }
+        }
+
+        /// <summary>Rescans RootDirectory: every sub-folder is a project named by its Guid.</summary>
+        public void UpdateProjectFolder()
+        {
+            m_projects.Clear();
+            if (string.IsNullOrEmpty(RootDirectory) || !Directory.Exists(RootDirectory))
+                return;
+            foreach (string l_folder in Directory.GetDirectories(RootDirectory))
+            {
+                string l_guid = Path.GetFileName(l_folder);
+                m_projects[l_guid] = new XRTwinProject(RootDirectory, l_guid);
+            }
+        }
+
+        public bool TryGetProjectInstance(string p_guid, out XRTwinProject p_project)
+        {
+            p_project = null;
+            return p_guid != null && m_projects.TryGetValue(p_guid, out p_project);
+        }
+
+        /// <summary>
+        /// Creates a new project under RootDirectory with CreateTask and makes it current;
+        /// ProjectTaskEnded reports the end of the task.
+        /// </summary>
+        public XRTwinProject CreateProject()
+        {
+            var l_project = new XRTwinProject(RootDirectory, Guid.NewGuid().ToString());
+            m_projects[l_project.Guid] = l_project;
+            m_currentProjectId = l_project.Guid;
+            var l_task = (DesktopProjectTask<XRTwinProject>)CreateTask;
+            l_task.Project = l_project;
+            l_task.ProjectId = l_project.Guid;
+            RunTask(l_task);
+            return l_project;
+        }
+
+        /// <summary>Marks the project as saved (its scene files were written by the saver).</summary>
+        public void SaveProject(string p_guid)
+        {
+            if (TryGetProjectInstance(p_guid, out XRTwinProject l_project))
+                l_project.Version = UnityEngine.Application.version;
+            if (p_guid == m_currentProjectId)
+                IsDirty = false;
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using Battlehub.RTCommon;
+using GARTATRO.RuntimeEditor;
+using GARTATRO.Utility.Unity;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using XRTwin.AppLogic.Scene.Cameras;
+
+namespace XRTwin.UI.Scene
+{
+    /// <summary>
+    /// The editor's scene window: the viewport showing the displayed camera, with its gizmos and
+    /// widgets. It forwards the pointer events it receives and renders the camera into a texture
+    /// for screenshots and thumbnails.
+    /// </summary>
+    public class XRSceneView : RuntimeWindow, IViewport, IPointerEnterHandler, IPointerExitHandler, IPointerUpHandler, IPointerClickHandler, IDragHandler
+    {
+        [SerializeField] private Camera m_camera;
+        [SerializeField] private NavigationGizmo m_navigationGizmo;
+        [SerializeField] private ObjectHandlesController m_handlesController;
+        [SerializeField] private SelectionController m_selectionController;
+        [SerializeField] private WidgetToggle m_povWidget;
+        [SerializeField] private WidgetToggle m_transformWidget;
+
+        private ViewType m_viewType;
+        private bool m_outlineRecord;
+
+        public Action<PointerEventData> OnDoubleClick { get; set; }
+        public bool IsPointerHover => IsPointerOver;
+        public Camera Camera => m_camera;
+        public ViewType CurrentViewType => m_viewType;
+        public NavigationGizmo NavigationGizmo => m_navigationGizmo;
+        public ObjectHandlesController HandlesController => m_handlesController;
+        public SelectionController SelectionController => m_selectionController;
+        public WidgetToggle POVWidget => m_povWidget;
+        public WidgetToggle TransformWidget => m_transformWidget;
+
+        public event Action CameraResized;
+        public event IViewport.PointerStateChanged PointerInView;
+        public event IViewport.PointerEvent PointerHover;
+        public event IViewport.PointerEvent PointerRelease;
+        public event IViewport.PointerEvent PointerClick;
+        public event IViewport.PointerEvent PointerDrag;
+        public event Action<bool> ActiveStateChanged;
+
+        public void SetCamera(Camera p_camera, ViewType p_type)
+        {
+            m_camera = p_camera;
+            m_viewType = p_type;
+            CameraResized?.Invoke();
+        }
+
+        /// <summary>The displayed camera rendered at p_width x p_height.</summary>
+        public Texture2D GetTexture(int p_width, int p_height)
+        {
+            var l_target = new RenderTexture(p_width, p_height, 24);
+            RenderTexture l_previousTarget = m_camera.targetTexture;
+            RenderTexture l_previousActive = RenderTexture.active;
+            m_camera.targetTexture = l_target;
+            m_camera.Render();
+            RenderTexture.active = l_target;
+            var l_texture = new Texture2D(p_width, p_height, TextureFormat.RGB24, false);
+            l_texture.ReadPixels(new Rect(0, 0, p_width, p_height), 0, 0);
+            l_texture.Apply();
+            m_camera.targetTexture = l_previousTarget;
+            RenderTexture.active = l_previousActive;
+            l_target.Release();
+            return l_texture;
+        }
+
+        /// <summary>Whether the recording outline is drawn around the view.</summary>
+        public void EnableOutineRecord(bool p_enabled) => m_outlineRecord = p_enabled;
+
+        private void OnEnable() => ActiveStateChanged?.Invoke(true);
+        private void OnDisable() => ActiveStateChanged?.Invoke(false);
+
+        public void OnPointerEnter(PointerEventData p_eventData)
+        {
+            IsPointerOver = true;
+            PointerInView?.Invoke(p_eventData, true);
+            PointerHover?.Invoke(p_eventData);
+        }
+
+        public void OnPointerExit(PointerEventData p_eventData)
+        {
+            IsPointerOver = false;
+            PointerInView?.Invoke(p_eventData, false);
+        }
+
+        public void OnPointerUp(PointerEventData p_eventData) => PointerRelease?.Invoke(p_eventData);
+
+        public void OnPointerClick(PointerEventData p_eventData)
+        {
+            PointerClick?.Invoke(p_eventData);
+            if (p_eventData.clickCount == 2)
+                OnDoubleClick?.Invoke(p_eventData);
+        }
+
+        public void OnDrag(PointerEventData p_eventData) => PointerDrag?.Invoke(p_eventData);
+    }
+}

@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GARTATRO.RuntimeEditor;
+using GARTATRO.XRSuite.UI;
+using LicenseManager;
+using LicenseManager.View;
+using LS.XRSuite.DesignSystem.Runtime;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Xunit;
+using XRTwin.AppLogic;
+using XRTwin.License;
+using XRTwin.UI.Scene;
+
+// The tests share the stand-in's static engine state (Host.Reset), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace XRTwin.Tests
+{
+    /// <summary>XRTwin's start and hub jobs: the application's commands, licence gating and projects.</summary>
+    public class StartAndHubTests
+    {
+        private static readonly string s_root = Path.Combine(Path.GetTempPath(), "xrtwin-start-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>A player folder (with the refusing licence libraries) and an XRApplication holding p_license.</summary>
+        private static XRApplication StartApplication(XRTwinLicenseValidator p_license)
+        {
+            Host.Reset();
+            string l_plugins = Path.Combine(s_root, "Data", "Plugins", "x86_64");
+            Directory.CreateDirectory(l_plugins);
+            foreach (string l_lib in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "libLSLicense*.so"))
+                File.Copy(l_lib, Path.Combine(l_plugins, Path.GetFileName(l_lib)), true);
+            Host.SetPaths(Path.Combine(s_root, "Data"));
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            var l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
+            Host.Set(l_application, "m_license", p_license);
+            return l_application;
+        }
+
+        private static XRTwinLicenseValidator License()
+        {
+            var l_tokens = ScriptableObject.CreateInstance<TokenLibrary>();
+            Host.Set(l_tokens, "m_data", Enum.GetNames(typeof(FeatureRegistry.Feature)).Select(p_name => new TokenDisplay { Name = p_name }).ToList());
+            typeof(TokenLibrary).GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_tokens, null);
+            return Host.Set(ScriptableObject.CreateInstance<XRTwinLicenseValidator>(), "m_tokens", l_tokens);
+        }
+
+        private static ScreenshotController Screenshots(XRApplication p_application, XRTwinProjectManager p_projects)
+        {
+            var l_controller = new GameObject("Screenshot").AddComponent<ScreenshotController>();
+            Host.Set(l_controller, "m_application", p_application);
+            Host.Set(l_controller, "m_xrProject", p_projects);
+            return l_controller;
+        }
+
+        [Fact]
+        public void CommandsReachTheirRegisteredHandlersUntilTheyUnregister()
+        {
+            XRApplication l_application = StartApplication(License());
+            ScreenshotController l_screenshots = Screenshots(l_application, null);
+
+            Assert.False(l_application.ValidateCommand("screenshot"));
+            Host.Step();
+
+            Assert.Same(l_screenshots, l_application.CommandHandlers.Single());
+            Assert.True(l_application.ValidateCommand("screenshot"));
+            Assert.False(l_application.ValidateCommand("gotosimulation"));
+            UnityEngine.Object.Destroy(l_screenshots.gameObject);
+            Host.Step();
+            Assert.Empty(l_application.CommandHandlers);
+            Assert.False(l_application.ValidateCommand("screenshot"));
+        }
+
+        [Fact]
+        public async Task WithTheRefusingLicenceTheGatedFeaturesAreUnavailable()
+        {
+            XRTwinLicenseValidator l_license = License();
+            XRApplication l_application = StartApplication(l_license);
+            FeatureRegistry l_features = l_application.FeatureRegistry;
+            var l_updated = new TaskCompletionSource<bool>();
+            l_features.OnUpdated += () => l_updated.TrySetResult(true);
+            var l_checkerObject = new GameObject("License");
+            l_checkerObject.SetActive(false);
+            Host.Set(l_checkerObject.AddComponent<LicenseChecker>(), "m_licenses", new LicenseValidator[] { l_license });
+
+            l_checkerObject.SetActive(true);
+
+            Assert.Same(l_updated.Task, await Task.WhenAny(l_updated.Task, Task.Delay(5000)));
+            Assert.Equal(LicenseState.ERROR, l_application.License.Status.state);
+            foreach (FeatureRegistry.Feature l_feature in Enum.GetValues(typeof(FeatureRegistry.Feature)))
+                Assert.False(l_features.IsFeatureAvailable(l_feature));
+        }
+
+        [Fact]
+        public void LauncherLicenceButtonsStayDisabledWithoutAValidLicence()
+        {
+            XRApplication l_application = StartApplication(License());
+            var l_launcher = new GameObject("Launcher").AddComponent<LauncherController>();
+            var l_button = new LauncherController.LicenseButton { button = new GameObject("Licences").AddComponent<Button>() };
+            Host.Set(l_launcher, "m_buttonLicenses", new System.Collections.Generic.List<LauncherController.LicenseButton> { l_button });
+            var l_factory = new GameObject("Wizard");
+            l_factory.SetActive(false);
+            var l_pageObject = new GameObject("LicensePage");
+            l_pageObject.SetActive(false);
+            l_pageObject.transform.SetParent(l_launcher.transform);
+            LicensePage l_page = l_pageObject.AddComponent<LicensePage>();
+            Host.Set(l_page, "m_application", l_application);
+            Host.Set(l_page, "m_factory", l_factory.AddComponent<WizardFactory>());
+
+            l_pageObject.SetActive(true);
+            Assert.False(l_button.button.gameObject.activeSelf);
+            l_pageObject.SetActive(false);
+
+            Assert.True(l_button.button.gameObject.activeSelf);
+            Assert.False(l_button.button.interactable);
+        }
+
+        [Fact]
+        public void FloatingLicenceWatchdogStaysIdleWithoutItsRegistryValue()
+        {
+            XRApplication l_application = StartApplication(License());
+            var l_watchdogObject = new GameObject("Watchdog");
+            l_watchdogObject.SetActive(false);
+            FloatingLicenseWatchdog l_watchdog = l_watchdogObject.AddComponent<FloatingLicenseWatchdog>();
+            Host.Set(l_watchdog, "m_application", l_application);
+
+            l_watchdogObject.SetActive(true);
+            Host.Step(3);
+
+            Assert.DoesNotContain(Debug.Logs, p_log => p_log.Message.Contains("Watchdog started"));
+            Assert.False((bool)typeof(FloatingLicenseWatchdog).GetField("m_initialized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(l_watchdog));
+        }
+
+        [Fact]
+        public void ScreenshotWritesAPngIntoTheProjectScreenshotsFolder()
+        {
+            XRApplication l_application = StartApplication(License());
+            Host.ScreenSize(64, 48);
+            XRTwinProjectManager l_projects = new GameObject("Projects").AddComponent<XRTwinProjectManager>();
+            l_projects.RootDirectory = Path.Combine(s_root, "Projects");
+            Directory.CreateDirectory(Path.Combine(l_projects.RootDirectory, "p1", "Screenshots"));
+            l_projects.UpdateProjectFolder();
+            l_projects.CurrentProjectID = "p1";
+            ScreenshotController l_screenshots = Screenshots(l_application, l_projects);
+            var l_view = new GameObject("Scene").AddComponent<XRSceneView>();
+            l_view.SetCamera(new GameObject("Camera").AddComponent<Camera>(), default);
+            Host.Step();
+            l_screenshots.OnViewportSpawned(l_view);
+
+            l_application.OnExecuteCommand("screenshot");
+            Host.Step(2);
+
+            string l_file = Directory.GetFiles(l_projects.CurrentProject.ScreenshotsPath).Single();
+            Assert.EndsWith(".png", l_file);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(l_file).Take(4));
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using UnityEngine;
+using XRTwin.AppLogic.Scene.Cameras;
+using XRTwin.Network;
+
+namespace XRTwin
+{
+    /// <summary>
+    /// The application's mode machines and the scene controllers it hands out, joined by Init
+    /// (ApplicationController.Awake). Out of the build until the controllers the machines take
+    /// compile (see the csproj).
+    /// </summary>
+    public partial class XRApplication
+    {
+        [SerializeField] private UI.EnvironmentLibrary m_environmentLibrary;
+        [SerializeField] private cysario.unity.OctopclRaycastScene m_octopclRaycastScene;
+
+        private ControllerCache m_controllers;
+        private RaycastConfigurator m_raycastConfigurator;
+
+        public ApplicationStateMachine ApplicationModeMachine { get; private set; }
+        public NetworkStateMachine NetworkModeMachine { get; private set; }
+        public NetworkDataModel NetworkDataModel { get; } = new NetworkDataModel();
+        public SceneCameraManager SceneCameraManager { get; private set; }
+        public Settings.SettingsController SettingsController => m_controllers.settingsController;
+        public DesktopNavigation NavigationController => m_controllers.desktopNavigation;
+        public RaycastConfigurator RaycastConfigurator => m_raycastConfigurator ?? (m_raycastConfigurator = new RaycastConfigurator(RaycastController));
+        public UI.EnvironmentLibrary EnvironmentLibrary => m_environmentLibrary;
+
+        public XRApplicationMode CurrentMode => ApplicationModeMachine.CurrentState.Mode;
+        public NetworkMode CurrentNetworkMode => NetworkModeMachine.CurrentState.Mode;
+
+        /// <summary>
+        /// Builds the data model, the camera manager and both mode machines from the scene's
+        /// controllers; the application machine starts in LAUNCHER (which clears the data model).
+        /// p_canStartSimulation gates every transition into SIMULATION.
+        /// </summary>
+        public void Init(ControllerCache p_controllers, NetworkControllerCache p_networkControllers, Func<bool> p_canStartSimulation)
+        {
+            m_controllers = p_controllers;
+            // The local player: the first player entity of the model (guess: one local player per instance).
+            SceneCameraManager = new SceneCameraManager(() => DataModel.Managers.Players.Entities.OfType<Data.PlayerEntity>().FirstOrDefault());
+            NetworkModeMachine = new NetworkStateMachine(p_networkControllers.connectionController, p_networkControllers.lobbyController, p_controllers.networkEntitySynchronizer);
+            ApplicationModeMachine = new ApplicationStateMachine();
+            ApplicationModeMachine.Initialize(this, p_controllers.playerController, p_controllers.simulationController, p_controllers.scenarioController,
+                p_controllers.sceneController, p_controllers.replayController, p_controllers.resourceController, GetComponent<XRTwinProjectManager>() ?? FindObjectOfType<XRTwinProjectManager>(),
+                p_controllers.toolsController, SceneCameraManager, p_canStartSimulation);
+            Debug.Log($"[{nameof(XRApplication)}] Initialized in {CurrentMode}");
+        }
+
+        public Task SwitchMode(XRApplicationMode p_mode) => ApplicationModeMachine.SwitchMode(p_mode);
+
+        public Task SwitchNetworkMode(NetworkMode p_mode)
+        {
+            NetworkModeMachine.TargetMode = p_mode;
+            return NetworkModeMachine.NetworkEvaluateAsync();
+        }
+
+        /// <summary>Hands the shared network model to a network controller.</summary>
+        public void RegisterNetworkController(INetworkController p_controller) => p_controller.NetworkDataModel = NetworkDataModel;
+
+        /// <summary>Adds the point-cloud raycast engine beside Unity's, over the scene's Octopcl raycast scene.</summary>
+        public void InitOctopclEngine()
+        {
+            if (m_octopclRaycastScene != null)
+                RaycastConfigurator.CreateOctopclEngine(m_octopclRaycastScene);
+        }
+    }
+}

@@ -125,6 +125,31 @@ namespace XRTwin.Tests
         }
 
         [Fact]
+        public void RestoredTypeKeepsIdPlaceChildrenAndSelection()
+        {
+            var l_model = new DataModel(null);
+            var l_part = new GameObject("Part");
+            var l_child = new GameObject("Child");
+            l_child.transform.SetParent(l_part.transform);
+            var l_node = (SceneEntity)l_model.ParseObject(l_part);
+            SceneEntity l_childEntity = l_model.GetEntityFromObject(l_child);
+            l_model.Selection.AddEntities(new[] { l_node });
+            l_part.AddComponent<MeshFilter>();
+            l_part.AddComponent<MeshRenderer>();
+
+            l_model.RestoreEntityType(new[] { l_node });
+
+            var l_converted = Assert.IsType<ModelEntity>(l_model.GetEntityFromObject(l_part));
+            Assert.Equal(l_node.Id, l_converted.Id);
+            Assert.Same(l_converted, l_model.GetEntityById(l_node.Id));
+            Assert.Equal(new SceneEntity[] { l_converted }, l_model.RootEntities);
+            Assert.Same(l_converted, l_childEntity.Parent);
+            Assert.Equal(new[] { l_converted }, l_model.Selection.Entities);
+            Assert.Equal(new[] { l_converted }, l_model.Managers.Models.Entities);
+            Assert.DoesNotContain(l_node, l_model.Managers.Nodes.Entities);
+        }
+
+        [Fact]
         public void LoadedImageBecomesMediaEntityFoundByObjectAndById()
         {
             string l_folder = Path.Combine(Path.GetTempPath(), "xrtwin-media-" + Guid.NewGuid().ToString("N"));

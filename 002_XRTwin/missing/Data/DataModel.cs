@@ -17,6 +17,7 @@ namespace XRTwin.Data
         public GroupEntityManager Groups { get; }
         public ImageEntityManager Images { get; }
         public AudioEntityManager Audios { get; }
+        public VideoEntityManager Videos { get; }
         public EnvironmentEntityManager Environments { get; }
 
         /// <summary>Every manager, in creation order.</summary>
@@ -29,6 +30,7 @@ namespace XRTwin.Data
             All.Add(Groups = new GroupEntityManager("Group", p_configuration));
             All.Add(Images = new ImageEntityManager("Image", p_configuration));
             All.Add(Audios = new AudioEntityManager("Audio", p_configuration));
+            All.Add(Videos = new VideoEntityManager("Video", p_configuration));
             All.Add(Environments = new EnvironmentEntityManager("Environment", p_configuration));
             Models.NodeManager = Nodes;
             CreateOtherManagers(p_configuration);

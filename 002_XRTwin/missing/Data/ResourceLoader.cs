@@ -123,4 +123,24 @@ namespace XRTwin.Data
             CopyFileIntoAsset(Path.Combine(DestinationPath, ImportedFilePath));
         }
     }
+
+    public class VideoLoader : ResourceLoader
+    {
+        public override string[] Filter => new string[] { "Video (*.mp4;*.webm;*.mov)|*.mp4;*.webm;*.mov" };
+
+        public override string[] SupportedFormats => new string[] { "*.mp4", "*.webm", "*.mov" };
+
+        public string ImportedFilePath { get; private set; }
+
+        public VideoLoader() : base("Video", "Loading Video file")
+        {
+            InitializeBackgroundWorker(DoLoad);
+        }
+
+        protected override void DoLoad()
+        {
+            ImportedFilePath = GetImportedFilePath();
+            CopyFileIntoAsset(Path.Combine(DestinationPath, ImportedFilePath));
+        }
+    }
 }

@@ -19,6 +19,7 @@ namespace XRTwin.Data
         public AudioEntityManager Audios { get; }
         public VideoEntityManager Videos { get; }
         public EnvironmentEntityManager Environments { get; }
+        public ScenarioEntityManager Scenario { get; }
 
         /// <summary>Every manager, in creation order.</summary>
         public List<IEntityManager> All { get; } = new List<IEntityManager>();
@@ -32,6 +33,7 @@ namespace XRTwin.Data
             All.Add(Audios = new AudioEntityManager("Audio", p_configuration));
             All.Add(Videos = new VideoEntityManager("Video", p_configuration));
             All.Add(Environments = new EnvironmentEntityManager("Environment", p_configuration));
+            All.Add(Scenario = new ScenarioEntityManager("Scenario", p_configuration));
             Models.NodeManager = Nodes;
             CreateOtherManagers(p_configuration);
         }

@@ -1,0 +1,17 @@
+// XRTwin's own data-model code, missing from the first commit: the handler a scenario entity
+// builds over the assembly scenario component of its scene object.
+using RalmeTor.Assembly;
+
+namespace XRTwin.Data
+{
+    public class ScenarioHandler
+    {
+        /// <summary>The scenario component of the entity's scene object (null when it has none).</summary>
+        public XdeAsbScenario Scenario { get; }
+
+        public ScenarioHandler(XdeAsbScenario p_scenario)
+        {
+            Scenario = p_scenario;
+        }
+    }
+}

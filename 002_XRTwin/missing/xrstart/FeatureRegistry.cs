@@ -27,9 +27,10 @@ namespace XRTwin.AppLogic
 
         public event Action OnUpdated;
 
+        /// <summary>Grants what the provider's licence grants now, then follows its changes.</summary>
         public void AddProvider(ILicenseProvider p_provider)
         {
-            m_granted[p_provider] = new Feature[0];
+            m_granted[p_provider] = p_provider.GetLicenseFeatures();
             p_provider.StatusChanged += OnStatusChanged;
         }
 

@@ -29,6 +29,9 @@ namespace XRTwin
             set => m_currentProjectId = value;
         }
 
+        /// <summary>The replay file chosen on the launcher, read by the "loadreplay" command.</summary>
+        public string SelectedReplay { get; set; }
+
         public XRTwinProject CurrentProject => m_currentProjectId != null && m_projects.TryGetValue(m_currentProjectId, out var l_project) ? l_project : null;
 
         public bool IsDirty

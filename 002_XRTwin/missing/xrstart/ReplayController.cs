@@ -1,0 +1,48 @@
+using GARTATRO.RuntimeEditor;
+using RalmeTor.Studio;
+using UnityEngine;
+
+namespace XRTwin
+{
+    /// <summary>
+    /// REPORTING mode: the "loadreplay" command loads the replay chosen on the launcher
+    /// (XRTwinProjectManager.SelectedReplay) into the scene recorder; once it is loaded (heard
+    /// only while the launcher is active) the application enters REPORTING. Leaving stops the
+    /// replay and goes back to the launcher.
+    /// </summary>
+    public class ReplayController : MonoBehaviour, ICommandHandler
+    {
+        private const string LOADREPLAY_CMD = "loadreplay";
+
+        [SerializeField] private XRApplication m_application;
+        [SerializeField] private XRTwinProjectManager m_projectManager;
+        [SerializeField] private SceneRecorder m_sceneRecorder;
+
+        public string[] Commands => new[] { LOADREPLAY_CMD };
+
+        private void Start() => m_application.RegisterHandler(this);
+        private void OnDestroy() => m_application.UnregisterHandler(this);
+
+        public bool Validate(MenuItemValidationArgs p_args) => !string.IsNullOrEmpty(m_projectManager.SelectedReplay);
+
+        public void Execute(string p_cmd)
+        {
+            m_sceneRecorder.recordPath = m_projectManager.SelectedReplay;
+            m_sceneRecorder.LoadReplayScene();
+        }
+
+        public void SubscribeReplayLoaded() => m_sceneRecorder.ReplayLoaded += OnReplayLoaded;
+        public void UnsubscribeReplayLoaded() => m_sceneRecorder.ReplayLoaded -= OnReplayLoaded;
+
+        private void OnReplayLoaded() => m_application.SwitchMode(XRApplicationMode.REPORTING);
+
+        public void ApplyReplayLayout() => m_application.WindowManager.SetDefaultLayout();
+
+        public void StopReplay() => m_sceneRecorder.StopCurrentOperation();
+
+        /// <summary>Writes the replay's edits (notes, ...) back to its record file.</summary>
+        public void SaveReplay() => m_sceneRecorder.UpdateRecordFile();
+
+        public void ExitReportingMode() => m_application.SwitchMode(XRApplicationMode.LAUNCHER);
+    }
+}

@@ -1,6 +1,7 @@
 // XRTwin's own data-model code, missing from the first commit: the behaviour family, one
 // behaviour per entity feature, holding the feature's saved values.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -49,6 +50,8 @@ namespace XRTwin.Data
                 case Feature.STATISTICS: l_behaviour = new StatisticsBehaviour(p_feature); break;
                 case Feature.MEDIA: l_behaviour = new MediaBehaviour(p_feature); break;
                 case Feature.ENVIRONMENT: l_behaviour = new EnvironmentBehaviour(p_feature); break;
+                case Feature.COMBINED: l_behaviour = new CombinedBehaviour(p_feature); break;
+                case Feature.CAD_PROPERTIES: l_behaviour = new CadPropertiesBehaviour(p_feature); break;
             }
             CreateOtherBehaviour(p_feature, p_entityType, ref l_behaviour);
             return l_behaviour;
@@ -218,6 +221,100 @@ namespace XRTwin.Data
         public override Behaviour Clone()
         {
             var l_clone = new EnvironmentBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>
+    /// Kept on a merged group: for each merged entity id, the id of the part it became in the
+    /// combined mesh, so the group can be split again.
+    /// </summary>
+    [Serializable]
+    public class CombinedBehaviour : Behaviour
+    {
+        public enum CombinedMapType
+        {
+            ENTITY_TO_NODE,
+            NODE_TO_ENTITY,
+        }
+
+        public List<int> entityIds = new List<int>();
+        public List<int> nodeIds = new List<int>();
+
+        public CombinedBehaviour(Feature p_feature) : base(p_feature) { }
+
+        public void SetValues(List<int> p_entityIds, List<int> p_nodeIds)
+        {
+            entityIds = new List<int>(p_entityIds);
+            nodeIds = new List<int>(p_nodeIds);
+        }
+
+        public Dictionary<int, int> BuildMap(CombinedMapType p_type)
+        {
+            var l_map = new Dictionary<int, int>();
+            for (int l_i = 0; l_i < entityIds.Count && l_i < nodeIds.Count; l_i++)
+            {
+                if (p_type == CombinedMapType.ENTITY_TO_NODE)
+                    l_map[entityIds[l_i]] = nodeIds[l_i];
+                else
+                    l_map[nodeIds[l_i]] = entityIds[l_i];
+            }
+            return l_map;
+        }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is CombinedBehaviour l_other)
+                SetValues(l_other.entityIds, l_other.nodeIds);
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new CombinedBehaviour(Feature);
+            l_clone.Copy(this);
+            return l_clone;
+        }
+    }
+
+    /// <summary>The properties a CAD file gave the part (name to value), in file order; values can be edited.</summary>
+    [Serializable]
+    public class CadPropertiesBehaviour : Behaviour
+    {
+        public List<string> keys = new List<string>();
+        public List<string> values = new List<string>();
+
+        public CadPropertiesBehaviour(Feature p_feature) : base(p_feature) { }
+
+        public Dictionary<string, string> BuildMap()
+        {
+            var l_map = new Dictionary<string, string>();
+            for (int l_i = 0; l_i < keys.Count && l_i < values.Count; l_i++)
+                l_map[keys[l_i]] = values[l_i];
+            return l_map;
+        }
+
+        /// <summary>Changes the value of an existing property; false for an unknown name.</summary>
+        public bool SetValue(string p_key, string p_value)
+        {
+            int l_index = keys.IndexOf(p_key);
+            if (l_index < 0 || l_index >= values.Count)
+                return false;
+            values[l_index] = p_value;
+            return true;
+        }
+
+        public override void Copy(Behaviour p_behaviour)
+        {
+            if (p_behaviour is not CadPropertiesBehaviour l_other)
+                return;
+            keys = new List<string>(l_other.keys);
+            values = new List<string>(l_other.values);
+        }
+
+        public override Behaviour Clone()
+        {
+            var l_clone = new CadPropertiesBehaviour(Feature);
             l_clone.Copy(this);
             return l_clone;
         }

@@ -2227,7 +2227,7 @@ namespace RalmeTor.Studio
             var type = KinematicsManager.GetPartType(target);
             part.AddMetadata(type.ToString(), BasicKeyword.PartType.ToString());
 
-            // Ground parts export only name, full name and type; mass, weight and kinematic parent
+            // Non-physical (NONE) parts export only name, full name and type; mass, weight and kinematic parent
             // are skipped.
             if (type != KinematicsManager.PartType.NONE)
             {

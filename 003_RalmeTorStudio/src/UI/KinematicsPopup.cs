@@ -555,7 +555,7 @@ namespace RalmeTor.Studio.UI {
         }
 
         /// <summary>
-        /// REVOLUTE and HELICAL parts both use the hinge limit fields. Their min and max are shown
+        /// HINGE and HELICAL parts both use the hinge limit fields. Their min and max are shown
         /// unscaled.
         /// </summary>
         private void RefreshAxisParamsHingePanel(Transform target)

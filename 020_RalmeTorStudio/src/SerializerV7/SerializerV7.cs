@@ -8,7 +8,6 @@ using RalmeTor.Core;
 using RalmeTor.Core.Monitoring;
 using RalmeTor.Template;
 using RalmeTor.Studio.SerializerV8;
-using static RalmeTor.Studio.SerializerV8.ComponentSerializer;
 namespace RalmeTor.Studio.SerializerV7
 {
     //Serializer version 7

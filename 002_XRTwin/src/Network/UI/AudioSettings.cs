@@ -91,7 +91,7 @@ namespace XRTwin.Network.UI
         {
             // Energy below 0.2 shows no bar and above 0.7 all 11; example: 0.45 gives 0.5 * 11 = 5
             // bars.
-            float l_nbrBarNormalized = (Mathf.Clamp(m_voiceUser.AudioEnergy, 0.2f, 0.7f) - 0.2f) / (0.5f);
+            float l_nbrBarNormalized = (Mathf.Clamp((float)m_voiceUser.AudioEnergy, 0.2f, 0.7f) - 0.2f) / (0.5f);
             int l_barCount = 11;
             int l_desiredBars = (int)(l_nbrBarNormalized * l_barCount);
             int l_barsDiff = l_desiredBars - m_lastNbrBars;

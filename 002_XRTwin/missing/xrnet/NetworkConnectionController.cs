@@ -1,0 +1,167 @@
+// XRTwin's connection controller (missing from the first commit), written from its callers
+// (NetworkStateMachine, NetworkStates, NetworkLobbyController, CreateSessionDialog): it starts a
+// host or a client on Netcode's NetworkManager at the address and port of the session data and
+// turns Netcode's callbacks into client and server events.
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
+using UnityEngine;
+
+namespace XRTwin.Network
+{
+    /// <summary>What the local peer learns about its own connection.</summary>
+    public class ClientEvent
+    {
+        public delegate void ConnectionSucceedeedHandler();
+        public delegate void ConnectionRefusedHandler(Error.Code p_code);
+        public delegate void ConnectionLostHandler();
+
+        public event ConnectionSucceedeedHandler ConnectionSucceedeed;
+        public event ConnectionRefusedHandler ConnectionRefused;
+        /// <summary>An established connection ended without being asked to.</summary>
+        public event ConnectionLostHandler ConnectionLost;
+
+        internal void RaiseSucceedeed() => ConnectionSucceedeed?.Invoke();
+        internal void RaiseRefused(Error.Code p_code) => ConnectionRefused?.Invoke(p_code);
+        internal void RaiseLost() => ConnectionLost?.Invoke();
+    }
+
+    /// <summary>What the host learns about its clients; the bool tells the host's own connection.</summary>
+    public class ServerEvent
+    {
+        public event Action<ulong, bool> ClientConnected;
+        public event Action<ulong> ClientDisconnected;
+
+        internal void RaiseConnected(ulong p_id, bool p_isHost) => ClientConnected?.Invoke(p_id, p_isHost);
+        internal void RaiseDisconnected(ulong p_id) => ClientDisconnected?.Invoke(p_id);
+    }
+
+    public class NetworkConnectionController : MonoBehaviour, INetworkController
+    {
+        private bool m_connecting;
+
+        public NetworkDataModel NetworkDataModel { get; set; }
+        public ClientEvent ClientEvent { get; } = new ClientEvent();
+        public ServerEvent ServerEvent { get; } = new ServerEvent();
+
+        /// <summary>Hosts at the session's connection address and port.</summary>
+        public Task StartHost()
+        {
+            NetworkManager l_manager = Prepare();
+            if (!l_manager.StartHost())
+            {
+                Release(l_manager);
+                ClientEvent.RaiseRefused(Error.Code.HOST_FAILED);
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Joins the session at the connection address and port.</summary>
+        public Task StartClient()
+        {
+            NetworkManager l_manager = Prepare();
+            if (!l_manager.StartClient())
+            {
+                Release(l_manager);
+                ClientEvent.RaiseRefused(Error.Code.CONNECTION_FAILED);
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Stops the network. With p_notify the peer is leaving on its own (p_code tells why):
+        /// the code is reported and the connection counts as lost.
+        /// </summary>
+        public void Disconnect(bool p_notify, Error.Code p_code)
+        {
+            m_connecting = false;
+            NetworkManager l_manager = NetworkManager.Singleton;
+            Release(l_manager);
+            l_manager.Shutdown();
+            if (p_notify)
+            {
+                ClientEvent.RaiseRefused(p_code);
+                ClientEvent.RaiseLost();
+            }
+        }
+
+        /// <summary>Keeps the id and project a client received from the host.</summary>
+        public void StashSessionData(Session p_session)
+        {
+            Session l_session = NetworkDataModel.Session;
+            l_session.identification.id = p_session.identification.id;
+            l_session.validation.project = p_session.validation.project;
+            NetworkDataModel.Session = l_session;
+        }
+
+        /// <summary>This machine's IPv4 address, the default a host offers; loopback if it has no other.</summary>
+        public static string GetLocalIp()
+        {
+            IPAddress l_address = Dns.GetHostAddresses(Dns.GetHostName())
+                .FirstOrDefault(p_address => p_address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(p_address));
+            return (l_address ?? IPAddress.Loopback).ToString();
+        }
+
+        private NetworkManager Prepare()
+        {
+            NetworkManager l_manager = NetworkManager.Singleton;
+            Connection l_connection = NetworkDataModel.Session.connection;
+            ((UnityTransport)l_manager.NetworkConfig.NetworkTransport).SetConnectionData(l_connection.address, l_connection.port);
+            m_connecting = true;
+            l_manager.OnClientConnectedCallback += OnClientConnected;
+            l_manager.OnClientDisconnectCallback += OnClientDisconnected;
+            return l_manager;
+        }
+
+        private void Release(NetworkManager p_manager)
+        {
+            p_manager.OnClientConnectedCallback -= OnClientConnected;
+            p_manager.OnClientDisconnectCallback -= OnClientDisconnected;
+        }
+
+        private void OnClientConnected(ulong p_id)
+        {
+            NetworkManager l_manager = NetworkManager.Singleton;
+            bool l_isSelf = p_id == l_manager.LocalClientId;
+            if (l_isSelf)
+            {
+                Session l_session = NetworkDataModel.Session;
+                l_session.identification.id = p_id;
+                NetworkDataModel.Session = l_session;
+            }
+            if (l_manager.IsServer)
+            {
+                ServerEvent.RaiseConnected(p_id, l_isSelf);
+            }
+            if (l_isSelf)
+            {
+                m_connecting = false;
+                ClientEvent.RaiseSucceedeed();
+            }
+        }
+
+        private void OnClientDisconnected(ulong p_id)
+        {
+            NetworkManager l_manager = NetworkManager.Singleton;
+            if (l_manager.IsServer && p_id != l_manager.LocalClientId)
+            {
+                ServerEvent.RaiseDisconnected(p_id);
+                return;
+            }
+            Release(l_manager);
+            if (m_connecting)
+            {
+                m_connecting = false;
+                ClientEvent.RaiseRefused(Error.Code.CONNECTION_FAILED);
+            }
+            else
+            {
+                ClientEvent.RaiseLost();
+            }
+        }
+    }
+}

@@ -1,0 +1,164 @@
+// Stands in for Unity Netcode's NetworkManager and UnityTransport: a host listens on the
+// transport's address and port (TCP), clients connect to it and get an id from the host; the
+// connect and disconnect callbacks fire as peers come and go. No messages are carried.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Unity.Netcode.Transports.UTP;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public class NetworkConfig
+    {
+        public NetworkTransport NetworkTransport;
+    }
+
+    public abstract class NetworkTransport : MonoBehaviour { }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        private static NetworkManager s_singleton;
+        public static NetworkManager Singleton => s_singleton;
+
+        public NetworkConfig NetworkConfig = new NetworkConfig();
+        public bool IsListening { get; private set; }
+        public bool IsServer { get; private set; }
+        public bool IsHost { get; private set; }
+        public bool IsClient { get; private set; }
+        public ulong LocalClientId { get; private set; }
+
+        public event Action<ulong> OnClientConnectedCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
+
+        private TcpListener m_listener;
+        private TcpClient m_server;
+        private readonly Dictionary<ulong, TcpClient> m_clients = new Dictionary<ulong, TcpClient>();
+        private ulong m_nextId;
+
+        private void Awake() { s_singleton = this; }
+
+        private UnityTransport Transport => (UnityTransport)NetworkConfig.NetworkTransport;
+
+        public bool StartHost()
+        {
+            if (IsListening) return false;
+            try
+            {
+                m_listener = new TcpListener(IPAddress.Parse(Transport.ConnectionData.Address), Transport.ConnectionData.Port);
+                m_listener.Start();
+            }
+            catch (Exception e) when (e is SocketException || e is FormatException)
+            {
+                Debug.LogError($"[Netcode] Host could not listen: {e.Message}");
+                m_listener = null;
+                return false;
+            }
+            IsListening = IsServer = IsHost = IsClient = true;
+            LocalClientId = 0;
+            m_nextId = 1;
+            TcpListener listener = m_listener;
+            Task.Run(() => AcceptLoop(listener));
+            OnClientConnectedCallback?.Invoke(LocalClientId);
+            return true;
+        }
+
+        public bool StartClient()
+        {
+            if (IsListening) return false;
+            var client = new TcpClient();
+            try
+            {
+                client.Connect(Transport.ConnectionData.Address, Transport.ConnectionData.Port);
+                LocalClientId = BitConverter.ToUInt64(ReadExactly(client.GetStream(), 8), 0);
+            }
+            catch (Exception e) when (e is SocketException || e is System.IO.IOException)
+            {
+                Debug.LogError($"[Netcode] Client could not connect: {e.Message}");
+                client.Close();
+                OnClientDisconnectCallback?.Invoke(LocalClientId);
+                return true;
+            }
+            m_server = client;
+            IsListening = IsClient = true;
+            Task.Run(() => WatchPeer(client, LocalClientId));
+            OnClientConnectedCallback?.Invoke(LocalClientId);
+            return true;
+        }
+
+        public void Shutdown()
+        {
+            IsListening = IsServer = IsHost = IsClient = false;
+            m_listener?.Stop();
+            m_listener = null;
+            m_server?.Close();
+            m_server = null;
+            lock (m_clients)
+            {
+                foreach (TcpClient client in m_clients.Values) client.Close();
+                m_clients.Clear();
+            }
+        }
+
+        private void AcceptLoop(TcpListener p_listener)
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = p_listener.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                ulong id = m_nextId++;
+                client.GetStream().Write(BitConverter.GetBytes(id), 0, 8);
+                lock (m_clients) m_clients[id] = client;
+                OnClientConnectedCallback?.Invoke(id);
+                Task.Run(() => WatchPeer(client, id));
+            }
+        }
+
+        // Reads until the peer closes; the host then reports that client gone, a client reports
+        // itself gone (the host left).
+        private void WatchPeer(TcpClient p_peer, ulong p_id)
+        {
+            var buffer = new byte[256];
+            try { while (p_peer.GetStream().Read(buffer, 0, buffer.Length) > 0) { } }
+            catch (Exception) { }
+            if (!IsListening) return;
+            if (IsServer) { lock (m_clients) m_clients.Remove(p_id); }
+            else Shutdown();
+            OnClientDisconnectCallback?.Invoke(p_id);
+        }
+
+        private static byte[] ReadExactly(NetworkStream p_stream, int p_count)
+        {
+            var bytes = new byte[p_count];
+            for (int read = 0; read < p_count;)
+            {
+                int n = p_stream.Read(bytes, read, p_count - read);
+                if (n == 0) throw new System.IO.IOException("connection closed");
+                read += n;
+            }
+            return bytes;
+        }
+    }
+}
+
+namespace Unity.Netcode.Transports.UTP
+{
+    public class UnityTransport : NetworkTransport
+    {
+        public struct ConnectionAddressData
+        {
+            public string Address;
+            public ushort Port;
+        }
+
+        public ConnectionAddressData ConnectionData;
+
+        public void SetConnectionData(string ipv4Address, ushort port, string listenAddress = null)
+        {
+            ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port };
+        }
+    }
+}

@@ -1,0 +1,160 @@
+// Stands in for Unity Gaming Services used by XRTwin's voice chat: Unity.Services.Core
+// (UnityServices.InitializeAsync), Unity.Services.Authentication (anonymous sign-in) and
+// Unity.Services.Vivox (VivoxService.Instance). No audio and no server: login, logout and channel
+// join/leave succeed locally and the service raises its events a moment later, as the real
+// service does after its round trip. Unity.Services.Multiplayer is only imported.
+using System;
+using System.Threading.Tasks;
+
+namespace Unity.Services.Core
+{
+    public enum ServicesInitializationState { Uninitialized, Initializing, Initialized }
+
+    public static class UnityServices
+    {
+        public static ServicesInitializationState State { get; private set; }
+
+        public static Task InitializeAsync()
+        {
+            State = ServicesInitializationState.Initialized;
+            return Task.CompletedTask;
+        }
+    }
+}
+
+namespace Unity.Services.Authentication
+{
+    public interface IAuthenticationService
+    {
+        bool IsSignedIn { get; }
+        string PlayerId { get; }
+        Task SignInAnonymouslyAsync();
+    }
+
+    public static class AuthenticationService
+    {
+        private class Service : IAuthenticationService
+        {
+            public bool IsSignedIn { get; private set; }
+            public string PlayerId { get; private set; }
+
+            public Task SignInAnonymouslyAsync()
+            {
+                IsSignedIn = true;
+                PlayerId = Guid.NewGuid().ToString("N");
+                return Task.CompletedTask;
+            }
+        }
+
+        public static IAuthenticationService Instance { get; } = new Service();
+    }
+}
+
+namespace Unity.Services.Multiplayer
+{
+    internal static class NamespacePlaceholder { }
+}
+
+namespace Unity.Services.Vivox
+{
+    public enum ChatCapability { TextAndAudio, TextOnly, AudioOnly }
+
+    public class LoginOptions
+    {
+        public string DisplayName;
+    }
+
+    public class VivoxParticipant
+    {
+        public string PlayerId { get; internal set; }
+        public string DisplayName { get; internal set; }
+        public string ChannelName { get; internal set; }
+        public bool IsSelf { get; internal set; }
+    }
+
+    public interface IVivoxService
+    {
+        event Action LoggedIn;
+        event Action LoggedOut;
+        event Action<VivoxParticipant> ParticipantAddedToChannel;
+        event Action<VivoxParticipant> ParticipantRemovedFromChannel;
+        event Action ConnectionRecovering;
+        event Action ConnectionRecovered;
+        event Action ConnectionFailedToRecover;
+
+        bool IsLoggedIn { get; }
+        Task InitializeAsync();
+        Task LoginAsync(LoginOptions options = null);
+        Task LogoutAsync();
+        Task JoinGroupChannelAsync(string channelName, ChatCapability chatCapability);
+        Task LeaveAllChannelsAsync();
+    }
+
+    public static class VivoxService
+    {
+        public static IVivoxService Instance { get; } = new LocalVivoxService();
+
+        private class LocalVivoxService : IVivoxService
+        {
+            public event Action LoggedIn;
+            public event Action LoggedOut;
+            public event Action<VivoxParticipant> ParticipantAddedToChannel;
+            public event Action<VivoxParticipant> ParticipantRemovedFromChannel;
+            // Raised by the real service when its connection drops; nothing drops here.
+            public event Action ConnectionRecovering { add { } remove { } }
+            public event Action ConnectionRecovered { add { } remove { } }
+            public event Action ConnectionFailedToRecover { add { } remove { } }
+
+            private bool m_initialized;
+            private string m_displayName;
+            private string m_channel;
+            public bool IsLoggedIn { get; private set; }
+
+            public Task InitializeAsync()
+            {
+                m_initialized = true;
+                return Task.CompletedTask;
+            }
+
+            public Task LoginAsync(LoginOptions options = null)
+            {
+                if (!m_initialized) throw new InvalidOperationException("Vivox is not initialized.");
+                m_displayName = options?.DisplayName;
+                IsLoggedIn = true;
+                Later(() => LoggedIn?.Invoke());
+                return Task.CompletedTask;
+            }
+
+            public Task LogoutAsync()
+            {
+                IsLoggedIn = false;
+                m_channel = null;
+                Later(() => LoggedOut?.Invoke());
+                return Task.CompletedTask;
+            }
+
+            public Task JoinGroupChannelAsync(string channelName, ChatCapability chatCapability)
+            {
+                if (!IsLoggedIn) throw new InvalidOperationException("Not logged in.");
+                m_channel = channelName;
+                var self = new VivoxParticipant { DisplayName = m_displayName, ChannelName = channelName, IsSelf = true };
+                Later(() => ParticipantAddedToChannel?.Invoke(self));
+                return Task.CompletedTask;
+            }
+
+            public Task LeaveAllChannelsAsync()
+            {
+                if (m_channel == null) return Task.CompletedTask;
+                var self = new VivoxParticipant { DisplayName = m_displayName, ChannelName = m_channel, IsSelf = true };
+                m_channel = null;
+                Later(() => ParticipantRemovedFromChannel?.Invoke(self));
+                return Task.CompletedTask;
+            }
+
+            private static void Later(Action p_raise)
+            {
+                Task.Run(async () => { await Task.Delay(20); p_raise(); });
+            }
+        }
+    }
+}

@@ -43,6 +43,8 @@ namespace XRTwin.Network
     public class NetworkConnectionController : MonoBehaviour, INetworkController
     {
         private bool m_connecting;
+        /// <summary>The manager of the running session (the scene's NetworkManager when it started).</summary>
+        private NetworkManager m_manager;
 
         public NetworkDataModel NetworkDataModel { get; set; }
         public ClientEvent ClientEvent { get; } = new ClientEvent();
@@ -79,7 +81,7 @@ namespace XRTwin.Network
         public void Disconnect(bool p_notify, Error.Code p_code)
         {
             m_connecting = false;
-            NetworkManager l_manager = NetworkManager.Singleton;
+            NetworkManager l_manager = m_manager ?? NetworkManager.Singleton;
             Release(l_manager);
             l_manager.Shutdown();
             if (p_notify)
@@ -108,7 +110,7 @@ namespace XRTwin.Network
 
         private NetworkManager Prepare()
         {
-            NetworkManager l_manager = NetworkManager.Singleton;
+            NetworkManager l_manager = m_manager = NetworkManager.Singleton;
             Connection l_connection = NetworkDataModel.Session.connection;
             ((UnityTransport)l_manager.NetworkConfig.NetworkTransport).SetConnectionData(l_connection.address, l_connection.port);
             m_connecting = true;
@@ -125,7 +127,7 @@ namespace XRTwin.Network
 
         private void OnClientConnected(ulong p_id)
         {
-            NetworkManager l_manager = NetworkManager.Singleton;
+            NetworkManager l_manager = m_manager;
             bool l_isSelf = p_id == l_manager.LocalClientId;
             if (l_isSelf)
             {
@@ -146,7 +148,7 @@ namespace XRTwin.Network
 
         private void OnClientDisconnected(ulong p_id)
         {
-            NetworkManager l_manager = NetworkManager.Singleton;
+            NetworkManager l_manager = m_manager;
             if (l_manager.IsServer && p_id != l_manager.LocalClientId)
             {
                 ServerEvent.RaiseDisconnected(p_id);

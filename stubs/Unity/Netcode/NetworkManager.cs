@@ -18,7 +18,7 @@ namespace Unity.Netcode
 
     public abstract class NetworkTransport : MonoBehaviour { }
 
-    public class NetworkManager : MonoBehaviour
+    public partial class NetworkManager : MonoBehaviour
     {
         private static NetworkManager s_singleton;
         public static NetworkManager Singleton => s_singleton;
@@ -61,6 +61,7 @@ namespace Unity.Netcode
             m_nextId = 1;
             TcpListener listener = m_listener;
             Task.Run(() => AcceptLoop(listener));
+            SpawnSceneObjects();
             OnClientConnectedCallback?.Invoke(LocalClientId);
             return true;
         }
@@ -84,12 +85,17 @@ namespace Unity.Netcode
             m_server = client;
             IsListening = IsClient = true;
             Task.Run(() => WatchPeer(client, LocalClientId));
+            SpawnSceneObjects();
             OnClientConnectedCallback?.Invoke(LocalClientId);
             return true;
         }
 
+        partial void SpawnSceneObjects();
+        partial void DespawnSceneObjects();
+
         public void Shutdown()
         {
+            if (IsListening) DespawnSceneObjects();
             IsListening = IsServer = IsHost = IsClient = false;
             m_listener?.Stop();
             m_listener = null;

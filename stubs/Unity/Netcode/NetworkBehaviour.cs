@@ -1,0 +1,127 @@
+// Stands in for Unity Netcode's networked components and RPC declarations (NetworkBehaviour,
+// NetworkObject, NetworkObjectReference, [ServerRpc]/[ClientRpc] and their parameters,
+// NetworkSceneManager). Without Netcode's code generation an RPC method is a plain method: calling
+// it runs it on the calling peer, as on a host that is also the target.
+using System;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Unity.Netcode
+{
+    public enum RpcDelivery { Reliable, Unreliable }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ServerRpcAttribute : Attribute
+    {
+        public RpcDelivery Delivery = RpcDelivery.Reliable;
+        public bool RequireOwnership = true;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute
+    {
+        public RpcDelivery Delivery = RpcDelivery.Reliable;
+    }
+
+    public struct ClientRpcSendParams
+    {
+        public System.Collections.Generic.IReadOnlyList<ulong> TargetClientIds;
+    }
+
+    public struct ClientRpcParams
+    {
+        public ClientRpcSendParams Send;
+    }
+
+    public struct ServerRpcReceiveParams
+    {
+        public ulong SenderClientId;
+    }
+
+    public struct ServerRpcParams
+    {
+        public ServerRpcReceiveParams Receive;
+    }
+
+    public class NetworkSceneManager
+    {
+        public LoadSceneMode ClientSynchronizationMode { get; private set; }
+        public void SetClientSynchronizationMode(LoadSceneMode mode) { ClientSynchronizationMode = mode; }
+    }
+
+    public partial class NetworkManager
+    {
+        public NetworkSceneManager SceneManager { get; } = new NetworkSceneManager();
+
+        // The scene's network objects (owned by the server) spawn when the peer joins the network
+        // and despawn when it leaves.
+        partial void SpawnSceneObjects()
+        {
+            foreach (NetworkObject networkObject in FindObjectsOfType<NetworkObject>())
+                if (!networkObject.IsSpawned) networkObject.Spawn(0);
+        }
+
+        partial void DespawnSceneObjects()
+        {
+            foreach (NetworkObject networkObject in FindObjectsOfType<NetworkObject>())
+                if (!networkObject.IsPlayerObject) networkObject.Despawn(false);
+        }
+    }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        public ulong OwnerClientId { get; private set; }
+        public bool IsSpawned { get; private set; }
+        public bool IsPlayerObject { get; private set; }
+        public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+
+        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
+        {
+            IsPlayerObject = true;
+            Spawn(clientId);
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            IsSpawned = false;
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>()) behaviour.OnNetworkDespawn();
+            if (destroy) Destroy(gameObject);
+        }
+
+        internal void Spawn(ulong ownerClientId)
+        {
+            OwnerClientId = ownerClientId;
+            IsSpawned = true;
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>()) behaviour.OnNetworkSpawn();
+        }
+    }
+
+    public struct NetworkObjectReference
+    {
+        private NetworkObject m_object;
+        public NetworkObjectReference(NetworkObject networkObject) { m_object = networkObject; }
+        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
+
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            networkObject = m_object;
+            return networkObject != null;
+        }
+    }
+
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
+        /// <summary>Scene objects without a NetworkObject belong to the server (id 0).</summary>
+        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
+        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+
+        public virtual void OnNetworkSpawn() { }
+        public virtual void OnNetworkDespawn() { }
+    }
+}

@@ -70,6 +70,14 @@ namespace Unity.Services.Vivox
         public string DisplayName { get; internal set; }
         public string ChannelName { get; internal set; }
         public bool IsSelf { get; internal set; }
+        /// <summary>No audio is captured, so nobody speaks and the energy stays 0.</summary>
+        public bool SpeechDetected => false;
+        public double AudioEnergy => 0;
+        public bool IsMuted { get; private set; }
+        public event Action ParticipantSpeechDetected { add { } remove { } }
+        public event Action ParticipantAudioEnergyChanged { add { } remove { } }
+        public void MutePlayerLocally() { IsMuted = true; }
+        public void UnmutePlayerLocally() { IsMuted = false; }
     }
 
     public interface IVivoxService
@@ -83,6 +91,9 @@ namespace Unity.Services.Vivox
         event Action ConnectionFailedToRecover;
 
         bool IsLoggedIn { get; }
+        bool IsInputDeviceMuted { get; }
+        void MuteInputDevice();
+        void UnmuteInputDevice();
         Task InitializeAsync();
         Task LoginAsync(LoginOptions options = null);
         Task LogoutAsync();
@@ -109,6 +120,9 @@ namespace Unity.Services.Vivox
             private string m_displayName;
             private string m_channel;
             public bool IsLoggedIn { get; private set; }
+            public bool IsInputDeviceMuted { get; private set; }
+            public void MuteInputDevice() { IsInputDeviceMuted = true; }
+            public void UnmuteInputDevice() { IsInputDeviceMuted = false; }
 
             public Task InitializeAsync()
             {

@@ -20,5 +20,8 @@ using Network.NetworkObjects;
 public enum ConnectionMethod {
     RELAY               = 0,
     IP_ADDRESS          = 1,
+    // The names LobbySessionDialogContent uses for the same two methods.
+    RelayServer         = RELAY,
+    DirectIP            = IP_ADDRESS,
 }
 }

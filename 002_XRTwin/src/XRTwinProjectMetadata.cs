@@ -1,5 +1,6 @@
 using System;
 using LS.XRTwin.NetworkData;
+using RalmeTor.Studio;
 using UnityEngine;
 using XRTwin.Data;
 

@@ -1,0 +1,128 @@
+// XRTwin's own binary data code, missing from the first commit: the tasks SceneSaverService and
+// SceneLoaderService run on a Worker to save and read the data-model file, and the DataModel calls
+// that make them and build the read entities (DataModel.CreateSaveSceneTask, CreateLoadSceneTask,
+// FinalizeLoad).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using LS.Tasks;
+using XRTwin.Data.Binary;
+
+namespace XRTwin.Data
+{
+    /// <summary>Writes the chunks taken from the data model when the task was made.</summary>
+    public class SerializerTask : TaskBase
+    {
+        private readonly List<DataChunk> m_chunks;
+
+        public string Path { get; }
+
+        public SerializerTask(string p_path, List<DataChunk> p_chunks)
+        {
+            Path = p_path;
+            m_chunks = p_chunks;
+        }
+
+        public override void Execute(ITaskCancellation p_cancel)
+        {
+            OnTaskStarted();
+            BinarySerializer.Write(Path, m_chunks);
+            OnTaskProgressChanged(1f);
+            OnTaskCompleted(TaskState.Success);
+        }
+    }
+
+    /// <summary>Reads a data-model file; the entities are built on the main thread by DataModel.FinalizeLoad.</summary>
+    public class DeserializerTask : TaskBase
+    {
+        public string Path { get; }
+
+        public Version Version { get; private set; }
+
+        /// <summary>The root entities read, null until read.</summary>
+        public List<EntityData> Data { get; private set; }
+
+        /// <summary>Every entity FinalizeLoad built from the file.</summary>
+        public List<SceneEntity> DeserializedEntities { get; } = new List<SceneEntity>();
+
+        public DeserializerTask(string p_path)
+        {
+            Path = p_path;
+        }
+
+        public override void Execute(ITaskCancellation p_cancel)
+        {
+            OnTaskStarted();
+            Data = BinaryDeserializer.ReadEntities(Path, out Version l_version);
+            Version = l_version;
+            OnTaskProgressChanged(1f);
+            OnTaskCompleted(TaskState.Success);
+        }
+    }
+
+    public static class DataModelSerialization
+    {
+        public static SerializerTask CreateSaveSceneTask(this DataModel p_model, string p_path)
+        {
+            return new SerializerTask(p_path, p_model.RootEntities.Select(BinarySerializer.EntityChunk).ToList());
+        }
+
+        public static DeserializerTask CreateLoadSceneTask(this DataModel p_model, string p_path)
+        {
+            return new DeserializerTask(p_path);
+        }
+
+        /// <summary>
+        /// Builds the read entities with their saved ids through their managers (each binds its
+        /// scene object with ScenePartCreator); new ids continue after the highest. A task that
+        /// read nothing (failed) builds nothing.
+        /// </summary>
+        public static void FinalizeLoad(this DataModel p_model, DeserializerTask p_task)
+        {
+            if (p_task?.Data == null)
+                return;
+            Dictionary<EntityType, IEntityManagerInternal> l_managers = ManagersByType(p_model);
+            foreach (IEntityManager l_manager in l_managers.Values)
+                l_manager.BeginOperation(EntityOperation.MULTI_CREATION);
+            foreach (EntityData l_data in p_task.Data)
+                Build(l_managers, l_data, null, p_task.DeserializedEntities);
+            foreach (IEntityManager l_manager in l_managers.Values)
+                l_manager.EndOperation();
+            if (p_task.DeserializedEntities.Count != 0)
+                EntityGenerator.Instance.Reset(p_task.DeserializedEntities.Max(p_entity => p_entity.Id) + 1);
+            p_model.OnEndDataDeserialization(p_task.DeserializedEntities);
+        }
+
+        private static void Build(Dictionary<EntityType, IEntityManagerInternal> p_managers, EntityData p_data, Entity p_parent, List<SceneEntity> p_built)
+        {
+            if (!p_managers.TryGetValue(p_data.Type, out IEntityManagerInternal l_manager))
+            {
+                UnityEngine.Debug.LogWarning($"[DataModel] No manager for the saved {p_data.Type} entity {p_data.Id}; it is left out with its children.");
+                return;
+            }
+            SceneEntity l_entity = l_manager.CreateEntityWithId(p_data.Behaviours, p_data.Id, p_parent);
+            p_built.Add(l_entity);
+            foreach (EntityData l_child in p_data.Children)
+                Build(p_managers, l_child, l_entity, p_built);
+        }
+
+        /// <summary>Each manager by the EntityType of the entities it makes (EntityManager&lt;T&gt;'s T).</summary>
+        private static Dictionary<EntityType, IEntityManagerInternal> ManagersByType(DataModel p_model)
+        {
+            var l_result = new Dictionary<EntityType, IEntityManagerInternal>();
+            foreach (IEntityManagerInternal l_manager in p_model.Managers.All.OfType<IEntityManagerInternal>())
+            {
+                Type l_type = l_manager.GetType();
+                while (l_type != null && !(l_type.IsGenericType && l_type.GetGenericTypeDefinition() == typeof(EntityManager<>)))
+                    l_type = l_type.BaseType;
+                if (l_type == null)
+                    continue;
+                // EntityType is a constant per entity class; an unbuilt instance tells it.
+                var l_sample = (Entity)FormatterServices.GetUninitializedObject(l_type.GetGenericArguments()[0]);
+                l_result[l_sample.EntityType] = l_manager;
+            }
+            return l_result;
+        }
+    }
+}

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using LS.Tasks;
+using UnityEngine;
+using Xunit;
+using XRTwin.Data;
+using XRTwin.Data.Binary;
+
+namespace XRTwin.Tests
+{
+    /// <summary>Project jobs: the data-model file and the project metadata as the save and open paths use them.</summary>
+    public class ProjectTests
+    {
+        private static string NewFolder()
+        {
+            string l_folder = Path.Combine(Path.GetTempPath(), "xrtwin-project-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(l_folder);
+            return l_folder;
+        }
+
+        private static DataModel EmptyModel(string p_assets)
+        {
+            var l_model = new DataModel(null);
+            foreach (IEntityManager l_manager in l_model.Managers.All)
+                l_manager.ScenePartCreator = p_entity => new GameObject(p_entity.Name);
+            l_model.Managers.Images.AssetPath = p_assets;
+            return l_model;
+        }
+
+        /// <summary>Runs a task on a Worker as SceneSaverService and SceneLoaderService do; returns how it ended.</summary>
+        private static TaskCompletedEventArgs Run(ITask p_task)
+        {
+            TaskCompletedEventArgs l_end = null;
+            var l_ended = new ManualResetEventSlim();
+            var l_worker = new Worker(p_task);
+            l_worker.TaskCompleted += (p_sender, p_args) => { l_end = p_args; l_ended.Set(); };
+            l_worker.Execute(TaskCancellation.Empty);
+            Assert.True(l_ended.Wait(10000));
+            return l_end;
+        }
+
+        /// <summary>A model with a child node and an image, saved into an xrdata file.</summary>
+        private static (DataModel, string) SavedProject(string p_folder)
+        {
+            DataModel l_model = EmptyModel(p_folder);
+            var l_part = new GameObject("Part");
+            l_part.AddComponent<MeshFilter>();
+            l_part.AddComponent<MeshRenderer>();
+            new GameObject("Empty").transform.SetParent(l_part.transform);
+            SceneEntity l_partEntity = (SceneEntity)l_model.ParseObject(l_part);
+            Assert.True(l_partEntity.TryGetBehaviour(Feature.TRANSFORM, out TransformBehaviour l_transform));
+            l_transform.position = new Vector3(1f, 2f, 3f);
+            Assert.True(l_partEntity.TryGetBehaviour(Feature.APPEARANCE, out MeshAppearanceBehaviour l_appearance));
+            l_appearance.Colors = new[] { Color.red, new Color(0f, 0.5f, 1f, 0.25f) };
+            var l_image = (ImageEntity)l_model.Managers.Images.CreateDefaultEntity(new List<Feature>(), new GameObject("Image photo"));
+            l_image.Path = "/elsewhere/photo.png";
+            string l_path = Path.Combine(p_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+            return (l_model, l_path);
+        }
+
+        [Fact]
+        public void SavedProjectOpensIntoAnEmptyModelWithTheSameEntities()
+        {
+            string l_folder = NewFolder();
+            (DataModel l_saved, string l_path) = SavedProject(l_folder);
+            DataModel l_model = EmptyModel(l_folder);
+
+            Assert.True(BinaryDeserializer.HasDatamodel(l_path));
+            var l_task = l_model.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_model.FinalizeLoad(l_task);
+
+            Assert.Equal(BinarySerializer.FileVersion, l_task.Version);
+            Assert.Equal(l_saved.Entities.Select(p_entity => (p_entity.Id, p_entity.EntityType, p_entity.Name, p_entity.Path)).OrderBy(p_item => p_item.Id),
+                l_model.Entities.Select(p_entity => (p_entity.Id, p_entity.EntityType, p_entity.Name, p_entity.Path)).OrderBy(p_item => p_item.Id));
+            var l_part = Assert.IsType<ModelEntity>(l_model.RootEntities.First(p_entity => p_entity.Name == "Part"));
+            l_part.TryGetBehaviour(Feature.TRANSFORM, out TransformBehaviour l_transform);
+            Assert.Equal(new Vector3(1f, 2f, 3f), l_transform.position);
+            l_part.TryGetBehaviour(Feature.APPEARANCE, out MeshAppearanceBehaviour l_appearance);
+            Assert.Equal(new[] { Color.red, new Color(0f, 0.5f, 1f, 0.25f) }, l_appearance.Colors);
+            Assert.Same(l_part, l_model.GetEntityFromObject(l_part.ScenePart));
+            var l_image = Assert.Single(l_task.DeserializedEntities.OfType<ImageEntity>());
+            Assert.Equal(Path.Combine(l_folder, "photo.png"), l_image.Path);
+        }
+
+        [Fact]
+        public void CutOrForeignDataFileIsRefusedAndBuildsNothing()
+        {
+            string l_folder = NewFolder();
+            (_, string l_path) = SavedProject(l_folder);
+            byte[] l_bytes = File.ReadAllBytes(l_path);
+            string l_cut = Path.Combine(l_folder, "cut.xrdata");
+            File.WriteAllBytes(l_cut, l_bytes.Take(l_bytes.Length - 5).ToArray());
+            string l_foreign = Path.Combine(l_folder, "foreign.xrdata");
+            File.WriteAllBytes(l_foreign, new byte[] { 1, 2, 3 });
+            // Header intact, but the first chunk claims more bytes than the file holds.
+            string l_broken = Path.Combine(l_folder, "broken.xrdata");
+            byte[] l_changed = (byte[])l_bytes.Clone();
+            BitConverter.GetBytes(uint.MaxValue / 2).CopyTo(l_changed, BinaryExplorer.HEADER_SIZE + ChunkHeader.SIZE_OFFSET);
+            File.WriteAllBytes(l_broken, l_changed);
+
+            Assert.False(BinaryDeserializer.HasDatamodel(l_cut));
+            Assert.False(BinaryDeserializer.HasDatamodel(l_foreign));
+            Assert.True(BinaryDeserializer.HasDatamodel(l_broken));
+            DataModel l_model = EmptyModel(l_folder);
+            var l_task = l_model.CreateLoadSceneTask(l_broken);
+            TaskCompletedEventArgs l_end = Run(l_task);
+            l_model.FinalizeLoad(l_task);
+
+            Assert.Equal(TaskState.Failure, l_end.State);
+            Assert.IsType<InvalidDataException>(l_end.Error);
+            Assert.Empty(l_model.Entities);
+        }
+
+        [Fact]
+        public void ProjectMetadataIsWrittenAndReadBack()
+        {
+            string l_path = Path.Combine(NewFolder(), "project.xrmeta");
+            XRTwinProjectMetadata l_metadata = XRTwinProjectMetadata.Default();
+            l_metadata.Name = "Line 3";
+            l_metadata.Description = null;
+            l_metadata.OpeningDate = new DateTime(2026, 12, 13, 14, 30, 0, DateTimeKind.Utc);
+            l_metadata.BackgroundColor = new Color(0.1f, 0.2f, 0.3f, 1f);
+            l_metadata.DefaultLocomotionMode = Interact.LocomotionMode.HYBRID;
+            l_metadata.AutoCaptureThumbnail = true;
+
+            ProjectMetadataSerializer.Write(l_path, l_metadata);
+            XRTwinProjectMetadata l_read = ProjectMetadataSerializer.Read(l_path);
+
+            Assert.Equal("Line 3", l_read.Name);
+            Assert.Null(l_read.Description);
+            Assert.Equal(l_metadata.OpeningDate, l_read.OpeningDate);
+            Assert.Equal(l_metadata.BackgroundColor, l_read.BackgroundColor);
+            Assert.Equal(Interact.LocomotionMode.HYBRID, l_read.DefaultLocomotionMode);
+            Assert.True(l_read.AutoCaptureThumbnail);
+            Assert.Equal(15f, l_read.TeleportationRange);
+        }
+    }
+}

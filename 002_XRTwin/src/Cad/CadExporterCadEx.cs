@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using AsyncOperation = System.ComponentModel.AsyncOperation;
 using UnityEngine;
 using cadex;
 using GARTATRO.CadEx.ApplicationFramework;

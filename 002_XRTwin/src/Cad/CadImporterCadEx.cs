@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using AsyncOperation = System.ComponentModel.AsyncOperation;
 using System.IO;
 using System.Collections.Generic;
 using UnityEngine;

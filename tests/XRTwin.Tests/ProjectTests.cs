@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Concurrent;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using LS.Tasks;
 using UnityEngine;
+using EvteTix.Unity;
+using GARTATRO.CadEx.Data;
 using Xunit;
+using XRTwin.Cad;
 using XRTwin.Data;
 using XRTwin.Data.Binary;
 
@@ -138,6 +143,122 @@ namespace XRTwin.Tests
             Assert.Equal(Interact.LocomotionMode.HYBRID, l_read.DefaultLocomotionMode);
             Assert.True(l_read.AutoCaptureThumbnail);
             Assert.Equal(15f, l_read.TeleportationRange);
+        }
+            /// <summary>Runs the work the importers post back (their completions) on the test thread.</summary>
+        private sealed class Pump : SynchronizationContext, IDisposable
+        {
+            private readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();
+            private SynchronizationContext m_previous;
+
+            public override void Post(SendOrPostCallback d, object state) => m_queue.Add(() => d(state));
+
+            public static Pump Install()
+            {
+                var l_pump = new Pump { m_previous = Current };
+                SetSynchronizationContext(l_pump);
+                return l_pump;
+            }
+
+            public void Dispose() => SetSynchronizationContext(m_previous);
+
+            public void RunUntil(Func<bool> p_done)
+            {
+                DateTime l_deadline = DateTime.UtcNow.AddSeconds(20);
+                while (!p_done())
+                {
+                    Assert.True(DateTime.UtcNow < l_deadline, "import did not end");
+                    if (m_queue.TryTake(out Action l_work, 50)) l_work();
+                }
+            }
+        }
+
+        /// <summary>Imports a file as the program does (CadImporter picks EvteTix or CadEx by extension) and returns the entity made of it.</summary>
+        private static SceneEntity ImportIntoProject(XRApplication p_application, string p_path)
+        {
+            SceneEntity l_entity = null;
+            string l_failure = null;
+            using (Pump l_pump = Pump.Install())
+            {
+                var l_importer = new ModelImporter(p_application, new CadImporter(null, Shader.Find("Standard"), Shader.Find("Standard"), p_application, "cadimport"));
+                l_importer.ModelImported += p_entity => l_entity = p_entity;
+                l_importer.ImportFailed += (p_message, p_details) => l_failure = p_message + " " + p_details;
+                l_importer.CadImporter.FileFullName = p_path;
+                l_importer.CadImporter.ImportModel();
+                l_pump.RunUntil(() => l_entity != null || l_failure != null);
+            }
+            Assert.Null(l_failure);
+            return l_entity;
+        }
+
+        private static MeshFilter TetraObject()
+        {
+            var l_object = new GameObject("tetra");
+            var l_filter = l_object.AddComponent<MeshFilter>();
+            l_filter.sharedMesh = new Mesh { vertices = new[] { Vector3.zero, new Vector3(2, 0, 0), new Vector3(0, 3, 0), new Vector3(0, 0, 4) }, triangles = new[] { 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3 } };
+            l_object.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            return l_filter;
+        }
+
+        [Fact]
+        public void StlImportBecomesAModelEntity()
+        {
+            string l_path = Path.Combine(NewFolder(), "tetra.stl");
+            var l_text = new System.Text.StringBuilder("solid tetra\n");
+            float[][] l_points = { new[] { 0f, 0, 0 }, new[] { 2f, 0, 0 }, new[] { 0f, 3, 0 }, new[] { 0f, 0, 4 } };
+            foreach (int[] l_face in new[] { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } })
+            {
+                l_text.Append(" facet normal 0 0 0\n  outer loop\n");
+                foreach (int i in l_face)
+                    l_text.Append(string.Format(CultureInfo.InvariantCulture, "   vertex {0} {1} {2}\n", l_points[i][0], l_points[i][1], l_points[i][2]));
+                l_text.Append("  endloop\n endfacet\n");
+            }
+            File.WriteAllText(l_path, l_text.Append("endsolid tetra\n").ToString());
+            var l_application = new GameObject("application").AddComponent<XRApplication>();
+
+            SceneEntity l_entity = ImportIntoProject(l_application, l_path);
+
+            Assert.Contains(l_entity, l_application.DataModel.RootEntities);
+            Mesh l_mesh = l_entity.ScenePart.GetComponentsInChildren<MeshFilter>().Single().sharedMesh;
+            Assert.Equal(12, l_mesh.triangles.Length);
+            Assert.Equal(new Vector3(2, 4, 3), l_mesh.bounds.size);
+            Assert.All(l_application.DataModel.Entities, p_entity => Assert.Same(p_entity, l_application.DataModel.GetEntityFromObject(p_entity.ScenePart)));
+        }
+
+        [Fact]
+        public void GlbImportBecomesModelEntities()
+        {
+            string l_path = Path.Combine(NewFolder(), "tetra.glb");
+            GlbExportUtils.ExportToGlb(TetraObject().gameObject, l_path);
+            var l_application = new GameObject("application").AddComponent<XRApplication>();
+
+            SceneEntity l_entity = ImportIntoProject(l_application, l_path);
+
+            Assert.Contains(l_entity, l_application.DataModel.RootEntities);
+            Mesh l_mesh = l_entity.ScenePart.GetComponentsInChildren<MeshFilter>().Single().sharedMesh;
+            Assert.Equal(12, l_mesh.triangles.Length);
+            Assert.Equal(new Vector3(2, 3, 4), l_mesh.bounds.size);
+            Assert.Contains(l_application.DataModel.Entities, p_entity => p_entity.EntityType == EntityType.MODEL);
+        }
+
+        [Fact]
+        public void EntityIsExportedToStl()
+        {
+            MeshFilter l_tetra = TetraObject();
+            var l_model = new DataModel(null);
+            SceneEntity l_entity = (SceneEntity)l_model.ParseObject(l_tetra.gameObject);
+            string l_path = Path.Combine(NewFolder(), "tetra.stl");
+            bool? l_success = null;
+
+            using (Pump l_pump = Pump.Install())
+            {
+                var l_exporter = new CadExporterCadEx();
+                l_exporter.ExportCadEnded += (p_success, p_error) => l_success = p_success;
+                l_exporter.Export(l_entity.ScenePart, l_path);
+                l_pump.RunUntil(() => l_success != null);
+            }
+
+            Assert.True(l_success);
+            Assert.Equal(84 + 4 * 50, new FileInfo(l_path).Length);
         }
     }
 }

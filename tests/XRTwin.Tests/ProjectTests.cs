@@ -122,10 +122,12 @@ namespace XRTwin.Tests
         }
 
         [Fact]
-        public void ProjectMetadataIsWrittenAndReadBack()
+        public void ProjectMetadataIsSavedAndReadBackWithTheProject()
         {
-            string l_path = Path.Combine(NewFolder(), "project.xrmeta");
-            XRTwinProjectMetadata l_metadata = XRTwinProjectMetadata.Default();
+            string l_root = NewFolder();
+            var l_project = new XRTwinProject(l_root, Guid.NewGuid().ToString());
+            Directory.CreateDirectory(l_project.Path);
+            XRTwinProjectMetadata l_metadata = l_project.Metadata;
             l_metadata.Name = "Line 3";
             l_metadata.Description = null;
             l_metadata.OpeningDate = new DateTime(2026, 12, 13, 14, 30, 0, DateTimeKind.Utc);
@@ -133,8 +135,8 @@ namespace XRTwin.Tests
             l_metadata.DefaultLocomotionMode = Interact.LocomotionMode.HYBRID;
             l_metadata.AutoCaptureThumbnail = true;
 
-            ProjectMetadataSerializer.Write(l_path, l_metadata);
-            XRTwinProjectMetadata l_read = ProjectMetadataSerializer.Read(l_path);
+            l_project.SaveMetadata();
+            XRTwinProjectMetadata l_read = new XRTwinProject(l_root, l_project.Guid).Metadata;
 
             Assert.Equal("Line 3", l_read.Name);
             Assert.Null(l_read.Description);
@@ -144,7 +146,8 @@ namespace XRTwin.Tests
             Assert.True(l_read.AutoCaptureThumbnail);
             Assert.Equal(15f, l_read.TeleportationRange);
         }
-            /// <summary>Runs the work the importers post back (their completions) on the test thread.</summary>
+
+        /// <summary>Runs the work the importers post back (their completions) on the test thread.</summary>
         private sealed class Pump : SynchronizationContext, IDisposable
         {
             private readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();

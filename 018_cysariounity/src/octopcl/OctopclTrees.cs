@@ -54,7 +54,7 @@ namespace cysario.unity
     }
 
     /// <summary>A point cloud streamed by the octree server; its manager belongs to the server.</summary>
-    public class OctopclTreeServer : OctopclAbstractTree
+    public partial class OctopclTreeServer : OctopclAbstractTree
     {
     }
 }

@@ -1,0 +1,110 @@
+// cysario's octopcl point-cloud components, written for this build (missing from the first
+// commit): the streamed tree's file loading, its collider and its appearance (how the points are
+// coloured), as XRTwin's point-cloud entity uses them.
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+
+namespace cysario.unity
+{
+    /// <summary>How an appearance colours the points.</summary>
+    public enum Appearance
+    {
+        /// <summary>The colours stored in the file.</summary>
+        RGB,
+        /// <summary>The appearance's gradient along the points' height.</summary>
+        GRADIENT,
+    }
+
+    public partial class OctopclTreeServer
+    {
+        /// <summary>The point file: one point a line, "x y z" optionally followed by "r g b" (0-255).</summary>
+        public string filePath;
+
+        /// <summary>The most points LoadFile keeps.</summary>
+        public int pointBudget = int.MaxValue;
+
+        /// <summary>The loaded points, in the tree's local frame, and their file colours.</summary>
+        public readonly List<Vector3> points = new List<Vector3>();
+        public readonly List<Color> colors = new List<Color>();
+
+        // Stands for the component's requirement: the appearance exists once the server is added.
+        private void Awake()
+        {
+            if (GetComponent<OctopclAppearance>() == null)
+                gameObject.AddComponent<OctopclAppearance>();
+        }
+
+        /// <summary>Forgets the loaded points, ready for LoadFile.</summary>
+        public void Initialize()
+        {
+            points.Clear();
+            colors.Clear();
+        }
+
+        /// <summary>Reads filePath, up to pointBudget points; a point without colour is white.</summary>
+        public void LoadFile()
+        {
+            Initialize();
+            foreach (string l_line in File.ReadLines(filePath))
+            {
+                if (points.Count >= pointBudget)
+                    break;
+                string[] l_values = l_line.Split(new[] { ' ', '\t', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+                if (l_values.Length < 3 || !float.TryParse(l_values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float l_x))
+                    continue;
+                points.Add(new Vector3(l_x, Parse(l_values[1]), Parse(l_values[2])));
+                colors.Add(l_values.Length >= 6
+                    ? new Color(Parse(l_values[3]) / 255f, Parse(l_values[4]) / 255f, Parse(l_values[5]) / 255f)
+                    : Color.white);
+            }
+        }
+
+        private static float Parse(string p_value) => float.Parse(p_value, NumberStyles.Float, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Makes the tree on the same object a raycast target.</summary>
+    public class OctopclTreeCollider : MonoBehaviour
+    {
+    }
+
+    /// <summary>How the tree on the same object is drawn.</summary>
+    public abstract class OctopclAbstractAppearance : MonoBehaviour
+    {
+        public Appearance appearance = Appearance.RGB;
+        public Gradient gradient = new Gradient();
+        public float splatSize = 1f;
+        public bool automaticSize = true;
+        public bool ellipticalWeighted;
+
+        /// <summary>The colour of each loaded point, as UpdateMaterial last computed it.</summary>
+        public Color[] pointColors = new Color[0];
+
+        /// <summary>Recolours the points of the tree server on this object from the appearance.</summary>
+        public void UpdateMaterial()
+        {
+            OctopclTreeServer l_tree = GetComponent<OctopclTreeServer>();
+            if (l_tree == null)
+                return;
+            if (appearance == Appearance.RGB)
+            {
+                pointColors = l_tree.colors.ToArray();
+                return;
+            }
+            float l_min = float.MaxValue, l_max = float.MinValue;
+            foreach (Vector3 l_point in l_tree.points)
+            {
+                l_min = Mathf.Min(l_min, l_point.y);
+                l_max = Mathf.Max(l_max, l_point.y);
+            }
+            pointColors = new Color[l_tree.points.Count];
+            for (int l_i = 0; l_i < pointColors.Length; l_i++)
+                pointColors[l_i] = gradient.Evaluate(l_max > l_min ? (l_tree.points[l_i].y - l_min) / (l_max - l_min) : 0f);
+        }
+    }
+
+    public class OctopclAppearance : OctopclAbstractAppearance
+    {
+    }
+}

@@ -152,6 +152,14 @@ namespace XRTwin.Data
             EndOperation();
         }
 
+        /// <summary>Builds an entity with p_create and registers it as FinalizeEntityCreation does.</summary>
+        protected T CreateEntity(System.Func<T> p_create, bool p_shouldBeSelected, bool p_shouldBeAttached)
+        {
+            T l_entity = p_create();
+            FinalizeEntityCreation(l_entity, p_shouldBeSelected, p_shouldBeAttached);
+            return l_entity;
+        }
+
         private void Attach(SceneEntity p_entity, Entity p_parent)
         {
             RegisterConfigurations(p_entity, p_entity.EntityType);

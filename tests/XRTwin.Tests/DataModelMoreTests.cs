@@ -1,4 +1,5 @@
 using System.IO;
+using RalmeTor.Assembly;
 using UnityEngine;
 using Xunit;
 using XRTwin.Data;
@@ -29,6 +30,25 @@ namespace XRTwin.Tests
             Assert.Equal(new Vector3(1, 2, 3), l_cloud.PointCloudHandler.OctopclTreeServer.points[1]);
             Assert.Equal(4000000f, l_cloud.PointCloudHandler.PointBudget);
             Directory.Delete(l_assets, true);
+        }
+
+        [Fact]
+        public void TargetIsCreatedFromItsKeypointAndEditsItsTolerances()
+        {
+            var l_model = new DataModel(null);
+            var l_keypointObject = new GameObject("Keypoint");
+            var l_keypoint = l_keypointObject.AddComponent<XdeAsbKeypoint>();
+            l_keypoint.distanceTolerance = 0.05f;
+            l_keypoint.mainAxis = XdeAsbKeypoint.MainAxis.Y;
+
+            TargetEntity l_target = l_model.Managers.Targets.CreateTargetEntity(l_keypointObject.transform);
+
+            Assert.Same(l_target, l_model.GetEntityFromObject(l_keypointObject));
+            Assert.Same(l_target, l_model.GetEntityById(l_target.Id));
+            Assert.Equal(0.05f, l_target.TargetPointHandler.Distance);
+            Assert.Equal(TargetPointHandler.Orientation.XZ, l_target.TargetPointHandler.MainAxis);
+            l_target.TargetPointHandler.Angle1 = 12f;
+            Assert.Equal(12f, l_keypoint.angleToleranceAxis1);
         }
     }
 }

@@ -23,6 +23,7 @@ namespace XRTwin
         public enum DisplayType
         {
             VIRTUAL = 0,
+            PLAN = VIRTUAL,
             PHYSICAL = 1,
         }
 

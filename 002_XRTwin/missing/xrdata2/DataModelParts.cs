@@ -11,14 +11,18 @@ namespace XRTwin.Data
                 p_behaviour = new PointCloudBehaviour(p_feature);
             else if (p_feature == Feature.APPEARANCE && p_entityType == EntityType.POINTCLOUD)
                 p_behaviour = new PCAppearanceBehaviour(p_feature);
+            CreateCameraBehaviour(p_feature, ref p_behaviour);
             CreatePhysicsBehaviour(p_feature, p_entityType, ref p_behaviour);
             CreateUserBehaviour(p_feature, p_entityType, ref p_behaviour);
         }
 
+        /// <summary>The virtual camera's behaviour (CameraBehaviour.cs, built with AdditionalCamera).</summary>
+        static partial void CreateCameraBehaviour(Feature p_feature, ref Behaviour p_behaviour);
+
         /// <summary>The rigid-body and shape behaviours, built with the physics part.</summary>
         static partial void CreatePhysicsBehaviour(Feature p_feature, EntityType p_entityType, ref Behaviour p_behaviour);
 
-        /// <summary>The user, camera and target behaviours, built with the parts they need.</summary>
+        /// <summary>The user behaviours, built with the parts they need.</summary>
         static partial void CreateUserBehaviour(Feature p_feature, EntityType p_entityType, ref Behaviour p_behaviour);
     }
 
@@ -31,14 +35,18 @@ namespace XRTwin.Data
         {
             All.Add(PointClouds = new PointCloudEntityManager("PointCloud", p_configuration));
             All.Add(Targets = new TargetEntityManager("Target", p_configuration));
+            CreateCameraManagers(p_configuration);
             CreatePhysicsManagers(p_configuration);
             CreateUserManagers(p_configuration);
         }
 
+        /// <summary>The virtual camera manager (CameraBehaviour.cs, built with AdditionalCamera).</summary>
+        partial void CreateCameraManagers(XRModelConfiguration p_configuration);
+
         /// <summary>The rigid-body managers, built with the physics part.</summary>
         partial void CreatePhysicsManagers(XRModelConfiguration p_configuration);
 
-        /// <summary>The player, camera and target managers, built with the parts they need.</summary>
+        /// <summary>The player managers, built with the parts they need.</summary>
         partial void CreateUserManagers(XRModelConfiguration p_configuration);
     }
 }

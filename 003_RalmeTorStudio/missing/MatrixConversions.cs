@@ -21,7 +21,7 @@ namespace RalmeTor.Studio
             return Make(m.m11, m.m12, m.m13, m.m12, m.m22, m.m23, m.m13, m.m23, m.m33);
         }
 
-        public static void fillFromXsmMatrix(ref this Matrix3 m, matrix_double x)
+        public static void fillFromXsmMatrix(this Matrix3 m, matrix_double x)
         {
             var d = x.data;
             m.m11 = d[0]; m.m12 = d[1]; m.m13 = d[2];
@@ -29,7 +29,7 @@ namespace RalmeTor.Studio
             m.m31 = d[6]; m.m32 = d[7]; m.m33 = d[8];
         }
 
-        public static void fillFromXsmMatrix(ref this Matrix3s m, matrix_double x)
+        public static void fillFromXsmMatrix(this Matrix3s m, matrix_double x)
         {
             var d = x.data;
             m.m11 = d[0]; m.m12 = d[1]; m.m13 = d[2];

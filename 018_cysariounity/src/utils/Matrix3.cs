@@ -4,7 +4,7 @@ namespace cysario.unity.utils
     /// A 3x3 matrix of doubles, row-major fields m11..m33 (rigid-body inertia axes in the Studio's
     /// metadata and scene files).
     /// </summary>
-    public struct Matrix3
+    public class Matrix3
     {
         public double m11, m12, m13, m21, m22, m23, m31, m32, m33;
 
@@ -17,7 +17,7 @@ namespace cysario.unity.utils
     /// <summary>
     /// A symmetric 3x3 matrix stored by its upper triangle (a rigid body's inertia matrix).
     /// </summary>
-    public struct Matrix3s
+    public class Matrix3s
     {
         public double m11, m12, m13, m22, m23, m33;
     }

@@ -153,9 +153,7 @@ namespace UnityEngine.Networking
             }
             catch (WebException e) when (e.Response is HttpWebResponse hr)
             {
-                using (hr) Read(hr);
-                responseCode = (long)hr.StatusCode;
-                error = "HTTP/1.1 " + responseCode + " " + hr.StatusDescription;
+                using (hr) { Read(hr); responseCode = (long)hr.StatusCode; error = "HTTP/1.1 " + responseCode + " " + hr.StatusDescription; }
                 result = Result.ProtocolError;
             }
             catch (Exception e)

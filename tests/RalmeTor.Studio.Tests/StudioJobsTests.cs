@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using NPOI.XSSF.UserModel;
+using RalmeTor.Core;
+using RalmeTor.Robots;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using Zenject;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>The Studio jobs, each through the manager its popup calls; a dialog's answer is set as the path it would return.</summary>
+    [Collection("Unity host")]
+    public class StudioJobsTests : IDisposable
+    {
+        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "studio-jobs-" + Guid.NewGuid().ToString("N"));
+
+        public StudioJobsTests()
+        {
+            Host.Reset();
+            Directory.CreateDirectory(m_Dir);
+            Host.SetPaths(m_Dir);
+        }
+
+        public void Dispose()
+        {
+            Host.Reset();
+            Directory.Delete(m_Dir, true);
+        }
+
+        /// <summary>Steps frames (running queued continuations, as Unity's main thread does) until the task ends.</summary>
+        static T Pump<T>(Func<Task<T>> call)
+        {
+            var previous = SynchronizationContext.Current;
+            var frames = new FrameContext();
+            SynchronizationContext.SetSynchronizationContext(frames);
+            try
+            {
+                Task<T> task = call();
+                for (int i = 0; i < 5000 && !task.IsCompleted; i++)
+                {
+                    frames.RunQueued();
+                    Host.Step();
+                    if (!task.IsCompleted) Thread.Sleep(1);
+                }
+                Assert.True(task.IsCompleted, "the job did not finish");
+                return task.Result;
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        sealed class FrameContext : SynchronizationContext
+        {
+            readonly Queue<(SendOrPostCallback, object)> m_Queue = new Queue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) { lock (m_Queue) m_Queue.Enqueue((d, state)); }
+            public void RunQueued()
+            {
+                // only what was queued before this frame: a continuation that yields again runs next frame
+                (SendOrPostCallback, object)[] queued;
+                lock (m_Queue) { queued = m_Queue.ToArray(); m_Queue.Clear(); }
+                foreach (var next in queued) next.Item1(next.Item2);
+            }
+        }
+
+        // ---- Web loading (WebLoaderPopup.OnFetchFiles -> WebLoader.FetchWebFilesAsync) ----
+
+        [Fact]
+        public void WebLoaderListsTheScenesAndRecordsOfAFolderPage()
+        {
+            int port;
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            string folder = "http://127.0.0.1:" + port + "/files";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(folder + "/");
+            listener.Start();
+            var serving = Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (HttpListenerException) { return; }
+                    byte[] page = Encoding.UTF8.GetBytes(
+                        "<html><body><a href=\"cell.xbf\">cell.xbf</a> <a href=\"run%201.xrf\">run%201.xrf</a> <a href=\"notes.txt\">notes</a></body></html>");
+                    context.Response.ContentLength64 = page.Length;
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                var loader = new GameObject("WebLoader").AddComponent<WebLoader>();
+                loader.webAddress = folder;
+                Host.Step();
+
+                Assert.True(Pump(() => loader.FetchWebFilesAsync(".xbf")));
+                Assert.Equal(new[] { folder + "/cell.xbf" }, loader.WebFiles);
+                Assert.True(Pump(() => loader.FetchWebFilesAsync(".xrf")));
+                Assert.Equal(new[] { folder + "/run%201.xrf" }, loader.WebFiles);
+
+                loader.webAddress = "http://127.0.0.1:" + port + "/elsewhere";
+                Assert.False(Pump(() => loader.FetchWebFilesAsync(".xbf")));
+                Assert.Empty(loader.WebFiles);
+            }
+            finally { listener.Stop(); serving.Wait(1000); }
+        }
+
+        // ---- Trajectories (RobotTrajectoryReaderPopup -> TrajectoryParser -> XdeRobotArticularTrajectoryPlayer) ----
+
+        XdeRobotArticularTrajectoryPlayer m_Player;
+        XdePrismaticJoint m_Slider;
+
+        /// <summary>A robot Base - Arm (hinge) - Slider (prismatic, 0..0.05 m) with a PD controller and a trajectory player.</summary>
+        XdeScene LoadRobot()
+        {
+            XdeScene scene = null;
+            Host.RegisterScene("Robot", _ =>
+            {
+                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
+                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>(), context.gameObject.AddComponent<RobotsInstaller>() };
+                var root = new GameObject("Scene");
+                scene = root.AddComponent<XdeScene>();
+                var robotGo = new GameObject("Robot");
+                robotGo.transform.SetParent(root.transform);
+                var baseBody = Body("Base", robotGo.transform);
+                var arm = Body("Arm", baseBody.transform);
+                var hinge = arm.gameObject.AddComponent<XdeHingeJoint>();
+                hinge.parentBody = baseBody;
+                hinge.childBody = arm;
+                var slider = Body("Slider", arm.transform);
+                m_Slider = slider.gameObject.AddComponent<XdePrismaticJoint>();
+                m_Slider.parentBody = arm;
+                m_Slider.childBody = slider;
+                m_Slider.minValue = 0;
+                m_Slider.maxValue = 0.05f;
+                var robot = robotGo.AddComponent<XdeRobot>();
+                robot.BuildFromHierarchy();
+                var pd = robotGo.AddComponent<XdeRobotPDController>();
+                pd.Initialize(robot);
+                var playerGo = new GameObject("Player");
+                playerGo.transform.SetParent(robotGo.transform);
+                m_Player = playerGo.AddComponent<XdeRobotArticularTrajectoryPlayer>();
+                m_Player.controller = pd;
+                m_Player.enableAtStartup = false;
+            });
+            Host.LoadScene("Robot");
+            Host.Step();
+            return scene;
+        }
+
+        static XdeRigidBody Body(string name, Transform parent)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent);
+            return go.AddComponent<XdeRigidBody>();
+        }
+
+        string WriteTrajectory(string format)
+        {
+            string file = Path.Combine(m_Dir, "trajectory." + format);
+            string[] header = { "Time(s)", "Command.1(rad)", "Command.2(mm)", "Speed-Command.1(deg_s)", "Speed-Command.2(deg_s)" };
+            double[][] rows = { new[] { 0, 0, 0.01, 0, 0 }, new[] { 0.5, Math.PI / 4, 0.02, 90, 0.02 }, new[] { 1.0, Math.PI / 2, 0.03, 90, 0.02 } };
+            if (format == "csv")
+                File.WriteAllLines(file, new[] { string.Join(",", header) }
+                    .Concat(rows.Select(r => string.Join(",", r.Select(v => v.ToString(System.Globalization.CultureInfo.InvariantCulture))))));
+            else if (format == "xlsx")
+            {
+                var workbook = new XSSFWorkbook();
+                var sheet = workbook.CreateSheet("Trajectory");
+                var first = sheet.CreateRow(0);
+                for (int c = 0; c < header.Length; c++) first.CreateCell(c).SetCellValue(header[c]);
+                for (int r = 0; r < rows.Length; r++)
+                {
+                    var row = sheet.CreateRow(r + 1);
+                    for (int c = 0; c < header.Length; c++) row.CreateCell(c).SetCellValue(rows[r][c]);
+                }
+                sheet.CreateRow(rows.Length + 1).CreateCell(0).SetCellValue("End of export");
+                using (var stream = File.Create(file)) workbook.Write(stream);
+            }
+            else // RECOR text: point count, time step, a label line, the dof line, then one line per point (gripper opening 0..1)
+                File.WriteAllLines(file, new[] { "nombre_de_points 3", "0.5", "RECOR", "pince", "1", "0.5", "0" });
+            return file;
+        }
+
+        [Theory]
+        [InlineData("csv")]
+        [InlineData("xlsx")]
+        [InlineData("txt")]
+        public void TrajectoryFileIsReadAndPlayedByTheRobot(string format)
+        {
+            XdeScene scene = LoadRobot();
+            var parser = m_Player.gameObject.AddComponent<TrajectoryParser>();
+            parser.player = m_Player;
+            parser.filename = WriteTrajectory(format);
+
+            Assert.Equal(TrajectoryParser.PARSE_ERROR.NONE, parser.ReadFileHeader());
+            Assert.Equal(3, parser.summary.numSteps);
+            // a RECOR file gives a time step: duration = step x points
+            Assert.Equal(format == "txt" ? 1.5 : 1.0, parser.summary.duration, 9);
+            parser.ReadFileArticular();
+            Assert.True(parser.SendToTrajectoryPlayer());
+
+            Assert.Equal(new[] { 0, 0.5, 1.0 }, m_Player.keypoints.Select(k => k.timing));
+            if (format == "txt")
+                // the last RECOR value opens the gripper between max (0) and min (1); the hinge is held at 0
+                Assert.Equal(new[] { 0, 0.025 }, m_Player.keypoints[1].positions.Select(v => Math.Round(v, 4)));
+            else
+            {
+                Assert.Equal(new[] { 45, 0.02 }, m_Player.keypoints[1].positions.Select(v => Math.Round(v, 4)));
+                Assert.Equal(new[] { 90, 0.02 }, m_Player.keypoints[2].velocities);
+            }
+
+            Pump(async () => { await scene.StartPhysicAsync(); await m_Player.PlayAsync(); return true; });
+            Host.Step();
+            Assert.True(m_Player.isPlaying);
+            Assert.Equal(3, m_Player.total);
+        }
+    }
+}

@@ -72,7 +72,7 @@ namespace RalmeTor.Studio
                 serverPath = "Plugins/x86_64/";
             } else if (Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.LinuxEditor)
             {
-                serverPath = Utils.Plugins.Path;
+                serverPath = Core.Utils.Plugins.Path;
                 // The plugin path must contain "Assets" followed by the separator, or index 1
                 // throws IndexOutOfRangeException.
                 serverPath = serverPath.Split("Assets" + Path.DirectorySeparatorChar)[1];

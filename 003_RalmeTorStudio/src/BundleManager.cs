@@ -51,7 +51,7 @@ namespace RalmeTor.Studio
 
         private static void LoadAssembly(string file)
         {
-            Assembly.LoadFile(file);
+            System.Reflection.Assembly.LoadFile(file);
             Debug.Log("Loaded Assembly from " + Path.GetFileNameWithoutExtension(file));
         }
 

@@ -438,7 +438,7 @@ namespace RalmeTor.Studio
                 // In stepping mode the stored initial position is copied rather than reading live
                 // joint positions. Otherwise the current joint positions are read and written as
                 // the new desired positions, while the desired velocities are kept.
-                if (ApplicationManager.CurrentMode == SIMULATION_MODE.Stepping)
+                if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.SIMULATION)
                 {
                     pdcontroller.CopyInitialPosition();
                     return;

@@ -980,14 +980,14 @@ namespace RalmeTor.Studio
             return false;
         }
 
-        public static Twist GetPartInitialVelocity(Transform target)
+        public static Twistd GetPartInitialVelocity(Transform target)
         {
             if (GetPartType(target) != PartType.MOBILE)
-                return new Twist();
+                return new Twistd();
             XdeWeldableJoint j = target.GetComponent<XdeWeldableJoint>();
             if (j != null)
                 return j.initialVelocity;
-            return new Twist();
+            return new Twistd();
         }
 
         /*       ALL      */
@@ -1545,7 +1545,7 @@ namespace RalmeTor.Studio
             }
         }
 
-        public static void SetTargetInitialVelocity(Transform target, Twist value)
+        public static void SetTargetInitialVelocity(Transform target, Twistd value)
         {
             if (GetPartType(target) != PartType.MOBILE)
                 return;

@@ -130,9 +130,8 @@ namespace RalmeTor.Studio
             if (!IsPartValid(target, out XdeRigidBody body))
                 return new Matrix3s();
 
-            // A null matrix is replaced by a fresh default matrix, so callers never receive null.
             Matrix3s m = target.GetComponent<XdeRigidBody>().inertiaMatrix;
-            return (m != null) ? m : new Matrix3s();
+            return m;
         }
 
 

@@ -563,7 +563,7 @@ namespace RalmeTor.Studio
                 return;
             }
             // Parent parts of type Other are not accepted and clear the parent.
-            if (KinematicsManager.GetPartType(keypointParent) != KinematicsPartType.Other)
+            if (KinematicsManager.GetPartType(keypointParent) != KinematicsManager.PartType.NONE)
             {
                 kp.parent = keypointParent;
             }
@@ -1459,7 +1459,7 @@ namespace RalmeTor.Studio
             XdeCircularBeam[] circularBeams = FindObjectsOfType<XdeCircularBeam>();
             foreach (XdeCircularBeam t in circularBeams)
             {
-                t.UpdateRendering(true);
+                t.UpdateRendering();
             }
         }
 

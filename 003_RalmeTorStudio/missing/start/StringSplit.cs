@@ -1,0 +1,8 @@
+namespace RalmeTor.Studio
+{
+    /// <summary>string.Split(string), which the Studio calls and .NET Framework 4.8 lacks.</summary>
+    internal static class StringSplit
+    {
+        public static string[] Split(this string s, string separator) => s.Split(new[] { separator }, System.StringSplitOptions.None);
+    }
+}

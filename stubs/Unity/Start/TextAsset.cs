@@ -1,0 +1,12 @@
+// Stands in for UnityEngine.TextAsset: a text file held as an asset (Resources.Load<TextAsset>).
+namespace UnityEngine
+{
+    public partial class TextAsset : Object
+    {
+        public TextAsset() : this("") { }
+        public TextAsset(string text) { this.text = text; }
+        public string text { get; }
+        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
+        public override string ToString() => text;
+    }
+}

@@ -26,7 +26,8 @@ namespace RalmeTor.Studio
         {
             BASE_FRAME = 0,
             EYE_FRAME = 1,
-            EYE_2D_FRAME = 2
+            EYE_2D_FRAME = 2,
+            ZERO_FRAME = BASE_FRAME
         }
         public CAMERA_FRAME cameraFrame = CAMERA_FRAME.EYE_FRAME;
 

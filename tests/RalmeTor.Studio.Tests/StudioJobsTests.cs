@@ -222,5 +222,85 @@ namespace RalmeTor.Studio.Tests
             Assert.True(m_Player.isPlaying);
             Assert.Equal(3, m_Player.total);
         }
+
+        // ---- Kinematics (KinematicsPopup.OnPhysicalizeCurrentObject -> KinematicsManager) ----
+
+        /// <summary>A scene root holding Base and, under it, Arm at z = 0.5; a KinematicsManager beside it.</summary>
+        (KinematicsManager, Transform, Transform, Transform) Parts()
+        {
+            var manager = new GameObject("KinematicsManager").AddComponent<KinematicsManager>();
+            var root = new GameObject("Cell").transform;
+            var part = new GameObject("Base").transform;
+            part.SetParent(root);
+            var arm = new GameObject("Arm").transform;
+            arm.SetParent(part);
+            arm.localPosition = new Vector3(0, 0, 0.5f);
+            Host.Step();
+            return (manager, root, part, arm);
+        }
+
+        [Fact]
+        public void PartIsMadePhysicalAsAHingeOnItsParentAndBack()
+        {
+            var (manager, _, part, arm) = Parts();
+
+            manager.PhysicalizeTarget(part, KinematicsManager.PartType.FIXED, true);
+            manager.PhysicalizeTarget(arm, KinematicsManager.PartType.HINGE, true);
+            KinematicsManager.SetTargetParent(arm, part);
+
+            Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
+            Assert.NotNull(arm.GetComponent<XdeRigidBody>());
+            Assert.NotNull(arm.GetComponent<XdeHingeJoint>());
+            Assert.Same(part, KinematicsManager.GetPartParent(arm));
+
+            manager.PhysicalizeTarget(arm, KinematicsManager.PartType.NONE, true);
+            Assert.Equal(KinematicsManager.PartType.NONE, KinematicsManager.GetPartType(arm));
+            Assert.Null(arm.GetComponent<XdeHingeJoint>());
+        }
+
+        // ---- URDF (UrdfImporterPopup.OnFileImport/OnFileExport -> UrdfImporter) ----
+
+        [Fact]
+        public void UrdfRobotIsImportedAsJointsAndExportedBack()
+        {
+            var (_, root, part, arm) = Parts();
+            var importer = new GameObject("UrdfImporter").AddComponent<UrdfImporter>();
+            Host.Step();
+            importer.urdfTarget = root.gameObject;
+            importer.urdfFile = Path.Combine(m_Dir, "cell.urdf");
+            File.WriteAllText(importer.urdfFile, @"<?xml version='1.0'?>
+<layout name='cell'>
+  <item name_reference='Cell' name_instance='Cell' xyz='0 0 0' rpy='0 0 0'>
+    <link name_reference='Base' name_instance='Base' xyz='0 0 0' rpy='0 0 0'/>
+    <link name_reference='Arm' name_instance='Arm' xyz='0 0 0.5' rpy='0 0 0'/>
+    <joint name='Joint1' type='1' form='0'>
+      <parent link=''/><child link='Base'/><origin type='0' xyz='0 0 0' rpy='0 0 0'/><axis xyz='0 0 1'/>
+      <limit lower='' upper=''/><dynamics friction='' damping=''/><mimic joint='' multiplier='' offset=''/><speed value=''/>
+    </joint>
+    <joint name='Joint2' type='3' form='0'>
+      <parent link='Base'/><child link='Arm'/><origin type='0' xyz='0 0 0.5' rpy='0 0 0'/><axis xyz='0 1 0'/>
+      <limit lower='-1.5' upper='1.5'/><dynamics friction='0.1' damping='2'/><mimic joint='' multiplier='' offset=''/><speed value='1'/>
+    </joint>
+  </item>
+</layout>");
+
+            importer.ImportUrdfFile();
+
+            Assert.Equal(KinematicsManager.PartType.FIXED, KinematicsManager.GetPartType(part));
+            Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
+            Assert.Same(part, KinematicsManager.GetPartParent(arm));
+            Assert.Equal(new Vector3(0, 1, 0), KinematicsManager.GetPartAxis(arm));
+            Assert.Equal(-1.5f * Mathf.Rad2Deg, KinematicsManager.GetPartAxisMinValue(arm), 3);
+
+            importer.urdfFile = Path.Combine(m_Dir, "exported.urdf");
+            importer.ExportUrdfFile();
+            var exported = new System.Xml.XmlDocument();
+            exported.Load(importer.urdfFile);
+            var joints = exported.GetElementsByTagName("joint").Cast<System.Xml.XmlElement>().ToList();
+            Assert.Equal(new[] { "1", "3" }, joints.Select(j => j.GetAttribute("type")));
+            Assert.Equal("Base", ((System.Xml.XmlElement)joints[1]["parent"]).GetAttribute("link"));
+            Assert.Equal("Arm", ((System.Xml.XmlElement)joints[1]["child"]).GetAttribute("link"));
+            Assert.Equal(-1.5f, float.Parse(((System.Xml.XmlElement)joints[1]["limit"]).GetAttribute("lower"), System.Globalization.CultureInfo.InvariantCulture), 3);
+        }
     }
 }

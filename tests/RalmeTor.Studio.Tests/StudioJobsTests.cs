@@ -302,5 +302,37 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal("Arm", ((System.Xml.XmlElement)joints[1]["child"]).GetAttribute("link"));
             Assert.Equal(-1.5f, float.Parse(((System.Xml.XmlElement)joints[1]["limit"]).GetAttribute("lower"), System.Globalization.CultureInfo.InvariantCulture), 3);
         }
+
+        // ---- Metadata (MetadataLoaderPopup: extract, export, import, apply -> MetadataManager) ----
+
+        [Fact]
+        public void MetadataExtractedExportedImportedAndAppliedRebuildsTheJoints()
+        {
+            var (kinematics, root, part, arm) = Parts();
+            kinematics.PhysicalizeTarget(part, KinematicsManager.PartType.FIXED, true);
+            kinematics.PhysicalizeTarget(arm, KinematicsManager.PartType.HINGE, true);
+            KinematicsManager.SetTargetParent(arm, part);
+            var metadata = new GameObject("MetadataManager").AddComponent<MetadataManager>();
+            metadata.sceneObjects = root.gameObject;
+            metadata.xmlFile = Path.Combine(m_Dir, "cell.xml");
+            Host.Step();
+
+            metadata.ExtractAllMetadataFromScene();
+            metadata.ExportAllSceneMetadata();
+            Assert.Contains("Arm", File.ReadAllText(metadata.xmlFile));
+
+            // the same parts, not physical, read the file back
+            kinematics.PhysicalizeTarget(arm, KinematicsManager.PartType.NONE, true);
+            kinematics.PhysicalizeTarget(part, KinematicsManager.PartType.NONE, true);
+            metadata.ClearAllMetadata();
+            Assert.Equal(KinematicsManager.PartType.NONE, KinematicsManager.GetPartType(arm));
+
+            metadata.ImportMetadata();
+            metadata.ApplyAllMetadata();
+
+            Assert.Equal(KinematicsManager.PartType.FIXED, KinematicsManager.GetPartType(part));
+            Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
+            Assert.Same(part, KinematicsManager.GetPartParent(arm));
+        }
     }
 }

@@ -205,7 +205,7 @@ namespace RalmeTor.Studio
             // The template must contain sheet "Feuil1" with rows 0 to 2 and the cells read here;
             // their styles, width and height are copied into the new cells.
             XSSFSheet feuil = (XSSFSheet)workbookTarget.GetSheet("Feuil1");
-            int columnWidth = feuil.GetColumnWidth(1);
+            double columnWidth = feuil.GetColumnWidth(1);
             short rowHeight = feuil.GetRow(2).Height;
             XSSFCellStyle cellAnchorStyle = (XSSFCellStyle)feuil.GetRow(1).GetCell(0).CellStyle;
             XSSFCellStyle cellTitleColumnStyle = (XSSFCellStyle)feuil.GetRow(1).GetCell(1).CellStyle;

@@ -31,6 +31,7 @@ namespace RalmeTor.Studio.Tests
 
         public void Dispose()
         {
+            Host.DeltaTime = 1f / 60f;
             Host.Reset();
             Directory.Delete(m_Dir, true);
         }
@@ -333,6 +334,57 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(KinematicsManager.PartType.FIXED, KinematicsManager.GetPartType(part));
             Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
+        }
+
+        // ---- History and chronometers to xlsx (HistoryPopup, ChronoPopup -> HistoryManager, ChronoManager) ----
+
+        /// <summary>The program's data folder, holding the templates the Studio ships (xde_studio/Reporting).</summary>
+        void UseInstalledTemplates() => Host.SetPaths(AppDomain.CurrentDomain.BaseDirectory, m_Dir);
+
+        [Fact]
+        public void HistoryIsExportedToXlsxFromTheTemplate()
+        {
+            UseInstalledTemplates();
+            var part = new GameObject("Gear").transform;
+            var history = new GameObject("HistoryManager").AddComponent<HistoryManager>();
+            Host.Step();
+
+            history.AddHistoryItem(part);
+            part.position = new Vector3(0, 0, 2);
+            history.SaveLastHistoryItem(HistoryManager.HistoryFlag.TRANSLATE_Z);
+            history.exportPath = Path.Combine(m_Dir, "history.xlsx");
+            history.ExportHistory();
+
+            var sheet = new XSSFWorkbook(history.exportPath).GetSheet("Feuil1");
+            Assert.Equal("Gear", sheet.GetRow(2).GetCell(1).StringCellValue);
+            Assert.Equal(HistoryManager.HistoryFlag.TRANSLATE_Z.ToString(), sheet.GetRow(2).GetCell(2).StringCellValue);
+            Assert.Equal(history.items[0].GetDelta(), sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
+        }
+
+        [Fact]
+        public void ChronometersAreExportedToXlsxFromTheTemplate()
+        {
+            UseInstalledTemplates();
+            var chronos = new GameObject("ChronoManager").AddComponent<ChronoManager>();
+            Host.DeltaTime = 0.5f;
+            Host.Step();
+            chronos.AddChronoItem();
+            chronos.SetChronoItemTitle(0, "Screwing");
+
+            chronos.StartChrono(0);
+            Host.Step(2);
+            chronos.SaveChrono(0);
+            Host.Step(4);
+            chronos.SaveChrono(0);
+            chronos.StopChrono(0);
+            chronos.exportPath = Path.Combine(m_Dir, "chronos.xlsx");
+            chronos.ExportChronos();
+
+            var sheet = new XSSFWorkbook(chronos.exportPath).GetSheet("Feuil1");
+            Assert.Equal("Screwing", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.Equal(1.0, sheet.GetRow(2).GetCell(1).NumericCellValue, 5);
+            Assert.Equal(2.0, sheet.GetRow(3).GetCell(1).NumericCellValue, 5);
+            Assert.Equal("Chrono 2", sheet.GetRow(3).GetCell(0).StringCellValue);
         }
     }
 }

@@ -193,7 +193,7 @@ namespace UnityEngine.Video
         public bool isPaused { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public Texture texture => targetTexture;
         public void Prepare() { isPrepared = true; prepareCompleted?.Invoke(this); }
-        public void Play() { if (!isPrepared) Prepare(); isPlaying = true; isPaused = false; started?.Invoke(this); }
+        public void Play() { if (!isPrepared) Prepare(); isPlaying = true; isPaused = false; started?.Invoke(this); EndIfBlank(); }
         public void Pause() { isPlaying = false; isPaused = true; }
         public void Stop() { isPlaying = false; isPaused = false; isPrepared = false; frame = -1; time = 0; }
         public void StepForward() => frame++;

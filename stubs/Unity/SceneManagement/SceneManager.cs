@@ -149,18 +149,22 @@ namespace UnityEngine.SceneManagement
         {
             if (r == null) return null;
             var op = new AsyncOperation();
-            op.m_OnActivate = () => DoLoad(r, mode);
+            // A deferred load lists its scene at once (not loaded yet), as Unity does.
+            var pending = async || Engine.InFrame ? new SceneData { Name = r.Name, Path = r.Path, BuildIndex = s_BuildScenes.IndexOf(r) } : null;
+            if (pending != null) SceneData.Loaded.Add(pending);
+            op.m_OnActivate = () => DoLoad(r, mode, pending);
             if (async || Engine.InFrame) Engine.s_Operations.Add(op);
             else op.TryComplete();
             return op;
         }
 
-        static void DoLoad(Registered r, LoadSceneMode mode)
+        static void DoLoad(Registered r, LoadSceneMode mode, SceneData pending = null)
         {
             if (mode == LoadSceneMode.Single)
-                foreach (var s in SceneData.Loaded.ToArray()) Unload(s);
-            var d = new SceneData { Name = r.Name, Path = r.Path, BuildIndex = s_BuildScenes.IndexOf(r), IsLoaded = true };
-            SceneData.Loaded.Add(d);
+                foreach (var s in SceneData.Loaded.ToArray()) if (s.IsLoaded) Unload(s);
+            var d = pending ?? new SceneData { Name = r.Name, Path = r.Path, BuildIndex = s_BuildScenes.IndexOf(r) };
+            d.IsLoaded = true;
+            if (pending == null) SceneData.Loaded.Add(d);
             if (mode == LoadSceneMode.Single || SceneData.Active == null) SceneData.Active = d;
             var scene = new Scene(d);
             var before = SceneData.Loading;

@@ -1,0 +1,130 @@
+// The Unity host's part for RalmeTor.Studio: the scenes are engine assets and are not in the repo, so
+// this says what each one holds (only the objects the start needs: the suite's own start classes and
+// the UI objects they look up by name, with the buttons wired as the scenes wire them).
+using System.IO;
+using RalmeTor.Studio;
+using RalmeTor.Studio.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using UnityStandIn;
+
+public static class StudioScenes
+{
+    public const string Splash = "Splash";
+
+    // dataPath is Application.dataPath (Settings.xml goes to dataPath/xde_studio/Settings);
+    // resources is the folder holding the Resources assets (XdeStudioProjectSettings.xml).
+    public static void Register(string dataPath, string resources)
+    {
+        Host.SetPaths(dataPath);
+        Directory.CreateDirectory(Path.Combine(dataPath, ApplicationSettings.ApplicationBuildSubfolder));
+        Host.RegisterResource("XdeStudioProjectSettings", () => new TextAsset(File.ReadAllText(Path.Combine(resources, "XdeStudioProjectSettings.xml"))));
+        Host.RegisterScene(Splash, s => BuildSplash());
+        Host.RegisterScene(ApplicationManager.StartScene, s => BuildStartScreen());
+        Host.RegisterScene(ApplicationManager.MainScene, s => BuildMain());
+        foreach (string mode in ApplicationManager.ApplicationScenes)
+            Host.RegisterScene(mode, s => BuildMode());
+    }
+
+    // Splash: the intro video (missing art: a blank placeholder clip, which ends at once).
+    static void BuildSplash()
+    {
+        var go = new GameObject("SplashScreen");
+        var video = go.AddComponent<VideoPlayer>();
+        video.clip = new VideoClip();
+        go.AddComponent<ApplicationSplashScreen>().videoPlayer = video;
+    }
+
+    // 00_StartScreen: the mode buttons and the network panel ApplicationStartScreen fills.
+    static void BuildStartScreen()
+    {
+        var root = new GameObject("StartScreen");
+        var screen = root.AddComponent<ApplicationStartScreen>();
+        var modes = Child(root, "ModeButtons");
+        Button(modes, "PreparationButton", () => screen.LoadScene((int)ApplicationManager.ApplicationMode.PREPARATION));
+        Button(modes, "SimulationButton", () => screen.LoadScene((int)ApplicationManager.ApplicationMode.SIMULATION));
+        Button(modes, "CollaborationButton", () => screen.LoadScene((int)ApplicationManager.ApplicationMode.COLLABORATION));
+        Button(modes, "ReportingButton", () => screen.LoadScene((int)ApplicationManager.ApplicationMode.REPORTING));
+        Button(root, "QuitButton", screen.CloseApplication);
+        var panel = Child(root, "NetworkPanel");
+        Input(panel, "ServerAddressValue", screen.OnSetServerAddress);
+        Input(panel, "LocalAddressValue", screen.OnSetLocalAddress);
+        Options(panel, "PlayerIdValue", screen.OnSetPlayerId, "1", "2", "3", "4");
+        Child(panel, "RouterUseWan").AddComponent<Toggle>().onValueChanged.AddListener(v => screen.OnSetRouterUseWan());
+        Input(panel, "RouterAddressValue", screen.OnSetRouterAddress);
+        Input(panel, "RouterPortValue", screen.OnSetRouterPort);
+        Input(panel, "RouterRealmValue", screen.OnSetRouterRealm);
+        Options(panel, "RouterWssValue", screen.OnSetRouterWss, "ws", "wss");
+    }
+
+    // 01_Main: the managers (ApplicationManager requires ObjectManager and ApplicationSettings) and
+    // the root of the scene objects.
+    static void BuildMain()
+    {
+        var managers = new GameObject("Managers");
+        managers.AddComponent<ObjectManager>().sceneObjects = new GameObject("SceneObjects");
+        managers.AddComponent<ApplicationSettings>();
+        managers.AddComponent<ApplicationManager>();
+        managers.AddComponent<KinematicsManager>();
+        managers.AddComponent<ScenarioManager>();
+        var players = new GameObject("Players");
+        players.AddComponent<XdeNetwork.XdeIdentity>();
+        players.AddComponent<XdeNetwork.XdeRPCApi>();
+        players.AddComponent<PlayerManager>();
+    }
+
+    // 02_Preparation .. 05_Reporting: the GUI with the application menu (mode buttons, home
+    // button) and the home popup it opens.
+    static void BuildMode()
+    {
+        var gui = new GameObject("GUI");
+        var popups = Child(gui, "Popups");
+        var homeObject = Child(popups, "HomePopup");
+        var home = homeObject.AddComponent<HomePopup>();
+        Button(homeObject, "HomeButton", home.OnGoBackHome);
+        Button(homeObject, "QuitButton", home.OnCloseApplication);
+        var menuObject = Child(gui, "ApplicationMenu");
+        var menu = menuObject.AddComponent<ApplicationMenu>();
+        menu.popups.Add(home);
+        Button(menuObject, "HomeButton", () => menu.OpenOrClosePopup(0));
+        foreach (ApplicationManager.ApplicationMode mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING })
+            Button(menuObject, mode + "Button", () => menu.OnSwitchApplicationMode((int)mode));
+    }
+
+    // A click on the button at path, sent during the next frame as the event system sends it.
+    public static void Click(string path)
+    {
+        System.Threading.SynchronizationContext.Current.Post(_ => ClickNow(path), null);
+        Host.Step();
+    }
+
+    static void ClickNow(string path)
+    {
+        var button = GameObject.Find(path)?.GetComponent<Button>();
+        if (button == null)
+            throw new System.InvalidOperationException("no button " + path);
+        button.onClick.Invoke();
+    }
+
+    static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    static void Button(GameObject parent, string name, UnityEngine.Events.UnityAction onClick) =>
+        Child(parent, name).AddComponent<Button>().onClick.AddListener(onClick);
+
+    static void Input(GameObject parent, string name, UnityEngine.Events.UnityAction onEnd) =>
+        Child(parent, name).AddComponent<InputField>().onEndEdit.AddListener(t => onEnd());
+
+    static void Options(GameObject parent, string name, UnityEngine.Events.UnityAction onChanged, params string[] options)
+    {
+        var dropdown = Child(parent, name).AddComponent<Dropdown>();
+        foreach (string o in options)
+            dropdown.options.Add(new Dropdown.OptionData(o));
+        dropdown.onValueChanged.AddListener(v => onChanged());
+    }
+}

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 using RalmeTor.Control;
 using RalmeTor.Studio.SerializerV8;
+using RalmeTor.Studio.SerializerV7; // 021 put the robot monitor serializers in SerializerV7
+using XdeControlModelSerializer = RalmeTor.Studio.SerializerV8.XdeControlModelSerializer;
 
 namespace RalmeTor.Studio
 {

@@ -48,21 +48,25 @@ namespace RalmeTor.Studio.Tests
             monitor.robot = robot;
             monitor.currentPosition = new[] { 0.5 };
 
-            var robotBytes = Save(new XdeRobotSerializer(), robot);
-            var pdBytes = Save(new XdeRobotPDControllerSerializer(), pd);
-            var frame = Save(new XdeRobotPositionMonitorRecorder(), monitor);
+            // the serializers as the robots plugin registers them
+            var plugin = new GameObject("Plugins").AddComponent<XdeRobotsSerializer>();
+            var robotSerializer = plugin.Serializers[typeof(XdeRobot)];
+            var pdSerializer = plugin.Serializers[typeof(XdeRobotPDController)];
+            var recorder = plugin.FrameRecorders[typeof(RalmeTor.Robots.Monitoring.XdeRobotPositionMonitor)];
+            var robotBytes = Save(robotSerializer, robot);
+            var pdBytes = Save(pdSerializer, pd);
+            var frame = Save(recorder, monitor);
 
             var newGo = Tree("new", out XdeRobot loaded, out XdeRigidBody[] newBodies);
             SceneSerializer.oldUidToNewGO = new Dictionary<int, GameObject>
             {
                 { oldGo.GetInstanceID(), newGo }, { bodies[0].gameObject.GetInstanceID(), newBodies[0].gameObject }, { bodies[1].gameObject.GetInstanceID(), newBodies[1].gameObject },
             };
-            var pdSerializer = new XdeRobotPDControllerSerializer();
             pdSerializer.Create(pdBytes, newGo, 0);
-            new XdeRobotSerializer().Deserialize(robotBytes, loaded, 0);
+            robotSerializer.Deserialize(robotBytes, loaded, 0);
             Assert.Equal(pdBytes.Length, pdSerializer.Deserialize(pdBytes, newGo.GetComponent<XdeRobotPDController>(), 0));
             var newMonitor = newGo.AddComponent<RalmeTor.Robots.Monitoring.XdeRobotPositionMonitor>();
-            new XdeRobotPositionMonitorRecorder().Deserialize(frame, newMonitor, 0);
+            recorder.Deserialize(frame, newMonitor, 0);
 
             Assert.Same(newBodies[0], loaded.root);
             Assert.Equal(newBodies, loaded.robotBodies.Select(b => b.body));

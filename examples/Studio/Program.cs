@@ -24,8 +24,11 @@ static class Program
         if (!Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<ApplicationStartScreen>() != null, 10))
             return Fail("the splash did not reach the start screen");
 
+        string button = "StartScreen/ModeButtons/" + char.ToUpper(mode.ToString()[0]) + mode.ToString().Substring(1).ToLower() + "Button";
+        if (GameObject.Find(button) == null)
+            return Fail("the start screen shows no " + mode + " button for player " + ApplicationSettings.settings.playerId + " (Settings.xml)");
         Console.WriteLine("[host] click " + mode);
-        StudioScenes.Click("StartScreen/ModeButtons/" + char.ToUpper(mode.ToString()[0]) + mode.ToString().Substring(1).ToLower() + "Button");
+        StudioScenes.Click(button);
         Host.Step(5);
         Console.WriteLine("[host] Settings.xml written: " + File.Exists(ApplicationSettings.SettingsFile) + " (" + ApplicationSettings.SettingsFile + ")");
         Console.WriteLine("[host] managers: ApplicationManager " + Found<ApplicationManager>() + ", ObjectManager " + Found<ObjectManager>()

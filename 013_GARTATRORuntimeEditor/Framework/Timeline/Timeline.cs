@@ -29,11 +29,14 @@ namespace GARTATRO.RuntimeEditor
     public class TimelineLabel : MonoBehaviour
     {
         [SerializeField] private TMP_InputField m_textField = null;
+        [SerializeField] private RectTransform m_background = null;
 
         public float m_Start;
         public float m_Duration;
 
         public TMP_InputField TextField => m_textField;
+
+        public RectTransform Background => m_background;
     }
 
     /// <summary>The ruler of the timeline: time marks ThickSize units apart.</summary>

@@ -17,6 +17,7 @@ namespace GARTATRO.RuntimeEditor
             PlayBackward,
             BEGINNING_TO_END = PlayForward,
             END_TO_BEGINNING = PlayBackward,
+            FORWARD = PlayForward,
         }
 
         public enum RepeatMode
@@ -25,6 +26,7 @@ namespace GARTATRO.RuntimeEditor
             Loop,
             ONCE = Once,
             REPEATING = Loop,
+            NONE = Once,
         }
 
         /// <summary>What a track factory gets: the animation and the track's index.</summary>

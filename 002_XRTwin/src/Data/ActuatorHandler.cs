@@ -4,6 +4,7 @@ using RalmeTor.Studio;
 using xde.dynamics;
 using xde.csharp;
 using xde.kinematics;
+using xde_types.core;
 
 namespace XRTwin.Data
 {
@@ -55,14 +56,14 @@ namespace XRTwin.Data
         public CouplingMode ActuatorMode
         {
             // Can differ from the stored behaviour until SyncWithData runs.
-            get => KinematicsManager.GetPartControllerMode(m_transformHandler.Transform);
+            get => (CouplingMode)KinematicsManager.GetPartControllerMode(m_transformHandler.Transform);
             set 
             {
                 // Listeners run before the controller is updated, so inside the callback the
                 // getter still returns the old mode.
                 CouplingModeChanged?.Invoke(value);
                 this.Behaviour.actuatorMode = value;
-                KinematicsManager.SetTargetControllerMode(m_transformHandler.Transform, value);
+                KinematicsManager.SetTargetControllerMode(m_transformHandler.Transform, (coupling_mode)value);
             }
         }
 
@@ -122,7 +123,7 @@ namespace XRTwin.Data
         /// </summary>
         public void SyncWithData()
         {
-            KinematicsManager.SetTargetControllerMode(m_transformHandler.Transform, this.Behaviour.actuatorMode);
+            KinematicsManager.SetTargetControllerMode(m_transformHandler.Transform, (coupling_mode)this.Behaviour.actuatorMode);
             KinematicsManager.SetTargetControllerDesiredPosition(m_transformHandler.Transform, this.Behaviour.position);
             KinematicsManager.SetTargetControllerProportionalGain(m_transformHandler.Transform, this.Behaviour.proportionalGain);
             KinematicsManager.SetTargetControllerDesiredVelocity(m_transformHandler.Transform, this.Behaviour.velocity);

@@ -3,6 +3,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using XRTwin.Data;
+using Utils = Battlehub.Utils;
 
 namespace XRTwin
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using GARTATRO.Tools;
 using UnityEngine;
-using RalmeTor.Studio.KinematicsManager;
+using static RalmeTor.Studio.KinematicsManager;
 
 namespace XRTwin
 {

@@ -26,3 +26,4 @@ namespace LS.XRSuite.NetworkData.Annotation { internal static class NamespacePla
 namespace LS.XRSuite.RuntimeEditor { internal static class NamespacePlaceholder { } }
 namespace LS.XRTwin.Network.Data { internal static class NamespacePlaceholder { } }
 namespace LS.XRTwin.UI.Configuration { internal static class NamespacePlaceholder { } }
+namespace XRSuite.Core.IO { internal static class NamespacePlaceholder { } }

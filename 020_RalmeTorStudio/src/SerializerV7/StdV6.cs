@@ -1,6 +1,6 @@
 using System.Globalization;
 using UnityEngine;
-using xde_types;
+using xde_types; using core = xde_types.core;
 using RalmeTor.Core;
 using RalmeTor.Core.Collision;
 using RalmeTor.Core.Monitoring;

@@ -80,7 +80,7 @@ namespace RalmeTor.Studio.SerializerV8
 
             // The base frame is read last, after trackerId, as in Serialize. This order must not
             // change for version 0 records.
-            offset += ComponentIdSerializer.Deserialize(src, out comp.baseFrame, offset);
+            offset += ComponentIdSerializer.Deserialize(src, ref comp.baseFrame, offset);
 
             return offset - offset0;
         }

@@ -367,7 +367,7 @@ namespace RalmeTor.Studio.SerializerV8
             int init_offset = offset;
 
             Type type = null;
-            offset += SystemTypeSerializer.Deserialize(src, out type, offset);
+            offset += SystemTypeSerializer.Deserialize(src, ref type, offset);
 
             if (value.GetComponent(type) == null)
             {
@@ -411,7 +411,7 @@ namespace RalmeTor.Studio.SerializerV8
             int init_offset = offset;
 
             Type type = null;
-            offset += SystemTypeSerializer.Deserialize(src, out type, offset);
+            offset += SystemTypeSerializer.Deserialize(src, ref type, offset);
 
             int nbProps = 0;
             offset += xde_types.xde_int.deserialize(src, out nbProps, offset);
@@ -421,7 +421,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbProps; i++)
             {
                 XdeAsbStep tmp = null;
-                offset += ComponentIdSerializer.Deserialize(src, out tmp, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref tmp, offset, null);
                 value.dependencies.Add(tmp);
             }
 
@@ -430,7 +430,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbProps; i++)
             {
                 XdeAsbStep tmp = null;
-                offset += ComponentIdSerializer.Deserialize(src, out tmp, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref tmp, offset, null);
             }
 
 
@@ -465,7 +465,7 @@ namespace RalmeTor.Studio.SerializerV8
             int init_offset = offset;
 
             Type type = null;
-            offset += SystemTypeSerializer.Deserialize(src, out type, offset);
+            offset += SystemTypeSerializer.Deserialize(src, ref type, offset);
 
             int nbProps = 0;
             offset += xde_types.xde_int.deserialize(src, out nbProps, offset);
@@ -473,7 +473,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbProps; i++)
             {
                 XdeAsbStep tmp = null;
-                offset += ComponentIdSerializer.Deserialize(src, out tmp, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref tmp, offset, null);
                 value.dependencies.Add(tmp);
             }
 
@@ -506,7 +506,7 @@ namespace RalmeTor.Studio.SerializerV8
             int init_offset = offset;
 
             Type type = null;
-            offset += SystemTypeSerializer.Deserialize(src, out type, offset);
+            offset += SystemTypeSerializer.Deserialize(src, ref type, offset);
 
             // Defaults to true, and the value read from the data always overwrites it.
             bool active = true;
@@ -519,7 +519,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbProps; i++)
             {
                 XdeAsbStep tmp = null;
-                offset += ComponentIdSerializer.Deserialize(src, out tmp, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref tmp, offset, null);
                 value.dependencies.Add(tmp);
             }
 
@@ -567,7 +567,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbKeypoints; i++)
             {
                 XdeAsbKeypoint keyptr = null;
-                offset += ComponentIdSerializer.Deserialize(src, out keyptr, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref keyptr, offset, null);
                 placing.keypoints.Add(keyptr);
             }
 
@@ -577,7 +577,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbInterestPoints; i++)
             {
                 XdeAsbInterestPoint pt = null;
-                offset += ComponentIdSerializer.Deserialize(src, out pt, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref pt, offset, null);
                 placing.interestPoints.Add(pt);
             }
 
@@ -591,7 +591,7 @@ namespace RalmeTor.Studio.SerializerV8
             int array_size = 0;
             offset += xsm.serialization.msgpack.xsm_headers.deserializeArrayHeader(src, offset, out array_size);
 
-            offset += ComponentIdSerializer.Deserialize(src, out step.robotCoupling, offset, null);
+            offset += ComponentIdSerializer.Deserialize(src, ref step.robotCoupling, offset, null);
 
             int mode = 0;
             offset += xde_types.xde_int.deserialize(src, out mode, offset);
@@ -608,7 +608,7 @@ namespace RalmeTor.Studio.SerializerV8
             int array_size = 0;
             offset += xsm.serialization.msgpack.xsm_headers.deserializeArrayHeader(src, offset, out array_size);
 
-            offset += ComponentIdSerializer.Deserialize(src, out step.robotCoupling, offset, null);
+            offset += ComponentIdSerializer.Deserialize(src, ref step.robotCoupling, offset, null);
 
             // Only version 0 robot moves carry this inner version. It is read to keep the offset
             // aligned and then ignored.
@@ -626,7 +626,7 @@ namespace RalmeTor.Studio.SerializerV8
                 XdeAsbRobotKeypoint newKeyframe = null;
                 // Keypoints are resolved by id only. The robot deserializes them, so no parent is
                 // given here.
-                offset += ComponentIdSerializer.Deserialize(src, out newKeyframe, offset, null); // no parent because is deserialized by robot.
+                offset += ComponentIdSerializer.Deserialize(src, ref newKeyframe, offset, null); // no parent because is deserialized by robot.
                 step.keypoints.Add(newKeyframe);
             }
             
@@ -639,7 +639,7 @@ namespace RalmeTor.Studio.SerializerV8
             int array_size = 0;
             offset += xsm.serialization.msgpack.xsm_headers.deserializeArrayHeader(src, offset, out array_size);
 
-            offset += ComponentIdSerializer.Deserialize(src, out step.robotCoupling, offset, null);
+            offset += ComponentIdSerializer.Deserialize(src, ref step.robotCoupling, offset, null);
             
             int nbKeyframes = 0;
             offset += xde_types.xde_int.deserialize(src, out nbKeyframes, offset);
@@ -648,7 +648,7 @@ namespace RalmeTor.Studio.SerializerV8
             for (int i = 0; i < nbKeyframes; i++)
             {
                 XdeAsbRobotKeypoint newKeyframe = null;
-                offset += ComponentIdSerializer.Deserialize(src, out newKeyframe, offset, null);
+                offset += ComponentIdSerializer.Deserialize(src, ref newKeyframe, offset, null);
                 step.keypoints.Add(newKeyframe);
             }
 
@@ -679,7 +679,7 @@ namespace RalmeTor.Studio.SerializerV8
             // Same unchecked int-to-enum cast as for the robot mode.
             step.type = (XdeAsbActionStep.XdeAsbActionType)type;
 
-            offset += ComponentIdSerializer.Deserialize(src, out step.scenario, offset, null);
+            offset += ComponentIdSerializer.Deserialize(src, ref step.scenario, offset, null);
 
             return offset - init_offset;
         }
@@ -693,7 +693,7 @@ namespace RalmeTor.Studio.SerializerV8
 
             // The order controller, position, velocity must match Serialize. Both values are
             // doubles and take the full double size.
-            offset += ComponentIdSerializer.Deserialize(src, out step.controller, offset, null);
+            offset += ComponentIdSerializer.Deserialize(src, ref step.controller, offset, null);
             offset += xde_types.xde_double.deserialize(src, out step.desiredPosition, offset);
             offset += xde_types.xde_double.deserialize(src, out step.desiredVelocity, offset);
 

@@ -90,10 +90,10 @@ namespace RalmeTor.Studio.SerializerV8
         {
             int offset0 = offset;
 
-            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, out comp.targetRigidBody, offset);
-            offset += ComponentIdSerializer.Deserialize<Transform>(src, out comp.baseFrame, offset);
-            offset += ComponentIdSerializer.Deserialize<XdePositionDevice>(src, out comp.device, offset);
-            offset += ComponentIdSerializer.Deserialize<Transform>(src, out comp.observationFrame, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, ref comp.targetRigidBody, offset);
+            offset += ComponentIdSerializer.Deserialize<Transform>(src, ref comp.baseFrame, offset);
+            offset += ComponentIdSerializer.Deserialize<XdePositionDevice>(src, ref comp.device, offset);
+            offset += ComponentIdSerializer.Deserialize<Transform>(src, ref comp.observationFrame, offset);
             offset += xde_bool.deserialize(src, out comp.autoAttach, offset);
             offset += xde_bool.deserialize(src, out comp.computeOffsetOnAttach, offset);
             offset += xde_bool.deserialize(src, out comp.enableLeverArm, offset);
@@ -127,10 +127,10 @@ namespace RalmeTor.Studio.SerializerV8
         {
             int offset0 = offset;
 
-            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, out comp.targetRigidBody, offset);
-            offset += ComponentIdSerializer.Deserialize<Transform>(src, out comp.baseFrame, offset);
-            offset += ComponentIdSerializer.Deserialize<XdePositionDevice>(src, out comp.device, offset);
-            offset += ComponentIdSerializer.Deserialize<Transform>(src, out comp.observationFrame, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, ref comp.targetRigidBody, offset);
+            offset += ComponentIdSerializer.Deserialize<Transform>(src, ref comp.baseFrame, offset);
+            offset += ComponentIdSerializer.Deserialize<XdePositionDevice>(src, ref comp.device, offset);
+            offset += ComponentIdSerializer.Deserialize<Transform>(src, ref comp.observationFrame, offset);
             offset += xde_bool.deserialize(src, out comp.autoAttach, offset);
             offset += xde_bool.deserialize(src, out comp.computeOffsetOnAttach, offset);
             offset += xde_bool.deserialize(src, out comp.enableLeverArm, offset);

@@ -72,7 +72,7 @@ namespace RalmeTor.Studio.SerializerV8
             int offset0 = offset; // initial offset
 
             // target rigid body
-            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, out rbsv.targetBody, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, ref rbsv.targetBody, offset);
 
             // velocity
             offset += xde_float.deserialize(src, out rbsv.velocity, offset);

@@ -73,8 +73,8 @@ namespace RalmeTor.Studio.SerializerV8
         {
             int offset0 = offset;
 
-            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, out comp.targetRigidBody, offset);
-            offset += ComponentIdSerializer.Deserialize<XdeVelocityDevice>(src, out comp.device, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, ref comp.targetRigidBody, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeVelocityDevice>(src, ref comp.device, offset);
             offset += xde_bool.deserialize(src, out comp.autoAttach, offset);
             offset += xde_bool.deserialize(src, out comp.useObservationFrame, offset);
             offset += xde_double.deserialize(src, out comp.tau, offset);
@@ -101,8 +101,8 @@ namespace RalmeTor.Studio.SerializerV8
         {
             int offset0 = offset;
 
-            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, out comp.targetRigidBody, offset);
-            offset += ComponentIdSerializer.Deserialize<XdeVelocityDevice>(src, out comp.device, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeRigidBody>(src, ref comp.targetRigidBody, offset);
+            offset += ComponentIdSerializer.Deserialize<XdeVelocityDevice>(src, ref comp.device, offset);
             offset += xde_bool.deserialize(src, out comp.autoAttach, offset);
             offset += xde_bool.deserialize(src, out comp.useObservationFrame, offset);
             offset += xde_double.deserialize(src, out comp.tau, offset);

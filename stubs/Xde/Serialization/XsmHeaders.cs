@@ -20,6 +20,9 @@ namespace xsm.serialization.msgpack
     public class xsm_headers_out
     {
         public static int deserializeArrayHeader(byte[] src, int offset, out int n) => mp.ReadArrayHeader(src, offset, out n);
+        // uint counts, as XdeColliderMonitorSerializer passes them
+        public static int headerSize3(uint n) => xsm_headers.headerSize3((int)n);
+        public static int serializeArrayHeader(byte[] dest, uint n, int offset) => xsm_headers.serializeArrayHeader(dest, (int)n, offset);
     }
 
     public static class xmp_nil

@@ -55,7 +55,7 @@ namespace xde_types
         public double transverseShearStiffnessZ;
     }
 
-    public class BeamMaterial
+    public class BeamMaterial : UnityEngine.ScriptableObject // created by XdeCircularBeamSerializer through ScriptableObject.CreateInstance
     {
         public string mat_name = "";
         public float linearMass;

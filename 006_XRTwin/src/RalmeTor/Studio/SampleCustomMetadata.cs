@@ -288,13 +288,13 @@ namespace RalmeTor.Studio
         // Create new metadata attributes here
 
         // Define all the custom metadata
-        metadataInfos.Add("Sample_User_Name", new Metadata.MetadataInfo(true, Metadata.KeywordType.STRING));
-        metadataInfos.Add("Sample_User_RightHanded", new Metadata.MetadataInfo(true, Metadata.KeywordType.BOOL));
-        metadataInfos.Add("Sample_User_Age", new Metadata.MetadataInfo(true, Metadata.KeywordType.INT));
-        metadataInfos.Add("Sample_User_Height", new Metadata.MetadataInfo(true, Metadata.KeywordType.DOUBLE));
-        metadataInfos.Add("Sample_Replay_Keypoints", new Metadata.MetadataInfo(true, Metadata.KeywordType.VECTOR_DOUBLE));
+        metadataInfos.Add("Sample_User_Name", new Metadata.MetadataInfo(true, Metadata.KeywordType.String));
+        metadataInfos.Add("Sample_User_RightHanded", new Metadata.MetadataInfo(true, Metadata.KeywordType.Bool));
+        metadataInfos.Add("Sample_User_Age", new Metadata.MetadataInfo(true, Metadata.KeywordType.Int));
+        metadataInfos.Add("Sample_User_Height", new Metadata.MetadataInfo(true, Metadata.KeywordType.Double));
+        metadataInfos.Add("Sample_Replay_Keypoints", new Metadata.MetadataInfo(true, Metadata.KeywordType.DoubleArray));
         // The activities are stored as an opaque byte blob, encoded by SampleActivitiesSerializer.
-        metadataInfos.Add("Sample_Activities", new Metadata.MetadataInfo(true, Metadata.KeywordType.BLOB));
+        metadataInfos.Add("Sample_Activities", new Metadata.MetadataInfo(true, Metadata.KeywordType.ByteArray));
 
         return metadataInfos;
       }

@@ -70,6 +70,8 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void SavedSceneLoadsBackIntoAnEmptyRoot()
         {
+            // The Studio scene holds a MetadataManager: metadata keywords are typed through it.
+            new GameObject("MetadataManager").AddComponent<MetadataManager>();
             var scene = new GameObject("Scene");
             var body = Child(scene, "Body", new Vector3(1, 2, 3));
             body.transform.localRotation = Quaternion.Euler(0, 90, 0);

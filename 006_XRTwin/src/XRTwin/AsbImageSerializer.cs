@@ -119,7 +119,7 @@ namespace XRTwin
 			for (int i = 0; i < nb_entries; ++i)
 			{
 				RalmeTor.Assembly.XdeAsbStep content = null;
-				p_offset += ComponentIdSerializer.Deserialize(p_src, out content, p_offset);
+				p_offset += ComponentIdSerializer.Deserialize(p_src, ref content, p_offset);
 				// Appends to the existing list without clearing it, so dependencies already
 				// present are kept.
 				p_value.dependencies.Add(content);

@@ -13,37 +13,8 @@ namespace RalmeTor.Core.Tests
 {
     /// <summary>Assembly scenarios run by XdeAsbScenario, set up as the Studio's ScenarioManager sets them up.</summary>
     [Collection("Unity host")]
-    public class AssemblyScenarioTests : IDisposable
+    public class AssemblyScenarioTests : SceneTest
     {
-        private GameObject m_root;
-        private XdeScene m_scene;
-
-        public AssemblyScenarioTests() => Host.Reset();
-
-        public void Dispose() => Host.Reset();
-
-        private void Load(Action build)
-        {
-            Host.RegisterScene("Assembly", _ =>
-            {
-                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
-                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>() };
-                m_root = new GameObject("Scene");
-                m_scene = m_root.AddComponent<XdeScene>();
-                build();
-            });
-            Host.LoadScene("Assembly");
-            Host.Step();
-        }
-
-        private T Add<T>(string name, Vector3 position = default) where T : UnityEngine.Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(m_root.transform);
-            go.transform.position = position;
-            return go.AddComponent<T>();
-        }
-
         /// <summary>A scenario (steps from its list, as ScenarioManager.AddAssemblyScenario makes it).</summary>
         private XdeAsbScenario Scenario()
         {

@@ -18,37 +18,8 @@ namespace RalmeTor.Core.Tests
 {
     /// <summary>The controllers, monitors and collision behaviours as the scene cycle runs them.</summary>
     [Collection("Unity host")]
-    public class MonitorsAndCollisionTests : IDisposable
+    public class MonitorsAndCollisionTests : SceneTest
     {
-        private GameObject m_root;
-        private XdeScene m_scene;
-
-        public MonitorsAndCollisionTests() => Host.Reset();
-
-        public void Dispose() => Host.Reset();
-
-        private void Load(Action build)
-        {
-            Host.RegisterScene("Simulation", _ =>
-            {
-                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
-                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>() };
-                m_root = new GameObject("Scene");
-                m_scene = m_root.AddComponent<XdeScene>();
-                build();
-            });
-            Host.LoadScene("Simulation");
-            Host.Step();
-        }
-
-        private T Add<T>(string name, Vector3 position = default) where T : UnityEngine.Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(m_root.transform);
-            go.transform.position = position;
-            return go.AddComponent<T>();
-        }
-
         private static XdeHingeJoint Hinge(XdeRigidBody body)
         {
             var hinge = body.gameObject.AddComponent<XdeHingeJoint>();

@@ -18,39 +18,8 @@ namespace RalmeTor.Core.Tests
     }
 
     [Collection("Unity host")]
-    public class SimulationCycleTests : IDisposable
+    public class SimulationCycleTests : SceneTest
     {
-        private GameObject m_root;
-        private XdeScene m_scene;
-        private DiContainer m_container;
-
-        public SimulationCycleTests() => Host.Reset();
-
-        public void Dispose() => Host.Reset();
-
-        /// <summary>Loads a scene holding an XdeScene, the objects build adds under it, and a SceneContext running XdeCoreInstaller.</summary>
-        private void Load(Action build)
-        {
-            Host.RegisterScene("Simulation", _ =>
-            {
-                var context = new GameObject("SceneContext").AddComponent<SceneContext>();
-                context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>() };
-                m_root = new GameObject("Scene");
-                m_scene = m_root.AddComponent<XdeScene>();
-                build();
-            });
-            Host.LoadScene("Simulation");
-            m_container = UnityEngine.Object.FindObjectOfType<SceneContext>().Container;
-            Host.Step();
-        }
-
-        private T Add<T>(string name) where T : UnityEngine.Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(m_root.transform);
-            return go.AddComponent<T>();
-        }
-
         [Fact]
         public async Task RigidBodiesAndHingeRunThroughStartStepsAndStop()
         {

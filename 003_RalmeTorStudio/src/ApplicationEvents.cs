@@ -420,7 +420,7 @@ namespace RalmeTor.Studio
 			InitRecorderTargets();
 			// After a player refresh the targets change, so the recorder is re-initialised with
 			// them using its deserialized version.
-			sceneRecorder.InitRecorder(sceneRecorder.DeserializedVersion);
+			sceneRecorder.InitRecorder(sceneRecorder.DeserializedVersion, sceneRecorder.IsReplaying);
 
 			// Show effort ratios GUI if needed
 			if (controlManager != null)
@@ -476,7 +476,7 @@ namespace RalmeTor.Studio
 		void RefreshScenarioListener(ApplicationManager.ApplicationMode previousMode, ApplicationManager.ApplicationMode newMode)
 		{
 			// Uses the current mode to choose the scene, not newMode.
-			Scene scene = SceneManager.GetSceneByName(ApplicationManager.ApplicationScenes[(uint)ApplicationManager.CurrentMode]);
+			Scene scene = SceneManager.GetSceneByName(ApplicationManager.ApplicationScenes[(int)ApplicationManager.CurrentMode]);
 			scenarioListener.RefreshScreenshotGUI(scene);
 
 			if (newMode == ApplicationManager.ApplicationMode.PREPARATION || newMode == ApplicationManager.ApplicationMode.SIMULATION)

@@ -201,7 +201,7 @@ namespace RalmeTor.Studio
             // styled cell in column 1. Those cells serve as style and width samples for each item
             // column.
             XSSFSheet sheet = (XSSFSheet)wb.GetSheet("Feuil1");
-            int columnWidth = sheet.GetColumnWidth(1);
+            int columnWidth = (int)sheet.GetColumnWidth(1);
             XSSFCellStyle style1 = (XSSFCellStyle)sheet.GetRow(1).GetCell(1).CellStyle;
             XSSFCellStyle style2 = (XSSFCellStyle)sheet.GetRow(2).GetCell(1).CellStyle;
             XSSFCellStyle style3 = (XSSFCellStyle)sheet.GetRow(3).GetCell(1).CellStyle;

@@ -106,7 +106,7 @@ namespace RalmeTor.Studio.UI {
         /// </summary>
         void RefreshSelectionMode() {
             RefreshPanels();
-            FreezeMenu(objectManager.SelectMode != global::ObjectManager.SelectionMode.MAIN);
+            FreezeMenu(objectManager.SelectMode != ObjectManager.SelectionMode.MAIN);
         }
         
         /**
@@ -114,7 +114,7 @@ namespace RalmeTor.Studio.UI {
         */
         void RefreshPanels() {
             // The close button is shown only in MAIN selection mode.
-            closeButton.SetActive(objectManager.SelectMode == global::ObjectManager.SelectionMode.MAIN);
+            closeButton.SetActive(objectManager.SelectMode == ObjectManager.SelectionMode.MAIN);
             RefreshPanels(objectManager.CurrentTarget, objectManager.SecondaryTarget, objectManager.SelectMode);
 
         }

@@ -121,11 +121,11 @@ namespace RalmeTor.Studio.UI {
         /// </summary>
         void RefreshSelectionMode() {
             RefreshPanels();
-            FreezeMenu(objectManager.SelectMode != global::ObjectManager.SelectionMode.MAIN);
+            FreezeMenu(objectManager.SelectMode != ObjectManager.SelectionMode.MAIN);
         }
         
         void RefreshPanels() {
-            closeButton.SetActive(objectManager.SelectMode == global::ObjectManager.SelectionMode.MAIN);
+            closeButton.SetActive(objectManager.SelectMode == ObjectManager.SelectionMode.MAIN);
             RefreshPanels(objectManager.CurrentTarget, objectManager.SecondaryTarget, objectManager.SelectMode);
         }
         

@@ -15,6 +15,8 @@ namespace cysario.unity
         RGB,
         /// <summary>The appearance's gradient along the points' height.</summary>
         GRADIENT,
+        /// <summary>Every point white.</summary>
+        DEFAULT_WHITE,
     }
 
     public partial class OctopclTreeServer
@@ -90,6 +92,11 @@ namespace cysario.unity
             if (appearance == Appearance.RGB)
             {
                 pointColors = l_tree.colors.ToArray();
+                return;
+            }
+            if (appearance == Appearance.DEFAULT_WHITE)
+            {
+                pointColors = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(Color.white, l_tree.points.Count));
                 return;
             }
             float l_min = float.MaxValue, l_max = float.MinValue;

@@ -27,12 +27,11 @@ namespace RalmeTor.Studio.Tests
                 Task<T> task = call();
                 for (int i = 0; i < maxFrames && !(task.IsCompleted && (done == null || done())); i++)
                 {
-                    while (true)
-                    {
-                        (SendOrPostCallback, object) next;
-                        lock (pump.m_Queue) { if (pump.m_Queue.Count == 0) break; next = pump.m_Queue.Dequeue(); }
-                        next.Item1(next.Item2);
-                    }
+                    // only what was posted before this frame, as the main thread does: a loop that
+                    // awaits Task.Yield until a coroutine ends must let frames run in between
+                    (SendOrPostCallback, object)[] queued;
+                    lock (pump.m_Queue) { queued = pump.m_Queue.ToArray(); pump.m_Queue.Clear(); }
+                    foreach (var next in queued) next.Item1(next.Item2);
                     Host.Step();
                     if (!task.IsCompleted || (done != null && !done())) Thread.Sleep(1);
                 }

@@ -361,6 +361,30 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(history.items[0].GetDelta(), sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
         }
 
+        // ReportMenu.OnTakeScreenshot -> ReportManager.TakeScreenshot; ReportPopup.OnSetReportItemNote, OnReportExport -> ExportReport
+        [Fact]
+        public void ReportWithAScreenshotIsExportedToXlsxFromTheTemplate()
+        {
+            UseInstalledTemplates();
+            var report = new GameObject("ReportManager").AddComponent<ReportManager>();
+            report.screenshotPath = Path.Combine(m_Dir, "shots");
+            Host.Step();
+
+            string shot = report.TakeScreenshot("left hand");
+            Assert.True(Host.RunUntil(() => File.Exists(shot), 10));
+            Assert.StartsWith("left_hand_screenshot_", Path.GetFileName(shot));
+            report.SetReportItemNote(0, "gap at the hinge");
+            report.reportPath = Path.Combine(m_Dir, "report.xlsx");
+            report.ExportReport();
+
+            var sheet = (XSSFSheet)new XSSFWorkbook(report.reportPath).GetSheet("Feuil1");
+            Assert.Equal("Item 1", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.Equal("gap at the hinge", sheet.GetRow(3).GetCell(1).StringCellValue);
+            Assert.Equal(0.0, sheet.GetRow(4).GetCell(1).NumericCellValue);
+            var picture = Assert.Single(((XSSFDrawing)sheet.GetDrawingPatriarch()).GetShapes().OfType<XSSFPicture>());
+            Assert.Equal((1, 2), (picture.ClientAnchor.Col1, picture.ClientAnchor.Row1));
+        }
+
         [Fact]
         public void ChronometersAreExportedToXlsxFromTheTemplate()
         {

@@ -39,7 +39,7 @@ namespace RalmeTor.Studio.Tests
             Directory.Delete(m_Dir, true);
         }
 
-        SceneLoader Loader(GameObject sceneObjects, string file)
+        SceneLoader Loader(GameObject sceneObjects, string file, Type plugin = null)
         {
             var plugins = new GameObject("Plugins");
             var loader = new GameObject("SceneLoader").AddComponent<SceneLoader>();
@@ -47,7 +47,7 @@ namespace RalmeTor.Studio.Tests
             {
                 plugins.AddComponent<UnitySerializer>(),
                 plugins.AddComponent<SampleCustomSerializer>(),
-                plugins.AddComponent<MetadataPlugin>(),
+                (PluginSerializer)plugins.AddComponent(plugin ?? typeof(MetadataPlugin)),
             };
             loader.postLoadingCollidersMode = SceneSerializer.PostLoadingCollidersCreationMode.NO_CREATION;
             loader.sceneObjects = sceneObjects;
@@ -114,6 +114,39 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal((42, 2.5f, "wheel", false, Color.blue), (lcustom.intParam, lcustom.floatParam, lcustom.stringParam, lcustom.boolParam, lcustom.colorParam));
             Assert.True(Vector3.Distance(new Vector3(0, -1, 0), lbody.Find("Wheel").localPosition) < 1e-4f);
             Assert.Equal("Workshop", single.sceneName);
+        }
+
+        // PclLoaderPopup imports a database (PclLoader.ImportPointCloud); the scene is saved and loaded
+        // through OctopclSerializer, then ApplicationEvents has PclLoader load the databases again.
+        [Fact]
+        public void SceneHoldingAPointCloudIsSavedAndLoadedWithItsDatabase()
+        {
+            string db = Path.Combine(m_Dir, "cloud.db");
+            File.WriteAllLines(db, new[] { "0 0 0 255 0 0", "1 0 0 0 255 0", "0 2 0 0 0 255" });
+            var scene = new GameObject("Scene");
+            var pcl = new GameObject("PclLoader").AddComponent<PclLoader>();
+            pcl.sceneObjects = scene;
+            pcl.ImportPointCloud(db);
+            var cloud = scene.GetComponentInChildren<cysario.unity.OctopclTreeServer>();
+            Assert.Equal(3, cloud.points.Count);
+            cloud.GetComponent<cysario.unity.OctopclAppearance>().splatSize = 2.5f;
+
+            var saver = Loader(scene, "cloud.xbf", typeof(OctopclSerializer));
+            Assert.True(FramePump.Run(() => saver.SaveSceneObjectsAsync(), () => m_Saved.Count > 0));
+            var empty = new GameObject("Empty");
+            var loader = Loader(empty, "cloud.xbf", typeof(OctopclSerializer));
+            Assert.True(FramePump.Run(() => loader.LoadSceneObjectsAsync(), () => m_PostLoaded > 0));
+            pcl.LoadPointcloudDatabases(loader.LoadedScenePart, loader.scenePath);
+
+            var loaded = Assert.Single(empty.GetComponentsInChildren<cysario.unity.OctopclTreeServer>());
+            Assert.Equal("cloud", loaded.name);
+            Assert.Equal(db, loaded.filePath);
+            Assert.Equal(cloud.points, loaded.points);
+            var appearance = Assert.Single(loaded.GetComponents<cysario.unity.OctopclAppearance>());
+            Assert.Equal((cysario.unity.Appearance.DEFAULT_WHITE, 2.5f), (appearance.appearance, appearance.splatSize));
+            Assert.Equal(Enumerable.Repeat(Color.white, 3), appearance.pointColors);
+            Assert.NotNull(loaded.GetComponent<cysario.unity.OctopclTreeCollider>());
+            Assert.Single(loaded.pc_pool.pooledObjects);
         }
 
         [Fact]

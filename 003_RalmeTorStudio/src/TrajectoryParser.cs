@@ -26,7 +26,7 @@ namespace RalmeTor.Studio
 		/// <summary> Errors codes returned by the parser </summary>
 		public enum PARSE_ERROR
         {
-			NONE, OK = NONE,
+			NONE,
 			FILE_NOT_FOUND,
 			FILE_ACCESS_DENIED,
 			FILE_WRONG_EXCEL_EXTENSION,

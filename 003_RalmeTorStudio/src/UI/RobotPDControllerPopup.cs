@@ -259,7 +259,7 @@ namespace RalmeTor.Studio.UI
         {
             // In edition mode the copied positions are the initial ones; otherwise they are the
             // live simulated ones.
-            jointPositionsLabel.text = ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.EDITION ?
+            jointPositionsLabel.text = ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION ?
                 "Copy initial position" : "Copy current position";
         }
 

@@ -409,7 +409,7 @@ namespace RalmeTor.Studio.UI
             trajectoryRunInfo.text = TrajectoryParser.GetErrorMessage(err);
             // On failure the summary fields are zeroed, so a stale summary from an earlier file
             // cannot pass the dof check.
-            if (err == TrajectoryParser.PARSE_ERROR.OK)
+            if (err == TrajectoryParser.PARSE_ERROR.NONE)
             {
                 readTrajectoryNumSteps.text = parser.summary.numSteps.ToString();
                 readTrajectoryNumDofs.text = parser.summary.numDofs.ToString();

@@ -409,8 +409,8 @@ namespace RalmeTor.Studio
             return sb.ToString();
         }
         /// <summary>
-        /// Writes only the six upper-triangle entries, m11;m12;m13;m22;m23;m33, so the output has
-        /// six tokens while StringToMatrix3s indexes up to token 8.
+        /// Writes only the six upper-triangle entries, m11;m12;m13;m22;m23;m33, as StringToMatrix3s
+        /// reads them.
         /// </summary>
         static string Matrix3sToString(Matrix3s m)
         {
@@ -535,20 +535,18 @@ namespace RalmeTor.Studio
             string[] datTokens = data.Split(';');
 
 
-            // Reads tokens 0,1,2,4,5,8 of a nine-token row-major layout, so it accepts the full
-            // Matrix3 text and needs at least nine tokens; the six-token text written by
-            // Matrix3sToString fails with IndexOutOfRangeException at token 4.
+            // Reads the six upper-triangle tokens in the order Matrix3sToString writes them.
             return new Matrix3s()
             {
                 m11 = float.Parse(datTokens[0], numberFormat),
                 m12 = float.Parse(datTokens[1], numberFormat),
                 m13 = float.Parse(datTokens[2], numberFormat),
 
-                m22 = float.Parse(datTokens[4], numberFormat),
+                m22 = float.Parse(datTokens[3], numberFormat),
 
-                m23 = float.Parse(datTokens[5], numberFormat),
+                m23 = float.Parse(datTokens[4], numberFormat),
 
-                m33 = float.Parse(datTokens[8], numberFormat)
+                m33 = float.Parse(datTokens[5], numberFormat)
             };
 
         }

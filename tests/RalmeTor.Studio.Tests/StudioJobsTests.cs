@@ -336,6 +336,26 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
         }
 
+        // MetadataPopup shows each value as text and sends the edited text back
+        // (OnSetMetadataValue -> MetadataManager.SetTargetMetadataValue): an inertia matrix comes back unchanged.
+        [Fact]
+        public void InertiaMatrixShownAsTextIsSetBackUnchanged()
+        {
+            new GameObject("MetadataManager").AddComponent<MetadataManager>();
+            var part = new GameObject("Gear");
+            var metadata = part.AddComponent<Metadata>();
+            metadata.data.AddMetadata(new Metadata.MetadataValue
+            {
+                keyword = "PartInertiaMatrix", type = Metadata.KeywordType.Matrix3s,
+                value = new cysario.unity.utils.Matrix3s { m11 = 1, m12 = 0.5, m13 = 0.25, m22 = 2, m23 = 0.125, m33 = 3 },
+            });
+
+            MetadataManager.SetTargetMetadataValue(part, "PartInertiaMatrix", metadata.data.GetMetadataValue("PartInertiaMatrix"));
+
+            var m = (cysario.unity.utils.Matrix3s)metadata.data.GetMetadata("PartInertiaMatrix");
+            Assert.Equal(new[] { 1, 0.5, 0.25, 2, 0.125, 3 }, new[] { m.m11, m.m12, m.m13, m.m22, m.m23, m.m33 });
+        }
+
         // ---- History and chronometers to xlsx (HistoryPopup, ChronoPopup -> HistoryManager, ChronoManager) ----
 
         /// <summary>The program's data folder, holding the templates the Studio ships (xde_studio/Reporting).</summary>

@@ -1,7 +1,7 @@
 using GARTATRO.RuntimeEditor;
 using System.Linq;
 using UnityEngine;
-using RalmeTor.Studio.KinematicsManager;
+using static RalmeTor.Studio.KinematicsManager;
 using XRTwin.AppLogic.Scene.Cameras;
 using XRTwin.Data;
 

@@ -1,3 +1,4 @@
+using XdeGeometry;
 using GARTATRO.RuntimeEditor;
 using System;
 using System.Linq;

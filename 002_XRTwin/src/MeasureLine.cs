@@ -1,3 +1,4 @@
+using XdeGeometry;
 using System.Collections.Generic;
 using XRTwin.Data;
 using Battlehub.RTHandles;

@@ -1,3 +1,4 @@
+using XdeGeometry;
 using System;
 using GARTATRO.RuntimeEditor;
 using LS.Utility;

@@ -1,3 +1,4 @@
+using XdeGeometry;
 using System;
 using System.Linq;
 using GARTATRO.RuntimeEditor;

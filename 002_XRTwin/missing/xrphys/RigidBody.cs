@@ -15,6 +15,8 @@ namespace XRTwin.Data
                 p_behaviour = new RigidbodyBehaviour(p_feature);
             else if (p_feature == Feature.ACTUATOR)
                 p_behaviour = new ActuatorBehaviour(p_feature);
+            else if (p_feature == Feature.SHAPE)
+                p_behaviour = new ShapeBehaviour(p_feature);
         }
     }
 

@@ -9,6 +9,7 @@ using Button = UnityEngine.UI.Button;
 using Toggle = UnityEngine.UI.Toggle;
 using System.Windows.Forms;
 using LS.XRSuite.DesignSystem.Runtime;
+using GARTATRO.XRSuite.UI;
 
 namespace XRTwin.Settings
 {

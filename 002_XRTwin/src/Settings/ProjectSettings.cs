@@ -11,7 +11,7 @@ using GARTATRO.RuntimeEditor.Models;
 using UnityEngine;
 
 using RalmeTor.Studio.Design;
-using RalmeTor.Studio.Metadata;
+using static RalmeTor.Studio.Metadata;
 using RalmeTor.Studio.Model;
 using System;
 
@@ -120,15 +120,15 @@ namespace XRTwin.Settings
         public override Dictionary<string, MetadataInfo> MetadataInfos => new Dictionary<string, MetadataInfo>()
         {
             //Settings
-            { "XRTwinSettings_ShowConsole", new MetadataInfo(true, KeywordType.BOOLEAN) },
-            { "XRTwinSettings_ShowContactArrows", new MetadataInfo(true, KeywordType.BOOLEAN) },
-            { "XRTwinSettings_Preset", new MetadataInfo(true, KeywordType.TEXT) },
-            { "XRTwinSettings_LOD", new MetadataInfo(true, KeywordType.NUMBER) },
-            { "XRTwinSettings_MeasureDetail", new MetadataInfo(true, KeywordType.BOOLEAN) },
-            { "XRTwinSettings_ShadowsEnabled", new MetadataInfo(true, KeywordType.BOOLEAN) },
-            { "XRTwinSettings_SnapMeasure", new MetadataInfo(true, KeywordType.BOOLEAN) },
+            { "XRTwinSettings_ShowConsole", new MetadataInfo(true, KeywordType.Bool) },
+            { "XRTwinSettings_ShowContactArrows", new MetadataInfo(true, KeywordType.Bool) },
+            { "XRTwinSettings_Preset", new MetadataInfo(true, KeywordType.String) },
+            { "XRTwinSettings_LOD", new MetadataInfo(true, KeywordType.Int) },
+            { "XRTwinSettings_MeasureDetail", new MetadataInfo(true, KeywordType.Bool) },
+            { "XRTwinSettings_ShadowsEnabled", new MetadataInfo(true, KeywordType.Bool) },
+            { "XRTwinSettings_SnapMeasure", new MetadataInfo(true, KeywordType.Bool) },
             //Activities
-            { "XRTwin_Activities_Notes", new MetadataInfo(true, KeywordType.MULTIPLE_LINES_TEXT) },
+            { "XRTwin_Activities_Notes", new MetadataInfo(true, KeywordType.String) },
         };
     }
 }

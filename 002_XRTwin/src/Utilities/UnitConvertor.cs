@@ -1,4 +1,5 @@
 using Battlehub.RTEditor;
+using RangeOptions = Battlehub.RTEditor.RangeOptions;
 using Interact;
 using RalmeTor.Studio;
 using static Interact.InteractMode;

@@ -88,7 +88,7 @@ namespace XRTwin
                         gizmoToDraw.GizmoType = Gizmo.GizmoTypes.Translation;
                         break;
                     }
-                case PartType.FLEXIBLE:
+                case PartType.MAPPED:
                     {
                         // If both mimic flags are set, the prismatic check runs last and
                         // translation wins.
@@ -104,19 +104,19 @@ namespace XRTwin
 
                         break;
                     }
-                case PartType.SPHERICAL:
+                case PartType.BALL:
                     {
                         gizmoToDraw.GizmoType = Gizmo.GizmoTypes.Pivot;
                         break;
                     }
-                case PartType.SCREW:
+                case PartType.HELICAL:
                     {
                         gizmoToDraw.GizmoType = Gizmo.GizmoTypes.Screw;
                         break;
                     }
                 case PartType.FIXED:
-                case PartType.CT:
-                case PartType.PIN:
+                case PartType.NONE:
+                case PartType.MOBILE:
                     {                        
                         return;
                     }
@@ -156,7 +156,7 @@ namespace XRTwin
             gizmoToDraw.useMinLimit = p_Entity.RigidBodyHandler.UseAxisMinValue;
             gizmoToDraw.useMaxLimit = p_Entity.RigidBodyHandler.UseAxisMaxValue;
 
-            if (p_Entity.RigidBodyHandler.PartType == PartType.SCREW)
+            if (p_Entity.RigidBodyHandler.PartType == PartType.HELICAL)
             {
                 // Lead times thousandths of a degree over 360000 gives travel: a 5 lead at 720000
                 // (two turns) yields 5 * 720000 / 360000 = 10.

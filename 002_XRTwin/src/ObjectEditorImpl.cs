@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using LS.Utility.Reflection;
 using System.ComponentModel;
+using Component = UnityEngine.Component;
 using UnityEngine.UI;
 using TMPro;
 using XRTwin.Tools;

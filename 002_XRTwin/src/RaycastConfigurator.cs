@@ -78,7 +78,7 @@ namespace XRTwin
             }
         }
 
-        public void SetUnityRaycastEngine(int p_layerMask, UnityEngine.QueryTriggerInteraction p_queryTriggerInteraction = UnityEngine.QueryTriggerInteraction.UseGlobal)
+        public void SetUnityRaycastEngine(int p_layerMask = UnityEngine.Physics.DefaultRaycastLayers, UnityEngine.QueryTriggerInteraction p_queryTriggerInteraction = UnityEngine.QueryTriggerInteraction.UseGlobal)
         {
             m_unityRaycastEngine.SetRaycastEngine(p_layerMask, p_queryTriggerInteraction);
         }

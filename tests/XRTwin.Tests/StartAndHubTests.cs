@@ -82,7 +82,7 @@ namespace XRTwin.Tests
             XRApplication l_application = StartApplication(l_license);
             FeatureRegistry l_features = l_application.FeatureRegistry;
             var l_updated = new TaskCompletionSource<bool>();
-            l_features.OnUpdated += () => l_updated.TrySetResult(true);
+            l_features.OnUpdated += _ => l_updated.TrySetResult(true);
             var l_checkerObject = new GameObject("License");
             l_checkerObject.SetActive(false);
             Host.Set(l_checkerObject.AddComponent<LicenseChecker>(), "m_licenses", new LicenseValidator[] { l_license });

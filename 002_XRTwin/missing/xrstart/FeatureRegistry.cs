@@ -25,7 +25,7 @@ namespace XRTwin.AppLogic
 
         private readonly Dictionary<ILicenseProvider, Feature[]> m_granted = new Dictionary<ILicenseProvider, Feature[]>();
 
-        public event Action OnUpdated;
+        public event Action<FeatureRegistry> OnUpdated;
 
         /// <summary>Grants what the provider's licence grants now, then follows its changes.</summary>
         public void AddProvider(ILicenseProvider p_provider)
@@ -39,7 +39,7 @@ namespace XRTwin.AppLogic
         private void OnStatusChanged(bool p_isValid, ILicenseProvider p_provider)
         {
             m_granted[p_provider] = p_isValid ? p_provider.GetLicenseFeatures() : new Feature[0];
-            OnUpdated?.Invoke();
+            OnUpdated?.Invoke(this);
         }
     }
 

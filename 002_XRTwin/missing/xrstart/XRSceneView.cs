@@ -21,6 +21,7 @@ namespace XRTwin.UI.Scene
         [SerializeField] private SelectionController m_selectionController;
         [SerializeField] private WidgetToggle m_povWidget;
         [SerializeField] private WidgetToggle m_transformWidget;
+        [SerializeField] private AddObjectMenu m_addObject;
 
         private ViewType m_viewType;
         private bool m_outlineRecord;
@@ -34,6 +35,7 @@ namespace XRTwin.UI.Scene
         public SelectionController SelectionController => m_selectionController;
         public WidgetToggle POVWidget => m_povWidget;
         public WidgetToggle TransformWidget => m_transformWidget;
+        public AddObjectMenu AddObject => m_addObject;
 
         public event Action CameraResized;
         public event IViewport.PointerStateChanged PointerInView;

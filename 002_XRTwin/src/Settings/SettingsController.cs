@@ -219,7 +219,7 @@ namespace XRTwin.Settings
             m_serializationController.SceneLoaded += OnProjectLoaded;
 
             // assign default delegates to camera render settings
-            SceneCameraRenderSettings cameraSettings = m_application.SceneCameraManager.CameraRenderSettings;
+            var cameraSettings = m_application.SceneCameraManager.CameraRenderSettings;
             // The default background colour is read lazily through this delegate, so later changes
             // to the default settings asset are still picked up.
             cameraSettings.GetDefaultBackgroundColor = () => m_defaultProjectSettings.CurrentGraphicsSettings.backgroundColor;

@@ -37,7 +37,7 @@ namespace XRTwin.Utilities
             {
                 // A scale of 1 is ambiguous, so the part type picks radians for rotary joints and
                 // meters otherwise.
-                l_res           = p_rigidbodyType == PartType.Rotary ? UnitType.RADIAN : UnitType.METERS;
+                l_res           = p_rigidbodyType == PartType.HINGE ? UnitType.RADIAN : UnitType.METERS;
             }
             else if (UnityEngine.Mathf.Abs(p_scale - UNIT_MILLIMETERS) <= EPSILON)
             {
@@ -72,7 +72,7 @@ namespace XRTwin.Utilities
 
             if (UnityEngine.Mathf.Abs(p_scale - UNIT_METERS) <= EPSILON)
             {
-                l_res           = p_rigidbodyType == PartType.Rotary ? UnitType.RADIAN_PER_SEC : UnitType.METERS_PER_SEC;
+                l_res           = p_rigidbodyType == PartType.HINGE ? UnitType.RADIAN_PER_SEC : UnitType.METERS_PER_SEC;
             }
             else if (UnityEngine.Mathf.Abs(p_scale - UNIT_MILLIMETERS) <= EPSILON)
             {

@@ -60,6 +60,9 @@ namespace GARTATRO.RuntimeEditor
             UpdateTargets();
         }
 
+        /// <summary>Gives the handles back to the selection.</summary>
+        public void ClearForcedTargets() => SetForcedTargets(null);
+
         private void Update() => UpdateTargets();
 
         private void UpdateTargets()

@@ -11,7 +11,7 @@ namespace Battlehub.RTCommon
 {
     public enum RuntimeTool { None, Move, Rotate, Scale, View, Rect, Custom }
 
-    public enum RuntimePivotMode { Center, Pivot }
+    public enum RuntimePivotMode { Center, Pivot, Custom }
 
     public enum RuntimeWindowType { None, Game, Scene, Hierarchy, Project, Inspector, Console, Custom }
 

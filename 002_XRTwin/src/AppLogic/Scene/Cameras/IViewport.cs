@@ -39,6 +39,7 @@ public interface IViewport {
     SelectionController         SelectionController                 { get; }
     WidgetToggle                POVWidget                           { get; }
     WidgetToggle                TransformWidget                     { get; }
+    AddObjectMenu               AddObject                           { get; }
 
     /// <summary>
     /// Nested delegates, named IViewport.PointerEvent and IViewport.PointerStateChanged outside.

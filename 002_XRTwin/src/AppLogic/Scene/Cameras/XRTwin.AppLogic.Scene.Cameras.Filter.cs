@@ -101,7 +101,7 @@ namespace XRTwin.AppLogic.Scene.Cameras
 
         #region Life Cycle
 
-        public CameraRuleEngine(string p_name, List<CameraRule> p_rules, bool p_provideSingleCamera)
+        public CameraRuleEngine(string p_name, List<CameraRule> p_rules, bool p_provideSingleCamera = false)
         {
             if (p_rules == null)
             {

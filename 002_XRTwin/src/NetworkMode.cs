@@ -17,6 +17,7 @@ public enum NetworkMode {
     HOST                ,
     CLIENT              ,
     DISCONNECTING       ,
+    OFFLINE             = SOLO, // name SimulationState uses for solo
 }
 
 /// <summary>

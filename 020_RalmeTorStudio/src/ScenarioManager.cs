@@ -13,7 +13,7 @@ namespace RalmeTor.Studio
     /// <summary>
     /// Manages the scenario of the XDE scene.
     /// </summary>
-    public class ScenarioManager : MonoBehaviour
+    public partial class ScenarioManager : MonoBehaviour
     {
         public enum Alignment
         {
@@ -1244,7 +1244,7 @@ namespace RalmeTor.Studio
         /// </summary>
         /// <param name="step">The step to analyse.</param>
         /// <returns>The depth of the step.</returns>
-        private static int GetStepDependenciesDepth(XdeAsbStep step)
+        public static int GetStepDependenciesDepth(XdeAsbStep step)
         {
             // Depth follows only the first dependency. A step whose dependencies sit at different
             // depths is placed by dependencies[0] alone. A cycle in the dependencies would recurse

@@ -9,11 +9,40 @@ namespace XRTwin
     /// id, DisplayDuration how long the media is shown, HideWhenCompete whether it is hidden once
     /// the step is complete.
     /// </summary>
-    public abstract class AsbMedia : XdeAsbStep
+    public abstract class AsbMedia : XdeAsbStep, IAsbMedia
     {
+        private bool m_initialState;
+
         public float DisplayDuration { get; set; }
         public bool HideWhenCompete { get; set; }
         public int ScenePart { get; set; } = -1;
+
+        /// <summary>The media's entity (xrsim: the scenario builder binds it through Init).</summary>
+        public Data.SceneEntity SceneEntity { get; private set; }
+
+        /// <summary>Whether the media object is shown.</summary>
+        public bool State => SceneEntity?.ScenePart != null && SceneEntity.ScenePart.activeSelf;
+
+        public XdeAsbStep XdeAsb => this;
+
+        public void Init(XRApplication p_application, Data.SceneEntity p_entity)
+        {
+            SceneEntity = p_entity;
+            ScenePart = p_entity?.ScenePart != null ? p_entity.ScenePart.GetInstanceID() : -1;
+            m_initialState = State;
+        }
+
+        public void Disable()
+        {
+            if (SceneEntity?.ScenePart != null)
+                SceneEntity.ScenePart.SetActive(false);
+        }
+
+        public void SetAtInitialState()
+        {
+            if (SceneEntity?.ScenePart != null)
+                SceneEntity.ScenePart.SetActive(m_initialState);
+        }
     }
 
     public class AsbImage : AsbMedia

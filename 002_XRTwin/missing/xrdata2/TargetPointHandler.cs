@@ -32,9 +32,21 @@ namespace XRTwin.Data
         private XdeAsbKeypoint.Welding m_welding = XdeAsbKeypoint.Welding.Welded;
         private bool m_preUnfix = true;
 
+        private Transform m_partToPlace;
+
+        /// <summary>Raised when the part to place (or the robot) is chosen in a step dialog.</summary>
+        public event System.Action<Transform> PartToPlaceChanged;
+        /// <summary>Raised when the target keypoint is chosen in a step dialog.</summary>
+        public event System.Action<Transform> TargetChanged;
+
+        /// <summary>A new step's values: nothing chosen yet.</summary>
+        public TargetPointHandler() : this((Transform)null, null, (XdeAsbStep)null)
+        {
+        }
+
         public TargetPointHandler(Transform p_partToPlace, Transform p_target, XdeAsbStep p_step)
         {
-            PartToPlace = p_partToPlace;
+            m_partToPlace = p_partToPlace;
             m_step = p_step;
             Target = p_target;
         }
@@ -46,6 +58,7 @@ namespace XRTwin.Data
             set
             {
                 m_target = value;
+                TargetChanged?.Invoke(value);
                 XdeAsbKeypoint l_keypoint = Keypoint;
                 if (l_keypoint == null)
                     return;
@@ -61,7 +74,44 @@ namespace XRTwin.Data
         }
 
         /// <summary>The interest point of the part placed on the target.</summary>
-        public Transform PartToPlace { get; }
+        public Transform PartToPlace
+        {
+            get => m_partToPlace;
+            set
+            {
+                m_partToPlace = value;
+                PartToPlaceChanged?.Invoke(value);
+            }
+        }
+
+        /// <summary>A robot move's target (a robot keypoint) rather than a placing's.</summary>
+        public bool IsRobotAction => m_step is XdeAsbRobotMove || Keypoint is XdeAsbRobotKeypoint;
+
+        public float LinearSpeed
+        {
+            get => Keypoint is XdeAsbRobotKeypoint l_keypoint ? l_keypoint.linearSpeed : 0f;
+            set { if (Keypoint is XdeAsbRobotKeypoint l_keypoint) l_keypoint.linearSpeed = value; }
+        }
+
+        public float AngularSpeed
+        {
+            get => Keypoint is XdeAsbRobotKeypoint l_keypoint ? l_keypoint.angularSpeed : 0f;
+            set { if (Keypoint is XdeAsbRobotKeypoint l_keypoint) l_keypoint.angularSpeed = value; }
+        }
+
+        /// <summary>Whether the part is aligned on the target when it reaches it.</summary>
+        public bool SnapToTarget
+        {
+            get => Alignment != XdeAsbKeypoint.Alignment.None;
+            set => Alignment = value ? XdeAsbKeypoint.Alignment.PositionAndRotation : XdeAsbKeypoint.Alignment.None;
+        }
+
+        /// <summary>The object the placed part is welded to (the keypoint's parent).</summary>
+        public Transform WeldTo
+        {
+            get => Keypoint != null ? Keypoint.parent : null;
+            set { if (Keypoint != null) Keypoint.parent = value; }
+        }
 
         public XdeAsbKeypoint Keypoint => m_target != null ? m_target.GetComponent<XdeAsbKeypoint>() : null;
 

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using XRTwin.Data;
 using XRTwin.UI.Inspector;
-using XRTwin.Utils.XR;
 using Battlehub.RTCommon;
 using Battlehub.RTEditor;
 using Battlehub.Utils;

@@ -1,0 +1,166 @@
+// XRTwin's own code, missing from the first commit: the hierarchy window's parts. The view
+// controller binding the data model to the tree view (with keyboard moves of the selection), the
+// hierarchy window's input actions, the entity-filter option panel and its tag cloud, and the
+// reparenting done by dragging rows.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Battlehub.UIControls;
+using GARTATRO.RuntimeEditor;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using XRTwin.Data;
+
+namespace XRTwin.UI
+{
+    /// <summary>Binds the scene's entities to the hierarchy tree view.</summary>
+    public class HierarchyViewController : MonoBehaviour
+    {
+        [SerializeField] private XRApplication m_application;
+        [SerializeField] private GARTATRO.RuntimeEditor.TreeView m_treeView;
+        [SerializeField] private CanvasGroup m_canvasGroup;
+
+        private HierarchyController m_controller;
+
+        /// <summary>While false (the filter panel is open) the tree takes no input.</summary>
+        public bool Interactable
+        {
+            set
+            {
+                if (m_canvasGroup != null)
+                    m_canvasGroup.interactable = value;
+            }
+        }
+
+        private void Start()
+        {
+            m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
+        }
+
+        /// <summary>Up and down arrows select the previous or next row (on press only).</summary>
+        public void MoveSelection(InputAction.CallbackContext p_context)
+        {
+            float l_direction = p_context.ReadValue<Vector2>().y;
+            if (l_direction == 0f || m_treeView.Rows.Count == 0)
+                return;
+            List<object> l_items = m_treeView.Rows.Select(p_row => p_row.Item).ToList();
+            SceneEntity l_current = m_application.DataModel.Selection.Entities.LastOrDefault();
+            int l_index = l_current == null ? -1 : l_items.IndexOf(l_current);
+            l_index = Mathf.Clamp(l_index + (l_direction > 0f ? -1 : 1), 0, l_items.Count - 1);
+            if (l_items[l_index] is SceneEntity l_next)
+            {
+                m_application.DataModel.Selection.ClearSelection();
+                m_application.DataModel.Selection.AddEntities(new[] { l_next });
+                m_treeView.Select(l_next);
+            }
+        }
+    }
+
+    /// <summary>The hierarchy window's input actions: the arrow keys.</summary>
+    public class HierarchyInputs
+    {
+        private readonly InputActionMap m_map = new InputActionMap("Hierarchy");
+
+        public HierarchyInputs()
+        {
+            Hierarchy = new HierarchyActions(m_map.AddAction("Arrows", InputActionType.Value, "<Keyboard>/arrows"));
+        }
+
+        public HierarchyActions Hierarchy { get; }
+
+        public void Enable() => m_map.Enable();
+
+        public void Disable() => m_map.Disable();
+
+        public class HierarchyActions
+        {
+            public HierarchyActions(InputAction p_arrows) => Arrows = p_arrows;
+
+            public InputAction Arrows { get; }
+        }
+    }
+
+    /// <summary>
+    /// The entity kinds the hierarchy can be filtered on: choosing one raises FilterEnabled,
+    /// dropping it FilterDisabled.
+    /// </summary>
+    public class OptionPanel : MonoBehaviour
+    {
+        private readonly HashSet<EntityFilter> m_enabled = new HashSet<EntityFilter>();
+
+        public event Action<EntityFilter> FilterEnabled;
+        public event Action<EntityFilter> FilterDisabled;
+
+        public IconLibrary Library { get; set; }
+
+        /// <summary>Called by the panel's toggles.</summary>
+        public void SetFilter(EntityFilter p_filter, bool p_enabled)
+        {
+            if (p_enabled && m_enabled.Add(p_filter))
+                FilterEnabled?.Invoke(p_filter);
+            else if (!p_enabled)
+                DisableFilter(p_filter);
+        }
+
+        public void DisableFilter(EntityFilter p_filter)
+        {
+            if (m_enabled.Remove(p_filter))
+                FilterDisabled?.Invoke(p_filter);
+        }
+
+        public void ResetFilters()
+        {
+            foreach (EntityFilter l_filter in m_enabled.ToList())
+                DisableFilter(l_filter);
+        }
+    }
+
+    /// <summary>The tags of the active filters, each with its icon; closing a tag raises FilterDisabled.</summary>
+    public class CloudPanel : MonoBehaviour
+    {
+        [SerializeField] private UnityEngine.UI.Image m_tagPrefab;
+
+        private readonly Dictionary<EntityFilter, GameObject> m_tags = new Dictionary<EntityFilter, GameObject>();
+
+        public event Action<EntityFilter> FilterDisabled;
+
+        public IconLibrary Library { get; set; }
+
+        public void EnableFilter(EntityFilter p_filter)
+        {
+            if (m_tags.ContainsKey(p_filter) || m_tagPrefab == null)
+                return;
+            UnityEngine.UI.Image l_tag = Instantiate(m_tagPrefab, transform);
+            l_tag.sprite = Library?.FetchFilter(p_filter)?.icon;
+            m_tags[p_filter] = l_tag.gameObject;
+        }
+
+        public void DisableFilter(EntityFilter p_filter)
+        {
+            if (m_tags.TryGetValue(p_filter, out GameObject l_tag))
+            {
+                Destroy(l_tag);
+                m_tags.Remove(p_filter);
+            }
+        }
+
+        /// <summary>Called by a tag's close button.</summary>
+        public void CloseTag(EntityFilter p_filter) => FilterDisabled?.Invoke(p_filter);
+    }
+
+    /// <summary>
+    /// A drag of hierarchy rows: Do runs the move (the tree's move, given with the model's
+    /// insert and invalidate it is undone with by the editor's undo, which XRTwin does not use).
+    /// </summary>
+    public class ReparentAction
+    {
+        private readonly Action<SceneEntity, SceneEntity[], ItemDropAction> m_move;
+
+        public ReparentAction(Action<SceneEntity, SceneEntity[], ItemDropAction> p_move, Action<SceneEntity, SceneEntity, int> p_insert, Action p_invalidate)
+        {
+            m_move = p_move;
+        }
+
+        public void Do(SceneEntity p_destination, SceneEntity[] p_items, ItemDropAction p_action) => m_move(p_destination, p_items, p_action);
+    }
+}

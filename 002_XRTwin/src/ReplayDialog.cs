@@ -1,7 +1,7 @@
 using GARTATRO.RuntimeEditor;
 using System.Collections.Generic;
 using UnityEngine;
-using static RecordController;
+using static XRTwin.RecordController;
 
 namespace XRTwin
 {

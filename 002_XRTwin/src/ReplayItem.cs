@@ -5,7 +5,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static RecordController;
+using static XRTwin.RecordController;
 
 namespace XRTwin
 {

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using RalmeTor.Studio;
 using XRTwin.AppLogic.Scene.Ergo;
 using XRTwin.Common;
-using static XRTwin.AppLogic.ApplicationState;
+using static XRTwin.ApplicationState;
 
 namespace XRTwin
 {

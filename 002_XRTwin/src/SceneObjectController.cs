@@ -13,7 +13,6 @@ using XRTwin.Data;
 using XRTwin.Scripts.Scene;
 using XRTwin.Settings;
 using XRTwin.UI;
-using XRTwin.Utils.ExtensionMethods;
 using Battlehub.RTCommon;
 using Battlehub.RTEditor;
 

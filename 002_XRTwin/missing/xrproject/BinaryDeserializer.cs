@@ -5,9 +5,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using XRTwin.Data.Binary;
 using FieldType = XRTwin.Data.Binary.FieldSpecialHeader.FieldType;
 
-namespace XRTwin.Data.Binary
+// In XRTwin.Data, where its caller SceneLoaderService finds it.
+namespace XRTwin.Data
 {
     /// <summary>An entity as read from the file, before the data model builds it.</summary>
     public class EntityData

@@ -1,6 +1,7 @@
 // XRTwin's own binary data code, missing from the first commit: the project metadata file, the
 // same header as the data-model file followed by one METADATA chunk holding XRTwinProjectMetadata's
 // [BinaryField] fields.
+using XRTwin.Data;
 using XRTwin.Data.Binary;
 
 namespace XRTwin

@@ -24,8 +24,23 @@ namespace XRTwin
         public string AssetsPath => System.IO.Path.Combine(Path, "Assets");
         public string ReplaysPath => System.IO.Path.Combine(Path, "Replays");
 
-        /// <summary>The application version the project was last saved with.</summary>
-        public string Version { get; set; } = UnityEngine.Application.version;
+        private System.Version m_version;
+
+        /// <summary>
+        /// The file version the project was last saved with: the data file's header (null for an
+        /// unversioned file), BinarySerializer.FileVersion for a project not saved yet.
+        /// </summary>
+        public System.Version Version
+        {
+            get
+            {
+                if (m_version == null && File.Exists(DataPath))
+                    using (var l_explorer = new XRTwin.Data.Binary.BinaryExplorer(DataPath, p_loadWindow: false))
+                        return l_explorer.SceneVersion;
+                return m_version ?? XRTwin.Data.Binary.BinarySerializer.FileVersion;
+            }
+            set => m_version = value;
+        }
 
         /// <summary>Bytes taken by every file of the project.</summary>
         public long ProjectSize => Directory.Exists(Path)

@@ -10,7 +10,7 @@ namespace XRTwin
     /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid), the
     /// current one, and project creation through CreateTask (a CreateXRTwinProjectTask).
     /// </summary>
-    public class XRTwinProjectManager : DesktopProjectManager
+    public partial class XRTwinProjectManager : DesktopProjectManager
     {
         private readonly Dictionary<string, XRTwinProject> m_projects = new Dictionary<string, XRTwinProject>();
         private string m_currentProjectId;
@@ -80,11 +80,14 @@ namespace XRTwin
             return l_project;
         }
 
-        /// <summary>Marks the project as saved (its scene files were written by the saver).</summary>
+        /// <summary>Writes the project's metadata and marks it as saved (its scene files were written by the saver).</summary>
         public void SaveProject(string p_guid)
         {
             if (TryGetProjectInstance(p_guid, out XRTwinProject l_project))
-                l_project.Version = UnityEngine.Application.version;
+            {
+                l_project.Version = XRTwin.Data.Binary.BinarySerializer.FileVersion;
+                l_project.SaveMetadata();
+            }
             if (p_guid == m_currentProjectId)
                 IsDirty = false;
         }

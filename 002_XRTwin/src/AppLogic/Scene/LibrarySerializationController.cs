@@ -341,7 +341,7 @@ namespace XRTwin.AppLogic.Scene
                 RestoreDirectory = true,
                 CheckFileExists = false,
                 Title = p_title,
-                InitialDirectory = (p_loader.scenePath.Length == 0) ? Application.dataPath : Path.GetDirectoryName(p_loader.scenePath)
+                InitialDirectory = (p_loader.scenePath.Length == 0) ? UnityEngine.Application.dataPath : Path.GetDirectoryName(p_loader.scenePath)
             };
 
             // Only the first two extensions go into the filter; one extension gets a

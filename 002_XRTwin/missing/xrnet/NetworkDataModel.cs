@@ -134,6 +134,12 @@ namespace XRTwin.Network
             ClientRegistryUpdated?.Invoke(this);
         }
 
+        /// <summary>
+        /// The host has loaded the session's scene, so the clients waiting on it may start: the
+        /// registry's views are told to read the clients' loaded states again.
+        /// </summary>
+        public void StartClientsWaiting() => ClientRegistryUpdated?.Invoke(this);
+
         public IEnumerator<KeyValuePair<ulong, ClientData>> GetEnumerator() => m_clients.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -13,7 +13,7 @@ using XRTwin.Data;
 using XRTwin.UI;
 using static Battlehub.Utils.Strong;
 using static ManipulatorComplement;
-using static VirtuoseController;
+using static XRTwin.VirtuoseController;
 using DialogResult = System.Windows.Forms.DialogResult;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using SaveFileDialog = System.Windows.Forms.SaveFileDialog;

@@ -13,6 +13,7 @@ using Network.NetworkObjects;
 /// </summary>
 public enum NetworkMode {
     SOLO                ,
+    NONE                = SOLO,
     CONNECTING          ,
     HOST                ,
     CLIENT              ,

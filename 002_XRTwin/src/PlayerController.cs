@@ -26,7 +26,7 @@ using XdeNetwork;
 using XRTwin.AppLogic;
 using XRTwin.AppLogic.Scene.Cameras;
 using XRTwin.Data;
-using XRTwin.Data.UserBehaviour;
+using static XRTwin.Data.UserBehaviour;
 using XRTwin.Network;
 using XRTwin.Settings;
 using XRTwin.UI;

@@ -7,8 +7,8 @@ using LS.XRSuite.DesignSystem;
 using QFSW.QC;
 using RuntimeEditor;
 using UnityEngine;
-using static UserBehaviour;
-using static UserRule;
+using static XRTwin.Data.UserBehaviour;
+using AvatarModes = XRTwin.PlayerDevice.BodyTracker;
 
 namespace XRTwin.Data
 {

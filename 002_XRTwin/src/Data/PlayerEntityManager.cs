@@ -16,6 +16,8 @@ namespace XRTwin.Data
 
         public PlayerEntity CurrentPlayer => m_entities.FirstOrDefault();
 
+        public event System.Action<PlayerEntity> PlayerScenePartReplaced;
+
         protected override PlayerEntity CreateEntityFromData(List<Behaviour> p_data)
         {
             PlayerEntity entity = new PlayerEntity(this);
@@ -81,6 +83,7 @@ namespace XRTwin.Data
             p_entity.BindScenePart(p_scenePart);
             UpdateScenePart(p_entity);
             EndOperation();
+            PlayerScenePartReplaced?.Invoke(p_entity);
         }
     }
 }

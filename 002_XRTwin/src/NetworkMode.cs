@@ -18,6 +18,7 @@ public enum NetworkMode {
     HOST                ,
     CLIENT              ,
     DISCONNECTING       ,
+    OFFLINE             = SOLO, // name SimulationState uses for solo
 }
 
 /// <summary>

@@ -89,6 +89,18 @@ namespace XRTwin.Data
                 OctopclTreeServer.pointBudget = (int)value;
             }
         }
+
+        /// <summary>How many points the cloud's file holds (the most the budget can take).</summary>
+        public uint PointCountValue => OctopclTreeServer.FilePointCount;
+
+        /// <summary>PointCountValue as the inspector shows it.</summary>
+        public string PointCount => PointCountValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>Nodes projected smaller than this (pixels) are not streamed: a lower budget streams fewer, larger nodes.</summary>
+        public void UpdateminProjectedSize(uint p_size)
+        {
+            OctopclTreeServer.minProjectedSize = p_size;
+        }
     }
 
     /// <summary>Keeps a point cloud's appearance behaviour and its octopcl appearance in step.</summary>
@@ -144,6 +156,19 @@ namespace XRTwin.Data
         {
             get => m_behaviour.gradient;
             set { m_behaviour.gradient = value; Apply(); }
+        }
+
+        /// <summary>The gradient drawn left to right in a 256 x 1 texture, as the inspector previews it.</summary>
+        public Texture2D GradientTx
+        {
+            get
+            {
+                var l_texture = new Texture2D(256, 1);
+                for (int l_x = 0; l_x < 256; l_x++)
+                    l_texture.SetPixel(l_x, 0, m_behaviour.gradient.Evaluate(l_x / 255f));
+                l_texture.Apply();
+                return l_texture;
+            }
         }
 
         public void CopyBehaviour(PCAppearanceBehaviour p_behaviour)

@@ -9,6 +9,8 @@ namespace GARTATRO.RuntimeEditor
     {
         Default,
         Normal,
+        /// <summary>The read-only look (DeviceComponent shows it as Normal).</summary>
+        Disabled = Normal,
         Light,
         Dark,
         Light_White,

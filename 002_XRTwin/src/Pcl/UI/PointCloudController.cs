@@ -103,16 +103,16 @@ namespace XRTwin.Pcl.UI
                     if (l_distance > CENTER_ON_IMPORT_THRESHOLD)
                     {
                         WarningManager.CreateWarningDialog(
-                            applicationContext: m_application,
-                            icon: m_application.IconLibrary.FetchDialog("warning").icon,
-                            title: "Recenter Pointcloud?",
-                            warning: string.Format(
+                            m_application,
+                            m_application.IconLibrary.FetchDialog("warning").icon,
+                            "Recenter Pointcloud?",
+                            string.Format(
                                 "The imported pointcloud is located far from the scene center ({0:F0}m from origin).\n \n",
                                 l_distance
                             ) +
                             "Would you like to recenter the model to the scene origin ? ",
-                            textButton1: "Yes",
-                            textButton2: "No")
+                            string.Empty, "Yes",
+                            "No")
                         .Accepted += (_) =>
                     {
                         // Recentering and floor alignment move the cloud, so the transform handler

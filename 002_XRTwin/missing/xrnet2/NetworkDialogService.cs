@@ -25,6 +25,7 @@ namespace XRTwin.Network
         public NetworkDialogService(XRApplication p_application)
         {
             m_application = p_application;
+            m_application.NetworkDataModel.ColorProvider.Pallet = m_application.SessionColors;
         }
 
         /// <summary>

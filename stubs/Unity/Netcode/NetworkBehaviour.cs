@@ -1,7 +1,7 @@
 // Stands in for Unity Netcode's networked components and RPC declarations (NetworkBehaviour,
 // NetworkObject, NetworkObjectReference, [ServerRpc]/[ClientRpc] and their parameters,
-// NetworkSceneManager). Without Netcode's code generation an RPC method is a plain method: calling
-// it runs it on the calling peer, as on a host that is also the target.
+// NetworkSceneManager). A NetworkManager spawns the scene's network objects that have no other
+// NetworkManager under their root; RPC calls go where Netcode sends them (../xrnet2/NetcodeRpc.cs).
 using System;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -57,18 +57,19 @@ namespace Unity.Netcode
         // and despawn when it leaves.
         partial void SpawnSceneObjects()
         {
+            PatchRpcs();
             foreach (NetworkObject networkObject in FindObjectsOfType<NetworkObject>())
-                if (!networkObject.IsSpawned) networkObject.Spawn(0);
+                if (!networkObject.IsSpawned && Owns(networkObject)) { networkObject.SpawnManager = this; networkObject.Spawn(0); }
         }
 
         partial void DespawnSceneObjects()
         {
             foreach (NetworkObject networkObject in FindObjectsOfType<NetworkObject>())
-                if (!networkObject.IsPlayerObject) networkObject.Despawn(false);
+                if (!networkObject.IsPlayerObject && networkObject.SpawnManager == this) networkObject.Despawn(false);
         }
     }
 
-    public class NetworkObject : MonoBehaviour
+    public partial class NetworkObject : MonoBehaviour
     {
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
@@ -110,9 +111,9 @@ namespace Unity.Netcode
         }
     }
 
-    public abstract class NetworkBehaviour : MonoBehaviour
+    public abstract partial class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public NetworkManager NetworkManager => NetworkObject?.SpawnManager ?? NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;

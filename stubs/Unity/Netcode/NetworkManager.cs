@@ -1,6 +1,7 @@
 // Stands in for Unity Netcode's NetworkManager and UnityTransport: a host listens on the
 // transport's address and port (TCP), clients connect to it and get an id from the host; the
-// connect and disconnect callbacks fire as peers come and go. No messages are carried.
+// connect and disconnect callbacks fire as peers come and go. The connections carry the RPC
+// calls (../xrnet2/NetcodeRpc.cs).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -127,8 +128,7 @@ namespace Unity.Netcode
         // itself gone (the host left).
         private void WatchPeer(TcpClient p_peer, ulong p_id)
         {
-            var buffer = new byte[256];
-            try { while (p_peer.GetStream().Read(buffer, 0, buffer.Length) > 0) { } }
+            try { while (true) Receive(ReadExactly(p_peer.GetStream(), BitConverter.ToInt32(ReadExactly(p_peer.GetStream(), 4), 0)), IsServer ? p_id : 0); }
             catch (Exception) { }
             if (!IsListening) return;
             if (IsServer) { lock (m_clients) m_clients.Remove(p_id); }

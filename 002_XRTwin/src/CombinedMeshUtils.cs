@@ -287,7 +287,7 @@ namespace XRTwin
 
                 l_toUpdateByManager[l_entityManager].Add(l_current);
 
-                foreach (var l_child in l_current.Children)
+                foreach (SceneEntity l_child in l_current.Children)
                     l_stack.Push(l_child);
             }
 

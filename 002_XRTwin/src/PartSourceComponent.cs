@@ -35,8 +35,8 @@ namespace XRTwin
 
         protected override void OnActivation(IEnumerable<SceneEntity> p_entities, int p_index)
         {
-            // Reuses the caller's array when it is already an Entity[] and copies it otherwise.
-            SceneEntity[] l_entities = p_entities as Entity[] ?? p_entities.ToArray();
+            // Reuses the caller's array when it is already a SceneEntity[] and copies it otherwise.
+            SceneEntity[] l_entities = p_entities as SceneEntity[] ?? p_entities.ToArray();
             if (l_entities.Length > 0)
             {
                 // Kept so RemoveComponent can pass the same index back to RemoveFeature.

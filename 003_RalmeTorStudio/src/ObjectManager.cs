@@ -16,7 +16,7 @@ namespace RalmeTor.Studio
     /// </summary>
     public class ObjectManager : MonoBehaviour
     {
-        public enum SelectionMode { MAIN, SECONDARY }
+        public enum SelectionMode { MAIN, SECONDARY, Default = MAIN }
 
         public enum ManipulationMode { TRANSLATION, ROTATION, SCALE, MEASURE, TELEPORT, NONE }
 

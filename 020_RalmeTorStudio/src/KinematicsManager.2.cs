@@ -39,6 +39,7 @@ namespace RalmeTor.Studio
             MAPPED = 5,
             BALL = 6,
             HELICAL = 7,
+            REVOLUTE = HINGE, REVOLUTE_JOINT = HINGE, // names XRTwin uses for a hinge
         }
 
         public delegate void ObjectsCheckedHandler();

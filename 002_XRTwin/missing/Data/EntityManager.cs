@@ -378,6 +378,34 @@ namespace XRTwin.Data
             FeaturesUpdated?.Invoke();
         }
 
+        /// <summary>Raised after RemoveFeature with the feature's index, the entities and the feature (xrsim).</summary>
+        public event Action<int, IEnumerable<Entity>, Feature> ComponentRemoved;
+
+        /// <summary>Adds the feature to each entity that lacks it (xrsim: inspectors and controllers add features through the manager).</summary>
+        public void AddFeature(IEnumerable<SceneEntity> p_entities, Feature p_feature)
+        {
+            foreach (SceneEntity l_entity in p_entities.ToList())
+            {
+                if (!l_entity.HasFeature(p_feature))
+                    l_entity.AddFeature(p_feature);
+                OnEntitiesDataUpdated(l_entity);
+            }
+            OnFeaturesUpdated();
+        }
+
+        /// <summary>Removes the p_index-th feature p_feature from each entity, then raises ComponentRemoved.</summary>
+        public void RemoveFeature(int p_index, IEnumerable<SceneEntity> p_entities, Feature p_feature)
+        {
+            List<SceneEntity> l_entities = p_entities.ToList();
+            foreach (SceneEntity l_entity in l_entities)
+            {
+                l_entity.RemoveFeature(p_feature, p_index);
+                OnEntitiesDataUpdated(l_entity);
+            }
+            ComponentRemoved?.Invoke(p_index, l_entities, p_feature);
+            OnFeaturesUpdated();
+        }
+
         /// <summary>Deletes every entity of this manager and its scene object.</summary>
         public void Clear()
         {

@@ -37,5 +37,8 @@ namespace XRTwin.Data
         {
             m_transformHandler = p_transformHandler;
         }
+
+        /// <summary>How many copies of the part the source makes (xrsim: edited in PartSourceComponent).</summary>
+        public int DuplicateNumCopies { get; set; } = 1;
     }
 }

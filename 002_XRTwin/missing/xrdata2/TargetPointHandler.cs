@@ -175,6 +175,18 @@ namespace XRTwin.Data
             }
         }
 
+        /// <summary>Back to a new target's tolerances (xrsim: a robot target just created), written to the keypoint.</summary>
+        public void SetDefaultValues()
+        {
+            m_distance = 0.01f;
+            m_mainAxis = Orientation.XY;
+            m_angle1 = m_angle2 = 5f;
+            m_angle1Symmetry = m_angle2Symmetry = false;
+            m_alignment = XdeAsbKeypoint.Alignment.Custom;
+            m_welding = XdeAsbKeypoint.Welding.Welded;
+            Apply();
+        }
+
         private void Apply()
         {
             XdeAsbKeypoint l_keypoint = Keypoint;

@@ -44,7 +44,7 @@ namespace XRTwin.Data
 
         public RigidbodyBehaviour(Feature p_feature) : base(p_feature) { }
 
-        public RigidbodyBehaviour(RigidbodyBehaviour p_behaviour) : base(p_behaviour)
+        public RigidbodyBehaviour(Behaviour p_behaviour) : base(p_behaviour)
         {
             Copy(p_behaviour);
         }

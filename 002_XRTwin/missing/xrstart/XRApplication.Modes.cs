@@ -16,13 +16,17 @@ namespace XRTwin
     {
         [SerializeField] private UI.EnvironmentLibrary m_environmentLibrary;
         [SerializeField] private cysario.unity.OctopclRaycastScene m_octopclRaycastScene;
+        /// <summary>The colours the peers of a group session pick from.</summary>
+        [SerializeField] private System.Collections.Generic.List<GARTATRO.RuntimeEditor.ColorInfo> m_pallet = new System.Collections.Generic.List<GARTATRO.RuntimeEditor.ColorInfo>();
+
+        private NetworkDataModel m_networkDataModel;
 
         private ControllerCache m_controllers;
         private RaycastConfigurator m_raycastConfigurator;
 
         public ApplicationStateMachine ApplicationModeMachine { get; private set; }
         public NetworkStateMachine NetworkModeMachine { get; private set; }
-        public NetworkDataModel NetworkDataModel { get; } = new NetworkDataModel();
+        public NetworkDataModel NetworkDataModel => m_networkDataModel ?? (m_networkDataModel = new NetworkDataModel(m_pallet));
         public SceneCameraManager SceneCameraManager { get; private set; }
         public Settings.SettingsController SettingsController => m_controllers.settingsController;
         public DesktopNavigation NavigationController => m_controllers.desktopNavigation;

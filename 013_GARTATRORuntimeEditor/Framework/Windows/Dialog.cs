@@ -142,16 +142,23 @@ namespace GARTATRO.RuntimeEditor
             Close(true);
         }
 
-        /// <summary>Closes the dialog (once): contents' Closed, then Closed, then destroy.</summary>
-        public void Close(bool? cancel = null)
+        /// <summary>
+        /// Closes the dialog (once): contents' Closed, then Closed (unless p_raiseEvents is false),
+        /// then destroy (unless p_destroy is false).
+        /// </summary>
+        public void Close(bool? cancel = null, bool p_raiseEvents = true, bool p_destroy = true)
         {
             if (m_isClosed)
                 return;
             m_isClosed = true;
-            foreach (DialogContent content in GetDialogContent<DialogContent>())
-                content.RaiseClosed();
-            Closed?.Invoke(this, cancel == true);
-            Destroy(gameObject);
+            if (p_raiseEvents)
+            {
+                foreach (DialogContent content in GetDialogContent<DialogContent>())
+                    content.RaiseClosed();
+                Closed?.Invoke(this, cancel == true);
+            }
+            if (p_destroy)
+                Destroy(gameObject);
         }
     }
 }

@@ -182,6 +182,10 @@ namespace RalmeTor.Assembly
         /// <summary>The keypoint is shown as a preview (a ghost of the part) by the application; saved with the scene.</summary>
         public bool showPreview = true;
         public MainAxis mainAxis = MainAxis.Z;
+
+        /// <summary>Shows or hides the preview (XRTwin's scenario builder shows a series' targets).</summary>
+        public void SetShowPreview(bool p_show) => showPreview = p_show;
+
         public PositionAlignment positionAlignment = PositionAlignment.Position;
         public OrientationAlignment orientationAlignment = OrientationAlignment.Orientation;
         public OrientationAlignment symmetryAlignment = OrientationAlignment.None;

@@ -797,7 +797,7 @@ namespace XRTwin
                         l_eyeProjectionComponent = l_projectionObject.AddComponent<Transform2DProjection>();
 
                         // Link the projected transform to the original eye frame
-                        l_eyeProjectionComponent.ProjectedTransform = l_eyeFrame;
+                        l_eyeProjectionComponent.projectedTransform = l_eyeFrame;
 
                         // Ensure the projection is correctly parented and positioned in the scene
                         l_projectionObject.transform.SetParent(l_eyeFrame.parent);

@@ -68,7 +68,7 @@ namespace XRTwin
         {
             // First person selects the DESKTOP view type; every other index, including
             // out-of-range ones that map to None, selects AVATAR.
-            var l_viewType = (FromIntToEnum(p_index) == POVMode.FirstPerson) ? ViewType.DESKTOP : ViewType.AVATAR;
+            var l_viewType = (FromIntToEnum(p_index) == POVMode.FirstPerson) ? ViewType.DESKTOP : ViewType.VR;
 
             m_toolController.OnRequestedViewType(l_viewType);
             m_cameraManager.OnRequestedViewTypeChange(l_viewType);

@@ -376,7 +376,7 @@ namespace XRTwin
 
             if (PlayerIsHuman)
             {
-                m_application.DataModel.Selection.Entities = new(new [] {(SceneEntity)player});
+                m_application.DataModel.Selection.UpdateSelectionIfNecessary(new [] {(SceneEntity)player});
                 m_layerLayout.IgnoreSelection(player.ScenePart);
 
                 if (PlayerIsHuman)

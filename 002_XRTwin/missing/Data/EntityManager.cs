@@ -40,8 +40,6 @@ namespace XRTwin.Data
         public event EntityParentChangedHandler EntityReParented;
         public event Action EntitySavedInLibrary;
         public event Action<SceneEntity> EntityExported;
-        /// <summary>A feature was removed from entities (index: which one of its kind, e.g. the device slot).</summary>
-        public event Action<int, IEnumerable<Entity>, Feature> ComponentRemoved;
 
         public Func<Entity, GameObject> ScenePartCreator { get; set; }
         public Action<SceneEntity> ScenePartProvider { get; set; }
@@ -364,29 +362,6 @@ namespace XRTwin.Data
             Detach((SceneEntity)p_entity);
         }
 
-        /// <summary>Adds the feature to each entity (features such as DEVICE may be added several times) and says so.</summary>
-        public void AddFeature(IEnumerable<SceneEntity> p_entities, Feature p_feature)
-        {
-            foreach (SceneEntity l_entity in p_entities.ToList())
-            {
-                l_entity.AddFeature(p_feature);
-                OnEntitiesDataUpdated(l_entity);
-            }
-            OnFeaturesUpdated();
-        }
-
-        /// <summary>Removes the p_index-th feature of that kind from each entity and raises ComponentRemoved.</summary>
-        public void RemoveFeature(int p_index, IEnumerable<Entity> p_entities, Feature p_feature)
-        {
-            List<Entity> l_entities = p_entities.ToList();
-            foreach (Entity l_entity in l_entities)
-                l_entity.RemoveFeature(p_feature, p_index);
-            ComponentRemoved?.Invoke(p_index, l_entities, p_feature);
-            foreach (SceneEntity l_entity in l_entities.OfType<SceneEntity>())
-                OnEntitiesDataUpdated(l_entity);
-            OnFeaturesUpdated();
-        }
-
         public void RegisterConfigurations(Entity p_entity, EntityType p_type)
         {
             p_entity.HierarchyConfiguration = XrModelConfiguration != null ? XrModelConfiguration.GetHierarchyConfiguration(p_type) : HierarchyConfiguration.Default();
@@ -406,13 +381,16 @@ namespace XRTwin.Data
         /// <summary>Raised after RemoveFeature with the feature's index, the entities and the feature (xrsim).</summary>
         public event Action<int, IEnumerable<Entity>, Feature> ComponentRemoved;
 
-        /// <summary>Adds the feature to each entity that lacks it (xrsim: inspectors and controllers add features through the manager).</summary>
+        /// <summary>
+        /// Adds the feature to each entity (xrsim: inspectors and controllers add features through the
+        /// manager). Features held several times (DEVICE per device, ACTUATOR per actuator) get one
+        /// more each call, as RemoveFeature's index and DeviceController's per-device add expect.
+        /// </summary>
         public void AddFeature(IEnumerable<SceneEntity> p_entities, Feature p_feature)
         {
             foreach (SceneEntity l_entity in p_entities.ToList())
             {
-                if (!l_entity.HasFeature(p_feature))
-                    l_entity.AddFeature(p_feature);
+                l_entity.AddFeature(p_feature);
                 OnEntitiesDataUpdated(l_entity);
             }
             OnFeaturesUpdated();

@@ -232,7 +232,7 @@ namespace XRTwin.Network.UI
         private void OnPlayerDeviceChanged(bool p_value)
         {
             // The toggle on means desktop, off means head-mounted display.
-            m_device = p_value ? DisplayDevice.DESKTOP : DisplayDevice.HMD;
+            m_device = p_value ? DisplayDevice.DESKTOP : DisplayDevice.VR;
         }
 
         #endregion

@@ -89,7 +89,10 @@ namespace Interact.Ergonomics.Calibration
             CalibrationEvent?.Invoke(p_context);
         }
 
-        /// <summary>Calibrates against the active skeleton trackers; throws MissingTrackerException without one.</summary>
+        /// <summary>
+        /// Calibrates against the active skeleton trackers; without one the task fails with
+        /// MissingTrackerException (callers that do not await it are not interrupted).
+        /// </summary>
         public Task StartCalibration()
         {
             OnCalibrationStarted?.Invoke();
@@ -99,14 +102,14 @@ namespace Interact.Ergonomics.Calibration
                 foreach (XdeSkeletonTracker l_tracker in GetComponentsInChildren<XdeSkeletonTracker>())
                     l_tracked |= l_tracker.isActiveAndEnabled;
                 if (!l_tracked)
-                    throw new MissingTrackerException("No active body tracker was found on the avatar.");
+                    return Task.FromException(new MissingTrackerException("No active body tracker was found on the avatar."));
                 CalibrationManager.SetCalibrated();
+                return Task.CompletedTask;
             }
             finally
             {
                 OnCalibrationFinished?.Invoke();
             }
-            return Task.CompletedTask;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace XRTwin.Data
         partial void CreateOtherManagers(XRModelConfiguration p_configuration);
     }
 
-    public class DataModel : IItemModel<SceneEntity>
+    public partial class DataModel : IItemModel<SceneEntity>
     {
         private readonly SceneEntity m_root;
         private readonly Dictionary<int, SceneEntity> m_entitiesById = new Dictionary<int, SceneEntity>();

@@ -10,6 +10,7 @@ using XRTwin.Network.NetworkObjects;
 /// </summary>
 public enum ViewType {
     VR                  = 0,
-    DESKTOP             = 1
+    DESKTOP             = 1,
+    AVATAR              = VR
 }
 }

@@ -3,7 +3,7 @@
 namespace XRTwin.Data
 {
     /// <summary>Receives web-service values for an entity and applies them through its transform handler.</summary>
-    public class NetworkSubscriberHandler
+    public partial class NetworkSubscriberHandler
     {
         protected readonly SceneEntity m_entity;
         protected readonly ITransformHandler m_transformHandler;
@@ -16,7 +16,7 @@ namespace XRTwin.Data
     }
 
     /// <summary>Publishes an entity's values to the web services.</summary>
-    public class NetworkPublisherHandler
+    public partial class NetworkPublisherHandler
     {
         protected readonly SceneEntity m_entity;
         protected readonly ITransformHandler m_transformHandler;

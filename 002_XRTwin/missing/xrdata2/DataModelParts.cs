@@ -14,7 +14,11 @@ namespace XRTwin.Data
             CreateCameraBehaviour(p_feature, ref p_behaviour);
             CreatePhysicsBehaviour(p_feature, p_entityType, ref p_behaviour);
             CreateUserBehaviour(p_feature, p_entityType, ref p_behaviour);
+            CreateWebserviceBehaviour(p_feature, ref p_behaviour);
         }
+
+        /// <summary>The webservice behaviours (xrsim: Webservices.cs).</summary>
+        static partial void CreateWebserviceBehaviour(Feature p_feature, ref Behaviour p_behaviour);
 
         /// <summary>The virtual camera's behaviour (CameraBehaviour.cs, built with AdditionalCamera).</summary>
         static partial void CreateCameraBehaviour(Feature p_feature, ref Behaviour p_behaviour);

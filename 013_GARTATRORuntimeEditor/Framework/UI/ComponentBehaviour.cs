@@ -15,6 +15,9 @@ namespace GARTATRO.RuntimeEditor
         Dark_White,
         DefaultTheme = Default,
         DarkTheme = Dark,
+        Red,
+        LIGHT = Light,
+        DARK = Dark,
     }
 
     /// <summary>
@@ -36,7 +39,7 @@ namespace GARTATRO.RuntimeEditor
         public bool IsInteractable { get; private set; } = true;
         public Theme CurrentTheme { get; private set; }
 
-        public void SetMode(bool p_interactable, Theme p_theme)
+        public void SetMode(bool p_interactable, Theme p_theme = Theme.Default)
         {
             IsInteractable = p_interactable;
             CurrentTheme = p_theme;

@@ -365,13 +365,13 @@ namespace XRTwin
                     if (m_firstRigidBodyHandler.IsMimicHinge)
                     {
                         m_configurator.ApplyState(KinematicsManager.PartType.HINGE);
-                        m_hingeJoint.ShowMimic();
+                        m_hingeJoint.ShowMimic(true);
                     }
 
                     if (m_firstRigidBodyHandler.IsMimicPrismatic)
                     {
                         m_configurator.ApplyState(KinematicsManager.PartType.PRISMATIC);
-                        m_prismaticJoint.ShowMimic();
+                        m_prismaticJoint.ShowMimic(true);
                     }
                 }
             }

@@ -74,7 +74,7 @@ namespace XRTwin.Data
     /// writes each value both there and into the entity's PHYSICS behaviour (as ActuatorHandler
     /// does for the controller).
     /// </summary>
-    public class RigidBodyHandler
+    public partial class RigidBodyHandler
     {
         private readonly ITransformHandler m_transformHandler;
         private readonly RigidBodyEntityManager m_manager;

@@ -381,13 +381,16 @@ namespace XRTwin.Data
         /// <summary>Raised after RemoveFeature with the feature's index, the entities and the feature (xrsim).</summary>
         public event Action<int, IEnumerable<Entity>, Feature> ComponentRemoved;
 
-        /// <summary>Adds the feature to each entity that lacks it (xrsim: inspectors and controllers add features through the manager).</summary>
+        /// <summary>
+        /// Adds the feature to each entity (xrsim: inspectors and controllers add features through the
+        /// manager). Features held several times (DEVICE per device, ACTUATOR per actuator) get one
+        /// more each call, as RemoveFeature's index and DeviceController's per-device add expect.
+        /// </summary>
         public void AddFeature(IEnumerable<SceneEntity> p_entities, Feature p_feature)
         {
             foreach (SceneEntity l_entity in p_entities.ToList())
             {
-                if (!l_entity.HasFeature(p_feature))
-                    l_entity.AddFeature(p_feature);
+                l_entity.AddFeature(p_feature);
                 OnEntitiesDataUpdated(l_entity);
             }
             OnFeaturesUpdated();

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using LS.Tasks;
+using UnityEngine;
 using XRTwin.Data.Binary;
 
 namespace XRTwin.Data
@@ -74,24 +75,54 @@ namespace XRTwin.Data
         }
 
         /// <summary>
-        /// Builds the read entities with their saved ids through their managers (each binds its
-        /// scene object with ScenePartCreator); new ids continue after the highest. A task that
-        /// read nothing (failed) builds nothing.
+        /// Builds the read entities with their saved ids through their managers; new ids continue
+        /// after the highest. Each entity is bound to the scene object the scene file loaded for
+        /// it (the child of its parent's object, or of the managers' Source for a root entity,
+        /// that bears its name), else to the one its manager's ScenePartCreator makes. A task
+        /// that read nothing (failed) builds nothing.
         /// </summary>
         public static void FinalizeLoad(this DataModel p_model, DeserializerTask p_task)
         {
             if (p_task?.Data == null)
                 return;
             Dictionary<EntityType, IEntityManagerInternal> l_managers = ManagersByType(p_model);
+            var l_creators = new Dictionary<IEntityManager, Func<Entity, GameObject>>();
+            var l_bound = new HashSet<GameObject>();
             foreach (IEntityManager l_manager in l_managers.Values)
+            {
                 l_manager.BeginOperation(EntityOperation.MULTI_CREATION);
-            foreach (EntityData l_data in p_task.Data)
-                Build(l_managers, l_data, null, p_task.DeserializedEntities);
+                Func<Entity, GameObject> l_creator = l_creators[l_manager] = l_manager.ScenePartCreator;
+                Transform l_source = l_manager.Source;
+                l_manager.ScenePartCreator = p_entity => LoadedScenePart(p_entity, l_source, l_bound) ?? l_creator?.Invoke(p_entity);
+            }
+            try
+            {
+                foreach (EntityData l_data in p_task.Data)
+                    Build(l_managers, l_data, null, p_task.DeserializedEntities);
+            }
+            finally
+            {
+                foreach (IEntityManager l_manager in l_managers.Values)
+                    l_manager.ScenePartCreator = l_creators[l_manager];
+            }
             foreach (IEntityManager l_manager in l_managers.Values)
                 l_manager.EndOperation();
             if (p_task.DeserializedEntities.Count != 0)
                 EntityGenerator.Instance.Reset(p_task.DeserializedEntities.Max(p_entity => p_entity.Id) + 1);
             p_model.OnEndDataDeserialization(p_task.DeserializedEntities);
+        }
+
+        private static GameObject LoadedScenePart(Entity p_entity, Transform p_source, HashSet<GameObject> p_bound)
+        {
+            Transform l_parent = (p_entity.Parent as SceneEntity)?.ScenePart?.transform ?? p_source;
+            if (l_parent == null)
+                return null;
+            foreach (Transform l_child in l_parent)
+            {
+                if (l_child.name == p_entity.Name && p_bound.Add(l_child.gameObject))
+                    return l_child.gameObject;
+            }
+            return null;
         }
 
         private static void Build(Dictionary<EntityType, IEntityManagerInternal> p_managers, EntityData p_data, Entity p_parent, List<SceneEntity> p_built)

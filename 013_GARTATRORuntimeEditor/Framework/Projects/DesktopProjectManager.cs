@@ -14,8 +14,9 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>What a project task does.</summary>
         public enum ProjectTask
         {
-            DefaultProject,
             CreateProject,
+            /// <summary>The same task: ApplicationController names the create task's mode so, SceneSerializationController CreateProject.</summary>
+            DefaultProject = CreateProject,
             OpenProject,
         }
 

@@ -1,6 +1,7 @@
 // The rest of XRTwin's NetworkLobbyController (missing from the first commit): the RPCs its
 // first-commit half calls (client join confirmation, client data updates, lobby messages) and
-// the registry broadcast that keeps every peer's lobby the same.
+// the registry broadcast that keeps every peer's lobby the same; it hands the network model to the
+// connection and voice controllers.
 using System.Linq;
 using Unity.Netcode;
 
@@ -8,6 +9,16 @@ namespace XRTwin.Network
 {
     public partial class NetworkLobbyController
     {
+        /// <summary>The controllers the lobby works with share the application's network model.</summary>
+        private void Awake()
+        {
+            m_application.RegisterNetworkController(m_connectionController);
+            if (m_commsController != null)
+            {
+                m_application.RegisterNetworkController(m_commsController);
+            }
+        }
+
         /// <summary>
         /// Server: a client that has the host's project enters the lobby with the first free
         /// colour; every peer then gets the new registry.

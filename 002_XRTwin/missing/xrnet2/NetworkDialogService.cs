@@ -4,6 +4,7 @@
 // enters into the session of the network model and drives the network mode machine.
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using GARTATRO.RuntimeEditor;
 using Network;
 using UnityEngine;
@@ -39,8 +40,11 @@ namespace XRTwin.Network
             m_createSessionDialog = l_content;
 
             ClientEvent.ConnectionSucceedeedHandler l_succeeded = () =>
+            {
                 l_content.OnConnected(m_application.NetworkDataModel.JoinCode ?? string.Empty, (p_sender, p_args) => LeaveSession());
-            ClientEvent.ConnectionRefusedHandler l_refused = l_content.ShowError;
+                MoveOn(NetworkMode.HOST);
+            };
+            ClientEvent.ConnectionRefusedHandler l_refused = p_code => { l_content.ShowError(p_code); MoveOn(NetworkMode.SOLO); };
             l_content.CreateSessionClicked += () =>
             {
                 if (!l_content.Validate())
@@ -69,8 +73,8 @@ namespace XRTwin.Network
             Dialog l_dialog = m_application.WindowManager.CreateDialogWindow(JOIN_SESSION_DIALOG);
             JoinSessionDialog l_content = l_dialog.GetDialogContent<JoinSessionDialog>().First();
 
-            ClientEvent.ConnectionSucceedeedHandler l_succeeded = l_content.OnConnectionSucceeded;
-            ClientEvent.ConnectionRefusedHandler l_refused = l_content.ShowError;
+            ClientEvent.ConnectionSucceedeedHandler l_succeeded = () => { l_content.OnConnectionSucceeded(); MoveOn(NetworkMode.CLIENT); };
+            ClientEvent.ConnectionRefusedHandler l_refused = p_code => { l_content.ShowError(p_code); MoveOn(NetworkMode.SOLO); };
             l_content.JoinSessionClicked += p_content =>
             {
                 if (!p_content.Validate())
@@ -151,6 +155,20 @@ namespace XRTwin.Network
                 l_voice.StartVoiceSession(new CommsData { username = l_model.Session.identification.name, channel = l_model.Project });
             }
             return l_dialog;
+        }
+
+        /// <summary>
+        /// The connection's result arrives while the machine is still entering CONNECTING, which
+        /// only records it; once that transition is over the machine is evaluated again, towards
+        /// the mode connected (or back to SOLO after a failure).
+        /// </summary>
+        private async void MoveOn(NetworkMode p_mode)
+        {
+            while (m_application.NetworkModeMachine.Processing)
+            {
+                await Task.Yield();
+            }
+            await m_application.SwitchNetworkMode(p_mode);
         }
 
         /// <summary>Leaving (client) or closing (host) a session: the machine goes back to SOLO through DISCONNECTING.</summary>

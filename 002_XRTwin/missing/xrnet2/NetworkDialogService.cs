@@ -140,7 +140,11 @@ namespace XRTwin.Network
                 l_players.AttachCloseAction(LeaveSession);
                 if (p_isHost)
                 {
-                    l_players.AttachConfirmationAction(() => m_application.OnExecuteCommand("startcollab"));
+                    l_players.AttachConfirmationAction(() =>
+                    {
+                        l_dialog.Close();
+                        m_application.OnExecuteCommand("startcollab");
+                    });
                     l_players.AttachCancelAction(LeaveSession);
                 }
             }

@@ -51,7 +51,7 @@ namespace Unity.Netcode
                 m_listener = new TcpListener(IPAddress.Parse(Transport.ConnectionData.Address), Transport.ConnectionData.Port);
                 m_listener.Start();
             }
-            catch (Exception e) when (e is SocketException || e is FormatException)
+            catch (Exception e) when (e is SocketException || e is FormatException || e is ArgumentException)
             {
                 Debug.LogError($"[Netcode] Host could not listen: {e.Message}");
                 m_listener = null;
@@ -76,7 +76,7 @@ namespace Unity.Netcode
                 client.Connect(Transport.ConnectionData.Address, Transport.ConnectionData.Port);
                 LocalClientId = BitConverter.ToUInt64(ReadExactly(client.GetStream(), 8), 0);
             }
-            catch (Exception e) when (e is SocketException || e is System.IO.IOException)
+            catch (Exception e) when (e is SocketException || e is System.IO.IOException || e is ArgumentException)
             {
                 Debug.LogError($"[Netcode] Client could not connect: {e.Message}");
                 client.Close();

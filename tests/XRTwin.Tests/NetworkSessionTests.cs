@@ -68,7 +68,7 @@ namespace XRTwin.Tests
 
             l_peer.Application = Child(l_root, "Application").AddComponent<XRApplication>();
             Host.Set(l_peer.Application, "m_mainWindow", l_peer.Window);
-            Host.Set(l_peer.Application, "m_sessionColors", new List<ColorInfo> { ColorOf("red", UnityEngine.Color.red), ColorOf("blue", UnityEngine.Color.blue) });
+            Host.Set(l_peer.Application, "m_pallet", new List<ColorInfo> { ColorOf("red", UnityEngine.Color.red), ColorOf("blue", UnityEngine.Color.blue) });
 
             GameObject l_network = Child(l_root, "Network");
             l_peer.Manager = l_network.AddComponent<NetworkManager>();

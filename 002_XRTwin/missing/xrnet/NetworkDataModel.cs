@@ -177,7 +177,7 @@ namespace XRTwin.Network
     /// <summary>The session palette; a colour is available while no client has picked it.</summary>
     public class ColorProvider
     {
-        private ColorInfo[] m_pallet;
+        private readonly ColorInfo[] m_pallet;
         private readonly IReadOnlyClientRegistry m_registry;
 
         public ColorProvider(IEnumerable<ColorInfo> p_pallet, IReadOnlyClientRegistry p_registry)
@@ -186,8 +186,7 @@ namespace XRTwin.Network
             m_registry = p_registry;
         }
 
-        /// <summary>The session's colours (the application's, given when its lobby service starts).</summary>
-        public IReadOnlyList<ColorInfo> Pallet { get => m_pallet; set => m_pallet = value.ToArray(); }
+        public IReadOnlyList<ColorInfo> Pallet => m_pallet;
 
         public ColorInfo[] GetAllAvailable()
         {
@@ -218,8 +217,6 @@ namespace XRTwin.Network
     public class NetworkDataModel : IReadOnlyNetworkDataModel
     {
         private Session m_session;
-
-        public NetworkDataModel() : this(new ColorInfo[0]) { }
 
         public NetworkDataModel(IEnumerable<ColorInfo> p_pallet)
         {

@@ -26,7 +26,6 @@ namespace XRTwin.Network
         public NetworkDialogService(XRApplication p_application)
         {
             m_application = p_application;
-            m_application.NetworkDataModel.ColorProvider.Pallet = m_application.SessionColors;
         }
 
         /// <summary>

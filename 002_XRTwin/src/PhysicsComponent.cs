@@ -383,7 +383,7 @@ namespace XRTwin
 
         public class ShapeData
         {
-            public Shape m_shape;
+            public XdeGeometry.Shape m_shape;
             public Transform m_tf;
         }
     }

@@ -18,7 +18,7 @@ namespace RalmeTor.Studio
 		/// ApplicationScenes, so PREPARATION maps to "02_Preparation" and REPORTING to
 		/// "05_Reporting".
 		/// </summary>
-		public enum ApplicationMode { PREPARATION, SIMULATION, COLLABORATION, REPORTING, DESIGN = PREPARATION };
+		public enum ApplicationMode { PREPARATION, SIMULATION, COLLABORATION, REPORTING, DESIGN = PREPARATION, PREPA = PREPARATION, PARAMETERS = SIMULATION, EXECUTION = REPORTING };
 		public delegate Task ApplicationModeChangedHandler(ApplicationMode previousMode, ApplicationMode newMode);
 		public event ApplicationModeChangedHandler ApplicationModeChanged;
 

@@ -1,10 +1,8 @@
 // XRTwin's own data-model code, missing from the first commit: the rigid-body handler's values the
-// physics inspector (PhysicsComponent) edits besides the joint's: weight, mass, joint name, parent
-// part, and whether a mapped (mimic) joint follows a hinge or a slider.
+// physics inspector (PhysicsComponent) edits besides the joint's: weight, mass and joint name.
 using System;
 using RalmeTor.Core;
 using RalmeTor.Studio;
-using xde_types.core;
 using UnityEngine;
 
 namespace XRTwin.Data
@@ -12,11 +10,6 @@ namespace XRTwin.Data
     public partial class RigidBodyHandler
     {
         private XdeRigidBody Body => Target != null ? Target.GetComponent<XdeRigidBody>() : null;
-
-        public ITransformHandler TransformHandler => m_transformHandler;
-
-        /// <summary>The part the center and axis were last expressed in (set when a shape is picked).</summary>
-        public Transform ReferenceTransform { get; set; }
 
         public bool EnableGravity
         {
@@ -36,15 +29,5 @@ namespace XRTwin.Data
             get => PartType.ToString();
             set { if (Enum.TryParse(value, out KinematicsManager.PartType l_type)) PartType = l_type; }
         }
-
-        public Transform PartParent
-        {
-            get => KinematicsManager.GetPartParent(Target);
-            set => KinematicsManager.SetTargetParent(Target, value);
-        }
-
-        public bool IsMimicHinge => PartType == KinematicsManager.PartType.MAPPED && KinematicsManager.GetPartMappingType(Target) == mapped_joint_type.ROTATION;
-
-        public bool IsMimicPrismatic => PartType == KinematicsManager.PartType.MAPPED && KinematicsManager.GetPartMappingType(Target) == mapped_joint_type.TRANSLATION;
     }
 }

@@ -15,6 +15,60 @@ namespace RalmeTor.Studio
                 display.enabled = show;
         }
 
+        /// <summary>Monitors the robot (control model) the target belongs to (xrsim: XRTwin's RobotMonitor panel).</summary>
+        public void SetRobotMonitorRoot(XdeControlRobotMonitor monitor, Transform target)
+        {
+            monitor.model = target != null ? target.GetComponentInParent<XdeControlModel>() : null;
+            UpdateMonitorParams(monitor);
+        }
+
+        public void SetRobotMonitorEffector(XdeControlRobotMonitor monitor, Transform target)
+        {
+            monitor.body = target != null ? target.GetComponent<RalmeTor.Core.XdeRigidBody>() : null;
+            UpdateMonitorParams(monitor);
+        }
+
+        public void SetRobotMonitorFrame(XdeControlRobotMonitor monitor, Transform target)
+        {
+            monitor.toolFrame = target;
+            UpdateMonitorParams(monitor);
+        }
+
+        public void SetRobotMonitorSensor(XdeControlRobotMonitor monitor, Transform target)
+        {
+            monitor.sensorFrame = target;
+            UpdateMonitorParams(monitor);
+        }
+
+        /// <summary>A new monitor, with its display, on its own object under parent.</summary>
+        public XdeControlRobotMonitor AddRobotMonitor(Transform parent)
+        {
+            GameObject monitorObject = new GameObject("RobotMonitor");
+            monitorObject.transform.SetParent(parent, false);
+            XdeControlRobotMonitor monitor = monitorObject.AddComponent<XdeControlRobotMonitor>();
+            monitorObject.AddComponent<XdeControlRobotMonitorDisplay>().monitor = monitor;
+            return monitor;
+        }
+
+        public void RemoveRobotMonitor(XdeControlRobotMonitor monitor)
+        {
+            if (monitor != null)
+                Destroy(monitor.gameObject);
+        }
+
+        /// <summary>The display reads its options every frame; this only re-joins it to its monitor.</summary>
+        public void UpdateDisplayerParams(XdeControlRobotMonitorDisplay display)
+        {
+            if (display != null && display.monitor == null)
+                display.monitor = display.GetComponent<XdeControlRobotMonitor>();
+        }
+
+        /// <summary>Sends the monitor's new parameters to the physics engine.</summary>
+        public void UpdateMonitorParams(XdeControlRobotMonitor monitor)
+        {
+            monitor?.UnityComponent?.Configure();
+        }
+
         public void ShowEffortsRatios(bool show)
         {
             foreach (XdeControlEffortsViewer viewer in FindObjectsOfType<XdeControlEffortsViewer>())

@@ -159,17 +159,7 @@ namespace XRTwin.Data
         }
 
         /// <summary>The gradient drawn left to right in a 256 x 1 texture, as the inspector previews it.</summary>
-        public Texture2D GradientTx
-        {
-            get
-            {
-                var l_texture = new Texture2D(256, 1);
-                for (int l_x = 0; l_x < 256; l_x++)
-                    l_texture.SetPixel(l_x, 0, m_behaviour.gradient.Evaluate(l_x / 255f));
-                l_texture.Apply();
-                return l_texture;
-            }
-        }
+        public Texture2D GradientTx => GARTATRO.RuntimeEditor.GradientPicker.CalculateTexture(m_behaviour.gradient);
 
         public void CopyBehaviour(PCAppearanceBehaviour p_behaviour)
         {

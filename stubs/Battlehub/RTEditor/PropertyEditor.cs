@@ -42,7 +42,7 @@ namespace Battlehub.RTEditor
             return Enumerable.Range(1, m_targets.Length - 1).Any(i => !EqualityComparer<T>.Default.Equals(first, GetValue(i)));
         }
 
-        public void Init(object p_target, MemberInfo p_memberInfo, string placeholder = null)
+        public void Init(object p_target, MemberInfo p_memberInfo, string placeholder = null, bool p_enableUndo = true)
         {
             Init(p_target, p_target, p_memberInfo, null, placeholder);
         }

@@ -1,0 +1,102 @@
+using System;
+using System.Linq;
+using GARTATRO.RuntimeEditor;
+using LicenseManager;
+using LicenseManager.View;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using XRTwin.AppLogic;
+using XRTwin.Data;
+using XRTwin.License;
+using XRTwin.PlayerDevice;
+
+namespace XRTwin.Tests
+{
+    /// <summary>Issue 20's player and device jobs, through PlayerEntityManager, PlayerEntity and DeviceController.</summary>
+    public class PlayerTests
+    {
+        private static PlayerEntity CreatePlayer(DataModel p_model, GameObject p_object)
+        {
+            return Assert.IsType<PlayerEntity>(p_model.Managers.Players.CreateEntity(p_object));
+        }
+
+        [Fact]
+        public void PlayerIsCreatedFromSceneObjectAndFoundByObjectAndById()
+        {
+            Host.Reset();
+            var l_model = new DataModel(null);
+            var l_object = new GameObject("User");
+
+            PlayerEntity l_player = CreatePlayer(l_model, l_object);
+
+            Assert.Same(l_player, l_model.Managers.Players.CurrentPlayer);
+            Assert.Same(l_player, l_model.GetEntityFromObject(l_object));
+            Assert.Same(l_player, l_model.GetEntityById(l_player.Id));
+            Assert.True(l_player.HasFeature(Feature.USER));
+            Assert.Equal(DisplayDevice.DESKTOP, l_player.PlayerInfo.playerRule.DisplayDevice);
+        }
+
+        [Fact]
+        public void ABodyTrackedRuleTurnsErgonomicsOnAndADeviceLessOneOff()
+        {
+            Host.Reset();
+            PlayerEntity l_player = CreatePlayer(new DataModel(null), new GameObject("User"));
+
+            l_player.PlayerInfo = new UserBehaviour.PlayerInfo { playerRule = new PlayerRule(DisplayDevice.VR, ManipulationDevice.CONTROLLERS, BodyTracker.TRACKERS) };
+            Assert.True(l_player.HasFeature(Feature.ERGO));
+            Assert.Equal(DisplayDevice.VR, l_player.PlayerInfo.playerRule.DisplayDevice);
+
+            l_player.PlayerInfo = new UserBehaviour.PlayerInfo { playerRule = new PlayerRule(DisplayDevice.VR, ManipulationDevice.CONTROLLERS, BodyTracker.NONE) };
+            Assert.False(l_player.HasFeature(Feature.ERGO));
+        }
+
+        [Fact]
+        public void DevicesAddedToAPlayerStayAlignedWithItsSavedDevicesWhenOneIsRemoved()
+        {
+            Host.Reset();
+            PlayerEntity l_player = CreatePlayer(new DataModel(null), new GameObject("User"));
+            var l_kinds = new[] { DeviceController.ManipulatorType.SPACEMOUSE, DeviceController.ManipulatorType.VIVE_TRACKER, DeviceController.ManipulatorType.KEYBOARD };
+            foreach (DeviceController.ManipulatorType l_kind in l_kinds)
+            {
+                var l_device = new GameObject(l_kind.ToString());
+                l_player.AddController(null, new ManipulatorComplement(l_kind, null, null), l_device);
+                l_player.Device = new UserBehaviour.Device { index = l_player.DeviceHandler.Count - 1, Type = l_kind, scenePart = l_device.GetInstanceID() };
+            }
+
+            l_player.RemoveController(1);
+
+            l_player.TryGetBehaviour(Feature.USER, out UserBehaviour l_user);
+            var l_left = new System.Collections.Generic.List<DeviceController.ManipulatorType> { l_kinds[0], l_kinds[2] };
+            Assert.Equal(l_left, l_player.DeviceHandler.Select(p_handler => p_handler.Type).ToList());
+            Assert.Equal(l_left, l_user.devices.Select(p_device => p_device.Type).ToList());
+        }
+
+        /// <summary>
+        /// The licence is never granted (StartAndHubTests runs the refusing check; the process-wide
+        /// LicenseServiceManager registers a licence only once), so no device kind is available.
+        /// </summary>
+        [Fact]
+        public void WithTheRefusingLicenceTheGatedDeviceKindsAreUnavailableAndAddNoDevice()
+        {
+            Host.Reset();
+            var l_tokens = ScriptableObject.CreateInstance<TokenLibrary>();
+            Host.Set(l_tokens, "m_data", Enum.GetNames(typeof(FeatureRegistry.Feature)).Select(p_name => new TokenDisplay { Name = p_name }).ToList());
+            XRTwinLicenseValidator l_license = Host.Set(ScriptableObject.CreateInstance<XRTwinLicenseValidator>(), "m_tokens", l_tokens);
+            XRApplication l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
+            Host.Set(l_application, "m_license", l_license);
+            Assert.NotEqual(LicenseState.VALID, l_application.License.Status.state);
+            PlayerEntity l_player = CreatePlayer(l_application.DataModel, new GameObject("User"));
+            DeviceController l_devices = Host.Set(new GameObject("Devices").AddComponent<DeviceController>(), "m_application", l_application);
+
+            foreach (string l_command in new[] { "device", DeviceController.ADDSPACEMOUSE_CMD, DeviceController.ADDVIVETRACKER_CMD, DeviceController.ADDVIRTUOSE_CMD })
+            {
+                Assert.False(l_devices.Validate(new MenuItemValidationArgs(l_command)));
+                l_devices.Execute(l_command);
+            }
+
+            Assert.False(l_player.HasDeviceHandler());
+            Assert.False(l_player.HasFeature(Feature.DEVICE));
+        }
+    }
+}

@@ -26,7 +26,7 @@ using XdeNetwork;
 using XRTwin.AppLogic;
 using XRTwin.AppLogic.Scene.Cameras;
 using XRTwin.Data;
-using XRTwin.Data.UserBehaviour;
+using static XRTwin.Data.UserBehaviour;
 using XRTwin.Network;
 using XRTwin.Settings;
 using XRTwin.UI;
@@ -376,7 +376,7 @@ namespace XRTwin
 
             if (PlayerIsHuman)
             {
-                m_application.DataModel.Selection.Entities = new(new [] {(SceneEntity)player});
+                m_application.DataModel.Selection.UpdateSelectionIfNecessary(new [] {(SceneEntity)player});
                 m_layerLayout.IgnoreSelection(player.ScenePart);
 
                 if (PlayerIsHuman)

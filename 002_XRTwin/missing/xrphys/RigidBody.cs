@@ -15,6 +15,8 @@ namespace XRTwin.Data
                 p_behaviour = new RigidbodyBehaviour(p_feature);
             else if (p_feature == Feature.ACTUATOR)
                 p_behaviour = new ActuatorBehaviour(p_feature);
+            else if (p_feature == Feature.SHAPE)
+                p_behaviour = new ShapeBehaviour(p_feature);
         }
     }
 
@@ -42,7 +44,7 @@ namespace XRTwin.Data
 
         public RigidbodyBehaviour(Feature p_feature) : base(p_feature) { }
 
-        public RigidbodyBehaviour(RigidbodyBehaviour p_behaviour) : base(p_behaviour)
+        public RigidbodyBehaviour(Behaviour p_behaviour) : base(p_behaviour)
         {
             Copy(p_behaviour);
         }
@@ -72,7 +74,7 @@ namespace XRTwin.Data
     /// writes each value both there and into the entity's PHYSICS behaviour (as ActuatorHandler
     /// does for the controller).
     /// </summary>
-    public class RigidBodyHandler
+    public partial class RigidBodyHandler
     {
         private readonly ITransformHandler m_transformHandler;
         private readonly RigidBodyEntityManager m_manager;

@@ -9,12 +9,17 @@ namespace GARTATRO.RuntimeEditor
     {
         Default,
         Normal,
+        /// <summary>The read-only look (DeviceComponent shows it as Normal).</summary>
+        Disabled = Normal,
         Light,
         Dark,
         Light_White,
         Dark_White,
         DefaultTheme = Default,
         DarkTheme = Dark,
+        Red,
+        LIGHT = Light,
+        DARK = Dark,
     }
 
     /// <summary>
@@ -36,7 +41,7 @@ namespace GARTATRO.RuntimeEditor
         public bool IsInteractable { get; private set; } = true;
         public Theme CurrentTheme { get; private set; }
 
-        public void SetMode(bool p_interactable, Theme p_theme)
+        public void SetMode(bool p_interactable, Theme p_theme = Theme.Default)
         {
             IsInteractable = p_interactable;
             CurrentTheme = p_theme;

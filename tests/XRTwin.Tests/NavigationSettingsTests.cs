@@ -93,7 +93,8 @@ namespace XRTwin.Tests
             Host.Set(l_tools, "m_viewportController", Inactive<ViewportController>("Viewports"));
             Host.Set(l_tools, "m_statisticsToggle", new GameObject("Statistics").AddComponent<XRToggle>());
             Host.Set(l_tools, "m_externalTools", new List<ExternalTool>());
-            l_application.Init(new ControllerCache { toolsController = l_tools, settingsController = Settings(l_application) }, default(NetworkControllerCache), () => true);
+            l_application.Init(new ControllerCache { toolsController = l_tools, settingsController = Settings(l_application) }, 
+                new NetworkControllerCache { connectionController = Inactive<Network.NetworkConnectionController>("Network") }, () => true);
             l_tools.gameObject.SetActive(true);
             Host.Step();
             var l_changes = new List<InteractiveTool>();
@@ -104,7 +105,7 @@ namespace XRTwin.Tests
             l_application.OnExecuteCommand("measure");
 
             Assert.Equal(InteractiveTool.SELECTION, l_tools.CurrentTool);
-            Assert.Equal(new[] { InteractiveTool.MEASURE, InteractiveTool.SELECTION }, l_changes);
+            Assert.Equal(new[] { InteractiveTool.MEASURE, InteractiveTool.SELECTION }, l_changes.ToArray());
         }
     }
 }

@@ -67,8 +67,8 @@ namespace XRTwin
         public override void OnToggleChanged(int p_index)
         {
             // First person selects the DESKTOP view type; every other index, including
-            // out-of-range ones that map to None, selects AVATAR.
-            var l_viewType = (FromIntToEnum(p_index) == POVMode.FirstPerson) ? ViewType.DESKTOP : ViewType.AVATAR;
+            // out-of-range ones that map to None, selects VR (the avatar's view).
+            var l_viewType = (FromIntToEnum(p_index) == POVMode.FirstPerson) ? ViewType.DESKTOP : ViewType.VR;
 
             m_toolController.OnRequestedViewType(l_viewType);
             m_cameraManager.OnRequestedViewTypeChange(l_viewType);

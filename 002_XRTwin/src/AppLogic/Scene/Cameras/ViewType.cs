@@ -10,7 +10,6 @@ using XRTwin.Network.NetworkObjects;
 /// </summary>
 public enum ViewType {
     VR                  = 0,
-    DESKTOP             = 1,
-    AVATAR              = VR
+    DESKTOP             = 1
 }
 }

@@ -80,6 +80,7 @@ namespace UnityEngine
                     if (req != null && typeof(Transform).IsAssignableFrom(req) && !req.IsInstanceOfType(m_Transform)) AddComponent(req);
             Component c;
             c = (Component)Activator.CreateInstance(type, true);
+            if (c is MonoBehaviour) ScriptableObject.EmptySerializedLists(c, typeof(MonoBehaviour));
             Attach(c);
             Engine.OnComponentAdded(c);
             return c;

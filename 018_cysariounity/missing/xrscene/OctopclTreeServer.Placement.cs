@@ -1,6 +1,6 @@
 // cysario's octopcl tree server, missing from the first commit: the members XRTwin's point-cloud
-// controller and inspector use beside the loading (OctopclTreeServer.cs): the camera the tree is
-// streamed for, the smallest projected node size, the file's point count, and the placement of the
+// controller and inspector use beside the loading (OctopclTreeServer.cs; the view camera and the
+// smallest projected size are in missing/studio3): the file's point count, and the placement of the
 // cloud at the scene origin and on the floor.
 using System.Globalization;
 using System.IO;
@@ -11,12 +11,6 @@ namespace cysario.unity
 {
     public partial class OctopclTreeServer
     {
-        /// <summary>The camera the visible nodes are chosen for.</summary>
-        public Camera viewCamera;
-
-        /// <summary>Nodes projected smaller than this (pixels) are not streamed.</summary>
-        public uint minProjectedSize = 1;
-
         private string m_countedFile;
         private uint m_filePointCount;
 

@@ -1,5 +1,6 @@
 // Runs RalmeTor.Studio's start as the Unity host would: splash -> start screen -> the mode given as
-// argument (PREPARATION by default) -> switch mode -> home -> quit, printing what the program logs.
+// argument (PREPARATION by default) -> the main menu's scene loader popup saves the scene -> switch
+// mode -> home -> quit, printing what the program logs.
 using System;
 using System.IO;
 using RalmeTor.Studio;
@@ -35,9 +36,23 @@ static class Program
             + ", ApplicationSettings " + Found<ApplicationSettings>() + ", PlayerManager " + Found<PlayerManager>());
         Console.WriteLine("[host] current mode: " + ApplicationManager.CurrentMode);
 
-        Console.WriteLine("[host] open the home popup from the application menu");
-        StudioScenes.Click("GUI/ApplicationMenu/HomeButton");
-        Console.WriteLine("[host] home popup open: " + UnityEngine.Object.FindObjectOfType<RalmeTor.Studio.UI.HomePopup>()?.IsOpen);
+        Console.WriteLine("[host] open the scene loader popup from the main menu");
+        StudioScenes.Click("GUI/MainMenu/PopupButtons/SceneButton");
+        Console.WriteLine("[host] scene loader popup open: " + UnityEngine.Object.FindObjectOfType<RalmeTor.Studio.UI.SceneLoaderPopup>()?.IsOpen);
+        var loader = UnityEngine.Object.FindObjectOfType<SceneLoader>();
+        // the path the save file dialog would return
+        string folder = Path.Combine(Path.GetTempPath(), "studio-example");
+        Directory.CreateDirectory(folder);
+        loader.scenePath = Path.Combine(folder, "scene.xbf");
+        File.Delete(loader.scenePath);
+        bool? saved = null;
+        loader.SavingEnded += ok => saved = ok;
+        Console.WriteLine("[host] press Save (scene path " + loader.scenePath + ")");
+        StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
+        if (!Host.RunUntil(() => saved.HasValue, 300))
+            return Fail("the scene was not saved");
+        Console.WriteLine("[host] saved: " + saved + ", file exists: " + File.Exists(loader.scenePath) + ", popup says: "
+            + GameObject.Find("GUI/Popups/SceneLoaderPopup/LoaderFinished/LoadingMessage").GetComponent<UnityEngine.UI.Text>().text.Replace("\n", " "));
 
         var other = mode == ApplicationManager.ApplicationMode.SIMULATION ? ApplicationManager.ApplicationMode.PREPARATION : ApplicationManager.ApplicationMode.SIMULATION;
         Console.WriteLine("[host] switch mode to " + other);
@@ -45,9 +60,8 @@ static class Program
         Host.Step(2);
         Console.WriteLine("[host] current mode: " + ApplicationManager.CurrentMode);
 
-        Console.WriteLine("[host] go home (home popup)");
-        if (UnityEngine.Object.FindObjectOfType<RalmeTor.Studio.UI.HomePopup>() == null)
-            StudioScenes.Click("GUI/ApplicationMenu/HomeButton");
+        Console.WriteLine("[host] go home: the application menu opens the home popup, press Home");
+        StudioScenes.Click("GUI/ApplicationMenu/HomeButton");
         StudioScenes.Click("GUI/Popups/HomePopup/HomeButton");
         Host.Step(2);
         Console.WriteLine("[host] back on the start screen: " + Found<ApplicationStartScreen>());

@@ -1,6 +1,7 @@
 // The Unity host's part for RalmeTor.Studio: the scenes are engine assets and are not in the repo, so
 // this says what each one holds (only the objects the start needs: the suite's own start classes and
 // the UI objects they look up by name, with the buttons wired as the scenes wire them).
+using System.Collections.Generic;
 using System.IO;
 using RalmeTor.Studio;
 using RalmeTor.Studio.UI;
@@ -58,24 +59,52 @@ public static class StudioScenes
         Options(panel, "RouterWssValue", screen.OnSetRouterWss, "ws", "wss");
     }
 
-    // 01_Main: the managers (ApplicationManager requires ObjectManager and ApplicationSettings) and
-    // the root of the scene objects.
+    // 01_Main: the scene's Zenject context, the managers (ApplicationManager requires ObjectManager
+    // and ApplicationSettings) with the root of the scene objects, the network object, the loaders
+    // and recorder with the managers ApplicationEvents joins, and the scene camera.
     static void BuildMain()
     {
+        var objects = new GameObject("SceneObjects");
+        var context = new GameObject("SceneContext").AddComponent<Zenject.SceneContext>();
+        context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<RalmeTor.Core.XdeCoreInstaller>(), context.gameObject.AddComponent<ClientSettingsInstaller>() };
         var managers = new GameObject("Managers");
-        managers.AddComponent<ObjectManager>().sceneObjects = new GameObject("SceneObjects");
+        managers.AddComponent<ObjectManager>().sceneObjects = objects;
         managers.AddComponent<ApplicationSettings>();
         managers.AddComponent<ApplicationManager>();
         managers.AddComponent<KinematicsManager>();
-        managers.AddComponent<ScenarioManager>();
+        managers.AddComponent<ScenarioManager>().sceneObjects = objects;
         var players = new GameObject("Players");
         players.AddComponent<XdeNetwork.XdeIdentity>();
         players.AddComponent<XdeNetwork.XdeRPCApi>();
-        players.AddComponent<PlayerManager>();
+        var camera = new GameObject("SceneCamera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>();
+        players.AddComponent<PlayerManager>().sceneCamera = camera;
+        var network = new GameObject("Network");
+        network.AddComponent<RalmeTor.Core.XdeScene>();
+        network.AddComponent<XdeNetwork.XdeIdentity>();
+        network.AddComponent<XdeNetwork.XdeRPCApi>();
+        network.AddComponent<XdeNetwork.XdePeersMonitor>();
+        network.AddComponent<SceneSynchronizer>();
+        network.AddComponent<SimulationManager>();
+        var loaders = new GameObject("Loaders");
+        var sceneLoader = loaders.AddComponent<SceneLoader>();
+        sceneLoader.pluginSerializers = new List<PluginSerializer> { loaders.AddComponent<UnitySerializer>() };
+        sceneLoader.postLoadingCollidersMode = SceneSerializer.PostLoadingCollidersCreationMode.NO_CREATION;
+        sceneLoader.sceneObjects = objects;
+        loaders.AddComponent<LibraryLoader>();
+        loaders.AddComponent<SceneRecorder>();
+        loaders.AddComponent<CADLoader>();
+        loaders.AddComponent<WebLoader>();
+        loaders.AddComponent<MouseManager>();
+        loaders.AddComponent<HistoryManager>();
+        var scenario = Child(loaders, "DynamicScenario").AddComponent<RalmeTor.Assembly.XdeAsbScenario>();
+        loaders.AddComponent<ScenarioListener>().dynamicScenario = scenario;
+        loaders.AddComponent<ApplicationEvents>();
     }
 
     // 02_Preparation .. 05_Reporting: the GUI with the application menu (mode buttons, home
-    // button) and the home popup it opens.
+    // button) and the home popup it opens, and the main menu with the scene loader popup its scene
+    // button opens.
     static void BuildMode()
     {
         var gui = new GameObject("GUI");
@@ -90,6 +119,21 @@ public static class StudioScenes
         Button(menuObject, "HomeButton", () => menu.OpenOrClosePopup(0));
         foreach (ApplicationManager.ApplicationMode mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING })
             Button(menuObject, mode + "Button", () => menu.OnSwitchApplicationMode((int)mode));
+
+        var loaderObject = Child(popups, "SceneLoaderPopup");
+        var idle = Child(loaderObject, "LoaderIdle");
+        Child(idle, "FileName").AddComponent<InputField>();
+        var operating = Child(loaderObject, "LoaderOperating");
+        Child(operating, "LoadingMessage").AddComponent<Text>();
+        Child(operating, "LoadingProgressBar").AddComponent<RectTransform>();
+        Child(Child(loaderObject, "LoaderFinished"), "LoadingMessage").AddComponent<Text>();
+        Child(loaderObject, "WarningMessage").AddComponent<Text>();
+        var loader = loaderObject.AddComponent<SceneLoaderPopup>();
+        Button(idle, "SaveButton", loader.OnFileSave);
+        var mainObject = Child(gui, "MainMenu");
+        var main = mainObject.AddComponent<MainMenu>();
+        main.popups.Add(loader);
+        Button(Child(mainObject, "PopupButtons"), "SceneButton", () => main.OpenOrClosePopup(main.sceneLoaderPopupId));
     }
 
     // A click on the button at path, sent during the next frame as the event system sends it.
@@ -126,5 +170,16 @@ public static class StudioScenes
         foreach (string o in options)
             dropdown.options.Add(new Dropdown.OptionData(o));
         dropdown.onValueChanged.AddListener(v => onChanged());
+    }
+}
+
+// XDE networking's bindings of this client's settings and engine client, which the Studio's managers
+// inject (the scene's installer; the engine stand-in has none).
+public class ClientSettingsInstaller : Zenject.MonoInstaller
+{
+    public override void InstallBindings()
+    {
+        Container.Bind<XdeNetwork.ClientConfig>().FromInstance(XdeNetwork.ClientSettings.getClientSettings());
+        Container.Bind<XdeNetwork.XsmClient>().AsSingle();
     }
 }

@@ -13,10 +13,12 @@ using Network.NetworkObjects;
 /// </summary>
 public enum NetworkMode {
     SOLO                ,
+    NONE                = SOLO,
     CONNECTING          ,
     HOST                ,
     CLIENT              ,
     DISCONNECTING       ,
+    OFFLINE             = SOLO, // name SimulationState uses for solo
 }
 
 /// <summary>

@@ -25,16 +25,18 @@ static class Program
         if (!Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<ApplicationStartScreen>() != null, 10))
             return Fail("the splash did not reach the start screen");
 
-        string button = "StartScreen/ModeButtons/" + char.ToUpper(mode.ToString()[0]) + mode.ToString().Substring(1).ToLower() + "Button";
+        string button = "StartScreen/ModeButtons/" + StudioScenes.ModeName(mode) + "Button";
         if (GameObject.Find(button) == null)
-            return Fail("the start screen shows no " + mode + " button for player " + ApplicationSettings.settings.playerId + " (Settings.xml)");
-        Console.WriteLine("[host] click " + mode);
+            return Fail("the start screen shows no " + StudioScenes.ModeName(mode) + " button for player " + ApplicationSettings.settings.playerId + " (Settings.xml)");
+        File.Delete(ApplicationSettings.SettingsFile); // read by the start screen; the mode writes it again
+        Console.WriteLine("[host] click " + StudioScenes.ModeName(mode));
         StudioScenes.Click(button);
         Host.Step(5);
         Console.WriteLine("[host] Settings.xml written: " + File.Exists(ApplicationSettings.SettingsFile) + " (" + ApplicationSettings.SettingsFile + ")");
         Console.WriteLine("[host] managers: ApplicationManager " + Found<ApplicationManager>() + ", ObjectManager " + Found<ObjectManager>()
-            + ", ApplicationSettings " + Found<ApplicationSettings>() + ", PlayerManager " + Found<PlayerManager>());
-        Console.WriteLine("[host] current mode: " + ApplicationManager.CurrentMode);
+            + ", ApplicationSettings " + Found<ApplicationSettings>() + ", PlayerManager " + Found<PlayerManager>()
+            + ", SceneLoader " + Found<SceneLoader>() + ", ApplicationEvents " + Found<ApplicationEvents>());
+        Console.WriteLine("[host] current mode: " + StudioScenes.ModeName(ApplicationManager.CurrentMode));
 
         Console.WriteLine("[host] open the scene loader popup from the main menu");
         StudioScenes.Click("GUI/MainMenu/PopupButtons/SceneButton");
@@ -55,10 +57,10 @@ static class Program
             + GameObject.Find("GUI/Popups/SceneLoaderPopup/LoaderFinished/LoadingMessage").GetComponent<UnityEngine.UI.Text>().text.Replace("\n", " "));
 
         var other = mode == ApplicationManager.ApplicationMode.SIMULATION ? ApplicationManager.ApplicationMode.PREPARATION : ApplicationManager.ApplicationMode.SIMULATION;
-        Console.WriteLine("[host] switch mode to " + other);
-        StudioScenes.Click("GUI/ApplicationMenu/" + other + "Button");
+        Console.WriteLine("[host] switch mode to " + StudioScenes.ModeName(other));
+        StudioScenes.Click("GUI/ApplicationMenu/" + StudioScenes.ModeName(other) + "Button");
         Host.Step(2);
-        Console.WriteLine("[host] current mode: " + ApplicationManager.CurrentMode);
+        Console.WriteLine("[host] current mode: " + StudioScenes.ModeName(ApplicationManager.CurrentMode));
 
         Console.WriteLine("[host] go home: the application menu opens the home popup, press Home");
         StudioScenes.Click("GUI/ApplicationMenu/HomeButton");

@@ -118,7 +118,7 @@ public static class StudioScenes
         menu.popups.Add(home);
         Button(menuObject, "HomeButton", () => menu.OpenOrClosePopup(0));
         foreach (ApplicationManager.ApplicationMode mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING })
-            Button(menuObject, mode + "Button", () => menu.OnSwitchApplicationMode((int)mode));
+            Button(menuObject, ModeName(mode) + "Button", () => menu.OnSwitchApplicationMode((int)mode));
 
         var loaderObject = Child(popups, "SceneLoaderPopup");
         var idle = Child(loaderObject, "LoaderIdle");
@@ -135,6 +135,10 @@ public static class StudioScenes
         main.popups.Add(loader);
         Button(Child(mainObject, "PopupButtons"), "SceneButton", () => main.OpenOrClosePopup(main.sceneLoaderPopupId));
     }
+
+    // A mode's name as its scene and buttons carry it ("02_Preparation": "Preparation"; the enum's
+    // aliases make its ToString give any of a value's names).
+    public static string ModeName(ApplicationManager.ApplicationMode mode) => ApplicationManager.ApplicationScenes[(int)mode].Substring(3);
 
     // A click on the button at path, sent during the next frame as the event system sends it.
     public static void Click(string path)

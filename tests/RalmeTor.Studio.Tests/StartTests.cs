@@ -62,7 +62,7 @@ namespace RalmeTor.Studio.Tests
         {
             StartScreen();
             StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
-            StudioScenes.Click("GUI/ApplicationMenu/SIMULATIONButton");
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
             Host.Step(2);
             Assert.Equal(ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.CurrentMode);
             Assert.True(Loaded("03_Simulation") && !Loaded("02_Preparation"));
@@ -137,7 +137,7 @@ namespace RalmeTor.Studio.Tests
             var xdeScene = UnityEngine.Object.FindObjectOfType<RalmeTor.Core.XdeScene>();
             Assert.Equal(RalmeTor.Core.SIMULATION_STATE.STOP, xdeScene.SimulationState);
 
-            StudioScenes.Click("GUI/ApplicationMenu/SIMULATIONButton");
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
             Assert.True(Host.RunUntil(() => xdeScene.SimulationState == RalmeTor.Core.SIMULATION_STATE.RUNNING, 300), "state: " + xdeScene.SimulationState);
             Assert.Equal(ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.CurrentMode);
         }

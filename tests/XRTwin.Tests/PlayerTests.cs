@@ -72,6 +72,35 @@ namespace XRTwin.Tests
             Assert.Equal(l_left, l_user.devices.Select(p_device => p_device.Type).ToList());
         }
 
+        [Fact]
+        public void AVirtuoseConfigurationSavedToAFileIsImportedOntoTheArm()
+        {
+            Host.Reset();
+            XRApplication l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
+            PlayerEntity l_player = CreatePlayer(l_application.DataModel, new GameObject("User"));
+            DeviceController l_devices = Host.Set(new GameObject("Devices").AddComponent<DeviceController>(), "m_application", l_application);
+            Host.Set(l_devices, "m_virtuoseController", new VirtuoseController());
+            var l_arm = new GameObject("Virtuose");
+            l_arm.AddComponent<RalmeTor.Haptic.XdeVirtuose>();
+            l_arm.AddComponent<RalmeTor.Haptic.XdeVirtuoseButtonListener>();
+            l_player.AddController(l_devices, new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, null, l_devices), l_arm);
+            var l_config = new VirtuoseController.VirtuoseConfig { address = "127.0.0.1#53210", kt = 800, bt = 8, kr = 12, br = 0.2, virtuoseForceFactor = 0.5, attachButton = 2, detachButton = 3, baseFrame = new Vector3(90, 45, 0) };
+            string l_file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "virtuose-" + Guid.NewGuid().ToString("N") + ".xml");
+
+            l_devices.SaveVirtuoseConfigurationFile(0, l_config, l_file);
+            Assert.True(l_devices.ImportVirtuoseConfigurations(0, l_file));
+
+            Assert.True(l_devices.HasVirtuoseSettingsLoaded(0));
+            Assert.Equal("127.0.0.1#53210", l_devices.GetVirtuoseAddress(0));
+            l_devices.GetVirtuoseGains(0, out double l_kt, out double l_bt, out double l_kr, out double l_br);
+            Assert.Equal(new[] { 800, 8, 12, 0.2 }, new[] { l_kt, l_bt, l_kr, l_br });
+            Assert.Equal(0.5, l_devices.GetVirtuoseForceFactor(0));
+            l_devices.GetVirtuoseButtons(0, out int l_attach, out int l_detach, out int l_lock);
+            Assert.Equal(new[] { 2, 3, -1 }, new[] { l_attach, l_detach, l_lock });
+            Assert.Equal(new Vector3(90, 45, 0), l_devices.GetVirtuoseBaseFrame(0));
+            Assert.False(l_devices.ImportVirtuoseConfigurations(0, l_file + ".missing"));
+        }
+
         /// <summary>
         /// The licence is never granted (StartAndHubTests runs the refusing check; the process-wide
         /// LicenseServiceManager registers a licence only once), so no device kind is available.

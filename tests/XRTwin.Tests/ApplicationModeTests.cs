@@ -34,8 +34,17 @@ namespace XRTwin.Tests
         public XRTwinProjectManager Projects;
         public XRTopBar TopBar;
         public XdeServer XdeServer;
+        public SceneSerializationController Serialization;
+        public GameObject SceneObjects;
+        /// <summary>
+        /// An inactive part of the scene holding the controllers whose start needs the editor's
+        /// window layout and viewports (not built here): the machines only call their methods. A
+        /// wiring hook starts one by moving it out (SetParent(root)).
+        /// </summary>
+        public GameObject Unstarted;
 
-        public static MainScene Build(string p_projectsRoot)
+        /// <summary>p_wire, when given, completes or replaces the wiring before the scene starts.</summary>
+        public static MainScene Build(string p_projectsRoot, Action<GameObject, MainScene> p_wire = null)
         {
             var l_scene = new MainScene();
             var l_root = new GameObject("MainScene");
@@ -46,11 +55,8 @@ namespace XRTwin.Tests
                 l_object.transform.SetParent(l_root.transform);
                 return l_object;
             }
-            T Button<T>(string p_name) where T : Component => Child(p_name).AddComponent<T>();
-            // Controllers whose own start needs scene parts this test does not build (viewports,
-            // scene loader, window library...) stay in the scene unstarted: the machines only
-            // call their methods.
-            var l_unstarted = new GameObject("Unstarted");
+
+            GameObject l_unstarted = l_scene.Unstarted = Child("Unstarted");
             l_unstarted.SetActive(false);
             GameObject Unstarted(string p_name)
             {
@@ -79,13 +85,21 @@ namespace XRTwin.Tests
             Host.Set(l_icons, "m_dialog", new List<XRTwin.UI.DialogSprite> { new XRTwin.UI.DialogSprite { name = "warning" } });
             l_icons.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_icons, null);
             Host.Set(l_application, "m_iconLibrary", l_icons);
+            var l_environments = ScriptableObject.CreateInstance<XRTwin.UI.EnvironmentLibrary>();
+            Host.Set(l_environments, "m_environments", new List<XRTwin.UI.EnvironmentLibrary.Environment> { new XRTwin.UI.EnvironmentLibrary.Environment() });
+            Host.Set(l_application, "m_environmentLibrary", l_environments);
 
             XdeScene l_xdeScene = Child("XdeScene").AddComponent<XdeScene>();
             l_scene.XdeServer = Child("XdeServer").AddComponent<XdeServer>();
             Child("InteractPhysics").AddComponent<InteractPhysicsManager>();
-            GameObject l_sceneObjects = Child("SceneObjects");
+            GameObject l_sceneObjects = l_scene.SceneObjects = Child("SceneObjects");
             ScenarioManager l_scenarioManager = Child("ScenarioManager").AddComponent<ScenarioManager>();
             l_scenarioManager.sceneObjects = l_sceneObjects;
+            var l_serializers = new List<PluginSerializer> { Child("Unity").AddComponent<UnitySerializer>(), Child("Studio").AddComponent<XdeStudioSerializer>(), Child("Custom").AddComponent<CustomSerializer>() };
+            SceneLoader l_loader = Child("SceneLoader").AddComponent<SceneLoader>();
+            l_loader.sceneObjects = l_sceneObjects;
+            l_loader.pluginSerializers = l_serializers;
+            var l_rules = Child("Collisions").AddComponent<RalmeTor.Core.Collision.XdeCollisionRuleSet>();
 
             XRTwinProjectManager l_projects = l_scene.Projects = Child("Projects").AddComponent<XRTwinProjectManager>();
             l_projects.RootDirectory = p_projectsRoot;
@@ -96,8 +110,6 @@ namespace XRTwin.Tests
             l_topBar.RecordButton.gameObject.AddComponent<UIControl>();
             l_topBar.RecordButton.gameObject.AddComponent<Tooltip>();
 
-            SceneObjectController l_sceneController = Unstarted("SceneController").AddComponent<SceneObjectController>();
-            Host.Set(l_sceneController, "m_sceneObjects", l_sceneObjects);
             var l_simulation = Child("Simulation").AddComponent<SimulationController>();
             Host.Set(l_simulation, "m_application", l_application);
             Host.Set(l_simulation, "m_xdeServer", l_scene.XdeServer);
@@ -112,10 +124,25 @@ namespace XRTwin.Tests
             Host.Set(l_replay, "m_application", l_application);
             Host.Set(l_replay, "m_projectManager", l_projects);
             Host.Set(l_replay, "m_sceneRecorder", l_recorder);
-            var l_settings = Unstarted("Settings").AddComponent<Settings.SettingsController>();
+            var l_serialization = l_scene.Serialization = Child("Serialization").AddComponent<SceneSerializationController>();
+            Host.Set(l_serialization, "m_application", l_application);
+            Host.Set(l_serialization, "m_projectManager", l_projects);
+            Host.Set(l_serialization, "m_sceneObjectsRoot", l_sceneObjects);
+            Host.Set(l_serialization, "m_replayController", l_replay);
+            Host.Set(l_serialization, "m_sceneLoader", l_loader);
+            Host.Set(l_serialization, "m_pluginSerializers", l_serializers);
+            Host.Set(l_serialization, "m_noPhysicsPluginSerializers", l_serializers);
+            Host.Set(l_serialization, "m_collisions", l_rules);
+            var l_settings = Child("Settings").AddComponent<Settings.SettingsController>();
             Host.Set(l_settings, "m_application", l_application);
             Host.Set(l_settings, "m_project", l_projects);
             Host.Set(l_settings, "m_xdeScene", l_xdeScene);
+            Host.Set(l_settings, "m_xdeRules", l_rules);
+            Host.Set(l_settings, "m_serializationController", l_serialization);
+            Host.Set(l_settings, "m_defaultProjectSettings", ScriptableObject.CreateInstance<Settings.ProjectSettings>());
+            Host.Set(l_settings, "m_interactSettings", ScriptableObject.CreateInstance<Interact.InteractSettings>());
+            Host.Set(l_settings, "m_monitor", Child("ContactsMonitor").AddComponent<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>());
+            Host.Set(l_settings, "m_xdeArrowDisplay", Child("ContactsDisplay").AddComponent<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>());
             var l_comms = Child("Comms").AddComponent<global::Network.CommsController>();
             var l_players = Child("Players").AddComponent<PlayerController>();
             Host.Set(l_players, "m_application", l_application);
@@ -123,22 +150,37 @@ namespace XRTwin.Tests
             Host.Set(l_players, "m_commsController", l_comms);
             Host.Set(l_players, "m_userRoot", Child("Users"));
             Host.Set(l_players, "m_xdeScene", l_xdeScene);
-            var l_tools = Child("Tools").AddComponent<ToolsController>();
-            Host.Set(l_tools, "m_viewportController", Unstarted("Viewports").AddComponent<XRTwin.AppLogic.Scene.Cameras.ViewportController>());
-            FillWidgets(l_tools);
-            Host.Set(l_tools, "m_application", l_application);
-            Host.Set(l_tools, "m_mainWindow", l_mainWindow);
             var l_navigation = Child("Navigation").AddComponent<DesktopNavigation>();
             Host.Set(l_navigation, "m_mainEditor", l_editor);
             Host.Set(l_navigation, "m_settingsController", l_settings);
             Host.Set(l_navigation, "m_cursorSkinController", l_cursors);
+            var l_viewports = Child("Viewports").AddComponent<XRTwin.AppLogic.Scene.Cameras.ViewportController>();
+            Host.Set(l_viewports, "m_application", l_application);
+            Host.Set(l_viewports, "m_mainWindow", l_mainWindow);
+            Host.Set(l_viewports, "m_desktopNavigation", l_navigation);
+            var l_tools = Child("Tools").AddComponent<ToolsController>();
+            Host.Set(l_tools, "m_application", l_application);
+            Host.Set(l_tools, "m_mainWindow", l_mainWindow);
+            Host.Set(l_tools, "m_viewportController", l_viewports);
+            FillWidgets(l_tools);
+            SceneObjectController l_sceneController = Unstarted("SceneController").AddComponent<SceneObjectController>();
+            Host.Set(l_sceneController, "m_application", l_application);
+            Host.Set(l_sceneController, "m_sceneObjects", l_sceneObjects);
+            Host.Set(l_sceneController, "m_settingsController", l_settings);
+            Host.Set(l_sceneController, "m_toolsController", l_tools);
+            Host.Set(l_sceneController, "m_viewportController", l_viewports);
+            Host.Set(l_sceneController, "m_sceneLoader", l_loader);
+            Host.Set(l_sceneController, "m_xdeScene", l_xdeScene);
+            Host.Set(l_sceneController, "m_layerLayout", ScriptableObject.CreateInstance<LayerLayout>());
             var l_mainWindowController = Unstarted("MainWindowController").AddComponent<MainWindowController>();
+            Host.Set(l_mainWindowController, "m_application", l_application);
             Host.Set(l_mainWindowController, "m_mainWindow", l_mainWindow);
-            var l_serialization = Unstarted("Serialization").AddComponent<SceneSerializationController>();
-            Host.Set(l_serialization, "m_application", l_application);
-            Host.Set(l_serialization, "m_projectManager", l_projects);
-            Host.Set(l_serialization, "m_sceneObjectsRoot", l_sceneObjects);
-            Host.Set(l_serialization, "m_replayController", l_replay);
+            Host.Set(l_mainWindowController, "m_playerController", l_players);
+            Host.Set(l_mainWindowController, "m_viewportController", l_viewports);
+            Host.Set(l_mainWindowController, "m_toolsController", l_tools);
+            Host.Set(l_mainWindowController, "m_windowData", Child("Windows").AddComponent<WindowReference>());
+            Host.Set(l_mainWindowController, "m_windowLibrary", ScriptableObject.CreateInstance<WindowLibrary>());
+            Host.Set(l_mainWindowController, "m_menuCreator", Child("Menu").AddComponent<MenuCreator>());
             var l_connection = Child("Connection").AddComponent<NetworkConnectionController>();
             var l_lobby = Child("Lobby").AddComponent<NetworkLobbyController>();
             Host.Set(l_lobby, "m_application", l_application);
@@ -175,8 +217,9 @@ namespace XRTwin.Tests
             });
             Host.Set(l_controller, "m_networkControllerCache", new NetworkControllerCache { connectionController = l_connection, lobbyController = l_lobby });
 
-            // ApplicationController first (after the editor it resolves): its Awake initialises the
-            // application the others use.
+            p_wire?.Invoke(l_root, l_scene);
+            // The editor and ApplicationController start first: its Awake initialises the
+            // application (modes, data model) every other controller uses.
             l_controller.transform.SetAsFirstSibling();
             l_editor.transform.SetAsFirstSibling();
             l_root.SetActive(true);

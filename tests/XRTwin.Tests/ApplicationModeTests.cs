@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Battlehub.RTCommon;
 using GARTATRO.RuntimeEditor;
 using Interact.Simulation;
+using RalmeTor.Assembly;
 using RalmeTor.Core;
 using RalmeTor.Studio;
 using UnityEngine;
@@ -344,6 +345,27 @@ namespace XRTwin.Tests
             Assert.Equal(XRApplicationMode.LAUNCHER, Switch(l_scene, XRApplicationMode.LAUNCHER));
             Assert.Throws<InvalidOperationException>(() => l_scene.Application.ApplicationModeMachine.AddToTransition(XRApplicationMode.DESIGN, XRApplicationMode.REPORTING, null));
             Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
+        }
+
+        [Fact]
+        public void AScenarioStepThatCannotRunBlocksTheSimulationUntilAutoFixRemovesIt()
+        {
+            MainScene l_scene = MainScene.Build(m_root);
+            OpenNewProject(l_scene);
+            Switch(l_scene, XRApplicationMode.DESIGN);
+            StartPhysicsServer(l_scene);
+            XdeAsbScenario l_scenario = ScenarioManager.AddAssemblyScenario(l_scene.SceneObjects);
+            // A placing step with no part and no keypoint to place it on.
+            var l_step = new GameObject("Placing").AddComponent<XdeAsbPlacing>();
+            l_step.transform.SetParent(l_scene.SceneObjects.transform);
+            ScenarioManager.AddAssemblyStep(l_scenario, 0, l_step, true);
+
+            Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.SIMULATION));
+            WarningDialog l_warning = UnityEngine.Object.FindObjectsOfType<WarningDialog>().Single(p_dialog => p_dialog.SecondText.Contains("scenario"));
+            l_warning.GetComponentInParent<Dialog>().Ok();
+
+            Assert.True(Host.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION, 200));
+            Assert.Empty(l_scenario.steps);
         }
 
         [Fact]

@@ -191,6 +191,10 @@ namespace XRTwin.Tests
             Host.Set(l_lobby, "m_connectionController", l_connection);
             Host.Set(l_lobby, "m_sceneSerializationController", l_serialization);
             Host.Set(l_lobby, "m_commsController", l_comms);
+            var l_physics = Child("Physics").AddComponent<PhysicsController>();
+            Host.Set(l_physics, "m_application", l_application);
+            Host.Set(l_physics, "m_kinematicsManager", Child("Kinematics").AddComponent<KinematicsManager>());
+            Host.Set(Child("Webservices").AddComponent<WebserviceController>(), "m_application", l_application);
             var l_window = Child("NativeWindow").AddComponent<XRNativeWindowController>();
             Host.Set(l_window, "m_application", l_application);
 
@@ -204,6 +208,7 @@ namespace XRTwin.Tests
                 sceneController = l_sceneController,
                 playerController = l_players,
                 simulationController = l_simulation,
+                physicsController = l_physics,
                 scenarioController = l_scenario,
                 toolsController = l_tools,
                 settingsController = l_settings,

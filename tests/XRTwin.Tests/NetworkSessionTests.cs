@@ -76,7 +76,7 @@ namespace XRTwin.Tests
             NetworkConnectionController l_connection = l_network.AddComponent<NetworkConnectionController>();
 
             XRTwinProjectManager l_projects = Child(l_root, "Projects").AddComponent<XRTwinProjectManager>();
-            l_projects.RootDirectory = Path.Combine(s_root, p_name);
+            l_projects.RootDirectory = Path.Combine(s_root, Guid.NewGuid().ToString("N"));
             foreach (string l_guid in p_projects)
                 Directory.CreateDirectory(Path.Combine(l_projects.RootDirectory, l_guid));
             l_projects.UpdateProjectFolder();
@@ -214,6 +214,35 @@ namespace XRTwin.Tests
             finally
             {
                 l_viewer?.Manager.Shutdown();
+                l_host.Manager.Shutdown();
+            }
+        }
+
+        [Fact]
+        public async Task AViewerWithoutTheHostsProjectIsSentBackToSoloAndNeverEntersTheLobby()
+        {
+            Host.Reset();
+            ushort l_port = FreePort();
+            Peer l_host = CreatePeer("Host", l_port, "p1", "p1");
+            try
+            {
+                await l_host.Application.SwitchNetworkMode(NetworkMode.HOST);
+                await l_host.Application.SwitchNetworkMode(NetworkMode.HOST);
+                Peer l_viewer = CreatePeer("Viewer", l_port, null, "p0");
+                var l_refusals = new List<Error.Code>();
+                l_viewer.Manager.GetComponent<NetworkConnectionController>().ClientEvent.ConnectionRefused += l_refusals.Add;
+                await l_viewer.Application.SwitchNetworkMode(NetworkMode.CLIENT);
+                await l_viewer.Application.SwitchNetworkMode(NetworkMode.CLIENT);
+                Assert.Equal(NetworkMode.CLIENT, l_viewer.Application.CurrentNetworkMode);
+
+                StepUntil(() => l_viewer.Application.CurrentNetworkMode == NetworkMode.SOLO);
+                Assert.Equal(new[] { Error.Code.CLIENT_SCENE_MISMATCH }, l_refusals.ToArray());
+                Assert.False(l_viewer.Manager.IsListening);
+                Assert.True(l_host.Manager.IsListening);
+                Assert.Equal(new[] { "Host" }, l_host.Application.NetworkDataModel.ReadOnlyClientRegistry.Select(p_client => p_client.Value.name));
+            }
+            finally
+            {
                 l_host.Manager.Shutdown();
             }
         }

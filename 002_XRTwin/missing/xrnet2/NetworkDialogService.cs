@@ -1,7 +1,8 @@
 // XRTwin's group-session dialogs (missing from the first commit), written from
 // NetworkLobbyController and the Network/UI dialog contents: it opens the create-session,
 // join-session, lobby and session-ended popups through the window manager, writes what the user
-// enters into the session of the network model and drives the network mode machine.
+// enters into the session of the network model, drives the network mode machine, and joins the
+// session's voice channel with the lobby (left when the session disconnects).
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -22,10 +23,13 @@ namespace XRTwin.Network
 
         private readonly XRApplication m_application;
         private CreateSessionDialog m_createSessionDialog;
+        /// <summary>The voice controller whose channel the current session joined.</summary>
+        private CommsController m_voiceComms;
 
         public NetworkDialogService(XRApplication p_application)
         {
             m_application = p_application;
+            m_application.NetworkModeMachine[NetworkMode.DISCONNECTING].Entered += LeaveVoiceChannel;
         }
 
         /// <summary>
@@ -154,6 +158,7 @@ namespace XRTwin.Network
             // The lobby's voice channel is the session's project; each peer talks under its client name.
             if (p_commsController != null && p_commsController.TryGetService(out VivoxService l_voice))
             {
+                m_voiceComms = p_commsController;
                 IReadOnlyNetworkDataModel l_model = m_application.NetworkDataModel;
                 l_voice.StartVoiceSession(new CommsData { username = l_model.Session.identification.name, channel = l_model.Project });
             }
@@ -172,6 +177,16 @@ namespace XRTwin.Network
                 await Task.Yield();
             }
             await m_application.SwitchNetworkMode(p_mode);
+        }
+
+        /// <summary>The session is over: its voice channel is left.</summary>
+        private void LeaveVoiceChannel()
+        {
+            if (m_voiceComms != null && m_voiceComms.TryGetService(out VivoxService l_voice))
+            {
+                l_voice.StopVoiceSession();
+            }
+            m_voiceComms = null;
         }
 
         /// <summary>Leaving (client) or closing (host) a session: the machine goes back to SOLO through DISCONNECTING.</summary>

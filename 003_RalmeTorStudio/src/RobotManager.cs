@@ -19,7 +19,7 @@ using System.Linq;
 
 namespace RalmeTor.Studio
 {
-    public class RobotManager : MonoBehaviour
+    public partial class RobotManager : MonoBehaviour
     {
         private ObjectManager objectManager;
 

@@ -148,10 +148,10 @@ namespace RalmeTor.Studio
             if (transformGizmo == null)
                 return;
 
-            // The gizmo only gets a target in editor mode with plain selection; otherwise it is
+            // The gizmo only gets a target in preparation mode with main selection; otherwise it is
             // detached.
-            if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.EDITOR &&
-                objectManager.SelectMode == ObjectManager.TargetSelectionMode.SELECT)
+            if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION &&
+                objectManager.SelectMode == ObjectManager.SelectionMode.MAIN)
             {
                 switch (objectManager.ManipMode)
                 {

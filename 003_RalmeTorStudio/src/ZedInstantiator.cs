@@ -90,8 +90,8 @@ namespace RalmeTor.Studio
 
         public virtual void Instantiate()
         {
-            // No rig is created in DRAFT mode, and none without permission.
-            if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.DRAFT) return;
+            // No rig is created in PREPARATION mode, and none without permission.
+            if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION) return;
             if (!CheckPermission()) return;
 
             // At most one rig exists; further calls while it exists do nothing.

@@ -137,7 +137,7 @@ namespace RalmeTor.Studio
 			if(status != ZedStatus.NONE)
 				return;
 
-			if(ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.UNDEFINED)
+			if(!System.Enum.IsDefined(typeof(ApplicationManager.ApplicationMode), ApplicationManager.CurrentMode))
 				return;
 
 			if(

@@ -7,7 +7,7 @@ namespace RalmeTor.Studio
     /// The scene's robot control monitors: ApplicationEvents shows their displays and the efforts
     /// ratios outside Preparation mode and hides them in it.
     /// </summary>
-    public class ControlManager : MonoBehaviour
+    public partial class ControlManager : MonoBehaviour
     {
         public void ShowDisplay(bool show)
         {

@@ -191,9 +191,9 @@ namespace RalmeTor.Studio.UI
         /// </summary>
         private void RefreshShowTargets()
         {
-            // The targets panel appears only in assembly mode and only when at least one outline
+            // The targets panel appears only in simulation mode (where assembly scenarios run) and only when at least one outline
             // component exists under the scene objects. Otherwise there are no targets to show.
-            bool valid = ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.Assembly &&
+            bool valid = ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.SIMULATION &&
                 objectManager.sceneObjects.GetComponentInChildren<XdeAsbOutline>() != null;
 
             showTargetsPanel.SetActive(valid);

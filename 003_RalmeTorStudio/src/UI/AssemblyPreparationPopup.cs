@@ -516,7 +516,7 @@ namespace RalmeTor.Studio.UI {
                     // Once the list is shown, its referential is selected and the camera recentred
                     // on it. Null checks cover a missing scenario or task list.
                     XdeAsbTaskList taskList = scenario?.GetComponent<XdeAsbTaskList>();
-                    RalmeTor.Core.SceneElement referential = taskList?.referential;
+                    Transform referential = taskList?.referential;
                     objectManager.SelectTarget(referential);
                     FindObjectOfType<MouseManager>()?.RecenterCamera();
                 }

@@ -157,8 +157,8 @@ namespace RalmeTor.Studio.UI
 		void RefreshSelectionMode()
 		{
 			RefreshPanels();
-			// Editing is frozen unless selection is in model mode.
-			FreezeMenu(objectManager.SelectMode != OBJECT_SELECT_MODE.MODEL);
+			// Editing is frozen unless selection is in main mode.
+			FreezeMenu(objectManager.SelectMode != ObjectManager.SelectionMode.MAIN);
 		}
 
 		void RefreshController(SIMULATION_STATE state)

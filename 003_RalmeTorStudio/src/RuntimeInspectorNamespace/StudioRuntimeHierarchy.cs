@@ -239,7 +239,7 @@ namespace RuntimeInspectorNamespace
                 Refresh();
 
                 // Stay in the mode to choose the target
-                if (objectManager.SelectMode == ObjectManager.SELECT_MODE.SELECT)
+                if (objectManager.SelectMode == ObjectManager.SelectionMode.MAIN)
                 {
                     Select(objectManager.CurrentTarget);
                 }

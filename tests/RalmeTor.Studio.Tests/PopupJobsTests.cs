@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using RalmeTor.Assembly;
 using RalmeTor.Control;
 using RalmeTor.Core;
 using RalmeTor.Robots;
@@ -8,6 +9,7 @@ using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
+using RuntimeGizmos;
 using Xunit;
 
 namespace RalmeTor.Studio.Tests
@@ -26,6 +28,7 @@ namespace RalmeTor.Studio.Tests
 
         public void Dispose()
         {
+            ApplicationManager.CurrentMode = ApplicationManager.ApplicationMode.PREPARATION;
             Host.Reset();
             Directory.Delete(m_Dir, true);
         }
@@ -162,6 +165,41 @@ namespace RalmeTor.Studio.Tests
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(2, lines.Length);
             Assert.Equal("0.75", lines[1].Split(';')[1]);
+        }
+
+        // AdvancedOptionsPopup: the targets panel and OnHideTargets -> ScenarioManager.ShowTargets; OnChangeTranslationThreshold -> GizmoManager
+        [Fact]
+        public void AdvancedOptionsShowsTheTargetsOfAssemblyInSimulationAndStoresThresholdsInMetres()
+        {
+            ApplicationManager.CurrentMode = ApplicationManager.ApplicationMode.SIMULATION;
+            var (_, root) = Scene();
+            var outline = root.AddComponent<XdeAsbOutline>();
+            var managers = new GameObject("Gizmos");
+            managers.SetActive(false);
+            managers.AddComponent<TransformGizmo>();
+            managers.AddComponent<RuntimeGizmoManager>();
+            managers.AddComponent<ScenarioManager>().sceneObjects = root;
+            managers.SetActive(true);
+
+            var popupGo = new GameObject("AdvancedOptionsPopup");
+            popupGo.SetActive(false);
+            Child(popupGo, "UseThresholds").AddComponent<Toggle>();
+            foreach (string field in new[] { "TranslationThresholdValue", "RotationThresholdValue", "ScaleThresholdValue" })
+                Child(popupGo, field).AddComponent<InputField>();
+            Child(popupGo, "LODSlider").AddComponent<Slider>();
+            Child(popupGo, "LODValue").AddComponent<Text>();
+            foreach (string path in new[] { "ShowAllButton", "ShowAllLabel", "ShowTargets" }) Child(popupGo, path).SetActive(false);
+            var popup = popupGo.AddComponent<AdvancedOptionsPopup>();
+            popupGo.SetActive(true);
+            Host.Step();
+
+            Assert.True(popupGo.transform.Find("ShowTargets").gameObject.activeSelf);
+            popup.OnHideTargets();
+            Assert.False(outline.enabled);
+
+            popupGo.transform.Find("TranslationThresholdValue").GetComponent<InputField>().text = "5";
+            popup.OnChangeTranslationThreshold();
+            Assert.Equal(0.005f, UnityEngine.Object.FindObjectOfType<TransformGizmo>().moveThreshold, 6);
         }
     }
 }

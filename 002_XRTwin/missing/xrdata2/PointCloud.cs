@@ -76,7 +76,7 @@ namespace XRTwin.Data
             m_behaviour = p_behaviour;
             OctopclTreeServer = p_transform.GetComponent<OctopclTreeServer>();
             OctopclTreeCollider = p_transform.GetComponent<OctopclTreeCollider>();
-            OctopclTreeServer.pointBudget = m_behaviour.pointBudjet;
+            OctopclTreeServer.pointBudget = (ulong)m_behaviour.pointBudjet;
         }
 
         /// <summary>Most points loaded from the file; kept in the behaviour and given to the tree server.</summary>
@@ -86,7 +86,7 @@ namespace XRTwin.Data
             set
             {
                 m_behaviour.pointBudjet = (int)value;
-                OctopclTreeServer.pointBudget = (int)value;
+                OctopclTreeServer.pointBudget = (ulong)value;
             }
         }
 

@@ -10,7 +10,9 @@ namespace RalmeTor.Studio.SerializerV8
         protected override void Visit(Fields f, OctopclTreeServer c)
         {
             f.String(ref c.filePath);
-            f.Int(ref c.pointBudget);
+            int budget = (int)System.Math.Min(c.pointBudget, int.MaxValue);
+            f.Int(ref budget);
+            c.pointBudget = (ulong)budget;
             f.Float(ref c.minProjectedSize);
         }
     }

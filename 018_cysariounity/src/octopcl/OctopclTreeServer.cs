@@ -17,6 +17,16 @@ namespace cysario.unity
         GRADIENT,
         /// <summary>Every point white.</summary>
         DEFAULT_WHITE,
+        /// <summary>The file colours, each point drawn as a cube of the appearance's splat size.</summary>
+        CUBE,
+    }
+
+    /// <summary>The screen-space pass applied after the points are drawn (kept; the stand-in renderer draws nothing).</summary>
+    public enum PostProcess
+    {
+        NONE,
+        /// <summary>Eye-dome lighting (a guess at the second mode PclPopup's dropdown lists).</summary>
+        EDL,
     }
 
     public partial class OctopclTreeServer
@@ -25,7 +35,7 @@ namespace cysario.unity
         public string filePath;
 
         /// <summary>The most points LoadFile keeps.</summary>
-        public int pointBudget = int.MaxValue;
+        public ulong pointBudget = ulong.MaxValue;
 
         /// <summary>The loaded points, in the tree's local frame, and their file colours.</summary>
         public readonly List<Vector3> points = new List<Vector3>();
@@ -51,7 +61,7 @@ namespace cysario.unity
             Initialize();
             foreach (string l_line in File.ReadLines(filePath))
             {
-                if (points.Count >= pointBudget)
+                if ((ulong)points.Count >= pointBudget)
                     break;
                 string[] l_values = l_line.Split(new[] { ' ', '\t', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries);
                 if (l_values.Length < 3 || !float.TryParse(l_values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float l_x))
@@ -89,7 +99,7 @@ namespace cysario.unity
             OctopclTreeServer l_tree = GetComponent<OctopclTreeServer>();
             if (l_tree == null)
                 return;
-            if (appearance == Appearance.RGB)
+            if (appearance == Appearance.RGB || appearance == Appearance.CUBE)
             {
                 pointColors = l_tree.colors.ToArray();
                 return;
@@ -113,5 +123,12 @@ namespace cysario.unity
 
     public class OctopclAppearance : OctopclAbstractAppearance
     {
+        public PostProcess postProcess = PostProcess.NONE;
+
+        /// <summary>The appearances this cloud can take: every one, RGB and CUBE using the file colours.</summary>
+        public Appearance[] supported_appearance => (Appearance[])System.Enum.GetValues(typeof(Appearance));
+
+        /// <summary>PclPopup's name for the splat size.</summary>
+        public float _splat_size { get => splatSize; set => splatSize = value; }
     }
 }

@@ -13,7 +13,6 @@ using Network.NetworkObjects;
 /// </summary>
 public enum NetworkMode {
     SOLO                ,
-    NONE                = SOLO,
     CONNECTING          ,
     HOST                ,
     CLIENT              ,

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using UnityStandIn;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 
 public static class StudioScenes
 {
@@ -24,8 +25,8 @@ public static class StudioScenes
         Host.RegisterScene(Splash, s => BuildSplash());
         Host.RegisterScene(ApplicationManager.StartScene, s => BuildStartScreen());
         Host.RegisterScene(ApplicationManager.MainScene, s => BuildMain());
-        foreach (string mode in ApplicationManager.ApplicationScenes)
-            Host.RegisterScene(mode, s => BuildMode());
+        foreach (Mode mode in new[] { Mode.PREPARATION, Mode.SIMULATION, Mode.COLLABORATION, Mode.REPORTING })
+            Host.RegisterScene(ApplicationManager.ApplicationScenes[(int)mode], s => BuildMode(mode));
     }
 
     // Splash: the intro video (missing art: a blank placeholder clip, which ends at once).
@@ -103,37 +104,56 @@ public static class StudioScenes
     }
 
     // 02_Preparation .. 05_Reporting: the GUI with the application menu (mode buttons, home
-    // button) and the home popup it opens, and the main menu with the scene loader popup its scene
-    // button opens.
-    static void BuildMode()
+    // button) and the home popup it opens, the main menu with the popups of its list and of its
+    // popup instanciators, and the mode's menu with its popups (StudioPopups). A menu's popup
+    // button is PopupButtons/<popup>Button.
+    static void BuildMode(Mode mode)
     {
         var gui = new GameObject("GUI");
         var popups = Child(gui, "Popups");
-        var homeObject = Child(popups, "HomePopup");
-        var home = homeObject.AddComponent<HomePopup>();
-        Button(homeObject, "HomeButton", home.OnGoBackHome);
-        Button(homeObject, "QuitButton", home.OnCloseApplication);
+        var templates = new GameObject("PopupTemplates");
+        templates.SetActive(false);
+        var home = (HomePopup)StudioPopups.Build(popups, typeof(HomePopup), "");
+        Button(home.gameObject, "HomeButton", home.OnGoBackHome);
+        Button(home.gameObject, "QuitButton", home.OnCloseApplication);
         var menuObject = Child(gui, "ApplicationMenu");
         var menu = menuObject.AddComponent<ApplicationMenu>();
         menu.popups.Add(home);
         Button(menuObject, "HomeButton", () => menu.OpenOrClosePopup(0));
-        foreach (ApplicationManager.ApplicationMode mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING })
-            Button(menuObject, ModeName(mode) + "Button", () => menu.OnSwitchApplicationMode((int)mode));
+        foreach (Mode m in new[] { Mode.PREPARATION, Mode.SIMULATION, Mode.COLLABORATION, Mode.REPORTING })
+            Button(menuObject, ModeName(m) + "Button", () => menu.OnSwitchApplicationMode((int)m));
 
-        var loaderObject = Child(popups, "SceneLoaderPopup");
-        var idle = Child(loaderObject, "LoaderIdle");
-        Child(idle, "FileName").AddComponent<InputField>();
-        var operating = Child(loaderObject, "LoaderOperating");
-        Child(operating, "LoadingMessage").AddComponent<Text>();
-        Child(operating, "LoadingProgressBar").AddComponent<RectTransform>();
-        Child(Child(loaderObject, "LoaderFinished"), "LoadingMessage").AddComponent<Text>();
-        Child(loaderObject, "WarningMessage").AddComponent<Text>();
-        var loader = loaderObject.AddComponent<SceneLoaderPopup>();
-        Button(idle, "SaveButton", loader.OnFileSave);
         var mainObject = Child(gui, "MainMenu");
         var main = mainObject.AddComponent<MainMenu>();
-        main.popups.Add(loader);
-        Button(Child(mainObject, "PopupButtons"), "SceneButton", () => main.OpenOrClosePopup(main.sceneLoaderPopupId));
+        var mainButtons = Child(mainObject, "PopupButtons");
+        foreach (var (type, children) in StudioPopups.MainMenuList)
+        {
+            int id = main.popups.Count;
+            main.popups.Add(StudioPopups.Build(popups, type, children));
+            Button(mainButtons, type == typeof(SceneLoaderPopup) ? "SceneButton" : type.Name + "Button", () => main.OpenOrClosePopup(id));
+        }
+        var loader = (SceneLoaderPopup)main.popups[main.sceneLoaderPopupId];
+        Button(loader.transform.Find("LoaderIdle").gameObject, "SaveButton", loader.OnFileSave);
+
+        if (mode == Mode.REPORTING) // the report manager the report menu and popups find (guess: it is nowhere else)
+            new GameObject("ReportManager").AddComponent<ReportManager>();
+        var modeMenu = Child(gui, StudioPopups.MenuName(mode));
+        if (mode == Mode.REPORTING)
+        {
+            var panel = Child(modeMenu, "ScreenshotPanel");
+            Child(panel, "ScreenshotImage").AddComponent<RawImage>();
+            Child(panel, "ScreenshotPath").AddComponent<Text>();
+        }
+        var modeButtons = Child(modeMenu, "PopupButtons");
+        modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
+        foreach (var (type, popupMode, children) in StudioPopups.Table)
+            if (popupMode == null || popupMode == mode)
+            {
+                var instanciator = Child(popupMode == null ? mainButtons : modeButtons, type.Name + "Button").AddComponent<PopupInstanciator>();
+                instanciator.template = StudioPopups.Build(templates, type, children).gameObject;
+                instanciator.template.SetActive(true); // active in the inactive holder: the instance opens active
+                instanciator.gameObject.AddComponent<Button>().onClick.AddListener(instanciator.ShowPopup);
+            }
     }
 
     // A mode's name as its scene and buttons carry it ("02_Preparation": "Preparation"; the enum's

@@ -141,5 +141,50 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Host.RunUntil(() => xdeScene.SimulationState == RalmeTor.Core.SIMULATION_STATE.RUNNING, 300), "state: " + xdeScene.SimulationState);
             Assert.Equal(ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.CurrentMode);
         }
+
+        // In each mode scene every popup opens from its menu's button (the main menu's list, the
+        // menus' popup instanciators; StudioPopups) with no exception logged.
+        [Fact]
+        public void EachMenuOpensItsPopupsInEveryModeScene()
+        {
+            StartScreen();
+            StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
+            Host.Step(2);
+            var failures = new System.Collections.Generic.List<string>();
+            foreach (var mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING })
+            {
+                if (mode != ApplicationManager.CurrentMode)
+                {
+                    var xdeScene = UnityEngine.Object.FindObjectOfType<RalmeTor.Core.XdeScene>(); // no switch while the simulation is locked (starting)
+                    Host.RunUntil(() => xdeScene.SimulationState != RalmeTor.Core.SIMULATION_STATE.LOCKED, 300);
+                    StudioScenes.Click("GUI/ApplicationMenu/" + StudioScenes.ModeName(mode) + "Button");
+                    Host.Step(2);
+                }
+                if (!Loaded(ApplicationManager.ApplicationScenes[(int)mode])) { failures.Add(StudioScenes.ModeName(mode) + ": scene not loaded"); continue; }
+                var buttons = StudioPopups.MainMenuList.Select(p => (menu: "MainMenu", p.popup, name: p.popup.Name))
+                    .Concat(StudioPopups.Table.Where(p => p.mode == null || p.mode == mode)
+                        .Select(p => (menu: p.mode == null ? "MainMenu" : StudioPopups.MenuName(mode), p.popup, name: p.popup.Name + "(Clone)")));
+                foreach (var (menu, type, name) in buttons)
+                {
+                    string button = "GUI/" + menu + "/PopupButtons/" + (type == typeof(SceneLoaderPopup) ? "SceneButton" : type.Name + "Button");
+                    if (GameObject.Find(button) == null) // the main menu hides its scene button while the simulation runs
+                    {
+                        if (type != typeof(SceneLoaderPopup) || mode != ApplicationManager.ApplicationMode.SIMULATION) failures.Add(StudioScenes.ModeName(mode) + ": no button " + button);
+                        continue;
+                    }
+                    int logs = Debug.Logs.Count;
+                    string raised = "";
+                    try { StudioScenes.Click(button); Host.Step(); }
+                    catch (Exception e) { raised = Where(e.ToString()) + " | "; } // thrown by an async void handler on a frame
+                    var popup = GameObject.Find("GUI/Popups/" + name)?.GetComponent(type) as Popup;
+                    var thrown = Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => Where(l.Message)).ToArray();
+                    if (popup == null || !popup.IsOpen || thrown.Length > 0 || raised != "")
+                        failures.Add(StudioScenes.ModeName(mode) + " " + menu + " " + type.Name + (popup == null || !popup.IsOpen ? " not open " : " ") + raised + string.Join(" | ", thrown));
+                    if (popup != null) popup.ClosePopup();
+                }
+            }
+            string Where(string exception) => exception.Split('\n')[0].Trim() + " " + exception.Split('\n').FirstOrDefault(l => l.Contains("at RalmeTor.Studio"))?.Trim();
+            Assert.True(failures.Count == 0, failures.Count + " failures:\n" + string.Join("\n", failures));
+        }
     }
 }

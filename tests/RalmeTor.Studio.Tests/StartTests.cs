@@ -151,12 +151,11 @@ namespace RalmeTor.Studio.Tests
             StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
             Host.Step(2);
             var failures = new System.Collections.Generic.List<string>();
-            foreach (var mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING })
+            // Simulation last: the running simulation refuses a mode switch
+            foreach (var mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING, ApplicationManager.ApplicationMode.SIMULATION })
             {
                 if (mode != ApplicationManager.CurrentMode)
                 {
-                    var xdeScene = UnityEngine.Object.FindObjectOfType<RalmeTor.Core.XdeScene>(); // no switch while the simulation is locked (starting)
-                    Host.RunUntil(() => xdeScene.SimulationState != RalmeTor.Core.SIMULATION_STATE.LOCKED, 300);
                     StudioScenes.Click("GUI/ApplicationMenu/" + StudioScenes.ModeName(mode) + "Button");
                     Host.Step(2);
                 }

@@ -366,5 +366,6 @@ public static class StudioPopups
 
     static Type ComponentType(string name) =>
         new[] { typeof(UnityEngine.UI.Text).Assembly, typeof(GameObject).Assembly, typeof(Popup).Assembly }
-            .SelectMany(a => a.GetTypes()).First(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+            .SelectMany(a => a.GetTypes()).Where(t => t.Name == name && typeof(Component).IsAssignableFrom(t))
+            .OrderBy(t => t.Namespace == "UnityEngine.UI" ? 0 : t.Namespace == "UnityEngine" ? 1 : 2).First(); // the popups use UnityEngine.UI
 }

@@ -143,11 +143,12 @@ namespace RalmeTor.Studio.Tests
         }
 
         // In each mode scene every popup opens from its menu's button (the main menu's list, the
-        // menus' popup instanciators; StudioPopups) with no exception logged.
+        // menus' popup instanciators; StudioPopups) with no exception logged, nor while the scene loads.
         [Fact]
         public void EachMenuOpensItsPopupsInEveryModeScene()
         {
             StartScreen();
+            int switchLogs = Debug.Logs.Count;
             StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
             Host.Step(2);
             var failures = new System.Collections.Generic.List<string>();
@@ -156,10 +157,12 @@ namespace RalmeTor.Studio.Tests
             {
                 if (mode != ApplicationManager.CurrentMode)
                 {
+                    switchLogs = Debug.Logs.Count;
                     StudioScenes.Click("GUI/ApplicationMenu/" + StudioScenes.ModeName(mode) + "Button");
                     Host.Step(2);
                 }
                 if (!Loaded(ApplicationManager.ApplicationScenes[(int)mode])) { failures.Add(StudioScenes.ModeName(mode) + ": scene not loaded"); continue; }
+                failures.AddRange(Debug.Logs.Skip(switchLogs).Where(l => l.Type == LogType.Exception).Select(l => StudioScenes.ModeName(mode) + " scene: " + Where(l.Message)));
                 var buttons = StudioPopups.MainMenuList.Select(p => (menu: "MainMenu", p.popup, name: p.popup.Name))
                     .Concat(StudioPopups.Table.Where(p => p.mode == null || p.mode == mode)
                         .Select(p => (menu: p.mode == null ? "MainMenu" : StudioPopups.MenuName(mode), p.popup, name: p.popup.Name + "(Clone)")));

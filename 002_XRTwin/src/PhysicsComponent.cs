@@ -360,7 +360,7 @@ namespace XRTwin
                 m_configurator.ApplyState(m_firstRigidBodyHandler.PartType);
                 // A mimic part shows the layout of the joint it mimics; if both flags are set,
                 // prismatic is applied last and wins.
-                if (m_firstRigidBodyHandler.PartType == KinematicsManager.PartType.JOINT_TYPE_MIMIC)
+                if (m_firstRigidBodyHandler.PartType == KinematicsManager.PartType.MAPPED)
                 {
                     if (m_firstRigidBodyHandler.IsMimicHinge)
                     {
@@ -377,7 +377,7 @@ namespace XRTwin
             }
             else
             {
-                m_configurator.ApplyState(KinematicsManager.PartType.SELECTONE);
+                m_configurator.ApplyState(KinematicsManager.PartType.NONE);
             }
         }
 

@@ -169,7 +169,7 @@ namespace XRTwin
         /// </summary>
         private void InitControllerPosition()
         {
-            if (m_rigidBodyHandler.PartType == KinematicsManager.PartType.REVOLUTE_JOINT)
+            if (m_rigidBodyHandler.PartType == KinematicsManager.PartType.HINGE)
             {
                 m_positionOptions = new Option[]
                 {
@@ -226,7 +226,7 @@ namespace XRTwin
         /// </summary>
         private void InitControllerVelocity()
         {
-            if (m_rigidBodyHandler.PartType == KinematicsManager.PartType.REVOLUTE_JOINT)
+            if (m_rigidBodyHandler.PartType == KinematicsManager.PartType.HINGE)
             {
                 m_velocityOptions = new Option[]
                 {

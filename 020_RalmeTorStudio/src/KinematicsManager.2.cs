@@ -39,8 +39,6 @@ namespace RalmeTor.Studio
             MAPPED = 5,
             BALL = 6,
             HELICAL = 7,
-            REVOLUTE = HINGE, REVOLUTE_JOINT = HINGE, // names XRTwin uses for a hinge
-            JOINT_TYPE_MIMIC = MAPPED, SELECTONE = NONE, // XRTwin: a mimic joint; no joint panel (mixed selection)
         }
 
         public delegate void ObjectsCheckedHandler();

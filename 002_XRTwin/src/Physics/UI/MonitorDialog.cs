@@ -149,9 +149,9 @@ namespace XRTwin.Physics.UI
 
             var partType = KinematicsManager.GetPartType(p_target);
 
-            m_controllerPositionHingePanel.SetActive(partType == KinematicsManager.PartType.REVOLUTE);
+            m_controllerPositionHingePanel.SetActive(partType == KinematicsManager.PartType.HINGE);
             m_controllerPositionPrismaticPanel.SetActive(partType == KinematicsManager.PartType.PRISMATIC);
-            m_controllerVelocityHingePanel.SetActive(partType == KinematicsManager.PartType.REVOLUTE);
+            m_controllerVelocityHingePanel.SetActive(partType == KinematicsManager.PartType.HINGE);
             m_controllerVelocityPrismaticPanel.SetActive(partType == KinematicsManager.PartType.PRISMATIC);
 
             // Prismatic values are shown as the engine value times m_distanceUnit (1000), so an

@@ -310,7 +310,7 @@ namespace XRTwin.Physics.UI
             // prismatic or helical joints, the types the actuator is kept for here.
             p_entity.RemoveFeature(XRTwin.Data.Feature.ACTUATOR, 0);
 
-            if (p_partType == KinematicsManager.PartType.REVOLUTE ||
+            if (p_partType == KinematicsManager.PartType.HINGE ||
                 p_partType == KinematicsManager.PartType.PRISMATIC ||
                 p_partType == KinematicsManager.PartType.HELICAL)
             {

@@ -1,8 +1,10 @@
 // Runs RalmeTor.Studio's start as the Unity host would: splash -> start screen -> the mode given as
 // argument (PREPARATION by default) -> the main menu's scene loader popup saves the scene -> switch
-// mode -> home -> quit, printing what the program logs.
+// mode -> home -> quit, then XRTwin's start (splash -> main scene in LAUNCHER behind the licence
+// check -> a new project -> DESIGN -> LAUNCHER -> quit), printing what the program logs.
 using System;
 using System.IO;
+using System.Linq;
 using RalmeTor.Studio;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -70,6 +72,46 @@ static class Program
 
         Console.WriteLine("[host] quit");
         StudioScenes.Click("StartScreen/QuitButton");
+        Host.Step();
+        Console.WriteLine("[host] quit requested: " + Host.QuitRequested);
+        if (!Host.QuitRequested)
+            return Fail("no quit");
+        return XRTwinStart(bin);
+    }
+
+    // XRTwin's build: its splash opens the start scene, XRTwin's main scene, whose ApplicationController
+    // starts the application in LAUNCHER while the licence check runs (the refusing licence server).
+    static int XRTwinStart(string bin)
+    {
+        Console.WriteLine("[host] XRTwin: start");
+        Host.Reset();
+        Host.SetPaths(Path.Combine(bin, "Data"), Path.Combine(bin, "Persistent"));
+        SceneManager.sceneLoaded += (s, m) => Console.WriteLine("[host] scene loaded: " + s.name + " (" + m + ")");
+        SceneManager.sceneUnloaded += s => Console.WriteLine("[host] scene unloaded: " + s.name);
+        XRTwin.Example.XRTwinScenes.Register();
+        Host.Start(XRTwin.Example.XRTwinScenes.Splash);
+        if (!Host.RunUntil(() => SceneManager.GetSceneByName(ApplicationManager.StartScene).isLoaded, 10))
+            return Fail("XRTwin's splash did not reach the start scene");
+        var main = XRTwin.Example.XRTwinScenes.Started(Path.Combine(Path.GetTempPath(), "xrtwin-example", "Projects"));
+        var app = main.Application;
+        Host.RunUntil(() => app.License.Status.state != LicenseManager.LicenseState.UNKNOWN, 100);
+        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode + ", network: " + app.CurrentNetworkMode);
+        Console.WriteLine("[host] XRTwin licence: " + app.License.Status.state + " (" + app.License.Status.reason + "); group session available: "
+            + app.FeatureRegistry.IsFeatureAvailable(XRTwin.AppLogic.FeatureRegistry.Feature.CREATE_GROUP_SESSION));
+        Console.WriteLine("[host] XRTwin: create a project");
+        main.Projects.CreateProject();
+        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return main.Projects.CurrentProject != null && Directory.Exists(main.Projects.CurrentProject.ScreenshotsPath); }, 2000);
+        Console.WriteLine("[host] XRTwin project: " + main.Projects.CurrentProject?.Path);
+        Console.WriteLine("[host] XRTwin: open the project in DESIGN");
+        main.Serialization.OpenCurrentProject(XRTwin.XRApplicationMode.DESIGN);
+        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return app.CurrentMode == XRTwin.XRApplicationMode.DESIGN; }, 2000);
+        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode + ", players: " + app.DataModel.Managers.Players.Entities.Count());
+        Console.WriteLine("[host] XRTwin: go to the launcher");
+        var switching = app.SwitchMode(XRTwin.XRApplicationMode.LAUNCHER);
+        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return switching.IsCompleted; }, 2000);
+        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode);
+        Console.WriteLine("[host] XRTwin: quit");
+        UnityEngine.Application.Quit();
         Host.Step();
         Console.WriteLine("[host] quit requested: " + Host.QuitRequested);
         return Host.QuitRequested ? 0 : Fail("no quit");

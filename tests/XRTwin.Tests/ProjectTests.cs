@@ -89,7 +89,7 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { Color.red, new Color(0f, 0.5f, 1f, 0.25f) }, l_appearance.Colors);
             Assert.Same(l_part, l_model.GetEntityFromObject(l_part.ScenePart));
             var l_image = Assert.Single(l_task.DeserializedEntities.OfType<ImageEntity>());
-            Assert.Equal(Path.Combine(l_folder, "photo.png"), l_image.Path);
+            Assert.Equal(Path.Combine(l_folder, "Assets", "photo.png"), l_image.Path);
         }
 
         [Fact]

@@ -66,12 +66,25 @@ namespace XRTwin.Data
     {
         public static SerializerTask CreateSaveSceneTask(this DataModel p_model, string p_path)
         {
+            UseProjectAssets(p_model, p_path);
             return new SerializerTask(p_path, p_model.RootEntities.Select(BinarySerializer.EntityChunk).ToList());
         }
 
         public static DeserializerTask CreateLoadSceneTask(this DataModel p_model, string p_path)
         {
+            UseProjectAssets(p_model, p_path);
             return new DeserializerTask(p_path);
+        }
+
+        /// <summary>
+        /// The project saved or opened keeps its media files in the Assets folder beside its data
+        /// file (XRTwinProject.AssetsPath): the managers re-root media paths there.
+        /// </summary>
+        private static void UseProjectAssets(DataModel p_model, string p_path)
+        {
+            string l_assets = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(p_path)), "Assets");
+            foreach (IEntityManager l_manager in p_model.Managers.All)
+                l_manager.AssetPath = l_assets;
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace XRTwin
         public override void OnToggleChanged(int p_index)
         {
             // First person selects the DESKTOP view type; every other index, including
-            // out-of-range ones that map to None, selects AVATAR.
+            // out-of-range ones that map to None, selects VR (the avatar's view).
             var l_viewType = (FromIntToEnum(p_index) == POVMode.FirstPerson) ? ViewType.DESKTOP : ViewType.VR;
 
             m_toolController.OnRequestedViewType(l_viewType);

@@ -4,12 +4,13 @@ using System.Linq;
 using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
 
 namespace RalmeTor.Studio.Tests
 {
-    /// <summary>The program's start as examples/Studio runs it: splash, start screen, modes, menu and home popup.</summary>
+    /// <summary>The program's start as examples/Studio runs it, in its scenes: splash, start screen, modes, menus and their popups, ApplicationEvents.</summary>
     [Collection("Unity host")]
     public class StartTests : IDisposable
     {
@@ -61,7 +62,7 @@ namespace RalmeTor.Studio.Tests
         {
             StartScreen();
             StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
-            StudioScenes.Click("GUI/ApplicationMenu/SIMULATIONButton");
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
             Host.Step(2);
             Assert.Equal(ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.CurrentMode);
             Assert.True(Loaded("03_Simulation") && !Loaded("02_Preparation"));
@@ -91,6 +92,101 @@ namespace RalmeTor.Studio.Tests
             Transform buttons = GameObject.Find("StartScreen/ModeButtons").transform;
             Assert.Equal(new[] { "CollaborationButton" },
                 buttons.Cast<Transform>().Where(b => b.gameObject.activeSelf).Select(b => b.name).ToArray());
+        }
+
+        // The main menu opens the scene loader popup; its save button saves the scene to the path the
+        // file dialog would have set; ApplicationEvents drops the selection while the scene saves.
+        [Fact]
+        public void TheMainMenuOpensTheSceneLoaderPopupWhoseSaveButtonSavesTheScene()
+        {
+            StartScreen();
+            StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
+            Host.Step(2);
+            var objects = UnityEngine.Object.FindObjectOfType<ObjectManager>();
+            var part = new GameObject("Gear");
+            part.transform.SetParent(objects.sceneObjects.transform);
+            part.transform.localPosition = new Vector3(1, 2, 3);
+            objects.SelectTarget(part.transform);
+            var loader = UnityEngine.Object.FindObjectOfType<SceneLoader>();
+            loader.scenePath = Path.Combine(m_Data, "cell.xbf");
+            var popup = GameObject.Find("GUI/Popups").transform.Find("SceneLoaderPopup").gameObject;
+            Assert.False(popup.activeSelf);
+
+            StudioScenes.Click("GUI/MainMenu/PopupButtons/SceneButton");
+            Assert.True(popup.activeSelf);
+            Assert.Equal("cell", popup.transform.Find("LoaderIdle/FileName").GetComponent<InputField>().text);
+            bool? saved = null;
+            loader.SavingEnded += ok => saved = ok;
+            StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
+            Assert.True(Host.RunUntil(() => saved.HasValue, 200));
+
+            Assert.True(saved.Value);
+            Assert.True(File.Exists(loader.scenePath));
+            Assert.Null(objects.CurrentTarget);
+            Assert.True(popup.transform.Find("LoaderFinished").gameObject.activeSelf);
+            Assert.StartsWith("Saving complete", popup.transform.Find("LoaderFinished/LoadingMessage").GetComponent<Text>().text);
+        }
+
+        // ApplicationEvents follows a mode switch: switching to Simulation starts the simulation.
+        [Fact]
+        public void SwitchingToSimulationStartsTheSimulation()
+        {
+            StartScreen();
+            StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
+            Host.Step(2);
+            var xdeScene = UnityEngine.Object.FindObjectOfType<RalmeTor.Core.XdeScene>();
+            Assert.Equal(RalmeTor.Core.SIMULATION_STATE.STOP, xdeScene.SimulationState);
+
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            Assert.True(Host.RunUntil(() => xdeScene.SimulationState == RalmeTor.Core.SIMULATION_STATE.RUNNING, 300), "state: " + xdeScene.SimulationState);
+            Assert.Equal(ApplicationManager.ApplicationMode.SIMULATION, ApplicationManager.CurrentMode);
+        }
+
+        // In each mode scene every popup opens from its menu's button (the main menu's list, the
+        // menus' popup instanciators; StudioPopups) with no exception logged, nor while the scene loads.
+        [Fact]
+        public void EachMenuOpensItsPopupsInEveryModeScene()
+        {
+            StartScreen();
+            int switchLogs = Debug.Logs.Count;
+            StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
+            Host.Step(2);
+            var failures = new System.Collections.Generic.List<string>();
+            // Simulation last: the running simulation refuses a mode switch
+            foreach (var mode in new[] { ApplicationManager.ApplicationMode.PREPARATION, ApplicationManager.ApplicationMode.COLLABORATION, ApplicationManager.ApplicationMode.REPORTING, ApplicationManager.ApplicationMode.SIMULATION })
+            {
+                if (mode != ApplicationManager.CurrentMode)
+                {
+                    switchLogs = Debug.Logs.Count;
+                    StudioScenes.Click("GUI/ApplicationMenu/" + StudioScenes.ModeName(mode) + "Button");
+                    Host.Step(2);
+                }
+                if (!Loaded(ApplicationManager.ApplicationScenes[(int)mode])) { failures.Add(StudioScenes.ModeName(mode) + ": scene not loaded"); continue; }
+                failures.AddRange(Debug.Logs.Skip(switchLogs).Where(l => l.Type == LogType.Exception).Select(l => StudioScenes.ModeName(mode) + " scene: " + Where(l.Message)));
+                var buttons = StudioPopups.MainMenuList.Select(p => (menu: "MainMenu", p.popup, name: p.popup.Name))
+                    .Concat(StudioPopups.Table.Where(p => p.mode == null || p.mode == mode)
+                        .Select(p => (menu: p.mode == null ? "MainMenu" : StudioPopups.MenuName(mode), p.popup, name: p.popup.Name + "(Clone)")));
+                foreach (var (menu, type, name) in buttons)
+                {
+                    string button = "GUI/" + menu + "/PopupButtons/" + (type == typeof(SceneLoaderPopup) ? "SceneButton" : type.Name + "Button");
+                    if (GameObject.Find(button) == null) // the main menu hides its scene button while the simulation runs
+                    {
+                        if (type != typeof(SceneLoaderPopup) || mode != ApplicationManager.ApplicationMode.SIMULATION) failures.Add(StudioScenes.ModeName(mode) + ": no button " + button);
+                        continue;
+                    }
+                    int logs = Debug.Logs.Count;
+                    string raised = "";
+                    try { StudioScenes.Click(button); Host.Step(); }
+                    catch (Exception e) { raised = Where(e.ToString()) + " | "; } // thrown by an async void handler on a frame
+                    var popup = GameObject.Find("GUI/Popups/" + name)?.GetComponent(type) as Popup;
+                    var thrown = Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => Where(l.Message)).ToArray();
+                    if (popup == null || !popup.IsOpen || thrown.Length > 0 || raised != "")
+                        failures.Add(StudioScenes.ModeName(mode) + " " + menu + " " + type.Name + (popup == null || !popup.IsOpen ? " not open " : " ") + raised + string.Join(" | ", thrown));
+                    if (popup != null) popup.ClosePopup();
+                }
+            }
+            string Where(string exception) => exception.Split('\n')[0].Trim() + " " + exception.Split('\n').FirstOrDefault(l => l.Contains("at RalmeTor.Studio"))?.Trim();
+            Assert.True(failures.Count == 0, failures.Count + " failures:\n" + string.Join("\n", failures));
         }
     }
 }

@@ -336,6 +336,26 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
         }
 
+        // MetadataPopup shows each value as text and sends the edited text back
+        // (OnSetMetadataValue -> MetadataManager.SetTargetMetadataValue): an inertia matrix comes back unchanged.
+        [Fact]
+        public void InertiaMatrixShownAsTextIsSetBackUnchanged()
+        {
+            new GameObject("MetadataManager").AddComponent<MetadataManager>();
+            var part = new GameObject("Gear");
+            var metadata = part.AddComponent<Metadata>();
+            metadata.data.AddMetadata(new Metadata.MetadataValue
+            {
+                keyword = "PartInertiaMatrix", type = Metadata.KeywordType.Matrix3s,
+                value = new cysario.unity.utils.Matrix3s { m11 = 1, m12 = 0.5, m13 = 0.25, m22 = 2, m23 = 0.125, m33 = 3 },
+            });
+
+            MetadataManager.SetTargetMetadataValue(part, "PartInertiaMatrix", metadata.data.GetMetadataValue("PartInertiaMatrix"));
+
+            var m = (cysario.unity.utils.Matrix3s)metadata.data.GetMetadata("PartInertiaMatrix");
+            Assert.Equal(new[] { 1, 0.5, 0.25, 2, 0.125, 3 }, new[] { m.m11, m.m12, m.m13, m.m22, m.m23, m.m33 });
+        }
+
         // ---- History and chronometers to xlsx (HistoryPopup, ChronoPopup -> HistoryManager, ChronoManager) ----
 
         /// <summary>The program's data folder, holding the templates the Studio ships (xde_studio/Reporting).</summary>
@@ -359,6 +379,30 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal("Gear", sheet.GetRow(2).GetCell(1).StringCellValue);
             Assert.Equal(HistoryManager.HistoryFlag.TRANSLATE_Z.ToString(), sheet.GetRow(2).GetCell(2).StringCellValue);
             Assert.Equal(history.items[0].GetDelta(), sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
+        }
+
+        // ReportMenu.OnTakeScreenshot -> ReportManager.TakeScreenshot; ReportPopup.OnSetReportItemNote, OnReportExport -> ExportReport
+        [Fact]
+        public void ReportWithAScreenshotIsExportedToXlsxFromTheTemplate()
+        {
+            UseInstalledTemplates();
+            var report = new GameObject("ReportManager").AddComponent<ReportManager>();
+            report.screenshotPath = Path.Combine(m_Dir, "shots");
+            Host.Step();
+
+            string shot = report.TakeScreenshot("left hand");
+            Assert.True(Host.RunUntil(() => File.Exists(shot), 10));
+            Assert.StartsWith("left_hand_screenshot_", Path.GetFileName(shot));
+            report.SetReportItemNote(0, "gap at the hinge");
+            report.reportPath = Path.Combine(m_Dir, "report.xlsx");
+            report.ExportReport();
+
+            var sheet = (XSSFSheet)new XSSFWorkbook(report.reportPath).GetSheet("Feuil1");
+            Assert.Equal("Item 1", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.Equal("gap at the hinge", sheet.GetRow(3).GetCell(1).StringCellValue);
+            Assert.Equal(0.0, sheet.GetRow(4).GetCell(1).NumericCellValue);
+            var picture = Assert.Single(((XSSFDrawing)sheet.GetDrawingPatriarch()).GetShapes().OfType<XSSFPicture>());
+            Assert.Equal((1, 2), (picture.ClientAnchor.Col1, picture.ClientAnchor.Row1));
         }
 
         [Fact]

@@ -149,6 +149,7 @@ namespace XRTwin.Example
             l_loader.sceneObjects = l_sceneObjects;
             l_loader.pluginSerializers = l_serializers;
             var l_rules = Child("Collisions").AddComponent<RalmeTor.Core.Collision.XdeCollisionRuleSet>();
+            l_rules.rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
 
             XRTwinProjectManager l_projects = l_scene.Projects = Child("Projects").AddComponent<XRTwinProjectManager>();
             l_projects.RootDirectory = p_projectsRoot;

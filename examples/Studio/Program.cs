@@ -1,10 +1,9 @@
 // Runs RalmeTor.Studio's start as the Unity host would: splash -> start screen -> the mode given as
 // argument (PREPARATION by default) -> the main menu's scene loader popup saves the scene -> switch
 // mode -> home -> quit, then XRTwin's start (splash -> main scene in LAUNCHER behind the licence
-// check -> a new project -> DESIGN -> LAUNCHER -> quit), printing what the program logs.
+// check -> a new project, its empty scene saved -> quit), printing what the program logs.
 using System;
 using System.IO;
-using System.Linq;
 using RalmeTor.Studio;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -99,17 +98,11 @@ static class Program
         Console.WriteLine("[host] XRTwin licence: " + app.License.Status.state + " (" + app.License.Status.reason + "); group session available: "
             + app.FeatureRegistry.IsFeatureAvailable(XRTwin.AppLogic.FeatureRegistry.Feature.CREATE_GROUP_SESSION));
         Console.WriteLine("[host] XRTwin: create a project");
+        bool saved = false;
+        main.Serialization.SceneSaved += () => saved = true;
         main.Projects.CreateProject();
-        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return main.Projects.CurrentProject != null && Directory.Exists(main.Projects.CurrentProject.ScreenshotsPath); }, 2000);
+        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return saved; }, 2000);
         Console.WriteLine("[host] XRTwin project: " + main.Projects.CurrentProject?.Path);
-        Console.WriteLine("[host] XRTwin: open the project in DESIGN");
-        main.Serialization.OpenCurrentProject(XRTwin.XRApplicationMode.DESIGN);
-        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return app.CurrentMode == XRTwin.XRApplicationMode.DESIGN; }, 2000);
-        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode + ", players: " + app.DataModel.Managers.Players.Entities.Count());
-        Console.WriteLine("[host] XRTwin: go to the launcher");
-        var switching = app.SwitchMode(XRTwin.XRApplicationMode.LAUNCHER);
-        Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return switching.IsCompleted; }, 2000);
-        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode);
         Console.WriteLine("[host] XRTwin: quit");
         UnityEngine.Application.Quit();
         Host.Step();

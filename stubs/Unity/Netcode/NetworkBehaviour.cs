@@ -117,7 +117,6 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         /// <summary>Scene objects without a NetworkObject belong to the server (id 0).</summary>
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;

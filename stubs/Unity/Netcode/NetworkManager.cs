@@ -28,7 +28,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
 
         public event Action<ulong> OnClientConnectedCallback;
@@ -57,7 +56,7 @@ namespace Unity.Netcode
                 m_listener = null;
                 return false;
             }
-            IsListening = IsServer = IsHost = IsClient = true;
+            IsListening = IsServer = IsHost = true;
             LocalClientId = 0;
             m_nextId = 1;
             TcpListener listener = m_listener;
@@ -84,7 +83,7 @@ namespace Unity.Netcode
                 return true;
             }
             m_server = client;
-            IsListening = IsClient = true;
+            IsListening = true;
             Task.Run(() => WatchPeer(client, LocalClientId));
             SpawnSceneObjects();
             OnClientConnectedCallback?.Invoke(LocalClientId);
@@ -97,7 +96,7 @@ namespace Unity.Netcode
         public void Shutdown()
         {
             if (IsListening) DespawnSceneObjects();
-            IsListening = IsServer = IsHost = IsClient = false;
+            IsListening = IsServer = IsHost = false;
             m_listener?.Stop();
             m_listener = null;
             m_server?.Close();

@@ -125,6 +125,10 @@ namespace XRTwin.Example
             l_progress.SetActive(false);
             FillWidgets(l_progress.AddComponent<ProgressDialog>());
             l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = "progress", ContentPrefab = l_progress });
+            var l_exportSettings = new GameObject("ExportSettings");
+            l_exportSettings.SetActive(false);
+            FillWidgets(l_exportSettings.AddComponent<XRTwin.UI.CadExporterEvteTixDialog>());
+            l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = "exportcad", ContentPrefab = l_exportSettings });
             CursorSkinController l_cursors = Child("Cursors").AddComponent<CursorSkinController>();
 
             XRApplication l_application = l_scene.Application = Child("XRApplication").AddComponent<XRApplication>();
@@ -183,6 +187,12 @@ namespace XRTwin.Example
             Host.Set(l_serialization, "m_pluginSerializers", l_serializers);
             Host.Set(l_serialization, "m_noPhysicsPluginSerializers", l_serializers);
             Host.Set(l_serialization, "m_collisions", l_rules);
+            var l_library = Child("Library").AddComponent<LibrarySerializationController>();
+            Host.Set(l_library, "m_application", l_application);
+            LibraryLoader l_libraryLoader = Child("LibraryLoader").AddComponent<LibraryLoader>();
+            l_libraryLoader.pluginSerializers = l_serializers;
+            Host.Set(l_library, "m_libraryLoader", l_libraryLoader);
+            Host.Set(Child("EntityExport").AddComponent<XRTwin.Cad.EntityExportController>(), "m_application", l_application);
             var l_settings = Child("Settings").AddComponent<Settings.SettingsController>();
             Host.Set(l_settings, "m_application", l_application);
             Host.Set(l_settings, "m_project", l_projects);

@@ -21,26 +21,36 @@ namespace XRTwin.Cad
 
         private void OnEnable()
         {
-            m_exporter = new CadExporter(m_application);
-            m_exporter.ExportStarted += OnExportStarted;
-            m_exporter.ProgressUpdated += OnProgressUpdated;
-            m_exporter.ExportSucceed += CloseProgress;
-            m_exporter.ExportFailed += OnExportFailed;
             DataModelManagers l_managers = m_application.DataModel.Managers;
-            l_managers.Models.EntityExported += m_exporter.Export;
-            l_managers.Nodes.EntityExported += m_exporter.Export;
-            l_managers.RigidBodies.EntityExported += m_exporter.Export;
-            l_managers.Groups.EntityExported += m_exporter.Export;
+            l_managers.Models.EntityExported += Export;
+            l_managers.Nodes.EntityExported += Export;
+            l_managers.RigidBodies.EntityExported += Export;
+            l_managers.Groups.EntityExported += Export;
         }
 
         private void OnDisable()
         {
             DataModelManagers l_managers = m_application.DataModel.Managers;
-            l_managers.Models.EntityExported -= m_exporter.Export;
-            l_managers.Nodes.EntityExported -= m_exporter.Export;
-            l_managers.RigidBodies.EntityExported -= m_exporter.Export;
-            l_managers.Groups.EntityExported -= m_exporter.Export;
-            m_exporter.Dispose();
+            l_managers.Models.EntityExported -= Export;
+            l_managers.Nodes.EntityExported -= Export;
+            l_managers.RigidBodies.EntityExported -= Export;
+            l_managers.Groups.EntityExported -= Export;
+            m_exporter?.Dispose();
+            m_exporter = null;
+        }
+
+        /// <summary>The exporter is made at the first export, on the main thread its exporters post their events to.</summary>
+        private void Export(SceneEntity p_entity)
+        {
+            if (m_exporter == null)
+            {
+                m_exporter = new CadExporter(m_application);
+                m_exporter.ExportStarted += OnExportStarted;
+                m_exporter.ProgressUpdated += OnProgressUpdated;
+                m_exporter.ExportSucceed += CloseProgress;
+                m_exporter.ExportFailed += OnExportFailed;
+            }
+            m_exporter.Export(p_entity);
         }
 
         private void OnExportStarted(CadExporter p_exporter)

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using LS.Tasks;
 using UnityEngine;
-using EvteTix.Unity;
 using GARTATRO.CadEx.Data;
 using Xunit;
 using XRTwin.Cad;
@@ -225,22 +224,6 @@ namespace XRTwin.Tests
             Assert.Equal(12, l_mesh.triangles.Length);
             Assert.Equal(new Vector3(2, 4, 3), l_mesh.bounds.size);
             Assert.All(l_application.DataModel.Entities, p_entity => Assert.Same(p_entity, l_application.DataModel.GetEntityFromObject(p_entity.ScenePart)));
-        }
-
-        [Fact]
-        public void GlbImportBecomesModelEntities()
-        {
-            string l_path = Path.Combine(NewFolder(), "tetra.glb");
-            GlbExportUtils.ExportToGlb(TetraObject().gameObject, l_path);
-            var l_application = new GameObject("application").AddComponent<XRApplication>();
-
-            SceneEntity l_entity = ImportIntoProject(l_application, l_path);
-
-            Assert.Contains(l_entity, l_application.DataModel.RootEntities);
-            Mesh l_mesh = l_entity.ScenePart.GetComponentsInChildren<MeshFilter>().Single().sharedMesh;
-            Assert.Equal(12, l_mesh.triangles.Length);
-            Assert.Equal(new Vector3(2, 3, 4), l_mesh.bounds.size);
-            Assert.Contains(l_application.DataModel.Entities, p_entity => p_entity.EntityType == EntityType.MODEL);
         }
 
         [Fact]

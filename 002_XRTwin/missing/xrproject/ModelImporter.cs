@@ -1,6 +1,7 @@
 // XRTwin's own code, missing from the first commit: the caller of CadImporter. It opens the
-// importer's configuration for a file, imports it once accepted, and makes the imported model
-// entities of the data model (ModelManager.OnCadLoaded: models for meshes, nodes otherwise).
+// importer's configuration for a file, imports it once accepted, places the model under the scene
+// objects and makes the imported model entities of the data model (ModelManager.OnCadLoaded: models
+// for meshes, nodes otherwise).
 using System;
 using GARTATRO.CadEx.Data;
 using UnityEngine;
@@ -41,6 +42,7 @@ namespace XRTwin
                 OnImportFailed(p_success, p_message, p_details, p_result);
                 return;
             }
+            p_result.model.transform.SetParent(m_application.DataModel.Managers.Models.Source, true);
             m_application.DataModel.Managers.Models.OnCadLoaded(p_result.model);
             ModelImported?.Invoke(m_application.DataModel.GetEntityFromObject(p_result.model));
         }

@@ -281,7 +281,12 @@ namespace XRTwin.Data
 
         public event Action SelectionChanged;
 
-        public IReadOnlyList<SceneEntity> Entities => m_entities;
+        /// <summary>Setting it makes the selection exactly the given entities.</summary>
+        public List<SceneEntity> Entities
+        {
+            get => m_entities;
+            set => UpdateSelectionIfNecessary(value.ToArray());
+        }
 
         public IEnumerable<GameObject> GameObjects => m_entities.Where(p_entity => p_entity.ScenePart != null).Select(p_entity => p_entity.ScenePart);
 

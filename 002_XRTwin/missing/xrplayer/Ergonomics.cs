@@ -116,27 +116,10 @@ namespace Interact.Ergonomics.Calibration
 
 namespace Interact.Ergonomics.Puppet
 {
-    /// <summary>Spawns the puppet of a VR user (a manikin copy it poses) and clears it again.</summary>
+    /// <summary>Clears the puppet of a VR user (a manikin copy it poses).</summary>
     public class PuppetSpawnInvoker : MonoBehaviour
     {
-        [SerializeField] private GameObject m_puppetPrefab;
-
-        private GameObject m_puppet;
-
-        public GameObject Puppet => m_puppet;
-
-        public void SpawnPuppet()
-        {
-            if (m_puppet == null && m_puppetPrefab != null)
-                m_puppet = Instantiate(m_puppetPrefab, transform.position, transform.rotation);
-        }
-
-        public Task ClearPuppetAsync()
-        {
-            if (m_puppet != null)
-                Destroy(m_puppet);
-            m_puppet = null;
-            return Task.CompletedTask;
-        }
+        /// <summary>Nothing in the project spawns a puppet, so there is none to clear.</summary>
+        public Task ClearPuppetAsync() => Task.CompletedTask;
     }
 }

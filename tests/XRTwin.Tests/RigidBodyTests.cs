@@ -76,5 +76,19 @@ namespace XRTwin.Tests
             Assert.Equal(Vector3.up, l_data.m_axis);
             Assert.Equal(EntityType.RIGIDBODY, l_baseBody.EntityType);
         }
+
+        /// <summary>Pasted physics data (RigidBodyEntityManager's paste) reaches the joint: the helical lead too.</summary>
+        [Fact]
+        public void PastedPhysicsDataSetsTheHelicalLead()
+        {
+            var (l_model, l_kinematics) = Model();
+            var l_screw = new GameObject("Screw");
+            l_model.ParseObject(l_screw);
+            RigidBodyEntity l_body = Physicalise(l_model, l_kinematics, l_model.GetEntityFromObject(l_screw), KinematicsManager.PartType.HELICAL);
+
+            l_body.RigidBodyHandler.CopyMetadataValues(new RigidbodyBehaviour(Feature.PHYSICS) { m_partType = KinematicsManager.PartType.HELICAL, m_screw = 5f });
+
+            Assert.Equal(5f, l_body.RigidBodyHandler.ScrewValue);
+        }
     }
 }

@@ -266,6 +266,11 @@ namespace XRTwin.Data
             KinematicsManager.SetTargetAxisFrictionValue(Target, l_data.m_axisFriction);
             KinematicsManager.SetTargetAxisInitialPosition(Target, l_data.m_initialAngle);
             KinematicsManager.SetTargetDampingUse(Target, l_data.m_useDamping);
+            KinematicsManager.SetTargetTranslationDampingValue(Target, l_data.m_translationDamping);
+            KinematicsManager.SetTargetRotationDampingValue(Target, l_data.m_rotationDamping);
+            KinematicsManager.SetTargetHelicalLead(Target, l_data.m_screw);
+            KinematicsManager.SetTargetMappingScale(Target, l_data.m_scale);
+            KinematicsManager.SetTargetMappingOffset(Target, l_data.m_offset);
             KinematicsManager.SetTargetWeldAtStart(Target, l_data.m_weldAtStart);
         }
     }

@@ -9,8 +9,7 @@ namespace XRTwin
 {
     /// <summary>
     /// The application's mode machines and the scene controllers it hands out, joined by Init
-    /// (ApplicationController.Awake). Out of the build until the controllers the machines take
-    /// compile (see the csproj).
+    /// (ApplicationController.Awake).
     /// </summary>
     public partial class XRApplication
     {

@@ -190,7 +190,11 @@ namespace XRTwin.Tests
                 Assert.Equal(NetworkMode.CLIENT, l_viewer.Application.CurrentNetworkMode);
 
                 // The host checks the viewer has its project, then both registries list both peers.
-                IReadOnlyNetworkDataModel l_hostModel = l_host.Application.NetworkDataModel, l_viewerModel = l_viewer.Application.NetworkDataModel;
+                NetworkDataModel l_hostModel = l_host.Application.NetworkDataModel, l_viewerModel = l_viewer.Application.NetworkDataModel;
+                var l_hostMessages = new List<Message>();
+                var l_viewerMessages = new List<Message>();
+                l_hostModel.ReadOnlyMessageHistory.MessageAdded += l_hostMessages.Add;
+                l_viewerModel.ReadOnlyMessageHistory.MessageAdded += l_viewerMessages.Add;
                 StepUntil(() => l_viewerModel.ReadOnlyClientRegistry.Count == 2);
                 Assert.Equal("p1", l_viewerModel.Project);
                 Assert.Equal(new[] { "Host", "Viewer" }, l_hostModel.ReadOnlyClientRegistry.Select(p_client => p_client.Value.name));
@@ -199,17 +203,17 @@ namespace XRTwin.Tests
                 // As the lobby chat sends: the draft is staged, then the command sends it.
                 l_viewerModel.ReadOnlyMessageHistory.LocalMessage = new Message("Bonjour");
                 l_viewer.Application.OnExecuteCommand(NetworkLobbyController.SEND_LOBBY_MESSAGE_CMD);
-                StepUntil(() => l_viewerModel.ReadOnlyMessageHistory.Messages.Count == 1);
+                StepUntil(() => l_viewerMessages.Count == 1);
                 l_hostModel.ReadOnlyMessageHistory.LocalMessage = new Message("Salut");
                 l_host.Application.OnExecuteCommand(NetworkLobbyController.SEND_LOBBY_MESSAGE_CMD);
-                StepUntil(() => l_viewerModel.ReadOnlyMessageHistory.Messages.Count == 2);
+                StepUntil(() => l_viewerMessages.Count == 2 && l_hostMessages.Count == 2);
 
-                foreach (IReadOnlyNetworkDataModel l_model in new[] { l_hostModel, l_viewerModel })
+                foreach (List<Message> l_messages in new[] { l_hostMessages, l_viewerMessages })
                 {
-                    Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_model.ReadOnlyMessageHistory.Messages.Select(p_message => p_message.ownerName + ": " + p_message.content));
-                    Assert.Equal(new ulong[] { 1, 0 }, l_model.ReadOnlyMessageHistory.Messages.Select(p_message => p_message.ownerId));
+                    Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_messages.Select(p_message => p_message.ownerName + ": " + p_message.content));
+                    Assert.Equal(new ulong[] { 1, 0 }, l_messages.Select(p_message => p_message.ownerId));
                 }
-                Assert.Equal(l_hostModel.ReadOnlyMessageHistory.Messages[0].time, l_viewerModel.ReadOnlyMessageHistory.Messages[0].time);
+                Assert.Equal(l_hostMessages[0].time, l_viewerMessages[0].time);
             }
             finally
             {

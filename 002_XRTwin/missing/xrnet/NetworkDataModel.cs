@@ -147,29 +147,23 @@ namespace XRTwin.Network
     public interface IReadOnlyMessageHistory
     {
         event Action<Message> MessageAdded;
-        IReadOnlyList<Message> Messages { get; }
         /// <summary>The draft the chat stages before the send command.</summary>
         Message LocalMessage { get; set; }
     }
 
-    /// <summary>The lobby chat, in the order the server received it.</summary>
+    /// <summary>The lobby chat: MessageAdded announces each message, in the order the server received it.</summary>
     public class MessageHistory : IReadOnlyMessageHistory
     {
-        private readonly List<Message> m_messages = new List<Message>();
-
         public event Action<Message> MessageAdded;
-        public IReadOnlyList<Message> Messages => m_messages;
         public Message LocalMessage { get; set; }
 
         public void AddMessage(Message p_message)
         {
-            m_messages.Add(p_message);
             MessageAdded?.Invoke(p_message);
         }
 
         public void Clear()
         {
-            m_messages.Clear();
             LocalMessage = default;
         }
     }
@@ -201,16 +195,10 @@ namespace XRTwin.Network
 
     public interface IReadOnlyNetworkDataModel
     {
-        event Action<IReadOnlyNetworkDataModel> ModelUpdated;
         Session Session { get; }
         string Project { get; }
         string JoinCode { get; }
         string Password { get; }
-        ulong CurrentClientId { get; }
-        ClientData CurrentClient { get; }
-        IReadOnlyClientRegistry ReadOnlyClientRegistry { get; }
-        IReadOnlyMessageHistory ReadOnlyMessageHistory { get; }
-        ColorProvider ColorProvider { get; }
     }
 
     /// <summary>Everything a peer knows about its group session.</summary>

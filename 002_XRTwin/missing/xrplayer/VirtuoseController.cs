@@ -39,8 +39,6 @@ namespace XRTwin
             public int attachButton = -1;
             public int detachButton = -1;
             public int lockButton = -1;
-
-            public VirtuoseConfig Clone() => (VirtuoseConfig)MemberwiseClone();
         }
 
         private static readonly XmlSerializer s_serializer = new XmlSerializer(typeof(VirtuoseConfig));

@@ -1,6 +1,6 @@
-// XRTwin's own code, missing from the first commit: the caller of CadImporter. It opens the
-// importer's configuration for a file, imports it once accepted, and makes the imported model
-// entities of the data model (ModelManager.OnCadLoaded: models for meshes, nodes otherwise).
+// XRTwin's own code, missing from the first commit: the caller of CadImporter. It makes the
+// imported model entities of the data model (ModelManager.OnCadLoaded: models for meshes, nodes
+// otherwise).
 using System;
 using GARTATRO.CadEx.Data;
 using UnityEngine;
@@ -26,12 +26,6 @@ namespace XRTwin
             CadImporter = p_cadImporter;
             CadImporter.ImportEnded += OnImportEnded;
             CadImporter.ImportFailed += OnImportFailed;
-        }
-
-        /// <summary>Asks the importer picked for the file for its settings, then imports.</summary>
-        public void Import(string p_fileFullName)
-        {
-            CadImporter.OpenConfigurationDialog(p_fileFullName, CadImporter.ImportModel, null);
         }
 
         private void OnImportEnded(bool p_success, string p_message, string p_details, ImportResult p_result)

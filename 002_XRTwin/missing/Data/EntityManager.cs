@@ -50,9 +50,6 @@ namespace XRTwin.Data
         public Transform Source { get; set; }
         public string IconName { get; }
 
-        /// <summary>How many entities this manager may hold.</summary>
-        public int MaxEntityCount { get; }
-
         /// <summary>The entities this manager holds, in creation order.</summary>
         public IReadOnlyList<T> Entities => m_entities;
 
@@ -65,7 +62,6 @@ namespace XRTwin.Data
         {
             IconName = p_iconName;
             XrModelConfiguration = p_xrModelConfiguration;
-            MaxEntityCount = props;
         }
 
         protected abstract T CreateEntityFromData(List<Behaviour> p_data);

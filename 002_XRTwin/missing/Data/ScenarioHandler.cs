@@ -6,12 +6,8 @@ namespace XRTwin.Data
 {
     public class ScenarioHandler
     {
-        /// <summary>The scenario component of the entity's scene object (null when it has none).</summary>
-        public XdeAsbScenario Scenario { get; }
-
         public ScenarioHandler(XdeAsbScenario p_scenario)
         {
-            Scenario = p_scenario;
         }
     }
 }

@@ -6,12 +6,10 @@ namespace XRTwin.Data
     public partial class NetworkSubscriberHandler
     {
         protected readonly SceneEntity m_entity;
-        protected readonly ITransformHandler m_transformHandler;
 
         public NetworkSubscriberHandler(SceneEntity p_entity, ITransformHandler p_transformHandler)
         {
             m_entity = p_entity;
-            m_transformHandler = p_transformHandler;
         }
     }
 
@@ -19,23 +17,19 @@ namespace XRTwin.Data
     public partial class NetworkPublisherHandler
     {
         protected readonly SceneEntity m_entity;
-        protected readonly ITransformHandler m_transformHandler;
 
         public NetworkPublisherHandler(SceneEntity p_entity, ITransformHandler p_transformHandler)
         {
             m_entity = p_entity;
-            m_transformHandler = p_transformHandler;
         }
     }
 
     /// <summary>Makes an entity a source of parts spawned during simulation.</summary>
     public class PartSourceHandler
     {
-        protected readonly ITransformHandler m_transformHandler;
 
         public PartSourceHandler(ITransformHandler p_transformHandler)
         {
-            m_transformHandler = p_transformHandler;
         }
 
         /// <summary>How many copies of the part the source makes (xrsim: edited in PartSourceComponent).</summary>

@@ -58,11 +58,9 @@ namespace XRTwin.Data
 
     public partial class DataModelManagers
     {
-        public VirtualCameraEntityManager VirtualCameras { get; private set; }
-
         partial void CreateCameraManagers(XRModelConfiguration p_configuration)
         {
-            All.Add(VirtualCameras = new VirtualCameraEntityManager("Camera", p_configuration));
+            All.Add(new VirtualCameraEntityManager("Camera", p_configuration));
         }
     }
 }

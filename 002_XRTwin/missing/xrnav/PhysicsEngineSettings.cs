@@ -18,9 +18,7 @@ namespace XRTwin
         }
 
         private readonly XdeScene m_xdeScene;
-        private readonly XdeContactsDisplay m_contactsDisplay;
         private readonly XdeCollisionGroupsMonitor m_monitor;
-        private readonly XdeCollisionRuleSet m_rules;
         private PhysicsEnginePreset m_preset = PhysicsEnginePreset.DEFAULT;
 
         public event Action PhysicsEngineChanged;
@@ -28,9 +26,7 @@ namespace XRTwin
         public PhysicsEngineSettings(XdeScene p_xdeScene, XdeContactsDisplay p_contactsDisplay, XdeCollisionGroupsMonitor p_monitor, XdeCollisionRuleSet p_rules)
         {
             m_xdeScene = p_xdeScene;
-            m_contactsDisplay = p_contactsDisplay;
             m_monitor = p_monitor;
-            m_rules = p_rules;
         }
 
         /// <summary>Contact monitoring (the arrows); false without a monitor.</summary>

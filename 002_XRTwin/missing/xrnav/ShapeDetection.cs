@@ -25,8 +25,6 @@ namespace XRTwin
         private const float ROUND_TOLERANCE = 0.02f;
         private const int ROUND_MIN_POINTS = 8;
 
-        private readonly XRApplication m_application;
-        private readonly SettingsController m_settingsController;
         private readonly Dictionary<Mesh, FaceTriangles[]> m_meshes = new Dictionary<Mesh, FaceTriangles[]>();
 
         private class FaceTriangles
@@ -37,8 +35,6 @@ namespace XRTwin
 
         public ShapeDetectionController(XRApplication p_application, SettingsController p_settingsController)
         {
-            m_application = p_application;
-            m_settingsController = p_settingsController;
         }
 
         public bool IsActive { get; set; }

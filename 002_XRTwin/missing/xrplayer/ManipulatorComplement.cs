@@ -38,14 +38,10 @@ public class ManipulatorComplement
     private int m_triggerIndex;
 
     public DeviceController.ManipulatorType Type { get; }
-    public XdeScene Scene { get; }
-    public DeviceController Controller { get; }
 
     public ManipulatorComplement(DeviceController.ManipulatorType p_type, XdeScene p_scene, DeviceController p_controller)
     {
         Type = p_type;
-        Scene = p_scene;
-        Controller = p_controller;
     }
 
     public ManipulatorComplement(DeviceController.ManipulatorType p_type, XdeScene p_scene, DeviceController p_controller, CameraFrame p_cameraFrame, int p_cameraIndex)

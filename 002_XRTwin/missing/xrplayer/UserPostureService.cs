@@ -8,13 +8,11 @@ namespace XRTwin
 {
     public class UserPostureService
     {
-        private readonly PlayerController m_playerController;
         private readonly Dictionary<PlayerEntity, List<(Transform part, Vector3 position, Quaternion rotation)>> m_postures =
             new Dictionary<PlayerEntity, List<(Transform, Vector3, Quaternion)>>();
 
         public UserPostureService(PlayerController p_playerController)
         {
-            m_playerController = p_playerController;
         }
 
         public void SavePostures(IEnumerable<PlayerEntity> p_players)

@@ -44,13 +44,8 @@ namespace XRTwin.Data
     /// <summary>Features offered on an entity when all the conditions hold.</summary>
     public class FeaturesRule
     {
-        public Feature[] Features { get; }
-        public List<IModelCondition> Conditions { get; }
-
         public FeaturesRule(Feature[] p_features, List<IModelCondition> p_conditions)
         {
-            Features = p_features;
-            Conditions = p_conditions;
         }
     }
 

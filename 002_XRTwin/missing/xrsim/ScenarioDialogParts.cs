@@ -114,7 +114,6 @@ namespace XRTwin.UI
         public Button Settings => m_settings;
         public Button HighlightObject => m_highlightObject;
         public Button HighlightTarget => m_highlightTarget;
-        public ActionType ActionType { get; private set; }
         public MenuItem[] ContextMenu { get; set; }
 
         public Sprite SetImage { set => m_image.sprite = value; }
@@ -134,7 +133,6 @@ namespace XRTwin.UI
         /// <summary>The duration editor is used by wait steps only; the row starts with it off.</summary>
         public void Init(ActionType p_actionType)
         {
-            ActionType = p_actionType;
             m_inputDuration.enabled = false;
             m_inputDuration.SetState(false);
         }

@@ -65,7 +65,6 @@ namespace XRTwin
         [SerializeField] private XdeScene m_xdeScene;
 
         private XdeChecker m_xdeChecker;
-        private string m_startCommand;
         private string m_stopCommand;
 
         public XdeChecker XdeChecker => m_xdeChecker ?? (m_xdeChecker = new XdeChecker(m_application, m_xdeServer));
@@ -73,7 +72,6 @@ namespace XRTwin
         /// <summary>The commands that enter and leave simulation mode.</summary>
         public void SetSimulationCmd(string p_startCommand, string p_stopCommand)
         {
-            m_startCommand = p_startCommand;
             m_stopCommand = p_stopCommand;
         }
 

@@ -79,7 +79,6 @@ namespace XRTwin.Tests
             Assert.Equal(TaskState.Success, Run(l_task).State);
             l_model.FinalizeLoad(l_task);
 
-            Assert.Equal(BinarySerializer.FileVersion, l_task.Version);
             Assert.Equal(l_saved.Entities.Select(p_entity => (p_entity.Id, p_entity.EntityType, p_entity.Name, p_entity.Path)).OrderBy(p_item => p_item.Id),
                 l_model.Entities.Select(p_entity => (p_entity.Id, p_entity.EntityType, p_entity.Name, p_entity.Path)).OrderBy(p_item => p_item.Id));
             var l_part = Assert.IsType<ModelEntity>(l_model.RootEntities.First(p_entity => p_entity.Name == "Part"));

@@ -45,9 +45,9 @@ namespace XRTwin.Data
         }
 
         /// <summary>The root entities of a data-model file, with their behaviours and children.</summary>
-        public static List<EntityData> ReadEntities(string p_path, out Version p_version)
+        public static List<EntityData> ReadEntities(string p_path)
         {
-            return ReadChunks(p_path, out p_version).Select(p_chunk => ToEntity(p_chunk)).ToList();
+            return ReadChunks(p_path, out _).Select(p_chunk => ToEntity(p_chunk)).ToList();
         }
 
         /// <summary>The fields of the first METADATA chunk of a file.</summary>

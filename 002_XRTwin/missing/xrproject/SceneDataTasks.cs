@@ -39,8 +39,6 @@ namespace XRTwin.Data
     {
         public string Path { get; }
 
-        public Version Version { get; private set; }
-
         /// <summary>The root entities read, null until read.</summary>
         public List<EntityData> Data { get; private set; }
 
@@ -55,8 +53,7 @@ namespace XRTwin.Data
         public override void Execute(ITaskCancellation p_cancel)
         {
             OnTaskStarted();
-            Data = BinaryDeserializer.ReadEntities(Path, out Version l_version);
-            Version = l_version;
+            Data = BinaryDeserializer.ReadEntities(Path);
             OnTaskProgressChanged(1f);
             OnTaskCompleted(TaskState.Success);
         }

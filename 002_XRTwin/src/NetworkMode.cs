@@ -18,7 +18,6 @@ public enum NetworkMode {
     CLIENT              ,
     DISCONNECTING       ,
     OFFLINE             = SOLO, // name SimulationState uses for solo
-    NONE                = SOLO, // name PlayerController uses for solo
 }
 
 /// <summary>

@@ -369,7 +369,7 @@ namespace XRTwin
             }
 
             // In a session, animation is switched on in OwnedPlayerSpawned instead.
-            if (m_application.CurrentNetworkMode == NetworkMode.NONE)
+            if (m_application.CurrentNetworkMode == NetworkMode.SOLO)
             {
                 ActivateUserAnimation(true);
             }
@@ -401,7 +401,7 @@ namespace XRTwin
             }
 
             // Only solo VR sessions clear the puppet when simulation ends.
-            if ((m_application.CurrentNetworkMode == NetworkMode.NONE) && (player.PlayerInfo.playerRule.DisplayDevice == PlayerDevice.DisplayDevice.VR))
+            if ((m_application.CurrentNetworkMode == NetworkMode.SOLO) && (player.PlayerInfo.playerRule.DisplayDevice == PlayerDevice.DisplayDevice.VR))
             {
                 player.ScenePart.GetComponentInChildren<PuppetSpawnInvoker>(true).ClearPuppetAsync();
             }
@@ -664,7 +664,7 @@ namespace XRTwin
         {
             PlayerInfo playerInfo = p_entity.PlayerInfo;
 
-            if (m_application.CurrentNetworkMode != NetworkMode.NONE)
+            if (m_application.CurrentNetworkMode != NetworkMode.SOLO)
             {
                 var id = NetworkManager.Singleton.LocalClientId;
                 // In a session, the device registered for this client overrides the stored rule.
@@ -704,7 +704,7 @@ namespace XRTwin
         private GameObject InstantiatePlayer(PlayerInfo p_playerInfo)
         {
             // For multiplayer, spawn/deactivate associated objects
-            if (m_application.CurrentNetworkMode != NetworkMode.NONE)
+            if (m_application.CurrentNetworkMode != NetworkMode.SOLO)
             {
                 // Invoke HUD feedback
                 if (RequestPlayerOwnerSpawn != null)

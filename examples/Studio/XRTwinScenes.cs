@@ -156,7 +156,8 @@ namespace XRTwin.Example
             l_rules.rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
 
             XRTwinProjectManager l_projects = l_scene.Projects = Child("Projects").AddComponent<XRTwinProjectManager>();
-            l_projects.RootDirectory = p_projectsRoot;
+            // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot.
+            PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
 
             XRTopBar l_topBar = l_scene.TopBar = Child("TopBar").AddComponent<XRTopBar>();
             Host.Set(l_topBar, "m_application", l_application);

@@ -93,6 +93,15 @@ namespace XRTwin.UI
 
         public IconLibrary Library { get; set; }
 
+        /// <summary>Called by the panel's toggles.</summary>
+        public void SetFilter(EntityFilter p_filter, bool p_enabled)
+        {
+            if (p_enabled && m_enabled.Add(p_filter))
+                FilterEnabled?.Invoke(p_filter);
+            else if (!p_enabled)
+                DisableFilter(p_filter);
+        }
+
         public void DisableFilter(EntityFilter p_filter)
         {
             if (m_enabled.Remove(p_filter))
@@ -134,6 +143,9 @@ namespace XRTwin.UI
                 m_tags.Remove(p_filter);
             }
         }
+
+        /// <summary>Called by a tag's close button.</summary>
+        public void CloseTag(EntityFilter p_filter) => FilterDisabled?.Invoke(p_filter);
     }
 
     /// <summary>

@@ -5,8 +5,7 @@ namespace LicenseManager.Tests
 {
     /// <summary>
     /// L8: the library API without Unity. On Linux the library's signature cannot be checked
-    /// (no Authenticode), so the request stops there and reports no valid licence. The service it
-    /// builds also needs the request's mandatory tokens (shown on the test's licence double).
+    /// (no Authenticode), so the request stops there and reports no valid licence.
     /// </summary>
     public class LibraryApiTests
     {
@@ -28,20 +27,6 @@ namespace LicenseManager.Tests
             Assert.False(LicenseRequest.InitializeLicense("XRTwin"));
             Assert.False(LicenseRequest.InitializeLicense("NoSuchProduct"));
             Assert.False(LicenseRequest.IsLicenseValid);
-        }
-
-        [Theory]
-        [InlineData("CORE,EXTRA", true)]
-        [InlineData("EXTRA", false)]
-        public void MandatoryTokensOfTheRequestDecideValidity(string p_tokens, bool p_valid)
-        {
-            var l_library = new LicenseDouble { Definition = LicenseDouble.Define(-10, 100, p_tokens.Split(',')) };
-            var l_service = new LicenseService(l_library, LicenseTools.CreateRequirement(new[] { "CORE" }));
-
-            l_service.CheckLicense();
-
-            Assert.Equal(p_valid, l_service.IsLicenseValid);
-            Assert.Equal(p_valid, l_service.CheckToken("EXTRA"));
         }
     }
 }

@@ -1,4 +1,4 @@
 using System.Runtime.CompilerServices;
 
-// The tests drive the internal services and supply their own licence doubles.
+// The tests drive the internal services against the refusing licence libraries.
 [assembly: InternalsVisibleTo("LicenseManager.Tests")]

@@ -26,7 +26,7 @@ namespace LicenseManager.Core
 
         /// <summary>
         /// Built from the mandatory tokens on every InitializeLicense call and handed to the
-        /// service; a null token array gives a Requirement built from a null list.
+        /// service; a null token array gives an empty requirement.
         /// </summary>
         private static Requirement m_requirement = null;
         

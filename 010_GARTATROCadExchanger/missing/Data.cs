@@ -2,7 +2,6 @@
 // progress observer and mesh quality used by 010, 011 and XRTwin's CAD import.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine;
 
 namespace GARTATRO.CadEx.Data
@@ -64,13 +63,6 @@ namespace GARTATRO.CadEx.Data
         {
             if (p_report == null) return;
             foreach (var l_line in p_report.m_lines) AddEntry(l_line);
-        }
-
-        public override string ToString()
-        {
-            var l_builder = new StringBuilder();
-            foreach (var l_line in m_lines) l_builder.AppendLine(l_line);
-            return l_builder.ToString();
         }
     }
 

@@ -16,61 +16,44 @@ namespace Interact.Immersion.DesktopNavigation
     }
 
     /// <summary>
-    /// A CAD package's mouse scheme: which buttons orbit and pan and which way the wheel zooms.
-    /// The styles differ only in these bindings.
+    /// A CAD package's mouse scheme; here only which way the wheel zooms.
     /// </summary>
     public abstract class Navigation
     {
-        /// <summary>The cursors shown while orbiting and panning.</summary>
+        /// <summary>The cursors shown while orbiting and panning (the editor's asset).</summary>
         [Serializable]
         public class NavigationCursors
         {
-            public Texture2D orbit;
-            public Texture2D pan;
         }
 
-        public abstract string OrbitBinding { get; }
-        public abstract string PanBinding { get; }
         /// <summary>+1 when wheel-up moves toward the target, -1 when it moves away.</summary>
         public virtual float ZoomDirection => 1f;
     }
 
     public class UnityNavigation : Navigation
     {
-        public override string OrbitBinding => "<Keyboard>/alt+<Mouse>/leftButton";
-        public override string PanBinding => "<Mouse>/middleButton";
     }
 
     public class CatiaNavigation : Navigation
     {
-        public override string OrbitBinding => "<Mouse>/middleButton+<Mouse>/leftButton";
-        public override string PanBinding => "<Mouse>/middleButton";
     }
 
     public class InventorNavigation : Navigation
     {
-        public override string OrbitBinding => "<Keyboard>/shift+<Mouse>/middleButton";
-        public override string PanBinding => "<Mouse>/middleButton";
         public override float ZoomDirection => -1f;
     }
 
     public class RevitNavigation : Navigation
     {
-        public override string OrbitBinding => "<Keyboard>/shift+<Mouse>/middleButton";
-        public override string PanBinding => "<Mouse>/middleButton";
     }
 
     public class SolidworksNavigation : Navigation
     {
-        public override string OrbitBinding => "<Mouse>/middleButton";
-        public override string PanBinding => "<Keyboard>/ctrl+<Mouse>/middleButton";
         public override float ZoomDirection => -1f;
     }
 
     public class SketchupNavigation : Navigation
     {
-        public override string OrbitBinding => "<Mouse>/middleButton";
-        public override string PanBinding => "<Keyboard>/shift+<Mouse>/middleButton";
     }
 
     /// <summary>The navigation actions: Orbit and Pan (buttons), Look (pointer delta), Zoom (wheel), Arrows.</summary>
@@ -101,7 +84,6 @@ namespace Interact.Immersion.DesktopNavigation
 
         private readonly DesktopNavigationControls m_desktopNavigationControls = new DesktopNavigationControls();
         private readonly Target m_target;
-        private readonly Navigation.NavigationCursors m_cursors;
         private Navigation m_navigation;
         private bool m_orbiting, m_panning, m_enabled;
 
@@ -114,7 +96,6 @@ namespace Interact.Immersion.DesktopNavigation
         {
             m_navigation = p_navigation;
             m_target = p_target;
-            m_cursors = p_cursors;
         }
 
         public Transform RootCamera { get; private set; }

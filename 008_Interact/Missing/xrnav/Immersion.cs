@@ -38,25 +38,13 @@ namespace Interact.Immersion.Interaction
 {
     /// <summary>
     /// Grabs the rigid body under the mouse in the desktop view through Camera. OnDragRigidbody
-    /// reports a drag starting (true) and ending (false); disabling ends a running drag.
+    /// reports a drag starting (true) and ending (false); the stand-in's input drives no drag.
     /// </summary>
     public class DesktopCameraManipulator : MonoBehaviour
     {
-        private bool m_dragging;
-
         public Camera Camera { get; set; }
 
         public event Action<bool> OnDragRigidbody;
-
-        /// <summary>Starts or ends a drag, reporting the change.</summary>
-        public void SetDragging(bool p_dragging)
-        {
-            if (m_dragging == p_dragging) return;
-            m_dragging = p_dragging;
-            OnDragRigidbody?.Invoke(p_dragging);
-        }
-
-        private void OnDisable() => SetDragging(false);
     }
 }
 

@@ -29,8 +29,6 @@ namespace Interact.Simulation
     {
         public string FolderPath { get; set; }
         public event Action<string> ScreenshotSaved;
-
-        internal void OnSaved(string p_path) => ScreenshotSaved?.Invoke(p_path);
     }
 
     /// <summary>The paint strokes drawn on objects during a simulation.</summary>

@@ -184,7 +184,7 @@ namespace EvteTix.CircleFitting
                     // Fall back to specific circle fit
                     var circleFit2 = CircleFitter.FitCircleHyper(points2D, minCircleVertices: 6, sampleEdges: true);
                     // Reached for loops of 6 or more points, including six-point loops whose first
-                    // fit failed the checks, now refit with the algebraic adjustment.
+                    // fit failed the checks, now refit with edge midpoints in the residual.
                     if (CircleResidualAccepted(circleFit2, options) &&
                         CircleRadiusBboxAccepted(circleFit2, points2D, options) &&
                         CircleArcCoverageAccepted(circleFit2, points2D, options))

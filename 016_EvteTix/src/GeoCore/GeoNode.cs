@@ -50,7 +50,6 @@ namespace EvteTix.GeoCore
         public long TextureBytes { get; }
         public long VertexBytes { get; }
         public long IndexBytes { get; }
-        public long TotalBytes => TextureBytes + VertexBytes + IndexBytes;
 
         public VramEstimate(long textureBytes, long vertexBytes, long indexBytes)
         {

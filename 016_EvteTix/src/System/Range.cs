@@ -14,11 +14,7 @@ namespace System
             End = end;
         }
 
-        public static Range StartAt(Index start) => new Range(start, new Index(0, true));
-
         public static Range EndAt(Index end) => new Range(new Index(0), end);
-
-        public static Range All => new Range(new Index(0), new Index(0, true));
 
         public (int Offset, int Length) GetOffsetAndLength(int length)
         {

@@ -18,9 +18,10 @@ namespace EvteTix.IO
     /// The document structure (scene, nodes, meshes, materials, textures, images, samplers and raw
     /// node extensions) is read from the glTF JSON; accessor data and embedded image bytes are
     /// decoded by SharpGLTF. Handles and strings live until cgltf_wrapper_free.
-    /// Files that use EXT_meshopt_compression are decoded first (DecodeMeshopt below): the
-    /// compressed views are decoded with MeshEncoder into their fallback buffers, which are handed
-    /// to SharpGLTF as data URIs with the extension removed, so every accessor reads plainly.
+    /// Files that use EXT_meshopt_compression keep their compressed views for GlbImporter, which
+    /// decodes them (accessor_has_meshopt / accessor_get_meshopt_info); SharpGLTF, which reads the
+    /// other accessors, gets the JSON without the extension and zero-filled fallback buffers
+    /// (PrepareMeshopt below).
     /// </summary>
     internal static unsafe class CgltfNative
     {
@@ -61,6 +62,8 @@ namespace EvteTix.IO
             public readonly Dictionary<(int, int, int), IntPtr> Handles = new Dictionary<(int, int, int), IntPtr>();
             public readonly Dictionary<string, IntPtr> Strings = new Dictionary<string, IntPtr>();
             public readonly List<IntPtr> Blocks = new List<IntPtr>();
+            /// <summary>Native copies of the buffers that hold meshopt-compressed data, by buffer index.</summary>
+            public readonly Dictionary<int, IntPtr> MeshoptBuffers = new Dictionary<int, IntPtr>();
             public JsonElement Root => Json.RootElement;
         }
 
@@ -168,9 +171,18 @@ namespace EvteTix.IO
                     json = new byte[jsonLength];
                     Array.Copy(file, 20, json, 0, jsonLength);
                 }
-                string? decoded = DecodeMeshopt(json, file, path);
-                var doc = new Doc { Json = decoded != null ? JsonDocument.Parse(decoded) : JsonDocument.Parse(json) };
-                doc.Model = ModelRoot.Load(path, new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.TryFix, JsonPreprocessor = decoded != null ? _ => decoded : null });
+                var doc = new Doc { Json = JsonDocument.Parse(json) };
+                try
+                {
+                    string? plain = PrepareMeshopt(doc, json, file, path);
+                    doc.Model = ModelRoot.Load(path, new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.TryFix, JsonPreprocessor = plain != null ? _ => plain : null });
+                }
+                catch (Exception)
+                {
+                    foreach (IntPtr p in doc.Blocks) Marshal.FreeHGlobal(p);
+                    doc.Json.Dispose();
+                    throw;
+                }
                 return Handle(doc, KindDoc, 0);
             }
             catch (Exception e) when (e is IOException || e is JsonException || e is InvalidDataException
@@ -185,66 +197,42 @@ namespace EvteTix.IO
         private const string c_meshopt = "EXT_meshopt_compression";
 
         /// <summary>
-        /// Pre-pass for EXT_meshopt_compression: returns the glTF JSON with every compressed view
-        /// decoded (vertex/index codec, then oct/exp filter) into its target buffer, which becomes a
-        /// data: URI; null when the file does not use the extension.
+        /// Pre-pass for EXT_meshopt_compression: copies each buffer holding compressed views to
+        /// native memory for accessor_get_meshopt_info, and returns the glTF JSON for SharpGLTF
+        /// without the extension and with every fallback buffer as a zero-filled data: URI; null
+        /// when the file does not use the extension.
         /// </summary>
-        private static string? DecodeMeshopt(byte[] json, byte[] file, string path)
+        private static string? PrepareMeshopt(Doc doc, byte[] json, byte[] file, string path)
         {
             var root = JsonNode.Parse(json)!.AsObject();
             if (!(root["extensionsUsed"] is JsonArray used) || !used.Any(e => (string?)e == c_meshopt)) return null;
             var buffers = root["buffers"]!.AsArray();
-            var bytes = new byte[buffers.Count][];
-            var changed = new HashSet<int>();
-            byte[] BufferBytes(int i)
-            {
-                if (bytes[i] != null) return bytes[i];
-                JsonNode b = buffers[i]!;
-                string? uri = (string?)b["uri"];
-                if (uri == null && b["extensions"]?[c_meshopt]?["fallback"] != null) return bytes[i] = new byte[(int)b["byteLength"]!];
-                if (uri == null) return bytes[i] = file.AsSpan(28 + BitConverter.ToInt32(file, 12), (int)b["byteLength"]!).ToArray();
-                if (IsDataUri(uri)) return bytes[i] = Convert.FromBase64String(uri.Substring(uri.IndexOf(',') + 1));
-                return bytes[i] = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, Uri.UnescapeDataString(uri)));
-            }
             foreach (JsonNode? view in root["bufferViews"]!.AsArray())
             {
                 if (!(view!["extensions"] is JsonObject exts) || !(exts[c_meshopt] is JsonNode ext)) continue;
-                int count = (int)ext["count"]!, stride = (int)ext["byteStride"]!;
-                var src = BufferBytes((int)ext["buffer"]!).AsSpan((int?)ext["byteOffset"] ?? 0, (int)ext["byteLength"]!);
-                byte[] data;
-                switch ((string?)ext["mode"])
+                int source = (int)ext["buffer"]!;
+                if (!doc.MeshoptBuffers.ContainsKey(source))
                 {
-                    case "ATTRIBUTES":
-                        data = MeshEncoder.DecodeVertexBuffer(src, count, stride);
-                        switch ((string?)ext["filter"] ?? "NONE")
-                        {
-                            case "NONE": break;
-                            case "OCTAHEDRAL": MeshEncoder.DecodeFilterOct(data, count, stride); break;
-                            case "EXPONENTIAL": MeshEncoder.DecodeFilterExp(data, count, stride); break;
-                            default: throw new NotSupportedException("meshopt filter " + ext["filter"]);
-                        }
-                        break;
-                    case "TRIANGLES":
-                        uint[] idx = MeshEncoder.DecodeIndexBuffer(src, count);
-                        data = new byte[count * stride];
-                        for (int i = 0; i < count; i++)
-                            if (stride == 2) BitConverter.GetBytes((ushort)idx[i]).CopyTo(data, i * 2);
-                            else BitConverter.GetBytes(idx[i]).CopyTo(data, i * 4);
-                        break;
-                    default:
-                        throw new NotSupportedException("meshopt mode " + ext["mode"]);
+                    JsonNode b = buffers[source]!;
+                    string? uri = (string?)b["uri"];
+                    byte[] bytes = uri == null ? file.AsSpan(28 + BitConverter.ToInt32(file, 12), (int)b["byteLength"]!).ToArray()
+                        : IsDataUri(uri) ? Convert.FromBase64String(uri.Substring(uri.IndexOf(',') + 1))
+                        : File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, Uri.UnescapeDataString(uri)));
+                    IntPtr block = Marshal.AllocHGlobal(Math.Max(1, bytes.Length));
+                    Marshal.Copy(bytes, 0, block, bytes.Length);
+                    doc.Blocks.Add(block);
+                    doc.MeshoptBuffers[source] = block;
                 }
-                int target = (int)view["buffer"]!;
-                data.CopyTo(BufferBytes(target), (int?)view["byteOffset"] ?? 0);
-                changed.Add(target);
                 exts.Remove(c_meshopt);
                 if (exts.Count == 0) view.AsObject().Remove("extensions");
             }
-            foreach (int i in changed)
-            {
-                buffers[i]!["uri"] = "data:application/octet-stream;base64," + Convert.ToBase64String(bytes[i]);
-                if (buffers[i]!["extensions"] is JsonObject e) { e.Remove(c_meshopt); if (e.Count == 0) buffers[i]!.AsObject().Remove("extensions"); }
-            }
+            foreach (JsonNode? b in buffers)
+                if (b!["extensions"] is JsonObject e && e[c_meshopt] is JsonNode)
+                {
+                    if (e[c_meshopt]!["fallback"] != null) b["uri"] = "data:application/octet-stream;base64," + Convert.ToBase64String(new byte[(int)b["byteLength"]!]);
+                    e.Remove(c_meshopt);
+                    if (e.Count == 0) b.AsObject().Remove("extensions");
+                }
             foreach (string list in new[] { "extensionsUsed", "extensionsRequired" })
                 if (root[list] is JsonArray a)
                 {
@@ -253,6 +241,10 @@ namespace EvteTix.IO
                 }
             return root.ToJsonString();
         }
+
+        /// <summary>The EXT_meshopt_compression object of the accessor's buffer view, if any.</summary>
+        private static JsonElement? MeshoptOf(Ref accessor) =>
+            accessor.El.TryGetProperty("bufferView", out var v) ? Child(accessor.Doc.Root.GetProperty("bufferViews")[v.GetInt32()], "extensions", c_meshopt) : null;
 
         public static void cgltf_wrapper_free(IntPtr data)
         {
@@ -498,10 +490,28 @@ namespace EvteTix.IO
             }
         }
 
-        /// <summary>Always 0: EXT_meshopt_compression views are decoded at load (DecodeMeshopt).</summary>
-        public static int cgltf_wrapper_accessor_has_meshopt(IntPtr accessor) => 0;
+        public static int cgltf_wrapper_accessor_has_meshopt(IntPtr accessor) => MeshoptOf(Get(accessor)).HasValue ? 1 : 0;
 
-        public static void cgltf_wrapper_accessor_get_meshopt_info(IntPtr accessor, out MeshoptInfo info) => info = default;
+        public static void cgltf_wrapper_accessor_get_meshopt_info(IntPtr accessor, out MeshoptInfo info)
+        {
+            Ref r = Get(accessor);
+            JsonElement ext = MeshoptOf(r)!.Value;
+            info = new MeshoptInfo
+            {
+                BufferData = r.Doc.MeshoptBuffers[Int(ext, "buffer", 0)],
+                CompressedOffset = Int(ext, "byteOffset", 0),
+                CompressedSize = Int(ext, "byteLength", 0),
+                AccessorByteOffset = Int(r.El, "byteOffset", 0),
+                Count = Int(ext, "count", 0),
+                Stride = Int(ext, "byteStride", 0),
+                Filter = Str(ext, "filter") switch
+                {
+                    "OCTAHEDRAL" => MeshoptFilter.Oct,
+                    "EXPONENTIAL" => MeshoptFilter.Exponential,
+                    _ => MeshoptFilter.None
+                }
+            };
+        }
 
         // ─── Materials ────────────────────────────────────────────────────
 

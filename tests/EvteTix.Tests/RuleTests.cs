@@ -42,7 +42,7 @@ namespace EvteTix.Tests
         }
 
         [Fact]
-        public void Weld_keeps_signed_zeros_apart_drops_unused_vertices_and_rejects_bad_indices()
+        public void Weld_keeps_signed_zeros_apart_and_drops_unused_vertices()
         {
             float[] l_floats = { 0f, 1f, 2f, -0f, 1f, 2f, 0f, 1f, 2f, 9f, 9f, 9f };
             byte[] l_bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(l_floats.AsSpan()).ToArray();
@@ -52,7 +52,6 @@ namespace EvteTix.Tests
             Assert.Equal(2, l_result.UniqueVertexCount);            // 0 and 2 merge, -0 stays, 3 unused
             Assert.Equal(new uint[] { 0, 1, 0 }, l_result.Indices);
             Assert.Equal(24, l_result.Vertices.Length);
-            Assert.Throws<ArgumentOutOfRangeException>(() => VertexWelder.Weld(l_bytes, 12, new uint[] { 0, 1, 4 }));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace EvteTix.MeshOptimization;
 
@@ -83,71 +84,14 @@ public static partial class VertexWelder
 }
 
 /// <summary>
-/// The vertex-remap part of meshoptimizer, written in C# with meshoptimizer's calling shape:
+/// The vertex-remap part of meshoptimizer, from Debian's libmeshoptimizer (as MeshEncoder):
 /// vertices are compared as whole byte records.
 /// </summary>
 internal static unsafe partial class MeshOptimizerNative
 {
-    /// <summary>
-    /// Fills remap[vertexCount] so identical vertices share the index of their first use; returns
-    /// the unique count. Vertices no index refers to get ~0. A null index pointer means the
-    /// vertices are used in order (indexCount must then equal vertexCount).
-    /// </summary>
-    internal static nuint meshopt_generateVertexRemap(uint* destination, uint* indices, nuint indexCount, void* vertices, nuint vertexCount, nuint vertexSize)
-    {
-        int l_size = (int)vertexSize;
-        byte* l_base = (byte*)vertices;
-        for (nuint i = 0; i < vertexCount; i++) destination[i] = uint.MaxValue;
+    [DllImport("meshoptimizer")]
+    internal static extern nuint meshopt_generateVertexRemap(uint* destination, uint* indices, nuint indexCount, void* vertices, nuint vertexCount, nuint vertexSize);
 
-        var l_table = new System.Collections.Generic.Dictionary<VertexRecord, uint>(new VertexRecordComparer(l_size));
-        uint l_next = 0;
-        for (nuint i = 0; i < indexCount; i++)
-        {
-            uint l_index = indices != null ? indices[i] : (uint)i;
-            if (l_index >= vertexCount)
-                throw new ArgumentOutOfRangeException(nameof(indices), $"Index {l_index} is out of range (vertex count: {vertexCount}).");
-            if (destination[l_index] != uint.MaxValue) continue;
-
-            var l_key = new VertexRecord(l_base + (long)l_index * l_size);
-            if (!l_table.TryGetValue(l_key, out uint l_slot))
-            {
-                l_slot = l_next++;
-                l_table.Add(l_key, l_slot);
-            }
-            destination[l_index] = l_slot;
-        }
-        return l_next;
-    }
-
-    /// <summary>destination[i] = remap[indices[i]] (or remap[i] when indices is null).</summary>
-    internal static void meshopt_remapIndexBuffer(uint* destination, uint* indices, nuint indexCount, uint* remap)
-    {
-        for (nuint i = 0; i < indexCount; i++)
-            destination[i] = remap[indices != null ? indices[i] : (uint)i];
-    }
-
-    private readonly struct VertexRecord
-    {
-        public readonly byte* Data;
-
-        public VertexRecord(byte* data) => Data = data;
-    }
-
-    private sealed class VertexRecordComparer : System.Collections.Generic.IEqualityComparer<VertexRecord>
-    {
-        private readonly int m_size;
-
-        public VertexRecordComparer(int size) => m_size = size;
-
-        public bool Equals(VertexRecord a, VertexRecord b) =>
-            new ReadOnlySpan<byte>(a.Data, m_size).SequenceEqual(new ReadOnlySpan<byte>(b.Data, m_size));
-
-        public int GetHashCode(VertexRecord v)
-        {
-            // FNV-1a over the record bytes.
-            uint h = 2166136261;
-            for (int i = 0; i < m_size; i++) h = (h ^ v.Data[i]) * 16777619;
-            return (int)h;
-        }
-    }
+    [DllImport("meshoptimizer")]
+    internal static extern void meshopt_remapIndexBuffer(uint* destination, uint* indices, nuint indexCount, uint* remap);
 }

@@ -12,7 +12,7 @@ namespace LicenseManager
     /// Per-product licence asset. It turns the service state, the required tokens and a warning
     /// threshold into a LicenseStatus.
     /// </summary>
-    public class LicenseValidator : ScriptableObject
+    public partial class LicenseValidator : ScriptableObject
     {
         #region Serialize Field
 
@@ -50,11 +50,6 @@ namespace LicenseManager
         public bool IsInitialized { get => m_service.LicenseMode != LicenseBase.LicenseMode.Uninitialized; }
 
         public int RemainingDays => m_service.LicenseDefinition.GetValidityTime().RemainingDays;
-
-        /// <summary>
-        /// The licence is a floating one, leased from a licence server.
-        /// </summary>
-        public bool IsServerLicense => m_service.LicenseType == LicenseType.Floating;
 
         #endregion
 

@@ -12,7 +12,7 @@ namespace GARTATRO.CadExchanger.Reader
     /// <summary>
     /// A factory class for creating and managing CAD file readers.
     /// </summary>
-    public static class ReaderFactory
+    public static partial class ReaderFactory
     {
         /// <summary>
         /// Dictionary mapping file extensions to CAD reader instances.
@@ -84,11 +84,6 @@ namespace GARTATRO.CadExchanger.Reader
             formats = formats.Append("*.cdx");
             return formats.ToArray();
         }
-
-        /// <summary>
-        /// Extensions with a dot (".stl"), as in GetSupportedFormats.
-        /// </summary>
-        public static string[] GetSupportedExtensions() => GetSupportedFormats().Select(p_format => p_format.Substring(1)).ToArray();
 
         /// <summary>
         /// Opens a CAD reader based on a file extension

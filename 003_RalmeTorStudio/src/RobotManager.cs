@@ -435,10 +435,10 @@ namespace RalmeTor.Studio
         {
             if (ObjectManager.IsPartValid(target, out XdeRobotPDController pdcontroller)) 
             {
-                // In stepping mode the stored initial position is copied rather than reading live
+                // In preparation mode the stored initial position is copied rather than reading live
                 // joint positions. Otherwise the current joint positions are read and written as
                 // the new desired positions, while the desired velocities are kept.
-                if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.SIMULATION)
+                if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION)
                 {
                     pdcontroller.CopyInitialPosition();
                     return;

@@ -1,5 +1,6 @@
 using Battlehub.Utils;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace GARTATRO.RuntimeEditor.Tests
@@ -75,7 +76,12 @@ namespace GARTATRO.RuntimeEditor.Tests
         public void ObjectEditorSetsOnlyAcceptedPicksAndEndsPicking()
         {
             var handler = new Handler();
-            var editor = new GameObject("Target").AddComponent<ObjectEditor>();
+            var go = new GameObject("Target");
+            go.SetActive(false);
+            var editor = go.AddComponent<ObjectEditor>();
+            var picker = TestUtil.Child(go, "Picker").AddComponent<Toggle>();
+            TestUtil.Set(editor, "m_pickerToggle", picker);
+            go.SetActive(true);
             editor.Init(handler, Strong.MemberInfo((Handler h) => h.Target), null, null);
             var picked = new GameObject("picked");
             editor.GetObjectType = (p_object, p_type) => p_object is GameObject ? typeof(Transform) : null;
@@ -83,7 +89,7 @@ namespace GARTATRO.RuntimeEditor.Tests
             bool? mode = null;
             editor.PickerModeChanged += p_active => mode = p_active;
 
-            editor.ActivatePicker();
+            picker.isOn = true;
             Assert.True(mode);
             editor.PickEntity("not an entity");
             Assert.Null(handler.Target);

@@ -29,8 +29,6 @@ namespace GARTATRO.RuntimeEditor
         public Func<object, Type, Type> GetObjectType;
         public event Action<bool> PickerModeChanged;
 
-        public bool IsPicking => m_isPicking;
-
         public Type MemberType => m_memberInfo is PropertyInfo property ? property.PropertyType : (m_memberInfo as FieldInfo)?.FieldType;
 
         private void Awake()
@@ -54,8 +52,6 @@ namespace GARTATRO.RuntimeEditor
         }
 
         public void Focus() => m_focusOnClick?.Invoke(GetValue());
-
-        public void ActivatePicker() => SetPicking(true);
 
         public void DeactivatePicker() => SetPicking(false);
 

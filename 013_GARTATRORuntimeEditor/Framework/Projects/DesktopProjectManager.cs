@@ -6,8 +6,8 @@ namespace GARTATRO.RuntimeEditor
 {
     /// <summary>
     /// Base of the application's project manager: projects live under RootDirectory, and project
-    /// work (creating, opening, ...) runs as DesktopProjectTasks whose progress and end it
-    /// forwards with the task's mode.
+    /// work (creating, opening, ...) runs as DesktopProjectTasks whose end it forwards with the
+    /// task's mode.
     /// </summary>
     public class DesktopProjectManager : MonoBehaviour
     {
@@ -25,36 +25,28 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>The task run to create a project.</summary>
         public DesktopProjectTask CreateTask { get; set; }
 
-        public event EventHandler<ProjectTaskEventArgs> ProjectTaskProgressChanged;
         public event EventHandler<ProjectTaskEventArgs> ProjectTaskEnded;
 
-        /// <summary>Runs p_task through a Worker; ProjectTaskEnded reports its end state.</summary>
+        /// <summary>Runs p_task through a Worker; ProjectTaskEnded reports its end.</summary>
         public Worker RunTask(DesktopProjectTask p_task, ITaskCancellation p_cancel = null)
         {
             var worker = new Worker(p_task);
-            worker.TaskProgressChanged += (s, e) => ProjectTaskProgressChanged?.Invoke(this, new ProjectTaskEventArgs(p_task, TaskState.Success, e.Progress));
-            worker.TaskCompleted += (s, e) => ProjectTaskEnded?.Invoke(this, new ProjectTaskEventArgs(p_task, e.State, 1f, e.Error));
+            worker.TaskCompleted += (s, e) => ProjectTaskEnded?.Invoke(this, new ProjectTaskEventArgs(p_task));
             worker.Execute(p_cancel ?? TaskCancellation.Empty);
             return worker;
         }
     }
 
-    /// <summary>A project task's progress or end.</summary>
+    /// <summary>A project task's end.</summary>
     public class ProjectTaskEventArgs : EventArgs
     {
-        public ProjectTaskEventArgs(DesktopProjectTask p_task, TaskState p_state, float p_progress, Exception p_error = null)
+        public ProjectTaskEventArgs(DesktopProjectTask p_task)
         {
             ProjectTask = p_task;
-            State = p_state;
-            Progress = p_progress;
-            Error = p_error;
         }
 
         public DesktopProjectTask ProjectTask { get; }
         public DesktopProjectManager.ProjectTask TaskMode => ProjectTask.Mode;
-        public TaskState State { get; }
-        public float Progress { get; }
-        public Exception Error { get; }
     }
 
     /// <summary>Project work run by DesktopProjectManager; ProjectId names the project it works on.</summary>

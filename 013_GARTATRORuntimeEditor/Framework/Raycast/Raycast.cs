@@ -36,8 +36,6 @@ namespace GARTATRO.RuntimeEditor
 
         public void AddEngine(IRaycastEngine p_engine) => m_engines.Add(p_engine);
 
-        public void RemoveEngine(IRaycastEngine p_engine) => m_engines.Remove(p_engine);
-
         /// <summary>The nearest hit over the active engines; false (hit with origin and direction only) when none.</summary>
         public bool Raycast(Ray p_ray, out UniversalRaycastHit p_hit, float p_maxDistance = float.PositiveInfinity)
         {

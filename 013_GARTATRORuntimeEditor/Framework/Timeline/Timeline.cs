@@ -84,13 +84,9 @@ namespace GARTATRO.RuntimeEditor.Timeline
 
         public List<TimelineActivity> Activities => m_activities;
 
-        /// <summary>Raised with the activity index and its new label.</summary>
-        public event Action<int, string> ActivityLabelChanged;
-
         public void SetActivityLabel(int p_index, string p_label)
         {
             m_activities[p_index].Label = p_label;
-            ActivityLabelChanged?.Invoke(p_index, p_label);
         }
     }
 }

@@ -132,7 +132,6 @@ namespace GARTATRO.RuntimeEditor
         public event EventHandler<ItemArgs> SelectionChanged;
 
         public IReadOnlyList<AbstractTreeViewItem> Rows => m_rows;
-        public IReadOnlyList<object> SelectedItems => m_selection;
 
         public AbstractTreeViewItem GetTreeViewItem(object p_item) => m_rows.FirstOrDefault(r => Equals(r.Item, p_item));
 
@@ -141,12 +140,6 @@ namespace GARTATRO.RuntimeEditor
         public void Expand(object p_item)
         {
             m_expanded.Add(p_item);
-            Refresh();
-        }
-
-        public void Collapse(object p_item)
-        {
-            m_expanded.Remove(p_item);
             Refresh();
         }
 
@@ -198,8 +191,6 @@ namespace GARTATRO.RuntimeEditor
             m_selection.AddRange(selectable);
             SelectionChanged?.Invoke(this, new ItemArgs(selectable));
         }
-
-        public void PointerEnter(object p_item) => ItemEnter?.Invoke(this, new ItemArgs(new[] { p_item }));
 
         /// <summary>Drops p_items on p_target (null: the root) with the given placement.</summary>
         public void Drop(object[] p_items, object p_target, ItemDropAction p_action) => ItemDrop?.Invoke(p_target, p_items, p_action);

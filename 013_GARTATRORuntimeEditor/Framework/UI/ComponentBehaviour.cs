@@ -39,12 +39,10 @@ namespace GARTATRO.RuntimeEditor
         [SerializeField] private List<ThemeColor> m_themeColors = new List<ThemeColor>();
 
         public bool IsInteractable { get; private set; } = true;
-        public Theme CurrentTheme { get; private set; }
 
         public void SetMode(bool p_interactable, Theme p_theme = Theme.Default)
         {
             IsInteractable = p_interactable;
-            CurrentTheme = p_theme;
             foreach (UIControl control in GetComponentsInChildren<UIControl>(true))
                 control.SetState(p_interactable);
             ThemeColor color = m_themeColors.Find(c => c.Theme == p_theme);

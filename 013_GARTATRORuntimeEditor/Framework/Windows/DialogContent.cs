@@ -18,8 +18,6 @@ namespace GARTATRO.RuntimeEditor
         public event Action<DialogContent> Rejected;
         public event Action<DialogContent> Closed;
 
-        public Dialog ParentDialog => m_parent;
-
         protected virtual void Start()
         {
             if (m_parent == null)

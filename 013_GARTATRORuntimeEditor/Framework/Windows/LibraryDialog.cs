@@ -57,7 +57,6 @@ namespace GARTATRO.RuntimeEditor
         public event Action OkButtonClicked;
 
         public Library Library => m_library;
-        public int SelectedItemID => m_selected;
 
         private void Awake() => Accepted += _ => OkButtonClicked?.Invoke();
 

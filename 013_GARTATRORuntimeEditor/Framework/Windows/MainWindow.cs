@@ -43,7 +43,6 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>Raised after a layout (default or launcher) is applied.</summary>
         public event Action<IWindowManager> AfterLayout;
 
-        public bool IsUpdateDeferred { get; private set; }
         public bool AreRaycastsEnabled { get; private set; } = true;
 
         public GameObject ActiveWindowGameObject
@@ -122,10 +121,9 @@ namespace GARTATRO.RuntimeEditor
             AfterLayout?.Invoke(this);
         }
 
-        /// <summary>Holds UI updates back (true) or lets them run again (false).</summary>
+        /// <summary>Ending a deferred update (false) turns raycasts back on.</summary>
         public void DeferUpdate(bool p_defer = true)
         {
-            IsUpdateDeferred = p_defer;
             if (!p_defer)
                 AreRaycastsEnabled = true;
         }

@@ -47,7 +47,6 @@ namespace GARTATRO.RuntimeEditor
         [SerializeField] private Transform m_itemsParent = null;
 
         private readonly List<LibraryItem> m_items = new List<LibraryItem>();
-        private int m_selected = -1;
 
         public event Action<int> SelectionChanged;
         public event Action DoubleClicked;
@@ -89,7 +88,6 @@ namespace GARTATRO.RuntimeEditor
         {
             if (p_index < 0 || (m_items.Count > 0 && p_index >= m_items.Count))
                 return;
-            m_selected = p_index;
             for (int i = 0; i < m_items.Count; i++)
                 m_items[i].SetSelected(i == p_index);
             SelectionChanged?.Invoke(p_index);

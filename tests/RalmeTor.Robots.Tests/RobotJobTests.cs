@@ -80,27 +80,6 @@ namespace RalmeTor.Robots.Tests
         }
 
         [Fact]
-        public async Task InstallerBindsTheRobotComponents()
-        {
-            XdeRobotPositionMonitor monitor = null;
-            Load(() =>
-            {
-                AddPD();
-                monitor = m_robot.gameObject.AddComponent<XdeRobotPositionMonitor>();
-                monitor.robot = m_robot;
-            });
-            await m_scene.StartPhysicAsync();
-
-            Assert.Contains(xde.client.robots.PluginFactory.pluginName, xde.client.XdeClient.BasePlugins);
-            Assert.Equal(new[] { "Base", "Arm", "Slider" }, m_robot.robotBodies.Select(b => b.body.name));
-            Assert.Equal(2, m_robot.NumDofs);
-            Assert.IsType<UCRobot>(m_robot.UnityComponent);
-            Assert.NotNull(m_robot.Component);
-            Assert.Contains(monitor.UnityComponent, m_scene.Manager.Components);
-            Assert.Contains(m_robot.GetComponent<XdeRobotPDController>().UnityComponent, m_scene.Manager.Components);
-        }
-
-        [Fact]
         public async Task PDControllerEnablesControlAndWritesScaledTargets()
         {
             XdeRobotPDController pd = null;

@@ -296,7 +296,7 @@ namespace RalmeTor.Studio
                 if (KinematicsManager.IsPartValid(device, out XdeOpenVRDevice openvrDevice))
                     manip.device = openvrDevice;
                 else
-                    manip.device = device.GetComponent<XdePositionDevice>();
+                    manip.device = device.GetComponent<XdeTransform>();
                 manip.enableLeverArm = true;
                 manip.enableSaturation = true;
                 // Saturation limits of 0.03 translation and 0.3 rotation per step.

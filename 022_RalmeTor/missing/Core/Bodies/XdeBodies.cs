@@ -12,9 +12,10 @@ namespace RalmeTor.Core
     {
     }
 
-    /// <summary>Marks a GameObject whose transform is shared with the engine and recorded with the scene.</summary>
+    /// <summary>Marks a GameObject whose transform is shared with the engine and recorded with the
+    /// scene; as a position device, its transform can drive a manipulator (TrackerManager).</summary>
     [AddComponentMenu("XDE/Core/Xde Transform")]
-    public class XdeTransform : MonoBehaviour
+    public class XdeTransform : XdeNetwork.XdePositionDevice
     {
     }
 

@@ -26,7 +26,7 @@ namespace GARTATRO.RuntimeEditor
     /// <summary>
     /// The application's top bar: project name (with a mark while unsaved), home, save, play,
     /// screenshot and record buttons. Its buttons raise SaveRequested, ApplicationModeChanged
-    /// (play on/off), ApplicationModeChangedToLauncher (home) and RecordStateChanged.
+    /// (play on/off) and ApplicationModeChangedToLauncher (home).
     /// </summary>
     public class TopBar : MonoBehaviour
     {
@@ -44,7 +44,6 @@ namespace GARTATRO.RuntimeEditor
         public event Action SaveRequested;
         public event Action<bool> ApplicationModeChanged;
         public event Action ApplicationModeChangedToLauncher;
-        public event Action<bool> RecordStateChanged;
 
         public Button SaveButton => m_saveButton;
         public Toggle PlayButton => m_playButton;
@@ -84,7 +83,6 @@ namespace GARTATRO.RuntimeEditor
             if (m_saveButton != null) m_saveButton.onClick.AddListener(() => SaveRequested?.Invoke());
             if (m_homeButton != null) m_homeButton.onClick.AddListener(OnApplicationModeChangedToLauncher);
             if (m_playButton != null) m_playButton.onValueChanged.AddListener(p_value => ApplicationModeChanged?.Invoke(p_value));
-            if (m_recordButton != null) m_recordButton.onValueChanged.AddListener(p_value => RecordStateChanged?.Invoke(p_value));
         }
 
         protected virtual void OnDestroy()

@@ -62,14 +62,14 @@ public static class StudioScenes
         Options(panel, "RouterWssValue", screen.OnSetRouterWss, "ws", "wss");
     }
 
-    // 01_Main: the scene's Zenject context, the managers (ApplicationManager requires ObjectManager
+    // 01_Main: the scene's Zenject context (core, robots, control, haptics, client settings), the managers (ApplicationManager requires ObjectManager
     // and ApplicationSettings) with the root of the scene objects, the network object, the loaders
     // and recorder with the managers ApplicationEvents joins, and the scene camera.
     static void BuildMain()
     {
         var objects = new GameObject("SceneObjects");
         var context = new GameObject("SceneContext").AddComponent<Zenject.SceneContext>();
-        context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<RalmeTor.Core.XdeCoreInstaller>(), context.gameObject.AddComponent<ClientSettingsInstaller>() };
+        context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<RalmeTor.Core.XdeCoreInstaller>(), context.gameObject.AddComponent<RalmeTor.Robots.RobotsInstaller>(), context.gameObject.AddComponent<RalmeTor.Control.RobotControlInstaller>(), context.gameObject.AddComponent<RalmeTor.Haptic.HapticInstaller>(), context.gameObject.AddComponent<ClientSettingsInstaller>() };
         var managers = new GameObject("Managers");
         managers.AddComponent<ObjectManager>().sceneObjects = objects;
         managers.AddComponent<ApplicationSettings>();

@@ -173,11 +173,10 @@ namespace RalmeTor.Studio.UI
 
                 KinematicsManager.PartType type = KinematicsManager.GetPartType(target);
 
-                // HINGE and HINGE2 share the hinge fields; a type that is neither hinge nor slider
-                // shows no value field.
-                controllerPositionHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HINGE);
+                // A type that is neither hinge nor prismatic shows no value field.
+                controllerPositionHingePanel.SetActive(type == KinematicsManager.PartType.HINGE);
                 controllerPositionPrismaticPanel.SetActive(type == KinematicsManager.PartType.PRISMATIC);
-                controllerVelocityHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HINGE);
+                controllerVelocityHingePanel.SetActive(type == KinematicsManager.PartType.HINGE);
                 controllerVelocityPrismaticPanel.SetActive(type == KinematicsManager.PartType.PRISMATIC);
 
                 // Both the scaled and the unscaled texts are always written; only the sub-panel

@@ -125,12 +125,6 @@ namespace cadex
     public class ModelData_Assembly : ModelData_SceneGraphElement
     {
         internal readonly List<ModelData_Instance> Instances = new List<ModelData_Instance>();
-        public ModelData_Instance AddInstance(ModelData_SceneGraphElement p_element)
-        {
-            var l_instance = new ModelData_Instance(p_element);
-            Instances.Add(l_instance);
-            return l_instance;
-        }
     }
 
     public class ModelData_Model

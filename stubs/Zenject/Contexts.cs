@@ -13,7 +13,6 @@ namespace Zenject
     public interface ITickable { void Tick(); }
     public interface ILateTickable { void LateTick(); }
     public interface IFixedTickable { void FixedTick(); }
-    public interface ILateDisposable { void LateDispose(); }
 
     public abstract class InstallerBase : IInstaller
     {
@@ -50,8 +49,6 @@ namespace Zenject
         readonly List<InstallerBase> _normalInstallers = new List<InstallerBase>();
         public DiContainer Container { get; protected set; }
         public IEnumerable<MonoInstaller> Installers { get => _monoInstallers; set => _monoInstallers = value.ToList(); }
-        public IEnumerable<ScriptableObjectInstaller> ScriptableObjectInstallers { get => _scriptableObjectInstallers; set => _scriptableObjectInstallers = value.ToList(); }
-        public void AddNormalInstaller(InstallerBase installer) => _normalInstallers.Add(installer);
 
         // Installers listed on the context, or else the MonoInstallers on its GameObject and children.
         protected void InstallInstallers()
@@ -144,14 +141,4 @@ namespace Zenject
         void OnDestroy() { foreach (var d in m_Managed.OfType<IDisposable>()) d.Dispose(); }
     }
 
-    public class GameObjectContext : Context
-    {
-        void Awake()
-        {
-            var parent = GetComponentsInParent<SceneContext>(true).FirstOrDefault()?.Container ?? FindObjectOfType<SceneContext>()?.Container ?? ProjectContext.Instance.Container;
-            Container = new DiContainer(parent);
-            InstallInstallers();
-            Container.InjectGameObject(gameObject);
-        }
-    }
 }

@@ -15,11 +15,9 @@ namespace Zenject
     {
         public bool Optional { get; set; }
         public object Id { get; set; }
-        public InjectSources Source { get; set; }
     }
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Parameter)]
     public class InjectOptionalAttribute : InjectAttribute { public InjectOptionalAttribute() { Optional = true; } }
-    public enum InjectSources { Any, Local, Parent, AnyParent }
     public enum ScopeTypes { Unset, Transient, Singleton, Cached }
 
     public class ZenjectException : Exception { public ZenjectException(string message) : base(message) { } }
@@ -56,31 +54,16 @@ namespace Zenject
         public DiContainer() { BindInstance(this); }
         public DiContainer(DiContainer parent) : this() { ParentContainer = parent; }
         public DiContainer ParentContainer { get; }
-        public DiContainer[] ParentContainers => ParentContainer == null ? new DiContainer[0] : new[] { ParentContainer };
         public Transform DefaultParent { get; set; }
-        public bool IsValidating => false;
 
         // ---- binding ----------------------------------------------------------------------------
         internal Binding NewBinding(Type[] contracts) { var b = new Binding { Contracts = contracts }; m_Bindings.Add(b); return b; }
         public ConcreteIdBinderGeneric<T> Bind<T>() => new ConcreteIdBinderGeneric<T>(this, NewBinding(new[] { typeof(T) }));
-        public ConcreteIdBinderNonGeneric Bind(params Type[] contractTypes) => new ConcreteIdBinderNonGeneric(this, NewBinding(contractTypes));
-        public FromBinderNonGeneric BindInterfacesTo<T>() => BindInterfacesTo(typeof(T));
-        public FromBinderNonGeneric BindInterfacesTo(Type type) { var b = NewBinding(type.GetInterfaces()); b.Concrete = type; return new FromBinderNonGeneric(this, b); }
-        public FromBinderNonGeneric BindInterfacesAndSelfTo<T>() => BindInterfacesAndSelfTo(typeof(T));
-        public FromBinderNonGeneric BindInterfacesAndSelfTo(Type type) { var b = NewBinding(type.GetInterfaces().Concat(new[] { type }).ToArray()); b.Concrete = type; return new FromBinderNonGeneric(this, b); }
         public IdScopeConcreteIdArgConditionCopyNonLazyBinder BindInstance<T>(T instance)
         {
             var b = NewBinding(new[] { typeof(T) }); b.Instance = instance; b.HasInstance = true; b.Scope = ScopeTypes.Singleton;
             return new IdScopeConcreteIdArgConditionCopyNonLazyBinder(this, b);
         }
-        public void BindInstances(params object[] instances) { foreach (var o in instances) { var b = NewBinding(new[] { o.GetType() }); b.Instance = o; b.HasInstance = true; } }
-        public bool Unbind<T>() => Unbind(typeof(T), null);
-        public bool UnbindId<T>(object id) => Unbind(typeof(T), id);
-        bool Unbind(Type t, object id) => m_Bindings.RemoveAll(b => b.Contracts.Contains(t) && Equals(b.Id, id)) > 0;
-        public ConcreteIdBinderGeneric<T> Rebind<T>() { Unbind<T>(); return Bind<T>(); }
-        public bool HasBinding<T>() => HasBinding(typeof(T), null);
-        public bool HasBindingId<T>(object id) => HasBinding(typeof(T), id);
-        bool HasBinding(Type t, object id) => Matches(t, id).Any() || (ParentContainer?.HasBinding(t, id) ?? false);
 
         // Runs the NonLazy bindings (Zenject resolves them when the context starts).
         public void ResolveRoots()
@@ -91,17 +74,6 @@ namespace Zenject
         // ---- resolving --------------------------------------------------------------------------
         IEnumerable<Binding> Matches(Type t, object id) => m_Bindings.Where(b => Equals(b.Id, id) && b.Contracts.Contains(t));
 
-        public T Resolve<T>() => (T)Resolve(typeof(T));
-        public object Resolve(Type type) => ResolveId(type, null);
-        public T ResolveId<T>(object id) => (T)ResolveId(typeof(T), id);
-        public object ResolveId(Type type, object id)
-        {
-            if (TryResolveCore(type, id, null, out object r)) return r;
-            throw new ZenjectException("Unable to resolve '" + type + (id != null ? "' with ID '" + id : "") + "'.");
-        }
-        public T TryResolve<T>() where T : class => TryResolve(typeof(T)) as T;
-        public object TryResolve(Type type) => TryResolveCore(type, null, null, out object r) ? r : null;
-        public T TryResolveId<T>(object id) where T : class => TryResolveCore(typeof(T), id, null, out object r) ? (T)r : null;
         public List<T> ResolveAll<T>() => ResolveAll(typeof(T)).Cast<T>().ToList();
         public IList ResolveAll(Type type)
         {
@@ -109,13 +81,6 @@ namespace Zenject
             for (var c = this; c != null; c = c.ParentContainer)
                 foreach (var b in c.Matches(type, null).ToArray()) list.Add(c.Produce(b, new InjectContext { Container = c, MemberType = type }));
             return list;
-        }
-        public List<T> ResolveIdAll<T>(object id)
-        {
-            var r = new List<T>();
-            for (var c = this; c != null; c = c.ParentContainer)
-                foreach (var b in c.Matches(typeof(T), id).ToArray()) r.Add((T)c.Produce(b, new InjectContext { Container = c, MemberType = typeof(T), Identifier = id }));
-            return r;
         }
 
         bool TryResolveCore(Type type, object id, object target, out object result)
@@ -227,14 +192,12 @@ namespace Zenject
             throw new ZenjectException("Unable to resolve '" + type + "' while injecting into '" + target.GetType() + "." + member + "'.");
         }
 
-        public void QueueForInject(object instance) => m_InjectQueue.Add(instance);
         public void FlushInjectQueue() { var q = m_InjectQueue.ToArray(); m_InjectQueue.Clear(); foreach (var o in q) Inject(o); }
 
         public void InjectGameObject(GameObject gameObject)
         {
             foreach (var mb in gameObject.GetComponentsInChildren<MonoBehaviour>(true)) Inject(mb);
         }
-        public T InjectGameObjectForComponent<T>(GameObject gameObject) where T : Component { InjectGameObject(gameObject); return gameObject.GetComponentInChildren<T>(true); }
 
         // Clones the prefab inactive, injects the clone, then activates it, so [Inject] runs before Awake.
         public GameObject InstantiatePrefab(Object prefab) => InstantiatePrefab(prefab, DefaultParent);
@@ -255,12 +218,7 @@ namespace Zenject
             if (wasActive) clone.SetActive(true);
             return clone;
         }
-        public T InstantiatePrefabForComponent<T>(Object prefab) => InstantiatePrefab(prefab).GetComponentInChildren<T>(true);
-        public T InstantiatePrefabForComponent<T>(Object prefab, Transform parentTransform) => InstantiatePrefab(prefab, parentTransform).GetComponentInChildren<T>(true);
-        public GameObject InstantiatePrefabResource(string resourcePath) => InstantiatePrefab(Resources.Load<GameObject>(resourcePath));
-        public GameObject InstantiatePrefabResource(string resourcePath, Transform parentTransform) => InstantiatePrefab(Resources.Load<GameObject>(resourcePath), parentTransform);
 
-        public T InstantiateComponent<T>(GameObject gameObject) where T : Component => (T)InstantiateComponent(typeof(T), gameObject, new object[0]);
         public T InstantiateComponent<T>(GameObject gameObject, IEnumerable<object> extraArgs) where T : Component => (T)InstantiateComponent(typeof(T), gameObject, extraArgs);
         public Component InstantiateComponent(Type componentType, GameObject gameObject) => InstantiateComponent(componentType, gameObject, new object[0]);
         public Component InstantiateComponent(Type componentType, GameObject gameObject, IEnumerable<object> extraArgs)
@@ -269,14 +227,11 @@ namespace Zenject
             Inject(c, extraArgs);
             return c;
         }
-        public T InstantiateComponentOnNewGameObject<T>() where T : Component => (T)InstantiateComponentOnNewGameObject(typeof(T), typeof(T).Name, new object[0]);
-        public T InstantiateComponentOnNewGameObject<T>(string gameObjectName) where T : Component => (T)InstantiateComponentOnNewGameObject(typeof(T), gameObjectName, new object[0]);
         Component InstantiateComponentOnNewGameObject(Type type, string name, IEnumerable<object> extraArgs)
         {
             var go = new GameObject(name);
             if (DefaultParent != null) go.transform.SetParent(DefaultParent, false);
             return InstantiateComponent(type, go, extraArgs);
         }
-        public GameObject CreateEmptyGameObject(string name) { var go = new GameObject(name); if (DefaultParent != null) go.transform.SetParent(DefaultParent, false); return go; }
     }
 }

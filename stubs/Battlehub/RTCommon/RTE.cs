@@ -44,7 +44,6 @@ namespace Battlehub.RTCommon
             }
         }
 
-        public GameObject activeGameObject => m_gameObjects.FirstOrDefault();
     }
 
     /// <summary>Events about the objects the editor exposes.</summary>
@@ -52,7 +51,6 @@ namespace Battlehub.RTCommon
     {
         public event Action<ExposeToEditor, Component> ComponentAdded;
 
-        public void RaiseComponentAdded(ExposeToEditor p_object, Component p_component) => ComponentAdded?.Invoke(p_object, p_component);
     }
 
     /// <summary>Pointer buttons as the editor reads them (set by the input layer).</summary>
@@ -60,11 +58,6 @@ namespace Battlehub.RTCommon
     {
         private readonly HashSet<int> m_pointersDown = new HashSet<int>();
 
-        public void SetPointerDown(int p_button, bool p_down)
-        {
-            if (p_down) m_pointersDown.Add(p_button);
-            else m_pointersDown.Remove(p_button);
-        }
 
         public bool GetPointerDown(int p_button) => m_pointersDown.Contains(p_button);
     }

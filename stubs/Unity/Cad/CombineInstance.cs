@@ -4,7 +4,6 @@ namespace UnityEngine
     public struct CombineInstance
     {
         public Mesh mesh;
-        public int subMeshIndex;
         public Matrix4x4 transform;
     }
 }

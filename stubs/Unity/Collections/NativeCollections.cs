@@ -1,5 +1,5 @@
 // Stands in for Unity.Collections (NativeArray, NativeList, Allocator and the container attributes),
-// Unity.Jobs (IJob, IJobParallelFor, JobHandle: jobs run at once, in order, on the calling thread)
+// Unity.Jobs (IJobParallelFor, JobHandle: jobs run at once, in order, on the calling thread)
 // and Unity.Burst (BurstCompile, a marker). Native arrays live in unmanaged memory, so views of one
 // buffer under another element type (Reinterpret, mesh data) share it.
 using System;
@@ -80,7 +80,6 @@ namespace Unity.Collections
             return new NativeArray<U>(m_Buffer, bytes / us);
         }
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct => Reinterpret<U>();
-        public ReadOnly AsReadOnly() => new ReadOnly(this);
 
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_Length; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -139,7 +138,6 @@ namespace Unity.Collections
         public void Add(T value) { if (m_Data.Length == Capacity) Capacity = Capacity * 2; m_Data.Buffer[m_Data.Length++] = value; }
         public void AddRange(NativeArray<T> values) { foreach (var v in values) Add(v); }
         public void RemoveAt(int index) { for (int i = index; i < m_Data.Length - 1; i++) m_Data.Buffer[i] = m_Data.Buffer[i + 1]; m_Data.Length--; }
-        public void RemoveAtSwapBack(int index) { m_Data.Buffer[index] = m_Data.Buffer[m_Data.Length - 1]; m_Data.Length--; }
         public void Clear() => m_Data.Length = 0;
         public NativeArray<T> AsArray() => m_Data.Buffer.GetSubArray(0, m_Data.Length);
         public T[] ToArray() => AsArray().ToArray();
@@ -153,20 +151,10 @@ namespace Unity.Collections
 namespace Unity.Collections.LowLevel.Unsafe
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed partial class NativeDisableUnsafePtrRestrictionAttribute : Attribute { }
 
     public static unsafe partial class NativeArrayUnsafeUtility
     {
         public static void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : struct => (void*)nativeArray.m_Buffer;
-        public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct => (void*)nativeArray.m_Buffer;
-        public static void* GetUnsafeBufferPointerWithoutChecks<T>(NativeArray<T> nativeArray) where T : struct => (void*)nativeArray.m_Buffer;
-        public static NativeArray<T> ConvertExistingDataToNativeArray<T>(void* dataPointer, int length, Allocator allocator) where T : struct => new NativeArray<T>((IntPtr)dataPointer, length);
-    }
-    public static unsafe partial class UnsafeUtility
-    {
-        public static int SizeOf<T>() where T : struct => Marshal.SizeOf(typeof(T));
-        public static void MemCpy(void* destination, void* source, long size) => Buffer.MemoryCopy(source, destination, size, size);
-        public static void MemClear(void* destination, long size) { byte* b = (byte*)destination; for (long i = 0; i < size; i++) b[i] = 0; }
     }
 }
 
@@ -176,18 +164,9 @@ namespace Unity.Jobs
     {
         public void Complete() { }
         public bool IsCompleted => true;
-        public static void CompleteAll(ref JobHandle job0, ref JobHandle job1) { }
-        public static void CompleteAll(Unity.Collections.NativeArray<JobHandle> jobs) { }
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;
-        public static JobHandle CombineDependencies(Unity.Collections.NativeArray<JobHandle> jobs) => default;
-        public static void ScheduleBatchedJobs() { }
-        public static bool CheckFenceIsDependencyOrDidSyncFence(JobHandle jobHandle, JobHandle dependsOn) => true;
     }
 
-    public partial interface IJob { void Execute(); }
     public partial interface IJobParallelFor { void Execute(int index); }
-    public partial interface IJobFor { void Execute(int index); }
 
     internal static class JobRunner
     {
@@ -197,11 +176,6 @@ namespace Unity.Jobs
             foreach (var f in job.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 if (f.IsDefined(typeof(Unity.Collections.DeallocateOnJobCompletionAttribute), false) && f.GetValue(job) is IDisposable d) d.Dispose();
         }
-    }
-    public static partial class IJobExtensions
-    {
-        public static JobHandle Schedule<T>(this T jobData, JobHandle dependsOn = default) where T : struct, IJob { jobData.Execute(); JobRunner.Finish(jobData); return default; }
-        public static void Run<T>(this T jobData) where T : struct, IJob { jobData.Execute(); JobRunner.Finish(jobData); }
     }
     public static partial class IJobParallelForExtensions
     {
@@ -213,27 +187,15 @@ namespace Unity.Jobs
         }
         public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor => Schedule(jobData, arrayLength, 1);
     }
-    public static partial class IJobForExtensions
-    {
-        public static JobHandle Schedule<T>(this T jobData, int arrayLength, JobHandle dependency) where T : struct, IJobFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); JobRunner.Finish(jobData); return default; }
-        public static JobHandle ScheduleParallel<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependency) where T : struct, IJobFor => Schedule(jobData, arrayLength, dependency);
-        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobFor => Schedule(jobData, arrayLength, default);
-    }
 }
 
 namespace Unity.Burst
 {
-    public enum FloatMode { Default, Strict, Deterministic, Fast }
-    public enum FloatPrecision { Standard, High, Medium, Low }
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
     public partial class BurstCompileAttribute : Attribute
     {
         public BurstCompileAttribute() { }
-        public BurstCompileAttribute(FloatPrecision floatPrecision, FloatMode floatMode) { FloatPrecision = floatPrecision; FloatMode = floatMode; }
         public bool CompileSynchronously { get; set; }
-        public FloatMode FloatMode { get; set; }
-        public FloatPrecision FloatPrecision { get; set; }
-        public bool DisableSafetyChecks { get; set; }
         public bool Debug { get; set; }
     }
 }

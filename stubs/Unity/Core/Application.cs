@@ -7,41 +7,26 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
-    public enum SystemLanguage { English = 10, French = 14, German = 15, Unknown = 43 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
     public static partial class Application
     {
         public static string dataPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Data");
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "PersistentData");
         public static string streamingAssetsPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Data", "StreamingAssets");
-        public static string temporaryCachePath { get; internal set; } = System.IO.Path.GetTempPath();
-        public static string consoleLogPath => "";
         public static bool isPlaying { get; internal set; } = true;
         public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
         public static string productName { get; internal set; } = "XRTwin";
-        public static string companyName { get; internal set; } = "";
         public static string identifier { get; internal set; } = "";
         public static string version { get; internal set; } = "1.0";
-        public static string unityVersion => "2022.3.0f1";
-        public static string absoluteURL => "";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
         public static bool QuitRequested { get; internal set; }
         public static List<string> OpenedURLs { get; } = new List<string>();
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
-        internal static void RaiseLog(string text, string stack, LogType type) { logMessageReceived?.Invoke(text, stack, type); logMessageReceivedThreaded?.Invoke(text, stack, type); }
+        internal static void RaiseLog(string text, string stack, LogType type) { logMessageReceived?.Invoke(text, stack, type); }
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -52,7 +37,7 @@ namespace UnityEngine
             quitting?.Invoke();
         }
         public static void OpenURL(string url) => OpenedURLs.Add(url);
-        internal static void ResetEvents() { logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; wantsToQuit = null; focusChanged = null; QuitRequested = false; OpenedURLs.Clear(); }
+        internal static void ResetEvents() { logMessageReceived = null; quitting = null; wantsToQuit = null; QuitRequested = false; OpenedURLs.Clear(); }
     }
 
     public static partial class PlayerPrefs
@@ -67,16 +52,10 @@ namespace UnityEngine
         public static void SetString(string key, string value) => s_Values[key] = value;
         public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static void DeleteKey(string key) => s_Values.Remove(key);
         public static void DeleteAll() => s_Values.Clear();
         public static void Save() { }
     }
 
-    public partial class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
 
     public static partial class Resources
     {
@@ -105,18 +84,8 @@ namespace UnityEngine
                 .Select(Load<T>).Where(o => o != null).ToArray();
         }
         public static Object[] LoadAll(string path) => LoadAll<Object>(path);
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var r = new ResourceRequest();
-            r.m_OnActivate = () => r.asset = Load(path, type);
-            Engine.s_Operations.Add(r);
-            return r;
-        }
         public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
         public static Object GetBuiltinResource(Type type, string path) => Load(path, type);
-        public static void UnloadAsset(Object assetToUnload) { }
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.CompleteNow(); return op; }
         internal static void Reset() { s_Registered.Clear(); s_Loaded.Clear(); }
     }

@@ -29,17 +29,10 @@ namespace UnityEngine
         public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
-        public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
-        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
-        static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055f) / 1.055f, 2.4f);
-        static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * (float)Math.Pow(c, 1f / 2.4f) - 0.055f;
 
         public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
-        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
         public static Color HSVToRGB(float H, float S, float V, bool hdr)
         {
             if (S == 0f) return new Color(V, V, V, 1f);
@@ -49,14 +42,6 @@ namespace UnityEngine
             switch (i % 6) { case 0: c = new Color(V, t, p); break; case 1: c = new Color(q, V, p); break; case 2: c = new Color(p, V, t); break; case 3: c = new Color(p, q, V); break; case 4: c = new Color(t, p, V); break; default: c = new Color(V, p, q); break; }
             if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
             return c;
-        }
-        public static void RGBToHSV(Color rgb, out float H, out float S, out float V)
-        {
-            float max = rgb.maxColorComponent, min = Math.Min(Math.Min(rgb.r, rgb.g), rgb.b), d = max - min;
-            V = max; S = max > 0f ? d / max : 0f;
-            if (d <= 0f) { H = 0f; return; }
-            if (max == rgb.r) H = (rgb.g - rgb.b) / d; else if (max == rgb.g) H = 2f + (rgb.b - rgb.r) / d; else H = 4f + (rgb.r - rgb.g) / d;
-            H /= 6f; if (H < 0f) H += 1f;
         }
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);

@@ -53,9 +53,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) => m_GameObject.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value, options);
     }
 
     public partial class Behaviour : Component
@@ -86,7 +83,6 @@ namespace UnityEngine
         internal List<Coroutine> m_Coroutines => _coroutines;
         internal List<Engine.Invocation> m_Invokes => _invokes;
 
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -112,12 +108,6 @@ namespace UnityEngine
         public void StopCoroutine(string methodName) { foreach (var c in m_Coroutines.ToArray()) if (c.MethodName == methodName) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) c.Stop(); }
 
-        public void Invoke(string methodName, float time) => m_Invokes.Add(new Engine.Invocation(methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_Invokes.Add(new Engine.Invocation(methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => m_Invokes.Clear();
-        public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(i => i.Method == methodName);
-        public bool IsInvoking() => m_Invokes.Count > 0;
-        public bool IsInvoking(string methodName) => m_Invokes.Exists(i => i.Method == methodName);
 
         public static void print(object message) => Debug.Log(message);
     }

@@ -1,5 +1,5 @@
 // Stands in for UnityEngine's coroutine types: Coroutine, YieldInstruction, WaitForSeconds(Realtime),
-// WaitForEndOfFrame, WaitForFixedUpdate, CustomYieldInstruction, WaitUntil, WaitWhile, AsyncOperation.
+// WaitForEndOfFrame, CustomYieldInstruction, WaitUntil, WaitWhile, AsyncOperation.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -73,7 +73,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
@@ -100,13 +99,11 @@ namespace UnityEngine
     public sealed partial class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => !m_Predicate();
     }
     public sealed partial class WaitWhile : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => m_Predicate();
     }
 

@@ -11,8 +11,6 @@ namespace UnityEngine
     {
         public partial struct Entry { public LogType Type; public string Message; public override string ToString() => Type + ": " + Message; }
         public static readonly List<Entry> Logs = new List<Entry>();
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
         public static bool WriteToConsole = true;
 
         static void Write(LogType type, object message, Object context = null)
@@ -25,29 +23,17 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void LogAssertion(object message) => Write(LogType.Assert, message);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
         public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message, context); }
-        public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) Write(LogType.Assert, string.Format(format, args)); }
-        public static void Break() { }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void ClearDeveloperConsole() { }
     }
 }

@@ -23,7 +23,6 @@ namespace UnityEngine
         internal sealed class Invocation
         {
             public readonly string Method; public float Due; public readonly float Repeat;
-            public Invocation(string method, float due, float repeat) { Method = method; Due = due; Repeat = repeat; }
         }
 
         internal static void Register(GameObject go) => s_Objects.Add(go);

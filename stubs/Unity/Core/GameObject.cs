@@ -127,21 +127,6 @@ namespace UnityEngine
                     foreach (var c in t.gameObject.m_Components.ToArray()) if (!c.m_Destroyed) yield return c;
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool found = false;
-            foreach (var mb in GetComponents<MonoBehaviour>())
-            {
-                var m = Engine.FindMethod(mb.GetType(), methodName);
-                if (m == null) continue;
-                found = true;
-                m.Invoke(mb, m.GetParameters().Length == 0 ? null : new[] { value });
-            }
-            if (!found && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
 
         public static GameObject Find(string name)
         {
@@ -159,7 +144,6 @@ namespace UnityEngine
         }
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => Engine.Live().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -178,5 +162,4 @@ namespace UnityEngine
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 }

@@ -8,16 +8,11 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double timeAsDouble => time;
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
-        public static float timeSinceLevelLoad => time - LevelLoadTime;
         internal static float LevelLoadTime;
         public static int frameCount { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         internal static void Reset() { time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = fixedTime = LevelLoadTime = 0f; frameCount = 0; timeScale = 1f; }
     }

@@ -68,12 +68,9 @@ namespace UnityEngine
         public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
         public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
         public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
@@ -89,12 +86,6 @@ namespace UnityEngine
         {
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
         }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
@@ -151,7 +142,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         public int GetSiblingIndex() => m_Parent == null ? gameObject.m_Scene.RootIndex(gameObject) : m_Parent.m_Children.IndexOf(this);
         public void SetSiblingIndex(int index)
@@ -163,7 +153,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
 
         internal void CopyTreeFrom(Transform old)
         {

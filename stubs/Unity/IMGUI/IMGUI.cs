@@ -9,7 +9,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
     public enum FocusType { Keyboard = 1, Passive = 2 }
 
     public sealed partial class Event
@@ -22,17 +21,10 @@ namespace UnityEngine
         public int clickCount { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public EventType rawType { get; private set; }
         public Event() { }
-        public Event(Event other) { type = other.type; mousePosition = other.mousePosition; button = other.button; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; }
         public void Use() { rawType = type; type = EventType.Used; }
-        public EventType GetTypeForControl(int controlID) => type;
     }
 
     public partial class GUIContent
@@ -47,11 +39,10 @@ namespace UnityEngine
         public GUIContent(Texture image) { this.image = image; text = ""; }
         public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
     }
-    public partial class GUIStyleState { public Texture2D background { get; set; } public Color textColor { get; set; } = Color.black; }
+    public partial class GUIStyleState { public Texture2D background { get; set; } }
     public partial class GUIStyle
     {
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { normal = other.normal; hover = other.hover; active = other.active; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; fontSize = other.fontSize; alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText; }
         public static GUIStyle none => new GUIStyle();
         public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
@@ -63,15 +54,9 @@ namespace UnityEngine
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool wordWrap { get; set; }
-        public bool richText { get; set; }
-        public bool stretchWidth { get; set; } = true;
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public float lineHeight => fontSize > 0 ? fontSize * 1.25f : 18f;
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * (fontSize > 0 ? fontSize : 12) * 0.6f + padding.horizontal, lineHeight + padding.vertical);
-        public float CalcHeight(GUIContent content, float width) => lineHeight + padding.vertical;
-        public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
     }
     public sealed partial class GUISkin : ScriptableObject
     {
@@ -79,10 +64,8 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
     }
     public sealed partial class GUILayoutOption
@@ -111,22 +94,14 @@ namespace UnityEngine
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static string TextField(Rect position, string text) => text;
         public static string TextField(Rect position, string text, GUIStyle style) => text;
         public static string TextField(Rect position, string text, int maxLength) => text;
-        public static string TextArea(Rect position, string text) => text;
         public static bool Button(Rect position, string text) => Clicked(position);
         public static bool Button(Rect position, string text, GUIStyle style) => Clicked(position);
         public static bool Button(Rect position, GUIContent content) => Clicked(position);
         public static bool Toggle(Rect position, bool value, string text) => Clicked(position) ? !value : value;
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
-        public static void Window(int id, Rect clientRect, GUI.WindowFunction func, string text) => func?.Invoke(id);
-        public delegate void WindowFunction(int id);
-        public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
-        public static string GetNameOfFocusedControl() => "";
         public static void BeginGroup(Rect position) => GUILayoutUtility.PushArea(position);
         public static void EndGroup() => GUILayoutUtility.PopArea();
 
@@ -139,18 +114,11 @@ namespace UnityEngine
             return true;
         }
     }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public partial class GUILayout
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, w);
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, w);
-        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, h);
-        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, h);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1 : 0);
 
         public static void Box(string text, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.box, options);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), style, options);
@@ -162,11 +130,6 @@ namespace UnityEngine
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.toggle, options)) ? !value : value;
         public static string TextField(string text, params GUILayoutOption[] options) { GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.textField, options); return text; }
         public static void Space(float pixels) => GUILayoutUtility.GetRect(0f, pixels);
-        public static void FlexibleSpace() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void BeginArea(Rect screenRect) => GUILayoutUtility.PushArea(screenRect);
         public static void EndArea() => GUILayoutUtility.PopArea();
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
@@ -214,12 +177,7 @@ namespace UnityEngine
         public static int GetControlID(FocusType focus, Rect position) => s_NextId++;
         public static int GetControlID(int hint, FocusType focus) => s_NextId++;
         public static int GetControlID(int hint, FocusType focus, Rect position) => s_NextId++;
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get; set; } = "";
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-        public static void ExitGUI() { }
     }
 
     internal static partial class ImGuiLoop

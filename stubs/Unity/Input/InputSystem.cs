@@ -28,9 +28,7 @@ namespace UnityEngine.InputSystem
         public void Enable() { enabled = true; phase = InputActionPhase.Waiting; }
         public void Disable() { enabled = false; phase = InputActionPhase.Disabled; }
         public TValue ReadValue<TValue>() where TValue : struct => m_Value is TValue v ? v : default;
-        public object ReadValueAsObject() => m_Value;
         public bool IsPressed() => m_Value is float f ? f > 0.5f : m_Value is bool b && b;
-        public bool WasPressedThisFrame() => triggered;
         public void Dispose() { }
 
         // Host side (UnityStandIn.Host.Trigger): the action receives a value.
@@ -56,7 +54,6 @@ namespace UnityEngine.InputSystem
             public double time => Time.realtimeSinceStartup;
             public InputControl control => null;
             public TValue ReadValue<TValue>() where TValue : struct => m_Action != null ? m_Action.ReadValue<TValue>() : default;
-            public object ReadValueAsObject() => m_Action?.ReadValueAsObject();
             public bool ReadValueAsButton() => m_Action != null && m_Action.IsPressed();
         }
     }
@@ -87,7 +84,6 @@ namespace UnityEngine.InputSystem
     public partial class InputActionAsset : ScriptableObject, IEnumerable<InputAction>
     {
         readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-        public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
         public bool enabled => m_Maps.Count > 0 && m_Maps.All(m => m.enabled);
         public InputActionMap AddActionMap(string name) { var m = new InputActionMap(name) { asset = this }; m_Maps.Add(m); return m; }
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
@@ -147,7 +143,6 @@ namespace UnityEngine.InputSystem.Layouts
         public string layout { get; set; }
         public string name { get; set; }
         public string usage { get; set; }
-        public string displayName { get; set; }
         public string format { get; set; }
         public int offset { get; set; }
         public int bit { get; set; }
@@ -166,7 +161,6 @@ namespace UnityEngine.InputSystem.UI
 {
     public partial class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
     {
-        public InputActionAsset actionsAsset { get; set; }
     }
 }
 
@@ -200,7 +194,6 @@ namespace UnityEngine.XR
     {
         public bool isValid => false;
         public string name => "";
-        public InputDeviceCharacteristics characteristics => InputDeviceCharacteristics.None;
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) { value = false; return false; }
         public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) { value = 0f; return false; }
         public bool TryGetFeatureValue(InputFeatureUsage<Vector2> usage, out Vector2 value) { value = default; return false; }
@@ -209,19 +202,12 @@ namespace UnityEngine.XR
     }
     public static partial class InputDevices
     {
-        public static void GetDevices(List<InputDevice> inputDevices) => inputDevices.Clear();
         public static void GetDevicesWithCharacteristics(InputDeviceCharacteristics desiredCharacteristics, List<InputDevice> inputDevices) => inputDevices.Clear();
-        public static InputDevice GetDeviceAtXRNode(XRNode node) => default;
     }
-    public enum XRNode { LeftEye, RightEye, CenterEye, Head, LeftHand, RightHand, GameController, TrackingReference, HardwareTracker }
     public static partial class XRSettings
     {
         public static bool enabled { get; set; }
-        public static bool isDeviceActive => false;
         public static int eyeTextureWidth => 0;
-        public static int eyeTextureHeight => 0;
-        public static string loadedDeviceName => "";
-        public static float renderViewportScale { get; set; } = 1f;
     }
     public enum XRMirrorViewBlitMode { Default = 0, LeftEye = -1, RightEye = -2, SideBySide = -3, SideBySideOcclusionMesh = -4, Distort = -5, None = -6 }
     public partial interface ISubsystem { bool running { get; } void Start(); void Stop(); void Destroy(); }
@@ -231,7 +217,6 @@ namespace UnityEngine.XR
         public void Start() => running = true;
         public void Stop() => running = false;
         public void Destroy() => running = false;
-        public int GetPreferredMirrorBlitMode() => m_Mode;
         public void SetPreferredMirrorBlitMode(int blitMode) => m_Mode = blitMode;
         public void SetPreferredMirrorBlitMode(XRMirrorViewBlitMode blitMode) => m_Mode = (int)blitMode;
         int m_Mode;
@@ -249,10 +234,7 @@ namespace UnityEngine.XR.Management
     {
         public XRLoader activeLoader { get; private set; }
         public bool isInitializationComplete { get; private set; }
-        public bool automaticLoading { get; set; }
-        public bool automaticRunning { get; set; }
         public void InitializeLoaderSync() { activeLoader = null; isInitializationComplete = true; }
-        public IEnumerator InitializeLoader() { InitializeLoaderSync(); yield break; }
         public void StartSubsystems() { }
         public void StopSubsystems() { }
         public void DeinitializeLoader() { activeLoader = null; isInitializationComplete = false; }
@@ -263,7 +245,6 @@ namespace UnityEngine.XR.Management
         public static XRGeneralSettings Instance => s_Instance != null ? s_Instance : (s_Instance = CreateInstance<XRGeneralSettings>());
         XRManagerSettings m_Manager;
         public XRManagerSettings Manager { get => m_Manager != null ? m_Manager : (m_Manager = CreateInstance<XRManagerSettings>()); set => m_Manager = value; }
-        public bool InitManagerOnStart { get; set; }
     }
 }
 
@@ -274,6 +255,4 @@ namespace UnityEngine.XR.Interaction.Toolkit.UI
 
 namespace Unity.XR.CoreUtils.Collections
 {
-    // Placeholder: the files name this namespace in a using only.
-    public partial class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue> { }
 }

@@ -14,8 +14,6 @@ namespace Unity.Mathematics
         public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
-        public static implicit operator float2(Vector2 v) => new float2(v.x, v.y);
-        public static implicit operator Vector2(float2 v) => new Vector2(v.x, v.y);
         public bool Equals(float2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is float2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -128,15 +126,12 @@ namespace Unity.Mathematics
         public static float abs(float x) => Math.Abs(x);
         public static float sqrt(float x) => (float)Math.Sqrt(x);
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
-        public static float lerp(float a, float b, float t) => a + (b - a) * t;
         public static float dot(float3 a, float3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static float dot(float4 a, float4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static float3 cross(float3 a, float3 b) => new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float length(float3 v) => sqrt(dot(v, v));
-        public static float lengthsq(float3 v) => dot(v, v);
         public static float distance(float3 a, float3 b) => length(a - b);
         public static float3 normalize(float3 v) => v / length(v);
-        public static float3 normalizesafe(float3 v, float3 defaultvalue = default) { float l = length(v); return l > 1e-18f ? v / l : defaultvalue; }
 
         public static float4 mul(float4x4 m, float4 v) => m.c0 * v.x + m.c1 * v.y + m.c2 * v.z + m.c3 * v.w;
         public static float4x4 mul(float4x4 a, float4x4 b) => new float4x4(mul(a, b.c0), mul(a, b.c1), mul(a, b.c2), mul(a, b.c3));

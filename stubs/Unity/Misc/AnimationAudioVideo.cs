@@ -43,8 +43,6 @@ namespace UnityEngine
     public partial struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
@@ -53,22 +51,6 @@ namespace UnityEngine
     {
         [SerializeField] Keyframe[] m_Keys;
         public AnimationCurve() { m_Keys = new Keyframe[0]; }
-        public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToArray(); }
-        public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = value.OrderBy(k => k.time).ToArray(); }
-        public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key) { var l = m_Keys.ToList(); l.Add(key); m_Keys = l.OrderBy(k => k.time).ToArray(); return Array.IndexOf(m_Keys, key); }
-        public void RemoveKey(int index) { var l = m_Keys.ToList(); l.RemoveAt(index); m_Keys = l.ToArray(); }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float t = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
-        }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
 
         // Cubic Hermite between neighbouring keys, clamped outside the key range.
         public float Evaluate(float time)
@@ -97,28 +79,18 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get => Native<RuntimeAnimatorController>(default(RuntimeAnimatorController)); set => SetNative(value); }
         public Avatar avatar { get => Native<Avatar>(default(Avatar)); set => SetNative(value); }
         public float speed { get => Native<float>(1f); set => SetNative(value); }
-        public bool applyRootMotion { get => Native<bool>(default(bool)); set => SetNative(value); }
         public void SetBool(string name, bool value) => m_Params[name] = value;
-        public bool GetBool(string name) => m_Params.TryGetValue(name, out var v) && v is bool b && b;
         public void SetFloat(string name, float value) => m_Params[name] = value;
         public float GetFloat(string name) => m_Params.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => m_Params[name] = value;
-        public int GetInteger(string name) => m_Params.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => m_Params[name] = true;
-        public void ResetTrigger(string name) => m_Params.Remove(name);
         public void Play(string stateName) { }
         public void Play(string stateName, int layer) { }
-        public void Rebind() { }
         public void Update(float deltaTime) { }
         public static int StringToHash(string name) => name.GetHashCode();
     }
-    public partial class AnimationClip : Object { public float length { get; set; } public bool legacy { get; set; } }
     public partial class Animation : Behaviour
     {
-        public AnimationClip clip { get => Native<AnimationClip>(default(AnimationClip)); set => SetNative(value); }
         public bool playAutomatically { get => Native<bool>(true); set => SetNative(value); }
         public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
-        public bool Play() { isPlaying = clip != null; return isPlaying; }
         public bool Play(string animation) { isPlaying = true; return true; }
         public void Stop() => isPlaying = false;
     }
@@ -140,52 +112,36 @@ namespace UnityEngine
         public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
         public bool mute { get => Native<bool>(default(bool)); set => SetNative(value); }
         public bool playOnAwake { get => Native<bool>(true); set => SetNative(value); }
-        public float spatialBlend { get => Native<float>(default(float)); set => SetNative(value); }
         public float time { get => Native<float>(default(float)); set => SetNative(value); }
         public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public void Play() => isPlaying = clip != null;
         public void Play(ulong delay) => Play();
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null;
         public void Stop() { isPlaying = false; time = 0f; }
     }
-    public partial class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
 }
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
     public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
     public sealed partial class VideoClip : Object { public ulong frameCount { get; set; } public double frameRate { get; set; } = 30; public double length => frameRate > 0 ? frameCount / frameRate : 0; }
 
     // No decoding: a URL or clip "prepares" at once with no frames.
     public sealed partial class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
-        public delegate void ErrorEventHandler(VideoPlayer source, string message);
-        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
         public event EventHandler prepareCompleted, started, loopPointReached, seekCompleted;
-        public event ErrorEventHandler errorReceived;
-        public VideoSource source { get => Native<VideoSource>(default(VideoSource)); set => SetNative(value); }
         public string url { get => Native<string>(default(string)); set => SetNative(value); }
         public VideoClip clip { get => Native<VideoClip>(default(VideoClip)); set => SetNative(value); }
         public VideoRenderMode renderMode { get => Native<VideoRenderMode>(default(VideoRenderMode)); set => SetNative(value); }
         public RenderTexture targetTexture { get => Native<RenderTexture>(default(RenderTexture)); set => SetNative(value); }
         public Renderer targetMaterialRenderer { get => Native<Renderer>(default(Renderer)); set => SetNative(value); }
         public string targetMaterialProperty { get => Native<string>(default(string)); set => SetNative(value); }
-        public Camera targetCamera { get => Native<Camera>(default(Camera)); set => SetNative(value); }
-        public VideoAudioOutputMode audioOutputMode { get => Native<VideoAudioOutputMode>(default(VideoAudioOutputMode)); set => SetNative(value); }
         public bool playOnAwake { get => Native<bool>(true); set => SetNative(value); }
         public bool isLooping { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public bool skipOnDrop { get => Native<bool>(true); set => SetNative(value); }
-        public bool waitForFirstFrame { get => Native<bool>(true); set => SetNative(value); }
         public float playbackSpeed { get => Native<float>(1f); set => SetNative(value); }
         public long frame { get => Native<long>(-1); set => SetNative(value); }
         public ulong frameCount => clip?.frameCount ?? 0;
-        public float frameRate => (float)(clip?.frameRate ?? 0);
         public double time { get => Native<double>(default(double)); set => SetNative(value); }
         public double length => clip?.length ?? 0;
         public bool isPrepared { get => Native<bool>(default(bool)); private set => SetNative(value); }
@@ -196,8 +152,5 @@ namespace UnityEngine.Video
         public void Play() { if (!isPrepared) Prepare(); isPlaying = true; isPaused = false; started?.Invoke(this); EndIfBlank(); }
         public void Pause() { isPlaying = false; isPaused = true; }
         public void Stop() { isPlaying = false; isPaused = false; isPrepared = false; frame = -1; time = 0; }
-        public void StepForward() => frame++;
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
     }
 }

@@ -27,7 +27,6 @@ namespace UnityEngine
             color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
             return true;
         }
-        public static string ToHtmlStringRGB(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}"; }
         public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}"; }
     }
 
@@ -41,10 +40,8 @@ namespace UnityEngine
     public sealed partial class AssetBundle : Object
     {
         public static AssetBundle LoadFromFile(string path) => null;
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
         public string[] GetAllAssetNames() => new string[0];
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
-        public T LoadAsset<T>(string name) where T : Object => null;
         public void Unload(bool unloadAllLoadedObjects) { }
     }
 }
@@ -61,7 +58,6 @@ namespace UnityEngine.Rendering
     public static partial class GraphicsSettings
     {
         public static RenderPipelineAsset renderPipelineAsset { get; set; }
-        public static RenderPipelineAsset currentRenderPipeline => renderPipelineAsset;
     }
     public abstract partial class RenderPipelineAsset : ScriptableObject { }
 }
@@ -72,7 +68,6 @@ namespace UnityEngine
     {
         public static void EnableKeyword(in UnityEngine.Rendering.GlobalKeyword keyword) => EnableKeyword(keyword.name);
         public static void DisableKeyword(in UnityEngine.Rendering.GlobalKeyword keyword) => DisableKeyword(keyword.name);
-        public static void SetKeyword(in UnityEngine.Rendering.GlobalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
         public static bool IsKeywordEnabled(in UnityEngine.Rendering.GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
     }
 }
@@ -80,9 +75,6 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum CullMode { Off, Front, Back }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }
 // Namespaces that files name in a using without calling anything from them.
 namespace UnityEngine.Rendering.VirtualTexturing { public static partial class Debugging { } }

@@ -14,7 +14,6 @@ namespace Unity.Netcode
 
     public interface IReaderWriter
     {
-        bool IsReader { get; }
         bool IsWriter { get; }
         void SerializeValue(ref string s);
         void SerializeValue(ref bool b);
@@ -29,7 +28,6 @@ namespace Unity.Netcode
     {
         private TReaderWriter m_impl;
         public BufferSerializer(TReaderWriter impl) { m_impl = impl; }
-        public bool IsReader => m_impl.IsReader;
         public bool IsWriter => m_impl.IsWriter;
         public void SerializeValue(ref string s) => m_impl.SerializeValue(ref s);
         public void SerializeValue(ref bool b) => m_impl.SerializeValue(ref b);
@@ -63,7 +61,6 @@ namespace Unity.Netcode
     {
         private readonly FastBufferWriter m_buffer;
         public BufferSerializerWriter(FastBufferWriter buffer) { m_buffer = buffer; }
-        public bool IsReader => false;
         public bool IsWriter => true;
         private BinaryWriter W => m_buffer.Writer;
         public void SerializeValue(ref string s)
@@ -92,7 +89,6 @@ namespace Unity.Netcode
     {
         private readonly FastBufferReader m_buffer;
         public BufferSerializerReader(FastBufferReader buffer) { m_buffer = buffer; }
-        public bool IsReader => true;
         public bool IsWriter => false;
         private BinaryReader R => m_buffer.Reader;
         public void SerializeValue(ref string s)

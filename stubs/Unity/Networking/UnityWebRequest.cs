@@ -27,16 +27,7 @@ namespace UnityEngine.Networking
     public sealed partial class DownloadHandlerFile : DownloadHandler
     {
         readonly string m_Path;
-        public DownloadHandlerFile(string path) { m_Path = path; }
-        public bool removeFileOnAbort { get; set; }
         internal override void Complete(UnityWebRequest request) { if (m_Data != null && request.result == UnityWebRequest.Result.Success) File.WriteAllBytes(m_Path, m_Data); }
-    }
-    public sealed partial class DownloadHandlerTexture : DownloadHandler
-    {
-        public DownloadHandlerTexture() { }
-        public DownloadHandlerTexture(bool readable) { }
-        public Texture2D texture { get { var t = new Texture2D(2, 2); if (m_Data != null) t.LoadImage(m_Data); return t; } }
-        public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?.texture;
     }
     // No audio decoding: the clip carries the file's name only.
     public sealed partial class DownloadHandlerAudioClip : DownloadHandler
@@ -44,7 +35,6 @@ namespace UnityEngine.Networking
         readonly string m_Url;
         public DownloadHandlerAudioClip(string url, AudioType audioType) { m_Url = url; }
         public AudioClip audioClip => m_Data == null ? null : AudioClip.Create(Path.GetFileNameWithoutExtension(m_Url), 0, 1, 44100, false);
-        public bool streamAudio { get; set; }
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
     }
 
@@ -82,17 +72,12 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone => result != Result.InProgress;
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Get(Uri uri) => Get(uri.AbsoluteUri);
@@ -102,13 +87,8 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
         public static UnityWebRequest Post(string uri, string postData) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData)) { contentType = "application/x-www-form-urlencoded" });
         public static UnityWebRequest Post(string uri, string postData, string contentType) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData)) { contentType = contentType });
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s);
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s);
 
         public void SetRequestHeader(string name, string value) => m_Headers[name] = value;
-        public string GetRequestHeader(string name) => m_Headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => m_ResponseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => m_ResponseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -181,10 +161,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
         public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.AbsoluteUri, audioType);
-    }
-    public static partial class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => GetTexture(uri);
     }
 }

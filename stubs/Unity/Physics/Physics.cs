@@ -10,9 +10,6 @@ namespace UnityEngine
     {
         public bool enabled { get => Native<bool>(true); set => SetNative(value); }
         public bool isTrigger { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public PhysicMaterial sharedMaterial { get => Native<PhysicMaterial>(default(PhysicMaterial)); set => SetNative(value); }
-        public PhysicMaterial material { get => Native<PhysicMaterial>(default(PhysicMaterial)); set => SetNative(value); }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         protected virtual Bounds LocalBounds => default;
         public Bounds bounds
         {
@@ -24,7 +21,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
     }
     public partial class BoxCollider : Collider
@@ -51,14 +47,9 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
         public bool convex { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public MeshColliderCookingOptions cookingOptions { get => Native<MeshColliderCookingOptions>(default(MeshColliderCookingOptions)); set => SetNative(value); }
         protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
     }
-    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
-    public partial class PhysicMaterial : Object { public float dynamicFriction { get; set; } = 0.6f; public float staticFriction { get; set; } = 0.6f; public float bounciness { get; set; } }
 
-    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public partial class Rigidbody : Component
     {
         public float mass { get => Native<float>(1f); set => SetNative(value); }
@@ -68,17 +59,9 @@ namespace UnityEngine
         public bool useGravity { get => Native<bool>(true); set => SetNative(value); }
         public Vector3 velocity { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
         public Vector3 angularVelocity { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
-        public Vector3 centerOfMass { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
-        public Vector3 inertiaTensor { get => Native<Vector3>(Vector3.one); set => SetNative(value); }
-        public RigidbodyConstraints constraints { get => Native<RigidbodyConstraints>(default(RigidbodyConstraints)); set => SetNative(value); }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
         public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public partial struct RaycastHit
@@ -88,9 +71,7 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
         public int triangleIndex { get; set; }
-        public Vector2 textureCoord { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
     }
 
@@ -99,7 +80,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool autoSimulation { get; set; } = true;
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool Raycast(Ray ray) => Cast(ray.origin, ray.direction, out _, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Ray ray, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, out _, maxDistance, layerMask, q);
@@ -108,14 +88,7 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, q);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
         public static void BakeMesh(int meshID, bool convex) { }
-        public static void Simulate(float step) { }
-        public static void SyncTransforms() { }
     }
 
     public partial struct LayerMask
@@ -127,7 +100,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static string LayerToName(int layer) => s_Names.TryGetValue(layer, out var n) ? n : "";
         public static int NameToLayer(string layerName) { foreach (var kv in s_Names) if (kv.Value == layerName) return kv.Key; return -1; }
-        public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
         // Lets the host name the project's user layers (8..31).
         internal static void SetName(int layer, string name) => s_Names[layer] = name;
     }

@@ -27,14 +27,12 @@ namespace UnityEngine
         public Rect rect { get => Native<Rect>(new Rect(0, 0, 1, 1)); set => SetNative(value); }
         public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
         public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
-        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
         public float aspect { get => m_Aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_Aspect = value; }
         float? m_Aspect { get => Native<float?>(null); set => SetNative(value); }
 
         public static Camera main => All().FirstOrDefault(c => c.CompareTag("MainCamera"));
         public static Camera current => main;
         public static Camera[] allCameras => All().ToArray();
-        public static int allCamerasCount => All().Count();
         static IEnumerable<Camera> All() => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled);
 
         // View space is right-handed looking down -z, as in Unity.
@@ -61,8 +59,6 @@ namespace UnityEngine
             }
             set => m_Proj = value;
         }
-        public void ResetProjectionMatrix() => m_Proj = null;
-        public void ResetWorldToCameraMatrix() => m_View = null;
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -82,9 +78,7 @@ namespace UnityEngine
             float start = orthographic ? Vector3.Dot(near - transform.position, fwd) : 0f;
             return origin + dir * ((p.z - start) / (along == 0f ? 1f : along));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
         public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / Math.Max(1, pixelWidth), p.y / Math.Max(1, pixelHeight), p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
         public Ray ViewportPointToRay(Vector3 p)
         {
             Vector3 a = ViewportToWorldPoint(new Vector3(p.x, p.y, nearClipPlane)), b = ViewportToWorldPoint(new Vector3(p.x, p.y, farClipPlane));
@@ -102,16 +96,12 @@ namespace UnityEngine
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; }
     }
 
-    public enum LightType { Spot, Directional, Point, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None, Hard, Soft }
     public partial class Light : Behaviour
     {
-        public LightType type { get => Native<LightType>(LightType.Point); set => SetNative(value); }
         public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
         public float intensity { get => Native<float>(1f); set => SetNative(value); }
         public float range { get => Native<float>(10f); set => SetNative(value); }
         public float spotAngle { get => Native<float>(30f); set => SetNative(value); }
-        public LightShadows shadows { get => Native<LightShadows>(default(LightShadows)); set => SetNative(value); }
         public float shadowStrength { get => Native<float>(1f); set => SetNative(value); }
         public int cullingMask { get => Native<int>(-1); set => SetNative(value); }
     }
@@ -122,24 +112,12 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static int sleepTimeout { get; set; }
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
     public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
-    public enum CursorMode { Auto, ForceSoftware }
 
     public static partial class Input
     {
@@ -147,11 +125,7 @@ namespace UnityEngine
         internal static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
         public static Vector3 mousePosition { get; internal set; }
         public static Vector2 mouseScrollDelta { get; internal set; }
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
         public static string inputString { get; internal set; } = "";
-        public static bool mousePresent => true;
-        public static int touchCount => 0;
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
@@ -161,9 +135,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
-        public static bool GetButtonDown(string buttonName) => GetAxis(buttonName) != 0f;
         internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
         internal static void Reset() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); mousePosition = Vector3.zero; }
     }

@@ -24,11 +24,7 @@ namespace UnityEngine
             if (!s_Shaders.TryGetValue(name, out var s)) s_Shaders[name] = s = new Shader(name);
             return s;
         }
-        public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int GetPropertyCount() => CommonProperties.Length;
-        public string GetPropertyName(int index) => CommonProperties[index];
-        public int FindPropertyIndex(string name) => Array.IndexOf(CommonProperties, name);
 
         public static int PropertyToID(string name)
         {
@@ -65,10 +61,6 @@ namespace UnityEngine
         public Shader shader { get => m_Shader; set => m_Shader = value; }
         public int renderQueue { get; set; } = -1;
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
-        public int passCount => 1;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -90,8 +82,6 @@ namespace UnityEngine
         public void SetInt(int id, int i) => SetInt(Shader.IdToName(id), i);
         public int GetInt(string name) => (int)GetFloat(name);
         public int GetInt(int id) => GetInt(Shader.IdToName(id));
-        public void SetInteger(string name, int i) => SetInt(name, i);
-        public int GetInteger(string name) => GetInt(name);
         public void SetVector(string name, Vector4 v) => m_Props[name] = v;
         public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
         public Vector4 GetVector(string name) => Get(name, m_Props.TryGetValue(name, out var c) && c is Color col ? (Vector4)col : default(Vector4));
@@ -104,17 +94,12 @@ namespace UnityEngine
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureOffset(string name, Vector2 o) => m_Props[name + "_ST.offset"] = o;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
-        public void SetFloatArray(string name, float[] values) => m_Props[name] = values;
-        public void SetVectorArray(string name, Vector4[] values) => m_Props[name] = values;
-        public void SetMatrix(string name, Matrix4x4 m) => m_Props[name] = m;
-        public Matrix4x4 GetMatrix(string name) => Get(name, Matrix4x4.identity);
         public void SetOverrideTag(string tag, string value) => m_Props["tag:" + tag] = value;
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Get("tag:" + tag, defaultValue);
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-        public void SetPass(int pass) { }
         public void SetBuffer(string name, ComputeBuffer value) => m_Props[name] = value;
         public void SetBuffer(int id, ComputeBuffer value) => SetBuffer(Shader.IdToName(id), value);
         // A checksum of the shader name, keywords and property values.
@@ -140,5 +125,4 @@ namespace UnityEngine
         }
     }
 
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 }

@@ -23,7 +23,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
         public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
@@ -75,7 +74,6 @@ namespace UnityEngine
         public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(m_Normals); }
         public void SetTangents(List<Vector4> t) => tangents = t.ToArray();
         public void SetTangents(Vector4[] t) => tangents = t;
-        public void GetTangents(List<Vector4> t) { t.Clear(); t.AddRange(m_Tangents); }
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetColors(Color[] c) => colors = c;
         public void SetColors(List<Color32> c) => colors32 = c.ToArray();
@@ -83,10 +81,8 @@ namespace UnityEngine
         public void GetColors(List<Color> c) { c.Clear(); c.AddRange(m_Colors); }
         public void GetColors(List<Color32> c) { c.Clear(); c.AddRange(colors32); }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
         public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
         public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector2)v)); }
         public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector3)v)); }
@@ -101,8 +97,6 @@ namespace UnityEngine
         public void SetSubMeshes(List<SubMeshDescriptor> desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) { subMeshCount = desc.Count; for (int i = 0; i < desc.Count; i++) SetSubMesh(i, desc[i], flags); }
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indexCount;
-        public uint GetIndexStart(int submesh) => (uint)m_SubMeshes[submesh].indexStart;
-        public uint GetBaseVertex(int submesh) => (uint)m_SubMeshes[submesh].baseVertex;
         public int[] GetIndices(int submesh) => GetIndices(submesh, true);
         public int[] GetIndices(int submesh, bool applyBaseVertex)
         {
@@ -230,8 +224,6 @@ namespace UnityEngine
                 default: int ch = attr - VertexAttribute.TexCoord0; return ch >= 0 && ch < 8 && m_UV[ch].Length > 0;
             }
         }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         public void Optimize() { }
 
         internal override Object CloneObject()

@@ -59,13 +59,6 @@ namespace UnityEngine
             }
         }
 
-        public int vertexAttributeCount => Layout.Length;
-        public int vertexBufferCount => Layout.Max(x => x.stream) + 1;
-        public VertexAttributeDescriptor[] GetVertexAttributes() => Layout;
-        public VertexAttributeDescriptor GetVertexAttribute(int index) => Layout[index];
-        public int GetVertexAttributeDimension(VertexAttribute attr) => Layout.FirstOrDefault(x => x.attribute == attr).dimension;
-        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => Layout.FirstOrDefault(x => x.attribute == attr).format;
-        public int GetVertexAttributeStream(VertexAttribute attr) => Layout.Any(x => x.attribute == attr) ? Layout.First(x => x.attribute == attr).stream : -1;
         public int GetVertexAttributeOffset(VertexAttribute attr) => Offset(Layout, attr);
         public int GetVertexBufferStride(int stream) => Stride(Layout, stream);
 
@@ -262,7 +255,6 @@ namespace UnityEngine
             internal MeshData(DataStore store) { m_Store = store; }
 
             public int vertexCount => m_Store.VertexCount;
-            public int vertexBufferCount => m_Store.Streams.Length;
             public IndexFormat indexFormat => m_Store.IndexFormat;
             public int subMeshCount
             {
@@ -285,9 +277,6 @@ namespace UnityEngine
             }
 
             public bool HasVertexAttribute(VertexAttribute attr) => m_Store.Layout.Any(x => x.attribute == attr);
-            public int GetVertexAttributeDimension(VertexAttribute attr) => m_Store.Layout.FirstOrDefault(x => x.attribute == attr).dimension;
-            public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => m_Store.Layout.FirstOrDefault(x => x.attribute == attr).format;
-            public int GetVertexAttributeStream(VertexAttribute attr) => HasVertexAttribute(attr) ? m_Store.Layout.First(x => x.attribute == attr).stream : -1;
             public int GetVertexAttributeOffset(VertexAttribute attr) => Offset(m_Store.Layout, attr);
             public int GetVertexBufferStride(int stream) => Stride(m_Store.Layout, stream);
 
@@ -350,7 +339,6 @@ namespace UnityEngine
             }
             public void GetVertices(NativeArray<Vector3> outVertices) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.Position, a, x => (Vector3)x); outVertices.CopyFrom(a); }
             public void GetNormals(NativeArray<Vector3> outNormals) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.Normal, a, x => (Vector3)x); outNormals.CopyFrom(a); }
-            public void GetTangents(NativeArray<Vector4> outTangents) { var a = new Vector4[vertexCount]; ReadAttribute(VertexAttribute.Tangent, a, x => x); outTangents.CopyFrom(a); }
             public void GetColors(NativeArray<Color> outColors) { var a = new Color[vertexCount]; ReadAttribute(VertexAttribute.Color, a, x => (Color)x); outColors.CopyFrom(a); }
             public void GetColors(NativeArray<Color32> outColors) { var a = new Color32[vertexCount]; ReadAttribute(VertexAttribute.Color, a, x => (Color32)(Color)x); outColors.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector2> outUVs) { var a = new Vector2[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => (Vector2)x); outUVs.CopyFrom(a); }

@@ -7,7 +7,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
     public partial struct LOD
     {
         public float screenRelativeTransitionHeight;
@@ -22,11 +21,8 @@ namespace UnityEngine
         public Vector3 localReferencePoint { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
         public float size { get => Native<float>(1f); set => SetNative(value); }
         public int lodCount => m_LODs.Length;
-        public LODFadeMode fadeMode { get => Native<LODFadeMode>(default(LODFadeMode)); set => SetNative(value); }
-        public bool animateCrossFading { get => Native<bool>(default(bool)); set => SetNative(value); }
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
         public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
-        public void ForceLOD(int index) { }
         // Reference point and size from the union of the LOD renderers' bounds, in local space.
         public void RecalculateBounds()
         {
@@ -40,8 +36,6 @@ namespace UnityEngine
         }
     }
 
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public partial class LineRenderer : Renderer
     {
         Vector3[] m_Positions { get => Native(new Vector3[0]); set => SetNative(value); }
@@ -50,19 +44,11 @@ namespace UnityEngine
         public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
         public float startWidth { get => Native<float>(1f); set => SetNative(value); }
         public float endWidth { get => Native<float>(1f); set => SetNative(value); }
-        public float widthMultiplier { get => Native<float>(1f); set => SetNative(value); }
-        public AnimationCurve widthCurve { get => Native<AnimationCurve>(default(AnimationCurve)); set => SetNative(value); }
         public Color startColor { get => Native<Color>(Color.white); set => SetNative(value); }
         public Color endColor { get => Native<Color>(Color.white); set => SetNative(value); }
-        public Gradient colorGradient { get => Native<Gradient>(default(Gradient)); set => SetNative(value); }
-        public int numCornerVertices { get => Native<int>(default(int)); set => SetNative(value); }
-        public int numCapVertices { get => Native<int>(default(int)); set => SetNative(value); }
-        public LineAlignment alignment { get => Native<LineAlignment>(default(LineAlignment)); set => SetNative(value); }
-        public LineTextureMode textureMode { get => Native<LineTextureMode>(default(LineTextureMode)); set => SetNative(value); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
         protected override Bounds LocalBounds
         {
             get
@@ -76,19 +62,14 @@ namespace UnityEngine
         Vector3 ToLocal(Vector3 p) => useWorldSpace ? transform.InverseTransformPoint(p) : p;
     }
 
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
     public partial class SpriteRenderer : Renderer
     {
         public Sprite sprite { get => Native<Sprite>(default(Sprite)); set => SetNative(value); }
         public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
-        public bool flipX { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public bool flipY { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public SpriteDrawMode drawMode { get => Native<SpriteDrawMode>(default(SpriteDrawMode)); set => SetNative(value); }
         public Vector2 size { get => Native<Vector2>(Vector2.one); set => SetNative(value); }
         protected override Bounds LocalBounds => sprite != null ? sprite.bounds : default;
     }
 
-    public enum TextAlignment { Left, Center, Right }
     public partial class TextMesh : Component
     {
         public string text { get => Native<string>(""); set => SetNative(value); }
@@ -98,15 +79,12 @@ namespace UnityEngine
         public float lineSpacing { get => Native<float>(1f); set => SetNative(value); }
         public FontStyle fontStyle { get => Native<FontStyle>(default(FontStyle)); set => SetNative(value); }
         public TextAnchor anchor { get => Native<TextAnchor>(default(TextAnchor)); set => SetNative(value); }
-        public TextAlignment alignment { get => Native<TextAlignment>(default(TextAlignment)); set => SetNative(value); }
         public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
-        public bool richText { get => Native<bool>(true); set => SetNative(value); }
     }
 
     public sealed partial class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
-        public bool isEmpty => m_Values.Count == 0;
         public void Clear() => m_Values.Clear();
         public void SetColor(string name, Color value) => m_Values[name] = value;
         public void SetColor(int id, Color value) => m_Values["#" + id] = value;
@@ -116,21 +94,13 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 value) => m_Values["#" + id] = value;
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
         public void SetTexture(int id, Texture value) => m_Values["#" + id] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => m_Values[name] = value;
-        public void SetVectorArray(string name, Vector4[] values) => m_Values[name] = values;
-        public void SetFloatArray(string name, float[] values) => m_Values[name] = values;
         public void SetBuffer(string name, ComputeBuffer value) => m_Values[name] = value;
         public Color GetColor(string name) => m_Values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public float GetFloat(string name) => m_Values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Vector4 GetVector(string name) => m_Values.TryGetValue(name, out var v) && v is Vector4 x ? x : default;
         public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
     }
     public partial class Renderer
     {
-        MaterialPropertyBlock m_Block { get => Native<MaterialPropertyBlock>(null); set => SetNative(value); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { }
-        public bool HasPropertyBlock() => m_Block != null;
     }
 
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
@@ -146,7 +116,6 @@ namespace UnityEngine
         bool m_Released;
         public void SetData(Array data) => m_Data = (Array)data.Clone();
         public void SetData<T>(List<T> data) where T : struct => m_Data = data.ToArray();
-        public void GetData(Array data) { if (m_Data != null) Array.Copy(m_Data, data, Math.Min(m_Data.Length, data.Length)); }
         public void Release() => m_Released = true;
         public void Dispose() => Release();
     }
@@ -166,7 +135,6 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
     }
 
     public static partial class Gizmos
@@ -174,14 +142,8 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
-        public static void DrawWireMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
-        public static void DrawIcon(Vector3 center, string name) { }
     }
 
     public static partial class ScreenCapture
@@ -194,28 +156,12 @@ namespace UnityEngine
             Captured.Add(filename);
             System.IO.File.WriteAllBytes(filename, new Texture2D(Screen.width * superSize, Screen.height * superSize).EncodeToPNG());
         }
-        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
     }
 
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
-    public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
     public static partial class SystemInfo
     {
         public static int graphicsMemorySize => 4096;
         public static long maxGraphicsBufferSize => 2147483648L;
-        public static int systemMemorySize => 16384;
-        public static string graphicsDeviceName => "Null Device";
-        public static string graphicsDeviceVendor => "";
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static OperatingSystemFamily operatingSystemFamily => OperatingSystemFamily.Linux;
-        public static string deviceName => Environment.MachineName;
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static int processorCount => Environment.ProcessorCount;
-        public static string processorType => "";
-        public static bool supportsComputeShaders => false;
-        public static bool supportsInstancing => true;
-        public static int maxTextureSize => 16384;
     }
 
     public partial class Skybox : Behaviour { public Material material { get => Native<Material>(default(Material)); set => SetNative(value); } }
@@ -224,22 +170,17 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeForwardOpaque = 6, AfterForwardOpaque, BeforeImageEffects = 18, AfterImageEffects = 19, AfterEverything = 20, BeforeForwardAlpha = 12, AfterForwardAlpha = 13 }
-    public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2, None = 0 }
     public partial struct RenderTargetIdentifier
     {
         readonly object m_Target;
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { m_Target = type; }
         public RenderTargetIdentifier(Texture tex) { m_Target = tex; }
         public RenderTargetIdentifier(int nameID) { m_Target = nameID; }
-        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
     }
     // Records nothing: commands are accepted and dropped.
     public partial class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "";
-        public int sizeInBytes => 0;
         public void Clear() { }
         public void Release() { }
         public void Dispose() { }
@@ -249,7 +190,6 @@ namespace UnityEngine.Rendering
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
-        public void DrawRenderer(Renderer renderer, Material material) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
         public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
@@ -258,8 +198,6 @@ namespace UnityEngine.Rendering
         public void SetGlobalFloat(string name, float value) { }
         public void SetGlobalColor(string name, Color value) { }
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
-        public void GetTemporaryRT(int nameID, int width, int height) { }
-        public void ReleaseTemporaryRT(int nameID) { }
     }
 }
 
@@ -269,9 +207,5 @@ namespace UnityEngine
     {
         Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers { get { var b = Native<Dictionary<CameraEvent, List<CommandBuffer>>>(null); if (b == null) SetNative(b = new Dictionary<CameraEvent, List<CommandBuffer>>()); return b; } }
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (!m_Buffers.TryGetValue(evt, out var l)) m_Buffers[evt] = l = new List<CommandBuffer>(); l.Add(buffer); }
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (m_Buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
-        public void RemoveCommandBuffers(CameraEvent evt) => m_Buffers.Remove(evt);
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => m_Buffers.TryGetValue(evt, out var l) ? l.ToArray() : new CommandBuffer[0];
-        public int commandBufferCount { get { int n = 0; foreach (var l in m_Buffers.Values) n += l.Count; return n; } }
     }
 }

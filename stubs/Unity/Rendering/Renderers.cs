@@ -27,11 +27,6 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get => Native<ShadowCastingMode>(ShadowCastingMode.On); set => SetNative(value); }
         public bool receiveShadows { get => Native<bool>(true); set => SetNative(value); }
-        public int sortingOrder { get => Native<int>(default(int)); set => SetNative(value); }
-        public int sortingLayerID { get => Native<int>(default(int)); set => SetNative(value); }
-        public string sortingLayerName { get => Native<string>("Default"); set => SetNative(value); }
-        public uint renderingLayerMask { get => Native<uint>(1); set => SetNative(value); }
-        public bool forceRenderingOff { get => Native<bool>(default(bool)); set => SetNative(value); }
 
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
@@ -46,7 +41,6 @@ namespace UnityEngine
             }
             set { sharedMaterials = value; m_Owned = true; }
         }
-        public void GetSharedMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public void GetMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         protected virtual Bounds LocalBounds => default;
@@ -54,7 +48,6 @@ namespace UnityEngine
         Bounds? m_CustomLocalBounds { get => Native<Bounds?>(null); set => SetNative(value); }
         public Bounds localBounds { get => m_CustomLocalBounds ?? LocalBounds; set => m_CustomLocalBounds = value; }
         public void ResetBounds() => m_CustomBounds = null;
-        public void ResetLocalBounds() => m_CustomLocalBounds = null;
         public Bounds bounds
         {
             set => m_CustomBounds = value;
@@ -75,14 +68,11 @@ namespace UnityEngine
     public partial class MeshRenderer : Renderer
     {
         protected override Bounds LocalBounds { get { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : default; } }
-        public Mesh additionalVertexStreams { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
     }
 
     public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
-        public Transform[] bones { get => Native<Transform[]>(new Transform[0]); set => SetNative(value); }
-        public Transform rootBone { get => Native<Transform>(default(Transform)); set => SetNative(value); }
         protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
         public void BakeMesh(Mesh mesh) { if (sharedMesh == null) return; mesh.Clear(); mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; for (int s = 0; s < sharedMesh.subMeshCount; s++) mesh.SetTriangles(sharedMesh.GetTriangles(s), s); }
     }

@@ -18,11 +18,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
         public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height));
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
     }
 
     public sealed partial class Texture2D : Texture
@@ -30,7 +25,6 @@ namespace UnityEngine
         Color32[] m_Pixels;
         int m_W, m_H;
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -42,12 +36,9 @@ namespace UnityEngine
 
         public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); return t; } }
         public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 255), 16).ToArray()); return t; } }
-        public static Texture2D grayTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(128, 128, 128, 255), 16).ToArray()); return t; } }
 
         public bool Reinitialize(int width, int height) { m_W = width; m_H = height; m_Pixels = new Color32[width * height]; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
         public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         public Color GetPixel(int x, int y) => m_Pixels[Clamp(y, m_H) * m_W + Clamp(x, m_W)];
         public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_W), (int)(v * m_H));
@@ -71,15 +62,6 @@ namespace UnityEngine
         }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i]; }
         public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct => LoadRawTextureData(ToBytes(data, sourceDataStartIndex));
-        static byte[] ToBytes<T>(T[] data, int start) where T : struct
-        {
-            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
-            var bytes = new byte[(data.Length - start) * size];
-            var h = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
-            try { System.Runtime.InteropServices.Marshal.Copy(h.AddrOfPinnedObject() + start * size, bytes, 0, bytes.Length); } finally { h.Free(); }
-            return bytes;
-        }
         // Nothing is rendered, so what is read is transparent black.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -90,7 +72,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void Compress(bool highQuality) { }
 
         int BytesPerPixel => format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 || format == TextureFormat.R8 ? 1 : 4;
         public byte[] GetRawTextureData()
@@ -160,15 +141,12 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Decode(data);
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.Encode(true, 0);
-        public static byte[] EncodeToJPG(this Texture2D tex) => tex.Encode(false, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => tex.Encode(false, quality);
     }
 
     public partial class UnityException : Exception
     {
         public UnityException() { }
         public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception inner) : base(message, inner) { }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, R8 = 16 }
@@ -180,10 +158,8 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
@@ -193,12 +169,10 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
-    public enum SpriteMeshType { FullRect, Tight }
     public sealed partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
@@ -206,7 +180,5 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) { var s = Create(texture, rect, pivot, pixelsPerUnit); s.border = border; return s; }
     }
 }

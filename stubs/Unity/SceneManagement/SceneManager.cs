@@ -53,10 +53,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Data?.Handle ?? 0;
         public string name { get => m_Data?.Name; set { if (m_Data != null) m_Data.Name = value; } }
         public string path => m_Data?.Path ?? "";
-        public int buildIndex => m_Data?.BuildIndex ?? -1;
         public bool isLoaded => m_Data != null && m_Data.IsLoaded;
-        public bool isDirty => false;
-        public int rootCount => m_Data?.Roots().Count() ?? 0;
         public bool IsValid() => m_Data != null && !m_Data.IsAsset;
         public GameObject[] GetRootGameObjects() => m_Data?.Roots().ToArray() ?? new GameObject[0];
         public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
@@ -68,12 +65,6 @@ namespace UnityEngine.SceneManagement
     }
 
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
-    public partial struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode { get; set; }
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
-    }
 
     public static partial class SceneManager
     {
@@ -82,45 +73,24 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         public static int sceneCount => SceneData.Loaded.Count;
-        public static int loadedSceneCount => SceneData.Loaded.Count(s => s.IsLoaded);
-        public static int sceneCountInBuildSettings => s_BuildScenes.Count;
 
         public static Scene GetActiveScene() => new Scene(SceneData.Active);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = GetActiveScene();
-            SceneData.Active = scene.m_Data;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
         public static Scene GetSceneAt(int index) => new Scene(SceneData.Loaded[index]);
         public static Scene GetSceneByName(string name) => new Scene(SceneData.Loaded.FirstOrDefault(s => s.Name == name || s.Path == name));
-        public static Scene GetSceneByBuildIndex(int index) => new Scene(SceneData.Loaded.FirstOrDefault(s => s.BuildIndex == index));
-        public static Scene CreateScene(string name)
-        {
-            var d = new SceneData { Name = name, IsLoaded = true };
-            SceneData.Loaded.Add(d);
-            return new Scene(d);
-        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null) go.MoveToScene(scene.m_Data); }
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(Lookup(sceneName), mode, false);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Load(Lookup(sceneBuildIndex), mode, false);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters p) { Load(Lookup(sceneName), p.loadSceneMode, false); return GetSceneByName(sceneName); }
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Load(Lookup(sceneName), mode, true);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Load(Lookup(sceneBuildIndex), mode, true);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters p) => Load(Lookup(sceneName), p.loadSceneMode, true);
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (!scene.IsValid()) return null;
@@ -129,7 +99,6 @@ namespace UnityEngine.SceneManagement
             Engine.s_Operations.Add(op);
             return op;
         }
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
 
         static Registered Lookup(string name)
         {
@@ -186,6 +155,6 @@ namespace UnityEngine.SceneManagement
             sceneUnloaded?.Invoke(new Scene(s));
         }
 
-        internal static void ResetEvents() { sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; s_BuildScenes.Clear(); SceneData.Reset(); }
+        internal static void ResetEvents() { sceneLoaded = null; sceneUnloaded = null; s_BuildScenes.Clear(); SceneData.Reset(); }
     }
 }

@@ -10,13 +10,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Justified = 528, Midline = 4610, Converted = 65535 }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
-    public partial class TMP_FontAsset : ScriptableObject { }
-    public partial class TMP_SpriteAsset : ScriptableObject { }
     public partial struct TMP_CharacterInfo { public char character; public int index; public bool isVisible; }
     public partial struct TMP_MeshInfo
     {
@@ -39,27 +35,13 @@ namespace TMPro
     {
         [SerializeField] protected string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; }
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool richText { get; set; } = true;
-        public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
-        public bool isRightToLeftText { get; set; }
-        public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
-        public Color outlineColor { get; set; } = Color.black;
-        public float outlineWidth { get; set; }
-        public bool havePropertiesChanged { get; set; }
         public TMP_TextInfo textInfo
         {
             get
@@ -113,22 +95,13 @@ namespace TMPro
         }
         public Bounds bounds => textBounds;
         public Material fontSharedMaterial { get => material; set => material = value; }
-        public Material fontMaterial { get => material; set => material = value; }
-        public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
         // TMP's {0:2} means argument 0 with 2 decimals.
         static string Format(string s, params float[] args) =>
             System.Text.RegularExpressions.Regex.Replace(s, @"\{(\d)(?::(\d))?\}", m => args[int.Parse(m.Groups[1].Value)].ToString("F" + (m.Groups[2].Success ? m.Groups[2].Value : "0"), System.Globalization.CultureInfo.InvariantCulture));
         public string GetParsedText() => richText ? System.Text.RegularExpressions.Regex.Replace(m_text, "<[^>]*>", "") : m_text;
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
-        public void UpdateMeshPadding() { }
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(string text) => new Vector2(text.Split('\n').Max(l => l.Length) * fontSize * 0.5f, text.Split('\n').Length * fontSize * 1.2f);
-        public float preferredWidth => GetPreferredValues(GetParsedText()).x;
-        public float preferredHeight => GetPreferredValues(GetParsedText()).y;
     }
     public partial class TextMeshProUGUI : TMP_Text { }
     public partial class TextMeshPro : TMP_Text { protected override float GlyphScale => 0.1f; }
@@ -136,13 +109,9 @@ namespace TMPro
     public partial class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum InputType { Standard, AutoCorrect, Password }
-        public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, Regex, EmailAddress, CustomValidator }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
         [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public partial class SelectionEvent : UnityEvent<string> { }
-        [Serializable] public partial class TextSelectionEvent : UnityEvent<string, int, int> { }
 
         [SerializeField] protected string m_Text = "";
         [SerializeField] int m_CharacterLimit;
@@ -153,20 +122,11 @@ namespace TMPro
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public TMP_Text textComponent { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public RectTransform textViewport { get; set; }
         public Graphic placeholder { get; set; }
         public ContentType contentType { get; set; }
-        public InputType inputType { get; set; }
-        public LineType lineType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
         public bool readOnly { get; set; }
-        public bool richText { get; set; } = true;
-        public bool multiLine => lineType != LineType.SingleLine;
         public int caretPosition { get; set; }
         public int stringPosition { get => caretPosition; set => caretPosition = value; }
-        public int selectionAnchorPosition { get; set; }
-        public int selectionFocusPosition { get; set; }
-        public float pointSize { get; set; } = 14f;
         public bool isFocused { get; private set; }
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
         public string text { get => m_Text; set => SetText(value, true); }
@@ -184,12 +144,9 @@ namespace TMPro
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
         public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); }
         public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
-        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
-        public void MoveTextStart(bool shift) => caretPosition = 0;
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); onSelect.Invoke(m_Text); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); onDeselect.Invoke(m_Text); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
-        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) { onSubmit.Invoke(m_Text); DeactivateInputField(); } }
     }
 
     public partial class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
@@ -217,9 +174,6 @@ namespace TMPro
         public TMP_Text captionText { get; set; }
         public Image captionImage { get; set; }
         public TMP_Text placeholder { get; set; }
-        public TMP_Text itemText { get; set; }
-        public Image itemImage { get; set; }
-        public float alphaFadeSpeed { get; set; } = 0.15f;
         public bool IsExpanded { get; private set; }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -245,6 +199,5 @@ namespace TMPro
         public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
         public void Hide() => IsExpanded = false;
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
     }
 }

@@ -27,7 +27,6 @@ namespace UnityEngine
             get => (Vector2)localPosition - AnchorReference;
             set { Vector2 p = value + AnchorReference; localPosition = new Vector3(p.x, p.y, localPosition.z); }
         }
-        public Vector3 anchoredPosition3D { get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); } set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); } }
         public Rect rect
         {
             get
@@ -64,18 +63,6 @@ namespace UnityEngine
             Vector2 ap = anchoredPosition; ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
             anchoredPosition = ap;
         }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax); corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            GetLocalCorners(corners);
-            Matrix4x4 m = localToWorldMatrix;
-            for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint3x4(corners[i]);
-        }
-        public void ForceUpdateRectTransforms() { }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -85,17 +72,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get => Native<RenderMode>(default(RenderMode)); set => SetNative(value); }
         public Camera worldCamera { get => Native<Camera>(default(Camera)); set => SetNative(value); }
-        public float planeDistance { get => Native<float>(100f); set => SetNative(value); }
-        public int sortingOrder { get => Native<int>(default(int)); set => SetNative(value); }
-        public int sortingLayerID { get => Native<int>(default(int)); set => SetNative(value); }
-        public string sortingLayerName { get => Native<string>("Default"); set => SetNative(value); }
-        public bool overrideSorting { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public bool pixelPerfect { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public float scaleFactor { get => Native<float>(1f); set => SetNative(value); }
-        public float referencePixelsPerUnit { get => Native<float>(100f); set => SetNative(value); }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas { get { Canvas c = this; foreach (var p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
-        public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
         public static void ForceUpdateCanvases() { }
     }
 
@@ -103,19 +79,14 @@ namespace UnityEngine
     {
         public float alpha { get => Native<float>(1f); set => SetNative(value); }
         public bool interactable { get => Native<bool>(true); set => SetNative(value); }
-        public bool blocksRaycasts { get => Native<bool>(true); set => SetNative(value); }
         public bool ignoreParentGroups { get => Native<bool>(default(bool)); set => SetNative(value); }
     }
 
     public sealed partial class CanvasRenderer : Component
     {
         float m_Alpha { get => Native(1f); set => SetNative(value); }
-        Color m_Color { get => Native(Color.white); set => SetNative(value); }
         public bool cull { get => Native<bool>(default(bool)); set => SetNative(value); }
         public void SetAlpha(float alpha) => m_Alpha = alpha;
-        public float GetAlpha() => m_Alpha;
-        public void SetColor(Color color) => m_Color = color;
-        public Color GetColor() => m_Color;
         public void Clear() { }
     }
 
@@ -123,7 +94,6 @@ namespace UnityEngine
     public partial class RectOffset
     {
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int left { get; set; }
         public int right { get; set; }
         public int top { get; set; }
@@ -142,8 +112,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; } = 14;
-        public static string[] GetOSInstalledFontNames() => new string[0];
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 
     public static partial class RectTransformUtility
@@ -152,11 +120,6 @@ namespace UnityEngine
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
-            return true;
-        }
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
             return true;
         }
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);

@@ -30,20 +30,7 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-    }
-    [Serializable]
-    public partial struct SpriteState
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
@@ -52,14 +39,12 @@ namespace UnityEngine.UI
         [SerializeField] bool m_Interactable = true;
         [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] Graphic m_TargetGraphic;
-        public static Selectable[] allSelectablesArray => Object.FindObjectsOfType<Selectable>();
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public SpriteState spriteState { get; set; }
         protected bool IsPressed() => m_Pressed;
         [NonSerialized] bool m_Pressed;
 
@@ -79,10 +64,6 @@ namespace UnityEngine.UI
             var es = EventSystem.current;
             if (es != null && !es.alreadySelecting) es.SetSelectedGameObject(gameObject);
         }
-        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
-        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
-        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
-        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
         public virtual void OnPointerDown(PointerEventData eventData) { if (IsInteractable()) { m_Pressed = true; Select(); } }
         public virtual void OnPointerUp(PointerEventData eventData) => m_Pressed = false;
         public virtual void OnPointerEnter(PointerEventData eventData) { }
@@ -98,7 +79,6 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
         void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     public partial class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
@@ -138,7 +118,6 @@ namespace UnityEngine.UI
         }
         void InternalToggle() { if (IsActive() && IsInteractable()) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
     public partial class ToggleGroup : UIBehaviour
@@ -153,19 +132,7 @@ namespace UnityEngine.UI
             foreach (var t in m_Toggles.ToArray())
                 if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
         }
-        public void EnsureValidState()
-        {
-            if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count > 0) { m_Toggles[0].isOn = true; NotifyToggleOn(m_Toggles[0]); }
-        }
         public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
-        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff; m_AllowSwitchOff = true;
-            foreach (var t in m_Toggles.ToArray()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-            m_AllowSwitchOff = old;
-        }
     }
 
     public partial class Slider : Selectable
@@ -176,14 +143,10 @@ namespace UnityEngine.UI
         [SerializeField] bool m_WholeNumbers;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public RectTransform fillRect { get; set; }
-        public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
-        public float normalizedValue { get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value); set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value); }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
         protected virtual void Set(float input, bool sendCallback)
         {
@@ -199,14 +162,11 @@ namespace UnityEngine.UI
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public partial class ScrollEvent : UnityEvent<float> { }
-        [SerializeField] float m_Value, m_Size = 0.2f;
+        [SerializeField] float m_Value;
         [SerializeField] int m_NumberOfSteps;
         [SerializeField] ScrollEvent m_OnValueChanged = new ScrollEvent();
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
         public float value
         {
             get { float v = m_Value; if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1); return v; }
@@ -224,35 +184,20 @@ namespace UnityEngine.UI
     public partial class InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum InputType { Standard, AutoCorrect, Password }
-        public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public partial class EndEditEvent : UnityEvent<string> { }
         [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
 
         [SerializeField] string m_Text = "";
         [SerializeField] int m_CharacterLimit;
-        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public OnValidateInput onValidateInput { get; set; }
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public ContentType contentType { get; set; }
-        public InputType inputType { get; set; }
-        public LineType lineType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
         public bool readOnly { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
-        public char asteriskChar { get; set; } = '*';
         public int caretPosition { get; set; }
-        public int selectionAnchorPosition { get; set; }
-        public int selectionFocusPosition { get; set; }
         public bool isFocused { get; private set; }
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
         public string text { get => m_Text; set => SetText(value, true); }
@@ -270,12 +215,9 @@ namespace UnityEngine.UI
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
         public void DeactivateInputField() { if (!isFocused) return; isFocused = false; m_OnEndEdit.Invoke(m_Text); }
         public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
-        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
-        public void MoveTextStart(bool shift) => caretPosition = 0;
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
-        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) { m_OnSubmit.Invoke(m_Text); DeactivateInputField(); } }
     }
 
     public partial class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
@@ -300,9 +242,6 @@ namespace UnityEngine.UI
         public RectTransform template { get; set; }
         public Text captionText { get; set; }
         public Image captionImage { get; set; }
-        public Text itemText { get; set; }
-        public Image itemImage { get; set; }
-        public float alphaFadeSpeed { get; set; } = 0.15f;
         public bool IsExpanded { get; private set; }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -328,35 +267,16 @@ namespace UnityEngine.UI
         public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
         public void Hide() => IsExpanded = false;
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
     }
 
     public partial class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
-        [Serializable] public partial class ScrollRectEvent : UnityEvent<Vector2> { }
-        [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
-        Vector2 m_Normalized = new Vector2(0f, 1f);
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
         public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
-        public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public Vector2 velocity { get; set; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Vector2 normalizedPosition { get => m_Normalized; set { if (m_Normalized == value) return; m_Normalized = value; m_OnValueChanged.Invoke(value); } }
-        public float horizontalNormalizedPosition { get => m_Normalized.x; set => normalizedPosition = new Vector2(value, m_Normalized.y); }
-        public float verticalNormalizedPosition { get => m_Normalized.y; set => normalizedPosition = new Vector2(m_Normalized.x, value); }
-        public void StopMovement() => velocity = Vector2.zero;
-        public void Rebuild(CanvasUpdate executing) { }
     }
 }

@@ -91,7 +91,6 @@ namespace Unity.Services.Vivox
         event Action ConnectionFailedToRecover;
 
         bool IsLoggedIn { get; }
-        bool IsInputDeviceMuted { get; }
         void MuteInputDevice();
         void UnmuteInputDevice();
         Task InitializeAsync();

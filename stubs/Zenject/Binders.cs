@@ -44,8 +44,6 @@ namespace Zenject
     {
         internal FromBinderGeneric(DiContainer c, Binding b) : base(c, b) { }
         public ScopeConcreteIdArgConditionCopyNonLazyBinder FromInstance(TContract instance) => base.FromInstance(instance);
-        public ScopeConcreteIdArgConditionCopyNonLazyBinder FromMethod(Func<TContract> method) { Binding.Factory = ctx => method(); return this; }
-        public ScopeConcreteIdArgConditionCopyNonLazyBinder FromMethod(Func<InjectContext, TContract> method) { Binding.Factory = ctx => method(ctx); return this; }
     }
 
     public class ConcreteBinderGeneric<TContract> : FromBinderGeneric<TContract>

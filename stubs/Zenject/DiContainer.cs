@@ -219,8 +219,6 @@ namespace Zenject
             return clone;
         }
 
-        public T InstantiateComponent<T>(GameObject gameObject, IEnumerable<object> extraArgs) where T : Component => (T)InstantiateComponent(typeof(T), gameObject, extraArgs);
-        public Component InstantiateComponent(Type componentType, GameObject gameObject) => InstantiateComponent(componentType, gameObject, new object[0]);
         public Component InstantiateComponent(Type componentType, GameObject gameObject, IEnumerable<object> extraArgs)
         {
             var c = gameObject.AddComponent(componentType);

@@ -86,8 +86,6 @@ namespace Unity.Collections
         public bool Equals(NativeArray<T> other) => m_Buffer == other.m_Buffer && m_Length == other.m_Length;
         public override bool Equals(object obj) => obj is NativeArray<T> o && Equals(o);
         public override int GetHashCode() => m_Buffer.GetHashCode() ^ m_Length;
-        public static bool operator ==(NativeArray<T> a, NativeArray<T> b) => a.Equals(b);
-        public static bool operator !=(NativeArray<T> a, NativeArray<T> b) => !a.Equals(b);
 
         public partial struct ReadOnly : IEnumerable<T>
         {

@@ -77,13 +77,6 @@ namespace UnityEngine
                 return (o as GameObject)?.GetComponent(systemTypeInstance);
             return o;
         }
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            string k = Key(path);
-            return s_Registered.Keys.Where(p => k.Length == 0 || p.StartsWith(k + "/", StringComparison.OrdinalIgnoreCase)).ToArray()
-                .Select(Load<T>).Where(o => o != null).ToArray();
-        }
-        public static Object[] LoadAll(string path) => LoadAll<Object>(path);
         public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
         public static Object GetBuiltinResource(Type type, string path) => Load(path, type);
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.CompleteNow(); return op; }

@@ -11,9 +11,6 @@ namespace Unity.Mathematics
         public float x, y;
         public float2(float x, float y) { this.x = x; this.y = y; }
         public float2(float v) { x = y = v; }
-        public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
-        public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
-        public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
         public bool Equals(float2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is float2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -31,10 +28,7 @@ namespace Unity.Mathematics
         public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); } }
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
-        public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
-        public static float3 operator *(float b, float3 a) => a * b;
         public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
         public static implicit operator float3(float v) => new float3(v);
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);

@@ -110,7 +110,6 @@ namespace UnityEngine
         public float volume { get => Native<float>(1f); set => SetNative(value); }
         public float pitch { get => Native<float>(1f); set => SetNative(value); }
         public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public bool mute { get => Native<bool>(default(bool)); set => SetNative(value); }
         public bool playOnAwake { get => Native<bool>(true); set => SetNative(value); }
         public float time { get => Native<float>(default(float)); set => SetNative(value); }
         public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }

@@ -82,10 +82,6 @@ namespace UnityEngine
         public void SetInt(int id, int i) => SetInt(Shader.IdToName(id), i);
         public int GetInt(string name) => (int)GetFloat(name);
         public int GetInt(int id) => GetInt(Shader.IdToName(id));
-        public void SetVector(string name, Vector4 v) => m_Props[name] = v;
-        public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
-        public Vector4 GetVector(string name) => Get(name, m_Props.TryGetValue(name, out var c) && c is Color col ? (Vector4)col : default(Vector4));
-        public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
         public void SetTexture(string name, Texture t) => m_Props[name] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
         public Texture GetTexture(string name) => Get<Texture>(name, null);

@@ -69,17 +69,7 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
         public void SetVertices(Vector3[] v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
         public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(m_Vertices); }
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetNormals(Vector3[] n) => normals = n;
         public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(m_Normals); }
-        public void SetTangents(List<Vector4> t) => tangents = t.ToArray();
-        public void SetTangents(Vector4[] t) => tangents = t;
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(Color[] c) => colors = c;
-        public void SetColors(List<Color32> c) => colors32 = c.ToArray();
-        public void SetColors(Color32[] c) => colors32 = c;
-        public void GetColors(List<Color> c) { c.Clear(); c.AddRange(m_Colors); }
-        public void GetColors(List<Color32> c) { c.Clear(); c.AddRange(colors32); }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
         public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
@@ -142,9 +132,6 @@ namespace UnityEngine
         }
 
         public void SetIndexBufferParams(int indexCount, IndexFormat format) { indexFormat = format; Array.Resize(ref m_Indices, indexCount); }
-        public void SetIndexBufferData(int[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) => Array.Copy(data, dataStart, m_Indices, meshBufferStart, count);
-        public void SetIndexBufferData(List<int> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) => SetIndexBufferData(data.ToArray(), dataStart, meshBufferStart, count, flags);
-        public void SetIndexBufferData(ushort[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) { for (int i = 0; i < count; i++) m_Indices[meshBufferStart + i] = data[dataStart + i]; }
 
         Bounds IndexBounds(int start, int count, int baseVertex)
         {

@@ -86,11 +86,6 @@ namespace UnityEngine
             => SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
         public void SetVertexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
             => SetVertexBufferData(data.GetSubArray(dataStart, count).ToArray(), 0, meshBufferStart, count, stream, flags);
-        public void SetIndexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-        {
-            var a = data.GetSubArray(dataStart, count);
-            for (int i = 0; i < count; i++) m_Indices[meshBufferStart + i] = Convert.ToInt32(a[i]);
-        }
 
         static byte[] ToBytes<T>(T[] data, int start, int count) where T : struct
         {
@@ -339,8 +334,6 @@ namespace UnityEngine
             }
             public void GetVertices(NativeArray<Vector3> outVertices) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.Position, a, x => (Vector3)x); outVertices.CopyFrom(a); }
             public void GetNormals(NativeArray<Vector3> outNormals) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.Normal, a, x => (Vector3)x); outNormals.CopyFrom(a); }
-            public void GetColors(NativeArray<Color> outColors) { var a = new Color[vertexCount]; ReadAttribute(VertexAttribute.Color, a, x => (Color)x); outColors.CopyFrom(a); }
-            public void GetColors(NativeArray<Color32> outColors) { var a = new Color32[vertexCount]; ReadAttribute(VertexAttribute.Color, a, x => (Color32)(Color)x); outColors.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector2> outUVs) { var a = new Vector2[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => (Vector2)x); outUVs.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector3> outUVs) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => (Vector3)x); outUVs.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector4> outUVs) { var a = new Vector4[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => x); outUVs.CopyFrom(a); }

@@ -90,8 +90,6 @@ namespace UnityEngine
         public void SetColor(int id, Color value) => m_Values["#" + id] = value;
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetFloat(int id, float value) => m_Values["#" + id] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public void SetVector(int id, Vector4 value) => m_Values["#" + id] = value;
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
         public void SetTexture(int id, Texture value) => m_Values["#" + id] = value;
         public void SetBuffer(string name, ComputeBuffer value) => m_Values[name] = value;
@@ -174,7 +172,6 @@ namespace UnityEngine.Rendering
     {
         readonly object m_Target;
         public RenderTargetIdentifier(Texture tex) { m_Target = tex; }
-        public RenderTargetIdentifier(int nameID) { m_Target = nameID; }
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
     }
     // Records nothing: commands are accepted and dropped.

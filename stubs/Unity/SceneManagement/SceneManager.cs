@@ -57,8 +57,6 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => m_Data != null && !m_Data.IsAsset;
         public GameObject[] GetRootGameObjects() => m_Data?.Roots().ToArray() ?? new GameObject[0];
         public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;

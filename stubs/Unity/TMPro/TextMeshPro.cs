@@ -95,8 +95,6 @@ namespace TMPro
         }
         public Bounds bounds => textBounds;
         public Material fontSharedMaterial { get => material; set => material = value; }
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
         // TMP's {0:2} means argument 0 with 2 decimals.
         static string Format(string s, params float[] args) =>
             System.Text.RegularExpressions.Regex.Replace(s, @"\{(\d)(?::(\d))?\}", m => args[int.Parse(m.Groups[1].Value)].ToString("F" + (m.Groups[2].Success ? m.Groups[2].Value : "0"), System.Globalization.CultureInfo.InvariantCulture));

@@ -20,7 +20,6 @@ namespace cadex
     public class ModelData_Curve2d
     {
         private readonly ModelData_Point2d m_start, m_end;
-        public ModelData_Curve2d(ModelData_Point2d p_start, ModelData_Point2d p_end) { m_start = p_start; m_end = p_end; }
         public ModelData_CurveType Type() => ModelData_CurveType.ModelData_CT_Line;
         public double UMin() => 0;
         public double UMax() => 1;

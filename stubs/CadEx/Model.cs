@@ -30,7 +30,6 @@ namespace cadex
     public class ModelData_Body : ModelData_BaseObject
     {
         private readonly ModelData_BodyType m_type;
-        public ModelData_Body(ModelData_BodyType p_type) { m_type = p_type; }
         public ModelData_BodyType BodyType() => m_type;
     }
 
@@ -116,7 +115,6 @@ namespace cadex
     {
         private ModelData_SceneGraphElement m_reference;
         private Base_UTF16String m_configuration = new Base_UTF16String(string.Empty);
-        public ModelData_Instance(ModelData_SceneGraphElement p_reference = null) { m_reference = p_reference; }
         public ModelData_SceneGraphElement Reference() => m_reference;
         public void SetReference(ModelData_SceneGraphElement p_reference) { m_reference = p_reference; }
         public void SetReferenceConfigurationName(Base_UTF16String p_name) { m_configuration = p_name; }
@@ -180,14 +178,12 @@ namespace cadex
     public class ModelData_Point
     {
         public readonly double X, Y, Z;
-        public ModelData_Point(double p_x, double p_y, double p_z) { X = p_x; Y = p_y; Z = p_z; }
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", X, Y, Z);
     }
 
     public class ModelData_Box
     {
         public readonly ModelData_Point Min, Max;
-        public ModelData_Box(ModelData_Point p_min, ModelData_Point p_max) { Min = p_min; Max = p_max; }
         public override string ToString() => $"[{Min}, {Max}]";
     }
 
@@ -212,7 +208,6 @@ namespace cadex
 
         public static string IsHiddenElementPropertyName() => "IsHidden";
 
-        public void Add(Base_UTF16String p_name, object p_value) { m_values.Add(new KeyValuePair<string, object>(p_name.ToString(), p_value)); }
 
         public bool FindProperty(Base_UTF16String p_name, ref int p_value)
         {

@@ -12,7 +12,6 @@ namespace Zenject
         internal readonly DiContainer Container;
         internal readonly Binding Binding;
         internal NonLazyBinder(DiContainer container, Binding binding) { Container = container; Binding = binding; }
-        public void Lazy() => Binding.NonLazy = false;
     }
     public class ArgConditionCopyNonLazyBinder : NonLazyBinder
     {
@@ -32,7 +31,6 @@ namespace Zenject
     public class FromBinder : ScopeConcreteIdArgConditionCopyNonLazyBinder
     {
         internal FromBinder(DiContainer c, Binding b) : base(c, b) { }
-        Type Concrete => Binding.Concrete ?? Binding.Contracts[0];
 
         public ScopeConcreteIdArgConditionCopyNonLazyBinder FromInstance(object instance)
         {
@@ -49,7 +47,6 @@ namespace Zenject
     public class ConcreteBinderGeneric<TContract> : FromBinderGeneric<TContract>
     {
         internal ConcreteBinderGeneric(DiContainer c, Binding b) : base(c, b) { }
-        public FromBinderGeneric<TConcrete> To<TConcrete>() where TConcrete : TContract { Binding.Concrete = typeof(TConcrete); return new FromBinderGeneric<TConcrete>(Container, Binding); }
     }
     public class ConcreteIdBinderGeneric<TContract> : ConcreteBinderGeneric<TContract>
     {

@@ -1,4 +1,4 @@
-// Stands in for Zenject's contexts and installers: MonoInstaller/Installer, SceneContext (on Awake it
+// Stands in for Zenject's contexts and installers: MonoInstaller, SceneContext (on Awake it
 // installs its installers and injects the scene's MonoBehaviours), ProjectContext, and the
 // IInitializable/ITickable/ILateTickable/IFixedTickable interfaces run by the scene context.
 using System;
@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Zenject
 {
-    public interface IInstaller { void InstallBindings(); bool IsEnabled { get; } }
+    public interface IInstaller { }
     public interface IInitializable { void Initialize(); }
     public interface ITickable { void Tick(); }
     public interface ILateTickable { void LateTick(); }
@@ -20,21 +20,14 @@ namespace Zenject
         public virtual bool IsEnabled => true;
         public abstract void InstallBindings();
     }
-    public abstract class Installer : InstallerBase { }
-    public abstract class Installer<TDerived> : InstallerBase where TDerived : Installer<TDerived>
-    {
-        public static void Install(DiContainer container) => container.Instantiate<TDerived>().InstallBindings();
-    }
 
     public class MonoInstallerBase : MonoBehaviour, IInstaller
     {
         [Inject] protected DiContainer Container { get; set; }
-        public virtual bool IsEnabled => enabled;
         public virtual void Start() { }
         public virtual void InstallBindings() => throw new NotImplementedException();
     }
     public class MonoInstaller : MonoInstallerBase { }
-    public class MonoInstaller<TDerived> : MonoInstaller where TDerived : MonoInstaller<TDerived> { }
     public class ScriptableObjectInstaller : ScriptableObject, IInstaller
     {
         [Inject] protected DiContainer Container { get; set; }

@@ -40,7 +40,6 @@ namespace Zenject
         public object Identifier { get; internal set; }
         public object ObjectInstance { get; internal set; }
         public Type ObjectType { get; internal set; }
-        public bool Optional { get; internal set; }
     }
 
     public class DiContainer
@@ -118,9 +117,6 @@ namespace Zenject
             return o;
         }
 
-        // ---- creating and injecting -------------------------------------------------------------
-        public T Instantiate<T>() => (T)Instantiate(typeof(T), new object[0]);
-        public T Instantiate<T>(IEnumerable<object> extraArgs) => (T)Instantiate(typeof(T), extraArgs);
         public object Instantiate(Type type) => Instantiate(type, new object[0]);
         public object Instantiate(Type type, IEnumerable<object> extraArgs)
         {
@@ -202,7 +198,6 @@ namespace Zenject
         // Clones the prefab inactive, injects the clone, then activates it, so [Inject] runs before Awake.
         public GameObject InstantiatePrefab(Object prefab) => InstantiatePrefab(prefab, DefaultParent);
         public GameObject InstantiatePrefab(Object prefab, Transform parentTransform) => InstantiatePrefab(prefab, parentTransform, null, null);
-        public GameObject InstantiatePrefab(Object prefab, Vector3 position, Quaternion rotation, Transform parentTransform) => InstantiatePrefab(prefab, parentTransform, position, rotation);
         GameObject InstantiatePrefab(Object prefab, Transform parent, Vector3? position, Quaternion? rotation)
         {
             GameObject source = prefab as GameObject ?? (prefab as Component)?.gameObject;

@@ -17,7 +17,6 @@ namespace Battlehub.RTCommon
 
         public static void Register<T>(T p_instance) => Add(typeof(T), new Entry { Key = p_instance, Get = () => p_instance });
 
-        public static void Register<T>(Func<T> p_factory) => Add(typeof(T), new Entry { Key = p_factory, Get = () => p_factory() });
 
         /// <summary>The most recent registration wins; default(T) when nothing is registered.</summary>
         public static T Resolve<T>()
@@ -45,12 +44,6 @@ namespace Battlehub.RTCommon
             }
         }
 
-        /// <summary>Removes every registration of T.</summary>
-        public static void Unregister<T>()
-        {
-            lock (s_registry)
-                s_registry.Remove(typeof(T));
-        }
 
         private static void Add(Type p_type, Entry p_entry)
         {

@@ -89,7 +89,6 @@ namespace Battlehub.RTCommon
         RuntimeInput Input { get; }
         CursorHelper CursorHelper { get; }
         RuntimeWindow PointerOverWindow { get; }
-        RuntimeWindow ActiveWindow { get; }
         bool IsInputFieldFocused { get; }
         event Action<RuntimeWindow> ActiveWindowChanged;
         RuntimeWindow GetWindow(RuntimeWindowType p_type);
@@ -109,7 +108,6 @@ namespace Battlehub.RTCommon
         public CursorHelper CursorHelper { get; } = new CursorHelper();
         public RuntimeWindow PointerOverWindow { get; set; }
         public bool IsInputFieldFocused { get; set; }
-        public RuntimeWindow ActiveWindow => m_activeWindow;
 
         public event Action<RuntimeWindow> ActiveWindowChanged;
         /// <summary>Raised with the window about to become active, before ActiveWindowChanged.</summary>

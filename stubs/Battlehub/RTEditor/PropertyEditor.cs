@@ -30,8 +30,6 @@ namespace Battlehub.RTEditor
         private bool m_hasShown;
         private T m_shown;
 
-        public MemberInfo MemberInfo => m_memberInfo;
-        public bool IsInteractable => m_isInteractable;
 
         /// <summary>True when the targets do not all hold the same value.</summary>
         public bool HasMixedValues()

@@ -14,7 +14,6 @@ namespace Battlehub.Utils
 
         public static PropertyInfo PropertyInfo<T, TResult>(Expression<Func<T, TResult>> p_expression) => (PropertyInfo)Member(p_expression.Body);
 
-        public static MethodInfo MethodInfo<T>(Expression<Action<T>> p_expression) => ((MethodCallExpression)p_expression.Body).Method;
 
         private static MemberInfo Member(Expression p_body)
         {

@@ -59,10 +59,6 @@ namespace LS.Tasks
 
         public bool IsCancellationRequested => m_requested;
 
-        public void Cancel()
-        {
-            m_requested = true;
-        }
     }
 
     /// <summary>A unit of work run by a <see cref="Worker"/>.</summary>

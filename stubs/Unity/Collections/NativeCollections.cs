@@ -34,8 +34,6 @@ namespace Unity.Collections
             m_Buffer = Marshal.AllocHGlobal(Math.Max(1, length * s_Size));
             if (options == NativeArrayOptions.ClearMemory) new Span(m_Buffer, length * s_Size).Clear();
         }
-        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator, NativeArrayOptions.UninitializedMemory) { CopyFrom(array); }
-        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.Length, allocator, NativeArrayOptions.UninitializedMemory) { CopyFrom(array); }
         internal NativeArray(IntPtr buffer, int length) { m_Buffer = buffer; m_Length = length; m_AllocatorLabel = Allocator.None; }
 
         public int Length => m_Length;
@@ -52,20 +50,10 @@ namespace Unity.Collections
             if (m_Buffer != IntPtr.Zero && m_AllocatorLabel > Allocator.None) Marshal.FreeHGlobal(m_Buffer);
             m_Buffer = IntPtr.Zero; m_Length = 0;
         }
-        public Unity.Jobs.JobHandle Dispose(Unity.Jobs.JobHandle inputDeps) { Dispose(); return default; }
 
         public void CopyFrom(T[] array) { for (int i = 0; i < array.Length && i < m_Length; i++) this[i] = array[i]; }
         public void CopyFrom(NativeArray<T> array) => Copy(array.m_Buffer, m_Buffer, Math.Min(array.m_Length, m_Length) * s_Size);
-        public void CopyTo(T[] array) { for (int i = 0; i < array.Length && i < m_Length; i++) array[i] = this[i]; }
-        public void CopyTo(NativeArray<T> array) => array.CopyFrom(this);
-        public T[] ToArray() { var a = new T[m_Length]; CopyTo(a); return a; }
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst) => dst.CopyFrom(src);
         public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) => Copy(src.m_Buffer, dst.m_Buffer, length * s_Size);
-        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) => Copy(src.m_Buffer + srcIndex * s_Size, dst.m_Buffer + dstIndex * s_Size, length * s_Size);
-        public static void Copy(T[] src, NativeArray<T> dst) => dst.CopyFrom(src);
-        public static void Copy(NativeArray<T> src, T[] dst) => src.CopyTo(dst);
-        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) { for (int i = 0; i < length; i++) dst[dstIndex + i] = src[srcIndex + i]; }
-        public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length) { for (int i = 0; i < length; i++) dst[dstIndex + i] = src[srcIndex + i]; }
         static void Copy(IntPtr from, IntPtr to, int bytes) => Buffer.MemoryCopy((void*)from, (void*)to, bytes, bytes);
 
         public NativeArray<T> GetSubArray(int start, int length)
@@ -79,7 +67,6 @@ namespace Unity.Collections
             if (bytes % us != 0) throw new InvalidOperationException("Types " + typeof(T) + " and " + typeof(U) + " cannot be aliased: the buffer size is not a multiple of the new element size.");
             return new NativeArray<U>(m_Buffer, bytes / us);
         }
-        public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct => Reinterpret<U>();
 
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_Length; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -87,16 +74,6 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is NativeArray<T> o && Equals(o);
         public override int GetHashCode() => m_Buffer.GetHashCode() ^ m_Length;
 
-        public partial struct ReadOnly : IEnumerable<T>
-        {
-            readonly NativeArray<T> m_Array;
-            internal ReadOnly(NativeArray<T> array) { m_Array = array; }
-            public int Length => m_Array.Length;
-            public T this[int index] => m_Array[index];
-            public T[] ToArray() => m_Array.ToArray();
-            public IEnumerator<T> GetEnumerator() => m_Array.GetEnumerator();
-            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        }
 
         // Zeroes a byte range (net48 has no Span in mscorlib).
         readonly struct Span
@@ -126,20 +103,13 @@ namespace Unity.Collections
                 m_Data.Buffer.Dispose(); m_Data.Buffer = n;
             }
         }
-        public bool IsCreated => m_Data != null;
-        public bool IsEmpty => m_Data.Length == 0;
         public T this[int index]
         {
             get { if ((uint)index >= (uint)m_Data.Length) throw new IndexOutOfRangeException(); return m_Data.Buffer[index]; }
             set { if ((uint)index >= (uint)m_Data.Length) throw new IndexOutOfRangeException(); m_Data.Buffer[index] = value; }
         }
         public void Add(T value) { if (m_Data.Length == Capacity) Capacity = Capacity * 2; m_Data.Buffer[m_Data.Length++] = value; }
-        public void AddRange(NativeArray<T> values) { foreach (var v in values) Add(v); }
-        public void RemoveAt(int index) { for (int i = index; i < m_Data.Length - 1; i++) m_Data.Buffer[i] = m_Data.Buffer[i + 1]; m_Data.Length--; }
-        public void Clear() => m_Data.Length = 0;
         public NativeArray<T> AsArray() => m_Data.Buffer.GetSubArray(0, m_Data.Length);
-        public T[] ToArray() => AsArray().ToArray();
-        public NativeArray<T> ToArray(Allocator allocator) => new NativeArray<T>(ToArray(), allocator);
         public void Dispose() { if (m_Data != null) m_Data.Buffer.Dispose(); m_Data = null; }
         public IEnumerator<T> GetEnumerator() => AsArray().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -161,7 +131,6 @@ namespace Unity.Jobs
     public partial struct JobHandle
     {
         public void Complete() { }
-        public bool IsCompleted => true;
     }
 
     public partial interface IJobParallelFor { void Execute(int index); }
@@ -183,7 +152,6 @@ namespace Unity.Jobs
             JobRunner.Finish(jobData);
             return default;
         }
-        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor => Schedule(jobData, arrayLength, 1);
     }
 }
 
@@ -194,6 +162,5 @@ namespace Unity.Burst
     {
         public BurstCompileAttribute() { }
         public bool CompileSynchronously { get; set; }
-        public bool Debug { get; set; }
     }
 }

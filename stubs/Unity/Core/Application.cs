@@ -16,7 +16,6 @@ namespace UnityEngine
         public static bool isPlaying { get; internal set; } = true;
         public static bool isEditor => false;
         public static string productName { get; internal set; } = "XRTwin";
-        public static string identifier { get; internal set; } = "";
         public static string version { get; internal set; } = "1.0";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool QuitRequested { get; internal set; }
@@ -46,14 +45,9 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => s_Values[key] = value;
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static void SetFloat(string key, float value) => s_Values[key] = value;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
         public static void SetString(string key, string value) => s_Values[key] = value;
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static void DeleteAll() => s_Values.Clear();
-        public static void Save() { }
     }
 
 

@@ -26,7 +26,6 @@ namespace UnityEngine
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
 
@@ -57,7 +56,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => ((Vector4)this).GetHashCode();
         public override string ToString() => ToString("F3", CultureInfo.InvariantCulture);
-        public string ToString(string format) => ToString(format, CultureInfo.InvariantCulture);
         public string ToString(string format, IFormatProvider p) => "RGBA(" + r.ToString(format ?? "F3", p) + ", " + g.ToString(format ?? "F3", p) + ", " + b.ToString(format ?? "F3", p) + ", " + a.ToString(format ?? "F3", p) + ")";
     }
 
@@ -70,11 +68,6 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-        public static Color32 Lerp(Color32 a, Color32 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
-        }
         public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
         public string ToString(string format, IFormatProvider p) => ToString();
     }

@@ -15,7 +15,6 @@ namespace UnityEngine
         internal GameObject m_GameObject { get => _gameObject; set => _gameObject = value; }
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
@@ -32,27 +31,14 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => m_GameObject.GetComponentInChildren(type);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type) => m_GameObject.GetComponentsInChildren(type);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => m_GameObject.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -105,10 +91,8 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in m_Coroutines.ToArray()) if (c.Root == routine) c.Stop(); }
-        public void StopCoroutine(string methodName) { foreach (var c in m_Coroutines.ToArray()) if (c.MethodName == methodName) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) c.Stop(); }
 
 
-        public static void print(object message) => Debug.Log(message);
     }
 }

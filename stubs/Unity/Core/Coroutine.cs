@@ -113,8 +113,6 @@ namespace UnityEngine
         internal Action m_OnActivate;
         internal Func<bool> m_Ready;
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Allow ? 0f : 0.9f;
-        public int priority { get; set; }
         public bool allowSceneActivation { get => m_Allow; set => m_Allow = value; }
         public event Action<AsyncOperation> completed
         {

@@ -28,12 +28,5 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message); }
-        public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message, context); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
     }
 }

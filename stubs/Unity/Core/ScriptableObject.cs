@@ -37,6 +37,5 @@ namespace UnityEngine
                 if (m != null) { m.Invoke(this, null); return; }
             }
         }
-        public void SetDirty() { }
     }
 }

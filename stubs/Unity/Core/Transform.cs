@@ -61,35 +61,19 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo) => position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
             Vector3 d = worldPosition - position;

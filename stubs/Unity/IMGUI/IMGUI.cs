@@ -16,11 +16,7 @@ namespace UnityEngine
         public static Event current { get; set; }
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public EventType rawType { get; private set; }
         public Event() { }
@@ -31,42 +27,25 @@ namespace UnityEngine
     {
         public static GUIContent none => new GUIContent("");
         public string text { get; set; }
-        public Texture image { get; set; }
-        public string tooltip { get; set; }
         public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) { this.image = image; text = ""; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
     }
     public partial class GUIStyleState { public Texture2D background { get; set; } }
     public partial class GUIStyle
     {
         public GUIStyle() { }
         public static GUIStyle none => new GUIStyle();
-        public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset margin { get; set; } = new RectOffset();
         public float lineHeight => fontSize > 0 ? fontSize * 1.25f : 18f;
     }
     public sealed partial class GUISkin : ScriptableObject
     {
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
-        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
+        public GUIStyle button { get; set; } = new GUIStyle();
+        public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle textField { get; set; } = new GUIStyle();
     }
     public sealed partial class GUILayoutOption
     {
@@ -81,25 +60,15 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static int depth { get; set; }
         public static bool changed { get; set; }
-        public static string tooltip { get; set; } = "";
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get => s_Skin ?? (s_Skin = ScriptableObject.CreateInstance<GUISkin>()); set => s_Skin = value; }
         static GUISkin s_Skin;
 
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
         public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
         public static string TextField(Rect position, string text) => text;
         public static string TextField(Rect position, string text, GUIStyle style) => text;
-        public static string TextField(Rect position, string text, int maxLength) => text;
-        public static bool Button(Rect position, string text) => Clicked(position);
-        public static bool Button(Rect position, string text, GUIStyle style) => Clicked(position);
-        public static bool Button(Rect position, GUIContent content) => Clicked(position);
         public static bool Toggle(Rect position, bool value, string text) => Clicked(position) ? !value : value;
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static void BeginGroup(Rect position) => GUILayoutUtility.PushArea(position);
@@ -117,19 +86,11 @@ namespace UnityEngine
 
     public partial class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
 
-        public static void Box(string text, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.box, options);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), style, options);
         public static void Label(string text, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.label, options);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(new GUIContent(text), style, options);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(content, GUI.skin.label, options);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.button, options));
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), style, options));
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.toggle, options)) ? !value : value;
-        public static string TextField(string text, params GUILayoutOption[] options) { GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.textField, options); return text; }
-        public static void Space(float pixels) => GUILayoutUtility.GetRect(0f, pixels);
         public static void BeginArea(Rect screenRect) => GUILayoutUtility.PushArea(screenRect);
         public static void EndArea() => GUILayoutUtility.PopArea();
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
@@ -164,8 +125,6 @@ namespace UnityEngine
             a.cursor += h;
             return s_Last;
         }
-        public static Rect GetRect(float width, float height) => GetRect(GUIContent.none, GUIStyle.none, GUILayout.Width(width), GUILayout.Height(height));
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GetRect(GUIContent.none, GUIStyle.none, new[] { GUILayout.Width(width), GUILayout.Height(height) }.Concat(options).ToArray());
         public static Rect GetLastRect() => s_Last;
     }
 
@@ -175,8 +134,6 @@ namespace UnityEngine
         internal static void BeginPass() => s_NextId = 1;
         public static int GetControlID(FocusType focus) => s_NextId++;
         public static int GetControlID(FocusType focus, Rect position) => s_NextId++;
-        public static int GetControlID(int hint, FocusType focus) => s_NextId++;
-        public static int GetControlID(int hint, FocusType focus, Rect position) => s_NextId++;
         public static string systemCopyBuffer { get; set; } = "";
     }
 

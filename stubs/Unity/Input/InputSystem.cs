@@ -12,18 +12,15 @@ namespace UnityEngine.InputSystem
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
     public enum InputActionType { Value, Button, PassThrough }
 
-    public partial class InputControl { public string name { get; set; } = ""; public string path => "/" + name; }
 
     public sealed partial class InputAction : IDisposable
     {
         object m_Value;
-        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; this.type = type; }
+        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; }
         public string name { get; }
-        public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
         public InputActionPhase phase { get; private set; }
-        public bool triggered { get; private set; }
         public event Action<CallbackContext> started, performed, canceled;
         public void Enable() { enabled = true; phase = InputActionPhase.Waiting; }
         public void Disable() { enabled = false; phase = InputActionPhase.Disabled; }
@@ -31,30 +28,11 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => m_Value is float f ? f > 0.5f : m_Value is bool b && b;
         public void Dispose() { }
 
-        // Host side (UnityStandIn.Host.Trigger): the action receives a value.
-        internal void Trigger(object value, bool release)
-        {
-            if (!enabled) return;
-            m_Value = value;
-            var ctx = new CallbackContext(this);
-            if (release) { phase = InputActionPhase.Canceled; canceled?.Invoke(ctx); phase = InputActionPhase.Waiting; triggered = false; return; }
-            phase = InputActionPhase.Started; started?.Invoke(ctx);
-            phase = InputActionPhase.Performed; triggered = true; performed?.Invoke(ctx);
-        }
 
         public partial struct CallbackContext
         {
             readonly InputAction m_Action;
-            internal CallbackContext(InputAction action) { m_Action = action; }
-            public InputAction action => m_Action;
-            public InputActionPhase phase => m_Action?.phase ?? InputActionPhase.Disabled;
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public double time => Time.realtimeSinceStartup;
-            public InputControl control => null;
             public TValue ReadValue<TValue>() where TValue : struct => m_Action != null ? m_Action.ReadValue<TValue>() : default;
-            public bool ReadValueAsButton() => m_Action != null && m_Action.IsPressed();
         }
     }
 
@@ -64,8 +42,6 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
         public InputActionAsset asset { get; internal set; }
-        public bool enabled => m_Actions.Count > 0 && m_Actions.All(a => a.enabled);
-        public IReadOnlyList<InputAction> actions => m_Actions;
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null) { var a = new InputAction(name, type, binding) { actionMap = this }; m_Actions.Add(a); return a; }
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -73,7 +49,6 @@ namespace UnityEngine.InputSystem
             if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in '" + name + "'");
             return a;
         }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
         public void Enable() { foreach (var a in m_Actions) a.Enable(); }
         public void Disable() { foreach (var a in m_Actions) a.Disable(); }
         public void Dispose() { }
@@ -84,7 +59,6 @@ namespace UnityEngine.InputSystem
     public partial class InputActionAsset : ScriptableObject, IEnumerable<InputAction>
     {
         readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-        public bool enabled => m_Maps.Count > 0 && m_Maps.All(m => m.enabled);
         public InputActionMap AddActionMap(string name) { var m = new InputActionMap(name) { asset = this }; m_Maps.Add(m); return m; }
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
@@ -101,7 +75,6 @@ namespace UnityEngine.InputSystem
             if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in '" + name + "'");
             return a;
         }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
         public void Enable() { foreach (var m in m_Maps) m.Enable(); }
         public void Disable() { foreach (var m in m_Maps) m.Disable(); }
         public IEnumerator<InputAction> GetEnumerator() => m_Maps.SelectMany(m => m).GetEnumerator();
@@ -130,8 +103,6 @@ namespace UnityEngine.InputSystem
     {
         internal static readonly Dictionary<string, Type> s_Composites = new Dictionary<string, Type>();
         public static void RegisterBindingComposite<T>(string name = null) => s_Composites[name ?? typeof(T).Name.Replace("Composite", "")] = typeof(T);
-        public static void RegisterBindingComposite(Type type, string name) => s_Composites[name] = type;
-        public static Version version => new Version(1, 7, 0);
     }
 }
 
@@ -141,11 +112,6 @@ namespace UnityEngine.InputSystem.Layouts
     public sealed partial class InputControlAttribute : Attribute
     {
         public string layout { get; set; }
-        public string name { get; set; }
-        public string usage { get; set; }
-        public string format { get; set; }
-        public int offset { get; set; }
-        public int bit { get; set; }
     }
 }
 
@@ -174,8 +140,7 @@ namespace UnityEngine.XR
     }
     public partial struct InputFeatureUsage<T>
     {
-        public string name { get; }
-        public InputFeatureUsage(string usageName) { name = usageName; }
+        public InputFeatureUsage(string usageName) { }
     }
     public static partial class CommonUsages
     {
@@ -193,12 +158,8 @@ namespace UnityEngine.XR
     public partial struct InputDevice
     {
         public bool isValid => false;
-        public string name => "";
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) { value = false; return false; }
-        public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) { value = 0f; return false; }
         public bool TryGetFeatureValue(InputFeatureUsage<Vector2> usage, out Vector2 value) { value = default; return false; }
-        public bool TryGetFeatureValue(InputFeatureUsage<Vector3> usage, out Vector3 value) { value = default; return false; }
-        public bool TryGetFeatureValue(InputFeatureUsage<Quaternion> usage, out Quaternion value) { value = Quaternion.identity; return false; }
     }
     public static partial class InputDevices
     {
@@ -206,18 +167,14 @@ namespace UnityEngine.XR
     }
     public static partial class XRSettings
     {
-        public static bool enabled { get; set; }
         public static int eyeTextureWidth => 0;
     }
     public enum XRMirrorViewBlitMode { Default = 0, LeftEye = -1, RightEye = -2, SideBySide = -3, SideBySideOcclusionMesh = -4, Distort = -5, None = -6 }
-    public partial interface ISubsystem { bool running { get; } void Start(); void Stop(); void Destroy(); }
+    public partial interface ISubsystem { void Start(); }
     public partial class XRDisplaySubsystem : ISubsystem
     {
         public bool running { get; private set; }
         public void Start() => running = true;
-        public void Stop() => running = false;
-        public void Destroy() => running = false;
-        public void SetPreferredMirrorBlitMode(int blitMode) => m_Mode = blitMode;
         public void SetPreferredMirrorBlitMode(XRMirrorViewBlitMode blitMode) => m_Mode = (int)blitMode;
         int m_Mode;
     }

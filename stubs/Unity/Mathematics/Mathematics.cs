@@ -10,7 +10,6 @@ namespace Unity.Mathematics
     {
         public float x, y;
         public float2(float x, float y) { this.x = x; this.y = y; }
-        public float2(float v) { x = y = v; }
         public bool Equals(float2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is float2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -23,9 +22,6 @@ namespace Unity.Mathematics
         public float x, y, z;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public float3(float v) { x = y = z = v; }
-        public float3(float2 xy, float z) { x = xy.x; y = xy.y; this.z = z; }
-        public float2 xy => new float2(x, y);
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); } }
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
@@ -45,10 +41,7 @@ namespace Unity.Mathematics
         public float x, y, z, w;
         public float4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public float4(float3 xyz, float w) { x = xyz.x; y = xyz.y; z = xyz.z; this.w = w; }
-        public float4(float v) { x = y = z = w = v; }
         public float3 xyz { get => new float3(x, y, z); set { x = value.x; y = value.y; z = value.z; } }
-        public float2 xy => new float2(x, y);
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); } }
         public static float4 operator +(float4 a, float4 b) => new float4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static float4 operator *(float4 a, float b) => new float4(a.x * b, a.y * b, a.z * b, a.w * b);
         public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
@@ -92,22 +85,15 @@ namespace Unity.Mathematics
         public float4x4(float4 c0, float4 c1, float4 c2, float4 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
         public static readonly float4x4 identity = new float4x4(new float4(1, 0, 0, 0), new float4(0, 1, 0, 0), new float4(0, 0, 1, 0), new float4(0, 0, 0, 1));
         public static readonly float4x4 zero = default;
-        public float4 this[int i] { get => i == 0 ? c0 : i == 1 ? c1 : i == 2 ? c2 : i == 3 ? c3 : throw new IndexOutOfRangeException(); set { if (i == 0) c0 = value; else if (i == 1) c1 = value; else if (i == 2) c2 = value; else if (i == 3) c3 = value; else throw new IndexOutOfRangeException(); } }
         public static implicit operator float4x4(Matrix4x4 m) => new float4x4(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
         public static implicit operator Matrix4x4(float4x4 m) => new Matrix4x4(m.c0, m.c1, m.c2, m.c3);
-        public static float4x4 TRS(float3 translation, Quaternion rotation, float3 scale) => Matrix4x4.TRS(translation, rotation, scale);
         public override string ToString() => $"float4x4({c0}, {c1}, {c2}, {c3})";
     }
 
     public static partial class math
     {
         public const float PI = (float)Math.PI;
-        public static float2 float2(float x, float y) => new float2(x, y);
-        public static float3 float3(float x, float y, float z) => new float3(x, y, z);
-        public static float3 float3(float v) => new float3(v);
         public static float4 float4(float3 xyz, float w) => new float4(xyz, w);
-        public static float4 float4(float x, float y, float z, float w) => new float4(x, y, z, w);
-        public static int2 int2(int x, int y) => new int2(x, y);
 
         public static int min(int a, int b) => a < b ? a : b;
         public static int max(int a, int b) => a > b ? a : b;
@@ -115,26 +101,15 @@ namespace Unity.Mathematics
         public static float max(float a, float b) => a > b ? a : b;
         public static float3 min(float3 a, float3 b) => new float3(min(a.x, b.x), min(a.y, b.y), min(a.z, b.z));
         public static float3 max(float3 a, float3 b) => new float3(max(a.x, b.x), max(a.y, b.y), max(a.z, b.z));
-        public static float2 min(float2 a, float2 b) => new float2(min(a.x, b.x), min(a.y, b.y));
-        public static float2 max(float2 a, float2 b) => new float2(max(a.x, b.x), max(a.y, b.y));
-        public static float abs(float x) => Math.Abs(x);
         public static float sqrt(float x) => (float)Math.Sqrt(x);
-        public static float clamp(float x, float a, float b) => max(a, min(b, x));
         public static float dot(float3 a, float3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float dot(float4 a, float4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static float3 cross(float3 a, float3 b) => new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float length(float3 v) => sqrt(dot(v, v));
-        public static float distance(float3 a, float3 b) => length(a - b);
         public static float3 normalize(float3 v) => v / length(v);
 
         public static float4 mul(float4x4 m, float4 v) => m.c0 * v.x + m.c1 * v.y + m.c2 * v.z + m.c3 * v.w;
         public static float4x4 mul(float4x4 a, float4x4 b) => new float4x4(mul(a, b.c0), mul(a, b.c1), mul(a, b.c2), mul(a, b.c3));
-        public static float3 mul(float3x3 m, float3 v) => m.c0 * v.x + m.c1 * v.y + m.c2 * v.z;
         public static float4x4 inverse(float4x4 m) => ((Matrix4x4)m).inverse;
-        public static float4x4 transpose(float4x4 m) => ((Matrix4x4)m).transpose;
         public static float determinant(float3x3 m) => dot(m.c0, cross(m.c1, m.c2));
-        public static float determinant(float4x4 m) => ((Matrix4x4)m).determinant;
-        public static float3 transform(float4x4 m, float3 p) => mul(m, new float4(p, 1f)).xyz;
-        public static float3 rotate(float4x4 m, float3 d) => mul(m, new float4(d, 0f)).xyz;
     }
 }

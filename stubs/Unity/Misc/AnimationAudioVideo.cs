@@ -1,4 +1,4 @@
-// Stands in for Unity's Gradient, AnimationCurve/Keyframe (evaluated for real), Animator, Animation,
+// Stands in for Unity's Gradient, AnimationCurve/Keyframe (evaluated for real), Animator,
 // AudioSource/AudioClip and UnityEngine.Video.VideoPlayer (plain players that keep their state).
 using System;
 using System.Linq;
@@ -44,7 +44,6 @@ namespace UnityEngine
     {
         public float time, value, inTangent, outTangent;
     }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     [Serializable]
     public partial class AnimationCurve
@@ -72,33 +71,17 @@ namespace UnityEngine
     }
 
     public partial class RuntimeAnimatorController : Object { }
-    public partial class Avatar : Object { }
     public partial class Animator : Behaviour
     {
         System.Collections.Generic.Dictionary<string, object> m_Params { get { var p = Native<System.Collections.Generic.Dictionary<string, object>>(null); if (p == null) SetNative(p = new System.Collections.Generic.Dictionary<string, object>()); return p; } }
         public RuntimeAnimatorController runtimeAnimatorController { get => Native<RuntimeAnimatorController>(default(RuntimeAnimatorController)); set => SetNative(value); }
-        public Avatar avatar { get => Native<Avatar>(default(Avatar)); set => SetNative(value); }
-        public float speed { get => Native<float>(1f); set => SetNative(value); }
-        public void SetBool(string name, bool value) => m_Params[name] = value;
-        public void SetFloat(string name, float value) => m_Params[name] = value;
-        public float GetFloat(string name) => m_Params.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void Play(string stateName) { }
-        public void Play(string stateName, int layer) { }
         public void Update(float deltaTime) { }
         public static int StringToHash(string name) => name.GetHashCode();
-    }
-    public partial class Animation : Behaviour
-    {
-        public bool playAutomatically { get => Native<bool>(true); set => SetNative(value); }
-        public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
-        public bool Play(string animation) { isPlaying = true; return true; }
-        public void Stop() => isPlaying = false;
     }
 
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
     public sealed partial class AudioClip : Object
     {
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
         public int samples { get; private set; }
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
@@ -107,15 +90,9 @@ namespace UnityEngine
     public partial class AudioSource : Behaviour
     {
         public AudioClip clip { get => Native<AudioClip>(default(AudioClip)); set => SetNative(value); }
-        public float volume { get => Native<float>(1f); set => SetNative(value); }
-        public float pitch { get => Native<float>(1f); set => SetNative(value); }
-        public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
-        public bool playOnAwake { get => Native<bool>(true); set => SetNative(value); }
         public float time { get => Native<float>(default(float)); set => SetNative(value); }
         public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public void Play() => isPlaying = clip != null;
-        public void Play(ulong delay) => Play();
-        public void Pause() => isPlaying = false;
         public void Stop() { isPlaying = false; time = 0f; }
     }
 }
@@ -146,7 +123,6 @@ namespace UnityEngine.Video
         public bool isPrepared { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public bool isPlaying { get => Native<bool>(default(bool)); private set => SetNative(value); }
         public bool isPaused { get => Native<bool>(default(bool)); private set => SetNative(value); }
-        public Texture texture => targetTexture;
         public void Prepare() { isPrepared = true; prepareCompleted?.Invoke(this); }
         public void Play() { if (!isPrepared) Prepare(); isPlaying = true; isPaused = false; started?.Invoke(this); EndIfBlank(); }
         public void Pause() { isPlaying = false; isPaused = true; }

@@ -34,7 +34,6 @@ namespace UnityEngine
     public static partial class Physics2D
     {
         public static Collider2D OverlapPoint(Vector2 point) => null;
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask) => null;
     }
 
     public sealed partial class AssetBundle : Object
@@ -48,6 +47,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
+    public enum CullMode { Off, Front, Back }
     public partial struct GlobalKeyword
     {
         public readonly string name;
@@ -68,15 +68,13 @@ namespace UnityEngine
     {
         public static void EnableKeyword(in UnityEngine.Rendering.GlobalKeyword keyword) => EnableKeyword(keyword.name);
         public static void DisableKeyword(in UnityEngine.Rendering.GlobalKeyword keyword) => DisableKeyword(keyword.name);
-        public static bool IsKeywordEnabled(in UnityEngine.Rendering.GlobalKeyword keyword) => IsKeywordEnabled(keyword.name);
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum CullMode { Off, Front, Back }
 }
 // Namespaces that files name in a using without calling anything from them.
 namespace UnityEngine.Rendering.VirtualTexturing { public static partial class Debugging { } }
-namespace UnityEngine.Analytics { public static partial class Analytics { public static bool enabled { get; set; } } }
-namespace UnityEngine.Animations { public enum Axis { None = 0, X = 1, Y = 2, Z = 4 } }
+namespace UnityEngine.Analytics { public static partial class Analytics { } }
+namespace UnityEngine.Animations { public enum Axis { } }

@@ -21,7 +21,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
     }
     public partial class BoxCollider : Collider
     {
@@ -53,15 +52,9 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public float mass { get => Native<float>(1f); set => SetNative(value); }
-        public float drag { get => Native<float>(default(float)); set => SetNative(value); }
         public float angularDrag { get => Native<float>(0.05f); set => SetNative(value); }
         public bool isKinematic { get => Native<bool>(default(bool)); set => SetNative(value); }
         public bool useGravity { get => Native<bool>(true); set => SetNative(value); }
-        public Vector3 velocity { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
-        public Vector3 angularVelocity { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void Sleep() { }
     }
 
     public partial struct RaycastHit
@@ -79,13 +72,8 @@ namespace UnityEngine
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool Raycast(Ray ray) => Cast(ray.origin, ray.direction, out _, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Cast(ray.origin, ray.direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, q);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
         public static void BakeMesh(int meshID, bool convex) { }
@@ -95,12 +83,9 @@ namespace UnityEngine
     {
         static readonly Dictionary<int, string> s_Names = new Dictionary<int, string> { { 0, "Default" }, { 1, "TransparentFX" }, { 2, "Ignore Raycast" }, { 4, "Water" }, { 5, "UI" } };
         int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static string LayerToName(int layer) => s_Names.TryGetValue(layer, out var n) ? n : "";
         public static int NameToLayer(string layerName) { foreach (var kv in s_Names) if (kv.Value == layerName) return kv.Key; return -1; }
-        // Lets the host name the project's user layers (8..31).
-        internal static void SetName(int layer, string name) => s_Names[layer] = name;
     }
 }

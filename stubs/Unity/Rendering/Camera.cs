@@ -1,4 +1,4 @@
-// Stands in for UnityEngine.Camera, Light, Screen, Input, KeyCode and Cursor: cameras keep their
+// Stands in for UnityEngine.Camera, Screen, Input and KeyCode: cameras keep their
 // settings and do the projection math (world <-> screen, rays); nothing is rendered; input reports
 // what the host sets (UnityStandIn.Host.Input*), nothing by default.
 using System;
@@ -31,8 +31,6 @@ namespace UnityEngine
         float? m_Aspect { get => Native<float?>(null); set => SetNative(value); }
 
         public static Camera main => All().FirstOrDefault(c => c.CompareTag("MainCamera"));
-        public static Camera current => main;
-        public static Camera[] allCameras => All().ToArray();
         static IEnumerable<Camera> All() => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled);
 
         // View space is right-handed looking down -z, as in Unity.
@@ -93,20 +91,9 @@ namespace UnityEngine
         public void SetReplacementShader(Shader shader, string replacementTag) { }
         public void ResetReplacementShader() { }
         public void RemoveAllCommandBuffers() => m_Buffers.Clear();
-        public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; }
     }
 
-    public partial class Light : Behaviour
-    {
-        public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
-        public float intensity { get => Native<float>(1f); set => SetNative(value); }
-        public float range { get => Native<float>(10f); set => SetNative(value); }
-        public float spotAngle { get => Native<float>(30f); set => SetNative(value); }
-        public float shadowStrength { get => Native<float>(1f); set => SetNative(value); }
-        public int cullingMask { get => Native<int>(-1); set => SetNative(value); }
-    }
 
-    public partial struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } }
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public static partial class Screen
     {
@@ -114,10 +101,6 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
     }
 
-    public static partial class Cursor
-    {
-        public static bool visible { get; set; } = true;
-    }
 
     public static partial class Input
     {
@@ -129,8 +112,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);

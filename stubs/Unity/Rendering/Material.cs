@@ -24,7 +24,6 @@ namespace UnityEngine
             if (!s_Shaders.TryGetValue(name, out var s)) s_Shaders[name] = s = new Shader(name);
             return s;
         }
-        public int renderQueue { get; set; } = 2000;
 
         public static int PropertyToID(string name)
         {
@@ -32,21 +31,14 @@ namespace UnityEngine
             return id;
         }
         internal static string IdToName(int id) => s_Names[id];
-        public static void SetGlobalColor(string name, Color c) => s_Globals[PropertyToID(name)] = c;
         public static void SetGlobalColor(int id, Color c) => s_Globals[id] = c;
-        public static Color GetGlobalColor(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Color c ? c : default;
         public static Color GetGlobalColor(int id) => s_Globals.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public static void SetGlobalFloat(string name, float f) => s_Globals[PropertyToID(name)] = f;
         public static void SetGlobalFloat(int id, float f) => s_Globals[id] = f;
-        public static void SetGlobalInt(string name, int i) => s_Globals[PropertyToID(name)] = (float)i;
         public static void SetGlobalInt(int id, int i) => s_Globals[id] = (float)i;
-        public static void SetGlobalVector(string name, Vector4 v) => s_Globals[PropertyToID(name)] = v;
         public static void SetGlobalVector(int id, Vector4 v) => s_Globals[id] = v;
         public static void SetGlobalTexture(string name, Texture t) => s_Globals[PropertyToID(name)] = t;
-        public static void SetGlobalTexture(int id, Texture t) => s_Globals[id] = t;
         public static void EnableKeyword(string keyword) => s_Keywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_Keywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_Keywords.Contains(keyword);
     }
 
     public partial class Material : Object
@@ -68,24 +60,17 @@ namespace UnityEngine
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
         public bool HasProperty(string name) => m_Props.ContainsKey(name) || Array.IndexOf(Shader.CommonProperties, name) >= 0;
-        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
         T Get<T>(string name, T fallback) => m_Props.TryGetValue(name, out var v) && v is T t ? t : fallback;
         public void SetColor(string name, Color c) => m_Props[name] = c;
         public void SetColor(int id, Color c) => SetColor(Shader.IdToName(id), c);
         public Color GetColor(string name) => Get(name, name == "_Color" || name == "_BaseColor" ? Color.white : default(Color));
-        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
         public void SetFloat(string name, float f) => m_Props[name] = f;
-        public void SetFloat(int id, float f) => SetFloat(Shader.IdToName(id), f);
         public float GetFloat(string name) => Get(name, name == "_Cull" || name == "_CullMode" ? 2f : 0f); // culling defaults to Back, as in Unity
-        public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
         public void SetInt(string name, int i) => m_Props[name] = (float)i;
-        public void SetInt(int id, int i) => SetInt(Shader.IdToName(id), i);
         public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int id) => GetInt(Shader.IdToName(id));
         public void SetTexture(string name, Texture t) => m_Props[name] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
         public void SetTextureScale(string name, Vector2 s) => m_Props[name + "_ST.scale"] = s;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureOffset(string name, Vector2 o) => m_Props[name + "_ST.offset"] = o;
@@ -97,7 +82,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetBuffer(string name, ComputeBuffer value) => m_Props[name] = value;
-        public void SetBuffer(int id, ComputeBuffer value) => SetBuffer(Shader.IdToName(id), value);
         // A checksum of the shader name, keywords and property values.
         public int ComputeCRC()
         {
@@ -110,7 +94,6 @@ namespace UnityEngine
             }
         }
         public void CopyPropertiesFromMaterial(Material mat) { m_Props = new Dictionary<string, object>(mat.m_Props); m_Keywords = new HashSet<string>(mat.m_Keywords); }
-        public void Lerp(Material start, Material end, float t) { foreach (var k in start.m_Props.Keys) if (start.m_Props[k] is Color a && end.m_Props.TryGetValue(k, out var b) && b is Color bc) SetColor(k, Color.Lerp(a, bc, t)); }
 
         internal override Object CloneObject()
         {

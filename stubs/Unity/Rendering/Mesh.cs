@@ -51,7 +51,6 @@ namespace UnityEngine
             set { Clear(true, false); SetTriangles(value, 0); }
         }
 
-        public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout) => Clear(keepVertexLayout, true);
         void Clear(bool keep, bool vertices)
         {
@@ -65,18 +64,8 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetVertices(List<Vector3> v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
-        public void SetVertices(Vector3[] v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(m_Vertices); }
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(m_Normals); }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
         public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector2)v)); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector3)v)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel]); }
 
         public SubMeshDescriptor GetSubMesh(int index) => m_SubMeshes[index];
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
@@ -95,12 +84,9 @@ namespace UnityEngine
             for (int i = 0; i < r.Length; i++) r[i] = m_Indices[d.indexStart + i] + (applyBaseVertex ? d.baseVertex : 0);
             return r;
         }
-        public void GetIndices(List<int> indices, int submesh, bool applyBaseVertex = true) { indices.Clear(); indices.AddRange(GetIndices(submesh, applyBaseVertex)); }
         public int[] GetTriangles(int submesh) => GetIndices(submesh);
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
 
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
@@ -131,7 +117,6 @@ namespace UnityEngine
             for (int i = submesh + 1; i < m_SubMeshes.Count; i++) { var n = m_SubMeshes[i]; n.indexStart += with.Length - d.indexCount; m_SubMeshes[i] = n; }
         }
 
-        public void SetIndexBufferParams(int indexCount, IndexFormat format) { indexFormat = format; Array.Resize(ref m_Indices, indexCount); }
 
         Bounds IndexBounds(int start, int count, int baseVertex)
         {
@@ -211,7 +196,6 @@ namespace UnityEngine
                 default: int ch = attr - VertexAttribute.TexCoord0; return ch >= 0 && ch < 8 && m_UV[ch].Length > 0;
             }
         }
-        public void Optimize() { }
 
         internal override Object CloneObject()
         {

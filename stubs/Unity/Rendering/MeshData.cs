@@ -59,8 +59,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetVertexAttributeOffset(VertexAttribute attr) => Offset(Layout, attr);
-        public int GetVertexBufferStride(int stream) => Stride(Layout, stream);
 
         // Sizes every attribute of the layout to vertexCount and drops the others.
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
@@ -78,14 +76,9 @@ namespace UnityEngine
                 if (Has(VertexAttribute.TexCoord0 + i)) m_UVDim[i] = attributes.First(x => x.attribute == VertexAttribute.TexCoord0 + i).dimension;
             }
         }
-        public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) => SetVertexBufferParams(vertexCount, attributes.ToArray());
 
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
             => WriteStream(ToBytes(data, dataStart, count), stream, meshBufferStart);
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
-        public void SetVertexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetVertexBufferData(data.GetSubArray(dataStart, count).ToArray(), 0, meshBufferStart, count, stream, flags);
 
         static byte[] ToBytes<T>(T[] data, int start, int count) where T : struct
         {
@@ -281,7 +274,6 @@ namespace UnityEngine
                 m_Store.VertexCount = vertexCount;
                 m_Store.AllocStreams();
             }
-            public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) => SetVertexBufferParams(vertexCount, attributes.ToArray());
             public void SetIndexBufferParams(int indexCount, IndexFormat format)
             {
                 m_Store.IndexCount = indexCount; m_Store.IndexFormat = format;
@@ -304,18 +296,6 @@ namespace UnityEngine
                 Marshal.Copy(m_Store.Indices, b, 0, b.Length);
                 for (int i = 0; i < dst.Length; i++)
                     dst[i] = (m_Store.IndexFormat == IndexFormat.UInt16 ? BitConverter.ToUInt16(b, (start + i) * 2) : (int)BitConverter.ToUInt32(b, (start + i) * 4)) + baseVertex;
-            }
-            public void GetIndices(NativeArray<int> outIndices, int submesh, bool applyBaseVertex = true)
-            {
-                var d = GetSubMesh(submesh); var a = new int[d.indexCount];
-                ReadIndices(a, d.indexStart, applyBaseVertex ? d.baseVertex : 0);
-                outIndices.CopyFrom(a);
-            }
-            public void GetIndices(NativeArray<ushort> outIndices, int submesh, bool applyBaseVertex = true)
-            {
-                var d = GetSubMesh(submesh); var a = new int[d.indexCount];
-                ReadIndices(a, d.indexStart, applyBaseVertex ? d.baseVertex : 0);
-                outIndices.CopyFrom(a.Select(i => (ushort)i).ToArray());
             }
 
             void ReadAttribute<T>(VertexAttribute attr, T[] dst, Func<Vector4, T> make)

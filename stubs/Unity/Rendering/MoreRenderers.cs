@@ -1,6 +1,6 @@
 // Stands in for more of Unity's rendering types: LODGroup/LOD, LineRenderer, SpriteRenderer,
 // TextMesh, MaterialPropertyBlock, ComputeBuffer, Graphics, Gizmos, GL, CommandBuffer, ScreenCapture,
-// SystemInfo, Skybox. They keep their settings and data; nothing is drawn.
+// SystemInfo. They keep their settings and data; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -17,7 +17,6 @@ namespace UnityEngine
     public partial class LODGroup : Component
     {
         LOD[] m_LODs { get => Native(new LOD[0]); set => SetNative(value); }
-        public bool enabled { get => Native<bool>(true); set => SetNative(value); }
         public Vector3 localReferencePoint { get => Native<Vector3>(default(Vector3)); set => SetNative(value); }
         public float size { get => Native<float>(1f); set => SetNative(value); }
         public int lodCount => m_LODs.Length;
@@ -41,7 +40,6 @@ namespace UnityEngine
         Vector3[] m_Positions { get => Native(new Vector3[0]); set => SetNative(value); }
         public int positionCount { get => m_Positions.Length; set { var p = m_Positions; Array.Resize(ref p, value); m_Positions = p; } }
         public bool useWorldSpace { get => Native<bool>(true); set => SetNative(value); }
-        public bool loop { get => Native<bool>(default(bool)); set => SetNative(value); }
         public float startWidth { get => Native<float>(1f); set => SetNative(value); }
         public float endWidth { get => Native<float>(1f); set => SetNative(value); }
         public Color startColor { get => Native<Color>(Color.white); set => SetNative(value); }
@@ -73,29 +71,14 @@ namespace UnityEngine
     public partial class TextMesh : Component
     {
         public string text { get => Native<string>(""); set => SetNative(value); }
-        public Font font { get => Native<Font>(default(Font)); set => SetNative(value); }
         public int fontSize { get => Native<int>(default(int)); set => SetNative(value); }
         public float characterSize { get => Native<float>(1f); set => SetNative(value); }
-        public float lineSpacing { get => Native<float>(1f); set => SetNative(value); }
-        public FontStyle fontStyle { get => Native<FontStyle>(default(FontStyle)); set => SetNative(value); }
-        public TextAnchor anchor { get => Native<TextAnchor>(default(TextAnchor)); set => SetNative(value); }
         public Color color { get => Native<Color>(Color.white); set => SetNative(value); }
     }
 
     public sealed partial class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
-        public void Clear() => m_Values.Clear();
-        public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int id, Color value) => m_Values["#" + id] = value;
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int id, float value) => m_Values["#" + id] = value;
-        public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int id, Texture value) => m_Values["#" + id] = value;
-        public void SetBuffer(string name, ComputeBuffer value) => m_Values[name] = value;
-        public Color GetColor(string name) => m_Values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public float GetFloat(string name) => m_Values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
     }
     public partial class Renderer
     {
@@ -105,15 +88,10 @@ namespace UnityEngine
     public sealed partial class ComputeBuffer : IDisposable
     {
         Array m_Data;
-        public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type) { this.count = count; this.stride = stride; }
+        public ComputeBuffer(int count, int stride, ComputeBufferType type) { this.count = count; }
         public int count { get; }
-        public int stride { get; }
-        public string name { get; set; }
-        public bool IsValid() => !m_Released;
         bool m_Released;
         public void SetData(Array data) => m_Data = (Array)data.Clone();
-        public void SetData<T>(List<T> data) where T : struct => m_Data = data.ToArray();
         public void Release() => m_Released = true;
         public void Dispose() => Release();
     }
@@ -121,27 +99,16 @@ namespace UnityEngine
     public static partial class Graphics
     {
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties) { }
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
         public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
     }
 
     public static partial class Gizmos
     {
         public static Color color { get; set; } = Color.white;
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
     }
 
     public static partial class ScreenCapture
@@ -162,7 +129,6 @@ namespace UnityEngine
         public static long maxGraphicsBufferSize => 2147483648L;
     }
 
-    public partial class Skybox : Behaviour { public Material material { get => Native<Material>(default(Material)); set => SetNative(value); } }
 }
 
 namespace UnityEngine.Rendering
@@ -178,23 +144,12 @@ namespace UnityEngine.Rendering
     public partial class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "";
-        public void Clear() { }
-        public void Release() { }
         public void Dispose() { }
         public void Blit(Texture source, RenderTargetIdentifier dest) { }
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
-        public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth) { }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
-        public void SetGlobalFloat(string name, float value) { }
-        public void SetGlobalColor(string name, Color value) { }
-        public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
     }
 }
 

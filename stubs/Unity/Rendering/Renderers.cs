@@ -24,7 +24,6 @@ namespace UnityEngine
         Material[] m_Materials { get => Native(new Material[0]); set => SetNative(value); }
         bool m_Owned { get => Native(false); set => SetNative(value); }
         public bool enabled { get => Native<bool>(true); set => SetNative(value); }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get => Native<ShadowCastingMode>(ShadowCastingMode.On); set => SetNative(value); }
         public bool receiveShadows { get => Native<bool>(true); set => SetNative(value); }
 
@@ -41,7 +40,6 @@ namespace UnityEngine
             }
             set { sharedMaterials = value; m_Owned = true; }
         }
-        public void GetMaterials(System.Collections.Generic.List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         protected virtual Bounds LocalBounds => default;
         Bounds? m_CustomBounds { get => Native<Bounds?>(null); set => SetNative(value); }
@@ -74,7 +72,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get => Native<Mesh>(default(Mesh)); set => SetNative(value); }
         protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
-        public void BakeMesh(Mesh mesh) { if (sharedMesh == null) return; mesh.Clear(); mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; for (int s = 0; s < sharedMesh.subMeshCount; s++) mesh.SetTriangles(sharedMesh.GetTriangles(s), s); }
     }
 }
 

@@ -29,7 +29,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { Reinitialize(width, height); format = textureFormat; name = ""; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, true, linear) { }
 
         public override int width { get => m_W; set { } }
         public override int height { get => m_H; set { } }
@@ -38,14 +37,12 @@ namespace UnityEngine
         public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 255), 16).ToArray()); return t; } }
 
         public bool Reinitialize(int width, int height) { m_W = width; m_H = height; m_Pixels = new Color32[width * height]; return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         public Color GetPixel(int x, int y) => m_Pixels[Clamp(y, m_H) * m_W + Clamp(x, m_W)];
         public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_W), (int)(v * m_H));
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = c; }
         int Clamp(int v, int size) => wrapMode == TextureWrapMode.Repeat ? ((v % size) + size) % size : Math.Max(0, Math.Min(size - 1, v));
         public Color[] GetPixels() => m_Pixels.Select(c => (Color)c).ToArray();
-        public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             var r = new Color[blockWidth * blockHeight];
@@ -53,15 +50,12 @@ namespace UnityEngine
             return r;
         }
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels(Color[] colors) { for (int i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i]; }
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * m_W + x + i] = colors[j * blockWidth + i];
         }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i]; }
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
         // Nothing is rendered, so what is read is transparent black.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -70,8 +64,6 @@ namespace UnityEngine
         }
         internal override Object CloneObject() { var t = (Texture2D)base.CloneObject(); t.m_Pixels = (Color32[])m_Pixels.Clone(); return t; }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         int BytesPerPixel => format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 || format == TextureFormat.R8 ? 1 : 4;
         public byte[] GetRawTextureData()
@@ -99,7 +91,6 @@ namespace UnityEngine
                 else m_Pixels[i] = new Color32(data[i * bpp], data[i * bpp + 1], data[i * bpp + 2], bpp == 4 ? data[i * 4 + 3] : (byte)255);
             }
         }
-        public void LoadRawTextureData(IntPtr data, int size) { var b = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, b, 0, size); LoadRawTextureData(b); }
 
         // Rows are stored bottom-up, as in Unity; image files are top-down.
         internal bool Decode(byte[] data)
@@ -163,8 +154,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
@@ -175,10 +164,8 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit);
     }
 }

@@ -52,11 +52,9 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { m_Data = data; }
         public int handle => m_Data?.Handle ?? 0;
         public string name { get => m_Data?.Name; set { if (m_Data != null) m_Data.Name = value; } }
-        public string path => m_Data?.Path ?? "";
         public bool isLoaded => m_Data != null && m_Data.IsLoaded;
         public bool IsValid() => m_Data != null && !m_Data.IsAsset;
         public GameObject[] GetRootGameObjects() => m_Data?.Roots().ToArray() ?? new GameObject[0];
-        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
         public bool Equals(Scene o) => handle == o.handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -83,10 +81,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(Lookup(sceneName), mode, false);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Load(Lookup(sceneBuildIndex), mode, false);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Load(Lookup(sceneName), mode, true);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Load(Lookup(sceneBuildIndex), mode, true);
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene)

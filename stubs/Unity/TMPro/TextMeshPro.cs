@@ -40,7 +40,6 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
-        public Vector4 margin { get; set; }
         public float lineSpacing { get; set; }
         public TMP_TextInfo textInfo
         {
@@ -93,11 +92,7 @@ namespace TMPro
                 return b;
             }
         }
-        public Bounds bounds => textBounds;
         public Material fontSharedMaterial { get => material; set => material = value; }
-        // TMP's {0:2} means argument 0 with 2 decimals.
-        static string Format(string s, params float[] args) =>
-            System.Text.RegularExpressions.Regex.Replace(s, @"\{(\d)(?::(\d))?\}", m => args[int.Parse(m.Groups[1].Value)].ToString("F" + (m.Groups[2].Success ? m.Groups[2].Value : "0"), System.Globalization.CultureInfo.InvariantCulture));
         public string GetParsedText() => richText ? System.Text.RegularExpressions.Regex.Replace(m_text, "<[^>]*>", "") : m_text;
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
@@ -106,7 +101,6 @@ namespace TMPro
 
     public partial class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
         [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public partial class SelectionEvent : UnityEvent<string> { }
@@ -121,8 +115,6 @@ namespace TMPro
         public TMP_Text textComponent { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
         public Graphic placeholder { get; set; }
-        public ContentType contentType { get; set; }
-        public bool readOnly { get; set; }
         public int caretPosition { get; set; }
         public int stringPosition { get => caretPosition; set => caretPosition = value; }
         public bool isFocused { get; private set; }
@@ -155,12 +147,9 @@ namespace TMPro
             [SerializeField] string m_Text; [SerializeField] Sprite m_Image; [SerializeField] Color m_Color = Color.white;
             public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
             public OptionData(string text, Sprite image, Color color) { m_Text = text; m_Image = image; m_Color = color; }
             public string text { get => m_Text; set => m_Text = value; }
             public Sprite image { get => m_Image; set => m_Image = value; }
-            public Color color { get => m_Color; set => m_Color = value; }
         }
         [Serializable] public partial class OptionDataList { [SerializeField] List<OptionData> m_Options = new List<OptionData>(); public List<OptionData> options { get => m_Options; set => m_Options = value; } }
         [Serializable] public partial class DropdownEvent : UnityEvent<int> { }
@@ -168,10 +157,8 @@ namespace TMPro
         [SerializeField] OptionDataList m_Options = new OptionDataList();
         [SerializeField] int m_Value;
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
-        public RectTransform template { get; set; }
         public TMP_Text captionText { get; set; }
         public Image captionImage { get; set; }
-        public TMP_Text placeholder { get; set; }
         public bool IsExpanded { get; private set; }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -192,10 +179,8 @@ namespace TMPro
         }
         public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
         public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
         public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
-        public void Hide() => IsExpanded = false;
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }
 }

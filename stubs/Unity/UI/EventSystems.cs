@@ -36,8 +36,6 @@ namespace UnityEngine.EventSystems
             ExecuteEvents.Execute(selected, pointer, ExecuteEvents.selectHandler);
             alreadySelecting = false;
         }
-        public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
     }
 
     public abstract partial class BaseInputModule : UIBehaviour { }
@@ -45,7 +43,6 @@ namespace UnityEngine.EventSystems
     public abstract partial class AbstractEventData
     {
         protected bool m_Used;
-        public virtual bool used => m_Used;
         public virtual void Use() => m_Used = true;
         public virtual void Reset() => m_Used = false;
     }
@@ -58,10 +55,7 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public List<GameObject> hovered = new List<GameObject>();
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public int clickCount { get; set; }
-        public bool dragging { get; set; }
         public InputButton button { get; set; }
     }
 

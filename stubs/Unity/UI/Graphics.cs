@@ -1,4 +1,4 @@
-// Stands in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage, Text, Mask,
+// Stands in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage, Text,
 // Shadow/Outline): they keep colour, sprite/texture and text state; nothing is drawn.
 using System;
 using System.Linq;
@@ -18,12 +18,8 @@ namespace UnityEngine.UI
         public static Material defaultGraphicMaterial => s_Default ?? (s_Default = new Material(Shader.Find("UI/Default")));
         static Material s_Default;
         public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-        public int depth => transform.GetSiblingIndex();
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera) => raycastTarget && isActiveAndEnabled;
     }
 
     public abstract partial class MaskableGraphic : Graphic
@@ -47,7 +43,6 @@ namespace UnityEngine.UI
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
         public bool preserveAspect { get; set; }
-        public override Texture mainTexture => overrideSprite?.texture;
     }
 
     public partial class RawImage : MaskableGraphic
@@ -56,7 +51,6 @@ namespace UnityEngine.UI
         [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
         public Texture texture { get => m_Texture; set => m_Texture = value; }
         public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
-        public override Texture mainTexture => m_Texture;
     }
 
     public partial class Text : MaskableGraphic
@@ -75,12 +69,6 @@ namespace UnityEngine.UI
         public float lineSpacing { get; set; } = 1f;
     }
 
-    public partial class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
-        public Graphic graphic => GetComponent<Graphic>();
-    }
 
     public abstract partial class BaseMeshEffect : UIBehaviour { }
     public partial class Shadow : BaseMeshEffect

@@ -87,7 +87,6 @@ namespace UnityEngine
         float m_Alpha { get => Native(1f); set => SetNative(value); }
         public bool cull { get => Native<bool>(default(bool)); set => SetNative(value); }
         public void SetAlpha(float alpha) => m_Alpha = alpha;
-        public void Clear() { }
     }
 
     [Serializable]
@@ -96,10 +95,6 @@ namespace UnityEngine
         public RectOffset() { }
         public int left { get; set; }
         public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
@@ -110,8 +105,6 @@ namespace UnityEngine
     public sealed partial class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 14;
     }
 
     public static partial class RectTransformUtility

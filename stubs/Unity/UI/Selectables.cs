@@ -42,10 +42,6 @@ namespace UnityEngine.UI
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
-        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
-        public Transition transition { get; set; } = Transition.ColorTint;
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        protected bool IsPressed() => m_Pressed;
         [NonSerialized] bool m_Pressed;
 
         // Interactable, and no CanvasGroup above it forbids interaction.
@@ -93,11 +89,6 @@ namespace UnityEngine.UI
 
         public bool isOn { get => m_IsOn; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set { m_Group?.UnregisterToggle(this); m_Group = value; if (value != null && IsActive()) { value.RegisterToggle(this); if (m_IsOn) value.NotifyToggleOn(this); } }
-        }
         protected override void OnEnable() { base.OnEnable(); if (m_Group != null) { m_Group.RegisterToggle(this); if (m_IsOn) m_Group.NotifyToggleOn(this); } }
         protected override void OnDisable() { m_Group?.UnregisterToggle(this); base.OnDisable(); }
 
@@ -137,13 +128,11 @@ namespace UnityEngine.UI
 
     public partial class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public partial class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
         [SerializeField] bool m_WholeNumbers;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Direction direction { get; set; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
@@ -160,19 +149,15 @@ namespace UnityEngine.UI
 
     public partial class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public partial class ScrollEvent : UnityEvent<float> { }
         [SerializeField] float m_Value;
         [SerializeField] int m_NumberOfSteps;
         [SerializeField] ScrollEvent m_OnValueChanged = new ScrollEvent();
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Direction direction { get; set; }
         public float value
         {
             get { float v = m_Value; if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1); return v; }
             set => Set(value, true);
         }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
         void Set(float input, bool sendCallback)
         {
             float old = m_Value;
@@ -183,7 +168,6 @@ namespace UnityEngine.UI
 
     public partial class InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
         [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
 
@@ -192,16 +176,11 @@ namespace UnityEngine.UI
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
-        public ContentType contentType { get; set; }
         public bool readOnly { get; set; }
         public int caretPosition { get; set; }
         public bool isFocused { get; private set; }
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
         public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
         void SetText(string value, bool sendCallback)
         {
             value = value ?? "";
@@ -214,7 +193,6 @@ namespace UnityEngine.UI
         }
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
         public void DeactivateInputField() { if (!isFocused) return; isFocused = false; m_OnEndEdit.Invoke(m_Text); }
-        public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
@@ -228,8 +206,6 @@ namespace UnityEngine.UI
             [SerializeField] string m_Text; [SerializeField] Sprite m_Image;
             public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
             public string text { get => m_Text; set => m_Text = value; }
             public Sprite image { get => m_Image; set => m_Image = value; }
         }
@@ -239,14 +215,12 @@ namespace UnityEngine.UI
         [SerializeField] OptionDataList m_Options = new OptionDataList();
         [SerializeField] int m_Value;
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
-        public RectTransform template { get; set; }
         public Text captionText { get; set; }
         public Image captionImage { get; set; }
         public bool IsExpanded { get; private set; }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public int value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(int input) => Set(input, false);
         void Set(int v, bool sendCallback)
         {
             if (Application.isPlaying && (v == m_Value || options.Count == 0)) return;
@@ -262,21 +236,12 @@ namespace UnityEngine.UI
         }
         public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
-        public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
         public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
-        public void Hide() => IsExpanded = false;
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }
 
     public partial class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public bool inertia { get; set; } = true;
-        public Scrollbar verticalScrollbar { get; set; }
-        public Vector2 velocity { get; set; }
     }
 }

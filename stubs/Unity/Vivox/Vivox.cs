@@ -27,7 +27,6 @@ namespace Unity.Services.Authentication
     public interface IAuthenticationService
     {
         bool IsSignedIn { get; }
-        string PlayerId { get; }
         Task SignInAnonymouslyAsync();
     }
 
@@ -90,7 +89,6 @@ namespace Unity.Services.Vivox
         event Action ConnectionRecovered;
         event Action ConnectionFailedToRecover;
 
-        bool IsLoggedIn { get; }
         void MuteInputDevice();
         void UnmuteInputDevice();
         Task InitializeAsync();

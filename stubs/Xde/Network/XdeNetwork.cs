@@ -88,7 +88,6 @@ namespace XdeNetwork
     {
         readonly Dictionary<string, Delegate> m_handlers = new Dictionary<string, Delegate>();
 
-        public Task BindSynchronizedRPCAsync(string topic, Func<Task> handler) => Bind(topic, handler);
         public Task BindSynchronizedRPCAsync<T1>(string topic, Func<T1, Task> handler) => Bind(topic, handler);
         public Task BindSynchronizedRPCAsync<T1, T2>(string topic, Func<T1, T2, Task> handler) => Bind(topic, handler);
         public Task BindSynchronizedRPCAsync<T1, T2, T3>(string topic, Func<T1, T2, T3, Task> handler) => Bind(topic, handler);
@@ -99,8 +98,6 @@ namespace XdeNetwork
             return Task.CompletedTask;
         }
 
-        /// <summary>Calls the topic on the session's clients: here only this client, and only when `includeSelf`.</summary>
-        public Task CallSynchronizedRPCAsync(string topic, bool includeSelf, params object[] args) => Call(topic, includeSelf, args);
         public Task CallSynchronizedRPCAsync<T1>(string topic, bool includeSelf, T1 a) => Call(topic, includeSelf, a);
         public Task CallSynchronizedRPCAsync<T1, T2>(string topic, bool includeSelf, T1 a, T2 b) => Call(topic, includeSelf, a, b);
 

@@ -1,4 +1,4 @@
-// Stands in for Zenject's contexts and installers: MonoInstaller/Installer, SceneContext (on Awake it
+// Stands in for Zenject's contexts and installers: MonoInstaller, SceneContext (on Awake it
 // installs its installers and injects the scene's MonoBehaviours), ProjectContext, and the
 // IInitializable/ITickable/ILateTickable/IFixedTickable interfaces run by the scene context.
 using System;
@@ -8,12 +8,11 @@ using UnityEngine;
 
 namespace Zenject
 {
-    public interface IInstaller { void InstallBindings(); bool IsEnabled { get; } }
+    public interface IInstaller { }
     public interface IInitializable { void Initialize(); }
     public interface ITickable { void Tick(); }
     public interface ILateTickable { void LateTick(); }
     public interface IFixedTickable { void FixedTick(); }
-    public interface ILateDisposable { void LateDispose(); }
 
     public abstract class InstallerBase : IInstaller
     {
@@ -21,21 +20,14 @@ namespace Zenject
         public virtual bool IsEnabled => true;
         public abstract void InstallBindings();
     }
-    public abstract class Installer : InstallerBase { }
-    public abstract class Installer<TDerived> : InstallerBase where TDerived : Installer<TDerived>
-    {
-        public static void Install(DiContainer container) => container.Instantiate<TDerived>().InstallBindings();
-    }
 
     public class MonoInstallerBase : MonoBehaviour, IInstaller
     {
         [Inject] protected DiContainer Container { get; set; }
-        public virtual bool IsEnabled => enabled;
         public virtual void Start() { }
         public virtual void InstallBindings() => throw new NotImplementedException();
     }
     public class MonoInstaller : MonoInstallerBase { }
-    public class MonoInstaller<TDerived> : MonoInstaller where TDerived : MonoInstaller<TDerived> { }
     public class ScriptableObjectInstaller : ScriptableObject, IInstaller
     {
         [Inject] protected DiContainer Container { get; set; }
@@ -50,8 +42,6 @@ namespace Zenject
         readonly List<InstallerBase> _normalInstallers = new List<InstallerBase>();
         public DiContainer Container { get; protected set; }
         public IEnumerable<MonoInstaller> Installers { get => _monoInstallers; set => _monoInstallers = value.ToList(); }
-        public IEnumerable<ScriptableObjectInstaller> ScriptableObjectInstallers { get => _scriptableObjectInstallers; set => _scriptableObjectInstallers = value.ToList(); }
-        public void AddNormalInstaller(InstallerBase installer) => _normalInstallers.Add(installer);
 
         // Installers listed on the context, or else the MonoInstallers on its GameObject and children.
         protected void InstallInstallers()
@@ -144,14 +134,4 @@ namespace Zenject
         void OnDestroy() { foreach (var d in m_Managed.OfType<IDisposable>()) d.Dispose(); }
     }
 
-    public class GameObjectContext : Context
-    {
-        void Awake()
-        {
-            var parent = GetComponentsInParent<SceneContext>(true).FirstOrDefault()?.Container ?? FindObjectOfType<SceneContext>()?.Container ?? ProjectContext.Instance.Container;
-            Container = new DiContainer(parent);
-            InstallInstallers();
-            Container.InjectGameObject(gameObject);
-        }
-    }
 }

@@ -44,7 +44,6 @@ namespace Battlehub.RTCommon
             }
         }
 
-        public GameObject activeGameObject => m_gameObjects.FirstOrDefault();
     }
 
     /// <summary>Events about the objects the editor exposes.</summary>
@@ -52,7 +51,6 @@ namespace Battlehub.RTCommon
     {
         public event Action<ExposeToEditor, Component> ComponentAdded;
 
-        public void RaiseComponentAdded(ExposeToEditor p_object, Component p_component) => ComponentAdded?.Invoke(p_object, p_component);
     }
 
     /// <summary>Pointer buttons as the editor reads them (set by the input layer).</summary>
@@ -60,11 +58,6 @@ namespace Battlehub.RTCommon
     {
         private readonly HashSet<int> m_pointersDown = new HashSet<int>();
 
-        public void SetPointerDown(int p_button, bool p_down)
-        {
-            if (p_down) m_pointersDown.Add(p_button);
-            else m_pointersDown.Remove(p_button);
-        }
 
         public bool GetPointerDown(int p_button) => m_pointersDown.Contains(p_button);
     }
@@ -96,7 +89,6 @@ namespace Battlehub.RTCommon
         RuntimeInput Input { get; }
         CursorHelper CursorHelper { get; }
         RuntimeWindow PointerOverWindow { get; }
-        RuntimeWindow ActiveWindow { get; }
         bool IsInputFieldFocused { get; }
         event Action<RuntimeWindow> ActiveWindowChanged;
         RuntimeWindow GetWindow(RuntimeWindowType p_type);
@@ -116,7 +108,6 @@ namespace Battlehub.RTCommon
         public CursorHelper CursorHelper { get; } = new CursorHelper();
         public RuntimeWindow PointerOverWindow { get; set; }
         public bool IsInputFieldFocused { get; set; }
-        public RuntimeWindow ActiveWindow => m_activeWindow;
 
         public event Action<RuntimeWindow> ActiveWindowChanged;
         /// <summary>Raised with the window about to become active, before ActiveWindowChanged.</summary>

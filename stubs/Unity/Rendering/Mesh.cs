@@ -23,7 +23,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
         public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
@@ -52,7 +51,6 @@ namespace UnityEngine
             set { Clear(true, false); SetTriangles(value, 0); }
         }
 
-        public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout) => Clear(keepVertexLayout, true);
         void Clear(bool keep, bool vertices)
         {
@@ -66,31 +64,8 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetVertices(List<Vector3> v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
-        public void SetVertices(Vector3[] v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(m_Vertices); }
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetNormals(Vector3[] n) => normals = n;
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(m_Normals); }
-        public void SetTangents(List<Vector4> t) => tangents = t.ToArray();
-        public void SetTangents(Vector4[] t) => tangents = t;
-        public void GetTangents(List<Vector4> t) { t.Clear(); t.AddRange(m_Tangents); }
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(Color[] c) => colors = c;
-        public void SetColors(List<Color32> c) => colors32 = c.ToArray();
-        public void SetColors(Color32[] c) => colors32 = c;
-        public void GetColors(List<Color> c) { c.Clear(); c.AddRange(m_Colors); }
-        public void GetColors(List<Color32> c) { c.Clear(); c.AddRange(colors32); }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
         public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector2)v)); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel].Select(v => (Vector3)v)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(m_UV[channel]); }
 
         public SubMeshDescriptor GetSubMesh(int index) => m_SubMeshes[index];
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
@@ -101,8 +76,6 @@ namespace UnityEngine
         public void SetSubMeshes(List<SubMeshDescriptor> desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) { subMeshCount = desc.Count; for (int i = 0; i < desc.Count; i++) SetSubMesh(i, desc[i], flags); }
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indexCount;
-        public uint GetIndexStart(int submesh) => (uint)m_SubMeshes[submesh].indexStart;
-        public uint GetBaseVertex(int submesh) => (uint)m_SubMeshes[submesh].baseVertex;
         public int[] GetIndices(int submesh) => GetIndices(submesh, true);
         public int[] GetIndices(int submesh, bool applyBaseVertex)
         {
@@ -111,12 +84,9 @@ namespace UnityEngine
             for (int i = 0; i < r.Length; i++) r[i] = m_Indices[d.indexStart + i] + (applyBaseVertex ? d.baseVertex : 0);
             return r;
         }
-        public void GetIndices(List<int> indices, int submesh, bool applyBaseVertex = true) { indices.Clear(); indices.AddRange(GetIndices(submesh, applyBaseVertex)); }
         public int[] GetTriangles(int submesh) => GetIndices(submesh);
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
 
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
@@ -147,10 +117,6 @@ namespace UnityEngine
             for (int i = submesh + 1; i < m_SubMeshes.Count; i++) { var n = m_SubMeshes[i]; n.indexStart += with.Length - d.indexCount; m_SubMeshes[i] = n; }
         }
 
-        public void SetIndexBufferParams(int indexCount, IndexFormat format) { indexFormat = format; Array.Resize(ref m_Indices, indexCount); }
-        public void SetIndexBufferData(int[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) => Array.Copy(data, dataStart, m_Indices, meshBufferStart, count);
-        public void SetIndexBufferData(List<int> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) => SetIndexBufferData(data.ToArray(), dataStart, meshBufferStart, count, flags);
-        public void SetIndexBufferData(ushort[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) { for (int i = 0; i < count; i++) m_Indices[meshBufferStart + i] = data[dataStart + i]; }
 
         Bounds IndexBounds(int start, int count, int baseVertex)
         {
@@ -230,9 +196,6 @@ namespace UnityEngine
                 default: int ch = attr - VertexAttribute.TexCoord0; return ch >= 0 && ch < 8 && m_UV[ch].Length > 0;
             }
         }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
 
         internal override Object CloneObject()
         {

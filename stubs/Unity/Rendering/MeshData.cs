@@ -59,15 +59,6 @@ namespace UnityEngine
             }
         }
 
-        public int vertexAttributeCount => Layout.Length;
-        public int vertexBufferCount => Layout.Max(x => x.stream) + 1;
-        public VertexAttributeDescriptor[] GetVertexAttributes() => Layout;
-        public VertexAttributeDescriptor GetVertexAttribute(int index) => Layout[index];
-        public int GetVertexAttributeDimension(VertexAttribute attr) => Layout.FirstOrDefault(x => x.attribute == attr).dimension;
-        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => Layout.FirstOrDefault(x => x.attribute == attr).format;
-        public int GetVertexAttributeStream(VertexAttribute attr) => Layout.Any(x => x.attribute == attr) ? Layout.First(x => x.attribute == attr).stream : -1;
-        public int GetVertexAttributeOffset(VertexAttribute attr) => Offset(Layout, attr);
-        public int GetVertexBufferStride(int stream) => Stride(Layout, stream);
 
         // Sizes every attribute of the layout to vertexCount and drops the others.
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
@@ -85,19 +76,9 @@ namespace UnityEngine
                 if (Has(VertexAttribute.TexCoord0 + i)) m_UVDim[i] = attributes.First(x => x.attribute == VertexAttribute.TexCoord0 + i).dimension;
             }
         }
-        public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) => SetVertexBufferParams(vertexCount, attributes.ToArray());
 
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
             => WriteStream(ToBytes(data, dataStart, count), stream, meshBufferStart);
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
-        public void SetVertexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetVertexBufferData(data.GetSubArray(dataStart, count).ToArray(), 0, meshBufferStart, count, stream, flags);
-        public void SetIndexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-        {
-            var a = data.GetSubArray(dataStart, count);
-            for (int i = 0; i < count; i++) m_Indices[meshBufferStart + i] = Convert.ToInt32(a[i]);
-        }
 
         static byte[] ToBytes<T>(T[] data, int start, int count) where T : struct
         {
@@ -262,7 +243,6 @@ namespace UnityEngine
             internal MeshData(DataStore store) { m_Store = store; }
 
             public int vertexCount => m_Store.VertexCount;
-            public int vertexBufferCount => m_Store.Streams.Length;
             public IndexFormat indexFormat => m_Store.IndexFormat;
             public int subMeshCount
             {
@@ -285,9 +265,6 @@ namespace UnityEngine
             }
 
             public bool HasVertexAttribute(VertexAttribute attr) => m_Store.Layout.Any(x => x.attribute == attr);
-            public int GetVertexAttributeDimension(VertexAttribute attr) => m_Store.Layout.FirstOrDefault(x => x.attribute == attr).dimension;
-            public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => m_Store.Layout.FirstOrDefault(x => x.attribute == attr).format;
-            public int GetVertexAttributeStream(VertexAttribute attr) => HasVertexAttribute(attr) ? m_Store.Layout.First(x => x.attribute == attr).stream : -1;
             public int GetVertexAttributeOffset(VertexAttribute attr) => Offset(m_Store.Layout, attr);
             public int GetVertexBufferStride(int stream) => Stride(m_Store.Layout, stream);
 
@@ -297,7 +274,6 @@ namespace UnityEngine
                 m_Store.VertexCount = vertexCount;
                 m_Store.AllocStreams();
             }
-            public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) => SetVertexBufferParams(vertexCount, attributes.ToArray());
             public void SetIndexBufferParams(int indexCount, IndexFormat format)
             {
                 m_Store.IndexCount = indexCount; m_Store.IndexFormat = format;
@@ -321,18 +297,6 @@ namespace UnityEngine
                 for (int i = 0; i < dst.Length; i++)
                     dst[i] = (m_Store.IndexFormat == IndexFormat.UInt16 ? BitConverter.ToUInt16(b, (start + i) * 2) : (int)BitConverter.ToUInt32(b, (start + i) * 4)) + baseVertex;
             }
-            public void GetIndices(NativeArray<int> outIndices, int submesh, bool applyBaseVertex = true)
-            {
-                var d = GetSubMesh(submesh); var a = new int[d.indexCount];
-                ReadIndices(a, d.indexStart, applyBaseVertex ? d.baseVertex : 0);
-                outIndices.CopyFrom(a);
-            }
-            public void GetIndices(NativeArray<ushort> outIndices, int submesh, bool applyBaseVertex = true)
-            {
-                var d = GetSubMesh(submesh); var a = new int[d.indexCount];
-                ReadIndices(a, d.indexStart, applyBaseVertex ? d.baseVertex : 0);
-                outIndices.CopyFrom(a.Select(i => (ushort)i).ToArray());
-            }
 
             void ReadAttribute<T>(VertexAttribute attr, T[] dst, Func<Vector4, T> make)
             {
@@ -350,9 +314,6 @@ namespace UnityEngine
             }
             public void GetVertices(NativeArray<Vector3> outVertices) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.Position, a, x => (Vector3)x); outVertices.CopyFrom(a); }
             public void GetNormals(NativeArray<Vector3> outNormals) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.Normal, a, x => (Vector3)x); outNormals.CopyFrom(a); }
-            public void GetTangents(NativeArray<Vector4> outTangents) { var a = new Vector4[vertexCount]; ReadAttribute(VertexAttribute.Tangent, a, x => x); outTangents.CopyFrom(a); }
-            public void GetColors(NativeArray<Color> outColors) { var a = new Color[vertexCount]; ReadAttribute(VertexAttribute.Color, a, x => (Color)x); outColors.CopyFrom(a); }
-            public void GetColors(NativeArray<Color32> outColors) { var a = new Color32[vertexCount]; ReadAttribute(VertexAttribute.Color, a, x => (Color32)(Color)x); outColors.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector2> outUVs) { var a = new Vector2[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => (Vector2)x); outUVs.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector3> outUVs) { var a = new Vector3[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => (Vector3)x); outUVs.CopyFrom(a); }
             public void GetUVs(int channel, NativeArray<Vector4> outUVs) { var a = new Vector4[vertexCount]; ReadAttribute(VertexAttribute.TexCoord0 + channel, a, x => x); outUVs.CopyFrom(a); }

@@ -18,11 +18,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
         public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height));
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
     }
 
     public sealed partial class Texture2D : Texture
@@ -30,31 +25,24 @@ namespace UnityEngine
         Color32[] m_Pixels;
         int m_W, m_H;
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { Reinitialize(width, height); format = textureFormat; name = ""; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, true, linear) { }
 
         public override int width { get => m_W; set { } }
         public override int height { get => m_H; set { } }
 
         public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); return t; } }
         public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 255), 16).ToArray()); return t; } }
-        public static Texture2D grayTexture { get { var t = new Texture2D(4, 4); t.SetPixels32(Enumerable.Repeat(new Color32(128, 128, 128, 255), 16).ToArray()); return t; } }
 
         public bool Reinitialize(int width, int height) { m_W = width; m_H = height; m_Pixels = new Color32[width * height]; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         public Color GetPixel(int x, int y) => m_Pixels[Clamp(y, m_H) * m_W + Clamp(x, m_W)];
         public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_W), (int)(v * m_H));
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = c; }
         int Clamp(int v, int size) => wrapMode == TextureWrapMode.Repeat ? ((v % size) + size) % size : Math.Max(0, Math.Min(size - 1, v));
         public Color[] GetPixels() => m_Pixels.Select(c => (Color)c).ToArray();
-        public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             var r = new Color[blockWidth * blockHeight];
@@ -62,24 +50,12 @@ namespace UnityEngine
             return r;
         }
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels(Color[] colors) { for (int i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i]; }
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * m_W + x + i] = colors[j * blockWidth + i];
         }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i]; }
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct => LoadRawTextureData(ToBytes(data, sourceDataStartIndex));
-        static byte[] ToBytes<T>(T[] data, int start) where T : struct
-        {
-            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
-            var bytes = new byte[(data.Length - start) * size];
-            var h = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
-            try { System.Runtime.InteropServices.Marshal.Copy(h.AddrOfPinnedObject() + start * size, bytes, 0, bytes.Length); } finally { h.Free(); }
-            return bytes;
-        }
         // Nothing is rendered, so what is read is transparent black.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -88,9 +64,6 @@ namespace UnityEngine
         }
         internal override Object CloneObject() { var t = (Texture2D)base.CloneObject(); t.m_Pixels = (Color32[])m_Pixels.Clone(); return t; }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void Compress(bool highQuality) { }
 
         int BytesPerPixel => format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 || format == TextureFormat.R8 ? 1 : 4;
         public byte[] GetRawTextureData()
@@ -118,7 +91,6 @@ namespace UnityEngine
                 else m_Pixels[i] = new Color32(data[i * bpp], data[i * bpp + 1], data[i * bpp + 2], bpp == 4 ? data[i * 4 + 3] : (byte)255);
             }
         }
-        public void LoadRawTextureData(IntPtr data, int size) { var b = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, b, 0, size); LoadRawTextureData(b); }
 
         // Rows are stored bottom-up, as in Unity; image files are top-down.
         internal bool Decode(byte[] data)
@@ -160,15 +132,12 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Decode(data);
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.Encode(true, 0);
-        public static byte[] EncodeToJPG(this Texture2D tex) => tex.Encode(false, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => tex.Encode(false, quality);
     }
 
     public partial class UnityException : Exception
     {
         public UnityException() { }
         public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception inner) : base(message, inner) { }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, R8 = 16 }
@@ -180,33 +149,23 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
-    public enum SpriteMeshType { FullRect, Tight }
     public sealed partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) { var s = Create(texture, rect, pivot, pixelsPerUnit); s.border = border; return s; }
     }
 }

@@ -82,6 +82,9 @@ namespace UnityEngine
             c = (Component)Activator.CreateInstance(type, true);
             if (c is MonoBehaviour) ScriptableObject.EmptySerializedLists(c, typeof(MonoBehaviour));
             Attach(c);
+            // As Unity's Reset: a MeshCollider takes the MeshFilter's mesh, a BoxCollider fits its bounds.
+            if (c is MeshCollider mc) mc.sharedMesh = GetComponent<MeshFilter>()?.sharedMesh;
+            else if (c is BoxCollider bc && GetComponent<MeshFilter>()?.sharedMesh is Mesh m) { bc.center = m.bounds.center; bc.size = m.bounds.size; }
             Engine.OnComponentAdded(c);
             return c;
         }
@@ -144,7 +147,7 @@ namespace UnityEngine
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Quad: case PrimitiveType.Plane: go.AddComponent<MeshCollider>(); break;
                 default: go.AddComponent<BoxCollider>(); break;
             }

@@ -1,8 +1,9 @@
 // Stands in for UnityEngine's physics module (Collider types, Rigidbody, Physics queries, RaycastHit,
-// LayerMask): colliders hold their shape settings and bounds; Physics.Raycast tests those bounds
-// (B5/PhysicsRaycast.cs), the other queries hit nothing.
+// LayerMask): colliders hold their shape settings and bounds; Physics.Raycast and RaycastAll test
+// those bounds (B5/PhysicsRaycast.cs).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -75,7 +76,7 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Cast(ray.origin, ray.direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, out hitInfo, maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Hits(ray.origin, ray.direction, maxDistance, layerMask, q).ToArray();
         public static void BakeMesh(int meshID, bool convex) { }
     }
 

@@ -91,6 +91,29 @@ namespace XRTwin.Tests
         }
 
         [Fact]
+        public void PointCloudColouringIsSavedAndReadBack()
+        {
+            string l_folder = NewFolder();
+            var l_model = new DataModel(null);
+            l_model.Managers.PointClouds.AssetPath = l_folder;
+            var l_cloud = (PointCloudBehaviour)XRTwin.Data.Behaviour.CreateBehaviour(Feature.POINTCLOUD, EntityType.POINTCLOUD);
+            l_cloud.path = "cloud.pts";
+            var l_appearance = (PCAppearanceBehaviour)XRTwin.Data.Behaviour.CreateBehaviour(Feature.APPEARANCE, EntityType.POINTCLOUD);
+            l_appearance.gradient.SetKeys(new[] { new GradientColorKey(Color.red, 0f), new GradientColorKey(Color.blue, 1f) }, new[] { new GradientAlphaKey(1f, 0f) });
+            l_model.Managers.PointClouds.CreateEntity(new List<XRTwin.Data.Behaviour> { l_cloud, l_appearance });
+            string l_path = Path.Combine(l_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+
+            var l_opened = new DataModel(null);
+            var l_task = l_opened.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_opened.FinalizeLoad(l_task);
+
+            Assert.True(Assert.Single(l_opened.Entities).TryGetBehaviour(Feature.APPEARANCE, out PCAppearanceBehaviour l_read));
+            Assert.Equal(Color.blue, l_read.gradient.Evaluate(1f));
+        }
+
+        [Fact]
         public void CutOrForeignDataFileIsRefusedAndBuildsNothing()
         {
             string l_folder = NewFolder();

@@ -2,7 +2,8 @@
 // FIELD chunks (Data/Binary's DataChunk and FieldSpecialHeader) and back.
 //
 // Field ids: the [BinaryField(n)] index where the type's fields carry it (XRTwinProjectMetadata),
-// otherwise the public instance fields in declaration order, base class first (the behaviours).
+// otherwise the public and [SerializeField] instance fields (Unity's rule) in declaration order,
+// base class first (the behaviours).
 // Values are in BitConverter's byte order, like the chunk headers. The first commit fixes the size
 // of the fixed types (FieldSpecialHeader.GetTypeSize); for the others this file chooses:
 //   STRING              int32 byte count, then UTF-8 bytes (-1 for null)
@@ -47,7 +48,7 @@ namespace XRTwin.Data.Binary
                     l_result[l_field.GetCustomAttribute<BinaryFieldAttribute>().Index] = l_field;
                 return l_result;
             }
-            foreach (FieldInfo l_field in l_all.Where(p_field => p_field.IsPublic && !p_field.IsNotSerialized))
+            foreach (FieldInfo l_field in l_all.Where(p_field => (p_field.IsPublic || p_field.IsDefined(typeof(SerializeField), false)) && !p_field.IsNotSerialized))
                 l_result[l_result.Count] = l_field;
             return l_result;
         }

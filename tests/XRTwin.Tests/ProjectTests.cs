@@ -114,6 +114,25 @@ namespace XRTwin.Tests
         }
 
         [Fact]
+        public void OpenedEnvironmentIsTheCurrentOne()
+        {
+            string l_folder = NewFolder();
+            DataModel l_model = EmptyModel(l_folder);
+            l_model.Managers.Environments.CreateEnvironment(7);
+            string l_path = Path.Combine(l_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+
+            DataModel l_opened = EmptyModel(l_folder);
+            var l_task = l_opened.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_opened.FinalizeLoad(l_task);
+
+            Assert.Same(Assert.Single(l_opened.Entities), l_opened.Managers.Environments.Current);
+            Assert.True(l_opened.Managers.Environments.Current.TryGetBehaviour(Feature.ENVIRONMENT, out EnvironmentBehaviour l_environment));
+            Assert.Equal(7, l_environment.identifier);
+        }
+
+        [Fact]
         public void CutOrForeignDataFileIsRefusedAndBuildsNothing()
         {
             string l_folder = NewFolder();

@@ -142,7 +142,15 @@ namespace XRTwin.Data
                 UnityEngine.Debug.LogWarning($"[DataModel] No manager for the saved {p_data.Type} entity {p_data.Id}; it is left out with its children.");
                 return;
             }
-            SceneEntity l_entity = l_manager.CreateEntityWithId(p_data.Behaviours, p_data.Id, p_parent);
+            SceneEntity l_entity;
+            if (l_manager is EnvironmentEntityManager l_environments)
+            {
+                // The environments' own restore, which makes the read environment Current.
+                l_entity = l_environments.CreateEnvironment(p_data.Behaviours, p_data.Id);
+                l_entity.BindScenePart(l_environments.ScenePartCreator?.Invoke(l_entity), true);
+            }
+            else
+                l_entity = l_manager.CreateEntityWithId(p_data.Behaviours, p_data.Id, p_parent);
             p_built.Add(l_entity);
             foreach (EntityData l_child in p_data.Children)
                 Build(p_managers, l_child, l_entity, p_built);

@@ -16,6 +16,7 @@ using XRTwin.Data.Binary;
 namespace XRTwin.Tests
 {
     /// <summary>Project jobs: the data-model file and the project metadata as the save and open paths use them.</summary>
+    [Collection("Unity host")] // shares SceneSerializer.oldUidToNewGO with the scene loads of ProjectSaveOpenTests
     public class ProjectTests
     {
         private static string NewFolder()
@@ -130,6 +131,35 @@ namespace XRTwin.Tests
             Assert.Same(Assert.Single(l_opened.Entities), l_opened.Managers.Environments.Current);
             Assert.True(l_opened.Managers.Environments.Current.TryGetBehaviour(Feature.ENVIRONMENT, out EnvironmentBehaviour l_environment));
             Assert.Equal(7, l_environment.identifier);
+        }
+
+        [Fact]
+        public void OpenedEntitiesTakeTheObjectsTheySavedEvenWhenNamesRepeat()
+        {
+            string l_folder = NewFolder();
+            Transform l_scene = new GameObject("Scene objects").transform;
+            var l_model = new DataModel(null);
+            l_model.SetEntitySource(l_scene);
+            var l_part = new GameObject("Part");
+            l_part.transform.SetParent(l_scene);
+            new GameObject("Triangle set").transform.SetParent(l_part.transform);
+            new GameObject("Triangle set").transform.SetParent(l_part.transform);
+            l_model.ParseObject(l_part);
+            l_part.transform.GetChild(1).SetSiblingIndex(0);
+            string l_path = Path.Combine(l_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+            // What the scene file's load leaves: each object it made under the uid it was saved with.
+            foreach (Transform l_object in l_part.GetComponentsInChildren<Transform>())
+                RalmeTor.Studio.SceneSerializer.oldUidToNewGO[l_object.gameObject.GetInstanceID()] = l_object.gameObject;
+
+            var l_opened = new DataModel(null);
+            l_opened.SetEntitySource(l_scene);
+            var l_task = l_opened.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_opened.FinalizeLoad(l_task);
+
+            Assert.Equal(l_model.Entities.Select(p_entity => (p_entity.Id, p_entity.ScenePart)).OrderBy(p_item => p_item.Id),
+                l_opened.Entities.Select(p_entity => (p_entity.Id, p_entity.ScenePart)).OrderBy(p_item => p_item.Id));
         }
 
         [Fact]

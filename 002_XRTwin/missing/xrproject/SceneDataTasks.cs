@@ -87,9 +87,10 @@ namespace XRTwin.Data
         /// <summary>
         /// Builds the read entities with their saved ids through their managers; new ids continue
         /// after the highest. Each entity is bound to the scene object the scene file loaded for
-        /// it (the child of its parent's object, or of the managers' Source for a root entity,
-        /// that bears its name), else to the one its manager's ScenePartCreator makes. A task
-        /// that read nothing (failed) builds nothing.
+        /// it (the one SceneSerializer.oldUidToNewGO maps the uid it saved to, else the child of its
+        /// parent's object, or of the managers' Source for a root entity, that bears its name),
+        /// else to the one its manager's ScenePartCreator makes. A task that read nothing (failed)
+        /// builds nothing.
         /// </summary>
         public static void FinalizeLoad(this DataModel p_model, DeserializerTask p_task)
         {
@@ -98,12 +99,15 @@ namespace XRTwin.Data
             Dictionary<EntityType, IEntityManagerInternal> l_managers = ManagersByType(p_model);
             var l_creators = new Dictionary<IEntityManager, Func<Entity, GameObject>>();
             var l_bound = new HashSet<GameObject>();
+            var l_uids = new Dictionary<int, int>();
+            foreach (EntityData l_data in p_task.Data)
+                SavedUids(l_data, l_uids);
             foreach (IEntityManager l_manager in l_managers.Values)
             {
                 l_manager.BeginOperation(EntityOperation.MULTI_CREATION);
                 Func<Entity, GameObject> l_creator = l_creators[l_manager] = l_manager.ScenePartCreator;
                 Transform l_source = l_manager.Source;
-                l_manager.ScenePartCreator = p_entity => LoadedScenePart(p_entity, l_source, l_bound) ?? l_creator?.Invoke(p_entity);
+                l_manager.ScenePartCreator = p_entity => LoadedScenePart(p_entity, l_source, l_bound, l_uids) ?? l_creator?.Invoke(p_entity);
             }
             try
             {
@@ -122,8 +126,20 @@ namespace XRTwin.Data
             p_model.OnEndDataDeserialization(p_task.DeserializedEntities);
         }
 
-        private static GameObject LoadedScenePart(Entity p_entity, Transform p_source, HashSet<GameObject> p_bound)
+        /// <summary>The uid each read entity saved for its object (IdentityBehaviour.scenePart: its instance id then), by entity id.</summary>
+        private static void SavedUids(EntityData p_data, Dictionary<int, int> p_uids)
         {
+            IdentityBehaviour l_identity = p_data.Behaviours.OfType<IdentityBehaviour>().FirstOrDefault();
+            if (l_identity != null)
+                p_uids[p_data.Id] = l_identity.scenePart;
+            foreach (EntityData l_child in p_data.Children)
+                SavedUids(l_child, p_uids);
+        }
+
+        private static GameObject LoadedScenePart(Entity p_entity, Transform p_source, HashSet<GameObject> p_bound, Dictionary<int, int> p_uids)
+        {
+            if (p_uids.TryGetValue(p_entity.Id, out int l_uid) && RalmeTor.Studio.SceneSerializer.oldUidToNewGO.TryGetValue(l_uid, out GameObject l_saved) && l_saved != null && p_bound.Add(l_saved))
+                return l_saved;
             Transform l_parent = (p_entity.Parent as SceneEntity)?.ScenePart?.transform ?? p_source;
             if (l_parent == null)
                 return null;

@@ -16,6 +16,7 @@ using XRTwin.Data.Binary;
 namespace XRTwin.Tests
 {
     /// <summary>Project jobs: the data-model file and the project metadata as the save and open paths use them.</summary>
+    [Collection("Unity host")] // shares SceneSerializer.oldUidToNewGO with the scene loads of ProjectSaveOpenTests
     public class ProjectTests
     {
         private static string NewFolder()
@@ -88,6 +89,77 @@ namespace XRTwin.Tests
             Assert.Same(l_part, l_model.GetEntityFromObject(l_part.ScenePart));
             var l_image = Assert.Single(l_task.DeserializedEntities.OfType<ImageEntity>());
             Assert.Equal(Path.Combine(l_folder, "Assets", "photo.png"), l_image.Path);
+        }
+
+        [Fact]
+        public void PointCloudColouringIsSavedAndReadBack()
+        {
+            string l_folder = NewFolder();
+            var l_model = new DataModel(null);
+            l_model.Managers.PointClouds.AssetPath = l_folder;
+            var l_cloud = (PointCloudBehaviour)XRTwin.Data.Behaviour.CreateBehaviour(Feature.POINTCLOUD, EntityType.POINTCLOUD);
+            l_cloud.path = "cloud.pts";
+            var l_appearance = (PCAppearanceBehaviour)XRTwin.Data.Behaviour.CreateBehaviour(Feature.APPEARANCE, EntityType.POINTCLOUD);
+            l_appearance.gradient.SetKeys(new[] { new GradientColorKey(Color.red, 0f), new GradientColorKey(Color.blue, 1f) }, new[] { new GradientAlphaKey(1f, 0f) });
+            l_model.Managers.PointClouds.CreateEntity(new List<XRTwin.Data.Behaviour> { l_cloud, l_appearance });
+            string l_path = Path.Combine(l_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+
+            var l_opened = new DataModel(null);
+            var l_task = l_opened.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_opened.FinalizeLoad(l_task);
+
+            Assert.True(Assert.Single(l_opened.Entities).TryGetBehaviour(Feature.APPEARANCE, out PCAppearanceBehaviour l_read));
+            Assert.Equal(Color.blue, l_read.gradient.Evaluate(1f));
+        }
+
+        [Fact]
+        public void OpenedEnvironmentIsTheCurrentOne()
+        {
+            string l_folder = NewFolder();
+            DataModel l_model = EmptyModel(l_folder);
+            l_model.Managers.Environments.CreateEnvironment(7);
+            string l_path = Path.Combine(l_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+
+            DataModel l_opened = EmptyModel(l_folder);
+            var l_task = l_opened.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_opened.FinalizeLoad(l_task);
+
+            Assert.Same(Assert.Single(l_opened.Entities), l_opened.Managers.Environments.Current);
+            Assert.True(l_opened.Managers.Environments.Current.TryGetBehaviour(Feature.ENVIRONMENT, out EnvironmentBehaviour l_environment));
+            Assert.Equal(7, l_environment.identifier);
+        }
+
+        [Fact]
+        public void OpenedEntitiesTakeTheObjectsTheySavedEvenWhenNamesRepeat()
+        {
+            string l_folder = NewFolder();
+            Transform l_scene = new GameObject("Scene objects").transform;
+            var l_model = new DataModel(null);
+            l_model.SetEntitySource(l_scene);
+            var l_part = new GameObject("Part");
+            l_part.transform.SetParent(l_scene);
+            new GameObject("Triangle set").transform.SetParent(l_part.transform);
+            new GameObject("Triangle set").transform.SetParent(l_part.transform);
+            l_model.ParseObject(l_part);
+            l_part.transform.GetChild(1).SetSiblingIndex(0);
+            string l_path = Path.Combine(l_folder, "project.xrdata");
+            Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
+            // What the scene file's load leaves: each object it made under the uid it was saved with.
+            foreach (Transform l_object in l_part.GetComponentsInChildren<Transform>())
+                RalmeTor.Studio.SceneSerializer.oldUidToNewGO[l_object.gameObject.GetInstanceID()] = l_object.gameObject;
+
+            var l_opened = new DataModel(null);
+            l_opened.SetEntitySource(l_scene);
+            var l_task = l_opened.CreateLoadSceneTask(l_path);
+            Assert.Equal(TaskState.Success, Run(l_task).State);
+            l_opened.FinalizeLoad(l_task);
+
+            Assert.Equal(l_model.Entities.Select(p_entity => (p_entity.Id, p_entity.ScenePart)).OrderBy(p_item => p_item.Id),
+                l_opened.Entities.Select(p_entity => (p_entity.Id, p_entity.ScenePart)).OrderBy(p_item => p_item.Id));
         }
 
         [Fact]

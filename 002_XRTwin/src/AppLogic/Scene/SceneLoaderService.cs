@@ -252,7 +252,7 @@ namespace XRTwin.AppLogic.Scene
                     xdeAsbStep.transform.SetParent(scenario.transform);
                 }
                 SceneEntity entityFromObject = m_application.DataModel.GetEntityFromObject(xdeAsbStep.gameObject);
-                entityFromObject.ClearScenePart();
+                entityFromObject.ClearScenePart(false);
                 m_application.DataModel.Managers.Nodes.CleanEntity(entityFromObject);
             }
         }

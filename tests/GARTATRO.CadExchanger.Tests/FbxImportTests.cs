@@ -49,6 +49,16 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
+        public void C3_FbxZupImport_PutsTheFileUpOnUnityUp()
+        {
+            var (l_result, _) = Import(new FbxModelImporter { IsZup = true }, Files.AsciiFbx());
+            var l_tetra = l_result.Value.model.transform.GetChild(0).GetChild(0).GetChild(0);
+            // The tetrahedron's apex is 4 up the file's z above its base at the mesh origin.
+            float l_top = l_tetra.GetComponent<MeshFilter>().sharedMesh.vertices.Max(v => l_tetra.TransformPoint(v).y);
+            Assert.Equal(4f, l_top - l_tetra.position.y, 4);
+        }
+
+        [Fact]
         public void C3_FbxLoadFailures_EndInAFailureResponse()
         {
             // The native load refuses a missing file at once (Sdk.Load throws with its error).

@@ -150,10 +150,10 @@ static void *load_thread(void *p)
     } else {
         s->scene = scene;
         struct aiNode *root = scene->mRootNode;
-        if (!s->y_up) { /* source is Z-up: turn it -90 degrees about X into Y-up */
+        if (!s->y_up) { /* source is Z-up, now mirrored on z (up = -z): turn it 90 degrees about X into Y-up */
             struct aiMatrix4x4 rot, t = root->mTransformation;
             struct aiVector3D axis = { 1, 0, 0 };
-            aiMatrix4FromRotationAroundAxis(&rot, &axis, (float)(-M_PI / 2));
+            aiMatrix4FromRotationAroundAxis(&rot, &axis, (float)(M_PI / 2));
             aiMultiplyMatrix4(&rot, &t);
             root->mTransformation = rot;
         }

@@ -69,7 +69,7 @@ namespace XRTwin
         }
 
         /// <summary>
-        /// Fixed, CT and pin parts get no gizmo; any part type not listed here falls through with
+        /// Fixed, NONE and MOBILE parts get no gizmo; any part type not listed here falls through with
         /// the default gizmo type.
         /// </summary>
         private void DrawGizmo(RigidBodyEntity p_Entity)

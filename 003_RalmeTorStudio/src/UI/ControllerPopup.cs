@@ -173,10 +173,11 @@ namespace RalmeTor.Studio.UI
 
                 KinematicsManager.PartType type = KinematicsManager.GetPartType(target);
 
-                // A type that is neither hinge nor prismatic shows no value field.
-                controllerPositionHingePanel.SetActive(type == KinematicsManager.PartType.HINGE);
+                // HINGE and HELICAL share the hinge fields; a type that is neither these nor
+                // PRISMATIC shows no value field.
+                controllerPositionHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HELICAL);
                 controllerPositionPrismaticPanel.SetActive(type == KinematicsManager.PartType.PRISMATIC);
-                controllerVelocityHingePanel.SetActive(type == KinematicsManager.PartType.HINGE);
+                controllerVelocityHingePanel.SetActive(type == KinematicsManager.PartType.HINGE || type == KinematicsManager.PartType.HELICAL);
                 controllerVelocityPrismaticPanel.SetActive(type == KinematicsManager.PartType.PRISMATIC);
 
                 // Both the scaled and the unscaled texts are always written; only the sub-panel

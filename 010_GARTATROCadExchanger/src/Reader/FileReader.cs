@@ -91,7 +91,7 @@ namespace GARTATRO.CadExchanger.Reader
             }
             else if (readerOutput == null)
             {
-                p_response = new ExceptionResponse("No reader for file " + p_cadFileName);
+                p_response = string.IsNullOrEmpty(p_response.Message) ? new ExceptionResponse("No reader for file " + p_cadFileName) : p_response; // keeps a failed Creo header read
                 return false;
             }
             else

@@ -15,7 +15,7 @@ namespace RalmeTor.Robots.Component {
 		public bool moving;
 
 		/// <summary>
-		/// Holds the scale of every joint of every robot in m_behaviour.robots, concatenated in
+		/// Holds the scale of every joint of every enabled robot in m_behaviour.robots, concatenated in
 		/// list order, so index i of a move target maps to one joint.
 		/// </summary>
 		private System.Collections.Generic.List<double> jointScales;

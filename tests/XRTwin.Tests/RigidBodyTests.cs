@@ -77,6 +77,27 @@ namespace XRTwin.Tests
             Assert.Equal(EntityType.RIGIDBODY, l_baseBody.EntityType);
         }
 
+        /// <summary>The joint inspector's mimic toggle makes a hinge a mapped joint copying a rotation, so its controlling joint can be set.</summary>
+        [Fact]
+        public void AMimicHingeBecomesAMappedJointThatTakesItsControllingJoint()
+        {
+            var (l_model, l_kinematics) = Model();
+            var l_driver = new GameObject("Driver");
+            var l_follower = new GameObject("Follower");
+            l_model.ParseObject(l_driver);
+            l_model.ParseObject(l_follower);
+            Physicalise(l_model, l_kinematics, l_model.GetEntityFromObject(l_driver), KinematicsManager.PartType.HINGE);
+            RigidBodyHandler l_handler = Physicalise(l_model, l_kinematics, l_model.GetEntityFromObject(l_follower), KinematicsManager.PartType.HINGE).RigidBodyHandler;
+
+            l_handler.IsMimic = true;
+            l_handler.MimicControllingJoint = l_driver.transform;
+
+            Assert.True(l_handler.IsMimicHinge);
+            Assert.Same(l_driver.transform, l_handler.MimicControllingJoint);
+            l_handler.IsMimic = false;
+            Assert.Equal(KinematicsManager.PartType.HINGE, l_handler.PartType);
+        }
+
         /// <summary>Pasted physics data (RigidBodyEntityManager's paste) reaches the joint: the helical lead too.</summary>
         [Fact]
         public void PastedPhysicsDataSetsTheHelicalLead()

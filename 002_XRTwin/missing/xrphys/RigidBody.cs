@@ -216,11 +216,23 @@ namespace XRTwin.Data
             set => Behaviour.m_isWeld = value;
         }
 
-        /// <summary>A hinge that copies another joint (the part becomes a MAPPED joint).</summary>
+        /// <summary>A hinge or slider that copies another joint: the part becomes a MAPPED joint of the same motion, and back.</summary>
         public bool IsMimic
         {
-            get => Behaviour.m_isMimic;
-            set => Behaviour.m_isMimic = value;
+            get => PartType == KinematicsManager.PartType.MAPPED;
+            set
+            {
+                if (value == IsMimic || m_manager?.KinematicsManager == null)
+                    return;
+                bool l_rotation = value ? PartType == KinematicsManager.PartType.HINGE : IsMimicHinge;
+                Behaviour.m_isMimic = value;
+                Behaviour.m_partType = value ? KinematicsManager.PartType.MAPPED : l_rotation ? KinematicsManager.PartType.HINGE : KinematicsManager.PartType.PRISMATIC;
+                Behaviour.m_jointType = Behaviour.m_partType.ToString();
+                m_manager.KinematicsManager.PhysicalizeTarget(Target, Behaviour.m_partType, false);
+                if (value)
+                    KinematicsManager.SetTargetMappingType(Target, l_rotation ? xde_types.core.mapped_joint_type.ROTATION : xde_types.core.mapped_joint_type.TRANSLATION);
+                m_manager.OnJointTypeChanged();
+            }
         }
 
         public Transform MimicControllingJoint

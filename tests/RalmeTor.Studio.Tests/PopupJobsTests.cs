@@ -167,6 +167,28 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal("0.75", lines[1].Split(';')[1]);
         }
 
+        // RobotMonitorTorqueLabel.OnSetTorqueValue in preparation, on a monitor the scene's context registered (no engine yet)
+        [Fact]
+        public void RobotMonitorTorqueLimitIsEditedBeforeTheSimulation()
+        {
+            XdeControlRobotMonitor monitor = null;
+            XdeRigidBody arm = null;
+            Host.RegisterScene("Monitor", _ =>
+            {
+                var context = new GameObject("SceneContext").AddComponent<Zenject.SceneContext>();
+                context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>(), context.gameObject.AddComponent<RobotControlInstaller>() };
+                var root = new GameObject("Scene");
+                root.AddComponent<XdeScene>();
+                arm = Body("Arm", Body("Base", root.transform).transform);
+                monitor = root.AddComponent<XdeControlRobotMonitor>();
+            });
+            Host.LoadScene("Monitor");
+            var control = new GameObject("Control").AddComponent<ControlManager>();
+
+            control.SetRobotMonitorMaxTorque(monitor, arm, 12.5f);
+            Assert.Equal(12.5, arm.GetComponent<XdeUnitJointAdditionalParameters>().maxTorque);
+        }
+
         // AdvancedOptionsPopup: the targets panel and OnHideTargets -> ScenarioManager.ShowTargets; OnChangeTranslationThreshold -> GizmoManager
         [Fact]
         public void AdvancedOptionsShowsTheTargetsOfAssemblyInSimulationAndStoresThresholdsInMetres()

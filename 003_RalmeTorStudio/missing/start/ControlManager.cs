@@ -63,10 +63,11 @@ namespace RalmeTor.Studio
                 display.monitor = display.GetComponent<XdeControlRobotMonitor>();
         }
 
-        /// <summary>Sends the monitor's new parameters to the physics engine.</summary>
+        /// <summary>Sends the monitor's new parameters to the physics engine, while it simulates the monitor.</summary>
         public void UpdateMonitorParams(XdeControlRobotMonitor monitor)
         {
-            monitor?.UnityComponent?.Configure();
+            if ((monitor?.UnityComponent as UCControlRobotMonitor)?.ClientComponent != null)
+                monitor.UnityComponent.Configure();
         }
 
         public void ShowEffortsRatios(bool show)

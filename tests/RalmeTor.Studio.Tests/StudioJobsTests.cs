@@ -430,5 +430,22 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(2.0, sheet.GetRow(3).GetCell(1).NumericCellValue, 5);
             Assert.Equal("Chrono 2", sheet.GetRow(3).GetCell(0).StringCellValue);
         }
+
+        // XdeStudioButton: the monitored joint rising past triggerValue calls its method with the stored argument (arg_type as saved: assembly-qualified)
+        [Fact]
+        public void StudioButtonCallsItsMethodWithTheStoredArgument()
+        {
+            var go = new GameObject("Button");
+            var keypoint = go.AddComponent<RalmeTor.Assembly.XdeAsbKeypoint>();
+            var button = go.AddComponent<XdeStudioButton>();
+            button.monitor = go.AddComponent<RalmeTor.Core.Monitoring.XdeUnitJointMonitor>();
+            button.triggerValue = 10;
+            button.methodCaller = new RalmeTor.Core.UI.MethodCaller { targetObject = go, targetComponent = keypoint, targetMethod = "SetShowPreview", arg_type = typeof(bool).AssemblyQualifiedName, a_Boolean = false };
+
+            button.monitor.currentPosition = 20;
+            Host.Step();
+
+            Assert.False(keypoint.showPreview);
+        }
     }
 }

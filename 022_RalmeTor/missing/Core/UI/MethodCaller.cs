@@ -7,7 +7,9 @@ namespace RalmeTor.Core.UI
 {
     /// <summary>
     /// A stored call: targetMethod of targetComponent on targetObject, with no argument or with
-    /// the one field a_&lt;arg_type&gt; (arg_type "Vector3", "Int32", "Boolean", "String", "Single" or "Displacement").
+    /// the one field a_&lt;type&gt; of arg_type, the argument's assembly-qualified type name (its
+    /// type, "Vector3", "Int32", "Boolean", "String", "Single" or "Displacement", is the name
+    /// before the first comma, after the namespace).
     /// </summary>
     [Serializable]
     public class MethodCaller
@@ -32,7 +34,8 @@ namespace RalmeTor.Core.UI
             Type[] types = Type.EmptyTypes;
             if (!string.IsNullOrEmpty(arg_type))
             {
-                FieldInfo arg = GetType().GetField("a_" + arg_type);
+                string type = arg_type.Split(',')[0];
+                FieldInfo arg = GetType().GetField("a_" + type.Substring(type.LastIndexOf('.') + 1));
                 args = new[] { arg.GetValue(this) };
                 types = new[] { arg.FieldType };
             }

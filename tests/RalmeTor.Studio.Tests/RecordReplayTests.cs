@@ -48,5 +48,25 @@ namespace RalmeTor.Studio.Tests
             recorder.GoToFrame(0);
             Assert.True(body.transform.localPosition.x < last, "x: " + body.transform.localPosition.x);
         }
+
+        // CollisionMonitorPopup during a replay: XdeColliderMonitorRecorder's frame (a body in contact) stays after the frame ends
+        [Fact]
+        public void ReplayedCollisionsOfAColliderMonitorStay()
+        {
+            new GameObject("Scene").AddComponent<RalmeTor.Core.XdeScene>();
+            var monitor = new GameObject("Monitor").AddComponent<RalmeTor.Core.Collision.Monitoring.XdeColliderMonitor>();
+            monitor.bodies.Add(new GameObject("Watched").AddComponent<RalmeTor.Core.XdeRigidBody>());
+            monitor.InitBodyMonitors();
+            monitor.BodyColliders[0].colliders.Add(new GameObject("Other").AddComponent<RalmeTor.Core.XdeRigidBody>());
+            var frames = new SerializerV8.XdeColliderMonitorRecorder();
+            var frame = new byte[frames.Size(monitor)];
+            frames.Serialize(frame, monitor, 0);
+            monitor.BodyColliders[0].colliders.Clear();
+
+            frames.Deserialize(frame, monitor, 0);
+            Host.Step();
+
+            Assert.Single(monitor.BodyColliders[0].colliders);
+        }
     }
 }

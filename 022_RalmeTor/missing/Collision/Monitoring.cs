@@ -117,9 +117,9 @@ namespace RalmeTor.Core.Collision.Monitoring
     }
 
     /// <summary>
-    /// Watches its bodies against the second group of its XdeAdditionalRules: each frame,
-    /// BodyColliders[i] lists the bodies touching or interfering with bodies[i], and the contact
-    /// events are raised when a pair starts or stops touching.
+    /// Watches its bodies against the second group of its XdeAdditionalRules: each frame of the
+    /// simulation, BodyColliders[i] lists the bodies touching or interfering with bodies[i], and the
+    /// contact events are raised when a pair starts or stops touching.
     /// </summary>
     [AddComponentMenu("XDE/Collision/Xde Collider Monitor")]
     public class XdeColliderMonitor : MonoBehaviour
@@ -182,6 +182,9 @@ namespace RalmeTor.Core.Collision.Monitoring
         {
             if (BodyColliders.Count != bodies.Count)
                 InitBodyMonitors();
+            // Out of the simulation the lists stay as they are (a replay sets them frame by frame).
+            if (XdeScene.Instance == null || XdeScene.Instance.SimulationState != SIMULATION_STATE.ACTIVE)
+                return;
             // Every list is updated before any event, so handlers see this frame's state.
             var before = new List<XdeRigidBody>[bodies.Count];
             for (int i = 0; i < bodies.Count; i++)

@@ -1459,7 +1459,7 @@ namespace RalmeTor.Studio
             XdeCircularBeam[] circularBeams = FindObjectsOfType<XdeCircularBeam>();
             foreach (XdeCircularBeam t in circularBeams)
             {
-                t.UpdateRendering();
+                t.UpdateRendering(true);
             }
         }
 

@@ -97,21 +97,21 @@ namespace RalmeTor.Studio.UI
 
 				if (checkerManager.Errors != null)
 					foreach (var d in checkerManager.Errors)
-						AddLog(d.message, (d.obj as Component)?.transform, 0);
+						AddLog(d.message, d.obj?.transform, 0);
 			}
 
 			if (warningToggle.isOn)
 			{
 				if (checkerManager.Warnings != null)
 					foreach (var d in checkerManager.Warnings)
-						AddLog(d.message, (d.obj as Component)?.transform, 1);
+						AddLog(d.message, d.obj?.transform, 1);
 			}
 	
 			if (infosToggle.isOn)
 			{
 				if (checkerManager.Infos != null)
 					foreach (var d in checkerManager.Infos)
-						AddLog(d.message, (d.obj as Component)?.transform, 2);
+						AddLog(d.message, d.obj?.transform, 2);
 			}
 
 			// Content height uses 43 per row while rows are spaced 50 apart, so the scroll height

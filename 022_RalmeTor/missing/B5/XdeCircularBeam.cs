@@ -78,8 +78,11 @@ namespace RalmeTor.Core
             return frames;
         }
 
-        public void UpdateRendering()
+        /// <summary>Draws the nodes; p_reset first puts them back in the start configuration (a scenario reset).</summary>
+        public void UpdateRendering(bool p_reset = false)
         {
+            if (p_reset)
+                nodes = StartFrames();
             var lr = GetComponent<LineRenderer>();
             if (lr == null)
                 return;

@@ -9,11 +9,11 @@ namespace RalmeTor.Core
         public enum LEVEL { INFO, WARNING, ERROR, FATAL }
 
         public LEVEL level;
-        public Object obj;
+        public UnityEngine.Component obj;
         public string message;
         public string solutionProposed;
 
-        public Issue(LEVEL level, Object obj, string message, string solutionProposed = "")
+        public Issue(LEVEL level, UnityEngine.Component obj, string message, string solutionProposed = "")
         {
             this.level = level;
             this.obj = obj;

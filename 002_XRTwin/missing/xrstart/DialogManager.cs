@@ -4,13 +4,13 @@ using UnityEngine;
 namespace XRTwin
 {
     /// <summary>
-    /// Opens the popups that are their own command (e.g. "scenario"): the command opens the
-    /// window manager's dialog of the same name.
+    /// Opens the popups that are their own command, as the scene lists them: the command opens
+    /// the window manager's dialog of the same name. ("scenario" is ScenarioController's.)
     /// </summary>
     public class DialogManager : MonoBehaviour, ICommandHandler
     {
         [SerializeField] private XRApplication m_application;
-        [SerializeField] private string[] m_dialogCommands = { "scenario" };
+        [SerializeField] private string[] m_dialogCommands = new string[0];
 
         public string[] Commands => (string[])m_dialogCommands.Clone();
 

@@ -62,9 +62,10 @@ public static class StudioScenes
         Options(panel, "RouterWssValue", screen.OnSetRouterWss, "ws", "wss");
     }
 
-    // 01_Main: the scene's Zenject context (core, robots, control, haptics, client settings), the managers (ApplicationManager requires ObjectManager
-    // and ApplicationSettings) with the root of the scene objects, the network object, the loaders
-    // and recorder with the managers ApplicationEvents joins, and the scene camera.
+    // 01_Main: the scene's Zenject context (core, robots, control, haptics, client settings), the
+    // managers (ApplicationManager requires ObjectManager and ApplicationSettings) with the root of
+    // the scene objects, the network object, the loaders and recorder with the managers
+    // ApplicationEvents joins, and the scene camera.
     static void BuildMain()
     {
         var objects = new GameObject("SceneObjects");

@@ -32,6 +32,8 @@ namespace EvteTix.Tests
                 l_uv[i * 2] = (float)((a + Math.PI) / (2 * Math.PI));
                 l_uv[i * 2 + 1] = l_pos[i * 3 + 2] / 2f;
             }
+            // Away from the origin: the positions' bounds must not hold 0 (the importer checked them against zeros).
+            for (int i = 0; i < l_n; i++) l_pos[i * 3] += 5;
             GeoMesh l_mesh = GeoMesh.FromArrays(l_pos, l_tube.Indices!, l_normals, l_uv);
             // UVs are written only for a material that samples them.
             l_mesh.Material = new GeoMaterial { BaseColorTexture = new GeoTexture { ImageData = Images.Png(2, 2), MimeType = "image/png" } };

@@ -207,9 +207,13 @@ namespace EvteTix.IO
             var root = JsonNode.Parse(json)!.AsObject();
             if (!(root["extensionsUsed"] is JsonArray used) || !used.Any(e => (string?)e == c_meshopt)) return null;
             var buffers = root["buffers"]!.AsArray();
+            var compressed = new HashSet<int>();
+            int index = -1;
             foreach (JsonNode? view in root["bufferViews"]!.AsArray())
             {
+                index++;
                 if (!(view!["extensions"] is JsonObject exts) || !(exts[c_meshopt] is JsonNode ext)) continue;
+                compressed.Add(index);
                 int source = (int)ext["buffer"]!;
                 if (!doc.MeshoptBuffers.ContainsKey(source))
                 {
@@ -226,6 +230,9 @@ namespace EvteTix.IO
                 exts.Remove(c_meshopt);
                 if (exts.Count == 0) view.AsObject().Remove("extensions");
             }
+            // SharpGLTF checks accessor bounds against the zero-filled fallback: none for compressed views.
+            foreach (JsonNode? a in root["accessors"] as JsonArray ?? new JsonArray())
+                if (a!["bufferView"] is JsonNode v && compressed.Contains((int)v)) { a.AsObject().Remove("min"); a.AsObject().Remove("max"); }
             foreach (JsonNode? b in buffers)
                 if (b!["extensions"] is JsonObject e && e[c_meshopt] is JsonNode)
                 {

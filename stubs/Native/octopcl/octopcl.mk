@@ -4,6 +4,6 @@ TARGETS += $(BUILD)/liboctopclprimitivedetect.so
 octopcl: $(BUILD)/liboctopclprimitivedetect.so
 
 $(BUILD)/liboctopclprimitivedetect.so: octopcl/primitivedetect.c | $(BUILD)
-	$(CC) $(CFLAGS) -shared -o $@ $<
+	$(CC) $(CFLAGS) -shared -o $@ $< -lm
 
 .PHONY: octopcl

@@ -71,11 +71,20 @@ namespace XRTwin.Data
         public OctopclTreeServer OctopclTreeServer { get; }
         public OctopclTreeCollider OctopclTreeCollider { get; }
 
+        /// <summary>
+        /// A scene part that lacks the tree (a reopened project's object: the scene file need not
+        /// hold the octopcl components) gets a new, empty one, which PointCloudEntity.ConfigureScenePart
+        /// then loads from the saved path.
+        /// </summary>
         public PointCloudHandler(PointCloudBehaviour p_behaviour, Transform p_transform)
         {
             m_behaviour = p_behaviour;
             OctopclTreeServer = p_transform.GetComponent<OctopclTreeServer>();
+            if (OctopclTreeServer == null)
+                OctopclTreeServer = p_transform.gameObject.AddComponent<OctopclTreeServer>();
             OctopclTreeCollider = p_transform.GetComponent<OctopclTreeCollider>();
+            if (OctopclTreeCollider == null)
+                OctopclTreeCollider = p_transform.gameObject.AddComponent<OctopclTreeCollider>();
             OctopclTreeServer.pointBudget = (ulong)m_behaviour.pointBudjet;
         }
 

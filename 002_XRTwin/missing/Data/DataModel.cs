@@ -91,11 +91,15 @@ namespace XRTwin.Data
             return m_entitiesById.TryGetValue(p_id, out SceneEntity l_entity) ? l_entity : null;
         }
 
-        /// <summary>Scene objects of the entities created from now on are placed under p_source.</summary>
+        /// <summary>
+        /// Scene objects of the entities created from now on are placed under p_source, which is
+        /// also the root's scene part: entities moved to the top of the tree take their objects there.
+        /// </summary>
         public void SetEntitySource(Transform p_source)
         {
             foreach (IEntityManager l_manager in Managers.All)
                 l_manager.Source = p_source;
+            m_root.AttachScenePart(p_source.gameObject);
         }
 
         /// <summary>
@@ -162,7 +166,11 @@ namespace XRTwin.Data
             Selection.ClearSelection();
             foreach (IEntityManager l_manager in Managers.All)
                 l_manager.Clear();
+            // The root's scene part (the scene objects) outlives the entities.
+            GameObject l_source = m_root.ScenePart;
+            m_root.ClearScenePart(false);
             m_root.Clear();
+            m_root.AttachScenePart(l_source);
             m_entitiesById.Clear();
             SceneParts.Clear();
             EntityGenerator.Instance.Reset();

@@ -5,10 +5,11 @@ using UnityEngine;
 namespace XRTwin
 {
     /// <summary>
-    /// REPORTING mode: the "loadreplay" command loads the replay chosen on the launcher
-    /// (XRTwinProjectManager.SelectedReplay) into the scene recorder; once it is loaded (heard
-    /// only while the launcher is active) the application enters REPORTING. Leaving stops the
-    /// replay and goes back to the launcher.
+    /// REPORTING mode: the "loadreplay" command opens the current project (the replay plays over
+    /// its scene, and its load gives the data model its player) while staying in the launcher,
+    /// then loads the replay chosen on the launcher (XRTwinProjectManager.SelectedReplay) into
+    /// the scene recorder; once it is loaded (heard only while the launcher is active) the
+    /// application enters REPORTING. Leaving stops the replay and goes back to the launcher.
     /// </summary>
     public class ReplayController : MonoBehaviour, ICommandHandler
     {
@@ -17,6 +18,7 @@ namespace XRTwin
         [SerializeField] private XRApplication m_application;
         [SerializeField] private XRTwinProjectManager m_projectManager;
         [SerializeField] private SceneRecorder m_sceneRecorder;
+        [SerializeField] private XRTwin.AppLogic.Scene.SceneSerializationController m_sceneSerializationController;
 
         public string[] Commands => new[] { LOADREPLAY_CMD };
 
@@ -28,6 +30,13 @@ namespace XRTwin
         public void Execute(string p_cmd)
         {
             m_sceneRecorder.recordPath = m_projectManager.SelectedReplay;
+            m_sceneSerializationController.SceneLoaded += OnProjectLoaded;
+            m_sceneSerializationController.OpenCurrentProject(XRApplicationMode.LAUNCHER);
+        }
+
+        private void OnProjectLoaded()
+        {
+            m_sceneSerializationController.SceneLoaded -= OnProjectLoaded;
             m_sceneRecorder.LoadReplayScene();
         }
 

@@ -6,10 +6,13 @@ namespace XRTwin.Data
     public partial class NetworkSubscriberHandler
     {
         protected readonly SceneEntity m_entity;
+        private readonly ITransformHandler m_transformHandler;
 
         public NetworkSubscriberHandler(SceneEntity p_entity, ITransformHandler p_transformHandler)
         {
             m_entity = p_entity;
+            m_transformHandler = p_transformHandler;
+            SyncWithData();
         }
     }
 
@@ -17,10 +20,13 @@ namespace XRTwin.Data
     public partial class NetworkPublisherHandler
     {
         protected readonly SceneEntity m_entity;
+        private readonly ITransformHandler m_transformHandler;
 
         public NetworkPublisherHandler(SceneEntity p_entity, ITransformHandler p_transformHandler)
         {
             m_entity = p_entity;
+            m_transformHandler = p_transformHandler;
+            SyncWithData();
         }
     }
 

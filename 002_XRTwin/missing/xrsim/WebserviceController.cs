@@ -1,9 +1,12 @@
 // XRTwin's own code, missing from the first commit: the controller of the webservice features
 // (the WS_* links of an entity to the outside world, edited by the WS*Component inspectors). Each
-// feature has a command adding it to the selected entities; the inspectors remove them.
+// feature has a command adding it to the selected entities; the inspectors remove them. The
+// entity's subscriber and publisher handlers put the feature's component on its scene part.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using GARTATRO.RuntimeEditor;
+using RalmeTor.Studio;
 using UnityEngine;
 using XRTwin.Data;
 
@@ -44,25 +47,29 @@ namespace XRTwin
             {
                 if (!l_entity.HasFeature(l_feature))
                     l_entity.AddFeature(l_feature);
+                l_entity.NetworkSubscriberHandler?.SyncWithData();
+                l_entity.NetworkPublisherHandler?.SyncWithData();
                 l_entity.Manager.OnEntitiesDataUpdated(l_entity);
             }
         }
 
-        public void RemoveWSController(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_CONTROLLER);
-        public void RemoveWSGripper(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_GRIPPER);
-        public void RemoveWSSensor(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_SENSOR);
-        public void RemoveWSSetColor(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_SETCOLOR);
-        public void RemoveWSTrigger(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_TRIGGER);
-        public void RemoveWSConveyor(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_CONVEYOR);
-        public void RemoveWSAssembly(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_ASSEMBLY);
-        public void RemoveWSSetPosition(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_SETPOSITION);
-        public void RemoveWSCollider(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_COLLIDER);
+        public void RemoveWSController(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_CONTROLLER, WebserviceManager.RemoveWSControllerFromTarget);
+        public void RemoveWSGripper(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_GRIPPER, WebserviceManager.RemoveWSGripperFromTarget);
+        public void RemoveWSSensor(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_SENSOR, p_part => WebserviceManager.RemoveWSRaycastPublisherFromTarget(p_part, false));
+        public void RemoveWSSetColor(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_SETCOLOR, WebserviceManager.RemoveWSSetColorFromTarget);
+        public void RemoveWSTrigger(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_TRIGGER, WebserviceManager.RemoveWSJointPublisherFromTarget);
+        public void RemoveWSConveyor(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_CONVEYOR, WebserviceManager.RemoveWSSlidingControllerFromTarget);
+        public void RemoveWSAssembly(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_ASSEMBLY, WebserviceManager.RemoveWSAssemblyFromTarget);
+        public void RemoveWSSetPosition(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_SETPOSITION, WebserviceManager.RemoveWSSPFromTarget);
+        public void RemoveWSCollider(IEnumerable<SceneEntity> p_entities) => Remove(p_entities, Feature.WS_COLLIDER, WebserviceManager.RemoveWSColliderPublisherFromTarget);
 
-        private void Remove(IEnumerable<SceneEntity> p_entities, Feature p_feature)
+        /// <summary>Removes the feature and takes its web-service component off the entity's scene part.</summary>
+        private void Remove(IEnumerable<SceneEntity> p_entities, Feature p_feature, Func<Transform, bool> p_removeComponent)
         {
             foreach (SceneEntity l_entity in p_entities)
             {
                 l_entity.RemoveFeature(p_feature);
+                p_removeComponent(l_entity.TransformHandler.Transform);
                 l_entity.Manager.OnEntitiesDataUpdated(l_entity);
             }
         }

@@ -5,7 +5,9 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using RalmeTor.Core;
 using RalmeTor.Core.Collision.Monitoring;
+using RalmeTor.Studio;
 using UnityEngine;
 
 namespace XRTwin.Data
@@ -195,49 +197,111 @@ namespace XRTwin.Data
         private WSAssemblyBehaviour Assembly => Get<WSAssemblyBehaviour>(Feature.WS_ASSEMBLY);
         private WSSetPositionBehaviour SetPosition => Get<WSSetPositionBehaviour>(Feature.WS_SETPOSITION);
 
-        public string ControllerPositionPointer { get => Controller?.positionTopic; set => Controller.positionTopic = value; }
-        public float ControllerPositionScale { get => Controller?.positionScale ?? 1f; set => Controller.positionScale = value; }
-        public string ControllerVelocityPointer { get => Controller?.velocityTopic; set => Controller.velocityTopic = value; }
-        public float ControllerVelocityScale { get => Controller?.velocityScale ?? 1f; set => Controller.velocityScale = value; }
+        public string ControllerPositionPointer { get => Controller?.positionTopic; set { Controller.positionTopic = value; SyncWithData(); } }
+        public float ControllerPositionScale { get => Controller?.positionScale ?? 1f; set { Controller.positionScale = value; SyncWithData(); } }
+        public string ControllerVelocityPointer { get => Controller?.velocityTopic; set { Controller.velocityTopic = value; SyncWithData(); } }
+        public float ControllerVelocityScale { get => Controller?.velocityScale ?? 1f; set { Controller.velocityScale = value; SyncWithData(); } }
         /// <summary>The units the two scales were chosen by; only the scales are saved.</summary>
         public XRTwin.Utilities.UnitType ControllerPositionUnit { get; set; } = XRTwin.Utilities.UnitType.CUSTOM;
         public XRTwin.Utilities.UnitType ControllerVelocityUnit { get; set; } = XRTwin.Utilities.UnitType.CUSTOM;
 
-        public string GripperPointer { get => Gripper?.Topic; set => Gripper.Topic = value; }
-        public float GripperTolerance { get => Gripper?.Tolerance ?? 0f; set => Gripper.Tolerance = value; }
+        public string GripperPointer { get => Gripper?.Topic; set { Gripper.Topic = value; SyncWithData(); } }
+        public float GripperTolerance { get => Gripper?.Tolerance ?? 0f; set { Gripper.Tolerance = value; SyncWithData(); } }
         /// <summary>Setting a target adds it to the gripper's targets; it reads as none.</summary>
-        public Transform GripperTarget { get => null; set => WSTargets.Add(Gripper?.Targets, value, GripperTargetsChanged); }
+        public Transform GripperTarget { get => null; set { WSTargets.Add(Gripper?.Targets, value, GripperTargetsChanged); SyncWithData(); } }
         public List<string> GripperTargets => Gripper?.Targets ?? new List<string>();
         public string GripperTargetList => WSTargets.AsText(Gripper?.Targets);
-        public void GripperRemoveTarget(int p_index) => WSTargets.RemoveAt(Gripper?.Targets, p_index, GripperTargetsChanged);
-        public void GripperClearTargets() => WSTargets.Clear(Gripper?.Targets, GripperTargetsChanged);
+        public void GripperRemoveTarget(int p_index) { WSTargets.RemoveAt(Gripper?.Targets, p_index, GripperTargetsChanged); SyncWithData(); }
+        public void GripperClearTargets() { WSTargets.Clear(Gripper?.Targets, GripperTargetsChanged); SyncWithData(); }
 
-        public string ColorPointer { get => SetColor?.Topic; set => SetColor.Topic = value; }
-        public Color TrueColorValue { get => SetColor?.TrueColor ?? Color.green; set => SetColor.TrueColor = value; }
-        public Color FalseColorValue { get => SetColor?.FalseColor ?? Color.red; set => SetColor.FalseColor = value; }
+        public string ColorPointer { get => SetColor?.Topic; set { SetColor.Topic = value; SyncWithData(); } }
+        public Color TrueColorValue { get => SetColor?.TrueColor ?? Color.green; set { SetColor.TrueColor = value; SyncWithData(); } }
+        public Color FalseColorValue { get => SetColor?.FalseColor ?? Color.red; set { SetColor.FalseColor = value; SyncWithData(); } }
 
-        public string ConveyorPointer { get => Conveyor?.Topic; set => Conveyor.Topic = value; }
-        public float ConveyorVelocity { get => Conveyor?.Velocity ?? 0f; set => Conveyor.Velocity = value; }
-        public Vector3 ConveyorDirection { get => Conveyor?.Direction ?? Vector3.forward; set => Conveyor.Direction = value; }
-        public float ConveyorScale { get => Conveyor?.Scale ?? 1f; set => Conveyor.Scale = value; }
-        public float ConveyorOffset { get => Conveyor?.Offset ?? 0f; set => Conveyor.Offset = value; }
+        public string ConveyorPointer { get => Conveyor?.Topic; set { Conveyor.Topic = value; SyncWithData(); } }
+        public float ConveyorVelocity { get => Conveyor?.Velocity ?? 0f; set { Conveyor.Velocity = value; SyncWithData(); } }
+        public Vector3 ConveyorDirection { get => Conveyor?.Direction ?? Vector3.forward; set { Conveyor.Direction = value; SyncWithData(); } }
+        public float ConveyorScale { get => Conveyor?.Scale ?? 1f; set { Conveyor.Scale = value; SyncWithData(); } }
+        public float ConveyorOffset { get => Conveyor?.Offset ?? 0f; set { Conveyor.Offset = value; SyncWithData(); } }
 
-        public string AssemblyPointer { get => Assembly?.Topic; set => Assembly.Topic = value; }
-        public float AssemblyScale { get => Assembly?.Scale ?? 1f; set => Assembly.Scale = value; }
-        public float AssemblyOffset { get => Assembly?.Offset ?? 0f; set => Assembly.Offset = value; }
-        public float AssemblyTolerance { get => Assembly?.Tolerance ?? 0f; set => Assembly.Tolerance = value; }
+        public string AssemblyPointer { get => Assembly?.Topic; set { Assembly.Topic = value; SyncWithData(); } }
+        public float AssemblyScale { get => Assembly?.Scale ?? 1f; set { Assembly.Scale = value; SyncWithData(); } }
+        public float AssemblyOffset { get => Assembly?.Offset ?? 0f; set { Assembly.Offset = value; SyncWithData(); } }
+        public float AssemblyTolerance { get => Assembly?.Tolerance ?? 0f; set { Assembly.Tolerance = value; SyncWithData(); } }
         /// <summary>Setting a target adds it to the assembly's targets; it reads as none.</summary>
-        public Transform AssemblyTarget { get => null; set => WSTargets.Add(Assembly?.Targets, value, AssemblyTargetsChanged); }
+        public Transform AssemblyTarget { get => null; set { WSTargets.Add(Assembly?.Targets, value, AssemblyTargetsChanged); SyncWithData(); } }
         public List<string> AssemblyTargets => Assembly?.Targets ?? new List<string>();
         public string AssemblyTargetList => WSTargets.AsText(Assembly?.Targets);
-        public void AssemblyRemoveTarget(int p_index) => WSTargets.RemoveAt(Assembly?.Targets, p_index, AssemblyTargetsChanged);
-        public void AssemblyClearTargets() => WSTargets.Clear(Assembly?.Targets, AssemblyTargetsChanged);
+        public void AssemblyRemoveTarget(int p_index) { WSTargets.RemoveAt(Assembly?.Targets, p_index, AssemblyTargetsChanged); SyncWithData(); }
+        public void AssemblyClearTargets() { WSTargets.Clear(Assembly?.Targets, AssemblyTargetsChanged); SyncWithData(); }
 
-        public string SetPositionPointer { get => SetPosition?.Topic; set => SetPosition.Topic = value; }
-        public float SetPositionScale { get => SetPosition?.Scale ?? 1f; set => SetPosition.Scale = value; }
-        public float SetPositionOffset { get => SetPosition?.Offset ?? 0f; set => SetPosition.Offset = value; }
-        public Transform SetPositionTarget0 { get => WSTargets.Find(SetPosition?.Target0); set => SetPosition.Target0 = value != null ? value.name : string.Empty; }
-        public Transform SetPositionTarget1 { get => WSTargets.Find(SetPosition?.Target1); set => SetPosition.Target1 = value != null ? value.name : string.Empty; }
+        public string SetPositionPointer { get => SetPosition?.Topic; set { SetPosition.Topic = value; SyncWithData(); } }
+        public float SetPositionScale { get => SetPosition?.Scale ?? 1f; set { SetPosition.Scale = value; SyncWithData(); } }
+        public float SetPositionOffset { get => SetPosition?.Offset ?? 0f; set { SetPosition.Offset = value; SyncWithData(); } }
+        public Transform SetPositionTarget0 { get => WSTargets.Find(SetPosition?.Target0); set { SetPosition.Target0 = value != null ? value.name : string.Empty; SyncWithData(); } }
+        public Transform SetPositionTarget1 { get => WSTargets.Find(SetPosition?.Target1); set { SetPosition.Target1 = value != null ? value.name : string.Empty; SyncWithData(); } }
+
+        /// <summary>
+        /// Puts on the scene part the web-service readers of the entity's WS_* features, fed by the
+        /// scene's XdeWebServiceGet, and gives them the saved values (as ActuatorHandler does with
+        /// the joint controller). A reader whose part lacks what it drives (joint controller,
+        /// sliding velocity, weldable joint, rigid body) is not added.
+        /// </summary>
+        public void SyncWithData()
+        {
+            Transform l_part = m_transformHandler.Transform;
+            XdeWebServiceGet Getter() => UnityEngine.Object.FindAnyObjectByType<XdeWebServiceGet>();
+            if (Controller != null && (WebserviceManager.AddWSControllerToTarget(l_part, Getter()) || WebserviceManager.IsPartValid<XdeWSToUnitJointController>(l_part)))
+            {
+                WebserviceManager.SetTargetWSControllerPositionPointer(l_part, Controller.positionTopic);
+                WebserviceManager.SetTargetWSControllerPositionScale(l_part, Controller.positionScale);
+                WebserviceManager.SetTargetWSControllerVelocityPointer(l_part, Controller.velocityTopic);
+                WebserviceManager.SetTargetWSControllerVelocityScale(l_part, Controller.velocityScale);
+            }
+            if (Gripper != null)
+            {
+                WebserviceManager.AddWSGripperToTarget(l_part, Getter());
+                WebserviceManager.SetTargetWSGripperPointer(l_part, Gripper.Topic);
+                WebserviceManager.SetTargetWSGripperTolerance(l_part, Gripper.Tolerance);
+                WebserviceManager.ClearTargetWSGripperParts(l_part);
+                Gripper.Targets.ForEach(p_name => WebserviceManager.AddTargetWSGripperPart(l_part, WSTargets.Find(p_name)));
+            }
+            if (SetColor != null)
+            {
+                WebserviceManager.AddWSSetColorToTarget(l_part, Getter());
+                WebserviceManager.SetTargetWSSetColorPointer(l_part, SetColor.Topic);
+                // The colour index is the topic's value: 0 false, 1 true.
+                WebserviceManager.SetTargetWSSetColorColor(l_part, 0, SetColor.FalseColor);
+                WebserviceManager.SetTargetWSSetColorColor(l_part, 1, SetColor.TrueColor);
+            }
+            if (Conveyor != null)
+            {
+                WebserviceManager.AddWSSlidingControllerToTarget(l_part, Getter());
+                WebserviceManager.SetTargetWSSlidingControllerVelocityPointer(l_part, Conveyor.Topic);
+                WebserviceManager.SetTargetWSSlidingControllerVelocityScale(l_part, Conveyor.Scale);
+                WebserviceManager.SetTargetWSSlidingControllerVelocityOffset(l_part, Conveyor.Offset);
+            }
+            if (Assembly != null)
+            {
+                WebserviceManager.AddWSAssemblyToTarget(l_part, Getter());
+                WebserviceManager.SetTargetWSAssemblyPointer(l_part, Assembly.Topic);
+                WebserviceManager.SetTargetWSAssemblyScale(l_part, Assembly.Scale);
+                WebserviceManager.SetTargetWSAssemblyOffset(l_part, Assembly.Offset);
+                WebserviceManager.SetTargetWSAssemblyTolerance(l_part, Assembly.Tolerance);
+                WebserviceManager.ClearTargetWSAssemblyParts(l_part);
+                Assembly.Targets.ForEach(p_name => WebserviceManager.AddTargetWSAssemblyPart(l_part, WSTargets.Find(p_name)));
+            }
+            if (SetPosition != null)
+            {
+                WebserviceManager.AddWSSPToTarget(l_part, Getter());
+                WebserviceManager.SetTargetWSSPPointer(l_part, SetPosition.Topic);
+                WebserviceManager.SetTargetWSSPScale(l_part, SetPosition.Scale);
+                WebserviceManager.SetTargetWSSPOffset(l_part, SetPosition.Offset);
+                WebserviceManager.ClearTargetWSSPPositions(l_part);
+                WebserviceManager.AddTargetWSSPPosition(l_part, SetPositionTarget0);
+                WebserviceManager.AddTargetWSSPPosition(l_part, SetPositionTarget1);
+            }
+        }
     }
 
     public partial class NetworkPublisherHandler
@@ -249,22 +313,50 @@ namespace XRTwin.Data
         private WSTriggerBehaviour Trigger => Get<WSTriggerBehaviour>(Feature.WS_TRIGGER);
         private WSColliderBehaviour Collider => Get<WSColliderBehaviour>(Feature.WS_COLLIDER);
 
-        public string SensorPointer { get => Sensor?.Topic; set => Sensor.Topic = value; }
-        public float SensorLength { get => Sensor?.Length ?? 0f; set => Sensor.Length = value; }
+        public string SensorPointer { get => Sensor?.Topic; set { Sensor.Topic = value; SyncWithData(); } }
+        public float SensorLength { get => Sensor?.Length ?? 0f; set { Sensor.Length = value; SyncWithData(); } }
 
-        public string TriggerPointer { get => Trigger?.Topic; set => Trigger.Topic = value; }
-        public float TriggerValue { get => Trigger?.TriggerValue ?? 0f; set => Trigger.TriggerValue = Mathf.Clamp(value, TriggerMinValue, TriggerMaxValue); }
+        public string TriggerPointer { get => Trigger?.Topic; set { Trigger.Topic = value; SyncWithData(); } }
+        public float TriggerValue { get => Trigger?.TriggerValue ?? 0f; set { Trigger.TriggerValue = Mathf.Clamp(value, TriggerMinValue, TriggerMaxValue); SyncWithData(); } }
         public float TriggerMinValue => Trigger?.MinValue ?? 0f;
         public float TriggerMaxValue => Trigger?.MaxValue ?? 1f;
 
-        public string ColliderPointer { get => Collider?.Topic; set => Collider.Topic = value; }
-        public bool ColliderDisplay { get => Collider?.Display ?? false; set => Collider.Display = value; }
-        public XdeBodyCollisionMonitor.MonitorMode ColliderMode { get => Collider?.Mode ?? XdeBodyCollisionMonitor.MonitorMode.ANY_BODY; set => Collider.Mode = value; }
+        public string ColliderPointer { get => Collider?.Topic; set { Collider.Topic = value; SyncWithData(); } }
+        public bool ColliderDisplay { get => Collider?.Display ?? false; set { Collider.Display = value; SyncWithData(); } }
+        public XdeBodyCollisionMonitor.MonitorMode ColliderMode { get => Collider?.Mode ?? XdeBodyCollisionMonitor.MonitorMode.ANY_BODY; set { Collider.Mode = value; SyncWithData(); } }
         /// <summary>Setting a target adds it to the collider's targets; it reads as none.</summary>
-        public Transform ColliderTarget2 { get => null; set => WSTargets.Add(Collider?.Targets, value, ColliderTargets2Changed); }
+        public Transform ColliderTarget2 { get => null; set { WSTargets.Add(Collider?.Targets, value, ColliderTargets2Changed); SyncWithData(); } }
         public List<string> ColliderTargets2 => Collider?.Targets ?? new List<string>();
         public string ColliderTarget2List => WSTargets.AsText(Collider?.Targets);
-        public void ColliderRemoveTarget2(int p_index) => WSTargets.RemoveAt(Collider?.Targets, p_index, ColliderTargets2Changed);
-        public void ColliderClearTargets2() => WSTargets.Clear(Collider?.Targets, ColliderTargets2Changed);
+        public void ColliderRemoveTarget2(int p_index) { WSTargets.RemoveAt(Collider?.Targets, p_index, ColliderTargets2Changed); SyncWithData(); }
+        public void ColliderClearTargets2() { WSTargets.Clear(Collider?.Targets, ColliderTargets2Changed); SyncWithData(); }
+
+        /// <summary>
+        /// Puts on the scene part the web-service publishers of the entity's WS_* features, posting
+        /// through the scene's XdeWebServicePost, with the saved values. The trigger needs the
+        /// part's joint, the collider publisher its collider monitor.
+        /// </summary>
+        public void SyncWithData()
+        {
+            Transform l_part = m_transformHandler.Transform;
+            XdeWebServicePost Poster() => UnityEngine.Object.FindAnyObjectByType<XdeWebServicePost>();
+            if (Sensor != null)
+            {
+                WebserviceManager.AddWSRaycastPublisherToTarget(l_part, Poster());
+                WebserviceManager.SetTargetWSRaycastPublisherTopicName(l_part, Sensor.Topic);
+                WebserviceManager.SetTargetWSRaycastPublisherRaycastLength(l_part, Sensor.Length);
+            }
+            if (Trigger != null)
+            {
+                WebserviceManager.AddWSJointPublisherToTarget(l_part, Poster());
+                WebserviceManager.SetTargetWSJointPublisherTopicName(l_part, Trigger.Topic);
+                WebserviceManager.SetTargetWSJointPublisherTriggerValue(l_part, Trigger.TriggerValue);
+            }
+            if (Collider != null)
+            {
+                WebserviceManager.AddWSColliderPublisherToTarget(l_part, Poster());
+                WebserviceManager.SetTargetWSColliderPublisherTopicName(l_part, Collider.Topic);
+            }
+        }
     }
 }

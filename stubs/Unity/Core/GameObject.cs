@@ -75,9 +75,14 @@ namespace UnityEngine
                 ReplaceTransform(t);
                 return t;
             }
+            // As Unity: the required components first; one that cannot be added (abstract) refuses the add.
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var req in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (req != null && typeof(Transform).IsAssignableFrom(req) && !req.IsInstanceOfType(m_Transform)) AddComponent(req);
+                    if (req != null && GetComponent(req) == null)
+                    {
+                        if (req.IsAbstract) { Debug.LogError("Adding component failed: " + type.Name + " requires a " + req.Name + " on " + name); return null; }
+                        AddComponent(req);
+                    }
             Component c;
             c = (Component)Activator.CreateInstance(type, true);
             if (c is MonoBehaviour) ScriptableObject.EmptySerializedLists(c, typeof(MonoBehaviour));
@@ -98,13 +103,14 @@ namespace UnityEngine
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed && c is T).Cast<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        // As Unity: the object itself is searched even when inactive; includeInactive is for the children.
+        public T GetComponentInChildren<T>(bool includeInactive) => ComponentsInChildren(includeInactive, true).OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ComponentsInChildren(includeInactive).OfType<T>().ToArray();
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) => ComponentsInChildren(includeInactive).Where(type.IsInstanceOfType).ToArray();
-        IEnumerable<Component> ComponentsInChildren(bool includeInactive)
+        IEnumerable<Component> ComponentsInChildren(bool includeInactive, bool self = false)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !activeInHierarchy && !self) yield break;
             foreach (var c in m_Components.ToArray()) if (!c.m_Destroyed) yield return c;
             foreach (var child in m_Transform.m_Children.ToArray())
                 foreach (var c in child.gameObject.ComponentsInChildren(includeInactive)) yield return c;

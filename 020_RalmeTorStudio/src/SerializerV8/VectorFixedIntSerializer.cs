@@ -22,8 +22,7 @@ namespace RalmeTor.Studio.SerializerV8
             size += xde_int.size(ref valueCount);
             if (valueCount > 0)
             {
-                // Size assumes every element encodes like the first, so a mix of small and large
-                // values can make the estimate differ from the bytes written.
+                // xde_uint32 is fixed width, so every element takes the size of the first.
                 uint firstValue = (uint)value[0];
                 size += valueCount * xde_uint32.size(ref firstValue);
             }

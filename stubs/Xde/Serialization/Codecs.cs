@@ -49,11 +49,12 @@ namespace xsm.serialization.msgpack
         public int Read(byte[] s, ref int v, int o) { int n = mp.ReadInt(s, o, out long l); v = (int)l; return n; }
     }
 
+    /// <summary>Fixed-width 32-bit unsigned integers (xde_uint32, xmp_fixed32_integer): always a MessagePack uint32.</summary>
     public struct UIntCodec : IXdeCodec<uint>
     {
-        public int FixedSize => -1;
-        public int Size(ref uint v) => mp.IntSize(v);
-        public int Write(byte[] d, uint v, int o) => mp.WriteInt(d, o, v);
+        public int FixedSize => 5;
+        public int Size(ref uint v) => 5;
+        public int Write(byte[] d, uint v, int o) => mp.WriteUInt32(d, o, v);
         public int Read(byte[] s, ref uint v, int o) { int n = mp.ReadInt(s, o, out long l); v = (uint)l; return n; }
     }
 

@@ -36,6 +36,9 @@ namespace xsm.serialization.msgpack
             d[o] = 0xd3; return 1 + BE(d, o + 1, (ulong)v, 8);
         }
 
+        /// <summary>Writes an unsigned integer as a uint32 (0xce), whatever its value.</summary>
+        public static int WriteUInt32(byte[] d, int o, uint v) { d[o] = 0xce; return 1 + BE(d, o + 1, v, 4); }
+
         public static int WriteFloat(byte[] d, int o, float v)
         {
             d[o] = 0xca;

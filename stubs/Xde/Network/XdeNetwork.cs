@@ -175,9 +175,10 @@ namespace XdeNetwork
         public static string s_embeddedServerLog;
     }
 
+    /// <summary>The client's connection: its description is this client's settings (ClientSettings).</summary>
     public class XdeConnection : MonoBehaviour
     {
-        public ClientDescription desc = new ClientDescription();
+        public ClientDescription desc { get => ClientSettings.getClientSettings().desc; set => ClientSettings.getClientSettings().desc = value; }
 
         /// <summary>Connects to the server named in desc; the stand-in has none to reach.</summary>
         public void Connect() { }

@@ -18,6 +18,6 @@ namespace RalmeTor.Core
         /// <summary>Principal axes of the custom inertia (rows), used with momentsOfInertia.</summary>
         public Matrix3 inertiaAxes = Matrix3.identity();
         /// <summary>Full inertia matrix, used instead of axes and moments when defineFullInertiaMatrix is set.</summary>
-        public Matrix3s inertiaMatrix;
+        public Matrix3s inertiaMatrix = new Matrix3s();
     }
 }

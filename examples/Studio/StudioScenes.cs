@@ -24,6 +24,7 @@ public static class StudioScenes
         Host.SetPaths(dataPath);
         Directory.CreateDirectory(Path.Combine(dataPath, ApplicationSettings.ApplicationBuildSubfolder));
         Host.RegisterResource("XdeStudioProjectSettings", () => new TextAsset(File.ReadAllText(Path.Combine(resources, "XdeStudioProjectSettings.xml"))));
+        Host.RegisterResource("ViveTracker", () => Host.Prefab("ViveTracker")); // the tracker model TrackerManager adds (missing art: a blank placeholder)
         Host.RegisterScene(Splash, s => BuildSplash());
         Host.RegisterScene(ApplicationManager.StartScene, s => BuildStartScreen());
         Host.RegisterScene(ApplicationManager.MainScene, s => BuildMain());
@@ -64,41 +65,71 @@ public static class StudioScenes
 
     // 01_Main: the scene's Zenject context (core, robots, control, haptics, client settings), the
     // managers (ApplicationManager requires ObjectManager and ApplicationSettings) with the root of
-    // the scene objects, the network object, the loaders and recorder with the managers
-    // ApplicationEvents joins, and the scene camera.
+    // the scene objects, the network object (the engine connection, the collision rules with
+    // their groups and contacts display), the loaders, synchronizer and recorder with their plugin
+    // serializers and the managers ApplicationEvents joins, and the scene camera.
     static void BuildMain()
     {
         var objects = new GameObject("SceneObjects");
         var context = new GameObject("SceneContext").AddComponent<Zenject.SceneContext>();
         context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<RalmeTor.Core.XdeCoreInstaller>(), context.gameObject.AddComponent<RalmeTor.Robots.RobotsInstaller>(), context.gameObject.AddComponent<RalmeTor.Control.RobotControlInstaller>(), context.gameObject.AddComponent<RalmeTor.Haptic.HapticInstaller>(), context.gameObject.AddComponent<ClientSettingsInstaller>() };
+        // the collision groups (assets; names are guesses): one per KinematicsManager.PartType,
+        // which KinematicsManager.collisionGroups lists by type, then the environment's and the players'
+        var groups = Enum.GetNames(typeof(KinematicsManager.PartType)).Concat(new[] { "ENVIRONMENT", "PLAYER" }).Select(n =>
+        {
+            var group = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>();
+            group.name = n;
+            return group;
+        }).ToList();
         var managers = new GameObject("Managers");
         managers.AddComponent<ObjectManager>().sceneObjects = objects;
         managers.AddComponent<ApplicationSettings>();
         managers.AddComponent<ApplicationManager>();
-        managers.AddComponent<KinematicsManager>();
+        managers.AddComponent<KinematicsManager>().collisionGroups = groups.Take(groups.Count - 2).ToArray();
         managers.AddComponent<ScenarioManager>().sceneObjects = objects;
         var players = new GameObject("Players");
         players.AddComponent<XdeNetwork.XdeIdentity>();
         players.AddComponent<XdeNetwork.XdeRPCApi>();
         var camera = new GameObject("SceneCamera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
-        players.AddComponent<PlayerManager>().sceneCamera = camera;
+        camera.AddComponent<RuntimeGizmos.TransformGizmo>(); // the runtime gizmo RuntimeGizmoManager drives
+        var playerManager = players.AddComponent<PlayerManager>();
+        playerManager.sceneCamera = camera;
+        // the player slots PlayerPopup shows and the avatar template (missing art: a blank placeholder)
+        playerManager.players.AddRange(Enumerable.Range(0, 5).Select(i => new PlayerManager.PlayerDesc()));
+        playerManager.playerTemplates.Add(Host.Prefab("HumanPlayer"));
+        playerManager.playerTemplatesNames.Add("HUMAN");
+        playerManager.collisionGroup = groups[groups.Count - 1];
         var network = new GameObject("Network");
         network.AddComponent<RalmeTor.Core.XdeScene>();
-        // the scene's collision rule set, with its main rule (an asset), which the layers popup edits
-        network.AddComponent<RalmeTor.Core.Collision.XdeCollisionRuleSet>().rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
+        network.AddComponent<XdeNetwork.XdeConnection>();
+        // the scene's collision rule set, with its main rule (an asset) holding the groups, which the layers popup edits
+        var rule = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>();
+        rule.groups.AddRange(groups);
+        rule.UpdateMatrix();
+        network.AddComponent<RalmeTor.Core.Collision.XdeCollisionRuleSet>().rules.Add(rule);
         network.AddComponent<XdeNetwork.XdeIdentity>();
         network.AddComponent<XdeNetwork.XdeRPCApi>();
+        // the contacts of the whole scene and their arrows (PhysicsEngineSettings' show contacts and arrow size)
+        network.AddComponent<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>().monitor =
+            network.AddComponent<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>();
         network.AddComponent<XdeNetwork.XdePeersMonitor>();
-        network.AddComponent<SceneSynchronizer>();
+        var synchronizer = network.AddComponent<SceneSynchronizer>();
         network.AddComponent<SimulationManager>();
         var loaders = new GameObject("Loaders");
+        // the plugin serializers Reset() -> SceneSerializer.GetPlugins found in the editor: every
+        // PluginSerializer of the Studio's assembly, on one object, by priority
+        var pluginObject = Child(loaders, "Plugin Serializers");
+        var plugins = typeof(PluginSerializer).Assembly.GetTypes().Where(t => typeof(PluginSerializer).IsAssignableFrom(t) && !t.IsAbstract)
+            .Select(t => (PluginSerializer)pluginObject.AddComponent(t)).OrderBy(p => p.Priority).ToList();
+        synchronizer.pluginSerializers = new List<PluginSerializer>(plugins);
+        synchronizer.sceneObjects = objects;
         var sceneLoader = loaders.AddComponent<SceneLoader>();
-        sceneLoader.pluginSerializers = new List<PluginSerializer> { loaders.AddComponent<UnitySerializer>() };
+        sceneLoader.pluginSerializers = new List<PluginSerializer>(plugins);
         sceneLoader.postLoadingCollidersMode = SceneSerializer.PostLoadingCollidersCreationMode.NO_CREATION;
         sceneLoader.sceneObjects = objects;
-        loaders.AddComponent<LibraryLoader>();
-        loaders.AddComponent<SceneRecorder>();
+        loaders.AddComponent<LibraryLoader>().pluginSerializers = new List<PluginSerializer>(plugins);
+        loaders.AddComponent<SceneRecorder>().pluginRecorders = new List<PluginSerializer>(plugins);
         loaders.AddComponent<CADLoader>();
         loaders.AddComponent<WebLoader>();
         loaders.AddComponent<MouseManager>();
@@ -108,7 +139,7 @@ public static class StudioScenes
         // the managers the popups find (the 01_Main scene's tools; guess: the popups name no scene)
         var tools = new GameObject("Tools");
         foreach (var type in new[] { typeof(MetadataManager), typeof(UrdfImporter), typeof(PclLoader), typeof(EnvironmentManager), typeof(DiotaExporter),
-            typeof(GizmoManager), typeof(RobotManager), typeof(ControlManager), typeof(PhysicsEngineSettings), typeof(TrajectoryManager), typeof(VelocityManager),
+            typeof(RuntimeGizmoManager), typeof(RobotManager), typeof(ControlManager), typeof(PhysicsEngineSettings), typeof(TrajectoryManager), typeof(VelocityManager),
             typeof(DistanceManager), typeof(AngularRangeManager), typeof(CheckerManager), typeof(SafetyZoneManager), typeof(PlayerTrajectoryManager),
             typeof(ManipulatorManager), typeof(TrackerManager), typeof(WebserviceManager), typeof(FailAndRetryManager), typeof(ChronoManager),
             typeof(CameraOpenGLManager), typeof(RalmeTor.Core.Monitoring.XdePerformancesTimerMonitor), typeof(RalmeTor.Core.Utils.XdeConveyorCreator) })
@@ -116,6 +147,10 @@ public static class StudioScenes
             var tool = StudioPopups.Serialized(tools.AddComponent(type));
             type.GetField("sceneObjects")?.SetValue(tool, objects); // the root of the scene objects, set in the scene
         }
+        // the environments EnvironmentPopup switches between (missing art: blank placeholders; names are guesses)
+        var environments = tools.GetComponent<EnvironmentManager>();
+        environments.environmentTemplates.AddRange(Enumerable.Range(1, 5).Select(i => Host.Prefab("Environment" + i)));
+        environments.collisionGroup = groups[groups.Count - 2];
         loaders.AddComponent<ApplicationEvents>();
     }
 
@@ -167,6 +202,8 @@ public static class StudioScenes
             {
                 var instanciator = Child(popupMode == null ? mainButtons : modeButtons, type.Name + "Button").AddComponent<PopupInstanciator>();
                 instanciator.template = StudioPopups.Build(templates, type, children).gameObject;
+                if (instanciator.template.GetComponent<WebLoaderPopup>() is WebLoaderPopup web)
+                    web.sceneLoaderPopup = loader; // the main menu's scene loader popup, which takes over while a scene loads
                 instanciator.template.SetActive(true); // active in the inactive holder: the instance opens active
                 instanciator.gameObject.AddComponent<Button>().onClick.AddListener(instanciator.ShowPopup);
             }
@@ -255,6 +292,9 @@ public static class StudioPopups
     // named "Label" (guess: read with GetComponentInChildren). Not in the table (opening throws):
     // KinectBodyScannerPopup, which needs ApplicationStartServers in 01_Main, with which
     // ApplicationSettings.Start kills and launches the server processes.
+    // CollisionMonitorPopup edits its monitors' targets in Preparation and shows them in Simulation.
+    const string CollisionMonitorChildren = "MonitorId:Text None Title:Text Valid/Display/ShowToggle:Toggle Valid/MonitorCount:Text Valid/MonitorName:InputField Valid/Prepa/ModeDropdown:Dropdown Valid/Prepa/ShowAtStartToggle:Toggle Valid/Target/TargetName:Text Valid/Target/Valid Valid/Targets1Text:Text Valid/Targets2Text:Text";
+
     public static readonly (Type popup, Mode? mode, string children)[] Table =
     {
         (typeof(DiotaExporterPopup), null, "ExporterFinished/ExportingMessage:Text ExporterIdle/CardJobsColorPanel/CardJobsColor:Image ExporterIdle/ExportButton ExporterIdle/FileNamePanel/FileName:Text ExporterIdle/TrackingModelPanel/TrackingModelName:Text ExporterOperating/ExportingMessage:Text ExporterOperating/ExportingProgressBar:RectTransform WarningMessage:Text"),
@@ -272,6 +312,7 @@ public static class StudioPopups
         (typeof(AssemblyPreparationPopup), Mode.PREPARATION, "AvailableSteps/UnusedStep1/Id:Text AvailableSteps/UnusedStep1/Name:Text AvailableSteps/UnusedStep2/Id:Text AvailableSteps/UnusedStep2/Name:Text AvailableSteps/UnusedStep3/Id:Text AvailableSteps/UnusedStep3/Name:Text AvailableSteps/UnusedStep4/Id:Text AvailableSteps/UnusedStep4/Name:Text AvailableSteps/UnusedStep5/Id:Text AvailableSteps/UnusedStep5/Name:Text Scenario/ScenarioId:Text Scenario/ScenarioNone Scenario/ScenarioValid/ScenarioActivateAtStart:Toggle Scenario/ScenarioValid/ScenarioAssistance:Toggle Scenario/ScenarioValid/ScenarioCount:Text Scenario/ScenarioValid/ScenarioLoop:Toggle Scenario/ScenarioValid/ScenarioName:InputField Scenario/ScenarioValid/ScenarioStep1/Id:Text Scenario/ScenarioValid/ScenarioStep1/Name:Text Scenario/ScenarioValid/ScenarioStep2/Id:Text Scenario/ScenarioValid/ScenarioStep2/Name:Text Scenario/ScenarioValid/ScenarioStep3/Id:Text Scenario/ScenarioValid/ScenarioStep3/Name:Text Scenario/ScenarioValid/ScenarioStep4/Id:Text Scenario/ScenarioValid/ScenarioStep4/Name:Text Scenario/ScenarioValid/ScenarioStep5/Id:Text Scenario/ScenarioValid/ScenarioStep5/Name:Text Scenario/ScenarioValid/ScenarioTaskList:Toggle Scenario/ScenarioValid/SerieTitle/SerieId:Text Scenario/ScenarioValid/SerieTitle/SerieTitleNew Scenario/ScenarioValid/SerieTitle/SerieTitleValid/SerieCount:Text SpecialSteps/Scenario/InputField:InputField SpecialSteps/SpecialStepsDropdown:Dropdown SpecialSteps/Tempo/InputField:InputField"),
         (typeof(CameraPopup), Mode.PREPARATION, "Cameras/Id:Text Cameras/None Cameras/Valid/Active:Toggle Cameras/Valid/Count:Text Cameras/Valid/DeleteButton Cameras/Valid/FieldOfView/Slider:Slider Cameras/Valid/FieldOfView/Value:InputField Cameras/Valid/Height/Value:InputField Cameras/Valid/Left/Value:InputField Cameras/Valid/Name/Value:InputField Cameras/Valid/Preview/CreatePreview Cameras/Valid/Preview/QuitPreview Cameras/Valid/Preview/SelectPreview Cameras/Valid/Recommanded/Name:Text Cameras/Valid/Target/TargetChoose Cameras/Valid/Target/TargetIdle/TargetTilt Cameras/Valid/Target/TargetName:Text Cameras/Valid/Top/Value:InputField Cameras/Valid/Type/Mono:Image,Text Cameras/Valid/Type/Stereo:Image,Text Cameras/Valid/Width/Value:InputField CloseButton"),
         (typeof(CheckerPopup), Mode.PREPARATION, "Valid/ComponentList/Scroll%20View/Viewport/Content:RectTransform Valid/ErrorToggle:Toggle Valid/InfoToggle:Toggle Valid/WarningToggle:Toggle"),
+        (typeof(CollisionMonitorPopup), Mode.PREPARATION, CollisionMonitorChildren),
         (typeof(ControllerPopup), Mode.PREPARATION, "CloseButton Controller/ControllerNone Controller/ControllerValid/ControllerMode:Dropdown Controller/ControllerValid/ControllerPosition/Hinge/DesiredPositionValueHinge:InputField Controller/ControllerValid/ControllerPosition/Prismatic/DesiredPositionValuePrismatic:InputField Controller/ControllerValid/ControllerPosition/ProportionalGainValue:InputField Controller/ControllerValid/ControllerVelocity/DerivedGainValue:InputField Controller/ControllerValid/ControllerVelocity/Hinge/DesiredVelocityValueHinge:InputField Controller/ControllerValid/ControllerVelocity/Prismatic/DesiredVelocityValuePrismatic:InputField Target/TargetInfo:Text Target/TargetName:Text"),
         (typeof(ConveyorPopup), Mode.PREPARATION, "CloseButton Creation/CircularButton:Image,Text Creation/LinearButton:Image,Text Params/CircularPanel/AngleValue:InputField Params/CircularPanel/CircularPt1Name:Text Params/CircularPanel/ClockwiseValue:Toggle Params/CircularPanel/Pt1Choose Params/CircularPanel/Pt1Idle Params/CircularPanel/RadiusValue:InputField Params/DiameterValue:InputField Params/LinearPanel/LinearPt1Name:Text Params/LinearPanel/LinearPt2Name:Text Params/LinearPanel/Pt1Choose Params/LinearPanel/Pt1Idle Params/LinearPanel/Pt2Choose Params/LinearPanel/Pt2Idle Params/SpaceValue:InputField Params/VelocityValue:InputField Params/WidthValue:InputField Target/TargetName:Text WarningMessage:Text"),
         (typeof(DistancePopup), Mode.PREPARATION, "MonitorId:Text None Title:Text Valid/Display/ColorA:InputField Valid/Display/ColorB:InputField Valid/Display/ColorG:InputField Valid/Display/ColorR:InputField Valid/Display/DistanceIndicator/Value:Text Valid/Display/DistanceToggle:Toggle Valid/Display/WarningDistance:InputField Valid/Display/Width:InputField Valid/MonitorCount:Text Valid/MonitorName:InputField Valid/Prepa Valid/Target/TargetName:Text Valid/Target/Valid Valid/Targets1Text:Text Valid/Targets2Text:Text"),
@@ -320,7 +361,7 @@ public static class StudioPopups
         (typeof(AssemblyFailAndRetryPopup), Mode.SIMULATION, "Scenario/ScenarioNone Scenario/ScenarioValid/FailAndRetryNone Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step1/Id:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step1/Name:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step2/Id:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step2/Name:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step3/Id:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step3/Name:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step4/Id:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step4/Name:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step5/Id:Text Scenario/ScenarioValid/FailAndRetryValid/AvailableSteps/Step5/Name:Text Scenario/ScenarioValid/FailAndRetryValid/DoNotTouch/Name:Text Scenario/ScenarioValid/FailAndRetryValid/DoNotTouch/PartChoose Scenario/ScenarioValid/FailAndRetryValid/FailAndRetryCount:Text Scenario/ScenarioValid/FailAndRetryValid/FailAndRetryId:Text Scenario/ScenarioValid/FailAndRetryValid/FailAndRetryName:InputField Scenario/ScenarioValid/FailAndRetryValid/ManipulatedPart/Name:Text Scenario/ScenarioValid/FailAndRetryValid/ManipulatedPart/PartChoose Scenario/ScenarioValid/FailAndRetryValid/NbMaxRetry:InputField Scenario/ScenarioValid/FailAndRetryValid/RetryStep/Name:Text Scenario/ScenarioValid/FailAndRetryValid/SuccessStep/Name:Text Scenario/ScenarioValid/ScenarioCount:Text Scenario/ScenarioValid/ScenarioId:Text Scenario/ScenarioValid/ScenarioName:Text"),
         (typeof(AssemblySimulationPopup), Mode.SIMULATION, "ScenarioTitle/ScenarioCount:Text ScenarioTitle/ScenarioId:Text ScenarioValid/AssistanceToggle:Toggle ScenarioValid/PreviousStep/NbStepBack:InputField ScenarioValid/ScenarioLoop:Toggle"),
         (typeof(ChronoPopup), Mode.SIMULATION, "Chrono1/LoopNumber:Text Chrono1/PlayButton Chrono1/StopButton Chrono1/Time:Text Chrono1/Title:InputField Chrono10/LoopNumber:Text Chrono10/PlayButton Chrono10/StopButton Chrono10/Time:Text Chrono10/Title:InputField Chrono2/LoopNumber:Text Chrono2/PlayButton Chrono2/StopButton Chrono2/Time:Text Chrono2/Title:InputField Chrono3/LoopNumber:Text Chrono3/PlayButton Chrono3/StopButton Chrono3/Time:Text Chrono3/Title:InputField Chrono4/LoopNumber:Text Chrono4/PlayButton Chrono4/StopButton Chrono4/Time:Text Chrono4/Title:InputField Chrono5/LoopNumber:Text Chrono5/PlayButton Chrono5/StopButton Chrono5/Time:Text Chrono5/Title:InputField Chrono6/LoopNumber:Text Chrono6/PlayButton Chrono6/StopButton Chrono6/Time:Text Chrono6/Title:InputField Chrono7/LoopNumber:Text Chrono7/PlayButton Chrono7/StopButton Chrono7/Time:Text Chrono7/Title:InputField Chrono8/LoopNumber:Text Chrono8/PlayButton Chrono8/StopButton Chrono8/Time:Text Chrono8/Title:InputField Chrono9/LoopNumber:Text Chrono9/PlayButton Chrono9/StopButton Chrono9/Time:Text Chrono9/Title:InputField File:InputField WarningMessage:Text"),
-        (typeof(CollisionMonitorPopup), Mode.SIMULATION, "MonitorId:Text None Title:Text Valid/Display/ShowToggle:Toggle Valid/MonitorCount:Text Valid/MonitorName:InputField Valid/Prepa/ModeDropdown:Dropdown Valid/Prepa/ShowAtStartToggle:Toggle Valid/Target/TargetName:Text Valid/Target/Valid Valid/Targets1Text:Text Valid/Targets2Text:Text"),
+        (typeof(CollisionMonitorPopup), Mode.SIMULATION, CollisionMonitorChildren),
         (typeof(PlayerPopupSimulation), Mode.SIMULATION, "Player1/Human/AttachButton Player1/Human/DetachButton Player1/Human/PlayerSkin:Toggle Player2/Human/AttachButton Player2/Human/DetachButton Player2/Human/PlayerSkin:Toggle Player3/Human/AttachButton Player3/Human/DetachButton Player3/Human/PlayerSkin:Toggle Player4/Human/AttachButton Player4/Human/DetachButton Player4/Human/PlayerSkin:Toggle Player5/Human/AttachButton Player5/Human/DetachButton Player5/Human/PlayerSkin:Toggle"),
         (typeof(RobotArticularMonitorPopup), Mode.SIMULATION, "CloseButton Container/None Container/RobotName:Text Container/Valid/Position/Value:Text Container/Valid/Torque/Value:Text Container/Valid/Velocity/Value:Text"),
         (typeof(RobotMonitorPopup), Mode.SIMULATION, "MonitorId:Text None Valid/EffectorName:Text Valid/EffortDisplay:Toggle Valid/EffortMax:InputField Valid/EffortScale:InputField Valid/EffortValue:Text Valid/FrameName:Text Valid/KineticEnergyDisplay:Toggle Valid/KineticEnergyMax:InputField Valid/KineticEnergyScale:InputField Valid/KineticEnergyValue:Text Valid/ManipDisplay:Toggle Valid/ManipScale:InputField Valid/MassDisplay:Toggle Valid/MassScale:InputField Valid/MonitorCount:Text Valid/MonitorName:InputField Valid/PainMap/EnergyImages/Image1:RawImage Valid/PainMap/ForceImages/Image1:RawImage Valid/Prepa Valid/Pressure/PressureArea:InputField Valid/Pressure/PressureMax:InputField Valid/Pressure/PressureValue:Text Valid/ProjectedMassDisplay:Toggle Valid/ProjectedMassScale:InputField Valid/ProjectedMassValue:Text Valid/RootName:Text Valid/SensorName:Text Valid/Simu/FileName:InputField Valid/Simu/IsExporting Valid/Simu/IsNotExporting Valid/ToolVelocityDisplay:Toggle Valid/ToolVelocityMax:InputField Valid/ToolVelocityScale:InputField Valid/ToolVelocityValue:Text Valid/Torques Valid/PainMap/EnergyImages/Image1:RawImage Valid/PainMap/EnergyImages/Image2:RawImage Valid/PainMap/EnergyImages/Image3:RawImage Valid/PainMap/EnergyImages/Image4:RawImage Valid/PainMap/EnergyImages/Image5:RawImage Valid/PainMap/EnergyImages/Image6:RawImage Valid/PainMap/EnergyImages/Image7:RawImage Valid/PainMap/EnergyImages/Image8:RawImage Valid/PainMap/EnergyImages/Image9:RawImage Valid/PainMap/EnergyImages/Image10:RawImage Valid/PainMap/EnergyImages/Image11:RawImage Valid/PainMap/EnergyImages/Image12:RawImage Valid/PainMap/ForceImages/Image1:RawImage Valid/PainMap/ForceImages/Image2:RawImage Valid/PainMap/ForceImages/Image3:RawImage Valid/PainMap/ForceImages/Image4:RawImage Valid/PainMap/ForceImages/Image5:RawImage Valid/PainMap/ForceImages/Image6:RawImage Valid/PainMap/ForceImages/Image7:RawImage Valid/PainMap/ForceImages/Image8:RawImage Valid/PainMap/ForceImages/Image9:RawImage Valid/PainMap/ForceImages/Image10:RawImage Valid/PainMap/ForceImages/Image11:RawImage Valid/PainMap/ForceImages/Image12:RawImage"),
@@ -346,6 +387,15 @@ public static class StudioPopups
         go.AddComponent<RectTransform>();
         go.SetActive(false);
         go.transform.SetParent(parent.transform, false);
+        Children(go, children);
+        var opened = (Popup)Serialized(go.AddComponent(popup));
+        if (References.TryGetValue(popup, out var assign)) assign(opened);
+        return opened;
+    }
+
+    // The children a spec names under go (path:components), each a UI object with a RectTransform.
+    static void Children(GameObject go, string children)
+    {
         foreach (string item in children.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
         {
             string[] parts = item.Split(':');
@@ -360,15 +410,31 @@ public static class StudioPopups
                 foreach (string component in parts[1].Split(','))
                     if (t.GetComponent(ComponentType(component)) == null) t.gameObject.AddComponent(ComponentType(component));
         }
-        var opened = (Popup)Serialized(go.AddComponent(popup));
-        if (References.TryGetValue(popup, out var assign)) assign(opened);
-        return opened;
     }
+
+    // A row prefab (an asset) a popup instantiates: a UI object with its children and, on its
+    // root, the forwarder component that reads them.
+    static GameObject Prefab(string name, Type component, string children) =>
+        Host.Prefab(name, go => { go.AddComponent<RectTransform>(); Children(go, children); go.AddComponent(component); });
 
     // The references the scene assigns in a popup's fields, to objects of the popup's own (their
     // names are guesses; the code reads them only through the fields).
     static readonly Dictionary<Type, Action<Popup>> References = new Dictionary<Type, Action<Popup>>
     {
+        [typeof(CheckerPopup)] = p => ((CheckerPopup)p).logPrefab = Prefab("LogRow", typeof(CheckerPopupForwarder), "Message:Text Button Level/Error Level/Warning Level/Info"),
+        [typeof(LayersPopup)] = p =>
+        {
+            var layers = (LayersPopup)p;
+            layers.layerCheckboxPrefab = Prefab("LayerCheckbox", typeof(LayerPairForwarder), "TypeToggle:Toggle MonitoringToggle:Toggle");
+            layers.layerNamePrefab = Prefab("LayerName", typeof(LayerPairForwarder), "TiltButton:Button");
+            layers.layerNamePrefab.AddComponent<Text>();
+            layers.playerLayerId = Enum.GetNames(typeof(KinematicsManager.PartType)).Length + 1; // the players' group in 01_Main's rule
+        },
+        [typeof(PrimitivesPopup)] = p => p.transform.Find("PrimitiveDropdown").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(PrimitiveType)).ToList()), // by PrimitiveType
+        [typeof(RobotBuilderPopup)] = p => ((RobotBuilderPopup)p).jointPrefab = Prefab("JointRow", typeof(RobotBuilderJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField"),
+        [typeof(RobotMonitorPopup)] = p => ((RobotMonitorPopup)p).torqueLabelPrefab = Prefab("TorqueRow", typeof(RobotMonitorTorqueLabel), "Name:Text Value:InputField"),
+        [typeof(RobotPDControllerPopup)] = p => ((RobotPDControllerPopup)p).jointPrefab = Prefab("JointRow", typeof(RobotPDJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField Gains/Toggle:Toggle Gains/KpValue:InputField Gains/KvValue:InputField"),
+        [typeof(RobotTrajectoryReaderPopup)] = p => p.gameObject.AddComponent<TrajectoryParser>(), // the parser the popup takes with GetComponent
         [typeof(VideoPlayerPopup)] = p => { var v = (VideoPlayerPopup)p; v.videoPlayer = v.gameObject.AddComponent<UnityEngine.Video.VideoPlayer>(); v.videoImage = StudioScenes.Child(v.gameObject, "VideoImage").AddComponent<RawImage>(); },
         [typeof(MoticonPopup)] = p => ((MoticonPopup)p).soleCops = new[] { "LeftSoleCop", "RightSoleCop" }.Select(n => { var cop = StudioScenes.Child(p.gameObject, n); cop.AddComponent<RawImage>(); return cop.AddComponent<RectTransform>(); }).ToArray(),
     };

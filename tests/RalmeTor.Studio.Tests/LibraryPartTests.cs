@@ -1,61 +1,57 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 
 namespace RalmeTor.Studio.Tests
 {
     [Collection("Unity host")]
-    public class LibraryPartTests : IDisposable
+    public class LibraryPartTests : StudioStart
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "studio-lib-" + Guid.NewGuid().ToString("N"));
-        int m_PostLoaded;
-
-        public LibraryPartTests() { Host.Reset(); Directory.CreateDirectory(m_Dir); Host.SetPaths(m_Dir); }
-        public void Dispose() { Host.Reset(); Directory.Delete(m_Dir, true); }
-
         // LibraryLoaderPopup.OnFileSave / OnFileLoad -> LibraryLoader.SaveLibraryPart / LoadLibraryPart, target = the selected object
         [Fact]
         public void SavedPartReplacesTheSelectedTargetAtItsPlace()
         {
-            var scene = new GameObject("Scene");
-            var part = new GameObject("Wheel");
-            part.transform.SetParent(scene.transform);
-            var hub = new GameObject("Hub");
-            hub.transform.SetParent(part.transform);
-            hub.transform.localPosition = new Vector3(0, 1, 0);
-            hub.AddComponent<CustomComponent>().intParam = 7;
-            var slot = new GameObject("Slot");
-            slot.transform.SetParent(scene.transform);
-            slot.transform.position = new Vector3(5, 0, 0);
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var wheel = Primitive(PrimitiveType.Cube);
+            Primitive(PrimitiveType.Capsule).localPosition = new Vector3(0, 1, 0);
+            objects.UnselectTarget();
+            var slot = Primitive(PrimitiveType.Quad);
+            slot.localPosition = new Vector3(5, 0, 0);
+            var loader = Find<LibraryLoader>();
+            var popup = Open<LibraryLoaderPopup>("MainMenu");
+            string Panel() => popup.transform.Cast<Transform>().Single(t => t.name.StartsWith("Loader") && t.gameObject.activeSelf).name;
 
-            var plugins = new GameObject("Plugins");
-            var loader = new GameObject("LibraryLoader").AddComponent<LibraryLoader>();
-            loader.pluginSerializers = new List<PluginSerializer> { plugins.AddComponent<UnitySerializer>(), plugins.AddComponent<SampleCustomSerializer>() };
-            loader.postLoadingCollidersMode = SceneSerializer.PostLoadingCollidersCreationMode.NO_CREATION;
-            loader.scenePath = Path.Combine(m_Dir, "wheel.xbf");
-            loader.PostLoadingEnded += () => m_PostLoaded++;
+            objects.SelectTarget(wheel);
+            Assert.Equal("Cube", Text(popup, "LoaderIdle/TargetName").text);
+            loader.scenePath = Path.Combine(Dir, "wheel.xbf"); // the save dialog's answer
+            bool? saved = null;
+            loader.SavingEnded += ok => saved = ok;
+            popup.OnFileSave();
+            Assert.True(Until(() => saved.HasValue) && saved.Value);
+            Assert.Equal("LoaderFinished", Panel());
+
+            objects.SelectTarget(slot);
+            int postLoaded = 0;
+            loader.PostLoadingEnded += () => postLoaded++;
+            popup.OnFileLoad();
+            Assert.True(Until(() => postLoaded > 0));
             Host.Step();
 
-            loader.libraryTarget = part;
-            var saved = new List<bool>();
-            loader.SavingEnded += ok => saved.Add(ok);
-            Assert.True(FramePump.Run(() => loader.SaveLibraryPartAsync(), () => saved.Count > 0));
-            Assert.Equal(new[] { true }, saved);
-            Assert.True(File.Exists(loader.scenePath));
-
-            loader.libraryTarget = slot;
-            Assert.True(FramePump.Run(() => loader.LoadLibraryPartAsync(), () => m_PostLoaded > 0));
-            Host.Step();
-            Assert.Null(scene.transform.Find("Slot"));
-            Assert.Equal(2, scene.transform.childCount);
-            Transform loaded = scene.transform.GetChild(1);
+            Assert.Equal("LoaderFinished", Panel());
+            Assert.StartsWith("Loading complete", Text(popup, "LoaderFinished/LoadingMessage").text);
+            Assert.Null(objects.sceneObjects.transform.Find("Quad"));
+            Transform loaded = objects.CurrentTarget;
+            Assert.StartsWith("Cube", loaded.name);
             Assert.True(Vector3.Distance(new Vector3(5, 0, 0), loaded.position) < 1e-4f, "at " + loaded.position);
-            var lhub = loaded.GetComponentInChildren<CustomComponent>();
-            Assert.NotNull(lhub);
-            Assert.Equal(7, lhub.intParam);
+            Assert.Equal(new Vector3(0, 1, 0), loaded.Find("Capsule").localPosition);
+            popup.ClosePopup();
+            popup = Open<LibraryLoaderPopup>("MainMenu");
+            Assert.Equal("LoaderIdle", Panel());
         }
     }
 }

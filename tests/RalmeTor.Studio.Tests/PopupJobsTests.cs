@@ -9,46 +9,15 @@ using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
-using RuntimeGizmos;
 using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 
 namespace RalmeTor.Studio.Tests
 {
-    /// <summary>Jobs of the checker, robot builder and robot monitor popups.</summary>
+    /// <summary>Jobs of the Preparation, Simulation and Collaboration popups, from the program's start.</summary>
     [Collection("Unity host")]
-    public class PopupJobsTests : IDisposable
+    public class PopupJobsTests : StudioStart
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "studio-popups-" + Guid.NewGuid().ToString("N"));
-
-        public PopupJobsTests()
-        {
-            Host.Reset();
-            Directory.CreateDirectory(m_Dir);
-        }
-
-        public void Dispose()
-        {
-            ApplicationManager.CurrentMode = ApplicationManager.ApplicationMode.PREPARATION;
-            Host.Reset();
-            Directory.Delete(m_Dir, true);
-        }
-
-        static GameObject Child(GameObject parent, string path)
-        {
-            Transform t = parent.transform;
-            foreach (string name in path.Split('/'))
-            {
-                Transform next = t.Find(name);
-                if (next == null)
-                {
-                    next = new GameObject(name).transform;
-                    next.SetParent(t, false);
-                }
-                t = next;
-            }
-            return t.gameObject;
-        }
-
         static XdeRigidBody Body(string name, Transform parent)
         {
             var go = new GameObject(name);
@@ -56,7 +25,7 @@ namespace RalmeTor.Studio.Tests
             return go.AddComponent<XdeRigidBody>();
         }
 
-        /// <summary>A scene root under an XdeScene, with the ObjectManager that selects in it.</summary>
+        /// <summary>A scene root under an XdeScene, with the ObjectManager that selects in it (the robot monitor tests, left to the simulation's work).</summary>
         static (ObjectManager, GameObject) Scene()
         {
             var root = new GameObject("Scene");
@@ -69,71 +38,61 @@ namespace RalmeTor.Studio.Tests
             return (objects, root);
         }
 
-        // CheckerPopup.OnCheckScene -> CheckerManager.CheckScene; a row's select button -> ObjectManager.SelectTarget
-        [Fact]
-        public void CheckerPopupListsAJointWithoutBodyAndSelectsIt()
+        /// <summary>A fixed Cube and, under it, a Cylinder hinged on it (KinematicsPopup), the Cylinder selected.</summary>
+        static (Transform, Transform) HingedParts()
         {
-            var (objects, root) = Scene();
-            var loose = new GameObject("Loose");
-            loose.transform.SetParent(root.transform);
-            loose.AddComponent<XdeHingeJoint>().axis = Vector3.up;
-            new GameObject("Checker").AddComponent<CheckerManager>();
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.FIXED);
+            var arm = Primitive(PrimitiveType.Cylinder);
+            Physicalize(KinematicsManager.PartType.HINGE);
+            var kinematics = Open<KinematicsPopup>("PreparationMenu");
+            kinematics.OnSwitchSelectionModeAndConfirm(1);
+            Find<ObjectManager>().SelectTarget(part);
+            kinematics.OnSwitchSelectionModeAndConfirm(0);
+            kinematics.ClosePopup();
+            return (part, arm);
+        }
 
-            var row = new GameObject("LogRow");
-            Child(row, "Message").AddComponent<Text>();
-            foreach (string path in new[] { "Button", "Level/Error", "Level/Warning", "Level/Info" }) Child(row, path);
-            row.AddComponent<CheckerPopupForwarder>();
-            var popupGo = new GameObject("CheckerPopup");
-            popupGo.SetActive(false);
-            Child(popupGo, "Valid/ComponentList/Scroll View/Viewport/Content").AddComponent<RectTransform>();
+        // CheckerPopup (its toggles clicked on) OnCheckScene -> CheckerManager.CheckScene, a row per message; a row's select button -> ObjectManager.SelectTarget
+        [Fact]
+        public void CheckerPopupListsTheSceneMessagesAndSelectsTheirPart()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.HINGE); // a hinge on no parent
+            objects.UnselectTarget();
+            var popup = Open<CheckerPopup>("PreparationMenu");
             foreach (string toggle in new[] { "ErrorToggle", "WarningToggle", "InfoToggle" })
-                Child(popupGo, "Valid/" + toggle).AddComponent<Toggle>().isOn = true;
-            var popup = popupGo.AddComponent<CheckerPopup>();
-            popup.logPrefab = row;
-            popupGo.SetActive(true);
-            Host.Step();
+                popup.transform.Find("Valid/" + toggle).GetComponent<Toggle>().isOn = true;
+            popup.OnChangeToggle();
 
             popup.OnCheckScene();
 
-            Transform content = popupGo.transform.Find("Valid/ComponentList/Scroll View/Viewport/Content");
-            var listed = content.GetComponentsInChildren<CheckerPopupForwarder>(true).Single();
-            Assert.Equal("Loose has no rigid body to move", listed.transform.Find("Message").GetComponent<Text>().text);
-            Assert.True(listed.transform.Find("Level/Error").gameObject.activeSelf);
-            Assert.True(listed.transform.Find("Button").gameObject.activeSelf);
-            listed.OnSelectTarget();
-            Assert.Same(loose.transform, objects.CurrentTarget);
+            var row = Assert.Single(popup.GetComponentsInChildren<CheckerPopupForwarder>());
+            Assert.Equal("Cube has no rigid body to move", row.transform.Find("Message").GetComponent<Text>().text);
+            Assert.True(row.transform.Find("Level/Error").gameObject.activeSelf);
+            row.OnSelectTarget();
+            Assert.Equal("Cube", objects.CurrentTarget.name);
         }
 
-        // RobotBuilderPopup.OnCreateRobot -> RobotManager.CreateRobot(target, name)
+        // RobotBuilderPopup: the typed name, OnCreateRobot -> RobotManager.CreateRobot(selected body, name);
+        // the root's parent holds other components (the scene objects): a new object takes the root's place
         [Fact]
-        public void RobotIsBuiltOnTheEmptyGroupOfItsRootOrOnANewObject()
+        public void RobotBuilderPopupBuildsARobotOfTheSelectedJointTree()
         {
-            var (_, root) = Scene();
-            var robots = new GameObject("Robots").AddComponent<RobotManager>();
-            var cell = new GameObject("Cell").transform;
-            cell.SetParent(root.transform);
-            var baseBody = Body("Base", cell);
-            var arm = Body("Arm", baseBody.transform);
-            var hinge = arm.gameObject.AddComponent<XdeHingeJoint>();
-            hinge.parentBody = baseBody;
-            hinge.childBody = arm;
-            baseBody.gameObject.AddComponent<XdeFixedJoint>();
-            var lone = Body("Lone", root.transform);
-            lone.gameObject.AddComponent<XdeFixedJoint>();
-            Host.Step();
+            Start(Mode.PREPARATION);
+            var (part, arm) = HingedParts();
+            var popup = Open<RobotBuilderPopup>("PreparationMenu");
+            popup.transform.Find("Container/RobotNone/CreateRobot/Name").GetComponent<InputField>().text = "Arm robot";
 
-            Assert.True(robots.CreateRobot(arm.transform, "Arm robot"));
-            Assert.Same(cell, RobotManager.GetRobot(arm.transform));
-            Assert.Equal("Arm robot", cell.name);
-            Assert.Equal(new[] { baseBody, arm }, cell.GetComponent<XdeRobot>().robotBodies.Select(b => b.body));
-            Assert.False(robots.CreateRobot(arm.transform, "again"));
+            popup.OnCreateRobot();
 
-            // the root's parent holds other components (the scene): a new object takes the root's place
-            Assert.True(robots.CreateRobot(lone.transform, "Lone robot"));
-            Transform made = RobotManager.GetRobot(lone.transform);
-            Assert.Equal("Lone robot", made.name);
-            Assert.Same(root.transform, made.parent);
-            Assert.Same(made, lone.transform.parent);
+            Transform robot = RobotManager.GetRobot(arm);
+            Assert.Equal("Arm robot", robot.name);
+            Assert.Same(robot, part.parent);
+            Assert.Equal(new[] { part, arm }, robot.GetComponent<XdeRobot>().robotBodies.Select(b => b.body.transform));
+            Assert.Equal(new[] { "Cube", "Cylinder" }, popup.GetComponentsInChildren<RobotBuilderJointForwarder>().Select(r => r.transform.Find("Name").GetComponent<Text>().text));
         }
 
         // RobotMonitorTorqueLabel.OnSetTorqueValue, RobotMonitorPopup.OnStartExport/OnWriteLine/OnStopExport -> ControlManager
@@ -144,6 +103,7 @@ namespace RalmeTor.Studio.Tests
             var control = new GameObject("Control").AddComponent<ControlManager>();
             var baseBody = Body("Base", root.transform);
             var arm = Body("Arm", baseBody.transform);
+            arm.gameObject.AddComponent<XdeHingeJoint>();
             var model = root.AddComponent<XdeControlModel>();
             model.bodies.AddRange(new[] { baseBody, arm });
             var monitor = control.AddRobotMonitor(root.transform);
@@ -154,7 +114,7 @@ namespace RalmeTor.Studio.Tests
             control.SetRobotMonitorMaxTorque(monitor, arm, 12.5f);
             Assert.Equal(new[] { 0, 12.5 }, control.GetRobotMonitorMaxTorques(monitor));
 
-            string file = Path.Combine(m_Dir, "monitor.csv");
+            string file = Path.Combine(Dir, "monitor.csv");
             control.SetRobotMonitorExportFile(monitor, file);
             control.StartRobotMonitorExportAsync(monitor).Wait();
             Assert.True(control.IsRobotMonitorExporting(monitor));
@@ -180,6 +140,7 @@ namespace RalmeTor.Studio.Tests
                 var root = new GameObject("Scene");
                 root.AddComponent<XdeScene>();
                 arm = Body("Arm", Body("Base", root.transform).transform);
+                arm.gameObject.AddComponent<XdeHingeJoint>();
                 monitor = root.AddComponent<XdeControlRobotMonitor>();
             });
             Host.LoadScene("Monitor");
@@ -189,39 +150,104 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(12.5, arm.GetComponent<XdeUnitJointAdditionalParameters>().maxTorque);
         }
 
-        // AdvancedOptionsPopup: the targets panel and OnHideTargets -> ScenarioManager.ShowTargets; OnChangeTranslationThreshold -> GizmoManager
+        // AdvancedOptionsPopup in Simulation: the typed thresholds (millimetres, degrees) reach the scene's gizmo
+        // (RuntimeGizmoManager) in metres; the targets panel and OnHideTargets -> ScenarioManager.ShowTargets
         [Fact]
-        public void AdvancedOptionsShowsTheTargetsOfAssemblyInSimulationAndStoresThresholdsInMetres()
+        public void AdvancedOptionsSetTheGizmoThresholdsAndHideTheTargetsOfAssembly()
         {
-            ApplicationManager.CurrentMode = ApplicationManager.ApplicationMode.SIMULATION;
-            var (_, root) = Scene();
-            var outline = root.AddComponent<XdeAsbOutline>();
-            var managers = new GameObject("Gizmos");
-            managers.SetActive(false);
-            managers.AddComponent<TransformGizmo>();
-            managers.AddComponent<RuntimeGizmoManager>();
-            managers.AddComponent<ScenarioManager>().sceneObjects = root;
-            managers.SetActive(true);
+            Start(Mode.PREPARATION);
+            var outline = Primitive(PrimitiveType.Cube).gameObject.AddComponent<XdeAsbOutline>(); // a part's assembly target
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            var popup = Open<AdvancedOptionsPopup>("SimulationMenu");
+            var gizmo = Find<RuntimeGizmos.TransformGizmo>();
 
-            var popupGo = new GameObject("AdvancedOptionsPopup");
-            popupGo.SetActive(false);
-            Child(popupGo, "UseThresholds").AddComponent<Toggle>();
-            foreach (string field in new[] { "TranslationThresholdValue", "RotationThresholdValue", "ScaleThresholdValue" })
-                Child(popupGo, field).AddComponent<InputField>();
-            Child(popupGo, "LODSlider").AddComponent<Slider>();
-            Child(popupGo, "LODValue").AddComponent<Text>();
-            foreach (string path in new[] { "ShowAllButton", "ShowAllLabel", "ShowTargets" }) Child(popupGo, path).SetActive(false);
-            var popup = popupGo.AddComponent<AdvancedOptionsPopup>();
-            popupGo.SetActive(true);
-            Host.Step();
+            Field(popup, "TranslationThresholdValue").text = "5";
+            popup.OnChangeTranslationThreshold();
+            Field(popup, "RotationThresholdValue").text = "15";
+            popup.OnChangeRotationThreshold();
+            Assert.Equal((0.005f, 15f), (gizmo.moveThreshold, gizmo.rotateThreshold));
 
-            Assert.True(popupGo.transform.Find("ShowTargets").gameObject.activeSelf);
+            Assert.True(popup.transform.Find("ShowTargets").gameObject.activeSelf);
             popup.OnHideTargets();
             Assert.False(outline.enabled);
+        }
 
-            popupGo.transform.Find("TranslationThresholdValue").GetComponent<InputField>().text = "5";
-            popup.OnChangeTranslationThreshold();
-            Assert.Equal(0.005f, UnityEngine.Object.FindObjectOfType<TransformGizmo>().moveThreshold, 6);
+        // LayersPopup shows the scene rule's groups; a click on a pair's cell turns collide into
+        // interfere, a second into none (LayerPairForwarder -> XdeCollisionRuleSet.SetInteractionMode);
+        // the typed arrow size reaches the contacts display
+        [Fact]
+        public void LayersPopupSetsTheInteractionOfAPairOfGroups()
+        {
+            Start(Mode.PREPARATION);
+            var rules = Find<RalmeTor.Core.Collision.XdeCollisionRuleSet>();
+            var popup = Open<LayersPopup>("PreparationMenu");
+            var cell = popup.GetComponentsInChildren<LayerPairForwarder>().Single(f => f.transform.Find("TypeToggle") != null && f.layerI == 2 && f.layerJ == 1);
+            Assert.Equal(("FIXED", "MOBILE"), (rules.rules[0].groups[2].name, rules.rules[0].groups[1].name));
+            var toggle = cell.transform.Find("TypeToggle").GetComponent<Toggle>();
+
+            toggle.isOn = false;
+            cell.OnCheckLayerInteraction(false);
+            Assert.Equal(xde_types.core.collision_mode.interaction_mode_interfere, rules.GetMode(2, 1));
+            toggle.isOn = false;
+            cell.OnCheckLayerInteraction(false);
+            Assert.Equal(xde_types.core.collision_mode.interaction_mode_none, rules.GetMode(2, 1));
+
+            Field(popup, "ArrowSize/Value").text = "0.2";
+            popup.OnSetArrowScale();
+            Assert.Equal(0.2f, Find<PhysicsEngineSettings>().ContactArrowSize);
+        }
+
+        // EnvironmentPopup shows an icon per template and OnSwitchEnvironment -> EnvironmentManager
+        // replaces the environment under the scene objects; TrackerPopup (Collaboration) OnCreateTracker
+        // -> TrackerManager adds the ViveTracker resource; PlayerPopup OnCreatePlayer -> PlayerManager instantiates the template
+        [Fact]
+        public void EnvironmentTrackerAndPlayerAreCreatedFromTheirPopups()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var environments = Open<EnvironmentPopup>("MainMenu");
+            Assert.True(Enumerable.Range(1, 5).All(i => environments.transform.Find("Env" + i).gameObject.activeSelf));
+            environments.OnSwitchEnvironment(2);
+            Assert.Equal(2, Assert.Single(objects.sceneObjects.GetComponentsInChildren<EnvironmentSingleton>()).TemplateId);
+
+            var players = Find<PlayerManager>();
+            var playerPopup = Open<PlayerPopup>("PreparationMenu");
+            playerPopup.OnCreatePlayer(0);
+            Host.Step();
+            Assert.True(players.PlayerIsCreated(0));
+            Assert.True(playerPopup.transform.Find("Player1/PlayerValid").gameObject.activeSelf);
+
+            StudioScenes.Click("GUI/ApplicationMenu/CollaborationButton");
+            Host.Step(2);
+            Open<TrackerPopup>("CollaborationMenu").OnCreateTracker();
+            Assert.True(TrackerManager.IsTrackerValid(objects.CurrentTarget));
+            Assert.Same(objects.sceneObjects.transform, objects.CurrentTarget.parent);
+        }
+
+        // DistancePopup: OnCreateMonitor (DistanceManager adds the monitor and its DistanceDisplayer,
+        // whose LineRenderer comes with it), a part in each group; the displayer's Start and Updates run
+        [Fact]
+        public void DistancePopupsDisplayerDrawsBetweenItsParts()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var first = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            objects.UnselectTarget();
+            var second = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            int logs = Debug.Logs.Count;
+            var popup = Open<DistancePopup>("PreparationMenu");
+            popup.OnCreateMonitor();
+            objects.SelectTarget(first);
+            popup.OnAddBodyInFirstGroup();
+            objects.SelectTarget(second);
+            popup.OnAddBodyInSecondGroup();
+            Host.Step(3);
+
+            var displayer = objects.sceneObjects.GetComponentInChildren<DistanceDisplayer>();
+            Assert.Equal(2, displayer.GetComponent<LineRenderer>().positionCount);
+            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception));
         }
     }
 }

@@ -1,52 +1,57 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 
 namespace RalmeTor.Studio.Tests
 {
     [Collection("Unity host")]
-    public class RecordReplayTests : IDisposable
+    public class RecordReplayTests : StudioStart
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "studio-rec-" + Guid.NewGuid().ToString("N"));
-
-        public RecordReplayTests() { Host.Reset(); Directory.CreateDirectory(m_Dir); Host.SetPaths(m_Dir); }
-        public void Dispose() { Host.Reset(); Directory.Delete(m_Dir, true); }
-
-        // RecordPopup.OnRecord -> SceneRecorder.RecordScene, OnStop -> StopCurrentOperation; ReplayPopup slider -> GoToFrame
+        // RecordPopup.OnStartRecording -> SceneRecorder.RecordScene, OnStopRecording -> StopCurrentOperation;
+        // ReplayPopup (its file dialog loads the replay) and its slider -> OnGoToFrame -> GoToFrame
         [Fact]
-        public void RecordedMotionIsReplayedAtAChosenFrame()
+        public void RecordedMotionOfAPhysicalPartIsReplayedAtAChosenFrame()
         {
-            var scene = new GameObject("Scene");
-            // the current format records RectTransforms each frame (UnitySerializer.FrameRecorders)
-            var body = new GameObject("Body", typeof(RectTransform));
-            body.transform.SetParent(scene.transform);
-            var recorder = new GameObject("SceneRecorder").AddComponent<SceneRecorder>();
-            recorder.pluginRecorders = new List<PluginSerializer> { new GameObject("Plugins").AddComponent<UnitySerializer>() };
-            recorder.sceneTargets = new List<GameObject> { scene };
-            recorder.recordPath = Path.Combine(m_Dir, "run.xrf");
-            Host.Step();
-
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            objects.UnselectTarget();
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            var recorder = Find<SceneRecorder>();
+            var record = Open<RecordPopup>("MainMenu");
+            recorder.recordPath = Path.Combine(Dir, "run.xrf"); // the dialog's answer
+            record.OnStartRecording();
+            Assert.True(Until(() => recorder.IsRecording, 100));
+            // the part dragged along x (the stand-in engine moves nothing by itself)
+            for (int i = 1; i <= 60; i++) { part.position = new Vector3(i * 0.05f, 0, 0); Host.Step(); }
             bool loaded = false;
             recorder.ReplayLoaded += () => loaded = true;
-            Assert.True(FramePump.Run(() => recorder.RecordSceneAsync(), () => recorder.IsRecording));
-            for (int i = 1; i <= 60; i++) { body.transform.localPosition = new Vector3(i * 0.1f, 0, 0); Host.Step(); }
-            recorder.StopCurrentOperation();
-            FramePump.Run(() => System.Threading.Tasks.Task.FromResult(true), () => loaded && !recorder.IsRecording);
-
+            record.OnStopRecording();
+            Assert.True(Until(() => loaded && !recorder.IsRecording, 500));
             Assert.True(File.Exists(recorder.recordPath));
-            int frames = recorder.FrameCount;
-            Assert.True(frames > 2, "frames: " + frames);
-            body.transform.localPosition = new Vector3(-5, 0, 0);
-            recorder.GoToFrame(frames - 1);
-            FramePump.Run(() => System.Threading.Tasks.Task.FromResult(true), () => recorder.IsReplaying);
-            Assert.True(recorder.IsPaused);
-            Assert.True(body.transform.localPosition.x > 0.5f, "x: " + body.transform.localPosition.x);
-            float last = body.transform.localPosition.x;
-            recorder.GoToFrame(0);
-            Assert.True(body.transform.localPosition.x < last, "x: " + body.transform.localPosition.x);
+            part.position = new Vector3(-5, 0, 0);
+
+            var replay = Open<ReplayPopup>("MainMenu");
+            loaded = false;
+            recorder.LoadReplayScene(); // ReplayPopup.OnReplayFileBrowse, the dialog answering the same file
+            Assert.True(Until(() => loaded, 500));
+            var slider = replay.transform.Find("ReplaySlider").GetComponent<UnityEngine.UI.Slider>();
+            Assert.True(recorder.FrameCount > 2, "frames: " + recorder.FrameCount);
+            Assert.Equal(recorder.FrameCount - 1, slider.maxValue);
+            slider.value = slider.maxValue;
+            replay.OnGoToFrame();
+            Assert.True(Until(() => recorder.IsReplaying, 100));
+            Host.Step();
+            Assert.True(part.position.x > 2.5f, "x: " + part.position.x);
+            slider.value = 0;
+            replay.OnGoToFrame();
+            Host.Step();
+            Assert.True(part.position.x < 0.1f, "x: " + part.position.x);
         }
 
         // CollisionMonitorPopup during a replay: XdeColliderMonitorRecorder's frame (a body in contact) stays after the frame ends

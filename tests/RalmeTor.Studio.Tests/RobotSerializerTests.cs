@@ -11,10 +11,8 @@ namespace RalmeTor.Studio.Tests
 {
     /// <summary>A scene with a robot, its controller and monitor saved by the V8 robot serializers and read back into new objects, as ComponentListSerializer does.</summary>
     [Collection("Unity host")]
-    public class RobotSerializerTests
+    public class RobotSerializerTests : StudioStart
     {
-        public RobotSerializerTests() => Host.Reset();
-
         static GameObject Tree(string prefix, out XdeRobot robot, out XdeRigidBody[] bodies)
         {
             var robotGo = new GameObject(prefix + "Robot");
@@ -36,6 +34,7 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void RobotWithControllerAndMonitorSavesAndLoads()
         {
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
             var oldGo = Tree("old", out XdeRobot robot, out XdeRigidBody[] bodies);
             robot.root = bodies[0];
             robot.robotBodies = bodies.Select(b => new XdeRobot.XdeRobotBody { body = b }).ToArray();
@@ -48,8 +47,8 @@ namespace RalmeTor.Studio.Tests
             monitor.robot = robot;
             monitor.currentPosition = new[] { 0.5 };
 
-            // the serializers as the robots plugin registers them
-            var plugin = new GameObject("Plugins").AddComponent<XdeRobotsSerializer>();
+            // the serializers as the scene's robots plugin registers them
+            var plugin = Find<XdeRobotsSerializer>();
             var robotSerializer = plugin.Serializers[typeof(XdeRobot)];
             var pdSerializer = plugin.Serializers[typeof(XdeRobotPDController)];
             var recorder = plugin.FrameRecorders[typeof(RalmeTor.Robots.Monitoring.XdeRobotPositionMonitor)];

@@ -23,6 +23,7 @@ namespace RalmeTor.Studio.Tests
             Debug.WriteToConsole = false;
             ApplicationManager.CurrentMode = ApplicationManager.ApplicationMode.PREPARATION;
             ApplicationSettings.settings.playerId = 1; // the settings are static: a test's import stays
+            XdeNetwork.ClientSettings.getClientSettings().desc = new XdeNetwork.ClientDescription(); // so are the engine client's
             StudioScenes.Register(m_Data, m_Resources);
         }
 
@@ -82,7 +83,7 @@ namespace RalmeTor.Studio.Tests
         }
 
         [Fact]
-        public void AnotherPlayerThanTheFirstGetsOnlyCollaboration()
+        public void AnotherPlayerThanTheFirstGetsOnlyCollaborationAsASecondaryClient()
         {
             ApplicationSettings.settings.playerId = 2;
             ApplicationSettings.ExportSettingsFile();
@@ -92,39 +93,13 @@ namespace RalmeTor.Studio.Tests
             Transform buttons = GameObject.Find("StartScreen/ModeButtons").transform;
             Assert.Equal(new[] { "CollaborationButton" },
                 buttons.Cast<Transform>().Where(b => b.gameObject.activeSelf).Select(b => b.name).ToArray());
-        }
 
-        // The main menu opens the scene loader popup; its save button saves the scene to the path the
-        // file dialog would have set; ApplicationEvents drops the selection while the scene saves.
-        [Fact]
-        public void TheMainMenuOpensTheSceneLoaderPopupWhoseSaveButtonSavesTheScene()
-        {
-            StartScreen();
-            StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
-            Host.Step(2);
-            var objects = UnityEngine.Object.FindObjectOfType<ObjectManager>();
-            var part = new GameObject("Gear");
-            part.transform.SetParent(objects.sceneObjects.transform);
-            part.transform.localPosition = new Vector3(1, 2, 3);
-            objects.SelectTarget(part.transform);
-            var loader = UnityEngine.Object.FindObjectOfType<SceneLoader>();
-            loader.scenePath = Path.Combine(m_Data, "cell.xbf");
-            var popup = GameObject.Find("GUI/Popups").transform.Find("SceneLoaderPopup").gameObject;
-            Assert.False(popup.activeSelf);
-
-            StudioScenes.Click("GUI/MainMenu/PopupButtons/SceneButton");
-            Assert.True(popup.activeSelf);
-            Assert.Equal("cell", popup.transform.Find("LoaderIdle/FileName").GetComponent<InputField>().text);
-            bool? saved = null;
-            loader.SavingEnded += ok => saved = ok;
-            StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
-            Assert.True(Host.RunUntil(() => saved.HasValue, 200));
-
-            Assert.True(saved.Value);
-            Assert.True(File.Exists(loader.scenePath));
-            Assert.Null(objects.CurrentTarget);
-            Assert.True(popup.transform.Find("LoaderFinished").gameObject.activeSelf);
-            Assert.StartsWith("Saving complete", popup.transform.Find("LoaderFinished/LoadingMessage").GetComponent<Text>().text);
+            // the engine connection's client, which the synchronizer and player manager read, is player 2's and not the primary
+            StudioScenes.Click("StartScreen/ModeButtons/CollaborationButton");
+            Host.Step(3);
+            var client = XdeNetwork.ClientSettings.getClientSettings().desc;
+            Assert.Equal(("player_2", false), (client.id, client.isPrimary));
+            Assert.Equal(1, UnityEngine.Object.FindObjectOfType<PlayerManager>().ClientPlayerId);
         }
 
         // ApplicationEvents follows a mode switch: switching to Simulation starts the simulation.

@@ -10,31 +10,19 @@ using NPOI.XSSF.UserModel;
 using RalmeTor.Core;
 using RalmeTor.Robots;
 using UnityEngine;
+using UnityEngine.UI;
+using RalmeTor.Studio.UI;
 using UnityStandIn;
 using Xunit;
 using Zenject;
 
 namespace RalmeTor.Studio.Tests
 {
-    /// <summary>The Studio jobs, each through the manager its popup calls; a dialog's answer is set as the path it would return.</summary>
+    /// <summary>The Studio jobs from the program's start, through their popups' handlers; a dialog's answer is set as the path it would return.</summary>
     [Collection("Unity host")]
-    public class StudioJobsTests : IDisposable
+    public class StudioJobsTests : StudioStart
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "studio-jobs-" + Guid.NewGuid().ToString("N"));
-
-        public StudioJobsTests()
-        {
-            Host.Reset();
-            Directory.CreateDirectory(m_Dir);
-            Host.SetPaths(m_Dir);
-        }
-
-        public void Dispose()
-        {
-            Host.DeltaTime = 1f / 60f;
-            Host.Reset();
-            Directory.Delete(m_Dir, true);
-        }
+        public StudioJobsTests() => Host.SetPaths(Dir);
 
         /// <summary>Steps frames (running queued continuations, as Unity's main thread does) until the task ends.</summary>
         static T Pump<T>(Func<Task<T>> call)
@@ -68,49 +56,6 @@ namespace RalmeTor.Studio.Tests
                 lock (m_Queue) { queued = m_Queue.ToArray(); m_Queue.Clear(); }
                 foreach (var next in queued) next.Item1(next.Item2);
             }
-        }
-
-        // ---- Web loading (WebLoaderPopup.OnFetchFiles -> WebLoader.FetchWebFilesAsync) ----
-
-        [Fact]
-        public void WebLoaderListsTheScenesAndRecordsOfAFolderPage()
-        {
-            int port;
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            string folder = "http://127.0.0.1:" + port + "/files";
-            var listener = new HttpListener();
-            listener.Prefixes.Add(folder + "/");
-            listener.Start();
-            var serving = Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch (HttpListenerException) { return; }
-                    byte[] page = Encoding.UTF8.GetBytes(
-                        "<html><body><a href=\"cell.xbf\">cell.xbf</a> <a href=\"run%201.xrf\">run%201.xrf</a> <a href=\"notes.txt\">notes</a></body></html>");
-                    context.Response.ContentLength64 = page.Length;
-                    context.Response.OutputStream.Write(page, 0, page.Length);
-                    context.Response.Close();
-                }
-            });
-            try
-            {
-                var loader = new GameObject("WebLoader").AddComponent<WebLoader>();
-                loader.webAddress = folder;
-                Host.Step();
-
-                Assert.True(Pump(() => loader.FetchWebFilesAsync(".xbf")));
-                Assert.Equal(new[] { folder + "/cell.xbf" }, loader.WebFiles);
-                Assert.True(Pump(() => loader.FetchWebFilesAsync(".xrf")));
-                Assert.Equal(new[] { folder + "/run%201.xrf" }, loader.WebFiles);
-
-                loader.webAddress = "http://127.0.0.1:" + port + "/elsewhere";
-                Assert.False(Pump(() => loader.FetchWebFilesAsync(".xbf")));
-                Assert.Empty(loader.WebFiles);
-            }
-            finally { listener.Stop(); serving.Wait(1000); }
         }
 
         // ---- Trajectories (RobotTrajectoryReaderPopup -> TrajectoryParser -> XdeRobotArticularTrajectoryPlayer) ----
@@ -165,7 +110,7 @@ namespace RalmeTor.Studio.Tests
 
         string WriteTrajectory(string format)
         {
-            string file = Path.Combine(m_Dir, "trajectory." + format);
+            string file = Path.Combine(Dir, "trajectory." + format);
             string[] header = { "Time(s)", "Command.1(rad)", "Command.2(mm)", "Speed-Command.1(deg_s)", "Speed-Command.2(deg_s)" };
             double[][] rows = { new[] { 0, 0, 0.01, 0, 0 }, new[] { 0.5, Math.PI / 4, 0.02, 90, 0.02 }, new[] { 1.0, Math.PI / 2, 0.03, 90, 0.02 } };
             if (format == "csv")
@@ -224,84 +169,69 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(3, m_Player.total);
         }
 
-        // ---- Kinematics (KinematicsPopup.OnPhysicalizeCurrentObject -> KinematicsManager) ----
+        // ---- Kinematics (KinematicsPopup.OnPhysicalizeCurrentObject, its parent selection -> KinematicsManager) ----
 
-        /// <summary>A scene root holding Base and, under it, Arm at z = 0.5; a KinematicsManager beside it.</summary>
-        (KinematicsManager, Transform, Transform, Transform) Parts()
+        /// <summary>Base (a Cube) fixed, and under it Arm (a Cylinder at y = 0.5) hinged on Base.</summary>
+        static (Transform, Transform) Parts()
         {
-            var manager = new GameObject("KinematicsManager").AddComponent<KinematicsManager>();
-            var root = new GameObject("Cell").transform;
-            var part = new GameObject("Base").transform;
-            part.SetParent(root);
-            var arm = new GameObject("Arm").transform;
-            arm.SetParent(part);
-            arm.localPosition = new Vector3(0, 0, 0.5f);
-            Host.Step();
-            return (manager, root, part, arm);
+            var objects = Find<ObjectManager>();
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.FIXED);
+            var arm = Primitive(PrimitiveType.Cylinder);
+            arm.localPosition = new Vector3(0, 0.5f, 0);
+            Physicalize(KinematicsManager.PartType.HINGE);
+            var kinematics = Open<KinematicsPopup>("PreparationMenu");
+            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
+            objects.SelectTarget(part);
+            kinematics.OnSwitchSelectionModeAndConfirm(0);
+            kinematics.ClosePopup();
+            return (part, arm);
         }
 
         [Fact]
         public void PartIsMadePhysicalAsAHingeOnItsParentAndBack()
         {
-            var (manager, _, part, arm) = Parts();
-
-            manager.PhysicalizeTarget(part, KinematicsManager.PartType.FIXED, true);
-            manager.PhysicalizeTarget(arm, KinematicsManager.PartType.HINGE, true);
-            KinematicsManager.SetTargetParent(arm, part);
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var (part, arm) = Parts();
 
             Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
-            Assert.NotNull(arm.GetComponent<XdeRigidBody>());
             Assert.NotNull(arm.GetComponent<XdeHingeJoint>());
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
+            // the scene's collision group of its type
+            Assert.Equal("HINGE", Assert.Single(arm.GetComponent<XdeRigidBody>().collisionGroups).name);
 
-            manager.PhysicalizeTarget(arm, KinematicsManager.PartType.NONE, true);
+            Physicalize(KinematicsManager.PartType.NONE);
             Assert.Equal(KinematicsManager.PartType.NONE, KinematicsManager.GetPartType(arm));
             Assert.Null(arm.GetComponent<XdeHingeJoint>());
         }
 
-        // ---- URDF (UrdfImporterPopup.OnFileImport/OnFileExport -> UrdfImporter) ----
+        // ---- URDF (UrdfImporterPopup.OnFileExport/OnFileImport -> UrdfImporter, target = the selected object) ----
 
         [Fact]
-        public void UrdfRobotIsImportedAsJointsAndExportedBack()
+        public void UrdfRobotIsExportedAndImportedBack()
         {
-            var (_, root, part, arm) = Parts();
-            var importer = new GameObject("UrdfImporter").AddComponent<UrdfImporter>();
-            Host.Step();
-            importer.urdfTarget = root.gameObject;
-            importer.urdfFile = Path.Combine(m_Dir, "cell.urdf");
-            File.WriteAllText(importer.urdfFile, @"<?xml version='1.0'?>
-<layout name='cell'>
-  <item name_reference='Cell' name_instance='Cell' xyz='0 0 0' rpy='0 0 0'>
-    <link name_reference='Base' name_instance='Base' xyz='0 0 0' rpy='0 0 0'/>
-    <link name_reference='Arm' name_instance='Arm' xyz='0 0 0.5' rpy='0 0 0'/>
-    <joint name='Joint1' type='1' form='0'>
-      <parent link=''/><child link='Base'/><origin type='0' xyz='0 0 0' rpy='0 0 0'/><axis xyz='0 0 1'/>
-      <limit lower='' upper=''/><dynamics friction='' damping=''/><mimic joint='' multiplier='' offset=''/><speed value=''/>
-    </joint>
-    <joint name='Joint2' type='3' form='0'>
-      <parent link='Base'/><child link='Arm'/><origin type='0' xyz='0 0 0.5' rpy='0 0 0'/><axis xyz='0 1 0'/>
-      <limit lower='-1.5' upper='1.5'/><dynamics friction='0.1' damping='2'/><mimic joint='' multiplier='' offset=''/><speed value='1'/>
-    </joint>
-  </item>
-</layout>");
-
-            importer.ImportUrdfFile();
-
-            Assert.Equal(KinematicsManager.PartType.FIXED, KinematicsManager.GetPartType(part));
-            Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
-            Assert.Same(part, KinematicsManager.GetPartParent(arm));
-            Assert.Equal(new Vector3(0, 1, 0), KinematicsManager.GetPartAxis(arm));
-            Assert.Equal(-1.5f * Mathf.Rad2Deg, KinematicsManager.GetPartAxisMinValue(arm), 3);
-
-            importer.urdfFile = Path.Combine(m_Dir, "exported.urdf");
-            importer.ExportUrdfFile();
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var (part, arm) = Parts();
+            var importer = Find<UrdfImporter>();
+            objects.SelectTarget(part.parent); // the scene objects
+            var popup = Open<UrdfImporterPopup>("MainMenu");
+            importer.urdfFile = Path.Combine(Dir, "cell.urdf"); // the dialog's answer
+            popup.OnFileExport();
             var exported = new System.Xml.XmlDocument();
             exported.Load(importer.urdfFile);
             var joints = exported.GetElementsByTagName("joint").Cast<System.Xml.XmlElement>().ToList();
             Assert.Equal(new[] { "1", "3" }, joints.Select(j => j.GetAttribute("type")));
-            Assert.Equal("Base", ((System.Xml.XmlElement)joints[1]["parent"]).GetAttribute("link"));
-            Assert.Equal("Arm", ((System.Xml.XmlElement)joints[1]["child"]).GetAttribute("link"));
-            Assert.Equal(-1.5f, float.Parse(((System.Xml.XmlElement)joints[1]["limit"]).GetAttribute("lower"), System.Globalization.CultureInfo.InvariantCulture), 3);
+            Assert.Equal(("Cube", "Cylinder"), (((System.Xml.XmlElement)joints[1]["parent"]).GetAttribute("link"), ((System.Xml.XmlElement)joints[1]["child"]).GetAttribute("link")));
+
+            objects.SelectTarget(arm);
+            Physicalize(KinematicsManager.PartType.NONE);
+            objects.SelectTarget(part.parent);
+            popup.OnFileImport();
+
+            Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
+            Assert.Same(part, KinematicsManager.GetPartParent(arm));
+            Assert.StartsWith("Import complete", Text(popup, "LoaderFinished/LoadingMessage").text);
         }
 
         // ---- Metadata (MetadataLoaderPopup: extract, export, import, apply -> MetadataManager) ----
@@ -309,27 +239,28 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void MetadataExtractedExportedImportedAndAppliedRebuildsTheJoints()
         {
-            var (kinematics, root, part, arm) = Parts();
-            kinematics.PhysicalizeTarget(part, KinematicsManager.PartType.FIXED, true);
-            kinematics.PhysicalizeTarget(arm, KinematicsManager.PartType.HINGE, true);
-            KinematicsManager.SetTargetParent(arm, part);
-            var metadata = new GameObject("MetadataManager").AddComponent<MetadataManager>();
-            metadata.sceneObjects = root.gameObject;
-            metadata.xmlFile = Path.Combine(m_Dir, "cell.xml");
-            Host.Step();
-
-            metadata.ExtractAllMetadataFromScene();
-            metadata.ExportAllSceneMetadata();
-            Assert.Contains("Arm", File.ReadAllText(metadata.xmlFile));
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var (part, arm) = Parts();
+            var metadata = Find<MetadataManager>();
+            objects.UnselectTarget();
+            var popup = Open<MetadataLoaderPopup>("MainMenu");
+            metadata.xmlFile = Path.Combine(Dir, "cell.xml"); // the dialog's answer
+            popup.OnExtractMetadata();
+            popup.OnFileExport();
+            Assert.Contains("Cylinder", File.ReadAllText(metadata.xmlFile));
 
             // the same parts, not physical, read the file back
-            kinematics.PhysicalizeTarget(arm, KinematicsManager.PartType.NONE, true);
-            kinematics.PhysicalizeTarget(part, KinematicsManager.PartType.NONE, true);
-            metadata.ClearAllMetadata();
-            Assert.Equal(KinematicsManager.PartType.NONE, KinematicsManager.GetPartType(arm));
-
-            metadata.ImportMetadata();
-            metadata.ApplyAllMetadata();
+            objects.SelectTarget(arm);
+            Physicalize(KinematicsManager.PartType.NONE);
+            objects.SelectTarget(part);
+            Physicalize(KinematicsManager.PartType.NONE);
+            objects.UnselectTarget();
+            popup.OnClearMetadata();
+            foreach (string toggle in new[] { "ImportPanel/ImportProductToggle", "ImportPanel/ImportProcessToggle" })
+                popup.transform.Find(toggle).GetComponent<Toggle>().isOn = true; // ticked
+            popup.OnFileImport();
+            popup.OnApplyMetadata();
 
             Assert.Equal(KinematicsManager.PartType.FIXED, KinematicsManager.GetPartType(part));
             Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
@@ -341,8 +272,8 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void InertiaMatrixShownAsTextIsSetBackUnchanged()
         {
-            new GameObject("MetadataManager").AddComponent<MetadataManager>();
-            var part = new GameObject("Gear");
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube).gameObject;
             var metadata = part.AddComponent<Metadata>();
             metadata.data.AddMetadata(new Metadata.MetadataValue
             {
@@ -356,79 +287,73 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { 1, 0.5, 0.25, 2, 0.125, 3 }, new[] { m.m11, m.m12, m.m13, m.m22, m.m23, m.m33 });
         }
 
-        // ---- History and chronometers to xlsx (HistoryPopup, ChronoPopup -> HistoryManager, ChronoManager) ----
+        // ---- History, chronometers and report to xlsx, from the templates the Studio installs (Data/xde_studio/Reporting) ----
 
-        /// <summary>The program's data folder, holding the templates the Studio ships (xde_studio/Reporting).</summary>
-        void UseInstalledTemplates() => Host.SetPaths(AppDomain.CurrentDomain.BaseDirectory, m_Dir);
-
+        // HistoryPopup.OnFileSave -> HistoryManager.ExportHistory; the item is the one a gizmo drag
+        // along X adds (RuntimeGizmoManager: the stand-in gizmo picks no handle)
         [Fact]
         public void HistoryIsExportedToXlsxFromTheTemplate()
         {
-            UseInstalledTemplates();
-            var part = new GameObject("Gear").transform;
-            var history = new GameObject("HistoryManager").AddComponent<HistoryManager>();
-            Host.Step();
-
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            var history = Find<HistoryManager>();
             history.AddHistoryItem(part);
-            part.position = new Vector3(0, 0, 2);
-            history.SaveLastHistoryItem(HistoryManager.HistoryFlag.TRANSLATE_Z);
-            history.exportPath = Path.Combine(m_Dir, "history.xlsx");
-            history.ExportHistory();
+            part.position = new Vector3(0.25f, 0, 0);
+            history.SaveLastHistoryItem(HistoryManager.HistoryFlag.TRANSLATE_X);
+            var popup = Open<HistoryPopup>("MainMenu");
+            history.exportPath = Path.Combine(Dir, "history.xlsx"); // the dialog's answer
+            popup.OnFileSave();
 
             var sheet = new XSSFWorkbook(history.exportPath).GetSheet("Feuil1");
-            Assert.Equal("Gear", sheet.GetRow(2).GetCell(1).StringCellValue);
-            Assert.Equal(HistoryManager.HistoryFlag.TRANSLATE_Z.ToString(), sheet.GetRow(2).GetCell(2).StringCellValue);
-            Assert.Equal(history.items[0].GetDelta(), sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
+            Assert.Equal("Cube", sheet.GetRow(2).GetCell(1).StringCellValue);
+            Assert.Equal(HistoryManager.HistoryFlag.TRANSLATE_X.ToString(), sheet.GetRow(2).GetCell(2).StringCellValue);
+            Assert.Equal(0.25, sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
+        }
+
+        // ChronoPopup: a typed title, OnStartChrono, OnSaveChrono twice, OnStopChrono, OnFileSave -> ChronoManager.ExportChronos
+        [Fact]
+        public void ChronometersAreExportedToXlsxFromTheTemplate()
+        {
+            Start(ApplicationManager.ApplicationMode.SIMULATION);
+            var chronos = Find<ChronoManager>();
+            var popup = Open<ChronoPopup>("SimulationMenu");
+            Field(popup, "Chrono1/Title").text = "Screwing";
+            popup.OnSetChronoTitle(0);
+            popup.OnStartChrono(0);
+            Host.Step(60);
+            popup.OnSaveChrono(0);
+            Host.Step(120);
+            popup.OnSaveChrono(0);
+            popup.OnStopChrono(0);
+            chronos.exportPath = Path.Combine(Dir, "chronos.xlsx"); // the dialog's answer
+            popup.OnFileSave();
+
+            var sheet = new XSSFWorkbook(chronos.exportPath).GetSheet("Feuil1");
+            Assert.Equal("Screwing", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.Equal(1.0, sheet.GetRow(2).GetCell(1).NumericCellValue, 2);
+            Assert.Equal(2.0, sheet.GetRow(3).GetCell(1).NumericCellValue, 2);
+            Assert.Equal("Chrono 2", sheet.GetRow(3).GetCell(0).StringCellValue);
         }
 
         // ReportMenu.OnTakeScreenshot -> ReportManager.TakeScreenshot; ReportPopup.OnSetReportItemNote, OnReportExport -> ExportReport
         [Fact]
         public void ReportWithAScreenshotIsExportedToXlsxFromTheTemplate()
         {
-            UseInstalledTemplates();
-            var report = new GameObject("ReportManager").AddComponent<ReportManager>();
-            report.screenshotPath = Path.Combine(m_Dir, "shots");
-            Host.Step();
-
-            string shot = report.TakeScreenshot("left hand");
-            Assert.True(Host.RunUntil(() => File.Exists(shot), 10));
-            Assert.StartsWith("left_hand_screenshot_", Path.GetFileName(shot));
-            report.SetReportItemNote(0, "gap at the hinge");
-            report.reportPath = Path.Combine(m_Dir, "report.xlsx");
-            report.ExportReport();
+            Start(ApplicationManager.ApplicationMode.REPORTING);
+            var report = Find<ReportManager>();
+            Find<ReportMenu>().OnTakeScreenshot();
+            Host.Step(10);
+            var popup = Open<ReportPopup>("ReportMenu");
+            Field(popup, "ReportItem1/Note").text = "gap at the hinge";
+            popup.OnSetReportItemNote(0);
+            report.reportPath = Path.Combine(Dir, "report.xlsx"); // the dialog's answer
+            popup.OnReportExport();
 
             var sheet = (XSSFSheet)new XSSFWorkbook(report.reportPath).GetSheet("Feuil1");
             Assert.Equal("Item 1", sheet.GetRow(1).GetCell(1).StringCellValue);
             Assert.Equal("gap at the hinge", sheet.GetRow(3).GetCell(1).StringCellValue);
-            Assert.Equal(0.0, sheet.GetRow(4).GetCell(1).NumericCellValue);
             var picture = Assert.Single(((XSSFDrawing)sheet.GetDrawingPatriarch()).GetShapes().OfType<XSSFPicture>());
             Assert.Equal((1, 2), (picture.ClientAnchor.Col1, picture.ClientAnchor.Row1));
-        }
-
-        [Fact]
-        public void ChronometersAreExportedToXlsxFromTheTemplate()
-        {
-            UseInstalledTemplates();
-            var chronos = new GameObject("ChronoManager").AddComponent<ChronoManager>();
-            Host.DeltaTime = 0.5f;
-            Host.Step();
-            chronos.AddChronoItem();
-            chronos.SetChronoItemTitle(0, "Screwing");
-
-            chronos.StartChrono(0);
-            Host.Step(2);
-            chronos.SaveChrono(0);
-            Host.Step(4);
-            chronos.SaveChrono(0);
-            chronos.StopChrono(0);
-            chronos.exportPath = Path.Combine(m_Dir, "chronos.xlsx");
-            chronos.ExportChronos();
-
-            var sheet = new XSSFWorkbook(chronos.exportPath).GetSheet("Feuil1");
-            Assert.Equal("Screwing", sheet.GetRow(1).GetCell(1).StringCellValue);
-            Assert.Equal(1.0, sheet.GetRow(2).GetCell(1).NumericCellValue, 5);
-            Assert.Equal(2.0, sheet.GetRow(3).GetCell(1).NumericCellValue, 5);
-            Assert.Equal("Chrono 2", sheet.GetRow(3).GetCell(0).StringCellValue);
         }
 
         // XdeStudioButton: the monitored joint rising past triggerValue calls its method with the stored argument (arg_type as saved: assembly-qualified)

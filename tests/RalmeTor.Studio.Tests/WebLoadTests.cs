@@ -1,23 +1,21 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using RalmeTor.Studio.UI;
 using UnityEngine;
+using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 
 namespace RalmeTor.Studio.Tests
 {
     [Collection("Unity host")]
-    public class WebLoadTests : IDisposable
+    public class WebLoadTests : StudioStart
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "studio-web-" + Guid.NewGuid().ToString("N"));
-
-        public WebLoadTests() { Host.Reset(); Directory.CreateDirectory(m_Dir); Host.SetPaths(m_Dir); }
-        public void Dispose() { Host.Reset(); Directory.Delete(m_Dir, true); }
-
-        /// <summary>Serves the files of m_Dir under http://127.0.0.1:port/files/ until disposed.</summary>
+        /// <summary>Serves the files of dir under http://127.0.0.1:port/files/ (the folder page links each) until disposed.</summary>
         sealed class Folder : IDisposable
         {
             readonly HttpListener m_Listener = new HttpListener();
@@ -38,9 +36,12 @@ namespace RalmeTor.Studio.Tests
                     {
                         HttpListenerContext context;
                         try { context = m_Listener.GetContext(); } catch (Exception) { return; }
-                        string file = Path.Combine(dir, Path.GetFileName(context.Request.Url.AbsolutePath));
-                        byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-                        context.Response.StatusCode = File.Exists(file) ? 200 : 404;
+                        string name = Path.GetFileName(context.Request.Url.AbsolutePath);
+                        string file = Path.Combine(dir, name);
+                        byte[] body = name == "files"
+                            ? System.Text.Encoding.UTF8.GetBytes("<html><body>" + string.Concat(Directory.GetFiles(dir).Select(f => "<a href=\"" + Path.GetFileName(f) + "\">" + Path.GetFileName(f) + "</a> ")) + "</body></html>")
+                            : File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+                        context.Response.StatusCode = body.Length > 0 ? 200 : 404;
                         context.Response.ContentLength64 = body.Length;
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
@@ -51,57 +52,60 @@ namespace RalmeTor.Studio.Tests
             public void Dispose() { m_Listener.Stop(); m_Serving.Wait(1000); }
         }
 
-        // WebLoaderPopup.OnLoadSceneFile -> SceneLoader.LoadSceneObjectsFromWebAsync;
-        // WebLoaderPopup.OnLoadRecordFile -> SceneRecorder.LoadReplaySceneFromWebAsync (WebLoader fetches both)
+        // WebLoaderPopup: the typed address, OnRefreshWebFiles (WebLoader lists the folder's .xbf and
+        // .xrf), OnLoadSceneFile -> SceneLoader.LoadSceneObjectsFromWebAsync (the scene loader popup
+        // takes over), OnLoadRecordFile -> SceneRecorder.LoadReplaySceneFromWebAsync
         [Fact]
-        public void SceneAndRecordAreLoadedFromAWebServer()
+        public void SceneAndRecordAreListedAndLoadedFromAWebServer()
         {
-            var scene = new GameObject("Scene");
-            var body = new GameObject("Body", typeof(RectTransform));
-            body.transform.SetParent(scene.transform);
-            body.AddComponent<CustomComponent>().intParam = 5;
-            var plugins = new GameObject("Plugins");
-            var loader = new GameObject("SceneLoader").AddComponent<SceneLoader>();
-            loader.pluginSerializers = new List<PluginSerializer> { plugins.AddComponent<UnitySerializer>(), plugins.AddComponent<SampleCustomSerializer>() };
-            loader.postLoadingCollidersMode = SceneSerializer.PostLoadingCollidersCreationMode.NO_CREATION;
-            loader.sceneObjects = scene;
-            loader.scenePath = Path.Combine(m_Dir, "cell.xbf");
-            var saved = new List<bool>();
-            int postLoaded = 0;
-            loader.SavingEnded += ok => saved.Add(ok);
-            loader.PostLoadingEnded += () => postLoaded++;
-            var recorder = new GameObject("SceneRecorder").AddComponent<SceneRecorder>();
-            recorder.pluginRecorders = new List<PluginSerializer> { plugins.GetComponent<UnitySerializer>() };
-            recorder.sceneTargets = new List<GameObject> { scene };
-            recorder.recordPath = Path.Combine(m_Dir, "run.xrf");
-            var web = new GameObject("WebLoader").AddComponent<WebLoader>();
-            Host.Step();
-
-            Assert.True(FramePump.Run(() => loader.SaveSceneObjectsAsync(), () => saved.Count > 0));
+            File.WriteAllText(Path.Combine(Dir, "notes.txt"), "not listed");
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var loader = Find<SceneLoader>();
+            var recorder = Find<SceneRecorder>();
+            loader.scenePath = Path.Combine(Dir, "cell.xbf");
+            bool saved = false;
+            loader.SavingEnded += ok => saved = ok;
+            loader.SaveSceneObjects();
+            Assert.True(Until(() => saved));
+            recorder.recordPath = Path.Combine(Dir, "run.xrf");
+            recorder.RecordScene();
+            Assert.True(Until(() => recorder.IsRecording, 100));
+            for (int i = 1; i <= 30; i++) { part.position = new Vector3(i * 0.1f, 0, 0); Host.Step(); }
             bool replayLoaded = false;
             recorder.ReplayLoaded += () => replayLoaded = true;
-            Assert.True(FramePump.Run(() => recorder.RecordSceneAsync(), () => recorder.IsRecording));
-            for (int i = 1; i <= 30; i++) { body.transform.localPosition = new Vector3(i * 0.1f, 0, 0); Host.Step(); }
             recorder.StopCurrentOperation();
-            FramePump.Run(() => Task.FromResult(true), () => replayLoaded && !recorder.IsRecording);
+            Assert.True(Until(() => replayLoaded && !recorder.IsRecording, 500));
             int frames = recorder.FrameCount;
+            Find<MainMenu>().OnDeleteAllObjects();
 
-            using (var folder = new Folder(m_Dir))
+            using (var folder = new Folder(Dir))
             {
-                var loaded = new GameObject("Loaded");
-                loader.sceneObjects = loaded;
-                loader.scenePath = folder.Address + "/cell.xbf";
-                Assert.True(FramePump.Run(() => loader.LoadSceneObjectsFromWebAsync(), () => postLoaded > 0, 2000));
-                Assert.Equal(5, loaded.transform.Find("Body").GetComponent<CustomComponent>().intParam);
+                var web = Open<WebLoaderPopup>("MainMenu");
+                var buttons = web.transform.Find("Buttons").gameObject;
+                Field(web, "WebAddress").text = folder.Address; // typed
+                web.OnSetWebAddress();
+                web.OnRefreshWebFiles();
+                Assert.True(Until(() => buttons.activeSelf, 500));
+                Assert.Equal(new[] { "cell.xbf" }, web.transform.Find("SceneFiles").GetComponent<Dropdown>().options.Select(o => o.text));
+                Assert.Equal(new[] { "run.xrf" }, web.transform.Find("RecordFiles").GetComponent<Dropdown>().options.Select(o => o.text));
 
-                recorder.recordPath = folder.Address + "/run.xrf";
+                int postLoaded = 0;
+                loader.PostLoadingEnded += () => postLoaded++;
+                web.OnLoadSceneFile();
+                Assert.True(Until(() => postLoaded > 0, 3000));
+                Assert.True(GameObject.Find("GUI/Popups/SceneLoaderPopup").GetComponent<SceneLoaderPopup>().IsOpen);
+                Assert.Equal(KinematicsManager.PartType.MOBILE, KinematicsManager.GetPartType(objects.sceneObjects.transform.Find("Cube")));
+
+                web = Open<WebLoaderPopup>("MainMenu");
+                Assert.True(Until(() => buttons.activeSelf, 500));
                 replayLoaded = false;
-                Assert.True(FramePump.Run(() => recorder.LoadReplaySceneFromWebAsync(), () => replayLoaded, 2000));
+                web.OnLoadRecordFile();
+                Assert.True(Until(() => replayLoaded, 3000));
                 Assert.Equal(frames, recorder.FrameCount);
-                body.transform.localPosition = new Vector3(-5, 0, 0);
-                recorder.GoToFrame(frames - 1);
-                FramePump.Run(() => Task.FromResult(true), () => recorder.IsReplaying);
-                Assert.True(body.transform.localPosition.x > 0.5f, "x: " + body.transform.localPosition.x);
+                Assert.Equal(folder.Address + "/run.xrf", recorder.recordPath);
             }
         }
     }

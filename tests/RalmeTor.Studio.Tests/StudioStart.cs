@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using RalmeTor.Studio.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>
+    /// The program started as examples/Studio starts it (StudioScenes, the installed data folder
+    /// bin/Data holding the report templates): splash -> start screen (player 1) -> a mode. Jobs
+    /// then go through the popups' handlers; what a user types is set in the popup's fields, a
+    /// file dialog's answer in the path it would set. Dir holds the files the user picks.
+    /// </summary>
+    public abstract class StudioStart : IDisposable
+    {
+        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "studio-job-" + Guid.NewGuid().ToString("N"));
+
+        protected StudioStart()
+        {
+            Host.Reset();
+            Debug.WriteToConsole = false;
+            Directory.CreateDirectory(Dir);
+        }
+
+        public virtual void Dispose()
+        {
+            Host.Reset();
+            Debug.WriteToConsole = true;
+            Directory.Delete(Dir, true);
+        }
+
+        protected static void Start(Mode mode)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            StudioScenes.Register(Path.Combine(bin, "Data"), Path.Combine(bin, "Resources"));
+            ApplicationSettings.settings.playerId = 1; // no Settings.xml left by another start: player 1's start screen
+            XdeNetwork.ClientSettings.getClientSettings().desc = new XdeNetwork.ClientDescription(); // a new process's engine client
+            File.Delete(ApplicationSettings.SettingsFile);
+            Host.Start(StudioScenes.Splash);
+            Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<ApplicationStartScreen>() != null, 10);
+            StudioScenes.Click("StartScreen/ModeButtons/" + StudioScenes.ModeName(mode) + "Button");
+            Host.Step(5);
+        }
+
+        protected static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
+
+        /// <summary>Opens the popup from its button in the menu (MainMenu or the mode's menu).</summary>
+        protected static T Open<T>(string menu) where T : Popup
+        {
+            StudioScenes.Click("GUI/" + menu + "/PopupButtons/" + (typeof(T) == typeof(SceneLoaderPopup) ? "SceneButton" : typeof(T).Name + "Button"));
+            Host.Step();
+            var popup = (GameObject.Find("GUI/Popups/" + typeof(T).Name + "(Clone)") ?? GameObject.Find("GUI/Popups/" + typeof(T).Name)).GetComponent<T>();
+            Xunit.Assert.True(popup.IsOpen);
+            return popup;
+        }
+
+        /// <summary>Steps frames, the program's awaited continuations running between them, until done holds.</summary>
+        protected static bool Until(Func<bool> done, int frames = 2000) =>
+            Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return done(); }, frames);
+
+        /// <summary>A primitive made with PrimitivesPopup (under the selected object), selected.</summary>
+        protected static Transform Primitive(PrimitiveType type)
+        {
+            var popup = Open<PrimitivesPopup>("PreparationMenu");
+            popup.transform.Find("PrimitiveDropdown").GetComponent<Dropdown>().value = (int)type;
+            popup.OnCreatePrimitive();
+            popup.ClosePopup();
+            return Find<ObjectManager>().CurrentTarget;
+        }
+
+        /// <summary>The selected object made physical with KinematicsPopup.</summary>
+        protected static void Physicalize(KinematicsManager.PartType type)
+        {
+            var popup = Open<KinematicsPopup>("PreparationMenu");
+            popup.OnPhysicalizeCurrentObject((int)type);
+            popup.ClosePopup();
+        }
+
+        protected static Text Text(Component popup, string path) => popup.transform.Find(path).GetComponent<Text>();
+
+        protected static InputField Field(Component popup, string path) => popup.transform.Find(path).GetComponent<InputField>();
+    }
+}

@@ -17,6 +17,7 @@ namespace RalmeTor.Core
         private static XdeScene s_instance;
 
         [Inject] private XsmSceneManager m_manager = null;
+        [Inject] private DiContainer m_container = null;
 
         private SIMULATION_STATE m_state = SIMULATION_STATE.UNINITIALIZED;
         private readonly SemaphoreSlim m_lock = new SemaphoreSlim(1, 1);
@@ -109,11 +110,18 @@ namespace RalmeTor.Core
 
         public Task StopPhysicAsync() => Manager.StopAsync();
 
-        /// <summary>Brings a GameObject's registered behaviours into the running simulation.</summary>
+        /// <summary>
+        /// Brings a GameObject's behaviours into the simulation. Those added after the scene
+        /// context injected the scene (physicalised parts, robots, loaded scenes and libraries)
+        /// have no unity component yet: they are injected here, once, which registers them.
+        /// </summary>
         public void ActivateGameObject(GameObject go)
         {
             if (go == null)
                 return;
+            foreach (var behaviour in go.GetComponentsInChildren<XdeBehaviour>(true))
+                if (behaviour.UnityComponent == null)
+                    m_container?.Inject(behaviour);
             Manager.CreateComponents(go);
         }
 

@@ -39,6 +39,13 @@ namespace RalmeTor.Core
         /// <summary>World pose of the parent body, identity for the world.</summary>
         public Displacement ParentPosition => parentBody != null ? Displacement.FromTransformWorld(parentBody.transform) : Displacement.identity;
 
+        /// <summary>Reset runs in the editor only: a joint added at runtime (a part physicalised in the Studio) moves its own GameObject's body.</summary>
+        protected virtual void Awake()
+        {
+            if (childBody == null)
+                childBody = GetComponent<XdeRigidBody>();
+        }
+
         protected virtual void Reset()
         {
             childBody = GetComponent<XdeRigidBody>();

@@ -15,10 +15,11 @@ namespace RalmeTor.Studio
                 display.enabled = show;
         }
 
-        /// <summary>Monitors the robot (control model) the target belongs to (xrsim: XRTwin's RobotMonitor panel).</summary>
+        /// <summary>Roots the monitor's control model at the target's body; the model takes the bodies jointed from it (RobotMonitorPopup, XRTwin's RobotMonitor panel).</summary>
         public void SetRobotMonitorRoot(XdeControlRobotMonitor monitor, Transform target)
         {
-            monitor.model = target != null ? target.GetComponentInParent<XdeControlModel>() : null;
+            monitor.model.rootBody = target != null ? target.GetComponent<RalmeTor.Core.XdeRigidBody>() : null;
+            monitor.model.UpdateBodies();
             UpdateMonitorParams(monitor);
         }
 
@@ -40,12 +41,13 @@ namespace RalmeTor.Studio
             UpdateMonitorParams(monitor);
         }
 
-        /// <summary>A new monitor, with its display, on its own object under parent.</summary>
+        /// <summary>A new monitor, with its control model and its display, on its own object under parent.</summary>
         public XdeControlRobotMonitor AddRobotMonitor(Transform parent)
         {
             GameObject monitorObject = new GameObject("RobotMonitor");
             monitorObject.transform.SetParent(parent, false);
             XdeControlRobotMonitor monitor = monitorObject.AddComponent<XdeControlRobotMonitor>();
+            monitor.model = monitorObject.AddComponent<XdeControlModel>();
             monitorObject.AddComponent<XdeControlRobotMonitorDisplay>().monitor = monitor;
             return monitor;
         }

@@ -146,10 +146,16 @@ namespace RalmeTor.Robots
 
 namespace RalmeTor.Robots.Component
 {
-    /// <summary>Engine side of an XdeRobot; JointScales converts engine joint values (radians, metres) to the robot's units.</summary>
+    /// <summary>Engine side of an XdeRobot: its dof joints; JointScales converts engine joint values (radians, metres) to the robot's units.</summary>
     public class UCRobot : UnityComponent<xde.client.robots.Robot, XdeRobot>
     {
         /// <summary>The scale of each degree of freedom, in order.</summary>
         public List<double> JointScales => m_behaviour != null ? m_behaviour.DofJoints.Select(j => j.Scale).ToList() : new List<double>();
+
+        /// <summary>Gives the engine the joints of the degrees of freedom (the monitors read them).</summary>
+        public override void Configure()
+        {
+            m_icc.p_joints = m_behaviour.DofJoints.Select(j => j.Component?.ClientComponent).ToList();
+        }
     }
 }

@@ -44,7 +44,11 @@ namespace xde.client.robots
         public const string pluginName = "xde_robots";
     }
 
-    public class Robot : ClientComponent { }
+    /// <summary>A robot: the joints of its degrees of freedom, in order.</summary>
+    public class Robot : ClientComponent
+    {
+        public List<Joint> p_joints = new List<Joint>();
+    }
 
     public class RobotMove : ClientComponent
     {
@@ -85,7 +89,19 @@ namespace xde.client.robots
     {
         public Robot robot;
         public vector_double position = new vector_double();
-        public void read_position(ref vector_double v) => v = position;
+
+        /// <summary>The robot's joint values (engine units), in dof order; position, once written, stands for them.</summary>
+        public void read_position(ref vector_double v)
+        {
+            if (position.data.Count > 0 || robot == null)
+            {
+                v = position;
+                return;
+            }
+            v = new vector_double();
+            foreach (var j in robot.p_joints)
+                v.data.Add(j.position);
+        }
     }
 
     public class RobotVelocityMonitor : ClientComponent

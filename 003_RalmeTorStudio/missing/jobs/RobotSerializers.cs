@@ -87,6 +87,12 @@ namespace RalmeTor.Studio.SerializerV8
             f.Ref(ref c.recorder);
             f.String(ref c.filename);
             f.Bool(ref c.enableAtStartup);
+            // the keypoints a trajectory file gave (RobotTrajectoryReaderPopup keeps no file name); V8 only
+            if (!HasHeader)
+                return;
+            var keypoints = c.keypoints.ToArray();
+            f.List(ref keypoints, (a, i) => { var k = a[i]; f.Double(ref k.timing); f.Doubles(ref k.positions); f.Doubles(ref k.velocities); a[i] = k; });
+            if (f.Reading) c.keypoints = keypoints.ToList();
         }
     }
 

@@ -15,6 +15,8 @@ using RalmeTor.Studio;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityStandIn;
 using XdeNetwork;
 using XRTwin;
@@ -24,6 +26,7 @@ using XRTwin.Data;
 using XRTwin.License;
 using XRTwin.Network;
 using XRTwin.Physics.UI;
+using XRTwin.UI.Scene;
 
 namespace XRTwin.Example
 {
@@ -69,8 +72,12 @@ namespace XRTwin.Example
     }
 
     /// <summary>
-    /// XRTwin's main scene as the scene asset holds it: the application, its controllers and
-    /// ApplicationController, built inactive, wired, then activated (Awake, OnEnable, Start).
+    /// XRTwin's main scene as the scene asset holds it: the editor and its window manager (the
+    /// launcher and default layouts, the Scene window with its viewport, the dialogs the
+    /// application opens by name), the application, every controller and handler, the physics
+    /// engine's scene parts with the loaders and their plugin serializers, and the group session's
+    /// network parts; built inactive, wired, then activated (Awake, OnEnable, Start). Missing art
+    /// (avatars, media readers, environments) is a blank placeholder.
     /// </summary>
     public sealed class MainScene
     {
@@ -81,12 +88,39 @@ namespace XRTwin.Example
         public XdeServer XdeServer;
         public SceneSerializationController Serialization;
         public GameObject SceneObjects;
-        /// <summary>
-        /// An inactive part of the scene holding the controllers whose start needs the editor's
-        /// window layout and viewports (not built here): the machines only call their methods. A
-        /// wiring hook starts one by moving it out (SetParent(root)).
-        /// </summary>
-        public GameObject Unstarted;
+        public SceneRecorder Recorder;
+        public NetworkManager Network;
+
+        /// <summary>The dialogs the window manager opens by name, each with its content and widgets.</summary>
+        private static readonly (string Name, Type[] Contents)[] s_dialogs =
+        {
+            ("warning", new[] { typeof(WarningDialog) }),
+            ("confirmation-destructive", new[] { typeof(WarningDialog) }),
+            ("destructive-big", new[] { typeof(WarningDialog) }),
+            ("progress", new[] { typeof(ProgressDialog) }),
+            ("exportcad", new[] { typeof(XRTwin.UI.CadExporterEvteTixDialog) }),
+            ("cadimport", new[] { typeof(XRTwin.UI.CadImporterCadexDialog) }),
+            ("about", new[] { typeof(AboutDialog) }),
+            ("settings", new[] { typeof(Settings.ProjectSettingsDialog) }),
+            ("player", new[] { typeof(XRTwin.UI.PlayerDialog) }),
+            ("scenario", new[] { typeof(XRTwin.UI.ScenarioDialog) }),
+            ("placing", new[] { typeof(XRTwin.UI.PlacingDialog) }),
+            ("robotmove", new[] { typeof(XRTwin.UI.RobotMoveDialog) }),
+            ("media", new[] { typeof(XRTwin.UI.MediaDialog) }),
+            ("optimize", new[] { typeof(OptimizeDialog) }),
+            ("replay", new[] { typeof(ReplayDialog) }),
+            ("settingconrtoller", new[] { typeof(DeviceSettings) }),
+            ("gradientcolor", new[] { typeof(GradientPicker) }),
+            ("selectcolor", new[] { typeof(ColorDialog) }),
+            ("createsession", new[] { typeof(XRTwin.Network.UI.CreateSessionDialog) }),
+            ("joinsession", new[] { typeof(XRTwin.Network.UI.JoinSessionDialog) }),
+            ("lobby", new[] { typeof(XRTwin.Network.UI.LobbySessionDialogContent), typeof(XRTwin.Network.UI.LobbyPlayersDialogContent), typeof(XRTwin.Network.UI.LobbyChatDialogContent) }),
+            ("device", new[] { typeof(XRTwin.UI.AddDeviceDialog) }),
+            ("primitivescreation", new[] { typeof(XRTwin.UI.PrimitivesDialog) }),
+            ("physics", new[] { typeof(XRTwin.UI.PartTypeDialog) }),
+            ("cameraobserver", new[] { typeof(XRTwin.UI.ObserverFrameTypeDialog) }),
+            ("environment", new[] { typeof(XRTwin.UI.EnvironmentDialog) }),
+        };
 
         /// <summary>p_wire, when given, completes or replaces the wiring before the scene starts.</summary>
         public static MainScene Build(string p_projectsRoot, Action<GameObject, MainScene> p_wire = null)
@@ -94,219 +128,374 @@ namespace XRTwin.Example
             var l_scene = new MainScene();
             var l_root = new GameObject("MainScene");
             l_root.SetActive(false);
-            GameObject Child(string p_name)
+            GameObject Child(string p_name, GameObject p_parent = null)
             {
                 var l_object = new GameObject(p_name);
-                l_object.transform.SetParent(l_root.transform);
+                l_object.transform.SetParent((p_parent ?? l_root).transform);
                 return l_object;
             }
+            T Add<T>(string p_name) where T : Component => Child(p_name).AddComponent<T>();
 
-            GameObject l_unstarted = l_scene.Unstarted = Child("Unstarted");
-            l_unstarted.SetActive(false);
-            GameObject Unstarted(string p_name)
+            // The editor, its window manager and layouts: the launcher's, and the default one with
+            // the Scene window and the side panels (the hierarchy, the inspector).
+            MainEditor l_editor = Add<MainEditor>("RTE");
+            MainWindow l_mainWindow = Add<MainWindow>("MainWindow");
+            l_mainWindow.gameObject.AddComponent<WindowReference>().manager = l_mainWindow;
+            GameObject l_defaultLayout = Child("DefaultLayout", l_mainWindow.gameObject);
+            Host.Set(l_mainWindow, "m_defaultLayout", l_defaultLayout);
+            Host.Set(l_mainWindow, "m_launcherLayout", Child("LauncherLayout", l_mainWindow.gameObject));
+            Host.Set(l_mainWindow, "m_popupRoot", Child("Popups", l_mainWindow.gameObject).transform);
+            Host.Set(l_mainWindow, "m_dialogPrefab", Template("DialogFrame", l_root, typeof(Dialog)).GetComponent<Dialog>());
+            GameObject l_prefabs = Child("Prefabs");
+            l_prefabs.SetActive(false);
+            SceneView(Child("Scene", l_defaultLayout));
+            GameObject l_hierarchy = Child("Hierarchy", l_defaultLayout);
+            l_hierarchy.AddComponent<XRTwin.RTE.TreeView.XRHierarchyWindow>().WindowType = Battlehub.RTCommon.RuntimeWindowType.Hierarchy;
+            Child("Inspector", l_defaultLayout);
+
+            // The libraries the library dialogs list (the dialog's name -> its library), and the
+            // assets the scene's components refer to (libraries, settings, layouts).
+            var l_libraries = new Dictionary<string, ScriptableObject>
             {
-                var l_object = new GameObject(p_name);
-                l_object.transform.SetParent(l_unstarted.transform);
-                return l_object;
-            }
+                ["environment"] = Library<XRTwin.UI.EnvironmentLibrary>("m_environments", new[] { (ushort)0, (ushort)1 }, "identifier", p_id => "Environment " + p_id),
+                ["device"] = Library<DeviceLibrary>("m_controllerType", Enum.GetValues(typeof(DeviceController.ManipulatorType)).Cast<DeviceController.ManipulatorType>().Skip(1), "m_controllers", p_type => p_type.ToString()),
+                ["cameraobserver"] = Library<XRTwin.UI.ObserverModeLibrary>("m_cameraFrames", Enum.GetValues(typeof(ManipulatorComplement.CameraFrame)), "m_cameraFrame", p_frame => p_frame.ToString()),
+                ["physics"] = Library<XRTwin.UI.Inspector.LibraryPartTypeDescriptor>("m_partType", Enum.GetValues(typeof(KinematicsManager.PartType)), "m_partType", p_type => p_type.ToString()),
+                ["primitivescreation"] = Library<LS.XRSuite.UI.Library>(null, Enum.GetValues(typeof(XRTwin.Data.ModelManager.PrimitiveType)), null, p_type => p_type.ToString()),
+            };
+            var l_assets = new List<ScriptableObject>(l_libraries.Values.Where(p_library => !(p_library is DeviceLibrary) && p_library.GetType() != typeof(LS.XRSuite.UI.Library)))
+            {
+                ScriptableObject.CreateInstance<LayerLayout>(),
+                ScriptableObject.CreateInstance<Settings.ProjectSettings>(),
+                ScriptableObject.CreateInstance<Interact.InteractSettings>(),
+                ScriptableObject.CreateInstance<XRTwin.Data.XRModelConfiguration>(),
+                ScriptableObject.CreateInstance<UIAppearance>(),
+                Host.Set(ScriptableObject.CreateInstance<WindowLibrary>(), "m_windows", new[] { ("Hierarchy", "DESIGN"), ("Inspector", "DESIGN SIMULATION") }
+                    .Select(p_panel => new SubWindow { Name = p_panel.Item1, Panel = l_defaultLayout.transform.Find(p_panel.Item1).gameObject, Contexts = p_panel.Item2.Split(' ') }).ToArray()),
+                ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>(),
+                ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeContactMaterial>(),
+                Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut>()),
+                Icons(),
+                Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).PlayerRule.DisplayDevice.ToString()),
+                Library<XRTwin.UI.LibraryPrimitivesDescriptor>("m_primitives", Enum.GetValues(typeof(XRTwin.Data.ModelManager.PrimitiveType)), "m_primitiveType", null),
+            };
 
-            MainEditor l_editor = Child("RTE").AddComponent<MainEditor>();
-            MainWindow l_mainWindow = Child("MainWindow").AddComponent<MainWindow>();
-            Host.Set(l_mainWindow, "m_defaultLayout", Child("DefaultLayout"));
-            Host.Set(l_mainWindow, "m_launcherLayout", Child("LauncherLayout"));
-            var l_frame = new GameObject("DialogFrame").AddComponent<Dialog>();
-            l_frame.gameObject.SetActive(false);
-            Host.Set(l_mainWindow, "m_dialogPrefab", l_frame);
-            var l_warning = new GameObject("Warning");
-            l_warning.SetActive(false);
-            FillWidgets(l_warning.AddComponent<WarningDialog>());
-            l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = "warning", ContentPrefab = l_warning });
-            var l_progress = new GameObject("Progress");
-            l_progress.SetActive(false);
-            FillWidgets(l_progress.AddComponent<ProgressDialog>());
-            l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = "progress", ContentPrefab = l_progress });
-            var l_exportSettings = new GameObject("ExportSettings");
-            l_exportSettings.SetActive(false);
-            FillWidgets(l_exportSettings.AddComponent<XRTwin.UI.CadExporterEvteTixDialog>());
-            l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = "exportcad", ContentPrefab = l_exportSettings });
-            CursorSkinController l_cursors = Child("Cursors").AddComponent<CursorSkinController>();
+            var l_thumbnails = Add<CameraCaptureThumbnailController>("Thumbnails");
+            Host.Set(l_thumbnails, "m_camera", l_defaultLayout.GetComponentInChildren<Camera>(true));
+            Host.Set(Add<MaskCamera>("MaskCamera"), "m_maskShader", Shader.Find("XRTwin/Mask"));
+            GameObject l_dialogs = Child("Dialogs");
+            l_dialogs.SetActive(false);
+            foreach ((string Name, Type[] Contents) l_dialog in s_dialogs)
+                l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = l_dialog.Name, ContentPrefab = Template(l_dialog.Name, l_dialogs, l_dialog.Contents) });
+            Add<CursorSkinController>("Cursors");
+            Add<MenuCreator>("Menu");
 
-            XRApplication l_application = l_scene.Application = Child("XRApplication").AddComponent<XRApplication>();
-            Host.Set(l_application, "m_mainWindow", l_mainWindow);
-            Host.Set(l_application, "m_cursorSkinController", l_cursors);
-            var l_icons = ScriptableObject.CreateInstance<XRTwin.UI.IconLibrary>();
-            Host.Set(l_icons, "m_dialog", new List<XRTwin.UI.DialogSprite> { new XRTwin.UI.DialogSprite { name = "warning" } });
-            l_icons.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_icons, null);
-            Host.Set(l_application, "m_iconLibrary", l_icons);
-            var l_environments = ScriptableObject.CreateInstance<XRTwin.UI.EnvironmentLibrary>();
-            Host.Set(l_environments, "m_environments", new List<XRTwin.UI.EnvironmentLibrary.Environment> { new XRTwin.UI.EnvironmentLibrary.Environment() });
-            Host.Set(l_application, "m_environmentLibrary", l_environments);
+            XRApplication l_application = l_scene.Application = Add<XRApplication>("XRApplication");
+            Host.Set(l_application, "m_pallet", new[] { "red", "blue", "green", "yellow" }.Select(p_name => Host.Set(Host.Set(new ColorInfo(), "m_ref", p_name), "m_value", (Color)typeof(Color).GetProperty(p_name).GetValue(null))).ToList());
+            Host.Set(l_application, "m_imageReaderPrefab", MediaReader("ImageReader"));
+            Host.Set(l_application, "m_videoReaderPrefab", MediaReader("VideoReader"));
+            Host.Set(l_application, "m_virtualCameraPrefab", Host.Prefab("VirtualCamera", p_camera => p_camera.AddComponent<Camera>()));
 
-            XdeScene l_xdeScene = Child("XdeScene").AddComponent<XdeScene>();
-            l_scene.XdeServer = Child("XdeServer").AddComponent<XdeServer>();
-            Child("InteractPhysics").AddComponent<InteractPhysicsManager>();
+            // The physics engine's scene, the scene objects and their loaders with every plugin serializer (as Reset -> GetPlugins finds them).
+            Add<XdeScene>("XdeScene");
+            l_scene.XdeServer = Add<XdeServer>("XdeServer");
+            Add<InteractPhysicsManager>("InteractPhysics");
+            Add<RalmeTor.Core.Monitoring.XdePerformancesTimerMonitor>("PerformancesMonitor");
             GameObject l_sceneObjects = l_scene.SceneObjects = Child("SceneObjects");
-            ScenarioManager l_scenarioManager = Child("ScenarioManager").AddComponent<ScenarioManager>();
-            l_scenarioManager.sceneObjects = l_sceneObjects;
-            var l_serializers = new List<PluginSerializer> { Child("Unity").AddComponent<UnitySerializer>(), Child("Studio").AddComponent<XdeStudioSerializer>(), Child("Custom").AddComponent<CustomSerializer>() };
-            SceneLoader l_loader = Child("SceneLoader").AddComponent<SceneLoader>();
+            Add<ScenarioManager>("ScenarioManager").sceneObjects = l_sceneObjects;
+            GameObject l_pluginObject = Child("Plugin Serializers");
+            List<PluginSerializer> l_plugins = typeof(PluginSerializer).Assembly.GetTypes().Concat(typeof(CustomSerializer).Assembly.GetTypes())
+                .Where(p_type => typeof(PluginSerializer).IsAssignableFrom(p_type) && !p_type.IsAbstract)
+                .Select(p_type => (PluginSerializer)l_pluginObject.AddComponent(p_type)).OrderBy(p_plugin => p_plugin.Priority).ToList();
+            // A client's scene takes its physics from the host: its list leaves out the rigid bodies and joints (XdeCoreSerializer).
+            List<PluginSerializer> l_noPhysicsPlugins = l_plugins.Where(p_plugin => !(p_plugin is RalmeTor.Studio.XdeCoreSerializer)).ToList();
+            SceneLoader l_loader = Add<SceneLoader>("SceneLoader");
             l_loader.sceneObjects = l_sceneObjects;
-            l_loader.pluginSerializers = l_serializers;
-            var l_rules = Child("Collisions").AddComponent<RalmeTor.Core.Collision.XdeCollisionRuleSet>();
-            l_rules.rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
-
-            XRTwinProjectManager l_projects = l_scene.Projects = Child("Projects").AddComponent<XRTwinProjectManager>();
+            l_loader.pluginSerializers = l_plugins;
+            Add<LibraryLoader>("LibraryLoader").pluginSerializers = l_plugins;
+            GameObject l_users = Child("Users");
+            SceneRecorder l_recorder = l_scene.Recorder = Add<SceneRecorder>("Recorder");
+            l_recorder.pluginRecorders = l_plugins;
+            l_recorder.sceneTargets = new List<GameObject> { l_sceneObjects, l_users };
+            Add<RalmeTor.Core.Collision.XdeCollisionRuleSet>("Collisions").rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
+            Add<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>("ContactsMonitor");
+            Add<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>("ContactsDisplay");
+            Add<KinematicsManager>("Kinematics");
+            Add<WebserviceManager>("WebserviceManager");
+            Add<cysario.unity.OctopclRaycastScene>("OctopclRaycastScene");
+            XRTwinProjectManager l_projects = l_scene.Projects = Add<XRTwinProjectManager>("Projects");
             // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot.
             PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
-
-            XRTopBar l_topBar = l_scene.TopBar = Child("TopBar").AddComponent<XRTopBar>();
-            Host.Set(l_topBar, "m_application", l_application);
+            XRTopBar l_topBar = l_scene.TopBar = Add<XRTopBar>("TopBar");
             FillWidgets(l_topBar);
             l_topBar.RecordButton.gameObject.AddComponent<UIControl>();
             l_topBar.RecordButton.gameObject.AddComponent<Tooltip>();
 
-            var l_simulation = Child("Simulation").AddComponent<SimulationController>();
-            Host.Set(l_simulation, "m_application", l_application);
-            Host.Set(l_simulation, "m_xdeServer", l_scene.XdeServer);
-            Host.Set(l_simulation, "m_xdeScene", l_xdeScene);
-            var l_scenario = Child("Scenario").AddComponent<ScenarioController>();
-            Host.Set(l_scenario, "m_application", l_application);
-            Host.Set(l_scenario, "m_scenarioManager", l_scenarioManager);
-            var l_resources = Child("Resources").AddComponent<ResourceController>();
-            Host.Set(l_resources, "m_application", l_application);
-            var l_recorder = Child("Recorder").AddComponent<SceneRecorder>();
-            var l_replay = Child("Replay").AddComponent<ReplayController>();
-            Host.Set(l_replay, "m_application", l_application);
-            Host.Set(l_replay, "m_projectManager", l_projects);
-            Host.Set(l_replay, "m_sceneRecorder", l_recorder);
-            var l_serialization = l_scene.Serialization = Child("Serialization").AddComponent<SceneSerializationController>();
-            Host.Set(l_serialization, "m_application", l_application);
-            Host.Set(l_serialization, "m_projectManager", l_projects);
-            Host.Set(l_serialization, "m_sceneObjectsRoot", l_sceneObjects);
-            Host.Set(l_serialization, "m_replayController", l_replay);
-            Host.Set(l_serialization, "m_sceneLoader", l_loader);
-            Host.Set(l_serialization, "m_pluginSerializers", l_serializers);
-            Host.Set(l_serialization, "m_noPhysicsPluginSerializers", l_serializers);
-            Host.Set(l_serialization, "m_collisions", l_rules);
-            var l_library = Child("Library").AddComponent<LibrarySerializationController>();
-            Host.Set(l_library, "m_application", l_application);
-            LibraryLoader l_libraryLoader = Child("LibraryLoader").AddComponent<LibraryLoader>();
-            l_libraryLoader.pluginSerializers = l_serializers;
-            Host.Set(l_library, "m_libraryLoader", l_libraryLoader);
-            Host.Set(Child("EntityExport").AddComponent<XRTwin.Cad.EntityExportController>(), "m_application", l_application);
-            var l_settings = Child("Settings").AddComponent<Settings.SettingsController>();
-            Host.Set(l_settings, "m_application", l_application);
-            Host.Set(l_settings, "m_project", l_projects);
-            Host.Set(l_settings, "m_xdeScene", l_xdeScene);
-            Host.Set(l_settings, "m_xdeRules", l_rules);
-            Host.Set(l_settings, "m_serializationController", l_serialization);
-            Host.Set(l_settings, "m_defaultProjectSettings", ScriptableObject.CreateInstance<Settings.ProjectSettings>());
-            Host.Set(l_settings, "m_interactSettings", ScriptableObject.CreateInstance<Interact.InteractSettings>());
-            Host.Set(l_settings, "m_monitor", Child("ContactsMonitor").AddComponent<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>());
-            Host.Set(l_settings, "m_xdeArrowDisplay", Child("ContactsDisplay").AddComponent<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>());
-            var l_comms = Child("Comms").AddComponent<global::Network.CommsController>();
-            var l_players = Child("Players").AddComponent<PlayerController>();
-            Host.Set(l_players, "m_application", l_application);
-            Host.Set(l_players, "m_settingsController", l_settings);
-            Host.Set(l_players, "m_commsController", l_comms);
-            Host.Set(l_players, "m_userRoot", Child("Users"));
-            Host.Set(l_players, "m_xdeScene", l_xdeScene);
-            var l_navigation = Child("Navigation").AddComponent<DesktopNavigation>();
-            Host.Set(l_navigation, "m_mainEditor", l_editor);
-            Host.Set(l_navigation, "m_settingsController", l_settings);
-            Host.Set(l_navigation, "m_cursorSkinController", l_cursors);
-            var l_viewports = Child("Viewports").AddComponent<XRTwin.AppLogic.Scene.Cameras.ViewportController>();
-            Host.Set(l_viewports, "m_application", l_application);
-            Host.Set(l_viewports, "m_mainWindow", l_mainWindow);
-            Host.Set(l_viewports, "m_desktopNavigation", l_navigation);
-            var l_tools = Child("Tools").AddComponent<ToolsController>();
-            Host.Set(l_tools, "m_application", l_application);
-            Host.Set(l_tools, "m_mainWindow", l_mainWindow);
-            Host.Set(l_tools, "m_viewportController", l_viewports);
-            FillWidgets(l_tools);
-            SceneObjectController l_sceneController = Unstarted("SceneController").AddComponent<SceneObjectController>();
-            Host.Set(l_sceneController, "m_application", l_application);
-            Host.Set(l_sceneController, "m_sceneObjects", l_sceneObjects);
-            Host.Set(l_sceneController, "m_settingsController", l_settings);
-            Host.Set(l_sceneController, "m_toolsController", l_tools);
-            Host.Set(l_sceneController, "m_viewportController", l_viewports);
-            Host.Set(l_sceneController, "m_sceneLoader", l_loader);
-            Host.Set(l_sceneController, "m_xdeScene", l_xdeScene);
-            Host.Set(l_sceneController, "m_layerLayout", ScriptableObject.CreateInstance<LayerLayout>());
-            var l_mainWindowController = Unstarted("MainWindowController").AddComponent<MainWindowController>();
-            Host.Set(l_mainWindowController, "m_application", l_application);
-            Host.Set(l_mainWindowController, "m_mainWindow", l_mainWindow);
-            Host.Set(l_mainWindowController, "m_playerController", l_players);
-            Host.Set(l_mainWindowController, "m_viewportController", l_viewports);
-            Host.Set(l_mainWindowController, "m_toolsController", l_tools);
-            Host.Set(l_mainWindowController, "m_windowData", Child("Windows").AddComponent<WindowReference>());
-            Host.Set(l_mainWindowController, "m_windowLibrary", ScriptableObject.CreateInstance<WindowLibrary>());
-            Host.Set(l_mainWindowController, "m_menuCreator", Child("Menu").AddComponent<MenuCreator>());
-            var l_connection = Child("Connection").AddComponent<NetworkConnectionController>();
-            var l_lobby = Child("Lobby").AddComponent<NetworkLobbyController>();
-            Host.Set(l_lobby, "m_application", l_application);
-            Host.Set(l_lobby, "m_projectManager", l_projects);
-            Host.Set(l_lobby, "m_mainWindow", l_mainWindow);
-            Host.Set(l_lobby, "m_simulationController", l_simulation);
-            Host.Set(l_lobby, "m_connectionController", l_connection);
-            Host.Set(l_lobby, "m_sceneSerializationController", l_serialization);
-            Host.Set(l_lobby, "m_commsController", l_comms);
-            var l_physics = Child("Physics").AddComponent<PhysicsController>();
-            Host.Set(l_physics, "m_application", l_application);
-            Host.Set(l_physics, "m_kinematicsManager", Child("Kinematics").AddComponent<KinematicsManager>());
-            Host.Set(Child("Webservices").AddComponent<WebserviceController>(), "m_application", l_application);
-            var l_window = Child("NativeWindow").AddComponent<XRNativeWindowController>();
-            Host.Set(l_window, "m_application", l_application);
-
-            var l_controller = l_scene.Controller = Child("ApplicationController").AddComponent<ApplicationController>();
-            Host.Set(l_controller, "m_application", l_application);
-            Host.Set(l_controller, "m_project", l_projects);
-            Host.Set(l_controller, "m_applicationWindow", l_window);
-            Host.Set(l_controller, "m_controllerCache", new ControllerCache
+            // The controllers and command handlers.
+            foreach (Type l_type in new[]
             {
-                topBar = l_topBar,
-                sceneController = l_sceneController,
-                playerController = l_players,
-                simulationController = l_simulation,
-                physicsController = l_physics,
-                scenarioController = l_scenario,
-                toolsController = l_tools,
-                settingsController = l_settings,
-                mainWindowController = l_mainWindowController,
-                replayController = l_replay,
-                commsController = l_comms,
-                resourceController = l_resources,
-                cursorSkinController = l_cursors,
-                desktopNavigation = l_navigation,
-                networkEntitySynchronizer = Child("Synchronizer").AddComponent<NetworkEntitiesSynchronizer>(),
-                sceneSerializationController = l_serialization,
-            });
-            Host.Set(l_controller, "m_networkControllerCache", new NetworkControllerCache { connectionController = l_connection, lobbyController = l_lobby });
+                typeof(SimulationController), typeof(ScenarioController), typeof(ResourceController), typeof(ReplayController),
+                typeof(SceneSerializationController), typeof(LibrarySerializationController), typeof(XRTwin.Cad.EntityExportController),
+                typeof(Settings.SettingsController), typeof(global::Network.CommsController), typeof(DesktopNavigation),
+                typeof(XRTwin.AppLogic.Scene.Cameras.ViewportController), typeof(ToolsController), typeof(SceneObjectController),
+                typeof(MainWindowController), typeof(PhysicsController), typeof(WebserviceController), typeof(XRNativeWindowController),
+                typeof(CombinedMeshController), typeof(DeviceController), typeof(XRTwin.UI.PrimitivesController), typeof(PuppetController),
+                typeof(RecordController), typeof(ScreenshotController), typeof(XRTwin.Pcl.UI.PointCloudController), typeof(ShortcutController),
+                typeof(XRTwin.AppLogic.Users.ViewerController), typeof(XRTwin.AppLogic.Scene.SelectCameraController), typeof(CuttingPlaneController),
+                typeof(ObjectSnappingController), typeof(MoveOriginController), typeof(XRTwin.Tools.ColorPickerController),
+                typeof(XRTwin.Tools.ObjectPickerController), typeof(DesktopCameraManipulatorTool), typeof(EnvironmentController),
+                typeof(DialogManager), typeof(XRTwin.License.FloatingLicenseWatchdog), typeof(NetworkEntitiesSynchronizer),
+            })
+                Child(l_type.Name).AddComponent(l_type);
+            l_scene.Serialization = l_root.GetComponentInChildren<SceneSerializationController>(true);
+            Host.Set(l_scene.Serialization, "m_sceneObjectsRoot", l_sceneObjects);
+            Host.Set(l_scene.Serialization, "m_pluginSerializers", l_plugins);
+            Host.Set(l_scene.Serialization, "m_noPhysicsPluginSerializers", l_noPhysicsPlugins);
+            // The players' controller, whose avatars the session's host spawns: a network object.
+            GameObject l_playersObject = Child("PlayerController");
+            l_playersObject.AddComponent<NetworkObject>();
+            Host.Set(l_playersObject.AddComponent<PlayerController>(), "m_userRoot", l_users);
+            foreach (MonoBehaviour l_behaviour in l_root.GetComponentsInChildren<MonoBehaviour>(true))
+                if (l_behaviour.GetType().GetField("m_sceneObjects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) != null)
+                    Host.Set(l_behaviour, "m_sceneObjects", l_sceneObjects);
+            // The controllers' prefabs (blank placeholders): the desktop manipulator, the puppet, the plane and pyramid primitives, the devices.
+            Host.Set(l_root.GetComponentInChildren<DesktopCameraManipulatorTool>(true), "m_cameraManipulatorPrefab", Template("CameraManipulator", l_prefabs, typeof(Interact.Immersion.Interaction.DesktopCameraManipulator)));
+            Host.Set(l_root.GetComponentInChildren<PuppetController>(true), "m_puppetPrefab", Template("Puppet", l_prefabs, typeof(Interact.Ergonomics.ManikinManager)));
+            XRTwin.UI.PrimitivesController l_primitives = l_root.GetComponentInChildren<XRTwin.UI.PrimitivesController>(true);
+            Host.Set(l_primitives, "m_planeGameObject", MeshObject("Plane", l_prefabs, new[] { new Vector3(-5, 0, -5), new Vector3(-5, 0, 5), new Vector3(5, 0, 5), new Vector3(5, 0, -5) }, new[] { 0, 1, 2, 0, 2, 3 }));
+            Host.Set(l_primitives, "m_pyramidGameObject", MeshObject("Pyramid", l_prefabs, new[] { new Vector3(-0.5f, -0.5f, -0.5f), new Vector3(0.5f, -0.5f, -0.5f), new Vector3(0.5f, -0.5f, 0.5f), new Vector3(-0.5f, -0.5f, 0.5f), new Vector3(0, 0.5f, 0) },
+                new[] { 0, 1, 2, 0, 2, 3, 0, 4, 1, 1, 4, 2, 2, 4, 3, 3, 4, 0 }));
+            var l_selectCamera = l_root.GetComponentInChildren<XRTwin.AppLogic.Scene.SelectCameraController>(true);
+            Host.Set(l_selectCamera, "m_selectCameraPrefab", Template("SelectCamera", l_prefabs, typeof(Camera)).GetComponent<Camera>());
+            Host.Set(l_selectCamera, "m_outlineShader", Shader.Find("XRTwin/Outline"));
+            Host.Set(l_root.GetComponentInChildren<XRTwin.Tools.ColorPickerController>(true), "m_unlitReplacementShader", Shader.Find("Unlit/Color"));
+            var l_viewers = l_root.GetComponentInChildren<XRTwin.AppLogic.Users.ViewerController>(true);
+            Host.Set(l_viewers, "m_parent", l_users.transform);
+            Host.Set(l_viewers, "m_desktopViewerPrefab", Template("DesktopViewer", l_prefabs, typeof(Camera)));
+            Host.Set(l_viewers, "m_vrViewerPrefab", Template("VRViewer", l_prefabs, typeof(Camera)));
+            Host.Set(l_root.GetComponentInChildren<global::Network.CommsController>(true), "m_audioSettingsPrefab", Template("AudioSettings", l_prefabs, typeof(XRTwin.Network.UI.AudioSettings)).GetComponent<XRTwin.Network.UI.AudioSettings>());
+            foreach (string l_device in new[] { "m_velocityProviderTemplate", "m_keyboardTemplate", "m_spacemouseTemplate", "m_virtuoseTemplate", "m_steamVRTemplate" })
+                Host.Set(l_root.GetComponentInChildren<DeviceController>(true), l_device, Template(l_device, l_prefabs));
+            ToolsController l_tools = l_root.GetComponentInChildren<ToolsController>(true);
+            FillWidgets(l_tools);
+            // The interactive tools the tools controller switches with the modes.
+            Host.Set(l_tools, "m_externalTools", l_root.GetComponentsInChildren<MonoBehaviour>(true).OfType<IInteractiveTool>()
+                .Select(p_tool => new ExternalTool { script = (MonoBehaviour)p_tool, modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING }).ToList());
+            // The tools' toggles and the optimize toggle.
+            foreach (MonoBehaviour l_panel in l_root.GetComponentsInChildren<MonoBehaviour>(true).Where(p_behaviour => p_behaviour is IInteractiveTool || p_behaviour is CombinedMeshController))
+                FillWidgets(l_panel, 0);
+
+            // The group session's network: Netcode's manager with its transport, the lobby a network object.
+            GameObject l_network = Child("Network");
+            l_scene.Network = l_network.AddComponent<NetworkManager>();
+            l_scene.Network.NetworkConfig.NetworkTransport = l_network.AddComponent<UnityTransport>();
+            l_network.AddComponent<NetworkConnectionController>();
+            GameObject l_lobby = Child("Lobby");
+            l_lobby.AddComponent<NetworkObject>();
+            l_lobby.AddComponent<NetworkLobbyController>();
+
+            var l_controller = l_scene.Controller = Add<ApplicationController>("ApplicationController");
+            Wire(l_root, l_assets);
+            foreach (KeyValuePair<string, ScriptableObject> l_library in l_libraries)
+            foreach (LibraryDialog l_list in l_dialogs.transform.Find(l_library.Key).GetComponentsInChildren<LibraryDialog>(true))
+            {
+                Host.Set(l_list, "m_library", l_library.Value);
+                ((Component)typeof(LibraryDialog).GetField("m_itemPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(l_list)).gameObject.SetActive(false);
+            }
+            Host.Set(l_controller, "m_controllerCache", Cache<ControllerCache>(l_root));
+            Host.Set(l_controller, "m_networkControllerCache", Cache<NetworkControllerCache>(l_root));
 
             p_wire?.Invoke(l_root, l_scene);
             // The editor and ApplicationController start first: its Awake initialises the
-            // application (modes, data model) every other controller uses.
+            // application (modes, data model) every other controller uses. The tools controller
+            // (which needs no application to wake) is before it, so that entering the launcher
+            // resets the tools before the launcher's layout takes the Scene window away.
             l_controller.transform.SetAsFirstSibling();
+            l_tools.transform.SetAsFirstSibling();
             l_editor.transform.SetAsFirstSibling();
             l_root.SetActive(true);
             Host.Step();
             return l_scene;
         }
 
-        /// <summary>A UI panel's widgets: each serialized widget field left empty gets its own child object.</summary>
+        /// <summary>
+        /// The scene's references: each serialized field of the scene's components left empty gets
+        /// the scene's one component (or asset) of its type. UI widgets and prefabs are set where
+        /// they are built.
+        /// </summary>
+        private static void Wire(GameObject p_root, List<ScriptableObject> p_assets)
+        {
+            Component[] l_components = p_root.GetComponentsInChildren<Component>(true);
+            foreach (MonoBehaviour l_behaviour in l_components.OfType<MonoBehaviour>())
+                for (Type l_type = l_behaviour.GetType(); l_type != typeof(MonoBehaviour) && l_type != null; l_type = l_type.BaseType)
+                    foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        Type l_fieldType = l_field.FieldType;
+                        if ((!l_field.IsPublic && !l_field.IsDefined(typeof(SerializeField), false)) || l_field.GetValue(l_behaviour) as UnityEngine.Object != null
+                            || l_fieldType.Assembly == typeof(GameObject).Assembly || typeof(UnityEngine.EventSystems.UIBehaviour).IsAssignableFrom(l_fieldType)
+                            || l_field.Name.EndsWith("Prefab") || l_field.Name.EndsWith("Template"))
+                            continue;
+                        UnityEngine.Object[] l_candidates = typeof(Component).IsAssignableFrom(l_fieldType) ? l_components.Where(l_fieldType.IsInstanceOfType).ToArray<UnityEngine.Object>()
+                            : typeof(ScriptableObject).IsAssignableFrom(l_fieldType) ? p_assets.Where(l_fieldType.IsInstanceOfType).ToArray<UnityEngine.Object>() : new UnityEngine.Object[0];
+                        if (l_candidates.Length == 1)
+                            l_field.SetValue(l_behaviour, l_candidates[0]);
+                    }
+        }
+
+        /// <summary>A controller cache as ApplicationController's inspector holds it: each field the scene's component of its type.</summary>
+        private static T Cache<T>(GameObject p_root)
+        {
+            object l_cache = default(T);
+            foreach (var l_field in typeof(T).GetFields())
+                l_field.SetValue(l_cache, p_root.GetComponentsInChildren(l_field.FieldType, true).FirstOrDefault());
+            return (T)l_cache;
+        }
+
+        /// <summary>The Scene window: the viewport's camera, navigation gizmo, handles, selection and its transform and point-of-view widgets.</summary>
+        private static void SceneView(GameObject p_window)
+        {
+            XRSceneView l_view = p_window.AddComponent<XRSceneView>();
+            var l_camera = new GameObject("Camera").AddComponent<Camera>();
+            l_camera.transform.SetParent(p_window.transform);
+            Host.Set(l_view, "m_camera", l_camera);
+            Host.Set(l_view, "m_navigationGizmo", p_window.AddComponent<NavigationGizmo>());
+            var l_handles = p_window.AddComponent<ObjectHandlesController>();
+            foreach (string l_handle in new[] { "m_positionHandle", "m_rotationHandle", "m_scaleHandle" })
+                Host.Set(l_handles, l_handle, Child(l_handle, p_window).AddComponent<Battlehub.RTHandles.BaseHandle>());
+            Host.Set(l_handles, "m_grid", Child("Grid", p_window));
+            Host.Set(l_view, "m_handlesController", l_handles);
+            Host.Set(Host.Set(p_window.AddComponent<SelectionController>(), "m_window", l_view), "m_camera", l_camera);
+            Host.Set(l_view, "m_selectionController", p_window.GetComponent<SelectionController>());
+            Host.Set(l_view, "m_addObject", p_window.AddComponent<AddObjectMenu>());
+            foreach ((string Field, int Items) l_widget in new[] { ("m_transformWidget", 3), ("m_povWidget", 2) })
+            {
+                var l_toggle = new GameObject(l_widget.Field).AddComponent<WidgetToggle>();
+                l_toggle.transform.SetParent(p_window.transform);
+                for (int l_i = 0; l_i < l_widget.Items; l_i++)
+                    new GameObject("Item" + l_i).AddComponent<ToggleItem>().transform.SetParent(l_toggle.transform);
+                Host.Set(l_view, l_widget.Field, l_toggle);
+            }
+        }
+
+        private static GameObject Child(string p_name, GameObject p_parent)
+        {
+            var l_object = new GameObject(p_name);
+            l_object.transform.SetParent(p_parent.transform);
+            return l_object;
+        }
+
+        /// <summary>An inactive object of the scene holding p_contents with their widgets: a prefab the scene's components refer to.</summary>
+        private static GameObject Template(string p_name, GameObject p_parent, params Type[] p_contents)
+        {
+            var l_template = new GameObject(p_name);
+            l_template.SetActive(false);
+            l_template.transform.SetParent(p_parent.transform);
+            foreach (Type l_type in p_contents)
+                if (l_template.AddComponent(l_type) is MonoBehaviour l_content)
+                    FillWidgets(l_content);
+            return l_template;
+        }
+
+        /// <summary>A mesh object of the scene's prefabs.</summary>
+        private static GameObject MeshObject(string p_name, GameObject p_parent, Vector3[] p_vertices, int[] p_triangles)
+        {
+            GameObject l_object = Template(p_name, p_parent);
+            l_object.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = p_vertices, triangles = p_triangles };
+            l_object.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            return l_object;
+        }
+
+        /// <summary>The media reader the image and video managers instantiate: its screen, its renderer and the player.</summary>
+        private static GameObject MediaReader(string p_name) => Host.Prefab(p_name, p_reader =>
+        {
+            var l_screen = new GameObject("Screen");
+            l_screen.transform.SetParent(p_reader.transform);
+            l_screen.AddComponent<MeshFilter>();
+            var l_renderer = l_screen.AddComponent<MeshRenderer>();
+            l_renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+            var l_player = p_reader.AddComponent<XRTwin.Data.MediaPlayer>();
+            l_player.Screen = l_screen;
+            l_player.ScreenMeshRenderer = l_renderer;
+            l_player.VideoPlayer = p_reader.AddComponent<VideoPlayer>();
+        });
+
+        /// <summary>The player library's avatars, one per display device (blank placeholders).</summary>
+        private static IEnumerable<PlayerLibrary.PlayerTemplate> PlayerTemplates() =>
+            Enum.GetValues(typeof(PlayerDevice.DisplayDevice)).Cast<PlayerDevice.DisplayDevice>().Select(p_device => new PlayerLibrary.PlayerTemplate
+            {
+                PlayerRule = new XRTwin.Data.PlayerRule(p_device, PlayerDevice.ManipulationDevice.NO_MANIPULATOR, PlayerDevice.BodyTracker.NONE),
+                Player = Host.Prefab("Avatar " + p_device, p_avatar =>
+                {
+                    p_avatar.AddComponent<NetworkObject>();
+                    var l_camera = new GameObject("Camera").AddComponent<Camera>();
+                    l_camera.transform.SetParent(p_avatar.transform);
+                    l_camera.gameObject.AddComponent<AmplifyOcclusion.AmplifyOcclusionEffect>();
+                }),
+            });
+
+        /// <summary>A library asset: its entries in p_list (field p_field of each item, or the items themselves) and, for a library dialog's, one titled item each.</summary>
+        private static T Library<T>(string p_list, System.Collections.IEnumerable p_values, string p_field, Func<object, string> p_title) where T : ScriptableObject
+        {
+            var l_library = ScriptableObject.CreateInstance<T>();
+            var l_field = p_list == null ? null : typeof(T).GetField(p_list, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            Type l_itemType = l_field?.FieldType.GetGenericArguments()[0];
+            var l_items = new List<object>();
+            var l_titles = new List<LS.XRSuite.UI.Library.ItemInfo>();
+            foreach (object l_value in p_values)
+            {
+                object l_item = l_value;
+                if (p_field != null)
+                {
+                    l_item = Activator.CreateInstance(l_itemType);
+                    l_itemType.GetField(p_field).SetValue(l_item, l_value);
+                }
+                l_items.Add(l_item);
+                l_titles.Add(new LS.XRSuite.UI.Library.ItemInfo { m_title = p_title?.Invoke(l_value) });
+            }
+            if (l_field != null)
+            {
+                var l_list = (System.Collections.IList)Activator.CreateInstance(l_field.FieldType);
+                l_items.ForEach(p_item => l_list.Add(p_item));
+                l_field.SetValue(l_library, l_list);
+            }
+            if (l_library is LS.XRSuite.UI.Library)
+                Host.Set(l_library, "m_libraryItem", l_titles);
+            return l_library;
+        }
+
+        /// <summary>The application's icons (blank): the dialogs' and the hierarchy's.</summary>
+        private static XRTwin.UI.IconLibrary Icons()
+        {
+            var l_icons = ScriptableObject.CreateInstance<XRTwin.UI.IconLibrary>();
+            Host.Set(l_icons, "m_dialog", new[] { "warning", "import", "error", "info" }.Select(p_name => new XRTwin.UI.DialogSprite { name = p_name }).ToList());
+            l_icons.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_icons, null);
+            return l_icons;
+        }
+
+        /// <summary>A UI panel's widgets: each serialized widget or object field left empty gets its own child object.</summary>
         private static void FillWidgets(MonoBehaviour p_panel, int p_depth = 2)
         {
             for (Type l_type = p_panel.GetType(); l_type != typeof(MonoBehaviour); l_type = l_type.BaseType)
                 foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                    if (typeof(Component).IsAssignableFrom(l_field.FieldType) && !l_field.FieldType.IsAbstract && l_field.GetValue(p_panel) == null)
+                    if (l_field.GetValue(p_panel) as UnityEngine.Object == null && (l_field.FieldType == typeof(GameObject)
+                        || (typeof(Component).IsAssignableFrom(l_field.FieldType) && !l_field.FieldType.IsAbstract && IsWidget(l_field.FieldType))))
                     {
                         var l_widget = new GameObject(l_field.Name);
                         l_widget.transform.SetParent(p_panel.transform);
+                        if (l_field.FieldType == typeof(GameObject))
+                        {
+                            l_field.SetValue(p_panel, l_widget);
+                            continue;
+                        }
                         Component l_component = l_widget.AddComponent(l_field.FieldType);
                         l_field.SetValue(p_panel, l_component);
                         if (p_depth > 0 && l_component is MonoBehaviour l_inner && !(l_inner is UnityEngine.EventSystems.UIBehaviour))
                             FillWidgets(l_inner, p_depth - 1);
                     }
         }
+
+        /// <summary>A widget: a UI element, not a controller of the scene (which the scene's references reach).</summary>
+        private static bool IsWidget(Type p_type) => !p_type.Name.EndsWith("Controller") && !p_type.Name.EndsWith("Manager") && p_type != typeof(XRApplication) && p_type != typeof(MainWindow)
+            && !(p_type.Namespace ?? "").StartsWith("RalmeTor");
     }
 }

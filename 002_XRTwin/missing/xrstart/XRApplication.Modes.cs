@@ -17,6 +17,10 @@ namespace XRTwin
         [SerializeField] private cysario.unity.OctopclRaycastScene m_octopclRaycastScene;
         /// <summary>The colours the peers of a group session pick from.</summary>
         [SerializeField] private System.Collections.Generic.List<GARTATRO.RuntimeEditor.ColorInfo> m_pallet = new System.Collections.Generic.List<GARTATRO.RuntimeEditor.ColorInfo>();
+        /// <summary>The scene objects the media and camera managers instantiate for their entities.</summary>
+        [SerializeField] private GameObject m_imageReaderPrefab;
+        [SerializeField] private GameObject m_videoReaderPrefab;
+        [SerializeField] private GameObject m_virtualCameraPrefab;
 
         private NetworkDataModel m_networkDataModel;
 
@@ -43,6 +47,13 @@ namespace XRTwin
         public void Init(ControllerCache p_controllers, NetworkControllerCache p_networkControllers, Func<bool> p_canStartSimulation)
         {
             m_controllers = p_controllers;
+            // The window manager the dialogs and settings pages resolve.
+            Battlehub.RTCommon.IOC.Register<GARTATRO.RuntimeEditor.IWindowManager>(m_mainWindow);
+            Battlehub.RTCommon.IOC.Register(m_mainWindow);
+            DataModel.Managers.Images.ImageReaderPrefab = m_imageReaderPrefab;
+            DataModel.Managers.Videos.VideoReaderPrefab = m_videoReaderPrefab;
+            foreach (Data.VirtualCameraEntityManager l_cameras in DataModel.Managers.All.OfType<Data.VirtualCameraEntityManager>())
+                l_cameras.SetCameraPrefab(m_virtualCameraPrefab);
             // The local player: the first player entity of the model (guess: one local player per instance).
             SceneCameraManager = new SceneCameraManager(() => DataModel.Managers.Players.Entities.OfType<Data.PlayerEntity>().FirstOrDefault());
             NetworkModeMachine = new NetworkStateMachine(p_networkControllers.connectionController, p_networkControllers.lobbyController, p_controllers.networkEntitySynchronizer);
@@ -50,6 +61,15 @@ namespace XRTwin
             ApplicationModeMachine.Initialize(this, p_controllers.playerController, p_controllers.simulationController, p_controllers.scenarioController,
                 p_controllers.sceneController, p_controllers.replayController, p_controllers.resourceController, GetComponent<XRTwinProjectManager>() ?? FindObjectOfType<XRTwinProjectManager>(),
                 p_controllers.toolsController, SceneCameraManager, p_canStartSimulation);
+            // The handlers the application owns: node creation and the navigation's focus.
+            RegisterHandler(new UI.NodeController(this));
+            if (p_controllers.desktopNavigation != null)
+            {
+                RegisterHandler(p_controllers.desktopNavigation);
+                // What the focus command frames: the selected entities' scene objects.
+                p_controllers.desktopNavigation.GetSelectedTransform = () => DataModel.Selection.Entities
+                    .Where(p_entity => p_entity.ScenePart != null).Select(p_entity => p_entity.ScenePart.transform).ToArray();
+            }
             Debug.Log($"[{nameof(XRApplication)}] Initialized in {CurrentMode}");
         }
 

@@ -73,8 +73,13 @@ namespace XRTwin.UI.Scene
         /// <summary>Whether the recording outline is drawn around the view.</summary>
         public void EnableOutineRecord(bool p_enabled) => m_outlineRecord = p_enabled;
 
-        private void OnEnable() => ActiveStateChanged?.Invoke(true);
-        private void OnDisable() => ActiveStateChanged?.Invoke(false);
+        /// <summary>The window is the editor's while its layout shows it (a layout change replaces the scene window).</summary>
+        private void OnEnable() => (Editor as RTEBase)?.RegisterWindow(this);
+        private void OnDisable() => (Editor as RTEBase)?.UnregisterWindow(this);
+
+        /// <summary>The editor made this window the active one, or another.</summary>
+        protected override void OnActivated() => ActiveStateChanged?.Invoke(true);
+        protected override void OnDeactivated() => ActiveStateChanged?.Invoke(false);
 
         public void OnPointerEnter(PointerEventData p_eventData)
         {

@@ -50,12 +50,47 @@ namespace XRTwin.Example
                 Host.Set(splash, "m_subFolder", "RGPD");
                 Host.Set(splash, "m_fileName", "notice");
             });
-            // The start scene is XRTwin's main scene: its objects are built by Started once the host has loaded it.
-            Host.RegisterScene(ApplicationManager.StartScene, s => { });
+            // The start scene plays the logo over its background (blank placeholder clips) while
+            // it loads the main scene additively, then fades out and unloads itself.
+            Host.RegisterScene(ApplicationManager.StartScene, s =>
+            {
+                var l_loader = new GameObject("SceneLoader").AddComponent<SplashScreen_SceneLoader>();
+                foreach (string l_video in new[] { "m_videoPlayerLogo", "m_videoPlayerBG" })
+                {
+                    var l_player = new GameObject(l_video).AddComponent<VideoPlayer>();
+                    l_player.clip = new VideoClip();
+                    l_player.targetTexture = new RenderTexture(2, 2, 0);
+                    Host.Set(l_loader, l_video, l_player);
+                }
+                var l_curve = Host.Set(new AnimationCurve(), "m_Keys", new[] { new Keyframe { time = 0, value = 0 }, new Keyframe { time = 1, value = 1 } });
+                foreach (string l_fader in new[] { "m_imageFaderStart", "m_imageFaderEnd" })
+                {
+                    var l_image = new GameObject(l_fader);
+                    l_image.transform.SetParent(l_loader.transform);
+                    l_image.AddComponent<RawImage>();
+                    Host.Set(l_loader, l_fader, Host.Set(Host.Set(Host.Set(l_image.AddComponent<RawImageFader>(), "m_speed", 4f), "m_colors", new[] { Color.black, Color.clear }), "m_curves", new[] { l_curve }));
+                }
+            });
+            // The main scene: its objects, with the licence check, under the projects folder Started was given.
+            Host.RegisterScene(MainSceneName, s => s_main = MainScene.Create(s_projectsRoot, Licence));
         }
 
-        /// <summary>The main scene's objects, with the licence check, once the start scene is loaded.</summary>
-        public static MainScene Started(string p_projectsRoot) => MainScene.Build(p_projectsRoot, Licence);
+        /// <summary>The scene the start scene loads (SplashScreen_SceneLoader).</summary>
+        public const string MainSceneName = "MainScene";
+
+        private static string s_projectsRoot;
+        private static MainScene s_main;
+
+        /// <summary>Runs the start scene until the main scene is loaded and started, its projects under p_projectsRoot.</summary>
+        public static MainScene Started(string p_projectsRoot)
+        {
+            s_projectsRoot = p_projectsRoot;
+            s_main = null;
+            if (!Host.RunUntil(() => s_main != null, 1000))
+                return null;
+            Host.Step();
+            return s_main;
+        }
 
         /// <summary>The licence: XRTwin's validator (the refusing native LSLicenseXRTwin), checked at start by a LicenseChecker.</summary>
         private static void Licence(GameObject p_root, MainScene p_scene)
@@ -122,8 +157,16 @@ namespace XRTwin.Example
             ("environment", new[] { typeof(XRTwin.UI.EnvironmentDialog) }),
         };
 
-        /// <summary>p_wire, when given, completes or replaces the wiring before the scene starts.</summary>
+        /// <summary>The scene built and started (Start runs in the first frame). p_wire, when given, completes or replaces the wiring before the scene starts.</summary>
         public static MainScene Build(string p_projectsRoot, Action<GameObject, MainScene> p_wire = null)
+        {
+            MainScene l_scene = Create(p_projectsRoot, p_wire);
+            Host.Step();
+            return l_scene;
+        }
+
+        /// <summary>The scene's objects built, wired and activated (Awake, OnEnable).</summary>
+        public static MainScene Create(string p_projectsRoot, Action<GameObject, MainScene> p_wire = null)
         {
             var l_scene = new MainScene();
             var l_root = new GameObject("MainScene");
@@ -300,21 +343,30 @@ namespace XRTwin.Example
             foreach (LibraryDialog l_list in l_dialogs.transform.Find(l_library.Key).GetComponentsInChildren<LibraryDialog>(true))
             {
                 Host.Set(l_list, "m_library", l_library.Value);
-                ((Component)typeof(LibraryDialog).GetField("m_itemPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(l_list)).gameObject.SetActive(false);
+                ((Component)Field(l_list, "m_itemPrefab")).gameObject.SetActive(false);
             }
+            // The lobby's player menu is a closable panel.
+            ((Component)Field(l_dialogs.GetComponentInChildren<XRTwin.Network.UI.LobbyPlayersDialogContent>(true), "m_playerMenuPrefab")).gameObject.AddComponent<LS.XRSuite.UI.ClosablePanel>();
+            // The lobby chat's voice settings button is a toggle; its history lists message items.
+            var l_chat = l_dialogs.GetComponentInChildren<XRTwin.Network.UI.LobbyChatDialogContent>(true);
+            ((Component)Field(l_chat, "m_settingsToggle")).gameObject.AddComponent<Toggle>();
+            var l_messageItem = (Component)Field(l_chat, "m_messageItemPrefab");
+            l_messageItem.gameObject.SetActive(false);
+            var l_history = (Component)Field(l_chat, "m_historyScrollRect");
+            Host.Set(l_history, "m_itemTemplate", l_messageItem.GetComponent<RectTransform>());
+            Host.Set(l_history, "m_content", l_history.GetComponent<RectTransform>());
             Host.Set(l_controller, "m_controllerCache", Cache<ControllerCache>(l_root));
             Host.Set(l_controller, "m_networkControllerCache", Cache<NetworkControllerCache>(l_root));
 
             p_wire?.Invoke(l_root, l_scene);
-            // The editor and ApplicationController start first: its Awake initialises the
-            // application (modes, data model) every other controller uses. The tools controller
-            // (which needs no application to wake) is before it, so that entering the launcher
-            // resets the tools before the launcher's layout takes the Scene window away.
-            l_controller.transform.SetAsFirstSibling();
-            l_tools.transform.SetAsFirstSibling();
-            l_editor.transform.SetAsFirstSibling();
+            // The scene's execution order: the editor; the navigation and the tools controller,
+            // which need nothing to wake and which ApplicationController's OnEnable uses (the tools
+            // also reset on entering the launcher before its layout takes the Scene window away);
+            // then ApplicationController, whose Awake initialises the application (modes, data
+            // model) every other controller uses.
+            foreach (Component l_first in new Component[] { l_controller, l_tools, l_root.GetComponentInChildren<DesktopNavigation>(true), l_editor })
+                l_first.transform.SetAsFirstSibling();
             l_root.SetActive(true);
-            Host.Step();
             return l_scene;
         }
 
@@ -340,6 +392,42 @@ namespace XRTwin.Example
                         if (l_candidates.Length == 1)
                             l_field.SetValue(l_behaviour, l_candidates[0]);
                     }
+            foreach (MonoBehaviour l_behaviour in l_components.OfType<MonoBehaviour>().Where(p_behaviour => p_behaviour.GetType().Assembly != typeof(GameObject).Assembly))
+                Host.Deserialized(Serialized(l_behaviour, 0));
+        }
+
+        /// <summary>
+        /// What Unity's serializer gives a scene component: no serialized list, array or
+        /// serializable class field is null (a class holds its own defaults, recursively).
+        /// </summary>
+        private static T Serialized<T>(T p_target, int p_depth)
+        {
+            for (Type l_type = p_target.GetType(); l_type != typeof(MonoBehaviour) && l_type != typeof(object); l_type = l_type.BaseType)
+                foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    Type l_fieldType = l_field.FieldType;
+                    if ((!l_field.IsPublic && !l_field.IsDefined(typeof(SerializeField), false)) || l_field.IsNotSerialized || l_field.IsInitOnly || l_field.GetValue(p_target) != null || p_depth > 5)
+                        continue;
+                    if (l_fieldType.IsArray)
+                        l_field.SetValue(p_target, Array.CreateInstance(l_fieldType.GetElementType(), 0));
+                    else if (l_fieldType.IsGenericType && l_fieldType.GetGenericTypeDefinition() == typeof(List<>))
+                        l_field.SetValue(p_target, Activator.CreateInstance(l_fieldType));
+                    else if (l_fieldType.IsClass && l_fieldType.IsSerializable && !l_fieldType.IsAbstract && !typeof(UnityEngine.Object).IsAssignableFrom(l_fieldType) && !typeof(Delegate).IsAssignableFrom(l_fieldType)
+                        && !(l_fieldType.Namespace ?? "").StartsWith("System") && l_fieldType.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                        l_field.SetValue(p_target, Serialized(Activator.CreateInstance(l_fieldType, true), p_depth + 1));
+                }
+            return p_target;
+        }
+
+        private static object Field(object p_target, string p_name)
+        {
+            for (Type l_type = p_target.GetType(); l_type != null; l_type = l_type.BaseType)
+            {
+                var l_field = l_type.GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (l_field != null)
+                    return l_field.GetValue(p_target);
+            }
+            throw new MissingFieldException(p_target.GetType().FullName, p_name);
         }
 
         /// <summary>A controller cache as ApplicationController's inspector holds it: each field the scene's component of its type.</summary>
@@ -405,7 +493,7 @@ namespace XRTwin.Example
             return l_object;
         }
 
-        /// <summary>The media reader the image and video managers instantiate: its screen, its renderer and the player.</summary>
+        /// <summary>The media reader the image and video managers instantiate: its screen, its renderer and the player (the video manager adds the video player).</summary>
         private static GameObject MediaReader(string p_name) => Host.Prefab(p_name, p_reader =>
         {
             var l_screen = new GameObject("Screen");
@@ -416,7 +504,6 @@ namespace XRTwin.Example
             var l_player = p_reader.AddComponent<XRTwin.Data.MediaPlayer>();
             l_player.Screen = l_screen;
             l_player.ScreenMeshRenderer = l_renderer;
-            l_player.VideoPlayer = p_reader.AddComponent<VideoPlayer>();
         });
 
         /// <summary>The player library's avatars, one per display device (blank placeholders).</summary>
@@ -477,22 +564,35 @@ namespace XRTwin.Example
         {
             for (Type l_type = p_panel.GetType(); l_type != typeof(MonoBehaviour); l_type = l_type.BaseType)
                 foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                    if (l_field.GetValue(p_panel) as UnityEngine.Object == null && (l_field.FieldType == typeof(GameObject)
-                        || (typeof(Component).IsAssignableFrom(l_field.FieldType) && !l_field.FieldType.IsAbstract && IsWidget(l_field.FieldType))))
+                {
+                    Type l_widgetType = Concrete(l_field.FieldType);
+                    if (l_field.GetValue(p_panel) as UnityEngine.Object != null || (l_widgetType != typeof(GameObject) && (l_widgetType == null || !IsWidget(l_widgetType))))
+                        continue;
+                    var l_widget = new GameObject(l_field.Name);
+                    l_widget.AddComponent<RectTransform>();
+                    l_widget.transform.SetParent(p_panel.transform);
+                    if (l_widgetType == typeof(GameObject))
                     {
-                        var l_widget = new GameObject(l_field.Name);
-                        l_widget.transform.SetParent(p_panel.transform);
-                        if (l_field.FieldType == typeof(GameObject))
-                        {
-                            l_field.SetValue(p_panel, l_widget);
-                            continue;
-                        }
-                        Component l_component = l_widget.AddComponent(l_field.FieldType);
-                        l_field.SetValue(p_panel, l_component);
-                        if (p_depth > 0 && l_component is MonoBehaviour l_inner && !(l_inner is UnityEngine.EventSystems.UIBehaviour))
-                            FillWidgets(l_inner, p_depth - 1);
+                        l_field.SetValue(p_panel, l_widget);
+                        continue;
                     }
+                    Component l_component = l_widget.GetComponent(l_widgetType) ?? l_widget.AddComponent(l_widgetType);
+                    l_field.SetValue(p_panel, l_component);
+                    if (p_depth > 0 && l_component is MonoBehaviour l_inner && l_widgetType.Assembly != typeof(GameObject).Assembly)
+                        FillWidgets(l_inner, p_depth - 1);
+                }
         }
+
+        /// <summary>The widget a field of type p_type holds: the type, or for an abstract UI type the one the UI uses (text, image, layout, button).</summary>
+        private static Type Concrete(Type p_type)
+        {
+            if (p_type == typeof(GameObject) || !typeof(Component).IsAssignableFrom(p_type) || !p_type.IsAbstract)
+                return p_type == typeof(GameObject) || typeof(Component).IsAssignableFrom(p_type) ? p_type : null;
+            return new[] { typeof(TMPro.TextMeshProUGUI), typeof(Image), typeof(ListLayout), typeof(Button) }.FirstOrDefault(p_type.IsAssignableFrom);
+        }
+
+        /// <summary>A list's layout (a vertical layout group: the stand-in keeps only the abstract base).</summary>
+        private sealed class ListLayout : LayoutGroup { }
 
         /// <summary>A widget: a UI element, not a controller of the scene (which the scene's references reach).</summary>
         private static bool IsWidget(Type p_type) => !p_type.Name.EndsWith("Controller") && !p_type.Name.EndsWith("Manager") && p_type != typeof(XRApplication) && p_type != typeof(MainWindow)

@@ -68,9 +68,12 @@ namespace XRTwin.Tests
             l_client.ClientEvent.ConnectionLost += () => l_clientEvents.Add("lost");
 
             l_client.StartClient().Wait();
-            Assert.Equal("connected", Next(l_clientEvents));
-            Assert.Equal(1ul, l_client.NetworkDataModel.CurrentClientId);
             Assert.Equal("client 1 joined, host: False", Next(l_hostEvents));
+            Assert.Equal(1ul, l_client.NetworkDataModel.CurrentClientId);
+            // The client is in the session once the host has checked it has its project (the lobby's check hands it the session data).
+            Assert.Equal(0, l_clientEvents.Count);
+            l_client.StashSessionData(new Session { identification = new Identification { id = 1 }, validation = new Validation { project = "p1" } });
+            Assert.Equal("connected", Next(l_clientEvents));
 
             // The host ends the session: the client loses its connection.
             l_host.Disconnect(false, Error.Code.UNKNOWN);

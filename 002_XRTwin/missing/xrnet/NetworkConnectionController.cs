@@ -91,13 +91,21 @@ namespace XRTwin.Network
             }
         }
 
-        /// <summary>Keeps the id and project a client received from the host.</summary>
+        /// <summary>
+        /// Keeps the id and project a client received from the host. The host found the client
+        /// has its project: the client is in the session (its lobby shows that project).
+        /// </summary>
         public void StashSessionData(Session p_session)
         {
             Session l_session = NetworkDataModel.Session;
             l_session.identification.id = p_session.identification.id;
             l_session.validation.project = p_session.validation.project;
             NetworkDataModel.Session = l_session;
+            if (m_connecting)
+            {
+                m_connecting = false;
+                ClientEvent.RaiseSucceedeed();
+            }
         }
 
         /// <summary>This machine's IPv4 address, the default a host offers; loopback if it has no other.</summary>
@@ -139,7 +147,8 @@ namespace XRTwin.Network
             {
                 ServerEvent.RaiseConnected(p_id, l_isSelf);
             }
-            if (l_isSelf)
+            // The host is in its session at once; a client once the host has checked its project (StashSessionData).
+            if (l_isSelf && l_manager.IsServer)
             {
                 m_connecting = false;
                 ClientEvent.RaiseSucceedeed();

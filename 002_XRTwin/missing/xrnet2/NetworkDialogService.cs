@@ -137,10 +137,16 @@ namespace XRTwin.Network
         private Dialog CreateLobbyDialog(Action<ClientData> p_updateSelfClientData, CommsController p_commsController, bool p_isHost)
         {
             Dialog l_dialog = m_application.WindowManager.CreateDialogWindow(LOBBY_DIALOG);
+            // Leaving closes the lobby first: the session's model is reset as the network stops.
+            Action l_leave = () =>
+            {
+                l_dialog.Close();
+                LeaveSession();
+            };
             foreach (LobbyPlayersDialogContent l_players in l_dialog.GetDialogContent<LobbyPlayersDialogContent>())
             {
                 l_players.TryUpdateSelfClientData = p_updateSelfClientData;
-                l_players.AttachCloseAction(LeaveSession);
+                l_players.AttachCloseAction(l_leave);
                 if (p_isHost)
                 {
                     l_players.AttachConfirmationAction(() =>
@@ -148,7 +154,7 @@ namespace XRTwin.Network
                         l_dialog.Close();
                         m_application.OnExecuteCommand("startcollab");
                     });
-                    l_players.AttachCancelAction(LeaveSession);
+                    l_players.AttachCancelAction(l_leave);
                 }
             }
             foreach (LobbyChatDialogContent l_chat in l_dialog.GetDialogContent<LobbyChatDialogContent>())
@@ -166,16 +172,18 @@ namespace XRTwin.Network
         }
 
         /// <summary>
-        /// The connection's result arrives while the machine is still entering CONNECTING, which
-        /// only records it; once that transition is over the machine is evaluated again, towards
-        /// the mode connected (or back to SOLO after a failure).
+        /// The connection's result is recorded by the machine's CONNECTING state (it may arrive
+        /// while the machine is still entering it); once the result's other handlers have run and
+        /// that transition is over, the machine is evaluated again, towards the mode connected (or
+        /// back to SOLO after a failure).
         /// </summary>
         private async void MoveOn(NetworkMode p_mode)
         {
-            while (m_application.NetworkModeMachine.Processing)
+            do
             {
                 await Task.Yield();
             }
+            while (m_application.NetworkModeMachine.Processing);
             await m_application.SwitchNetworkMode(p_mode);
         }
 

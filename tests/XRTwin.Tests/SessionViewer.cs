@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GARTATRO.RuntimeEditor;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using XRTwin.Example;
+using XRTwin.Network;
+using XRTwin.Network.UI;
+
+namespace XRTwin.Tests
+{
+    /// <summary>
+    /// A second XRTwin process (this assembly run as a program): XRTwin started as the example
+    /// starts it, it joins the session at 127.0.0.1:port through the join dialog as a user fills
+    /// it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
+    /// through the lobby's close button. It prints what it sees: "MODE x", "REFUSED code", "MSG
+    /// owner: content".
+    /// Arguments: projects folder, port, user name, message, expected message count.
+    /// </summary>
+    public static class SessionViewer
+    {
+        public static int Main(string[] p_args)
+        {
+            string l_root = p_args[0], l_name = p_args[2], l_message = p_args[3];
+            ushort l_port = ushort.Parse(p_args[1]);
+            int l_expected = int.Parse(p_args[4]);
+            MainScene l_scene = SceneJobTests.StartAsTheExample(l_root, Path.Combine(Path.GetTempPath(), "xrtwin-viewer-" + Guid.NewGuid().ToString("N")));
+            XRApplication l_application = l_scene.Application;
+            l_application.NetworkModeMachine[NetworkMode.CLIENT].Entered += () => Console.WriteLine("MODE CLIENT");
+            l_application.NetworkModeMachine[NetworkMode.SOLO].Entered += () => Console.WriteLine("MODE SOLO");
+            bool l_refused = false;
+            l_scene.Network.GetComponent<NetworkConnectionController>().ClientEvent.ConnectionRefused += p_code =>
+            {
+                l_refused = true;
+                Console.WriteLine("REFUSED " + p_code);
+            };
+            int l_messages = 0;
+            l_application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_message =>
+            {
+                l_messages++;
+                Console.WriteLine("MSG " + p_message.ownerName + ": " + p_message.content);
+            };
+            // This machine's physics server, which joining a session asks for.
+            var l_physics = new TcpListener(IPAddress.Loopback, 0);
+            l_physics.Start();
+            l_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
+            l_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
+            try
+            {
+                l_application.OnExecuteCommand("joinsession");
+                Host.Step(2);
+                JoinSessionDialog l_join = UnityEngine.Object.FindObjectOfType<JoinSessionDialog>();
+                Field<Toggle>(l_join, "m_toggleOnline").isOn = false;
+                Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
+                Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_port.ToString());
+                Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, l_name);
+                Field<Button>(l_join, "m_joinButton").onClick.Invoke();
+                if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.CLIENT || (l_refused && l_application.CurrentNetworkMode == NetworkMode.SOLO)))
+                    return 1;
+                if (l_refused)
+                    return 0;
+                LobbyChatDialogContent l_chat = null;
+                Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
+                Type(Field<TMP_InputField>(l_chat, "m_messageInputText"), l_message);
+                Field<Button>(l_chat, "m_messageInputButton").onClick.Invoke();
+                Run(() => l_messages >= l_expected);
+                Field<Button>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_closeButton").onClick.Invoke();
+                Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO);
+                return 0;
+            }
+            finally
+            {
+                l_physics.Stop();
+                l_scene.Network.Shutdown();
+            }
+        }
+
+        /// <summary>Runs frames (10 s at most) until p_done holds.</summary>
+        private static bool Run(Func<bool> p_done)
+        {
+            DateTime l_end = DateTime.UtcNow.AddSeconds(10);
+            while (!p_done())
+            {
+                if (DateTime.UtcNow > l_end)
+                    return false;
+                Host.Step();
+                Thread.Sleep(2);
+            }
+            return true;
+        }
+
+        /// <summary>What a user does in a text field: focuses it, types, leaves it.</summary>
+        private static void Type(TMP_InputField p_input, string p_text)
+        {
+            p_input.ActivateInputField();
+            p_input.text = p_text;
+            p_input.DeactivateInputField();
+        }
+
+        private static T Field<T>(object p_target, string p_name) =>
+            (T)p_target.GetType().GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p_target);
+    }
+}

@@ -36,7 +36,8 @@ namespace XRTwin.Tests
         {
             Host.Reset();
             Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
-            SynchronizationContext.SetSynchronizationContext(null);
+            // The main thread's context: the program's async work (saves, loads) continues in the frames.
+            Host.Start();
             UnityEngine.Application.logMessageReceived += OnLog;
         }
 
@@ -44,6 +45,7 @@ namespace XRTwin.Tests
         {
             UnityEngine.Application.logMessageReceived -= OnLog;
             m_physicsServer?.Stop();
+            SynchronizationContext.SetSynchronizationContext(null);
         }
 
         private void OnLog(string p_message, string p_stack, LogType p_type)
@@ -61,23 +63,22 @@ namespace XRTwin.Tests
             p_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)m_physicsServer.LocalEndpoint).Port;
         }
 
-        /// <summary>A new project, made current, with the default player a scene load creates.</summary>
+        /// <summary>A new project, opened in DESIGN as the launcher opens it (its load creates the default player).</summary>
         private static void OpenNewProject(MainScene p_scene)
         {
+            int l_saves = 0;
+            p_scene.Serialization.SceneSaved += () => l_saves++;
             p_scene.Projects.CreateProject();
-            // The project task runs on a worker: frames run until it has made the project's folders.
-            Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return Directory.Exists(p_scene.Projects.CurrentProject.ScreenshotsPath); }, 2000));
-            AddDefaultPlayer(p_scene);
+            // The project task runs on a worker: frames run until the project is made and saved.
+            Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return l_saves == 1; }, 2000));
+            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
+            Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 2; }, 2000));
         }
 
-        /// <summary>The player a scene or replay load creates (here without its avatar, built from the player library's prefabs).</summary>
+        /// <summary>The player a scene or replay load creates, with its avatar from the scene's player library.</summary>
         private static void AddDefaultPlayer(MainScene p_scene)
         {
-            PlayerEntityManager l_players = p_scene.Application.DataModel.Managers.Players;
-            Func<Entity, GameObject> l_avatar = l_players.ScenePartCreator;
-            l_players.ScenePartCreator = null;
-            l_players.CreateDefaultPlayer();
-            l_players.ScenePartCreator = l_avatar;
+            p_scene.Application.DataModel.Managers.Players.CreateDefaultPlayer();
         }
 
         private static XRApplicationMode Switch(MainScene p_scene, XRApplicationMode p_mode)

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using GARTATRO.RuntimeEditor;
 using LicenseManager;
@@ -7,6 +8,7 @@ using UnityEngine;
 using UnityStandIn;
 using Xunit;
 using XRTwin.AppLogic;
+using XRTwin.Example;
 using XRTwin.Data;
 using XRTwin.License;
 using XRTwin.PlayerDevice;
@@ -76,10 +78,9 @@ namespace XRTwin.Tests
         public void AVirtuoseConfigurationSavedToAFileIsImportedOntoTheArm()
         {
             Host.Reset();
-            XRApplication l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
-            PlayerEntity l_player = CreatePlayer(l_application.DataModel, new GameObject("User"));
-            DeviceController l_devices = Host.Set(new GameObject("Devices").AddComponent<DeviceController>(), "m_application", l_application);
-            Host.Set(l_devices, "m_virtuoseController", new VirtuoseController());
+            MainScene l_scene = MainScene.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")));
+            PlayerEntity l_player = CreatePlayer(l_scene.Application.DataModel, new GameObject("User"));
+            DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
             var l_arm = new GameObject("Virtuose");
             l_arm.AddComponent<RalmeTor.Haptic.XdeVirtuose>();
             l_arm.AddComponent<RalmeTor.Haptic.XdeVirtuoseButtonListener>();
@@ -112,11 +113,10 @@ namespace XRTwin.Tests
             var l_tokens = ScriptableObject.CreateInstance<TokenLibrary>();
             Host.Set(l_tokens, "m_data", Enum.GetNames(typeof(FeatureRegistry.Feature)).Select(p_name => new TokenDisplay { Name = p_name }).ToList());
             XRTwinLicenseValidator l_license = Host.Set(ScriptableObject.CreateInstance<XRTwinLicenseValidator>(), "m_tokens", l_tokens);
-            XRApplication l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
-            Host.Set(l_application, "m_license", l_license);
-            Assert.NotEqual(LicenseState.VALID, l_application.License.Status.state);
-            PlayerEntity l_player = CreatePlayer(l_application.DataModel, new GameObject("User"));
-            DeviceController l_devices = Host.Set(new GameObject("Devices").AddComponent<DeviceController>(), "m_application", l_application);
+            MainScene l_scene = MainScene.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
+            Assert.NotEqual(LicenseState.VALID, l_scene.Application.License.Status.state);
+            PlayerEntity l_player = CreatePlayer(l_scene.Application.DataModel, new GameObject("User"));
+            DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
 
             foreach (string l_command in new[] { "device", DeviceController.ADDSPACEMOUSE_CMD, DeviceController.ADDVIVETRACKER_CMD, DeviceController.ADDVIRTUOSE_CMD })
             {

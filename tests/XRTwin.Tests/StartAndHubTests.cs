@@ -14,7 +14,7 @@ using UnityStandIn;
 using Xunit;
 using XRTwin.AppLogic;
 using XRTwin.License;
-using XRTwin.UI.Scene;
+using XRTwin.Example;
 
 // The tests share the stand-in's static engine state (Host.Reset), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,29 +49,20 @@ namespace XRTwin.Tests
             return Host.Set(ScriptableObject.CreateInstance<XRTwinLicenseValidator>(), "m_tokens", l_tokens);
         }
 
-        private static ScreenshotController Screenshots(XRApplication p_application, XRTwinProjectManager p_projects)
-        {
-            var l_controller = new GameObject("Screenshot").AddComponent<ScreenshotController>();
-            Host.Set(l_controller, "m_application", p_application);
-            Host.Set(l_controller, "m_xrProject", p_projects);
-            return l_controller;
-        }
-
         [Fact]
         public void CommandsReachTheirRegisteredHandlersUntilTheyUnregister()
         {
-            XRApplication l_application = StartApplication(License());
-            ScreenshotController l_screenshots = Screenshots(l_application, null);
+            Host.Reset();
+            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects"));
+            XRApplication l_application = l_scene.Application;
+            ScreenshotController l_screenshots = l_scene.Application.transform.parent.GetComponentInChildren<ScreenshotController>();
 
-            Assert.False(l_application.ValidateCommand("screenshot"));
-            Host.Step();
-
-            Assert.Same(l_screenshots, l_application.CommandHandlers.Single());
+            Assert.Contains(l_screenshots, l_application.CommandHandlers);
             Assert.True(l_application.ValidateCommand("screenshot"));
-            Assert.False(l_application.ValidateCommand("gotosimulation"));
+            Assert.False(l_application.ValidateCommand("nosuchcommand"));
             UnityEngine.Object.Destroy(l_screenshots.gameObject);
             Host.Step();
-            Assert.Empty(l_application.CommandHandlers);
+            Assert.DoesNotContain(l_screenshots, l_application.CommandHandlers);
             Assert.False(l_application.ValidateCommand("screenshot"));
         }
 
@@ -122,13 +113,10 @@ namespace XRTwin.Tests
         [Fact]
         public void FloatingLicenceWatchdogStaysIdleWithoutItsRegistryValue()
         {
-            XRApplication l_application = StartApplication(License());
-            var l_watchdogObject = new GameObject("Watchdog");
-            l_watchdogObject.SetActive(false);
-            FloatingLicenseWatchdog l_watchdog = l_watchdogObject.AddComponent<FloatingLicenseWatchdog>();
-            Host.Set(l_watchdog, "m_application", l_application);
-
-            l_watchdogObject.SetActive(true);
+            Host.Reset();
+            XRTwinLicenseValidator l_license = License();
+            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
+            FloatingLicenseWatchdog l_watchdog = l_scene.Application.transform.parent.GetComponentInChildren<FloatingLicenseWatchdog>();
             Host.Step(3);
 
             Assert.DoesNotContain(Debug.Logs, p_log => p_log.Message.Contains("Watchdog started"));
@@ -138,25 +126,25 @@ namespace XRTwin.Tests
         [Fact]
         public void ScreenshotWritesAPngIntoTheProjectScreenshotsFolder()
         {
-            XRApplication l_application = StartApplication(License());
+            Host.Reset();
+            Host.SetPaths(Path.Combine(s_root, "Data"));
+            Host.Start();
             Host.ScreenSize(64, 48);
-            XRTwinProjectManager l_projects = new GameObject("Projects").AddComponent<XRTwinProjectManager>();
-            l_projects.RootDirectory = Path.Combine(s_root, "Projects");
-            Directory.CreateDirectory(Path.Combine(l_projects.RootDirectory, "p1", "Screenshots"));
-            l_projects.UpdateProjectFolder();
-            l_projects.CurrentProjectID = "p1";
-            ScreenshotController l_screenshots = Screenshots(l_application, l_projects);
-            var l_view = new GameObject("Scene").AddComponent<XRSceneView>();
-            l_view.SetCamera(new GameObject("Camera").AddComponent<Camera>(), default);
-            Host.Step();
-            l_screenshots.OnViewportSpawned(l_view);
+            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects-" + Guid.NewGuid().ToString("N")));
+            int l_saves = 0;
+            l_scene.Serialization.SceneSaved += () => l_saves++;
+            XRTwinProject l_project = l_scene.Projects.CreateProject();
+            Assert.True(Host.RunUntil(() => { Thread.Sleep(2); return l_saves == 1; }, 2000));
+            // The project opened in DESIGN: the default layout shows the Scene window, whose viewport the tools get.
+            l_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
+            Assert.True(Host.RunUntil(() => { Thread.Sleep(2); return l_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 2; }, 2000));
 
-            l_application.OnExecuteCommand("screenshot");
+            l_scene.Application.OnExecuteCommand("screenshot");
             Host.Step(2);
 
-            string l_file = Directory.GetFiles(l_projects.CurrentProject.ScreenshotsPath).Single();
-            Assert.EndsWith(".png", l_file);
+            string l_file = Directory.GetFiles(l_project.ScreenshotsPath).Single(p_file => p_file.EndsWith(".png") && !p_file.EndsWith("ProjectThumbnail.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(l_file).Take(4));
+            SynchronizationContext.SetSynchronizationContext(null);
         }
     }
 }

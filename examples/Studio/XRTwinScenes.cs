@@ -103,6 +103,7 @@ namespace XRTwin.Example
             var checker = new GameObject("License");
             checker.transform.SetParent(p_root.transform);
             Host.Set(checker.AddComponent<LicenseChecker>(), "m_licenses", new LicenseValidator[] { license });
+            Host.Set(p_root.GetComponentInChildren<WizardFactory>(true), "m_validators", new LicenseValidator[] { license });
         }
     }
 
@@ -186,7 +187,8 @@ namespace XRTwin.Example
             l_mainWindow.gameObject.AddComponent<WindowReference>().manager = l_mainWindow;
             GameObject l_defaultLayout = Child("DefaultLayout", l_mainWindow.gameObject);
             Host.Set(l_mainWindow, "m_defaultLayout", l_defaultLayout);
-            Host.Set(l_mainWindow, "m_launcherLayout", Child("LauncherLayout", l_mainWindow.gameObject));
+            GameObject l_launcherLayout = Child("LauncherLayout", l_mainWindow.gameObject);
+            Host.Set(l_mainWindow, "m_launcherLayout", l_launcherLayout);
             Host.Set(l_mainWindow, "m_popupRoot", Child("Popups", l_mainWindow.gameObject).transform);
             Host.Set(l_mainWindow, "m_dialogPrefab", Template("DialogFrame", l_root, typeof(Dialog)).GetComponent<Dialog>());
             GameObject l_prefabs = Child("Prefabs");
@@ -195,6 +197,18 @@ namespace XRTwin.Example
             GameObject l_hierarchy = Child("Hierarchy", l_defaultLayout);
             l_hierarchy.AddComponent<XRTwin.RTE.TreeView.XRHierarchyWindow>().WindowType = Battlehub.RTCommon.RuntimeWindowType.Hierarchy;
             Child("Inspector", l_defaultLayout);
+            // The launcher: its buttons that need a licence, and its licence tab (a closed page),
+            // whose wizard factory shows each licence's wizard (licence panel and activator).
+            var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
+            Host.Set(l_launcher, "m_buttonLicenses", new List<GARTATRO.XRSuite.UI.LauncherController.LicenseButton> { new GARTATRO.XRSuite.UI.LauncherController.LicenseButton { button = Child("CreateSession", l_launcher.gameObject).AddComponent<Button>() } });
+            GameObject l_licensePage = Child("LicensePage", l_launcher.gameObject);
+            l_licensePage.SetActive(false);
+            var l_tab = Child("LicenceTab", l_launcher.gameObject).AddComponent<LS.XRSuite.DesignSystem.Runtime.TabButton>();
+            FillWidgets(l_tab);
+            Host.Set(l_licensePage.AddComponent<LicensePage>(), "m_tabButton", l_tab);
+            var l_wizards = Child("Wizards", l_licensePage).AddComponent<WizardFactory>();
+            Host.Set(l_wizards, "m_content", l_wizards.transform);
+            Host.Set(l_wizards, "m_wizardPrefab", Template("LicenseWizard", l_prefabs, typeof(WizardBase), typeof(XRTWINLicenseController), typeof(XRTWINLicenseActivator)));
 
             // The libraries the library dialogs list (the dialog's name -> its library), and the
             // assets the scene's components refer to (libraries, settings, layouts).
@@ -219,6 +233,7 @@ namespace XRTwin.Example
                 ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeContactMaterial>(),
                 Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut>()),
                 Icons(),
+                ScriptableObject.CreateInstance<ColorTheme>(),
                 Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).PlayerRule.DisplayDevice.ToString()),
                 Library<XRTwin.UI.LibraryPrimitivesDescriptor>("m_primitives", Enum.GetValues(typeof(XRTwin.Data.ModelManager.PrimitiveType)), "m_primitiveType", null),
             };
@@ -238,6 +253,16 @@ namespace XRTwin.Example
             Host.Set(l_application, "m_imageReaderPrefab", MediaReader("ImageReader"));
             Host.Set(l_application, "m_videoReaderPrefab", MediaReader("VideoReader"));
             Host.Set(l_application, "m_virtualCameraPrefab", Host.Prefab("VirtualCamera", p_camera => p_camera.AddComponent<Camera>()));
+            // The UI's input module and the VR input actions (their maps), which the VR controller switches on with a VR camera.
+            Host.Set(l_application, "m_inputModule", Add<UnityEngine.InputSystem.UI.InputSystemUIInputModule>("EventSystem"));
+            var l_vr = new XRTwin.AppLogic.Scene.VRController();
+            foreach ((string Field, string Map) l_inputs in new[] { ("m_menuInputs", "Menu"), ("m_navigationVR", "Navigation"), ("m_playerInputs", "Player") })
+            {
+                var l_asset = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+                l_asset.AddActionMap(l_inputs.Map);
+                Host.Set(l_vr, l_inputs.Field, l_asset);
+            }
+            Host.Set(l_application, "m_vrController", l_vr);
 
             // The physics engine's scene, the scene objects and their loaders with every plugin serializer (as Reset -> GetPlugins finds them).
             Add<XdeScene>("XdeScene");
@@ -478,9 +503,15 @@ namespace XRTwin.Example
             var l_template = new GameObject(p_name);
             l_template.SetActive(false);
             l_template.transform.SetParent(p_parent.transform);
-            foreach (Type l_type in p_contents)
-                if (l_template.AddComponent(l_type) is MonoBehaviour l_content)
-                    FillWidgets(l_content);
+            Component[] l_contents = p_contents.Select(l_template.AddComponent).ToArray();
+            // A content's references to the others (a wizard's panel and activator), then its widgets.
+            foreach (MonoBehaviour l_content in l_contents.OfType<MonoBehaviour>())
+                for (Type l_type = l_content.GetType(); l_type != typeof(MonoBehaviour); l_type = l_type.BaseType)
+                    foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        if (l_field.GetValue(l_content) as UnityEngine.Object == null && l_contents.Count(l_field.FieldType.IsInstanceOfType) == 1)
+                            l_field.SetValue(l_content, l_contents.Single(l_field.FieldType.IsInstanceOfType));
+            foreach (MonoBehaviour l_content in l_contents.OfType<MonoBehaviour>())
+                FillWidgets(l_content);
             return l_template;
         }
 
@@ -560,26 +591,37 @@ namespace XRTwin.Example
         }
 
         /// <summary>A UI panel's widgets: each serialized widget or object field left empty gets its own child object.</summary>
-        private static void FillWidgets(MonoBehaviour p_panel, int p_depth = 2)
+        private static void FillWidgets(MonoBehaviour p_panel, int p_depth = 2) => FillWidgets(p_panel, p_panel.transform, p_depth);
+
+        /// <summary>p_target's widget fields (a panel's, or those of a serializable part of it, such as an activation panel), as children of p_parent.</summary>
+        private static void FillWidgets(object p_target, Transform p_parent, int p_depth)
         {
-            for (Type l_type = p_panel.GetType(); l_type != typeof(MonoBehaviour); l_type = l_type.BaseType)
-                foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+            for (Type l_type = p_target.GetType(); l_type != typeof(MonoBehaviour) && l_type != typeof(object); l_type = l_type.BaseType)
+                foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
                 {
                     Type l_widgetType = Concrete(l_field.FieldType);
-                    if (l_field.GetValue(p_panel) as UnityEngine.Object != null || (l_widgetType != typeof(GameObject) && (l_widgetType == null || !IsWidget(l_widgetType))))
+                    if (l_widgetType == null && p_depth > 0 && l_field.FieldType.IsSerializable && l_field.FieldType.Assembly == l_type.Assembly && !l_field.FieldType.IsEnum
+                        && (l_field.FieldType.IsValueType || l_field.FieldType.GetConstructor(Type.EmptyTypes) != null) && l_field.IsDefined(typeof(SerializeField), false))
+                    {
+                        object l_part = Serialized(l_field.GetValue(p_target) ?? Activator.CreateInstance(l_field.FieldType), 1);
+                        FillWidgets(l_part, p_parent, p_depth - 1);
+                        l_field.SetValue(p_target, l_part);
+                        continue;
+                    }
+                    if (l_field.GetValue(p_target) as UnityEngine.Object != null || (l_widgetType != typeof(GameObject) && (l_widgetType == null || !IsWidget(l_widgetType))))
                         continue;
                     var l_widget = new GameObject(l_field.Name);
                     l_widget.AddComponent<RectTransform>();
-                    l_widget.transform.SetParent(p_panel.transform);
+                    l_widget.transform.SetParent(p_parent);
                     if (l_widgetType == typeof(GameObject))
                     {
-                        l_field.SetValue(p_panel, l_widget);
+                        l_field.SetValue(p_target, l_widget);
                         continue;
                     }
                     Component l_component = l_widget.GetComponent(l_widgetType) ?? l_widget.AddComponent(l_widgetType);
-                    l_field.SetValue(p_panel, l_component);
+                    l_field.SetValue(p_target, l_component);
                     if (p_depth > 0 && l_component is MonoBehaviour l_inner && l_widgetType.Assembly != typeof(GameObject).Assembly)
-                        FillWidgets(l_inner, p_depth - 1);
+                        FillWidgets(l_inner, l_inner.transform, p_depth - 1);
                 }
         }
 

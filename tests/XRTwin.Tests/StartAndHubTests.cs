@@ -89,18 +89,12 @@ namespace XRTwin.Tests
         [Fact]
         public void LauncherLicenceButtonsStayDisabledWithoutAValidLicence()
         {
-            XRApplication l_application = StartApplication(License());
-            var l_launcher = new GameObject("Launcher").AddComponent<LauncherController>();
-            var l_button = new LauncherController.LicenseButton { button = new GameObject("Licences").AddComponent<Button>() };
-            Host.Set(l_launcher, "m_buttonLicenses", new System.Collections.Generic.List<LauncherController.LicenseButton> { l_button });
-            var l_factory = new GameObject("Wizard");
-            l_factory.SetActive(false);
-            var l_pageObject = new GameObject("LicensePage");
-            l_pageObject.SetActive(false);
-            l_pageObject.transform.SetParent(l_launcher.transform);
-            LicensePage l_page = l_pageObject.AddComponent<LicensePage>();
-            Host.Set(l_page, "m_application", l_application);
-            Host.Set(l_page, "m_factory", l_factory.AddComponent<WizardFactory>());
+            Host.Reset();
+            XRTwinLicenseValidator l_license = License();
+            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
+            // The launcher's licence tab, closed until the user opens it.
+            GameObject l_pageObject = l_scene.Application.transform.parent.GetComponentInChildren<LicensePage>(true).gameObject;
+            LauncherController.LicenseButton l_button = l_pageObject.GetComponentInParent<LauncherController>().ButtonLicenses.Single();
 
             l_pageObject.SetActive(true);
             Assert.False(l_button.button.gameObject.activeSelf);

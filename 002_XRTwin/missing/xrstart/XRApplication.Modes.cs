@@ -21,6 +21,9 @@ namespace XRTwin
         [SerializeField] private GameObject m_imageReaderPrefab;
         [SerializeField] private GameObject m_videoReaderPrefab;
         [SerializeField] private GameObject m_virtualCameraPrefab;
+        /// <summary>Turns the headset display and the VR inputs on while a VR camera is active.</summary>
+        [SerializeField] private AppLogic.Scene.VRController m_vrController = new AppLogic.Scene.VRController();
+        [SerializeField] private UnityEngine.InputSystem.UI.InputSystemUIInputModule m_inputModule;
 
         private NetworkDataModel m_networkDataModel;
 
@@ -56,6 +59,8 @@ namespace XRTwin
                 l_cameras.SetCameraPrefab(m_virtualCameraPrefab);
             // The local player: the first player entity of the model (guess: one local player per instance).
             SceneCameraManager = new SceneCameraManager(() => DataModel.Managers.Players.Entities.OfType<Data.PlayerEntity>().FirstOrDefault());
+            m_vrController.Init(m_inputModule);
+            SceneCameraManager.CameraSelector.ActivatedCameraChanged += m_vrController.OnActiveCameraChanged;
             NetworkModeMachine = new NetworkStateMachine(p_networkControllers.connectionController, p_networkControllers.lobbyController, p_controllers.networkEntitySynchronizer);
             ApplicationModeMachine = new ApplicationStateMachine();
             ApplicationModeMachine.Initialize(this, p_controllers.playerController, p_controllers.simulationController, p_controllers.scenarioController,

@@ -64,16 +64,7 @@ namespace XRTwin.Tests
         }
 
         /// <summary>A new project, opened in DESIGN as the launcher opens it (its load creates the default player).</summary>
-        private static void OpenNewProject(MainScene p_scene)
-        {
-            int l_saves = 0;
-            p_scene.Serialization.SceneSaved += () => l_saves++;
-            p_scene.Projects.CreateProject();
-            // The project task runs on a worker: frames run until the project is made and saved.
-            Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return l_saves == 1; }, 2000));
-            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            Assert.True(Host.RunUntil(() => { Thread.Sleep(5); return p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 2; }, 2000));
-        }
+        private static void OpenNewProject(MainScene p_scene) => SceneJobTests.OpenNewProject(p_scene);
 
         /// <summary>The player a scene or replay load creates, with its avatar from the scene's player library.</summary>
         private static void AddDefaultPlayer(MainScene p_scene)

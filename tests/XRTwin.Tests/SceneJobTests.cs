@@ -74,7 +74,7 @@ namespace XRTwin.Tests
             return MainScene.Build(Path.Combine(m_root, "Projects"));
         }
 
-        private static void RunUntil(Func<bool> p_done)
+        internal static void RunUntil(Func<bool> p_done)
         {
             DateTime l_end = DateTime.UtcNow.AddSeconds(20);
             while (!p_done())
@@ -86,7 +86,7 @@ namespace XRTwin.Tests
         }
 
         /// <summary>A new project, opened in DESIGN as the launcher opens it (and saved once opened).</summary>
-        private static XRTwinProject OpenNewProject(MainScene p_scene)
+        internal static XRTwinProject OpenNewProject(MainScene p_scene)
         {
             int l_saves = 0;
             p_scene.Serialization.SceneSaved += () => l_saves++;

@@ -125,13 +125,8 @@ namespace XRTwin.Tests
             Host.Start();
             Host.ScreenSize(64, 48);
             MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects-" + Guid.NewGuid().ToString("N")));
-            int l_saves = 0;
-            l_scene.Serialization.SceneSaved += () => l_saves++;
-            XRTwinProject l_project = l_scene.Projects.CreateProject();
-            Assert.True(Host.RunUntil(() => { Thread.Sleep(2); return l_saves == 1; }, 2000));
             // The project opened in DESIGN: the default layout shows the Scene window, whose viewport the tools get.
-            l_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            Assert.True(Host.RunUntil(() => { Thread.Sleep(2); return l_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 2; }, 2000));
+            XRTwinProject l_project = SceneJobTests.OpenNewProject(l_scene);
 
             l_scene.Application.OnExecuteCommand("screenshot");
             Host.Step(2);

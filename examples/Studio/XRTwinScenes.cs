@@ -508,7 +508,7 @@ namespace XRTwin.Example
             foreach (MonoBehaviour l_content in l_contents.OfType<MonoBehaviour>())
                 for (Type l_type = l_content.GetType(); l_type != typeof(MonoBehaviour); l_type = l_type.BaseType)
                     foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                        if (l_field.GetValue(l_content) as UnityEngine.Object == null && l_contents.Count(l_field.FieldType.IsInstanceOfType) == 1)
+                        if (l_field.IsDefined(typeof(SerializeField), false) && l_field.GetValue(l_content) as UnityEngine.Object == null && l_contents.Count(l_field.FieldType.IsInstanceOfType) == 1)
                             l_field.SetValue(l_content, l_contents.Single(l_field.FieldType.IsInstanceOfType));
             foreach (MonoBehaviour l_content in l_contents.OfType<MonoBehaviour>())
                 FillWidgets(l_content);
@@ -597,7 +597,8 @@ namespace XRTwin.Example
         private static void FillWidgets(object p_target, Transform p_parent, int p_depth)
         {
             for (Type l_type = p_target.GetType(); l_type != typeof(MonoBehaviour) && l_type != typeof(object); l_type = l_type.BaseType)
-                foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)
+                    .Where(p_field => p_field.IsPublic || p_field.IsDefined(typeof(SerializeField), false)))
                 {
                     Type l_widgetType = Concrete(l_field.FieldType);
                     if (l_widgetType == null && p_depth > 0 && l_field.FieldType.IsSerializable && l_field.FieldType.Assembly == l_type.Assembly && !l_field.FieldType.IsEnum

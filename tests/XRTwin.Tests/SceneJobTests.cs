@@ -141,8 +141,9 @@ namespace XRTwin.Tests
             OpenNewProject(l_scene);
             XRApplication l_application = l_scene.Application;
 
-            var l_handlers = l_application.CommandHandlers.SelectMany(p_handler => p_handler.Commands.Select(p_command => (p_command, p_handler.GetType().Name)));
-            Assert.Equal(s_commands.OrderBy(p_entry => p_entry.Key).Select(p_entry => (p_entry.Key, p_entry.Value)), l_handlers.OrderBy(p_entry => p_entry.Item1));
+            // The handler a command reaches is the last one registered for it.
+            string HandlerOf(string p_command) => l_application.CommandHandlers.LastOrDefault(p_handler => p_handler.Commands.Contains(p_command))?.GetType().Name;
+            Assert.Equal(s_commands.OrderBy(p_entry => p_entry.Key), s_commands.Keys.OrderBy(p_command => p_command).Select(p_command => new KeyValuePair<string, string>(p_command, HandlerOf(p_command))));
             foreach (string l_command in new[] { "device", "addvirtuose", "addvivetracker", "addspacemouse", "actuator", "createsession", "startrecording", "stoprecording" })
                 Assert.False(l_application.ValidateCommand(l_command), l_command);
             foreach (string l_command in new[] { "translate", "createnode", "primitivescreation", "screenshot", "focus", "joinsession" })

@@ -379,8 +379,9 @@ namespace RalmeTor.Studio.UI
 				// Rows are stacked 35 units apart, starting at -15; row 2 sits at y = -85.
 				go.transform.localPosition = new Vector3(-50, -(15 + i * 35), 0);
 				go.transform.name = bodies[i].name;
-				// Torque limits can be edited only in preparation mode.
-				go.GetComponentInChildren<InputField>().interactable = ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION;
+				// Torque limits can be edited only in preparation mode. The rows are made while the
+				// Torques panel may be hidden (its children inactive), so inactive ones are searched.
+				go.GetComponentInChildren<InputField>(true).interactable = ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION;
 
 				var label = go.GetComponent<RobotMonitorTorqueLabel>();
 				label.Init(this, bodies[i], torques[i]);

@@ -18,26 +18,6 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class PopupJobsTests : StudioStart
     {
-        static XdeRigidBody Body(string name, Transform parent)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent);
-            return go.AddComponent<XdeRigidBody>();
-        }
-
-        /// <summary>A scene root under an XdeScene, with the ObjectManager that selects in it (the robot monitor tests, left to the simulation's work).</summary>
-        static (ObjectManager, GameObject) Scene()
-        {
-            var root = new GameObject("Scene");
-            root.AddComponent<XdeScene>();
-            var managers = new GameObject("Managers");
-            managers.SetActive(false);
-            var objects = managers.AddComponent<ObjectManager>();
-            objects.sceneObjects = root;
-            managers.SetActive(true);
-            return (objects, root);
-        }
-
         /// <summary>A fixed Cube and, under it, a Cylinder hinged on it (KinematicsPopup), the Cylinder selected.</summary>
         static (Transform, Transform) HingedParts()
         {
@@ -53,25 +33,28 @@ namespace RalmeTor.Studio.Tests
             return (part, arm);
         }
 
-        // CheckerPopup (its toggles clicked on) OnCheckScene -> CheckerManager.CheckScene, a row per message; a row's select button -> ObjectManager.SelectTarget
+        // CheckerPopup OnCheckScene -> CheckerManager.CheckScene, a row per message (a hinge axis typed in KinematicsPopup that
+        // is not a unit vector: a warning); a row's select button -> ObjectManager.SelectTarget
         [Fact]
         public void CheckerPopupListsTheSceneMessagesAndSelectsTheirPart()
         {
             Start(Mode.PREPARATION);
             var objects = Find<ObjectManager>();
             Primitive(PrimitiveType.Cube);
-            Physicalize(KinematicsManager.PartType.HINGE); // a hinge on no parent
+            var kinematics = Open<KinematicsPopup>("PreparationMenu");
+            kinematics.OnPhysicalizeCurrentObject((int)KinematicsManager.PartType.HINGE);
+            foreach (var (field, value) in new[] { ("AxisXValue", "0"), ("AxisYValue", "0"), ("AxisZValue", "2") })
+                Field(kinematics, "JointAxis/" + field).text = value;
+            kinematics.OnSetAxis();
+            kinematics.ClosePopup();
             objects.UnselectTarget();
             var popup = Open<CheckerPopup>("PreparationMenu");
-            foreach (string toggle in new[] { "ErrorToggle", "WarningToggle", "InfoToggle" })
-                popup.transform.Find("Valid/" + toggle).GetComponent<Toggle>().isOn = true;
-            popup.OnChangeToggle();
 
             popup.OnCheckScene();
 
             var row = Assert.Single(popup.GetComponentsInChildren<CheckerPopupForwarder>());
-            Assert.Equal("Cube has no rigid body to move", row.transform.Find("Message").GetComponent<Text>().text);
-            Assert.True(row.transform.Find("Level/Error").gameObject.activeSelf);
+            Assert.Equal("Cube has a non unit axis vector", row.transform.Find("Message").GetComponent<Text>().text);
+            Assert.True(row.transform.Find("Level/Warning").gameObject.activeSelf);
             row.OnSelectTarget();
             Assert.Equal("Cube", objects.CurrentTarget.name);
         }
@@ -95,59 +78,61 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { "Cube", "Cylinder" }, popup.GetComponentsInChildren<RobotBuilderJointForwarder>().Select(r => r.transform.Find("Name").GetComponent<Text>().text));
         }
 
-        // RobotMonitorTorqueLabel.OnSetTorqueValue, RobotMonitorPopup.OnStartExport/OnWriteLine/OnStopExport -> ControlManager
+        /// <summary>The torque row of body in RobotMonitorPopup's Torques panel, its value typed and sent (RobotMonitorTorqueLabel.OnSetTorqueValue).</summary>
+        static void TypeTorque(RobotMonitorPopup popup, Transform body, string value)
+        {
+            var row = popup.GetComponentsInChildren<RobotMonitorTorqueLabel>(true).Single(r => r.name == body.name);
+            Field(row, "Value").text = value;
+            row.OnSetTorqueValue();
+        }
+
+        // RobotMonitorPopup in Preparation: OnAddMonitor, OnSetRoot, a torque row's limit -> ControlManager (the joint's
+        // XdeUnitJointAdditionalParameters); in Simulation OnStartExport/OnWriteLine/OnStopExport -> ControlManager, a line of
+        // the monitor's values per write while exporting; back in Preparation the limit of the monitor the simulation registered is edited
         [Fact]
         public void RobotMonitorKeepsTorqueLimitsAndExportsItsValuesToCsv()
         {
-            var (_, root) = Scene();
-            var control = new GameObject("Control").AddComponent<ControlManager>();
-            var baseBody = Body("Base", root.transform);
-            var arm = Body("Arm", baseBody.transform);
-            arm.gameObject.AddComponent<XdeHingeJoint>();
-            var model = root.AddComponent<XdeControlModel>();
-            model.bodies.AddRange(new[] { baseBody, arm });
-            var monitor = control.AddRobotMonitor(root.transform);
-            monitor.model = model;
-            monitor.kineticEnergy = 0.75;
-            Host.Step();
+            Start(Mode.PREPARATION);
+            var (part, arm) = HingedParts();
+            var objects = Find<ObjectManager>();
+            var control = Find<ControlManager>();
+            var popup = Open<RobotMonitorPopup>("PreparationMenu");
+            popup.OnAddMonitor();
+            objects.SelectTarget(part);
+            popup.OnSetRoot();
+            var monitor = objects.sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
+            popup.OnShowTorques();
+            popup.OnShowTorques(); // Main -> Pressure -> Torques
 
-            control.SetRobotMonitorMaxTorque(monitor, arm, 12.5f);
+            TypeTorque(popup, arm, "12.5");
             Assert.Equal(new[] { 0, 12.5 }, control.GetRobotMonitorMaxTorques(monitor));
 
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            popup = Open<RobotMonitorPopup>("SimulationMenu");
             string file = Path.Combine(Dir, "monitor.csv");
-            control.SetRobotMonitorExportFile(monitor, file);
-            control.StartRobotMonitorExportAsync(monitor).Wait();
-            Assert.True(control.IsRobotMonitorExporting(monitor));
-            control.AddRobotMonitorExportLineAsync(monitor).Wait();
-            control.StopRobotMonitorExportAsync(monitor).Wait();
-            control.AddRobotMonitorExportLineAsync(monitor).Wait();
-
+            control.SetRobotMonitorExportFile(monitor, file); // the file dialog's answer
+            popup.OnStartExport();
+            Assert.True(Until(() => control.IsRobotMonitorExporting(monitor)));
+            popup.OnWriteLine();
+            Assert.True(Until(() => File.ReadAllLines(file).Length == 2));
+            popup.OnStopExport();
+            popup.OnWriteLine();
+            Host.Step(3);
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(2, lines.Length);
-            Assert.Equal("0.75", lines[1].Split(';')[1]);
-        }
+            Assert.Equal(monitor.kineticEnergy.ToString(System.Globalization.CultureInfo.InvariantCulture), lines[1].Split(';')[1]);
 
-        // RobotMonitorTorqueLabel.OnSetTorqueValue in preparation, on a monitor the scene's context registered (no engine yet)
-        [Fact]
-        public void RobotMonitorTorqueLimitIsEditedBeforeTheSimulation()
-        {
-            XdeControlRobotMonitor monitor = null;
-            XdeRigidBody arm = null;
-            Host.RegisterScene("Monitor", _ =>
-            {
-                var context = new GameObject("SceneContext").AddComponent<Zenject.SceneContext>();
-                context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>(), context.gameObject.AddComponent<RobotControlInstaller>() };
-                var root = new GameObject("Scene");
-                root.AddComponent<XdeScene>();
-                arm = Body("Arm", Body("Base", root.transform).transform);
-                arm.gameObject.AddComponent<XdeHingeJoint>();
-                monitor = root.AddComponent<XdeControlRobotMonitor>();
-            });
-            Host.LoadScene("Monitor");
-            var control = new GameObject("Control").AddComponent<ControlManager>();
-
-            control.SetRobotMonitorMaxTorque(monitor, arm, 12.5f);
-            Assert.Equal(12.5, arm.GetComponent<XdeUnitJointAdditionalParameters>().maxTorque);
+            Find<SimulationMenu>().OnStopSimulation(); // modes are not switched while the simulation runs
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.STOP));
+            StudioScenes.Click("GUI/ApplicationMenu/PreparationButton");
+            Assert.True(Until(() => GameObject.Find("GUI/PreparationMenu") != null));
+            Assert.NotNull(monitor.UnityComponent);
+            popup = Open<RobotMonitorPopup>("PreparationMenu");
+            popup.OnShowTorques();
+            popup.OnShowTorques();
+            TypeTorque(popup, arm, "20");
+            Assert.Equal(new[] { 0, 20.0 }, control.GetRobotMonitorMaxTorques(monitor));
         }
 
         // AdvancedOptionsPopup in Simulation: the typed thresholds (millimetres, degrees) reach the scene's gizmo

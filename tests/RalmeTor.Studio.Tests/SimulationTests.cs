@@ -19,10 +19,12 @@ namespace RalmeTor.Studio.Tests
     public class SimulationTests : IDisposable
     {
         readonly string m_Data = Path.Combine(Path.GetTempPath(), "studio-sim-" + Guid.NewGuid().ToString("N"));
-        readonly ObjectManager m_Objects;
+        ObjectManager m_Objects;
         Transform m_Base, m_Arm;
 
-        public SimulationTests()
+        public SimulationTests() => m_Objects = Start();
+
+        ObjectManager Start()
         {
             Host.Reset();
             Debug.WriteToConsole = false;
@@ -33,7 +35,7 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<ApplicationStartScreen>() != null, 10));
             StudioScenes.Click("StartScreen/ModeButtons/PreparationButton");
             Host.Step(2);
-            m_Objects = UnityEngine.Object.FindObjectOfType<ObjectManager>();
+            return UnityEngine.Object.FindObjectOfType<ObjectManager>();
         }
 
         public void Dispose()
@@ -101,15 +103,20 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(baseBody, m_Base.GetComponent<XdeFixedJoint>().Component.ClientComponent.p_child);
         }
 
-        // CheckerPopup.OnCheckScene -> CheckerManager.CheckScene
+        // RobotBuilderPopup.OnCreateRobot on the jointed parts; CheckerPopup.OnCheckScene -> CheckerManager.CheckScene lists no message
         [Fact]
-        public void CheckerFindsNoErrorInPartsJointedInTheStudio()
+        public void CheckerFindsNoErrorInARobotJointedInTheStudio()
         {
             Physicalise();
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            m_Objects.SelectTarget(m_Arm);
+            builder.OnCreateRobot();
+            Assert.NotNull(RobotManager.GetRobot(m_Arm));
 
-            Open<CheckerPopup>("PreparationMenu").OnCheckScene();
+            var checker = Open<CheckerPopup>("PreparationMenu");
+            checker.OnCheckScene();
 
-            Assert.Empty(UnityEngine.Object.FindObjectOfType<CheckerManager>().Errors);
+            Assert.Empty(checker.GetComponentsInChildren<CheckerPopupForwarder>());
         }
 
         // RobotBuilderPopup's create, joint value, PD controller and position monitor handlers -> RobotManager
@@ -158,6 +165,53 @@ namespace RalmeTor.Studio.Tests
             var model = Client<xde.client.control.Model, XdeControlModel>(monitor.model);
             Assert.Same(model, Client<xde.client.control.RobotMonitor, XdeControlRobotMonitor>(monitor).p_model);
             Assert.Equal(bodies.Select(b => b.Component.ClientComponent), model.p_bodies);
+        }
+
+        static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient(ObjectManager objects) =>
+            Client<xde.client.robots.RobotArticularTrajectoryPlayer, XdeRobotArticularTrajectoryPlayer>(objects.sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>());
+
+        // RobotBuilderPopup.OnCreateRobot/OnCreatePDController, RobotTrajectoryReaderPopup.OnAddTrajectoryTracker/OnLoadTrajectorySummary/OnLoadTrajectory,
+        // SceneLoaderPopup's save; the scene loaded again in a new start (SceneLoaderPopup.OnFileLoad)
+        [Fact]
+        public void TrajectoryLoadedInTheStudioIsPlayedByTheEngineAlsoAfterSaveAndLoad()
+        {
+            Physicalise();
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            m_Objects.SelectTarget(m_Arm);
+            builder.OnCreateRobot();
+            builder.OnCreatePDController();
+            Host.Step();
+            var reader = Open<RobotTrajectoryReaderPopup>("PreparationMenu");
+            m_Objects.SelectTarget(m_Arm);
+            reader.OnAddTrajectoryTracker();
+            string csv = Path.Combine(m_Data, "trajectory.csv");
+            File.WriteAllLines(csv, new[] { "Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90" });
+            reader.transform.Find("Valid/Loader/FileName").GetComponent<UnityEngine.UI.InputField>().text = csv;
+            reader.OnLoadTrajectorySummary();
+            reader.OnLoadTrajectory();
+            var loader = UnityEngine.Object.FindObjectOfType<SceneLoader>();
+            loader.scenePath = Path.Combine(m_Data, "cell.xbf"); // the save dialog's answer
+            bool? saved = null;
+            loader.SavingEnded += ok => saved = ok;
+            StudioScenes.Click("GUI/MainMenu/PopupButtons/SceneButton");
+            StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
+            Assert.True(Host.RunUntil(() => saved.HasValue, 300) && saved.Value);
+
+            StartSimulation();
+            Assert.Equal(new[] { 0, 0.5, 1 }, PlayerClient(m_Objects).keypoints.Select(k => k.timing));
+
+            m_Objects = Start();
+            loader = UnityEngine.Object.FindObjectOfType<SceneLoader>();
+            loader.scenePath = Path.Combine(m_Data, "cell.xbf"); // the load dialog's answer
+            bool? loaded = null;
+            loader.LoadingEnded += ok => loaded = ok;
+            StudioScenes.Click("GUI/MainMenu/PopupButtons/SceneButton");
+            GameObject.Find("GUI/Popups/SceneLoaderPopup").GetComponent<SceneLoaderPopup>().OnFileLoad();
+            Assert.True(Host.RunUntil(() => loaded.HasValue, 300) && loaded.Value);
+            StartSimulation();
+            var keypoints = PlayerClient(m_Objects).keypoints;
+            Assert.Equal(new[] { 0, 0.5, 1 }, keypoints.Select(k => k.timing));
+            Assert.Equal(45, keypoints[1].positions.data.Single());
         }
 
         // XdeRobotsSerializer's player serializer (a scene save and load): the keypoints a trajectory file gave come back

@@ -24,6 +24,7 @@ namespace XRTwin.UI.Scene
         [SerializeField] private AddObjectMenu m_addObject;
 
         private ViewType m_viewType;
+        private Camera m_ownCamera;
         private bool m_outlineRecord;
 
         public Action<PointerEventData> OnDoubleClick { get; set; }
@@ -73,8 +74,17 @@ namespace XRTwin.UI.Scene
         /// <summary>Whether the recording outline is drawn around the view.</summary>
         public void EnableOutineRecord(bool p_enabled) => m_outlineRecord = p_enabled;
 
-        /// <summary>The window is the editor's while its layout shows it (a layout change replaces the scene window).</summary>
-        private void OnEnable() => (Editor as RTEBase)?.RegisterWindow(this);
+        /// <summary>
+        /// The window is the editor's while its layout shows it. A layout change replaces the
+        /// scene window, so the view shown again starts with its own camera, not the camera it
+        /// displayed before (a player's, gone with the project).
+        /// </summary>
+        private void OnEnable()
+        {
+            m_ownCamera = m_ownCamera != null ? m_ownCamera : m_camera;
+            m_camera = m_ownCamera;
+            (Editor as RTEBase)?.RegisterWindow(this);
+        }
         private void OnDisable() => (Editor as RTEBase)?.UnregisterWindow(this);
 
         /// <summary>The editor made this window the active one, or another.</summary>

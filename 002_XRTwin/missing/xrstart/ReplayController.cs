@@ -34,9 +34,15 @@ namespace XRTwin
             m_sceneSerializationController.OpenCurrentProject(XRApplicationMode.LAUNCHER);
         }
 
-        private void OnProjectLoaded()
+        /// <summary>
+        /// The replay loads once the project's load has ended: its switch to the load's target mode
+        /// (the launcher) comes after SceneLoaded, and a replay loaded at once (a small file is read
+        /// before the await) would enter REPORTING before that switch takes the application back.
+        /// </summary>
+        private async void OnProjectLoaded()
         {
             m_sceneSerializationController.SceneLoaded -= OnProjectLoaded;
+            await System.Threading.Tasks.Task.Yield();
             m_sceneRecorder.LoadReplayScene();
         }
 

@@ -196,6 +196,11 @@ namespace XRTwin.Example
             SceneView(Child("Scene", l_defaultLayout));
             GameObject l_hierarchy = Child("Hierarchy", l_defaultLayout);
             l_hierarchy.AddComponent<XRTwin.RTE.TreeView.XRHierarchyWindow>().WindowType = Battlehub.RTCommon.RuntimeWindowType.Hierarchy;
+            // The hierarchy panel: its tree of entity rows, bound to the data model by its view controller, and its filters.
+            var l_tree = Child("Tree", l_hierarchy).AddComponent<GARTATRO.RuntimeEditor.TreeView>();
+            Host.Set(l_tree, "m_itemPrefab", Template("EntityItem", l_prefabs, typeof(XRTwin.UI.EntityItem), typeof(XRTwin.UI.EntityItemDelegate)).GetComponent<XRTwin.UI.EntityItem>());
+            l_hierarchy.AddComponent<XRTwin.UI.HierarchyViewController>();
+            FillWidgets(l_hierarchy.AddComponent<XRTwin.UI.Hierarchy.WorkingTree>());
             Child("Inspector", l_defaultLayout);
             // The launcher: its buttons that need a licence, and its licence tab (a closed page),
             // whose wizard factory shows each licence's wizard (licence panel and activator).
@@ -227,6 +232,7 @@ namespace XRTwin.Example
                 ScriptableObject.CreateInstance<Interact.InteractSettings>(),
                 ScriptableObject.CreateInstance<XRTwin.Data.XRModelConfiguration>(),
                 ScriptableObject.CreateInstance<UIAppearance>(),
+                ScriptableObject.CreateInstance<UITheme>(),
                 Host.Set(ScriptableObject.CreateInstance<WindowLibrary>(), "m_windows", new[] { ("Hierarchy", "DESIGN"), ("Inspector", "DESIGN SIMULATION") }
                     .Select(p_panel => new SubWindow { Name = p_panel.Item1, Panel = l_defaultLayout.transform.Find(p_panel.Item1).gameObject, Contexts = p_panel.Item2.Split(' ') }).ToArray()),
                 ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>(),

@@ -43,5 +43,31 @@ namespace GARTATRO.RuntimeEditor.Tests
             Assert.Null(a.transform.parent);
             Assert.Same(a.transform, a1.transform.parent);
         }
+
+        /// <summary>A derived controller whose rows depend on what its own constructor sets (XRTwin's hierarchy: its filter).</summary>
+        private class HidingController : BaseHierarchyController<GameObject>
+        {
+            private readonly string m_hidden;
+
+            public HidingController(IItemModel<GameObject> p_model, TreeView p_view, string p_hidden) : base(p_model, p_view) => m_hidden = p_hidden;
+
+            public override void OnItemExpanding(object p_sender, VirtualizingItemExpandingArgs p_args)
+            {
+                base.OnItemExpanding(p_sender, p_args);
+                p_args.Children = p_args.Children.Cast<GameObject>().Where(item => !item.name.StartsWith(m_hidden)).ToList();
+            }
+        }
+
+        [Fact]
+        public void DerivedControllerFillsTheViewOnceMade()
+        {
+            var model = new GameObjectItemModel(new[] { new GameObject("A"), new GameObject("B") });
+            var view = new GameObject("Tree").AddComponent<TreeView>();
+
+            new HidingController(model, view, "B");
+            view.Refresh();
+
+            Assert.Equal(new[] { "A" }, view.Rows.Select(r => ((GameObject)r.Item).name));
+        }
     }
 }

@@ -13,14 +13,16 @@ using XRTwin.Data;
 
 namespace XRTwin.UI
 {
-    /// <summary>Binds the scene's entities to the hierarchy tree view.</summary>
+    /// <summary>Binds the scene's entities to the hierarchy tree view, its rows hovered in the theme's colours.</summary>
     public class HierarchyViewController : MonoBehaviour
     {
         [SerializeField] private XRApplication m_application;
         [SerializeField] private GARTATRO.RuntimeEditor.TreeView m_treeView;
         [SerializeField] private CanvasGroup m_canvasGroup;
+        [SerializeField] private UITheme m_theme;
 
         private HierarchyController m_controller;
+        private EntitySelectionController m_selectionController;
 
         /// <summary>While false (the filter panel is open) the tree takes no input.</summary>
         public bool Interactable
@@ -35,6 +37,8 @@ namespace XRTwin.UI
         private void Start()
         {
             m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
+            m_selectionController = new EntitySelectionController(m_treeView, m_theme);
+            m_treeView.Refresh();
         }
 
         /// <summary>Up and down arrows select the previous or next row (on press only).</summary>

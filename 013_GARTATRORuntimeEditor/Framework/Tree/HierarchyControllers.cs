@@ -6,7 +6,8 @@ namespace GARTATRO.RuntimeEditor
 {
     /// <summary>
     /// Binds an item model to a TreeView: the view's rows follow the model, and dropping rows
-    /// moves the items in the model (last child of the target, or before/after it).
+    /// moves the items in the model (last child of the target, or before/after it). The view is
+    /// filled by its first refresh, once the controller (a derived one included) is made.
     /// </summary>
     public class BaseHierarchyController<T> where T : class
     {
@@ -19,7 +20,6 @@ namespace GARTATRO.RuntimeEditor
             m_treeView.ItemExpanding += OnItemExpanding;
             m_treeView.ItemDrop += (p_target, p_items, p_action) => MoveItems(p_target as T, p_items.Cast<T>().ToArray(), p_action);
             Model.Changed += m_treeView.Refresh;
-            m_treeView.Refresh();
         }
 
         public IItemModel<T> Model { get; }

@@ -230,7 +230,7 @@ namespace XRTwin.Example
                 ScriptableObject.CreateInstance<LayerLayout>(),
                 ScriptableObject.CreateInstance<Settings.ProjectSettings>(),
                 ScriptableObject.CreateInstance<Interact.InteractSettings>(),
-                ScriptableObject.CreateInstance<XRTwin.Data.XRModelConfiguration>(),
+                ModelConfiguration(),
                 ScriptableObject.CreateInstance<UIAppearance>(),
                 ScriptableObject.CreateInstance<UITheme>(),
                 Host.Set(ScriptableObject.CreateInstance<WindowLibrary>(), "m_windows", new[] { ("Hierarchy", "DESIGN"), ("Inspector", "DESIGN SIMULATION") }
@@ -295,7 +295,12 @@ namespace XRTwin.Example
             Add<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>("ContactsMonitor");
             Add<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>("ContactsDisplay");
             Add<KinematicsManager>("Kinematics");
-            Add<WebserviceManager>("WebserviceManager");
+            // The web service the ws_* features read from and post to (its url: the user's server).
+            GameObject l_webservices = Child("WebserviceManager");
+            l_webservices.AddComponent<WebserviceManager>();
+            var l_webservice = l_webservices.AddComponent<XdeWebService>();
+            l_webservices.AddComponent<XdeWebServiceGet>().webservice = l_webservice;
+            l_webservices.AddComponent<XdeWebServicePost>().webservice = l_webservice;
             Add<cysario.unity.OctopclRaycastScene>("OctopclRaycastScene");
             XRTwinProjectManager l_projects = l_scene.Projects = Add<XRTwinProjectManager>("Projects");
             // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot.
@@ -343,6 +348,21 @@ namespace XRTwin.Example
             Host.Set(l_selectCamera, "m_selectCameraPrefab", Template("SelectCamera", l_prefabs, typeof(Camera)).GetComponent<Camera>());
             Host.Set(l_selectCamera, "m_outlineShader", Shader.Find("XRTwin/Outline"));
             Host.Set(l_root.GetComponentInChildren<XRTwin.Tools.ColorPickerController>(true), "m_unlitReplacementShader", Shader.Find("Unlit/Color"));
+            // The importers' shaders, the primitives' and the snapping ghost's materials.
+            ResourceController l_resources = l_root.GetComponentInChildren<ResourceController>(true);
+            Host.Set(l_resources, "m_standardShader", Shader.Find("Standard"));
+            Host.Set(l_resources, "m_transparentShader", Shader.Find("Transparent/Diffuse"));
+            Host.Set(l_primitives, "m_standardTriplanar", new Material(Shader.Find("Standard")));
+            Host.Set(l_primitives, "m_transparentTriplanar", new Material(Shader.Find("Transparent/Diffuse")));
+            Host.Set(l_root.GetComponentInChildren<ObjectSnappingController>(true), "m_ghostMat", new Material(Shader.Find("Transparent/Diffuse")));
+            // What merged parts may do: be seen, selected and inspected, not moved, dragged or deleted apart from their merged mesh.
+            CombinedMeshController l_combined = l_root.GetComponentInChildren<CombinedMeshController>(true);
+            HierarchyConfiguration l_mergedHierarchy = HierarchyConfiguration.Default();
+            l_mergedHierarchy.canDrag = l_mergedHierarchy.canDuplicate = l_mergedHierarchy.canDelete = false;
+            Host.Set(l_combined, "m_combinedHierarchyConfig", l_mergedHierarchy);
+            InspectorConfiguration l_mergedInspector = InspectorConfiguration.Default();
+            l_mergedInspector.canMove = l_mergedInspector.canRotate = l_mergedInspector.canScale = false;
+            Host.Set(l_combined, "m_combinedInspectorConfig", l_mergedInspector);
             var l_viewers = l_root.GetComponentInChildren<XRTwin.AppLogic.Users.ViewerController>(true);
             Host.Set(l_viewers, "m_parent", l_users.transform);
             Host.Set(l_viewers, "m_desktopViewerPrefab", Template("DesktopViewer", l_prefabs, typeof(Camera)));
@@ -585,6 +605,24 @@ namespace XRTwin.Example
             if (l_library is LS.XRSuite.UI.Library)
                 Host.Set(l_library, "m_libraryItem", l_titles);
             return l_library;
+        }
+
+        /// <summary>
+        /// The entity types' permissions: a player's avatar stays under the users (its scene part
+        /// is not moved under the scene objects with the tree); other types take the defaults.
+        /// </summary>
+        private static XRTwin.Data.XRModelConfiguration ModelConfiguration()
+        {
+            var l_configuration = ScriptableObject.CreateInstance<XRTwin.Data.XRModelConfiguration>();
+            var l_entries = (System.Collections.IList)Field(l_configuration, "m_entityConfigurations");
+            object l_player = Activator.CreateInstance(l_entries.GetType().GetGenericArguments()[0]);
+            HierarchyConfiguration l_hierarchy = HierarchyConfiguration.Default();
+            l_hierarchy.canReparentScenePart = false;
+            foreach ((string Field, object Value) l_value in new (string, object)[] { ("type", EntityType.PLAYER), ("hierarchyConfiguration", l_hierarchy), ("inspectorConfiguration", InspectorConfiguration.Default()) })
+                l_player.GetType().GetField(l_value.Field).SetValue(l_player, l_value.Value);
+            l_entries.Add(l_player);
+            l_configuration.OnAfterDeserialize();
+            return l_configuration;
         }
 
         /// <summary>The application's icons (blank): the dialogs' and the hierarchy's.</summary>

@@ -59,8 +59,7 @@ namespace XRTwin.Data
             // The point cloud manager does not listen to loaders: PointCloudController makes the entity.
             var l_pointClouds = new PointCloudLoader();
             Bind(l_pointClouds, l_managers.PointClouds);
-            if (m_pointCloudController != null)
-                l_pointClouds.FileLoaded += m_pointCloudController.OnPointcloudLoaded;
+            l_pointClouds.FileLoaded += m_pointCloudController.OnPointcloudLoaded;
         }
 
         /// <summary>Leaving design for the launcher: the managers stop listening to the loaders.</summary>

@@ -4,12 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using EvteTix.Unity;
 using GARTATRO.RuntimeEditor;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
 using XRTwin.Data;
 using XRTwin.Example;
+using static XRTwin.Tests.SceneJobTests;
 
 namespace XRTwin.Tests
 {
@@ -22,60 +24,20 @@ namespace XRTwin.Tests
     [Collection("Unity host")]
     public class ImportTests : IDisposable
     {
-        private readonly SynchronizationContext m_frames;
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-import-" + Guid.NewGuid().ToString("N"));
 
-        public ImportTests()
-        {
-            Host.Reset();
-            Directory.CreateDirectory(m_root);
-            Host.SetPaths(Path.Combine(m_root, "Data"));
-            // The main thread's context: the loaders' workers and the importers hand their ends back to the frames.
-            Host.Start();
-            m_frames = SynchronizationContext.Current;
-        }
+        public ImportTests() => Directory.CreateDirectory(m_root);
 
-        public void Dispose()
-        {
-            SynchronizationContext.SetSynchronizationContext(null);
-            Host.Reset();
-        }
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
-        /// <summary>
-        /// The main scene with a new project opened in DESIGN, as the launcher's create and open
-        /// do. The avatar is not built (a player entity without its scene object); new entities'
-        /// objects go under the scene objects, as SceneObjectController.Start sets.
-        /// </summary>
+        /// <summary>The main scene with a new project opened in DESIGN, where "import" is valid.</summary>
         private MainScene StartInDesign()
         {
-            SynchronizationContext.SetSynchronizationContext(m_frames);
-            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects"));
-            l_scene.Application.DataModel.Managers.Players.ScenePartCreator = null;
-            l_scene.Application.DataModel.SetEntitySource(l_scene.SceneObjects.transform);
-            Host.Step();
+            MainScene l_scene = Build(m_root);
             Assert.False(l_scene.Application.ValidateCommand("import"));
-            int l_saved = 0;
-            l_scene.Serialization.SceneSaved += () => l_saved++;
-            l_scene.Projects.CreateProject();
-            RunUntil(() => l_saved == 1);
-            bool l_loaded = false;
-            l_scene.Serialization.SceneLoaded += () => l_loaded = true;
-            l_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => l_loaded && l_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saved == 2);
+            OpenNewProject(l_scene);
             Assert.True(l_scene.Application.ValidateCommand("import"));
             return l_scene;
-        }
-
-        /// <summary>Steps frames (the program's continuations run between them) until p_done holds.</summary>
-        private static void RunUntil(Func<bool> p_done)
-        {
-            DateTime l_deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!p_done())
-            {
-                Assert.True(DateTime.UtcNow < l_deadline, "the program did not finish");
-                Host.Step();
-                Thread.Sleep(1);
-            }
         }
 
         /// <summary>What "import" does once the file dialog returns p_file; the entities it made.</summary>
@@ -87,21 +49,6 @@ namespace XRTwin.Tests
             p_settings?.Invoke();
             RunUntil(() => l_model.Entities.Count() > l_count && !UnityEngine.Object.FindObjectsOfType<ProgressDialog>().Any());
             return l_model.Entities.Skip(l_count).ToList();
-        }
-
-        /// <summary>"savescene", back to the launcher, and the project opened again in DESIGN.</summary>
-        private static void SaveAndReopen(MainScene p_scene)
-        {
-            int l_saves = 0;
-            p_scene.Serialization.SceneSaved += () => l_saves++;
-            p_scene.Application.OnExecuteCommand("savescene");
-            RunUntil(() => l_saves == 1);
-            p_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
-            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
-            bool l_loaded = false;
-            p_scene.Serialization.SceneLoaded += () => l_loaded = true;
-            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN);
         }
 
         private string AssetOf(MainScene p_scene, string p_file) =>
@@ -128,6 +75,108 @@ namespace XRTwin.Tests
             AudioEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single();
             Assert.Equal(l_sound.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_wav), l_reopened.Path);
+        }
+
+        [Fact]
+        public void ImportedPngBecomesAnImageOfItsSizeAndOpensAgain()
+        {
+            MainScene l_scene = StartInDesign();
+            string l_png = Path.Combine(m_root, "photo.png");
+            File.WriteAllBytes(l_png, new Texture2D(6, 3).EncodeToPNG());
+
+            ImageEntity l_image = Assert.IsType<ImageEntity>(Import(l_scene, l_png).Single());
+            var l_texture = (Texture2D)l_image.MediaPlayer.ScreenMeshRenderer.material.GetTexture("_EmissionMap");
+            Assert.Equal((6, 3), (l_texture.width, l_texture.height));
+            Assert.Equal(2f, l_image.MediaPlayer.Screen.transform.localScale.x);
+            SaveAndReopen(l_scene);
+
+            ImageEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single();
+            Assert.Equal(l_image.Id, l_reopened.Id);
+            Assert.Equal(AssetOf(l_scene, l_png), l_reopened.Path);
+            Assert.Equal(File.ReadAllBytes(l_png), File.ReadAllBytes(l_reopened.Path));
+        }
+
+        [Fact]
+        public void ImportedMp4BecomesAVideoPlayingTheAssetAndOpensAgain()
+        {
+            MainScene l_scene = StartInDesign();
+            string l_mp4 = Path.Combine(m_root, "clip.mp4");
+            File.WriteAllBytes(l_mp4, new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70 });
+
+            VideoEntity l_video = Assert.IsType<VideoEntity>(Import(l_scene, l_mp4).Single());
+            Assert.Equal(AssetOf(l_scene, l_mp4), l_video.MediaPlayer.VideoPlayer.url);
+            SaveAndReopen(l_scene);
+
+            VideoEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<VideoEntity>().Single();
+            Assert.Equal(l_video.Id, l_reopened.Id);
+            Assert.Equal(AssetOf(l_scene, l_mp4), l_reopened.Path);
+            Assert.True(File.Exists(l_reopened.Path));
+        }
+
+        [Fact]
+        public void ImportedXyzBecomesAPointCloudOfItsPointsAndOpensAgainWithThem()
+        {
+            MainScene l_scene = StartInDesign();
+            string l_xyz = Path.Combine(m_root, "cloud.xyz");
+            File.WriteAllLines(l_xyz, Enumerable.Range(0, 25).Select(p_index => $"{p_index % 5} {p_index / 5} 0.5 255 0 0"));
+
+            PointCloudEntity l_cloud = Assert.IsType<PointCloudEntity>(Import(l_scene, l_xyz).Single());
+            Assert.Equal("cloud", l_cloud.Name);
+            Assert.Equal(25, l_cloud.PointCloudHandler.OctopclTreeServer.points.Count);
+            SaveAndReopen(l_scene);
+            Host.Step();
+
+            PointCloudEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<PointCloudEntity>().Single();
+            Assert.Equal(l_cloud.Id, l_reopened.Id);
+            Assert.Same(l_scene.SceneObjects.transform, l_reopened.ScenePart.transform.parent);
+            Assert.Equal(AssetOf(l_scene, l_xyz), l_reopened.PointCloudHandler.OctopclTreeServer.filePath);
+            Assert.Equal(25, l_reopened.PointCloudHandler.OctopclTreeServer.points.Count);
+            Assert.Equal(new Vector3(4, 4, 0.5f), l_reopened.PointCloudHandler.OctopclTreeServer.points.Last());
+            Assert.Equal(4000000f, l_reopened.PointCloudHandler.PointBudget);
+            Assert.NotNull(l_reopened.PointCloudHandler.OctopclTreeCollider);
+        }
+
+        [Fact]
+        public void ImportedStlBecomesAModelWithItsTrianglesAfterItsSettingsAndOpensAgain()
+        {
+            MainScene l_scene = StartInDesign();
+            string l_stl = Path.Combine(m_root, "tetra.stl");
+            var l_corners = new[] { "0 0 0", "2 0 0", "0 3 0", "0 0 4" };
+            File.WriteAllText(l_stl, "solid tetra\n" + string.Concat(new[] { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } }.Select(p_facet =>
+                " facet normal 0 0 0\n  outer loop\n" + string.Concat(p_facet.Select(p_corner => "   vertex " + l_corners[p_corner] + "\n")) + "  endloop\n endfacet\n")) + "endsolid tetra\n");
+
+            // CadImporterCadEx's settings dialog, accepted as it opens.
+            List<SceneEntity> l_imported = Import(l_scene, l_stl, () => l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok());
+            ModelEntity l_model = l_imported.OfType<ModelEntity>().Single();
+            Assert.Equal(4, l_model.ScenePart.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
+            SaveAndReopen(l_scene);
+
+            ModelEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<ModelEntity>().Single();
+            Assert.Equal(l_model.Id, l_reopened.Id);
+            Assert.Equal(4, l_reopened.ScenePart.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
+        }
+
+        [Fact]
+        public void ImportedGlbBecomesAModelWithItsTrianglesAndOpensAgain()
+        {
+            MainScene l_scene = StartInDesign();
+            string l_glb = Path.Combine(m_root, "tetra.glb");
+            var l_tetra = new GameObject("Tetra");
+            l_tetra.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, new Vector3(2, 0, 0), new Vector3(0, 3, 0), new Vector3(0, 0, 4) }, triangles = new[] { 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3 } };
+            l_tetra.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            GlbExportUtils.ExportToGlb(l_tetra, l_glb);
+            UnityEngine.Object.Destroy(l_tetra);
+
+            ModelEntity l_model = Assert.IsType<ModelEntity>(Import(l_scene, l_glb).Single());
+            Assert.Same(l_scene.SceneObjects.transform, l_model.ScenePart.transform.parent);
+            Assert.Equal(4, l_model.ScenePart.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
+            SaveAndReopen(l_scene);
+
+            ModelEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<ModelEntity>().Single();
+            Assert.Equal(l_model.Id, l_reopened.Id);
+            Mesh l_mesh = l_reopened.ScenePart.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(4, l_mesh.triangles.Length / 3);
+            Assert.Equal(new Vector3(2, 3, 4), l_mesh.bounds.size);
         }
 
         [Fact]

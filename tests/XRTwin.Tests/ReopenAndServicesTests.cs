@@ -1,140 +1,90 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
+using Battlehub.UIControls;
+using GARTATRO.RuntimeEditor;
 using RalmeTor.Core;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
 using XRTwin.Example;
 using XRTwin.Data;
+using static XRTwin.Tests.SceneJobTests;
 
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 29 through the main scene: a point cloud and a web-service feature come back with a
-    /// reopened project; an entity moved to the top of the tree takes its object back under the
-    /// scene objects (what uncombining a top-level group rests on).
+    /// Issue 29 through the main scene: a top-level group combined then uncombined gives its parts
+    /// back (the hierarchy's drop at the top of the tree rests on the same rule); web-service
+    /// features: a reader kept on reopen, a sensor posting to the web service in SIMULATION.
     /// </summary>
     public class ReopenAndServicesTests : IDisposable
     {
-        private readonly SynchronizationContext m_frames;
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-reopen-" + Guid.NewGuid().ToString("N"));
 
-        public ReopenAndServicesTests()
-        {
-            Host.Reset();
-            Host.SetPaths(Path.Combine(m_root, "Data"));
-            Host.Start();
-            m_frames = SynchronizationContext.Current;
-        }
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
-        public void Dispose()
+        [Fact]
+        public void TopLevelGroupCombinedThenUncombinedGivesThePartsBack()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
-            Host.Reset();
-        }
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
+            DataModel l_model = l_scene.Application.DataModel;
+            var l_assembly = new GameObject("Assembly");
+            l_assembly.transform.SetParent(l_scene.SceneObjects.transform);
+            MeshObject("Plate", l_assembly.transform);
+            MeshObject("Bolt", l_assembly.transform).transform.position = new Vector3(0, 1, 0);
+            SceneEntity l_entity = (SceneEntity)l_model.ParseObject(l_assembly);
+            l_model.Selection.UpdateSelectionIfNecessary(new[] { l_entity });
+            l_scene.Application.OnExecuteCommand("combineselection");
+            RunUntil(() => l_model.Selection.Entities.FirstOrDefault() is GroupEntity);
+            GroupEntity l_group = l_model.Managers.Groups.Entities.Single();
+            var l_menu = new List<IMenuItem>();
+            l_model.Managers.Groups.ContextMenuRequest(l_group, l_menu);
 
-        /// <summary>The main scene; the default player is made without its avatar, new objects go under the scene objects (SceneObjectController.Start).</summary>
-        private MainScene Start()
-        {
-            SynchronizationContext.SetSynchronizationContext(m_frames);
-            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects"));
-            l_scene.Application.DataModel.Managers.Players.ScenePartCreator = null;
-            l_scene.Application.DataModel.SetEntitySource(l_scene.SceneObjects.transform);
+            l_menu.Single(p_item => p_item.Info.m_path == "Unmerge").Execute();
+            RunUntil(() => l_model.Managers.Groups.Entities.Count == 0);
             Host.Step();
-            return l_scene;
-        }
 
-        private static void RunUntil(Func<bool> p_done)
-        {
-            DateTime l_deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!p_done())
-            {
-                Assert.True(DateTime.UtcNow < l_deadline, "the program did not finish");
-                Host.Step();
-                Thread.Sleep(1);
-            }
-        }
-
-        /// <summary>A new project opened in DESIGN, as the launcher's create and open do.</summary>
-        private static XRTwinProject NewProjectInDesign(MainScene p_scene)
-        {
-            int l_saved = 0;
-            p_scene.Serialization.SceneSaved += () => l_saved++;
-            XRTwinProject l_project = p_scene.Projects.CreateProject();
-            RunUntil(() => l_saved == 1);
-            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saved == 2);
-            return l_project;
-        }
-
-        /// <summary>"savescene", back to the launcher, and the project opened again in DESIGN.</summary>
-        private static void SaveAndReopen(MainScene p_scene)
-        {
-            int l_saved = 0;
-            p_scene.Serialization.SceneSaved += () => l_saved++;
-            p_scene.Application.OnExecuteCommand("savescene");
-            RunUntil(() => l_saved == 1);
-            p_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
-            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
-            bool l_loaded = false;
-            p_scene.Serialization.SceneLoaded += () => l_loaded = true;
-            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN);
-        }
-
-        private static GameObject MeshObject(string p_name, Transform p_parent)
-        {
-            var l_object = new GameObject(p_name);
-            l_object.transform.SetParent(p_parent);
-            l_object.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
-            l_object.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            return l_object;
+            Assert.Same(l_entity, l_model.RootEntities.Last());
+            Assert.Same(l_scene.SceneObjects.transform, l_entity.ScenePart.transform.parent);
+            Assert.Equal(new[] { "Plate", "Bolt" }, l_entity.Children.Select(p_child => ((SceneEntity)p_child).ScenePart.name));
+            Assert.Equal(new Vector3(0, 1, 0), ((SceneEntity)l_entity.Children.Last()).ScenePart.transform.position);
+            Assert.Equal(4, ((SceneEntity)l_entity.Children.First()).ScenePart.GetComponent<MeshFilter>().sharedMesh.vertexCount);
         }
 
         [Fact]
-        public void PointCloudProjectOpensAgainWithItsPoints()
+        public void RowDroppedAtTheTopOfTheHierarchyTakesItsObjectUnderTheSceneObjects()
         {
-            MainScene l_scene = Start();
-            XRTwinProject l_project = NewProjectInDesign(l_scene);
-            // What the point-cloud loader leaves in the project's assets, then hands to the manager.
-            string l_file = Path.Combine(l_project.AssetsPath, "cloud.xyz");
-            File.WriteAllLines(l_file, new[] { "0 0 0 255 0 0", "1 0 0 0 255 0", "0 2 0 0 0 255" });
-            l_scene.Application.DataModel.Managers.PointClouds.CreateEntityFromPath("cloud", l_file);
-
-            SaveAndReopen(l_scene);
-
-            PointCloudEntity l_cloud = l_scene.Application.DataModel.Managers.PointClouds.Entities.Single();
-            Assert.Same(l_scene.SceneObjects.transform, l_cloud.ScenePart.transform.parent);
-            Assert.Equal(l_file, l_cloud.PointCloudHandler.OctopclTreeServer.filePath);
-            Assert.Equal(3, l_cloud.PointCloudHandler.OctopclTreeServer.points.Count);
-            Assert.Equal(4000000f, l_cloud.PointCloudHandler.PointBudget);
-            Assert.NotNull(l_cloud.PointCloudHandler.OctopclTreeCollider);
-        }
-
-        [Fact]
-        public void EntityMovedToTheTopOfTheTreeTakesItsObjectUnderTheSceneObjects()
-        {
-            MainScene l_scene = Start();
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
             DataModel l_model = l_scene.Application.DataModel;
             GameObject l_plate = MeshObject("Plate", l_scene.SceneObjects.transform);
             MeshObject("Bolt", l_plate.transform).transform.position = new Vector3(1, 2, 3);
             SceneEntity l_bolt = (SceneEntity)l_model.ParseObject(l_plate).Children.Single();
+            var l_tree = UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>();
+            Assert.Contains(l_tree.Rows, p_row => p_row.Item == l_bolt.Parent);
 
-            // What the hierarchy does when the bolt is dropped at the top of the tree.
-            l_model.InsertChildWithoutNotify(l_bolt, null, 0);
+            // The bolt's row dragged out of the plate, dropped on the tree's empty space.
+            l_tree.Drop(new object[] { l_bolt }, null, ItemDropAction.None);
 
             Assert.Same(l_scene.SceneObjects.transform, l_bolt.ScenePart.transform.parent);
             Assert.Equal(new Vector3(1, 2, 3), l_bolt.ScenePart.transform.position);
-            Assert.Same(l_bolt, l_model.RootEntities.First());
+            Assert.Same(l_bolt, l_model.RootEntities.Last());
+            Assert.Contains(l_tree.Rows, p_row => p_row.Item == l_bolt && p_row.Depth == 0);
         }
 
         [Fact]
         public void WsFeatureAddedInDesignPutsItsReaderOnTheObjectKeptOnReopenAndRemoved()
         {
-            MainScene l_scene = Start();
-            NewProjectInDesign(l_scene);
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
             DataModel l_model = l_scene.Application.DataModel;
             SceneEntity l_lamp = (SceneEntity)l_model.ParseObject(MeshObject("Lamp", l_scene.SceneObjects.transform));
             l_model.Selection.UpdateSelectionIfNecessary(new[] { l_lamp });
@@ -153,6 +103,56 @@ namespace XRTwin.Tests
             Assert.False(l_reopened.HasFeature(Feature.WS_SETCOLOR));
             Assert.Null(l_reopened.ScenePart.GetComponent<XdeWSToSetColor>());
             Assert.Null(l_reopened.ScenePart.GetComponent<XdeWSCuller>());
+        }
+
+        [Fact]
+        public void WsSensorPostsItsTopicToTheWebServiceInSimulation()
+        {
+            var l_posts = new BlockingCollection<string>();
+            var l_port = new TcpListener(IPAddress.Loopback, 0);
+            l_port.Start();
+            var l_server = new HttpListener();
+            l_server.Prefixes.Add("http://127.0.0.1:" + ((IPEndPoint)l_port.LocalEndpoint).Port + "/");
+            l_port.Stop();
+            l_server.Start();
+            Task.Run(() =>
+            {
+                while (l_server.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext l_request = l_server.GetContext();
+                        l_posts.Add(l_request.Request.HttpMethod + " " + l_request.Request.Url.AbsolutePath + " " + new StreamReader(l_request.Request.InputStream).ReadToEnd());
+                        l_request.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            });
+            TcpListener l_physics = null;
+            try
+            {
+                MainScene l_scene = Build(m_root);
+                // The web service setting, pointed at this machine.
+                UnityEngine.Object.FindObjectOfType<XdeWebService>().url = l_server.Prefixes.Single().TrimEnd('/');
+                OpenNewProject(l_scene);
+                SceneEntity l_sensor = (SceneEntity)l_scene.Application.DataModel.ParseObject(MeshObject("Sensor", l_scene.SceneObjects.transform));
+                l_scene.Application.DataModel.Selection.UpdateSelectionIfNecessary(new[] { l_sensor });
+                l_scene.Application.OnExecuteCommand("ws_sensor");
+                // What the sensor inspector does with the topic typed.
+                l_sensor.NetworkPublisherHandler.SensorPointer = "door";
+
+                l_physics = GoToSimulation(l_scene);
+                RunUntil(() => l_posts.Count > 0);
+
+                string l_post = l_posts.Take();
+                Assert.StartsWith("POST /setTags ", l_post);
+                Assert.Contains("\\\"door\\\" : false", l_post);
+            }
+            finally
+            {
+                l_physics?.Stop();
+                l_server.Stop();
+            }
         }
     }
 }

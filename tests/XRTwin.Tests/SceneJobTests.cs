@@ -21,7 +21,7 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 29's jobs through the main scene XRTwinScenes builds: every command a first-commit
     /// controller registers reaches its handler, the dialogs opened by name, physics kept by a
-    /// project reopened, media entities on the scene's readers, the scene recorder.
+    /// project reopened, a recording of the simulation replayed in REPORTING from the launcher.
     /// </summary>
     public class SceneJobTests : IDisposable
     {
@@ -65,13 +65,13 @@ namespace XRTwin.Tests
             return l_scene;
         }
 
-        /// <summary>The scene built as the tests build it (no licence), its async work run by the frames.</summary>
-        private MainScene Build()
+        /// <summary>The scene built as the tests build it (no licence) under p_root, its async work run by the frames.</summary>
+        internal static MainScene Build(string p_root)
         {
             Host.Reset();
-            Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
+            Host.SetPaths(Path.Combine(p_root, "Data"), Path.Combine(p_root, "Persistent"));
             Host.Start();
-            return MainScene.Build(Path.Combine(m_root, "Projects"));
+            return MainScene.Build(Path.Combine(p_root, "Projects"));
         }
 
         internal static void RunUntil(Func<bool> p_done)
@@ -99,7 +99,37 @@ namespace XRTwin.Tests
             return l_project;
         }
 
-        private static GameObject MeshObject(string p_name, Transform p_parent)
+        /// <summary>"savescene", back to the launcher, and the project opened again in DESIGN.</summary>
+        internal static void SaveAndReopen(MainScene p_scene)
+        {
+            int l_saves = 0;
+            p_scene.Serialization.SceneSaved += () => l_saves++;
+            p_scene.Application.OnExecuteCommand("savescene");
+            RunUntil(() => l_saves == 1);
+            p_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
+            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && p_scene.SceneObjects.transform.childCount == 0);
+            bool l_loaded = false;
+            p_scene.Serialization.SceneLoaded += () => l_loaded = true;
+            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
+            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN);
+        }
+
+        /// <summary>
+        /// The scene switched to SIMULATION by "gotosimulation", its physics server a listener on
+        /// 127.0.0.1 (the setting pointed at this machine), which the caller stops.
+        /// </summary>
+        internal static TcpListener GoToSimulation(MainScene p_scene)
+        {
+            var l_physics = new TcpListener(IPAddress.Loopback, 0);
+            l_physics.Start();
+            p_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
+            p_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
+            p_scene.Application.OnExecuteCommand("gotosimulation");
+            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !p_scene.Application.ApplicationModeMachine.Processing);
+            return l_physics;
+        }
+
+        internal static GameObject MeshObject(string p_name, Transform p_parent)
         {
             var l_object = new GameObject(p_name);
             l_object.transform.SetParent(p_parent);
@@ -130,14 +160,14 @@ namespace XRTwin.Tests
             ["objectpicker"] = "ToolsController", ["ws_controller"] = "WebserviceController", ["ws_gripper"] = "WebserviceController",
             ["ws_sensor"] = "WebserviceController", ["ws_setcolor"] = "WebserviceController", ["ws_trigger"] = "WebserviceController",
             ["ws_conveyor"] = "WebserviceController", ["ws_assembly"] = "WebserviceController", ["ws_setposition"] = "WebserviceController",
-            ["ws_collider"] = "WebserviceController",
+            ["ws_collider"] = "WebserviceController", ["import"] = "ResourceController",
         };
 
         [Fact]
         public void EveryCommandReachesItsHandlerAndTheLicensedOnesStayRefused()
         {
             // No licence granted (the process checks its licence once: StartAndHubTests runs the refusing check).
-            MainScene l_scene = Build();
+            MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
             XRApplication l_application = l_scene.Application;
 
@@ -153,7 +183,7 @@ namespace XRTwin.Tests
         [Fact]
         public void SettingsAboutPlayerAndScenarioOpenTheirDialogs()
         {
-            MainScene l_scene = Build();
+            MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
             var l_window = (MainWindow)l_scene.Application.WindowManager;
 
@@ -172,7 +202,7 @@ namespace XRTwin.Tests
         [Fact]
         public void APhysicalisedPartAndItsHingeComeBackWhenTheProjectIsReopened()
         {
-            MainScene l_scene = Build();
+            MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
             DataModel l_model = l_scene.Application.DataModel;
             GameObject l_base = MeshObject("Base", l_scene.SceneObjects.transform);
@@ -187,17 +217,7 @@ namespace XRTwin.Tests
             l_hinge.PartType = KinematicsManager.PartType.HINGE;
             KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
             l_hinge.Axis = Vector3.up;
-            int l_saves = 0;
-            l_scene.Serialization.SceneSaved += () => l_saves++;
-            l_scene.Application.OnExecuteCommand("savescene");
-            RunUntil(() => l_saves == 1);
-            l_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
-            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && l_scene.SceneObjects.transform.childCount == 0);
-
-            bool l_loaded = false;
-            l_scene.Serialization.SceneLoaded += () => l_loaded = true;
-            l_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => l_loaded && l_scene.Application.CurrentMode == XRApplicationMode.DESIGN);
+            SaveAndReopen(l_scene);
 
             Transform l_reopenedBase = l_scene.SceneObjects.transform.Find("Base");
             Assert.NotNull(l_reopenedBase.GetComponent<XdeRigidBody>());
@@ -208,62 +228,63 @@ namespace XRTwin.Tests
         }
 
         [Fact]
-        public void ImageAndVideoFilesBecomeEntitiesOnTheScenesMediaReaders()
+        public void ARecordingOfTheSimulationReplaysInReportingFromTheLauncher()
         {
-            MainScene l_scene = Build();
+            MainScene l_scene = Build(m_root);
             XRTwinProject l_project = OpenNewProject(l_scene);
-            DataModelManagers l_managers = l_scene.Application.DataModel.Managers;
-            string l_image = Path.Combine(m_root, "photo.png");
-            File.WriteAllBytes(l_image, new Texture2D(4, 2).EncodeToPNG());
-            string l_video = Path.Combine(m_root, "clip.mp4");
-            File.WriteAllBytes(l_video, new byte[16]);
-
-            // What the import does once the file is chosen: the manager's loader brings it into the project's assets.
-            var l_images = new ImageLoader();
-            l_managers.Images.RegisterLoader(l_images);
-            l_images.Load(l_image, l_project.AssetsPath);
-            var l_videos = new VideoLoader();
-            l_managers.Videos.RegisterLoader(l_videos);
-            l_videos.Load(l_video, l_project.AssetsPath);
-            RunUntil(() => l_managers.Images.Entities.Any() && l_managers.Videos.Entities.Any());
-
-            MediaPlayer l_picture = l_managers.Images.Entities.Single().ScenePart.GetComponent<MediaPlayer>();
-            Assert.Equal(MediaPlayer.Media.IMAGE, l_picture.MediaType);
-            Assert.Equal(2f, l_picture.Screen.transform.localScale.x);
-            Assert.NotNull(l_managers.Videos.Entities.Single().ScenePart.GetComponent<UnityEngine.Video.VideoPlayer>());
-            Assert.True(File.Exists(Path.Combine(l_project.AssetsPath, "clip.mp4")));
-        }
-
-        [Fact]
-        public void TheSceneRecorderRecordsASimulationIntoTheProjectsReplays()
-        {
-            MainScene l_scene = Build();
-            XRTwinProject l_project = OpenNewProject(l_scene);
-            var l_physics = new TcpListener(IPAddress.Loopback, 0);
-            l_physics.Start();
+            DataModel l_model = l_scene.Application.DataModel;
+            GameObject l_cube = MeshObject("Cube", l_scene.SceneObjects.transform);
+            l_model.ParseObject(l_cube);
+            // Behind the licence check (the physics command is refused): what physicalising does.
+            l_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>().PhysicalizeTarget(l_cube.transform, KinematicsManager.PartType.MOBILE, false);
+            l_model.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)l_model.GetEntityFromObject(l_cube) });
+            int l_saves = 0;
+            l_scene.Serialization.SceneSaved += () => l_saves++;
+            l_scene.Application.OnExecuteCommand("savescene");
+            RunUntil(() => l_saves == 1);
+            TcpListener l_physics = GoToSimulation(l_scene);
             try
             {
-                l_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
-                l_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
-                l_scene.Application.OnExecuteCommand("gotosimulation");
-                RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION);
-                bool l_ended = false;
-                l_scene.Recorder.RecordEnded += () => l_ended = true;
-
-                // Behind the licence check (startrecording is refused): what the record command does.
-                l_scene.Recorder.recordPath = Path.Combine(l_project.ReplaysPath, "replay.xrreplay");
+                // Behind the licence check (startrecording is refused): what the record command does, the part moving meanwhile.
+                bool l_recorded = false;
+                l_scene.Recorder.ReplayLoaded += () => l_recorded = true;
+                l_scene.Recorder.recordPath = Path.Combine(l_project.ReplaysPath, "take.xrreplay");
                 l_scene.Recorder.RecordScene();
                 RunUntil(() => l_scene.Recorder.IsRecording);
-                Host.Step(10);
+                for (int l_frame = 1; l_frame <= 30; l_frame++)
+                {
+                    l_cube.transform.position = new Vector3(l_frame * 0.1f, 0, 0);
+                    Host.Step();
+                }
                 l_scene.Recorder.StopCurrentOperation();
-                RunUntil(() => l_ended);
+                RunUntil(() => l_recorded);
             }
             finally
             {
                 l_physics.Stop();
             }
+            l_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
+            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
 
-            Assert.True(new FileInfo(Path.Combine(l_project.ReplaysPath, "replay.xrreplay")).Length > 0);
+            // The launcher's replay item: the replay chosen, then "loadreplay".
+            l_scene.Projects.SelectedReplay = Path.Combine(l_project.ReplaysPath, "take.xrreplay");
+            l_scene.Application.OnExecuteCommand("loadreplay");
+            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.REPORTING);
+
+            Assert.NotNull(l_model.Managers.Players.CurrentPlayer);
+            Transform l_replayed = l_scene.SceneObjects.transform.Find("Cube");
+            Assert.True(l_scene.Recorder.FrameCount > 1);
+            l_scene.Recorder.GoToFrame(l_scene.Recorder.FrameCount - 1);
+            Host.Step(2);
+            Assert.True(l_replayed.position.x > 1f, l_replayed.position.ToString());
+            l_scene.Recorder.GoToFrame(0);
+            Host.Step(2);
+            Assert.True(l_replayed.position.x < 0.5f, l_replayed.position.ToString());
+            // Leaving: "gotolauncher" and its confirmation.
+            l_scene.Application.OnExecuteCommand("gotolauncher");
+            Host.Step(2);
+            l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
+            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
             Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
         }
     }

@@ -18,21 +18,6 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class PopupJobsTests : StudioStart
     {
-        /// <summary>A fixed Cube and, under it, a Cylinder hinged on it (KinematicsPopup), the Cylinder selected.</summary>
-        static (Transform, Transform) HingedParts()
-        {
-            var part = Primitive(PrimitiveType.Cube);
-            Physicalize(KinematicsManager.PartType.FIXED);
-            var arm = Primitive(PrimitiveType.Cylinder);
-            Physicalize(KinematicsManager.PartType.HINGE);
-            var kinematics = Open<KinematicsPopup>("PreparationMenu");
-            kinematics.OnSwitchSelectionModeAndConfirm(1);
-            Find<ObjectManager>().SelectTarget(part);
-            kinematics.OnSwitchSelectionModeAndConfirm(0);
-            kinematics.ClosePopup();
-            return (part, arm);
-        }
-
         // CheckerPopup OnCheckScene -> CheckerManager.CheckScene, a row per message (a hinge axis typed in KinematicsPopup that
         // is not a unit vector: a warning); a row's select button -> ObjectManager.SelectTarget
         [Fact]

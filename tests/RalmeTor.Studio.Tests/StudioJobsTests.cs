@@ -171,28 +171,11 @@ namespace RalmeTor.Studio.Tests
 
         // ---- Kinematics (KinematicsPopup.OnPhysicalizeCurrentObject, its parent selection -> KinematicsManager) ----
 
-        /// <summary>Base (a Cube) fixed, and under it Arm (a Cylinder at y = 0.5) hinged on Base.</summary>
-        static (Transform, Transform) Parts()
-        {
-            var objects = Find<ObjectManager>();
-            var part = Primitive(PrimitiveType.Cube);
-            Physicalize(KinematicsManager.PartType.FIXED);
-            var arm = Primitive(PrimitiveType.Cylinder);
-            arm.localPosition = new Vector3(0, 0.5f, 0);
-            Physicalize(KinematicsManager.PartType.HINGE);
-            var kinematics = Open<KinematicsPopup>("PreparationMenu");
-            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
-            objects.SelectTarget(part);
-            kinematics.OnSwitchSelectionModeAndConfirm(0);
-            kinematics.ClosePopup();
-            return (part, arm);
-        }
-
         [Fact]
         public void PartIsMadePhysicalAsAHingeOnItsParentAndBack()
         {
             Start(ApplicationManager.ApplicationMode.PREPARATION);
-            var (part, arm) = Parts();
+            var (part, arm) = HingedParts();
 
             Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
             Assert.NotNull(arm.GetComponent<XdeHingeJoint>());
@@ -212,7 +195,7 @@ namespace RalmeTor.Studio.Tests
         {
             Start(ApplicationManager.ApplicationMode.PREPARATION);
             var objects = Find<ObjectManager>();
-            var (part, arm) = Parts();
+            var (part, arm) = HingedParts();
             var importer = Find<UrdfImporter>();
             objects.SelectTarget(part.parent); // the scene objects
             var popup = Open<UrdfImporterPopup>("MainMenu");
@@ -241,7 +224,7 @@ namespace RalmeTor.Studio.Tests
         {
             Start(ApplicationManager.ApplicationMode.PREPARATION);
             var objects = Find<ObjectManager>();
-            var (part, arm) = Parts();
+            var (part, arm) = HingedParts();
             var metadata = Find<MetadataManager>();
             objects.UnselectTarget();
             var popup = Open<MetadataLoaderPopup>("MainMenu");

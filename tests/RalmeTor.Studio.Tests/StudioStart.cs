@@ -79,6 +79,22 @@ namespace RalmeTor.Studio.Tests
             popup.ClosePopup();
         }
 
+        /// <summary>Base (a Cube) fixed, and under it Arm (a Cylinder at y = 0.5) hinged on Base (KinematicsPopup, its parent picked), Arm selected.</summary>
+        protected static (Transform, Transform) HingedParts()
+        {
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.FIXED);
+            var arm = Primitive(PrimitiveType.Cylinder);
+            arm.localPosition = new Vector3(0, 0.5f, 0);
+            Physicalize(KinematicsManager.PartType.HINGE);
+            var kinematics = Open<KinematicsPopup>("PreparationMenu");
+            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
+            Find<ObjectManager>().SelectTarget(part);
+            kinematics.OnSwitchSelectionModeAndConfirm(0);
+            kinematics.ClosePopup();
+            return (part, arm);
+        }
+
         protected static Text Text(Component popup, string path) => popup.transform.Find(path).GetComponent<Text>();
 
         protected static InputField Field(Component popup, string path) => popup.transform.Find(path).GetComponent<InputField>();

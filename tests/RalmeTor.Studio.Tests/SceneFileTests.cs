@@ -23,30 +23,6 @@ namespace RalmeTor.Studio.Tests
             return s;
         }
 
-        static SceneLoaderPopup Save(string file)
-        {
-            var loader = Find<SceneLoader>();
-            var popup = Open<SceneLoaderPopup>("MainMenu");
-            loader.scenePath = file; // the save dialog's answer
-            bool? saved = null;
-            loader.SavingEnded += ok => saved = ok;
-            StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
-            Assert.True(Until(() => saved.HasValue) && saved.Value);
-            Assert.StartsWith("Saving complete", Text(popup, "LoaderFinished/LoadingMessage").text);
-            return popup;
-        }
-
-        static void Load(SceneLoaderPopup popup, string file)
-        {
-            var loader = Find<SceneLoader>();
-            loader.scenePath = file; // the open dialog's answer
-            int postLoaded = 0;
-            loader.PostLoadingEnded += () => postLoaded++;
-            popup.OnFileLoad();
-            Assert.True(Until(() => postLoaded > 0));
-            Host.Step();
-        }
-
         // A Cube, a Sphere under it (a mesh of 128+ vertices) and a physical Cylinder with its mass
         // set are saved (the popup's save button), deleted (MainMenu's delete all) and loaded back equal.
         [Fact]

@@ -95,6 +95,32 @@ namespace RalmeTor.Studio.Tests
             return (part, arm);
         }
 
+        /// <summary>The scene saved with the main menu's SceneLoaderPopup (its save button), to the path the save dialog returns.</summary>
+        protected static SceneLoaderPopup Save(string file)
+        {
+            var loader = Find<SceneLoader>();
+            var popup = Open<SceneLoaderPopup>("MainMenu");
+            loader.scenePath = file; // the save dialog's answer
+            bool? saved = null;
+            loader.SavingEnded += ok => saved = ok;
+            StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
+            Xunit.Assert.True(Until(() => saved.HasValue) && saved.Value);
+            Xunit.Assert.StartsWith("Saving complete", Text(popup, "LoaderFinished/LoadingMessage").text);
+            return popup;
+        }
+
+        /// <summary>A scene file loaded with SceneLoaderPopup.OnFileLoad, the open dialog returning file.</summary>
+        protected static void Load(SceneLoaderPopup popup, string file)
+        {
+            var loader = Find<SceneLoader>();
+            loader.scenePath = file; // the open dialog's answer
+            int postLoaded = 0;
+            loader.PostLoadingEnded += () => postLoaded++;
+            popup.OnFileLoad();
+            Xunit.Assert.True(Until(() => postLoaded > 0));
+            Host.Step();
+        }
+
         protected static Text Text(Component popup, string path) => popup.transform.Find(path).GetComponent<Text>();
 
         protected static InputField Field(Component popup, string path) => popup.transform.Find(path).GetComponent<InputField>();

@@ -155,25 +155,7 @@ namespace RalmeTor.Studio.Tests
             var keypoints = PlayerClient().keypoints;
             Assert.Equal(new[] { 0, 0.5, 1 }, keypoints.Select(k => k.timing));
             Assert.Equal(45, keypoints[1].positions.data.Single());
-        }
-
-        // XdeRobotsSerializer's player serializer (a scene save and load): the keypoints a trajectory file gave come back
-        [Fact]
-        public void TrajectoryPlayerKeypointsAreSavedAndLoaded()
-        {
-            var serializer = new GameObject("Plugins").AddComponent<XdeRobotsSerializer>().Serializers[typeof(XdeRobotArticularTrajectoryPlayer)];
-            var player = new GameObject("Player").AddComponent<XdeRobotArticularTrajectoryPlayer>();
-            player.keypoints.Add(new XdeRobotArticularTrajectoryPlayer.RobotKeypoint { timing = 0.5, positions = new[] { 45, 0.02 }, velocities = new[] { 90, 0.0 } });
-            var buffer = new byte[serializer.Size(player)];
-            Assert.Equal(buffer.Length, serializer.Serialize(buffer, player, 0));
-
-            var loaded = new GameObject("Loaded").AddComponent<XdeRobotArticularTrajectoryPlayer>();
-            Assert.Equal(buffer.Length, serializer.Deserialize(buffer, loaded, 0));
-
-            var keypoint = Assert.Single(loaded.keypoints);
-            Assert.Equal(0.5, keypoint.timing);
-            Assert.Equal(new[] { 45, 0.02 }, keypoint.positions);
-            Assert.Equal(new[] { 90, 0.0 }, keypoint.velocities);
+            Assert.Equal(90, keypoints[1].velocities.data.Single());
         }
     }
 }

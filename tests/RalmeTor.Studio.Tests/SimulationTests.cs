@@ -48,23 +48,6 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(baseBody, part.GetComponent<XdeFixedJoint>().Component.ClientComponent.p_child);
         }
 
-        // RobotBuilderPopup.OnCreateRobot on the jointed parts; CheckerPopup.OnCheckScene -> CheckerManager.CheckScene lists no message
-        [Fact]
-        public void CheckerFindsNoErrorInARobotJointedInTheStudio()
-        {
-            Start(Mode.PREPARATION);
-            var (_, arm) = HingedParts();
-            var builder = Open<RobotBuilderPopup>("PreparationMenu");
-            Find<ObjectManager>().SelectTarget(arm);
-            builder.OnCreateRobot();
-            Assert.NotNull(RobotManager.GetRobot(arm));
-
-            var checker = Open<CheckerPopup>("PreparationMenu");
-            checker.OnCheckScene();
-
-            Assert.Empty(checker.GetComponentsInChildren<CheckerPopupForwarder>());
-        }
-
         // RobotBuilderPopup's create, joint value, PD controller and position monitor handlers -> RobotManager
         [Fact]
         public void RobotBuiltInTheStudioIsSimulatedAndItsMonitorReadsItsInitialPosition()

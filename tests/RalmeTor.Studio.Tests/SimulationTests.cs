@@ -54,12 +54,14 @@ namespace RalmeTor.Studio.Tests
         {
             Start(Mode.PREPARATION);
             var (_, arm) = HingedParts();
-            var robots = Find<RobotManager>();
-            Assert.True(robots.CreateRobot(arm, "Arm robot"));
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            builder.OnCreateRobot();
             Transform robot = RobotManager.GetRobot(arm);
-            robots.SetCurrentRobotInitialPosition(robot, 0, 30);
-            Assert.True(FramePump.Run(() => robots.AddRobotPDControllerAsync(robot)));
-            Assert.True(robots.AddRobotPositionMonitor(robot));
+            Assert.NotNull(robot);
+            builder.OnSetJointValue(0, 30); // the hinge row's slider
+            builder.OnCreatePDController();
+            Assert.True(Until(() => robot.GetComponent<XdeRobotPDController>() != null));
+            builder.OnCreatePositionMonitor();
 
             StartSimulation();
 

@@ -71,8 +71,9 @@ namespace RalmeTor.Studio.Tests
             row.OnSetTorqueValue();
         }
 
-        // RobotMonitorPopup in Preparation: OnAddMonitor, OnSetRoot, a torque row's limit -> ControlManager (the joint's
-        // XdeUnitJointAdditionalParameters); in Simulation OnStartExport/OnWriteLine/OnStopExport -> ControlManager, a line of
+        // RobotMonitorPopup in Preparation: OnAddMonitor, OnSetRoot (the model takes the bodies jointed from the root), a torque
+        // row's limit -> ControlManager (the joint's XdeUnitJointAdditionalParameters); the simulation's start gives the monitor
+        // and its model their engine clients; in Simulation OnStartExport/OnWriteLine/OnStopExport -> ControlManager, a line of
         // the monitor's values per write while exporting; back in Preparation the limit of the monitor the simulation registered is edited
         [Fact]
         public void RobotMonitorKeepsTorqueLimitsAndExportsItsValuesToCsv()
@@ -86,6 +87,8 @@ namespace RalmeTor.Studio.Tests
             objects.SelectTarget(part);
             popup.OnSetRoot();
             var monitor = objects.sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
+            var bodies = new[] { part.GetComponent<XdeRigidBody>(), arm.GetComponent<XdeRigidBody>() };
+            Assert.Equal(bodies, monitor.model.bodies);
             popup.OnShowTorques();
             popup.OnShowTorques(); // Main -> Pressure -> Torques
 
@@ -95,6 +98,10 @@ namespace RalmeTor.Studio.Tests
             StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
             Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
             popup = Open<RobotMonitorPopup>("SimulationMenu");
+            // the monitor and its root's model reach the engine
+            var model = Client<xde.client.control.Model, XdeControlModel>(monitor.model);
+            Assert.Same(model, Client<xde.client.control.RobotMonitor, XdeControlRobotMonitor>(monitor).p_model);
+            Assert.Equal(bodies.Select(b => b.Component.ClientComponent), model.p_bodies);
             string file = Path.Combine(Dir, "monitor.csv");
             control.SetRobotMonitorExportFile(monitor, file); // the file dialog's answer
             popup.OnStartExport();

@@ -17,9 +17,6 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class SimulationTests : StudioStart
     {
-        static TClient Client<TClient, TBehaviour>(TBehaviour behaviour) where TClient : class, new() where TBehaviour : XdeBehaviour =>
-            ((UnityComponent<TClient, TBehaviour>)behaviour.UnityComponent)?.ClientComponent;
-
         /// <summary>The Simulation mode starts the simulation (ApplicationEvents).</summary>
         static XdeScene StartSimulation()
         {
@@ -70,35 +67,6 @@ namespace RalmeTor.Studio.Tests
             var monitor = robot.GetComponent<XdeRobotPositionMonitor>();
             Assert.NotNull(Client<xde.client.robots.RobotPositionMonitor, XdeRobotPositionMonitor>(monitor));
             Assert.Equal(30, Assert.Single(monitor.currentPosition), 9);
-        }
-
-        // RobotMonitorPopup (Simulation mode, stopped): OnAddMonitor, OnSetRoot; SimulationMenu.OnStartSimulation
-        [Fact]
-        public void RobotMonitorAddedInTheStudioMonitorsItsRootsModelInTheEngine()
-        {
-            Start(Mode.PREPARATION);
-            var (part, arm) = HingedParts();
-            var objects = Find<ObjectManager>();
-            XdeScene scene = StartSimulation();
-            var menu = Find<SimulationMenu>();
-            menu.OnStopSimulation();
-            Assert.True(Host.RunUntil(() => scene.SimulationState == SIMULATION_STATE.STOP, 300));
-            var popup = Open<RobotMonitorPopup>("SimulationMenu");
-            popup.OnAddMonitor();
-            popup.OnNextMonitor();
-            objects.SelectTarget(part);
-            popup.OnSetRoot();
-            var monitor = objects.sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
-            var bodies = new[] { part.GetComponent<XdeRigidBody>(), arm.GetComponent<XdeRigidBody>() };
-            Assert.Equal(bodies, monitor.model.bodies);
-
-            menu.OnStartSimulation();
-            Assert.True(Host.RunUntil(() => scene.SimulationState == SIMULATION_STATE.RUNNING, 300));
-            Host.Step();
-
-            var model = Client<xde.client.control.Model, XdeControlModel>(monitor.model);
-            Assert.Same(model, Client<xde.client.control.RobotMonitor, XdeControlRobotMonitor>(monitor).p_model);
-            Assert.Equal(bodies.Select(b => b.Component.ClientComponent), model.p_bodies);
         }
 
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>

@@ -121,6 +121,10 @@ namespace RalmeTor.Studio.Tests
             Host.Step();
         }
 
+        /// <summary>The engine client of a behaviour, once the simulation has registered it.</summary>
+        protected static TClient Client<TClient, TBehaviour>(TBehaviour behaviour) where TClient : class, new() where TBehaviour : RalmeTor.Core.XdeBehaviour =>
+            ((RalmeTor.Core.Component.UnityComponent<TClient, TBehaviour>)behaviour.UnityComponent)?.ClientComponent;
+
         protected static Text Text(Component popup, string path) => popup.transform.Find(path).GetComponent<Text>();
 
         protected static InputField Field(Component popup, string path) => popup.transform.Find(path).GetComponent<InputField>();

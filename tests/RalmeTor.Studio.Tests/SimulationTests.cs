@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
-using RalmeTor.Control;
 using RalmeTor.Core;
-using RalmeTor.Core.Component;
 using RalmeTor.Robots;
 using RalmeTor.Robots.Monitoring;
 using RalmeTor.Studio.UI;
@@ -18,13 +16,12 @@ namespace RalmeTor.Studio.Tests
     public class SimulationTests : StudioStart
     {
         /// <summary>The Simulation mode starts the simulation (ApplicationEvents).</summary>
-        static XdeScene StartSimulation()
+        static void StartSimulation()
         {
             StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            var scene = UnityEngine.Object.FindObjectOfType<XdeScene>();
+            var scene = Find<XdeScene>();
             Assert.True(Host.RunUntil(() => scene.SimulationState == SIMULATION_STATE.RUNNING, 300), "state: " + scene.SimulationState);
             Host.Step(2); // a step of the simulation; the mode switch's handler ends
-            return scene;
         }
 
         // Bodies and joints added at runtime join the engine when the simulation starts; each joint's client names its bodies'

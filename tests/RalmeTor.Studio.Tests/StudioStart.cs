@@ -79,6 +79,52 @@ namespace RalmeTor.Studio.Tests
             popup.ClosePopup();
         }
 
+        /// <summary>Base (a Cube) fixed, and under it Arm (a Cylinder at y = 0.5) hinged on Base (KinematicsPopup, its parent picked), Arm selected.</summary>
+        protected static (Transform, Transform) HingedParts()
+        {
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.FIXED);
+            var arm = Primitive(PrimitiveType.Cylinder);
+            arm.localPosition = new Vector3(0, 0.5f, 0);
+            Physicalize(KinematicsManager.PartType.HINGE);
+            var kinematics = Open<KinematicsPopup>("PreparationMenu");
+            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
+            Find<ObjectManager>().SelectTarget(part);
+            kinematics.OnSwitchSelectionModeAndConfirm(0);
+            kinematics.ClosePopup();
+            return (part, arm);
+        }
+
+        /// <summary>The scene saved with the main menu's SceneLoaderPopup (its save button), to the path the save dialog returns.</summary>
+        protected static SceneLoaderPopup Save(string file)
+        {
+            var loader = Find<SceneLoader>();
+            var popup = Open<SceneLoaderPopup>("MainMenu");
+            loader.scenePath = file; // the save dialog's answer
+            bool? saved = null;
+            loader.SavingEnded += ok => saved = ok;
+            StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
+            Xunit.Assert.True(Until(() => saved.HasValue) && saved.Value);
+            Xunit.Assert.StartsWith("Saving complete", Text(popup, "LoaderFinished/LoadingMessage").text);
+            return popup;
+        }
+
+        /// <summary>A scene file loaded with SceneLoaderPopup.OnFileLoad, the open dialog returning file.</summary>
+        protected static void Load(SceneLoaderPopup popup, string file)
+        {
+            var loader = Find<SceneLoader>();
+            loader.scenePath = file; // the open dialog's answer
+            int postLoaded = 0;
+            loader.PostLoadingEnded += () => postLoaded++;
+            popup.OnFileLoad();
+            Xunit.Assert.True(Until(() => postLoaded > 0));
+            Host.Step();
+        }
+
+        /// <summary>The engine client of a behaviour, once the simulation has registered it.</summary>
+        protected static TClient Client<TClient, TBehaviour>(TBehaviour behaviour) where TClient : class, new() where TBehaviour : RalmeTor.Core.XdeBehaviour =>
+            ((RalmeTor.Core.Component.UnityComponent<TClient, TBehaviour>)behaviour.UnityComponent)?.ClientComponent;
+
         protected static Text Text(Component popup, string path) => popup.transform.Find(path).GetComponent<Text>();
 
         protected static InputField Field(Component popup, string path) => popup.transform.Find(path).GetComponent<InputField>();

@@ -250,18 +250,6 @@ public static class StudioScenes
     }
 }
 
-// XDE networking's bindings of this client's settings and engine client, and the OpenVR devices,
-// which the Studio's managers inject (the scene's installer; the engine stand-in has none).
-public class ClientSettingsInstaller : Zenject.MonoInstaller
-{
-    public override void InstallBindings()
-    {
-        Container.Bind<XdeNetwork.ClientConfig>().FromInstance(XdeNetwork.ClientSettings.getClientSettings());
-        Container.Bind<XdeNetwork.XsmClient>().AsSingle();
-        Container.Bind<RalmeTor.Core.Device.OpenVRManager>().AsSingle(); // the devices TrackerManager injects
-    }
-}
-
 // The popups each mode scene holds and the menus that open them, as the scenes (engine assets, not
 // in the repo) would hold them: a table popup -> mode with the child objects the popup's
 // Awake/OnEnable/OpenPopup look up (path:components, %20 for a space in a name), and one

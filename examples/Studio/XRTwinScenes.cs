@@ -108,12 +108,12 @@ namespace XRTwin.Example
     }
 
     /// <summary>
-    /// XRTwin's main scene as the scene asset holds it: the editor and its window manager (the
-    /// launcher and default layouts, the Scene window with its viewport, the dialogs the
-    /// application opens by name), the application, every controller and handler, the physics
-    /// engine's scene parts with the loaders and their plugin serializers, and the group session's
-    /// network parts; built inactive, wired, then activated (Awake, OnEnable, Start). Missing art
-    /// (avatars, media readers, environments) is a blank placeholder.
+    /// XRTwin's main scene as the scene asset holds it: its Zenject context, the editor and its
+    /// window manager (the launcher and default layouts, the Scene window with its viewport, the
+    /// dialogs the application opens by name), the application, every controller and handler, the
+    /// physics engine's scene parts with the loaders and their plugin serializers, and the group
+    /// session's network parts; built inactive, wired, then activated (Awake, OnEnable, Start).
+    /// Missing art (avatars, media readers, environments) is a blank placeholder.
     /// </summary>
     public sealed class MainScene
     {
@@ -179,6 +179,15 @@ namespace XRTwin.Example
                 return l_object;
             }
             T Add<T>(string p_name) where T : Component => Child(p_name).AddComponent<T>();
+
+            // The scene's Zenject context, which injects the scene first: the engine's core, robots,
+            // control and haptics bindings and XDE networking's client settings, which the players'
+            // controller, the additional cameras, the web service reader and the engine scene (its
+            // injection of the parts physicalised at run time) take. Not in the scene:
+            // ApplicationStartServers, which starts the engine server's process.
+            var l_context = Add<Zenject.SceneContext>("SceneContext");
+            l_context.Installers = new Zenject.MonoInstaller[] { l_context.gameObject.AddComponent<XdeCoreInstaller>(), l_context.gameObject.AddComponent<RalmeTor.Robots.RobotsInstaller>(),
+                l_context.gameObject.AddComponent<RalmeTor.Control.RobotControlInstaller>(), l_context.gameObject.AddComponent<RalmeTor.Haptic.HapticInstaller>(), l_context.gameObject.AddComponent<ClientSettingsInstaller>() };
 
             // The editor, its window manager and layouts: the launcher's, and the default one with
             // the Scene window and the side panels (the hierarchy, the inspector).
@@ -410,12 +419,12 @@ namespace XRTwin.Example
             Host.Set(l_controller, "m_networkControllerCache", Cache<NetworkControllerCache>(l_root));
 
             p_wire?.Invoke(l_root, l_scene);
-            // The scene's execution order: the editor; the navigation and the tools controller,
-            // which need nothing to wake and which ApplicationController's OnEnable uses (the tools
-            // also reset on entering the launcher before its layout takes the Scene window away);
-            // then ApplicationController, whose Awake initialises the application (modes, data
-            // model) every other controller uses.
-            foreach (Component l_first in new Component[] { l_controller, l_tools, l_root.GetComponentInChildren<DesktopNavigation>(true), l_editor })
+            // The scene's execution order: the scene context (its own order, -9999); the editor; the
+            // navigation and the tools controller, which need nothing to wake and which
+            // ApplicationController's OnEnable uses (the tools also reset on entering the launcher
+            // before its layout takes the Scene window away); then ApplicationController, whose
+            // Awake initialises the application (modes, data model) every other controller uses.
+            foreach (Component l_first in new Component[] { l_controller, l_tools, l_root.GetComponentInChildren<DesktopNavigation>(true), l_editor, l_context })
                 l_first.transform.SetAsFirstSibling();
             l_root.SetActive(true);
             return l_scene;

@@ -53,8 +53,9 @@ namespace XRTwin
 
     /// <summary>
     /// Runs the physics of SIMULATION mode on the scene's XdeScene: it starts once the physics
-    /// server answers (or goes back to design through the stop command when it never does) and
-    /// stops when the mode is left.
+    /// server answers (or goes back to design through the stop command when it never does), the
+    /// scene objects, the puppet, the physical parts' grabs and the players joining it first, and
+    /// stops when the mode is left, before they leave it.
     /// </summary>
     public class SimulationController : MonoBehaviour
     {
@@ -63,6 +64,10 @@ namespace XRTwin
         [SerializeField] private XRApplication m_application;
         [SerializeField] private XdeServer m_xdeServer;
         [SerializeField] private XdeScene m_xdeScene;
+        [SerializeField] private SceneObjectController m_sceneController;
+        [SerializeField] private PuppetController m_puppetController;
+        [SerializeField] private Physics.UI.PhysicsController m_physicsController;
+        [SerializeField] private PlayerController m_playerController;
 
         private XdeChecker m_xdeChecker;
         private string m_stopCommand;
@@ -93,13 +98,23 @@ namespace XRTwin
             StartPhysic();
         }
 
-        private async void StartPhysic() => await m_xdeScene.StartPhysicAsync();
+        private async void StartPhysic()
+        {
+            m_sceneController.StartSimulation();
+            m_puppetController.StartSimulation();
+            m_physicsController.StartSimulation();
+            m_playerController.StartSimulation();
+            await m_xdeScene.StartPhysicAsync();
+        }
 
         public async Task StopSimulation()
         {
             StopAllCoroutines();
             if (m_xdeScene != null)
                 await m_xdeScene.StopPhysicAsync();
+            await m_sceneController.StopSimulation();
+            await m_puppetController.StopSimulation();
+            m_physicsController.StopSimulation();
         }
     }
 }

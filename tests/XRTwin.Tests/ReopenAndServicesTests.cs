@@ -22,7 +22,8 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 29 through the main scene: a top-level group combined then uncombined gives its parts
     /// back (the hierarchy's drop at the top of the tree rests on the same rule); web-service
-    /// features: a reader kept on reopen, a sensor posting to the web service in SIMULATION.
+    /// features: a reader kept on reopen, a sensor posting to the web service and a reader
+    /// taking its value from it in SIMULATION.
     /// </summary>
     public class ReopenAndServicesTests : IDisposable
     {
@@ -105,8 +106,9 @@ namespace XRTwin.Tests
             Assert.Null(l_reopened.ScenePart.GetComponent<XdeWSCuller>());
         }
 
+        /// <summary>In SIMULATION a sensor posts its topic to the web service and a set-colour reader's GET colours its part.</summary>
         [Fact]
-        public void WsSensorPostsItsTopicToTheWebServiceInSimulation()
+        public void WsFeaturesPostToAndReadFromTheWebServiceInSimulation()
         {
             var l_posts = new BlockingCollection<string>();
             var l_port = new TcpListener(IPAddress.Loopback, 0);
@@ -122,7 +124,10 @@ namespace XRTwin.Tests
                     try
                     {
                         HttpListenerContext l_request = l_server.GetContext();
-                        l_posts.Add(l_request.Request.HttpMethod + " " + l_request.Request.Url.AbsolutePath + " " + new StreamReader(l_request.Request.InputStream).ReadToEnd());
+                        if (l_request.Request.HttpMethod == "POST")
+                            l_posts.Add(l_request.Request.Url.AbsolutePath + " " + new StreamReader(l_request.Request.InputStream).ReadToEnd());
+                        byte[] l_answer = System.Text.Encoding.UTF8.GetBytes("{ \"door\" : 1 }");
+                        l_request.Response.OutputStream.Write(l_answer, 0, l_answer.Length);
                         l_request.Response.Close();
                     }
                     catch (Exception) { }
@@ -135,17 +140,22 @@ namespace XRTwin.Tests
                 // The web service setting, pointed at this machine.
                 UnityEngine.Object.FindObjectOfType<XdeWebService>().url = l_server.Prefixes.Single().TrimEnd('/');
                 OpenNewProject(l_scene);
-                SceneEntity l_sensor = (SceneEntity)l_scene.Application.DataModel.ParseObject(MeshObject("Sensor", l_scene.SceneObjects.transform));
-                l_scene.Application.DataModel.Selection.UpdateSelectionIfNecessary(new[] { l_sensor });
+                DataModel l_model = l_scene.Application.DataModel;
+                SceneEntity l_sensor = (SceneEntity)l_model.ParseObject(MeshObject("Sensor", l_scene.SceneObjects.transform));
+                SceneEntity l_lamp = (SceneEntity)l_model.ParseObject(MeshObject("Lamp", l_scene.SceneObjects.transform));
+                l_model.Selection.UpdateSelectionIfNecessary(new[] { l_sensor });
                 l_scene.Application.OnExecuteCommand("ws_sensor");
-                // What the sensor inspector does with the topic typed.
+                l_model.Selection.UpdateSelectionIfNecessary(new[] { l_lamp });
+                l_scene.Application.OnExecuteCommand("ws_setcolor");
+                // What the sensor and set-colour inspectors do with the topics typed.
                 l_sensor.NetworkPublisherHandler.SensorPointer = "door";
+                l_lamp.NetworkSubscriberHandler.ColorPointer = "/door";
 
                 l_physics = GoToSimulation(l_scene);
-                RunUntil(() => l_posts.Count > 0);
+                RunUntil(() => l_posts.Count > 0 && l_lamp.ScenePart.GetComponent<MeshRenderer>().materials[0].color == Color.green);
 
                 string l_post = l_posts.Take();
-                Assert.StartsWith("POST /setTags ", l_post);
+                Assert.StartsWith("/setTags ", l_post);
                 Assert.Contains("\\\"door\\\" : false", l_post);
             }
             finally

@@ -199,24 +199,33 @@ namespace XRTwin.Tests
             Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
         }
 
+        /// <summary>What physicalising does behind the licence check (the physics command is refused): p_part a rigid body of p_type.</summary>
+        internal static RigidBodyEntity Physicalise(MainScene p_scene, GameObject p_part, KinematicsManager.PartType p_type)
+        {
+            p_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>().PhysicalizeTarget(p_part.transform, p_type, false);
+            return (RigidBodyEntity)p_scene.Application.DataModel.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)p_scene.Application.DataModel.GetEntityFromObject(p_part) })[0];
+        }
+
+        /// <summary>A fixed base and an arm on it made a hinge around up by the joint inspector.</summary>
+        private static (GameObject Base, GameObject Arm) HingedParts(MainScene p_scene)
+        {
+            GameObject l_base = MeshObject("Base", p_scene.SceneObjects.transform);
+            GameObject l_arm = MeshObject("Arm", l_base.transform);
+            p_scene.Application.DataModel.ParseObject(l_base);
+            Physicalise(p_scene, l_base, KinematicsManager.PartType.FIXED);
+            RigidBodyHandler l_hinge = Physicalise(p_scene, l_arm, KinematicsManager.PartType.MOBILE).RigidBodyHandler;
+            l_hinge.PartType = KinematicsManager.PartType.HINGE;
+            KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
+            l_hinge.Axis = Vector3.up;
+            return (l_base, l_arm);
+        }
+
         [Fact]
         public void APhysicalisedPartAndItsHingeComeBackWhenTheProjectIsReopened()
         {
             MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
-            DataModel l_model = l_scene.Application.DataModel;
-            GameObject l_base = MeshObject("Base", l_scene.SceneObjects.transform);
-            GameObject l_arm = MeshObject("Arm", l_base.transform);
-            l_model.ParseObject(l_base);
-            // Behind the licence check (the physics command is refused): what physicalising and the joint inspector do.
-            KinematicsManager l_kinematics = l_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>();
-            l_kinematics.PhysicalizeTarget(l_base.transform, KinematicsManager.PartType.FIXED, false);
-            l_kinematics.PhysicalizeTarget(l_arm.transform, KinematicsManager.PartType.MOBILE, false);
-            l_model.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)l_model.GetEntityFromObject(l_base), (SceneEntity)l_model.GetEntityFromObject(l_arm) });
-            RigidBodyHandler l_hinge = ((RigidBodyEntity)l_model.GetEntityFromObject(l_arm)).RigidBodyHandler;
-            l_hinge.PartType = KinematicsManager.PartType.HINGE;
-            KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
-            l_hinge.Axis = Vector3.up;
+            HingedParts(l_scene);
             SaveAndReopen(l_scene);
 
             Transform l_reopenedBase = l_scene.SceneObjects.transform.Find("Base");
@@ -224,7 +233,30 @@ namespace XRTwin.Tests
             XdeHingeJoint l_joint = l_reopenedBase.Find("Arm").GetComponent<XdeHingeJoint>();
             Assert.NotNull(l_joint);
             Assert.Same(l_reopenedBase, KinematicsManager.GetPartParent(l_joint.transform));
-            Assert.Equal(Vector3.up, ((RigidBodyEntity)l_model.GetEntityFromObject(l_joint.gameObject)).RigidBodyHandler.Axis);
+            Assert.Equal(Vector3.up, ((RigidBodyEntity)l_scene.Application.DataModel.GetEntityFromObject(l_joint.gameObject)).RigidBodyHandler.Axis);
+        }
+
+        /// <summary>Parts physicalised in DESIGN join the engine when SIMULATION starts: the hinge's client joins the bodies' clients.</summary>
+        [Fact]
+        public void PartsPhysicalisedInDesignHaveTheirEngineClientsInSimulation()
+        {
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
+            var (l_base, l_arm) = HingedParts(l_scene);
+            TcpListener l_physics = GoToSimulation(l_scene);
+            try
+            {
+                RunUntil(() => l_arm.GetComponent<XdeHingeJoint>().Component?.ClientComponent != null);
+            }
+            finally
+            {
+                l_physics.Stop();
+            }
+
+            xde.client.core.Joint l_hinge = l_arm.GetComponent<XdeHingeJoint>().Component.ClientComponent;
+            Assert.NotNull(l_hinge.p_parent);
+            Assert.Same(l_base.GetComponent<XdeRigidBody>().Component.ClientComponent, l_hinge.p_parent);
+            Assert.Same(l_arm.GetComponent<XdeRigidBody>().Component.ClientComponent, l_hinge.p_child);
         }
 
         [Fact]
@@ -235,9 +267,7 @@ namespace XRTwin.Tests
             DataModel l_model = l_scene.Application.DataModel;
             GameObject l_cube = MeshObject("Cube", l_scene.SceneObjects.transform);
             l_model.ParseObject(l_cube);
-            // Behind the licence check (the physics command is refused): what physicalising does.
-            l_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>().PhysicalizeTarget(l_cube.transform, KinematicsManager.PartType.MOBILE, false);
-            l_model.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)l_model.GetEntityFromObject(l_cube) });
+            Physicalise(l_scene, l_cube, KinematicsManager.PartType.MOBILE);
             int l_saves = 0;
             l_scene.Serialization.SceneSaved += () => l_saves++;
             l_scene.Application.OnExecuteCommand("savescene");

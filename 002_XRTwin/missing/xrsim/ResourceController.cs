@@ -1,6 +1,7 @@
 // XRTwin's own code, missing from the first commit: the scene controller that owns the file
 // loaders (image, video, audio, point cloud) while a project is open and joins each to the
-// entity manager that turns its loaded file into an entity. Its "import" command (design mode)
+// entity manager that turns its loaded file into an entity; it also gives the media managers the
+// scene objects of media entities made from saved data. Its "import" command (design mode)
 // asks for a file and hands it to the loader of its extension, or else to CadImporter, whose
 // model ModelImporter places; the progress dialog follows the import and a failure ends in a
 // warning.
@@ -35,6 +36,15 @@ namespace XRTwin.Data
         public string[] Commands => new[] { IMPORT_CMD };
 
         private void OnEnable() => m_application.RegisterHandler(this);
+
+        /// <summary>A media entity made from saved data (an opened project, a session's copy) gets its scene object from its file, as an imported one does.</summary>
+        private void Start()
+        {
+            DataModelManagers l_managers = m_application.DataModel.Managers;
+            l_managers.Images.ScenePartCreator = p_entity => l_managers.Images.CreateImagePlayer(((ImageEntity)p_entity).Path);
+            l_managers.Videos.ScenePartCreator = p_entity => l_managers.Videos.CreateVideoPlayer(((VideoEntity)p_entity).Path);
+            l_managers.Audios.ScenePartCreator = p_entity => l_managers.Audios.CreateAudioPlayer(((AudioEntity)p_entity).Path);
+        }
 
         private void OnDisable() => m_application.UnregisterHandler(this);
 

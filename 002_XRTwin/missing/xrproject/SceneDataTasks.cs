@@ -89,8 +89,10 @@ namespace XRTwin.Data
         /// after the highest. Each entity is bound to the scene object the scene file loaded for
         /// it (the one SceneSerializer.oldUidToNewGO maps the uid it saved to, else the child of its
         /// parent's object, or of the managers' Source for a root entity, that bears its name),
-        /// else to the one its manager's ScenePartCreator makes. A task that read nothing (failed)
-        /// builds nothing.
+        /// else to the one its manager's ScenePartCreator makes. A media entity's object is made
+        /// again from its file by its manager's creator (the scene file keeps no player): the
+        /// loaded copy goes once its children's objects have moved. A task that read nothing
+        /// (failed) builds nothing.
         /// </summary>
         public static void FinalizeLoad(this DataModel p_model, DeserializerTask p_task)
         {
@@ -100,6 +102,7 @@ namespace XRTwin.Data
             var l_creators = new Dictionary<IEntityManager, Func<Entity, GameObject>>();
             var l_bound = new HashSet<GameObject>();
             var l_uids = new Dictionary<int, int>();
+            var l_copies = new List<GameObject>();
             foreach (EntityData l_data in p_task.Data)
                 SavedUids(l_data, l_uids);
             foreach (IEntityManager l_manager in l_managers.Values)
@@ -107,7 +110,14 @@ namespace XRTwin.Data
                 l_manager.BeginOperation(EntityOperation.MULTI_CREATION);
                 Func<Entity, GameObject> l_creator = l_creators[l_manager] = l_manager.ScenePartCreator;
                 Transform l_source = l_manager.Source;
-                l_manager.ScenePartCreator = p_entity => LoadedScenePart(p_entity, l_source, l_bound, l_uids) ?? l_creator?.Invoke(p_entity);
+                l_manager.ScenePartCreator = p_entity =>
+                {
+                    GameObject l_loaded = LoadedScenePart(p_entity, l_source, l_bound, l_uids);
+                    if (l_loaded == null || l_creator == null || !p_entity.HasFeature(Feature.MEDIA))
+                        return l_loaded ?? l_creator?.Invoke(p_entity);
+                    l_copies.Add(l_loaded);
+                    return l_creator(p_entity);
+                };
             }
             try
             {
@@ -118,6 +128,7 @@ namespace XRTwin.Data
             {
                 foreach (IEntityManager l_manager in l_managers.Values)
                     l_manager.ScenePartCreator = l_creators[l_manager];
+                l_copies.ForEach(UnityEngine.Object.Destroy);
             }
             foreach (IEntityManager l_manager in l_managers.Values)
                 l_manager.EndOperation();

@@ -75,6 +75,7 @@ namespace XRTwin.Tests
             AudioEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single();
             Assert.Equal(l_sound.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_wav), l_reopened.Path);
+            RunUntil(() => l_reopened.MediaPlayer.AudioPlayer.clip != null);
         }
 
         [Fact]
@@ -94,6 +95,9 @@ namespace XRTwin.Tests
             Assert.Equal(l_image.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_png), l_reopened.Path);
             Assert.Equal(File.ReadAllBytes(l_png), File.ReadAllBytes(l_reopened.Path));
+            l_texture = (Texture2D)l_reopened.MediaPlayer.ScreenMeshRenderer.material.GetTexture("_EmissionMap");
+            Assert.Equal((6, 3), (l_texture.width, l_texture.height));
+            Assert.Single(l_scene.SceneObjects.GetComponentsInChildren<MeshRenderer>());
         }
 
         [Fact]
@@ -111,6 +115,7 @@ namespace XRTwin.Tests
             Assert.Equal(l_video.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_mp4), l_reopened.Path);
             Assert.True(File.Exists(l_reopened.Path));
+            Assert.Equal(AssetOf(l_scene, l_mp4), l_reopened.MediaPlayer.VideoPlayer.url);
         }
 
         [Fact]

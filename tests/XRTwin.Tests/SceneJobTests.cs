@@ -21,7 +21,9 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 29's jobs through the main scene XRTwinScenes builds: every command a first-commit
     /// controller registers reaches its handler, the dialogs opened by name, physics kept by a
-    /// project reopened, a recording of the simulation replayed in REPORTING from the launcher.
+    /// project reopened and reaching the engine in SIMULATION, a recording of the simulation
+    /// replayed in REPORTING from the launcher. Its helpers start, open and save as the other
+    /// main-scene tests do.
     /// </summary>
     public class SceneJobTests : IDisposable
     {
@@ -74,9 +76,9 @@ namespace XRTwin.Tests
             return MainScene.Build(Path.Combine(p_root, "Projects"));
         }
 
-        internal static void RunUntil(Func<bool> p_done)
+        internal static void RunUntil(Func<bool> p_done, int p_seconds = 20)
         {
-            DateTime l_end = DateTime.UtcNow.AddSeconds(20);
+            DateTime l_end = DateTime.UtcNow.AddSeconds(p_seconds);
             while (!p_done())
             {
                 Assert.True(DateTime.UtcNow < l_end, "the program did not finish");
@@ -99,13 +101,18 @@ namespace XRTwin.Tests
             return l_project;
         }
 
-        /// <summary>"savescene", back to the launcher, and the project opened again in DESIGN.</summary>
-        internal static void SaveAndReopen(MainScene p_scene)
+        /// <summary>"savescene", until the project is saved.</summary>
+        internal static void Save(MainScene p_scene)
         {
             int l_saves = 0;
             p_scene.Serialization.SceneSaved += () => l_saves++;
             p_scene.Application.OnExecuteCommand("savescene");
             RunUntil(() => l_saves == 1);
+        }
+
+        /// <summary>Back to the launcher, and the project opened again in DESIGN.</summary>
+        internal static void Reopen(MainScene p_scene)
+        {
             p_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && p_scene.SceneObjects.transform.childCount == 0);
             bool l_loaded = false;
@@ -114,16 +121,26 @@ namespace XRTwin.Tests
             RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN);
         }
 
-        /// <summary>
-        /// The scene switched to SIMULATION by "gotosimulation", its physics server a listener on
-        /// 127.0.0.1 (the setting pointed at this machine), which the caller stops.
-        /// </summary>
-        internal static TcpListener GoToSimulation(MainScene p_scene)
+        internal static void SaveAndReopen(MainScene p_scene)
+        {
+            Save(p_scene);
+            Reopen(p_scene);
+        }
+
+        /// <summary>The physics server setting pointed at a listener on 127.0.0.1, which the caller stops.</summary>
+        internal static TcpListener PhysicsServer(MainScene p_scene)
         {
             var l_physics = new TcpListener(IPAddress.Loopback, 0);
             l_physics.Start();
             p_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
             p_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
+            return l_physics;
+        }
+
+        /// <summary>The scene switched to SIMULATION by "gotosimulation", its physics server a loopback listener (PhysicsServer).</summary>
+        internal static TcpListener GoToSimulation(MainScene p_scene)
+        {
+            TcpListener l_physics = PhysicsServer(p_scene);
             p_scene.Application.OnExecuteCommand("gotosimulation");
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !p_scene.Application.ApplicationModeMachine.Processing);
             return l_physics;
@@ -268,10 +285,7 @@ namespace XRTwin.Tests
             GameObject l_cube = MeshObject("Cube", l_scene.SceneObjects.transform);
             l_model.ParseObject(l_cube);
             Physicalise(l_scene, l_cube, KinematicsManager.PartType.MOBILE);
-            int l_saves = 0;
-            l_scene.Serialization.SceneSaved += () => l_saves++;
-            l_scene.Application.OnExecuteCommand("savescene");
-            RunUntil(() => l_saves == 1);
+            Save(l_scene);
             TcpListener l_physics = GoToSimulation(l_scene);
             try
             {

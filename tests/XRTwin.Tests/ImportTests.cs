@@ -179,6 +179,7 @@ namespace XRTwin.Tests
 
             ModelEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<ModelEntity>().Single();
             Assert.Equal(l_model.Id, l_reopened.Id);
+            Assert.Same(l_scene.SceneObjects.transform, l_reopened.ScenePart.transform.parent);
             Mesh l_mesh = l_reopened.ScenePart.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(4, l_mesh.triangles.Length / 3);
             Assert.Equal(new Vector3(2, 3, 4), l_mesh.bounds.size);

@@ -4,15 +4,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using GARTATRO.RuntimeEditor;
-using UnityStandIn;
 using Xunit;
 using XRTwin.Example;
 using XRTwin.Network;
+using static XRTwin.Tests.SceneJobTests;
 
 namespace XRTwin.Tests
 {
@@ -29,26 +27,14 @@ namespace XRTwin.Tests
             SynchronizationContext.SetSynchronizationContext(null);
         }
 
-        private static ushort FreePort()
-        {
-            var l_listener = new TcpListener(IPAddress.Loopback, 0);
-            l_listener.Start();
-            ushort l_port = (ushort)((IPEndPoint)l_listener.LocalEndpoint).Port;
-            l_listener.Stop();
-            return l_port;
-        }
-
         /// <summary>The main scene with a new project (its projects in m_root/Projects), async work run by the frames.</summary>
         private MainScene Scene()
         {
-            Host.Reset();
-            Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
-            Host.Start();
-            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects"));
+            MainScene l_scene = Build(m_root);
             bool l_saved = false;
             l_scene.Serialization.SceneSaved += () => l_saved = true;
             l_scene.Projects.CreateProject();
-            StepUntil(() => l_saved);
+            RunUntil(() => l_saved);
             return l_scene;
         }
 
@@ -67,22 +53,10 @@ namespace XRTwin.Tests
             l_model.Session = l_session;
         }
 
-        /// <summary>Runs frames until p_condition holds (the peers' messages cross the loopback meanwhile).</summary>
-        private static void StepUntil(Func<bool> p_condition, int p_seconds = 20)
-        {
-            DateTime l_end = DateTime.UtcNow.AddSeconds(p_seconds);
-            while (!p_condition())
-            {
-                Assert.True(DateTime.UtcNow < l_end, "condition not reached in time");
-                Host.Step();
-                Thread.Sleep(2);
-            }
-        }
-
         private static async Task Switch(XRApplication p_application, NetworkMode p_mode)
         {
             Task l_switch = p_application.SwitchNetworkMode(p_mode);
-            StepUntil(() => l_switch.IsCompleted);
+            RunUntil(() => l_switch.IsCompleted);
             await l_switch;
         }
 
@@ -116,7 +90,7 @@ namespace XRTwin.Tests
         {
             MainScene l_scene = Scene();
             XRApplication l_application = l_scene.Application;
-            HostSession(l_scene, FreePort());
+            HostSession(l_scene, NetworkTests.FreePort());
             List<NetworkMode> l_modes = FollowModes(l_application);
             Assert.Equal(NetworkMode.SOLO, l_application.CurrentNetworkMode);
 
@@ -157,7 +131,7 @@ namespace XRTwin.Tests
         public async Task ASecondProcessJoinsThroughTheJoinDialogAndTheLobbyChatReachesBothHistories()
         {
             MainScene l_host = Scene();
-            ushort l_port = FreePort();
+            ushort l_port = NetworkTests.FreePort();
             HostSession(l_host, l_port);
             var l_hostMessages = new List<Message>();
             l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += l_hostMessages.Add;
@@ -168,13 +142,13 @@ namespace XRTwin.Tests
             try
             {
                 // The viewer has the host's project: both are in the session, then the viewer speaks.
-                StepUntil(() => l_hostMessages.Count == 1, 60);
+                RunUntil(() => l_hostMessages.Count == 1, 60);
                 Assert.Equal(new[] { "Host/red", "Viewer/blue" }, l_host.Application.NetworkDataModel.ReadOnlyClientRegistry.Select(p_client => p_client.Value.name + "/" + p_client.Value.color));
                 // As the lobby chat sends: the draft is staged, then the command sends it.
                 l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.LocalMessage = new Message("Salut");
                 l_host.Application.OnExecuteCommand(NetworkLobbyController.SEND_LOBBY_MESSAGE_CMD);
                 // The viewer leaves once it has both messages.
-                StepUntil(() => l_viewer.HasExited && l_host.Application.NetworkDataModel.ReadOnlyClientRegistry.Count == 1, 60);
+                RunUntil(() => l_viewer.HasExited && l_host.Application.NetworkDataModel.ReadOnlyClientRegistry.Count == 1, 60);
             }
             finally
             {
@@ -193,7 +167,7 @@ namespace XRTwin.Tests
         public async Task AViewerWithoutTheHostsProjectIsSentBackToSoloAndNeverEntersTheLobby()
         {
             MainScene l_host = Scene();
-            ushort l_port = FreePort();
+            ushort l_port = NetworkTests.FreePort();
             HostSession(l_host, l_port);
             await Switch(l_host.Application, NetworkMode.HOST);
             await Switch(l_host.Application, NetworkMode.HOST);
@@ -202,7 +176,7 @@ namespace XRTwin.Tests
             string[] l_peers;
             try
             {
-                StepUntil(() => l_viewer.HasExited, 60);
+                RunUntil(() => l_viewer.HasExited, 60);
                 l_peers = l_host.Application.NetworkDataModel.ReadOnlyClientRegistry.Select(p_client => p_client.Value.name).ToArray();
             }
             finally

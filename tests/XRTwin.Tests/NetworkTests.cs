@@ -15,7 +15,8 @@ namespace XRTwin.Tests
     /// <summary>Group sessions on 127.0.0.1, the session payloads and the voice states.</summary>
     public class NetworkTests
     {
-        private static ushort FreePort()
+        /// <summary>A port free on 127.0.0.1.</summary>
+        internal static ushort FreePort()
         {
             var l_listener = new TcpListener(IPAddress.Loopback, 0);
             l_listener.Start();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,6 +21,7 @@ using XRTwin.AppLogic.Scene;
 using XRTwin.Data;
 using XRTwin.Network;
 using XRTwin.Physics.UI;
+using static XRTwin.Tests.SceneJobTests;
 
 namespace XRTwin.Tests
 {
@@ -52,24 +52,6 @@ namespace XRTwin.Tests
         {
             if (p_type == LogType.Exception || p_type == LogType.Error)
                 m_errors.Add(p_message);
-        }
-
-        /// <summary>A physics server answering on 127.0.0.1, as the simulation checker needs.</summary>
-        private void StartPhysicsServer(MainScene p_scene)
-        {
-            m_physicsServer = new TcpListener(IPAddress.Loopback, 0);
-            m_physicsServer.Start();
-            p_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
-            p_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)m_physicsServer.LocalEndpoint).Port;
-        }
-
-        /// <summary>A new project, opened in DESIGN as the launcher opens it (its load creates the default player).</summary>
-        private static void OpenNewProject(MainScene p_scene) => SceneJobTests.OpenNewProject(p_scene);
-
-        /// <summary>The player a scene or replay load creates, with its avatar from the scene's player library.</summary>
-        private static void AddDefaultPlayer(MainScene p_scene)
-        {
-            p_scene.Application.DataModel.Managers.Players.CreateDefaultPlayer();
         }
 
         private static XRApplicationMode Switch(MainScene p_scene, XRApplicationMode p_mode)
@@ -106,13 +88,14 @@ namespace XRTwin.Tests
             l_scene.TopBar.PlayButton.SetIsOnWithoutNotify(true);
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.SIMULATION));
             Assert.False(l_scene.TopBar.PlayButton.isOn);
-            StartPhysicsServer(l_scene);
+            m_physicsServer = PhysicsServer(l_scene);
             Assert.Equal(XRApplicationMode.SIMULATION, Switch(l_scene, XRApplicationMode.SIMULATION));
             Assert.Equal(XRApplicationMode.SIMULATION, Switch(l_scene, XRApplicationMode.REPORTING));
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.DESIGN));
             Assert.Equal(XRApplicationMode.LAUNCHER, Switch(l_scene, XRApplicationMode.LAUNCHER));
             Assert.Empty(l_scene.Application.DataModel.Managers.Players.Entities);
-            AddDefaultPlayer(l_scene);
+            // The player a scene or replay load creates, with its avatar from the scene's player library.
+            l_scene.Application.DataModel.Managers.Players.CreateDefaultPlayer();
             Assert.Equal(XRApplicationMode.REPORTING, Switch(l_scene, XRApplicationMode.REPORTING));
             Assert.Equal(XRApplicationMode.REPORTING, Switch(l_scene, XRApplicationMode.DESIGN));
             Assert.Equal(XRApplicationMode.LAUNCHER, Switch(l_scene, XRApplicationMode.LAUNCHER));
@@ -126,7 +109,7 @@ namespace XRTwin.Tests
             MainScene l_scene = MainScene.Build(m_root);
             OpenNewProject(l_scene);
             Switch(l_scene, XRApplicationMode.DESIGN);
-            StartPhysicsServer(l_scene);
+            m_physicsServer = PhysicsServer(l_scene);
             XdeAsbScenario l_scenario = ScenarioManager.AddAssemblyScenario(l_scene.SceneObjects);
             // A placing step with no part and no keypoint to place it on.
             var l_step = new GameObject("Placing").AddComponent<XdeAsbPlacing>();
@@ -147,7 +130,7 @@ namespace XRTwin.Tests
             MainScene l_scene = MainScene.Build(m_root);
             OpenNewProject(l_scene);
             Switch(l_scene, XRApplicationMode.DESIGN);
-            StartPhysicsServer(l_scene);
+            m_physicsServer = PhysicsServer(l_scene);
 
             l_scene.Application.OnExecuteCommand("gotosimulation");
             Assert.True(Host.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION, 200));

@@ -111,11 +111,8 @@ namespace XRTwin.Tests
         public void WsFeaturesPostToAndReadFromTheWebServiceInSimulation()
         {
             var l_posts = new BlockingCollection<string>();
-            var l_port = new TcpListener(IPAddress.Loopback, 0);
-            l_port.Start();
             var l_server = new HttpListener();
-            l_server.Prefixes.Add("http://127.0.0.1:" + ((IPEndPoint)l_port.LocalEndpoint).Port + "/");
-            l_port.Stop();
+            l_server.Prefixes.Add("http://127.0.0.1:" + NetworkTests.FreePort() + "/");
             l_server.Start();
             Task.Run(() =>
             {

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using GARTATRO.RuntimeEditor;
 using GARTATRO.XRSuite.UI;
 using LS.XRSuite.UI;
@@ -7,7 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
-using XRTwin.AppLogic.Scene.Cameras;
+using XRTwin.Example;
 using XRTwin.Settings;
 
 namespace XRTwin.Tests
@@ -86,26 +89,19 @@ namespace XRTwin.Tests
         [Fact]
         public void TheMeasureCommandSwitchesTheToolsControllerToMeasuringAndBack()
         {
-            Host.Reset();
-            var l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
-            ToolsController l_tools = Inactive<ToolsController>("Tools");
-            Host.Set(l_tools, "m_application", l_application);
-            Host.Set(l_tools, "m_viewportController", Inactive<ViewportController>("Viewports"));
-            Host.Set(l_tools, "m_statisticsToggle", new GameObject("Statistics").AddComponent<XRToggle>());
-            Host.Set(l_tools, "m_externalTools", new List<ExternalTool>());
-            l_application.Init(new ControllerCache { toolsController = l_tools, settingsController = Settings(l_application) }, 
-                new NetworkControllerCache { connectionController = Inactive<Network.NetworkConnectionController>("Network") }, () => true);
-            l_tools.gameObject.SetActive(true);
-            Host.Step();
+            MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-tools-" + Guid.NewGuid().ToString("N")));
+            SceneJobTests.OpenNewProject(l_scene);
+            ToolsController l_tools = l_scene.Application.transform.parent.GetComponentInChildren<ToolsController>();
             var l_changes = new List<InteractiveTool>();
             l_tools.ToolChanged += l_changes.Add;
 
-            l_application.OnExecuteCommand("measure");
+            l_scene.Application.OnExecuteCommand("measure");
             Assert.Equal(InteractiveTool.MEASURE, l_tools.CurrentTool);
-            l_application.OnExecuteCommand("measure");
+            l_scene.Application.OnExecuteCommand("measure");
 
             Assert.Equal(InteractiveTool.SELECTION, l_tools.CurrentTool);
             Assert.Equal(new[] { InteractiveTool.MEASURE, InteractiveTool.SELECTION }, l_changes.ToArray());
+            SynchronizationContext.SetSynchronizationContext(null);
         }
     }
 }

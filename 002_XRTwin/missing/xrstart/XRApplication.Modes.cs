@@ -68,13 +68,10 @@ namespace XRTwin
                 p_controllers.toolsController, SceneCameraManager, p_canStartSimulation);
             // The handlers the application owns: node creation and the navigation's focus.
             RegisterHandler(new UI.NodeController(this));
-            if (p_controllers.desktopNavigation != null)
-            {
-                RegisterHandler(p_controllers.desktopNavigation);
-                // What the focus command frames: the selected entities' scene objects.
-                p_controllers.desktopNavigation.GetSelectedTransform = () => DataModel.Selection.Entities
-                    .Where(p_entity => p_entity.ScenePart != null).Select(p_entity => p_entity.ScenePart.transform).ToArray();
-            }
+            RegisterHandler(p_controllers.desktopNavigation);
+            // What the focus command frames: the selected entities' scene objects.
+            p_controllers.desktopNavigation.GetSelectedTransform = () => DataModel.Selection.Entities
+                .Where(p_entity => p_entity.ScenePart != null).Select(p_entity => p_entity.ScenePart.transform).ToArray();
             Debug.Log($"[{nameof(XRApplication)}] Initialized in {CurrentMode}");
         }
 

@@ -31,10 +31,7 @@ namespace XRTwin.Tests
         private MainScene Scene()
         {
             MainScene l_scene = Build(m_root);
-            bool l_saved = false;
-            l_scene.Serialization.SceneSaved += () => l_saved = true;
-            l_scene.Projects.CreateProject();
-            RunUntil(() => l_saved);
+            CreateProject(l_scene);
             return l_scene;
         }
 

@@ -87,17 +87,26 @@ namespace XRTwin.Tests
             }
         }
 
-        /// <summary>A new project, opened in DESIGN as the launcher opens it (and saved once opened).</summary>
-        internal static XRTwinProject OpenNewProject(MainScene p_scene)
+        /// <summary>The launcher's new project: made current and saved, the application still in the launcher.</summary>
+        internal static XRTwinProject CreateProject(MainScene p_scene)
         {
             int l_saves = 0;
             p_scene.Serialization.SceneSaved += () => l_saves++;
             XRTwinProject l_project = p_scene.Projects.CreateProject();
             RunUntil(() => l_saves == 1);
+            return l_project;
+        }
+
+        /// <summary>A new project, opened in DESIGN as the launcher opens it (and saved once opened).</summary>
+        internal static XRTwinProject OpenNewProject(MainScene p_scene)
+        {
+            XRTwinProject l_project = CreateProject(p_scene);
+            int l_saves = 0;
+            p_scene.Serialization.SceneSaved += () => l_saves++;
             bool l_loaded = false;
             p_scene.Serialization.SceneLoaded += () => l_loaded = true;
             p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 2);
+            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 1);
             return l_project;
         }
 

@@ -75,6 +75,7 @@ namespace XRTwin.Tests
             AudioEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single();
             Assert.Equal(l_sound.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_wav), l_reopened.Path);
+            RunUntil(() => l_reopened.MediaPlayer.AudioPlayer.clip != null);
         }
 
         [Fact]
@@ -94,6 +95,9 @@ namespace XRTwin.Tests
             Assert.Equal(l_image.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_png), l_reopened.Path);
             Assert.Equal(File.ReadAllBytes(l_png), File.ReadAllBytes(l_reopened.Path));
+            l_texture = (Texture2D)l_reopened.MediaPlayer.ScreenMeshRenderer.material.GetTexture("_EmissionMap");
+            Assert.Equal((6, 3), (l_texture.width, l_texture.height));
+            Assert.Single(l_scene.SceneObjects.GetComponentsInChildren<MeshRenderer>());
         }
 
         [Fact]
@@ -111,6 +115,7 @@ namespace XRTwin.Tests
             Assert.Equal(l_video.Id, l_reopened.Id);
             Assert.Equal(AssetOf(l_scene, l_mp4), l_reopened.Path);
             Assert.True(File.Exists(l_reopened.Path));
+            Assert.Equal(AssetOf(l_scene, l_mp4), l_reopened.MediaPlayer.VideoPlayer.url);
         }
 
         [Fact]
@@ -174,6 +179,7 @@ namespace XRTwin.Tests
 
             ModelEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<ModelEntity>().Single();
             Assert.Equal(l_model.Id, l_reopened.Id);
+            Assert.Same(l_scene.SceneObjects.transform, l_reopened.ScenePart.transform.parent);
             Mesh l_mesh = l_reopened.ScenePart.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(4, l_mesh.triangles.Length / 3);
             Assert.Equal(new Vector3(2, 3, 4), l_mesh.bounds.size);

@@ -21,7 +21,9 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 29's jobs through the main scene XRTwinScenes builds: every command a first-commit
     /// controller registers reaches its handler, the dialogs opened by name, physics kept by a
-    /// project reopened, a recording of the simulation replayed in REPORTING from the launcher.
+    /// project reopened and reaching the engine in SIMULATION, a recording of the simulation
+    /// replayed in REPORTING from the launcher. Its helpers start, open and save as the other
+    /// main-scene tests do.
     /// </summary>
     public class SceneJobTests : IDisposable
     {
@@ -74,9 +76,9 @@ namespace XRTwin.Tests
             return MainScene.Build(Path.Combine(p_root, "Projects"));
         }
 
-        internal static void RunUntil(Func<bool> p_done)
+        internal static void RunUntil(Func<bool> p_done, int p_seconds = 20)
         {
-            DateTime l_end = DateTime.UtcNow.AddSeconds(20);
+            DateTime l_end = DateTime.UtcNow.AddSeconds(p_seconds);
             while (!p_done())
             {
                 Assert.True(DateTime.UtcNow < l_end, "the program did not finish");
@@ -85,27 +87,41 @@ namespace XRTwin.Tests
             }
         }
 
-        /// <summary>A new project, opened in DESIGN as the launcher opens it (and saved once opened).</summary>
-        internal static XRTwinProject OpenNewProject(MainScene p_scene)
+        /// <summary>The launcher's new project: made current and saved, the application still in the launcher.</summary>
+        internal static XRTwinProject CreateProject(MainScene p_scene)
         {
             int l_saves = 0;
             p_scene.Serialization.SceneSaved += () => l_saves++;
             XRTwinProject l_project = p_scene.Projects.CreateProject();
             RunUntil(() => l_saves == 1);
-            bool l_loaded = false;
-            p_scene.Serialization.SceneLoaded += () => l_loaded = true;
-            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
-            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 2);
             return l_project;
         }
 
-        /// <summary>"savescene", back to the launcher, and the project opened again in DESIGN.</summary>
-        internal static void SaveAndReopen(MainScene p_scene)
+        /// <summary>A new project, opened in DESIGN as the launcher opens it (and saved once opened).</summary>
+        internal static XRTwinProject OpenNewProject(MainScene p_scene)
+        {
+            XRTwinProject l_project = CreateProject(p_scene);
+            int l_saves = 0;
+            p_scene.Serialization.SceneSaved += () => l_saves++;
+            bool l_loaded = false;
+            p_scene.Serialization.SceneLoaded += () => l_loaded = true;
+            p_scene.Serialization.OpenCurrentProject(XRApplicationMode.DESIGN);
+            RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN && l_saves == 1);
+            return l_project;
+        }
+
+        /// <summary>"savescene", until the project is saved.</summary>
+        internal static void Save(MainScene p_scene)
         {
             int l_saves = 0;
             p_scene.Serialization.SceneSaved += () => l_saves++;
             p_scene.Application.OnExecuteCommand("savescene");
             RunUntil(() => l_saves == 1);
+        }
+
+        /// <summary>Back to the launcher, and the project opened again in DESIGN.</summary>
+        internal static void Reopen(MainScene p_scene)
+        {
             p_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && p_scene.SceneObjects.transform.childCount == 0);
             bool l_loaded = false;
@@ -114,16 +130,26 @@ namespace XRTwin.Tests
             RunUntil(() => l_loaded && p_scene.Application.CurrentMode == XRApplicationMode.DESIGN);
         }
 
-        /// <summary>
-        /// The scene switched to SIMULATION by "gotosimulation", its physics server a listener on
-        /// 127.0.0.1 (the setting pointed at this machine), which the caller stops.
-        /// </summary>
-        internal static TcpListener GoToSimulation(MainScene p_scene)
+        internal static void SaveAndReopen(MainScene p_scene)
+        {
+            Save(p_scene);
+            Reopen(p_scene);
+        }
+
+        /// <summary>The physics server setting pointed at a listener on 127.0.0.1, which the caller stops.</summary>
+        internal static TcpListener PhysicsServer(MainScene p_scene)
         {
             var l_physics = new TcpListener(IPAddress.Loopback, 0);
             l_physics.Start();
             p_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
             p_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
+            return l_physics;
+        }
+
+        /// <summary>The scene switched to SIMULATION by "gotosimulation", its physics server a loopback listener (PhysicsServer).</summary>
+        internal static TcpListener GoToSimulation(MainScene p_scene)
+        {
+            TcpListener l_physics = PhysicsServer(p_scene);
             p_scene.Application.OnExecuteCommand("gotosimulation");
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !p_scene.Application.ApplicationModeMachine.Processing);
             return l_physics;
@@ -199,24 +225,33 @@ namespace XRTwin.Tests
             Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
         }
 
+        /// <summary>What physicalising does behind the licence check (the physics command is refused): p_part a rigid body of p_type.</summary>
+        internal static RigidBodyEntity Physicalise(MainScene p_scene, GameObject p_part, KinematicsManager.PartType p_type)
+        {
+            p_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>().PhysicalizeTarget(p_part.transform, p_type, false);
+            return (RigidBodyEntity)p_scene.Application.DataModel.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)p_scene.Application.DataModel.GetEntityFromObject(p_part) })[0];
+        }
+
+        /// <summary>A fixed base and an arm on it made a hinge around up by the joint inspector.</summary>
+        private static (GameObject Base, GameObject Arm) HingedParts(MainScene p_scene)
+        {
+            GameObject l_base = MeshObject("Base", p_scene.SceneObjects.transform);
+            GameObject l_arm = MeshObject("Arm", l_base.transform);
+            p_scene.Application.DataModel.ParseObject(l_base);
+            Physicalise(p_scene, l_base, KinematicsManager.PartType.FIXED);
+            RigidBodyHandler l_hinge = Physicalise(p_scene, l_arm, KinematicsManager.PartType.MOBILE).RigidBodyHandler;
+            l_hinge.PartType = KinematicsManager.PartType.HINGE;
+            KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
+            l_hinge.Axis = Vector3.up;
+            return (l_base, l_arm);
+        }
+
         [Fact]
         public void APhysicalisedPartAndItsHingeComeBackWhenTheProjectIsReopened()
         {
             MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
-            DataModel l_model = l_scene.Application.DataModel;
-            GameObject l_base = MeshObject("Base", l_scene.SceneObjects.transform);
-            GameObject l_arm = MeshObject("Arm", l_base.transform);
-            l_model.ParseObject(l_base);
-            // Behind the licence check (the physics command is refused): what physicalising and the joint inspector do.
-            KinematicsManager l_kinematics = l_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>();
-            l_kinematics.PhysicalizeTarget(l_base.transform, KinematicsManager.PartType.FIXED, false);
-            l_kinematics.PhysicalizeTarget(l_arm.transform, KinematicsManager.PartType.MOBILE, false);
-            l_model.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)l_model.GetEntityFromObject(l_base), (SceneEntity)l_model.GetEntityFromObject(l_arm) });
-            RigidBodyHandler l_hinge = ((RigidBodyEntity)l_model.GetEntityFromObject(l_arm)).RigidBodyHandler;
-            l_hinge.PartType = KinematicsManager.PartType.HINGE;
-            KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
-            l_hinge.Axis = Vector3.up;
+            HingedParts(l_scene);
             SaveAndReopen(l_scene);
 
             Transform l_reopenedBase = l_scene.SceneObjects.transform.Find("Base");
@@ -224,7 +259,30 @@ namespace XRTwin.Tests
             XdeHingeJoint l_joint = l_reopenedBase.Find("Arm").GetComponent<XdeHingeJoint>();
             Assert.NotNull(l_joint);
             Assert.Same(l_reopenedBase, KinematicsManager.GetPartParent(l_joint.transform));
-            Assert.Equal(Vector3.up, ((RigidBodyEntity)l_model.GetEntityFromObject(l_joint.gameObject)).RigidBodyHandler.Axis);
+            Assert.Equal(Vector3.up, ((RigidBodyEntity)l_scene.Application.DataModel.GetEntityFromObject(l_joint.gameObject)).RigidBodyHandler.Axis);
+        }
+
+        /// <summary>Parts physicalised in DESIGN join the engine when SIMULATION starts: the hinge's client joins the bodies' clients.</summary>
+        [Fact]
+        public void PartsPhysicalisedInDesignHaveTheirEngineClientsInSimulation()
+        {
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
+            var (l_base, l_arm) = HingedParts(l_scene);
+            TcpListener l_physics = GoToSimulation(l_scene);
+            try
+            {
+                RunUntil(() => l_arm.GetComponent<XdeHingeJoint>().Component?.ClientComponent != null);
+            }
+            finally
+            {
+                l_physics.Stop();
+            }
+
+            xde.client.core.Joint l_hinge = l_arm.GetComponent<XdeHingeJoint>().Component.ClientComponent;
+            Assert.NotNull(l_hinge.p_parent);
+            Assert.Same(l_base.GetComponent<XdeRigidBody>().Component.ClientComponent, l_hinge.p_parent);
+            Assert.Same(l_arm.GetComponent<XdeRigidBody>().Component.ClientComponent, l_hinge.p_child);
         }
 
         [Fact]
@@ -235,13 +293,8 @@ namespace XRTwin.Tests
             DataModel l_model = l_scene.Application.DataModel;
             GameObject l_cube = MeshObject("Cube", l_scene.SceneObjects.transform);
             l_model.ParseObject(l_cube);
-            // Behind the licence check (the physics command is refused): what physicalising does.
-            l_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>().PhysicalizeTarget(l_cube.transform, KinematicsManager.PartType.MOBILE, false);
-            l_model.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)l_model.GetEntityFromObject(l_cube) });
-            int l_saves = 0;
-            l_scene.Serialization.SceneSaved += () => l_saves++;
-            l_scene.Application.OnExecuteCommand("savescene");
-            RunUntil(() => l_saves == 1);
+            Physicalise(l_scene, l_cube, KinematicsManager.PartType.MOBILE);
+            Save(l_scene);
             TcpListener l_physics = GoToSimulation(l_scene);
             try
             {

@@ -1,7 +1,8 @@
 // Stands in for the XDE engine's networking layer (XdeNetwork): the client configuration, the
-// engine server process, peers, and RPCs between the Unity clients of one session. Plain
-// stand-in for a single client: nothing is sent; an RPC whose mode includes this client runs the
-// [XdeRPC] method locally, and synchronized RPCs reach only this client's own handlers.
+// engine server (the process's embedded one: a plain loopback server), peers, and RPCs between
+// the Unity clients of one session. Plain stand-in for a single client: nothing is sent; an RPC
+// whose mode includes this client runs the [XdeRPC] method locally, and synchronized RPCs reach
+// only this client's own handlers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -158,21 +159,71 @@ namespace XdeNetwork
         public xsm.XsmSession xsmClient = new xsm.XsmSession();
     }
 
-    /// <summary>Starts or joins the engine server. The stand-in has no server process: both report failure.</summary>
+    /// <summary>
+    /// Starts or joins the engine server: ConnectToServer joins this process's embedded server on
+    /// the described port (XsmZMQServer); StartProcess has no server executable to start and fails.
+    /// </summary>
     public class XdeServer : MonoBehaviour
     {
         public ClientDescription ClientDescription = new ClientDescription();
         public bool ShowConsole;
         public string AdditionalArguments = "";
 
-        public Task<bool> ConnectToServer() => Task.FromResult(false);
+        public Task<bool> ConnectToServer() => Task.FromResult(ClientDescription.useEmbeddedServer && XsmZMQServer.Listen(ClientDescription.connection.serverPort));
         public Task<bool> StartProcess() => Task.FromResult(false);
     }
 
+    /// <summary>
+    /// The engine's embedded server, in the process: a plain server on loopback that accepts each
+    /// connection and reads it until the client closes it. One a port, started by the first
+    /// connection to that port; it lives as long as the process, so each scene of a process
+    /// reaches the same one.
+    /// </summary>
     public static class XsmZMQServer
     {
         public static string s_totp;
         public static string s_embeddedServerLog;
+
+        static readonly Dictionary<int, System.Net.Sockets.TcpListener> s_listeners = new Dictionary<int, System.Net.Sockets.TcpListener>();
+
+        /// <summary>Whether the embedded server listens on `port` (127.0.0.1), started now if it did not yet.</summary>
+        public static bool Listen(int port)
+        {
+            lock (s_listeners)
+            {
+                if (s_listeners.ContainsKey(port)) return true;
+                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+                try
+                {
+                    listener.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
+                    listener.Start();
+                }
+                catch (System.Net.Sockets.SocketException e)
+                {
+                    Debug.LogWarning($"XsmZMQServer: the embedded server cannot listen on port {port}: {e.Message}");
+                    return false;
+                }
+                s_listeners[port] = listener;
+                Task.Run(() => Accept(listener));
+                return true;
+            }
+        }
+
+        static async Task Accept(System.Net.Sockets.TcpListener listener)
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        try { await client.GetStream().CopyToAsync(System.IO.Stream.Null); }
+                        catch (System.IO.IOException) { } // the client reset the connection
+                    }
+                });
+            }
+        }
     }
 
     /// <summary>The client's connection: its description is this client's settings (ClientSettings).</summary>

@@ -23,7 +23,8 @@ namespace XRTwin.Tests
     /// Issue 29 through the main scene: a top-level group combined then uncombined gives its parts
     /// back (the hierarchy's drop at the top of the tree rests on the same rule); web-service
     /// features: a reader kept on reopen, a sensor posting to the web service and a reader
-    /// taking its value from it in SIMULATION.
+    /// taking its value from it in SIMULATION. Issue 37: a missing replay refused from the
+    /// launcher.
     /// </summary>
     public class ReopenAndServicesTests : IDisposable
     {
@@ -104,6 +105,31 @@ namespace XRTwin.Tests
             Assert.False(l_reopened.HasFeature(Feature.WS_SETCOLOR));
             Assert.Null(l_reopened.ScenePart.GetComponent<XdeWSToSetColor>());
             Assert.Null(l_reopened.ScenePart.GetComponent<XdeWSCuller>());
+        }
+
+        [Fact]
+        public void LoadReplayOfAMissingFileWarnsAndLeavesTheLauncherAsItWas()
+        {
+            MainScene l_scene = Build(m_root);
+            XRTwinProject l_project = CreateProject(l_scene);
+            bool l_loaded = false;
+            l_scene.Serialization.SceneLoaded += () => l_loaded = true;
+            int l_entities = l_scene.Application.DataModel.Entities.Count();
+            string l_missing = Path.Combine(l_project.ReplaysPath, "gone.xrreplay");
+
+            // The launcher's replay item of a file deleted since: the replay chosen, then "loadreplay".
+            l_scene.Projects.SelectedReplay = l_missing;
+            l_scene.Application.OnExecuteCommand("loadreplay");
+            RunUntil(() => UnityEngine.Object.FindObjectsOfType<WarningDialog>().Any());
+
+            WarningDialog l_warning = UnityEngine.Object.FindObjectsOfType<WarningDialog>().Single();
+            Assert.Equal("Load replay", l_warning.GetComponentInParent<Dialog>().HeaderText);
+            Assert.Equal(l_missing, l_warning.SecondText);
+            Host.Step(5);
+            Assert.False(l_loaded);
+            Assert.Equal(XRApplicationMode.LAUNCHER, l_scene.Application.CurrentMode);
+            Assert.Equal(l_entities, l_scene.Application.DataModel.Entities.Count());
+            Assert.Equal(0, l_scene.SceneObjects.transform.childCount);
         }
 
         /// <summary>In SIMULATION a sensor posts its topic to the web service and a set-colour reader's GET colours its part.</summary>

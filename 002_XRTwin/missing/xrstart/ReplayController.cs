@@ -9,7 +9,8 @@ namespace XRTwin
     /// its scene, and its load gives the data model its player) while staying in the launcher,
     /// then loads the replay chosen on the launcher (XRTwinProjectManager.SelectedReplay) into
     /// the scene recorder; once it is loaded (heard only while the launcher is active) the
-    /// application enters REPORTING. Leaving stops the replay and goes back to the launcher.
+    /// application enters REPORTING. A replay file that does not exist is refused with a warning.
+    /// Leaving stops the replay and goes back to the launcher.
     /// </summary>
     public class ReplayController : MonoBehaviour, ICommandHandler
     {
@@ -29,6 +30,13 @@ namespace XRTwin
 
         public void Execute(string p_cmd)
         {
+            // A replay file that is gone is refused before the project opens: the launcher stays as it was.
+            if (!System.IO.File.Exists(m_projectManager.SelectedReplay))
+            {
+                new Data.WarningManager(m_application).OpenWarningDialog(m_application.IconLibrary.FetchDialog("warning").icon, "Load replay",
+                    "The replay file could not be found.", m_projectManager.SelectedReplay);
+                return;
+            }
             m_sceneRecorder.recordPath = m_projectManager.SelectedReplay;
             m_sceneSerializationController.SceneLoaded += OnProjectLoaded;
             m_sceneSerializationController.OpenCurrentProject(XRApplicationMode.LAUNCHER);

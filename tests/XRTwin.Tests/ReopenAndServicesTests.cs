@@ -24,7 +24,7 @@ namespace XRTwin.Tests
     /// back (the hierarchy's drop at the top of the tree rests on the same rule); web-service
     /// features: a reader kept on reopen, a sensor posting to the web service and a reader
     /// taking its value from it in SIMULATION. Issue 37: a missing replay refused from the
-    /// launcher.
+    /// launcher, the environment chosen replacing the current one.
     /// </summary>
     public class ReopenAndServicesTests : IDisposable
     {
@@ -130,6 +130,30 @@ namespace XRTwin.Tests
             Assert.Equal(XRApplicationMode.LAUNCHER, l_scene.Application.CurrentMode);
             Assert.Equal(l_entities, l_scene.Application.DataModel.Entities.Count());
             Assert.Equal(0, l_scene.SceneObjects.transform.childCount);
+        }
+
+        [Fact]
+        public void EnvironmentChosenTwiceReplacesTheCurrentOne()
+        {
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
+            var l_environments = l_scene.Application.DataModel.Managers.Environments;
+
+            // The environment dialog as a user uses it: an environment clicked, then OK.
+            foreach (int l_choice in new[] { 1, 0 })
+            {
+                l_scene.Application.OnExecuteCommand("environment");
+                Host.Step(2);
+                Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
+                l_dialog.GetComponentsInChildren<LibraryItem>()[l_choice].OnPointerClick(null);
+                l_dialog.Ok();
+                Host.Step();
+            }
+
+            EnvironmentEntity l_current = Assert.Single(l_environments.Entities);
+            Assert.Same(l_current, l_environments.Current);
+            Assert.True(l_current.TryGetBehaviour(Feature.ENVIRONMENT, out EnvironmentBehaviour l_environment));
+            Assert.Equal(0, l_environment.identifier);
         }
 
         /// <summary>In SIMULATION a sensor posts its topic to the web service and a set-colour reader's GET colours its part.</summary>

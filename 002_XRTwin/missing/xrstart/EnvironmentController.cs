@@ -33,6 +33,8 @@ namespace XRTwin
                 l_content.FinishedInitDialog += p_dialog => p_dialog.InitDialog(l_current.identifier);
             l_content.OkButtonClicked += p_identifier =>
             {
+                if (l_environments.Current != null)
+                    l_environments.RemoveEntity(l_environments.Current);
                 l_environments.CreateEnvironment(p_identifier);
                 l_dialog.Close();
             };

@@ -142,6 +142,19 @@ namespace XRTwin.Tests
         }
 
         [Fact]
+        public void ImportedPtsPointsTakeTheirColoursFromItsRgbColumns()
+        {
+            MainScene l_scene = StartInDesign();
+            string l_pts = Path.Combine(m_root, "scan.pts");
+            File.WriteAllLines(l_pts, new[] { "3" }.Concat(Enumerable.Range(0, 3).Select(p_index => $"{p_index} 1 2 200 10 20 30")));
+
+            PointCloudEntity l_cloud = Assert.IsType<PointCloudEntity>(Import(l_scene, l_pts).Single());
+
+            Assert.Equal(3, l_cloud.PointCloudHandler.OctopclTreeServer.points.Count);
+            Assert.All(l_cloud.PointCloudHandler.OctopclTreeServer.colors, p_colour => Assert.Equal(new Color(10 / 255f, 20 / 255f, 30 / 255f), p_colour));
+        }
+
+        [Fact]
         public void ImportedStlBecomesAModelWithItsTrianglesAfterItsSettingsAndOpensAgain()
         {
             MainScene l_scene = StartInDesign();

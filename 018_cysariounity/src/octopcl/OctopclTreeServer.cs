@@ -31,7 +31,7 @@ namespace cysario.unity
 
     public partial class OctopclTreeServer
     {
-        /// <summary>The point file: one point a line, "x y z" optionally followed by "r g b" (0-255).</summary>
+        /// <summary>The point file: one point a line, "x y z" optionally followed by "r g b" (0-255), in a .pts file by "intensity r g b".</summary>
         public string filePath;
 
         /// <summary>The most points LoadFile keeps.</summary>
@@ -59,6 +59,8 @@ namespace cysario.unity
         public void LoadFile()
         {
             Initialize();
+            // A PTS line is "x y z intensity r g b": its colours follow the intensity.
+            int l_rgb = Path.GetExtension(filePath).Equals(".pts", System.StringComparison.OrdinalIgnoreCase) ? 4 : 3;
             foreach (string l_line in File.ReadLines(filePath))
             {
                 if ((ulong)points.Count >= pointBudget)
@@ -67,8 +69,8 @@ namespace cysario.unity
                 if (l_values.Length < 3 || !float.TryParse(l_values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float l_x))
                     continue;
                 points.Add(new Vector3(l_x, Parse(l_values[1]), Parse(l_values[2])));
-                colors.Add(l_values.Length >= 6
-                    ? new Color(Parse(l_values[3]) / 255f, Parse(l_values[4]) / 255f, Parse(l_values[5]) / 255f)
+                colors.Add(l_values.Length >= l_rgb + 3
+                    ? new Color(Parse(l_values[l_rgb]) / 255f, Parse(l_values[l_rgb + 1]) / 255f, Parse(l_values[l_rgb + 2]) / 255f)
                     : Color.white);
             }
         }

@@ -196,6 +196,11 @@ public static class StudioScenes
             Child(panel, "ScreenshotPath").AddComponent<Text>();
         }
         var modeButtons = Child(modeMenu, "PopupButtons");
+        if (mode == Mode.SIMULATION) // the play and stop buttons SimulationMenu shows by the simulation's state
+        {
+            Button(modeMenu, "StartButton", () => modeMenu.GetComponent<SimulationMenu>().OnStartSimulation());
+            Button(modeMenu, "StopButton", () => modeMenu.GetComponent<SimulationMenu>().OnStopSimulation());
+        }
         modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
         foreach (var (type, popupMode, children) in StudioPopups.Table)
             if (popupMode == null || popupMode == mode)

@@ -115,7 +115,7 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(2, lines.Length);
             Assert.Equal(monitor.kineticEnergy.ToString(System.Globalization.CultureInfo.InvariantCulture), lines[1].Split(';')[1]);
 
-            Find<SimulationMenu>().OnStopSimulation(); // modes are not switched while the simulation runs
+            StudioScenes.Click("GUI/SimulationMenu/StopButton"); // modes are not switched while the simulation runs
             Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.STOP));
             StudioScenes.Click("GUI/ApplicationMenu/PreparationButton");
             Assert.True(Until(() => GameObject.Find("GUI/PreparationMenu") != null));

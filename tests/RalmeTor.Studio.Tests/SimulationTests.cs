@@ -42,6 +42,22 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(baseBody, part.GetComponent<XdeFixedJoint>().Component.ClientComponent.p_child);
         }
 
+        // SimulationMenu's StartButton -> OnStartSimulation, StopButton -> OnStopSimulation, each shown in the state it leaves
+        // (a Simulation started from the start screen, which runs nothing until started)
+        [Fact]
+        public void SimulationMenuStartAndStopButtonsRunAndStopTheSimulation()
+        {
+            Start(Mode.SIMULATION);
+            var scene = Find<XdeScene>();
+            Assert.Equal(SIMULATION_STATE.STOP, scene.SimulationState);
+
+            StudioScenes.Click("GUI/SimulationMenu/StartButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.RUNNING));
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
+            Assert.NotNull(GameObject.Find("GUI/SimulationMenu/StartButton"));
+        }
+
         // RobotBuilderPopup's create, joint value, PD controller and position monitor handlers -> RobotManager
         [Fact]
         public void RobotBuiltInTheStudioIsSimulatedAndItsMonitorReadsItsInitialPosition()

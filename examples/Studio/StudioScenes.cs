@@ -413,6 +413,14 @@ public static class StudioPopups
     static GameObject Prefab(string name, Type component, string children) =>
         Host.Prefab(name, go => { go.AddComponent<RectTransform>(); Children(go, children); go.AddComponent(component); });
 
+    // A robot popup's joint row, its position slider ranging 0..100 as the row reads it (a
+    // percentage of the joint's range).
+    static GameObject JointRow(GameObject row)
+    {
+        row.transform.Find("Position/Slider").GetComponent<Slider>().maxValue = 100;
+        return row;
+    }
+
     // The references the scene assigns in a popup's fields, to objects of the popup's own (their
     // names are guesses; the code reads them only through the fields).
     static readonly Dictionary<Type, Action<Popup>> References = new Dictionary<Type, Action<Popup>>
@@ -433,9 +441,9 @@ public static class StudioPopups
             layers.playerLayerId = Enum.GetNames(typeof(KinematicsManager.PartType)).Length + 1; // the players' group in 01_Main's rule
         },
         [typeof(PrimitivesPopup)] = p => p.transform.Find("PrimitiveDropdown").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(PrimitiveType)).ToList()), // by PrimitiveType
-        [typeof(RobotBuilderPopup)] = p => ((RobotBuilderPopup)p).jointPrefab = Prefab("JointRow", typeof(RobotBuilderJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField"),
+        [typeof(RobotBuilderPopup)] = p => ((RobotBuilderPopup)p).jointPrefab = JointRow(Prefab("JointRow", typeof(RobotBuilderJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField")),
         [typeof(RobotMonitorPopup)] = p => ((RobotMonitorPopup)p).torqueLabelPrefab = Prefab("TorqueRow", typeof(RobotMonitorTorqueLabel), "Name:Text Value:InputField"),
-        [typeof(RobotPDControllerPopup)] = p => ((RobotPDControllerPopup)p).jointPrefab = Prefab("JointRow", typeof(RobotPDJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField Gains/Toggle:Toggle Gains/KpValue:InputField Gains/KvValue:InputField"),
+        [typeof(RobotPDControllerPopup)] = p => ((RobotPDControllerPopup)p).jointPrefab = JointRow(Prefab("JointRow", typeof(RobotPDJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField Gains/Toggle:Toggle Gains/KpValue:InputField Gains/KvValue:InputField")),
         [typeof(RobotTrajectoryReaderPopup)] = p => p.gameObject.AddComponent<TrajectoryParser>(), // the parser the popup takes with GetComponent
         [typeof(VideoPlayerPopup)] = p => { var v = (VideoPlayerPopup)p; v.videoPlayer = v.gameObject.AddComponent<UnityEngine.Video.VideoPlayer>(); v.videoImage = StudioScenes.Child(v.gameObject, "VideoImage").AddComponent<RawImage>(); },
         [typeof(MoticonPopup)] = p => ((MoticonPopup)p).soleCops = new[] { "LeftSoleCop", "RightSoleCop" }.Select(n => { var cop = StudioScenes.Child(p.gameObject, n); cop.AddComponent<RawImage>(); return cop.AddComponent<RectTransform>(); }).ToArray(),

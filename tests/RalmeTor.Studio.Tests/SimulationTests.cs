@@ -58,7 +58,8 @@ namespace RalmeTor.Studio.Tests
             Assert.NotNull(GameObject.Find("GUI/SimulationMenu/StartButton"));
         }
 
-        // RobotBuilderPopup's create, joint value, PD controller and position monitor handlers -> RobotManager
+        // RobotBuilderPopup's create, PD controller and position monitor handlers -> RobotManager; its initial position
+        // page's row: the hinge's (-180..180) slider at 75 -> the joint at 90
         [Fact]
         public void RobotBuiltInTheStudioIsSimulatedAndItsMonitorReadsItsInitialPosition()
         {
@@ -68,7 +69,10 @@ namespace RalmeTor.Studio.Tests
             builder.OnCreateRobot();
             Transform robot = RobotManager.GetRobot(arm);
             Assert.NotNull(robot);
-            builder.OnSetJointValue(0, 30); // the hinge row's slider
+            builder.OnChangePanel(1);
+            var row = Assert.Single(builder.GetComponentsInChildren<RobotBuilderJointForwarder>());
+            row.transform.Find("Position/Slider").GetComponent<UnityEngine.UI.Slider>().value = 75; // dragged
+            row.OnSetJointProgress();
             builder.OnCreatePDController();
             Assert.True(Until(() => robot.GetComponent<XdeRobotPDController>() != null));
             builder.OnCreatePositionMonitor();
@@ -79,7 +83,7 @@ namespace RalmeTor.Studio.Tests
             Assert.NotNull(Client<xde.client.robots.RobotPDController, XdeRobotPDController>(robot.GetComponent<XdeRobotPDController>()));
             var monitor = robot.GetComponent<XdeRobotPositionMonitor>();
             Assert.NotNull(Client<xde.client.robots.RobotPositionMonitor, XdeRobotPositionMonitor>(monitor));
-            Assert.Equal(30, Assert.Single(monitor.currentPosition), 9);
+            Assert.Equal(90, Assert.Single(monitor.currentPosition), 9);
         }
 
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>

@@ -86,6 +86,45 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(90, Assert.Single(monitor.currentPosition), 9);
         }
 
+        // RobotTrajectoryRecorderPopup.OnAddRecorder in Preparation (recording at start, save-at-stop on, the file the browse
+        // dialog gives); SimulationMenu's StopButton ends the recording, which saves the file; in the next run, the popup in
+        // Simulation: OnStopRecording, OnExportTrajectory to another file
+        [Fact]
+        public void TrajectoryRecorderSavesItsFileWhenTheSimulationStopsAndExportsInSimulation()
+        {
+            Start(Mode.PREPARATION);
+            var (_, arm) = HingedParts();
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            builder.OnCreateRobot();
+            builder.OnSetJointValue(0, 45);
+            var popup = Open<RobotTrajectoryRecorderPopup>("PreparationMenu");
+            Find<ObjectManager>().SelectTarget(arm);
+            popup.OnAddRecorder();
+            var recorder = RobotManager.GetRobot(arm).GetComponent<XdeRobotArticularTrajectoryRecorder>();
+            string file = Path.Combine(Dir, "recorded.csv");
+            recorder.SetFilenameAsync(file).Wait(); // the browse dialog's answer, as OnBrowseExportFile hands it on
+            Assert.True(popup.transform.Find("Valid/Params/SaveAtStopToggle").GetComponent<UnityEngine.UI.Toggle>().isOn);
+            StartSimulation();
+            Host.Step(30);
+
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.STOP));
+            string[] lines = File.ReadAllLines(file);
+            Assert.True(lines.Length >= 3, lines.Length + " keypoints");
+            Assert.All(lines, l => Assert.Equal(System.Math.PI / 4, double.Parse(l.Split(';')[1], System.Globalization.CultureInfo.InvariantCulture), 9));
+
+            StudioScenes.Click("GUI/SimulationMenu/StartButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            Host.Step(30);
+            popup = Open<RobotTrajectoryRecorderPopup>("SimulationMenu");
+            popup.OnStopRecording();
+            string export = Path.Combine(Dir, "export.csv");
+            recorder.SetFilenameAsync(export).Wait();
+            Assert.True(popup.transform.Find("Valid/Buttons/ExportButton").gameObject.activeSelf);
+            popup.OnExportTrajectory();
+            Assert.True(File.ReadAllLines(export).Length >= 3);
+        }
+
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>
             Client<xde.client.robots.RobotArticularTrajectoryPlayer, XdeRobotArticularTrajectoryPlayer>(Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>());
 

@@ -40,8 +40,11 @@ namespace RalmeTor.Robots.Component
             m_time += XdeScene.Instance != null ? XdeScene.Instance.timeStep : 0.01;
         }
 
+        /// <summary>The simulation's stop ends a running recording (the engine saves it when save-at-stop is on).</summary>
         public override void Destroy()
         {
+            if (m_behaviour.state == RecordState.Recording)
+                StopRecording();
             m_behaviour.state = RecordState.NotRecording;
         }
 

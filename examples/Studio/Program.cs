@@ -1,6 +1,7 @@
-// Runs RalmeTor.Studio's start as the Unity host would: splash -> start screen -> the mode given as
-// argument (PREPARATION by default) -> the main menu's scene loader popup saves the scene -> switch
-// mode -> home -> quit, then XRTwin's start (splash -> main scene in LAUNCHER behind the licence
+// Runs RalmeTor.Studio's start as the Unity host would: splash -> start screen (the player the mode
+// is for picked in its network panel: 2 for COLLABORATION, else 1) -> the mode given as argument
+// (PREPARATION by default) -> the main menu's scene loader popup saves the scene -> switch mode ->
+// home -> quit, then XRTwin's start (splash -> main scene in LAUNCHER behind the licence
 // check -> a new project, its empty scene saved -> quit), printing what the program logs.
 using System;
 using System.IO;
@@ -26,9 +27,13 @@ static class Program
         if (!Host.RunUntil(() => UnityEngine.Object.FindObjectOfType<ApplicationStartScreen>() != null, 10))
             return Fail("the splash did not reach the start screen");
 
+        // the player the mode is for, picked in the network panel: Collaboration is another player's than the first's
+        int player = mode == ApplicationManager.ApplicationMode.COLLABORATION ? 2 : 1;
+        Console.WriteLine("[host] pick player " + player + " (Settings.xml had player " + ApplicationSettings.settings.playerId + ")");
+        GameObject.Find("StartScreen/NetworkPanel/PlayerIdValue").GetComponent<UnityEngine.UI.Dropdown>().value = player - 1;
         string button = "StartScreen/ModeButtons/" + StudioScenes.ModeName(mode) + "Button";
         if (GameObject.Find(button) == null)
-            return Fail("the start screen shows no " + StudioScenes.ModeName(mode) + " button for player " + ApplicationSettings.settings.playerId + " (Settings.xml)");
+            return Fail("the start screen shows no " + StudioScenes.ModeName(mode) + " button for player " + ApplicationSettings.settings.playerId);
         File.Delete(ApplicationSettings.SettingsFile); // read by the start screen; the mode writes it again
         Console.WriteLine("[host] click " + StudioScenes.ModeName(mode));
         StudioScenes.Click(button);

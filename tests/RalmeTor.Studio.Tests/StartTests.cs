@@ -82,14 +82,12 @@ namespace RalmeTor.Studio.Tests
             Assert.True(File.Exists(ApplicationSettings.SettingsFile));
         }
 
+        // player 2 picked in the network panel (OnSetPlayerId)
         [Fact]
         public void AnotherPlayerThanTheFirstGetsOnlyCollaborationAsASecondaryClient()
         {
-            ApplicationSettings.settings.playerId = 2;
-            ApplicationSettings.ExportSettingsFile();
-            ApplicationSettings.settings.playerId = 1;
-
             StartScreen();
+            GameObject.Find("StartScreen/NetworkPanel/PlayerIdValue").GetComponent<Dropdown>().value = 1;
             Transform buttons = GameObject.Find("StartScreen/ModeButtons").transform;
             Assert.Equal(new[] { "CollaborationButton" },
                 buttons.Cast<Transform>().Where(b => b.gameObject.activeSelf).Select(b => b.name).ToArray());

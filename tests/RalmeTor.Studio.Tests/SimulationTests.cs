@@ -42,7 +42,24 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(baseBody, part.GetComponent<XdeFixedJoint>().Component.ClientComponent.p_child);
         }
 
-        // RobotBuilderPopup's create, joint value, PD controller and position monitor handlers -> RobotManager
+        // SimulationMenu's StartButton -> OnStartSimulation, StopButton -> OnStopSimulation, each shown in the state it leaves
+        // (a Simulation started from the start screen, which runs nothing until started)
+        [Fact]
+        public void SimulationMenuStartAndStopButtonsRunAndStopTheSimulation()
+        {
+            Start(Mode.SIMULATION);
+            var scene = Find<XdeScene>();
+            Assert.Equal(SIMULATION_STATE.STOP, scene.SimulationState);
+
+            StudioScenes.Click("GUI/SimulationMenu/StartButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.RUNNING));
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
+            Assert.NotNull(GameObject.Find("GUI/SimulationMenu/StartButton"));
+        }
+
+        // RobotBuilderPopup's create, PD controller and position monitor handlers -> RobotManager; its initial position
+        // page's row: the hinge's (-180..180) slider at 75 -> the joint at 90
         [Fact]
         public void RobotBuiltInTheStudioIsSimulatedAndItsMonitorReadsItsInitialPosition()
         {
@@ -52,7 +69,10 @@ namespace RalmeTor.Studio.Tests
             builder.OnCreateRobot();
             Transform robot = RobotManager.GetRobot(arm);
             Assert.NotNull(robot);
-            builder.OnSetJointValue(0, 30); // the hinge row's slider
+            builder.OnChangePanel(1);
+            var row = Assert.Single(builder.GetComponentsInChildren<RobotBuilderJointForwarder>());
+            row.transform.Find("Position/Slider").GetComponent<UnityEngine.UI.Slider>().value = 75; // dragged
+            row.OnSetJointProgress();
             builder.OnCreatePDController();
             Assert.True(Until(() => robot.GetComponent<XdeRobotPDController>() != null));
             builder.OnCreatePositionMonitor();
@@ -63,7 +83,46 @@ namespace RalmeTor.Studio.Tests
             Assert.NotNull(Client<xde.client.robots.RobotPDController, XdeRobotPDController>(robot.GetComponent<XdeRobotPDController>()));
             var monitor = robot.GetComponent<XdeRobotPositionMonitor>();
             Assert.NotNull(Client<xde.client.robots.RobotPositionMonitor, XdeRobotPositionMonitor>(monitor));
-            Assert.Equal(30, Assert.Single(monitor.currentPosition), 9);
+            Assert.Equal(90, Assert.Single(monitor.currentPosition), 9);
+        }
+
+        // RobotTrajectoryRecorderPopup.OnAddRecorder in Preparation (recording at start, save-at-stop on, the file the browse
+        // dialog gives); SimulationMenu's StopButton ends the recording, which saves the file; in the next run, the popup in
+        // Simulation: OnStopRecording, OnExportTrajectory to another file
+        [Fact]
+        public void TrajectoryRecorderSavesItsFileWhenTheSimulationStopsAndExportsInSimulation()
+        {
+            Start(Mode.PREPARATION);
+            var (_, arm) = HingedParts();
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            builder.OnCreateRobot();
+            builder.OnSetJointValue(0, 45);
+            var popup = Open<RobotTrajectoryRecorderPopup>("PreparationMenu");
+            Find<ObjectManager>().SelectTarget(arm);
+            popup.OnAddRecorder();
+            var recorder = RobotManager.GetRobot(arm).GetComponent<XdeRobotArticularTrajectoryRecorder>();
+            string file = Path.Combine(Dir, "recorded.csv");
+            recorder.SetFilenameAsync(file).Wait(); // the browse dialog's answer, as OnBrowseExportFile hands it on
+            Assert.True(popup.transform.Find("Valid/Params/SaveAtStopToggle").GetComponent<UnityEngine.UI.Toggle>().isOn);
+            StartSimulation();
+            Host.Step(30);
+
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.STOP));
+            string[] lines = File.ReadAllLines(file);
+            Assert.True(lines.Length >= 3, lines.Length + " keypoints");
+            Assert.All(lines, l => Assert.Equal(System.Math.PI / 4, double.Parse(l.Split(';')[1], System.Globalization.CultureInfo.InvariantCulture), 9));
+
+            StudioScenes.Click("GUI/SimulationMenu/StartButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            Host.Step(30);
+            popup = Open<RobotTrajectoryRecorderPopup>("SimulationMenu");
+            popup.OnStopRecording();
+            string export = Path.Combine(Dir, "export.csv");
+            recorder.SetFilenameAsync(export).Wait();
+            Assert.True(popup.transform.Find("Valid/Buttons/ExportButton").gameObject.activeSelf);
+            popup.OnExportTrajectory();
+            Assert.True(File.ReadAllLines(export).Length >= 3);
         }
 
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>

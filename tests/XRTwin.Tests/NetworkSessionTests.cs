@@ -58,9 +58,9 @@ namespace XRTwin.Tests
         }
 
         /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_port as "Viewer" with its projects under p_projects; its output lines go to p_lines.</summary>
-        private static Process Viewer(string p_projects, ushort p_port, string p_message, int p_expected, ConcurrentQueue<string> p_lines)
+        private static Process Viewer(string p_projects, ushort p_port, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
-            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_port} Viewer {p_message} {p_expected}")
+            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_port} Viewer {p_message} {p_expected} {p_mode}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -158,6 +158,38 @@ namespace XRTwin.Tests
             Assert.Equal(0, l_viewer.ExitCode);
             Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_hostMessages.Select(p_message => p_message.ownerName + ": " + p_message.content));
             Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
+        }
+
+        [Fact]
+        public async Task WhenTheHostEndsTheSessionTheViewerLosesItsConnectionAndGoesBackToSolo()
+        {
+            MainScene l_host = Scene();
+            ushort l_port = NetworkTests.FreePort();
+            HostSession(l_host, l_port);
+            var l_hostMessages = new List<Message>();
+            l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += l_hostMessages.Add;
+            await Switch(l_host.Application, NetworkMode.HOST);
+            await Switch(l_host.Application, NetworkMode.HOST);
+            var l_lines = new ConcurrentQueue<string>();
+            Process l_viewer = Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", 1, l_lines, "stay");
+            try
+            {
+                // The viewer is in the lobby once it has spoken; then the host ends the session.
+                RunUntil(() => l_hostMessages.Count == 1, 60);
+                await Switch(l_host.Application, NetworkMode.SOLO);
+                RunUntil(() => l_viewer.HasExited, 30);
+            }
+            finally
+            {
+                if (!l_viewer.HasExited)
+                    l_viewer.Kill();
+                l_host.Network.Shutdown();
+            }
+
+            l_viewer.WaitForExit();
+            Assert.Equal(0, l_viewer.ExitCode);
+            // The machine's own ConnectionLost handler (subscribed when the scene starts) brings it to SOLO before the viewer prints LOST.
+            Assert.Equal(new[] { "MODE CLIENT", "MODE SOLO", "LOST" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line == "LOST"));
         }
 
         [Fact]

@@ -19,9 +19,9 @@ namespace XRTwin.Tests
     /// A second XRTwin process (this assembly run as a program): XRTwin started as the example
     /// starts it, it joins the session at 127.0.0.1:port through the join dialog as a user fills
     /// it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
-    /// through the lobby's close button. It prints what it sees: "MODE x", "REFUSED code", "MSG
-    /// owner: content".
-    /// Arguments: projects folder, port, user name, message, expected message count.
+    /// through the lobby's close button (with "stay", waits for the host to end the session
+    /// instead). It prints what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST".
+    /// Arguments: projects folder, port, user name, message, expected message count[, stay].
     /// </summary>
     public static class SessionViewer
     {
@@ -30,16 +30,19 @@ namespace XRTwin.Tests
             string l_root = p_args[0], l_name = p_args[2], l_message = p_args[3];
             ushort l_port = ushort.Parse(p_args[1]);
             int l_expected = int.Parse(p_args[4]);
+            bool l_stay = p_args.Length > 5 && p_args[5] == "stay";
             MainScene l_scene = SceneJobTests.StartAsTheExample(l_root, Path.Combine(Path.GetTempPath(), "xrtwin-viewer-" + Guid.NewGuid().ToString("N")));
             XRApplication l_application = l_scene.Application;
             l_application.NetworkModeMachine[NetworkMode.CLIENT].Entered += () => Console.WriteLine("MODE CLIENT");
             l_application.NetworkModeMachine[NetworkMode.SOLO].Entered += () => Console.WriteLine("MODE SOLO");
             bool l_refused = false;
-            l_scene.Network.GetComponent<NetworkConnectionController>().ClientEvent.ConnectionRefused += p_code =>
+            ClientEvent l_events = l_scene.Network.GetComponent<NetworkConnectionController>().ClientEvent;
+            l_events.ConnectionRefused += p_code =>
             {
                 l_refused = true;
                 Console.WriteLine("REFUSED " + p_code);
             };
+            l_events.ConnectionLost += () => Console.WriteLine("LOST");
             int l_messages = 0;
             l_application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_message =>
             {
@@ -70,6 +73,8 @@ namespace XRTwin.Tests
                 Type(Field<TMP_InputField>(l_chat, "m_messageInputText"), l_message);
                 Field<Button>(l_chat, "m_messageInputButton").onClick.Invoke();
                 Run(() => l_messages >= l_expected);
+                if (l_stay)
+                    return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO) ? 0 : 1;
                 Field<Button>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_closeButton").onClick.Invoke();
                 Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO);
                 return 0;

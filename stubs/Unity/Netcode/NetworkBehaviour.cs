@@ -1,7 +1,8 @@
 // Stands in for Unity Netcode's networked components and RPC declarations (NetworkBehaviour,
 // NetworkObject, NetworkObjectReference, [ServerRpc]/[ClientRpc] and their parameters,
 // NetworkSceneManager). A NetworkManager spawns the scene's network objects that have no other
-// NetworkManager under their root; RPC calls go where Netcode sends them (../xrnet2/NetcodeRpc.cs).
+// NetworkManager under their root; an exception in a behaviour's OnNetworkDespawn is logged and the
+// despawn goes on, as in Netcode. RPC calls go where Netcode sends them (../xrnet2/NetcodeRpc.cs).
 using System;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -86,7 +87,11 @@ namespace Unity.Netcode
         {
             if (!IsSpawned) return;
             IsSpawned = false;
-            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>()) behaviour.OnNetworkDespawn();
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>())
+            {
+                try { behaviour.OnNetworkDespawn(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             if (destroy) Destroy(gameObject);
         }
 

@@ -1,7 +1,8 @@
 // Stands in for Unity Netcode's NetworkManager and UnityTransport: a host listens on the
 // transport's address and port (TCP), clients connect to it and get an id from the host; the
-// connect and disconnect callbacks fire as peers come and go. The connections carry the RPC
-// calls (../xrnet2/NetcodeRpc.cs).
+// connect callback fires as peers come, the disconnect callback in the frame after a peer's
+// connection closed (a client's own, when the host left, before it shuts down). The connections
+// carry the RPC calls (../xrnet2/NetcodeRpc.cs).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -36,6 +37,7 @@ namespace Unity.Netcode
         private TcpListener m_listener;
         private TcpClient m_server;
         private readonly Dictionary<ulong, TcpClient> m_clients = new Dictionary<ulong, TcpClient>();
+        private readonly Queue<KeyValuePair<TcpClient, ulong>> m_closed = new Queue<KeyValuePair<TcpClient, ulong>>();
         private ulong m_nextId;
 
         private void Awake() { s_singleton = this; }
@@ -123,16 +125,38 @@ namespace Unity.Netcode
             }
         }
 
-        // Reads until the peer closes; the host then reports that client gone, a client reports
-        // itself gone (the host left).
+        // Reads until the peer closes; the closing is handled in the next frame, after what the
+        // peer sent.
         private void WatchPeer(TcpClient p_peer, ulong p_id)
         {
             try { while (true) Receive(ReadExactly(p_peer.GetStream(), BitConverter.ToInt32(ReadExactly(p_peer.GetStream(), 4), 0)), IsServer ? p_id : 0); }
             catch (Exception) { }
-            if (!IsListening) return;
-            if (IsServer) { lock (m_clients) m_clients.Remove(p_id); }
-            else Shutdown();
-            OnClientDisconnectCallback?.Invoke(p_id);
+            lock (m_closed) m_closed.Enqueue(new KeyValuePair<TcpClient, ulong>(p_peer, p_id));
+        }
+
+        // On the main thread, for a peer of the running session: the host closes its side of a
+        // client that left and reports it gone; a client reports itself gone (the host left), then
+        // shuts down.
+        private void HandleClosedPeers(KeyValuePair<TcpClient, ulong>[] p_closed)
+        {
+            foreach (KeyValuePair<TcpClient, ulong> l_peer in p_closed)
+            {
+                if (IsServer)
+                {
+                    lock (m_clients)
+                    {
+                        if (!m_clients.TryGetValue(l_peer.Value, out TcpClient l_client) || l_client != l_peer.Key) continue;
+                        m_clients.Remove(l_peer.Value);
+                    }
+                    l_peer.Key.Close();
+                    OnClientDisconnectCallback?.Invoke(l_peer.Value);
+                }
+                else if (IsListening && m_server == l_peer.Key)
+                {
+                    OnClientDisconnectCallback?.Invoke(l_peer.Value);
+                    Shutdown();
+                }
+            }
         }
 
         private static byte[] ReadExactly(NetworkStream p_stream, int p_count)

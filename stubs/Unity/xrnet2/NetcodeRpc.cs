@@ -139,10 +139,14 @@ namespace Unity.Netcode
 
         private void Update()
         {
+            // Connections closed before the frames were taken: what they sent runs first.
+            KeyValuePair<TcpClient, ulong>[] l_closed;
+            lock (m_closed) { l_closed = m_closed.ToArray(); m_closed.Clear(); }
             KeyValuePair<byte[], ulong>[] l_frames;
             lock (m_inbox) { l_frames = m_inbox.ToArray(); m_inbox.Clear(); }
             foreach (KeyValuePair<byte[], ulong> l_frame in l_frames)
                 if (IsListening) Dispatch(l_frame.Key, l_frame.Value);
+            HandleClosedPeers(l_closed);
         }
 
         private static byte[] Encode(NetworkBehaviour p_target, MethodBase p_method, object[] p_args)

@@ -1,5 +1,6 @@
 // Stands in for Unity's UnitySynchronizationContext: work posted from other threads is queued and
 // runs on the main thread at the start of the next frame; work sent from the main thread runs at once.
+// It stays the main thread's context while a WinForms dialog is shown, as in Unity's player.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -17,6 +18,10 @@ namespace UnityEngine
         {
             Instance = new MainThreadContext();
             SetSynchronizationContext(Instance);
+            // Mono's WinForms Control constructor would put its own context (a queue only a WinForms
+            // message loop runs) in place of this one; without a display WinForms cannot start.
+            try { System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false; }
+            catch (TypeInitializationException) { }
         }
 
         public override void Post(SendOrPostCallback d, object state)

@@ -74,6 +74,27 @@ namespace XRTwin.Tests
             return l_process;
         }
 
+        /// <summary>A session hosted on 127.0.0.1 (HOST reached), its chat history followed in p_messages, joined by a Viewer with the host's projects.</summary>
+        private async Task<(MainScene, Process)> HostJoinedByViewer(int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "")
+        {
+            MainScene l_host = Scene();
+            ushort l_port = NetworkTests.FreePort();
+            HostSession(l_host, l_port);
+            l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_messages.Add;
+            await Switch(l_host.Application, NetworkMode.HOST);
+            await Switch(l_host.Application, NetworkMode.HOST);
+            return (l_host, Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", p_expected, p_lines, p_mode));
+        }
+
+        /// <summary>The viewer killed if it still runs, the host's network stopped, the viewer's end waited for.</summary>
+        private static void Stop(MainScene p_host, Process p_viewer)
+        {
+            if (!p_viewer.HasExited)
+                p_viewer.Kill();
+            p_host.Network.Shutdown();
+            p_viewer.WaitForExit();
+        }
+
         private static List<NetworkMode> FollowModes(XRApplication p_application)
         {
             var l_entered = new List<NetworkMode>();
@@ -127,15 +148,9 @@ namespace XRTwin.Tests
         [Fact]
         public async Task ASecondProcessJoinsThroughTheJoinDialogAndTheLobbyChatReachesBothHistories()
         {
-            MainScene l_host = Scene();
-            ushort l_port = NetworkTests.FreePort();
-            HostSession(l_host, l_port);
             var l_hostMessages = new List<Message>();
-            l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += l_hostMessages.Add;
-            await Switch(l_host.Application, NetworkMode.HOST);
-            await Switch(l_host.Application, NetworkMode.HOST);
             var l_lines = new ConcurrentQueue<string>();
-            Process l_viewer = Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", 2, l_lines);
+            (MainScene l_host, Process l_viewer) = await HostJoinedByViewer(2, l_hostMessages, l_lines);
             try
             {
                 // The viewer has the host's project: both are in the session, then the viewer speaks.
@@ -149,12 +164,9 @@ namespace XRTwin.Tests
             }
             finally
             {
-                if (!l_viewer.HasExited)
-                    l_viewer.Kill();
-                l_host.Network.Shutdown();
+                Stop(l_host, l_viewer);
             }
 
-            l_viewer.WaitForExit();
             Assert.Equal(0, l_viewer.ExitCode);
             Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_hostMessages.Select(p_message => p_message.ownerName + ": " + p_message.content));
             Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
@@ -163,15 +175,9 @@ namespace XRTwin.Tests
         [Fact]
         public async Task WhenTheHostEndsTheSessionTheViewerLosesItsConnectionAndGoesBackToSolo()
         {
-            MainScene l_host = Scene();
-            ushort l_port = NetworkTests.FreePort();
-            HostSession(l_host, l_port);
             var l_hostMessages = new List<Message>();
-            l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += l_hostMessages.Add;
-            await Switch(l_host.Application, NetworkMode.HOST);
-            await Switch(l_host.Application, NetworkMode.HOST);
             var l_lines = new ConcurrentQueue<string>();
-            Process l_viewer = Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", 1, l_lines, "stay");
+            (MainScene l_host, Process l_viewer) = await HostJoinedByViewer(1, l_hostMessages, l_lines, "stay");
             try
             {
                 // The viewer is in the lobby once it has spoken; then the host ends the session.
@@ -181,12 +187,9 @@ namespace XRTwin.Tests
             }
             finally
             {
-                if (!l_viewer.HasExited)
-                    l_viewer.Kill();
-                l_host.Network.Shutdown();
+                Stop(l_host, l_viewer);
             }
 
-            l_viewer.WaitForExit();
             Assert.Equal(0, l_viewer.ExitCode);
             // The machine's own ConnectionLost handler (subscribed when the scene starts) brings it to SOLO before the viewer prints LOST.
             Assert.Equal(new[] { "MODE CLIENT", "MODE SOLO", "LOST" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line == "LOST"));

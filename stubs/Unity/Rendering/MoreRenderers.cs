@@ -150,6 +150,7 @@ namespace UnityEngine.Rendering
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
+        public void Clear() { }
     }
 }
 
@@ -159,5 +160,6 @@ namespace UnityEngine
     {
         Dictionary<CameraEvent, List<CommandBuffer>> m_Buffers { get { var b = Native<Dictionary<CameraEvent, List<CommandBuffer>>>(null); if (b == null) SetNative(b = new Dictionary<CameraEvent, List<CommandBuffer>>()); return b; } }
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (!m_Buffers.TryGetValue(evt, out var l)) m_Buffers[evt] = l = new List<CommandBuffer>(); l.Add(buffer); }
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (m_Buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
     }
 }

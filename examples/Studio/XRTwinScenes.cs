@@ -260,6 +260,10 @@ namespace XRTwin.Example
             l_dialogs.SetActive(false);
             foreach ((string Name, Type[] Contents) l_dialog in s_dialogs)
                 l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = l_dialog.Name, ContentPrefab = Template(l_dialog.Name, l_dialogs, l_dialog.Contents) });
+            // The settings dialog's navigation page: one entry per navigation software, each with its controls' panel.
+            var l_navigation = l_dialogs.GetComponentInChildren<Settings.NavigationSettings>(true);
+            Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
+                { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
             Add<CursorSkinController>("Cursors");
             Add<MenuCreator>("Menu");
 

@@ -249,7 +249,7 @@ namespace XRTwin.Example
                 Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut>()),
                 Icons(),
                 ScriptableObject.CreateInstance<ColorTheme>(),
-                Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).PlayerRule.DisplayDevice.ToString()),
+                Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).Player.name),
                 Library<XRTwin.UI.LibraryPrimitivesDescriptor>("m_primitives", Enum.GetValues(typeof(XRTwin.Data.ModelManager.PrimitiveType)), "m_primitiveType", null),
             };
 
@@ -381,8 +381,16 @@ namespace XRTwin.Example
             Host.Set(l_viewers, "m_desktopViewerPrefab", Template("DesktopViewer", l_prefabs, typeof(Camera)));
             Host.Set(l_viewers, "m_vrViewerPrefab", Template("VRViewer", l_prefabs, typeof(Camera)));
             Host.Set(l_root.GetComponentInChildren<global::Network.CommsController>(true), "m_audioSettingsPrefab", Template("AudioSettings", l_prefabs, typeof(XRTwin.Network.UI.AudioSettings)).GetComponent<XRTwin.Network.UI.AudioSettings>());
-            foreach (string l_device in new[] { "m_velocityProviderTemplate", "m_keyboardTemplate", "m_spacemouseTemplate", "m_virtuoseTemplate", "m_steamVRTemplate" })
-                Host.Set(l_root.GetComponentInChildren<DeviceController>(true), l_device, Template(l_device, l_prefabs));
+            // The devices (blank art): each device's component (the Vive tracker an OpenVR tracker) and the manipulator that moves the manipulated part with it.
+            foreach ((string Field, Type[] Components) l_device in new[]
+            {
+                ("m_velocityProviderTemplate", new[] { typeof(XdeVelocityProvider), typeof(XdeCustomVelocityProvider), typeof(XdeVelocityBasedManipulator) }),
+                ("m_keyboardTemplate", new[] { typeof(XdeVelocityProvider), typeof(XdeCustomKeyboard), typeof(XdeVelocityBasedManipulator) }),
+                ("m_spacemouseTemplate", new[] { typeof(XdeSpaceMouse), typeof(XdeVelocityBasedManipulator) }),
+                ("m_virtuoseTemplate", new[] { typeof(RalmeTor.Haptic.XdeVirtuose), typeof(RalmeTor.Haptic.XdeHapticManipulator), typeof(RalmeTor.Haptic.XdeVirtuoseButtonListener) }),
+                ("m_steamVRTemplate", new[] { typeof(RalmeTor.Core.Device.OpenVRTransform), typeof(XdePositionBasedManipulator) }),
+            })
+                Host.Set(l_root.GetComponentInChildren<DeviceController>(true), l_device.Field, Host.Prefab(l_device.Field, p_device => Array.ForEach(l_device.Components, p_type => p_device.AddComponent(p_type))));
             ToolsController l_tools = l_root.GetComponentInChildren<ToolsController>(true);
             FillWidgets(l_tools);
             // The interactive tools the tools controller switches with the modes.
@@ -576,19 +584,31 @@ namespace XRTwin.Example
             l_player.ScreenMeshRenderer = l_renderer;
         });
 
-        /// <summary>The player library's avatars, one per display device (blank placeholders).</summary>
+        /// <summary>
+        /// The player library's avatars (blank placeholders), one per rule the player dialog offers
+        /// (display, manipulation, body tracker): a VR avatar holds its armature and its T-pose dummy.
+        /// </summary>
         private static IEnumerable<PlayerLibrary.PlayerTemplate> PlayerTemplates() =>
-            Enum.GetValues(typeof(PlayerDevice.DisplayDevice)).Cast<PlayerDevice.DisplayDevice>().Select(p_device => new PlayerLibrary.PlayerTemplate
+            from PlayerDevice.DisplayDevice p_device in Enum.GetValues(typeof(PlayerDevice.DisplayDevice))
+            from PlayerDevice.ManipulationDevice p_manipulation in Enum.GetValues(typeof(PlayerDevice.ManipulationDevice))
+            from PlayerDevice.BodyTracker p_tracker in Enum.GetValues(typeof(PlayerDevice.BodyTracker))
+            select new PlayerLibrary.PlayerTemplate
             {
-                PlayerRule = new XRTwin.Data.PlayerRule(p_device, PlayerDevice.ManipulationDevice.NO_MANIPULATOR, PlayerDevice.BodyTracker.NONE),
-                Player = Host.Prefab("Avatar " + p_device, p_avatar =>
+                PlayerRule = new XRTwin.Data.PlayerRule(p_device, p_manipulation, p_tracker),
+                Player = Host.Prefab($"Avatar {p_device} {p_manipulation} {p_tracker}", p_avatar =>
                 {
                     p_avatar.AddComponent<NetworkObject>();
                     var l_camera = new GameObject("Camera").AddComponent<Camera>();
                     l_camera.transform.SetParent(p_avatar.transform);
                     l_camera.gameObject.AddComponent<AmplifyOcclusion.AmplifyOcclusionEffect>();
+                    if (p_device == PlayerDevice.DisplayDevice.VR)
+                    {
+                        GameObject l_body = Child("Avatar", p_avatar);
+                        Child("Armature", l_body);
+                        Child("Armature_DUMMY", l_body);
+                    }
                 }),
-            });
+            };
 
         /// <summary>A library asset: its entries in p_list (field p_field of each item, or the items themselves) and, for a library dialog's, one titled item each.</summary>
         private static T Library<T>(string p_list, System.Collections.IEnumerable p_values, string p_field, Func<object, string> p_title) where T : ScriptableObject

@@ -74,16 +74,39 @@ namespace XRTwin.Tests
             Assert.Equal(l_left, l_user.devices.Select(p_device => p_device.Type).ToList());
         }
 
+        /// <summary>The player dialog's VR with controllers: the avatar replaced by the library's VR template, kept by the project reopened.</summary>
+        [Fact]
+        public void TheVrWithControllersChoiceReplacesTheAvatarAndTheReopenedProjectKeepsIt()
+        {
+            MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")));
+            SceneJobTests.OpenNewProject(l_scene);
+            l_scene.Application.OnExecuteCommand("player");
+            Host.Step(2);
+            Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
+            foreach (string l_toggle in new[] { "m_vrToggle", "m_controllersToggle" })
+                l_dialog.Content.transform.Find(l_toggle).GetComponent<UnityEngine.UI.Toggle>().isOn = true;
+            l_dialog.Ok();
+            PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
+            SceneJobTests.RunUntil(() => l_player.ScenePart != null && l_player.ScenePart.transform.Find("Avatar/Armature") != null, 5);
+            // In DESIGN the VR avatar shows its T-pose dummy, not its animated armature.
+            Assert.False(l_player.ScenePart.transform.Find("Avatar/Armature").gameObject.activeSelf);
+            Assert.True(l_player.ScenePart.transform.Find("Avatar/Armature_DUMMY").gameObject.activeSelf);
+
+            SceneJobTests.SaveAndReopen(l_scene);
+
+            PlayerEntity l_reopened = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
+            Assert.Equal((DisplayDevice.VR, ManipulationDevice.CONTROLLERS), (l_reopened.PlayerInfo.playerRule.DisplayDevice, l_reopened.PlayerInfo.playerRule.ManipulationDevice));
+            Assert.NotNull(l_reopened.ScenePart.transform.Find("Avatar/Armature_DUMMY"));
+        }
+
         [Fact]
         public void AVirtuoseConfigurationSavedToAFileIsImportedOntoTheArm()
         {
-            Host.Reset();
-            MainScene l_scene = MainScene.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")));
+            MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")));
             PlayerEntity l_player = CreatePlayer(l_scene.Application.DataModel, new GameObject("User"));
             DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
-            var l_arm = new GameObject("Virtuose");
-            l_arm.AddComponent<RalmeTor.Haptic.XdeVirtuose>();
-            l_arm.AddComponent<RalmeTor.Haptic.XdeVirtuoseButtonListener>();
+            // The arm the device controller makes (behind the licence check) from the scene's template.
+            var l_arm = UnityEngine.Object.Instantiate((GameObject)typeof(DeviceController).GetField("m_virtuoseTemplate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(l_devices));
             l_player.AddController(l_devices, new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, null, l_devices), l_arm);
             var l_config = new VirtuoseController.VirtuoseConfig { address = "127.0.0.1#53210", kt = 800, bt = 8, kr = 12, br = 0.2, virtuoseForceFactor = 0.5, attachButton = 2, detachButton = 3, baseFrame = new Vector3(90, 45, 0) };
             string l_file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "virtuose-" + Guid.NewGuid().ToString("N") + ".xml");

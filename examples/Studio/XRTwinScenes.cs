@@ -334,7 +334,7 @@ namespace XRTwin.Example
                 typeof(CombinedMeshController), typeof(DeviceController), typeof(XRTwin.UI.PrimitivesController), typeof(PuppetController),
                 typeof(RecordController), typeof(ScreenshotController), typeof(XRTwin.Pcl.UI.PointCloudController), typeof(ShortcutController),
                 typeof(XRTwin.AppLogic.Users.ViewerController), typeof(XRTwin.AppLogic.Scene.SelectCameraController), typeof(CuttingPlaneController),
-                typeof(ObjectSnappingController), typeof(MoveOriginController), typeof(XRTwin.Tools.ColorPickerController),
+                typeof(ObjectSnappingController), typeof(MeasureController), typeof(MoveOriginController), typeof(XRTwin.Tools.ColorPickerController),
                 typeof(XRTwin.Tools.ObjectPickerController), typeof(DesktopCameraManipulatorTool), typeof(EnvironmentController),
                 typeof(DialogManager), typeof(XRTwin.License.FloatingLicenseWatchdog), typeof(NetworkEntitiesSynchronizer),
             })
@@ -391,6 +391,7 @@ namespace XRTwin.Example
                 ("m_steamVRTemplate", new[] { typeof(RalmeTor.Core.Device.OpenVRTransform), typeof(XdePositionBasedManipulator) }),
             })
                 Host.Set(l_root.GetComponentInChildren<DeviceController>(true), l_device.Field, Host.Prefab(l_device.Field, p_device => Array.ForEach(l_device.Components, p_type => p_device.AddComponent(p_type))));
+            Host.Set(l_root.GetComponentInChildren<MeasureController>(true), "m_measureLinePrefab", MeasureLinePrefab());
             ToolsController l_tools = l_root.GetComponentInChildren<ToolsController>(true);
             FillWidgets(l_tools);
             // The interactive tools the tools controller switches with the modes.
@@ -583,6 +584,59 @@ namespace XRTwin.Example
             l_player.Screen = l_screen;
             l_player.ScreenMeshRenderer = l_renderer;
         });
+
+        /// <summary>
+        /// The measure tool's measure (blank art): its label with the distance text, the X Y Z detail
+        /// and the delete button, hidden until the label is hovered; its two anchors, dragged by
+        /// their sphere.
+        /// </summary>
+        private static MeasureLine MeasureLinePrefab() => Host.Prefab("MeasureLine", p_line =>
+        {
+            var l_line = p_line.AddComponent<MeasureLine>();
+            SpriteRenderer Sprite(string p_name, GameObject p_parent, Color p_color)
+            {
+                var l_sprite = Child(p_name, p_parent).AddComponent<SpriteRenderer>();
+                l_sprite.color = p_color;
+                return l_sprite;
+            }
+            GameObject l_label = Child("Label", p_line);
+            l_label.AddComponent<Billboard>();
+            var l_text = Child("Text", l_label).AddComponent<TMPro.TextMeshPro>();
+            var l_textCollider = l_text.gameObject.AddComponent<BoxCollider>();
+            l_textCollider.size = new Vector3(2f, 0.4f, 0.05f);
+            GameObject l_detail = Child("Detail", l_label);
+            l_detail.transform.localPosition = new Vector3(0, -0.4f, 0);
+            GameObject l_deleter = Child("Delete", l_label);
+            l_deleter.transform.localPosition = new Vector3(1.3f, 0, 0);
+            l_deleter.SetActive(false);
+            var l_binCollider = l_deleter.AddComponent<BoxCollider>();
+            l_binCollider.size = new Vector3(0.4f, 0.4f, 0.05f);
+            var l_delete = l_deleter.AddComponent<MeasureDeleter>();
+            Color l_hidden = new Color(1, 1, 1, 0);
+            foreach ((string Field, object Value) l_value in new (string, object)[] { ("m_background", Sprite("Background", l_deleter, l_hidden)), ("m_base", Sprite("Base", l_deleter, l_hidden)),
+                ("m_bin", Sprite("Bin", l_deleter, l_hidden)), ("m_normalColor", Color.white), ("m_hoverColor", Color.red), ("m_binCollider", l_binCollider), ("m_measureLine", l_line),
+                ("m_fadeInTime", 0.25f), ("m_fadeOutTime", 0.25f) })
+                Host.Set(l_delete, l_value.Field, l_value.Value);
+            var l_anchors = new MeasureAnchor[2];
+            for (int l_i = 0; l_i < 2; l_i++)
+            {
+                l_anchors[l_i] = Child(l_i == 0 ? "Start" : "End", p_line).AddComponent<MeasureAnchor>();
+                foreach ((string Field, object Value) l_value in new (string, object)[] { ("m_collider", l_anchors[l_i].gameObject.AddComponent<SphereCollider>()), ("m_measureLine", l_line), ("m_anchorSize", 0.5f) })
+                    Host.Set(l_anchors[l_i], l_value.Field, l_value.Value);
+            }
+            foreach ((string Field, object Value) l_value in new (string, object)[]
+            {
+                ("m_labelGO", l_label), ("m_backgroundLabelSprite", Sprite("Background", l_label, Color.black)), ("m_labelSprite", Sprite("Sprite", l_label, Color.white)),
+                ("m_normalColor", Color.white), ("m_hoverColor", Color.cyan), ("m_text", l_text), ("m_textCollider", l_textCollider), ("m_minDistToMeter", 1f),
+                ("m_factorBeforeHideLabel", 25f), ("m_lineMaterial", new Material(Shader.Find("Unlit/Color"))), ("m_coneMaterial", new Material(Shader.Find("Unlit/Color"))),
+                ("m_selectedConeMaterial", new Material(Shader.Find("Unlit/Color"))), ("m_factorBeforeHideMeasure", 50f), ("m_measureDeleter", l_delete), ("m_detailGo", l_detail),
+                ("m_detailBackground", Sprite("Background", l_detail, Color.black)), ("m_detailText", Child("Text", l_detail).AddComponent<TMPro.TextMeshPro>()),
+                ("m_pointStart", l_anchors[0]), ("m_pointEnd", l_anchors[1]),
+            })
+                Host.Set(l_line, l_value.Field, l_value.Value);
+            // The label a tenth of its units, scaled once its parts are placed in it.
+            l_label.transform.localScale = Vector3.one * 0.1f;
+        }).GetComponent<MeasureLine>();
 
         /// <summary>
         /// The player library's avatars (blank placeholders), one per rule the player dialog offers

@@ -6,6 +6,7 @@ using System.Threading;
 using GARTATRO.RuntimeEditor;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
@@ -39,21 +40,51 @@ namespace XRTwin.Tests
             SynchronizationContext.SetSynchronizationContext(null);
         }
 
+        /// <summary>The host's pointer over the Scene window at p_point's pixel: entered (a hover) or clicked.</summary>
+        private static void Pointer(MainScene p_scene, Vector3 p_point, bool p_click)
+        {
+            Host.MousePosition(p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.WorldToScreenPoint(p_point));
+            GameObject l_view = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
+            var l_pointer = new PointerEventData(EventSystem.current) { clickCount = 1 };
+            if (p_click)
+                ExecuteEvents.Execute<IPointerClickHandler>(l_view, l_pointer, (p_handler, p_data) => p_handler.OnPointerClick((PointerEventData)p_data));
+            else
+                ExecuteEvents.Execute<IPointerEnterHandler>(l_view, l_pointer, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            Host.Step();
+        }
+
         [Fact]
-        public void TheMeasureCommandSwitchesTheToolsControllerToMeasuringAndBack()
+        public void TwoClicksInMeasureOnTwoPartsGiveAMeasureLabelledWithTheirDistanceWhichItsDeleteButtonRemoves()
         {
             MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-tools-" + Guid.NewGuid().ToString("N")));
             SceneJobTests.OpenNewProject(l_scene);
-            ToolsController l_tools = l_scene.Application.transform.parent.GetComponentInChildren<ToolsController>();
-            var l_changes = new List<InteractiveTool>();
-            l_tools.ToolChanged += l_changes.Add;
-
+            // Two parts (the primitives dialog's first choice) 6 m in front of the displayed camera, 1.5 m apart across and 0.4 m up.
+            Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            var l_faces = new List<Vector3>();
+            foreach (Vector3 l_offset in new[] { -0.8f * l_camera.right, 0.7f * l_camera.right + 0.4f * l_camera.up })
+            {
+                l_scene.Application.OnExecuteCommand("primitivescreation");
+                Host.Step(2);
+                l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
+                Host.Step(2);
+                Transform l_part = l_scene.SceneObjects.transform.GetChild(l_scene.SceneObjects.transform.childCount - 1);
+                l_part.position = l_camera.position + 6f * l_camera.forward + l_offset;
+                l_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject).RefreshTransformHandler();
+                Bounds l_bounds = l_part.GetComponent<Collider>().bounds;
+                l_faces.Add(l_bounds.center - Vector3.Scale(l_camera.forward, l_bounds.extents));
+            }
             l_scene.Application.OnExecuteCommand("measure");
-            Assert.Equal(InteractiveTool.MEASURE, l_tools.CurrentTool);
-            l_scene.Application.OnExecuteCommand("measure");
 
-            Assert.Equal(InteractiveTool.SELECTION, l_tools.CurrentTool);
-            Assert.Equal(new[] { InteractiveTool.MEASURE, InteractiveTool.SELECTION }, l_changes.ToArray());
+            Pointer(l_scene, l_faces[0], true);
+            Pointer(l_scene, l_faces[1], true);
+
+            MeasureLine l_measure = Assert.Single(UnityEngine.Object.FindObjectOfType<MeasureController>().GetComponentsInChildren<MeasureLine>());
+            TMP_Text l_label = l_measure.GetComponentInChildren<TMP_Text>();
+            Assert.Equal(Vector3.Distance(l_faces[0], l_faces[1]).ToString("F3") + " m", l_label.text);
+            // The label hovered shows the delete button, which removes the measure.
+            Pointer(l_scene, l_label.GetComponent<Collider>().bounds.center, false);
+            Pointer(l_scene, l_measure.MeasureDeleter.GetComponent<Collider>().bounds.center, true);
+            Assert.True(l_measure == null);
             SynchronizationContext.SetSynchronizationContext(null);
         }
     }

@@ -58,7 +58,7 @@ namespace XRTwin.Tests
         {
             MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-tools-" + Guid.NewGuid().ToString("N")));
             SceneJobTests.OpenNewProject(l_scene);
-            // Two parts (the primitives dialog's first choice) 6 m in front of the displayed camera, 1.5 m apart across and 0.4 m up.
+            // Two parts (the primitives dialog's default) 6 m in front of the displayed camera, 1.5 m apart across and 0.4 m up.
             Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             var l_faces = new List<Vector3>();
             foreach (Vector3 l_offset in new[] { -0.8f * l_camera.right, 0.7f * l_camera.right + 0.4f * l_camera.up })

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using GARTATRO.RuntimeEditor;
-using GARTATRO.XRSuite.UI;
-using LS.XRSuite.UI;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
@@ -15,92 +15,76 @@ using XRTwin.Settings;
 
 namespace XRTwin.Tests
 {
-    /// <summary>The navigation, tools and settings jobs: application settings kept in PlayerPrefs, tool commands.</summary>
+    /// <summary>The settings and tools jobs through the main scene: the settings dialog applied, the measure tool.</summary>
     public class NavigationSettingsTests
     {
-        /// <summary>A component on a new inactive object, so its fields can be set before Awake/OnEnable run.</summary>
-        private static T Inactive<T>(string p_name, Transform p_parent = null) where T : Component
-        {
-            var l_object = new GameObject(p_name);
-            l_object.SetActive(false);
-            if (p_parent != null)
-                l_object.transform.SetParent(p_parent);
-            return l_object.AddComponent<T>();
-        }
-
-        private static T Child<T>(Transform p_parent, string p_name) where T : Component
-        {
-            var l_object = new GameObject(p_name);
-            l_object.transform.SetParent(p_parent);
-            return l_object.AddComponent<T>();
-        }
-
-        /// <summary>A settings controller as the scene holds it: its Awake loads the application settings.</summary>
-        private static SettingsController Settings(XRApplication p_application)
-        {
-            var l_settings = Inactive<SettingsController>("Settings");
-            Host.Set(l_settings, "m_application", p_application);
-            Host.Set(l_settings, "m_project", new GameObject("Projects").AddComponent<XRTwinProjectManager>());
-            l_settings.gameObject.SetActive(true);
-            return l_settings;
-        }
-
         [Fact]
-        public void TheNavigationStyleChosenInTheSettingsPagePersistsThroughPlayerPrefs()
+        public void ApplyInTheSettingsDialogKeepsTheChosenNavigationAndSavesTheProjectsSettings()
         {
-            Host.Reset();
-            var l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
-            SettingsController l_settings = Settings(l_application);
-            Host.Set(l_application, "m_controllers", new ControllerCache { settingsController = l_settings });
+            MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-settings-" + Guid.NewGuid().ToString("N")));
+            XRTwinProject l_project = SceneJobTests.OpenNewProject(l_scene);
+            l_scene.Application.OnExecuteCommand("settings");
+            Host.Step(2);
+            Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
+            TMP_Dropdown l_styles = l_dialog.Content.GetComponentInChildren<NavigationSettings>(true).GetComponentInChildren<TMP_Dropdown>(true);
+            Toggle l_shadows = l_dialog.Content.GetComponentInChildren<GraphicsSettingsTab>(true).transform.Find("m_shadows").GetComponent<Toggle>();
+            Assert.Equal(Enum.GetNames(typeof(NavigationSoftware)), l_styles.options.Select(p_option => p_option.text));
 
-            // The application settings page under the launcher, with the navigation style dropdown.
-            var l_launcher = new GameObject("Launcher").AddComponent<LauncherController>();
-            ApplicationSettingsPage l_page = Inactive<ApplicationSettingsPage>("ApplicationSettings", l_launcher.transform);
-            Transform l_root = l_page.transform;
-            var l_navigation = Child<NavigationSettings>(l_root, "Navigation");
-            TMP_Dropdown l_dropdown = Child<TMP_Dropdown>(l_root, "Styles");
-            Host.Set(l_navigation, "m_application", l_application);
-            Host.Set(l_navigation, "m_infoButton", Child<Button>(l_root, "Info"));
-            Host.Set(l_navigation, "m_navigationsDropdown", l_dropdown);
-            Host.Set(l_navigation, "m_navigationDatas", new List<NavigationDatas>
-            {
-                new NavigationDatas { Name = "Unity", NavigationSoftware = NavigationSoftware.UNITY, ControlsDetails = new GameObject("UnityControls") },
-                new NavigationDatas { Name = "Catia", NavigationSoftware = NavigationSoftware.CATIA, ControlsDetails = new GameObject("CatiaControls") },
-            });
-            Host.Set(l_page, "m_application", l_application);
-            Host.Set(l_page, "m_navigationSettings", l_navigation);
-            Host.Set(l_page, "m_openFolderBrowserDialog", Child<XRButton>(l_root, "Folder"));
-            Host.Set(l_page, "m_rootProjectPath", Child<TextMeshProUGUI>(l_root, "Root"));
-            Host.Set(l_page, "m_computeShapeToggle", Child<Toggle>(Child<RectTransform>(l_root, "ComputeRow"), "Compute"));
-            Host.Set(l_page, "m_showConsoleToggle", Child<Toggle>(Child<RectTransform>(l_root, "ConsoleRow"), "Console"));
-            Host.Set(l_page, "m_importLogoButton", Child<XRButton>(l_root, "ImportLogo"));
-            Host.Set(l_page, "m_resetLogoButton", Child<Button>(l_root, "ResetLogo"));
-            Host.Set(l_page, "m_outfitColorEditor", Child<ColorEditor>(l_root, "Outfit"));
-            Host.Set(l_page, "m_resetOutfitColorButton", Child<Button>(l_root, "ResetOutfit"));
-            l_page.gameObject.SetActive(true);
-            Assert.Equal(NavigationSoftware.UNITY, l_settings.ApplicationSettings.Navigation);
+            l_styles.value = l_styles.options.FindIndex(p_option => p_option.text == "CATIA");
+            l_shadows.isOn = !l_project.Metadata.ShadowsEnabled;
+            l_dialog.Ok();
 
-            l_dropdown.value = 1;
-
+            Assert.True(l_dialog.IsClosed);
             Assert.Equal((int)NavigationSoftware.CATIA, PlayerPrefs.GetInt(ApplicationSettings.NAVIGATION_KEY));
-            Assert.Equal(NavigationSoftware.CATIA, Settings(l_application).ApplicationSettings.Navigation);
+            Assert.Equal(l_shadows.isOn, ProjectMetadataSerializer.Read(l_project.MetadataPath).ShadowsEnabled);
+            SynchronizationContext.SetSynchronizationContext(null);
+        }
+
+        /// <summary>The host's pointer over the Scene window at p_point's pixel: entered (a hover) or clicked.</summary>
+        private static void Pointer(MainScene p_scene, Vector3 p_point, bool p_click)
+        {
+            Host.MousePosition(p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.WorldToScreenPoint(p_point));
+            GameObject l_view = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
+            var l_pointer = new PointerEventData(EventSystem.current) { clickCount = 1 };
+            if (p_click)
+                ExecuteEvents.Execute<IPointerClickHandler>(l_view, l_pointer, (p_handler, p_data) => p_handler.OnPointerClick((PointerEventData)p_data));
+            else
+                ExecuteEvents.Execute<IPointerEnterHandler>(l_view, l_pointer, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            Host.Step();
         }
 
         [Fact]
-        public void TheMeasureCommandSwitchesTheToolsControllerToMeasuringAndBack()
+        public void TwoClicksInMeasureOnTwoPartsGiveAMeasureLabelledWithTheirDistanceWhichItsDeleteButtonRemoves()
         {
             MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-tools-" + Guid.NewGuid().ToString("N")));
             SceneJobTests.OpenNewProject(l_scene);
-            ToolsController l_tools = l_scene.Application.transform.parent.GetComponentInChildren<ToolsController>();
-            var l_changes = new List<InteractiveTool>();
-            l_tools.ToolChanged += l_changes.Add;
-
+            // Two parts (the primitives dialog's default) 6 m in front of the displayed camera, 1.5 m apart across and 0.4 m up.
+            Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            var l_faces = new List<Vector3>();
+            foreach (Vector3 l_offset in new[] { -0.8f * l_camera.right, 0.7f * l_camera.right + 0.4f * l_camera.up })
+            {
+                l_scene.Application.OnExecuteCommand("primitivescreation");
+                Host.Step(2);
+                l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
+                Host.Step(2);
+                Transform l_part = l_scene.SceneObjects.transform.GetChild(l_scene.SceneObjects.transform.childCount - 1);
+                l_part.position = l_camera.position + 6f * l_camera.forward + l_offset;
+                l_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject).RefreshTransformHandler();
+                Bounds l_bounds = l_part.GetComponent<Collider>().bounds;
+                l_faces.Add(l_bounds.center - Vector3.Scale(l_camera.forward, l_bounds.extents));
+            }
             l_scene.Application.OnExecuteCommand("measure");
-            Assert.Equal(InteractiveTool.MEASURE, l_tools.CurrentTool);
-            l_scene.Application.OnExecuteCommand("measure");
 
-            Assert.Equal(InteractiveTool.SELECTION, l_tools.CurrentTool);
-            Assert.Equal(new[] { InteractiveTool.MEASURE, InteractiveTool.SELECTION }, l_changes.ToArray());
+            Pointer(l_scene, l_faces[0], true);
+            Pointer(l_scene, l_faces[1], true);
+
+            MeasureLine l_measure = Assert.Single(UnityEngine.Object.FindObjectOfType<MeasureController>().GetComponentsInChildren<MeasureLine>());
+            TMP_Text l_label = l_measure.GetComponentInChildren<TMP_Text>();
+            Assert.Equal(Vector3.Distance(l_faces[0], l_faces[1]).ToString("F3") + " m", l_label.text);
+            // The label hovered shows the delete button, which removes the measure.
+            Pointer(l_scene, l_label.GetComponent<Collider>().bounds.center, false);
+            Pointer(l_scene, l_measure.MeasureDeleter.GetComponent<Collider>().bounds.center, true);
+            Assert.True(l_measure == null);
             SynchronizationContext.SetSynchronizationContext(null);
         }
     }

@@ -183,8 +183,7 @@ namespace XRTwin.Example
             // The scene's Zenject context, which injects the scene first: the engine's core, robots,
             // control and haptics bindings and XDE networking's client settings, which the players'
             // controller, the additional cameras, the web service reader and the engine scene (its
-            // injection of the parts physicalised at run time) take. Not in the scene:
-            // ApplicationStartServers, which starts the engine server's process.
+            // injection of the parts physicalised at run time) take.
             var l_context = Add<Zenject.SceneContext>("SceneContext");
             l_context.Installers = new Zenject.MonoInstaller[] { l_context.gameObject.AddComponent<XdeCoreInstaller>(), l_context.gameObject.AddComponent<RalmeTor.Robots.RobotsInstaller>(),
                 l_context.gameObject.AddComponent<RalmeTor.Control.RobotControlInstaller>(), l_context.gameObject.AddComponent<RalmeTor.Haptic.HapticInstaller>(), l_context.gameObject.AddComponent<ClientSettingsInstaller>() };
@@ -411,6 +410,8 @@ namespace XRTwin.Example
             l_lobby.AddComponent<NetworkLobbyController>();
 
             var l_controller = l_scene.Controller = Add<ApplicationController>("ApplicationController");
+            // The physics server's start: the engine's embedded server on -xdePort (5555 by default).
+            Add<XRTwin.ApplicationStartServers>("ApplicationStartServers");
             Wire(l_root, l_assets);
             foreach (KeyValuePair<string, ScriptableObject> l_library in l_libraries)
             foreach (LibraryDialog l_list in l_dialogs.transform.Find(l_library.Key).GetComponentsInChildren<LibraryDialog>(true))

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Battlehub.RTCommon;
@@ -30,7 +29,6 @@ namespace XRTwin.Tests
     {
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-modes-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> m_errors = new List<string>();
-        private TcpListener m_physicsServer;
 
         public ApplicationModeTests()
         {
@@ -44,7 +42,6 @@ namespace XRTwin.Tests
         public void Dispose()
         {
             UnityEngine.Application.logMessageReceived -= OnLog;
-            m_physicsServer?.Stop();
             SynchronizationContext.SetSynchronizationContext(null);
         }
 
@@ -84,11 +81,14 @@ namespace XRTwin.Tests
 
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.DESIGN));
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.REPORTING));
-            // The physics server does not answer: the simulation checker refuses and resets the play button.
+            // The physics server does not answer (its port pointed where nobody listens): the simulation checker refuses and resets the play button.
+            ConnectionDescription l_server = l_scene.XdeServer.ClientDescription.connection;
+            int l_port = l_server.serverPort;
+            l_server.serverPort = NetworkTests.FreePort();
             l_scene.TopBar.PlayButton.SetIsOnWithoutNotify(true);
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.SIMULATION));
             Assert.False(l_scene.TopBar.PlayButton.isOn);
-            m_physicsServer = PhysicsServer(l_scene);
+            l_server.serverPort = l_port;
             Assert.Equal(XRApplicationMode.SIMULATION, Switch(l_scene, XRApplicationMode.SIMULATION));
             Assert.Equal(XRApplicationMode.SIMULATION, Switch(l_scene, XRApplicationMode.REPORTING));
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.DESIGN));
@@ -109,7 +109,6 @@ namespace XRTwin.Tests
             MainScene l_scene = MainScene.Build(m_root);
             OpenNewProject(l_scene);
             Switch(l_scene, XRApplicationMode.DESIGN);
-            m_physicsServer = PhysicsServer(l_scene);
             XdeAsbScenario l_scenario = ScenarioManager.AddAssemblyScenario(l_scene.SceneObjects);
             // A placing step with no part and no keypoint to place it on.
             var l_step = new GameObject("Placing").AddComponent<XdeAsbPlacing>();
@@ -130,7 +129,6 @@ namespace XRTwin.Tests
             MainScene l_scene = MainScene.Build(m_root);
             OpenNewProject(l_scene);
             Switch(l_scene, XRApplicationMode.DESIGN);
-            m_physicsServer = PhysicsServer(l_scene);
 
             l_scene.Application.OnExecuteCommand("gotosimulation");
             Assert.True(Host.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION, 200));

@@ -57,10 +57,10 @@ namespace XRTwin.Tests
             await l_switch;
         }
 
-        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_port as "Viewer" with its projects under p_projects; its output lines go to p_lines.</summary>
+        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_port as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort); its output lines go to p_lines.</summary>
         private static Process Viewer(string p_projects, ushort p_port, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
-            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_port} Viewer {p_message} {p_expected} {p_mode}")
+            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_port} Viewer {p_message} {p_expected} {p_mode} -xdePort {NetworkTests.FreePort()}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Battlehub.UIControls;
@@ -180,7 +179,6 @@ namespace XRTwin.Tests
                     catch (Exception) { }
                 }
             });
-            TcpListener l_physics = null;
             try
             {
                 MainScene l_scene = Build(m_root);
@@ -198,7 +196,7 @@ namespace XRTwin.Tests
                 l_sensor.NetworkPublisherHandler.SensorPointer = "door";
                 l_lamp.NetworkSubscriberHandler.ColorPointer = "/door";
 
-                l_physics = GoToSimulation(l_scene);
+                GoToSimulation(l_scene);
                 RunUntil(() => l_posts.Count > 0 && l_lamp.ScenePart.GetComponent<MeshRenderer>().materials[0].color == Color.green);
 
                 string l_post = l_posts.Take();
@@ -207,7 +205,6 @@ namespace XRTwin.Tests
             }
             finally
             {
-                l_physics?.Stop();
                 l_server.Stop();
             }
         }

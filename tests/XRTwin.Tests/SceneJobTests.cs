@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using GARTATRO.RuntimeEditor;
 using LicenseManager;
@@ -136,23 +134,11 @@ namespace XRTwin.Tests
             Reopen(p_scene);
         }
 
-        /// <summary>The physics server setting pointed at a listener on 127.0.0.1, which the caller stops.</summary>
-        internal static TcpListener PhysicsServer(MainScene p_scene)
+        /// <summary>The scene switched to SIMULATION by "gotosimulation", its physics server the one the scene starts (ApplicationStartServers).</summary>
+        internal static void GoToSimulation(MainScene p_scene)
         {
-            var l_physics = new TcpListener(IPAddress.Loopback, 0);
-            l_physics.Start();
-            p_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
-            p_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
-            return l_physics;
-        }
-
-        /// <summary>The scene switched to SIMULATION by "gotosimulation", its physics server a loopback listener (PhysicsServer).</summary>
-        internal static TcpListener GoToSimulation(MainScene p_scene)
-        {
-            TcpListener l_physics = PhysicsServer(p_scene);
             p_scene.Application.OnExecuteCommand("gotosimulation");
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !p_scene.Application.ApplicationModeMachine.Processing);
-            return l_physics;
         }
 
         internal static GameObject MeshObject(string p_name, Transform p_parent)
@@ -269,15 +255,8 @@ namespace XRTwin.Tests
             MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
             var (l_base, l_arm) = HingedParts(l_scene);
-            TcpListener l_physics = GoToSimulation(l_scene);
-            try
-            {
-                RunUntil(() => l_arm.GetComponent<XdeHingeJoint>().Component?.ClientComponent != null);
-            }
-            finally
-            {
-                l_physics.Stop();
-            }
+            GoToSimulation(l_scene);
+            RunUntil(() => l_arm.GetComponent<XdeHingeJoint>().Component?.ClientComponent != null);
 
             xde.client.core.Joint l_hinge = l_arm.GetComponent<XdeHingeJoint>().Component.ClientComponent;
             Assert.NotNull(l_hinge.p_parent);
@@ -295,27 +274,20 @@ namespace XRTwin.Tests
             l_model.ParseObject(l_cube);
             Physicalise(l_scene, l_cube, KinematicsManager.PartType.MOBILE);
             Save(l_scene);
-            TcpListener l_physics = GoToSimulation(l_scene);
-            try
+            GoToSimulation(l_scene);
+            // Behind the licence check (startrecording is refused): what the record command does, the part moving meanwhile.
+            bool l_recorded = false;
+            l_scene.Recorder.ReplayLoaded += () => l_recorded = true;
+            l_scene.Recorder.recordPath = Path.Combine(l_project.ReplaysPath, "take.xrreplay");
+            l_scene.Recorder.RecordScene();
+            RunUntil(() => l_scene.Recorder.IsRecording);
+            for (int l_frame = 1; l_frame <= 30; l_frame++)
             {
-                // Behind the licence check (startrecording is refused): what the record command does, the part moving meanwhile.
-                bool l_recorded = false;
-                l_scene.Recorder.ReplayLoaded += () => l_recorded = true;
-                l_scene.Recorder.recordPath = Path.Combine(l_project.ReplaysPath, "take.xrreplay");
-                l_scene.Recorder.RecordScene();
-                RunUntil(() => l_scene.Recorder.IsRecording);
-                for (int l_frame = 1; l_frame <= 30; l_frame++)
-                {
-                    l_cube.transform.position = new Vector3(l_frame * 0.1f, 0, 0);
-                    Host.Step();
-                }
-                l_scene.Recorder.StopCurrentOperation();
-                RunUntil(() => l_recorded);
+                l_cube.transform.position = new Vector3(l_frame * 0.1f, 0, 0);
+                Host.Step();
             }
-            finally
-            {
-                l_physics.Stop();
-            }
+            l_scene.Recorder.StopCurrentOperation();
+            RunUntil(() => l_recorded);
             l_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
             RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
 

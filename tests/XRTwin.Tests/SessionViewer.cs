@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using GARTATRO.RuntimeEditor;
 using TMPro;
@@ -21,7 +19,8 @@ namespace XRTwin.Tests
     /// it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
     /// through the lobby's close button (with "stay", waits for the host to end the session
     /// instead). It prints what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST".
-    /// Arguments: projects folder, port, user name, message, expected message count[, stay].
+    /// Arguments: projects folder, port, user name, message, expected message count[, stay], then
+    /// -xdePort and the port of its physics server (ApplicationStartServers reads it).
     /// </summary>
     public static class SessionViewer
     {
@@ -49,11 +48,6 @@ namespace XRTwin.Tests
                 l_messages++;
                 Console.WriteLine("MSG " + p_message.ownerName + ": " + p_message.content);
             };
-            // This machine's physics server, which joining a session asks for.
-            var l_physics = new TcpListener(IPAddress.Loopback, 0);
-            l_physics.Start();
-            l_scene.XdeServer.ClientDescription.connection.serverAddress = "127.0.0.1";
-            l_scene.XdeServer.ClientDescription.connection.serverPort = ((IPEndPoint)l_physics.LocalEndpoint).Port;
             try
             {
                 l_application.OnExecuteCommand("joinsession");
@@ -81,7 +75,6 @@ namespace XRTwin.Tests
             }
             finally
             {
-                l_physics.Stop();
                 l_scene.Network.Shutdown();
             }
         }

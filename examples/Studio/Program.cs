@@ -2,7 +2,8 @@
 // is for picked in its network panel: 2 for COLLABORATION, else 1) -> the mode given as argument
 // (PREPARATION by default) -> the main menu's scene loader popup saves the scene -> switch mode ->
 // home -> quit, then XRTwin's start (splash -> main scene in LAUNCHER behind the licence
-// check -> a new project, its empty scene saved -> quit), printing what the program logs.
+// check -> a new project, its empty scene saved, opened in DESIGN -> SIMULATION on the physics
+// server the scene starts (-xdePort, 5555 by default) -> DESIGN -> quit), printing what the program logs.
 using System;
 using System.IO;
 using RalmeTor.Studio;
@@ -108,6 +109,24 @@ static class Program
         main.Projects.CreateProject();
         Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return saved; }, 2000);
         Console.WriteLine("[host] XRTwin project: " + main.Projects.CurrentProject?.Path);
+        Console.WriteLine("[host] XRTwin: open the project in DESIGN");
+        bool loaded = false;
+        main.Serialization.SceneLoaded += () => loaded = true;
+        main.Serialization.OpenCurrentProject(XRTwin.XRApplicationMode.DESIGN);
+        if (!Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return loaded && app.CurrentMode == XRTwin.XRApplicationMode.DESIGN; }, 2000))
+            return Fail("the project did not open in DESIGN");
+        Console.WriteLine("[host] XRTwin: gotosimulation");
+        app.OnExecuteCommand("gotosimulation");
+        if (!Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return app.CurrentMode == XRTwin.XRApplicationMode.SIMULATION && !app.ApplicationModeMachine.Processing; }, 2000))
+            return Fail("SIMULATION was not entered");
+        var server = main.XdeServer.ClientDescription;
+        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode + ", physics server: " + (server.useEmbeddedServer ? "embedded" : "executable")
+            + " on " + server.connection.serverAddress + ":" + server.connection.serverPort);
+        Console.WriteLine("[host] XRTwin: stopsimulation");
+        app.OnExecuteCommand("stopsimulation");
+        if (!Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return app.CurrentMode == XRTwin.XRApplicationMode.DESIGN && !app.ApplicationModeMachine.Processing; }, 2000))
+            return Fail("SIMULATION was not left");
+        Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode);
         Console.WriteLine("[host] XRTwin: quit");
         UnityEngine.Application.Quit();
         Host.Step();

@@ -184,7 +184,7 @@ namespace RalmeTor.Assembly
         public MainAxis mainAxis = MainAxis.Z;
 
         /// <summary>Shows or hides the preview (XRTwin's scenario builder shows a series' targets).</summary>
-        public void SetShowPreview(bool p_show) => showPreview = p_show;
+        public void SetShowPreview(bool show) => showPreview = show;
 
         public PositionAlignment positionAlignment = PositionAlignment.Position;
         public OrientationAlignment orientationAlignment = OrientationAlignment.Orientation;

@@ -78,10 +78,10 @@ namespace RalmeTor.Core
             return frames;
         }
 
-        /// <summary>Draws the nodes; p_reset first puts them back in the start configuration (a scenario reset).</summary>
-        public void UpdateRendering(bool p_reset = false)
+        /// <summary>Draws the nodes; reset first puts them back in the start configuration (a scenario reset).</summary>
+        public void UpdateRendering(bool reset = false)
         {
-            if (p_reset)
+            if (reset)
                 nodes = StartFrames();
             var lr = GetComponent<LineRenderer>();
             if (lr == null)

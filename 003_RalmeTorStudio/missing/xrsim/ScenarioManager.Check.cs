@@ -21,35 +21,35 @@ namespace RalmeTor.Studio
         /// </summary>
         public static CheckScenarioResult CheckScenario()
         {
-            CheckScenarioResult l_result = new CheckScenarioResult();
-            ScenarioManager l_manager = FindObjectOfType<ScenarioManager>();
-            if (l_manager == null || l_manager.sceneObjects == null)
-                return l_result;
-            foreach (XdeAsbScenario l_scenario in l_manager.GetRelevantScenarios())
+            CheckScenarioResult result = new CheckScenarioResult();
+            ScenarioManager manager = FindObjectOfType<ScenarioManager>();
+            if (manager == null || manager.sceneObjects == null)
+                return result;
+            foreach (XdeAsbScenario scenario in manager.GetRelevantScenarios())
             {
-                foreach (XdeAsbStep l_step in l_scenario.steps)
+                foreach (XdeAsbStep step in scenario.steps)
                 {
-                    if (l_step != null && !IsStepRunnable(l_step) && !l_result.stepsToDelete.Contains(l_step))
-                        l_result.stepsToDelete.Add(l_step);
+                    if (step != null && !IsStepRunnable(step) && !result.stepsToDelete.Contains(step))
+                        result.stepsToDelete.Add(step);
                 }
             }
-            return l_result;
+            return result;
         }
 
         /// <summary>Deletes every step CheckScenario reports.</summary>
         public static void CleanScenario()
         {
-            foreach (XdeAsbStep l_step in CheckScenario().stepsToDelete)
-                DeleteAssemblyStep(l_step);
+            foreach (XdeAsbStep step in CheckScenario().stepsToDelete)
+                DeleteAssemblyStep(step);
         }
 
-        private static bool IsStepRunnable(XdeAsbStep p_step)
+        private static bool IsStepRunnable(XdeAsbStep step)
         {
-            if (p_step is XdeAsbPlacing l_placing)
-                return l_placing.interestPoints.Count > 0 && l_placing.interestPoints[0] != null
-                    && l_placing.keypoints.Count > 0 && l_placing.keypoints[0] != null;
-            if (p_step is XdeAsbRobotMove l_move)
-                return l_move.robotCoupling != null && l_move.keypoints.Count > 0 && l_move.keypoints[0] != null;
+            if (step is XdeAsbPlacing placing)
+                return placing.interestPoints.Count > 0 && placing.interestPoints[0] != null
+                    && placing.keypoints.Count > 0 && placing.keypoints[0] != null;
+            if (step is XdeAsbRobotMove move)
+                return move.robotCoupling != null && move.keypoints.Count > 0 && move.keypoints[0] != null;
             return true;
         }
     }

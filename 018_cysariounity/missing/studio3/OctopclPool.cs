@@ -38,8 +38,8 @@ namespace cysario.unity
         /// </summary>
         public void LoadDB()
         {
-            foreach (OctopclPool.Object l_node in pc_pool.pooledObjects)
-                Destroy(l_node.go);
+            foreach (OctopclPool.Object node in pc_pool.pooledObjects)
+                Destroy(node.go);
             pc_pool.pooledObjects.Clear();
             if (!File.Exists(filePath))
             {
@@ -47,20 +47,20 @@ namespace cysario.unity
                 return;
             }
             LoadFile();
-            for (int l_start = 0; l_start < points.Count; l_start += NodeSize)
+            for (int start = 0; start < points.Count; start += NodeSize)
             {
-                int l_count = Mathf.Min(NodeSize, points.Count - l_start);
-                var l_mesh = new Mesh { name = "node" + pc_pool.pooledObjects.Count };
-                l_mesh.vertices = points.GetRange(l_start, l_count).ToArray();
-                l_mesh.colors = colors.GetRange(l_start, l_count).ToArray();
-                var l_indices = new int[l_count];
-                for (int l_i = 0; l_i < l_count; l_i++)
-                    l_indices[l_i] = l_i;
-                l_mesh.SetIndices(l_indices, MeshTopology.Points, 0);
-                var l_go = new GameObject(l_mesh.name) { hideFlags = HideFlags.DontSave };
-                l_go.transform.SetParent(transform, false);
-                l_go.AddComponent<MeshFilter>().sharedMesh = l_mesh;
-                pc_pool.pooledObjects.Add(new OctopclPool.Object { go = l_go });
+                int count = Mathf.Min(NodeSize, points.Count - start);
+                var mesh = new Mesh { name = "node" + pc_pool.pooledObjects.Count };
+                mesh.vertices = points.GetRange(start, count).ToArray();
+                mesh.colors = colors.GetRange(start, count).ToArray();
+                var indices = new int[count];
+                for (int i = 0; i < count; i++)
+                    indices[i] = i;
+                mesh.SetIndices(indices, MeshTopology.Points, 0);
+                var go = new GameObject(mesh.name) { hideFlags = HideFlags.DontSave };
+                go.transform.SetParent(transform, false);
+                go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                pc_pool.pooledObjects.Add(new OctopclPool.Object { go = go });
             }
         }
     }

@@ -22,13 +22,13 @@ namespace cysario.unity
 
         private readonly List<OctopclTreeCollider> m_colliders = new List<OctopclTreeCollider>();
 
-        public void addCollider(OctopclTreeCollider p_collider)
+        public void addCollider(OctopclTreeCollider collider)
         {
-            if (p_collider != null && !m_colliders.Contains(p_collider))
-                m_colliders.Add(p_collider);
+            if (collider != null && !m_colliders.Contains(collider))
+                m_colliders.Add(collider);
         }
 
-        public void removeCollider(OctopclTreeCollider p_collider) => m_colliders.Remove(p_collider);
+        public void removeCollider(OctopclTreeCollider collider) => m_colliders.Remove(collider);
 
         public void cleanColliders() => m_colliders.Clear();
 
@@ -38,61 +38,61 @@ namespace cysario.unity
         /// </summary>
         public float estimateResolution()
         {
-            List<Vector3> l_points = new List<Vector3>();
-            foreach (OctopclTreeCollider l_collider in m_colliders)
-                l_points.AddRange(WorldPoints(l_collider));
-            if (l_points.Count < 2)
+            List<Vector3> points = new List<Vector3>();
+            foreach (OctopclTreeCollider collider in m_colliders)
+                points.AddRange(WorldPoints(collider));
+            if (points.Count < 2)
                 return 0f;
-            int l_step = Mathf.Max(1, l_points.Count / 100);
-            float l_sum = 0f;
-            int l_samples = 0;
-            for (int l_i = 0; l_i < l_points.Count; l_i += l_step)
+            int step = Mathf.Max(1, points.Count / 100);
+            float sum = 0f;
+            int samples = 0;
+            for (int i = 0; i < points.Count; i += step)
             {
-                float l_nearest = float.MaxValue;
-                for (int l_j = 0; l_j < l_points.Count; l_j++)
-                    if (l_j != l_i)
-                        l_nearest = Mathf.Min(l_nearest, (l_points[l_j] - l_points[l_i]).sqrMagnitude);
-                l_sum += Mathf.Sqrt(l_nearest);
-                l_samples++;
+                float nearest = float.MaxValue;
+                for (int j = 0; j < points.Count; j++)
+                    if (j != i)
+                        nearest = Mathf.Min(nearest, (points[j] - points[i]).sqrMagnitude);
+                sum += Mathf.Sqrt(nearest);
+                samples++;
             }
-            return l_sum / l_samples;
+            return sum / samples;
         }
 
         /// <summary>
-        /// The nearest hit point of each registered cloud along the ray, up to p_maxDistance.
-        /// p_uid is the asking engine's id of this scene.
+        /// The nearest hit point of each registered cloud along the ray, up to maxDistance.
+        /// uid is the asking engine's id of this scene.
         /// </summary>
-        public List<HitInfo> Raycast(int p_uid, Vector3 p_origin, Vector3 p_direction, float p_maxDistance)
+        public List<HitInfo> Raycast(int uid, Vector3 origin, Vector3 direction, float maxDistance)
         {
-            List<HitInfo> l_hits = new List<HitInfo>();
-            Vector3 l_direction = p_direction.normalized;
-            float l_radius = resolution * 0.5f;
-            foreach (OctopclTreeCollider l_collider in m_colliders)
+            List<HitInfo> hits = new List<HitInfo>();
+            Vector3 unitDirection = direction.normalized;
+            float radius = resolution * 0.5f;
+            foreach (OctopclTreeCollider collider in m_colliders)
             {
-                if (l_collider == null || !l_collider.isActiveAndEnabled)
+                if (collider == null || !collider.isActiveAndEnabled)
                     continue;
-                HitInfo? l_nearest = null;
-                foreach (Vector3 l_point in WorldPoints(l_collider))
+                HitInfo? nearest = null;
+                foreach (Vector3 point in WorldPoints(collider))
                 {
-                    float l_along = Vector3.Dot(l_point - p_origin, l_direction);
-                    if (l_along < 0f || l_along > p_maxDistance || (l_nearest.HasValue && l_along >= l_nearest.Value.distance))
+                    float along = Vector3.Dot(point - origin, unitDirection);
+                    if (along < 0f || along > maxDistance || (nearest.HasValue && along >= nearest.Value.distance))
                         continue;
-                    if ((p_origin + l_direction * l_along - l_point).magnitude <= l_radius)
-                        l_nearest = new HitInfo { transform = l_collider.transform, point = l_point, normal = -l_direction, distance = l_along };
+                    if ((origin + unitDirection * along - point).magnitude <= radius)
+                        nearest = new HitInfo { transform = collider.transform, point = point, normal = -unitDirection, distance = along };
                 }
-                if (l_nearest.HasValue)
-                    l_hits.Add(l_nearest.Value);
+                if (nearest.HasValue)
+                    hits.Add(nearest.Value);
             }
-            return l_hits;
+            return hits;
         }
 
-        private static IEnumerable<Vector3> WorldPoints(OctopclTreeCollider p_collider)
+        private static IEnumerable<Vector3> WorldPoints(OctopclTreeCollider collider)
         {
-            OctopclTreeServer l_tree = p_collider.GetComponent<OctopclTreeServer>();
-            if (l_tree == null)
+            OctopclTreeServer tree = collider.GetComponent<OctopclTreeServer>();
+            if (tree == null)
                 yield break;
-            foreach (Vector3 l_point in l_tree.points)
-                yield return p_collider.transform.TransformPoint(l_point);
+            foreach (Vector3 point in tree.points)
+                yield return collider.transform.TransformPoint(point);
         }
     }
 }

@@ -28,10 +28,10 @@ namespace cysario.unity
             }
         }
 
-        private static bool IsPointLine(string p_line)
+        private static bool IsPointLine(string line)
         {
-            string[] l_values = p_line.Split(new[] { ' ', '\t', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries);
-            return l_values.Length >= 3 && float.TryParse(l_values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+            string[] values = line.Split(new[] { ' ', '\t', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+            return values.Length >= 3 && float.TryParse(values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
         }
 
         /// <summary>Moves the cloud so the centre of its loaded points is at the world origin.</summary>
@@ -52,10 +52,10 @@ namespace cysario.unity
 
         private Bounds WorldBounds()
         {
-            var l_bounds = new Bounds(transform.TransformPoint(points[0]), Vector3.zero);
-            foreach (Vector3 l_point in points)
-                l_bounds.Encapsulate(transform.TransformPoint(l_point));
-            return l_bounds;
+            var bounds = new Bounds(transform.TransformPoint(points[0]), Vector3.zero);
+            foreach (Vector3 point in points)
+                bounds.Encapsulate(transform.TransformPoint(point));
+            return bounds;
         }
     }
 }

@@ -60,22 +60,22 @@ namespace cysario.unity
         {
             Initialize();
             // A PTS line is "x y z intensity r g b": its colours follow the intensity.
-            int l_rgb = Path.GetExtension(filePath).Equals(".pts", System.StringComparison.OrdinalIgnoreCase) ? 4 : 3;
-            foreach (string l_line in File.ReadLines(filePath))
+            int rgb = Path.GetExtension(filePath).Equals(".pts", System.StringComparison.OrdinalIgnoreCase) ? 4 : 3;
+            foreach (string line in File.ReadLines(filePath))
             {
                 if ((ulong)points.Count >= pointBudget)
                     break;
-                string[] l_values = l_line.Split(new[] { ' ', '\t', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries);
-                if (l_values.Length < 3 || !float.TryParse(l_values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float l_x))
+                string[] values = line.Split(new[] { ' ', '\t', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+                if (values.Length < 3 || !float.TryParse(values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x))
                     continue;
-                points.Add(new Vector3(l_x, Parse(l_values[1]), Parse(l_values[2])));
-                colors.Add(l_values.Length >= l_rgb + 3
-                    ? new Color(Parse(l_values[l_rgb]) / 255f, Parse(l_values[l_rgb + 1]) / 255f, Parse(l_values[l_rgb + 2]) / 255f)
+                points.Add(new Vector3(x, Parse(values[1]), Parse(values[2])));
+                colors.Add(values.Length >= rgb + 3
+                    ? new Color(Parse(values[rgb]) / 255f, Parse(values[rgb + 1]) / 255f, Parse(values[rgb + 2]) / 255f)
                     : Color.white);
             }
         }
 
-        private static float Parse(string p_value) => float.Parse(p_value, NumberStyles.Float, CultureInfo.InvariantCulture);
+        private static float Parse(string value) => float.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
     }
 
     /// <summary>Makes the tree on the same object a raycast target.</summary>
@@ -98,28 +98,28 @@ namespace cysario.unity
         /// <summary>Recolours the points of the tree server on this object from the appearance.</summary>
         public void UpdateMaterial()
         {
-            OctopclTreeServer l_tree = GetComponent<OctopclTreeServer>();
-            if (l_tree == null)
+            OctopclTreeServer tree = GetComponent<OctopclTreeServer>();
+            if (tree == null)
                 return;
             if (appearance == Appearance.RGB || appearance == Appearance.CUBE)
             {
-                pointColors = l_tree.colors.ToArray();
+                pointColors = tree.colors.ToArray();
                 return;
             }
             if (appearance == Appearance.DEFAULT_WHITE)
             {
-                pointColors = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(Color.white, l_tree.points.Count));
+                pointColors = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(Color.white, tree.points.Count));
                 return;
             }
-            float l_min = float.MaxValue, l_max = float.MinValue;
-            foreach (Vector3 l_point in l_tree.points)
+            float min = float.MaxValue, max = float.MinValue;
+            foreach (Vector3 point in tree.points)
             {
-                l_min = Mathf.Min(l_min, l_point.y);
-                l_max = Mathf.Max(l_max, l_point.y);
+                min = Mathf.Min(min, point.y);
+                max = Mathf.Max(max, point.y);
             }
-            pointColors = new Color[l_tree.points.Count];
-            for (int l_i = 0; l_i < pointColors.Length; l_i++)
-                pointColors[l_i] = gradient.Evaluate(l_max > l_min ? (l_tree.points[l_i].y - l_min) / (l_max - l_min) : 0f);
+            pointColors = new Color[tree.points.Count];
+            for (int i = 0; i < pointColors.Length; i++)
+                pointColors[i] = gradient.Evaluate(max > min ? (tree.points[i].y - min) / (max - min) : 0f);
         }
     }
 

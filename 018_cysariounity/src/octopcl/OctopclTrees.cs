@@ -40,16 +40,16 @@ namespace cysario.unity
             {
                 Marshal.FreeHGlobal(Manager);
             }
-            float[] l_coordinates = new float[points.Count * 3];
-            for (int l_i = 0; l_i < points.Count; l_i++)
+            float[] coordinates = new float[points.Count * 3];
+            for (int i = 0; i < points.Count; i++)
             {
-                l_coordinates[l_i * 3] = points[l_i].x;
-                l_coordinates[l_i * 3 + 1] = points[l_i].y;
-                l_coordinates[l_i * 3 + 2] = points[l_i].z;
+                coordinates[i * 3] = points[i].x;
+                coordinates[i * 3 + 1] = points[i].y;
+                coordinates[i * 3 + 2] = points[i].z;
             }
-            Manager = Marshal.AllocHGlobal(sizeof(int) + l_coordinates.Length * sizeof(float));
+            Manager = Marshal.AllocHGlobal(sizeof(int) + coordinates.Length * sizeof(float));
             Marshal.WriteInt32(Manager, points.Count);
-            Marshal.Copy(l_coordinates, 0, Manager + sizeof(int), l_coordinates.Length);
+            Marshal.Copy(coordinates, 0, Manager + sizeof(int), coordinates.Length);
         }
     }
 

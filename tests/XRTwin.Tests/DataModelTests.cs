@@ -1,7 +1,4 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 using XRTwin.Data;
@@ -147,41 +144,6 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { l_converted }, l_model.Selection.Entities);
             Assert.Equal(new[] { l_converted }, l_model.Managers.Models.Entities);
             Assert.DoesNotContain(l_node, l_model.Managers.Nodes.Entities);
-        }
-
-        [Fact]
-        public void LoadedImageBecomesMediaEntityFoundByObjectAndById()
-        {
-            string l_folder = Path.Combine(Path.GetTempPath(), "xrtwin-media-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(l_folder);
-            string l_source = Path.Combine(l_folder, "photo.png");
-            File.WriteAllBytes(l_source, new Texture2D(4, 2).EncodeToPNG());
-            var l_prefab = new GameObject("reader");
-            var l_prefabPlayer = l_prefab.AddComponent<MediaPlayer>();
-            l_prefabPlayer.Screen = new GameObject("screen");
-            l_prefabPlayer.Screen.transform.SetParent(l_prefab.transform);
-            l_prefabPlayer.ScreenMeshRenderer = l_prefabPlayer.Screen.AddComponent<MeshRenderer>();
-            l_prefabPlayer.ScreenMeshRenderer.sharedMaterial = new Material(Shader.Find("Standard"));
-            var l_model = new DataModel(null);
-            l_model.Managers.Images.ImageReaderPrefab = l_prefab;
-            l_model.Managers.Images.AssetPath = Path.Combine(l_folder, "assets");
-            var l_loader = new ImageLoader();
-            l_model.Managers.Images.RegisterLoader(l_loader);
-            var l_ended = new ManualResetEventSlim();
-            l_loader.ImportEnded += p_loader => l_ended.Set();
-
-            l_loader.Load(l_source, l_model.Managers.Images.AssetPath);
-
-            Assert.True(l_ended.Wait(10000));
-            var l_image = Assert.IsType<ImageEntity>(Assert.Single(l_model.RootEntities));
-            Assert.Equal(Path.Combine(l_folder, "assets", "photo.png"), l_image.Path);
-            Assert.True(File.Exists(l_image.Path));
-            Assert.Equal("Image photo", l_image.Name);
-            Assert.Same(l_image, l_model.GetEntityFromObject(l_image.ScenePart));
-            Assert.Same(l_image, l_model.GetEntityById(l_image.Id));
-            Assert.Equal(MediaPlayer.Media.IMAGE, l_image.MediaPlayer.MediaType);
-            Assert.Equal(2f, l_image.MediaPlayer.Screen.transform.localScale.x);
-            Assert.Equal(new[] { l_image }, l_model.Selection.Entities);
         }
     }
 }

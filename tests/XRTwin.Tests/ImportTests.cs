@@ -86,6 +86,8 @@ namespace XRTwin.Tests
             File.WriteAllBytes(l_png, new Texture2D(6, 3).EncodeToPNG());
 
             ImageEntity l_image = Assert.IsType<ImageEntity>(Import(l_scene, l_png).Single());
+            Assert.Equal("Image photo", l_image.Name);
+            Assert.Equal(new[] { l_image }, l_scene.Application.DataModel.Selection.Entities);
             var l_texture = (Texture2D)l_image.MediaPlayer.ScreenMeshRenderer.material.GetTexture("_EmissionMap");
             Assert.Equal((6, 3), (l_texture.width, l_texture.height));
             Assert.Equal(2f, l_image.MediaPlayer.Screen.transform.localScale.x);
@@ -171,7 +173,9 @@ namespace XRTwin.Tests
 
             ModelEntity l_reopened = l_scene.Application.DataModel.Entities.OfType<ModelEntity>().Single();
             Assert.Equal(l_model.Id, l_reopened.Id);
-            Assert.Equal(4, l_reopened.ScenePart.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
+            Mesh l_mesh = l_reopened.ScenePart.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(4, l_mesh.triangles.Length / 3);
+            Assert.Equal(new Vector3(2, 4, 3), l_mesh.bounds.size);
         }
 
         [Fact]

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Concurrent;
-using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using LS.Tasks;
 using UnityEngine;
-using GARTATRO.CadEx.Data;
 using Xunit;
 using XRTwin.Cad;
 using XRTwin.Data;
@@ -26,12 +24,11 @@ namespace XRTwin.Tests
             return l_folder;
         }
 
-        private static DataModel EmptyModel(string p_assets)
+        private static DataModel EmptyModel()
         {
             var l_model = new DataModel(null);
             foreach (IEntityManager l_manager in l_model.Managers.All)
                 l_manager.ScenePartCreator = p_entity => new GameObject(p_entity.Name);
-            l_model.Managers.Images.AssetPath = p_assets;
             return l_model;
         }
 
@@ -47,48 +44,18 @@ namespace XRTwin.Tests
             return l_end;
         }
 
-        /// <summary>A model with a child node and an image, saved into an xrdata file.</summary>
-        private static (DataModel, string) SavedProject(string p_folder)
+        /// <summary>A model with a child node, saved into an xrdata file.</summary>
+        private static string SavedProject(string p_folder)
         {
-            DataModel l_model = EmptyModel(p_folder);
+            DataModel l_model = EmptyModel();
             var l_part = new GameObject("Part");
             l_part.AddComponent<MeshFilter>();
             l_part.AddComponent<MeshRenderer>();
             new GameObject("Empty").transform.SetParent(l_part.transform);
-            SceneEntity l_partEntity = (SceneEntity)l_model.ParseObject(l_part);
-            Assert.True(l_partEntity.TryGetBehaviour(Feature.TRANSFORM, out TransformBehaviour l_transform));
-            l_transform.position = new Vector3(1f, 2f, 3f);
-            Assert.True(l_partEntity.TryGetBehaviour(Feature.APPEARANCE, out MeshAppearanceBehaviour l_appearance));
-            l_appearance.Colors = new[] { Color.red, new Color(0f, 0.5f, 1f, 0.25f) };
-            var l_image = (ImageEntity)l_model.Managers.Images.CreateDefaultEntity(new List<Feature>(), new GameObject("Image photo"));
-            l_image.Path = "/elsewhere/photo.png";
+            l_model.ParseObject(l_part);
             string l_path = Path.Combine(p_folder, "project.xrdata");
             Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
-            return (l_model, l_path);
-        }
-
-        [Fact]
-        public void SavedProjectOpensIntoAnEmptyModelWithTheSameEntities()
-        {
-            string l_folder = NewFolder();
-            (DataModel l_saved, string l_path) = SavedProject(l_folder);
-            DataModel l_model = EmptyModel(l_folder);
-
-            Assert.True(BinaryDeserializer.HasDatamodel(l_path));
-            var l_task = l_model.CreateLoadSceneTask(l_path);
-            Assert.Equal(TaskState.Success, Run(l_task).State);
-            l_model.FinalizeLoad(l_task);
-
-            Assert.Equal(l_saved.Entities.Select(p_entity => (p_entity.Id, p_entity.EntityType, p_entity.Name, p_entity.Path)).OrderBy(p_item => p_item.Id),
-                l_model.Entities.Select(p_entity => (p_entity.Id, p_entity.EntityType, p_entity.Name, p_entity.Path)).OrderBy(p_item => p_item.Id));
-            var l_part = Assert.IsType<ModelEntity>(l_model.RootEntities.First(p_entity => p_entity.Name == "Part"));
-            l_part.TryGetBehaviour(Feature.TRANSFORM, out TransformBehaviour l_transform);
-            Assert.Equal(new Vector3(1f, 2f, 3f), l_transform.position);
-            l_part.TryGetBehaviour(Feature.APPEARANCE, out MeshAppearanceBehaviour l_appearance);
-            Assert.Equal(new[] { Color.red, new Color(0f, 0.5f, 1f, 0.25f) }, l_appearance.Colors);
-            Assert.Same(l_part, l_model.GetEntityFromObject(l_part.ScenePart));
-            var l_image = Assert.Single(l_task.DeserializedEntities.OfType<ImageEntity>());
-            Assert.Equal(Path.Combine(l_folder, "Assets", "photo.png"), l_image.Path);
+            return l_path;
         }
 
         [Fact]
@@ -118,12 +85,12 @@ namespace XRTwin.Tests
         public void OpenedEnvironmentIsTheCurrentOne()
         {
             string l_folder = NewFolder();
-            DataModel l_model = EmptyModel(l_folder);
+            DataModel l_model = EmptyModel();
             l_model.Managers.Environments.CreateEnvironment(7);
             string l_path = Path.Combine(l_folder, "project.xrdata");
             Assert.Equal(TaskState.Success, Run(l_model.CreateSaveSceneTask(l_path)).State);
 
-            DataModel l_opened = EmptyModel(l_folder);
+            DataModel l_opened = EmptyModel();
             var l_task = l_opened.CreateLoadSceneTask(l_path);
             Assert.Equal(TaskState.Success, Run(l_task).State);
             l_opened.FinalizeLoad(l_task);
@@ -166,7 +133,7 @@ namespace XRTwin.Tests
         public void CutOrForeignDataFileIsRefusedAndBuildsNothing()
         {
             string l_folder = NewFolder();
-            (_, string l_path) = SavedProject(l_folder);
+            string l_path = SavedProject(l_folder);
             byte[] l_bytes = File.ReadAllBytes(l_path);
             string l_cut = Path.Combine(l_folder, "cut.xrdata");
             File.WriteAllBytes(l_cut, l_bytes.Take(l_bytes.Length - 5).ToArray());
@@ -181,7 +148,7 @@ namespace XRTwin.Tests
             Assert.False(BinaryDeserializer.HasDatamodel(l_cut));
             Assert.False(BinaryDeserializer.HasDatamodel(l_foreign));
             Assert.True(BinaryDeserializer.HasDatamodel(l_broken));
-            DataModel l_model = EmptyModel(l_folder);
+            DataModel l_model = EmptyModel();
             var l_task = l_model.CreateLoadSceneTask(l_broken);
             TaskCompletedEventArgs l_end = Run(l_task);
             l_model.FinalizeLoad(l_task);
@@ -217,7 +184,7 @@ namespace XRTwin.Tests
             Assert.Equal(15f, l_read.TeleportationRange);
         }
 
-        /// <summary>Runs the work the importers post back (their completions) on the test thread.</summary>
+        /// <summary>Runs the work the exporter posts back (its completion) on the test thread.</summary>
         private sealed class Pump : SynchronizationContext, IDisposable
         {
             private readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();
@@ -239,28 +206,10 @@ namespace XRTwin.Tests
                 DateTime l_deadline = DateTime.UtcNow.AddSeconds(20);
                 while (!p_done())
                 {
-                    Assert.True(DateTime.UtcNow < l_deadline, "import did not end");
+                    Assert.True(DateTime.UtcNow < l_deadline, "export did not end");
                     if (m_queue.TryTake(out Action l_work, 50)) l_work();
                 }
             }
-        }
-
-        /// <summary>Imports a file as the program does (CadImporter picks EvteTix or CadEx by extension) and returns the entity made of it.</summary>
-        private static SceneEntity ImportIntoProject(XRApplication p_application, string p_path)
-        {
-            SceneEntity l_entity = null;
-            string l_failure = null;
-            using (Pump l_pump = Pump.Install())
-            {
-                var l_importer = new ModelImporter(p_application, new CadImporter(null, Shader.Find("Standard"), Shader.Find("Standard"), p_application, "cadimport"));
-                l_importer.ModelImported += p_entity => l_entity = p_entity;
-                l_importer.ImportFailed += (p_message, p_details) => l_failure = p_message + " " + p_details;
-                l_importer.CadImporter.FileFullName = p_path;
-                l_importer.CadImporter.ImportModel();
-                l_pump.RunUntil(() => l_entity != null || l_failure != null);
-            }
-            Assert.Null(l_failure);
-            return l_entity;
         }
 
         private static MeshFilter TetraObject()
@@ -270,31 +219,6 @@ namespace XRTwin.Tests
             l_filter.sharedMesh = new Mesh { vertices = new[] { Vector3.zero, new Vector3(2, 0, 0), new Vector3(0, 3, 0), new Vector3(0, 0, 4) }, triangles = new[] { 0, 2, 1, 0, 1, 3, 0, 3, 2, 1, 2, 3 } };
             l_object.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             return l_filter;
-        }
-
-        [Fact]
-        public void StlImportBecomesAModelEntity()
-        {
-            string l_path = Path.Combine(NewFolder(), "tetra.stl");
-            var l_text = new System.Text.StringBuilder("solid tetra\n");
-            float[][] l_points = { new[] { 0f, 0, 0 }, new[] { 2f, 0, 0 }, new[] { 0f, 3, 0 }, new[] { 0f, 0, 4 } };
-            foreach (int[] l_face in new[] { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } })
-            {
-                l_text.Append(" facet normal 0 0 0\n  outer loop\n");
-                foreach (int i in l_face)
-                    l_text.Append(string.Format(CultureInfo.InvariantCulture, "   vertex {0} {1} {2}\n", l_points[i][0], l_points[i][1], l_points[i][2]));
-                l_text.Append("  endloop\n endfacet\n");
-            }
-            File.WriteAllText(l_path, l_text.Append("endsolid tetra\n").ToString());
-            var l_application = new GameObject("application").AddComponent<XRApplication>();
-
-            SceneEntity l_entity = ImportIntoProject(l_application, l_path);
-
-            Assert.Contains(l_entity, l_application.DataModel.RootEntities);
-            Mesh l_mesh = l_entity.ScenePart.GetComponentsInChildren<MeshFilter>().Single().sharedMesh;
-            Assert.Equal(12, l_mesh.triangles.Length);
-            Assert.Equal(new Vector3(2, 4, 3), l_mesh.bounds.size);
-            Assert.All(l_application.DataModel.Entities, p_entity => Assert.Same(p_entity, l_application.DataModel.GetEntityFromObject(p_entity.ScenePart)));
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using RalmeTor.Core;
 using RalmeTor.Studio;
 using UnityEngine;
 using UnityStandIn;
@@ -7,7 +6,7 @@ using XRTwin.Data;
 
 namespace XRTwin.Tests
 {
-    /// <summary>Physicalising models into rigid bodies, through the rigid-body manager and its handler.</summary>
+    /// <summary>Joint rules of rigid bodies, through the rigid-body manager and its handler (physicalising and the hinge: SceneJobTests).</summary>
     public class RigidBodyTests
     {
         private static (DataModel, KinematicsManager) Model()
@@ -23,58 +22,6 @@ namespace XRTwin.Tests
         {
             p_kinematics.PhysicalizeTarget(p_entity.ScenePart.transform, p_type, false);
             return (RigidBodyEntity)p_model.Managers.RigidBodies.ChangeEntityType(new[] { p_entity })[0];
-        }
-
-        [Fact]
-        public void ModelIsPhysicalisedIntoARigidBody()
-        {
-            var (l_model, l_kinematics) = Model();
-            var l_part = new GameObject("Part");
-            var l_mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
-            l_part.AddComponent<MeshFilter>().sharedMesh = l_mesh;
-            l_part.AddComponent<MeshRenderer>();
-            SceneEntity l_entity = (SceneEntity)l_model.ParseObject(l_part);
-            Assert.IsType<ModelEntity>(l_entity);
-
-            RigidBodyEntity l_body = Physicalise(l_model, l_kinematics, l_entity, KinematicsManager.PartType.MOBILE);
-
-            Assert.Equal(EntityType.RIGIDBODY, l_body.EntityType);
-            Assert.Same(l_body, l_model.GetEntityFromObject(l_part));
-            Assert.Equal(l_entity.Id, l_body.Id);
-            Assert.NotNull(l_part.GetComponent<XdeRigidBody>());
-            Assert.True(l_body.TryGetBehaviour(Feature.PHYSICS, out RigidbodyBehaviour _));
-            Assert.Equal(KinematicsManager.PartType.MOBILE, l_body.RigidBodyHandler.PartType);
-        }
-
-        [Fact]
-        public void HingeJointBetweenTwoRigidBodiesIsSetThroughItsHandler()
-        {
-            var (l_model, l_kinematics) = Model();
-            var l_base = new GameObject("Base");
-            var l_arm = new GameObject("Arm");
-            l_arm.transform.SetParent(l_base.transform);
-            l_model.ParseObject(l_base);
-            RigidBodyEntity l_baseBody = Physicalise(l_model, l_kinematics, l_model.GetEntityFromObject(l_base), KinematicsManager.PartType.FIXED);
-            RigidBodyEntity l_armBody = Physicalise(l_model, l_kinematics, l_model.GetEntityFromObject(l_arm), KinematicsManager.PartType.MOBILE);
-            int l_jointChanges = 0;
-            l_model.Managers.RigidBodies.JointTypeChanged += () => l_jointChanges++;
-
-            l_armBody.RigidBodyHandler.PartType = KinematicsManager.PartType.HINGE;
-            KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
-            l_armBody.RigidBodyHandler.Axis = Vector3.up;
-            l_armBody.RigidBodyHandler.UseAxisMaxValue = true;
-            l_armBody.RigidBodyHandler.MaxAxisValue = 90;
-
-            Assert.Equal(1, l_jointChanges);
-            Assert.NotNull(l_arm.GetComponent<XdeHingeJoint>());
-            Assert.Same(l_base.transform, KinematicsManager.GetPartParent(l_arm.transform));
-            Assert.Equal(Vector3.up, l_armBody.RigidBodyHandler.Axis);
-            Assert.True(l_armBody.RigidBodyHandler.UseAxisMaxValue);
-            Assert.Equal(90, l_armBody.RigidBodyHandler.MaxAxisValue);
-            l_armBody.TryGetBehaviour(Feature.PHYSICS, out RigidbodyBehaviour l_data);
-            Assert.Equal(KinematicsManager.PartType.HINGE, l_data.m_partType);
-            Assert.Equal(Vector3.up, l_data.m_axis);
-            Assert.Equal(EntityType.RIGIDBODY, l_baseBody.EntityType);
         }
 
         /// <summary>The joint inspector's mimic toggle makes a hinge a mapped joint copying a rotation, so its controlling joint can be set.</summary>

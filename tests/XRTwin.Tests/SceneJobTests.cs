@@ -245,7 +245,11 @@ namespace XRTwin.Tests
             XdeHingeJoint l_joint = l_reopenedBase.Find("Arm").GetComponent<XdeHingeJoint>();
             Assert.NotNull(l_joint);
             Assert.Same(l_reopenedBase, KinematicsManager.GetPartParent(l_joint.transform));
-            Assert.Equal(Vector3.up, ((RigidBodyEntity)l_scene.Application.DataModel.GetEntityFromObject(l_joint.gameObject)).RigidBodyHandler.Axis);
+            var l_arm = (RigidBodyEntity)l_scene.Application.DataModel.GetEntityFromObject(l_joint.gameObject);
+            Assert.Equal(Vector3.up, l_arm.RigidBodyHandler.Axis);
+            // The entity's physics data followed the joint inspector's changes.
+            Assert.True(l_arm.TryGetBehaviour(Feature.PHYSICS, out RigidbodyBehaviour l_data));
+            Assert.Equal((KinematicsManager.PartType.HINGE, Vector3.up), (l_data.m_partType, l_data.m_axis));
         }
 
         /// <summary>Parts physicalised in DESIGN join the engine when SIMULATION starts: the hinge's client joins the bodies' clients.</summary>

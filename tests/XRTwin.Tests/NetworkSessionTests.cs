@@ -124,14 +124,17 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { NetworkMode.CONNECTING, NetworkMode.HOST, NetworkMode.DISCONNECTING, NetworkMode.SOLO }, l_modes.ToArray());
             Assert.False(l_scene.Network.IsListening);
 
-            // Nobody listens any more: the join is refused and the machine goes back to SOLO.
+            // Nobody listens any more: the join is refused (no session answered) and the machine goes back to SOLO.
             l_modes.Clear();
+            var l_refusals = new List<Error.Code>();
+            l_scene.Network.GetComponent<NetworkConnectionController>().ClientEvent.ConnectionRefused += l_refusals.Add;
             await Switch(l_application, NetworkMode.CLIENT);
             Assert.Equal(NetworkMode.CONNECTING, l_application.CurrentNetworkMode);
             await Switch(l_application, NetworkMode.CLIENT);
             Assert.Equal(NetworkMode.CONNECTING, l_application.CurrentNetworkMode);
             await Switch(l_application, NetworkMode.SOLO);
             Assert.Equal(new[] { NetworkMode.CONNECTING, NetworkMode.SOLO }, l_modes.ToArray());
+            Assert.Equal(new[] { Error.Code.CONNECTION_FAILED }, l_refusals.ToArray());
         }
 
         [Fact]

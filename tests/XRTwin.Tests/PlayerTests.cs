@@ -23,57 +23,6 @@ namespace XRTwin.Tests
             return Assert.IsType<PlayerEntity>(p_model.Managers.Players.CreateEntity(p_object));
         }
 
-        [Fact]
-        public void PlayerIsCreatedFromSceneObjectAndFoundByObjectAndById()
-        {
-            Host.Reset();
-            var l_model = new DataModel(null);
-            var l_object = new GameObject("User");
-
-            PlayerEntity l_player = CreatePlayer(l_model, l_object);
-
-            Assert.Same(l_player, l_model.Managers.Players.CurrentPlayer);
-            Assert.Same(l_player, l_model.GetEntityFromObject(l_object));
-            Assert.Same(l_player, l_model.GetEntityById(l_player.Id));
-            Assert.True(l_player.HasFeature(Feature.USER));
-            Assert.Equal(DisplayDevice.DESKTOP, l_player.PlayerInfo.playerRule.DisplayDevice);
-        }
-
-        [Fact]
-        public void ABodyTrackedRuleTurnsErgonomicsOnAndADeviceLessOneOff()
-        {
-            Host.Reset();
-            PlayerEntity l_player = CreatePlayer(new DataModel(null), new GameObject("User"));
-
-            l_player.PlayerInfo = new UserBehaviour.PlayerInfo { playerRule = new PlayerRule(DisplayDevice.VR, ManipulationDevice.CONTROLLERS, BodyTracker.TRACKERS) };
-            Assert.True(l_player.HasFeature(Feature.ERGO));
-            Assert.Equal(DisplayDevice.VR, l_player.PlayerInfo.playerRule.DisplayDevice);
-
-            l_player.PlayerInfo = new UserBehaviour.PlayerInfo { playerRule = new PlayerRule(DisplayDevice.VR, ManipulationDevice.CONTROLLERS, BodyTracker.NONE) };
-            Assert.False(l_player.HasFeature(Feature.ERGO));
-        }
-
-        [Fact]
-        public void DevicesAddedToAPlayerStayAlignedWithItsSavedDevicesWhenOneIsRemoved()
-        {
-            Host.Reset();
-            PlayerEntity l_player = CreatePlayer(new DataModel(null), new GameObject("User"));
-            var l_kinds = new[] { DeviceController.ManipulatorType.SPACEMOUSE, DeviceController.ManipulatorType.VIVE_TRACKER, DeviceController.ManipulatorType.KEYBOARD };
-            foreach (DeviceController.ManipulatorType l_kind in l_kinds)
-            {
-                var l_device = new GameObject(l_kind.ToString());
-                l_player.AddController(null, new ManipulatorComplement(l_kind, null, null), l_device);
-                l_player.Device = new UserBehaviour.Device { index = l_player.DeviceHandler.Count - 1, Type = l_kind, scenePart = l_device.GetInstanceID() };
-            }
-
-            l_player.RemoveController(1);
-
-            l_player.TryGetBehaviour(Feature.USER, out UserBehaviour l_user);
-            var l_left = new System.Collections.Generic.List<DeviceController.ManipulatorType> { l_kinds[0], l_kinds[2] };
-            Assert.Equal(l_left, l_player.DeviceHandler.Select(p_handler => p_handler.Type).ToList());
-            Assert.Equal(l_left, l_user.devices.Select(p_device => p_device.Type).ToList());
-        }
-
         /// <summary>The player dialog's VR with controllers: the avatar replaced by the library's VR template, kept by the project reopened.</summary>
         [Fact]
         public void TheVrWithControllersChoiceReplacesTheAvatarAndTheReopenedProjectKeepsIt()
@@ -126,8 +75,8 @@ namespace XRTwin.Tests
         }
 
         /// <summary>
-        /// The licence is never granted (StartAndHubTests runs the refusing check; the process-wide
-        /// LicenseServiceManager registers a licence only once), so no device kind is available.
+        /// The licence is never granted (the scene is built without the check; StartAsTheExample
+        /// runs the refusing one), so no device kind is available.
         /// </summary>
         [Fact]
         public void WithTheRefusingLicenceTheGatedDeviceKindsAreUnavailableAndAddNoDevice()

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
+using XRTwin.AppLogic;
 using XRTwin.Data;
 using XRTwin.Example;
 
@@ -61,7 +62,10 @@ namespace XRTwin.Tests
             Host.Start(XRTwinScenes.Splash);
             Host.RunUntil(() => SceneManager.GetSceneByName(ApplicationManager.StartScene).isLoaded, 10);
             MainScene l_scene = XRTwinScenes.Started(p_projectsRoot);
-            Host.RunUntil(() => l_scene.Application.License.Status.state != LicenseState.UNKNOWN, 100);
+            // The licence server refuses: no gated feature is available.
+            Assert.True(Host.RunUntil(() => l_scene.Application.License.Status.state != LicenseState.UNKNOWN, 100));
+            Assert.Equal(LicenseState.ERROR, l_scene.Application.License.Status.state);
+            Assert.DoesNotContain(Enum.GetValues(typeof(FeatureRegistry.Feature)).Cast<FeatureRegistry.Feature>(), l_scene.Application.FeatureRegistry.IsFeatureAvailable);
             return l_scene;
         }
 
@@ -178,7 +182,7 @@ namespace XRTwin.Tests
         [Fact]
         public void EveryCommandReachesItsHandlerAndTheLicensedOnesStayRefused()
         {
-            // No licence granted (the process checks its licence once: StartAndHubTests runs the refusing check).
+            // No licence granted (Build runs no licence check; StartAsTheExample runs the refusing one).
             MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
             XRApplication l_application = l_scene.Application;

@@ -2,11 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using GARTATRO.RuntimeEditor;
 using GARTATRO.XRSuite.UI;
 using LicenseManager;
-using LicenseManager.View;
 using LS.XRSuite.DesignSystem.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
@@ -25,21 +23,6 @@ namespace XRTwin.Tests
     public class StartAndHubTests
     {
         private static readonly string s_root = Path.Combine(Path.GetTempPath(), "xrtwin-start-" + Guid.NewGuid().ToString("N"));
-
-        /// <summary>A player folder (with the refusing licence libraries) and an XRApplication holding p_license.</summary>
-        private static XRApplication StartApplication(XRTwinLicenseValidator p_license)
-        {
-            Host.Reset();
-            string l_plugins = Path.Combine(s_root, "Data", "Plugins", "x86_64");
-            Directory.CreateDirectory(l_plugins);
-            foreach (string l_lib in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "libLSLicense*.so"))
-                File.Copy(l_lib, Path.Combine(l_plugins, Path.GetFileName(l_lib)), true);
-            Host.SetPaths(Path.Combine(s_root, "Data"));
-            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
-            var l_application = new GameObject("XRApplication").AddComponent<XRApplication>();
-            Host.Set(l_application, "m_license", p_license);
-            return l_application;
-        }
 
         private static XRTwinLicenseValidator License()
         {
@@ -64,26 +47,6 @@ namespace XRTwin.Tests
             Host.Step();
             Assert.DoesNotContain(l_screenshots, l_application.CommandHandlers);
             Assert.False(l_application.ValidateCommand("screenshot"));
-        }
-
-        [Fact]
-        public async Task WithTheRefusingLicenceTheGatedFeaturesAreUnavailable()
-        {
-            XRTwinLicenseValidator l_license = License();
-            XRApplication l_application = StartApplication(l_license);
-            FeatureRegistry l_features = l_application.FeatureRegistry;
-            var l_updated = new TaskCompletionSource<bool>();
-            l_features.OnUpdated += _ => l_updated.TrySetResult(true);
-            var l_checkerObject = new GameObject("License");
-            l_checkerObject.SetActive(false);
-            Host.Set(l_checkerObject.AddComponent<LicenseChecker>(), "m_licenses", new LicenseValidator[] { l_license });
-
-            l_checkerObject.SetActive(true);
-
-            Assert.Same(l_updated.Task, await Task.WhenAny(l_updated.Task, Task.Delay(5000)));
-            Assert.Equal(LicenseState.ERROR, l_application.License.Status.state);
-            foreach (FeatureRegistry.Feature l_feature in Enum.GetValues(typeof(FeatureRegistry.Feature)))
-                Assert.False(l_features.IsFeatureAvailable(l_feature));
         }
 
         [Fact]

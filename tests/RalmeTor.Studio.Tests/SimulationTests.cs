@@ -42,22 +42,6 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(baseBody, part.GetComponent<XdeFixedJoint>().Component.ClientComponent.p_child);
         }
 
-        // SimulationMenu's StartButton -> OnStartSimulation, StopButton -> OnStopSimulation, each shown in the state it leaves
-        // (a Simulation started from the start screen, which runs nothing until started)
-        [Fact]
-        public void SimulationMenuStartAndStopButtonsRunAndStopTheSimulation()
-        {
-            Start(Mode.SIMULATION);
-            var scene = Find<XdeScene>();
-            Assert.Equal(SIMULATION_STATE.STOP, scene.SimulationState);
-
-            StudioScenes.Click("GUI/SimulationMenu/StartButton");
-            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.RUNNING));
-            StudioScenes.Click("GUI/SimulationMenu/StopButton");
-            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
-            Assert.NotNull(GameObject.Find("GUI/SimulationMenu/StartButton"));
-        }
-
         // RobotBuilderPopup's create, PD controller and position monitor handlers -> RobotManager; its initial position
         // page's row: the hinge's (-180..180) slider at 75 -> the joint at 90
         [Fact]
@@ -87,8 +71,8 @@ namespace RalmeTor.Studio.Tests
         }
 
         // RobotTrajectoryRecorderPopup.OnAddRecorder in Preparation (recording at start, save-at-stop on, the file the browse
-        // dialog gives); SimulationMenu's StopButton ends the recording, which saves the file; in the next run, the popup in
-        // Simulation: OnStopRecording, OnExportTrajectory to another file
+        // dialog gives); SimulationMenu's StopButton ends the recording, which saves the file; in the next run (its
+        // StartButton, shown once stopped), the popup in Simulation: OnStopRecording, OnExportTrajectory to another file
         [Fact]
         public void TrajectoryRecorderSavesItsFileWhenTheSimulationStopsAndExportsInSimulation()
         {

@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using NPOI.XSSF.UserModel;
 using RalmeTor.Core;
 using RalmeTor.Robots;
@@ -22,55 +19,21 @@ namespace RalmeTor.Studio.Tests
     {
         public StudioJobsTests() => Host.SetPaths(Dir);
 
-        /// <summary>Steps frames (running queued continuations, as Unity's main thread does) until the task ends.</summary>
-        static T Pump<T>(Func<Task<T>> call)
-        {
-            var previous = SynchronizationContext.Current;
-            var frames = new FrameContext();
-            SynchronizationContext.SetSynchronizationContext(frames);
-            try
-            {
-                Task<T> task = call();
-                for (int i = 0; i < 5000 && !task.IsCompleted; i++)
-                {
-                    frames.RunQueued();
-                    Host.Step();
-                    if (!task.IsCompleted) Thread.Sleep(1);
-                }
-                Assert.True(task.IsCompleted, "the job did not finish");
-                return task.Result;
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
-
-        sealed class FrameContext : SynchronizationContext
-        {
-            readonly Queue<(SendOrPostCallback, object)> m_Queue = new Queue<(SendOrPostCallback, object)>();
-            public override void Post(SendOrPostCallback d, object state) { lock (m_Queue) m_Queue.Enqueue((d, state)); }
-            public void RunQueued()
-            {
-                // only what was queued before this frame: a continuation that yields again runs next frame
-                (SendOrPostCallback, object)[] queued;
-                lock (m_Queue) { queued = m_Queue.ToArray(); m_Queue.Clear(); }
-                foreach (var next in queued) next.Item1(next.Item2);
-            }
-        }
-
-        // ---- Trajectories (RobotTrajectoryReaderPopup -> TrajectoryParser -> XdeRobotArticularTrajectoryPlayer) ----
+        // ---- Trajectory files whose format takes its own branch of TrajectoryParser (a .csv through the popup and
+        // its play: SimulationTests) ----
 
         XdeRobotArticularTrajectoryPlayer m_Player;
         XdePrismaticJoint m_Slider;
 
         /// <summary>A robot Base - Arm (hinge) - Slider (prismatic, 0..0.05 m) with a PD controller and a trajectory player.</summary>
-        XdeScene LoadRobot()
+        void LoadRobot()
         {
-            XdeScene scene = null;
             Host.RegisterScene("Robot", _ =>
             {
                 var context = new GameObject("SceneContext").AddComponent<SceneContext>();
                 context.Installers = new MonoInstaller[] { context.gameObject.AddComponent<XdeCoreInstaller>(), context.gameObject.AddComponent<RobotsInstaller>() };
                 var root = new GameObject("Scene");
-                scene = root.AddComponent<XdeScene>();
+                root.AddComponent<XdeScene>();
                 var robotGo = new GameObject("Robot");
                 robotGo.transform.SetParent(root.transform);
                 var baseBody = Body("Base", robotGo.transform);
@@ -96,7 +59,6 @@ namespace RalmeTor.Studio.Tests
             });
             Host.LoadScene("Robot");
             Host.Step();
-            return scene;
         }
 
         static XdeRigidBody Body(string name, Transform parent)
@@ -111,10 +73,7 @@ namespace RalmeTor.Studio.Tests
             string file = Path.Combine(Dir, "trajectory." + format);
             string[] header = { "Time(s)", "Command.1(rad)", "Command.2(mm)", "Speed-Command.1(deg_s)", "Speed-Command.2(deg_s)" };
             double[][] rows = { new[] { 0, 0, 0.01, 0, 0 }, new[] { 0.5, Math.PI / 4, 0.02, 90, 0.02 }, new[] { 1.0, Math.PI / 2, 0.03, 90, 0.02 } };
-            if (format == "csv")
-                File.WriteAllLines(file, new[] { string.Join(",", header) }
-                    .Concat(rows.Select(r => string.Join(",", r.Select(v => v.ToString(System.Globalization.CultureInfo.InvariantCulture))))));
-            else if (format == "xlsx")
+            if (format == "xlsx")
             {
                 var workbook = new XSSFWorkbook();
                 var sheet = workbook.CreateSheet("Trajectory");
@@ -134,12 +93,11 @@ namespace RalmeTor.Studio.Tests
         }
 
         [Theory]
-        [InlineData("csv")]
         [InlineData("xlsx")]
         [InlineData("txt")]
-        public void TrajectoryFileIsReadAndPlayedByTheRobot(string format)
+        public void TrajectoryFileIsReadIntoTheRobotsPlayer(string format)
         {
-            XdeScene scene = LoadRobot();
+            LoadRobot();
             var parser = m_Player.gameObject.AddComponent<TrajectoryParser>();
             parser.player = m_Player;
             parser.filename = WriteTrajectory(format);
@@ -160,11 +118,6 @@ namespace RalmeTor.Studio.Tests
                 Assert.Equal(new[] { 45, 0.02 }, m_Player.keypoints[1].positions.Select(v => Math.Round(v, 4)));
                 Assert.Equal(new[] { 90, 0.02 }, m_Player.keypoints[2].velocities);
             }
-
-            Pump(async () => { await scene.StartPhysicAsync(); await m_Player.PlayAsync(); return true; });
-            Host.Step();
-            Assert.True(m_Player.isPlaying);
-            Assert.Equal(3, m_Player.total);
         }
 
         // ---- Kinematics (KinematicsPopup.OnPhysicalizeCurrentObject, its parent selection -> KinematicsManager) ----

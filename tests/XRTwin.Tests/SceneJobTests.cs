@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
+using XRTwin.AppLogic;
 using XRTwin.Data;
 using XRTwin.Example;
 
@@ -61,7 +62,10 @@ namespace XRTwin.Tests
             Host.Start(XRTwinScenes.Splash);
             Host.RunUntil(() => SceneManager.GetSceneByName(ApplicationManager.StartScene).isLoaded, 10);
             MainScene l_scene = XRTwinScenes.Started(p_projectsRoot);
-            Host.RunUntil(() => l_scene.Application.License.Status.state != LicenseState.UNKNOWN, 100);
+            // The licence server refuses: no gated feature is available.
+            Assert.True(Host.RunUntil(() => l_scene.Application.License.Status.state != LicenseState.UNKNOWN, 100));
+            Assert.Equal(LicenseState.ERROR, l_scene.Application.License.Status.state);
+            Assert.DoesNotContain(Enum.GetValues(typeof(FeatureRegistry.Feature)).Cast<FeatureRegistry.Feature>(), l_scene.Application.FeatureRegistry.IsFeatureAvailable);
             return l_scene;
         }
 
@@ -178,7 +182,7 @@ namespace XRTwin.Tests
         [Fact]
         public void EveryCommandReachesItsHandlerAndTheLicensedOnesStayRefused()
         {
-            // No licence granted (the process checks its licence once: StartAndHubTests runs the refusing check).
+            // No licence granted (Build runs no licence check; StartAsTheExample runs the refusing one).
             MainScene l_scene = Build(m_root);
             OpenNewProject(l_scene);
             XRApplication l_application = l_scene.Application;
@@ -245,7 +249,11 @@ namespace XRTwin.Tests
             XdeHingeJoint l_joint = l_reopenedBase.Find("Arm").GetComponent<XdeHingeJoint>();
             Assert.NotNull(l_joint);
             Assert.Same(l_reopenedBase, KinematicsManager.GetPartParent(l_joint.transform));
-            Assert.Equal(Vector3.up, ((RigidBodyEntity)l_scene.Application.DataModel.GetEntityFromObject(l_joint.gameObject)).RigidBodyHandler.Axis);
+            var l_arm = (RigidBodyEntity)l_scene.Application.DataModel.GetEntityFromObject(l_joint.gameObject);
+            Assert.Equal(Vector3.up, l_arm.RigidBodyHandler.Axis);
+            // The entity's physics data followed the joint inspector's changes.
+            Assert.True(l_arm.TryGetBehaviour(Feature.PHYSICS, out RigidbodyBehaviour l_data));
+            Assert.Equal((KinematicsManager.PartType.HINGE, Vector3.up), (l_data.m_partType, l_data.m_axis));
         }
 
         /// <summary>Parts physicalised in DESIGN join the engine when SIMULATION starts: the hinge's client joins the bodies' clients.</summary>

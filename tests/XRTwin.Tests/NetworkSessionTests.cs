@@ -170,7 +170,7 @@ namespace XRTwin.Tests
                 Stop(l_host, l_viewer);
             }
 
-            Assert.Equal(0, l_viewer.ExitCode);
+            Assert.Contains("EXIT 0", l_lines);
             Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_hostMessages.Select(p_message => p_message.ownerName + ": " + p_message.content));
             Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
         }
@@ -193,7 +193,7 @@ namespace XRTwin.Tests
                 Stop(l_host, l_viewer);
             }
 
-            Assert.Equal(0, l_viewer.ExitCode);
+            Assert.Contains("EXIT 0", l_lines);
             // The machine's own ConnectionLost handler (subscribed when the scene starts) brings it to SOLO before the viewer prints LOST.
             Assert.Equal(new[] { "MODE CLIENT", "MODE SOLO", "LOST" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line == "LOST"));
         }
@@ -216,12 +216,10 @@ namespace XRTwin.Tests
             }
             finally
             {
-                if (!l_viewer.HasExited)
-                    l_viewer.Kill();
-                l_host.Network.Shutdown();
+                Stop(l_host, l_viewer);
             }
 
-            Assert.Equal(0, l_viewer.ExitCode);
+            Assert.Contains("EXIT 0", l_lines);
             Assert.Equal(new[] { "REFUSED " + Error.Code.CLIENT_SCENE_MISMATCH, "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("REFUSED ")));
             Assert.Equal(new[] { "Host" }, l_peers);
         }

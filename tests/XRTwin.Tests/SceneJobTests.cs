@@ -62,10 +62,7 @@ namespace XRTwin.Tests
             Host.Start(XRTwinScenes.Splash);
             Host.RunUntil(() => SceneManager.GetSceneByName(ApplicationManager.StartScene).isLoaded, 10);
             MainScene l_scene = XRTwinScenes.Started(p_projectsRoot);
-            // The licence server refuses: no gated feature is available.
-            Assert.True(Host.RunUntil(() => l_scene.Application.License.Status.state != LicenseState.UNKNOWN, 100));
-            Assert.Equal(LicenseState.ERROR, l_scene.Application.License.Status.state);
-            Assert.DoesNotContain(Enum.GetValues(typeof(FeatureRegistry.Feature)).Cast<FeatureRegistry.Feature>(), l_scene.Application.FeatureRegistry.IsFeatureAvailable);
+            Host.RunUntil(() => l_scene.Application.License.Status.state != LicenseState.UNKNOWN, 100);
             return l_scene;
         }
 
@@ -178,6 +175,17 @@ namespace XRTwin.Tests
             ["ws_conveyor"] = "WebserviceController", ["ws_assembly"] = "WebserviceController", ["ws_setposition"] = "WebserviceController",
             ["ws_collider"] = "WebserviceController", ["import"] = "ResourceController",
         };
+
+        /// <summary>The program's start: the application in the launcher, the licence server refusing, no gated feature available.</summary>
+        [Fact]
+        public void StartedAsTheExampleTheLauncherOpensBehindTheRefusedLicence()
+        {
+            MainScene l_scene = StartAsTheExample(Path.Combine(m_root, "Projects"), Path.Combine(m_root, "player"));
+
+            Assert.Equal(XRApplicationMode.LAUNCHER, l_scene.Application.CurrentMode);
+            Assert.Equal(LicenseState.ERROR, l_scene.Application.License.Status.state);
+            Assert.DoesNotContain(Enum.GetValues(typeof(FeatureRegistry.Feature)).Cast<FeatureRegistry.Feature>(), l_scene.Application.FeatureRegistry.IsFeatureAvailable);
+        }
 
         [Fact]
         public void EveryCommandReachesItsHandlerAndTheLicensedOnesStayRefused()

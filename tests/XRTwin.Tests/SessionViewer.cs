@@ -20,11 +20,20 @@ namespace XRTwin.Tests
     /// through the lobby's close button (with "stay", waits for the host to end the session
     /// instead). It prints what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST".
     /// Arguments: projects folder, port, user name, message, expected message count[, stay], then
-    /// -xdePort and the port of its physics server (ApplicationStartServers reads it).
+    /// -xdePort and the port of its physics server (ApplicationStartServers reads it). Its result
+    /// is printed last, "EXIT code": Mono may end a finished process with 1 when it aborts its timer
+    /// thread in the middle of a sort at shutdown.
     /// </summary>
     public static class SessionViewer
     {
         public static int Main(string[] p_args)
+        {
+            int l_code = Join(p_args);
+            Console.WriteLine("EXIT " + l_code);
+            return l_code;
+        }
+
+        private static int Join(string[] p_args)
         {
             string l_root = p_args[0], l_name = p_args[2], l_message = p_args[3];
             ushort l_port = ushort.Parse(p_args[1]);

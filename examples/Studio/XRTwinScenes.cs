@@ -641,7 +641,7 @@ namespace XRTwin.Example
 
         /// <summary>
         /// The player library's avatars (blank placeholders), one per rule the player dialog offers
-        /// (display, manipulation, body tracker): a VR avatar holds its armature and its T-pose dummy.
+        /// (display, manipulation, body tracker): a VR avatar holds its armature, its T-pose dummy and its puppet's spawner.
         /// </summary>
         private static IEnumerable<PlayerLibrary.PlayerTemplate> PlayerTemplates() =>
             from PlayerDevice.DisplayDevice p_device in Enum.GetValues(typeof(PlayerDevice.DisplayDevice))
@@ -661,6 +661,7 @@ namespace XRTwin.Example
                         GameObject l_body = Child("Avatar", p_avatar);
                         Child("Armature", l_body);
                         Child("Armature_DUMMY", l_body);
+                        l_body.AddComponent<Interact.Ergonomics.Puppet.PuppetSpawnInvoker>(); // clears the user's puppet when the simulation ends
                     }
                 }),
             };

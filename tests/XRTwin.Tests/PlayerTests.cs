@@ -46,6 +46,16 @@ namespace XRTwin.Tests
             PlayerEntity l_reopened = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
             Assert.Equal((DisplayDevice.VR, ManipulationDevice.CONTROLLERS), (l_reopened.PlayerInfo.playerRule.DisplayDevice, l_reopened.PlayerInfo.playerRule.ManipulationDevice));
             Assert.NotNull(l_reopened.ScenePart.transform.Find("Avatar/Armature_DUMMY"));
+
+            // A solo VR user's puppet is cleared when the simulation ends.
+            var l_errors = new System.Collections.Generic.List<string>();
+            Application.LogCallback l_log = (p_message, p_stack, p_type) => { if (p_type == LogType.Error || p_type == LogType.Exception) l_errors.Add(p_message); };
+            Application.logMessageReceived += l_log;
+            SceneJobTests.GoToSimulation(l_scene);
+            l_scene.Application.OnExecuteCommand("stopsimulation");
+            SceneJobTests.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.DESIGN && !l_scene.Application.ApplicationModeMachine.Processing);
+            Application.logMessageReceived -= l_log;
+            Assert.Empty(l_errors);
         }
 
         [Fact]

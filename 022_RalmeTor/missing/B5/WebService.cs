@@ -216,7 +216,8 @@ namespace RalmeTor.Core.Component
         }
     }
 
-    /// <summary>Sets the PD controller's targets; positions wrap into [-positionAmplitude, positionAmplitude].</summary>
+    /// <summary>Sets the PD controller's targets from values in engine units (radians or metres), converted to the
+    /// joint's units; positions wrap into [-positionAmplitude, positionAmplitude].</summary>
     public class UCWSToUnitJointController : UCWSComponent<xde.client.core.WSToUnitJointController, XdeWSToUnitJointController>
     {
         public override void Read()
@@ -224,6 +225,7 @@ namespace RalmeTor.Core.Component
             var b = m_behaviour;
             if (b.controller == null)
                 return;
+            double scale = b.controller.targetJoint != null ? b.controller.targetJoint.Scale : 1;
             if (TryRead(b.webserviceGetter, b.positionPointer, b.positionScale, b.positionOffset, out double p))
             {
                 double a = b.positionAmplitude;
@@ -233,12 +235,12 @@ namespace RalmeTor.Core.Component
                     // The turn of p nearest the joint's current value, so the joint never winds back.
                     var joint = b.controller.targetJoint?.Component;
                     if (b.useNearestPosition && joint != null)
-                        p += a * Math.Round((joint.Position - p) / a);
+                        p += a * Math.Round((joint.Position / scale - p) / a);
                 }
-                b.controller.desiredPosition = p;
+                b.controller.desiredPosition = p * scale;
             }
             if (TryRead(b.webserviceGetter, b.velocityPointer, b.velocityScale, b.velocityOffset, out double v))
-                b.controller.desiredVelocity = v;
+                b.controller.desiredVelocity = v * scale;
         }
     }
 

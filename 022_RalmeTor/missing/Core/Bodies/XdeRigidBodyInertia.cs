@@ -10,10 +10,12 @@ namespace RalmeTor.Core
         /// Computes centerOfGravity and momentsOfInertia (about the center of gravity, along the
         /// body's axes) from the body's collision shapes, taken as one solid of uniform density
         /// weighing mass. Shapes of other rigid bodies below this one are not counted. Leaves the
-        /// fields as they are when the shapes have no volume.
+        /// fields as they are when the shapes have no volume. The body's frame is taken without its
+        /// scale (metres), as the engine takes its pose.
         /// </summary>
         public Task ComputeDynamicParametersAsync()
         {
+            Quaternion toBody = Quaternion.Inverse(transform.rotation);
             double volume = 0;
             var first = new double[3];
             var second = new double[3, 3];
@@ -28,7 +30,7 @@ namespace RalmeTor.Core
                 for (int t = 0; t + 2 < triangles.Length; t += 3)
                 {
                     for (int k = 0; k < 3; k++)
-                        p[k] = transform.InverseTransformPoint(collider.transform.TransformPoint(vertices[triangles[t + k]]));
+                        p[k] = toBody * (collider.transform.TransformPoint(vertices[triangles[t + k]]) - transform.position);
                     // Signed tetrahedron (origin, p0, p1, p2); closed meshes sum to their volume integrals.
                     double v = Vector3.Dot(p[0], Vector3.Cross(p[1], p[2])) / 6.0;
                     Vector3 s = p[0] + p[1] + p[2];
@@ -46,8 +48,9 @@ namespace RalmeTor.Core
             {
                 if (sphere.Body != this)
                     continue;
-                Vector3 c = transform.InverseTransformPoint(sphere.transform.position);
-                double r = sphere.radius;
+                Vector3 c = toBody * (sphere.transform.position - transform.position);
+                Vector3 scale = sphere.transform.lossyScale;
+                double r = sphere.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
                 double v = 4.0 / 3.0 * System.Math.PI * r * r * r;
                 volume += v;
                 for (int i = 0; i < 3; i++)

@@ -112,6 +112,9 @@ namespace RalmeTor.Assembly
             return Task.CompletedTask;
         }
 
+        /// <summary>True when a state is stored under step.</summary>
+        public bool HasState(XdeAsbStep step) => m_saved.ContainsKey(step);
+
         /// <summary>Puts the part back as stored under step, and forgets it; false when nothing was stored.</summary>
         public bool RestoreState(XdeAsbStep step)
         {

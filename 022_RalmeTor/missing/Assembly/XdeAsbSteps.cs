@@ -8,10 +8,11 @@ namespace RalmeTor.Assembly
 {
     /// <summary>
     /// Places parts: solved when each interest point has reached a keypoint of its own (a keypoint
-    /// takes one point). Starting it stores its parts' state (going back restores it) and, with
-    /// unweldParts, unwelds them. A point reaching a keypoint raises KeypointReached and is welded
-    /// there unless the keypoint is Packed or heldParts (the parts stay held, not welded). A
-    /// repeatable placing starts watching again when a placed point leaves its keypoint.
+    /// takes one point). While it runs it stores the state of each of its parts holding none for
+    /// it (going back restores it); starting it, with unweldParts, unwelds them. A point reaching
+    /// a keypoint raises KeypointReached and is welded there unless the keypoint is Packed or
+    /// heldParts (the parts stay held, not welded). A repeatable placing starts watching again
+    /// when a placed point leaves its keypoint.
     /// </summary>
     [AddComponentMenu("XDE/Assembly/Xde Asb Placing")]
     public class XdeAsbPlacing : XdeAsbStep
@@ -26,21 +27,14 @@ namespace RalmeTor.Assembly
 
         /// <summary>The keypoint each placed interest point reached.</summary>
         protected readonly Dictionary<XdeAsbInterestPoint, XdeAsbKeypoint> placed = new Dictionary<XdeAsbInterestPoint, XdeAsbKeypoint>();
-        private readonly List<XdeAsbPart> m_stored = new List<XdeAsbPart>();
 
         public override void Activate(bool delayed = false)
         {
             placed.Clear();
-            foreach (XdeAsbPart part in Parts())
-            {
-                if (!m_stored.Contains(part))
-                {
-                    part.SaveCurrentStateAsync(this, false);
-                    m_stored.Add(part);
-                }
-                if (unweldParts)
+            StoreStates();
+            if (unweldParts)
+                foreach (XdeAsbPart part in Parts())
                     part.Unweld();
-            }
             base.Activate(delayed);
         }
 
@@ -54,6 +48,7 @@ namespace RalmeTor.Assembly
                     Release();
                 return;
             }
+            StoreStates();
             foreach (XdeAsbInterestPoint point in interestPoints)
             {
                 if (point == null || placed.ContainsKey(point))
@@ -73,6 +68,7 @@ namespace RalmeTor.Assembly
         /// <summary>Puts the points not placed yet onto the free keypoints, then solves.</summary>
         public override void Solve()
         {
+            StoreStates();
             foreach (XdeAsbInterestPoint point in interestPoints)
             {
                 if (point == null || point.Part == null || placed.ContainsKey(point))
@@ -87,13 +83,12 @@ namespace RalmeTor.Assembly
             base.Solve();
         }
 
-        /// <summary>Puts the parts back as they were when the placing started.</summary>
+        /// <summary>Puts the parts back as they were stored.</summary>
         public override void Reinitialise()
         {
-            for (int i = m_stored.Count - 1; i >= 0; i--)
-                if (m_stored[i] != null)
-                    m_stored[i].RestoreState(this);
-            m_stored.Clear();
+            var parts = new List<XdeAsbPart>(Parts());
+            for (int i = parts.Count - 1; i >= 0; i--)
+                parts[i].RestoreState(this);
             placed.Clear();
             base.Reinitialise();
         }
@@ -121,6 +116,14 @@ namespace RalmeTor.Assembly
             if (!heldParts && keypoint.welding == XdeAsbKeypoint.Welding.Welded && point.Part != null)
                 point.Part.Weld(keypoint.parent);
             KeypointReached?.Invoke(this, point, keypoint);
+        }
+
+        /// <summary>Stores the state of the parts holding none for this placing (a reset of the parts drops them).</summary>
+        private void StoreStates()
+        {
+            foreach (XdeAsbPart part in Parts())
+                if (!part.HasState(this))
+                    part.SaveCurrentStateAsync(this, false);
         }
 
         private IEnumerable<XdeAsbPart> Parts()

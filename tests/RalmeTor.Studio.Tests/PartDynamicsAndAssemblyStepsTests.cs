@@ -1,0 +1,79 @@
+using System.Globalization;
+using RalmeTor.Core;
+using RalmeTor.Studio.UI;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>A part's computed dynamics (RigidBodyPopup) and an assembly scenario's steps (the Assembly popups), on parts made in the Studio's popups.</summary>
+    [Collection("Unity host")]
+    public class PartDynamicsAndAssemblyStepsTests : StudioStart
+    {
+        // RigidBodyPopup's mass, then its compute button (OnComputeDynamicParameters -> XdeRigidBody.ComputeDynamicParametersAsync):
+        // the PrimitivesPopup cube (scale 0.1: 0.1 m sides) of 3.5 kg has moments m (a² + a²) / 12 = 0.00583
+        [Fact]
+        public void ComputedMomentsOfAPrimitiveAreInMetres()
+        {
+            Start(Mode.PREPARATION);
+            Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var popup = Open<RigidBodyPopup>("PreparationMenu");
+            Field(popup, "Valid/Mass/MassValue").text = "3.5";
+            popup.OnSetMassValue();
+            popup.OnComputeDynamicParameters();
+            Host.Step();
+
+            foreach (string axis in new[] { "X", "Y", "Z" })
+                Assert.Equal(0.00583, double.Parse(Field(popup, "Valid/Inertia/Custom/Moments/Moment" + axis + "Value").text, CultureInfo.InvariantCulture), 5);
+        }
+
+        // A scenario of one placing (AssemblyPlacingPopup: a keypoint on a slot, the placing of a mobile peg on it;
+        // AssemblyPreparationPopup: a scenario holding it), run in Simulation with AssemblySimulationPopup: Next puts
+        // the peg on its slot, Reset and Previous (1 step back) put it back (the mode switch's reset of the parts
+        // drops the states the placing stored when it started)
+        [Fact]
+        public void AssemblyStepsResetAndPreviousPutThePartBack()
+        {
+            Start(Mode.PREPARATION);
+            var slot = Primitive(PrimitiveType.Cube);
+            slot.position = new Vector3(1, 0, 0);
+            var placing = Open<AssemblyPlacingPopup>("PreparationMenu");
+            placing.OnCreateKeypoint();
+            Find<ObjectManager>().UnselectTarget();
+            var peg = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            peg.position = new Vector3(0, 0.5f, 0);
+            placing = Open<AssemblyPlacingPopup>("PreparationMenu");
+            placing.OnCreatePlacing();
+            placing.OnAddInterestPoint(0);
+            placing.OnAddKeypoint(0);
+            placing.ClosePopup();
+            var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
+            preparation.OnAddScenario();
+            preparation.OnAddAssemblyStep(0);
+            preparation.ClosePopup();
+
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            Host.Step(2);
+            var popup = Open<AssemblySimulationPopup>("SimulationMenu");
+            popup.OnAssemblyNextStep();
+            Host.Step(2);
+            Assert.Equal(new Vector3(1, 0, 0), peg.position);
+            popup.OnAssemblyResetScenario();
+            Host.Step(2);
+            Assert.Equal(new Vector3(0, 0.5f, 0), peg.position);
+
+            popup.OnAssemblyNextStep();
+            Host.Step(2);
+            Assert.Equal(new Vector3(1, 0, 0), peg.position);
+            Field(popup, "ScenarioValid/PreviousStep/NbStepBack").text = "1";
+            popup.OnAssemblyPreviousStep();
+            Host.Step(2);
+            Assert.Equal(new Vector3(0, 0.5f, 0), peg.position);
+        }
+    }
+}

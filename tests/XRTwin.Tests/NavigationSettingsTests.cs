@@ -40,16 +40,15 @@ namespace XRTwin.Tests
             SynchronizationContext.SetSynchronizationContext(null);
         }
 
-        /// <summary>The host's pointer over the Scene window at p_point's pixel: entered (a hover) or clicked.</summary>
+        /// <summary>The host's pointer moved over the Scene window to p_point's pixel, then clicked there if p_click.</summary>
         private static void Pointer(MainScene p_scene, Vector3 p_point, bool p_click)
         {
             Host.MousePosition(p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.WorldToScreenPoint(p_point));
+            Host.Step();
+            if (!p_click)
+                return;
             GameObject l_view = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
-            var l_pointer = new PointerEventData(EventSystem.current) { clickCount = 1 };
-            if (p_click)
-                ExecuteEvents.Execute<IPointerClickHandler>(l_view, l_pointer, (p_handler, p_data) => p_handler.OnPointerClick((PointerEventData)p_data));
-            else
-                ExecuteEvents.Execute<IPointerEnterHandler>(l_view, l_pointer, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            ExecuteEvents.Execute<IPointerClickHandler>(l_view, new PointerEventData(EventSystem.current) { clickCount = 1 }, (p_handler, p_data) => p_handler.OnPointerClick((PointerEventData)p_data));
             Host.Step();
         }
 
@@ -58,6 +57,15 @@ namespace XRTwin.Tests
         {
             MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-tools-" + Guid.NewGuid().ToString("N")));
             SceneJobTests.OpenNewProject(l_scene);
+            // The project left for the launcher (its warning accepted) and opened again.
+            l_scene.Application.OnExecuteCommand("gotolauncher");
+            Host.Step(2);
+            UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>().Ok();
+            SceneJobTests.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !l_scene.Application.ApplicationModeMachine.Processing);
+            bool l_loaded = false;
+            l_scene.Serialization.SceneLoaded += () => l_loaded = true;
+            l_scene.Application.OnExecuteCommand("loadscene");
+            SceneJobTests.RunUntil(() => l_loaded && l_scene.Application.CurrentMode == XRApplicationMode.DESIGN && !l_scene.Application.ApplicationModeMachine.Processing);
             // Two parts (the primitives dialog's default) 6 m in front of the displayed camera, 1.5 m apart across and 0.4 m up.
             Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             var l_faces = new List<Vector3>();
@@ -74,15 +82,25 @@ namespace XRTwin.Tests
                 l_faces.Add(l_bounds.center - Vector3.Scale(l_camera.forward, l_bounds.extents));
             }
             l_scene.Application.OnExecuteCommand("measure");
+            // The pointer enters the Scene window in its corner, off the parts.
+            Host.MousePosition(new Vector3(2, 2, 0));
+            GameObject l_view = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
+            ExecuteEvents.Execute<IPointerEnterHandler>(l_view, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            string l_distance = Vector3.Distance(l_faces[0], l_faces[1]).ToString("F3") + " m";
 
             Pointer(l_scene, l_faces[0], true);
+            // The measure being placed ends under the pointer.
+            Pointer(l_scene, l_faces[1], false);
+            MeasureLine l_measure = Assert.Single(UnityEngine.Object.FindObjectOfType<MeasureController>().GetComponentsInChildren<MeasureLine>());
+            TMP_Text l_label = l_measure.GetComponentInChildren<TMP_Text>(true);
+            Assert.Equal(l_distance, l_label.text);
             Pointer(l_scene, l_faces[1], true);
 
-            MeasureLine l_measure = Assert.Single(UnityEngine.Object.FindObjectOfType<MeasureController>().GetComponentsInChildren<MeasureLine>());
-            TMP_Text l_label = l_measure.GetComponentInChildren<TMP_Text>();
-            Assert.Equal(Vector3.Distance(l_faces[0], l_faces[1]).ToString("F3") + " m", l_label.text);
-            // The label hovered shows the delete button, which removes the measure.
+            Assert.Same(l_measure, Assert.Single(UnityEngine.Object.FindObjectOfType<MeasureController>().GetComponentsInChildren<MeasureLine>()));
+            Assert.Equal(l_distance, l_label.text);
+            // The pointer moved onto the label shows the delete button, which removes the measure.
             Pointer(l_scene, l_label.GetComponent<Collider>().bounds.center, false);
+            Assert.True(l_measure.MeasureDeleter.gameObject.activeSelf);
             Pointer(l_scene, l_measure.MeasureDeleter.GetComponent<Collider>().bounds.center, true);
             Assert.True(l_measure == null);
             SynchronizationContext.SetSynchronizationContext(null);

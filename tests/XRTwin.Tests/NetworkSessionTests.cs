@@ -57,7 +57,7 @@ namespace XRTwin.Tests
             await l_switch;
         }
 
-        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_port as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort); its output lines go to p_lines.</summary>
+        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_port as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort); its output and log lines (errors and exceptions, on stderr) go to p_lines.</summary>
         private static Process Viewer(string p_projects, ushort p_port, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
             var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_port} Viewer {p_message} {p_expected} {p_mode} -xdePort {NetworkTests.FreePort()}")
@@ -68,7 +68,7 @@ namespace XRTwin.Tests
             };
             Process l_process = Process.Start(l_info);
             l_process.OutputDataReceived += (p_sender, p_line) => { if (p_line.Data != null) p_lines.Enqueue(p_line.Data); };
-            l_process.ErrorDataReceived += (p_sender, p_line) => { };
+            l_process.ErrorDataReceived += (p_sender, p_line) => { if (p_line.Data != null) p_lines.Enqueue(p_line.Data); };
             l_process.BeginOutputReadLine();
             l_process.BeginErrorReadLine();
             return l_process;
@@ -196,6 +196,8 @@ namespace XRTwin.Tests
             Assert.Contains("EXIT 0", l_lines);
             // The machine's own ConnectionLost handler (subscribed when the scene starts) brings it to SOLO before the viewer prints LOST.
             Assert.Equal(new[] { "MODE CLIENT", "MODE SOLO", "LOST" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line == "LOST"));
+            // The session ended with its lobby open logs no exception in the viewer.
+            Assert.DoesNotContain(l_lines, p_line => p_line.StartsWith("[Exception]"));
         }
 
         [Fact]

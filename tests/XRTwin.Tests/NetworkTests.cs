@@ -22,16 +22,9 @@ namespace XRTwin.Tests
             return l_port;
         }
 
-        /// <summary>The next event within 5 s, frames running meanwhile.</summary>
         private static T Next<T>(BlockingCollection<T> p_events)
         {
-            DateTime l_end = DateTime.UtcNow.AddSeconds(5);
-            T l_event;
-            while (!p_events.TryTake(out l_event, 10))
-            {
-                Assert.True(DateTime.UtcNow < l_end, "no event within 5 s");
-                UnityStandIn.Host.Step();
-            }
+            Assert.True(p_events.TryTake(out T l_event, 5000), "no event within 5 s");
             return l_event;
         }
 

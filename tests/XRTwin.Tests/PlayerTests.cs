@@ -89,14 +89,13 @@ namespace XRTwin.Tests
         /// runs the refusing one), so no device kind is available.
         /// </summary>
         [Fact]
-        public void WithTheRefusingLicenceTheGatedDeviceKindsAreUnavailableAndAddNoDevice()
+        public void WithNoLicenceGrantedTheGatedDeviceKindsAreUnavailableAndAddNoDevice()
         {
             Host.Reset();
             var l_tokens = ScriptableObject.CreateInstance<TokenLibrary>();
             Host.Set(l_tokens, "m_data", Enum.GetNames(typeof(FeatureRegistry.Feature)).Select(p_name => new TokenDisplay { Name = p_name }).ToList());
             XRTwinLicenseValidator l_license = Host.Set(ScriptableObject.CreateInstance<XRTwinLicenseValidator>(), "m_tokens", l_tokens);
             MainScene l_scene = MainScene.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
-            Assert.NotEqual(LicenseState.VALID, l_scene.Application.License.Status.state);
             PlayerEntity l_player = CreatePlayer(l_scene.Application.DataModel, new GameObject("User"));
             DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
 

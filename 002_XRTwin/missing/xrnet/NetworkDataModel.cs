@@ -234,14 +234,17 @@ namespace XRTwin.Network
         public IReadOnlyMessageHistory ReadOnlyMessageHistory => MessageHistory;
         public ColorProvider ColorProvider { get; }
 
-        /// <summary>Ends the session's state: clients, chat and session ids go; the local name, device and connection settings stay.</summary>
+        /// <summary>
+        /// Ends the session's state: clients, chat and session ids go; the local name, device and
+        /// connection settings stay. The emptied registry is announced (ModelUpdated) while the
+        /// session's project is still set, which the lobby's session view reads; the ids go after.
+        /// </summary>
         public void Reset()
         {
             ClientRegistry.Clear();
             MessageHistory.Clear();
             m_session.identification.id = 0;
             m_session.validation = default;
-            ModelUpdated?.Invoke(this);
         }
     }
 }

@@ -26,6 +26,7 @@ namespace XRTwin.UI.Scene
         private ViewType m_viewType;
         private Camera m_ownCamera;
         private bool m_outlineRecord;
+        private Vector3 m_pointerPosition;
 
         public Action<PointerEventData> OnDoubleClick { get; set; }
         public bool IsPointerHover => IsPointerOver;
@@ -77,12 +78,15 @@ namespace XRTwin.UI.Scene
         /// <summary>
         /// The window is the editor's while its layout shows it. A layout change replaces the
         /// scene window, so the view shown again starts with its own camera, not the camera it
-        /// displayed before (a player's, gone with the project).
+        /// displayed before (a player's, gone with the project), and with none of the old
+        /// window's listeners: the viewport spawned again is subscribed to anew.
         /// </summary>
         private void OnEnable()
         {
             m_ownCamera = m_ownCamera != null ? m_ownCamera : m_camera;
             m_camera = m_ownCamera;
+            CameraResized = null; PointerInView = null; ActiveStateChanged = null; OnDoubleClick = null;
+            PointerHover = PointerRelease = PointerClick = PointerDrag = null;
             (Editor as RTEBase)?.RegisterWindow(this);
         }
         private void OnDisable() => (Editor as RTEBase)?.UnregisterWindow(this);
@@ -96,6 +100,14 @@ namespace XRTwin.UI.Scene
             IsPointerOver = true;
             PointerInView?.Invoke(p_eventData, true);
             PointerHover?.Invoke(p_eventData);
+        }
+
+        /// <summary>The pointer moving over the view hovers what is under it, as entering the view does.</summary>
+        private void Update()
+        {
+            if (IsPointerOver && UnityEngine.Input.mousePosition != m_pointerPosition)
+                PointerHover?.Invoke(new PointerEventData(EventSystem.current));
+            m_pointerPosition = UnityEngine.Input.mousePosition;
         }
 
         public void OnPointerExit(PointerEventData p_eventData)

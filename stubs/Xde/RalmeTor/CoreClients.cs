@@ -19,7 +19,10 @@ namespace xde.client.core
         public Displacement position = Displacement.identity;
 
         public void read_position(ref Displacement value) { value = position; }
-        public void write_position(Displacement value, bool immediate) { position = value; }
+        public void write_position(Displacement value, bool immediate) { position = value; moved?.Invoke(value); }
+
+        /// <summary>Each pose written, as the engine's recorders (SweptVolume) see the body move.</summary>
+        internal event System.Action<Displacement> moved;
 
         /// <summary>Stores the body's composite collision shape; the stand-in engine computes none.</summary>
         public Task call_save_persistenceAsync(string fileName) => Task.CompletedTask;

@@ -131,7 +131,11 @@ namespace xde.client.core
         public Task<string> call_get_typeAsync() => Task.FromResult("");
     }
 
-    /// <summary>Tracks a body's poses and voxelizes the volume it sweeps; the stand-in computes no volume.</summary>
+    /// <summary>
+    /// Tracks a body's poses and voxelizes the volume it sweeps. The stand-in engine holds no shape of
+    /// the body: the volume is that of its origin, the voxels (p_voxel_resolution a side) it passes
+    /// through from each recorded pose to the next, given as their outer faces.
+    /// </summary>
     public class SweptVolume : ClientComponent
     {
         public RigidBody p_body;
@@ -142,9 +146,58 @@ namespace xde.client.core
         /// <summary>A recorded trajectory is kept (until a new recording that does not append).</summary>
         public bool has_record;
 
-        public Task call_start_recordingAsync(bool append) { recording = true; has_record &= append; return Task.CompletedTask; }
-        public Task call_stop_recordingAsync() { has_record |= recording; recording = false; return Task.CompletedTask; }
-        public Task<bool> call_computeAsync(List<Vector3> vertices, List<int> triangles) => Task.FromResult(false);
+        readonly List<Vector3> m_path = new List<Vector3>();
+        /// <summary>Where each recording begins in m_path: nothing joins it to the one before.</summary>
+        readonly HashSet<int> m_starts = new HashSet<int>();
+        RigidBody m_recorded;
+
+        public Task call_start_recordingAsync(bool append)
+        {
+            if (!append) { m_path.Clear(); m_starts.Clear(); }
+            if (!recording && p_body != null) { m_recorded = p_body; m_recorded.moved += Record; m_starts.Add(m_path.Count); Record(m_recorded.position); }
+            recording = true; has_record &= append; return Task.CompletedTask;
+        }
+
+        public Task call_stop_recordingAsync()
+        {
+            if (m_recorded != null) m_recorded.moved -= Record;
+            m_recorded = null;
+            has_record |= recording; recording = false; return Task.CompletedTask;
+        }
+
+        void Record(Displacement pose) => m_path.Add(pose.position);
+
+        public Task<bool> call_computeAsync(List<Vector3> vertices, List<int> triangles)
+        {
+            float r = p_voxel_resolution;
+            var voxels = new HashSet<(int, int, int)>();
+            for (int i = 0; i < m_path.Count && r > 0; i++)
+            {
+                Vector3 b = m_path[i], a = m_starts.Contains(i) ? b : m_path[i - 1];
+                int n = Mathf.CeilToInt(2 * Vector3.Distance(a, b) / r); // half a voxel per step
+                for (int k = 0; k <= n; k++)
+                {
+                    Vector3 p = (n == 0 ? b : Vector3.Lerp(a, b, (float)k / n)) / r;
+                    voxels.Add((Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z)));
+                }
+            }
+            foreach (var (x, y, z) in voxels)
+                for (int axis = 0; axis < 3; axis++)
+                    for (int side = -1; side <= 1; side += 2)
+                    {
+                        if (voxels.Contains((x + (axis == 0 ? side : 0), y + (axis == 1 ? side : 0), z + (axis == 2 ? side : 0)))) continue;
+                        Vector3 corner = new Vector3(x, y, z) * r, du = Vector3.zero, dw = Vector3.zero;
+                        if (side > 0) corner[axis] += r;
+                        du[(axis + 1) % 3] = r;
+                        dw[(axis + 2) % 3] = r;
+                        int first = vertices.Count;
+                        vertices.AddRange(new[] { corner, corner + du, corner + du + dw, corner + dw });
+                        // (du, dw) turns about +axis: the triangles face out of the voxel
+                        triangles.AddRange(side > 0 ? new[] { first, first + 1, first + 2, first, first + 2, first + 3 }
+                                                    : new[] { first, first + 2, first + 1, first, first + 3, first + 2 });
+                    }
+            return Task.FromResult(vertices.Count > 0);
+        }
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 
 namespace cysario.unity.math
@@ -16,6 +17,10 @@ namespace cysario.unity.math
 
         public Twist(float rx, float ry, float rz, float vx, float vy, float vz)
             : this(new Vector3(rx, ry, rz), new Vector3(vx, vy, vz)) { }
+
+        /// <summary>The six numbers, angular then linear, as the Studio shows velocities (F3); spaces, not commas, part them, so a CSV cell holds them.</summary>
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F3} {1:F3} {2:F3}) ({3:F3} {4:F3} {5:F3})",
+            angularVelocity.x, angularVelocity.y, angularVelocity.z, linearVelocity.x, linearVelocity.y, linearVelocity.z);
     }
 
     /// <summary>Double-precision velocity screw: angular velocity then linear velocity.</summary>

@@ -20,13 +20,14 @@ namespace UnityEngine
 
         // State Unity keeps in native code (engine components: renderers, colliders, cameras...) is
         // stored here rather than in fields of the component's own type, so reflection over those
-        // fields sees none of it, as in Unity; Instantiate copies it.
+        // fields sees none of it, as in Unity; Instantiate copies it, all but m_Owned: a copy shares the
+        // original's materials and mesh until it first hands them out, then makes its own.
         Dictionary<string, object> _native;
         internal T Native<T>(T fallback, [CallerMemberName] string key = null) => _native != null && _native.TryGetValue(key, out var v) ? (T)v : fallback;
         internal void SetNative(object value, [CallerMemberName] string key = null) => (_native ?? (_native = new Dictionary<string, object>()))[key] = value;
         internal void CopyNative(Component from, Func<object, object> copy)
         {
-            if (from._native != null) _native = from._native.ToDictionary(kv => kv.Key, kv => copy(kv.Value));
+            if (from._native != null) _native = from._native.Where(kv => kv.Key != "m_Owned").ToDictionary(kv => kv.Key, kv => copy(kv.Value));
         }
 
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);

@@ -1,0 +1,71 @@
+using System.Linq;
+using System.Reflection;
+using RalmeTor.Core;
+using RalmeTor.Studio.UI;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>What the Simulation shows of parts made in the Studio: a recorded swept volume, the log's velocity rows.</summary>
+    [Collection("Unity host")]
+    public class SweptVolumeAndLogTests : StudioStart
+    {
+        // SweptVolumePopup (resolution 0.05) OnCreateBuilder; in Simulation SweptVolumePopupSimulation OnStartRecord, the cube
+        // dragged 1 m along x, OnStopRecord, OnGenerateVolume -> the volume's mesh covers the path
+        [Fact]
+        public void RecordedSweptVolumeGeneratesAMeshAlongThePath()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var builder = Open<SweptVolumePopup>("PreparationMenu");
+            Field(builder, "Valid/Resolution").text = "0.05";
+            builder.OnCreateBuilder();
+            builder.ClosePopup();
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            var popup = Open<SweptVolumePopupSimulation>("SimulationMenu");
+            popup.OnStartRecord();
+            Host.Step();
+            for (int i = 1; i <= 20; i++) { part.position = new Vector3(0.05f * i, 0, 0); Host.Step(); }
+            popup.OnStopRecord();
+            popup.OnGenerateVolume();
+            Host.Step();
+
+            Mesh mesh = part.GetComponent<XdeSweptVolume>().sweptVolumeMeshFilter.sharedMesh;
+            Assert.True(mesh.vertexCount > 0);
+            Bounds bounds = mesh.bounds; // the path from x = 0 to x = 1, give or take a voxel
+            Assert.True(bounds.min.x <= 0 && bounds.max.x >= 1 && bounds.size.x <= 1.1f, bounds.ToString());
+        }
+
+        // SpeedPopup OnAddRigidBodyVelocityMonitor; LogPopup (main menu): the monitor's row ticked, OnStartRecordingLog, frames,
+        // OnStopRecordingLog -> the velocity rows hold the twist's numbers
+        [Fact]
+        public void LogPopupRecordsTheVelocityMonitorsNumbers()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            var speed = Open<SpeedPopup>("SimulationMenu");
+            Find<ObjectManager>().SelectTarget(part);
+            speed.OnAddRigidBodyVelocityMonitor();
+            speed.ClosePopup();
+            var log = Open<LogPopup>("MainMenu");
+            Host.Step();
+            Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).isOn = true;
+            log.OnStartRecordingLog();
+            Host.Step(2);
+            log.OnStopRecordingLog();
+
+            string text = (string)typeof(LogPopup).GetField("log", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
+            var rows = text.Split('\n').Where(r => r.Contains(",velocity,")).ToArray();
+            Assert.NotEmpty(rows);
+            Assert.All(rows, r => Assert.EndsWith(",velocity,(0.000 0.000 0.000) (0.000 0.000 0.000)", r));
+        }
+    }
+}

@@ -214,7 +214,7 @@ namespace RalmeTor.Core
             var client = m_component?.ClientComponent;
             if (client == null || sweptVolumeMeshFilter == null)
                 return;
-            progress?.Invoke("Swept volume", 0f);
+            progress?.Invoke("compute", 0f);
             var vertices = new List<Vector3>();
             var triangles = new List<int>();
             if (await client.call_computeAsync(vertices, triangles))
@@ -224,7 +224,7 @@ namespace RalmeTor.Core
                 mesh.SetTriangles(triangles, 0);
                 sweptVolumeMeshFilter.sharedMesh = mesh;
             }
-            progress?.Invoke("Swept volume", 1f);
+            progress?.Invoke("compute", 1f);
         }
     }
 }

@@ -200,31 +200,5 @@ namespace RalmeTor.Studio.Tests
             Assert.True(TrackerManager.IsTrackerValid(objects.CurrentTarget));
             Assert.Same(objects.sceneObjects.transform, objects.CurrentTarget.parent);
         }
-
-        // DistancePopup: OnCreateMonitor (DistanceManager adds the monitor and its DistanceDisplayer,
-        // whose LineRenderer comes with it), a part in each group; the displayer's Start and Updates run
-        [Fact]
-        public void DistancePopupsDisplayerDrawsBetweenItsParts()
-        {
-            Start(Mode.PREPARATION);
-            var objects = Find<ObjectManager>();
-            var first = Primitive(PrimitiveType.Cube);
-            Physicalize(KinematicsManager.PartType.MOBILE);
-            objects.UnselectTarget();
-            var second = Primitive(PrimitiveType.Cube);
-            Physicalize(KinematicsManager.PartType.MOBILE);
-            int logs = Debug.Logs.Count;
-            var popup = Open<DistancePopup>("PreparationMenu");
-            popup.OnCreateMonitor();
-            objects.SelectTarget(first);
-            popup.OnAddBodyInFirstGroup();
-            objects.SelectTarget(second);
-            popup.OnAddBodyInSecondGroup();
-            Host.Step(3);
-
-            var displayer = objects.sceneObjects.GetComponentInChildren<DistanceDisplayer>();
-            Assert.Equal(2, displayer.GetComponent<LineRenderer>().positionCount);
-            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception));
-        }
     }
 }

@@ -15,15 +15,6 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class SimulationTests : StudioStart
     {
-        /// <summary>The Simulation mode starts the simulation (ApplicationEvents).</summary>
-        static void StartSimulation()
-        {
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            var scene = Find<XdeScene>();
-            Assert.True(Host.RunUntil(() => scene.SimulationState == SIMULATION_STATE.RUNNING, 300), "state: " + scene.SimulationState);
-            Host.Step(2); // a step of the simulation; the mode switch's handler ends
-        }
-
         // Bodies and joints added at runtime join the engine when the simulation starts; each joint's client names its bodies'
         [Fact]
         public void PartsPhysicalisedInTheStudioAreSimulatedWithTheirJoints()
@@ -68,6 +59,28 @@ namespace RalmeTor.Studio.Tests
             var monitor = robot.GetComponent<XdeRobotPositionMonitor>();
             Assert.NotNull(Client<xde.client.robots.RobotPositionMonitor, XdeRobotPositionMonitor>(monitor));
             Assert.Equal(90, Assert.Single(monitor.currentPosition), 9);
+
+            // RobotPDControllerPopup under the Simulation menu: the row's gains and Send gain, its typed position and Send position
+            var client = Client<xde.client.robots.RobotPDController, XdeRobotPDController>(robot.GetComponent<XdeRobotPDController>());
+            var pd = Open<RobotPDControllerPopup>("SimulationMenu");
+            Assert.True(pd.transform.Find("Container/RobotValid/RobotGains/GainButton").gameObject.activeSelf);
+            pd.OnShowGainPanels();
+            var joint = Assert.Single(pd.GetComponentsInChildren<RobotPDJointForwarder>(true));
+            Field(joint, "Gains/KpValue").text = "250";
+            joint.OnSetProportionalGain();
+            Field(joint, "Gains/KvValue").text = "12.5";
+            joint.OnSetDerivedGain();
+            pd.OnSendGain();
+            Assert.True(Until(() => client.p_proportional_gain.data.Count == 1 && client.p_proportional_gain.data[0] == 250));
+            Assert.Equal(12.5, Assert.Single(client.p_derived_gain.data));
+            pd.OnShowPositionPanels();
+            Field(joint, "Position/Value").text = "30";
+            joint.OnSetJointValue();
+            pd.OnSetJointValues();
+            Assert.Equal(System.Math.PI / 6, Assert.Single(client.desired_state.data), 9);
+            Assert.Equal("Copy current position", Text(pd, "Container/RobotValid/RobotPositions/CopyPosition").text);
+            pd.OnCopyPositions(); // the joint where the engine holds it
+            Assert.True(Until(() => System.Math.Abs(client.desired_state.data[0] - System.Math.PI / 2) < 1e-9));
         }
 
         // RobotTrajectoryRecorderPopup.OnAddRecorder in Preparation (recording at start, save-at-stop on, the file the browse

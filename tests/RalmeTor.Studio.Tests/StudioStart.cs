@@ -61,6 +61,15 @@ namespace RalmeTor.Studio.Tests
         protected static bool Until(Func<bool> done, int frames = 2000) =>
             Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return done(); }, frames);
 
+        /// <summary>The Simulation mode, from the application menu, starts the simulation (ApplicationEvents).</summary>
+        protected static void StartSimulation()
+        {
+            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
+            var scene = Find<RalmeTor.Core.XdeScene>();
+            Xunit.Assert.True(Host.RunUntil(() => scene.SimulationState == RalmeTor.Core.SIMULATION_STATE.RUNNING, 300), "state: " + scene.SimulationState);
+            Host.Step(2); // a step of the simulation; the mode switch's handler ends
+        }
+
         /// <summary>A primitive made with PrimitivesPopup (under the selected object), selected.</summary>
         protected static Transform Primitive(PrimitiveType type)
         {

@@ -1,0 +1,340 @@
+using System.IO;
+using System.Linq;
+using RalmeTor.Core;
+using RalmeTor.Studio.UI;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>
+    /// Popups set up in Preparation whose panels act in Simulation or Reporting, each opened from
+    /// the mode's menu (StudioPopups lists them under every mode their code serves).
+    /// </summary>
+    [Collection("Unity host")]
+    public class ModePanelsTests : StudioStart
+    {
+        /// <summary>The part dragged along x to i * step over n frames (the engine stand-in moves nothing).</summary>
+        static void Drag(Transform part, int n, float step)
+        {
+            for (int i = 1; i <= n; i++) { part.position = new Vector3(i * step, 0, 0); Host.Step(); }
+        }
+
+        // TrajectoryPopup: OnAddTrajectoryRecorder on the selected part in Preparation; under the Simulation menu its record
+        // panel's Start and Stop (TrajectoryManager), then Export to the file the browse dialog gives
+        [Fact]
+        public void PartTrajectoryRecordedFromStartToStopIsExported()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var popup = Open<TrajectoryPopup>("PreparationMenu");
+            popup.OnAddTrajectoryRecorder();
+            popup.ClosePopup();
+            StartSimulation();
+
+            popup = Open<TrajectoryPopup>("SimulationMenu");
+            Assert.True(popup.transform.Find("Valid/Trajectory/Record/StartRecordButton").gameObject.activeSelf);
+            int logs = Debug.Logs.Count;
+            popup.OnStartRecording();
+            Drag(part, 20, 0.1f);
+            popup.OnStopRecording();
+            Drag(part, 5, -1f); // after Stop: not recorded
+            string file = Path.Combine(Dir, "part.csv");
+            part.GetComponent<TrajectoryData>().exportFile = file; // the browse dialog's answer
+            popup.OnExportTrajectory();
+
+            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
+            var rows = Rows(file);
+            Assert.InRange(rows.Length, 5, 10); // a sample per 0.05 s (recordTimeStep) over 20 frames of 1/60 s
+            Assert.All(rows, r => Assert.Equal(r[0] * 6, r[1], 3)); // dragged at 0.1 m a frame: x = 6 t
+        }
+
+        /// <summary>Player 1 created with PlayerPopup (the HUMAN template).</summary>
+        static GameObject Player()
+        {
+            var players = Open<PlayerPopup>("PreparationMenu");
+            players.OnCreatePlayer(0);
+            Host.Step();
+            players.ClosePopup();
+            return Find<PlayerManager>().Player(0);
+        }
+
+        // PlayerTrajectoryPopup: a recorder on the player's head and right palm (OnCreateRecorder) in Preparation; under the
+        // Simulation menu its record panel's Start and Stop (PlayerTrajectoryManager), then Export to the files the browse
+        // dialog gives (one per node: the chosen name, the node's parent and name)
+        [Fact]
+        public void PlayerTrajectoryRecordedFromStartToStopIsExportedPerNode()
+        {
+            Start(Mode.PREPARATION);
+            var player = Player();
+            var popup = Open<PlayerTrajectoryPopup>("PreparationMenu");
+            popup.OnCreateRecorder(0);
+            popup.OnCreateRecorder(1);
+            Assert.False(popup.transform.Find("Valid/Create/CreateButton1").gameObject.activeSelf);
+            popup.ClosePopup();
+            StartSimulation();
+
+            popup = Open<PlayerTrajectoryPopup>("SimulationMenu");
+            Assert.True(popup.transform.Find("Valid/Trajectory/Record/StartRecordButton").gameObject.activeSelf);
+            int logs = Debug.Logs.Count;
+            popup.OnStartRecording();
+            Drag(player.transform.Find("Devices/HeadPos"), 20, 0.1f);
+            popup.OnStopRecording();
+            Drag(player.transform.Find("Devices/HeadPos"), 5, -1f);
+            foreach (var recorder in player.GetComponentsInChildren<TrajectoryRecorder>()) // the browse dialog's answer, run.csv
+                recorder.data.exportFile = Path.Combine(Dir, "run_" + recorder.transform.parent.name + "_" + recorder.name + ".csv");
+            popup.OnExportTrajectory();
+
+            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
+            var head = Rows(Path.Combine(Dir, "run_Devices_HeadPos.csv"));
+            Assert.InRange(head.Length, 5, 10);
+            Assert.All(head, r => Assert.Equal(r[0] * 6, r[1], 3));
+            Assert.Equal(head.Length, Rows(Path.Combine(Dir, "run_RightHand_palm.csv")).Length);
+        }
+
+        // PlayerCalibrationPopup: three parts picked as the calibration points (OnSetWorldNodeToCurrentTarget) in Preparation;
+        // under the Simulation menu the player's tool enabled, the VR rig's tracker laid on each part in turn
+        // (OnNewCalibrationPoint), then Calibrate: the rig moves so that the tracker's points meet the parts
+        [Fact]
+        public void PlayerCalibrationTakesItsPointsAndCalibratesTheRigInSimulation()
+        {
+            Start(Mode.PREPARATION);
+            var player = Player();
+            var parts = new[] { new Vector3(1, 0, 0), new Vector3(2, 0, 0), new Vector3(1, 0, 1) }.Select(p =>
+            {
+                Find<ObjectManager>().UnselectTarget();
+                var part = Primitive(PrimitiveType.Cube);
+                part.position = p;
+                return part;
+            }).ToArray();
+            var popup = Open<PlayerCalibrationPopup>("PreparationMenu");
+            for (int i = 0; i < 3; i++)
+            {
+                Find<ObjectManager>().SelectTarget(parts[i]);
+                popup.OnSetWorldNodeToCurrentTarget(i);
+            }
+            Assert.Equal(parts[2].name, Text(popup, "Valid/Points/Prepa/WorldNodeName3").text);
+            popup.ClosePopup();
+            StartSimulation();
+
+            popup = Open<PlayerCalibrationPopup>("SimulationMenu");
+            Assert.True(popup.transform.Find("Valid/Points/Simu").gameObject.activeSelf);
+            popup.OnEnableCalibrationTool();
+            var rig = player.transform.Find("Devices/HTCVive");
+            var tracker = rig.Find("Tracker");
+            var offset = new Vector3(0.5f, 0, -0.25f); // the tracking space is turned and off the scene's
+            var turn = Quaternion.Euler(0, 90, 0);
+            foreach (var part in parts)
+            {
+                tracker.localPosition = Quaternion.Inverse(turn) * (part.position - offset);
+                Host.Step();
+                popup.OnNewCalibrationPoint();
+            }
+            Assert.Equal("3", Text(popup, "Valid/Points/Simu/CalibPointId").text);
+            popup.OnCalibrate();
+
+            Assert.True((rig.position - offset).magnitude < 1e-4f, "rig at " + rig.position);
+            Assert.True(Quaternion.Angle(turn, rig.rotation) < 0.01f, "rig turned " + rig.rotation.eulerAngles);
+        }
+
+        // ManipulationPopup: a custom velocity provider manipulator created in Preparation (OnCreateManipulator), its target
+        // picked (the part, in secondary selection); under the Simulation menu its attach/detach panel: Detach and Attach
+        // (ManipulatorManager) let go of the part's body in the engine and take it again; the typed velocity reaches the engine
+        [Fact]
+        public void ManipulatorAttachesAndDetachesItsPartInSimulation()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var popup = Open<ManipulationPopup>("PreparationMenu");
+            popup.OnCreateManipulator((int)ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM);
+            popup.OnSwitchSelectionModeAndConfirm(7); // MANIPULATION: the target is picked
+            objects.SelectTarget(part);
+            popup.OnSwitchSelectionModeAndConfirm(0);
+            Assert.Equal(part.name, Text(popup, "Manipulator/Valid/Target/Name").text);
+            popup.ClosePopup();
+            StartSimulation();
+
+            popup = Open<ManipulationPopup>("SimulationMenu");
+            Assert.True(popup.transform.Find("Manipulator/Valid/AttachDetach").gameObject.activeSelf);
+            var manipulator = objects.sceneObjects.GetComponentInChildren<XdeVelocityBasedManipulator>();
+            var client = manipulator.Component.ClientComponent;
+            Assert.Same(part.GetComponent<XdeRigidBody>().Component.ClientComponent, client.p_body);
+            Assert.True(client.attached); // attach at start-up, the popup's default
+            popup.OnDetachManipulator();
+            Assert.True(Until(() => !client.attached));
+            popup.OnAttachManipulator();
+            Assert.True(Until(() => client.attached));
+            Field(popup, "Manipulator/Valid/VelocityProvider/Inputs/Linear/ValueX").text = "0.25"; // the velocity that drives the part
+            popup.OnChangeCVPVelocity();
+            Assert.True(Until(() => client.device_velocity.linearVelocity.x == 0.25f));
+        }
+
+        // CameraPopup: two additional cameras created in Preparation (OnCreateCamera), named, their window off (Active: the
+        // popup does not step away from a camera whose window is open in Simulation); under the Simulation menu the popup
+        // steps through the simulation's cameras (OnChangeCurrentIncr/Decr), each shown with its settings
+        [Fact]
+        public void CameraPopupStepsThroughTheSimulationsCameras()
+        {
+            Start(Mode.PREPARATION);
+            var popup = Open<CameraPopup>("PreparationMenu");
+            foreach (string name in new[] { "Front", "Top" })
+            {
+                popup.OnCreateCamera();
+                Field(popup, "Cameras/Valid/Name/Value").text = name;
+                popup.OnChangeName();
+                popup.transform.Find("Cameras/Valid/Active").GetComponent<UnityEngine.UI.Toggle>().isOn = false;
+                popup.OnChangeActivation();
+            }
+            popup.ClosePopup();
+            int logs = Debug.Logs.Count;
+            StartSimulation();
+
+            popup = Open<CameraPopup>("SimulationMenu");
+            string Shown() => Text(popup, "Cameras/Id").text + " " + Field(popup, "Cameras/Valid/Name/Value").text;
+            Assert.Equal("1 Front", Shown());
+            popup.OnChangeCurrentIncr();
+            Assert.Equal("2 Top", Shown());
+            popup.OnChangeCurrentIncr(); // the last camera: no empty slot in Simulation
+            Assert.Equal("2 Top", Shown());
+            popup.OnChangeCurrentDecr();
+            Assert.Equal("1 Front", Shown());
+            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
+        }
+
+        // SafetyZonePopup: a zone on the cell (OnCreateSensor), its first level (OnAddSensorLevel: an area above the cell),
+        // the robot part its target (OnBeginChooseTarget/OnAddTarget); DistancePopup: a monitor (OnCreateMonitor, DistanceManager
+        // adds its DistanceDisplayer) between the robot part and the cell. Recorded in Simulation while the part is dragged into
+        // the area (RecordPopup), the Simulation menu's popups show the level's collision and the distance; in Reporting, the
+        // record replayed at a chosen frame (ReplayPopup), the Report menu's popups show them again
+        [Fact]
+        public void SafetyZoneAndDistanceShowTheirPartsValuesInSimulationAndInAReplay()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var cell = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.FIXED);
+            objects.UnselectTarget();
+            var robot = Primitive(PrimitiveType.Cube);
+            robot.localScale = Vector3.one * 0.2f;
+            robot.position = new Vector3(3, 0.05f, 0);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            objects.SelectTarget(cell);
+            int logs = Debug.Logs.Count;
+            var zone = Open<SafetyZonePopup>("PreparationMenu");
+            zone.OnCreateSensor();
+            zone.OnAddSensorLevel(0);
+            zone.OnBeginChooseTarget();
+            objects.SelectTarget(robot);
+            zone.OnAddTarget();
+            Assert.Equal(robot.name, Text(zone, "Valid/Prepa/CollidersText").text.Trim());
+            zone.ClosePopup();
+            var distance = Open<DistancePopup>("PreparationMenu");
+            distance.OnCreateMonitor();
+            objects.SelectTarget(robot);
+            distance.OnAddBodyInFirstGroup();
+            objects.SelectTarget(cell);
+            distance.OnAddBodyInSecondGroup();
+            Host.Step(3);
+            Assert.Equal(2, objects.sceneObjects.GetComponentInChildren<DistanceDisplayer>().GetComponent<LineRenderer>().positionCount);
+            distance.ClosePopup();
+            objects.UnselectTarget();
+            StartSimulation();
+
+            var recorder = Find<SceneRecorder>();
+            recorder.recordPath = Path.Combine(Dir, "run.xrf"); // the record dialog's answer
+            var record = Open<RecordPopup>("MainMenu");
+            record.OnStartRecording();
+            Assert.True(Until(() => recorder.IsRecording, 100));
+            zone = Open<SafetyZonePopup>("SimulationMenu");
+            distance = Open<DistancePopup>("SimulationMenu");
+            string Shown() => Text(zone, "Valid/Simu/LevelText1").text.Trim() + " " + Text(distance, "Valid/Display/DistanceIndicator/Value").text;
+            Assert.Equal(" 3000", Shown()); // outside the area, 3 m from the cell
+            for (int i = 1; i <= 30; i++) { robot.position = new Vector3(3 - i * 0.1f, 0.05f, 0); Host.Step(); } // into the area (0.5 m wide, 0.05 m above the cell)
+            Assert.Equal(robot.name + " 50", Shown());
+            bool loaded = false;
+            recorder.ReplayLoaded += () => loaded = true;
+            record.OnStopRecording();
+            Assert.True(Until(() => loaded && !recorder.IsRecording, 500));
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.STOP));
+            StudioScenes.Click("GUI/ApplicationMenu/ReportingButton");
+            Assert.True(Until(() => GameObject.Find("GUI/ReportMenu") != null));
+
+            var replay = Open<ReplayPopup>("MainMenu");
+            loaded = false;
+            recorder.LoadReplayScene(); // ReplayPopup.OnReplayFileBrowse, the dialog answering the record
+            Assert.True(Until(() => loaded, 500));
+            var slider = replay.transform.Find("ReplaySlider").GetComponent<UnityEngine.UI.Slider>();
+            zone = Open<SafetyZonePopup>("ReportMenu");
+            distance = Open<DistancePopup>("ReportMenu");
+            slider.value = slider.maxValue;
+            replay.OnGoToFrame();
+            Assert.True(Until(() => recorder.IsReplaying, 100));
+            Host.Step(2);
+            Assert.Equal(robot.name + " 50", Shown()); // the part in the area at the record's end
+            slider.value = 0;
+            replay.OnGoToFrame();
+            Host.Step(2);
+            Assert.Equal(" 3000", Shown()); // outside at its start
+            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
+        }
+
+        // CollisionMonitorPopup and RobotMonitorPopup: two monitors of each made and named in Preparation (a part watched by each
+        // collision monitor; the robot monitors rooted on the parts); under the Report menu each popup browses its monitors
+        // (OnNextMonitor/OnPreviousMonitor, no empty slot past the last), showing each one's name (and the robot's root; the
+        // collision monitor lists the contacts a replay gives: none, the engine stand-in computes none)
+        [Fact]
+        public void CollisionAndRobotMonitorsAreBrowsedInReporting()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var (part, arm) = HingedParts();
+            var collision = Open<CollisionMonitorPopup>("PreparationMenu");
+            var robot = Open<RobotMonitorPopup>("PreparationMenu");
+            foreach (var (name, body) in new[] { ("Base watch", part), ("Arm watch", arm) })
+            {
+                collision.OnNextMonitor(); // the empty slot past the last monitor
+                collision.OnCreateMonitor();
+                objects.SelectTarget(body);
+                collision.OnAddBodyInFirstGroup();
+                Field(collision, "Valid/MonitorName").text = name;
+                collision.OnSetMonitorName();
+                robot.OnNextMonitor();
+                robot.OnAddMonitor();
+                robot.OnSetRoot();
+                Field(robot, "Valid/MonitorName").text = name;
+                robot.OnSetMonitorName();
+            }
+            StudioScenes.Click("GUI/ApplicationMenu/ReportingButton");
+            Assert.True(Until(() => GameObject.Find("GUI/ReportMenu") != null));
+
+            collision = Open<CollisionMonitorPopup>("ReportMenu");
+            robot = Open<RobotMonitorPopup>("ReportMenu");
+            string Collision() => Text(collision, "MonitorId").text + "/" + Text(collision, "Valid/MonitorCount").text + " " + Field(collision, "Valid/MonitorName").text;
+            string Robot() => Text(robot, "MonitorId").text + "/" + Text(robot, "Valid/MonitorCount").text + " " + Field(robot, "Valid/MonitorName").text + ": " + Text(robot, "Valid/RootName").text;
+            Assert.Equal("1/2 Base watch", Collision());
+            Assert.Equal("1/2 Base watch: " + part.name, Robot());
+            collision.OnNextMonitor();
+            robot.OnNextMonitor();
+            Assert.Equal("2/2 Arm watch", Collision());
+            Assert.Equal("2/2 Arm watch: " + arm.name, Robot());
+            collision.OnNextMonitor();
+            robot.OnNextMonitor();
+            Assert.Equal("2/2 Arm watch", Collision());
+            Assert.Equal("2/2 Arm watch: " + arm.name, Robot());
+            collision.OnPreviousMonitor();
+            robot.OnPreviousMonitor();
+            Assert.Equal("1/2 Base watch", Collision());
+            Assert.Equal("1/2 Base watch: " + part.name, Robot());
+        }
+
+        /// <summary>The time and x columns of a trajectory file's rows.</summary>
+        static float[][] Rows(string file) =>
+            File.ReadAllLines(file).Skip(1).Select(l => l.Split(';').Take(2).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
+    }
+}

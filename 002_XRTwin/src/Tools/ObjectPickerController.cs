@@ -37,14 +37,14 @@ namespace XRTwin.Tools
         private void OnEnable()
         {
             m_toolsController.ToolChanged += OnToolChanged;
+            MouseInteractions interactions = m_toolsController.GetMouseInteractions(InteractiveTool.OBJECTPICKER);
+            interactions.Hover.ActionOnClosestHit += OnHover;
+            interactions.Click.ActionOnClosestHit += OnClick;
             Battlehub.RTCommon.IOC.Register<ObjectPickerController>(this);
         }
 
         private void Start()
         {
-            MouseInteractions interactions = m_toolsController.GetMouseInteractions(InteractiveTool.OBJECTPICKER);
-            interactions.Hover.ActionOnClosestHit += OnHover;
-            interactions.Click.ActionOnClosestHit += OnClick;
             // Captured before any tool change swaps in the picker color, so Reset can restore it.
             m_originalOutlineColor = Shader.GetGlobalColor(OutlineColorId);
         }

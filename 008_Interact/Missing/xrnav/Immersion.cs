@@ -2,6 +2,8 @@
 // first commit: the settings asset the VR rigs read, the proxy that hands it to a rig, the desktop
 // manipulator that grabs rigid bodies under the mouse, and the avatar IK switch.
 using System;
+using cysario.unity.math;
+using RalmeTor.Core;
 using UnityEngine;
 
 namespace Interact
@@ -37,14 +39,64 @@ namespace Interact.Immersion.Avatar
 namespace Interact.Immersion.Interaction
 {
     /// <summary>
-    /// Grabs the rigid body under the mouse in the desktop view through Camera. OnDragRigidbody
-    /// reports a drag starting (true) and ending (false); the stand-in's input drives no drag.
+    /// Grabs the rigid body under the mouse in the desktop view through Camera: while the left
+    /// button is held, the grabbed point follows the pointer at the depth it was grabbed at, the
+    /// body's pose written to its engine body (a body the simulation runs). OnDragRigidbody
+    /// reports a drag starting (true) and ending (false, also when disabled mid-drag).
     /// </summary>
     public class DesktopCameraManipulator : MonoBehaviour
     {
+        private XdeRigidBody m_body;
+        private float m_distance;
+        private Vector3 m_offset;
+
         public Camera Camera { get; set; }
 
         public event Action<bool> OnDragRigidbody;
+
+        private void Update()
+        {
+            if (m_body == null)
+            {
+                if (Camera != null && Input.GetMouseButtonDown(0))
+                    Grab();
+                return;
+            }
+            xde.client.core.RigidBody l_client = m_body.Component?.ClientComponent;
+            if (Camera == null || l_client == null || !Input.GetMouseButton(0))
+            {
+                Release();
+                return;
+            }
+            Displacement l_pose = default;
+            l_client.read_position(ref l_pose);
+            l_pose.position = Camera.ScreenPointToRay(Input.mousePosition).GetPoint(m_distance) + m_offset;
+            l_client.write_position(l_pose, false);
+        }
+
+        private void OnDisable() => Release();
+
+        private void Grab()
+        {
+            Ray l_ray = Camera.ScreenPointToRay(Input.mousePosition);
+            if (!Physics.Raycast(l_ray, out RaycastHit l_hit))
+                return;
+            XdeRigidBody l_body = l_hit.collider.GetComponentInParent<XdeRigidBody>();
+            if (l_body == null || l_body.Component?.ClientComponent == null)
+                return;
+            m_body = l_body;
+            m_distance = l_hit.distance;
+            m_offset = l_body.transform.position - l_hit.point;
+            OnDragRigidbody?.Invoke(true);
+        }
+
+        private void Release()
+        {
+            if (m_body == null)
+                return;
+            m_body = null;
+            OnDragRigidbody?.Invoke(false);
+        }
     }
 }
 

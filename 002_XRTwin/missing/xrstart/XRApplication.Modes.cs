@@ -45,7 +45,8 @@ namespace XRTwin
         /// <summary>
         /// Builds the data model, the camera manager and both mode machines from the scene's
         /// controllers; the application machine starts in LAUNCHER (which clears the data model).
-        /// p_canStartSimulation gates every transition into SIMULATION.
+        /// p_canStartSimulation gates every transition into SIMULATION. The editor's selection is
+        /// joined to the data model's.
         /// </summary>
         public void Init(ControllerCache p_controllers, NetworkControllerCache p_networkControllers, Func<bool> p_canStartSimulation)
         {
@@ -72,6 +73,27 @@ namespace XRTwin
             // What the focus command frames: the selected entities' scene objects.
             p_controllers.desktopNavigation.GetSelectedTransform = () => DataModel.Selection.Entities
                 .Where(p_entity => p_entity.ScenePart != null).Select(p_entity => p_entity.ScenePart.transform).ToArray();
+            // The editor's selection (what the Scene window picks, the transform handles' targets)
+            // and the data model's (what the controllers, the hierarchy and the inspector read) are
+            // one: each takes the other's when they differ. The objects the editor deletes take
+            // their entities with them.
+            Battlehub.RTCommon.IRTE l_editor = Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>();
+            l_editor.Selection.SelectionChanged += p_previous =>
+            {
+                if (!DataModel.Selection.GameObjects.SequenceEqual(l_editor.Selection.gameObjects))
+                    DataModel.Selection.Entities = l_editor.Selection.gameObjects.Select(DataModel.GetEntityFromObject).Where(p_entity => p_entity != null && p_entity.HierarchyConfiguration.canSelect).ToList();
+            };
+            DataModel.Selection.SelectionChanged += () =>
+            {
+                if (!l_editor.Selection.gameObjects.SequenceEqual(DataModel.Selection.GameObjects))
+                    l_editor.Selection.gameObjects = DataModel.Selection.GameObjects.ToArray();
+            };
+            l_editor.ObjectsDeleted += p_objects =>
+            {
+                foreach (GameObject l_object in p_objects)
+                    if (DataModel.GetEntityFromObject(l_object) is Data.SceneEntity l_entity)
+                        DataModel.DestroyEntity(l_entity);
+            };
             Debug.Log($"[{nameof(XRApplication)}] Initialized in {CurrentMode}");
         }
 

@@ -13,7 +13,7 @@ namespace XRTwin.UI.Scene
     /// widgets. It forwards the pointer events it receives and renders the camera into a texture
     /// for screenshots and thumbnails.
     /// </summary>
-    public class XRSceneView : RuntimeWindow, IViewport, IPointerEnterHandler, IPointerExitHandler, IPointerUpHandler, IPointerClickHandler, IDragHandler
+    public class XRSceneView : RuntimeWindow, IViewport, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IDragHandler
     {
         [SerializeField] private Camera m_camera;
         [SerializeField] private NavigationGizmo m_navigationGizmo;
@@ -118,7 +118,11 @@ namespace XRTwin.UI.Scene
 
         public void OnPointerUp(PointerEventData p_eventData) => PointerRelease?.Invoke(p_eventData);
 
-        public void OnPointerClick(PointerEventData p_eventData)
+        /// <summary>
+        /// A press is the tools' click (their Click interactions are the pointer's down action, its
+        /// release their Release): a selection box begins where the pointer goes down.
+        /// </summary>
+        public void OnPointerDown(PointerEventData p_eventData)
         {
             PointerClick?.Invoke(p_eventData);
             if (p_eventData.clickCount == 2)

@@ -39,7 +39,7 @@ namespace GARTATRO.RuntimeEditor
     /// Selection in a scene window: sets the editor's selection (while CanSelect), highlights the
     /// selected objects through HighlightService and removes the highlight of deselected ones.
     /// SelectInBox selects the rendered objects whose centre the window camera shows inside a
-    /// screen rectangle.
+    /// screen rectangle, or for a click (a rectangle of no size) the object under it.
     /// </summary>
     public class SelectionController : MonoBehaviour
     {
@@ -77,11 +77,17 @@ namespace GARTATRO.RuntimeEditor
             Editor.Selection.gameObjects = p_add ? Editor.Selection.gameObjects.Union(p_objects).ToArray() : p_objects;
         }
 
+        /// <summary>A box of no size (a plain click) selects the object under its point, or nothing.</summary>
         public void SelectInBox(Rect p_screenRect, bool p_add)
         {
             Camera camera = m_camera != null ? m_camera : Camera.main;
             if (camera == null)
                 return;
+            if (p_screenRect.width == 0f && p_screenRect.height == 0f)
+            {
+                Select(Physics.Raycast(camera.ScreenPointToRay(new Vector3(p_screenRect.x, p_screenRect.y, 0f)), out RaycastHit hit) ? new[] { hit.collider.gameObject } : new GameObject[0], p_add);
+                return;
+            }
             GameObject[] inside = FindObjectsOfType<Renderer>()
                 .Where(r => IsInside(camera.WorldToScreenPoint(r.bounds.center), p_screenRect))
                 .Select(r => r.gameObject)

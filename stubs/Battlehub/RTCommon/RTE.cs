@@ -93,6 +93,8 @@ namespace Battlehub.RTCommon
         event Action<RuntimeWindow> ActiveWindowChanged;
         RuntimeWindow GetWindow(RuntimeWindowType p_type);
         void Delete(GameObject[] p_gameObjects);
+        /// <summary>Raised by Delete with the objects it is about to destroy.</summary>
+        event Action<GameObject[]> ObjectsDeleted;
     }
 
     /// <summary>The editor core; windows register with it as they wake.</summary>
@@ -106,10 +108,12 @@ namespace Battlehub.RTCommon
         public RuntimeObjects Object { get; } = new RuntimeObjects();
         public RuntimeInput Input { get; } = new RuntimeInput();
         public CursorHelper CursorHelper { get; } = new CursorHelper();
-        public RuntimeWindow PointerOverWindow { get; set; }
+        /// <summary>The registered window the pointer is over (the window's IsPointerOver, which its pointer events set).</summary>
+        public RuntimeWindow PointerOverWindow => m_windows.FirstOrDefault(w => w != null && w.IsPointerOver);
         public bool IsInputFieldFocused { get; set; }
 
         public event Action<RuntimeWindow> ActiveWindowChanged;
+        public event Action<GameObject[]> ObjectsDeleted;
         /// <summary>Raised with the window about to become active, before ActiveWindowChanged.</summary>
         public event Action<RuntimeWindow> ActiveWindowChanging;
 
@@ -154,10 +158,11 @@ namespace Battlehub.RTCommon
             ActiveWindowChanged?.Invoke(p_window);
         }
 
-        /// <summary>Destroys the objects and drops them from the selection.</summary>
+        /// <summary>Drops the objects from the selection, reports them (ObjectsDeleted), then destroys them.</summary>
         public void Delete(GameObject[] p_gameObjects)
         {
             Selection.gameObjects = Selection.gameObjects.Except(p_gameObjects).ToArray();
+            ObjectsDeleted?.Invoke(p_gameObjects);
             foreach (GameObject go in p_gameObjects)
                 Destroy(go);
         }

@@ -13,7 +13,11 @@ using XRTwin.Data;
 
 namespace XRTwin.UI
 {
-    /// <summary>Binds the scene's entities to the hierarchy tree view, its rows hovered in the theme's colours.</summary>
+    /// <summary>
+    /// Binds the scene's entities to the hierarchy tree view: each row shows its entity's name,
+    /// is hovered in the theme's colours, and the rows selected are the data model's selection
+    /// (a row clicked selects its entity, an entity selected elsewhere highlights its row).
+    /// </summary>
     public class HierarchyViewController : MonoBehaviour
     {
         [SerializeField] private XRApplication m_application;
@@ -36,10 +40,17 @@ namespace XRTwin.UI
 
         private void Start()
         {
+            m_treeView.ItemDataBinding += ShowName;
+            foreach (IEntityManager l_manager in m_application.DataModel.Managers.All)
+                l_manager.EntitiesNameChanged += p_name => m_treeView.Rows.ToList().ForEach(ShowName);
             m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
             m_selectionController = new EntitySelectionController(m_treeView, m_theme);
+            m_treeView.SelectionChanged += (p_sender, p_args) => m_application.DataModel.Selection.Entities = p_args.Items.OfType<SceneEntity>().ToList();
+            m_application.DataModel.Selection.SelectionChanged += () => m_treeView.Select(m_application.DataModel.Selection.Entities.ToArray<object>());
             m_treeView.Refresh();
         }
+
+        private static void ShowName(AbstractTreeViewItem p_row) => p_row.Text = (p_row.Item as Entity)?.Name;
 
         /// <summary>Up and down arrows select the previous or next row (on press only).</summary>
         public void MoveSelection(InputAction.CallbackContext p_context)

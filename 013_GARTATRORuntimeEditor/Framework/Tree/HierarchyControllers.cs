@@ -65,7 +65,7 @@ namespace GARTATRO.RuntimeEditor
         }
     }
 
-    /// <summary>Hover and selection handling of a TreeView's rows.</summary>
+    /// <summary>Hover and selection handling of a TreeView's rows: a row clicked is selected.</summary>
     public class BaseItemSelectionController
     {
         protected readonly TreeView treeView;
@@ -74,8 +74,11 @@ namespace GARTATRO.RuntimeEditor
         {
             treeView = p_treeView;
             treeView.ItemEnter += OnItemEnter;
+            treeView.ItemClick += OnItemClick;
         }
 
         public virtual void OnItemEnter(object p_sender, ItemArgs p_args) { }
+
+        public virtual void OnItemClick(object p_sender, ItemArgs p_args) => treeView.Select(p_args.Items);
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Battlehub.UIControls;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace GARTATRO.RuntimeEditor
@@ -55,13 +57,15 @@ namespace GARTATRO.RuntimeEditor
     }
 
     /// <summary>
-    /// One row of a TreeView: the item it shows, its depth (indent) and expansion, whether it
-    /// can be selected, and its look (ItemDelegate).
+    /// One row of a TreeView: the item it shows, its text, its depth (indent) and expansion,
+    /// whether it can be selected, and its look (ItemDelegate). A click on it is its tree's
+    /// ItemClick.
     /// </summary>
-    public abstract class AbstractTreeViewItem : MonoBehaviour
+    public abstract class AbstractTreeViewItem : MonoBehaviour, IPointerClickHandler
     {
         [SerializeField] private float m_indentWidth = 15f;
         [SerializeField] private RectTransform m_indented = null;
+        [SerializeField] private TMP_Text m_text = null;
 
         protected TreeViewItemData m_treeViewItemData = new TreeViewItemData();
         private object m_item;
@@ -78,12 +82,21 @@ namespace GARTATRO.RuntimeEditor
 
         public abstract IItemDelegate ItemDelegate { get; }
         public bool CanBeSelected { get; set; } = true;
+
+        /// <summary>What the row shows of its item (its controller binds it: TreeView.ItemDataBinding).</summary>
+        public string Text
+        {
+            get => m_text != null ? m_text.text : null;
+            set { if (m_text != null) m_text.text = value; }
+        }
         public int Depth => m_treeViewItemData.Depth;
         public bool IsExpanded => m_treeViewItemData.IsExpanded;
 
         private void Awake() => AwakeOverride();
 
         protected virtual void AwakeOverride() { }
+
+        public void OnPointerClick(PointerEventData p_eventData) => GetComponentInParent<TreeView>()?.Click(this);
 
         internal void SetState(int p_depth, bool p_isExpanded)
         {
@@ -112,8 +125,9 @@ namespace GARTATRO.RuntimeEditor
 
     /// <summary>
     /// Shows a tree of items as rows (depth first, children of expanded items only), one row
-    /// object each from m_itemPrefab. Its controller fills it through ItemExpanding; Drop asks the
-    /// controller to move items.
+    /// object each from m_itemPrefab. Its controller fills it through ItemExpanding and binds each
+    /// row to its item through ItemDataBinding; Drop asks the controller to move items; a row
+    /// clicked is ItemClick (its selection controller selects it).
     /// </summary>
     public class TreeView : MonoBehaviour
     {
@@ -128,7 +142,10 @@ namespace GARTATRO.RuntimeEditor
         public event EventHandler<VirtualizingItemExpandingArgs> ItemExpanding;
         /// <summary>Items dropped on a target: (target, items, action).</summary>
         public event Action<object, object[], ItemDropAction> ItemDrop;
+        /// <summary>A row made for its item, to show it.</summary>
+        public event Action<AbstractTreeViewItem> ItemDataBinding;
         public event EventHandler<ItemArgs> ItemEnter;
+        public event EventHandler<ItemArgs> ItemClick;
         public event EventHandler<ItemArgs> SelectionChanged;
 
         public IReadOnlyList<AbstractTreeViewItem> Rows => m_rows;
@@ -172,6 +189,7 @@ namespace GARTATRO.RuntimeEditor
                 row.gameObject.SetActive(true);
                 row.SetState(p_depth, m_expanded.Contains(child));
                 row.Item = child;
+                ItemDataBinding?.Invoke(row);
                 m_rows.Add(row);
                 if (row.IsExpanded)
                     AddRows(child, p_depth + 1);
@@ -191,6 +209,9 @@ namespace GARTATRO.RuntimeEditor
             m_selection.AddRange(selectable);
             SelectionChanged?.Invoke(this, new ItemArgs(selectable));
         }
+
+        /// <summary>A row clicked.</summary>
+        public void Click(AbstractTreeViewItem p_row) => ItemClick?.Invoke(this, new ItemArgs(new[] { p_row.Item }));
 
         /// <summary>Drops p_items on p_target (null: the root) with the given placement.</summary>
         public void Drop(object[] p_items, object p_target, ItemDropAction p_action) => ItemDrop?.Invoke(p_target, p_items, p_action);

@@ -209,7 +209,7 @@ namespace XRTwin.Example
             Host.Set(l_tree, "m_itemPrefab", Template("EntityItem", l_prefabs, typeof(XRTwin.UI.EntityItem), typeof(XRTwin.UI.EntityItemDelegate)).GetComponent<XRTwin.UI.EntityItem>());
             l_hierarchy.AddComponent<XRTwin.UI.HierarchyViewController>();
             FillWidgets(l_hierarchy.AddComponent<XRTwin.UI.Hierarchy.WorkingTree>());
-            Child("Inspector", l_defaultLayout);
+            Inspector(Child("Inspector", l_defaultLayout));
             // The launcher: its buttons that need a licence, and its licence tab (a closed page),
             // whose wizard factory shows each licence's wizard (licence panel and activator).
             var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
@@ -513,7 +513,7 @@ namespace XRTwin.Example
             return (T)l_cache;
         }
 
-        /// <summary>The Scene window: the viewport's camera, navigation gizmo, handles, selection and its transform and point-of-view widgets.</summary>
+        /// <summary>The Scene window: the viewport's camera, navigation gizmo, handles, selection (with the selection tool's box) and its transform and point-of-view widgets.</summary>
         private static void SceneView(GameObject p_window)
         {
             XRSceneView l_view = p_window.AddComponent<XRSceneView>();
@@ -528,6 +528,9 @@ namespace XRTwin.Example
             Host.Set(l_view, "m_handlesController", l_handles);
             Host.Set(Host.Set(p_window.AddComponent<SelectionController>(), "m_window", l_view), "m_camera", l_camera);
             Host.Set(l_view, "m_selectionController", p_window.GetComponent<SelectionController>());
+            // The selection tool's box: pressed, then released, over the window (a click: the part under the pointer).
+            p_window.AddComponent<BoxSelection>();
+            Host.Set(p_window.AddComponent<XRBoxSelectionInput>(), "m_selectionController", p_window.GetComponent<SelectionController>());
             Host.Set(l_view, "m_addObject", p_window.AddComponent<AddObjectMenu>());
             foreach ((string Field, int Items) l_widget in new[] { ("m_transformWidget", 3), ("m_povWidget", 2) })
             {
@@ -537,6 +540,41 @@ namespace XRTwin.Example
                     new GameObject("Item" + l_i).AddComponent<ToggleItem>().transform.SetParent(l_toggle.transform);
                 Host.Set(l_view, l_widget.Field, l_toggle);
             }
+        }
+
+        /// <summary>
+        /// The inspector panel (blank art): the header (the name's field, the visibility toggle, the
+        /// icon, and the delete button, GameObjectHandler's), then each feature's panel with its
+        /// widgets; all hidden until the selection shows them.
+        /// </summary>
+        private static void Inspector(GameObject p_panel)
+        {
+            var l_inspector = p_panel.AddComponent<XRTwin.UI.Inspector.XRInspectorComplex>();
+            var l_header = Child("Header", p_panel).AddComponent<XRTwin.UI.Inspector.InspectorHeader>();
+            FillWidgets(l_header);
+            var l_handler = l_header.gameObject.AddComponent<GameObjectHandler>();
+            FillWidgets(l_handler);
+            Child("Delete", l_header.gameObject).AddComponent<Button>().onClick.AddListener(l_handler.DeleteSelectedItem);
+            l_header.gameObject.SetActive(false);
+            Host.Set(l_inspector, "m_header", l_header);
+            Host.Set(l_inspector, "m_panels", new (Feature Feature, EntityType Types, Type Editor)[]
+            {
+                (Feature.PHYSICS, EntityType.ALL, typeof(PhysicsComponent)), (Feature.ACTUATOR, EntityType.ALL, typeof(JointActuatorComponent)),
+                (Feature.POINTCLOUD, EntityType.ALL, typeof(PointCloudComponent)), (Feature.APPEARANCE, EntityType.POINTCLOUD, typeof(PointCloudAppearanceComponent)),
+                (Feature.CAD_PROPERTIES, EntityType.ALL, typeof(CadPropertiesComponent)), (Feature.TARGET, EntityType.ALL, typeof(TargetComponent)),
+                (Feature.DEVICE, EntityType.ALL, typeof(DeviceComponent)), (Feature.PART_SOURCE, EntityType.ALL, typeof(PartSourceComponent)),
+                (Feature.WS_CONTROLLER, EntityType.ALL, typeof(XRSubscriberControllerComponent)), (Feature.WS_GRIPPER, EntityType.ALL, typeof(WSGripperComponent)),
+                (Feature.WS_SENSOR, EntityType.ALL, typeof(WSSensorComponent)), (Feature.WS_SETCOLOR, EntityType.ALL, typeof(WSSetColorComponent)),
+                (Feature.WS_TRIGGER, EntityType.ALL, typeof(WSTriggerComponent)), (Feature.WS_CONVEYOR, EntityType.ALL, typeof(WSConveyorComponent)),
+                (Feature.WS_ASSEMBLY, EntityType.ALL, typeof(WSAssemblyComponent)), (Feature.WS_SETPOSITION, EntityType.ALL, typeof(WSSetPositionComponent)),
+                (Feature.WS_COLLIDER, EntityType.ALL, typeof(WSColliderComponent)),
+            }.Select(p_entry =>
+            {
+                var l_editor = (XRTwin.UI.Inspector.InspectorEditor)Child(p_entry.Editor.Name, p_panel).AddComponent(p_entry.Editor);
+                FillWidgets(l_editor);
+                l_editor.gameObject.SetActive(false);
+                return new XRTwin.UI.Inspector.XRInspectorComplex.FeaturePanel { feature = p_entry.Feature, entityTypes = p_entry.Types, editor = l_editor };
+            }).ToList());
         }
 
         private static GameObject Child(string p_name, GameObject p_parent)
@@ -714,11 +752,14 @@ namespace XRTwin.Example
             return l_configuration;
         }
 
-        /// <summary>The application's icons (blank): the dialogs' and the hierarchy's.</summary>
+        /// <summary>The application's icons (blank): the dialogs' and the inspector's.</summary>
         private static XRTwin.UI.IconLibrary Icons()
         {
             var l_icons = ScriptableObject.CreateInstance<XRTwin.UI.IconLibrary>();
             Host.Set(l_icons, "m_dialog", new[] { "warning", "import", "error", "info" }.Select(p_name => new XRTwin.UI.DialogSprite { name = p_name }).ToList());
+            // The inspector header's: one per entity manager's icon name.
+            Host.Set(l_icons, "m_inspector", new[] { "Model", "Node", "Group", "Image", "Audio", "Video", "Environment", "Scenario", "Player", "RigidBody", "PointCloud", "Target", "Camera" }
+                .Select(p_name => new XRTwin.UI.InspectorSprite { name = p_name }).ToList());
             l_icons.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_icons, null);
             return l_icons;
         }
@@ -726,10 +767,14 @@ namespace XRTwin.Example
         /// <summary>A UI panel's widgets: each serialized widget or object field left empty gets its own child object.</summary>
         private static void FillWidgets(MonoBehaviour p_panel, int p_depth = 2) => FillWidgets(p_panel, p_panel.transform, p_depth);
 
-        /// <summary>p_target's widget fields (a panel's, or those of a serializable part of it, such as an activation panel), as children of p_parent.</summary>
+        /// <summary>
+        /// p_target's widget fields (a panel's, or those of a serializable part of it, such as an
+        /// activation panel), as children of p_parent; not those of the Unity UI classes it derives
+        /// from (a toggle belongs to no toggle group of its own).
+        /// </summary>
         private static void FillWidgets(object p_target, Transform p_parent, int p_depth)
         {
-            for (Type l_type = p_target.GetType(); l_type != typeof(MonoBehaviour) && l_type != typeof(object); l_type = l_type.BaseType)
+            for (Type l_type = p_target.GetType(); l_type != typeof(MonoBehaviour) && l_type != typeof(object) && l_type.Assembly != typeof(GameObject).Assembly; l_type = l_type.BaseType)
                 foreach (var l_field in l_type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)
                     .Where(p_field => p_field.IsPublic || p_field.IsDefined(typeof(SerializeField), false)))
                 {

@@ -6,7 +6,6 @@ using System.Threading;
 using GARTATRO.RuntimeEditor;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
@@ -41,15 +40,12 @@ namespace XRTwin.Tests
         }
 
         /// <summary>The host's pointer moved over the Scene window to p_point's pixel, then clicked there if p_click.</summary>
-        private static void Pointer(MainScene p_scene, Vector3 p_point, bool p_click)
+        internal static void Pointer(MainScene p_scene, Vector3 p_point, bool p_click)
         {
             Host.MousePosition(p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.WorldToScreenPoint(p_point));
             Host.Step();
-            if (!p_click)
-                return;
-            GameObject l_view = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
-            ExecuteEvents.Execute<IPointerClickHandler>(l_view, new PointerEventData(EventSystem.current) { clickCount = 1 }, (p_handler, p_data) => p_handler.OnPointerClick((PointerEventData)p_data));
-            Host.Step();
+            if (p_click)
+                SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject);
         }
 
         [Fact]
@@ -71,21 +67,11 @@ namespace XRTwin.Tests
             var l_faces = new List<Vector3>();
             foreach (Vector3 l_offset in new[] { -0.8f * l_camera.right, 0.7f * l_camera.right + 0.4f * l_camera.up })
             {
-                l_scene.Application.OnExecuteCommand("primitivescreation");
-                Host.Step(2);
-                l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
-                Host.Step(2);
-                Transform l_part = l_scene.SceneObjects.transform.GetChild(l_scene.SceneObjects.transform.childCount - 1);
-                l_part.position = l_camera.position + 6f * l_camera.forward + l_offset;
-                l_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject).RefreshTransformHandler();
-                Bounds l_bounds = l_part.GetComponent<Collider>().bounds;
+                Bounds l_bounds = SceneJobTests.Primitive(l_scene, l_offset).GetComponent<Collider>().bounds;
                 l_faces.Add(l_bounds.center - Vector3.Scale(l_camera.forward, l_bounds.extents));
             }
             l_scene.Application.OnExecuteCommand("measure");
-            // The pointer enters the Scene window in its corner, off the parts.
-            Host.MousePosition(new Vector3(2, 2, 0));
-            GameObject l_view = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
-            ExecuteEvents.Execute<IPointerEnterHandler>(l_view, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            SceneJobTests.EnterSceneWindow();
             string l_distance = Vector3.Distance(l_faces[0], l_faces[1]).ToString("F3") + " m";
 
             Pointer(l_scene, l_faces[0], true);

@@ -8,6 +8,7 @@ using LicenseManager;
 using RalmeTor.Core;
 using RalmeTor.Studio;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityStandIn;
 using Xunit;
@@ -140,6 +141,38 @@ namespace XRTwin.Tests
         {
             p_scene.Application.OnExecuteCommand("gotosimulation");
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !p_scene.Application.ApplicationModeMachine.Processing);
+        }
+
+        /// <summary>The primitives dialog's part (its default), 6 m in front of the displayed camera, moved by p_offset.</summary>
+        internal static Transform Primitive(MainScene p_scene, Vector3 p_offset)
+        {
+            Transform l_camera = p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            p_scene.Application.OnExecuteCommand("primitivescreation");
+            Host.Step(2);
+            p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
+            Host.Step(2);
+            Transform l_part = p_scene.SceneObjects.transform.GetChild(p_scene.SceneObjects.transform.childCount - 1);
+            l_part.position = l_camera.position + 6f * l_camera.forward + p_offset;
+            p_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject).RefreshTransformHandler();
+            return l_part;
+        }
+
+        /// <summary>The pointer entered in the Scene window's corner, off the parts.</summary>
+        internal static void EnterSceneWindow()
+        {
+            Host.MousePosition(new Vector3(2, 2, 0));
+            ExecuteEvents.Execute<IPointerEnterHandler>(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject, new PointerEventData(EventSystem.current),
+                (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+        }
+
+        /// <summary>A user's click on p_target: the pointer pressed, released, then the click (Unity's order).</summary>
+        internal static void Click(GameObject p_target)
+        {
+            var l_data = new PointerEventData(EventSystem.current) { clickCount = 1 };
+            ExecuteEvents.Execute<IPointerDownHandler>(p_target, l_data, (p_handler, p_event) => p_handler.OnPointerDown((PointerEventData)p_event));
+            ExecuteEvents.Execute<IPointerUpHandler>(p_target, l_data, (p_handler, p_event) => p_handler.OnPointerUp((PointerEventData)p_event));
+            ExecuteEvents.Execute<IPointerClickHandler>(p_target, l_data, (p_handler, p_event) => p_handler.OnPointerClick((PointerEventData)p_event));
+            Host.Step();
         }
 
         internal static GameObject MeshObject(string p_name, Transform p_parent)

@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Battlehub.RTCommon;
+using GARTATRO.RuntimeEditor;
+using RalmeTor.Studio;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using XRTwin.Data;
+using XRTwin.Example;
+using XRTwin.UI.Inspector;
+
+namespace XRTwin.Tests
+{
+    /// <summary>
+    /// Issue 46's jobs through the main scene and the pointer: a part selected by a click in the
+    /// Scene window (or on its hierarchy row) and moved by the move handle, its row named, its
+    /// inspector's header renaming, hiding and deleting it, and a physical part's physics panel.
+    /// </summary>
+    public class SelectionInspectorTests : IDisposable
+    {
+        private readonly MainScene m_scene;
+
+        public SelectionInspectorTests()
+        {
+            m_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-selection-" + Guid.NewGuid().ToString("N")));
+            SceneJobTests.OpenNewProject(m_scene);
+        }
+
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
+
+        private DataModel Model => m_scene.Application.DataModel;
+        private static GARTATRO.RuntimeEditor.TreeView Tree => UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>();
+        private static InspectorHeader Header => UnityEngine.Object.FindObjectsOfType<InspectorHeader>(true).Single();
+
+        /// <summary>Two parts side by side in front of the camera, the pointer in the Scene window.</summary>
+        private (Transform Left, Transform Right) TwoParts()
+        {
+            (Transform, Transform) l_parts = (SceneJobTests.Primitive(m_scene, Vector3.left), SceneJobTests.Primitive(m_scene, Vector3.right));
+            SceneJobTests.EnterSceneWindow();
+            return l_parts;
+        }
+
+        /// <summary>A click in the Scene window's corner, where no part is.</summary>
+        private static void ClickOffTheParts()
+        {
+            Host.MousePosition(new Vector3(2, 2, 0));
+            Host.Step();
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject);
+        }
+
+        private AbstractTreeViewItem Row(GameObject p_part) => Tree.Rows.Single(p_row => p_row.Item == Model.GetEntityFromObject(p_part));
+
+        [Fact]
+        public void AClickSelectsThePartUnderThePointerOrNothingAndTheMoveHandleMovesItKeptAfterReopen()
+        {
+            var (l_first, l_second) = TwoParts();
+
+            NavigationSettingsTests.Pointer(m_scene, l_first.position, true);
+            // The data model's selection, the editor's, and the part's row highlighted.
+            Assert.Equal(new[] { Model.GetEntityFromObject(l_first.gameObject) }, Model.Selection.Entities);
+            Assert.Equal(new[] { l_first.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+            Assert.Equal(new[] { true, false }, new[] { l_first, l_second }.Select(p_part => ((TreeViewItemDelegate)Row(p_part.gameObject).ItemDelegate).IsSelected));
+            ClickOffTheParts();
+            Assert.Empty(Model.Selection.Entities);
+            Assert.Empty(IOC.Resolve<IRTE>().Selection.gameObjects);
+
+            NavigationSettingsTests.Pointer(m_scene, l_second.position, true);
+            ObjectHandlesController l_handles = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().HandlesController;
+            Assert.True(l_handles.IsPositionHandleEnabled);
+            Vector3 l_moved = l_second.position + new Vector3(0.5f, 0, 0);
+            l_handles.PositionHandle.BeginDragging();
+            l_handles.PositionHandle.DragBy(new Vector3(0.5f, 0, 0));
+            l_handles.PositionHandle.EndDragging();
+            SceneJobTests.SaveAndReopen(m_scene);
+
+            Assert.Contains(m_scene.SceneObjects.transform.Cast<Transform>(), p_part => Vector3.Distance(p_part.position, l_moved) < 1e-4f);
+        }
+
+        [Fact]
+        public void AClickOnAHierarchyRowSelectsItsEntityAndEachRowShowsItsEntitysName()
+        {
+            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
+            AbstractTreeViewItem l_user = Tree.Rows.Single(p_row => p_row.Item is PlayerEntity);
+
+            SceneJobTests.Click(l_user.gameObject);
+            Assert.Equal(new[] { l_user.Item }, Model.Selection.Entities);
+            SceneJobTests.Click(Row(l_part.gameObject).gameObject);
+            Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+
+            Assert.Equal("Capsule", Row(l_part.gameObject).Text);
+            Assert.Equal(Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name ?? ""), Tree.Rows.Select(p_row => p_row.Text));
+        }
+
+        [Fact]
+        public void TheInspectorsHeaderRenamesHidesAndDeletesTheSelectedPartKeptAfterReopen()
+        {
+            var (l_kept, l_deleted) = TwoParts();
+            NavigationSettingsTests.Pointer(m_scene, l_kept.position, true);
+            Assert.True(Header.gameObject.activeSelf);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<InspectorEditor>(true), p_editor => p_editor != Header && p_editor.gameObject.activeSelf);
+
+            TMPro.TMP_InputField l_name = Header.transform.Find("m_stringEditor").GetComponent<StringEditor>().Input;
+            Assert.Equal("Capsule", l_name.text);
+            l_name.text = "Pump";
+            l_name.onEndEdit.Invoke(l_name.text);
+            Assert.Equal(("Pump", "Pump"), (l_kept.name, Row(l_kept.gameObject).Text));
+            SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
+            Assert.False(l_kept.gameObject.activeSelf);
+            NavigationSettingsTests.Pointer(m_scene, l_deleted.position, true);
+            SceneJobTests.Click(Header.transform.Find("Delete").gameObject);
+            Assert.Null(Model.GetEntityFromObject(l_deleted.gameObject));
+            SceneJobTests.SaveAndReopen(m_scene);
+
+            Transform l_part = Assert.Single(m_scene.SceneObjects.transform.Cast<Transform>());
+            Assert.Equal("Pump", l_part.name);
+            Assert.False(l_part.gameObject.activeSelf);
+            // Shown again from its header.
+            SceneJobTests.Click(Row(l_part.gameObject).gameObject);
+            SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
+            Assert.True(l_part.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void APhysicalPartsInspectorShowsItsPhysicsPanelWithItsTypeAndMass()
+        {
+            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
+            SceneJobTests.Physicalise(m_scene, l_part.gameObject, KinematicsManager.PartType.MOBILE);
+            SceneJobTests.EnterSceneWindow();
+            ClickOffTheParts();
+            NavigationSettingsTests.Pointer(m_scene, l_part.position, true);
+
+            PhysicsComponent l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single();
+            Assert.True(l_physics.gameObject.activeSelf);
+            Assert.Equal(("MOBILE", "1"), (l_physics.transform.Find("m_jointType").GetComponent<StringEditor>().Input.text, l_physics.transform.Find("m_massValue").GetComponent<FloatEditor>().Input.text));
+        }
+    }
+}

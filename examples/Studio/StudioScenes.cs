@@ -26,6 +26,24 @@ public static class StudioScenes
         Host.RegisterResource("XdeStudioProjectSettings", () => new TextAsset(File.ReadAllText(Path.Combine(resources, "XdeStudioProjectSettings.xml"))));
         Host.RegisterResource("ViveTracker", () => Host.Prefab("ViveTracker")); // the tracker model TrackerManager adds (missing art: a blank placeholder)
         Host.RegisterResource("VelocityArrow", () => Host.Prefab("VelocityArrow", go => go.AddComponent<MeshFilter>().sharedMesh = new Mesh())); // the arrow TrajectoryDisplayer draws (missing art: a blank mesh)
+        // the other art the Studio's code loads by name (missing art: blank placeholders with the children and components it reads)
+        Host.RegisterResource("VelocityArrowShader", () => Shader.Find("VelocityArrowShader")); // TrajectoryDisplayer's arrows' shader
+        Host.RegisterResource("VelocityIndicator", () => Host.Prefab("VelocityIndicator", go => // VelocityDisplayer's arrow and angular bars
+        {
+            Child(go, "LinearVelocityIndicator").AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            var angular = Child(go, "AngularVelocityIndicator");
+            foreach (string axis in new[] { "x", "y", "z" })
+            {
+                var canvas = Child(Child(angular, axis + "Velocity"), "Canvas");
+                canvas.AddComponent<Canvas>();
+                foreach (string sign in new[] { "positive", "negative" })
+                    Child(canvas, axis + "_velocity_" + sign).AddComponent<Image>();
+            }
+        }));
+        Host.RegisterResource("ContactPointArrow", () => Host.Prefab("ContactPointArrow")); // shown at a fail-and-retry's contact
+        Host.RegisterResource("Ghost", () => new Material(Shader.Find("Standard")) { name = "Ghost" }); // a keypoint's ghost copy
+        foreach (string sprite in new[] { "angularRange", "angularRange360", "Checkbox", "Checkmark" }) // AngularRangeManager's dial, LogPopup's toggles
+            Host.RegisterResource(sprite, () => { var s = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); s.name = sprite; return s; });
         Host.RegisterScene(Splash, s => BuildSplash());
         Host.RegisterScene(ApplicationManager.StartScene, s => BuildStartScreen());
         Host.RegisterScene(ApplicationManager.MainScene, s => BuildMain());
@@ -158,6 +176,11 @@ public static class StudioScenes
             var tool = StudioPopups.Serialized(tools.AddComponent(type));
             type.GetField("sceneObjects")?.SetValue(tool, objects); // the root of the scene objects, set in the scene
         }
+        // the web service beside WebserviceManager (WebServicePopup and ApplicationSettings take the getter and poster on
+        // its object), its address and resources set from the settings or the popup
+        var webService = tools.AddComponent<RalmeTor.Core.XdeWebService>();
+        tools.AddComponent<RalmeTor.Core.XdeWebServiceGet>().webservice = webService;
+        tools.AddComponent<RalmeTor.Core.XdeWebServicePost>().webservice = webService;
         // the environments EnvironmentPopup switches between (missing art: blank placeholders; names are guesses)
         var environments = tools.GetComponent<EnvironmentManager>();
         environments.environmentTemplates.AddRange(Enumerable.Range(1, 5).Select(i => Host.Prefab("Environment" + i)));
@@ -178,12 +201,21 @@ public static class StudioScenes
         });
         // the custom velocity provider manipulator ManipulationPopup creates (a prefab; name is a guess): the velocity
         // its panel types drives the body it manipulates, for the client its player picks
-        tools.GetComponent<ManipulatorManager>().velocityProviderTemplate = Host.Prefab("VelocityProviderManipulator", go =>
+        var manipulators = tools.GetComponent<ManipulatorManager>();
+        manipulators.velocityProviderTemplate = Host.Prefab("VelocityProviderManipulator", go =>
+            go.AddComponent<XdeCustomVelocityProvider>().velocityProvider = VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM));
+        // the other manipulators it creates (prefabs; names are guesses): the keys, a space mouse or the VR controllers'
+        // axes drive the velocity; the haptic arm holds the body
+        manipulators.keyboardTemplate = Host.Prefab("KeyboardManipulator", go =>
+            go.AddComponent<XdeCustomKeyboard>().velocityProvider = VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.KEYBOARD_VBM));
+        manipulators.spacemouseTemplate = Host.Prefab("SpacemouseManipulator", go =>
+            VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeSpaceMouse>(), ManipulatorManager.MANIPULATOR_TYPE.SPACEMOUSE_VBM));
+        manipulators.steamVRTemplate = Host.Prefab("SteamVrManipulator", go =>
+            go.AddComponent<XdeSteamVrVelocityManipulator>().velocityProvider = VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.STEAM_VR_VBM));
+        manipulators.virtuoseTemplate = Host.Prefab("VirtuoseManipulator", go =>
         {
-            var provider = go.AddComponent<RalmeTor.Core.XdeVelocityProvider>();
-            go.AddComponent<XdeCustomVelocityProvider>().velocityProvider = provider;
-            go.AddComponent<RalmeTor.Core.XdeVelocityBasedManipulator>().device = provider;
-            go.AddComponent<XdeManipulatorComplement>().type = ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM;
+            go.AddComponent<RalmeTor.Haptic.XdeHapticManipulator>().device = go.AddComponent<RalmeTor.Haptic.XdeVirtuose>();
+            go.AddComponent<XdeManipulatorComplement>().type = ManipulatorManager.MANIPULATOR_TYPE.VIRTUOSE_HBM;
             go.AddComponent<XdeNetwork.XdeIdentity>();
         });
         loaders.AddComponent<ApplicationEvents>();
@@ -244,7 +276,10 @@ public static class StudioScenes
                 instanciator.template = StudioPopups.Build(templates, type, children).gameObject;
                 if (instanciator.template.GetComponent<WebLoaderPopup>() is WebLoaderPopup web)
                     web.sceneLoaderPopup = loader; // the main menu's scene loader popup, which takes over while a scene loads
+                if (instanciator.template.GetComponent<HelpPopup>() is HelpPopup help)
+                    help.menus = new[] { menuObject.transform, mainObject.transform, modeMenu.transform }; // the menus whose buttons it lists
                 instanciator.template.SetActive(true); // active in the inactive holder: the instance opens active
+                instanciator.gameObject.AddComponent<Image>(); // a button's background, as the editor makes a button
                 instanciator.gameObject.AddComponent<Button>().onClick.AddListener(instanciator.ShowPopup);
             }
     }
@@ -268,6 +303,15 @@ public static class StudioScenes
         button.onClick.Invoke();
     }
 
+    // A velocity-based manipulator template: device's velocity drives the body it manipulates, for the client its identity names.
+    static RalmeTor.Core.XdeVelocityProvider VelocityManipulator(GameObject go, RalmeTor.Core.XdeVelocityProvider device, ManipulatorManager.MANIPULATOR_TYPE type)
+    {
+        go.AddComponent<RalmeTor.Core.XdeVelocityBasedManipulator>().device = device;
+        go.AddComponent<XdeManipulatorComplement>().type = type;
+        go.AddComponent<XdeNetwork.XdeIdentity>();
+        return device;
+    }
+
     public static GameObject Child(GameObject parent, string name)
     {
         var go = new GameObject(name);
@@ -275,8 +319,12 @@ public static class StudioScenes
         return go;
     }
 
-    static void Button(GameObject parent, string name, UnityEngine.Events.UnityAction onClick) =>
-        Child(parent, name).AddComponent<Button>().onClick.AddListener(onClick);
+    static void Button(GameObject parent, string name, UnityEngine.Events.UnityAction onClick)
+    {
+        var go = Child(parent, name);
+        go.AddComponent<Image>(); // a button's background, as the editor makes a button
+        go.AddComponent<Button>().onClick.AddListener(onClick);
+    }
 
     static void Input(GameObject parent, string name, UnityEngine.Events.UnityAction onEnd) =>
         Child(parent, name).AddComponent<InputField>().onEndEdit.AddListener(t => onEnd());
@@ -327,8 +375,9 @@ public static class StudioPopups
     // Preparation, its stop and export in Simulation). Set up in Preparation, run in Simulation: the
     // PD controller's sends, the part and player trajectories' recording, the player calibration's
     // points, the manipulator's attach/detach, the simulation's cameras; and DistancePopup's and
-    // SafetyZonePopup's displays in Simulation and Reporting. PaintPopup's Simulation panel has empty
-    // handlers: Preparation only.
+    // SafetyZonePopup's displays in Simulation and Reporting. ScenarioListenerPopup shows and exports
+    // the steps the listener records in Simulation (entering Preparation clears them). PaintPopup's
+    // Simulation panel has empty handlers: Preparation only.
     const string CollisionMonitorChildren = "MonitorId:Text None Title:Text Valid/Display/ShowToggle:Toggle Valid/MonitorCount:Text Valid/MonitorName:InputField Valid/Prepa/ModeDropdown:Dropdown Valid/Prepa/ShowAtStartToggle:Toggle Valid/Target/TargetName:Text Valid/Target/Valid Valid/Targets1Text:Text Valid/Targets2Text:Text";
     const string RobotMonitorChildren = "MonitorId:Text None Valid/EffectorName:Text Valid/EffortDisplay:Toggle Valid/EffortMax:InputField Valid/EffortScale:InputField Valid/EffortValue:Text Valid/FrameName:Text Valid/KineticEnergyDisplay:Toggle Valid/KineticEnergyMax:InputField Valid/KineticEnergyScale:InputField Valid/KineticEnergyValue:Text Valid/ManipDisplay:Toggle Valid/ManipScale:InputField Valid/MassDisplay:Toggle Valid/MassScale:InputField Valid/MonitorCount:Text Valid/MonitorName:InputField Valid/PainMap/EnergyImages/Image1:RawImage Valid/PainMap/ForceImages/Image1:RawImage Valid/Prepa Valid/Pressure/PressureArea:InputField Valid/Pressure/PressureMax:InputField Valid/Pressure/PressureValue:Text Valid/ProjectedMassDisplay:Toggle Valid/ProjectedMassScale:InputField Valid/ProjectedMassValue:Text Valid/RootName:Text Valid/SensorName:Text Valid/Simu/FileName:InputField Valid/Simu/IsExporting Valid/Simu/IsNotExporting Valid/ToolVelocityDisplay:Toggle Valid/ToolVelocityMax:InputField Valid/ToolVelocityScale:InputField Valid/ToolVelocityValue:Text Valid/Torques Valid/PainMap/EnergyImages/Image1:RawImage Valid/PainMap/EnergyImages/Image2:RawImage Valid/PainMap/EnergyImages/Image3:RawImage Valid/PainMap/EnergyImages/Image4:RawImage Valid/PainMap/EnergyImages/Image5:RawImage Valid/PainMap/EnergyImages/Image6:RawImage Valid/PainMap/EnergyImages/Image7:RawImage Valid/PainMap/EnergyImages/Image8:RawImage Valid/PainMap/EnergyImages/Image9:RawImage Valid/PainMap/EnergyImages/Image10:RawImage Valid/PainMap/EnergyImages/Image11:RawImage Valid/PainMap/EnergyImages/Image12:RawImage Valid/PainMap/ForceImages/Image1:RawImage Valid/PainMap/ForceImages/Image2:RawImage Valid/PainMap/ForceImages/Image3:RawImage Valid/PainMap/ForceImages/Image4:RawImage Valid/PainMap/ForceImages/Image5:RawImage Valid/PainMap/ForceImages/Image6:RawImage Valid/PainMap/ForceImages/Image7:RawImage Valid/PainMap/ForceImages/Image8:RawImage Valid/PainMap/ForceImages/Image9:RawImage Valid/PainMap/ForceImages/Image10:RawImage Valid/PainMap/ForceImages/Image11:RawImage Valid/PainMap/ForceImages/Image12:RawImage";
     const string RobotTrajectoryRecorderChildren = "None TargetPreparation/RobotName:Text TargetPreparation/TargetInfo:Text TargetPreparation/TargetName:Text TargetSimulation/RecorderName:Text Valid/Buttons/ExportButton:Button Valid/Buttons/Record/PauseRecordButton Valid/Buttons/Record/ResumeRecordButton Valid/Buttons/Record/StartRecordButton Valid/Buttons/Record/StopRecordButton Valid/Create Valid/Params/FileName:InputField Valid/Params/Period:InputField Valid/Params/RecordAtStartToggle:Toggle Valid/Params/SaveAtStopToggle:Toggle Valid/WarningMessage:Text";
@@ -338,6 +387,7 @@ public static class StudioPopups
     const string PlayerCalibrationChildren = "None PlayerTitle/PlayerId:Text Valid/DisableButton Valid/EnableButton Valid/FileName:InputField Valid/Frame/Prepa/WorldNodeName:Text Valid/Frame/Simu Valid/ModePanel/Mode:Dropdown Valid/Model/Select/TargetName:Text Valid/Model/ShowHide Valid/Points/Prepa/WorldNodeName1:Text Valid/Points/Prepa/WorldNodeName2:Text Valid/Points/Prepa/WorldNodeName3:Text Valid/Points/Simu/CalibPointId:Text";
     const string PlayerTrajectoryChildren = "None PlayerTitle/PlayerId:Text Valid/Create/CreateButton1 Valid/Create/CreateButton2 Valid/Create/CreateButton3 Valid/Create/RecordAtStartToggle:Toggle Valid/Create/RemoveButton1 Valid/Create/RemoveButton2 Valid/Create/RemoveButton3 Valid/Trajectory/FileName:InputField Valid/Trajectory/Record/PauseRecordButton Valid/Trajectory/Record/ResumeRecordButton Valid/Trajectory/Record/StartRecordButton Valid/Trajectory/Record/StopRecordButton Valid/Trajectory/ShowTraj:Toggle Valid/Trajectory/ShowTrajFrames:Toggle Valid/WarningMessage:Text";
     const string RobotPDControllerChildren = "Container:RectTransform Container/RobotNone Container/RobotValid/RobotGains/ActivateAll Container/RobotValid/RobotGains/GainButton Container/RobotValid/RobotName:Text Container/RobotValid/RobotPositions/Button Container/RobotValid/RobotPositions/CopyPosition:Text Container/RobotValid/RobotPositions/Toggle:Toggle Separator:RectTransform";
+    const string ScenarioListenerChildren = "File:InputField ScenarioText:Text TakePictures:Toggle WarningMessage:Text";
     const string SafetyZoneChildren = "CloseButton None Target/TargetName:Text TitlePanel/SensorCount:Text TitlePanel/SensorId:Text Valid/LevelArea1/LevelAreaChoose Valid/LevelArea1/LevelAreaIdle Valid/LevelArea1/LevelAreaName:Text Valid/LevelArea2/LevelAreaChoose Valid/LevelArea2/LevelAreaIdle Valid/LevelArea2/LevelAreaName:Text Valid/LevelArea3/LevelAreaChoose Valid/LevelArea3/LevelAreaIdle Valid/LevelArea3/LevelAreaName:Text Valid/Prepa/AddLevel1 Valid/Prepa/AddLevel2 Valid/Prepa/AddLevel3 Valid/Prepa/CollidersText:Text Valid/Prepa/RemoveLevel1 Valid/Prepa/RemoveLevel2 Valid/Prepa/RemoveLevel3 Valid/SafetyTarget/SafetyTargetChoose Valid/SafetyTarget/SafetyTargetIdle Valid/SafetyTarget/SafetyTargetName:Text Valid/Simu/LevelText1:Text Valid/Simu/LevelText2:Text Valid/Simu/LevelText3:Text";
     const string TrajectoryChildren = "None Target/TargetInfo:Text Target/TargetName:Text TitlePanel/TrajCount:Text TitlePanel/TrajId:Text Valid/Create/RecordAtStartToggle:Toggle Valid/Trajectory/ColorA:InputField Valid/Trajectory/ColorB:InputField Valid/Trajectory/ColorG:InputField Valid/Trajectory/ColorR:InputField Valid/Trajectory/FileName:InputField Valid/Trajectory/Record/PauseRecordButton Valid/Trajectory/Record/ResumeRecordButton Valid/Trajectory/Record/StartRecordButton Valid/Trajectory/Record/StopRecordButton Valid/Trajectory/ShowTraj:Toggle Valid/Trajectory/ShowTrajFrames:Toggle Valid/Trajectory/ShowTrajVel:Toggle Valid/Trajectory/Width:InputField Valid/WarningMessage:Text";
 
@@ -345,7 +395,7 @@ public static class StudioPopups
     {
         (typeof(DiotaExporterPopup), null, "ExporterFinished/ExportingMessage:Text ExporterIdle/CardJobsColorPanel/CardJobsColor:Image ExporterIdle/ExportButton ExporterIdle/FileNamePanel/FileName:Text ExporterIdle/TrackingModelPanel/TrackingModelName:Text ExporterOperating/ExportingMessage:Text ExporterOperating/ExportingProgressBar:RectTransform WarningMessage:Text"),
         (typeof(EnvironmentPopup), null, "Env0:Outline Env1:Outline Env2:Outline Env3:Outline Env4:Outline Env5:Outline"),
-        (typeof(HelpPopup), null, ""),
+        (typeof(HelpPopup), null, "Container:RectTransform"),
         (typeof(HistoryPopup), null, "File:InputField HistoryText:Text WarningMessage:Text"),
         (typeof(LogPopup), null, "Valid/ComponentList/Scroll%20View/Viewport/Content Valid/FileName/Value:InputField"),
         (typeof(MetadataLoaderPopup), null, "FilePanel/FileName:InputField ImportPanel/ImportProcessToggle:Toggle ImportPanel/ImportProductToggle:Toggle MetadataPanel/ProcessValue:Text MetadataPanel/ProductValue:Text ScenePanel/ProcessValue:Text ScenePanel/ProductValue:Text TargetName:Text WarningMessage:Text"),
@@ -384,7 +434,7 @@ public static class StudioPopups
         (typeof(RobotTrajectoryReaderPopup), Mode.PREPARATION, "None/AddStep:Toggle Target/TargetInfo:Text Target/TargetName:Text TrajectoryReaderTitle/TrajectoryReaderId:Text TrajectoryReaderTitle/TrajectoryReaderTitleNew TrajectoryReaderTitle/TrajectoryReaderTitleValid/TrajectoryReaderCount:Text TrajectoryReaderTitle/TrajectoryReaderTitleValid/TrajetoryReaderName:InputField Valid/Loader/FileName:InputField Valid/Preview/ColorA:InputField Valid/Preview/ColorB:InputField Valid/Preview/ColorG:InputField Valid/Preview/ColorR:InputField Valid/Preview/ShowTraj:Toggle Valid/Preview/Width:InputField Valid/Run/Duration:InputField Valid/Run/Info:Text Valid/Run/NotAStepPanel/Loop:Toggle Valid/Run/NotAStepPanel/PlayAtStartup:Toggle Valid/Run/NumSteps:InputField Valid/Run/Smoothing:Toggle Valid/Summary/AssignButton Valid/Summary/AssignInitialPositionButton Valid/Summary/DisplayButton:Button,RectTransform,Text Valid/Summary/Duration:InputField Valid/Summary/InputIsYup:Toggle Valid/Summary/NumDofs:InputField Valid/Summary/NumSteps:InputField"),
         (typeof(RobotTrajectoryRecorderPopup), Mode.PREPARATION, RobotTrajectoryRecorderChildren),
         (typeof(SafetyZonePopup), Mode.PREPARATION, SafetyZoneChildren),
-        (typeof(ScenarioListenerPopup), Mode.PREPARATION, "File:InputField ScenarioText:Text TakePictures:Toggle WarningMessage:Text"),
+        (typeof(ScenarioListenerPopup), Mode.PREPARATION, ScenarioListenerChildren),
         (typeof(SingleKeypointPopup), Mode.PREPARATION, "CloseButton KeypointNone KeypointValid/KeypointParentName:Text KeypointValid/KeypointValidChoose KeypointValid/KeypointValidIdle/KeypointAngle1SymmetryToggle:Toggle KeypointValid/KeypointValidIdle/KeypointAngle1Value:InputField KeypointValid/KeypointValidIdle/KeypointAngle2SymmetryToggle:Toggle KeypointValid/KeypointValidIdle/KeypointAngle2Value:InputField KeypointValid/KeypointValidIdle/KeypointAxisValue:Dropdown KeypointValid/KeypointValidIdle/KeypointDistanceValue:InputField KeypointValid/KeypointValidIdle/KeypointPosAlignmentDropdown:Dropdown KeypointValid/KeypointValidIdle/KeypointRotAlignmentDropdown:Dropdown KeypointValid/KeypointValidIdle/KeypointWeldingDropdown:Dropdown Target/TargetInfo:Text Target/TargetName:InputField"),
         (typeof(SweptVolumePopup), Mode.PREPARATION, "Target/TargetInfo:Text Target/TargetName:Text Valid/ComputeButton:Button,Text Valid/CreateBuilderButton Valid/DeleteBuilderButton Valid/OnlyTarget:Toggle Valid/Resolution:InputField Valid/TrajectoryInfo:Text"),
         (typeof(TaoPopup), Mode.PREPARATION, "Container/None Container/Target:Text Container/Valid/Address:InputField Container/Valid/Connection Container/Valid/Port:InputField Container/Valid/Settings/ConnectAtStart:Toggle"),
@@ -421,6 +471,7 @@ public static class StudioPopups
         (typeof(RobotTrajectoryPlayerPopup), Mode.SIMULATION, "None TitlePanel/TrajCount:Text TitlePanel/TrajId:Text Valid/Duration/Total:Text Valid/Duration/Value:Text Valid/NoPreview Valid/Preview/ColorA:InputField Valid/Preview/ColorB:InputField Valid/Preview/ColorG:InputField Valid/Preview/ColorR:InputField Valid/Preview/ShowTraj:Toggle Valid/Preview/Width:InputField Valid/Run/Loop:Toggle Valid/Run/Smoothing:Toggle Valid/Target/TargetName:Text"),
         (typeof(RobotTrajectoryRecorderPopup), Mode.SIMULATION, RobotTrajectoryRecorderChildren),
         (typeof(SafetyZonePopup), Mode.SIMULATION, SafetyZoneChildren),
+        (typeof(ScenarioListenerPopup), Mode.SIMULATION, ScenarioListenerChildren),
         (typeof(SlidingVelocityPopup), Mode.SIMULATION, "None Target/TargetInfo:Text Target/TargetName:Text Valid/Direction/DirXValue:InputField Valid/Direction/DirYValue:InputField Valid/Direction/DirZValue:InputField Valid/Velocity/VelocityValue:InputField"),
         (typeof(SpeedDisplayerPopup), Mode.SIMULATION, "Container/Count:Text Container/Id:Text Container/Valid/AngularVelocityIndicator/aroundX/Value:Text Container/Valid/AngularVelocityIndicator/aroundY/Value:Text Container/Valid/AngularVelocityIndicator/aroundZ/Value:Text Container/Valid/DisplayToggle:Toggle Container/Valid/LinearVelocityIndicator/aroundX/Value:Text Container/Valid/LinearVelocityIndicator/aroundY/Value:Text Container/Valid/LinearVelocityIndicator/aroundZ/Value:Text Container/Valid/SpeedIndicator/Value:Text Container/Valid/Target/TargetName:Text"),
         (typeof(SpeedPopup), Mode.SIMULATION, "CloseButton None Target/TargetInfo:Text Target/TargetName:Text Valid"),
@@ -504,11 +555,22 @@ public static class StudioPopups
             layers.layerNamePrefab.AddComponent<Text>();
             layers.playerLayerId = Enum.GetNames(typeof(KinematicsManager.PartType)).Length + 1; // the players' group in 01_Main's rule
         },
+        [typeof(HelpPopup)] = p =>
+        {
+            var help = (HelpPopup)p;
+            help.container = help.transform.Find("Container");
+            help.font = new Font(); // missing art: a blank placeholder
+            help.generateWhenOpening = true; // the legend follows the menus' buttons
+            help.gameObject.AddComponent<BoxCollider2D>(); // the popup's background, sized to the legend
+        },
+        [typeof(ManipulationPopup)] = p => p.gameObject.AddComponent<BoxCollider2D>(), // the popup's background, grown for the haptic arm's and VR panels
+        [typeof(PlayerCalibrationPopup)] = p => p.transform.Find("Valid/ModePanel/Mode").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode)).ToList()), // by CalibrationMode
         [typeof(PrimitivesPopup)] = p => p.transform.Find("PrimitiveDropdown").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(PrimitiveType)).ToList()), // by PrimitiveType
         [typeof(RobotBuilderPopup)] = p => ((RobotBuilderPopup)p).jointPrefab = JointRow(Prefab("JointRow", typeof(RobotBuilderJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField")),
         [typeof(RobotMonitorPopup)] = p => ((RobotMonitorPopup)p).torqueLabelPrefab = Prefab("TorqueRow", typeof(RobotMonitorTorqueLabel), "Name:Text Value:InputField"),
         [typeof(RobotPDControllerPopup)] = p => ((RobotPDControllerPopup)p).jointPrefab = JointRow(Prefab("JointRow", typeof(RobotPDJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField Gains/Toggle:Toggle Gains/KpValue:InputField Gains/KvValue:InputField")),
         [typeof(RobotTrajectoryReaderPopup)] = p => p.gameObject.AddComponent<TrajectoryParser>(), // the parser the popup takes with GetComponent
+        [typeof(TrackerPopup)] = p => p.transform.Find("Tracker/TrackerValid/SensorType").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(xde_types.openvr_device)).ToList()), // by openvr_device
         [typeof(VideoPlayerPopup)] = p => { var v = (VideoPlayerPopup)p; v.videoPlayer = v.gameObject.AddComponent<UnityEngine.Video.VideoPlayer>(); v.videoImage = StudioScenes.Child(v.gameObject, "VideoImage").AddComponent<RawImage>(); },
         [typeof(MoticonPopup)] = p => ((MoticonPopup)p).soleCops = new[] { "LeftSoleCop", "RightSoleCop" }.Select(n => { var cop = StudioScenes.Child(p.gameObject, n); cop.AddComponent<RawImage>(); return cop.AddComponent<RectTransform>(); }).ToArray(),
     };

@@ -22,8 +22,9 @@ namespace RalmeTor.Studio.Tests
             for (int i = 1; i <= n; i++) { part.position = new Vector3(i * step, 0, 0); Host.Step(); }
         }
 
-        // TrajectoryPopup: OnAddTrajectoryRecorder on the selected part in Preparation; under the Simulation menu its record
-        // panel's Start and Stop (TrajectoryManager), then Export to the file the browse dialog gives
+        // TrajectoryPopup: OnAddTrajectoryRecorder on the selected part in Preparation, its line's width and colour set
+        // (OnSetTrajWidth, OnSetTrajColor); under the Simulation menu its record panel's Start and Stop (TrajectoryManager),
+        // the line drawn through the recorded positions, then Export to the file the browse dialog gives
         [Fact]
         public void PartTrajectoryRecordedFromStartToStopIsExported()
         {
@@ -32,6 +33,14 @@ namespace RalmeTor.Studio.Tests
             Physicalize(KinematicsManager.PartType.MOBILE);
             var popup = Open<TrajectoryPopup>("PreparationMenu");
             popup.OnAddTrajectoryRecorder();
+            Field(popup, "Valid/Trajectory/Width").text = "0.05";
+            popup.OnSetTrajWidth();
+            foreach (var (channel, value) in new[] { ("R", "0"), ("G", "51"), ("B", "255"), ("A", "255") })
+                Field(popup, "Valid/Trajectory/Color" + channel).text = value;
+            popup.OnSetTrajColor();
+            var line = part.GetComponent<LineRenderer>();
+            Assert.Equal(0.05f, line.startWidth);
+            Assert.Equal(new Color(0, 0.2f, 1, 1), line.sharedMaterial.color);
             popup.ClosePopup();
             StartSimulation();
 
@@ -50,6 +59,8 @@ namespace RalmeTor.Studio.Tests
             var rows = Rows(file);
             Assert.InRange(rows.Length, 5, 10); // a sample per 0.05 s (recordTimeStep) over 20 frames of 1/60 s
             Assert.All(rows, r => Assert.Equal(r[0] * 6, r[1], 3)); // dragged at 0.1 m a frame: x = 6 t
+            Assert.Equal(rows.Length, line.positionCount); // the line through the recorded positions
+            Assert.All(Enumerable.Range(0, rows.Length), i => Assert.Equal(rows[i][1], line.GetPosition(i).x, 3));
         }
 
         /// <summary>Player 1 created with PlayerPopup (the HUMAN template).</summary>
@@ -95,7 +106,8 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(head.Length, Rows(Path.Combine(Dir, "run_RightHand_palm.csv")).Length);
         }
 
-        // PlayerCalibrationPopup: three parts picked as the calibration points (OnSetWorldNodeToCurrentTarget) in Preparation;
+        // PlayerCalibrationPopup: its Mode dropdown switched to FRAME (one world node: its frame panel) and back to POINTS
+        // (OnSetCalibToolMode), three parts picked as the calibration points (OnSetWorldNodeToCurrentTarget) in Preparation;
         // under the Simulation menu the player's tool enabled, the VR rig's tracker laid on each part in turn
         // (OnNewCalibrationPoint), then Calibrate: the rig moves so that the tracker's points meet the parts
         [Fact]
@@ -111,6 +123,14 @@ namespace RalmeTor.Studio.Tests
                 return part;
             }).ToArray();
             var popup = Open<PlayerCalibrationPopup>("PreparationMenu");
+            var mode = popup.transform.Find("Valid/ModePanel/Mode").GetComponent<UnityEngine.UI.Dropdown>();
+            var frame = popup.transform.Find("Valid/Frame").gameObject;
+            foreach (var calibration in new[] { RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode.FRAME, RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode.POINTS })
+            {
+                mode.value = (int)calibration;
+                popup.OnSetCalibToolMode();
+                Assert.Equal(calibration == RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode.FRAME, frame.activeSelf);
+            }
             for (int i = 0; i < 3; i++)
             {
                 Find<ObjectManager>().SelectTarget(parts[i]);
@@ -141,7 +161,8 @@ namespace RalmeTor.Studio.Tests
         }
 
         // ManipulationPopup: a custom velocity provider manipulator created in Preparation (OnCreateManipulator), its target
-        // picked (the part, in secondary selection); under the Simulation menu its attach/detach panel: Detach and Attach
+        // picked (the part, in secondary selection), then a keyboard manipulator (its panel showing its keys); under the
+        // Simulation menu the first one's attach/detach panel: Detach and Attach
         // (ManipulatorManager) let go of the part's body in the engine and take it again; the typed velocity reaches the engine
         [Fact]
         public void ManipulatorAttachesAndDetachesItsPartInSimulation()
@@ -156,12 +177,15 @@ namespace RalmeTor.Studio.Tests
             objects.SelectTarget(part);
             popup.OnSwitchSelectionModeAndConfirm(0);
             Assert.Equal(part.name, Text(popup, "Manipulator/Valid/Target/Name").text);
+            popup.OnCreateManipulator((int)ManipulatorManager.MANIPULATOR_TYPE.KEYBOARD_VBM);
+            Assert.Equal("2", Text(popup, "Manipulator/Valid/Count").text);
+            Assert.Equal("UpArrow PageUp", Field(popup, "Manipulator/Valid/Keyboard/Inputs/Up").text + " " + Field(popup, "Manipulator/Valid/Keyboard/Inputs/Front").text);
             popup.ClosePopup();
             StartSimulation();
 
             popup = Open<ManipulationPopup>("SimulationMenu");
             Assert.True(popup.transform.Find("Manipulator/Valid/AttachDetach").gameObject.activeSelf);
-            var manipulator = objects.sceneObjects.GetComponentInChildren<XdeVelocityBasedManipulator>();
+            var manipulator = objects.sceneObjects.GetComponentInChildren<XdeCustomVelocityProvider>().GetComponent<XdeVelocityBasedManipulator>();
             var client = manipulator.Component.ClientComponent;
             Assert.Same(part.GetComponent<XdeRigidBody>().Component.ClientComponent, client.p_body);
             Assert.True(client.attached); // attach at start-up, the popup's default
@@ -174,35 +198,42 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Until(() => client.device_velocity.linearVelocity.x == 0.25f));
         }
 
-        // CameraPopup: two additional cameras created in Preparation (OnCreateCamera), named, their window off (Active: the
-        // popup does not step away from a camera whose window is open in Simulation); under the Simulation menu the popup
-        // steps through the simulation's cameras (OnChangeCurrentIncr/Decr), each shown with its settings
+        // CameraPopup: three additional cameras created in Preparation (OnCreateCamera), named, the first two with their window
+        // off (Active); entering Simulation opens the third one's window (CameraOpenGLGenerator, the stereo shaders under the
+        // player's StreamingAssets/XDE); under the Simulation menu the popup steps through the simulation's cameras
+        // (OnChangeCurrentIncr/Decr), each shown with its settings, and does not step away from the one whose window is open
         [Fact]
         public void CameraPopupStepsThroughTheSimulationsCameras()
         {
             Start(Mode.PREPARATION);
             var popup = Open<CameraPopup>("PreparationMenu");
-            foreach (string name in new[] { "Front", "Top" })
+            foreach (string name in new[] { "Front", "Top", "Side" })
             {
                 popup.OnCreateCamera();
                 Field(popup, "Cameras/Valid/Name/Value").text = name;
                 popup.OnChangeName();
-                popup.transform.Find("Cameras/Valid/Active").GetComponent<UnityEngine.UI.Toggle>().isOn = false;
+                popup.transform.Find("Cameras/Valid/Active").GetComponent<UnityEngine.UI.Toggle>().isOn = name == "Side";
                 popup.OnChangeActivation();
             }
             popup.ClosePopup();
             int logs = Debug.Logs.Count;
             StartSimulation();
+            Assert.Equal("XDE/Stereo", Assert.Single(Object.FindObjectsOfType<XdeStereo.XdeZMQOpenGlWindow>()).shaderPath);
 
             popup = Open<CameraPopup>("SimulationMenu");
             string Shown() => Text(popup, "Cameras/Id").text + " " + Field(popup, "Cameras/Valid/Name/Value").text;
             Assert.Equal("1 Front", Shown());
             popup.OnChangeCurrentIncr();
             Assert.Equal("2 Top", Shown());
-            popup.OnChangeCurrentIncr(); // the last camera: no empty slot in Simulation
-            Assert.Equal("2 Top", Shown());
             popup.OnChangeCurrentDecr();
             Assert.Equal("1 Front", Shown());
+            popup.OnChangeCurrentIncr();
+            popup.OnChangeCurrentIncr();
+            Assert.Equal("3 Side", Shown());
+            popup.OnChangeCurrentIncr(); // the last camera: no empty slot in Simulation
+            Assert.Equal("3 Side", Shown());
+            popup.OnChangeCurrentDecr(); // its window is open
+            Assert.Equal("3 Side", Shown());
             Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
         }
 

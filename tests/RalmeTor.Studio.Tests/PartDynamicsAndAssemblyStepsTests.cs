@@ -1,4 +1,7 @@
 using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using RalmeTor.Core;
 using RalmeTor.Studio.UI;
 using UnityEngine;
@@ -32,10 +35,11 @@ namespace RalmeTor.Studio.Tests
 
         // A scenario of one placing (AssemblyPlacingPopup: a keypoint on a slot, the placing of a mobile peg on it;
         // AssemblyPreparationPopup: a scenario holding it), run in Simulation with AssemblySimulationPopup: Next puts
-        // the peg on its slot, Reset and Previous (1 step back) put it back (the mode switch's reset of the parts
-        // drops the states the placing stored when it started)
+        // the peg on its slot, which the Simulation menu's ScenarioListenerPopup exports as the step it heard; Reset
+        // and Previous (1 step back) put it back (the mode switch's reset of the parts drops the states the placing
+        // stored when it started)
         [Fact]
-        public void AssemblyStepsResetAndPreviousPutThePartBack()
+        public void AssemblyStepsResetAndPreviousPutThePartBackAndTheListenerExportsThem()
         {
             Start(Mode.PREPARATION);
             var slot = Primitive(PrimitiveType.Cube);
@@ -63,6 +67,14 @@ namespace RalmeTor.Studio.Tests
             popup.OnAssemblyNextStep();
             Host.Step(2);
             Assert.Equal(new Vector3(1, 0, 0), peg.position);
+            var listener = Open<ScenarioListenerPopup>("SimulationMenu");
+            string file = Path.Combine(Dir, "heard.xml");
+            Find<ScenarioListener>().xmlFile = file; // the browse dialog's answer
+            listener.OnFileSave();
+            var steps = XDocument.Load(file).Descendants("Steps").Single();
+            Assert.Equal("1", steps.Attribute("count").Value);
+            Assert.Equal("SceneObjects/" + peg.name, steps.Descendants("StepInterestPoint").Single().Value);
+            Assert.Equal("SceneObjects/" + slot.name, steps.Descendants("StepKeypoint").Single().Value);
             popup.OnAssemblyResetScenario();
             Host.Step(2);
             Assert.Equal(new Vector3(0, 0.5f, 0), peg.position);

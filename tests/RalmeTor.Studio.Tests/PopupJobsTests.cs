@@ -174,9 +174,27 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(0.2f, Find<PhysicsEngineSettings>().ContactArrowSize);
         }
 
+        // HelpPopup (main menu): opening it lists the buttons of the application menu, the main menu and the mode's menu, each
+        // with its caption (the name split at its capitals); opened again, it lists them once
+        [Fact]
+        public void HelpPopupListsTheMenusButtons()
+        {
+            Start(Mode.PREPARATION);
+            var buttons = new[] { "ApplicationMenu", "MainMenu", StudioPopups.MenuName(Mode.PREPARATION) }
+                .SelectMany(menu => GameObject.Find("GUI/" + menu).GetComponentsInChildren<Button>()).Select(b => b.name).ToList();
+            for (int open = 0; open < 2; open++)
+            {
+                var legend = Open<HelpPopup>("MainMenu").transform.Find("Container");
+                Assert.Equal(buttons, Enumerable.Range(0, legend.childCount).Select(i => legend.GetChild(i).name));
+                Assert.Equal("Primitives Popup Button", legend.Find("PrimitivesPopupButton/Text").GetComponent<Text>().text);
+                legend.GetComponentInParent<HelpPopup>().ClosePopup();
+            }
+        }
+
         // EnvironmentPopup shows an icon per template and OnSwitchEnvironment -> EnvironmentManager
         // replaces the environment under the scene objects; TrackerPopup (Collaboration) OnCreateTracker
-        // -> TrackerManager adds the ViveTracker resource; PlayerPopup OnCreatePlayer -> PlayerManager instantiates the template
+        // -> TrackerManager adds the ViveTracker resource, its SensorType set to lighthouse (OnSetTrackerType: its sensor id
+        // shown); PlayerPopup OnCreatePlayer -> PlayerManager instantiates the template
         [Fact]
         public void EnvironmentTrackerAndPlayerAreCreatedFromTheirPopups()
         {
@@ -196,9 +214,14 @@ namespace RalmeTor.Studio.Tests
 
             StudioScenes.Click("GUI/ApplicationMenu/CollaborationButton");
             Host.Step(2);
-            Open<TrackerPopup>("CollaborationMenu").OnCreateTracker();
+            var tracker = Open<TrackerPopup>("CollaborationMenu");
+            tracker.OnCreateTracker();
             Assert.True(TrackerManager.IsTrackerValid(objects.CurrentTarget));
             Assert.Same(objects.sceneObjects.transform, objects.CurrentTarget.parent);
+            tracker.transform.Find("Tracker/TrackerValid/SensorType").GetComponent<Dropdown>().value = (int)xde_types.openvr_device.lighthouse;
+            tracker.OnSetTrackerType();
+            Assert.Equal(xde_types.openvr_device.lighthouse, objects.CurrentTarget.GetComponent<Core.XdeOpenVRDevice>().type);
+            Assert.True(tracker.transform.Find("Tracker/TrackerValid/SensorId").gameObject.activeSelf);
         }
     }
 }

@@ -9,7 +9,7 @@ using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 
 namespace RalmeTor.Studio.Tests
 {
-    /// <summary>What the Simulation shows of parts made in the Studio: a recorded swept volume, the log's velocity rows.</summary>
+    /// <summary>What the Simulation shows of parts made in the Studio: a recorded swept volume, their speed, the log's velocity rows.</summary>
     [Collection("Unity host")]
     public class SweptVolumeAndLogTests : StudioStart
     {
@@ -39,6 +39,35 @@ namespace RalmeTor.Studio.Tests
             Assert.True(mesh.vertexCount > 0);
             Bounds bounds = mesh.bounds; // the path from x = 0 to x = 1, give or take a voxel
             Assert.True(bounds.min.x <= 0 && bounds.max.x >= 1 && bounds.size.x <= 1.1f, bounds.ToString());
+        }
+
+        // SpeedPopup OnAddRigidBodyVelocityMonitor on a part in Simulation; the Simulation menu's Stop and Start: the restarted
+        // simulation runs the monitor and shows its indicator (VelocityManager), and SpeedDisplayerPopup shows the monitor's
+        // velocity (none: the engine stand-in moves no body)
+        [Fact]
+        public void SpeedDisplayerShowsAMonitorAddedInSimulationOnceItRestarts()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            StartSimulation();
+            var speed = Open<SpeedPopup>("SimulationMenu");
+            Find<ObjectManager>().SelectTarget(part);
+            speed.OnAddRigidBodyVelocityMonitor();
+            speed.ClosePopup();
+            var scene = Find<XdeScene>();
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
+            StudioScenes.Click("GUI/SimulationMenu/StartButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.RUNNING, 300), "state: " + scene.SimulationState);
+
+            Assert.NotNull(part.GetComponent<Core.Monitoring.XdeRigidBodyVelocityMonitor>().Component.ClientComponent);
+            Assert.NotNull(part.Find(part.name + " Velocity Indicator"));
+            var popup = Open<SpeedDisplayerPopup>("SimulationMenu");
+            Host.Step();
+            string Shown(string path) => Text(popup, "Container/" + path).text;
+            Assert.Equal("1/1 " + part.name, Shown("Id") + "/" + Shown("Count") + " " + Shown("Valid/Target/TargetName"));
+            Assert.Equal("0.000 0.000 0.000", Shown("Valid/SpeedIndicator/Value") + " " + Shown("Valid/LinearVelocityIndicator/aroundX/Value") + " " + Shown("Valid/AngularVelocityIndicator/aroundZ/Value"));
         }
 
         // SpeedPopup OnAddRigidBodyVelocityMonitor; LogPopup (main menu): the monitor's row ticked, OnStartRecordingLog, frames,

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using RalmeTor.Core;
+using RalmeTor.Studio.UI;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
+
+namespace RalmeTor.Studio.Tests
+{
+    /// <summary>
+    /// The web-service popups against a service on this machine: an HTTP listener on a free loopback
+    /// port, whose address is typed in WebServicePopup. It answers /topics with a topic list and any
+    /// other GET with Answer, and keeps every request.
+    /// </summary>
+    [Collection("Unity host")]
+    public class WebServiceTests : StudioStart
+    {
+        readonly HttpListener listener = new HttpListener();
+        readonly List<string> requests = new List<string>();
+        readonly string url;
+        volatile string answer = "{}";
+
+        public WebServiceTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException) { return; } // closed
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    lock (requests) requests.Add(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + body);
+                    byte[] bytes = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/topics" ? "[\"/vel\",\"/pos\",\"/color\"]" : answer);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public override void Dispose()
+        {
+            listener.Close();
+            base.Dispose();
+        }
+
+        string[] Requests(string start) { lock (requests) return requests.Where(r => r.StartsWith(start)).ToArray(); }
+
+        /// <summary>WebServicePopup: the service's address, the resource its getter reads and the one its poster posts to.</summary>
+        void SetService(string get, string post = "")
+        {
+            var popup = Open<WebServicePopup>("PreparationMenu");
+            Field(popup, "WebService/URL").text = url;
+            popup.OnSetWSURL();
+            Field(popup, "WebService/Get").text = get;
+            popup.OnSetWSGetterResource();
+            Field(popup, "WebService/Post").text = post;
+            popup.OnSetWSPosterResource();
+            popup.ClosePopup();
+        }
+
+        // WebServicePopup: the topic list loaded from the service's address (OnWSFileLoad, the field naming a URL);
+        // WebServiceCommandsPopup: a command's URL set (OnSetWSURL) and sent (OnSendCommand)
+        [Fact]
+        public void TopicsAreLoadedAndACommandIsSent()
+        {
+            Start(Mode.PREPARATION);
+            SetService("/state");
+            var popup = Open<WebServicePopup>("PreparationMenu");
+            Field(popup, "WebService/Topics").text = url + "/topics";
+            popup.OnWSFileLoad();
+            var load = Text(popup, "WebService/Topics/LoadButton");
+            Assert.True(Until(() => load.text != "Loading", 500));
+            Assert.Equal(" OK ", load.text);
+            Assert.Equal(new[] { "/color", "/pos", "/vel" }, Find<WebserviceManager>().topics);
+
+            var commands = Open<WebServiceCommandsPopup>("PreparationMenu");
+            Field(commands, "Commands/Command1/Url").text = url + "/cmd/start";
+            commands.OnSetWSURL(0);
+            commands.OnSendCommand(0);
+            var warning = Text(commands, "WarningMessage");
+            Assert.True(Until(() => warning.text != "", 500));
+            Assert.Equal("Web request success.", warning.text);
+            Assert.Single(Requests("GET /cmd/start"));
+        }
+
+        // A hinged arm with a PD controller (ControllerPopup), driven by the service's /pos and /vel (WebServiceControllerPopup,
+        // scale 1, offset 0: radians, as the engine takes them) and publishing whether it is above a trigger
+        // (WebServiceJointPublisherPopup): in Simulation the answer 0.6 reaches the engine's PD as 0.6 rad (34.38 degrees
+        // at the PD) and the arm's state (at 0, above -1) is posted to the poster's resource
+        [Fact]
+        public void HingeControllerFollowsTheServiceAndJointPublisherPostsTheArmsState()
+        {
+            Start(Mode.PREPARATION);
+            var (_, arm) = HingedParts();
+            SetService("/joint", "/tags");
+            var controller = Open<ControllerPopup>("PreparationMenu");
+            controller.OnAddController();
+            controller.ClosePopup();
+            var popup = Open<WebServiceControllerPopup>("PreparationMenu");
+            popup.OnAddWSController();
+            Field(popup, "Controller/ControllerValid/PositionControl/Pointer/Value").text = "/pos";
+            popup.OnSetWSControllerPositionPointer();
+            Field(popup, "Controller/ControllerValid/VelocityControl/Pointer/Value").text = "/vel";
+            popup.OnSetWSControllerVelocityPointer();
+            popup.ClosePopup();
+            var publisher = Open<WebServiceJointPublisherPopup>("PreparationMenu");
+            publisher.OnAddWSJointPublisher();
+            Field(publisher, "Publisher/Valid/Topic/Value").text = "armUp";
+            publisher.OnSetWSJointPublisherTopicName();
+            Field(publisher, "Publisher/Valid/Trigger/Value").text = "-1";
+            publisher.OnSetWSJointPublisherTriggerValue();
+            publisher.ClosePopup();
+            answer = "{\"pos\": 0.6, \"vel\": 0}";
+            StartSimulation();
+
+            var pd = arm.GetComponent<XdeUnitJointPDController>();
+            var client = Client<xde.client.core.UnitJointPDController, XdeUnitJointPDController>(pd);
+            Assert.True(Until(() => client.desired_position != 0, 3000));
+            Assert.Equal(0.6, client.desired_position, 6);
+            Assert.Equal(34.38, pd.desiredPosition, 2);
+            Assert.Contains("POST /tags { \"data\" : \"  { \\\"armUp\\\" : true}\" }", Requests("POST"));
+        }
+
+        // A mobile cube coloured by the service (WebServiceSetColorPopup: /color, its colours green and red) and duplicated
+        // twice (WebServiceDuplicatePopup): entering Simulation makes the copies, each reading its own element of /color;
+        // after [1, 1, 1] then [1, 0, 1] the copies show red and green, the first copy's own colour
+        [Fact]
+        public void DuplicatesEachShowTheirOwnColour()
+        {
+            Start(Mode.PREPARATION);
+            SetService("/state");
+            var part = Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var color = Open<WebServiceSetColorPopup>("PreparationMenu");
+            color.OnAddWSSetColor();
+            Field(color, "Controller/ControllerValid/ColorControl/Pointer/Value").text = "/color";
+            color.OnSetWSSetColorPointer();
+            color.ClosePopup();
+            var duplicate = Open<WebServiceDuplicatePopup>("PreparationMenu");
+            duplicate.OnAddWSDuplicate();
+            Field(duplicate, "Duplicate/DuplicateValid/NumCopies/Value").text = "2";
+            duplicate.OnSetWSDuplicateNumCopies();
+            duplicate.ClosePopup();
+            answer = "{\"color\": [1, 1, 1]}";
+            StartSimulation();
+
+            var copies = part.GetComponent<XdeWSTargetDuplicate>().targetCopies.Select(c => c.GetComponent<MeshRenderer>()).ToArray();
+            Assert.Equal(2, copies.Length);
+            Assert.True(Until(() => copies.All(c => c.materials[0].color == Color.red), 3000));
+            answer = "{\"color\": [1, 0, 1]}";
+            Assert.True(Until(() => copies[0].materials[0].color == Color.green, 3000));
+            Host.Step(5);
+            Assert.Equal(new[] { Color.red, Color.green, Color.red }, new[] { part.GetComponent<MeshRenderer>() }.Concat(copies).Select(r => r.materials[0].color));
+        }
+    }
+}

@@ -1,6 +1,7 @@
 // Stand-in for Battlehub.RTCommon's editor core (Battlehub Runtime Editor): the IRTE service with
 // its tools, selection, object events, windows and input, written from the suite's calls. RTEBase
-// registers itself as IRTE/IRuntimeEditor in IOC when it wakes.
+// registers itself as IRTE/IRuntimeEditor in IOC when it wakes; a pointer button pressed over a
+// window makes it the active window; its input reads the host's pointer buttons.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,13 +54,11 @@ namespace Battlehub.RTCommon
 
     }
 
-    /// <summary>Pointer buttons as the editor reads them (set by the input layer).</summary>
+    /// <summary>Pointer buttons as the editor reads them: the host's mouse buttons (0 left, 1 right, 2 middle).</summary>
     public class RuntimeInput
     {
-        private readonly HashSet<int> m_pointersDown = new HashSet<int>();
-
-
-        public bool GetPointerDown(int p_button) => m_pointersDown.Contains(p_button);
+        /// <summary>True in the frame the button was pressed.</summary>
+        public bool GetPointerDown(int p_button) => UnityEngine.Input.GetMouseButtonDown(p_button);
     }
 
     /// <summary>Cursor shapes requested by tools.</summary>
@@ -89,6 +88,8 @@ namespace Battlehub.RTCommon
         RuntimeInput Input { get; }
         CursorHelper CursorHelper { get; }
         RuntimeWindow PointerOverWindow { get; }
+        /// <summary>The window last pressed (null before any).</summary>
+        RuntimeWindow ActiveWindow { get; }
         bool IsInputFieldFocused { get; }
         event Action<RuntimeWindow> ActiveWindowChanged;
         RuntimeWindow GetWindow(RuntimeWindowType p_type);
@@ -110,6 +111,7 @@ namespace Battlehub.RTCommon
         public CursorHelper CursorHelper { get; } = new CursorHelper();
         /// <summary>The registered window the pointer is over (the window's IsPointerOver, which its pointer events set).</summary>
         public RuntimeWindow PointerOverWindow => m_windows.FirstOrDefault(w => w != null && w.IsPointerOver);
+        public RuntimeWindow ActiveWindow => m_activeWindow;
         public bool IsInputFieldFocused { get; set; }
 
         public event Action<RuntimeWindow> ActiveWindowChanged;
@@ -127,6 +129,14 @@ namespace Battlehub.RTCommon
         {
             IOC.Unregister<IRTE>(this);
             IOC.Unregister<IRuntimeEditor>(this);
+        }
+
+        /// <summary>A pointer button pressed over a window makes it the active one.</summary>
+        protected virtual void Update()
+        {
+            RuntimeWindow window = PointerOverWindow;
+            if (window != null && (Input.GetPointerDown(0) || Input.GetPointerDown(1) || Input.GetPointerDown(2)))
+                ActivateWindow(window);
         }
 
         public void RegisterWindow(RuntimeWindow p_window)

@@ -2,6 +2,7 @@
 // arguments its tree and list views hand to their handlers.
 using System;
 using System.Collections;
+using UnityEngine.EventSystems;
 
 namespace Battlehub.UIControls
 {
@@ -16,12 +17,16 @@ namespace Battlehub.UIControls
 
     public class ItemArgs : EventArgs
     {
-        public ItemArgs(object[] p_items)
+        public ItemArgs(object[] p_items, PointerEventData p_pointerEventData = null)
         {
             Items = p_items;
+            PointerEventData = p_pointerEventData;
         }
 
         public object[] Items { get; }
+
+        /// <summary>The pointer event that raised it (a click: which button), or null.</summary>
+        public PointerEventData PointerEventData { get; }
     }
 
     /// <summary>Raised before an item expands; handlers fill Children.</summary>

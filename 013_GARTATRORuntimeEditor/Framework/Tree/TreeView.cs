@@ -96,7 +96,7 @@ namespace GARTATRO.RuntimeEditor
 
         protected virtual void AwakeOverride() { }
 
-        public void OnPointerClick(PointerEventData p_eventData) => GetComponentInParent<TreeView>()?.Click(this);
+        public void OnPointerClick(PointerEventData p_eventData) => GetComponentInParent<TreeView>()?.Click(this, p_eventData);
 
         internal void SetState(int p_depth, bool p_isExpanded)
         {
@@ -210,8 +210,8 @@ namespace GARTATRO.RuntimeEditor
             SelectionChanged?.Invoke(this, new ItemArgs(selectable));
         }
 
-        /// <summary>A row clicked.</summary>
-        public void Click(AbstractTreeViewItem p_row) => ItemClick?.Invoke(this, new ItemArgs(new[] { p_row.Item }));
+        /// <summary>A row clicked (with the pointer event: which button).</summary>
+        public void Click(AbstractTreeViewItem p_row, PointerEventData p_eventData = null) => ItemClick?.Invoke(this, new ItemArgs(new[] { p_row.Item }, p_eventData));
 
         /// <summary>Drops p_items on p_target (null: the root) with the given placement.</summary>
         public void Drop(object[] p_items, object p_target, ItemDropAction p_action) => ItemDrop?.Invoke(p_target, p_items, p_action);

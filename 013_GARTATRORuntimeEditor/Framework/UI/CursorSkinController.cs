@@ -8,7 +8,8 @@ namespace GARTATRO.RuntimeEditor
 {
     /// <summary>
     /// Picks the mouse cursor from what the user is doing: grabbing a body, panning, orbiting, or
-    /// else the active tool's cursor (by tool name). ToolTipText is shown beside the cursor.
+    /// else the active tool's cursor (by tool name). ToolTipText, the active tool's hint, is shown
+    /// beside the cursor; a tool change clears it (the new tool sets its own).
     /// </summary>
     public class CursorSkinController : MonoBehaviour
     {
@@ -24,6 +25,8 @@ namespace GARTATRO.RuntimeEditor
         [SerializeField] private Texture2D m_panCursor = null;
         [SerializeField] private Texture2D m_grabCursor = null;
         [SerializeField] private TMP_Text m_toolTip = null;
+
+        private static readonly Vector3 s_toolTipOffset = new Vector3(16f, -16f, 0f);
 
         private bool m_isOrbiting;
         private bool m_isPanning;
@@ -55,7 +58,14 @@ namespace GARTATRO.RuntimeEditor
         public void OnSelectedToolChange<T>(T p_tool)
         {
             m_tool = p_tool?.ToString();
+            ToolTipText = string.Empty;
             Refresh();
+        }
+
+        private void LateUpdate()
+        {
+            if (m_toolTip != null && m_toolTip.gameObject.activeSelf)
+                m_toolTip.transform.position = Input.mousePosition + s_toolTipOffset;
         }
 
         private void Refresh()

@@ -45,12 +45,16 @@ namespace GARTATRO.RuntimeEditor
 
         public bool AreRaycastsEnabled { get; private set; } = true;
 
+        /// <summary>The last popup opened still open, else the editor's active window (the Scene window, the hierarchy, ...).</summary>
         public GameObject ActiveWindowGameObject
         {
             get
             {
                 m_openDialogs.RemoveAll(d => d == null || d.IsClosed);
-                return m_openDialogs.Count > 0 ? m_openDialogs[m_openDialogs.Count - 1].gameObject : null;
+                if (m_openDialogs.Count > 0)
+                    return m_openDialogs[m_openDialogs.Count - 1].gameObject;
+                Battlehub.RTCommon.RuntimeWindow window = Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>()?.ActiveWindow;
+                return window != null && window.isActiveAndEnabled ? window.gameObject : null;
             }
         }
 

@@ -1,5 +1,6 @@
 // XRTwin's own data-model code, missing from the first commit: the data model the application
-// holds (XRApplication.DataModel): its entity managers, the entity tree under one root, lookups
+// holds (XRApplication.DataModel): its entity managers (with the one clipboard their context
+// menus copy to and paste from), the entity tree under one root, lookups
 // by scene object and by id, the selection and the hierarchy filter.
 using System;
 using System.Collections.Generic;
@@ -67,9 +68,11 @@ namespace XRTwin.Data
         {
             m_root = new SceneEntity { Name = "root" };
             Managers = new DataModelManagers(p_configuration);
+            var l_clipboard = new XRClipboard();
             foreach (IEntityManager l_manager in Managers.All)
             {
                 ((IRootedEntityManager)l_manager).Root = m_root;
+                l_manager.Clipboard = l_clipboard;
                 l_manager.EntitiesCreated += OnEntitiesCreated;
                 l_manager.EntitiesRemoved += OnEntitiesRemoved;
                 l_manager.EntitiesCleaned += OnEntitiesRemoved;

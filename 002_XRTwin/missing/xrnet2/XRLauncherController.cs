@@ -1,13 +1,75 @@
-// XRTwin's launcher controller (missing from the first commit), only the part
-// LobbySessionDialogContent calls: a project as the launcher lists it (name, author, description,
-// tags, last change and preview image), read from the project's metadata and folder.
+// XRTwin's launcher controller (missing from the first commit): the launcher's project list, one
+// item per project of the project manager (the projects found under the projects folder at start
+// and those created since), and its project panel (XRTwinLauncherItemInfo). A project picked in the
+// list becomes the current one and the panel shows it; the panel's Open opens it ("loadscene"), its
+// Create session starts a group session on it ("createsession", licence-gated). Also a project as
+// the launcher lists it (name, author, description, tags, last change and preview image), read
+// from the project's metadata and folder, which LobbySessionDialogContent shows too.
 using System.IO;
+using System.Linq;
+using GARTATRO.RuntimeEditor;
 using LS.XRSuite.Launcher;
+using LS.XRSuite.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using XRTwin.UI;
 
 namespace XRTwin
 {
-    public partial class XRLauncherController
+    public partial class XRLauncherController : BaseGridViewController<XRTwinProject>
     {
+        private const string OPEN_CMD = "loadscene";
+        private const string CREATE_SESSION_CMD = "createsession";
+
+        [SerializeField] private XRApplication m_application;
+        [SerializeField] private XRTwinProjectManager m_projects;
+        [SerializeField] private XRTwinLauncherItemInfo m_itemInfo;
+        [SerializeField] private XRButton m_openButton;
+        [SerializeField] private XRButton m_createSessionButton;
+
+        private bool m_started;
+
+        private void Awake() => Model = new BaseGridItemModel<XRTwinProject>();
+
+        private void Start()
+        {
+            m_projects.UpdateProjectFolder();
+            m_openButton.onClick.AddListener(() => m_application.OnExecuteCommand(OPEN_CMD));
+            m_createSessionButton.onClick.AddListener(() => m_application.OnExecuteCommand(CREATE_SESSION_CMD));
+            m_started = true;
+            Refresh();
+        }
+
+        /// <summary>The list follows the projects each time the launcher is shown, and as projects are created.</summary>
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            m_projects.ProjectTaskEnded += OnProjectTaskEnded;
+            if (m_started)
+                Refresh();
+        }
+
+        protected override void OnDisable()
+        {
+            base.OnDisable();
+            m_projects.ProjectTaskEnded -= OnProjectTaskEnded;
+        }
+
+        private void OnProjectTaskEnded(object p_sender, ProjectTaskEventArgs p_args) => Refresh();
+
+        /// <summary>The projects, the last changed first.</summary>
+        public void Refresh() => Model.Data = m_projects.XRTwinProjects.OrderByDescending(p_project => CreateLauncherItemData(p_project).ModifyDate).ToList();
+
+        /// <summary>A project picked in the list: made the current one, shown in the project panel.</summary>
+        public void Select(XRTwinProject p_project)
+        {
+            m_projects.CurrentProjectID = p_project.Guid;
+            m_itemInfo.gameObject.SetActive(true);
+            m_itemInfo.Lock = false;
+            m_itemInfo.SetItemData(CreateLauncherItemData(p_project), false);
+        }
+
         /// <summary>
         /// The preview is the metadata's image (a path, absolute or in the project folder), else the
         /// thumbnail the save captures; the date is the last save of the project's data.
@@ -28,5 +90,19 @@ namespace XRTwin
                 PreviewImagePath = l_preview,
             };
         }
+    }
+
+    /// <summary>A project of the launcher's list, showing its name; clicked, the project is picked.</summary>
+    public class XRLauncherItem : GridViewItem<XRTwinProject>, IPointerClickHandler
+    {
+        [SerializeField] private TMP_Text m_name;
+
+        public override void SetItemData(XRTwinProject p_project)
+        {
+            base.SetItemData(p_project);
+            m_name.text = p_project.Metadata.Name;
+        }
+
+        public void OnPointerClick(PointerEventData p_eventData) => GetComponentInParent<XRLauncherController>().Select(m_item);
     }
 }

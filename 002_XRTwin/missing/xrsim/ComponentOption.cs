@@ -1,6 +1,6 @@
 // XRTwin's own code, missing from the first commit: the options button of an inspector panel.
 // Clicking it builds the panel's context menu (copy / paste of the feature's values, from the
-// selected entity's manager) for the menu UI to show.
+// selected entity's manager) and opens it in the editor's context menu.
 using System.Collections.Generic;
 using System.Linq;
 using GARTATRO.RuntimeEditor;
@@ -30,6 +30,7 @@ namespace XRTwin
         {
             SceneEntity l_entity = m_application.DataModel.Selection.Entities.FirstOrDefault();
             Items = l_entity?.Manager != null ? l_entity.Manager.ContextMenuOption(l_entity, m_feature) : new List<IMenuItem>();
+            Battlehub.RTCommon.IOC.Resolve<ContextMenuPanel>().Open(Items);
         }
     }
 }

@@ -16,7 +16,9 @@ namespace XRTwin.UI
     /// <summary>
     /// Binds the scene's entities to the hierarchy tree view: each row shows its entity's name,
     /// is hovered in the theme's colours, and the rows selected are the data model's selection
-    /// (a row clicked selects its entity, an entity selected elsewhere highlights its row).
+    /// (a row clicked selects its entity, an entity selected elsewhere highlights its row). A row
+    /// right-clicked opens its entity's context menu, the entries its manager gives
+    /// (ContextMenuRequest), where its hierarchy configuration allows it.
     /// </summary>
     public class HierarchyViewController : MonoBehaviour
     {
@@ -45,12 +47,23 @@ namespace XRTwin.UI
                 l_manager.EntitiesNameChanged += p_name => m_treeView.Rows.ToList().ForEach(ShowName);
             m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
             m_selectionController = new EntitySelectionController(m_treeView, m_theme);
+            m_treeView.ItemClick += OnItemClick;
             m_treeView.SelectionChanged += (p_sender, p_args) => m_application.DataModel.Selection.Entities = p_args.Items.OfType<SceneEntity>().ToList();
             m_application.DataModel.Selection.SelectionChanged += () => m_treeView.Select(m_application.DataModel.Selection.Entities.ToArray<object>());
             m_treeView.Refresh();
         }
 
         private static void ShowName(AbstractTreeViewItem p_row) => p_row.Text = (p_row.Item as Entity)?.Name;
+
+        private void OnItemClick(object p_sender, ItemArgs p_args)
+        {
+            if (p_args.PointerEventData?.button != UnityEngine.EventSystems.PointerEventData.InputButton.Right || !(p_args.Items[0] is SceneEntity l_entity)
+                || l_entity.Manager == null || !l_entity.HierarchyConfiguration.canOpenContextMenu)
+                return;
+            var l_menu = new List<IMenuItem>();
+            l_entity.Manager.ContextMenuRequest(l_entity, l_menu);
+            Battlehub.RTCommon.IOC.Resolve<ContextMenuPanel>().Open(l_menu);
+        }
 
         /// <summary>Up and down arrows select the previous or next row (on press only).</summary>
         public void MoveSelection(InputAction.CallbackContext p_context)

@@ -2,7 +2,8 @@
 // CombinedMeshController's comment names XRInspectorComplex). It shows what the data model's
 // selection holds: the header (name, visibility, icon) and one panel per feature the selected
 // entities all have, each InspectorEditor activated for them and deactivated when the selection
-// (or their features) changes; outside DESIGN the panels are read-only (restricted).
+// (or their features: a manager's update, or a selected entity's data changed with them) changes;
+// outside DESIGN the panels are read-only (restricted).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +33,10 @@ namespace XRTwin.UI.Inspector
         {
             m_application.DataModel.Selection.SelectionChanged += Refresh;
             foreach (IEntityManager l_manager in m_application.DataModel.Managers.All)
+            {
                 l_manager.FeaturesUpdated += Refresh;
+                l_manager.EntitiesDataUpdated += OnEntityDataUpdated;
+            }
             Refresh();
         }
 
@@ -40,7 +44,22 @@ namespace XRTwin.UI.Inspector
         {
             m_application.DataModel.Selection.SelectionChanged -= Refresh;
             foreach (IEntityManager l_manager in m_application.DataModel.Managers.All)
+            {
                 l_manager.FeaturesUpdated -= Refresh;
+                l_manager.EntitiesDataUpdated -= OnEntityDataUpdated;
+            }
+        }
+
+        /// <summary>The panels of the features all p_entities have.</summary>
+        private IEnumerable<InspectorEditor> Panels(SceneEntity[] p_entities) =>
+            m_panels.Where(p_panel => p_entities.All(p_entity => p_entity.HasFeature(p_panel.feature) && (p_entity.EntityType & p_panel.entityTypes) != 0)).Select(p_panel => p_panel.editor);
+
+        /// <summary>A selected entity's data changed: shown again if its features did (a feature added by a command).</summary>
+        private void OnEntityDataUpdated(SceneEntity p_entity)
+        {
+            SceneEntity[] l_entities = m_application.DataModel.Selection.Entities.ToArray();
+            if (l_entities.Contains(p_entity) && !Panels(l_entities).SequenceEqual(m_active.Skip(1)))
+                Refresh();
         }
 
         /// <summary>The shown editors deactivated and hidden, then the selection's header and its features' panels shown and activated.</summary>
@@ -56,7 +75,7 @@ namespace XRTwin.UI.Inspector
             if (l_entities.Length == 0)
                 return;
             m_active.Add(m_header);
-            m_active.AddRange(m_panels.Where(p_panel => l_entities.All(p_entity => p_entity.HasFeature(p_panel.feature) && (p_entity.EntityType & p_panel.entityTypes) != 0)).Select(p_panel => p_panel.editor));
+            m_active.AddRange(Panels(l_entities));
             foreach (InspectorEditor l_editor in m_active)
             {
                 l_editor.gameObject.SetActive(true);

@@ -201,6 +201,15 @@ namespace XRTwin.Example
             Host.Set(l_mainWindow, "m_dialogPrefab", Template("DialogFrame", l_root, typeof(Dialog)).GetComponent<Dialog>());
             GameObject l_prefabs = Child("Prefabs");
             l_prefabs.SetActive(false);
+            // The editor's context menu (a hierarchy row's, an inspector panel's options): its entries' panel,
+            // hidden until opened, and an entry's template (a button with its text).
+            var l_contextMenu = Child("ContextMenu", l_mainWindow.gameObject).AddComponent<ContextMenuPanel>();
+            GameObject l_menuEntries = Child("Entries", l_contextMenu.gameObject);
+            l_menuEntries.SetActive(false);
+            Host.Set(l_contextMenu, "m_panel", l_menuEntries.AddComponent<RectTransform>());
+            GameObject l_menuEntry = Template("MenuEntry", l_prefabs, typeof(Button));
+            Child("Text", l_menuEntry).AddComponent<TMPro.TextMeshProUGUI>();
+            Host.Set(l_contextMenu, "m_itemPrefab", l_menuEntry.GetComponent<Button>());
             SceneView(Child("Scene", l_defaultLayout));
             GameObject l_hierarchy = Child("Hierarchy", l_defaultLayout);
             l_hierarchy.AddComponent<XRTwin.RTE.TreeView.XRHierarchyWindow>().WindowType = Battlehub.RTCommon.RuntimeWindowType.Hierarchy;
@@ -210,10 +219,20 @@ namespace XRTwin.Example
             l_hierarchy.AddComponent<XRTwin.UI.HierarchyViewController>();
             FillWidgets(l_hierarchy.AddComponent<XRTwin.UI.Hierarchy.WorkingTree>());
             Inspector(Child("Inspector", l_defaultLayout));
-            // The launcher: its buttons that need a licence, and its licence tab (a closed page),
-            // whose wizard factory shows each licence's wizard (licence panel and activator).
+            // The launcher: its project list (one item per project, the project's name) and the project panel
+            // (name, author, description, tags, size, replays, Open and Create session), hidden until a
+            // project is picked; its buttons that need a licence (the panel's Create session), and its
+            // licence tab (a closed page), whose wizard factory shows each licence's wizard (licence
+            // panel and activator).
             var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
-            Host.Set(l_launcher, "m_buttonLicenses", new List<GARTATRO.XRSuite.UI.LauncherController.LicenseButton> { new GARTATRO.XRSuite.UI.LauncherController.LicenseButton { button = Child("CreateSession", l_launcher.gameObject).AddComponent<Button>() } });
+            var l_projectList = Child("Projects", l_launcher.gameObject).AddComponent<XRLauncherController>();
+            Host.Set(l_projectList, "m_itemPrefab", Template("ProjectItem", l_prefabs, typeof(XRLauncherItem)).GetComponent<XRLauncherItem>());
+            var l_projectInfo = Child("ProjectInfo", l_launcher.gameObject).AddComponent<XRTwin.UI.XRTwinLauncherItemInfo>();
+            FillWidgets(l_projectInfo);
+            l_projectInfo.gameObject.SetActive(false);
+            Host.Set(l_projectList, "m_openButton", Field(l_projectInfo, "m_openProjectButton"));
+            Host.Set(l_projectList, "m_createSessionButton", Field(l_projectInfo, "m_createSessionButton"));
+            Host.Set(l_launcher, "m_buttonLicenses", new List<GARTATRO.XRSuite.UI.LauncherController.LicenseButton> { new GARTATRO.XRSuite.UI.LauncherController.LicenseButton { button = (Button)Field(l_projectInfo, "m_createSessionButton") } });
             GameObject l_licensePage = Child("LicensePage", l_launcher.gameObject);
             l_licensePage.SetActive(false);
             var l_tab = Child("LicenceTab", l_launcher.gameObject).AddComponent<LS.XRSuite.DesignSystem.Runtime.TabButton>();
@@ -245,7 +264,7 @@ namespace XRTwin.Example
                     .Select(p_panel => new SubWindow { Name = p_panel.Item1, Panel = l_defaultLayout.transform.Find(p_panel.Item1).gameObject, Contexts = p_panel.Item2.Split(' ') }).ToArray()),
                 ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>(),
                 ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeContactMaterial>(),
-                Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut>()),
+                Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut> { SaveShortcut() }),
                 Icons(),
                 ScriptableObject.CreateInstance<ColorTheme>(),
                 Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).Player.name),
@@ -263,7 +282,11 @@ namespace XRTwin.Example
             var l_navigation = l_dialogs.GetComponentInChildren<Settings.NavigationSettings>(true);
             Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
                 { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
-            Add<CursorSkinController>("Cursors");
+            // The cursors and the active tool's hint beside the pointer (hidden while no tool gives one).
+            var l_cursors = Add<CursorSkinController>("Cursors");
+            var l_toolTip = Child("ToolTip", l_cursors.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
+            l_toolTip.gameObject.SetActive(false);
+            Host.Set(l_cursors, "m_toolTip", l_toolTip);
             Add<MenuCreator>("Menu");
 
             XRApplication l_application = l_scene.Application = Add<XRApplication>("XRApplication");
@@ -350,7 +373,10 @@ namespace XRTwin.Example
                 if (l_behaviour.GetType().GetField("m_sceneObjects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) != null)
                     Host.Set(l_behaviour, "m_sceneObjects", l_sceneObjects);
             // The controllers' prefabs (blank placeholders): the desktop manipulator, the puppet, the plane and pyramid primitives, the devices.
-            Host.Set(l_root.GetComponentInChildren<DesktopCameraManipulatorTool>(true), "m_cameraManipulatorPrefab", Template("CameraManipulator", l_prefabs, typeof(Interact.Immersion.Interaction.DesktopCameraManipulator)));
+            // The manipulator's prefab is active (as a prefab asset is); the inactive Prefabs holder keeps it out of the scene.
+            GameObject l_manipulator = Template("CameraManipulator", l_prefabs, typeof(Interact.Immersion.Interaction.DesktopCameraManipulator));
+            l_manipulator.SetActive(true);
+            Host.Set(l_root.GetComponentInChildren<DesktopCameraManipulatorTool>(true), "m_cameraManipulatorPrefab", l_manipulator);
             Host.Set(l_root.GetComponentInChildren<PuppetController>(true), "m_puppetPrefab", Template("Puppet", l_prefabs, typeof(Interact.Ergonomics.ManikinManager)));
             XRTwin.UI.PrimitivesController l_primitives = l_root.GetComponentInChildren<XRTwin.UI.PrimitivesController>(true);
             Host.Set(l_primitives, "m_planeGameObject", MeshObject("Plane", l_prefabs, new[] { new Vector3(-5, 0, -5), new Vector3(-5, 0, 5), new Vector3(5, 0, 5), new Vector3(5, 0, -5) }, new[] { 0, 1, 2, 0, 2, 3 }));
@@ -575,6 +601,20 @@ namespace XRTwin.Example
                 l_editor.gameObject.SetActive(false);
                 return new XRTwin.UI.Inspector.XRInspectorComplex.FeaturePanel { feature = p_entry.Feature, entityTypes = p_entry.Types, editor = l_editor };
             }).ToList());
+            // Each object field's picker (ObjectEditorImpl), restricted to the entities the field takes: a part's
+            // physical parent, the part a target is welded to, a device's manipulated part and a joint's controlling
+            // joint are physical parts (neither parent nor controlling joint the part itself); the web services'
+            // targets are models, physical or not.
+            foreach (ObjectEditor l_field in p_panel.GetComponentsInChildren<ObjectEditor>(true))
+            {
+                bool l_webService = l_field.name.Contains("Target");
+                var l_picker = l_field.gameObject.AddComponent<ObjectEditorImpl>();
+                Host.Set(l_picker, "m_objectEditor", l_field);
+                Host.Set(l_picker, "m_entityType", l_webService ? EntityType.MODEL | EntityType.RIGIDBODY : EntityType.RIGIDBODY);
+                Host.Set(l_picker, "m_excludeCurrent", l_field.name == "m_parentType" || l_field.name.StartsWith("m_controlling"));
+            }
+            // The colour fields' eye dropper (a colour dialog's), which picks with the colour picker tool.
+            p_panel.AddComponent<XRTwin.UI.XRTwinEyeDropper>();
         }
 
         private static GameObject Child(string p_name, GameObject p_parent)
@@ -750,6 +790,16 @@ namespace XRTwin.Example
             l_entries.Add(l_player);
             l_configuration.OnAfterDeserialize();
             return l_configuration;
+        }
+
+        /// <summary>The key map's plainest form: Ctrl+S saves the project ("savescene") in the Scene window.</summary>
+        private static Shortcut SaveShortcut()
+        {
+            var l_save = new Shortcut();
+            foreach ((string Field, object Value) l_value in new (string, object)[] { ("m_name", "Save"), ("m_keyCode", new List<KeyCode> { KeyCode.S }),
+                ("m_modifiers", new List<KeyCode> { KeyCode.LeftControl, KeyCode.RightControl }), ("m_executingWindows", new List<string> { "Scene" }), ("m_command", "savescene") })
+                Host.Set(l_save, l_value.Field, l_value.Value);
+            return l_save;
         }
 
         /// <summary>The application's icons (blank): the dialogs' and the inspector's.</summary>

@@ -143,13 +143,16 @@ namespace XRTwin.Tests
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !p_scene.Application.ApplicationModeMachine.Processing);
         }
 
-        /// <summary>The primitives dialog's part (its default), 6 m in front of the displayed camera, moved by p_offset.</summary>
-        internal static Transform Primitive(MainScene p_scene, Vector3 p_offset)
+        /// <summary>The primitives dialog's part (its default, or the item titled p_item), 6 m in front of the displayed camera, moved by p_offset.</summary>
+        internal static Transform Primitive(MainScene p_scene, Vector3 p_offset, string p_item = null)
         {
             Transform l_camera = p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             p_scene.Application.OnExecuteCommand("primitivescreation");
             Host.Step(2);
-            p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
+            Dialog l_dialog = p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
+            if (p_item != null)
+                Click(l_dialog.GetComponentsInChildren<LibraryItem>().Single(p_entry => p_entry.Title.text == p_item).gameObject);
+            l_dialog.Ok();
             Host.Step(2);
             Transform l_part = p_scene.SceneObjects.transform.GetChild(p_scene.SceneObjects.transform.childCount - 1);
             l_part.position = l_camera.position + 6f * l_camera.forward + p_offset;
@@ -165,10 +168,10 @@ namespace XRTwin.Tests
                 (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
         }
 
-        /// <summary>A user's click on p_target: the pointer pressed, released, then the click (Unity's order).</summary>
-        internal static void Click(GameObject p_target)
+        /// <summary>A user's click on p_target (with the left button, or p_button): the pointer pressed, released, then the click (Unity's order).</summary>
+        internal static void Click(GameObject p_target, PointerEventData.InputButton p_button = PointerEventData.InputButton.Left)
         {
-            var l_data = new PointerEventData(EventSystem.current) { clickCount = 1 };
+            var l_data = new PointerEventData(EventSystem.current) { clickCount = 1, button = p_button };
             ExecuteEvents.Execute<IPointerDownHandler>(p_target, l_data, (p_handler, p_event) => p_handler.OnPointerDown((PointerEventData)p_event));
             ExecuteEvents.Execute<IPointerUpHandler>(p_target, l_data, (p_handler, p_event) => p_handler.OnPointerUp((PointerEventData)p_event));
             ExecuteEvents.Execute<IPointerClickHandler>(p_target, l_data, (p_handler, p_event) => p_handler.OnPointerClick((PointerEventData)p_event));
@@ -263,17 +266,23 @@ namespace XRTwin.Tests
             return (RigidBodyEntity)p_scene.Application.DataModel.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)p_scene.Application.DataModel.GetEntityFromObject(p_part) })[0];
         }
 
-        /// <summary>A fixed base and an arm on it made a hinge around up by the joint inspector.</summary>
-        private static (GameObject Base, GameObject Arm) HingedParts(MainScene p_scene)
+        /// <summary>A fixed base and an arm on it made a hinge around up by the joint inspector (and, named p_mobile, a mobile part on it).</summary>
+        internal static (GameObject Base, GameObject Arm) HingedParts(MainScene p_scene, string p_mobile = null)
         {
             GameObject l_base = MeshObject("Base", p_scene.SceneObjects.transform);
             GameObject l_arm = MeshObject("Arm", l_base.transform);
+            GameObject l_mobile = p_mobile == null ? null : MeshObject(p_mobile, l_base.transform);
             p_scene.Application.DataModel.ParseObject(l_base);
             Physicalise(p_scene, l_base, KinematicsManager.PartType.FIXED);
             RigidBodyHandler l_hinge = Physicalise(p_scene, l_arm, KinematicsManager.PartType.MOBILE).RigidBodyHandler;
             l_hinge.PartType = KinematicsManager.PartType.HINGE;
             KinematicsManager.SetTargetParent(l_arm.transform, l_base.transform);
             l_hinge.Axis = Vector3.up;
+            if (l_mobile != null)
+            {
+                Physicalise(p_scene, l_mobile, KinematicsManager.PartType.MOBILE);
+                KinematicsManager.SetTargetParent(l_mobile.transform, l_base.transform);
+            }
             return (l_base, l_arm);
         }
 

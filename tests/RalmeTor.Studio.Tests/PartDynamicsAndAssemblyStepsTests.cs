@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using RalmeTor.Core;
 using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
@@ -60,9 +59,7 @@ namespace RalmeTor.Studio.Tests
             preparation.OnAddAssemblyStep(0);
             preparation.ClosePopup();
 
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
-            Host.Step(2);
+            StartSimulation();
             var popup = Open<AssemblySimulationPopup>("SimulationMenu");
             popup.OnAssemblyNextStep();
             Host.Step(2);

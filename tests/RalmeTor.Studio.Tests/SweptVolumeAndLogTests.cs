@@ -25,8 +25,7 @@ namespace RalmeTor.Studio.Tests
             Field(builder, "Valid/Resolution").text = "0.05";
             builder.OnCreateBuilder();
             builder.ClosePopup();
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            StartSimulation();
             var popup = Open<SweptVolumePopupSimulation>("SimulationMenu");
             popup.OnStartRecord();
             Host.Step();
@@ -78,8 +77,7 @@ namespace RalmeTor.Studio.Tests
             Start(Mode.PREPARATION);
             var part = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            StartSimulation();
             var speed = Open<SpeedPopup>("SimulationMenu");
             Find<ObjectManager>().SelectTarget(part);
             speed.OnAddRigidBodyVelocityMonitor();

@@ -16,12 +16,6 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class ModePanelsTests : StudioStart
     {
-        /// <summary>The part dragged along x to i * step over n frames (the engine stand-in moves nothing).</summary>
-        static void Drag(Transform part, int n, float step)
-        {
-            for (int i = 1; i <= n; i++) { part.position = new Vector3(i * step, 0, 0); Host.Step(); }
-        }
-
         // TrajectoryPopup: OnAddTrajectoryRecorder on the selected part in Preparation, its line's width and colour set
         // (OnSetTrajWidth, OnSetTrajColor); under the Simulation menu its record panel's Start and Stop (TrajectoryManager),
         // the line drawn through the recorded positions, then Export to the file the browse dialog gives

@@ -70,6 +70,12 @@ namespace RalmeTor.Studio.Tests
             Host.Step(2); // a step of the simulation; the mode switch's handler ends
         }
 
+        /// <summary>The part dragged along x to i * step over n frames (the engine stand-in moves nothing).</summary>
+        protected static void Drag(Transform part, int n, float step)
+        {
+            for (int i = 1; i <= n; i++) { part.position = new Vector3(i * step, 0, 0); Host.Step(); }
+        }
+
         /// <summary>A primitive made with PrimitivesPopup (under the selected object), selected.</summary>
         protected static Transform Primitive(PrimitiveType type)
         {

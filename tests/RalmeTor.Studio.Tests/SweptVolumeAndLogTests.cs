@@ -29,7 +29,7 @@ namespace RalmeTor.Studio.Tests
             var popup = Open<SweptVolumePopupSimulation>("SimulationMenu");
             popup.OnStartRecord();
             Host.Step();
-            for (int i = 1; i <= 20; i++) { part.position = new Vector3(0.05f * i, 0, 0); Host.Step(); }
+            Drag(part, 20, 0.05f);
             popup.OnStopRecord();
             popup.OnGenerateVolume();
             Host.Step();

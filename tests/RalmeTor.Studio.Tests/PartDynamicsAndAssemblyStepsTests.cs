@@ -35,8 +35,7 @@ namespace RalmeTor.Studio.Tests
         // A scenario of one placing (AssemblyPlacingPopup: a keypoint on a slot, the placing of a mobile peg on it;
         // AssemblyPreparationPopup: a scenario holding it), run in Simulation with AssemblySimulationPopup: Next puts
         // the peg on its slot, which the Simulation menu's ScenarioListenerPopup exports as the step it heard; Reset
-        // and Previous (1 step back) put it back (the mode switch's reset of the parts drops the states the placing
-        // stored when it started)
+        // and Previous (1 step back) put it back
         [Fact]
         public void AssemblyStepsResetAndPreviousPutThePartBackAndTheListenerExportsThem()
         {

@@ -100,7 +100,8 @@ namespace RalmeTor.Studio.Tests
         // A hinged arm with a PD controller (ControllerPopup), driven by the service's /pos and /vel (WebServiceControllerPopup,
         // scale 1, offset 0: radians, as the engine takes them) and publishing whether it is above a trigger
         // (WebServiceJointPublisherPopup): in Simulation the answer 0.6 reaches the engine's PD as 0.6 rad (34.38 degrees
-        // at the PD) and the arm's state (at 0, above -1) is posted to the poster's resource
+        // at the PD) and the arm's state (at 0, above -1) is posted to the poster's resource; the answer 10.1 reaches it
+        // wrapped by one turn, 3.8168 rad
         [Fact]
         public void HingeControllerFollowsTheServiceAndJointPublisherPostsTheArmsState()
         {
@@ -133,6 +134,9 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(0.6, client.desired_position, 6);
             Assert.Equal(34.38, pd.desiredPosition, 2);
             Assert.Contains("POST /tags { \"data\" : \"  { \\\"armUp\\\" : true}\" }", Requests("POST"));
+            answer = "{\"pos\": 10.1, \"vel\": 0}";
+            Assert.True(Until(() => client.desired_position != 0.6, 3000));
+            Assert.Equal(10.1 - 2 * Math.PI, client.desired_position, 6);
         }
 
         // A mobile cube coloured by the service (WebServiceSetColorPopup: /color, its colours green and red) and duplicated

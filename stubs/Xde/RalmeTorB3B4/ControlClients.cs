@@ -133,8 +133,8 @@ namespace xde.client.core
 
     /// <summary>
     /// Tracks a body's poses and voxelizes the volume it sweeps. The stand-in engine holds no shape of
-    /// the body: the volume is that of its origin, the voxels (p_voxel_resolution a side) it passes
-    /// through from each recorded pose to the next, given as their outer faces.
+    /// the body: the volume is that of its origin, the voxel (p_voxel_resolution a side) holding it at
+    /// each recorded pose, given as their outer faces.
     /// </summary>
     public class SweptVolume : ClientComponent
     {
@@ -147,14 +147,12 @@ namespace xde.client.core
         public bool has_record;
 
         readonly List<Vector3> m_path = new List<Vector3>();
-        /// <summary>Where each recording begins in m_path: nothing joins it to the one before.</summary>
-        readonly HashSet<int> m_starts = new HashSet<int>();
         RigidBody m_recorded;
 
         public Task call_start_recordingAsync(bool append)
         {
-            if (!append) { m_path.Clear(); m_starts.Clear(); }
-            if (!recording && p_body != null) { m_recorded = p_body; m_recorded.moved += Record; m_starts.Add(m_path.Count); Record(m_recorded.position); }
+            if (!append) m_path.Clear();
+            if (!recording && p_body != null) { m_recorded = p_body; m_recorded.moved += Record; Record(m_recorded.position); }
             recording = true; has_record &= append; return Task.CompletedTask;
         }
 
@@ -171,16 +169,8 @@ namespace xde.client.core
         {
             float r = p_voxel_resolution;
             var voxels = new HashSet<(int, int, int)>();
-            for (int i = 0; i < m_path.Count && r > 0; i++)
-            {
-                Vector3 b = m_path[i], a = m_starts.Contains(i) ? b : m_path[i - 1];
-                int n = Mathf.CeilToInt(2 * Vector3.Distance(a, b) / r); // half a voxel per step
-                for (int k = 0; k <= n; k++)
-                {
-                    Vector3 p = (n == 0 ? b : Vector3.Lerp(a, b, (float)k / n)) / r;
-                    voxels.Add((Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z)));
-                }
-            }
+            if (r > 0)
+                foreach (Vector3 q in m_path) { Vector3 p = q / r; voxels.Add((Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z))); }
             foreach (var (x, y, z) in voxels)
                 for (int axis = 0; axis < 3; axis++)
                     for (int side = -1; side <= 1; side += 2)

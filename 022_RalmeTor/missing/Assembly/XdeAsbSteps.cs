@@ -86,9 +86,8 @@ namespace RalmeTor.Assembly
         /// <summary>Puts the parts back as they were stored.</summary>
         public override void Reinitialise()
         {
-            var parts = new List<XdeAsbPart>(Parts());
-            for (int i = parts.Count - 1; i >= 0; i--)
-                parts[i].RestoreState(this);
+            foreach (XdeAsbPart part in Parts())
+                part.RestoreState(this);
             placed.Clear();
             base.Reinitialise();
         }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using UnityEngine;
+using cysario.unity.math;
 using RalmeTor.Core.Analytic;
 
 namespace RalmeTor.Core
@@ -15,7 +16,7 @@ namespace RalmeTor.Core
         /// </summary>
         public Task ComputeDynamicParametersAsync()
         {
-            Quaternion toBody = Quaternion.Inverse(transform.rotation);
+            var toBody = Displacement.FromTransformWorld(transform).inverse;
             double volume = 0;
             var first = new double[3];
             var second = new double[3, 3];
@@ -30,7 +31,7 @@ namespace RalmeTor.Core
                 for (int t = 0; t + 2 < triangles.Length; t += 3)
                 {
                     for (int k = 0; k < 3; k++)
-                        p[k] = toBody * (collider.transform.TransformPoint(vertices[triangles[t + k]]) - transform.position);
+                        p[k] = toBody * collider.transform.TransformPoint(vertices[triangles[t + k]]);
                     // Signed tetrahedron (origin, p0, p1, p2); closed meshes sum to their volume integrals.
                     double v = Vector3.Dot(p[0], Vector3.Cross(p[1], p[2])) / 6.0;
                     Vector3 s = p[0] + p[1] + p[2];
@@ -48,7 +49,7 @@ namespace RalmeTor.Core
             {
                 if (sphere.Body != this)
                     continue;
-                Vector3 c = toBody * (sphere.transform.position - transform.position);
+                Vector3 c = toBody * sphere.transform.position;
                 Vector3 scale = sphere.transform.lossyScale;
                 double r = sphere.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
                 double v = 4.0 / 3.0 * System.Math.PI * r * r * r;

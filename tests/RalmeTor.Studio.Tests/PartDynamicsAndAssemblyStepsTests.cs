@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using RalmeTor.Core;
 using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
@@ -36,8 +35,7 @@ namespace RalmeTor.Studio.Tests
         // A scenario of one placing (AssemblyPlacingPopup: a keypoint on a slot, the placing of a mobile peg on it;
         // AssemblyPreparationPopup: a scenario holding it), run in Simulation with AssemblySimulationPopup: Next puts
         // the peg on its slot, which the Simulation menu's ScenarioListenerPopup exports as the step it heard; Reset
-        // and Previous (1 step back) put it back (the mode switch's reset of the parts drops the states the placing
-        // stored when it started)
+        // and Previous (1 step back) put it back
         [Fact]
         public void AssemblyStepsResetAndPreviousPutThePartBackAndTheListenerExportsThem()
         {
@@ -60,9 +58,7 @@ namespace RalmeTor.Studio.Tests
             preparation.OnAddAssemblyStep(0);
             preparation.ClosePopup();
 
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
-            Host.Step(2);
+            StartSimulation();
             var popup = Open<AssemblySimulationPopup>("SimulationMenu");
             popup.OnAssemblyNextStep();
             Host.Step(2);

@@ -25,12 +25,11 @@ namespace RalmeTor.Studio.Tests
             Field(builder, "Valid/Resolution").text = "0.05";
             builder.OnCreateBuilder();
             builder.ClosePopup();
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            StartSimulation();
             var popup = Open<SweptVolumePopupSimulation>("SimulationMenu");
             popup.OnStartRecord();
             Host.Step();
-            for (int i = 1; i <= 20; i++) { part.position = new Vector3(0.05f * i, 0, 0); Host.Step(); }
+            Drag(part, 20, 0.05f);
             popup.OnStopRecord();
             popup.OnGenerateVolume();
             Host.Step();
@@ -78,8 +77,7 @@ namespace RalmeTor.Studio.Tests
             Start(Mode.PREPARATION);
             var part = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
-            StudioScenes.Click("GUI/ApplicationMenu/SimulationButton");
-            Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
+            StartSimulation();
             var speed = Open<SpeedPopup>("SimulationMenu");
             Find<ObjectManager>().SelectTarget(part);
             speed.OnAddRigidBodyVelocityMonitor();

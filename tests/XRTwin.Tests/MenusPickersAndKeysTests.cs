@@ -39,8 +39,6 @@ namespace XRTwin.Tests
         private static ContextMenuPanel Menu => UnityEngine.Object.FindObjectOfType<ContextMenuPanel>();
         private static IEnumerable<string> Entries => Menu.Entries.Select(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text);
 
-        private GameObject Row(GameObject p_part) => UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>().Rows.Single(p_row => p_row.Item == Model.GetEntityFromObject(p_part)).gameObject;
-
         private static void Choose(string p_entry) => SceneJobTests.Click(Menu.Entries.Single(p_button => p_button.GetComponentInChildren<TMP_Text>().text == p_entry).gameObject);
 
         /// <summary>A press of the host's left button (the pointer where it is).</summary>
@@ -60,7 +58,7 @@ namespace XRTwin.Tests
             Bounds l_mesh = l_cube.GetComponent<Renderer>().bounds;
             Vector3 l_face = l_mesh.center - new Vector3(0, 0, l_mesh.extents.z);
 
-            SceneJobTests.Click(Row(l_cube.gameObject), PointerEventData.InputButton.Right);
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_cube.gameObject).gameObject, PointerEventData.InputButton.Right);
             Assert.Equal(new[] { "Save as library", "Export 3D Model", "Move origin", "Merge" }, Entries);
             Choose("Move origin");
             SceneJobTests.EnterSceneWindow();
@@ -81,10 +79,7 @@ namespace XRTwin.Tests
             // In front of the displayed camera: the base, the hinge on its left, the bracket on its right.
             Transform l_camera = m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             foreach ((GameObject Part, float Offset) l_part in new[] { (l_base, 0f), (l_hinge, -1.5f), (l_bracket, 1.5f) })
-            {
-                l_part.Part.transform.position = l_camera.position + 6f * l_camera.forward + l_part.Offset * l_camera.right;
-                Model.GetEntityFromObject(l_part.Part).RefreshTransformHandler();
-            }
+                SceneJobTests.InFrontOfTheCamera(m_scene, l_part.Part.transform, l_part.Offset * l_camera.right);
             GameObject l_options = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform.Find("m_openContextMenu").gameObject;
             SceneJobTests.EnterSceneWindow();
 

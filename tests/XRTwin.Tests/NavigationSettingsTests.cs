@@ -54,10 +54,7 @@ namespace XRTwin.Tests
             MainScene l_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-tools-" + Guid.NewGuid().ToString("N")));
             SceneJobTests.OpenNewProject(l_scene);
             // The project left for the launcher (its warning accepted) and opened again.
-            l_scene.Application.OnExecuteCommand("gotolauncher");
-            Host.Step(2);
-            UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>().Ok();
-            SceneJobTests.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !l_scene.Application.ApplicationModeMachine.Processing);
+            SceneJobTests.LeaveForTheLauncher(l_scene);
             bool l_loaded = false;
             l_scene.Serialization.SceneLoaded += () => l_loaded = true;
             l_scene.Application.OnExecuteCommand("loadscene");

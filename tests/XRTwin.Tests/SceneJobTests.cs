@@ -146,7 +146,6 @@ namespace XRTwin.Tests
         /// <summary>The primitives dialog's part (its default, or the item titled p_item), 6 m in front of the displayed camera, moved by p_offset.</summary>
         internal static Transform Primitive(MainScene p_scene, Vector3 p_offset, string p_item = null)
         {
-            Transform l_camera = p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             p_scene.Application.OnExecuteCommand("primitivescreation");
             Host.Step(2);
             Dialog l_dialog = p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
@@ -155,9 +154,29 @@ namespace XRTwin.Tests
             l_dialog.Ok();
             Host.Step(2);
             Transform l_part = p_scene.SceneObjects.transform.GetChild(p_scene.SceneObjects.transform.childCount - 1);
-            l_part.position = l_camera.position + 6f * l_camera.forward + p_offset;
-            p_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject).RefreshTransformHandler();
+            InFrontOfTheCamera(p_scene, l_part, p_offset);
             return l_part;
+        }
+
+        /// <summary>p_part 6 m in front of the displayed camera, moved by p_offset, its entity following.</summary>
+        internal static void InFrontOfTheCamera(MainScene p_scene, Transform p_part, Vector3 p_offset)
+        {
+            Transform l_camera = p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            p_part.position = l_camera.position + 6f * l_camera.forward + p_offset;
+            p_scene.Application.DataModel.GetEntityFromObject(p_part.gameObject).RefreshTransformHandler();
+        }
+
+        /// <summary>p_part's row in the hierarchy.</summary>
+        internal static AbstractTreeViewItem Row(MainScene p_scene, GameObject p_part) =>
+            UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>().Rows.Single(p_row => p_row.Item == p_scene.Application.DataModel.GetEntityFromObject(p_part));
+
+        /// <summary>"gotolauncher", its leave warning accepted, until the application is in the launcher.</summary>
+        internal static void LeaveForTheLauncher(MainScene p_scene)
+        {
+            p_scene.Application.OnExecuteCommand("gotolauncher");
+            Host.Step(2);
+            UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>().Ok();
+            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !p_scene.Application.ApplicationModeMachine.Processing);
         }
 
         /// <summary>The pointer entered in the Scene window's corner, off the parts.</summary>
@@ -363,11 +382,7 @@ namespace XRTwin.Tests
             l_scene.Recorder.GoToFrame(0);
             Host.Step(2);
             Assert.True(l_replayed.position.x < 0.5f, l_replayed.position.ToString());
-            // Leaving: "gotolauncher" and its confirmation.
-            l_scene.Application.OnExecuteCommand("gotolauncher");
-            Host.Step(2);
-            l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok();
-            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
+            LeaveForTheLauncher(l_scene);
             Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
         }
     }

@@ -51,8 +51,6 @@ namespace XRTwin.Tests
             SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject);
         }
 
-        private AbstractTreeViewItem Row(GameObject p_part) => Tree.Rows.Single(p_row => p_row.Item == Model.GetEntityFromObject(p_part));
-
         [Fact]
         public void AClickSelectsThePartUnderThePointerOrNothingAndTheMoveHandleMovesItKeptAfterReopen()
         {
@@ -62,7 +60,7 @@ namespace XRTwin.Tests
             // The data model's selection, the editor's, and the part's row highlighted.
             Assert.Equal(new[] { Model.GetEntityFromObject(l_first.gameObject) }, Model.Selection.Entities);
             Assert.Equal(new[] { l_first.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
-            Assert.Equal(new[] { true, false }, new[] { l_first, l_second }.Select(p_part => ((TreeViewItemDelegate)Row(p_part.gameObject).ItemDelegate).IsSelected));
+            Assert.Equal(new[] { true, false }, new[] { l_first, l_second }.Select(p_part => ((TreeViewItemDelegate)SceneJobTests.Row(m_scene, p_part.gameObject).ItemDelegate).IsSelected));
             ClickOffTheParts();
             Assert.Empty(Model.Selection.Entities);
             Assert.Empty(IOC.Resolve<IRTE>().Selection.gameObjects);
@@ -87,10 +85,10 @@ namespace XRTwin.Tests
 
             SceneJobTests.Click(l_user.gameObject);
             Assert.Equal(new[] { l_user.Item }, Model.Selection.Entities);
-            SceneJobTests.Click(Row(l_part.gameObject).gameObject);
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_part.gameObject).gameObject);
             Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
 
-            Assert.Equal("Capsule", Row(l_part.gameObject).Text);
+            Assert.Equal("Capsule", SceneJobTests.Row(m_scene, l_part.gameObject).Text);
             Assert.Equal(Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name ?? ""), Tree.Rows.Select(p_row => p_row.Text));
         }
 
@@ -106,7 +104,7 @@ namespace XRTwin.Tests
             Assert.Equal("Capsule", l_name.text);
             l_name.text = "Pump";
             l_name.onEndEdit.Invoke(l_name.text);
-            Assert.Equal(("Pump", "Pump"), (l_kept.name, Row(l_kept.gameObject).Text));
+            Assert.Equal(("Pump", "Pump"), (l_kept.name, SceneJobTests.Row(m_scene, l_kept.gameObject).Text));
             SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
             Assert.False(l_kept.gameObject.activeSelf);
             NavigationSettingsTests.Pointer(m_scene, l_deleted.position, true);
@@ -118,7 +116,7 @@ namespace XRTwin.Tests
             Assert.Equal("Pump", l_part.name);
             Assert.False(l_part.gameObject.activeSelf);
             // Shown again from its header.
-            SceneJobTests.Click(Row(l_part.gameObject).gameObject);
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_part.gameObject).gameObject);
             SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
             Assert.True(l_part.gameObject.activeSelf);
         }

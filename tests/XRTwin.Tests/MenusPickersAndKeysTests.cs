@@ -80,10 +80,14 @@ namespace XRTwin.Tests
             Transform l_camera = m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             foreach ((GameObject Part, float Offset) l_part in new[] { (l_base, 0f), (l_hinge, -1.5f), (l_bracket, 1.5f) })
                 SceneJobTests.InFrontOfTheCamera(m_scene, l_part.Part.transform, l_part.Offset * l_camera.right);
-            GameObject l_options = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform.Find("m_openContextMenu").gameObject;
+            PhysicsComponent l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single();
+            GameObject l_options = l_physics.transform.Find("m_openContextMenu").gameObject;
             SceneJobTests.EnterSceneWindow();
 
             NavigationSettingsTests.Pointer(m_scene, l_hinge.transform.TransformPoint(new Vector3(0.2f, 0.2f, 0)), true);
+            // The hinge's physics panel: its joint type and mass.
+            Assert.True(l_physics.gameObject.activeSelf);
+            Assert.Equal(("HINGE", "1"), (l_physics.transform.Find("m_jointType").GetComponent<StringEditor>().Input.text, l_physics.transform.Find("m_massValue").GetComponent<FloatEditor>().Input.text));
             SceneJobTests.Click(l_options);
             Choose("Copy");
             NavigationSettingsTests.Pointer(m_scene, l_bracket.transform.TransformPoint(new Vector3(0.2f, 0.2f, 0)), true);

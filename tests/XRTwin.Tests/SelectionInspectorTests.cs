@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Battlehub.RTCommon;
 using GARTATRO.RuntimeEditor;
-using RalmeTor.Studio;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -17,7 +16,7 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 46's jobs through the main scene and the pointer: a part selected by a click in the
     /// Scene window (or on its hierarchy row) and moved by the move handle, its row named, its
-    /// inspector's header renaming, hiding and deleting it, and a physical part's physics panel.
+    /// inspector's header renaming, hiding and deleting it.
     /// </summary>
     public class SelectionInspectorTests : IDisposable
     {
@@ -119,20 +118,6 @@ namespace XRTwin.Tests
             SceneJobTests.Click(SceneJobTests.Row(m_scene, l_part.gameObject).gameObject);
             SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
             Assert.True(l_part.gameObject.activeSelf);
-        }
-
-        [Fact]
-        public void APhysicalPartsInspectorShowsItsPhysicsPanelWithItsTypeAndMass()
-        {
-            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
-            SceneJobTests.Physicalise(m_scene, l_part.gameObject, KinematicsManager.PartType.MOBILE);
-            SceneJobTests.EnterSceneWindow();
-            ClickOffTheParts();
-            NavigationSettingsTests.Pointer(m_scene, l_part.position, true);
-
-            PhysicsComponent l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single();
-            Assert.True(l_physics.gameObject.activeSelf);
-            Assert.Equal(("MOBILE", "1"), (l_physics.transform.Find("m_jointType").GetComponent<StringEditor>().Input.text, l_physics.transform.Find("m_massValue").GetComponent<FloatEditor>().Input.text));
         }
     }
 }

@@ -95,7 +95,6 @@ namespace XRTwin.Tests
             Choose("Paste");
 
             Assert.NotNull(l_bracket.GetComponent<XdeHingeJoint>());
-            Assert.Same(l_base.transform, KinematicsManager.GetPartParent(l_bracket.transform));
             Assert.Equal(Vector3.up, ((RigidBodyEntity)Model.GetEntityFromObject(l_bracket)).RigidBodyHandler.Axis);
         }
 

@@ -14,9 +14,6 @@ namespace XRTwin
         private readonly XRApplication m_application;
         private readonly Feature m_feature;
 
-        /// <summary>The menu built by the last click; empty when nothing was selected.</summary>
-        public List<IMenuItem> Items { get; private set; } = new List<IMenuItem>();
-
         /// <summary>Binds p_button (replacing its earlier listeners, as panels are activated again and again).</summary>
         public ComponentOption(XRApplication p_application, Feature p_feature, Button p_button)
         {
@@ -29,8 +26,7 @@ namespace XRTwin
         private void BuildMenu()
         {
             SceneEntity l_entity = m_application.DataModel.Selection.Entities.FirstOrDefault();
-            Items = l_entity?.Manager != null ? l_entity.Manager.ContextMenuOption(l_entity, m_feature) : new List<IMenuItem>();
-            Battlehub.RTCommon.IOC.Resolve<ContextMenuPanel>().Open(Items);
+            Battlehub.RTCommon.IOC.Resolve<ContextMenuPanel>().Open(l_entity?.Manager != null ? l_entity.Manager.ContextMenuOption(l_entity, m_feature) : new List<IMenuItem>());
         }
     }
 }

@@ -79,7 +79,6 @@ namespace XRTwin.UI
             {
                 m_application.DataModel.Selection.ClearSelection();
                 m_application.DataModel.Selection.AddEntities(new[] { l_next });
-                m_treeView.Select(l_next);
             }
         }
     }

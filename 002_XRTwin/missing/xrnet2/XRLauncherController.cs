@@ -58,8 +58,8 @@ namespace XRTwin
 
         private void OnProjectTaskEnded(object p_sender, ProjectTaskEventArgs p_args) => Refresh();
 
-        /// <summary>The projects, the last changed first.</summary>
-        public void Refresh() => Model.Data = m_projects.XRTwinProjects.OrderByDescending(p_project => CreateLauncherItemData(p_project).ModifyDate).ToList();
+        /// <summary>The projects, in the project manager's order.</summary>
+        public void Refresh() => Model.Data = m_projects.XRTwinProjects.ToList();
 
         /// <summary>A project picked in the list: made the current one, shown in the project panel.</summary>
         public void Select(XRTwinProject p_project)

@@ -37,9 +37,11 @@ namespace XRTwin.Tests
         private DataModel Model => m_scene.Application.DataModel;
         private ToolsController Tools => UnityEngine.Object.FindObjectOfType<ToolsController>();
         private static ContextMenuPanel Menu => UnityEngine.Object.FindObjectOfType<ContextMenuPanel>();
-        private static IEnumerable<string> Entries => Menu.Entries.Select(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text);
+        /// <summary>The menu's entries shown (the buttons under its panel), in the items' order.</summary>
+        private static UnityEngine.UI.Button[] Buttons => Menu.GetComponentsInChildren<UnityEngine.UI.Button>();
+        private static IEnumerable<string> Entries => Buttons.Select(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text);
 
-        private static void Choose(string p_entry) => SceneJobTests.Click(Menu.Entries.Single(p_button => p_button.GetComponentInChildren<TMP_Text>().text == p_entry).gameObject);
+        private static void Choose(string p_entry) => SceneJobTests.Click(Buttons.Single(p_button => p_button.GetComponentInChildren<TMP_Text>().text == p_entry).gameObject);
 
         /// <summary>A press of the host's left button (the pointer where it is).</summary>
         private static void Press()

@@ -22,9 +22,6 @@ namespace GARTATRO.RuntimeEditor
 
         public bool IsOpen => m_panel.gameObject.activeSelf;
 
-        /// <summary>The entries shown, in the items' order.</summary>
-        public IReadOnlyList<Button> Entries => m_entries;
-
         private void Awake() => IOC.Register(this);
 
         private void OnDestroy() => IOC.Unregister(this);

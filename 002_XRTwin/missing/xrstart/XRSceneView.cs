@@ -76,10 +76,10 @@ namespace XRTwin.UI.Scene
         public void EnableOutineRecord(bool p_enabled) => m_outlineRecord = p_enabled;
 
         /// <summary>
-        /// The window is the editor's while its layout shows it. A layout change replaces the
-        /// scene window, so the view shown again starts with its own camera, not the camera it
-        /// displayed before (a player's, gone with the project), and with none of the old
-        /// window's listeners: the viewport spawned again is subscribed to anew.
+        /// The window is the editor's while its layout shows it. A layout change hides and shows
+        /// the scene window; shown again, it starts anew: with its own camera, not the camera it
+        /// displayed before (a player's, gone with the project), and with none of its earlier
+        /// listeners: the viewport spawned again is subscribed to anew.
         /// </summary>
         private void OnEnable()
         {

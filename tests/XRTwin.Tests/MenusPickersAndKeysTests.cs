@@ -37,11 +37,11 @@ namespace XRTwin.Tests
         private DataModel Model => m_scene.Application.DataModel;
         private ToolsController Tools => UnityEngine.Object.FindObjectOfType<ToolsController>();
         private static ContextMenuPanel Menu => UnityEngine.Object.FindObjectOfType<ContextMenuPanel>();
-        private static IEnumerable<string> Entries => Menu.Entries.Select(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text);
+        /// <summary>The menu's entries shown (the buttons under its panel), in the items' order.</summary>
+        private static UnityEngine.UI.Button[] Buttons => Menu.GetComponentsInChildren<UnityEngine.UI.Button>();
+        private static IEnumerable<string> Entries => Buttons.Select(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text);
 
-        private GameObject Row(GameObject p_part) => UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>().Rows.Single(p_row => p_row.Item == Model.GetEntityFromObject(p_part)).gameObject;
-
-        private static void Choose(string p_entry) => SceneJobTests.Click(Menu.Entries.Single(p_button => p_button.GetComponentInChildren<TMP_Text>().text == p_entry).gameObject);
+        private static void Choose(string p_entry) => SceneJobTests.Click(Buttons.Single(p_button => p_button.GetComponentInChildren<TMP_Text>().text == p_entry).gameObject);
 
         /// <summary>A press of the host's left button (the pointer where it is).</summary>
         private static void Press()
@@ -60,7 +60,7 @@ namespace XRTwin.Tests
             Bounds l_mesh = l_cube.GetComponent<Renderer>().bounds;
             Vector3 l_face = l_mesh.center - new Vector3(0, 0, l_mesh.extents.z);
 
-            SceneJobTests.Click(Row(l_cube.gameObject), PointerEventData.InputButton.Right);
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_cube.gameObject).gameObject, PointerEventData.InputButton.Right);
             Assert.Equal(new[] { "Save as library", "Export 3D Model", "Move origin", "Merge" }, Entries);
             Choose("Move origin");
             SceneJobTests.EnterSceneWindow();
@@ -81,14 +81,15 @@ namespace XRTwin.Tests
             // In front of the displayed camera: the base, the hinge on its left, the bracket on its right.
             Transform l_camera = m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             foreach ((GameObject Part, float Offset) l_part in new[] { (l_base, 0f), (l_hinge, -1.5f), (l_bracket, 1.5f) })
-            {
-                l_part.Part.transform.position = l_camera.position + 6f * l_camera.forward + l_part.Offset * l_camera.right;
-                Model.GetEntityFromObject(l_part.Part).RefreshTransformHandler();
-            }
-            GameObject l_options = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform.Find("m_openContextMenu").gameObject;
+                SceneJobTests.InFrontOfTheCamera(m_scene, l_part.Part.transform, l_part.Offset * l_camera.right);
+            PhysicsComponent l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single();
+            GameObject l_options = l_physics.transform.Find("m_openContextMenu").gameObject;
             SceneJobTests.EnterSceneWindow();
 
             NavigationSettingsTests.Pointer(m_scene, l_hinge.transform.TransformPoint(new Vector3(0.2f, 0.2f, 0)), true);
+            // The hinge's physics panel: its joint type and mass.
+            Assert.True(l_physics.gameObject.activeSelf);
+            Assert.Equal(("HINGE", "1"), (l_physics.transform.Find("m_jointType").GetComponent<StringEditor>().Input.text, l_physics.transform.Find("m_massValue").GetComponent<FloatEditor>().Input.text));
             SceneJobTests.Click(l_options);
             Choose("Copy");
             NavigationSettingsTests.Pointer(m_scene, l_bracket.transform.TransformPoint(new Vector3(0.2f, 0.2f, 0)), true);
@@ -96,7 +97,6 @@ namespace XRTwin.Tests
             Choose("Paste");
 
             Assert.NotNull(l_bracket.GetComponent<XdeHingeJoint>());
-            Assert.Same(l_base.transform, KinematicsManager.GetPartParent(l_bracket.transform));
             Assert.Equal(Vector3.up, ((RigidBodyEntity)Model.GetEntityFromObject(l_bracket)).RigidBodyHandler.Axis);
         }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Battlehub.RTCommon;
 using GARTATRO.RuntimeEditor;
-using RalmeTor.Studio;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -17,7 +16,7 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 46's jobs through the main scene and the pointer: a part selected by a click in the
     /// Scene window (or on its hierarchy row) and moved by the move handle, its row named, its
-    /// inspector's header renaming, hiding and deleting it, and a physical part's physics panel.
+    /// inspector's header renaming, hiding and deleting it.
     /// </summary>
     public class SelectionInspectorTests : IDisposable
     {
@@ -51,8 +50,6 @@ namespace XRTwin.Tests
             SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject);
         }
 
-        private AbstractTreeViewItem Row(GameObject p_part) => Tree.Rows.Single(p_row => p_row.Item == Model.GetEntityFromObject(p_part));
-
         [Fact]
         public void AClickSelectsThePartUnderThePointerOrNothingAndTheMoveHandleMovesItKeptAfterReopen()
         {
@@ -62,7 +59,7 @@ namespace XRTwin.Tests
             // The data model's selection, the editor's, and the part's row highlighted.
             Assert.Equal(new[] { Model.GetEntityFromObject(l_first.gameObject) }, Model.Selection.Entities);
             Assert.Equal(new[] { l_first.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
-            Assert.Equal(new[] { true, false }, new[] { l_first, l_second }.Select(p_part => ((TreeViewItemDelegate)Row(p_part.gameObject).ItemDelegate).IsSelected));
+            Assert.Equal(new[] { true, false }, new[] { l_first, l_second }.Select(p_part => ((TreeViewItemDelegate)SceneJobTests.Row(m_scene, p_part.gameObject).ItemDelegate).IsSelected));
             ClickOffTheParts();
             Assert.Empty(Model.Selection.Entities);
             Assert.Empty(IOC.Resolve<IRTE>().Selection.gameObjects);
@@ -87,10 +84,10 @@ namespace XRTwin.Tests
 
             SceneJobTests.Click(l_user.gameObject);
             Assert.Equal(new[] { l_user.Item }, Model.Selection.Entities);
-            SceneJobTests.Click(Row(l_part.gameObject).gameObject);
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_part.gameObject).gameObject);
             Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
 
-            Assert.Equal("Capsule", Row(l_part.gameObject).Text);
+            Assert.Equal("Capsule", SceneJobTests.Row(m_scene, l_part.gameObject).Text);
             Assert.Equal(Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name ?? ""), Tree.Rows.Select(p_row => p_row.Text));
         }
 
@@ -106,7 +103,7 @@ namespace XRTwin.Tests
             Assert.Equal("Capsule", l_name.text);
             l_name.text = "Pump";
             l_name.onEndEdit.Invoke(l_name.text);
-            Assert.Equal(("Pump", "Pump"), (l_kept.name, Row(l_kept.gameObject).Text));
+            Assert.Equal(("Pump", "Pump"), (l_kept.name, SceneJobTests.Row(m_scene, l_kept.gameObject).Text));
             SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
             Assert.False(l_kept.gameObject.activeSelf);
             NavigationSettingsTests.Pointer(m_scene, l_deleted.position, true);
@@ -118,23 +115,9 @@ namespace XRTwin.Tests
             Assert.Equal("Pump", l_part.name);
             Assert.False(l_part.gameObject.activeSelf);
             // Shown again from its header.
-            SceneJobTests.Click(Row(l_part.gameObject).gameObject);
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_part.gameObject).gameObject);
             SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
             Assert.True(l_part.gameObject.activeSelf);
-        }
-
-        [Fact]
-        public void APhysicalPartsInspectorShowsItsPhysicsPanelWithItsTypeAndMass()
-        {
-            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
-            SceneJobTests.Physicalise(m_scene, l_part.gameObject, KinematicsManager.PartType.MOBILE);
-            SceneJobTests.EnterSceneWindow();
-            ClickOffTheParts();
-            NavigationSettingsTests.Pointer(m_scene, l_part.position, true);
-
-            PhysicsComponent l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single();
-            Assert.True(l_physics.gameObject.activeSelf);
-            Assert.Equal(("MOBILE", "1"), (l_physics.transform.Find("m_jointType").GetComponent<StringEditor>().Input.text, l_physics.transform.Find("m_massValue").GetComponent<FloatEditor>().Input.text));
         }
     }
 }

@@ -40,11 +40,8 @@ namespace RalmeTor.Studio.Tests
             Assert.True(bounds.min.x <= 0 && bounds.max.x >= 1 && bounds.size.x <= 1.1f, bounds.ToString());
         }
 
-        // SpeedPopup OnAddRigidBodyVelocityMonitor on a part in Simulation; the Simulation menu's Stop and Start: the restarted
-        // simulation runs the monitor and shows its indicator (VelocityManager), and SpeedDisplayerPopup shows the monitor's
-        // velocity (none: the engine stand-in moves no body)
-        [Fact]
-        public void SpeedDisplayerShowsAMonitorAddedInSimulationOnceItRestarts()
+        /// <summary>A mobile cube in Simulation, a velocity monitor added on it with SpeedPopup.</summary>
+        static Transform MonitoredPart()
         {
             Start(Mode.PREPARATION);
             var part = Primitive(PrimitiveType.Cube);
@@ -54,6 +51,16 @@ namespace RalmeTor.Studio.Tests
             Find<ObjectManager>().SelectTarget(part);
             speed.OnAddRigidBodyVelocityMonitor();
             speed.ClosePopup();
+            return part;
+        }
+
+        // SpeedPopup OnAddRigidBodyVelocityMonitor on a part in Simulation; the Simulation menu's Stop and Start: the restarted
+        // simulation runs the monitor and shows its indicator (VelocityManager), and SpeedDisplayerPopup shows the monitor's
+        // velocity (none: the engine stand-in moves no body)
+        [Fact]
+        public void SpeedDisplayerShowsAMonitorAddedInSimulationOnceItRestarts()
+        {
+            var part = MonitoredPart();
             var scene = Find<XdeScene>();
             StudioScenes.Click("GUI/SimulationMenu/StopButton");
             Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
@@ -74,14 +81,7 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void LogPopupRecordsTheVelocityMonitorsNumbers()
         {
-            Start(Mode.PREPARATION);
-            var part = Primitive(PrimitiveType.Cube);
-            Physicalize(KinematicsManager.PartType.MOBILE);
-            StartSimulation();
-            var speed = Open<SpeedPopup>("SimulationMenu");
-            Find<ObjectManager>().SelectTarget(part);
-            speed.OnAddRigidBodyVelocityMonitor();
-            speed.ClosePopup();
+            var part = MonitoredPart();
             var log = Open<LogPopup>("MainMenu");
             Host.Step();
             Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).isOn = true;

@@ -7,8 +7,8 @@ using LS.Tasks;
 namespace XRTwin
 {
     /// <summary>
-    /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid), the
-    /// current one, and project creation through CreateTask (a CreateXRTwinProjectTask).
+    /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid, holding
+    /// its metadata), the current one, and project creation through CreateTask (a CreateXRTwinProjectTask).
     /// </summary>
     public partial class XRTwinProjectManager : DesktopProjectManager
     {
@@ -45,7 +45,7 @@ namespace XRTwin
             }
         }
 
-        /// <summary>Rescans RootDirectory: every sub-folder is a project named by its Guid.</summary>
+        /// <summary>Rescans RootDirectory: every sub-folder holding a project's metadata is a project named by its Guid.</summary>
         public void UpdateProjectFolder()
         {
             m_projects.Clear();
@@ -53,8 +53,9 @@ namespace XRTwin
                 return;
             foreach (string l_folder in Directory.GetDirectories(RootDirectory))
             {
-                string l_guid = Path.GetFileName(l_folder);
-                m_projects[l_guid] = new XRTwinProject(RootDirectory, l_guid);
+                var l_project = new XRTwinProject(RootDirectory, Path.GetFileName(l_folder));
+                if (File.Exists(l_project.MetadataPath))
+                    m_projects[l_project.Guid] = l_project;
             }
         }
 

@@ -105,7 +105,7 @@ namespace XRTwin.UI
 
         /// <summary>
         /// Copies edited fields back into the item data, assigning only those that differ from the
-        /// stored values.
+        /// stored values, and into the current project's metadata, saved.
         /// </summary>
         private void WriteProjectDatasInMeta    ()
         {
@@ -125,6 +125,9 @@ namespace XRTwin.UI
             {
                 m_itemData  .Tags        = Tags        .text;
             }
+            XRTwinProjectMetadata l_metadata = m_projectSettings.CurrentProject.Metadata;
+            (l_metadata.Name, l_metadata.Author, l_metadata.Description, l_metadata.Tags) = (m_itemData.Name, m_itemData.Author, m_itemData.Description, m_itemData.Tags);
+            m_projectSettings.CurrentProject.SaveMetadata();
         }
 
         public override void SetEditable        ( bool p_editable )

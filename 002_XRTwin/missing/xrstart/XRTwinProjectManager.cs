@@ -3,15 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using GARTATRO.RuntimeEditor;
 using LS.Tasks;
+using UnityEngine;
 
 namespace XRTwin
 {
     /// <summary>
     /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid, holding
-    /// its metadata), the current one, and project creation through CreateTask (a CreateXRTwinProjectTask).
+    /// its metadata), the current one and whether it has unsaved changes, and project creation
+    /// through CreateTask (a CreateXRTwinProjectTask).
     /// </summary>
     public partial class XRTwinProjectManager : DesktopProjectManager
     {
+        [SerializeField] private XRApplication m_application;
         private readonly Dictionary<string, XRTwinProject> m_projects = new Dictionary<string, XRTwinProject>();
         private string m_currentProjectId;
         private bool m_isDirty;
@@ -43,6 +46,27 @@ namespace XRTwin
                 m_isDirty = value;
                 ProjectStatusChanged?.Invoke(value);
             }
+        }
+
+        /// <summary>
+        /// A part added, deleted or renamed in DESIGN (not while the mode changes) marks the current
+        /// project unsaved; in the launcher, where the scene is dropped, no project is.
+        /// </summary>
+        private void Start()
+        {
+            foreach (Data.IEntityManager l_manager in m_application.DataModel.Managers.All)
+            {
+                l_manager.EntitiesCreated += p_event => OnPartsChanged();
+                l_manager.EntitiesRemoved += p_entities => OnPartsChanged();
+                l_manager.EntitiesNameChanged += p_name => OnPartsChanged();
+            }
+            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered += () => IsDirty = false;
+        }
+
+        private void OnPartsChanged()
+        {
+            if (m_application.CurrentMode == XRApplicationMode.DESIGN && !m_application.ApplicationModeMachine.Processing)
+                IsDirty = true;
         }
 
         /// <summary>Rescans RootDirectory: every sub-folder holding a project's metadata is a project named by its Guid.</summary>

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using GARTATRO.RuntimeEditor;
+using TMPro;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+using XRTwin.Example;
+using XRTwin.UI.Inspector;
+
+namespace XRTwin.Tests
+{
+    /// <summary>
+    /// Issue 51's launcher and unsaved-state jobs: the launcher panel's edits kept in the project's
+    /// metadata (and an empty folder not listed), a part added, renamed or deleted marking the
+    /// project unsaved in the top bar, a save marking it saved.
+    /// </summary>
+    public class LauncherAndUnsavedTests : IDisposable
+    {
+        private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-launcher-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
+
+        private static XRTwin.UI.XRTwinLauncherItemInfo Panel => UnityEngine.Object.FindObjectsOfType<XRTwin.UI.XRTwinLauncherItemInfo>(true).Single();
+
+        private static void Pick(XRTwinProject p_project) =>
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject);
+
+        /// <summary>What a user does in a text field: clicks it, types, leaves it.</summary>
+        private static void Type(TMP_InputField p_input, string p_text)
+        {
+            SceneJobTests.Click(p_input.gameObject);
+            p_input.text = p_text;
+            p_input.DeactivateInputField();
+        }
+
+        [Fact]
+        public void TheLauncherPanelsEditsAreKeptInTheProjectsMetadataAndAnEmptyFolderIsNotListed()
+        {
+            XRTwinProject l_project = SceneJobTests.CreateProject(SceneJobTests.Build(m_root));
+            string[] l_typed = { "Conveyor v2", "D. Petit", "Line 3 conveyor", "conveyor" };
+            Pick(l_project);
+            GameObject l_edit = Panel.transform.Find("m_editToggle").gameObject;
+
+            SceneJobTests.Click(l_edit);
+            TMP_InputField[] l_fields = { Panel.Name, Panel.Author, Panel.Description, Panel.Tags };
+            for (int l_i = 0; l_i < l_fields.Length; l_i++)
+                Type(l_fields[l_i], l_typed[l_i]);
+            SceneJobTests.Click(l_edit);
+            XRTwinProjectMetadata l_saved = ProjectMetadataSerializer.Read(l_project.MetadataPath);
+            Assert.Equal(l_typed, new[] { l_saved.Name, l_saved.Author, l_saved.Description, l_saved.Tags });
+
+            // A restart (the scene built anew) on the same projects folder, which now holds an empty folder too.
+            Directory.CreateDirectory(Path.Combine(m_root, "Projects", Guid.NewGuid().ToString()));
+            SceneJobTests.Build(m_root);
+            Assert.Equal(l_project.Guid, Assert.Single(UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items).Item.Guid);
+            Pick(l_project);
+            Assert.Equal(l_typed, new[] { Panel.Name, Panel.Author, Panel.Description, Panel.Tags }.Select(p_field => p_field.text));
+        }
+
+        [Fact]
+        public void AddingRenamingOrDeletingAPartMarksTheProjectUnsavedAndSavingMarksItSaved()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            TMP_Text l_title = l_scene.TopBar.transform.Find("m_projectName").GetComponent<TMP_Text>();
+            InspectorHeader l_header = UnityEngine.Object.FindObjectsOfType<InspectorHeader>(true).Single();
+            void Save()
+            {
+                SceneJobTests.Click(l_scene.TopBar.SaveButton.gameObject);
+                SceneJobTests.RunUntil(() => l_title.text == "Unknown");
+            }
+            Host.Step(5);
+            Assert.Equal("Unknown", l_title.text);
+
+            Transform l_part = SceneJobTests.Primitive(l_scene, Vector3.zero);
+            Assert.Equal("Unknown*", l_title.text);
+            Save();
+            SceneJobTests.EnterSceneWindow();
+            NavigationSettingsTests.Pointer(l_scene, l_part.position, true);
+            Type(l_header.transform.Find("m_stringEditor").GetComponent<StringEditor>().Input, "Pump");
+            Assert.Equal(("Pump", "Unknown*"), (l_part.name, l_title.text));
+            Save();
+            SceneJobTests.Click(l_header.transform.Find("Delete").gameObject);
+            Assert.Equal("Unknown*", l_title.text);
+        }
+    }
+}

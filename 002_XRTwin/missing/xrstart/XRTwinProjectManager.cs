@@ -3,15 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using GARTATRO.RuntimeEditor;
 using LS.Tasks;
+using UnityEngine;
 
 namespace XRTwin
 {
     /// <summary>
-    /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid), the
-    /// current one, and project creation through CreateTask (a CreateXRTwinProjectTask).
+    /// XRTwin's projects under RootDirectory (one folder per project, named by its Guid, holding
+    /// its metadata), the current one and whether it has unsaved changes, and project creation
+    /// through CreateTask (a CreateXRTwinProjectTask).
     /// </summary>
     public partial class XRTwinProjectManager : DesktopProjectManager
     {
+        [SerializeField] private XRApplication m_application;
         private readonly Dictionary<string, XRTwinProject> m_projects = new Dictionary<string, XRTwinProject>();
         private string m_currentProjectId;
         private bool m_isDirty;
@@ -45,7 +48,28 @@ namespace XRTwin
             }
         }
 
-        /// <summary>Rescans RootDirectory: every sub-folder is a project named by its Guid.</summary>
+        /// <summary>
+        /// A part added, deleted or renamed in DESIGN (not while the mode changes) marks the current
+        /// project unsaved; in the launcher, where the scene is dropped, no project is.
+        /// </summary>
+        private void Start()
+        {
+            foreach (Data.IEntityManager l_manager in m_application.DataModel.Managers.All)
+            {
+                l_manager.EntitiesCreated += p_event => OnPartsChanged();
+                l_manager.EntitiesRemoved += p_entities => OnPartsChanged();
+                l_manager.EntitiesNameChanged += p_name => OnPartsChanged();
+            }
+            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered += () => IsDirty = false;
+        }
+
+        private void OnPartsChanged()
+        {
+            if (m_application.CurrentMode == XRApplicationMode.DESIGN && !m_application.ApplicationModeMachine.Processing)
+                IsDirty = true;
+        }
+
+        /// <summary>Rescans RootDirectory: every sub-folder holding a project's metadata is a project named by its Guid.</summary>
         public void UpdateProjectFolder()
         {
             m_projects.Clear();
@@ -53,8 +77,9 @@ namespace XRTwin
                 return;
             foreach (string l_folder in Directory.GetDirectories(RootDirectory))
             {
-                string l_guid = Path.GetFileName(l_folder);
-                m_projects[l_guid] = new XRTwinProject(RootDirectory, l_guid);
+                var l_project = new XRTwinProject(RootDirectory, Path.GetFileName(l_folder));
+                if (File.Exists(l_project.MetadataPath))
+                    m_projects[l_project.Guid] = l_project;
             }
         }
 

@@ -18,7 +18,11 @@ namespace XRTwin.Data
         }
 
         /// <summary>The body the joint hangs from; null for a free part or a joint without a parent body.</summary>
-        public Transform PartParent => KinematicsManager.GetPartParent(Target);
+        public Transform PartParent
+        {
+            get => KinematicsManager.GetPartParent(Target);
+            set => KinematicsManager.SetTargetParent(Target, value);
+        }
 
         /// <summary>The joint position the limits are measured from.</summary>
         public double ReferencePosition => KinematicsManager.GetPartAxisReferencePosition(Target);

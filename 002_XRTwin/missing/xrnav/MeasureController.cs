@@ -154,7 +154,8 @@ namespace XRTwin
 
         /// <summary>
         /// A click on a measure's delete button removes it, on one of its anchors starts dragging
-        /// it; on a part it sets the start anchor of a new measure, or the end of the one placed.
+        /// it; on a part it sets both anchors of a new measure (its end then follows the pointer),
+        /// or the end of the one placed.
         /// </summary>
         private void OnClick(UniversalRaycastHit[] p_hits)
         {
@@ -178,6 +179,7 @@ namespace XRTwin
             {
                 m_placedMeasure = CreateMeasure();
                 Attach(m_placedMeasure, true, l_hit);
+                Attach(m_placedMeasure, false, l_hit);
                 m_application.CursorSkinController.ToolTipText = "2. Click the end point of the measure";
                 return;
             }

@@ -23,6 +23,7 @@ namespace XRTwin.Tools
         private bool m_picking;
         private Color m_originalOutlineColor;
         private SceneEntity m_hoveredEntity;
+        private MouseInteractions m_interactions;
 
         public InteractiveTool Tool => InteractiveTool.OBJECTPICKER;
 
@@ -37,14 +38,21 @@ namespace XRTwin.Tools
         private void OnEnable()
         {
             m_toolsController.ToolChanged += OnToolChanged;
-            MouseInteractions interactions = m_toolsController.GetMouseInteractions(InteractiveTool.OBJECTPICKER);
-            interactions.Hover.ActionOnClosestHit += OnHover;
-            interactions.Click.ActionOnClosestHit += OnClick;
+            if (m_interactions != null)
+            {
+                m_interactions.Hover.ActionOnClosestHit += OnHover;
+                m_interactions.Click.ActionOnClosestHit += OnClick;
+            }
             Battlehub.RTCommon.IOC.Register<ObjectPickerController>(this);
         }
 
         private void Start()
         {
+            // Fetched here, after every Awake (ToolsController makes them in its own); OnEnable
+            // subscribes again once they are fetched.
+            m_interactions = m_toolsController.GetMouseInteractions(InteractiveTool.OBJECTPICKER);
+            m_interactions.Hover.ActionOnClosestHit += OnHover;
+            m_interactions.Click.ActionOnClosestHit += OnClick;
             // Captured before any tool change swaps in the picker color, so Reset can restore it.
             m_originalOutlineColor = Shader.GetGlobalColor(OutlineColorId);
         }

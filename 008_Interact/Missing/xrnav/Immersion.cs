@@ -41,8 +41,10 @@ namespace Interact.Immersion.Interaction
     /// <summary>
     /// Grabs the rigid body under the mouse in the desktop view through Camera: while the left
     /// button is held, the grabbed point follows the pointer at the depth it was grabbed at, the
-    /// body's pose written to its engine body (a body the simulation runs). OnDragRigidbody
-    /// reports a drag starting (true) and ending (false, also when disabled mid-drag).
+    /// body's pose written to its engine body (a body the simulation runs). Only a mobile body is
+    /// grabbed (its joint free or weldable, KinematicsManager's MOBILE): the engine holds a fixed or
+    /// jointed one. OnDragRigidbody reports a drag starting (true) and ending (false, also when
+    /// disabled mid-drag).
     /// </summary>
     public class DesktopCameraManipulator : MonoBehaviour
     {
@@ -83,6 +85,9 @@ namespace Interact.Immersion.Interaction
                 return;
             XdeRigidBody l_body = l_hit.collider.GetComponentInParent<XdeRigidBody>();
             if (l_body == null || l_body.Component?.ClientComponent == null)
+                return;
+            XdeJoint l_joint = l_body.GetComponent<XdeJoint>();
+            if (!(l_joint is XdeFreeJoint || l_joint is XdeWeldableJoint))
                 return;
             m_body = l_body;
             m_distance = l_hit.distance;

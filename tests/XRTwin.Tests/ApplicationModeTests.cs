@@ -28,7 +28,6 @@ namespace XRTwin.Tests
     public class ApplicationModeTests : IDisposable
     {
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-modes-" + Guid.NewGuid().ToString("N"));
-        private readonly List<string> m_errors = new List<string>();
 
         public ApplicationModeTests()
         {
@@ -36,20 +35,9 @@ namespace XRTwin.Tests
             Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
             // The main thread's context: the program's async work (saves, loads) continues in the frames.
             Host.Start();
-            UnityEngine.Application.logMessageReceived += OnLog;
         }
 
-        public void Dispose()
-        {
-            UnityEngine.Application.logMessageReceived -= OnLog;
-            SynchronizationContext.SetSynchronizationContext(null);
-        }
-
-        private void OnLog(string p_message, string p_stack, LogType p_type)
-        {
-            if (p_type == LogType.Exception || p_type == LogType.Error)
-                m_errors.Add(p_message);
-        }
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
         private static XRApplicationMode Switch(MainScene p_scene, XRApplicationMode p_mode)
         {
@@ -66,7 +54,7 @@ namespace XRTwin.Tests
         {
             MainScene l_scene = MainScene.Build(m_root);
 
-            Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
+            Assert.Equal("", SceneJobTests.Errors);
             Assert.Equal(XRApplicationMode.LAUNCHER, l_scene.Application.CurrentMode);
             Assert.Equal(NetworkMode.SOLO, l_scene.Application.CurrentNetworkMode);
             Assert.Contains(l_scene.Controller, l_scene.Application.CommandHandlers);
@@ -100,7 +88,7 @@ namespace XRTwin.Tests
             Assert.Equal(XRApplicationMode.REPORTING, Switch(l_scene, XRApplicationMode.DESIGN));
             Assert.Equal(XRApplicationMode.LAUNCHER, Switch(l_scene, XRApplicationMode.LAUNCHER));
             Assert.Throws<InvalidOperationException>(() => l_scene.Application.ApplicationModeMachine.AddToTransition(XRApplicationMode.DESIGN, XRApplicationMode.REPORTING, null));
-            Assert.True(m_errors.Count == 0, string.Join("\n---\n", m_errors));
+            Assert.Equal("", SceneJobTests.Errors);
         }
 
         [Fact]

@@ -213,36 +213,48 @@ namespace XRTwin.Tests
         }
 
         [Fact]
-        public void InSimulationADraggedPhysicalPartFollowsThePointerAndTheManipulatorReportsTheGrabAndTheRelease()
+        public void InSimulationADraggedMobilePartFollowsThePointerAndTheManipulatorReportsTheGrabAndTheReleaseWhileAFixedPartStays()
         {
             SceneJobTests.OpenNewProject(m_scene);
             Transform l_crate = SceneJobTests.Primitive(m_scene, Vector3.zero, "CUBE");
+            Transform l_stand = SceneJobTests.Primitive(m_scene, new Vector3(0, -2, 0), "CUBE");
             SceneJobTests.Physicalise(m_scene, l_crate.gameObject, KinematicsManager.PartType.MOBILE);
+            SceneJobTests.Physicalise(m_scene, l_stand.gameObject, KinematicsManager.PartType.FIXED);
             SceneJobTests.GoToSimulation(m_scene);
-            XdeRigidBody l_body = l_crate.GetComponent<XdeRigidBody>();
-            SceneJobTests.RunUntil(() => l_body.Component?.ClientComponent != null);
+            XdeRigidBody l_body = l_crate.GetComponent<XdeRigidBody>(), l_standBody = l_stand.GetComponent<XdeRigidBody>();
+            SceneJobTests.RunUntil(() => l_body.Component?.ClientComponent != null && l_standBody.Component?.ClientComponent != null);
             Assert.Equal(InteractiveTool.MANIPULATION, Tools.CurrentTool);
             var l_events = new List<bool>();
             UnityEngine.Object.FindObjectOfType<DesktopCameraManipulatorTool>().GetComponentInChildren<DesktopCameraManipulator>().OnDragRigidbody += l_events.Add;
             Camera l_camera = m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera;
-            Vector3 l_start = l_crate.position;
+            Vector3 l_start = l_crate.position, l_standStart = l_stand.position;
+            // Pressed on the part, moved by 200,100 px, released: the part's position while held.
+            Vector3 Drag(Transform p_part)
+            {
+                Host.MousePosition(l_camera.WorldToScreenPoint(p_part.GetComponent<Collider>().bounds.center - new Vector3(0, 0, 0.5f)));
+                Host.KeyDown(KeyCode.Mouse0);
+                Host.Step();
+                Host.MousePosition(Input.mousePosition + new Vector3(200, 100, 0));
+                Host.Step(2);
+                Vector3 l_held = p_part.position;
+                Host.KeyUp(KeyCode.Mouse0);
+                Host.Step();
+                Host.MousePosition(Vector3.zero);
+                Host.Step(2);
+                return l_held;
+            }
 
-            Host.MousePosition(l_camera.WorldToScreenPoint(l_crate.GetComponent<Collider>().bounds.center - new Vector3(0, 0, 0.5f)));
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            Assert.Equal(new[] { true }, l_events);
-            Host.MousePosition(Input.mousePosition + new Vector3(200, 100, 0));
-            Host.Step(2);
-            Vector3 l_dragged = l_crate.position;
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
-            Host.MousePosition(Vector3.zero);
-            Host.Step(2);
-
+            Vector3 l_dragged = Drag(l_crate);
             Assert.Equal(new[] { true, false }, l_events);
             Assert.True(Vector3.Distance(l_start, l_dragged) > 0.5f, l_dragged.ToString());
             Assert.True(Vector3.Distance(l_dragged, l_body.Component.ClientComponent.position.position) < 1e-4f);
             Assert.Equal(l_dragged, l_crate.position);
+
+            // The engine holds a fixed part: no grab, it and its engine body stay.
+            Assert.Equal(l_standStart, Drag(l_stand));
+            Assert.Equal(new[] { true, false }, l_events);
+            Assert.Equal(l_standStart, l_stand.position);
+            Assert.True(Vector3.Distance(l_standStart, l_standBody.Component.ClientComponent.position.position) < 1e-4f);
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Interact.Immersion.Interaction;
 using RalmeTor.Core;
 using RalmeTor.Studio;
 using TMPro;
@@ -16,8 +14,8 @@ namespace XRTwin.Tests
 {
     /// <summary>
     /// Issue 51's jobs through the main scene and the pointer: the physics panel's parent picker, the
-    /// measure's first click, the object picker whatever its wake order, and the desktop drag of a
-    /// fixed part in SIMULATION.
+    /// measure's first click and the object picker whatever its wake order (the desktop drag of a fixed
+    /// part in SIMULATION: MenusPickersAndKeysTests).
     /// </summary>
     public class PickerMeasureDragTests : IDisposable
     {
@@ -25,22 +23,19 @@ namespace XRTwin.Tests
 
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
-        /// <summary>The errors and exceptions logged since the host was reset (the scene built).</summary>
-        private static string Errors => string.Join("\n---\n", Debug.Logs.Where(p_log => p_log.Type == LogType.Exception || p_log.Type == LogType.Error));
-
         /// <summary>The physics panel's parent field.</summary>
         private static Transform ParentField => UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform.Find("m_parentType");
 
         private static void ClickPart(MainScene p_scene, Transform p_part) => NavigationSettingsTests.Pointer(p_scene, p_part.GetComponent<Collider>().bounds.center, true);
 
-        /// <summary>A fixed cube and a hinged one beside it; the hinged one clicked, then its parent field's picker, then the fixed one.</summary>
+        /// <summary>A fixed cube and a mobile one beside it; the mobile one clicked, then its parent field's picker, then the fixed one.</summary>
         private static (Transform Base, Transform Arm) PickParent(MainScene p_scene)
         {
             Transform l_camera = p_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
             Transform l_base = SceneJobTests.Primitive(p_scene, -1.5f * l_camera.right, "CUBE");
             Transform l_arm = SceneJobTests.Primitive(p_scene, 1.5f * l_camera.right, "CUBE");
             SceneJobTests.Physicalise(p_scene, l_base.gameObject, KinematicsManager.PartType.FIXED);
-            SceneJobTests.Physicalise(p_scene, l_arm.gameObject, KinematicsManager.PartType.HINGE);
+            SceneJobTests.Physicalise(p_scene, l_arm.gameObject, KinematicsManager.PartType.MOBILE);
             SceneJobTests.EnterSceneWindow();
             ClickPart(p_scene, l_arm);
             SceneJobTests.Click(ParentField.Find("m_pickerToggle").gameObject);
@@ -58,13 +53,13 @@ namespace XRTwin.Tests
             Assert.Same(l_base, KinematicsManager.GetPartParent(l_arm));
             Assert.Equal("Cube", ParentField.Find("m_label").GetComponent<TMP_Text>().text);
             SceneJobTests.SaveAndReopen(l_scene);
-            // Both cubes are named Cube: the arm is the hinged one.
-            Transform l_reopened = l_scene.SceneObjects.GetComponentInChildren<XdeHingeJoint>().transform;
+            // Both cubes are named Cube: the arm is the mobile one.
+            Transform l_reopened = l_scene.SceneObjects.GetComponentInChildren<XdeWeldableJoint>().transform;
             SceneJobTests.EnterSceneWindow();
             ClickPart(l_scene, l_reopened);
             Assert.NotNull(KinematicsManager.GetPartParent(l_reopened)?.GetComponent<XdeFixedJoint>());
             Assert.Equal("Cube", ParentField.Find("m_label").GetComponent<TMP_Text>().text);
-            Assert.Equal("", Errors);
+            Assert.Equal("", SceneJobTests.Errors);
         }
 
         /// <summary>The tools controller's object woken after the picker's: the picker enabled before ToolsController's Awake.</summary>
@@ -82,7 +77,7 @@ namespace XRTwin.Tests
             var (l_base, l_arm) = PickParent(l_scene);
 
             Assert.Same(l_base, KinematicsManager.GetPartParent(l_arm));
-            Assert.Equal("", Errors);
+            Assert.Equal("", SceneJobTests.Errors);
         }
 
         [Fact]
@@ -99,34 +94,6 @@ namespace XRTwin.Tests
             MeasureLine l_measure = Assert.Single(UnityEngine.Object.FindObjectOfType<MeasureController>().GetComponentsInChildren<MeasureLine>());
             // Below 1 m the label is in millimetres (the scene's MeasureLine prefab).
             Assert.Equal("0 mm", l_measure.GetComponentInChildren<TMP_Text>(true).text);
-        }
-
-        [Fact]
-        public void InSimulationADraggedFixedPartAndItsEngineBodyStayWhereTheyAre()
-        {
-            MainScene l_scene = SceneJobTests.Build(m_root);
-            SceneJobTests.OpenNewProject(l_scene);
-            Transform l_stand = SceneJobTests.Primitive(l_scene, Vector3.zero, "CUBE");
-            SceneJobTests.Physicalise(l_scene, l_stand.gameObject, KinematicsManager.PartType.FIXED);
-            SceneJobTests.GoToSimulation(l_scene);
-            XdeRigidBody l_body = l_stand.GetComponent<XdeRigidBody>();
-            SceneJobTests.RunUntil(() => l_body.Component?.ClientComponent != null);
-            var l_events = new List<bool>();
-            UnityEngine.Object.FindObjectOfType<DesktopCameraManipulatorTool>().GetComponentInChildren<DesktopCameraManipulator>().OnDragRigidbody += l_events.Add;
-            Camera l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera;
-            Vector3 l_start = l_stand.position;
-
-            Host.MousePosition(l_camera.WorldToScreenPoint(l_stand.GetComponent<Collider>().bounds.center));
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            Host.MousePosition(Input.mousePosition + new Vector3(200, 100, 0));
-            Host.Step(2);
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
-
-            Assert.Empty(l_events);
-            Assert.Equal(l_start, l_stand.position);
-            Assert.True(Vector3.Distance(l_start, l_body.Component.ClientComponent.position.position) < 1e-4f);
         }
     }
 }

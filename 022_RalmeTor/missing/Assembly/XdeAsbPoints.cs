@@ -64,8 +64,9 @@ namespace RalmeTor.Assembly
         }
 
         /// <summary>
-        /// Sets the part's weldable joint between its body and the body it is mounted on (the
-        /// first rigid body above it, the world when none), welded as the joint says at start.
+        /// Sets the part's weldable joint between its body and its parent body (the one set on the
+        /// joint, else the first rigid body above it, the world when none), welded as the joint says
+        /// at start.
         /// </summary>
         public void SetJointTypeAndParent()
         {
@@ -73,7 +74,8 @@ namespace RalmeTor.Assembly
             if (joint == null)
                 return;
             joint.childBody = GetComponent<XdeRigidBody>();
-            joint.parentBody = transform.parent != null ? transform.parent.GetComponentInParent<XdeRigidBody>() : null;
+            if (joint.parentBody == null)
+                joint.parentBody = transform.parent != null ? transform.parent.GetComponentInParent<XdeRigidBody>() : null;
             IsWelded = joint.weldAtStart;
             WeldParent = joint.parentBody != null ? joint.parentBody.transform : null;
         }

@@ -40,7 +40,7 @@ namespace RalmeTor.Studio.Tests
             Assert.True(bounds.min.x <= 0 && bounds.max.x >= 1 && bounds.size.x <= 1.1f, bounds.ToString());
         }
 
-        /// <summary>A mobile cube in Simulation, a velocity monitor added on it with SpeedPopup.</summary>
+        /// <summary>A mobile cube in Simulation, a velocity monitor added on it with SpeedPopup, the simulation restarted (Simulation menu's Stop and Start) to run it.</summary>
         static Transform MonitoredPart()
         {
             Start(Mode.PREPARATION);
@@ -51,33 +51,38 @@ namespace RalmeTor.Studio.Tests
             Find<ObjectManager>().SelectTarget(part);
             speed.OnAddRigidBodyVelocityMonitor();
             speed.ClosePopup();
-            return part;
-        }
-
-        // SpeedPopup OnAddRigidBodyVelocityMonitor on a part in Simulation; the Simulation menu's Stop and Start: the restarted
-        // simulation runs the monitor and shows its indicator (VelocityManager), and SpeedDisplayerPopup shows the monitor's
-        // velocity (none: the engine stand-in moves no body)
-        [Fact]
-        public void SpeedDisplayerShowsAMonitorAddedInSimulationOnceItRestarts()
-        {
-            var part = MonitoredPart();
             var scene = Find<XdeScene>();
             StudioScenes.Click("GUI/SimulationMenu/StopButton");
             Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
             StudioScenes.Click("GUI/SimulationMenu/StartButton");
             Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.RUNNING, 300), "state: " + scene.SimulationState);
+            return part;
+        }
 
+        // SpeedPopup OnAddRigidBodyVelocityMonitor on a part in Simulation, the simulation restarted: it runs the monitor and
+        // shows its indicator (VelocityManager), and SpeedDisplayerPopup shows the monitor's velocity: the part's dragged
+        // along x at 0.05 m a frame, then 0 once it is left still
+        [Fact]
+        public void SpeedDisplayerShowsAMonitorAddedInSimulationOnceItRestarts()
+        {
+            var part = MonitoredPart();
             Assert.NotNull(part.GetComponent<Core.Monitoring.XdeRigidBodyVelocityMonitor>().Component.ClientComponent);
             Assert.NotNull(part.Find(part.name + " Velocity Indicator"));
             var popup = Open<SpeedDisplayerPopup>("SimulationMenu");
             Host.Step();
             string Shown(string path) => Text(popup, "Container/" + path).text;
             Assert.Equal("1/1 " + part.name, Shown("Id") + "/" + Shown("Count") + " " + Shown("Valid/Target/TargetName"));
-            Assert.Equal("0.000 0.000 0.000", Shown("Valid/SpeedIndicator/Value") + " " + Shown("Valid/LinearVelocityIndicator/aroundX/Value") + " " + Shown("Valid/AngularVelocityIndicator/aroundZ/Value"));
+            string Speeds() => Shown("Valid/SpeedIndicator/Value") + " " + Shown("Valid/LinearVelocityIndicator/aroundX/Value") + " " + Shown("Valid/AngularVelocityIndicator/aroundZ/Value");
+            Drag(part, 10, 0.05f);
+            string speed = (0.05f / Host.DeltaTime).ToString("F3");
+            Assert.Equal(speed + " " + speed + " 0.000", Speeds());
+            Host.Step(2);
+            Assert.Equal("0.000 0.000 0.000", Speeds());
         }
 
-        // SpeedPopup OnAddRigidBodyVelocityMonitor; LogPopup (main menu): the monitor's row ticked, OnStartRecordingLog, frames,
-        // OnStopRecordingLog -> the velocity rows hold the twist's numbers
+        // SpeedPopup OnAddRigidBodyVelocityMonitor, the simulation restarted; LogPopup (main menu): the monitor's row ticked,
+        // OnStartRecordingLog, the part dragged along x at 0.05 m a frame then left still, OnStopRecordingLog -> the velocity
+        // rows hold the twist's numbers
         [Fact]
         public void LogPopupRecordsTheVelocityMonitorsNumbers()
         {
@@ -86,13 +91,14 @@ namespace RalmeTor.Studio.Tests
             Host.Step();
             Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).isOn = true;
             log.OnStartRecordingLog();
+            Drag(part, 5, 0.05f);
             Host.Step(2);
             log.OnStopRecordingLog();
 
             string text = (string)typeof(LogPopup).GetField("log", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
             var rows = text.Split('\n').Where(r => r.Contains(",velocity,")).ToArray();
-            Assert.NotEmpty(rows);
-            Assert.All(rows, r => Assert.EndsWith(",velocity,(0.000 0.000 0.000) (0.000 0.000 0.000)", r));
+            Assert.Contains(rows, r => r.EndsWith(",velocity,(0.000 0.000 0.000) (" + (0.05f / Host.DeltaTime).ToString("F3") + " 0.000 0.000)"));
+            Assert.EndsWith(",velocity,(0.000 0.000 0.000) (0.000 0.000 0.000)", rows.Last());
         }
     }
 }

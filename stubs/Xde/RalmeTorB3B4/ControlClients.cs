@@ -1,9 +1,10 @@
 // Stands in for the XDE engine's core client components behind RalmeTor.Core's controllers,
 // couplings, monitors, manipulators and devices: the parameters the unity component sets and the
 // commands it writes are kept in memory; what a monitor reads is what the engine would measure,
-// taken from the stand-in bodies and joints (joint value, nearest body origins) or left for the
-// engine to set (velocity, throughput). The devices (space mouse, OpenVR, Kinect) have no hardware:
-// they report no motion and no tracker; the Kinect sees only the bodies the host stands before it.
+// taken from the stand-in bodies and joints (joint value, nearest body origins, the velocity of a
+// body whose poses are written) or left for the engine to set (other bodies' velocity, throughput).
+// The devices (space mouse, OpenVR, Kinect) have no hardware: they report no motion and no tracker;
+// the Kinect sees only the bodies the host stands before it.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using cysario.unity.math;
@@ -60,13 +61,43 @@ namespace xde.client.core
         public void write_velocity(Vector3 value, bool immediate) { velocity = value; }
     }
 
+    /// <summary>
+    /// The body's velocity in the world frame (angular rad/s, linear m/s). The stand-in engine integrates nothing: while
+    /// the project writes the body's pose (it writes and reads each frame's step), the velocity is the change of that pose
+    /// between two reads over the Unity time between them; a body whose pose was not written reads `velocity`, what the
+    /// engine would integrate (0: nothing sets it but a test playing the engine).
+    /// </summary>
     public class RigidBodyVelocityMonitor : ClientComponent
     {
         public RigidBody p_body;
-        /// <summary>The body's velocity, as the engine integrates it.</summary>
         public Twist velocity;
 
-        public void read_velocity(ref Twist value) { value = velocity; }
+        RigidBody m_read;
+        Displacement m_pose;
+        float m_time;
+        Twist? m_moving;
+
+        public void read_velocity(ref Twist value)
+        {
+            if (p_body != m_read || Time.time != m_time) // a second read in the same frame gives the first's
+            {
+                float dt = Time.time - m_time;
+                bool moved = p_body != null && p_body == m_read && dt > 0 && (p_body.position.position != m_pose.position || p_body.position.rotation != m_pose.rotation);
+                m_moving = moved ? Between(m_pose, p_body.position, dt) : (Twist?)null;
+                m_read = p_body;
+                m_pose = p_body?.position ?? Displacement.identity;
+                m_time = Time.time;
+            }
+            value = m_moving ?? velocity;
+        }
+
+        static Twist Between(Displacement from, Displacement to, float dt)
+        {
+            Quaternion turn = to.rotation * Quaternion.Inverse(from.rotation); // in the world frame, the shorter way
+            Vector3 axis = new Vector3(turn.x, turn.y, turn.z) * (turn.w < 0 ? -1 : 1);
+            float sin = axis.magnitude, angle = 2 * (float)System.Math.Atan2(sin, Mathf.Abs(turn.w));
+            return new Twist(sin > 0 ? axis * (angle / sin / dt) : Vector3.zero, (to.position - from.position) / dt);
+        }
     }
 
     public class JointMonitor : ClientComponent

@@ -200,18 +200,19 @@ public static class StudioScenes
             }
         });
         // the custom velocity provider manipulator ManipulationPopup creates (a prefab; name is a guess): the velocity
-        // its panel types drives the body it manipulates, for the client its player picks
+        // its panel types drives the body it manipulates, for the client its player picks; here and below the velocity
+        // provider is the one the script's [RequireComponent] added (the script is added first)
         var manipulators = tools.GetComponent<ManipulatorManager>();
         manipulators.velocityProviderTemplate = Host.Prefab("VelocityProviderManipulator", go =>
-            go.AddComponent<XdeCustomVelocityProvider>().velocityProvider = VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM));
+            go.AddComponent<XdeCustomVelocityProvider>().velocityProvider = VelocityManipulator(go, go.GetComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM));
         // the other manipulators it creates (prefabs; names are guesses): the keys, a space mouse or the VR controllers'
         // axes drive the velocity; the haptic arm holds the body
         manipulators.keyboardTemplate = Host.Prefab("KeyboardManipulator", go =>
-            go.AddComponent<XdeCustomKeyboard>().velocityProvider = VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.KEYBOARD_VBM));
+            go.AddComponent<XdeCustomKeyboard>().velocityProvider = VelocityManipulator(go, go.GetComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.KEYBOARD_VBM));
         manipulators.spacemouseTemplate = Host.Prefab("SpacemouseManipulator", go =>
             VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeSpaceMouse>(), ManipulatorManager.MANIPULATOR_TYPE.SPACEMOUSE_VBM));
         manipulators.steamVRTemplate = Host.Prefab("SteamVrManipulator", go =>
-            go.AddComponent<XdeSteamVrVelocityManipulator>().velocityProvider = VelocityManipulator(go, go.AddComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.STEAM_VR_VBM));
+            go.AddComponent<XdeSteamVrVelocityManipulator>().velocityProvider = VelocityManipulator(go, go.GetComponent<RalmeTor.Core.XdeVelocityProvider>(), ManipulatorManager.MANIPULATOR_TYPE.STEAM_VR_VBM));
         manipulators.virtuoseTemplate = Host.Prefab("VirtuoseManipulator", go =>
         {
             go.AddComponent<RalmeTor.Haptic.XdeHapticManipulator>().device = go.AddComponent<RalmeTor.Haptic.XdeVirtuose>();

@@ -157,7 +157,8 @@ namespace RalmeTor.Studio.Tests
         // ManipulationPopup: a custom velocity provider manipulator created in Preparation (OnCreateManipulator), its target
         // picked (the part, in secondary selection), then a keyboard manipulator (its panel showing its keys); under the
         // Simulation menu the first one's attach/detach panel: Detach and Attach
-        // (ManipulatorManager) let go of the part's body in the engine and take it again; the typed velocity reaches the engine
+        // (ManipulatorManager) let go of the part's body in the engine and take it again; the typed velocity reaches the engine,
+        // and so does the keyboard manipulator's (its one velocity provider) while the right arrow key is held
         [Fact]
         public void ManipulatorAttachesAndDetachesItsPartInSimulation()
         {
@@ -190,6 +191,12 @@ namespace RalmeTor.Studio.Tests
             Field(popup, "Manipulator/Valid/VelocityProvider/Inputs/Linear/ValueX").text = "0.25"; // the velocity that drives the part
             popup.OnChangeCVPVelocity();
             Assert.True(Until(() => client.device_velocity.linearVelocity.x == 0.25f));
+            var keys = objects.sceneObjects.GetComponentInChildren<XdeCustomKeyboard>();
+            Assert.Same(Assert.Single(keys.GetComponents<XdeVelocityProvider>()), keys.velocityProvider);
+            var keysClient = keys.GetComponent<XdeVelocityBasedManipulator>().Component.ClientComponent;
+            Host.KeyDown(KeyCode.RightArrow);
+            Assert.True(Until(() => keysClient.device_velocity.linearVelocity == new Vector3(keys.linearSpeed, 0, 0)));
+            Host.KeyUp(KeyCode.RightArrow);
         }
 
         // CameraPopup: three additional cameras created in Preparation (OnCreateCamera), named, the first two with their window

@@ -43,6 +43,7 @@ namespace XRTwin.UI
         private void Start()
         {
             m_treeView.ItemDataBinding += ShowName;
+            m_treeView.ItemDataBinding += p_row => p_row.CanDrag = (p_row.Item as Entity)?.HierarchyConfiguration.canDrag ?? true;
             foreach (IEntityManager l_manager in m_application.DataModel.Managers.All)
                 l_manager.EntitiesNameChanged += p_name => m_treeView.Rows.ToList().ForEach(ShowName);
             m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
@@ -177,7 +178,9 @@ namespace XRTwin.UI
 
     /// <summary>
     /// A drag of hierarchy rows: Do runs the move (the tree's move, given with the model's
-    /// insert and invalidate it is undone with by the editor's undo, which XRTwin does not use).
+    /// insert and invalidate it is undone with by the editor's undo, which XRTwin does not use),
+    /// then each moved entity's transform data takes its scene object's new local pose (the object
+    /// keeps its world pose under its new parent), which a save writes.
     /// </summary>
     public class ReparentAction
     {
@@ -188,6 +191,11 @@ namespace XRTwin.UI
             m_move = p_move;
         }
 
-        public void Do(SceneEntity p_destination, SceneEntity[] p_items, ItemDropAction p_action) => m_move(p_destination, p_items, p_action);
+        public void Do(SceneEntity p_destination, SceneEntity[] p_items, ItemDropAction p_action)
+        {
+            m_move(p_destination, p_items, p_action);
+            foreach (SceneEntity l_item in p_items)
+                l_item.RefreshTransformHandler();
+        }
     }
 }

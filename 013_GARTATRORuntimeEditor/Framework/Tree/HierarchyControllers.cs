@@ -5,9 +5,10 @@ using Battlehub.UIControls;
 namespace GARTATRO.RuntimeEditor
 {
     /// <summary>
-    /// Binds an item model to a TreeView: the view's rows follow the model, and dropping rows
-    /// moves the items in the model (last child of the target, or before/after it). The view is
-    /// filled by its first refresh, once the controller (a derived one included) is made.
+    /// Binds an item model to a TreeView: the view's rows follow the model (its roots are the
+    /// model's, which the controller's answer for the roots may change), and dropping rows moves
+    /// the items in the model (last child of the target, or before/after it). The view is filled
+    /// by its first refresh, once the controller (a derived one included) is made.
     /// </summary>
     public class BaseHierarchyController<T> where T : class
     {
@@ -17,6 +18,7 @@ namespace GARTATRO.RuntimeEditor
         {
             Model = p_model;
             m_treeView = p_treeView;
+            m_treeView.RootItems = () => Model.GetChildren(null);
             m_treeView.ItemExpanding += OnItemExpanding;
             m_treeView.ItemDrop += (p_target, p_items, p_action) => MoveItems(p_target as T, p_items.Cast<T>().ToArray(), p_action);
             Model.Changed += m_treeView.Refresh;

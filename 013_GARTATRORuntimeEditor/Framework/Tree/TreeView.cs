@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Battlehub.UIControls;
@@ -17,10 +18,11 @@ namespace GARTATRO.RuntimeEditor
         void SetHighlightColor(Color p_color);
     }
 
-    /// <summary>Row state the tree view sets: depth in the tree and expansion.</summary>
+    /// <summary>Row state the tree view sets: depth in the tree, children and expansion.</summary>
     public class TreeViewItemData
     {
         public int Depth;
+        public bool HasChildren;
         public bool IsExpanded;
     }
 
@@ -58,14 +60,16 @@ namespace GARTATRO.RuntimeEditor
 
     /// <summary>
     /// One row of a TreeView: the item it shows, its text, its depth (indent) and expansion,
-    /// whether it can be selected, and its look (ItemDelegate). A click on it is its tree's
-    /// ItemClick.
+    /// whether it can be selected or dragged, and its look (ItemDelegate). A click on it is its
+    /// tree's ItemClick; its expander, shown while its item has children, expands and collapses
+    /// it; dragged, then released over another row (or the tree's empty space), it is dropped there.
     /// </summary>
-    public abstract class AbstractTreeViewItem : MonoBehaviour, IPointerClickHandler
+    public abstract class AbstractTreeViewItem : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler, IDragHandler, IPointerUpHandler
     {
         [SerializeField] private float m_indentWidth = 15f;
         [SerializeField] private RectTransform m_indented = null;
         [SerializeField] private TMP_Text m_text = null;
+        [SerializeField] private Toggle m_expander = null;
 
         protected TreeViewItemData m_treeViewItemData = new TreeViewItemData();
         private object m_item;
@@ -82,6 +86,7 @@ namespace GARTATRO.RuntimeEditor
 
         public abstract IItemDelegate ItemDelegate { get; }
         public bool CanBeSelected { get; set; } = true;
+        public bool CanDrag { get; set; } = true;
 
         /// <summary>What the row shows of its item (its controller binds it: TreeView.ItemDataBinding).</summary>
         public string Text
@@ -90,18 +95,35 @@ namespace GARTATRO.RuntimeEditor
             set { if (m_text != null) m_text.text = value; }
         }
         public int Depth => m_treeViewItemData.Depth;
+        public bool HasChildren => m_treeViewItemData.HasChildren;
         public bool IsExpanded => m_treeViewItemData.IsExpanded;
 
-        private void Awake() => AwakeOverride();
+        private TreeView Tree => GetComponentInParent<TreeView>();
+
+        private void Awake()
+        {
+            if (m_expander != null)
+                m_expander.onValueChanged.AddListener(p_isOn => Tree?.SetExpanded(Item, p_isOn));
+            AwakeOverride();
+        }
 
         protected virtual void AwakeOverride() { }
 
-        public void OnPointerClick(PointerEventData p_eventData) => GetComponentInParent<TreeView>()?.Click(this, p_eventData);
+        public void OnPointerClick(PointerEventData p_eventData) => Tree?.Click(this, p_eventData);
+        public void OnPointerEnter(PointerEventData p_eventData) => Tree?.PointerEnter(this);
+        public void OnPointerExit(PointerEventData p_eventData) => Tree?.PointerExit(this);
+        public void OnDrag(PointerEventData p_eventData) => Tree?.Drag(this);
+        public void OnPointerUp(PointerEventData p_eventData) => Tree?.EndDrag();
 
-        internal void SetState(int p_depth, bool p_isExpanded)
+        internal void SetState(int p_depth, bool p_hasChildren, bool p_isExpanded)
         {
             m_treeViewItemData.Depth = p_depth;
-            m_treeViewItemData.IsExpanded = p_isExpanded;
+            m_treeViewItemData.HasChildren = p_hasChildren;
+            m_treeViewItemData.IsExpanded = p_hasChildren && p_isExpanded;
+            if (m_expander == null)
+                return;
+            m_expander.gameObject.SetActive(p_hasChildren);
+            m_expander.SetIsOnWithoutNotify(IsExpanded);
         }
 
         /// <summary>Moves the row's indented part right by Depth indent widths.</summary>
@@ -125,11 +147,14 @@ namespace GARTATRO.RuntimeEditor
 
     /// <summary>
     /// Shows a tree of items as rows (depth first, children of expanded items only), one row
-    /// object each from m_itemPrefab. Its controller fills it through ItemExpanding and binds each
-    /// row to its item through ItemDataBinding; Drop asks the controller to move items; a row
-    /// clicked is ItemClick (its selection controller selects it).
+    /// object each from m_itemPrefab. Its controller fills it through ItemExpanding (the roots'
+    /// request starts from RootItems, which a handler may change or leave) and binds each row to
+    /// its item through ItemDataBinding; Drop asks the controller to move items; a row clicked is
+    /// ItemClick (its selection controller selects it). Rows dragged (the selection, when the row
+    /// is selected) and released over another row drop on it as its last children; released over
+    /// the tree's empty space, they drop on no item (ItemDropAction.None).
     /// </summary>
-    public class TreeView : MonoBehaviour
+    public class TreeView : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         [SerializeField] private AbstractTreeViewItem m_itemPrefab = null;
         [SerializeField] private Transform m_content = null;
@@ -137,6 +162,12 @@ namespace GARTATRO.RuntimeEditor
         private readonly List<AbstractTreeViewItem> m_rows = new List<AbstractTreeViewItem>();
         private readonly HashSet<object> m_expanded = new HashSet<object>();
         private readonly List<object> m_selection = new List<object>();
+        private bool m_isPointerOver;
+        private AbstractTreeViewItem m_pointerRow;
+        private object[] m_dragged;
+
+        /// <summary>The root items (its controller gives its model's).</summary>
+        public Func<IEnumerable> RootItems { get; set; }
 
         /// <summary>Asks for the children of an item (null: the roots).</summary>
         public event EventHandler<VirtualizingItemExpandingArgs> ItemExpanding;
@@ -154,32 +185,49 @@ namespace GARTATRO.RuntimeEditor
 
         public bool IsExpanded(object p_item) => m_expanded.Contains(p_item);
 
-        public void Expand(object p_item)
+        public void Expand(object p_item) => SetExpanded(p_item, true);
+
+        public void Collapse(object p_item) => SetExpanded(p_item, false);
+
+        /// <summary>Expands or collapses p_item's row (its expander's toggle).</summary>
+        public void SetExpanded(object p_item, bool p_isExpanded)
         {
-            m_expanded.Add(p_item);
+            if (p_isExpanded)
+                m_expanded.Add(p_item);
+            else
+                m_expanded.Remove(p_item);
             Refresh();
         }
 
-        /// <summary>Rebuilds the rows from the controller's answer to ItemExpanding.</summary>
+        /// <summary>
+        /// Rebuilds the rows from the controller's answer to ItemExpanding. Selected items without a
+        /// row (under a collapsed row) stay selected: their rows show it once shown.
+        /// </summary>
         public void Refresh()
         {
             foreach (AbstractTreeViewItem row in m_rows)
                 DestroyImmediate(row.gameObject);
             m_rows.Clear();
-            AddRows(null, 0);
-            m_selection.RemoveAll(item => GetTreeViewItem(item) == null);
+            m_pointerRow = null;
+            AddRows(Children(null, RootItems?.Invoke()), 0);
             foreach (AbstractTreeViewItem row in m_rows)
                 if (m_selection.Contains(row.Item))
                     row.ItemDelegate?.ShowSelection();
         }
 
-        private void AddRows(object p_parent, int p_depth)
+        /// <summary>The controller's answer to ItemExpanding for p_parent (null: the roots), starting from p_default.</summary>
+        private IEnumerable Children(object p_parent, IEnumerable p_default = null)
         {
-            var args = new VirtualizingItemExpandingArgs(p_parent);
+            var args = new VirtualizingItemExpandingArgs(p_parent) { Children = p_default };
             ItemExpanding?.Invoke(this, args);
-            if (args.Children == null)
+            return args.Children;
+        }
+
+        private void AddRows(IEnumerable p_items, int p_depth)
+        {
+            if (p_items == null)
                 return;
-            foreach (object child in args.Children)
+            foreach (object child in p_items)
             {
                 AbstractTreeViewItem row = m_itemPrefab != null
                     ? Instantiate(m_itemPrefab, m_content != null ? m_content : transform)
@@ -187,12 +235,13 @@ namespace GARTATRO.RuntimeEditor
                 if (m_itemPrefab == null)
                     row.transform.SetParent(m_content != null ? m_content : transform, false);
                 row.gameObject.SetActive(true);
-                row.SetState(p_depth, m_expanded.Contains(child));
+                List<object> children = Children(child)?.Cast<object>().ToList();
+                row.SetState(p_depth, children?.Count > 0, m_expanded.Contains(child));
                 row.Item = child;
                 ItemDataBinding?.Invoke(row);
                 m_rows.Add(row);
                 if (row.IsExpanded)
-                    AddRows(child, p_depth + 1);
+                    AddRows(children, p_depth + 1);
             }
         }
 
@@ -215,5 +264,42 @@ namespace GARTATRO.RuntimeEditor
 
         /// <summary>Drops p_items on p_target (null: the root) with the given placement.</summary>
         public void Drop(object[] p_items, object p_target, ItemDropAction p_action) => ItemDrop?.Invoke(p_target, p_items, p_action);
+
+        public void OnPointerEnter(PointerEventData p_eventData) => m_isPointerOver = true;
+
+        public void OnPointerExit(PointerEventData p_eventData) => m_isPointerOver = false;
+
+        /// <summary>The pointer entered p_row (so the tree too, as the pointer events reach the row's parents).</summary>
+        internal void PointerEnter(AbstractTreeViewItem p_row)
+        {
+            m_pointerRow = p_row;
+            m_isPointerOver = true;
+        }
+
+        internal void PointerExit(AbstractTreeViewItem p_row)
+        {
+            if (m_pointerRow == p_row)
+                m_pointerRow = null;
+        }
+
+        /// <summary>p_row dragged: its drag takes the selection (what of it can be dragged) if it is selected, else its item alone.</summary>
+        internal void Drag(AbstractTreeViewItem p_row)
+        {
+            if (m_dragged == null && p_row.CanDrag)
+                m_dragged = m_selection.Contains(p_row.Item) ? m_selection.Where(item => GetTreeViewItem(item)?.CanDrag ?? true).ToArray() : new[] { p_row.Item };
+        }
+
+        /// <summary>The pointer released: the dragged items dropped on the row under it, or on the tree's empty space.</summary>
+        internal void EndDrag()
+        {
+            object[] items = m_dragged;
+            m_dragged = null;
+            if (items == null)
+                return;
+            if (m_pointerRow != null)
+                Drop(items, m_pointerRow.Item, ItemDropAction.SetLastChild);
+            else if (m_isPointerOver)
+                Drop(items, null, ItemDropAction.None);
+        }
     }
 }

@@ -217,7 +217,22 @@ namespace XRTwin.Example
             var l_tree = Child("Tree", l_hierarchy).AddComponent<GARTATRO.RuntimeEditor.TreeView>();
             Host.Set(l_tree, "m_itemPrefab", Template("EntityItem", l_prefabs, typeof(XRTwin.UI.EntityItem), typeof(XRTwin.UI.EntityItemDelegate)).GetComponent<XRTwin.UI.EntityItem>());
             l_hierarchy.AddComponent<XRTwin.UI.HierarchyViewController>();
-            FillWidgets(l_hierarchy.AddComponent<XRTwin.UI.Hierarchy.WorkingTree>());
+            var l_workingTree = l_hierarchy.AddComponent<XRTwin.UI.Hierarchy.WorkingTree>();
+            FillWidgets(l_workingTree);
+            // Its search field (the filter's search text); its filter toggle opening and closing the filter panel (hidden until
+            // opened), which holds the entity kinds' options (a toggle each, from a labelled template) and the Reset button; the
+            // cloud of the chosen kinds' tags (their template a prefab).
+            Child("Search", l_hierarchy).AddComponent<TMPro.TMP_InputField>().onValueChanged.AddListener(l_workingTree.OnSearchChanged);
+            ((Toggle)Field(l_workingTree, "m_filterToggle")).onValueChanged.AddListener(l_workingTree.ToggleFilterPanel);
+            var l_filterPanel = (Component)Field(l_workingTree, "m_filterPanel");
+            var l_options = (Component)Field(l_workingTree, "m_optionPanel");
+            l_options.transform.SetParent(l_filterPanel.transform);
+            GameObject l_option = ((Component)Field(l_options, "m_optionTemplate")).gameObject;
+            Child("Label", l_option).AddComponent<TMPro.TextMeshProUGUI>();
+            l_option.SetActive(false);
+            Child("Reset", l_filterPanel.gameObject).AddComponent<Button>().onClick.AddListener(l_workingTree.ResetEntityFilters);
+            l_filterPanel.gameObject.SetActive(false);
+            ((Component)Field(Field(l_workingTree, "m_cloudPanel"), "m_tagPrefab")).transform.SetParent(l_prefabs.transform);
             Inspector(Child("Inspector", l_defaultLayout));
             // The launcher: its project list (one item per project, the project's name) and the project panel
             // (name, author, description, tags, size, replays, Open and Create session), hidden until a

@@ -109,17 +109,35 @@ namespace XRTwin.UI
     }
 
     /// <summary>
-    /// The entity kinds the hierarchy can be filtered on: choosing one raises FilterEnabled,
-    /// dropping it FilterDisabled.
+    /// The entity kinds the hierarchy can be filtered on, one toggle each (from m_optionTemplate,
+    /// labelled from the icon library): choosing one raises FilterEnabled, dropping it (its toggle,
+    /// a tag closed, a reset) FilterDisabled and turns its toggle off.
     /// </summary>
     public class OptionPanel : MonoBehaviour
     {
+        [SerializeField] private UnityEngine.UI.Toggle m_optionTemplate;
+
         private readonly HashSet<EntityFilter> m_enabled = new HashSet<EntityFilter>();
+        private readonly Dictionary<EntityFilter, UnityEngine.UI.Toggle> m_toggles = new Dictionary<EntityFilter, UnityEngine.UI.Toggle>();
 
         public event Action<EntityFilter> FilterEnabled;
         public event Action<EntityFilter> FilterDisabled;
 
         public IconLibrary Library { get; set; }
+
+        private void Start()
+        {
+            foreach (EntityFilter l_filter in Enum.GetValues(typeof(EntityFilter)))
+            {
+                UnityEngine.UI.Toggle l_toggle = m_toggles[l_filter] = Instantiate(m_optionTemplate, transform);
+                l_toggle.name = l_filter.ToString();
+                l_toggle.gameObject.SetActive(true);
+                TMPro.TMP_Text l_label = l_toggle.GetComponentInChildren<TMPro.TMP_Text>(true);
+                if (l_label != null)
+                    l_label.text = Library?.FetchFilter(l_filter)?.label ?? l_filter.ToString();
+                l_toggle.onValueChanged.AddListener(p_isOn => SetFilter(l_filter, p_isOn));
+            }
+        }
 
         /// <summary>Called by the panel's toggles.</summary>
         public void SetFilter(EntityFilter p_filter, bool p_enabled)
@@ -132,6 +150,8 @@ namespace XRTwin.UI
 
         public void DisableFilter(EntityFilter p_filter)
         {
+            if (m_toggles.TryGetValue(p_filter, out UnityEngine.UI.Toggle l_toggle))
+                l_toggle.SetIsOnWithoutNotify(false);
             if (m_enabled.Remove(p_filter))
                 FilterDisabled?.Invoke(p_filter);
         }

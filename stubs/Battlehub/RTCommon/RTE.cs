@@ -1,12 +1,14 @@
 // Stand-in for Battlehub.RTCommon's editor core (Battlehub Runtime Editor): the IRTE service with
 // its tools, selection, object events, windows and input, written from the suite's calls. RTEBase
-// registers itself as IRTE/IRuntimeEditor in IOC when it wakes; a pointer button pressed over a
-// window makes it the active window; its input reads the host's pointer buttons.
+// registers itself as IRTE/IRuntimeEditor in IOC when it wakes; a window knows the pointer is
+// over it from its pointer events, and a pointer button pressed over a window makes it the active
+// window; its input reads the host's pointer buttons.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Battlehub.RTEditor;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Battlehub.RTCommon
 {
@@ -178,8 +180,8 @@ namespace Battlehub.RTCommon
         }
     }
 
-    /// <summary>An editor window (scene view, hierarchy, ...).</summary>
-    public class RuntimeWindow : MonoBehaviour
+    /// <summary>An editor window (scene view, hierarchy, ...): the pointer is over it between its pointer's enter and exit.</summary>
+    public class RuntimeWindow : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         [SerializeField] private RuntimeWindowType m_windowType = RuntimeWindowType.Scene;
 
@@ -223,6 +225,9 @@ namespace Battlehub.RTCommon
 
         protected virtual void OnActivated() { }
         protected virtual void OnDeactivated() { }
+
+        void IPointerEnterHandler.OnPointerEnter(PointerEventData p_eventData) => IsPointerOver = true;
+        void IPointerExitHandler.OnPointerExit(PointerEventData p_eventData) => IsPointerOver = false;
     }
 
     /// <summary>Marks a scene object as editable in the runtime editor.</summary>

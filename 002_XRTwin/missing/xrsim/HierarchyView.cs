@@ -43,6 +43,7 @@ namespace XRTwin.UI
         private void Start()
         {
             m_treeView.ItemDataBinding += ShowName;
+            m_treeView.ItemDataBinding += p_row => p_row.CanDrag = (p_row.Item as Entity)?.HierarchyConfiguration.canDrag ?? true;
             foreach (IEntityManager l_manager in m_application.DataModel.Managers.All)
                 l_manager.EntitiesNameChanged += p_name => m_treeView.Rows.ToList().ForEach(ShowName);
             m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
@@ -108,17 +109,35 @@ namespace XRTwin.UI
     }
 
     /// <summary>
-    /// The entity kinds the hierarchy can be filtered on: choosing one raises FilterEnabled,
-    /// dropping it FilterDisabled.
+    /// The entity kinds the hierarchy can be filtered on, one toggle each (from m_optionTemplate,
+    /// labelled from the icon library): choosing one raises FilterEnabled, dropping it (its toggle,
+    /// a tag closed, a reset) FilterDisabled and turns its toggle off.
     /// </summary>
     public class OptionPanel : MonoBehaviour
     {
+        [SerializeField] private UnityEngine.UI.Toggle m_optionTemplate;
+
         private readonly HashSet<EntityFilter> m_enabled = new HashSet<EntityFilter>();
+        private readonly Dictionary<EntityFilter, UnityEngine.UI.Toggle> m_toggles = new Dictionary<EntityFilter, UnityEngine.UI.Toggle>();
 
         public event Action<EntityFilter> FilterEnabled;
         public event Action<EntityFilter> FilterDisabled;
 
         public IconLibrary Library { get; set; }
+
+        private void Start()
+        {
+            foreach (EntityFilter l_filter in Enum.GetValues(typeof(EntityFilter)))
+            {
+                UnityEngine.UI.Toggle l_toggle = m_toggles[l_filter] = Instantiate(m_optionTemplate, transform);
+                l_toggle.name = l_filter.ToString();
+                l_toggle.gameObject.SetActive(true);
+                TMPro.TMP_Text l_label = l_toggle.GetComponentInChildren<TMPro.TMP_Text>(true);
+                if (l_label != null)
+                    l_label.text = Library?.FetchFilter(l_filter)?.label ?? l_filter.ToString();
+                l_toggle.onValueChanged.AddListener(p_isOn => SetFilter(l_filter, p_isOn));
+            }
+        }
 
         /// <summary>Called by the panel's toggles.</summary>
         public void SetFilter(EntityFilter p_filter, bool p_enabled)
@@ -131,6 +150,8 @@ namespace XRTwin.UI
 
         public void DisableFilter(EntityFilter p_filter)
         {
+            if (m_toggles.TryGetValue(p_filter, out UnityEngine.UI.Toggle l_toggle))
+                l_toggle.SetIsOnWithoutNotify(false);
             if (m_enabled.Remove(p_filter))
                 FilterDisabled?.Invoke(p_filter);
         }
@@ -177,7 +198,9 @@ namespace XRTwin.UI
 
     /// <summary>
     /// A drag of hierarchy rows: Do runs the move (the tree's move, given with the model's
-    /// insert and invalidate it is undone with by the editor's undo, which XRTwin does not use).
+    /// insert and invalidate it is undone with by the editor's undo, which XRTwin does not use),
+    /// then each moved entity's transform data takes its scene object's new local pose (the object
+    /// keeps its world pose under its new parent), which a save writes.
     /// </summary>
     public class ReparentAction
     {
@@ -188,6 +211,11 @@ namespace XRTwin.UI
             m_move = p_move;
         }
 
-        public void Do(SceneEntity p_destination, SceneEntity[] p_items, ItemDropAction p_action) => m_move(p_destination, p_items, p_action);
+        public void Do(SceneEntity p_destination, SceneEntity[] p_items, ItemDropAction p_action)
+        {
+            m_move(p_destination, p_items, p_action);
+            foreach (SceneEntity l_item in p_items)
+                l_item.RefreshTransformHandler();
+        }
     }
 }

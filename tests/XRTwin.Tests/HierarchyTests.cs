@@ -31,9 +31,8 @@ namespace XRTwin.Tests
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
         private DataModel Model => m_scene.Application.DataModel;
-        private static GARTATRO.RuntimeEditor.TreeView Tree => UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>();
         private static GameObject Expander(AbstractTreeViewItem p_row) => p_row.transform.Find("m_expander").gameObject;
-        private string[] RowNames() => Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name).ToArray();
+        private string[] RowNames() => SceneJobTests.Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name).ToArray();
 
         private static void Pointer<T>(GameObject p_target, ExecuteEvents.EventFunction<T> p_event) where T : IEventSystemHandler =>
             ExecuteEvents.Execute(p_target, new PointerEventData(EventSystem.current), p_event);
@@ -41,7 +40,7 @@ namespace XRTwin.Tests
         /// <summary>p_row pressed, dragged out of it onto p_target's row (null: the tree's empty space) and released.</summary>
         private static void Drag(AbstractTreeViewItem p_row, AbstractTreeViewItem p_target)
         {
-            Pointer<IPointerEnterHandler>(Tree.gameObject, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            Pointer<IPointerEnterHandler>(SceneJobTests.Tree.gameObject, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
             Pointer<IPointerDownHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data));
             Pointer<IDragHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnDrag((PointerEventData)p_data));
             Pointer<IPointerExitHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
@@ -63,14 +62,14 @@ namespace XRTwin.Tests
             SceneJobTests.EnterSceneWindow();
             NavigationSettingsTests.Pointer(m_scene, l_cube.GetComponent<Collider>().bounds.center, true);
             AbstractTreeViewItem l_frameRow = SceneJobTests.Row(m_scene, l_frame);
-            Assert.Equal(new[] { l_frameRow }, Tree.Rows.Where(p_row => Expander(p_row).activeSelf));
+            Assert.Equal(new[] { l_frameRow }, SceneJobTests.Tree.Rows.Where(p_row => Expander(p_row).activeSelf));
 
             SceneJobTests.Click(Expander(l_frameRow));
             // The children's rows under their parent's, indented, the one selected in the Scene highlighted.
             Assert.Equal(new[] { "Frame", "ArmCube", "ArmTetra" }, RowNames().Skip(RowNames().Length - 3));
-            Assert.Equal(new[] { (15f, true), (15f, false) }, Tree.Rows.Skip(Tree.Rows.Count - 2)
+            Assert.Equal(new[] { (15f, true), (15f, false) }, SceneJobTests.Tree.Rows.Skip(SceneJobTests.Tree.Rows.Count - 2)
                 .Select(p_row => (((RectTransform)p_row.transform.Find("m_indented")).offsetMin.x, ((TreeViewItemDelegate)p_row.ItemDelegate).IsSelected)));
-            SceneJobTests.Click(Tree.Rows.Last().gameObject);
+            SceneJobTests.Click(SceneJobTests.Tree.Rows.Last().gameObject);
             Assert.Equal(new[] { "ArmTetra" }, Model.Selection.Entities.Select(p_entity => p_entity.Name));
             SceneJobTests.Click(Expander(SceneJobTests.Row(m_scene, l_frame)));
             Assert.Equal("Frame", RowNames().Last());
@@ -100,7 +99,7 @@ namespace XRTwin.Tests
         public void TheSearchFieldShowsTheMatchingRowsAndTheFilterPanelsEntityFilterOnlyThatKind()
         {
             SceneJobTests.Primitive(m_scene, Vector3.zero);
-            Transform l_window = Tree.transform.parent;
+            Transform l_window = SceneJobTests.Tree.transform.parent;
             string[] l_all = RowNames();
             TMPro.TMP_InputField l_search = l_window.Find("Search").GetComponent<TMPro.TMP_InputField>();
 
@@ -112,9 +111,10 @@ namespace XRTwin.Tests
             SceneJobTests.Click(l_window.Find("m_filterToggle").gameObject);
             Assert.True(l_panel.activeSelf);
             SceneJobTests.Click(l_panel.transform.Find("m_optionPanel/USER").gameObject);
-            Assert.Equal(EntityType.PLAYER, ((SceneEntity)Assert.Single(Tree.Rows).Item).EntityType);
+            Assert.Equal(EntityType.PLAYER, ((SceneEntity)Assert.Single(SceneJobTests.Tree.Rows).Item).EntityType);
             SceneJobTests.Click(l_panel.transform.Find("Reset").gameObject);
             Assert.Equal(l_all, RowNames());
+            Assert.False(l_panel.transform.Find("m_optionPanel/USER").GetComponent<UnityEngine.UI.Toggle>().isOn);
             SceneJobTests.Click(l_window.Find("m_filterToggle").gameObject);
             Assert.False(l_panel.activeSelf);
         }
@@ -122,7 +122,7 @@ namespace XRTwin.Tests
         [Fact]
         public void APressOverTheHierarchyMakesItTheActiveWindowWhereCtrlSDoesNotSaveUntilAPressInTheSceneWindow()
         {
-            GameObject l_hierarchy = Tree.transform.parent.gameObject;
+            GameObject l_hierarchy = SceneJobTests.Tree.transform.parent.gameObject;
             int l_saving = 0, l_saved = 0;
             m_scene.Serialization.SceneSaving += () => l_saving++;
             m_scene.Serialization.SceneSaved += () => l_saved++;

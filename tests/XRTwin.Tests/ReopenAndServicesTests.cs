@@ -69,7 +69,7 @@ namespace XRTwin.Tests
             GameObject l_plate = MeshObject("Plate", l_scene.SceneObjects.transform);
             MeshObject("Bolt", l_plate.transform).transform.position = new Vector3(1, 2, 3);
             SceneEntity l_bolt = (SceneEntity)l_model.ParseObject(l_plate).Children.Single();
-            var l_tree = UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>();
+            var l_tree = SceneJobTests.Tree;
             Assert.Contains(l_tree.Rows, p_row => p_row.Item == l_bolt.Parent);
 
             // The bolt's row dragged out of the plate, dropped on the tree's empty space.

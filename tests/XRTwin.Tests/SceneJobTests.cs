@@ -153,9 +153,12 @@ namespace XRTwin.Tests
             p_scene.Application.DataModel.GetEntityFromObject(p_part.gameObject).RefreshTransformHandler();
         }
 
+        /// <summary>The hierarchy's tree.</summary>
+        internal static GARTATRO.RuntimeEditor.TreeView Tree => UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>();
+
         /// <summary>p_part's row in the hierarchy.</summary>
         internal static AbstractTreeViewItem Row(MainScene p_scene, GameObject p_part) =>
-            UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>().Rows.Single(p_row => p_row.Item == p_scene.Application.DataModel.GetEntityFromObject(p_part));
+            Tree.Rows.Single(p_row => p_row.Item == p_scene.Application.DataModel.GetEntityFromObject(p_part));
 
         /// <summary>"gotolauncher", its leave warning accepted, until the application is in the launcher.</summary>
         internal static void LeaveForTheLauncher(MainScene p_scene)

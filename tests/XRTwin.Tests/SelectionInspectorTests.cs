@@ -31,7 +31,6 @@ namespace XRTwin.Tests
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
         private DataModel Model => m_scene.Application.DataModel;
-        private static GARTATRO.RuntimeEditor.TreeView Tree => UnityEngine.Object.FindObjectOfType<GARTATRO.RuntimeEditor.TreeView>();
         private static InspectorHeader Header => UnityEngine.Object.FindObjectsOfType<InspectorHeader>(true).Single();
 
         /// <summary>Two parts side by side in front of the camera, the pointer in the Scene window.</summary>
@@ -80,7 +79,7 @@ namespace XRTwin.Tests
         public void AClickOnAHierarchyRowSelectsItsEntityAndEachRowShowsItsEntitysName()
         {
             Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
-            AbstractTreeViewItem l_user = Tree.Rows.Single(p_row => p_row.Item is PlayerEntity);
+            AbstractTreeViewItem l_user = SceneJobTests.Tree.Rows.Single(p_row => p_row.Item is PlayerEntity);
 
             SceneJobTests.Click(l_user.gameObject);
             Assert.Equal(new[] { l_user.Item }, Model.Selection.Entities);
@@ -88,7 +87,7 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
 
             Assert.Equal("Capsule", SceneJobTests.Row(m_scene, l_part.gameObject).Text);
-            Assert.Equal(Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name ?? ""), Tree.Rows.Select(p_row => p_row.Text));
+            Assert.Equal(SceneJobTests.Tree.Rows.Select(p_row => ((Entity)p_row.Item).Name ?? ""), SceneJobTests.Tree.Rows.Select(p_row => p_row.Text));
         }
 
         [Fact]

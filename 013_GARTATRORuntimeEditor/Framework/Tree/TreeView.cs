@@ -18,11 +18,10 @@ namespace GARTATRO.RuntimeEditor
         void SetHighlightColor(Color p_color);
     }
 
-    /// <summary>Row state the tree view sets: depth in the tree, children and expansion.</summary>
+    /// <summary>Row state the tree view sets: depth in the tree and expansion.</summary>
     public class TreeViewItemData
     {
         public int Depth;
-        public bool HasChildren;
         public bool IsExpanded;
     }
 
@@ -95,7 +94,6 @@ namespace GARTATRO.RuntimeEditor
             set { if (m_text != null) m_text.text = value; }
         }
         public int Depth => m_treeViewItemData.Depth;
-        public bool HasChildren => m_treeViewItemData.HasChildren;
         public bool IsExpanded => m_treeViewItemData.IsExpanded;
 
         private TreeView Tree => GetComponentInParent<TreeView>();
@@ -118,7 +116,6 @@ namespace GARTATRO.RuntimeEditor
         internal void SetState(int p_depth, bool p_hasChildren, bool p_isExpanded)
         {
             m_treeViewItemData.Depth = p_depth;
-            m_treeViewItemData.HasChildren = p_hasChildren;
             m_treeViewItemData.IsExpanded = p_hasChildren && p_isExpanded;
             if (m_expander == null)
                 return;
@@ -186,8 +183,6 @@ namespace GARTATRO.RuntimeEditor
         public bool IsExpanded(object p_item) => m_expanded.Contains(p_item);
 
         public void Expand(object p_item) => SetExpanded(p_item, true);
-
-        public void Collapse(object p_item) => SetExpanded(p_item, false);
 
         /// <summary>Expands or collapses p_item's row (its expander's toggle).</summary>
         public void SetExpanded(object p_item, bool p_isExpanded)
@@ -269,12 +264,7 @@ namespace GARTATRO.RuntimeEditor
 
         public void OnPointerExit(PointerEventData p_eventData) => m_isPointerOver = false;
 
-        /// <summary>The pointer entered p_row (so the tree too, as the pointer events reach the row's parents).</summary>
-        internal void PointerEnter(AbstractTreeViewItem p_row)
-        {
-            m_pointerRow = p_row;
-            m_isPointerOver = true;
-        }
+        internal void PointerEnter(AbstractTreeViewItem p_row) => m_pointerRow = p_row;
 
         internal void PointerExit(AbstractTreeViewItem p_row)
         {

@@ -48,6 +48,7 @@ namespace RalmeTor.Assembly
         private bool m_dismountable = true;
         private State m_init;
         private bool m_hasInit;
+        private XdeRigidBody m_mountedOn;
         private readonly Dictionary<XdeAsbStep, State> m_saved = new Dictionary<XdeAsbStep, State>();
 
         /// <summary>The operator may take the part.</summary>
@@ -64,9 +65,9 @@ namespace RalmeTor.Assembly
         }
 
         /// <summary>
-        /// Sets the part's weldable joint between its body and its parent body (the one set on the
-        /// joint, else the first rigid body above it, the world when none), welded as the joint says
-        /// at start.
+        /// Sets the part's weldable joint between its body and the body it is mounted on (the first
+        /// rigid body above it, the world when none), unless another parent body was set on the
+        /// joint; welded as the joint says at start.
         /// </summary>
         public void SetJointTypeAndParent()
         {
@@ -74,8 +75,10 @@ namespace RalmeTor.Assembly
             if (joint == null)
                 return;
             joint.childBody = GetComponent<XdeRigidBody>();
-            if (joint.parentBody == null)
-                joint.parentBody = transform.parent != null ? transform.parent.GetComponentInParent<XdeRigidBody>() : null;
+            XdeRigidBody mountedOn = transform.parent != null ? transform.parent.GetComponentInParent<XdeRigidBody>() : null;
+            if (joint.parentBody == null || joint.parentBody == m_mountedOn)
+                joint.parentBody = mountedOn;
+            m_mountedOn = mountedOn;
             IsWelded = joint.weldAtStart;
             WeldParent = joint.parentBody != null ? joint.parentBody.transform : null;
         }

@@ -64,8 +64,8 @@ namespace xde.client.core
     /// <summary>
     /// The body's velocity in the world frame (angular rad/s, linear m/s). The stand-in engine integrates nothing: while
     /// the project writes the body's pose (it writes and reads each frame's step), the velocity is the change of that pose
-    /// between two reads over the Unity time between them; a body whose pose was not written reads `velocity`, what the
-    /// engine would integrate (0: nothing sets it but a test playing the engine).
+    /// between two reads over the Unity time between them; a body whose pose did not change between two reads reads
+    /// `velocity`, what the engine would integrate (0: nothing sets it but a test playing the engine).
     /// </summary>
     public class RigidBodyVelocityMonitor : ClientComponent
     {

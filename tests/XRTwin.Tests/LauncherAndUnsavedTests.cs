@@ -28,14 +28,6 @@ namespace XRTwin.Tests
         private static void Pick(XRTwinProject p_project) =>
             SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject);
 
-        /// <summary>What a user does in a text field: clicks it, types, leaves it.</summary>
-        private static void Type(TMP_InputField p_input, string p_text)
-        {
-            SceneJobTests.Click(p_input.gameObject);
-            p_input.text = p_text;
-            p_input.DeactivateInputField();
-        }
-
         [Fact]
         public void TheLauncherPanelsEditsAreKeptInTheProjectsMetadataAndAnEmptyFolderIsNotListed()
         {
@@ -47,7 +39,7 @@ namespace XRTwin.Tests
             SceneJobTests.Click(l_edit);
             TMP_InputField[] l_fields = { Panel.Name, Panel.Author, Panel.Description, Panel.Tags };
             for (int l_i = 0; l_i < l_fields.Length; l_i++)
-                Type(l_fields[l_i], l_typed[l_i]);
+                SessionViewer.Type(l_fields[l_i], l_typed[l_i]);
             SceneJobTests.Click(l_edit);
             XRTwinProjectMetadata l_saved = ProjectMetadataSerializer.Read(l_project.MetadataPath);
             Assert.Equal(l_typed, new[] { l_saved.Name, l_saved.Author, l_saved.Description, l_saved.Tags });
@@ -80,7 +72,7 @@ namespace XRTwin.Tests
             Save();
             SceneJobTests.EnterSceneWindow();
             NavigationSettingsTests.Pointer(l_scene, l_part.position, true);
-            Type(l_header.transform.Find("m_stringEditor").GetComponent<StringEditor>().Input, "Pump");
+            SessionViewer.Type(l_header.transform.Find("m_stringEditor").GetComponent<StringEditor>().Input, "Pump");
             Assert.Equal(("Pump", "Unknown*"), (l_part.name, l_title.text));
             Save();
             SceneJobTests.Click(l_header.transform.Find("Delete").gameObject);

@@ -103,7 +103,7 @@ namespace XRTwin.Tests
         }
 
         /// <summary>What a user does in a text field: focuses it, types, leaves it.</summary>
-        private static void Type(TMP_InputField p_input, string p_text)
+        internal static void Type(TMP_InputField p_input, string p_text)
         {
             p_input.ActivateInputField();
             p_input.text = p_text;

@@ -107,11 +107,13 @@ namespace RalmeTor.Studio.Tests
             popup.OnStartExport();
             Assert.True(Until(() => control.IsRobotMonitorExporting(monitor)));
             popup.OnWriteLine();
-            Assert.True(Until(() => File.ReadAllLines(file).Length == 2));
+            // read beside the export's background append (File.ReadAllLines would lock the writer out)
+            Func<string> text = () => { using (var r = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd(); };
+            Assert.True(Until(() => text().Count(ch => ch == '\n') == 2));
             popup.OnStopExport();
             popup.OnWriteLine();
             Host.Step(3);
-            string[] lines = File.ReadAllLines(file);
+            string[] lines = text().TrimEnd('\n').Split('\n');
             Assert.Equal(2, lines.Length);
             Assert.Equal(monitor.kineticEnergy.ToString(System.Globalization.CultureInfo.InvariantCulture), lines[1].Split(';')[1]);
 

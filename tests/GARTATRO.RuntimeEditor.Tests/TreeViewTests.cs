@@ -17,7 +17,7 @@ namespace GARTATRO.RuntimeEditor.Tests
             var view = new GameObject("Tree").AddComponent<TreeView>();
             var controller = new BaseHierarchyController<GameObject>(model, view);
 
-            view.Expand(a);
+            view.SetExpanded(a, true);
             Assert.Equal(new[] { "A", "A1", "B" }, view.Rows.Select(r => ((GameObject)r.Item).name));
             Assert.Equal(1, view.GetTreeViewItem(a1).Depth);
 

@@ -182,8 +182,6 @@ namespace GARTATRO.RuntimeEditor
 
         public bool IsExpanded(object p_item) => m_expanded.Contains(p_item);
 
-        public void Expand(object p_item) => SetExpanded(p_item, true);
-
         /// <summary>Expands or collapses p_item's row (its expander's toggle).</summary>
         public void SetExpanded(object p_item, bool p_isExpanded)
         {

@@ -355,6 +355,8 @@ namespace XRTwin.Tests
             }
             l_scene.Recorder.StopCurrentOperation();
             RunUntil(() => l_recorded);
+            // The web service reader's request runs on its own thread: its answer (below) read before SIMULATION is left.
+            RunUntil(() => Errors != "");
             l_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
             RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER);
 

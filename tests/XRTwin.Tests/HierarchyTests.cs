@@ -15,7 +15,7 @@ namespace XRTwin.Tests
 {
     /// <summary>
     /// Issue 50's jobs in the hierarchy window, through the main scene and the pointer: a row's
-    /// expander, rows dragged to reparent, the search field and the entity filters, and the window
+    /// expander, rows dragged to reparent (a merged part's refused), the search field and the entity filters, and the window
     /// made the active one by a press over it.
     /// </summary>
     public class HierarchyTests : IDisposable
@@ -92,7 +92,20 @@ namespace XRTwin.Tests
             SceneJobTests.Click(Expander(SceneJobTests.Row(m_scene, l_arm.parent.gameObject)));
             Drag(SceneJobTests.Row(m_scene, l_arm.gameObject), null);
             Assert.Same(m_scene.SceneObjects.transform, l_arm.parent);
+            Assert.True(Vector3.Distance(l_world, l_arm.position) < 1e-4f, l_arm.position.ToString());
             Assert.True(Model.GetEntityFromObject(l_arm.gameObject).IsRoot);
+            Assert.Equal(0, SceneJobTests.Row(m_scene, l_arm.gameObject).Depth);
+
+            // A merged part (its hierarchy configuration forbids dragging) stays in its merged group.
+            GameObject l_plate = SceneJobTests.MeshObject("Plate", m_scene.SceneObjects.transform);
+            SceneJobTests.MeshObject("Bolt", l_plate.transform);
+            SceneEntity l_merged = (SceneEntity)Model.ParseObject(l_plate);
+            Model.Selection.UpdateSelectionIfNecessary(new[] { l_merged });
+            m_scene.Application.OnExecuteCommand("combineselection");
+            SceneJobTests.RunUntil(() => l_merged.Parent is GroupEntity);
+            SceneJobTests.Click(Expander(SceneJobTests.Tree.GetTreeViewItem(l_merged.Parent)));
+            Drag(SceneJobTests.Tree.GetTreeViewItem(l_merged), null);
+            Assert.IsType<GroupEntity>(l_merged.Parent);
         }
 
         [Fact]
@@ -103,9 +116,9 @@ namespace XRTwin.Tests
             string[] l_all = RowNames();
             TMPro.TMP_InputField l_search = l_window.Find("Search").GetComponent<TMPro.TMP_InputField>();
 
-            l_search.text = "caps";
+            SessionViewer.Type(l_search, "caps");
             Assert.Equal(new[] { "Capsule" }, RowNames());
-            l_search.text = "";
+            SessionViewer.Type(l_search, "");
             Assert.Equal(l_all, RowNames());
             GameObject l_panel = l_window.Find("m_filterPanel").gameObject;
             SceneJobTests.Click(l_window.Find("m_filterToggle").gameObject);

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Battlehub.UIControls;
 using GARTATRO.RuntimeEditor;
 using RalmeTor.Core;
 using UnityEngine;
@@ -20,7 +19,7 @@ namespace XRTwin.Tests
 {
     /// <summary>
     /// Issue 29 through the main scene: a top-level group combined then uncombined gives its parts
-    /// back (the hierarchy's drop at the top of the tree rests on the same rule); web-service
+    /// back; web-service
     /// features: a reader kept on reopen, a sensor posting to the web service and a reader
     /// taking its value from it in SIMULATION. Issue 37: a missing replay refused from the
     /// launcher, the environment chosen replacing the current one.
@@ -58,27 +57,6 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { "Plate", "Bolt" }, l_entity.Children.Select(p_child => ((SceneEntity)p_child).ScenePart.name));
             Assert.Equal(new Vector3(0, 1, 0), ((SceneEntity)l_entity.Children.Last()).ScenePart.transform.position);
             Assert.Equal(4, ((SceneEntity)l_entity.Children.First()).ScenePart.GetComponent<MeshFilter>().sharedMesh.vertexCount);
-        }
-
-        [Fact]
-        public void RowDroppedAtTheTopOfTheHierarchyTakesItsObjectUnderTheSceneObjects()
-        {
-            MainScene l_scene = Build(m_root);
-            OpenNewProject(l_scene);
-            DataModel l_model = l_scene.Application.DataModel;
-            GameObject l_plate = MeshObject("Plate", l_scene.SceneObjects.transform);
-            MeshObject("Bolt", l_plate.transform).transform.position = new Vector3(1, 2, 3);
-            SceneEntity l_bolt = (SceneEntity)l_model.ParseObject(l_plate).Children.Single();
-            var l_tree = SceneJobTests.Tree;
-            Assert.Contains(l_tree.Rows, p_row => p_row.Item == l_bolt.Parent);
-
-            // The bolt's row dragged out of the plate, dropped on the tree's empty space.
-            l_tree.Drop(new object[] { l_bolt }, null, ItemDropAction.None);
-
-            Assert.Same(l_scene.SceneObjects.transform, l_bolt.ScenePart.transform.parent);
-            Assert.Equal(new Vector3(1, 2, 3), l_bolt.ScenePart.transform.position);
-            Assert.Same(l_bolt, l_model.RootEntities.Last());
-            Assert.Contains(l_tree.Rows, p_row => p_row.Item == l_bolt && p_row.Depth == 0);
         }
 
         [Fact]

@@ -193,6 +193,8 @@ namespace Battlehub.RTCommon
 
         public bool IsPointerOver { get; set; }
         public bool IsActive { get; private set; }
+        /// <summary>The camera the window shows (none here; a scene window gives its own).</summary>
+        public virtual Camera Camera => null;
 
         protected IRTE Editor => IOC.Resolve<IRTE>();
 

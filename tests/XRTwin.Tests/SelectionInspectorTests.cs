@@ -5,6 +5,7 @@ using System.Threading;
 using Battlehub.RTCommon;
 using GARTATRO.RuntimeEditor;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityStandIn;
 using Xunit;
 using XRTwin.Data;
@@ -49,6 +50,44 @@ namespace XRTwin.Tests
             SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject);
         }
 
+        private Vector3 Screen(Vector3 p_point) => m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.WorldToScreenPoint(p_point);
+
+        private static GameObject SceneView => UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
+
+        private static void Pointer<T>(ExecuteEvents.EventFunction<T> p_event) where T : IEventSystemHandler =>
+            ExecuteEvents.Execute(SceneView, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, p_event);
+
+        /// <summary>A click in the Scene window with the host's left button held through it (the window the editor's active one).</summary>
+        private static void PressedClick()
+        {
+            Host.KeyDown(KeyCode.Mouse0);
+            SceneJobTests.Click(SceneView);
+            Host.KeyUp(KeyCode.Mouse0);
+            Host.Step();
+        }
+
+        /// <summary>
+        /// A user's drag in the Scene window: the left button pressed at p_from (the host's button, the
+        /// window's pointer-down), the pointer moved to p_to over ten frames (the window's drag), released
+        /// there (the host's button, the window's pointer-up).
+        /// </summary>
+        internal static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to)
+        {
+            Host.MousePosition(p_from);
+            Host.KeyDown(KeyCode.Mouse0);
+            Pointer<IPointerDownHandler>((p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data));
+            Host.Step();
+            for (int l_i = 1; l_i <= 10; l_i++)
+            {
+                Host.MousePosition(Vector3.Lerp(p_from, p_to, l_i / 10f));
+                Pointer<IDragHandler>((p_handler, p_data) => p_handler.OnDrag((PointerEventData)p_data));
+                Host.Step();
+            }
+            Host.KeyUp(KeyCode.Mouse0);
+            Pointer<IPointerUpHandler>((p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data));
+            Host.Step();
+        }
+
         [Fact]
         public void AClickSelectsThePartUnderThePointerOrNothingAndTheMoveHandleMovesItKeptAfterReopen()
         {
@@ -63,16 +102,37 @@ namespace XRTwin.Tests
             Assert.Empty(Model.Selection.Entities);
             Assert.Empty(IOC.Resolve<IRTE>().Selection.gameObjects);
 
-            NavigationSettingsTests.Pointer(m_scene, l_second.position, true);
-            ObjectHandlesController l_handles = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().HandlesController;
-            Assert.True(l_handles.IsPositionHandleEnabled);
+            NavigationSettingsTests.Pointer(m_scene, l_second.position, false);
+            PressedClick();
+            Assert.True(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().HandlesController.IsPositionHandleEnabled);
+            // The move handle's x axis, 0.5 m from the part, dragged 0.5 m further along it.
             Vector3 l_moved = l_second.position + new Vector3(0.5f, 0, 0);
-            l_handles.PositionHandle.BeginDragging();
-            l_handles.PositionHandle.DragBy(new Vector3(0.5f, 0, 0));
-            l_handles.PositionHandle.EndDragging();
+            DragInTheSceneWindow(Screen(l_second.position + new Vector3(0.5f, 0, 0)), Screen(l_moved + new Vector3(0.5f, 0, 0)));
+            Assert.Equal(new[] { l_second.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
             SceneJobTests.SaveAndReopen(m_scene);
 
             Assert.Contains(m_scene.SceneObjects.transform.Cast<Transform>(), p_part => Vector3.Distance(p_part.position, l_moved) < 1e-4f);
+        }
+
+        [Fact]
+        public void UnderTheRotateToolADragOnAHandleAxisTurnsThePartAboutItAndADragBesideTheHandlesBoxSelectsAsBefore()
+        {
+            var (l_left, l_right) = TwoParts();
+            NavigationSettingsTests.Pointer(m_scene, l_right.position, false);
+            PressedClick();
+            m_scene.Application.OnExecuteCommand("rotate");
+            Host.Step();
+
+            Vector3 l_at = l_right.position;
+            DragInTheSceneWindow(Screen(l_at + new Vector3(0, 0.5f, 0)), Screen(l_at + new Vector3(0, 1, 0)));
+            Assert.Equal(l_at, l_right.position);
+            Assert.True(Vector3.Angle(Vector3.up, l_right.up) < 0.01f && Vector3.Angle(Vector3.forward, l_right.forward) > 10, l_right.eulerAngles.ToString());
+            Quaternion l_turned = l_right.rotation;
+            // Beside the handles: the selection tool's box, drawn around the left part's middle, holds the left part.
+            Vector3 l_middle = Screen(l_left.GetComponentInChildren<Renderer>().bounds.center);
+            DragInTheSceneWindow(l_middle + new Vector3(-20, 20, 0), l_middle + new Vector3(20, -20, 0));
+            Assert.Equal(l_turned, l_right.rotation);
+            Assert.Equal(new[] { l_left.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
         }
 
         [Fact]

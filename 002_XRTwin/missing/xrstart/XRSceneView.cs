@@ -30,7 +30,7 @@ namespace XRTwin.UI.Scene
 
         public Action<PointerEventData> OnDoubleClick { get; set; }
         public bool IsPointerHover => IsPointerOver;
-        public Camera Camera => m_camera;
+        public override Camera Camera => m_camera;
         public ViewType CurrentViewType => m_viewType;
         public NavigationGizmo NavigationGizmo => m_navigationGizmo;
         public ObjectHandlesController HandlesController => m_handlesController;

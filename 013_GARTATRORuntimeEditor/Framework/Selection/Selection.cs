@@ -69,10 +69,10 @@ namespace GARTATRO.RuntimeEditor
                 m_editor.Selection.SelectionChanged -= OnSelectionChanged;
         }
 
-        /// <summary>Selects p_objects, or adds them to the selection with p_add.</summary>
+        /// <summary>Selects p_objects, or adds them to the selection with p_add; not while an editor tool (a dragged handle) holds the pointer.</summary>
         public void Select(GameObject[] p_objects, bool p_add = false)
         {
-            if (!CanSelect || Editor == null)
+            if (!CanSelect || Editor == null || Editor.Tools.ActiveTool != null)
                 return;
             Editor.Selection.gameObjects = p_add ? Editor.Selection.gameObjects.Union(p_objects).ToArray() : p_objects;
         }

@@ -3,10 +3,11 @@
 // handle is the segment from the target along an axis (the world's in Global space, the target's in
 // Local space and for Scale), HandleLength times the camera's distance long, projected with the
 // camera the gizmo sits on. SelectAxis picks the axis whose projected segment passes within
-// PickPixels of the pointer (none elsewhere); once TransformSelected has started, each frame the
-// left button is held, the pointer's motion projected on that segment (in handle lengths) moves
-// the target along the axis (Move), turns it about the axis (Rotate, a radian per length) or
-// grows its scale along the axis (Scale), by steps of the type's threshold with useThresholds.
+// PickPixels of the pointer (none elsewhere, nor by the target's point where they meet); once
+// TransformSelected has started, each frame the left button is held, the pointer's motion projected
+// on that segment (in handle lengths) moves the target along the axis (Move), turns it about the
+// axis (Rotate, a radian per length) or grows its scale along the axis (Scale), by steps of the
+// type's threshold with useThresholds.
 using UnityEngine;
 
 namespace RuntimeGizmos
@@ -41,11 +42,10 @@ namespace RuntimeGizmos
             foreach (Axis axis in new[] { Axis.X, Axis.Y, Axis.Z })
             {
                 Vector2 start = OnScreen(Target.position), handle = ScreenAxis(axis), mouse = Input.mousePosition;
-                if (handle.magnitude < PickPixels)
-                    continue; // seen end-on: no handle to pick
                 float along = Mathf.Clamp01(Vector2.Dot(mouse - start, handle) / handle.sqrMagnitude);
                 float distance = Vector2.Distance(mouse, start + handle * along);
-                if (distance <= nearest)
+                // Near the target's point (or an axis seen end-on) the axes are not told apart: none.
+                if (distance <= nearest && along * handle.magnitude >= PickPixels)
                 {
                     nearest = distance;
                     SelectedAxis = axis;

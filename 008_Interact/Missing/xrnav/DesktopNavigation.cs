@@ -16,7 +16,8 @@ namespace Interact.Immersion.DesktopNavigation
     }
 
     /// <summary>
-    /// A CAD package's mouse scheme; here only which way the wheel zooms.
+    /// A CAD package's mouse scheme: which buttons orbit and pan (Input System binding paths, a
+    /// modifier joined with '+') and which way the wheel zooms. The styles differ only in these.
     /// </summary>
     public abstract class Navigation
     {
@@ -26,50 +27,64 @@ namespace Interact.Immersion.DesktopNavigation
         {
         }
 
+        public abstract string OrbitBinding { get; }
+        public abstract string PanBinding { get; }
         /// <summary>+1 when wheel-up moves toward the target, -1 when it moves away.</summary>
         public virtual float ZoomDirection => 1f;
     }
 
     public class UnityNavigation : Navigation
     {
+        public override string OrbitBinding => "<Keyboard>/alt+<Mouse>/leftButton";
+        public override string PanBinding => "<Mouse>/middleButton";
     }
 
     public class CatiaNavigation : Navigation
     {
+        public override string OrbitBinding => "<Mouse>/middleButton+<Mouse>/leftButton";
+        public override string PanBinding => "<Mouse>/middleButton";
     }
 
     public class InventorNavigation : Navigation
     {
+        public override string OrbitBinding => "<Keyboard>/shift+<Mouse>/middleButton";
+        public override string PanBinding => "<Mouse>/middleButton";
         public override float ZoomDirection => -1f;
     }
 
     public class RevitNavigation : Navigation
     {
+        public override string OrbitBinding => "<Keyboard>/shift+<Mouse>/middleButton";
+        public override string PanBinding => "<Mouse>/middleButton";
     }
 
     public class SolidworksNavigation : Navigation
     {
+        public override string OrbitBinding => "<Mouse>/middleButton";
+        public override string PanBinding => "<Keyboard>/ctrl+<Mouse>/middleButton";
         public override float ZoomDirection => -1f;
     }
 
     public class SketchupNavigation : Navigation
     {
+        public override string OrbitBinding => "<Mouse>/middleButton";
+        public override string PanBinding => "<Keyboard>/shift+<Mouse>/middleButton";
     }
 
-    /// <summary>The navigation actions: Orbit and Pan (buttons), Look (pointer delta), Zoom (wheel), Arrows.</summary>
+    /// <summary>The navigation actions: Orbit and Pan (the style's buttons), Look (pointer delta), Zoom (wheel), Arrows.</summary>
     public class DesktopNavigationControls
     {
         public readonly InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
         public readonly InputAction Orbit, Pan, Look, Zoom, Arrows;
 
-        public DesktopNavigationControls()
+        public DesktopNavigationControls(Navigation p_navigation)
         {
             InputActionMap l_map = asset.AddActionMap("DesktopNavigation");
-            Orbit = l_map.AddAction("Orbit", InputActionType.Button);
-            Pan = l_map.AddAction("Pan", InputActionType.Button);
-            Look = l_map.AddAction("Look");
-            Zoom = l_map.AddAction("Zoom");
-            Arrows = l_map.AddAction("Arrows");
+            Orbit = l_map.AddAction("Orbit", InputActionType.Button, p_navigation.OrbitBinding);
+            Pan = l_map.AddAction("Pan", InputActionType.Button, p_navigation.PanBinding);
+            Look = l_map.AddAction("Look", binding: "<Mouse>/delta");
+            Zoom = l_map.AddAction("Zoom", binding: "<Mouse>/scroll/y");
+            Arrows = l_map.AddAction("Arrows", binding: "<Keyboard>/arrows");
         }
     }
 
@@ -82,7 +97,7 @@ namespace Interact.Immersion.DesktopNavigation
     {
         private const float ORBIT_SPEED = 0.2f, PAN_SPEED = 0.002f, ZOOM_SPEED = 0.1f, ARROW_SPEED = 2f;
 
-        private readonly DesktopNavigationControls m_desktopNavigationControls = new DesktopNavigationControls();
+        private readonly DesktopNavigationControls m_desktopNavigationControls;
         private readonly Target m_target;
         private Navigation m_navigation;
         private bool m_orbiting, m_panning, m_enabled;
@@ -96,6 +111,7 @@ namespace Interact.Immersion.DesktopNavigation
         {
             m_navigation = p_navigation;
             m_target = p_target;
+            m_desktopNavigationControls = new DesktopNavigationControls(p_navigation);
         }
 
         public Transform RootCamera { get; private set; }
@@ -119,7 +135,13 @@ namespace Interact.Immersion.DesktopNavigation
             }
         }
 
-        public void SetNavigation(Navigation p_navigation) => m_navigation = p_navigation;
+        /// <summary>The style's buttons take over orbit and pan.</summary>
+        public void SetNavigation(Navigation p_navigation)
+        {
+            m_navigation = p_navigation;
+            m_desktopNavigationControls.Orbit.ApplyBindingOverride(p_navigation.OrbitBinding);
+            m_desktopNavigationControls.Pan.ApplyBindingOverride(p_navigation.PanBinding);
+        }
 
         public void EnableNavigation()
         {
@@ -219,8 +241,12 @@ namespace Interact.Immersion.DesktopNavigation
             }
             if (RootCamera == null || !m_enabled) return;
 
-            SetOrbiting(m_desktopNavigationControls.Orbit.IsPressed());
-            SetPanning(!m_orbiting && m_desktopNavigationControls.Pan.IsPressed());
+            // Both held: the binding with more controls wins (SOLIDWORKS pans with ctrl and the middle
+            // button it orbits with; CATIA orbits with the left and middle buttons it pans with).
+            bool l_pan = m_desktopNavigationControls.Pan.IsPressed();
+            bool l_panFirst = m_navigation.PanBinding.Split('+').Length > m_navigation.OrbitBinding.Split('+').Length;
+            SetOrbiting(m_desktopNavigationControls.Orbit.IsPressed() && !(l_pan && l_panFirst));
+            SetPanning(!m_orbiting && l_pan);
             Vector2 l_delta = m_desktopNavigationControls.Look.ReadValue<Vector2>();
             if (m_orbiting)
             {

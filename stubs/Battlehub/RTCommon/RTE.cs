@@ -2,7 +2,8 @@
 // its tools, selection, object events, windows and input, written from the suite's calls. RTEBase
 // registers itself as IRTE/IRuntimeEditor in IOC when it wakes; a window knows the pointer is
 // over it from its pointer events, and a pointer button pressed over a window makes it the active
-// window; its input reads the host's pointer buttons.
+// window; its input reads the host's pointer buttons; it knows a text field is focused from the
+// scene's TMP_InputFields.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -114,7 +115,8 @@ namespace Battlehub.RTCommon
         /// <summary>The registered window the pointer is over (the window's IsPointerOver, which its pointer events set).</summary>
         public RuntimeWindow PointerOverWindow => m_windows.FirstOrDefault(w => w != null && w.IsPointerOver);
         public RuntimeWindow ActiveWindow => m_activeWindow;
-        public bool IsInputFieldFocused { get; set; }
+        /// <summary>True while a text field of the scene is focused (TMP_InputField.isFocused).</summary>
+        public bool IsInputFieldFocused => FindObjectsOfType<TMPro.TMP_InputField>().Any(p_field => p_field.isFocused);
 
         public event Action<RuntimeWindow> ActiveWindowChanged;
         public event Action<GameObject[]> ObjectsDeleted;

@@ -1,7 +1,14 @@
 // Stands in for Unity's Input System package (UnityEngine.InputSystem: action assets, maps and actions,
 // binding composites, the UI input module) and XR input (UnityEngine.XR devices and settings,
-// UnityEngine.XR.Management, XR Interaction Toolkit's UI module). Actions keep their enabled state
-// and raise their callbacks when the host triggers them; no device is ever connected.
+// UnityEngine.XR.Management, XR Interaction Toolkit's UI module). An enabled action reads its
+// bindings at the start of each frame from the host's keyboard and mouse (UnityEngine.Input: keys and
+// buttons held or pressed in the frame, the pointer's movement over the frame, the wheel): paths
+// <Keyboard>/key (alt, ctrl, shift: either side; arrows: a Vector2 from the arrow keys), <Mouse>/
+// leftButton, rightButton, middleButton (buttons read 1 or 0), <Mouse>/delta or <Pointer>/delta,
+// position, scroll, scroll/y; "modifier+...+control" reads the last control while every modifier
+// before it is held. Of several bindings the largest value counts. It raises started and performed
+// when its value leaves rest, performed when a value changes, canceled when it returns to rest (or
+// the action is disabled). No XR device is ever connected.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,24 +23,49 @@ namespace UnityEngine.InputSystem
     public sealed partial class InputAction : IDisposable
     {
         object m_Value;
-        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; }
+        internal readonly List<string> m_Bindings = new List<string>();
+        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; if (binding != null) m_Bindings.Add(binding); }
         public string name { get; }
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
         public InputActionPhase phase { get; private set; }
         public event Action<CallbackContext> started, performed, canceled;
-        public void Enable() { enabled = true; phase = InputActionPhase.Waiting; }
-        public void Disable() { enabled = false; phase = InputActionPhase.Disabled; }
+        public void Enable() { enabled = true; phase = InputActionPhase.Waiting; if (!InputSystem.s_Enabled.Contains(this)) InputSystem.s_Enabled.Add(this); }
+        public void Disable() { enabled = false; InputSystem.s_Enabled.Remove(this); Set(null); phase = InputActionPhase.Disabled; }
         public TValue ReadValue<TValue>() where TValue : struct => m_Value is TValue v ? v : default;
         public bool IsPressed() => m_Value is float f ? f > 0.5f : m_Value is bool b && b;
         public void Dispose() { }
 
+        // The frame's value: the largest of the bindings' values.
+        internal void Update() => Set(m_Bindings.Select(InputSystem.Read).OrderByDescending(InputSystem.Magnitude).FirstOrDefault(v => InputSystem.Magnitude(v) > 0f));
+        void Set(object value)
+        {
+            if (Equals(value, m_Value)) return;
+            bool wasRest = m_Value == null;
+            m_Value = value;
+            if (wasRest) { phase = InputActionPhase.Started; Raise(started); }
+            if (value != null) { phase = InputActionPhase.Performed; Raise(performed); }
+            else { phase = InputActionPhase.Canceled; Raise(canceled); phase = InputActionPhase.Waiting; }
+        }
+        // A callback's exception is logged, as the Input System does.
+        void Raise(Action<CallbackContext> callbacks)
+        {
+            try { callbacks?.Invoke(new CallbackContext(this)); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
 
         public partial struct CallbackContext
         {
             readonly InputAction m_Action;
+            internal CallbackContext(InputAction action) { m_Action = action; }
             public TValue ReadValue<TValue>() where TValue : struct => m_Action != null ? m_Action.ReadValue<TValue>() : default;
         }
+    }
+
+    public static partial class InputActionRebindingExtensions
+    {
+        // The action's first binding takes newPath in place of its own.
+        public static void ApplyBindingOverride(this InputAction action, string newPath) { if (action.m_Bindings.Count > 0) action.m_Bindings[0] = newPath; }
     }
 
     public sealed partial class InputActionMap : IDisposable, IEnumerable<InputAction>
@@ -103,6 +135,40 @@ namespace UnityEngine.InputSystem
     {
         internal static readonly Dictionary<string, Type> s_Composites = new Dictionary<string, Type>();
         public static void RegisterBindingComposite<T>(string name = null) => s_Composites[name ?? typeof(T).Name.Replace("Composite", "")] = typeof(T);
+
+        internal static readonly List<InputAction> s_Enabled = new List<InputAction>();
+        // Called by the frame loop before the frame's scripts run.
+        internal static void Update() { foreach (var a in s_Enabled.ToArray()) if (a.enabled) a.Update(); }
+
+        internal static float Magnitude(object value) => value is float f ? Math.Abs(f) : value is Vector2 v ? v.magnitude : 0f;
+        // A binding path's value: its last control's, while each control before it (a modifier) is held.
+        internal static object Read(string path)
+        {
+            string[] parts = path.Split('+');
+            for (int i = 0; i < parts.Length - 1; i++) if (Magnitude(Control(parts[i])) == 0f) return null;
+            return Control(parts[parts.Length - 1]);
+        }
+        static object Control(string path)
+        {
+            string control = path.Substring(path.IndexOf('/') + 1);
+            switch (control)
+            {
+                case "leftButton": return Key(KeyCode.Mouse0);
+                case "rightButton": return Key(KeyCode.Mouse1);
+                case "middleButton": return Key(KeyCode.Mouse2);
+                case "delta": return (Vector2)Input.s_Delta;
+                case "position": return (Vector2)Input.mousePosition;
+                case "scroll": return Input.mouseScrollDelta;
+                case "scroll/y": return Input.mouseScrollDelta.y;
+                case "arrows": return new Vector2(Key(KeyCode.RightArrow) - Key(KeyCode.LeftArrow), Key(KeyCode.UpArrow) - Key(KeyCode.DownArrow));
+                case "alt": return Math.Max(Key(KeyCode.LeftAlt), Key(KeyCode.RightAlt));
+                case "ctrl": return Math.Max(Key(KeyCode.LeftControl), Key(KeyCode.RightControl));
+                case "shift": return Math.Max(Key(KeyCode.LeftShift), Key(KeyCode.RightShift));
+                case "enter": return Key(KeyCode.Return);
+                default: return Enum.TryParse(control, true, out KeyCode key) ? Key(key) : (object)null;
+            }
+        }
+        static float Key(KeyCode key) => Input.GetKey(key) || Input.GetKeyDown(key) ? 1f : 0f;
     }
 }
 

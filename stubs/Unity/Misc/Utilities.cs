@@ -1,7 +1,8 @@
-// Stands in for UnityEngine.ColorUtility (real HTML colour parsing and formatting), Physics2D (finds
-// nothing), AssetBundle (no bundle can be read), GlobalKeyword and GraphicsSettings (plain).
+// Stands in for UnityEngine.ColorUtility (real HTML colour parsing and formatting), Physics2D (a point
+// tested against the boxes' rectangles), AssetBundle (no bundle can be read), GlobalKeyword and GraphicsSettings (plain).
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -33,7 +34,14 @@ namespace UnityEngine
     public partial class Collider2D : Behaviour { }
     public static partial class Physics2D
     {
-        public static Collider2D OverlapPoint(Vector2 point) => null;
+        // The first enabled box whose rectangle (its transform's position, rotation and scale applied
+        // to its offset and size) holds the point; null if none.
+        public static Collider2D OverlapPoint(Vector2 point) => Object.FindObjectsOfType<BoxCollider2D>().FirstOrDefault(box =>
+        {
+            if (!box.isActiveAndEnabled) return false;
+            Vector2 local = (Vector2)box.transform.InverseTransformPoint(new Vector3(point.x, point.y, box.transform.position.z)) - box.offset;
+            return Mathf.Abs(local.x) <= box.size.x / 2f && Mathf.Abs(local.y) <= box.size.y / 2f;
+        });
     }
 
     public sealed partial class AssetBundle : Object

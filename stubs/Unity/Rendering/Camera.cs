@@ -1,6 +1,8 @@
 // Stands in for UnityEngine.Camera, Screen, Input and KeyCode: cameras keep their
 // settings and do the projection math (world <-> screen, rays); nothing is rendered; input reports
-// what the host sets (UnityStandIn.Host.Input*), nothing by default.
+// what the host gives (UnityStandIn.Host: keys and mouse buttons, the pointer, the wheel), nothing by
+// default; the axes "Mouse X" and "Mouse Y" are the pointer's movement over the frame in pixels times
+// 0.1 (the Input Manager's default sensitivity).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -116,8 +118,19 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out float v) ? v : 0f;
+        // The pointer's movement since the last frame began.
+        internal static Vector3 s_Delta, s_LastPosition;
+        // Before the frame's scripts: the pointer's movement, then the Input System's actions.
+        internal static void BeginFrame()
+        {
+            s_Delta = mousePosition - s_LastPosition;
+            s_LastPosition = mousePosition;
+            s_Axes["Mouse X"] = s_Delta.x * 0.1f;
+            s_Axes["Mouse Y"] = s_Delta.y * 0.1f;
+            InputSystem.InputSystem.Update();
+        }
         internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
-        internal static void Reset() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); mousePosition = Vector3.zero; }
+        internal static void Reset() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); mousePosition = s_LastPosition = s_Delta = Vector3.zero; InputSystem.InputSystem.s_Enabled.Clear(); }
     }
 
     public enum KeyCode

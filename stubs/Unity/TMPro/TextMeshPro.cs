@@ -1,5 +1,5 @@
 // Stands in for TextMesh Pro (TMPro): text components, TMP_InputField and TMP_Dropdown with real text,
-// value and event state; nothing is laid out or drawn.
+// value and event state (Enter in a focused field submits it); nothing is laid out or drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -137,6 +137,14 @@ namespace TMPro
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); onSelect.Invoke(m_Text); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); onDeselect.Invoke(m_Text); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
+        // Enter (the host's Return or keypad Enter) in the focused field ends the edit, then submits
+        // it (a submit handler may focus the field again).
+        void Update()
+        {
+            if (!isFocused || !(Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) return;
+            DeactivateInputField();
+            onSubmit.Invoke(m_Text);
+        }
     }
 
     public partial class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler

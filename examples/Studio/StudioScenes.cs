@@ -220,11 +220,13 @@ public static class StudioScenes
             go.AddComponent<XdeNetwork.XdeIdentity>();
         });
         loaders.AddComponent<ApplicationEvents>();
+        new GameObject("MeasureTool").AddComponent<MeasureTool>(); // the measures ObjectManager draws in MEASURE mode (a line and its distance text each)
     }
 
     // 02_Preparation .. 05_Reporting: the GUI with the application menu (mode buttons, home
     // button) and the home popup it opens, the main menu with the popups of its list and of its
-    // popup instanciators, and the mode's menu with its popups (StudioPopups). A menu's popup
+    // popup instanciators, and the mode's menu with its popups (StudioPopups), each menu with its
+    // own buttons and the menus it closes or freezes; the hierarchy window. A menu's popup
     // button is PopupButtons/<popup>Button.
     static void BuildMode(Mode mode)
     {
@@ -253,6 +255,14 @@ public static class StudioScenes
         }
         var loader = (SceneLoaderPopup)main.popups[main.sceneLoaderPopupId];
         Button(loader.transform.Find("LoaderIdle").gameObject, "SaveButton", loader.OnFileSave);
+        // the main menu's own buttons (names are guesses): delete all, scene and library files through their file dialogs
+        Button(mainObject, "DeleteAllButton", main.OnDeleteAllObjects);
+        Button(mainObject, "LoadSceneButton", main.OnLoadSceneFile);
+        Button(mainObject, "SaveSceneButton", main.OnSaveSceneFile);
+        Button(mainObject, "LoadLibraryButton", main.OnLoadLibraryFile);
+        Button(mainObject, "SaveLibraryButton", main.OnSaveLibraryFile);
+        // the hierarchy window (the RuntimeHierarchy asset as the Studio extends it): the scene objects' tree
+        Child(gui, "Hierarchy").AddComponent<RectTransform>().gameObject.AddComponent<RuntimeInspectorNamespace.StudioRuntimeHierarchy>();
 
         if (mode == Mode.REPORTING) // the report manager the report menu and popups find (guess: it is nowhere else)
             new GameObject("ReportManager").AddComponent<ReportManager>();
@@ -262,6 +272,34 @@ public static class StudioScenes
             var panel = Child(modeMenu, "ScreenshotPanel");
             Child(panel, "ScreenshotImage").AddComponent<RawImage>();
             Child(panel, "ScreenshotPath").AddComponent<Text>();
+            Button(modeMenu, "ScreenshotButton", () => modeMenu.GetComponent<ReportMenu>().OnTakeScreenshot());
+        }
+        if (mode == Mode.PREPARATION) // PreparationMenu's own buttons: those its Awake looks up by name, the others' names are guesses
+        {
+            PreparationMenu Menu() => modeMenu.GetComponent<PreparationMenu>();
+            var manipulation = Child(modeMenu, "ManipulationButtons");
+            Child(manipulation, "ManipulationModeSelector");
+            foreach (var (name, m) in new[] { ("Translation", 0), ("Rotation", 1), ("Scale", 2), ("Measure", 3), ("Teleport", 4) }) // by ObjectManager.ManipulationMode
+                Button(manipulation, name + "Button", () => Menu().OnSwitchManipulationMode(m));
+            Button(manipulation, "HideButton", () => Menu().OnHideCurrentObject());
+            Button(manipulation, "ShowButton", () => Menu().OnShowCurrentObject());
+            Button(manipulation, "EnableButton", () => Menu().OnEnableCurrentObject());
+            Button(manipulation, "DisableButton", () => Menu().OnDisableCurrentObject());
+            Button(Child(modeMenu, "SelectionButtons"), "UnselectButton", () => Menu().OnUnselectCurrentObject());
+            var edit = Child(modeMenu, "EditButtons");
+            Button(edit, "DeleteButton", () => Menu().OnDeleteCurrentObject());
+            Button(edit, "DeleteAllButton", () => Menu().OnDeleteAllObjects());
+            Button(edit, "DuplicateButton", () => Menu().OnDuplicateCurrentObject());
+            Button(edit, "MoveUpButton", () => Menu().OnMoveUpInHierarchy());
+            Button(edit, "MoveDownButton", () => Menu().OnMoveDownInHierarchy());
+            Button(edit, "MoveLeftButton", () => Menu().OnMoveLeftInHierarchy());
+            Button(edit, "MoveRightButton", () => Menu().OnMoveRightInHierarchy());
+            Button(edit, "UndoButton", () => Menu().OnRevertLastHistoryItem());
+            Button(edit, "RecenterCameraButton", () => Menu().OnRecenterCamera());
+            Button(edit, "RecenterTargetButton", () => Menu().OnRecenterTarget());
+            var primitives = Child(modeMenu, "PrimitiveButtons"); // the solids (guess: HelpPopup's legend clears at most 100 menu buttons)
+            foreach (PrimitiveType type in new[] { PrimitiveType.Sphere, PrimitiveType.Capsule, PrimitiveType.Cylinder, PrimitiveType.Cube })
+                Button(primitives, type + "Button", () => Menu().OnCreatePrimitive((int)type));
         }
         var modeButtons = Child(modeMenu, "PopupButtons");
         if (mode == Mode.SIMULATION) // the play and stop buttons SimulationMenu shows by the simulation's state
@@ -269,7 +307,11 @@ public static class StudioScenes
             Button(modeMenu, "StartButton", () => modeMenu.GetComponent<SimulationMenu>().OnStartSimulation());
             Button(modeMenu, "StopButton", () => modeMenu.GetComponent<SimulationMenu>().OnStopSimulation());
         }
-        modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
+        var modeMenuComponent = (Menu)modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
+        // the menus each one closes (the application menu) or freezes (the main and preparation menus) with its own popups
+        menu.otherMenus.AddRange(new Menu[] { main, modeMenuComponent });
+        main.otherMenus.AddRange(new Menu[] { menu, modeMenuComponent });
+        (modeMenuComponent as PreparationMenu)?.otherMenus.AddRange(new Menu[] { menu, main });
         foreach (var (type, popupMode, children) in StudioPopups.Table)
             if (popupMode == null || popupMode == mode)
             {

@@ -1,11 +1,16 @@
 // Stands in for the RuntimeHierarchy Unity asset (RuntimeInspectorNamespace: a runtime hierarchy
 // tree view of scenes and pseudo scenes, with search and drag-drop), with only the members
 // Studio's StudioRuntimeHierarchy calls. Plain: it keeps its pseudo scenes, their objects, one
-// drawer per pseudo scene with its expanded state, and the selected object; nothing is drawn and
-// no pointer input reaches it, so its selection and double-click events never fire.
+// drawer per pseudo scene with its expanded state, and the selected object. Each frame it refreshes
+// its rows (objects under DrawArea): one per pseudo scene, whose click folds or unfolds it, then,
+// while it is unfolded, one per object of it and each object below them; a click on an object's row
+// selects it, the second click of a double-click raises OnItemDoubleClicked. Nothing is drawn, Unity
+// scenes are not listed and the search finds nothing.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace RuntimeInspectorNamespace
@@ -31,6 +36,8 @@ namespace RuntimeInspectorNamespace
         protected RectTransform drawAreaSearchResults;
         protected LayoutElement searchBarLayoutElement;
         protected RectTransform selectedPathBackground;
+        private Transform drawArea;
+        private readonly List<HierarchyRow> rows = new List<HierarchyRow>();
 
         public event Action<Transform> OnSelectionChanged;
         public event Action<Transform> OnItemDoubleClicked;
@@ -48,6 +55,7 @@ namespace RuntimeInspectorNamespace
                 searchBarLayoutElement = Part("SearchBar").AddComponent<LayoutElement>();
             if (selectedPathBackground == null)
                 selectedPathBackground = Part("SelectedPath").AddComponent<RectTransform>();
+            drawArea = Part("DrawArea").AddComponent<RectTransform>();
         }
 
         private GameObject Part(string name)
@@ -59,13 +67,40 @@ namespace RuntimeInspectorNamespace
 
         protected virtual void Start() { }
 
+        private void Update() => Refresh();
+
         protected virtual void OnDestroy() { }
 
-        /// <summary>Drops destroyed objects from the pseudo scenes.</summary>
+        /// <summary>Drops destroyed objects from the pseudo scenes and makes a row for each drawer and each object it shows.</summary>
         public virtual void Refresh()
         {
             foreach (var drawer in sceneDrawers)
                 drawer.Objects.RemoveAll(t => t == null);
+            var shown = sceneDrawers.SelectMany(d => new[] { (d, (Transform)null) }.Concat(d.IsExpanded ? d.Objects.SelectMany(Below).Select(t => (d, t)) : new (HierarchyDrawerPseudoScene, Transform)[0])).ToList();
+            if (shown.SequenceEqual(rows.Select(r => (r.Drawer, r.Target)))) return;
+            foreach (var row in rows) Destroy(row.gameObject);
+            rows.Clear();
+            foreach (var (drawer, target) in shown)
+            {
+                var row = new GameObject(target != null ? target.name : drawer.Name).AddComponent<HierarchyRow>();
+                row.transform.SetParent(drawArea, false);
+                row.Hierarchy = this;
+                row.Drawer = drawer;
+                row.Target = target;
+                rows.Add(row);
+            }
+        }
+
+        private static IEnumerable<Transform> Below(Transform t) => new[] { t }.Concat(t.Cast<Transform>().SelectMany(Below));
+
+        internal void Clicked(Transform target, int clickCount)
+        {
+            if (target != CurrentSelection)
+            {
+                CurrentSelection = target;
+                OnSelectionChanged?.Invoke(target);
+            }
+            if (clickCount > 1) OnItemDoubleClicked?.Invoke(target);
         }
 
         public void CreatePseudoScene(string scene)
@@ -87,6 +122,20 @@ namespace RuntimeInspectorNamespace
         {
             CurrentSelection = selection;
             return selection != null;
+        }
+    }
+
+    /// <summary>A row of the tree: a pseudo scene's (Target null), which a click folds or unfolds, or an object's.</summary>
+    public class HierarchyRow : MonoBehaviour, IPointerClickHandler
+    {
+        public RuntimeHierarchy Hierarchy { get; internal set; }
+        public HierarchyDrawerPseudoScene Drawer { get; internal set; }
+        public Transform Target { get; internal set; }
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (Target == null) Drawer.IsExpanded = !Drawer.IsExpanded;
+            else Hierarchy.Clicked(Target, eventData.clickCount);
         }
     }
 

@@ -86,7 +86,7 @@ public static class StudioScenes
     // managers (ApplicationManager requires ObjectManager and ApplicationSettings) with the root of
     // the scene objects, the network object (the engine connection, the collision rules with
     // their groups and contacts display), the loaders, synchronizer and recorder with their plugin
-    // serializers and the managers ApplicationEvents joins, and the scene camera.
+    // serializers and the managers ApplicationEvents joins, the UI's event system, and the scene camera.
     static void BuildMain()
     {
         var objects = new GameObject("SceneObjects");
@@ -109,6 +109,8 @@ public static class StudioScenes
         var players = new GameObject("Players");
         players.AddComponent<XdeNetwork.XdeIdentity>();
         players.AddComponent<XdeNetwork.XdeRPCApi>();
+        // the UI's event system: the selected UI object, which MouseManager clears on a release over a popup
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         var camera = new GameObject("SceneCamera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         camera.AddComponent<RuntimeGizmos.TransformGizmo>(); // the runtime gizmo RuntimeGizmoManager drives

@@ -1,8 +1,10 @@
 // Stands in for UnityEngine.Application, PlayerPrefs and Resources: paths set by the host, preferences
-// kept in memory, resources registered by the host (UnityStandIn.Host.RegisterResource).
+// kept in one file under the persistent data path, resources registered by the host
+// (UnityStandIn.Host.RegisterResource).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace UnityEngine
 {
@@ -39,17 +41,27 @@ namespace UnityEngine
         internal static void ResetEvents() { logMessageReceived = null; quitting = null; wantsToQuit = null; QuitRequested = false; OpenedURLs.Clear(); }
     }
 
+    // Read from the persistent data path's file at the first use and written there at each change, so a
+    // value set in one run is there in the next; the host's Reset forgets what was read.
     public static partial class PlayerPrefs
     {
-        static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
-        public static void SetInt(string key, int value) => s_Values[key] = value;
+        static Dictionary<string, object> s_Values;
+        static string FilePath => System.IO.Path.Combine(Application.persistentDataPath, "PlayerPrefs.xml");
+        static Dictionary<string, object> Values => s_Values ?? (s_Values = !System.IO.File.Exists(FilePath) ? new Dictionary<string, object>()
+            : XElement.Load(FilePath).Elements("pref").ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Attribute("type") == "int" ? (object)(int)e : e.Value));
+        static void Set(string key, object value)
+        {
+            Values[key] = value;
+            System.IO.Directory.CreateDirectory(Application.persistentDataPath);
+            new XElement("PlayerPrefs", Values.Select(p => new XElement("pref", new XAttribute("name", p.Key), new XAttribute("type", p.Value is int ? "int" : "string"), p.Value))).Save(FilePath);
+        }
+        public static void SetInt(string key, int value) => Set(key, value);
         public static int GetInt(string key) => GetInt(key, 0);
-        public static int GetInt(string key, int defaultValue) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static void SetString(string key, string value) => s_Values[key] = value;
-        public static string GetString(string key, string defaultValue) => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static void DeleteAll() => s_Values.Clear();
+        public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+        public static void SetString(string key, string value) => Set(key, value);
+        public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+        internal static void Reset() => s_Values = null;
     }
-
 
     public static partial class Resources
     {

@@ -74,6 +74,9 @@ namespace XRTwin.Tests
             return l_process;
         }
 
+        /// <summary>The threads the host's lobby learnt of its clients' connections on (ServerEvent.ClientConnected), once hosting.</summary>
+        private readonly ConcurrentQueue<int> m_connectThreads = new ConcurrentQueue<int>();
+
         /// <summary>A session hosted on 127.0.0.1 (HOST reached), its chat history followed in p_messages, joined by a Viewer with the host's projects.</summary>
         private async Task<(MainScene, Process)> HostJoinedByViewer(int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
@@ -83,6 +86,7 @@ namespace XRTwin.Tests
             l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_messages.Add;
             await Switch(l_host.Application, NetworkMode.HOST);
             await Switch(l_host.Application, NetworkMode.HOST);
+            l_host.Network.GetComponent<NetworkConnectionController>().ServerEvent.ClientConnected += (p_id, p_isHost) => m_connectThreads.Enqueue(Thread.CurrentThread.ManagedThreadId);
             return (l_host, Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", p_expected, p_lines, p_mode));
         }
 
@@ -137,6 +141,35 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { Error.Code.CONNECTION_FAILED }, l_refusals.ToArray());
         }
 
+        /// <summary>
+        /// Behind the licence check: the host's lobby starts the session ("startcollab", its start
+        /// button's command): the project opens in SIMULATION, the host's user the avatar its
+        /// session spawned for it.
+        /// </summary>
+        [Fact]
+        public async Task AHostStartingItsSessionTakesTheAvatarItsSessionSpawnedWithoutAnException()
+        {
+            MainScene l_scene = Scene();
+            HostSession(l_scene, NetworkTests.FreePort());
+            await Switch(l_scene.Application, NetworkMode.HOST);
+            await Switch(l_scene.Application, NetworkMode.HOST);
+            bool l_loaded = false;
+            l_scene.Serialization.SceneLoaded += () => l_loaded = true;
+            try
+            {
+                l_scene.Application.OnExecuteCommand("startcollab");
+                RunUntil(() => l_loaded && l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !l_scene.Application.ApplicationModeMachine.Processing);
+                // The web service reader's threaded request (no address set) has answered.
+                RunUntil(() => Errors != "");
+                Assert.True(l_scene.Application.DataModel.Managers.Players.CurrentPlayer.ScenePart.GetComponent<Unity.Netcode.NetworkObject>().IsPlayerObject);
+                Assert.Equal("Error: Invalid URI: The URI is empty.", Errors);
+            }
+            finally
+            {
+                l_scene.Network.Shutdown();
+            }
+        }
+
         [Fact]
         public void CreatingAGroupSessionIsRefusedWhileTheLicenceFeatureIsOff()
         {
@@ -171,6 +204,8 @@ namespace XRTwin.Tests
             }
 
             Assert.Contains("EXIT 0", l_lines);
+            // The viewer's connection reached the host's lobby on the thread that runs its frames; the viewer spoke as soon as its lobby opened.
+            Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, m_connectThreads);
             Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_hostMessages.Select(p_message => p_message.ownerName + ": " + p_message.content));
             Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
         }

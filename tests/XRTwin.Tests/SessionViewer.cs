@@ -71,9 +71,9 @@ namespace XRTwin.Tests
                     return 1;
                 if (l_refused)
                     return 0;
-                // The user speaks once the lobby lists them (the host's registry reached this peer).
+                // The user speaks as soon as the lobby shows its chat.
                 LobbyChatDialogContent l_chat = null;
-                Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null && l_application.NetworkDataModel.CurrentClient.name == l_name);
+                Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
                 Type(Field<TMP_InputField>(l_chat, "m_messageInputText"), l_message);
                 Field<Button>(l_chat, "m_messageInputButton").onClick.Invoke();
                 Run(() => l_messages >= l_expected);

@@ -92,8 +92,9 @@ namespace XRTwin.Network
         }
 
         /// <summary>
-        /// Keeps the id and project a client received from the host. The host found the client
-        /// has its project: the client is in the session (its lobby shows that project).
+        /// Keeps the id and project a client received from the host, which found the client has
+        /// its project. The client is in the session once the host's registry lists it (its lobby
+        /// then shows that project and its name, which its messages carry).
         /// </summary>
         public void StashSessionData(Session p_session)
         {
@@ -101,6 +102,16 @@ namespace XRTwin.Network
             l_session.identification.id = p_session.identification.id;
             l_session.validation.project = p_session.validation.project;
             NetworkDataModel.Session = l_session;
+            NetworkDataModel.ClientRegistry.ClientRegistryUpdated += OnRegistryUpdated;
+        }
+
+        private void OnRegistryUpdated(IReadOnlyClientRegistry p_registry)
+        {
+            if (!NetworkDataModel.ClientRegistry.HasClientConnected(NetworkDataModel.CurrentClientId))
+            {
+                return;
+            }
+            NetworkDataModel.ClientRegistry.ClientRegistryUpdated -= OnRegistryUpdated;
             if (m_connecting)
             {
                 m_connecting = false;
@@ -131,6 +142,7 @@ namespace XRTwin.Network
         {
             p_manager.OnClientConnectedCallback -= OnClientConnected;
             p_manager.OnClientDisconnectCallback -= OnClientDisconnected;
+            NetworkDataModel.ClientRegistry.ClientRegistryUpdated -= OnRegistryUpdated;
         }
 
         private void OnClientConnected(ulong p_id)

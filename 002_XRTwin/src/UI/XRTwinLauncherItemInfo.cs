@@ -202,6 +202,16 @@ namespace XRTwin.UI
             m_nbReplayText.text = nbreplays.ToString();
         }
 
+        /// <summary>
+        /// The replay elements' button: the replay dialog, one card per replay of the current
+        /// project.
+        /// </summary>
+        public void OpenReplayDialog()
+        {
+            XRTwinProject l_project = m_projectSettings.CurrentProject;
+            ReplayManager.OpenReplayDialog(m_application, l_project.ScenePath, Directory.GetFiles(l_project.ReplaysPath).Where(p_file => Path.GetExtension(p_file) == ".xrreplay").ToArray());
+        }
+
         private void OnEditValueChanged(bool p_value)
         {
             // Ignores toggle events that match the current state, including the one raised by

@@ -1,8 +1,8 @@
 // Stands in for Unity Netcode's NetworkManager and UnityTransport: a host listens on the
 // transport's address and port (TCP), clients connect to it and get an id from the host; the
-// connect callback fires as peers come, the disconnect callback in the frame after a peer's
-// connection closed (a client's own, when the host left, before it shuts down). The connections
-// carry the RPC calls (../xrnet2/NetcodeRpc.cs).
+// host's connect callback for a client fires in the frame after it came, the disconnect callback in
+// the frame after a peer's connection closed (a client's own, when the host left, before it shuts
+// down), both on the main thread. The connections carry the RPC calls (../xrnet2/NetcodeRpc.cs).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -37,6 +37,7 @@ namespace Unity.Netcode
         private TcpListener m_listener;
         private TcpClient m_server;
         private readonly Dictionary<ulong, TcpClient> m_clients = new Dictionary<ulong, TcpClient>();
+        private readonly Queue<KeyValuePair<TcpClient, ulong>> m_connected = new Queue<KeyValuePair<TcpClient, ulong>>();
         private readonly Queue<KeyValuePair<TcpClient, ulong>> m_closed = new Queue<KeyValuePair<TcpClient, ulong>>();
         private ulong m_nextId;
 
@@ -120,8 +121,7 @@ namespace Unity.Netcode
                 ulong id = m_nextId++;
                 client.GetStream().Write(BitConverter.GetBytes(id), 0, 8);
                 lock (m_clients) m_clients[id] = client;
-                OnClientConnectedCallback?.Invoke(id);
-                Task.Run(() => WatchPeer(client, id));
+                lock (m_connected) m_connected.Enqueue(new KeyValuePair<TcpClient, ulong>(client, id));
             }
         }
 
@@ -134,11 +134,19 @@ namespace Unity.Netcode
             lock (m_closed) m_closed.Enqueue(new KeyValuePair<TcpClient, ulong>(p_peer, p_id));
         }
 
-        // On the main thread, for a peer of the running session: the host closes its side of a
-        // client that left and reports it gone; a client reports itself gone (the host left), then
-        // shuts down.
+        // On the main thread, for a peer of the running session: the host reports the clients that
+        // came (what they send is read from then on), closes its side of a client that left and
+        // reports it gone; a client reports itself gone (the host left), then shuts down.
         private void HandleClosedPeers(KeyValuePair<TcpClient, ulong>[] p_closed)
         {
+            KeyValuePair<TcpClient, ulong>[] l_connected;
+            lock (m_connected) { l_connected = m_connected.ToArray(); m_connected.Clear(); }
+            foreach (KeyValuePair<TcpClient, ulong> l_peer in l_connected)
+            {
+                lock (m_clients) if (!m_clients.TryGetValue(l_peer.Value, out TcpClient l_client) || l_client != l_peer.Key) continue;
+                OnClientConnectedCallback?.Invoke(l_peer.Value);
+                Task.Run(() => WatchPeer(l_peer.Key, l_peer.Value));
+            }
             foreach (KeyValuePair<TcpClient, ulong> l_peer in p_closed)
             {
                 if (IsServer)

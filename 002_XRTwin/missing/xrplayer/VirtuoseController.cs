@@ -16,10 +16,11 @@ namespace XRTwin
         public const int DEFAULT_PORT = 5000;
         private const int CONNECTION_TIMEOUT_MS = 2000;
 
-        /// <summary>The settings of one arm; -1 leaves a button unmapped.</summary>
+        /// <summary>The settings of one arm (a value: copied by =, compared field by field); -1 leaves a button unmapped.</summary>
         [Serializable]
-        public class VirtuoseConfig
+        public struct VirtuoseConfig
         {
+            public VirtuoseConfig() { }
             public string address = "";
             public Vector3 baseFrame = Vector3.zero;
             public double translationFactor = 1;
@@ -47,10 +48,10 @@ namespace XRTwin
         private readonly Dictionary<int, string> m_files = new Dictionary<int, string>();
         private string m_lastLoadedFile;
 
-        /// <summary>False (and a null config) when the file is missing or not a configuration.</summary>
+        /// <summary>False (and an empty config) when the file is missing or not a configuration.</summary>
         public bool LoadVirtuoseConfigurationFile(string p_path, out VirtuoseConfig p_virtuoseConfig)
         {
-            p_virtuoseConfig = null;
+            p_virtuoseConfig = default;
             if (string.IsNullOrEmpty(p_path) || !File.Exists(p_path))
                 return false;
             try
@@ -64,7 +65,7 @@ namespace XRTwin
                 return false;
             }
             m_lastLoadedFile = p_path;
-            return p_virtuoseConfig != null;
+            return true;
         }
 
         /// <summary>Writes the configuration; without a path, over the file this device's configuration came from.</summary>
@@ -72,7 +73,7 @@ namespace XRTwin
         {
             if (p_path == null && !m_files.TryGetValue(p_index, out p_path))
                 p_path = m_lastLoadedFile;
-            if (string.IsNullOrEmpty(p_path) || p_virtuoseConfig == null)
+            if (string.IsNullOrEmpty(p_path))
                 return;
             using (var l_stream = File.Create(p_path))
                 s_serializer.Serialize(l_stream, p_virtuoseConfig);

@@ -17,11 +17,15 @@ namespace XRTwin.Data
             set => KinematicsManager.SetTargetAxisReferential(Target, value);
         }
 
-        /// <summary>The body the joint hangs from; null for a free part or a joint without a parent body.</summary>
+        /// <summary>The body the joint hangs from; null for a free part or a joint without a parent body. Setting it is reported as the entity's data updated.</summary>
         public Transform PartParent
         {
             get => KinematicsManager.GetPartParent(Target);
-            set => KinematicsManager.SetTargetParent(Target, value);
+            set
+            {
+                KinematicsManager.SetTargetParent(Target, value);
+                m_manager?.OnEntitiesDataUpdated(m_entity);
+            }
         }
 
         /// <summary>The joint position the limits are measured from.</summary>

@@ -27,6 +27,7 @@ namespace XRTwin
         [SerializeField] private XRTwinLauncherItemInfo m_itemInfo;
         [SerializeField] private XRButton m_openButton;
         [SerializeField] private XRButton m_createSessionButton;
+        [SerializeField] private UnityEngine.UI.Toggle m_editToggle;
 
         private bool m_started;
 
@@ -61,13 +62,25 @@ namespace XRTwin
         /// <summary>The projects, in the project manager's order.</summary>
         public void Refresh() => Model.Data = m_projects.XRTwinProjects.ToList();
 
-        /// <summary>A project picked in the list: made the current one, shown in the project panel.</summary>
+        /// <summary>
+        /// A project picked in the list: made the current one, shown in the project panel, whose
+        /// edit toggle turned off then refreshes the list (listening after the panel, which
+        /// listens while enabled and writes the edits into the metadata first).
+        /// </summary>
         public void Select(XRTwinProject p_project)
         {
             m_projects.CurrentProjectID = p_project.Guid;
             m_itemInfo.gameObject.SetActive(true);
             m_itemInfo.Lock = false;
             m_itemInfo.SetItemData(CreateLauncherItemData(p_project), false);
+            m_editToggle.onValueChanged.RemoveListener(OnEditToggled);
+            m_editToggle.onValueChanged.AddListener(OnEditToggled);
+        }
+
+        private void OnEditToggled(bool p_isOn)
+        {
+            if (!p_isOn)
+                Refresh();
         }
 
         /// <summary>

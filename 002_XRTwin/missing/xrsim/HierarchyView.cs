@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Battlehub.UIControls;
 using GARTATRO.RuntimeEditor;
+using RalmeTor.Assembly;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using XRTwin.Data;
@@ -43,7 +44,7 @@ namespace XRTwin.UI
         private void Start()
         {
             m_treeView.ItemDataBinding += ShowName;
-            m_treeView.ItemDataBinding += p_row => p_row.CanDrag = (p_row.Item as Entity)?.HierarchyConfiguration.canDrag ?? true;
+            m_treeView.CanDrag = p_item => (p_item as Entity)?.HierarchyConfiguration.canDrag ?? true;
             foreach (IEntityManager l_manager in m_application.DataModel.Managers.All)
                 l_manager.EntitiesNameChanged += p_name => m_treeView.Rows.ToList().ForEach(ShowName);
             m_controller = new HierarchyController(m_application.DataModel, m_treeView, m_application.DataModel.Filter);
@@ -163,7 +164,7 @@ namespace XRTwin.UI
         }
     }
 
-    /// <summary>The tags of the active filters, each with its icon; closing a tag raises FilterDisabled.</summary>
+    /// <summary>The tags of the active filters, each with its icon; closing a tag (its close button) raises FilterDisabled.</summary>
     public class CloudPanel : MonoBehaviour
     {
         [SerializeField] private UnityEngine.UI.Image m_tagPrefab;
@@ -180,6 +181,7 @@ namespace XRTwin.UI
                 return;
             UnityEngine.UI.Image l_tag = Instantiate(m_tagPrefab, transform);
             l_tag.sprite = Library?.FetchFilter(p_filter)?.icon;
+            l_tag.GetComponentInChildren<UnityEngine.UI.Button>(true)?.onClick.AddListener(() => CloseTag(p_filter));
             m_tags[p_filter] = l_tag.gameObject;
         }
 
@@ -199,8 +201,9 @@ namespace XRTwin.UI
     /// <summary>
     /// A drag of hierarchy rows: Do runs the move (the tree's move, given with the model's
     /// insert and invalidate it is undone with by the editor's undo, which XRTwin does not use),
-    /// then each moved entity's transform data takes its scene object's new local pose (the object
-    /// keeps its world pose under its new parent), which a save writes.
+    /// then each part moved has its joint hang from the body it is now mounted on (unless another
+    /// parent was picked), and each moved entity's transform data takes its scene object's new
+    /// local pose (the object keeps its world pose under its new parent), which a save writes.
     /// </summary>
     public class ReparentAction
     {
@@ -215,7 +218,12 @@ namespace XRTwin.UI
         {
             m_move(p_destination, p_items, p_action);
             foreach (SceneEntity l_item in p_items)
+            {
+                if (l_item.ScenePart != null)
+                    foreach (XdeAsbPart l_part in l_item.ScenePart.GetComponentsInChildren<XdeAsbPart>(true))
+                        l_part.SetJointTypeAndParent();
                 l_item.RefreshTransformHandler();
+            }
         }
     }
 }

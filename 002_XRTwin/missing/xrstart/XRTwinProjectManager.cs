@@ -49,8 +49,9 @@ namespace XRTwin
         }
 
         /// <summary>
-        /// A part added, deleted or renamed in DESIGN (not while the mode changes) marks the current
-        /// project unsaved; in the launcher, where the scene is dropped, no project is.
+        /// Each change the data model reports in DESIGN (not while the mode changes: a part added,
+        /// deleted, renamed, moved, reparented, shown or hidden, its type, features or data changed)
+        /// marks the current project unsaved; in the launcher, where the scene is dropped, no project is.
         /// </summary>
         private void Start()
         {
@@ -59,6 +60,13 @@ namespace XRTwin
                 l_manager.EntitiesCreated += p_event => OnPartsChanged();
                 l_manager.EntitiesRemoved += p_entities => OnPartsChanged();
                 l_manager.EntitiesNameChanged += p_name => OnPartsChanged();
+                l_manager.EntitiesUpdated += p_entities => OnPartsChanged();
+                l_manager.EntitiesTypeChanged += p_entities => OnPartsChanged();
+                l_manager.EntitiesDataUpdated += p_entity => OnPartsChanged();
+                l_manager.EntitiesVisibilityChanged += p_entities => OnPartsChanged();
+                l_manager.FeaturesUpdated += OnPartsChanged;
+                l_manager.EntitiesGameObjectUpdated += p_entities => OnPartsChanged();
+                l_manager.EntityReParented += (p_entity, p_oldParent, p_newParent) => OnPartsChanged();
             }
             m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered += () => IsDirty = false;
         }

@@ -378,6 +378,8 @@ namespace XRTwin.Data
         {
             m_transformHandler?.Refresh();
             TransformUpdated?.Invoke(null);
+            // The transform data changed (a handle's drop, a reparent): its manager reports it.
+            m_manager?.OnEntitiesDataUpdated(this);
         }
         #endregion
 

@@ -67,7 +67,7 @@ namespace GARTATRO.RuntimeEditor
         }
     }
 
-    /// <summary>Hover and selection handling of a TreeView's rows: a row clicked is selected.</summary>
+    /// <summary>Hover and selection handling of a TreeView's rows: a row clicked is selected (Ctrl and Shift as the tree's ClickSelection says).</summary>
     public class BaseItemSelectionController
     {
         protected readonly TreeView treeView;
@@ -81,6 +81,6 @@ namespace GARTATRO.RuntimeEditor
 
         public virtual void OnItemEnter(object p_sender, ItemArgs p_args) { }
 
-        public virtual void OnItemClick(object p_sender, ItemArgs p_args) => treeView.Select(p_args.Items);
+        public virtual void OnItemClick(object p_sender, ItemArgs p_args) => treeView.Select(treeView.ClickSelection(p_args.Items[0]));
     }
 }

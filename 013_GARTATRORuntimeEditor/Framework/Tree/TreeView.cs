@@ -59,7 +59,7 @@ namespace GARTATRO.RuntimeEditor
 
     /// <summary>
     /// One row of a TreeView: the item it shows, its text, its depth (indent) and expansion,
-    /// whether it can be selected or dragged, and its look (ItemDelegate). A click on it is its
+    /// whether it can be selected, and its look (ItemDelegate). A click on it is its
     /// tree's ItemClick; its expander, shown while its item has children, expands and collapses
     /// it; dragged, then released over another row (or the tree's empty space), it is dropped there.
     /// </summary>
@@ -85,7 +85,6 @@ namespace GARTATRO.RuntimeEditor
 
         public abstract IItemDelegate ItemDelegate { get; }
         public bool CanBeSelected { get; set; } = true;
-        public bool CanDrag { get; set; } = true;
 
         /// <summary>What the row shows of its item (its controller binds it: TreeView.ItemDataBinding).</summary>
         public string Text
@@ -147,9 +146,10 @@ namespace GARTATRO.RuntimeEditor
     /// object each from m_itemPrefab. Its controller fills it through ItemExpanding (the roots'
     /// request starts from RootItems, which a handler may change or leave) and binds each row to
     /// its item through ItemDataBinding; Drop asks the controller to move items; a row clicked is
-    /// ItemClick (its selection controller selects it). Rows dragged (the selection, when the row
-    /// is selected) and released over another row drop on it as its last children; released over
-    /// the tree's empty space, they drop on no item (ItemDropAction.None).
+    /// ItemClick (its selection controller selects it, with the keys its input provider reports).
+    /// Rows dragged (the selection, when the row is selected: the items CanDrag allows) and
+    /// released over another row drop on it as its last children; released over the tree's empty
+    /// space, they drop on no item (ItemDropAction.None).
     /// </summary>
     public class TreeView : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
@@ -162,9 +162,12 @@ namespace GARTATRO.RuntimeEditor
         private bool m_isPointerOver;
         private AbstractTreeViewItem m_pointerRow;
         private object[] m_dragged;
+        private object m_lastClicked;
 
         /// <summary>The root items (its controller gives its model's).</summary>
         public Func<IEnumerable> RootItems { get; set; }
+        /// <summary>Whether an item may be dragged, shown or not (its controller's answer); all may when unset.</summary>
+        public Func<object, bool> CanDrag { get; set; }
 
         /// <summary>Asks for the children of an item (null: the roots).</summary>
         public event EventHandler<VirtualizingItemExpandingArgs> ItemExpanding;
@@ -252,6 +255,23 @@ namespace GARTATRO.RuntimeEditor
             SelectionChanged?.Invoke(this, new ItemArgs(selectable));
         }
 
+        /// <summary>
+        /// The selection a click on p_item makes, with the keys the tree's input provider reports
+        /// held: its functional button (Ctrl) adds p_item to the selection or removes it, its second
+        /// one (Shift) selects the rows from the last clicked one to p_item; else p_item alone.
+        /// </summary>
+        public object[] ClickSelection(object p_item)
+        {
+            VirtualizingItemsControlInputProvider input = GetComponent<VirtualizingItemsControlInputProvider>();
+            int from = m_rows.FindIndex(row => Equals(row.Item, m_lastClicked)), to = m_rows.FindIndex(row => Equals(row.Item, p_item));
+            m_lastClicked = p_item;
+            if (input != null && input.IsFunctional2ButtonPressed && from >= 0 && to >= 0)
+                return m_rows.Skip(Math.Min(from, to)).Take(Math.Abs(to - from) + 1).Select(row => row.Item).ToArray();
+            if (input != null && input.IsFunctionalButtonPressed)
+                return m_selection.Contains(p_item) ? m_selection.Where(item => !Equals(item, p_item)).ToArray() : m_selection.Append(p_item).ToArray();
+            return new[] { p_item };
+        }
+
         /// <summary>A row clicked (with the pointer event: which button).</summary>
         public void Click(AbstractTreeViewItem p_row, PointerEventData p_eventData = null) => ItemClick?.Invoke(this, new ItemArgs(new[] { p_row.Item }, p_eventData));
 
@@ -273,8 +293,9 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>p_row dragged: its drag takes the selection (what of it can be dragged) if it is selected, else its item alone.</summary>
         internal void Drag(AbstractTreeViewItem p_row)
         {
-            if (m_dragged == null && p_row.CanDrag)
-                m_dragged = m_selection.Contains(p_row.Item) ? m_selection.Where(item => GetTreeViewItem(item)?.CanDrag ?? true).ToArray() : new[] { p_row.Item };
+            bool canDrag(object item) => CanDrag?.Invoke(item) ?? true;
+            if (m_dragged == null && canDrag(p_row.Item))
+                m_dragged = m_selection.Contains(p_row.Item) ? m_selection.Where(canDrag).ToArray() : new[] { p_row.Item };
         }
 
         /// <summary>The pointer released: the dragged items dropped on the row under it, or on the tree's empty space.</summary>

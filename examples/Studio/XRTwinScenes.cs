@@ -213,15 +213,17 @@ namespace XRTwin.Example
             SceneView(Child("Scene", l_defaultLayout));
             GameObject l_hierarchy = Child("Hierarchy", l_defaultLayout);
             l_hierarchy.AddComponent<XRTwin.RTE.TreeView.XRHierarchyWindow>().WindowType = Battlehub.RTCommon.RuntimeWindowType.Hierarchy;
-            // The hierarchy panel: its tree of entity rows, bound to the data model by its view controller, and its filters.
+            // The hierarchy panel: its tree of entity rows (Ctrl and Shift read by its input provider, its controls in a
+            // canvas group), bound to the data model by its view controller, and its filters.
             var l_tree = Child("Tree", l_hierarchy).AddComponent<GARTATRO.RuntimeEditor.TreeView>();
             Host.Set(l_tree, "m_itemPrefab", Template("EntityItem", l_prefabs, typeof(XRTwin.UI.EntityItem), typeof(XRTwin.UI.EntityItemDelegate)).GetComponent<XRTwin.UI.EntityItem>());
-            l_hierarchy.AddComponent<XRTwin.UI.HierarchyViewController>();
+            l_tree.gameObject.AddComponent<XRTwin.RTE.TreeView.XRVirtualizingItemsControlInput>();
+            Host.Set(l_hierarchy.AddComponent<XRTwin.UI.HierarchyViewController>(), "m_canvasGroup", l_tree.gameObject.AddComponent<CanvasGroup>());
             var l_workingTree = l_hierarchy.AddComponent<XRTwin.UI.Hierarchy.WorkingTree>();
             FillWidgets(l_workingTree);
             // Its search field (the filter's search text); its filter toggle opening and closing the filter panel (hidden until
             // opened), which holds the entity kinds' options (a toggle each, from a labelled template) and the Reset button; the
-            // cloud of the chosen kinds' tags (their template a prefab).
+            // cloud of the chosen kinds' tags (their template a prefab with its close button).
             Child("Search", l_hierarchy).AddComponent<TMPro.TMP_InputField>().onValueChanged.AddListener(l_workingTree.OnSearchChanged);
             ((Toggle)Field(l_workingTree, "m_filterToggle")).onValueChanged.AddListener(l_workingTree.ToggleFilterPanel);
             var l_filterPanel = (Component)Field(l_workingTree, "m_filterPanel");
@@ -232,7 +234,9 @@ namespace XRTwin.Example
             l_option.SetActive(false);
             Child("Reset", l_filterPanel.gameObject).AddComponent<Button>().onClick.AddListener(l_workingTree.ResetEntityFilters);
             l_filterPanel.gameObject.SetActive(false);
-            ((Component)Field(Field(l_workingTree, "m_cloudPanel"), "m_tagPrefab")).transform.SetParent(l_prefabs.transform);
+            var l_tag = (Component)Field(Field(l_workingTree, "m_cloudPanel"), "m_tagPrefab");
+            l_tag.transform.SetParent(l_prefabs.transform);
+            Child("Close", l_tag.gameObject).AddComponent<Button>();
             Inspector(Child("Inspector", l_defaultLayout));
             // The launcher: its project list (one item per project, the project's name) and the project panel
             // (name, author, description, tags, size, replays, Open and Create session), hidden until a
@@ -247,6 +251,7 @@ namespace XRTwin.Example
             l_projectInfo.gameObject.SetActive(false);
             Host.Set(l_projectList, "m_openButton", Field(l_projectInfo, "m_openProjectButton"));
             Host.Set(l_projectList, "m_createSessionButton", Field(l_projectInfo, "m_createSessionButton"));
+            Host.Set(l_projectList, "m_editToggle", Field(l_projectInfo, "m_editToggle"));
             Host.Set(l_launcher, "m_buttonLicenses", new List<GARTATRO.XRSuite.UI.LauncherController.LicenseButton> { new GARTATRO.XRSuite.UI.LauncherController.LicenseButton { button = (Button)Field(l_projectInfo, "m_createSessionButton") } });
             GameObject l_licensePage = Child("LicensePage", l_launcher.gameObject);
             l_licensePage.SetActive(false);

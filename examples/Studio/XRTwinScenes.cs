@@ -287,13 +287,13 @@ namespace XRTwin.Example
                 Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut> { SaveShortcut() }),
                 Icons(),
                 ScriptableObject.CreateInstance<ColorTheme>(),
+                StepIcons(),
                 Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).Player.name),
                 Library<XRTwin.UI.LibraryPrimitivesDescriptor>("m_primitives", Enum.GetValues(typeof(XRTwin.Data.ModelManager.PrimitiveType)), "m_primitiveType", null),
             };
 
             var l_thumbnails = Add<CameraCaptureThumbnailController>("Thumbnails");
             Host.Set(l_thumbnails, "m_camera", l_defaultLayout.GetComponentInChildren<Camera>(true));
-            Host.Set(Add<MaskCamera>("MaskCamera"), "m_maskShader", Shader.Find("XRTwin/Mask"));
             GameObject l_dialogs = Child("Dialogs");
             l_dialogs.SetActive(false);
             foreach ((string Name, Type[] Contents) l_dialog in s_dialogs)
@@ -302,6 +302,15 @@ namespace XRTwin.Example
             var l_navigation = l_dialogs.GetComponentInChildren<Settings.NavigationSettings>(true);
             Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
                 { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
+            // The physics page's presets, in their enum's order (the page casts the index).
+            ((TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<Settings.PhysicsSettingsTab>(true), "m_preset")).AddOptions(Enum.GetNames(typeof(XRTwin.PhysicsEngineSettings.PhysicsEnginePreset)).ToList());
+            // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one.
+            var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
+            l_actions.AddOptions(new List<string> { "Placing", "Robot move", "Image / Video", "Audio", "Wait" });
+            Host.Set(l_actions, "m_Value", -1);
+            // The placing and robot-move dialogs' pickers: the part to place (the robot) a physical part, the target a keypoint.
+            foreach (ObjectEditor l_field in new[] { "placing", "robotmove" }.SelectMany(p_dialog => l_dialogs.transform.Find(p_dialog).GetComponentsInChildren<ObjectEditor>(true)))
+                Picker(l_field, l_field.name == "m_partToPlace" ? EntityType.RIGIDBODY : EntityType.KEYPOINT, false);
             // The cursors and the active tool's hint beside the pointer (hidden while no tool gives one).
             var l_cursors = Add<CursorSkinController>("Cursors");
             var l_toolTip = Child("ToolTip", l_cursors.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
@@ -346,10 +355,20 @@ namespace XRTwin.Example
             SceneRecorder l_recorder = l_scene.Recorder = Add<SceneRecorder>("Recorder");
             l_recorder.pluginRecorders = l_plugins;
             l_recorder.sceneTargets = new List<GameObject> { l_sceneObjects, l_users };
-            Add<RalmeTor.Core.Collision.XdeCollisionRuleSet>("Collisions").rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
+            // The collision groups (assets, as the Studio's 01_Main has them): one per part type, which KinematicsManager lists by type, in the scene's rule.
+            RalmeTor.Core.Collision.XdeCollisionGroup[] l_groups = Enum.GetNames(typeof(KinematicsManager.PartType)).Select(p_type =>
+            {
+                var l_group = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>();
+                l_group.name = p_type;
+                return l_group;
+            }).ToArray();
+            var l_rule = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>();
+            l_rule.groups.AddRange(l_groups);
+            l_rule.UpdateMatrix();
+            Add<RalmeTor.Core.Collision.XdeCollisionRuleSet>("Collisions").rules.Add(l_rule);
             Add<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>("ContactsMonitor");
             Add<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>("ContactsDisplay");
-            Add<KinematicsManager>("Kinematics");
+            Add<KinematicsManager>("Kinematics").collisionGroups = l_groups;
             // The web service the ws_* features read from and post to (its url: the user's server).
             GameObject l_webservices = Child("WebserviceManager");
             l_webservices.AddComponent<WebserviceManager>();
@@ -445,6 +464,10 @@ namespace XRTwin.Example
             // The tools' toggles and the optimize toggle.
             foreach (MonoBehaviour l_panel in l_root.GetComponentsInChildren<MonoBehaviour>(true).Where(p_behaviour => p_behaviour is IInteractiveTool || p_behaviour is CombinedMeshController))
                 FillWidgets(l_panel, 0);
+            // The cutting plane's mask camera, with its shader: off until the tool shows its plane (and gives it the viewport's camera).
+            var l_mask = (MaskCamera)Field(l_root.GetComponentInChildren<CuttingPlaneController>(true), "m_maskCamera");
+            Host.Set(l_mask, "m_maskShader", Shader.Find("XRTwin/Mask"));
+            l_mask.enabled = false;
 
             // The group session's network: Netcode's manager with its transport, the lobby a network object.
             GameObject l_network = Child("Network");
@@ -626,15 +649,21 @@ namespace XRTwin.Example
             // joint are physical parts (neither parent nor controlling joint the part itself); the web services'
             // targets are models, physical or not.
             foreach (ObjectEditor l_field in p_panel.GetComponentsInChildren<ObjectEditor>(true))
-            {
-                bool l_webService = l_field.name.Contains("Target");
-                var l_picker = l_field.gameObject.AddComponent<ObjectEditorImpl>();
-                Host.Set(l_picker, "m_objectEditor", l_field);
-                Host.Set(l_picker, "m_entityType", l_webService ? EntityType.MODEL | EntityType.RIGIDBODY : EntityType.RIGIDBODY);
-                Host.Set(l_picker, "m_excludeCurrent", l_field.name == "m_parentType" || l_field.name.StartsWith("m_controlling"));
-            }
+                Picker(l_field, l_field.name.Contains("Target") ? EntityType.MODEL | EntityType.RIGIDBODY : EntityType.RIGIDBODY, l_field.name == "m_parentType" || l_field.name.StartsWith("m_controlling"));
+            // The CAD properties rows' value field shows its text in its own text component.
+            var l_cadValue = ((StringEditor)Field(Field(p_panel.GetComponentInChildren<CadPropertiesComponent>(true), "m_entryPrefab"), "m_valueLabel")).Input;
+            l_cadValue.textComponent = Child("Text", l_cadValue.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
             // The colour fields' eye dropper (a colour dialog's), which picks with the colour picker tool.
             p_panel.AddComponent<XRTwin.UI.XRTwinEyeDropper>();
+        }
+
+        /// <summary>An object field's picker (ObjectEditorImpl): the entities of p_types picked in the viewport, not the selected one when p_excludeCurrent.</summary>
+        private static void Picker(ObjectEditor p_field, EntityType p_types, bool p_excludeCurrent)
+        {
+            var l_picker = p_field.gameObject.AddComponent<ObjectEditorImpl>();
+            Host.Set(l_picker, "m_objectEditor", p_field);
+            Host.Set(l_picker, "m_entityType", p_types);
+            Host.Set(l_picker, "m_excludeCurrent", p_excludeCurrent);
         }
 
         private static GameObject Child(string p_name, GameObject p_parent)
@@ -820,6 +849,16 @@ namespace XRTwin.Example
                 ("m_modifiers", new List<KeyCode> { KeyCode.LeftControl, KeyCode.RightControl }), ("m_executingWindows", new List<string> { "Scene" }), ("m_command", "savescene") })
                 Host.Set(l_save, l_value.Field, l_value.Value);
             return l_save;
+        }
+
+        /// <summary>The scenario dialog's step icons and missing-data warnings (blank), one of each per action type.</summary>
+        private static XRTwin.Data.ScenarioItem StepIcons()
+        {
+            var l_icons = Library<XRTwin.Data.ScenarioItem>("m_items", Enum.GetValues(typeof(XRTwin.Data.ActionType)), "actionType", null);
+            foreach (XRTwin.Data.ScenarioDataItem l_item in l_icons.Items)
+                (l_item.icon, l_item.warning) = (Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero), Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
+            l_icons.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_icons, null);
+            return l_icons;
         }
 
         /// <summary>The application's icons (blank): the dialogs' and the inspector's.</summary>

@@ -1,0 +1,260 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using GARTATRO.RuntimeEditor;
+using RalmeTor.Assembly;
+using RalmeTor.Core;
+using RalmeTor.Core.Collision;
+using RalmeTor.Studio;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Xunit;
+using XRTwin.Data;
+using XRTwin.Example;
+using XRTwin.Settings;
+using XRTwin.UI;
+using ScenarioItem = XRTwin.UI.ScenarioItem;
+
+namespace XRTwin.Tests
+{
+    /// <summary>
+    /// Issue 60's jobs through the main scene, its dialogs' widgets and the pointer: the scenario
+    /// dialog's actions, the placing and robot-move dialogs' pickers, the physics preset, the cutting
+    /// plane's mask, the CAD properties rows, the device settings dialog and the collision groups.
+    /// </summary>
+    public class DialogsPanelsTests : IDisposable
+    {
+        private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-dialogs-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
+
+        private static T Field<T>(object p_target, string p_name)
+        {
+            for (Type l_type = p_target.GetType(); l_type != null; l_type = l_type.BaseType)
+            {
+                var l_field = l_type.GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (l_field != null)
+                    return (T)l_field.GetValue(p_target);
+            }
+            throw new MissingFieldException(p_name);
+        }
+
+        private static Dialog ActiveDialog(MainScene p_scene) => p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
+
+        /// <summary>"scenario": the scenario dialog opened.</summary>
+        private static ScenarioDialog OpenScenario(MainScene p_scene)
+        {
+            p_scene.Application.OnExecuteCommand("scenario");
+            Host.Step(2);
+            return ActiveDialog(p_scene).Content.GetComponent<ScenarioDialog>();
+        }
+
+        /// <summary>The dialog's step rows shown.</summary>
+        private static ScenarioItem[] Rows(ScenarioDialog p_dialog) =>
+            p_dialog.transform.Find("m_parentTransform").GetComponentsInChildren<ScenarioItem>().ToArray();
+
+        /// <summary>The scene's scenario's steps.</summary>
+        private static XdeAsbStep[] Steps(MainScene p_scene) =>
+            ScenarioManager.GetScenarioSeries(UnityEngine.Object.FindObjectOfType<ScenarioManager>().GetRelevantScenarios().First()).SelectMany(p_serie => p_serie).ToArray();
+
+        [Fact]
+        public void EachActionOfTheScenarioDialogAddsItsStepAndTheProjectKeepsIt()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            ScenarioDialog l_dialog = OpenScenario(l_scene);
+            TMP_Dropdown l_actions = Field<TMP_Dropdown>(l_dialog, "m_actionOption");
+            Assert.Equal(new[] { "Placing", "Robot move", "Image / Video", "Audio", "Wait" }, l_actions.options.Select(p_option => p_option.text));
+
+            // Wait, then image / video (its media dialog opens) and wait again.
+            l_actions.value = 4;
+            Host.Step();
+            ScenarioItem l_row = Assert.Single(Rows(l_dialog));
+            Assert.NotNull(l_row.transform.Find("m_image").GetComponent<Image>().sprite);
+            Assert.Equal("Wait 1 sec", l_row.ActionName.Input.text);
+            l_actions.value = 2;
+            Host.Step(2);
+            Assert.NotNull(ActiveDialog(l_scene).Content.GetComponent<MediaDialog>());
+            ActiveDialog(l_scene).Close();
+            l_actions.value = 4;
+            Host.Step();
+            Assert.Equal(2, Rows(l_dialog).Length);
+            Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
+            ActiveDialog(l_scene).Close();
+
+            SceneJobTests.SaveAndReopen(l_scene);
+            Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
+            Assert.Equal(new[] { "1.", "2." }, Rows(OpenScenario(l_scene)).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
+            Assert.Equal("", SceneJobTests.Errors);
+        }
+
+        /// <summary>
+        /// A placing (or robot move) step made in its dialog: the part's picker, a click on the part,
+        /// "add target" (a keypoint at the part's pose), then Done.
+        /// </summary>
+        private static T PickPartAddTargetAndDone<T>(MainScene p_scene, ScenarioDialog p_scenario, int p_action, Transform p_part) where T : DialogContent
+        {
+            Field<TMP_Dropdown>(p_scenario, "m_actionOption").value = p_action;
+            Host.Step(2);
+            Dialog l_dialog = ActiveDialog(p_scene);
+            T l_content = l_dialog.Content.GetComponent<T>();
+            Button l_addTarget = l_content.transform.Find("m_addTarget").GetComponent<Button>();
+            Assert.False(l_addTarget.interactable);
+
+            SceneJobTests.Click(l_content.transform.Find("m_partToPlace/m_pickerToggle").gameObject);
+            Assert.Equal(InteractiveTool.OBJECTPICKER, UnityEngine.Object.FindObjectOfType<ToolsController>().CurrentTool);
+            SceneJobTests.EnterSceneWindow();
+            NavigationSettingsTests.Pointer(p_scene, p_part.GetComponent<Collider>().bounds.center, true);
+            Assert.Equal(p_part.name, l_content.transform.Find("m_partToPlace/m_label").GetComponent<TMP_Text>().text);
+            Assert.True(l_addTarget.interactable);
+            SceneJobTests.Click(l_addTarget.gameObject);
+            Assert.Equal(p_part.name + "_Keypoint", l_content.transform.Find("m_targetKeyPoint/m_label").GetComponent<TMP_Text>().text);
+            l_dialog.Ok();
+            Host.Step();
+            return l_content;
+        }
+
+        [Fact]
+        public void ThePlacingAndRobotMoveDialogsPickAPartByAClickAddItsTargetAndMakeTheirStep()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            Transform l_bolt = SceneJobTests.Primitive(l_scene, -1.5f * l_camera.right, "CUBE");
+            Transform l_robot = SceneJobTests.Primitive(l_scene, 1.5f * l_camera.right, "CUBE");
+            (l_bolt.name, l_robot.name) = ("Bolt", "Robot");
+            SceneJobTests.Physicalise(l_scene, l_bolt.gameObject, KinematicsManager.PartType.MOBILE);
+            SceneJobTests.Physicalise(l_scene, l_robot.gameObject, KinematicsManager.PartType.MOBILE);
+            ScenarioDialog l_dialog = OpenScenario(l_scene);
+
+            PickPartAddTargetAndDone<PlacingDialog>(l_scene, l_dialog, 0, l_bolt);
+            Transform l_keypoint = l_bolt.parent.Find("Bolt_Keypoint");
+            Assert.Equal((l_bolt.position, l_bolt.rotation), (l_keypoint.position, l_keypoint.rotation));
+            XdeAsbPlacing l_placing = Assert.Single(Steps(l_scene).OfType<XdeAsbPlacing>());
+            Assert.Same(l_bolt, l_placing.interestPoints.Single().transform);
+            Assert.Same(l_keypoint, l_placing.keypoints.Single().transform);
+            PickPartAddTargetAndDone<RobotMoveDialog>(l_scene, l_dialog, 1, l_robot);
+            XdeAsbRobotMove l_move = Assert.Single(Steps(l_scene).OfType<XdeAsbRobotMove>());
+            Assert.Same(l_robot, l_move.robotCoupling.transform);
+            Assert.Same(l_robot.parent.Find("Robot_Keypoint"), l_move.keypoints.Single().transform);
+            Assert.Equal(2, Rows(l_dialog).Length);
+            Assert.Equal("", SceneJobTests.Errors);
+        }
+
+        [Fact]
+        public void ThePhysicsPresetChosenIsAppliedToTheProjectAndShownWhenTheTabReopens()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            XRTwinProject l_project = SceneJobTests.OpenNewProject(l_scene);
+            TMP_Dropdown Preset()
+            {
+                l_scene.Application.OnExecuteCommand("settings");
+                Host.Step(2);
+                return Field<TMP_Dropdown>(ActiveDialog(l_scene).Content.GetComponentInChildren<PhysicsSettingsTab>(true), "m_preset");
+            }
+            TMP_Dropdown l_preset = Preset();
+            Assert.Equal(new[] { "DEFAULT", "HAPTIC", "REALITY" }, l_preset.options.Select(p_option => p_option.text));
+
+            l_preset.value = 2;
+            ActiveDialog(l_scene).Ok();
+
+            Assert.Equal(PhysicsEngineSettings.PhysicsEnginePreset.REALITY, ProjectMetadataSerializer.Read(l_project.MetadataPath).Preset);
+            Assert.Equal(2, Preset().value);
+        }
+
+        [Fact]
+        public void TheCuttingPlanesMaskCameraMakesItsMaskWithItsShader()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            SceneJobTests.Primitive(l_scene, Vector3.zero);
+            MaskCamera l_mask = Field<MaskCamera>(UnityEngine.Object.FindObjectOfType<CuttingPlaneController>(), "m_maskCamera");
+
+            l_scene.Application.OnExecuteCommand("cuttingplane");
+            Host.Step(2);
+
+            // Its camera, under the viewport's, renders the mask into the texture sized to the viewport.
+            Camera l_maskCamera = Field<Camera>(l_mask, "m_maskCam");
+            Assert.Same(l_mask.m_mainCamera.transform, l_maskCamera.transform.parent);
+            Assert.Same(l_mask.m_maskRT, l_maskCamera.targetTexture);
+            Assert.Equal((l_mask.m_mainCamera.pixelWidth, l_mask.m_mainCamera.pixelHeight), (l_mask.m_maskRT.width, l_mask.m_maskRT.height));
+            Assert.DoesNotContain(Debug.Logs, p_log => p_log.Message.StartsWith("Mask camera"));
+        }
+
+        [Fact]
+        public void TheCadPropertiesPanelShowsOneRowPerPropertyFiveThenAllSeven()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            Transform l_part = SceneJobTests.Primitive(l_scene, Vector3.zero);
+            SceneEntity l_entity = l_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject);
+            // The part's properties as a CAD import gives them (the part not selected meanwhile).
+            l_scene.Application.DataModel.Selection.ClearSelection();
+            l_scene.Application.DataModel.Managers.Models.AddFeature(new[] { l_entity }, Feature.CAD_PROPERTIES);
+            Assert.True(l_entity.TryGetBehaviour(Feature.CAD_PROPERTIES, out CadPropertiesBehaviour l_properties));
+            l_properties.keys.AddRange(Enumerable.Range(1, 7).Select(p_i => "prop" + p_i));
+            l_properties.values.AddRange(Enumerable.Range(1, 7).Select(p_i => "v" + p_i));
+            CadPropertiesComponent l_panel = UnityEngine.Object.FindObjectsOfType<CadPropertiesComponent>(true).Single();
+            string[] Shown() => Field<Transform>(l_panel, "m_propertiesRoot").GetComponentsInChildren<CadPropertiesEntry>().Select(p_row => p_row.Key + "=" + p_row.Value).ToArray();
+
+            SceneJobTests.EnterSceneWindow();
+            NavigationSettingsTests.Pointer(l_scene, l_part.GetComponent<Collider>().bounds.center, true);
+            Host.Step();
+            Assert.Equal(Enumerable.Range(1, 5).Select(p_i => $"prop{p_i}=v{p_i}"), Shown());
+            SceneJobTests.Click(Field<Toggle>(l_panel, "m_showAllToggle").gameObject);
+            Host.Step();
+            Assert.Equal(Enumerable.Range(1, 7).Select(p_i => $"prop{p_i}=v{p_i}"), Shown());
+            SceneJobTests.Click(Field<Toggle>(l_panel, "m_showAllToggle").gameObject);
+            Host.Step();
+            Assert.Equal(5, Shown().Length);
+            Assert.Equal("", SceneJobTests.Errors);
+        }
+
+        [Fact]
+        public void TheDeviceSettingsDialogOpensAndApplySetsTheTypedTranslationFactorOnTheArm()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
+            DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
+            // What "addvirtuose" does behind the licence check: the arm from the scene's template under the scene objects, the
+            // player's device and its DEVICE feature.
+            var l_arm = UnityEngine.Object.Instantiate(Field<GameObject>(l_devices, "m_virtuoseTemplate"), l_scene.SceneObjects.transform);
+            l_player.AddController(l_devices, new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices), l_arm);
+            l_player.Device = new UserBehaviour.Device { index = 0, Type = DeviceController.ManipulatorType.VIRTUOSE, scenePart = l_arm.GetInstanceID() };
+            l_scene.Application.DataModel.Managers.Players.AddFeature(new[] { l_player }, Feature.DEVICE);
+            l_scene.Application.DataModel.Selection.ClearSelection();
+            SceneJobTests.Click(SceneJobTests.Row(l_scene, l_player.ScenePart).gameObject);
+            DeviceComponent l_panel = UnityEngine.Object.FindObjectsOfType<DeviceComponent>(true).Single();
+            Assert.True(l_panel.gameObject.activeInHierarchy);
+
+            SceneJobTests.Click(Field<Button>(l_panel, "m_openSettingDialog").gameObject);
+            Host.Step(2);
+            Dialog l_dialog = ActiveDialog(l_scene);
+            DeviceSettings l_settings = l_dialog.Content.GetComponent<DeviceSettings>();
+            SessionViewer.Type(Field<TMP_InputField>(l_settings, "m_translationFactor"), "2.5");
+            l_dialog.Ok();
+
+            Assert.Equal(2.5, l_devices.GetTranslationFactor(0));
+            Assert.Equal("", SceneJobTests.Errors);
+        }
+
+        [Fact]
+        public void TheKinematicsManagerHoldsAGroupPerPartTypeOfTheRuleSetAndAPhysicalPartGetsItsTypes()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            Assert.DoesNotContain(Debug.Logs, p_log => p_log.Message.Contains("collision group"));
+            KinematicsManager l_kinematics = UnityEngine.Object.FindObjectOfType<KinematicsManager>();
+            Assert.Equal(Enum.GetNames(typeof(KinematicsManager.PartType)), l_kinematics.collisionGroups.Select(p_group => p_group.name));
+            Assert.Subset(UnityEngine.Object.FindObjectOfType<XdeCollisionRuleSet>().rules.SelectMany(p_rule => p_rule.groups).ToHashSet(), l_kinematics.collisionGroups.ToHashSet());
+
+            SceneJobTests.OpenNewProject(l_scene);
+            Transform l_part = SceneJobTests.Primitive(l_scene, Vector3.zero);
+            SceneJobTests.Physicalise(l_scene, l_part.gameObject, KinematicsManager.PartType.FIXED);
+            Assert.Contains(l_kinematics.collisionGroups[(int)KinematicsManager.PartType.FIXED], l_part.GetComponent<XdeRigidBody>().collisionGroups);
+        }
+    }
+}

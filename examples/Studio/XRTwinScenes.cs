@@ -240,9 +240,9 @@ namespace XRTwin.Example
             Inspector(Child("Inspector", l_defaultLayout));
             // The launcher: its project list (one item per project, the project's name) and the project panel
             // (name, author, description, tags, size, replays, Open and Create session), hidden until a
-            // project is picked; its buttons that need a licence (the panel's Create session), and its
+            // project is picked; its buttons that need a licence (the panel's Create session), its
             // licence tab (a closed page), whose wizard factory shows each licence's wizard (licence
-            // panel and activator).
+            // panel and activator), and beside it the application settings tab (a closed page).
             var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
             var l_projectList = Child("Projects", l_launcher.gameObject).AddComponent<XRLauncherController>();
             Host.Set(l_projectList, "m_itemPrefab", Template("ProjectItem", l_prefabs, typeof(XRLauncherItem)).GetComponent<XRLauncherItem>());
@@ -252,6 +252,10 @@ namespace XRTwin.Example
             Host.Set(l_projectList, "m_openButton", Field(l_projectInfo, "m_openProjectButton"));
             Host.Set(l_projectList, "m_createSessionButton", Field(l_projectInfo, "m_createSessionButton"));
             Host.Set(l_projectList, "m_editToggle", Field(l_projectInfo, "m_editToggle"));
+            // The panel's replay elements, shown when the project has replays: their count and the button opening the replay dialog.
+            var l_replays = Child("Replays", l_projectInfo.gameObject).AddComponent<LS.XRSuite.UI.XRButton>();
+            l_replays.onClick.AddListener(l_projectInfo.OpenReplayDialog);
+            Host.Set(l_projectInfo, "m_replayElements", new List<GameObject> { ((Component)Field(l_projectInfo, "m_nbReplayText")).gameObject, l_replays.gameObject });
             Host.Set(l_launcher, "m_buttonLicenses", new List<GARTATRO.XRSuite.UI.LauncherController.LicenseButton> { new GARTATRO.XRSuite.UI.LauncherController.LicenseButton { button = (Button)Field(l_projectInfo, "m_createSessionButton") } });
             GameObject l_licensePage = Child("LicensePage", l_launcher.gameObject);
             l_licensePage.SetActive(false);
@@ -261,6 +265,19 @@ namespace XRTwin.Example
             var l_wizards = Child("Wizards", l_licensePage).AddComponent<WizardFactory>();
             Host.Set(l_wizards, "m_content", l_wizards.transform);
             Host.Set(l_wizards, "m_wizardPrefab", Template("LicenseWizard", l_prefabs, typeof(WizardBase), typeof(XRTWINLicenseController), typeof(XRTWINLicenseActivator)));
+            // The application settings page: the projects folder, the import and console options (each in its row, shown in
+            // debug mode), the navigation style, the company logo and the avatar outfit colour. Each tab's button shows its
+            // page and closes the other.
+            GameObject l_settingsPage = Child("ApplicationSettingsPage", l_launcher.gameObject);
+            l_settingsPage.SetActive(false);
+            var l_settingsTab = Child("SettingsTab", l_launcher.gameObject).AddComponent<LS.XRSuite.DesignSystem.Runtime.TabButton>();
+            FillWidgets(l_settingsTab);
+            var l_settings = Host.Set(l_settingsPage.AddComponent<Settings.ApplicationSettingsPage>(), "m_tabButton", l_settingsTab);
+            FillWidgets(l_settings);
+            foreach (string l_row in new[] { "m_computeShapeToggle", "m_showConsoleToggle" })
+                ((Component)Field(l_settings, l_row)).transform.SetParent(Child(l_row + "Row", l_settingsPage).transform);
+            foreach ((LS.XRSuite.DesignSystem.Runtime.TabButton Tab, GameObject Page, GameObject Other) l_page in new[] { (l_tab, l_licensePage, l_settingsPage), (l_settingsTab, l_settingsPage, l_licensePage) })
+                l_page.Tab.gameObject.AddComponent<Button>().onClick.AddListener(() => { l_page.Other.SetActive(false); l_page.Page.SetActive(true); });
 
             // The libraries the library dialogs list (the dialog's name -> its library), and the
             // assets the scene's components refer to (libraries, settings, layouts).
@@ -298,10 +315,12 @@ namespace XRTwin.Example
             l_dialogs.SetActive(false);
             foreach ((string Name, Type[] Contents) l_dialog in s_dialogs)
                 l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = l_dialog.Name, ContentPrefab = Template(l_dialog.Name, l_dialogs, l_dialog.Contents) });
-            // The settings dialog's navigation page: one entry per navigation software, each with its controls' panel.
-            var l_navigation = l_dialogs.GetComponentInChildren<Settings.NavigationSettings>(true);
-            Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
-                { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
+            // The settings dialog's and the application settings page's navigation style: one entry per navigation software, each with its controls' panel.
+            foreach (Settings.NavigationSettings l_navigation in new[] { l_dialogs, l_settingsPage }.Select(p_page => p_page.GetComponentInChildren<Settings.NavigationSettings>(true)))
+                Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
+                    { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
+            // The replay dialog's grid: one card per replay (its date, duration, description and watch buttons).
+            Host.Set(l_dialogs.transform.Find("replay").gameObject.AddComponent<ReplayGridController>(), "m_itemPrefab", Template("ReplayItem", l_prefabs, typeof(ReplayItem)).GetComponent<ReplayItem>());
             // The physics page's presets, in their enum's order (the page casts the index).
             ((TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<Settings.PhysicsSettingsTab>(true), "m_preset")).AddOptions(Enum.GetNames(typeof(XRTwin.PhysicsEngineSettings.PhysicsEnginePreset)).ToList());
             // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one.
@@ -316,6 +335,12 @@ namespace XRTwin.Example
             var l_toolTip = Child("ToolTip", l_cursors.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
             l_toolTip.gameObject.SetActive(false);
             Host.Set(l_cursors, "m_toolTip", l_toolTip);
+            // The screenshot's notification (blank art): the flash over the view, then its panel with the saved file's name and the
+            // button that opens its folder, sliding in and out after a while.
+            var l_notification = Child("ScreenShotNotification", l_mainWindow.gameObject).AddComponent<ScreenShotNotification>();
+            FillWidgets(l_notification);
+            l_notification.m_flashTime = 0.5f;
+            Host.Set(l_notification.GetComponentInChildren<ScreenShotAnimation>(true), "m_closeDuration", 3f);
             Add<MenuCreator>("Menu");
 
             XRApplication l_application = l_scene.Application = Add<XRApplication>("XRApplication");
@@ -377,8 +402,10 @@ namespace XRTwin.Example
             l_webservices.AddComponent<XdeWebServicePost>().webservice = l_webservice;
             Add<cysario.unity.OctopclRaycastScene>("OctopclRaycastScene");
             XRTwinProjectManager l_projects = l_scene.Projects = Add<XRTwinProjectManager>("Projects");
-            // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot.
-            PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
+            // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot
+            // unless the user's preferences keep a folder already.
+            if (PlayerPrefs.GetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, null) == null)
+                PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
             XRTopBar l_topBar = l_scene.TopBar = Add<XRTopBar>("TopBar");
             FillWidgets(l_topBar);
             l_topBar.RecordButton.gameObject.AddComponent<UIControl>();
@@ -780,6 +807,7 @@ namespace XRTwin.Example
                 Player = Host.Prefab($"Avatar {p_device} {p_manipulation} {p_tracker}", p_avatar =>
                 {
                     p_avatar.AddComponent<NetworkObject>();
+                    p_avatar.AddComponent<global::Network.NetworkPlayer>(); // tells the players' controller when the avatar leaves the session
                     var l_camera = new GameObject("Camera").AddComponent<Camera>();
                     l_camera.transform.SetParent(p_avatar.transform);
                     l_camera.gameObject.AddComponent<AmplifyOcclusion.AmplifyOcclusionEffect>();

@@ -153,12 +153,14 @@ namespace XRTwin.Tests
             HostSession(l_scene, NetworkTests.FreePort());
             await Switch(l_scene.Application, NetworkMode.HOST);
             await Switch(l_scene.Application, NetworkMode.HOST);
-            bool l_loaded = false;
+            // The new project's first opening saves it once loaded.
+            bool l_loaded = false, l_saved = false;
             l_scene.Serialization.SceneLoaded += () => l_loaded = true;
+            l_scene.Serialization.SceneSaved += () => l_saved = true;
             try
             {
                 l_scene.Application.OnExecuteCommand("startcollab");
-                RunUntil(() => l_loaded && l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !l_scene.Application.ApplicationModeMachine.Processing);
+                RunUntil(() => l_loaded && l_saved && l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !l_scene.Application.ApplicationModeMachine.Processing);
                 // The web service reader's threaded request (no address set) has answered.
                 RunUntil(() => Errors != "");
                 Assert.True(l_scene.Application.DataModel.Managers.Players.CurrentPlayer.ScenePart.GetComponent<Unity.Netcode.NetworkObject>().IsPlayerObject);

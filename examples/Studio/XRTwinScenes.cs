@@ -327,6 +327,8 @@ namespace XRTwin.Example
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
             l_actions.AddOptions(new List<string> { "Placing", "Robot move", "Image / Video", "Audio", "Wait" });
             Host.Set(l_actions, "m_Value", -1);
+            // Its step row is a prefab.
+            ((Component)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_scenarioItem")).transform.SetParent(l_prefabs.transform);
             // The placing and robot-move dialogs' pickers: the part to place (the robot) a physical part, the target a keypoint.
             foreach (ObjectEditor l_field in new[] { "placing", "robotmove" }.SelectMany(p_dialog => l_dialogs.transform.Find(p_dialog).GetComponentsInChildren<ObjectEditor>(true)))
                 Picker(l_field, l_field.name == "m_partToPlace" ? EntityType.RIGIDBODY : EntityType.KEYPOINT, false);
@@ -677,8 +679,10 @@ namespace XRTwin.Example
             // targets are models, physical or not.
             foreach (ObjectEditor l_field in p_panel.GetComponentsInChildren<ObjectEditor>(true))
                 Picker(l_field, l_field.name.Contains("Target") ? EntityType.MODEL | EntityType.RIGIDBODY : EntityType.RIGIDBODY, l_field.name == "m_parentType" || l_field.name.StartsWith("m_controlling"));
-            // The CAD properties rows' value field shows its text in its own text component.
-            var l_cadValue = ((StringEditor)Field(Field(p_panel.GetComponentInChildren<CadPropertiesComponent>(true), "m_entryPrefab"), "m_valueLabel")).Input;
+            // The CAD properties rows' prefab, whose value field shows its text in its own text component.
+            var l_cadRow = (Component)Field(p_panel.GetComponentInChildren<CadPropertiesComponent>(true), "m_entryPrefab");
+            l_cadRow.transform.SetParent(p_panel.transform.root.Find("Prefabs"));
+            var l_cadValue = ((StringEditor)Field(l_cadRow, "m_valueLabel")).Input;
             l_cadValue.textComponent = Child("Text", l_cadValue.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
             // The colour fields' eye dropper (a colour dialog's), which picks with the colour picker tool.
             p_panel.AddComponent<XRTwin.UI.XRTwinEyeDropper>();

@@ -54,7 +54,7 @@ namespace XRTwin.Tests
 
         /// <summary>The dialog's step rows shown.</summary>
         private static ScenarioItem[] Rows(ScenarioDialog p_dialog) =>
-            p_dialog.transform.Find("m_parentTransform").GetComponentsInChildren<ScenarioItem>().ToArray();
+            p_dialog.GetComponentsInChildren<ScenarioItem>().ToArray();
 
         /// <summary>The scene's scenario's steps.</summary>
         private static XdeAsbStep[] Steps(MainScene p_scene) =>
@@ -198,7 +198,7 @@ namespace XRTwin.Tests
             l_properties.keys.AddRange(Enumerable.Range(1, 7).Select(p_i => "prop" + p_i));
             l_properties.values.AddRange(Enumerable.Range(1, 7).Select(p_i => "v" + p_i));
             CadPropertiesComponent l_panel = UnityEngine.Object.FindObjectsOfType<CadPropertiesComponent>(true).Single();
-            string[] Shown() => Field<Transform>(l_panel, "m_propertiesRoot").GetComponentsInChildren<CadPropertiesEntry>().Select(p_row => p_row.Key + "=" + p_row.Value).ToArray();
+            string[] Shown() => l_panel.GetComponentsInChildren<CadPropertiesEntry>().Select(p_row => p_row.Key + "=" + p_row.Value).ToArray();
 
             SceneJobTests.EnterSceneWindow();
             NavigationSettingsTests.Pointer(l_scene, l_part.GetComponent<Collider>().bounds.center, true);

@@ -617,6 +617,8 @@ namespace XRTwin.Example
             XRSceneView l_view = p_window.AddComponent<XRSceneView>();
             var l_camera = new GameObject("Camera").AddComponent<Camera>();
             l_camera.transform.SetParent(p_window.transform);
+            // Where a new scene's camera stands: back from the origin the editor camera orbits at first.
+            l_camera.transform.position = new Vector3(0, 1, -10);
             Host.Set(l_view, "m_camera", l_camera);
             Host.Set(l_view, "m_navigationGizmo", p_window.AddComponent<NavigationGizmo>());
             var l_handles = p_window.AddComponent<ObjectHandlesController>();
@@ -670,6 +672,9 @@ namespace XRTwin.Example
             {
                 var l_editor = (XRTwin.UI.Inspector.InspectorEditor)Child(p_entry.Editor.Name, p_panel).AddComponent(p_entry.Editor);
                 FillWidgets(l_editor);
+                // The physics panel's gizmos: the shape its joint's axis pick hovers.
+                if (l_editor is PhysicsComponent)
+                    Host.Set(l_editor, "m_gizmoController", l_editor.gameObject.AddComponent<GizmoController>());
                 l_editor.gameObject.SetActive(false);
                 return new XRTwin.UI.Inspector.XRInspectorComplex.FeaturePanel { feature = p_entry.Feature, entityTypes = p_entry.Types, editor = l_editor };
             }).ToList());

@@ -622,8 +622,8 @@ namespace XRTwin.Example
             Host.Set(l_view, "m_camera", l_camera);
             Host.Set(l_view, "m_navigationGizmo", p_window.AddComponent<NavigationGizmo>());
             var l_handles = p_window.AddComponent<ObjectHandlesController>();
-            foreach (string l_handle in new[] { "m_positionHandle", "m_rotationHandle", "m_scaleHandle" })
-                Host.Set(l_handles, l_handle, Child(l_handle, p_window).AddComponent<Battlehub.RTHandles.BaseHandle>());
+            foreach ((string Field, Type Handle) l_handle in new[] { ("m_positionHandle", typeof(Battlehub.RTHandles.PositionHandle)), ("m_rotationHandle", typeof(Battlehub.RTHandles.RotationHandle)), ("m_scaleHandle", typeof(Battlehub.RTHandles.ScaleHandle)) })
+                Host.Set(l_handles, l_handle.Field, Child(l_handle.Field, p_window).AddComponent(l_handle.Handle));
             Host.Set(l_handles, "m_grid", Child("Grid", p_window));
             Host.Set(l_view, "m_handlesController", l_handles);
             Host.Set(Host.Set(p_window.AddComponent<SelectionController>(), "m_window", l_view), "m_camera", l_camera);
@@ -634,11 +634,11 @@ namespace XRTwin.Example
             Host.Set(l_view, "m_addObject", p_window.AddComponent<AddObjectMenu>());
             foreach ((string Field, int Items) l_widget in new[] { ("m_transformWidget", 3), ("m_povWidget", 2) })
             {
-                var l_toggle = new GameObject(l_widget.Field).AddComponent<WidgetToggle>();
+                var l_toggle = new GameObject(l_widget.Field);
                 l_toggle.transform.SetParent(p_window.transform);
                 for (int l_i = 0; l_i < l_widget.Items; l_i++)
                     new GameObject("Item" + l_i).AddComponent<ToggleItem>().transform.SetParent(l_toggle.transform);
-                Host.Set(l_view, l_widget.Field, l_toggle);
+                Host.Set(l_view, l_widget.Field, l_toggle.AddComponent<WidgetToggle>()); // its items there before it wakes
             }
         }
 

@@ -11,6 +11,7 @@ namespace RalmeTor.Studio.Tests
     /// MouseManager hands a press to RuntimeGizmoManager, in each manipulation mode the Preparation
     /// menu switches to; the menu's revert undoes the move; a press beside the handles orbits.
     /// </summary>
+    [Collection("Unity host")]
     public class HandlesTests : StudioStart
     {
         /// <summary>The left button pressed at p_from, moved by p_by in ten frames, released.</summary>

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using Battlehub.RTCommon;
 using GARTATRO.RuntimeEditor;
+using RalmeTor.Core;
+using RalmeTor.Studio;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityStandIn;
@@ -16,7 +18,8 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 50's jobs in the hierarchy window, through the main scene and the pointer: a row's
     /// expander, rows dragged to reparent (a merged part's refused), the search field and the entity filters, and the window
-    /// made the active one by a press over it.
+    /// made the active one by a press over it. Issue 55's: a mobile part's joint following its row's drag, Ctrl and Shift
+    /// clicks, a filter tag's close button and the tree's controls off while the filter panel is open.
     /// </summary>
     public class HierarchyTests : IDisposable
     {
@@ -38,7 +41,7 @@ namespace XRTwin.Tests
             ExecuteEvents.Execute(p_target, new PointerEventData(EventSystem.current), p_event);
 
         /// <summary>p_row pressed, dragged out of it onto p_target's row (null: the tree's empty space) and released.</summary>
-        private static void Drag(AbstractTreeViewItem p_row, AbstractTreeViewItem p_target)
+        internal static void Drag(AbstractTreeViewItem p_row, AbstractTreeViewItem p_target)
         {
             Pointer<IPointerEnterHandler>(SceneJobTests.Tree.gameObject, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
             Pointer<IPointerDownHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data));
@@ -48,6 +51,18 @@ namespace XRTwin.Tests
                 Pointer<IPointerEnterHandler>(p_target.gameObject, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
             Pointer<IPointerUpHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data));
             Host.Step();
+        }
+
+        /// <summary>A plate with a bolt merged ("combineselection"): the plate, a merged part in its group.</summary>
+        private SceneEntity MergedPart()
+        {
+            GameObject l_plate = SceneJobTests.MeshObject("Plate", m_scene.SceneObjects.transform);
+            SceneJobTests.MeshObject("Bolt", l_plate.transform);
+            SceneEntity l_merged = (SceneEntity)Model.ParseObject(l_plate);
+            Model.Selection.UpdateSelectionIfNecessary(new[] { l_merged });
+            m_scene.Application.OnExecuteCommand("combineselection");
+            SceneJobTests.RunUntil(() => l_merged.Parent is GroupEntity);
+            return l_merged;
         }
 
         [Fact]
@@ -97,14 +112,69 @@ namespace XRTwin.Tests
             Assert.Equal(0, SceneJobTests.Row(m_scene, l_arm.gameObject).Depth);
 
             // A merged part (its hierarchy configuration forbids dragging) stays in its merged group.
-            GameObject l_plate = SceneJobTests.MeshObject("Plate", m_scene.SceneObjects.transform);
-            SceneJobTests.MeshObject("Bolt", l_plate.transform);
-            SceneEntity l_merged = (SceneEntity)Model.ParseObject(l_plate);
-            Model.Selection.UpdateSelectionIfNecessary(new[] { l_merged });
-            m_scene.Application.OnExecuteCommand("combineselection");
-            SceneJobTests.RunUntil(() => l_merged.Parent is GroupEntity);
+            SceneEntity l_merged = MergedPart();
             SceneJobTests.Click(Expander(SceneJobTests.Tree.GetTreeViewItem(l_merged.Parent)));
             Drag(SceneJobTests.Tree.GetTreeViewItem(l_merged), null);
+            Assert.IsType<GroupEntity>(l_merged.Parent);
+        }
+
+        [Fact]
+        public void AMobilePartsRowDraggedOntoAnotherFixedPartShowsItAsParentAndItsEngineJointHangsFromItAfterReopen()
+        {
+            GameObject l_base = SceneJobTests.MeshObject("Base", m_scene.SceneObjects.transform);
+            SceneJobTests.MeshObject("Arm", l_base.transform);
+            GameObject l_stand = SceneJobTests.MeshObject("Stand", m_scene.SceneObjects.transform);
+            Model.ParseObjects(new[] { l_base, l_stand });
+            foreach ((string Path, KinematicsManager.PartType Type) l_part in new[] { ("Base", KinematicsManager.PartType.FIXED), ("Base/Arm", KinematicsManager.PartType.MOBILE), ("Stand", KinematicsManager.PartType.FIXED) })
+                SceneJobTests.Physicalise(m_scene, m_scene.SceneObjects.transform.Find(l_part.Path).gameObject, l_part.Type);
+            SceneJobTests.SaveAndReopen(m_scene);
+            Transform l_arm = m_scene.SceneObjects.transform.Find("Base/Arm");
+            TMPro.TMP_Text l_parent = PickerMeasureDragTests.ParentField.Find("m_label").GetComponent<TMPro.TMP_Text>();
+
+            SceneJobTests.Click(Expander(SceneJobTests.Row(m_scene, l_arm.parent.gameObject)));
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_arm.gameObject).gameObject);
+            Assert.Equal("Base", l_parent.text);
+            Drag(SceneJobTests.Row(m_scene, l_arm.gameObject), SceneJobTests.Row(m_scene, m_scene.SceneObjects.transform.Find("Stand").gameObject));
+            Assert.Equal("Stand", l_parent.text);
+            SceneJobTests.SaveAndReopen(m_scene);
+            SceneJobTests.GoToSimulation(m_scene);
+            l_arm = m_scene.SceneObjects.transform.Find("Stand/Arm");
+            SceneJobTests.RunUntil(() => l_arm.GetComponent<XdeWeldableJoint>().Component?.ClientComponent != null);
+            Assert.Same(l_arm.parent.GetComponent<XdeRigidBody>().Component.ClientComponent, l_arm.GetComponent<XdeWeldableJoint>().Component.ClientComponent.p_parent);
+        }
+
+        [Fact]
+        public void CtrlClickAddsOrRemovesARowShiftClickSelectsFromTheLastClickedOneAndADragMovesOnlyTheSelectedRowsThatMayBeDragged()
+        {
+            Transform[] l_parts = Enumerable.Range(0, 3).Select(p_index => SceneJobTests.Primitive(m_scene, p_index * Vector3.right)).ToArray();
+            SceneEntity l_merged = MergedPart();
+            GameObject l_target = SceneJobTests.MeshObject("Target", m_scene.SceneObjects.transform);
+            Model.ParseObject(l_target);
+            SceneEntity[] l_entities = l_parts.Select(p_part => Model.GetEntityFromObject(p_part.gameObject)).ToArray();
+            void ClickWith(KeyCode p_key, Transform p_part)
+            {
+                Host.KeyDown(p_key);
+                SceneJobTests.Click(SceneJobTests.Row(m_scene, p_part.gameObject).gameObject);
+                Host.KeyUp(p_key);
+            }
+
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_parts[0].gameObject).gameObject);
+            ClickWith(KeyCode.LeftControl, l_parts[2]);
+            Assert.Equal(new[] { l_entities[0], l_entities[2] }, Model.Selection.Entities);
+            ClickWith(KeyCode.LeftControl, l_parts[0]);
+            Assert.Equal(new[] { l_entities[2] }, Model.Selection.Entities);
+            ClickWith(KeyCode.LeftShift, l_parts[2]);
+            Assert.Equal(l_entities, Model.Selection.Entities.OrderBy(p_entity => p_entity.Id));
+            // The merged part added to the selection, its group's row then collapsed: a drag of the parts leaves it.
+            AbstractTreeViewItem l_group = SceneJobTests.Tree.GetTreeViewItem(l_merged.Parent);
+            SceneJobTests.Click(Expander(l_group));
+            Host.KeyDown(KeyCode.LeftControl);
+            SceneJobTests.Click(SceneJobTests.Tree.GetTreeViewItem(l_merged).gameObject);
+            Host.KeyUp(KeyCode.LeftControl);
+            SceneJobTests.Click(Expander(SceneJobTests.Tree.GetTreeViewItem(l_merged.Parent)));
+            Assert.Equal(4, Model.Selection.Entities.Count);
+            Drag(SceneJobTests.Row(m_scene, l_parts[1].gameObject), SceneJobTests.Row(m_scene, l_target));
+            Assert.All(l_parts, p_part => Assert.Same(l_target.transform, p_part.parent));
             Assert.IsType<GroupEntity>(l_merged.Parent);
         }
 
@@ -130,6 +200,32 @@ namespace XRTwin.Tests
             Assert.False(l_panel.transform.Find("m_optionPanel/USER").GetComponent<UnityEngine.UI.Toggle>().isOn);
             SceneJobTests.Click(l_window.Find("m_filterToggle").gameObject);
             Assert.False(l_panel.activeSelf);
+        }
+
+        [Fact]
+        public void AFilterTagsCloseButtonTurnsItsFilterOffAndTheOpenFilterPanelMakesTheTreesControlsNonInteractable()
+        {
+            GameObject l_frame = SceneJobTests.MeshObject("Frame", m_scene.SceneObjects.transform);
+            SceneJobTests.MeshObject("Arm", l_frame.transform);
+            Model.ParseObject(l_frame);
+            Transform l_window = SceneJobTests.Tree.transform.parent;
+            Transform l_options = l_window.Find("m_filterPanel/m_optionPanel"), l_cloud = l_window.Find("m_cloudPanel");
+            string[] l_all = RowNames();
+
+            SceneJobTests.Click(l_window.Find("m_filterToggle").gameObject);
+            SceneJobTests.Click(Expander(SceneJobTests.Row(m_scene, l_frame)));
+            Assert.Equal(l_all, RowNames());
+            SceneJobTests.Click(l_options.Find("USER").gameObject);
+            SceneJobTests.Click(l_options.Find("MODEL").gameObject);
+            Assert.Equal(2, l_cloud.childCount);
+            SceneJobTests.Click(l_cloud.GetChild(0).Find("Close").gameObject);
+            Assert.False(l_options.Find("USER").GetComponent<UnityEngine.UI.Toggle>().isOn);
+            Assert.Equal(new[] { "Frame", "Arm" }, RowNames());
+            SceneJobTests.Click(l_window.Find("m_filterToggle").gameObject);
+            SceneJobTests.Click(Assert.Single(l_cloud.Cast<Transform>()).Find("Close").gameObject);
+            Assert.Equal(l_all, RowNames());
+            SceneJobTests.Click(Expander(SceneJobTests.Row(m_scene, l_frame)));
+            Assert.Equal("Arm", RowNames().Last());
         }
 
         [Fact]

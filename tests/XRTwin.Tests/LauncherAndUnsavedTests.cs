@@ -15,7 +15,8 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 51's launcher and unsaved-state jobs: the launcher panel's edits kept in the project's
     /// metadata (and an empty folder not listed), a part added, renamed or deleted marking the
-    /// project unsaved in the top bar, a save marking it saved.
+    /// project unsaved in the top bar, a save marking it saved. Issue 55's: the list showing an edited
+    /// name at once, and each other change the data model reports marking the project unsaved.
     /// </summary>
     public class LauncherAndUnsavedTests : IDisposable
     {
@@ -25,8 +26,10 @@ namespace XRTwin.Tests
 
         private static XRTwin.UI.XRTwinLauncherItemInfo Panel => UnityEngine.Object.FindObjectsOfType<XRTwin.UI.XRTwinLauncherItemInfo>(true).Single();
 
-        private static void Pick(XRTwinProject p_project) =>
-            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject);
+        private static GameObject Item(XRTwinProject p_project) =>
+            UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject;
+
+        private static void Pick(XRTwinProject p_project) => SceneJobTests.Click(Item(p_project));
 
         [Fact]
         public void TheLauncherPanelsEditsAreKeptInTheProjectsMetadataAndAnEmptyFolderIsNotListed()
@@ -43,6 +46,8 @@ namespace XRTwin.Tests
             SceneJobTests.Click(l_edit);
             XRTwinProjectMetadata l_saved = ProjectMetadataSerializer.Read(l_project.MetadataPath);
             Assert.Equal(l_typed, new[] { l_saved.Name, l_saved.Author, l_saved.Description, l_saved.Tags });
+            // The list shows the new name at once.
+            Assert.Equal(l_typed[0], Item(l_project).transform.Find("m_name").GetComponent<TMP_Text>().text);
 
             // A restart (the scene built anew) on the same projects folder, which now holds an empty folder too.
             Directory.CreateDirectory(Path.Combine(m_root, "Projects", Guid.NewGuid().ToString()));
@@ -77,6 +82,43 @@ namespace XRTwin.Tests
             Save();
             SceneJobTests.Click(l_header.transform.Find("Delete").gameObject);
             Assert.Equal("Unknown*", l_title.text);
+        }
+
+        /// <summary>(A handle's move ends in the same report as a reparent, SceneEntity.RefreshTransformHandler.)</summary>
+        [Fact]
+        public void EachChangeTheDataModelReportsMarksTheProjectUnsavedAndTheCloseGuardThenAsks()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            TMP_Text l_title = l_scene.TopBar.transform.Find("m_projectName").GetComponent<TMP_Text>();
+            Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            Transform l_base = SceneJobTests.Primitive(l_scene, -1.5f * l_camera.right, "CUBE");
+            Transform l_arm = SceneJobTests.Primitive(l_scene, 1.5f * l_camera.right, "CUBE");
+            SceneJobTests.Physicalise(l_scene, l_base.gameObject, RalmeTor.Studio.KinematicsManager.PartType.FIXED);
+            SceneJobTests.Physicalise(l_scene, l_arm.gameObject, RalmeTor.Studio.KinematicsManager.PartType.MOBILE);
+            Transform l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform;
+            InspectorHeader l_header = UnityEngine.Object.FindObjectsOfType<InspectorHeader>(true).Single();
+            SceneJobTests.EnterSceneWindow();
+            PickerMeasureDragTests.ClickPart(l_scene, l_arm);
+            var l_changes = new (string Name, Action Change)[]
+            {
+                ("a parent picked", () => { SceneJobTests.Click(PickerMeasureDragTests.ParentField.Find("m_pickerToggle").gameObject); PickerMeasureDragTests.ClickPart(l_scene, l_base); }),
+                ("a physics type change", () => SessionViewer.Type(l_physics.Find("m_jointType").GetComponent<StringEditor>().Input, "HINGE")),
+                ("a hide", () => SceneJobTests.Click(l_header.transform.Find("m_isActiveEditor").gameObject)),
+                ("a reparent", () => HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_arm.gameObject), SceneJobTests.Row(l_scene, l_base.gameObject))),
+            };
+
+            foreach ((string Name, Action Change) l_change in l_changes)
+            {
+                SceneJobTests.Save(l_scene);
+                Assert.Equal("Unknown", l_title.text);
+                l_change.Change();
+                Assert.Equal((l_change.Name, "Unknown*"), (l_change.Name, l_title.text));
+            }
+            Assert.Equal((RalmeTor.Studio.KinematicsManager.PartType.HINGE, false, l_base), (RalmeTor.Studio.KinematicsManager.GetPartType(l_arm), l_arm.gameObject.activeSelf, l_arm.parent));
+            Application.Quit();
+            Assert.False(Application.QuitRequested);
+            Assert.Equal("Unsaved changes", l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().HeaderText);
         }
     }
 }

@@ -24,9 +24,9 @@ namespace XRTwin.Tests
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
         /// <summary>The physics panel's parent field.</summary>
-        private static Transform ParentField => UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform.Find("m_parentType");
+        internal static Transform ParentField => UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform.Find("m_parentType");
 
-        private static void ClickPart(MainScene p_scene, Transform p_part) => NavigationSettingsTests.Pointer(p_scene, p_part.GetComponent<Collider>().bounds.center, true);
+        internal static void ClickPart(MainScene p_scene, Transform p_part) => NavigationSettingsTests.Pointer(p_scene, p_part.GetComponent<Collider>().bounds.center, true);
 
         /// <summary>A fixed cube and a mobile one beside it; the mobile one clicked, then its parent field's picker, then the fixed one.</summary>
         private static (Transform Base, Transform Arm) PickParent(MainScene p_scene)
@@ -43,18 +43,25 @@ namespace XRTwin.Tests
             return (l_base, l_arm);
         }
 
+        /// <summary>The picked parent also stays through the arm's row dragged onto another fixed part, and from there to the root after the reopen.</summary>
         [Fact]
-        public void TheParentPickerMakesTheClickedPhysicalPartTheParentKeptAfterSaveAndReopen()
+        public void TheParentPickerMakesTheClickedPhysicalPartTheParentKeptThroughDragsSaveAndReopen()
         {
             MainScene l_scene = SceneJobTests.Build(m_root);
             SceneJobTests.OpenNewProject(l_scene);
+            Transform l_stand = SceneJobTests.Primitive(l_scene, Vector3.up);
+            SceneJobTests.Physicalise(l_scene, l_stand.gameObject, KinematicsManager.PartType.FIXED);
             var (l_base, l_arm) = PickParent(l_scene);
 
             Assert.Same(l_base, KinematicsManager.GetPartParent(l_arm));
             Assert.Equal("Cube", ParentField.Find("m_label").GetComponent<TMP_Text>().text);
+            HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_arm.gameObject), SceneJobTests.Row(l_scene, l_stand.gameObject));
+            Assert.Equal((l_stand, l_base), (l_arm.parent, KinematicsManager.GetPartParent(l_arm)));
             SceneJobTests.SaveAndReopen(l_scene);
-            // Both cubes are named Cube: the arm is the mobile one.
+            // Both cubes are named Cube: the arm is the mobile one, under the stand.
             Transform l_reopened = l_scene.SceneObjects.GetComponentInChildren<XdeWeldableJoint>().transform;
+            SceneJobTests.Click(SceneJobTests.Tree.Rows.Single(p_row => p_row.transform.Find("m_expander").gameObject.activeSelf).transform.Find("m_expander").gameObject);
+            HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_reopened.gameObject), null);
             SceneJobTests.EnterSceneWindow();
             ClickPart(l_scene, l_reopened);
             Assert.NotNull(KinematicsManager.GetPartParent(l_reopened)?.GetComponent<XdeFixedJoint>());

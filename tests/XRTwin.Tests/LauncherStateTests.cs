@@ -1,0 +1,146 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using GARTATRO.RuntimeEditor;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Xunit;
+using XRTwin.Example;
+using XRTwin.Settings;
+using XRTwin.UI;
+using static XRTwin.Tests.SceneJobTests;
+
+namespace XRTwin.Tests
+{
+    /// <summary>
+    /// Issue 59 through the main scene: a project's replays chosen from the launcher, the
+    /// application settings page applied and kept across a restart, the screenshot's notification.
+    /// </summary>
+    public class LauncherStateTests : IDisposable
+    {
+        private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-state-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
+
+        private static XRTwinLauncherItemInfo Panel => UnityEngine.Object.FindObjectsOfType<XRTwinLauncherItemInfo>(true).Single();
+
+        private static void Pick(XRTwinProject p_project) =>
+            Click(UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject);
+
+        /// <summary>Behind the licence check (startrecording is refused): what the record command does, p_part moving meanwhile.</summary>
+        private static void Record(MainScene p_scene, string p_path, Transform p_part)
+        {
+            bool l_recorded = false;
+            RalmeTor.Studio.SceneRecorder.ReplayLoadedHandler l_loaded = () => l_recorded = true;
+            p_scene.Recorder.ReplayLoaded += l_loaded;
+            p_scene.Recorder.recordPath = p_path;
+            p_scene.Recorder.RecordScene();
+            RunUntil(() => p_scene.Recorder.IsRecording);
+            for (int l_frame = 1; l_frame <= 20; l_frame++)
+            {
+                p_part.position += Vector3.right * 0.1f;
+                Host.Step();
+            }
+            p_scene.Recorder.StopCurrentOperation();
+            RunUntil(() => l_recorded);
+            p_scene.Recorder.ReplayLoaded -= l_loaded;
+        }
+
+        [Fact]
+        public void APickedProjectsReplayButtonListsItsReplaysAndACardsWatchButtonPlaysThatOne()
+        {
+            MainScene l_scene = Build(m_root);
+            XRTwinProject l_recorded = OpenNewProject(l_scene);
+            Transform l_part = Primitive(l_scene, Vector3.zero);
+            Save(l_scene);
+            GoToSimulation(l_scene);
+            string[] l_takes = { Path.Combine(l_recorded.ReplaysPath, "take-1.xrreplay"), Path.Combine(l_recorded.ReplaysPath, "take-2.xrreplay") };
+            foreach (string l_take in l_takes)
+                Record(l_scene, l_take, l_part);
+            // The web service reader's threaded request (no address set) answered before SIMULATION is left.
+            RunUntil(() => Errors != "");
+            l_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
+            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !l_scene.Application.ApplicationModeMachine.Processing);
+            XRTwinProject l_none = CreateProject(l_scene);
+            GameObject l_count = Panel.transform.Find("m_nbReplayText").gameObject, l_button = Panel.transform.Find("Replays").gameObject;
+
+            Pick(l_none);
+            Assert.False(l_count.activeSelf || l_button.activeSelf);
+            Pick(l_recorded);
+            Assert.True(l_count.activeSelf && l_button.activeSelf);
+            Assert.Equal("2", l_count.GetComponent<TMP_Text>().text);
+            Click(l_button);
+            Host.Step();
+            ReplayItem[] l_cards = UnityEngine.Object.FindObjectsOfType<ReplayItem>();
+            Assert.Equal(l_takes, l_cards.Select(p_card => p_card.Item.path).OrderBy(p_path => p_path));
+            Click(l_cards.Single(p_card => p_card.Item.path == l_takes[1]).transform.Find("m_watchButton").gameObject);
+            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.REPORTING && !l_scene.Application.ApplicationModeMachine.Processing);
+
+            Assert.Equal(l_takes[1], l_scene.Recorder.recordPath);
+            Assert.True(l_scene.Recorder.FrameCount > 1);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<ReplayDialog>());
+            LeaveForTheLauncher(l_scene);
+            Assert.Equal("Error: Invalid URI: The URI is empty.", Errors);
+        }
+
+        /// <summary>The navigation style the desktop navigation moves the view with.</summary>
+        private static object Navigation(MainScene p_scene)
+        {
+            object l_controller = typeof(DesktopNavigation).GetField("m_navigationController", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(p_scene.Application.NavigationController);
+            return l_controller.GetType().GetProperty("Navigation").GetValue(l_controller);
+        }
+
+        /// <summary>
+        /// The launcher's settings tab opens the page beside the licence tab; the style chosen there
+        /// moves the view of the project opened next, and after a restart (the scene started again,
+        /// given another projects folder) the style and the projects folder kept in the
+        /// preferences still hold.
+        /// </summary>
+        [Fact]
+        public void TheApplicationSettingsPageBesideTheLicenceTabAppliesItsChoiceAndKeepsItAcrossARestart()
+        {
+            MainScene l_scene = Build(m_root);
+            ApplicationSettingsPage l_page = UnityEngine.Object.FindObjectsOfType<ApplicationSettingsPage>(true).Single();
+            Click(l_page.TabButton.gameObject);
+            Assert.True(l_page.isActiveAndEnabled);
+            Assert.Equal(Path.Combine(m_root, "Projects"), l_page.transform.Find("m_rootProjectPath").GetComponent<TMP_Text>().text);
+            TMP_Dropdown l_styles = l_page.GetComponentInChildren<NavigationSettings>().GetComponentInChildren<TMP_Dropdown>();
+            l_styles.value = l_styles.options.FindIndex(p_option => p_option.text == "SOLIDWORKS");
+            OpenNewProject(l_scene);
+            Assert.IsType<Interact.Immersion.DesktopNavigation.SolidworksNavigation>(Navigation(l_scene));
+
+            Host.Reset();
+            Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
+            Host.Start();
+            l_scene = MainScene.Build(Path.Combine(m_root, "OtherProjects"));
+            XRTwinProject l_project = OpenNewProject(l_scene);
+
+            Assert.IsType<Interact.Immersion.DesktopNavigation.SolidworksNavigation>(Navigation(l_scene));
+            Assert.Equal(Path.Combine(m_root, "Projects"), Path.GetDirectoryName(l_project.Path));
+        }
+
+        [Fact]
+        public void AScreenshotFlashesTheViewThenShowsTheSavedFilesName()
+        {
+            MainScene l_scene = Build(m_root);
+            Host.ScreenSize(64, 48);
+            XRTwinProject l_project = OpenNewProject(l_scene);
+            ScreenShotNotification l_notification = UnityEngine.Object.FindObjectOfType<ScreenShotNotification>();
+            Image l_flash = l_notification.transform.Find("m_flashImage").GetComponent<Image>();
+            var l_panel = (RectTransform)l_notification.GetComponentInChildren<ScreenShotAnimation>().transform.Find("m_panel");
+
+            l_scene.Application.OnExecuteCommand("screenshot");
+            Host.Step(2);
+
+            Assert.True(l_flash.enabled);
+            string l_file = Directory.GetFiles(l_project.ScreenshotsPath).Single(p_file => !p_file.EndsWith("ProjectThumbnail.png"));
+            Assert.Equal(Path.GetFileName(l_file), l_notification.transform.Find("m_label").GetComponent<TMP_Text>().text);
+            RunUntil(() => !l_flash.enabled);
+            Assert.Equal(new Vector2(10, 10), l_panel.anchoredPosition);
+        }
+    }
+}

@@ -240,9 +240,9 @@ namespace XRTwin.Example
             Inspector(Child("Inspector", l_defaultLayout));
             // The launcher: its project list (one item per project, the project's name) and the project panel
             // (name, author, description, tags, size, replays, Open and Create session), hidden until a
-            // project is picked; its buttons that need a licence (the panel's Create session), and its
+            // project is picked; its buttons that need a licence (the panel's Create session), its
             // licence tab (a closed page), whose wizard factory shows each licence's wizard (licence
-            // panel and activator).
+            // panel and activator), and beside it the application settings tab (a closed page).
             var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
             var l_projectList = Child("Projects", l_launcher.gameObject).AddComponent<XRLauncherController>();
             Host.Set(l_projectList, "m_itemPrefab", Template("ProjectItem", l_prefabs, typeof(XRLauncherItem)).GetComponent<XRLauncherItem>());
@@ -252,6 +252,10 @@ namespace XRTwin.Example
             Host.Set(l_projectList, "m_openButton", Field(l_projectInfo, "m_openProjectButton"));
             Host.Set(l_projectList, "m_createSessionButton", Field(l_projectInfo, "m_createSessionButton"));
             Host.Set(l_projectList, "m_editToggle", Field(l_projectInfo, "m_editToggle"));
+            // The panel's replay elements, shown when the project has replays: their count and the button opening the replay dialog.
+            var l_replays = Child("Replays", l_projectInfo.gameObject).AddComponent<LS.XRSuite.UI.XRButton>();
+            l_replays.onClick.AddListener(l_projectInfo.OpenReplayDialog);
+            Host.Set(l_projectInfo, "m_replayElements", new List<GameObject> { ((Component)Field(l_projectInfo, "m_nbReplayText")).gameObject, l_replays.gameObject });
             Host.Set(l_launcher, "m_buttonLicenses", new List<GARTATRO.XRSuite.UI.LauncherController.LicenseButton> { new GARTATRO.XRSuite.UI.LauncherController.LicenseButton { button = (Button)Field(l_projectInfo, "m_createSessionButton") } });
             GameObject l_licensePage = Child("LicensePage", l_launcher.gameObject);
             l_licensePage.SetActive(false);
@@ -261,6 +265,19 @@ namespace XRTwin.Example
             var l_wizards = Child("Wizards", l_licensePage).AddComponent<WizardFactory>();
             Host.Set(l_wizards, "m_content", l_wizards.transform);
             Host.Set(l_wizards, "m_wizardPrefab", Template("LicenseWizard", l_prefabs, typeof(WizardBase), typeof(XRTWINLicenseController), typeof(XRTWINLicenseActivator)));
+            // The application settings page: the projects folder, the import and console options (each in its row, shown in
+            // debug mode), the navigation style, the company logo and the avatar outfit colour. Each tab's button shows its
+            // page and closes the other.
+            GameObject l_settingsPage = Child("ApplicationSettingsPage", l_launcher.gameObject);
+            l_settingsPage.SetActive(false);
+            var l_settingsTab = Child("SettingsTab", l_launcher.gameObject).AddComponent<LS.XRSuite.DesignSystem.Runtime.TabButton>();
+            FillWidgets(l_settingsTab);
+            var l_settings = Host.Set(l_settingsPage.AddComponent<Settings.ApplicationSettingsPage>(), "m_tabButton", l_settingsTab);
+            FillWidgets(l_settings);
+            foreach (string l_row in new[] { "m_computeShapeToggle", "m_showConsoleToggle" })
+                ((Component)Field(l_settings, l_row)).transform.SetParent(Child(l_row + "Row", l_settingsPage).transform);
+            foreach ((LS.XRSuite.DesignSystem.Runtime.TabButton Tab, GameObject Page, GameObject Other) l_page in new[] { (l_tab, l_licensePage, l_settingsPage), (l_settingsTab, l_settingsPage, l_licensePage) })
+                l_page.Tab.gameObject.AddComponent<Button>().onClick.AddListener(() => { l_page.Other.SetActive(false); l_page.Page.SetActive(true); });
 
             // The libraries the library dialogs list (the dialog's name -> its library), and the
             // assets the scene's components refer to (libraries, settings, layouts).
@@ -287,26 +304,43 @@ namespace XRTwin.Example
                 Host.Set(ScriptableObject.CreateInstance<ShortcutSettings>(), "m_shortcuts", new List<Shortcut> { SaveShortcut() }),
                 Icons(),
                 ScriptableObject.CreateInstance<ColorTheme>(),
+                StepIcons(),
                 Library<PlayerLibrary>("m_playerTemplates", PlayerTemplates(), null, p_template => ((PlayerLibrary.PlayerTemplate)p_template).Player.name),
                 Library<XRTwin.UI.LibraryPrimitivesDescriptor>("m_primitives", Enum.GetValues(typeof(XRTwin.Data.ModelManager.PrimitiveType)), "m_primitiveType", null),
             };
 
             var l_thumbnails = Add<CameraCaptureThumbnailController>("Thumbnails");
             Host.Set(l_thumbnails, "m_camera", l_defaultLayout.GetComponentInChildren<Camera>(true));
-            Host.Set(Add<MaskCamera>("MaskCamera"), "m_maskShader", Shader.Find("XRTwin/Mask"));
             GameObject l_dialogs = Child("Dialogs");
             l_dialogs.SetActive(false);
             foreach ((string Name, Type[] Contents) l_dialog in s_dialogs)
                 l_mainWindow.RegisterWindow(new WindowDescriptor { TypeName = l_dialog.Name, ContentPrefab = Template(l_dialog.Name, l_dialogs, l_dialog.Contents) });
-            // The settings dialog's navigation page: one entry per navigation software, each with its controls' panel.
-            var l_navigation = l_dialogs.GetComponentInChildren<Settings.NavigationSettings>(true);
-            Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
-                { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
+            // The settings dialog's and the application settings page's navigation style: one entry per navigation software, each with its controls' panel.
+            foreach (Settings.NavigationSettings l_navigation in new[] { l_dialogs, l_settingsPage }.Select(p_page => p_page.GetComponentInChildren<Settings.NavigationSettings>(true)))
+                Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
+                    { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
+            // The replay dialog's grid: one card per replay (its date, duration, description and watch buttons).
+            Host.Set(l_dialogs.transform.Find("replay").gameObject.AddComponent<ReplayGridController>(), "m_itemPrefab", Template("ReplayItem", l_prefabs, typeof(ReplayItem)).GetComponent<ReplayItem>());
+            // The physics page's presets, in their enum's order (the page casts the index).
+            ((TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<Settings.PhysicsSettingsTab>(true), "m_preset")).AddOptions(Enum.GetNames(typeof(XRTwin.PhysicsEngineSettings.PhysicsEnginePreset)).ToList());
+            // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one.
+            var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
+            l_actions.AddOptions(new List<string> { "Placing", "Robot move", "Image / Video", "Audio", "Wait" });
+            Host.Set(l_actions, "m_Value", -1);
+            // The placing and robot-move dialogs' pickers: the part to place (the robot) a physical part, the target a keypoint.
+            foreach (ObjectEditor l_field in new[] { "placing", "robotmove" }.SelectMany(p_dialog => l_dialogs.transform.Find(p_dialog).GetComponentsInChildren<ObjectEditor>(true)))
+                Picker(l_field, l_field.name == "m_partToPlace" ? EntityType.RIGIDBODY : EntityType.KEYPOINT, false);
             // The cursors and the active tool's hint beside the pointer (hidden while no tool gives one).
             var l_cursors = Add<CursorSkinController>("Cursors");
             var l_toolTip = Child("ToolTip", l_cursors.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
             l_toolTip.gameObject.SetActive(false);
             Host.Set(l_cursors, "m_toolTip", l_toolTip);
+            // The screenshot's notification (blank art): the flash over the view, then its panel with the saved file's name and the
+            // button that opens its folder, sliding in and out after a while.
+            var l_notification = Child("ScreenShotNotification", l_mainWindow.gameObject).AddComponent<ScreenShotNotification>();
+            FillWidgets(l_notification);
+            l_notification.m_flashTime = 0.5f;
+            Host.Set(l_notification.GetComponentInChildren<ScreenShotAnimation>(true), "m_closeDuration", 3f);
             Add<MenuCreator>("Menu");
 
             XRApplication l_application = l_scene.Application = Add<XRApplication>("XRApplication");
@@ -346,10 +380,20 @@ namespace XRTwin.Example
             SceneRecorder l_recorder = l_scene.Recorder = Add<SceneRecorder>("Recorder");
             l_recorder.pluginRecorders = l_plugins;
             l_recorder.sceneTargets = new List<GameObject> { l_sceneObjects, l_users };
-            Add<RalmeTor.Core.Collision.XdeCollisionRuleSet>("Collisions").rules.Add(ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>());
+            // The collision groups (assets, as the Studio's 01_Main has them): one per part type, which KinematicsManager lists by type, in the scene's rule.
+            RalmeTor.Core.Collision.XdeCollisionGroup[] l_groups = Enum.GetNames(typeof(KinematicsManager.PartType)).Select(p_type =>
+            {
+                var l_group = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>();
+                l_group.name = p_type;
+                return l_group;
+            }).ToArray();
+            var l_rule = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionRule>();
+            l_rule.groups.AddRange(l_groups);
+            l_rule.UpdateMatrix();
+            Add<RalmeTor.Core.Collision.XdeCollisionRuleSet>("Collisions").rules.Add(l_rule);
             Add<RalmeTor.Core.Collision.Monitoring.XdeCollisionGroupsMonitor>("ContactsMonitor");
             Add<RalmeTor.Core.Collision.Monitoring.XdeContactsDisplay>("ContactsDisplay");
-            Add<KinematicsManager>("Kinematics");
+            Add<KinematicsManager>("Kinematics").collisionGroups = l_groups;
             // The web service the ws_* features read from and post to (its url: the user's server).
             GameObject l_webservices = Child("WebserviceManager");
             l_webservices.AddComponent<WebserviceManager>();
@@ -358,8 +402,10 @@ namespace XRTwin.Example
             l_webservices.AddComponent<XdeWebServicePost>().webservice = l_webservice;
             Add<cysario.unity.OctopclRaycastScene>("OctopclRaycastScene");
             XRTwinProjectManager l_projects = l_scene.Projects = Add<XRTwinProjectManager>("Projects");
-            // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot.
-            PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
+            // The user's settings, which the settings controller gives the project manager: projects under p_projectsRoot
+            // unless the user's preferences keep a folder already.
+            if (PlayerPrefs.GetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, null) == null)
+                PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
             XRTopBar l_topBar = l_scene.TopBar = Add<XRTopBar>("TopBar");
             FillWidgets(l_topBar);
             l_topBar.RecordButton.gameObject.AddComponent<UIControl>();
@@ -445,6 +491,10 @@ namespace XRTwin.Example
             // The tools' toggles and the optimize toggle.
             foreach (MonoBehaviour l_panel in l_root.GetComponentsInChildren<MonoBehaviour>(true).Where(p_behaviour => p_behaviour is IInteractiveTool || p_behaviour is CombinedMeshController))
                 FillWidgets(l_panel, 0);
+            // The cutting plane's mask camera, with its shader: off until the tool shows its plane (and gives it the viewport's camera).
+            var l_mask = (MaskCamera)Field(l_root.GetComponentInChildren<CuttingPlaneController>(true), "m_maskCamera");
+            Host.Set(l_mask, "m_maskShader", Shader.Find("XRTwin/Mask"));
+            l_mask.enabled = false;
 
             // The group session's network: Netcode's manager with its transport, the lobby a network object.
             GameObject l_network = Child("Network");
@@ -626,15 +676,21 @@ namespace XRTwin.Example
             // joint are physical parts (neither parent nor controlling joint the part itself); the web services'
             // targets are models, physical or not.
             foreach (ObjectEditor l_field in p_panel.GetComponentsInChildren<ObjectEditor>(true))
-            {
-                bool l_webService = l_field.name.Contains("Target");
-                var l_picker = l_field.gameObject.AddComponent<ObjectEditorImpl>();
-                Host.Set(l_picker, "m_objectEditor", l_field);
-                Host.Set(l_picker, "m_entityType", l_webService ? EntityType.MODEL | EntityType.RIGIDBODY : EntityType.RIGIDBODY);
-                Host.Set(l_picker, "m_excludeCurrent", l_field.name == "m_parentType" || l_field.name.StartsWith("m_controlling"));
-            }
+                Picker(l_field, l_field.name.Contains("Target") ? EntityType.MODEL | EntityType.RIGIDBODY : EntityType.RIGIDBODY, l_field.name == "m_parentType" || l_field.name.StartsWith("m_controlling"));
+            // The CAD properties rows' value field shows its text in its own text component.
+            var l_cadValue = ((StringEditor)Field(Field(p_panel.GetComponentInChildren<CadPropertiesComponent>(true), "m_entryPrefab"), "m_valueLabel")).Input;
+            l_cadValue.textComponent = Child("Text", l_cadValue.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
             // The colour fields' eye dropper (a colour dialog's), which picks with the colour picker tool.
             p_panel.AddComponent<XRTwin.UI.XRTwinEyeDropper>();
+        }
+
+        /// <summary>An object field's picker (ObjectEditorImpl): the entities of p_types picked in the viewport, not the selected one when p_excludeCurrent.</summary>
+        private static void Picker(ObjectEditor p_field, EntityType p_types, bool p_excludeCurrent)
+        {
+            var l_picker = p_field.gameObject.AddComponent<ObjectEditorImpl>();
+            Host.Set(l_picker, "m_objectEditor", p_field);
+            Host.Set(l_picker, "m_entityType", p_types);
+            Host.Set(l_picker, "m_excludeCurrent", p_excludeCurrent);
         }
 
         private static GameObject Child(string p_name, GameObject p_parent)
@@ -751,6 +807,7 @@ namespace XRTwin.Example
                 Player = Host.Prefab($"Avatar {p_device} {p_manipulation} {p_tracker}", p_avatar =>
                 {
                     p_avatar.AddComponent<NetworkObject>();
+                    p_avatar.AddComponent<global::Network.NetworkPlayer>(); // tells the players' controller when the avatar leaves the session
                     var l_camera = new GameObject("Camera").AddComponent<Camera>();
                     l_camera.transform.SetParent(p_avatar.transform);
                     l_camera.gameObject.AddComponent<AmplifyOcclusion.AmplifyOcclusionEffect>();
@@ -820,6 +877,16 @@ namespace XRTwin.Example
                 ("m_modifiers", new List<KeyCode> { KeyCode.LeftControl, KeyCode.RightControl }), ("m_executingWindows", new List<string> { "Scene" }), ("m_command", "savescene") })
                 Host.Set(l_save, l_value.Field, l_value.Value);
             return l_save;
+        }
+
+        /// <summary>The scenario dialog's step icons and missing-data warnings (blank), one of each per action type.</summary>
+        private static XRTwin.Data.ScenarioItem StepIcons()
+        {
+            var l_icons = Library<XRTwin.Data.ScenarioItem>("m_items", Enum.GetValues(typeof(XRTwin.Data.ActionType)), "actionType", null);
+            foreach (XRTwin.Data.ScenarioDataItem l_item in l_icons.Items)
+                (l_item.icon, l_item.warning) = (Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero), Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
+            l_icons.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(l_icons, null);
+            return l_icons;
         }
 
         /// <summary>The application's icons (blank): the dialogs' and the inspector's.</summary>

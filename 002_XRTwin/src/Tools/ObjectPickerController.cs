@@ -195,7 +195,8 @@ namespace XRTwin.Tools
             // highlight again the parts of the current selection
             foreach (var entity in m_application.DataModel.Selection.Entities)
             {
-                m_layerLayout.Select(entity.ScenePart);
+                if (entity.ScenePart != null)
+                    m_layerLayout.Select(entity.ScenePart);
             }
         }
 

@@ -176,6 +176,9 @@ namespace XRTwin.Tests
             Drag(SceneJobTests.Row(m_scene, l_parts[1].gameObject), SceneJobTests.Row(m_scene, l_target));
             Assert.All(l_parts, p_part => Assert.Same(l_target.transform, p_part.parent));
             Assert.IsType<GroupEntity>(l_merged.Parent);
+            // Leaving DESIGN with the merged part (no scene part) selected logs nothing.
+            SceneJobTests.LeaveForTheLauncher(m_scene);
+            Assert.Equal("", SceneJobTests.Errors);
         }
 
         [Fact]

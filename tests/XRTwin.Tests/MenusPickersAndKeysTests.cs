@@ -218,6 +218,11 @@ namespace XRTwin.Tests
             SceneJobTests.OpenNewProject(m_scene);
             Transform l_crate = SceneJobTests.Primitive(m_scene, Vector3.zero, "CUBE");
             Transform l_stand = SceneJobTests.Primitive(m_scene, new Vector3(0, -2, 0), "CUBE");
+            // 6 m in front of the camera shown in SIMULATION (the avatar's, at the users' origin looking along +z).
+            l_crate.position = new Vector3(0, 0, 6);
+            l_stand.position = new Vector3(0, -2, 6);
+            foreach (Transform l_part in new[] { l_crate, l_stand })
+                m_scene.Application.DataModel.GetEntityFromObject(l_part.gameObject).RefreshTransformHandler();
             SceneJobTests.Physicalise(m_scene, l_crate.gameObject, KinematicsManager.PartType.MOBILE);
             SceneJobTests.Physicalise(m_scene, l_stand.gameObject, KinematicsManager.PartType.FIXED);
             SceneJobTests.GoToSimulation(m_scene);

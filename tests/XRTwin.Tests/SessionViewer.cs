@@ -71,11 +71,15 @@ namespace XRTwin.Tests
                     return 1;
                 if (l_refused)
                     return 0;
-                // The user speaks as soon as the lobby shows its chat.
+                // The user speaks as soon as the lobby shows its chat: types the line in its field and presses Enter.
                 LobbyChatDialogContent l_chat = null;
                 Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
-                Type(Field<TMP_InputField>(l_chat, "m_messageInputText"), l_message);
-                Field<Button>(l_chat, "m_messageInputButton").onClick.Invoke();
+                TMP_InputField l_input = Field<TMP_InputField>(l_chat, "m_messageInputText");
+                l_input.ActivateInputField();
+                l_input.text = l_message;
+                Host.KeyDown(KeyCode.Return);
+                Host.Step();
+                Host.KeyUp(KeyCode.Return);
                 Run(() => l_messages >= l_expected);
                 if (l_stay)
                     return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO) ? 0 : 1;

@@ -37,6 +37,8 @@ namespace UnityEngine
 
     public partial class LineRenderer : Renderer
     {
+        // A new line, as Unity makes one: the points (0,0,0) and (0,0,1) and the default line material.
+        public LineRenderer() { m_Positions = new[] { Vector3.zero, Vector3.forward }; sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Default-Line" }; }
         Vector3[] m_Positions { get => Native(new Vector3[0]); set => SetNative(value); }
         public int positionCount { get => m_Positions.Length; set { var p = m_Positions; Array.Resize(ref p, value); m_Positions = p; } }
         public bool useWorldSpace { get => Native<bool>(true); set => SetNative(value); }

@@ -1,7 +1,8 @@
 // Stands in for the XDE engine's web-service, wire and beam client components (xde.client.core
 // WS*, xde.client.eflexible): plain stand-in. Parameters set by the unity components are kept in
 // memory, engine calls complete at once, and the wire/stretcher/beam states read back are the
-// ones last stored in them (nothing simulates a cable or a beam).
+// ones last stored in them (nothing simulates a cable or a beam; a wire with none stored lies
+// through its points).
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using cysario.unity.math;
@@ -62,7 +63,14 @@ namespace xde.client.eflexible
         public double p_radius, p_axial_stiffness, p_damping;
         public wire_state state = new wire_state { positions = new XSMList<Vector3>() };
 
-        public void read_state(ref wire_state value) { value = state; }
+        /// <summary>The wire's state: its positions, once stored, stand for the cable; until then the cable lies through its points.</summary>
+        public void read_state(ref wire_state value)
+        {
+            value = state;
+            if (state.positions.Count > 0) return;
+            value.positions = new XSMList<Vector3>();
+            value.positions.AddRange(p_points);
+        }
     }
 
     public partial class WireInteractionStretcher

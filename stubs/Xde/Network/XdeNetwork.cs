@@ -1,8 +1,8 @@
 // Stands in for the XDE engine's networking layer (XdeNetwork): the client configuration, the
 // engine server (the process's embedded one: a plain loopback server), peers, and RPCs between
-// the Unity clients of one session. Plain stand-in for a single client: nothing is sent; an RPC
-// whose mode includes this client runs the [XdeRPC] method locally, and synchronized RPCs reach
-// only this client's own handlers.
+// the Unity clients of one session. Plain stand-in for a single client: the engine client joins the
+// embedded server and sends nothing over it; an RPC whose mode includes this client runs the
+// [XdeRPC] method locally, and synchronized RPCs reach only this client's own handlers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -157,6 +157,33 @@ namespace XdeNetwork
         public event Action<string> OnOperationStarted;
         public event Action<string> OnOperationEnded;
         public xsm.XsmSession xsmClient = new xsm.XsmSession();
+
+        System.Net.Sockets.TcpClient m_socket;
+
+        /// <summary>
+        /// Joins the server `connection` names; once joined, its OnServerConnection handlers run one
+        /// after the other, on the caller's synchronization context (Unity's main thread). False
+        /// when no server answers.
+        /// </summary>
+        public async Task<bool> ConnectAsync(ConnectionDescription connection)
+        {
+            var socket = new System.Net.Sockets.TcpClient();
+            try { await socket.ConnectAsync(connection.serverAddress, connection.serverPort); }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                socket.Close();
+                Debug.LogWarning($"XsmClient: no engine server at {connection.serverAddress}:{connection.serverPort}: {e.Message}");
+                return false;
+            }
+            Close();
+            m_socket = socket;
+            if (OnServerConnection != null)
+                foreach (Func<Task> handler in OnServerConnection.GetInvocationList()) await handler();
+            return true;
+        }
+
+        /// <summary>Leaves the server.</summary>
+        public void Close() => m_socket?.Close();
     }
 
     /// <summary>
@@ -229,10 +256,21 @@ namespace XdeNetwork
     /// <summary>The client's connection: its description is this client's settings (ClientSettings).</summary>
     public class XdeConnection : MonoBehaviour
     {
+        [Zenject.Inject] XsmClient m_client = null;
+
         public ClientDescription desc { get => ClientSettings.getClientSettings().desc; set => ClientSettings.getClientSettings().desc = value; }
 
-        /// <summary>Connects to the server named in desc; the stand-in has none to reach.</summary>
-        public void Connect() { }
+        /// <summary>
+        /// Connects the engine client to the server named in desc; the embedded server stands in
+        /// for the server process on its port (started here if nothing listens there yet).
+        /// </summary>
+        public async void Connect()
+        {
+            XsmZMQServer.Listen(desc.connection.serverPort);
+            await m_client.ConnectAsync(desc.connection);
+        }
+
+        void OnDestroy() => m_client?.Close();
     }
 
     /// <summary>The session's other clients (none when running alone) and its engine servers (the stand-in's own).</summary>

@@ -15,6 +15,14 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class ConnectionWireProgressTests : StudioStart
     {
+        // the next start, as a new process's, loads no scene and has no saved players
+        public override void Dispose()
+        {
+            ApplicationSettings.settings.loadAtStart = false;
+            ApplicationSettings.settings.players.Clear();
+            base.Dispose();
+        }
+
         // A scene saved, the user's Settings.xml then naming it to load at start and holding player 1's height, mass and
         // place: the program started again applies both once the engine client has joined the server, on the main thread
         [Fact]

@@ -147,6 +147,7 @@ public static class StudioScenes
         network.AddComponent<XdeNetwork.XdePeersMonitor>();
         var synchronizer = network.AddComponent<SceneSynchronizer>();
         network.AddComponent<SimulationManager>();
+        network.AddComponent<XdeStudioProgressBridge>(); // the engine client's operations as steps of the simulation's progress display
         var loaders = new GameObject("Loaders");
         // the plugin serializers Reset() -> SceneSerializer.GetPlugins found in the editor: every
         // PluginSerializer of the Studio's assembly, on one object, by priority
@@ -308,6 +309,11 @@ public static class StudioScenes
         {
             Button(modeMenu, "StartButton", () => modeMenu.GetComponent<SimulationMenu>().OnStartSimulation());
             Button(modeMenu, "StopButton", () => modeMenu.GetComponent<SimulationMenu>().OnStopSimulation());
+            // the simulation's loading progress: a filled bar with its label, the mode's name when idle (names are guesses)
+            var progress = Child(gui, "ProgressDisplay");
+            progress.AddComponent<Image>();
+            Child(progress, "Label").AddComponent<Text>().text = "Simulation";
+            progress.AddComponent<XdeStudioProgressDisplayer>();
         }
         var modeMenuComponent = (Menu)modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
         // the menus each one closes (the application menu) or freezes (the main and preparation menus) with its own popups

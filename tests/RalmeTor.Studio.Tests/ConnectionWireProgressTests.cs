@@ -5,6 +5,7 @@ using System.Threading;
 using RalmeTor.Core;
 using RalmeTor.EFlexible;
 using UnityEngine;
+using UnityEngine.UI;
 using UnityStandIn;
 using Xunit;
 using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
@@ -87,6 +88,33 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(2, line.positionCount);
             Assert.Equal(Vector3.zero, line.GetPosition(0));
             Assert.Equal(new Vector3(3, 4, 0), line.GetPosition(1));
+        }
+
+        // The loading progress display in Simulation's GUI, through a start from the menu's Start button (the start on
+        // entering the mode runs before the mode's scene is loaded): the start turns the bar to its success colour, and at
+        // the start's end (initialised) the configured simulation has filled it and given the label back its idle text
+        [Fact]
+        public void StartingTheSimulationShowsTheProgressDisplayThroughItsStartAndEnd()
+        {
+            Start(Mode.PREPARATION);
+            StartSimulation();
+            var scene = Find<XdeScene>();
+            StudioScenes.Click("GUI/SimulationMenu/StopButton");
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.INACTIVE));
+            var display = GameObject.Find("GUI/ProgressDisplay").GetComponent<XdeStudioProgressDisplayer>();
+            Assert.NotNull(display.bridge); // the engine client's operations, 01_Main's
+            var bar = display.GetComponent<Image>();
+            var label = display.GetComponentInChildren<Text>();
+            Color? atStart = null;
+            string atEnd = null;
+            scene.Manager.SimulationLoadingStart += () => atStart = bar.color;
+            scene.Manager.SimulationLoadingEnd += () => atEnd = bar.color + " " + bar.fillAmount + " " + label.text;
+
+            StudioScenes.Click("GUI/SimulationMenu/StartButton");
+
+            Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.RUNNING, 300));
+            Assert.Equal(display.successColor, atStart);
+            Assert.Equal(display.successColor + " 1 Simulation", atEnd);
         }
     }
 }

@@ -227,16 +227,14 @@ public static class StudioScenes
     }
 
     // 02_Preparation .. 05_Reporting: the GUI with the application menu (mode buttons, home
-    // button) and the home popup it opens, the main menu with the popups of its list and of its
-    // popup instanciators, and the mode's menu with its popups (StudioPopups), each menu with its
-    // own buttons and the menus it closes or freezes; the hierarchy window. A menu's popup
-    // button is PopupButtons/<popup>Button.
+    // button) and the home popup it opens, the main menu with the popups of its list, and the
+    // mode's menu with its popups (StudioPopups: those of no mode go to the main menu's list), each
+    // menu with its own buttons and the menus it closes or freezes; the hierarchy window. A menu's
+    // popup button is PopupButtons/<popup>Button, its popup GUI/Popups/<popup>.
     static void BuildMode(Mode mode)
     {
         var gui = new GameObject("GUI");
         var popups = Child(gui, "Popups");
-        var templates = new GameObject("PopupTemplates");
-        templates.SetActive(false);
         var home = (HomePopup)StudioPopups.Build(popups, typeof(HomePopup), "");
         Button(home.gameObject, "HomeButton", home.OnGoBackHome);
         Button(home.gameObject, "QuitButton", home.OnCloseApplication);
@@ -323,15 +321,15 @@ public static class StudioScenes
         foreach (var (type, popupMode, children) in StudioPopups.Table)
             if (popupMode == null || popupMode == mode)
             {
-                var instanciator = Child(popupMode == null ? mainButtons : modeButtons, type.Name + "Button").AddComponent<PopupInstanciator>();
-                instanciator.template = StudioPopups.Build(templates, type, children).gameObject;
-                if (instanciator.template.GetComponent<WebLoaderPopup>() is WebLoaderPopup web)
+                var owner = popupMode == null ? main : modeMenuComponent;
+                int id = owner.popups.Count;
+                var popup = StudioPopups.Build(popups, type, children);
+                owner.popups.Add(popup);
+                if (popup is WebLoaderPopup web)
                     web.sceneLoaderPopup = loader; // the main menu's scene loader popup, which takes over while a scene loads
-                if (instanciator.template.GetComponent<HelpPopup>() is HelpPopup help)
+                if (popup is HelpPopup help)
                     help.menus = new[] { menuObject.transform, mainObject.transform, modeMenu.transform }; // the menus whose buttons it lists
-                instanciator.template.SetActive(true); // active in the inactive holder: the instance opens active
-                instanciator.gameObject.AddComponent<Image>(); // a button's background, as the editor makes a button
-                instanciator.gameObject.AddComponent<Button>().onClick.AddListener(instanciator.ShowPopup);
+                Button(popupMode == null ? mainButtons : modeButtons, type.Name + "Button", () => owner.OpenOrClosePopup(id));
             }
     }
 
@@ -393,7 +391,7 @@ public static class StudioScenes
 // in the repo) would hold them: a table popup -> mode with the child objects the popup's
 // Awake/OnEnable/OpenPopup look up (path:components, %20 for a space in a name), and one
 // builder. The main menu's popups sit in its popups list at the ids its code names; every other
-// popup is a template that a menu button's PopupInstanciator instantiates under GUI/Popups.
+// popup follows in its menu's list (the main menu's for no mode), under GUI/Popups.
 public static class StudioPopups
 {
     // MainMenu.popups, by index: sceneLoaderPopupId 0, libraryLoaderPopupId 2, sceneReplayPopupId

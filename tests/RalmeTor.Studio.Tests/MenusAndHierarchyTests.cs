@@ -203,8 +203,10 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Vector3.Cross(camera.forward, (left.position - camera.position).normalized).magnitude < 1e-4f, "camera at " + camera.position + " looking " + camera.forward);
         }
 
-        // Opening the home popup closes the main menu's scene loader and opening it again closes the home popup; while a
-        // scene loads, the main menu freezes the application and preparation menus' buttons, given back once loaded
+        // Opening the home popup closes the main menu's scene loader and the preparation menu's PrimitivesPopup, and opening
+        // the loader again closes the home popup; while a scene loads, the main menu freezes its own, the application and
+        // preparation menus' buttons, given back once loaded; while KinematicsPopup picks a part's parent, the preparation
+        // menu freezes them (its selection buttons kept) and closes the other menus' popups
         [Fact]
         public void OpeningAPopupClosesTheOtherMenusAndALoadingSceneFreezesThem()
         {
@@ -216,15 +218,28 @@ namespace RalmeTor.Studio.Tests
             Open<SceneLoaderPopup>("MainMenu");
             Assert.False(home.IsOpen);
             Button("MainMenu/PopupButtons/SceneButton"); // closed again
+            var primitives = Open<PrimitivesPopup>("PreparationMenu");
+            Button("ApplicationMenu/HomeButton");
+            Assert.Equal((true, false), (home.IsOpen, primitives.IsOpen));
+            Button("ApplicationMenu/HomeButton"); // closed again
 
             Primitive("Cube", Vector3.zero);
             string file = Path.Combine(Dir, "scene.xbf");
             var popup = Save(file);
-            Button[] others = { GameObject.Find("GUI/ApplicationMenu/HomeButton").GetComponent<Button>(), GameObject.Find("GUI/PreparationMenu/EditButtons/DeleteButton").GetComponent<Button>() };
+            Button[] others = new[] { "ApplicationMenu/HomeButton", "MainMenu/DeleteAllButton", "PreparationMenu/EditButtons/DeleteButton" }.Select(b => GameObject.Find("GUI/" + b).GetComponent<Button>()).ToArray();
             bool[] whileLoading = null;
             Find<SceneLoader>().LoadingStarted += () => whileLoading = others.Select(b => b.enabled).ToArray();
             Load(popup, file);
-            Assert.Equal(new[] { false, false }, whileLoading);
+            Assert.Equal(new[] { false, false, false }, whileLoading);
+            Assert.All(others, b => Assert.True(b.enabled));
+
+            Primitive("Cube", Vector3.zero);
+            var kinematics = Open<KinematicsPopup>("PreparationMenu");
+            Assert.True(popup.IsOpen); // the main menu's loader, open beside it
+            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
+            var unselect = GameObject.Find("GUI/PreparationMenu/SelectionButtons/UnselectButton").GetComponent<Button>();
+            Assert.Equal((false, false, false, true, false), (others[0].enabled, others[1].enabled, others[2].enabled, unselect.enabled, popup.IsOpen));
+            kinematics.OnSwitchSelectionModeAndCancel(0);
             Assert.All(others, b => Assert.True(b.enabled));
         }
     }

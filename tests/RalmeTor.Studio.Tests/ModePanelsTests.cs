@@ -282,12 +282,19 @@ namespace RalmeTor.Studio.Tests
             var record = Open<RecordPopup>("MainMenu");
             record.OnStartRecording();
             Assert.True(Until(() => recorder.IsRecording, 100));
-            zone = Open<SafetyZonePopup>("SimulationMenu");
-            distance = Open<DistancePopup>("SimulationMenu");
-            string Shown() => Text(zone, "Valid/Simu/LevelText1").text.Trim() + " " + Text(distance, "Valid/Display/DistanceIndicator/Value").text;
-            Assert.Equal(" 3000", Shown()); // outside the area, 3 m from the cell
+            // the zone's level and the distance, each popup opened from the menu's button (opening the distance closes the zone)
+            string Shown(string menu)
+            {
+                zone = Open<SafetyZonePopup>(menu);
+                Host.Step();
+                string level = Text(zone, "Valid/Simu/LevelText1").text.Trim();
+                distance = Open<DistancePopup>(menu);
+                Host.Step();
+                return level + " " + Text(distance, "Valid/Display/DistanceIndicator/Value").text;
+            }
+            Assert.Equal(" 3000", Shown("SimulationMenu")); // outside the area, 3 m from the cell
             for (int i = 1; i <= 30; i++) { robot.position = new Vector3(3 - i * 0.1f, 0.05f, 0); Host.Step(); } // into the area (0.5 m wide, 0.05 m above the cell)
-            Assert.Equal(robot.name + " 50", Shown());
+            Assert.Equal(robot.name + " 50", Shown("SimulationMenu"));
             bool loaded = false;
             recorder.ReplayLoaded += () => loaded = true;
             record.OnStopRecording();
@@ -302,17 +309,15 @@ namespace RalmeTor.Studio.Tests
             recorder.LoadReplayScene(); // ReplayPopup.OnReplayFileBrowse, the dialog answering the record
             Assert.True(Until(() => loaded, 500));
             var slider = replay.transform.Find("ReplaySlider").GetComponent<UnityEngine.UI.Slider>();
-            zone = Open<SafetyZonePopup>("ReportMenu");
-            distance = Open<DistancePopup>("ReportMenu");
             slider.value = slider.maxValue;
             replay.OnGoToFrame();
             Assert.True(Until(() => recorder.IsReplaying, 100));
             Host.Step(2);
-            Assert.Equal(robot.name + " 50", Shown()); // the part in the area at the record's end
+            Assert.Equal(robot.name + " 50", Shown("ReportMenu")); // the part in the area at the record's end
             slider.value = 0;
             replay.OnGoToFrame();
             Host.Step(2);
-            Assert.Equal(" 3000", Shown()); // outside at its start
+            Assert.Equal(" 3000", Shown("ReportMenu")); // outside at its start
             Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
         }
 
@@ -326,9 +331,9 @@ namespace RalmeTor.Studio.Tests
             Start(Mode.PREPARATION);
             var objects = Find<ObjectManager>();
             var (part, arm) = HingedParts();
+            var watched = new[] { ("Base watch", part), ("Arm watch", arm) };
             var collision = Open<CollisionMonitorPopup>("PreparationMenu");
-            var robot = Open<RobotMonitorPopup>("PreparationMenu");
-            foreach (var (name, body) in new[] { ("Base watch", part), ("Arm watch", arm) })
+            foreach (var (name, body) in watched)
             {
                 collision.OnNextMonitor(); // the empty slot past the last monitor
                 collision.OnCreateMonitor();
@@ -336,6 +341,11 @@ namespace RalmeTor.Studio.Tests
                 collision.OnAddBodyInFirstGroup();
                 Field(collision, "Valid/MonitorName").text = name;
                 collision.OnSetMonitorName();
+            }
+            var robot = Open<RobotMonitorPopup>("PreparationMenu"); // closes the collision popup
+            foreach (var (name, body) in watched)
+            {
+                objects.SelectTarget(body);
                 robot.OnNextMonitor();
                 robot.OnAddMonitor();
                 robot.OnSetRoot();
@@ -345,24 +355,23 @@ namespace RalmeTor.Studio.Tests
             StudioScenes.Click("GUI/ApplicationMenu/ReportingButton");
             Assert.True(Until(() => GameObject.Find("GUI/ReportMenu") != null));
 
+            // each popup opened in turn browses its monitors: the first, next, next again (no slot past the last), previous
+            string[] Browse(System.Func<string> shown, System.Action next, System.Action previous)
+            {
+                string first = shown();
+                next();
+                string second = shown();
+                next();
+                string last = shown();
+                previous();
+                return new[] { first, second, last, shown() };
+            }
             collision = Open<CollisionMonitorPopup>("ReportMenu");
-            robot = Open<RobotMonitorPopup>("ReportMenu");
             string Collision() => Text(collision, "MonitorId").text + "/" + Text(collision, "Valid/MonitorCount").text + " " + Field(collision, "Valid/MonitorName").text;
+            Assert.Equal(new[] { "1/2 Base watch", "2/2 Arm watch", "2/2 Arm watch", "1/2 Base watch" }, Browse(Collision, collision.OnNextMonitor, collision.OnPreviousMonitor));
+            robot = Open<RobotMonitorPopup>("ReportMenu");
             string Robot() => Text(robot, "MonitorId").text + "/" + Text(robot, "Valid/MonitorCount").text + " " + Field(robot, "Valid/MonitorName").text + ": " + Text(robot, "Valid/RootName").text;
-            Assert.Equal("1/2 Base watch", Collision());
-            Assert.Equal("1/2 Base watch: " + part.name, Robot());
-            collision.OnNextMonitor();
-            robot.OnNextMonitor();
-            Assert.Equal("2/2 Arm watch", Collision());
-            Assert.Equal("2/2 Arm watch: " + arm.name, Robot());
-            collision.OnNextMonitor();
-            robot.OnNextMonitor();
-            Assert.Equal("2/2 Arm watch", Collision());
-            Assert.Equal("2/2 Arm watch: " + arm.name, Robot());
-            collision.OnPreviousMonitor();
-            robot.OnPreviousMonitor();
-            Assert.Equal("1/2 Base watch", Collision());
-            Assert.Equal("1/2 Base watch: " + part.name, Robot());
+            Assert.Equal(new[] { "1/2 Base watch: " + part.name, "2/2 Arm watch: " + arm.name, "2/2 Arm watch: " + arm.name, "1/2 Base watch: " + part.name }, Browse(Robot, robot.OnNextMonitor, robot.OnPreviousMonitor));
         }
 
         /// <summary>The time and x columns of a trajectory file's rows.</summary>

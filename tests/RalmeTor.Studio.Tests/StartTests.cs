@@ -138,7 +138,7 @@ namespace RalmeTor.Studio.Tests
                 failures.AddRange(Debug.Logs.Skip(switchLogs).Where(l => l.Type == LogType.Exception).Select(l => StudioScenes.ModeName(mode) + " scene: " + Where(l.Message)));
                 var buttons = StudioPopups.MainMenuList.Select(p => (menu: "MainMenu", p.popup, name: p.popup.Name))
                     .Concat(StudioPopups.Table.Where(p => p.mode == null || p.mode == mode)
-                        .Select(p => (menu: p.mode == null ? "MainMenu" : StudioPopups.MenuName(mode), p.popup, name: p.popup.Name + "(Clone)")));
+                        .Select(p => (menu: p.mode == null ? "MainMenu" : StudioPopups.MenuName(mode), p.popup, name: p.popup.Name)));
                 foreach (var (menu, type, name) in buttons)
                 {
                     string button = "GUI/" + menu + "/PopupButtons/" + (type == typeof(SceneLoaderPopup) ? "SceneButton" : type.Name + "Button");

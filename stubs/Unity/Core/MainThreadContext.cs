@@ -46,5 +46,7 @@ namespace UnityEngine
             lock (s_Queue) { work = s_Queue.ToArray(); s_Queue.Clear(); }
             foreach (var w in work) w.Key(w.Value);
         }
+        // Forgets what was posted and not run (a new process has nothing queued).
+        internal static void Clear() { lock (s_Queue) s_Queue.Clear(); }
     }
 }

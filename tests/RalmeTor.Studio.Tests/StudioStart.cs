@@ -37,6 +37,7 @@ namespace RalmeTor.Studio.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             StudioScenes.Register(Path.Combine(bin, "Data"), Path.Combine(bin, "Resources"));
             ApplicationSettings.settings.playerId = 1; // no Settings.xml left by another start: player 1's start screen
+            ApplicationSettings.settings.players.Clear(); // nor its saved players
             XdeNetwork.ClientSettings.getClientSettings().desc = new XdeNetwork.ClientDescription(); // a new process's engine client
             File.Delete(ApplicationSettings.SettingsFile);
             Host.Start(StudioScenes.Splash);

@@ -53,7 +53,7 @@ namespace RalmeTor.Studio.Tests
         {
             StudioScenes.Click("GUI/" + menu + "/PopupButtons/" + (typeof(T) == typeof(SceneLoaderPopup) ? "SceneButton" : typeof(T).Name + "Button"));
             Host.Step();
-            var popup = (GameObject.Find("GUI/Popups/" + typeof(T).Name + "(Clone)") ?? GameObject.Find("GUI/Popups/" + typeof(T).Name)).GetComponent<T>();
+            var popup = GameObject.Find("GUI/Popups/" + typeof(T).Name).GetComponent<T>();
             Xunit.Assert.True(popup.IsOpen);
             return popup;
         }

@@ -9,6 +9,7 @@ using RalmeTor.Studio;
 using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.EventSystems;
 using UnityEngine.Video;
 using UnityStandIn;
 using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
@@ -349,7 +350,7 @@ public static class StudioScenes
         var button = GameObject.Find(path)?.GetComponent<Button>();
         if (button == null)
             throw new System.InvalidOperationException("no button " + path);
-        button.onClick.Invoke();
+        ExecuteEvents.Execute<IPointerClickHandler>(button.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 }, (h, e) => h.OnPointerClick((PointerEventData)e));
     }
 
     // A velocity-based manipulator template: device's velocity drives the body it manipulates, for the client its identity names.

@@ -240,9 +240,12 @@ namespace RalmeTor.Studio.Tests
 
         // SafetyZonePopup: a zone on the cell (OnCreateSensor), its first level (OnAddSensorLevel: an area above the cell),
         // the robot part its target (OnBeginChooseTarget/OnAddTarget); DistancePopup: a monitor (OnCreateMonitor, DistanceManager
-        // adds its DistanceDisplayer) between the robot part and the cell. Recorded in Simulation while the part is dragged into
-        // the area (RecordPopup), the Simulation menu's popups show the level's collision and the distance; in Reporting, the
-        // record replayed at a chosen frame (ReplayPopup), the Report menu's popups show them again
+        // adds its DistanceDisplayer) between the robot part and the cell. In Simulation the part is recorded (RecordPopup) while
+        // dragged into the area; the Simulation menu's popups show the level's collision and the distance outside the area and,
+        // once the record has ended and freed the menus it froze, inside (the zone's popup, left open, empties as the part
+        // leaves). In Reporting the record is replayed at a frame chosen
+        // with the slider (ReplayPopup: a paused replay, the menus frozen) and stopped: the Report menu's popups show that
+        // frame's values, at the record's start and at its end
         [Fact]
         public void SafetyZoneAndDistanceShowTheirPartsValuesInSimulationAndInAReplay()
         {
@@ -279,26 +282,29 @@ namespace RalmeTor.Studio.Tests
 
             var recorder = Find<SceneRecorder>();
             recorder.recordPath = Path.Combine(Dir, "run.xrf"); // the record dialog's answer
-            var record = Open<RecordPopup>("MainMenu");
-            record.OnStartRecording();
-            Assert.True(Until(() => recorder.IsRecording, 100));
-            // the zone's level and the distance, each popup opened from the menu's button (opening the distance closes the zone)
+            // the zone's level and the distance, each popup opened from the menu's button (opening the zone closes the distance)
             string Shown(string menu)
             {
-                zone = Open<SafetyZonePopup>(menu);
-                Host.Step();
-                string level = Text(zone, "Valid/Simu/LevelText1").text.Trim();
                 distance = Open<DistancePopup>(menu);
                 Host.Step();
-                return level + " " + Text(distance, "Valid/Display/DistanceIndicator/Value").text;
+                string gap = Text(distance, "Valid/Display/DistanceIndicator/Value").text;
+                zone = Open<SafetyZonePopup>(menu);
+                Host.Step();
+                return Text(zone, "Valid/Simu/LevelText1").text.Trim() + " " + gap;
             }
             Assert.Equal(" 3000", Shown("SimulationMenu")); // outside the area, 3 m from the cell
+            var record = Open<RecordPopup>("MainMenu");
+            record.OnStartRecording(); // the menus frozen, their popups closed, while it records
+            Assert.True(Until(() => recorder.IsRecording, 100));
             for (int i = 1; i <= 30; i++) { robot.position = new Vector3(3 - i * 0.1f, 0.05f, 0); Host.Step(); } // into the area (0.5 m wide, 0.05 m above the cell)
-            Assert.Equal(robot.name + " 50", Shown("SimulationMenu"));
             bool loaded = false;
             recorder.ReplayLoaded += () => loaded = true;
             record.OnStopRecording();
             Assert.True(Until(() => loaded && !recorder.IsRecording, 500));
+            Assert.Equal(robot.name + " 50", Shown("SimulationMenu"));
+            robot.position = new Vector3(3, 0.05f, 0); // out of the area again, the zone's popup open
+            Host.Step(2);
+            Assert.Equal("", Text(zone, "Valid/Simu/LevelText1").text.Trim());
             StudioScenes.Click("GUI/SimulationMenu/StopButton");
             Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.STOP));
             StudioScenes.Click("GUI/ApplicationMenu/ReportingButton");
@@ -309,15 +315,21 @@ namespace RalmeTor.Studio.Tests
             recorder.LoadReplayScene(); // ReplayPopup.OnReplayFileBrowse, the dialog answering the record
             Assert.True(Until(() => loaded, 500));
             var slider = replay.transform.Find("ReplaySlider").GetComponent<UnityEngine.UI.Slider>();
-            slider.value = slider.maxValue;
-            replay.OnGoToFrame();
-            Assert.True(Until(() => recorder.IsReplaying, 100));
-            Host.Step(2);
-            Assert.Equal(robot.name + " 50", Shown("ReportMenu")); // the part in the area at the record's end
-            slider.value = 0;
-            replay.OnGoToFrame();
-            Host.Step(2);
-            Assert.Equal(" 3000", Shown("ReportMenu")); // outside at its start
+            // the frame chosen with the slider: moved from the start frame (at the start frame it starts nothing), a replay starts
+            // paused at the last frame (the menus frozen), then goes to frame; stopped, it ends there and the menus are free again
+            string ShownAt(int frame)
+            {
+                slider.value = slider.maxValue;
+                replay.OnGoToFrame();
+                Assert.True(Until(() => recorder.IsReplaying, 100));
+                slider.value = frame;
+                replay.OnGoToFrame();
+                replay.OnStopReplay();
+                Assert.True(Until(() => !recorder.IsReplaying, 500));
+                return Shown("ReportMenu");
+            }
+            Assert.Equal(robot.name + " 50", ShownAt((int)slider.maxValue)); // in the area at the record's end
+            Assert.Equal(" 3000", ShownAt(0)); // outside at its start
             Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
         }
 

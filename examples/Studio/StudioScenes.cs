@@ -9,6 +9,7 @@ using RalmeTor.Studio;
 using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.EventSystems;
 using UnityEngine.Video;
 using UnityStandIn;
 using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
@@ -147,6 +148,7 @@ public static class StudioScenes
         network.AddComponent<XdeNetwork.XdePeersMonitor>();
         var synchronizer = network.AddComponent<SceneSynchronizer>();
         network.AddComponent<SimulationManager>();
+        network.AddComponent<XdeStudioProgressBridge>(); // the engine client's operations as steps of the simulation's progress display
         var loaders = new GameObject("Loaders");
         // the plugin serializers Reset() -> SceneSerializer.GetPlugins found in the editor: every
         // PluginSerializer of the Studio's assembly, on one object, by priority
@@ -226,16 +228,14 @@ public static class StudioScenes
     }
 
     // 02_Preparation .. 05_Reporting: the GUI with the application menu (mode buttons, home
-    // button) and the home popup it opens, the main menu with the popups of its list and of its
-    // popup instanciators, and the mode's menu with its popups (StudioPopups), each menu with its
-    // own buttons and the menus it closes or freezes; the hierarchy window. A menu's popup
-    // button is PopupButtons/<popup>Button.
+    // button) and the home popup it opens, the main menu with the popups of its list, and the
+    // mode's menu with its popups (StudioPopups: those of no mode go to the main menu's list), each
+    // menu with its own buttons and the menus it closes or freezes; the hierarchy window. A menu's
+    // popup button is PopupButtons/<popup>Button, its popup GUI/Popups/<popup>.
     static void BuildMode(Mode mode)
     {
         var gui = new GameObject("GUI");
         var popups = Child(gui, "Popups");
-        var templates = new GameObject("PopupTemplates");
-        templates.SetActive(false);
         var home = (HomePopup)StudioPopups.Build(popups, typeof(HomePopup), "");
         Button(home.gameObject, "HomeButton", home.OnGoBackHome);
         Button(home.gameObject, "QuitButton", home.OnCloseApplication);
@@ -308,6 +308,11 @@ public static class StudioScenes
         {
             Button(modeMenu, "StartButton", () => modeMenu.GetComponent<SimulationMenu>().OnStartSimulation());
             Button(modeMenu, "StopButton", () => modeMenu.GetComponent<SimulationMenu>().OnStopSimulation());
+            // the simulation's loading progress: a filled bar with its label, the mode's name when idle (names are guesses)
+            var progress = Child(gui, "ProgressDisplay");
+            progress.AddComponent<Image>();
+            Child(progress, "Label").AddComponent<Text>().text = "Simulation";
+            progress.AddComponent<XdeStudioProgressDisplayer>();
         }
         var modeMenuComponent = (Menu)modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
         // the menus each one closes (the application menu) or freezes (the main and preparation menus) with its own popups
@@ -317,15 +322,15 @@ public static class StudioScenes
         foreach (var (type, popupMode, children) in StudioPopups.Table)
             if (popupMode == null || popupMode == mode)
             {
-                var instanciator = Child(popupMode == null ? mainButtons : modeButtons, type.Name + "Button").AddComponent<PopupInstanciator>();
-                instanciator.template = StudioPopups.Build(templates, type, children).gameObject;
-                if (instanciator.template.GetComponent<WebLoaderPopup>() is WebLoaderPopup web)
+                var owner = popupMode == null ? main : modeMenuComponent;
+                int id = owner.popups.Count;
+                var popup = StudioPopups.Build(popups, type, children);
+                owner.popups.Add(popup);
+                if (popup is WebLoaderPopup web)
                     web.sceneLoaderPopup = loader; // the main menu's scene loader popup, which takes over while a scene loads
-                if (instanciator.template.GetComponent<HelpPopup>() is HelpPopup help)
+                if (popup is HelpPopup help)
                     help.menus = new[] { menuObject.transform, mainObject.transform, modeMenu.transform }; // the menus whose buttons it lists
-                instanciator.template.SetActive(true); // active in the inactive holder: the instance opens active
-                instanciator.gameObject.AddComponent<Image>(); // a button's background, as the editor makes a button
-                instanciator.gameObject.AddComponent<Button>().onClick.AddListener(instanciator.ShowPopup);
+                Button(popupMode == null ? mainButtons : modeButtons, type.Name + "Button", () => owner.OpenOrClosePopup(id));
             }
     }
 
@@ -345,7 +350,7 @@ public static class StudioScenes
         var button = GameObject.Find(path)?.GetComponent<Button>();
         if (button == null)
             throw new System.InvalidOperationException("no button " + path);
-        button.onClick.Invoke();
+        ExecuteEvents.Execute<IPointerClickHandler>(button.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 }, (h, e) => h.OnPointerClick((PointerEventData)e));
     }
 
     // A velocity-based manipulator template: device's velocity drives the body it manipulates, for the client its identity names.
@@ -387,7 +392,7 @@ public static class StudioScenes
 // in the repo) would hold them: a table popup -> mode with the child objects the popup's
 // Awake/OnEnable/OpenPopup look up (path:components, %20 for a space in a name), and one
 // builder. The main menu's popups sit in its popups list at the ids its code names; every other
-// popup is a template that a menu button's PopupInstanciator instantiates under GUI/Popups.
+// popup follows in its menu's list (the main menu's for no mode), under GUI/Popups.
 public static class StudioPopups
 {
     // MainMenu.popups, by index: sceneLoaderPopupId 0, libraryLoaderPopupId 2, sceneReplayPopupId

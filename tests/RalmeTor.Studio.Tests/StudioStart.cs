@@ -37,6 +37,7 @@ namespace RalmeTor.Studio.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             StudioScenes.Register(Path.Combine(bin, "Data"), Path.Combine(bin, "Resources"));
             ApplicationSettings.settings.playerId = 1; // no Settings.xml left by another start: player 1's start screen
+            ApplicationSettings.settings.players.Clear(); // nor its saved players
             XdeNetwork.ClientSettings.getClientSettings().desc = new XdeNetwork.ClientDescription(); // a new process's engine client
             File.Delete(ApplicationSettings.SettingsFile);
             Host.Start(StudioScenes.Splash);
@@ -52,7 +53,7 @@ namespace RalmeTor.Studio.Tests
         {
             StudioScenes.Click("GUI/" + menu + "/PopupButtons/" + (typeof(T) == typeof(SceneLoaderPopup) ? "SceneButton" : typeof(T).Name + "Button"));
             Host.Step();
-            var popup = (GameObject.Find("GUI/Popups/" + typeof(T).Name + "(Clone)") ?? GameObject.Find("GUI/Popups/" + typeof(T).Name)).GetComponent<T>();
+            var popup = GameObject.Find("GUI/Popups/" + typeof(T).Name).GetComponent<T>();
             Xunit.Assert.True(popup.IsOpen);
             return popup;
         }

@@ -1,4 +1,3 @@
-using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -9,7 +8,7 @@ namespace RalmeTor.Studio.Tests
     /// <summary>
     /// Issue 57's Studio job: the selected part's handles picked and dragged by the pointer, as
     /// MouseManager hands a press to RuntimeGizmoManager, in each manipulation mode the Preparation
-    /// menu switches to; the menu's revert undoes the move; a press beside the handles orbits.
+    /// menu's buttons switch to; its undo button reverts the move; a press beside the handles orbits.
     /// </summary>
     [Collection("Unity host")]
     public class HandlesTests : StudioStart
@@ -35,7 +34,6 @@ namespace RalmeTor.Studio.Tests
         {
             Start(Mode.PREPARATION);
             Transform cube = Primitive(PrimitiveType.Cube);
-            var menu = Find<PreparationMenu>();
             Camera camera = Camera.main;
             Vector3 seen = camera.transform.position;
             // A point on a handle (a tenth of the camera's 2 m along its axis); 100 px of the 234 px
@@ -45,14 +43,14 @@ namespace RalmeTor.Studio.Tests
             Drag(OnHandle(Vector3.right), new Vector3(100, 0, 0));
             Assert.Equal(new Vector3(0.2f, 0, 0), cube.position);
             Assert.Equal(seen, camera.transform.position);
-            menu.OnRevertLastHistoryItem();
+            StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
             Assert.Equal(Vector3.zero, cube.position);
 
-            menu.OnSwitchManipulationMode((int)ObjectManager.ManipulationMode.ROTATION);
+            StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/RotationButton");
             Drag(OnHandle(Vector3.up), new Vector3(0, 100, 0));
             Assert.True(Quaternion.Angle(Quaternion.Euler(0, 20, 0), cube.rotation) < 0.01f, cube.rotation.eulerAngles.ToString());
-            menu.OnRevertLastHistoryItem();
-            menu.OnSwitchManipulationMode((int)ObjectManager.ManipulationMode.SCALE);
+            StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
+            StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/ScaleButton");
             Drag(OnHandle(Vector3.right), new Vector3(100, 0, 0));
             Assert.Equal(new Vector3(0.5f, 0.1f, 0.1f), cube.localScale);
 

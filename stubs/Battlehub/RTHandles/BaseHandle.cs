@@ -122,8 +122,6 @@ namespace Battlehub.RTHandles
     public class ScaleHandle : BaseHandle
     {
         protected override RuntimeTool Tool => RuntimeTool.Scale;
-        protected override void Apply(Transform p_target, Vector3 p_axis, float p_lengths, float p_length)
-=>
-            p_target.localScale += p_axis * p_lengths;
+        protected override void Apply(Transform p_target, Vector3 p_axis, float p_lengths, float p_length) => p_target.localScale += p_axis * p_lengths;
     }
 }

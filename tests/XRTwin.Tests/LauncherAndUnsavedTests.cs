@@ -24,12 +24,12 @@ namespace XRTwin.Tests
 
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
-        private static XRTwin.UI.XRTwinLauncherItemInfo Panel => UnityEngine.Object.FindObjectsOfType<XRTwin.UI.XRTwinLauncherItemInfo>(true).Single();
+        internal static XRTwin.UI.XRTwinLauncherItemInfo Panel => UnityEngine.Object.FindObjectsOfType<XRTwin.UI.XRTwinLauncherItemInfo>(true).Single();
 
         private static GameObject Item(XRTwinProject p_project) =>
             UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject;
 
-        private static void Pick(XRTwinProject p_project) => SceneJobTests.Click(Item(p_project));
+        internal static void Pick(XRTwinProject p_project) => SceneJobTests.Click(Item(p_project));
 
         [Fact]
         public void TheLauncherPanelsEditsAreKeptInTheProjectsMetadataAndAnEmptyFolderIsNotListed()

@@ -11,6 +11,7 @@ using Xunit;
 using XRTwin.Example;
 using XRTwin.Settings;
 using XRTwin.UI;
+using static XRTwin.Tests.LauncherAndUnsavedTests;
 using static XRTwin.Tests.SceneJobTests;
 
 namespace XRTwin.Tests
@@ -24,11 +25,6 @@ namespace XRTwin.Tests
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-state-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
-
-        private static XRTwinLauncherItemInfo Panel => UnityEngine.Object.FindObjectsOfType<XRTwinLauncherItemInfo>(true).Single();
-
-        private static void Pick(XRTwinProject p_project) =>
-            Click(UnityEngine.Object.FindObjectOfType<XRLauncherController>().Items.Single(p_item => p_item.Item.Guid == p_project.Guid).gameObject);
 
         /// <summary>Behind the licence check (startrecording is refused): what the record command does, p_part moving meanwhile.</summary>
         private static void Record(MainScene p_scene, string p_path, Transform p_part)

@@ -18,7 +18,7 @@ namespace XRTwin.Data
         private readonly DeviceController m_deviceController;
         private GameObject m_device;
 
-        /// <summary>The configuration last loaded from a file (null until one is).</summary>
+        /// <summary>The configuration last loaded from a file (a default, empty one until one is).</summary>
         public VirtuoseConfig m_virtuoseConfig;
 
         public int Index { get; private set; }

@@ -165,6 +165,8 @@ namespace TMPro
         [SerializeField] OptionDataList m_Options = new OptionDataList();
         [SerializeField] int m_Value;
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
+        [SerializeField] Graphic m_Placeholder;
+        public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
         public TMP_Text captionText { get; set; }
         public Image captionImage { get; set; }
         public bool IsExpanded { get; private set; }
@@ -175,7 +177,7 @@ namespace TMPro
         void Set(int v, bool sendCallback)
         {
             if (Application.isPlaying && (v == m_Value || options.Count == 0)) return;
-            m_Value = Mathf.Clamp(v, 0, options.Count - 1);
+            m_Value = Mathf.Clamp(v, m_Placeholder != null ? -1 : 0, options.Count - 1);
             RefreshShownValue();
             if (sendCallback) m_OnValueChanged.Invoke(m_Value);
         }

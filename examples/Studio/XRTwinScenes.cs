@@ -323,9 +323,13 @@ namespace XRTwin.Example
             Host.Set(l_dialogs.transform.Find("replay").gameObject.AddComponent<ReplayGridController>(), "m_itemPrefab", Template("ReplayItem", l_prefabs, typeof(ReplayItem)).GetComponent<ReplayItem>());
             // The physics page's presets, in their enum's order (the page casts the index).
             ((TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<Settings.PhysicsSettingsTab>(true), "m_preset")).AddOptions(Enum.GetNames(typeof(XRTwin.PhysicsEngineSettings.PhysicsEnginePreset)).ToList());
-            // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one.
+            // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one
+            // (its placeholder shown), and after each pick it goes back to none.
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
             l_actions.AddOptions(new List<string> { "Placing", "Robot move", "Image / Video", "Audio", "Wait" });
+            var l_placeholder = Child("Placeholder", l_actions.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
+            l_placeholder.text = "Add action";
+            Host.Set(l_actions, "m_Placeholder", l_placeholder);
             Host.Set(l_actions, "m_Value", -1);
             // Its step row is a prefab.
             ((Component)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_scenarioItem")).transform.SetParent(l_prefabs.transform);

@@ -141,6 +141,10 @@ namespace XRTwin.Tests
             Assert.Same(l_robot, l_move.robotCoupling.transform);
             Assert.Same(l_robot.parent.Find("Robot_Keypoint"), l_move.keypoints.Single().transform);
             Assert.Equal(2, Rows(l_dialog).Length);
+            // Placing again after another pick: its dialog opens again.
+            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 0;
+            Host.Step(2);
+            Assert.NotNull(ActiveDialog(l_scene).Content.GetComponent<PlacingDialog>());
             Assert.Equal("", SceneJobTests.Errors);
         }
 

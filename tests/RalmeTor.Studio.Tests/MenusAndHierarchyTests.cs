@@ -98,9 +98,9 @@ namespace RalmeTor.Studio.Tests
         }
 
         // PreparationMenu's hierarchy moves (up to the part holding the selected one, down, right and left to its
-        // siblings), undo of the last history item, the camera recentred on the part and a group recentred on its parts
+        // siblings), the camera recentred on the part and a group recentred on its parts (its undo button: HandlesTests)
         [Fact]
-        public void PreparationMenuButtonsWalkTheHierarchyUndoAMoveAndRecenter()
+        public void PreparationMenuButtonsWalkTheHierarchyAndRecenter()
         {
             Start(Mode.PREPARATION);
             var first = Primitive("Cube", new Vector3(-1, 0, 0));
@@ -116,14 +116,6 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(first, Objects.CurrentTarget);
             Button("PreparationMenu/EditButtons/MoveRightButton");
             Assert.Same(second, Objects.CurrentTarget);
-
-            // the item a gizmo drag along X adds (RuntimeGizmoManager; the stand-in gizmo picks no handle)
-            var history = Find<HistoryManager>();
-            history.AddHistoryItem(second);
-            second.position = new Vector3(1.5f, 0, 0);
-            history.SaveLastHistoryItem(HistoryManager.HistoryFlag.TRANSLATE_X);
-            Button("PreparationMenu/EditButtons/UndoButton");
-            Assert.Equal(new Vector3(1, 0, 0), second.position);
 
             // a part of parts, as a loaded file gives one: a part clicked in the 3D view, then the part holding it
             var group = new GameObject("Group").transform;

@@ -84,16 +84,16 @@ namespace XRTwin.Tests
             Assert.Equal("Unknown*", l_title.text);
         }
 
-        /// <summary>(A handle's move ends in the same report as a reparent, SceneEntity.RefreshTransformHandler.)</summary>
         [Fact]
         public void EachChangeTheDataModelReportsMarksTheProjectUnsavedAndTheCloseGuardThenAsks()
         {
             MainScene l_scene = SceneJobTests.Build(m_root);
             SceneJobTests.OpenNewProject(l_scene);
             TMP_Text l_title = l_scene.TopBar.transform.Find("m_projectName").GetComponent<TMP_Text>();
-            Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
-            Transform l_base = SceneJobTests.Primitive(l_scene, -1.5f * l_camera.right, "CUBE");
-            Transform l_arm = SceneJobTests.Primitive(l_scene, 1.5f * l_camera.right, "CUBE");
+            Camera l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera;
+            Transform l_base = SceneJobTests.Primitive(l_scene, -1.5f * l_camera.transform.right, "CUBE");
+            Transform l_arm = SceneJobTests.Primitive(l_scene, 1.5f * l_camera.transform.right, "CUBE");
+            Vector3 l_moved = l_arm.position + new Vector3(0.5f, 0, 0);
             SceneJobTests.Physicalise(l_scene, l_base.gameObject, RalmeTor.Studio.KinematicsManager.PartType.FIXED);
             SceneJobTests.Physicalise(l_scene, l_arm.gameObject, RalmeTor.Studio.KinematicsManager.PartType.MOBILE);
             Transform l_physics = UnityEngine.Object.FindObjectsOfType<PhysicsComponent>(true).Single().transform;
@@ -102,6 +102,14 @@ namespace XRTwin.Tests
             PickerMeasureDragTests.ClickPart(l_scene, l_arm);
             var l_changes = new (string Name, Action Change)[]
             {
+                // The arm selected by a click that holds the host's button (the Scene window made the editor's active one),
+                // then the move handle's x axis, 0.5 m from the arm, dragged 0.5 m further along it.
+                ("a handle move", () =>
+                {
+                    NavigationSettingsTests.Pointer(l_scene, l_arm.position, false);
+                    SelectionInspectorTests.PressedClick();
+                    SelectionInspectorTests.DragInTheSceneWindow(l_camera.WorldToScreenPoint(l_arm.position + new Vector3(0.5f, 0, 0)), l_camera.WorldToScreenPoint(l_moved + new Vector3(0.5f, 0, 0)));
+                }),
                 ("a parent picked", () => { SceneJobTests.Click(PickerMeasureDragTests.ParentField.Find("m_pickerToggle").gameObject); PickerMeasureDragTests.ClickPart(l_scene, l_base); }),
                 ("a physics type change", () => SessionViewer.Type(l_physics.Find("m_jointType").GetComponent<StringEditor>().Input, "HINGE")),
                 ("a hide", () => SceneJobTests.Click(l_header.transform.Find("m_isActiveEditor").gameObject)),
@@ -113,9 +121,9 @@ namespace XRTwin.Tests
                 SceneJobTests.Save(l_scene);
                 Assert.Equal("Unknown", l_title.text);
                 l_change.Change();
-                Assert.Equal((l_change.Name, "Unknown*"), (l_change.Name, l_title.text));
+                Assert.Equal((l_change.Name, "Unknown*", true), (l_change.Name, l_title.text, l_scene.Projects.IsDirty));
             }
-            Assert.Equal((RalmeTor.Studio.KinematicsManager.PartType.HINGE, false, l_base), (RalmeTor.Studio.KinematicsManager.GetPartType(l_arm), l_arm.gameObject.activeSelf, l_arm.parent));
+            Assert.Equal((RalmeTor.Studio.KinematicsManager.PartType.HINGE, false, l_base, true), (RalmeTor.Studio.KinematicsManager.GetPartType(l_arm), l_arm.gameObject.activeSelf, l_arm.parent, Vector3.Distance(l_moved, l_arm.position) < 1e-4f));
             Application.Quit();
             Assert.False(Application.QuitRequested);
             Assert.Equal("Unsaved changes", l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().HeaderText);

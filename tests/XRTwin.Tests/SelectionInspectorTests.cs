@@ -58,7 +58,7 @@ namespace XRTwin.Tests
             ExecuteEvents.Execute(SceneView, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, p_event);
 
         /// <summary>A click in the Scene window with the host's left button held through it (so the editor makes the window its active one).</summary>
-        private static void PressedClick()
+        internal static void PressedClick()
         {
             Host.KeyDown(KeyCode.Mouse0);
             SceneJobTests.Click(SceneView);
@@ -71,7 +71,7 @@ namespace XRTwin.Tests
         /// window's pointer-down), the pointer moved to p_to over ten frames (the window's drag), released
         /// there (the host's button, the window's pointer-up).
         /// </summary>
-        private static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to)
+        internal static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to)
         {
             Host.MousePosition(p_from);
             Host.KeyDown(KeyCode.Mouse0);

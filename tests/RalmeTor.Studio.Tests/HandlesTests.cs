@@ -13,22 +13,6 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class HandlesTests : StudioStart
     {
-        /// <summary>The left button pressed at p_from, moved by p_by in ten frames, released.</summary>
-        private static void Drag(Vector3 p_from, Vector3 p_by)
-        {
-            Host.MousePosition(p_from);
-            Host.Step();
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            for (int i = 1; i <= 10; i++)
-            {
-                Host.MousePosition(p_from + p_by * i / 10);
-                Host.Step();
-            }
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
-        }
-
         [Fact]
         public void ADragOnAHandleMovesTurnsOrScalesThePartAlongItsAxisAndTheMenusRevertUndoesIt()
         {
@@ -40,21 +24,21 @@ namespace RalmeTor.Studio.Tests
             // handle (0.5 m) is 0.21 m, 24 degrees or 0.43 added to the scale (the cube's is 0.1), in the settings' steps (0.1, 5, 0.1).
             Vector3 OnHandle(Vector3 p_axis) => camera.WorldToScreenPoint(cube.position + p_axis * 0.2f);
 
-            Drag(OnHandle(Vector3.right), new Vector3(100, 0, 0));
+            PointerDrag(OnHandle(Vector3.right), new Vector3(100, 0, 0), 10);
             Assert.Equal(new Vector3(0.2f, 0, 0), cube.position);
             Assert.Equal(seen, camera.transform.position);
             StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
             Assert.Equal(Vector3.zero, cube.position);
 
             StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/RotationButton");
-            Drag(OnHandle(Vector3.up), new Vector3(0, 100, 0));
+            PointerDrag(OnHandle(Vector3.up), new Vector3(0, 100, 0), 10);
             Assert.True(Quaternion.Angle(Quaternion.Euler(0, 20, 0), cube.rotation) < 0.01f, cube.rotation.eulerAngles.ToString());
             StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
             StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/ScaleButton");
-            Drag(OnHandle(Vector3.right), new Vector3(100, 0, 0));
+            PointerDrag(OnHandle(Vector3.right), new Vector3(100, 0, 0), 10);
             Assert.Equal(new Vector3(0.5f, 0.1f, 0.1f), cube.localScale);
 
-            Drag(new Vector3(100, 100, 0), new Vector3(100, 0, 0));
+            PointerDrag(new Vector3(100, 100, 0), new Vector3(100, 0, 0), 10);
             Assert.Equal(new Vector3(0.5f, 0.1f, 0.1f), cube.localScale);
             Assert.NotEqual(seen, camera.transform.position);
         }

@@ -15,22 +15,6 @@ namespace RalmeTor.Studio.Tests
 
         static Transform Camera => UnityEngine.Camera.main.transform;
 
-        /// <summary>The left button pressed at p_at, the pointer moved by p_move a frame for p_frames frames, released.</summary>
-        static void Drag(Vector3 p_at, Vector3 p_move, int p_frames)
-        {
-            Host.MousePosition(p_at);
-            Host.Step();
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            for (int i = 0; i < p_frames; i++)
-            {
-                Host.MousePosition(Input.mousePosition + p_move);
-                Host.Step();
-            }
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
-        }
-
         [Fact]
         public void TheWheelOverThe3DViewBringsTheCameraCloser()
         {
@@ -59,16 +43,16 @@ namespace RalmeTor.Studio.Tests
             var box = help.GetComponent<BoxCollider2D>();
             Vector3 overHelp = help.transform.TransformPoint(box.offset + 0.4f * box.size);
             Quaternion rotation = Camera.rotation;
-            Drag(overHelp, new Vector3(-2, 0, 0), 10);
-            Drag(overHelp, Vector3.zero, 0);
+            PointerDrag(overHelp, new Vector3(-20, 0, 0), 10);
+            PointerDrag(overHelp, Vector3.zero, 0);
             Assert.Equal(rotation, Camera.rotation);
             Assert.Same(part, Find<ObjectManager>().CurrentTarget);
             Assert.Empty(Debug.Logs.Where(l => l.Type == LogType.Exception).Select(l => l.Message));
 
-            Drag(View, new Vector3(10, 0, 0), 10);
+            PointerDrag(View, new Vector3(100, 0, 0), 10);
             Assert.Equal(25f, Quaternion.Angle(rotation, Camera.rotation), 1);
             Assert.Same(part, Find<ObjectManager>().CurrentTarget);
-            Drag(View, Vector3.zero, 0);
+            PointerDrag(View, Vector3.zero, 0);
             Assert.Null(Find<ObjectManager>().CurrentTarget);
         }
     }

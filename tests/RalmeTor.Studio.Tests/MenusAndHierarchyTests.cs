@@ -39,17 +39,6 @@ namespace RalmeTor.Studio.Tests
             return (left, right);
         }
 
-        /// <summary>A left click in the 3D view on the world point p (the pointer moved there, pressed, released).</summary>
-        static void ClickInView(Vector3 p)
-        {
-            Host.MousePosition(Camera.main.WorldToScreenPoint(p));
-            Host.Step();
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
-        }
-
         /// <summary>A click on a hierarchy row as the event system sends it (pressed, released, clicked; clicks = 2 for a double-click's second).</summary>
         static void ClickRow(HierarchyRow row, int clicks = 1)
         {

@@ -77,6 +77,25 @@ namespace RalmeTor.Studio.Tests
             for (int i = 1; i <= n; i++) { part.position = new Vector3(i * step, 0, 0); Host.Step(); }
         }
 
+        /// <summary>The left button pressed at the screen point p_from, the pointer moved by p_by in p_frames frames, released (p_frames = 0: a click).</summary>
+        protected static void PointerDrag(Vector3 p_from, Vector3 p_by, int p_frames)
+        {
+            Host.MousePosition(p_from);
+            Host.Step();
+            Host.KeyDown(KeyCode.Mouse0);
+            Host.Step();
+            for (int i = 1; i <= p_frames; i++)
+            {
+                Host.MousePosition(p_from + p_by * i / p_frames);
+                Host.Step();
+            }
+            Host.KeyUp(KeyCode.Mouse0);
+            Host.Step();
+        }
+
+        /// <summary>A left click in the 3D view on the world point p.</summary>
+        protected static void ClickInView(Vector3 p) => PointerDrag(Camera.main.WorldToScreenPoint(p), Vector3.zero, 0);
+
         /// <summary>A primitive made with PrimitivesPopup (under the selected object), selected.</summary>
         protected static Transform Primitive(PrimitiveType type)
         {

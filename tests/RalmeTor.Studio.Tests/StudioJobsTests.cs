@@ -223,17 +223,15 @@ namespace RalmeTor.Studio.Tests
 
         // ---- History, chronometers and report to xlsx, from the templates the Studio installs (Data/xde_studio/Reporting) ----
 
-        // HistoryPopup.OnFileSave -> HistoryManager.ExportHistory; the item is the one a gizmo drag
-        // along X adds (RuntimeGizmoManager: the stand-in gizmo picks no handle)
+        // HistoryPopup.OnFileSave -> HistoryManager.ExportHistory; the item is the one RuntimeGizmoManager adds when
+        // the pointer drags the part's X move handle (100 px: 0.2 m, as in HandlesTests)
         [Fact]
         public void HistoryIsExportedToXlsxFromTheTemplate()
         {
             Start(ApplicationManager.ApplicationMode.PREPARATION);
             var part = Primitive(PrimitiveType.Cube);
             var history = Find<HistoryManager>();
-            history.AddHistoryItem(part);
-            part.position = new Vector3(0.25f, 0, 0);
-            history.SaveLastHistoryItem(HistoryManager.HistoryFlag.TRANSLATE_X);
+            PointerDrag(Camera.main.WorldToScreenPoint(part.position + Vector3.right * 0.2f), new Vector3(100, 0, 0), 10);
             var popup = Open<HistoryPopup>("MainMenu");
             history.exportPath = Path.Combine(Dir, "history.xlsx"); // the dialog's answer
             popup.OnFileSave();
@@ -241,7 +239,7 @@ namespace RalmeTor.Studio.Tests
             var sheet = new XSSFWorkbook(history.exportPath).GetSheet("Feuil1");
             Assert.Equal("Cube", sheet.GetRow(2).GetCell(1).StringCellValue);
             Assert.Equal(HistoryManager.HistoryFlag.TRANSLATE_X.ToString(), sheet.GetRow(2).GetCell(2).StringCellValue);
-            Assert.Equal(0.25, sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
+            Assert.Equal(0.2, sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
         }
 
         // ChronoPopup: a typed title, OnStartChrono, OnSaveChrono twice, OnStopChrono, OnFileSave -> ChronoManager.ExportChronos

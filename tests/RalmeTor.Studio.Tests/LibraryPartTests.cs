@@ -26,7 +26,7 @@ namespace RalmeTor.Studio.Tests
             var popup = Open<LibraryLoaderPopup>("MainMenu");
             string Panel() => popup.transform.Cast<Transform>().Single(t => t.name.StartsWith("Loader") && t.gameObject.activeSelf).name;
 
-            objects.SelectTarget(wheel);
+            ClickInView(wheel.position);
             Assert.Equal("Cube", Text(popup, "LoaderIdle/TargetName").text);
             loader.scenePath = Path.Combine(Dir, "wheel.xbf"); // the save dialog's answer
             bool? saved = null;

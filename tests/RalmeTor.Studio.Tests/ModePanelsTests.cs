@@ -258,7 +258,7 @@ namespace RalmeTor.Studio.Tests
             robot.localScale = Vector3.one * 0.2f;
             robot.position = new Vector3(3, 0.05f, 0);
             Physicalize(KinematicsManager.PartType.MOBILE);
-            objects.SelectTarget(cell);
+            ClickInView(cell.position);
             int logs = Debug.Logs.Count;
             var zone = Open<SafetyZonePopup>("PreparationMenu");
             zone.OnCreateSensor();
@@ -341,23 +341,22 @@ namespace RalmeTor.Studio.Tests
         public void CollisionAndRobotMonitorsAreBrowsedInReporting()
         {
             Start(Mode.PREPARATION);
-            var objects = Find<ObjectManager>();
             var (part, arm) = HingedParts();
-            var watched = new[] { ("Base watch", part), ("Arm watch", arm) };
+            var watched = new[] { ("Base watch", part.position), ("Arm watch", OnArm(arm)) }; // where each is clicked in the 3D view
             var collision = Open<CollisionMonitorPopup>("PreparationMenu");
-            foreach (var (name, body) in watched)
+            foreach (var (name, seen) in watched)
             {
                 collision.OnNextMonitor(); // the empty slot past the last monitor
                 collision.OnCreateMonitor();
-                objects.SelectTarget(body);
+                ClickInView(seen);
                 collision.OnAddBodyInFirstGroup();
                 Field(collision, "Valid/MonitorName").text = name;
                 collision.OnSetMonitorName();
             }
             var robot = Open<RobotMonitorPopup>("PreparationMenu"); // closes the collision popup
-            foreach (var (name, body) in watched)
+            foreach (var (name, seen) in watched)
             {
-                objects.SelectTarget(body);
+                ClickInView(seen);
                 robot.OnNextMonitor();
                 robot.OnAddMonitor();
                 robot.OnSetRoot();

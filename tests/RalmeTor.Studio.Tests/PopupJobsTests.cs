@@ -84,7 +84,7 @@ namespace RalmeTor.Studio.Tests
             var control = Find<ControlManager>();
             var popup = Open<RobotMonitorPopup>("PreparationMenu");
             popup.OnAddMonitor();
-            objects.SelectTarget(part);
+            ClickInView(part.position);
             popup.OnSetRoot();
             var monitor = objects.sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
             var bodies = new[] { part.GetComponent<XdeRigidBody>(), arm.GetComponent<XdeRigidBody>() };

@@ -95,7 +95,7 @@ namespace RalmeTor.Studio.Tests
             builder.OnCreateRobot();
             builder.OnSetJointValue(0, 45);
             var popup = Open<RobotTrajectoryRecorderPopup>("PreparationMenu");
-            Find<ObjectManager>().SelectTarget(arm);
+            ClickInView(OnArm(arm));
             popup.OnAddRecorder();
             var recorder = RobotManager.GetRobot(arm).GetComponent<XdeRobotArticularTrajectoryRecorder>();
             string file = Path.Combine(Dir, "recorded.csv");
@@ -132,14 +132,13 @@ namespace RalmeTor.Studio.Tests
         {
             Start(Mode.PREPARATION);
             var (_, arm) = HingedParts();
-            var objects = Find<ObjectManager>();
             var builder = Open<RobotBuilderPopup>("PreparationMenu");
-            objects.SelectTarget(arm);
+            ClickInView(OnArm(arm));
             builder.OnCreateRobot();
             builder.OnCreatePDController();
             Host.Step();
             var reader = Open<RobotTrajectoryReaderPopup>("PreparationMenu");
-            objects.SelectTarget(arm);
+            ClickInView(OnArm(arm));
             reader.OnAddTrajectoryTracker();
             string csv = Path.Combine(Dir, "trajectory.csv");
             File.WriteAllLines(csv, new[] { "Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90" });

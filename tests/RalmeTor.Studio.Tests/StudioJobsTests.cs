@@ -158,7 +158,7 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { "1", "3" }, joints.Select(j => j.GetAttribute("type")));
             Assert.Equal(("Cube", "Cylinder"), (((System.Xml.XmlElement)joints[1]["parent"]).GetAttribute("link"), ((System.Xml.XmlElement)joints[1]["child"]).GetAttribute("link")));
 
-            objects.SelectTarget(arm);
+            ClickInView(OnArm(arm));
             Physicalize(KinematicsManager.PartType.NONE);
             objects.SelectTarget(part.parent);
             popup.OnFileImport();
@@ -185,9 +185,9 @@ namespace RalmeTor.Studio.Tests
             Assert.Contains("Cylinder", File.ReadAllText(metadata.xmlFile));
 
             // the same parts, not physical, read the file back
-            objects.SelectTarget(arm);
+            ClickInView(OnArm(arm));
             Physicalize(KinematicsManager.PartType.NONE);
-            objects.SelectTarget(part);
+            ClickInView(part.position);
             Physicalize(KinematicsManager.PartType.NONE);
             objects.UnselectTarget();
             popup.OnClearMetadata();

@@ -130,6 +130,9 @@ namespace RalmeTor.Studio.Tests
             return (part, arm);
         }
 
+        /// <summary>Where HingedParts' arm shows in the 3D view: above the base, off the base's y handle.</summary>
+        protected static Vector3 OnArm(Transform arm) => arm.position + new Vector3(0.03f, 0.05f, 0);
+
         /// <summary>The scene saved with the main menu's SceneLoaderPopup (its save button), to the path the save dialog returns.</summary>
         protected static SceneLoaderPopup Save(string file)
         {

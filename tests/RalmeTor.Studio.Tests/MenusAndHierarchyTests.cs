@@ -166,11 +166,11 @@ namespace RalmeTor.Studio.Tests
         {
             var (left, right) = TwoCubes();
             var hierarchy = Find<StudioRuntimeHierarchy>();
-            HierarchyRow Row(Transform part) => hierarchy.GetComponentsInChildren<HierarchyRow>().Single(r => r.Target == part);
+            HierarchyRow Row(Transform part) => hierarchy.GetComponentsInChildren<HierarchyRow>().Single(r => r.name == part.name);
 
             ClickRow(hierarchy.GetComponentsInChildren<HierarchyRow>().Single()); // the folded tree's one row unfolds it
             Host.Step();
-            Assert.Equal(new[] { left, right }, Objects.sceneObjects.GetComponentsInChildren<MeshFilter>().Select(f => Row(f.transform).Target));
+            Assert.Equal(new[] { left.name, right.name }, Objects.sceneObjects.GetComponentsInChildren<MeshFilter>().Select(f => Row(f.transform).name));
             ClickInView(left.position);
             Assert.Equal((left, left), (Objects.CurrentTarget, hierarchy.CurrentSelection));
 

@@ -166,7 +166,6 @@ namespace TMPro
         [SerializeField] int m_Value;
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
         [SerializeField] Graphic m_Placeholder;
-        public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
         public TMP_Text captionText { get; set; }
         public Image captionImage { get; set; }
         public bool IsExpanded { get; private set; }

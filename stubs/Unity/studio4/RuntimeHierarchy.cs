@@ -128,9 +128,9 @@ namespace RuntimeInspectorNamespace
     /// <summary>A row of the tree: a pseudo scene's (Target null), which a click folds or unfolds, or an object's.</summary>
     public class HierarchyRow : MonoBehaviour, IPointerClickHandler
     {
-        public RuntimeHierarchy Hierarchy { get; internal set; }
-        public HierarchyDrawerPseudoScene Drawer { get; internal set; }
-        public Transform Target { get; internal set; }
+        internal RuntimeHierarchy Hierarchy { get; set; }
+        internal HierarchyDrawerPseudoScene Drawer { get; set; }
+        internal Transform Target { get; set; }
 
         public void OnPointerClick(PointerEventData eventData)
         {

@@ -192,6 +192,7 @@ namespace UnityEngine
             InFrame = true;
             try
             {
+                Input.BeginFrame(); // the actions' callbacks run in the frame (a Destroy waits for its end)
                 Time.frameCount++;
                 Time.unscaledDeltaTime = dt;
                 Time.deltaTime = dt * Time.timeScale;

@@ -3,9 +3,9 @@
 // UnityEngine.XR.Management, XR Interaction Toolkit's UI module). An enabled action reads its
 // bindings at the start of each frame from the host's keyboard and mouse (UnityEngine.Input: keys and
 // buttons held or pressed in the frame, the pointer's movement over the frame, the wheel): paths
-// <Keyboard>/key (alt, ctrl, shift: either side; arrows: a Vector2 from the arrow keys), <Mouse>/
-// leftButton, rightButton, middleButton (buttons read 1 or 0), <Mouse>/delta or <Pointer>/delta,
-// position, scroll, scroll/y; "modifier+...+control" reads the last control while every modifier
+// <Keyboard>/alt, ctrl, shift (either side), arrows (a Vector2 from the arrow keys), <Mouse>/
+// leftButton, middleButton (buttons read 1 or 0), <Mouse>/delta or <Pointer>/delta,
+// scroll/y; "modifier+...+control" reads the last control while every modifier
 // before it is held. Of several bindings the largest value counts. It raises started and performed
 // when its value leaves rest, performed when a value changes, canceled when it returns to rest (or
 // the action is disabled). No XR device is ever connected.
@@ -154,18 +154,14 @@ namespace UnityEngine.InputSystem
             switch (control)
             {
                 case "leftButton": return Key(KeyCode.Mouse0);
-                case "rightButton": return Key(KeyCode.Mouse1);
                 case "middleButton": return Key(KeyCode.Mouse2);
                 case "delta": return (Vector2)Input.s_Delta;
-                case "position": return (Vector2)Input.mousePosition;
-                case "scroll": return Input.mouseScrollDelta;
                 case "scroll/y": return Input.mouseScrollDelta.y;
                 case "arrows": return new Vector2(Key(KeyCode.RightArrow) - Key(KeyCode.LeftArrow), Key(KeyCode.UpArrow) - Key(KeyCode.DownArrow));
                 case "alt": return Math.Max(Key(KeyCode.LeftAlt), Key(KeyCode.RightAlt));
                 case "ctrl": return Math.Max(Key(KeyCode.LeftControl), Key(KeyCode.RightControl));
                 case "shift": return Math.Max(Key(KeyCode.LeftShift), Key(KeyCode.RightShift));
-                case "enter": return Key(KeyCode.Return);
-                default: return Enum.TryParse(control, true, out KeyCode key) ? Key(key) : (object)null;
+                default: return null;
             }
         }
         static float Key(KeyCode key) => Input.GetKey(key) || Input.GetKeyDown(key) ? 1f : 0f;

@@ -165,7 +165,7 @@ namespace XdeNetwork
         /// after the other, on the caller's synchronization context (Unity's main thread). False
         /// when no server answers.
         /// </summary>
-        public async Task<bool> ConnectAsync(ConnectionDescription connection)
+        internal async Task<bool> ConnectAsync(ConnectionDescription connection)
         {
             var socket = new System.Net.Sockets.TcpClient();
             try { await socket.ConnectAsync(connection.serverAddress, connection.serverPort); }
@@ -183,7 +183,7 @@ namespace XdeNetwork
         }
 
         /// <summary>Leaves the server.</summary>
-        public void Close() => m_socket?.Close();
+        internal void Close() => m_socket?.Close();
     }
 
     /// <summary>

@@ -137,7 +137,7 @@ namespace Unity.Netcode
         // On the main thread, for a peer of the running session: the host reports the clients that
         // came (what they send is read from then on), closes its side of a client that left and
         // reports it gone; a client reports itself gone (the host left), then shuts down.
-        private void HandleClosedPeers(KeyValuePair<TcpClient, ulong>[] p_closed)
+        private void HandlePeers(KeyValuePair<TcpClient, ulong>[] p_closed)
         {
             KeyValuePair<TcpClient, ulong>[] l_connected;
             lock (m_connected) { l_connected = m_connected.ToArray(); m_connected.Clear(); }

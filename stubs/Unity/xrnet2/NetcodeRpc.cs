@@ -146,7 +146,7 @@ namespace Unity.Netcode
             lock (m_inbox) { l_frames = m_inbox.ToArray(); m_inbox.Clear(); }
             foreach (KeyValuePair<byte[], ulong> l_frame in l_frames)
                 if (IsListening) Dispatch(l_frame.Key, l_frame.Value);
-            HandleClosedPeers(l_closed);
+            HandlePeers(l_closed);
         }
 
         private static byte[] Encode(NetworkBehaviour p_target, MethodBase p_method, object[] p_args)

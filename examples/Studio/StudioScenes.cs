@@ -8,8 +8,8 @@ using System.IO;
 using RalmeTor.Studio;
 using RalmeTor.Studio.UI;
 using UnityEngine;
-using UnityEngine.UI;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using UnityEngine.Video;
 using UnityStandIn;
 using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
@@ -111,7 +111,7 @@ public static class StudioScenes
         players.AddComponent<XdeNetwork.XdeIdentity>();
         players.AddComponent<XdeNetwork.XdeRPCApi>();
         // the UI's event system: the selected UI object, which MouseManager clears on a release over a popup
-        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        new GameObject("EventSystem").AddComponent<EventSystem>();
         var camera = new GameObject("SceneCamera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         camera.AddComponent<RuntimeGizmos.TransformGizmo>(); // the runtime gizmo RuntimeGizmoManager drives

@@ -95,7 +95,9 @@ namespace XRTwin.Tests
             var l_tokens = ScriptableObject.CreateInstance<TokenLibrary>();
             Host.Set(l_tokens, "m_data", Enum.GetNames(typeof(FeatureRegistry.Feature)).Select(p_name => new TokenDisplay { Name = p_name }).ToList());
             XRTwinLicenseValidator l_license = Host.Set(ScriptableObject.CreateInstance<XRTwinLicenseValidator>(), "m_tokens", l_tokens);
-            MainScene l_scene = MainScene.Build(Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N")), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
+            string l_root = Path.Combine(Path.GetTempPath(), "xrtwin-player-" + Guid.NewGuid().ToString("N"));
+            Host.SetPaths(Path.Combine(l_root, "Data"), Path.Combine(l_root, "Persistent"));
+            MainScene l_scene = MainScene.Build(Path.Combine(l_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
             PlayerEntity l_player = CreatePlayer(l_scene.Application.DataModel, new GameObject("User"));
             DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
 

@@ -22,7 +22,7 @@ namespace XRTwin.Tests
     /// <summary>XRTwin's start and hub jobs: the application's commands, licence gating and projects.</summary>
     public class StartAndHubTests
     {
-        private static readonly string s_root = Path.Combine(Path.GetTempPath(), "xrtwin-start-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-start-" + Guid.NewGuid().ToString("N"));
 
         private static XRTwinLicenseValidator License()
         {
@@ -36,7 +36,8 @@ namespace XRTwin.Tests
         public void CommandsReachTheirRegisteredHandlersUntilTheyUnregister()
         {
             Host.Reset();
-            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects"));
+            Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
+            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects"));
             XRApplication l_application = l_scene.Application;
             ScreenshotController l_screenshots = l_scene.Application.transform.parent.GetComponentInChildren<ScreenshotController>();
 
@@ -54,7 +55,8 @@ namespace XRTwin.Tests
         {
             Host.Reset();
             XRTwinLicenseValidator l_license = License();
-            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
+            Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
+            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
             // The launcher's licence tab, closed until the user opens it.
             GameObject l_pageObject = l_scene.Application.transform.parent.GetComponentInChildren<LicensePage>(true).gameObject;
             LauncherController.LicenseButton l_button = l_pageObject.GetComponentInParent<LauncherController>().ButtonLicenses.Single();
@@ -72,7 +74,8 @@ namespace XRTwin.Tests
         {
             Host.Reset();
             XRTwinLicenseValidator l_license = License();
-            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
+            Host.SetPaths(Path.Combine(m_root, "Data"), Path.Combine(m_root, "Persistent"));
+            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects"), (p_root, p_scene) => Host.Set(p_scene.Application, "m_license", l_license));
             FloatingLicenseWatchdog l_watchdog = l_scene.Application.transform.parent.GetComponentInChildren<FloatingLicenseWatchdog>();
             Host.Step(3);
 
@@ -84,10 +87,10 @@ namespace XRTwin.Tests
         public void ScreenshotWritesAPngIntoTheProjectScreenshotsFolder()
         {
             Host.Reset();
-            Host.SetPaths(Path.Combine(s_root, "Data"));
+            Host.SetPaths(Path.Combine(m_root, "Data"));
             Host.Start();
             Host.ScreenSize(64, 48);
-            MainScene l_scene = MainScene.Build(Path.Combine(s_root, "Projects-" + Guid.NewGuid().ToString("N")));
+            MainScene l_scene = MainScene.Build(Path.Combine(m_root, "Projects-" + Guid.NewGuid().ToString("N")));
             // The project opened in DESIGN: the default layout shows the Scene window, whose viewport the tools get.
             XRTwinProject l_project = SceneJobTests.OpenNewProject(l_scene);
 

@@ -16,6 +16,7 @@ using XRTwin.Data;
 using XRTwin.Example;
 using XRTwin.Settings;
 using XRTwin.UI;
+using static XRTwin.Tests.SessionViewer;
 using ScenarioItem = XRTwin.UI.ScenarioItem;
 
 namespace XRTwin.Tests
@@ -30,17 +31,6 @@ namespace XRTwin.Tests
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-dialogs-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
-
-        private static T Field<T>(object p_target, string p_name)
-        {
-            for (Type l_type = p_target.GetType(); l_type != null; l_type = l_type.BaseType)
-            {
-                var l_field = l_type.GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-                if (l_field != null)
-                    return (T)l_field.GetValue(p_target);
-            }
-            throw new MissingFieldException(p_name);
-        }
 
         private static Dialog ActiveDialog(MainScene p_scene) => p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
 

@@ -13,6 +13,7 @@ using XRTwin.Data;
 using XRTwin.Example;
 using XRTwin.Physics.UI;
 using XRTwin.Settings;
+using static XRTwin.Tests.SessionViewer;
 
 namespace XRTwin.Tests
 {
@@ -35,9 +36,6 @@ namespace XRTwin.Tests
 
         private static DesktopNavigation Navigation => UnityEngine.Object.FindObjectOfType<DesktopNavigation>();
         private static Transform Camera => Navigation.RootCamera;
-
-        private static T Field<T>(object p_target, string p_name) =>
-            (T)p_target.GetType().GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p_target);
 
         /// <summary>The pointer in the Scene window, pressed there (the window made active).</summary>
         private static void InTheSceneWindow()

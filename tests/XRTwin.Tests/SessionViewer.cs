@@ -115,7 +115,16 @@ namespace XRTwin.Tests
             p_input.DeactivateInputField();
         }
 
-        private static T Field<T>(object p_target, string p_name) =>
-            (T)p_target.GetType().GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p_target);
+        /// <summary>p_target's non-public field p_name, declared by its type or a base type.</summary>
+        internal static T Field<T>(object p_target, string p_name)
+        {
+            for (System.Type l_type = p_target.GetType(); l_type != null; l_type = l_type.BaseType)
+            {
+                var l_field = l_type.GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (l_field != null)
+                    return (T)l_field.GetValue(p_target);
+            }
+            throw new MissingFieldException(p_name);
+        }
     }
 }

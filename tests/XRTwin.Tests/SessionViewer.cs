@@ -75,7 +75,7 @@ namespace XRTwin.Tests
                 LobbyChatDialogContent l_chat = null;
                 Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
                 TMP_InputField l_input = Field<TMP_InputField>(l_chat, "m_messageInputText");
-                l_input.ActivateInputField();
+                SceneJobTests.Click(l_input.gameObject);
                 l_input.text = l_message;
                 Host.KeyDown(KeyCode.Return);
                 Host.Step();
@@ -107,10 +107,10 @@ namespace XRTwin.Tests
             return true;
         }
 
-        /// <summary>What a user does in a text field: focuses it, types, leaves it.</summary>
+        /// <summary>What a user does in a text field: clicks it (focused), types, leaves it.</summary>
         internal static void Type(TMP_InputField p_input, string p_text)
         {
-            p_input.ActivateInputField();
+            SceneJobTests.Click(p_input.gameObject);
             p_input.text = p_text;
             p_input.DeactivateInputField();
         }

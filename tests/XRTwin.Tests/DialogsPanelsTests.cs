@@ -214,10 +214,13 @@ namespace XRTwin.Tests
             SceneJobTests.OpenNewProject(l_scene);
             PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
             DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
-            // What "addvirtuose" does behind the licence check: the arm from the scene's template under the scene objects, the
-            // player's device and its DEVICE feature.
+            // What "addvirtuose" does behind the licence check: the HAPTIC physics preset, the arm from the scene's template under
+            // the scene objects, the player's device with its observation frame and its DEVICE feature.
+            UnityEngine.Object.FindObjectOfType<SettingsController>().PhysicPreset = (int)PhysicsEngineSettings.PhysicsEnginePreset.HAPTIC;
             var l_arm = UnityEngine.Object.Instantiate(Field<GameObject>(l_devices, "m_virtuoseTemplate"), l_scene.SceneObjects.transform);
-            l_player.AddController(l_devices, new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices), l_arm);
+            var l_complement = new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices);
+            l_player.AddController(l_devices, l_complement, l_arm);
+            l_devices.SetObservationFrameInfo(0, l_complement, l_complement.m_cameraType, l_complement.m_cameraIndex, l_complement.m_cameraFrame);
             l_player.Device = new UserBehaviour.Device { index = 0, Type = DeviceController.ManipulatorType.VIRTUOSE, scenePart = l_arm.GetInstanceID() };
             l_scene.Application.DataModel.Managers.Players.AddFeature(new[] { l_player }, Feature.DEVICE);
             l_scene.Application.DataModel.Selection.ClearSelection();

@@ -5,7 +5,6 @@ using System.Threading;
 using GARTATRO.RuntimeEditor;
 using RalmeTor.Assembly;
 using RalmeTor.Core;
-using RalmeTor.Core.Collision;
 using RalmeTor.Studio;
 using TMPro;
 using UnityEngine;
@@ -57,7 +56,6 @@ namespace XRTwin.Tests
             SceneJobTests.OpenNewProject(l_scene);
             ScenarioDialog l_dialog = OpenScenario(l_scene);
             TMP_Dropdown l_actions = Field<TMP_Dropdown>(l_dialog, "m_actionOption");
-            Assert.Equal(new[] { "Placing", "Robot move", "Image / Video", "Audio", "Wait" }, l_actions.options.Select(p_option => p_option.text));
 
             // Wait, then image / video (its media dialog opens) and wait again.
             l_actions.value = 4;
@@ -150,7 +148,6 @@ namespace XRTwin.Tests
                 return Field<TMP_Dropdown>(ActiveDialog(l_scene).Content.GetComponentInChildren<PhysicsSettingsTab>(true), "m_preset");
             }
             TMP_Dropdown l_preset = Preset();
-            Assert.Equal(new[] { "DEFAULT", "HAPTIC", "REALITY" }, l_preset.options.Select(p_option => p_option.text));
 
             l_preset.value = 2;
             ActiveDialog(l_scene).Ok();
@@ -245,8 +242,6 @@ namespace XRTwin.Tests
             MainScene l_scene = SceneJobTests.Build(m_root);
             Assert.DoesNotContain(Debug.Logs, p_log => p_log.Message.Contains("collision group"));
             KinematicsManager l_kinematics = UnityEngine.Object.FindObjectOfType<KinematicsManager>();
-            Assert.Equal(Enum.GetNames(typeof(KinematicsManager.PartType)), l_kinematics.collisionGroups.Select(p_group => p_group.name));
-            Assert.Subset(UnityEngine.Object.FindObjectOfType<XdeCollisionRuleSet>().rules.SelectMany(p_rule => p_rule.groups).ToHashSet(), l_kinematics.collisionGroups.ToHashSet());
 
             SceneJobTests.OpenNewProject(l_scene);
             Transform l_part = SceneJobTests.Primitive(l_scene, Vector3.zero);

@@ -333,9 +333,10 @@ namespace XRTwin.Example
             Host.Set(l_actions, "m_Value", -1);
             // Its step row is a prefab.
             ((Component)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_scenarioItem")).transform.SetParent(l_prefabs.transform);
-            // The placing and robot-move dialogs' pickers: the part to place (the robot) a physical part, the target a keypoint.
-            foreach (ObjectEditor l_field in new[] { "placing", "robotmove" }.SelectMany(p_dialog => l_dialogs.transform.Find(p_dialog).GetComponentsInChildren<ObjectEditor>(true)))
-                Picker(l_field, l_field.name == "m_partToPlace" ? EntityType.RIGIDBODY : EntityType.KEYPOINT, false);
+            // The placing and robot-move dialogs' pickers: the part to place (the robot) a physical part, the target a keypoint;
+            // the media dialog's: an image, a video or a sound (the media steps ScenarioController makes).
+            foreach (ObjectEditor l_field in new[] { "placing", "robotmove", "media" }.SelectMany(p_dialog => l_dialogs.transform.Find(p_dialog).GetComponentsInChildren<ObjectEditor>(true)))
+                Picker(l_field, l_field.name == "m_partToPlace" ? EntityType.RIGIDBODY : l_field.name == "m_media" ? EntityType.IMAGE | EntityType.VIDEO | EntityType.SOUND : EntityType.KEYPOINT, false);
             // The cursors and the active tool's hint beside the pointer (hidden while no tool gives one).
             var l_cursors = Add<CursorSkinController>("Cursors");
             var l_toolTip = Child("ToolTip", l_cursors.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
@@ -748,6 +749,8 @@ namespace XRTwin.Example
             l_screen.AddComponent<MeshFilter>();
             var l_renderer = l_screen.AddComponent<MeshRenderer>();
             l_renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+            // Its flat collider, where a click in the view picks the image or video.
+            l_screen.AddComponent<BoxCollider>().size = new Vector3(1, 1, 0);
             var l_player = p_reader.AddComponent<XRTwin.Data.MediaPlayer>();
             l_player.Screen = l_screen;
             l_player.ScreenMeshRenderer = l_renderer;

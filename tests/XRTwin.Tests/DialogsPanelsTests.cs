@@ -54,6 +54,11 @@ namespace XRTwin.Tests
         {
             MainScene l_scene = SceneJobTests.Build(m_root);
             SceneJobTests.OpenNewProject(l_scene);
+            // An image the project holds (imported as "import" does once its file dialog returns the file).
+            string l_png = Path.Combine(m_root, "photo.png");
+            File.WriteAllBytes(l_png, new Texture2D(6, 3).EncodeToPNG());
+            l_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_png);
+            SceneJobTests.RunUntil(() => l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Any());
             ScenarioDialog l_dialog = OpenScenario(l_scene);
             TMP_Dropdown l_actions = Field<TMP_Dropdown>(l_dialog, "m_actionOption");
 
@@ -75,7 +80,17 @@ namespace XRTwin.Tests
 
             SceneJobTests.SaveAndReopen(l_scene);
             Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
-            Assert.Equal(new[] { "1.", "2." }, Rows(OpenScenario(l_scene)).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
+            l_dialog = OpenScenario(l_scene);
+            Assert.Equal(new[] { "1.", "2." }, Rows(l_dialog).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
+            // Image / video again, its media picked this time (the dialog's picker, a click on the image), then Done: its step added.
+            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 2;
+            Host.Step(2);
+            SceneJobTests.Click(ActiveDialog(l_scene).Content.transform.Find("m_media/m_pickerToggle").gameObject);
+            SceneJobTests.EnterSceneWindow();
+            NavigationSettingsTests.Pointer(l_scene, l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single().ScenePart.transform.position, true);
+            ActiveDialog(l_scene).Ok();
+            Assert.Equal(3, Rows(l_dialog).Length);
+            Assert.Single(Steps(l_scene).OfType<AsbImage>());
             Assert.Equal("", SceneJobTests.Errors);
         }
 

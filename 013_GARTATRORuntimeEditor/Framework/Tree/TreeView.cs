@@ -293,9 +293,9 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>p_row dragged: its drag takes the selection (what of it can be dragged) if it is selected, else its item alone.</summary>
         internal void Drag(AbstractTreeViewItem p_row)
         {
-            bool canDrag(object item) => CanDrag?.Invoke(item) ?? true;
-            if (m_dragged == null && canDrag(p_row.Item))
-                m_dragged = m_selection.Contains(p_row.Item) ? m_selection.Where(canDrag).ToArray() : new[] { p_row.Item };
+            bool Draggable(object item) => CanDrag?.Invoke(item) ?? true;
+            if (m_dragged == null && Draggable(p_row.Item))
+                m_dragged = m_selection.Contains(p_row.Item) ? m_selection.Where(Draggable).ToArray() : new[] { p_row.Item };
         }
 
         /// <summary>The pointer released: the dragged items dropped on the row under it, or on the tree's empty space.</summary>

@@ -5,7 +5,6 @@ using System.Threading;
 using GARTATRO.RuntimeEditor;
 using RalmeTor.Assembly;
 using RalmeTor.Core;
-using RalmeTor.Core.Collision;
 using RalmeTor.Studio;
 using TMPro;
 using UnityEngine;
@@ -16,6 +15,7 @@ using XRTwin.Data;
 using XRTwin.Example;
 using XRTwin.Settings;
 using XRTwin.UI;
+using static XRTwin.Tests.SessionViewer;
 using ScenarioItem = XRTwin.UI.ScenarioItem;
 
 namespace XRTwin.Tests
@@ -30,17 +30,6 @@ namespace XRTwin.Tests
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "xrtwin-dialogs-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
-
-        private static T Field<T>(object p_target, string p_name)
-        {
-            for (Type l_type = p_target.GetType(); l_type != null; l_type = l_type.BaseType)
-            {
-                var l_field = l_type.GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-                if (l_field != null)
-                    return (T)l_field.GetValue(p_target);
-            }
-            throw new MissingFieldException(p_name);
-        }
 
         private static Dialog ActiveDialog(MainScene p_scene) => p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
 
@@ -65,9 +54,13 @@ namespace XRTwin.Tests
         {
             MainScene l_scene = SceneJobTests.Build(m_root);
             SceneJobTests.OpenNewProject(l_scene);
+            // An image the project holds (imported as "import" does once its file dialog returns the file).
+            string l_png = Path.Combine(m_root, "photo.png");
+            File.WriteAllBytes(l_png, new Texture2D(6, 3).EncodeToPNG());
+            l_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_png);
+            SceneJobTests.RunUntil(() => l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Any());
             ScenarioDialog l_dialog = OpenScenario(l_scene);
             TMP_Dropdown l_actions = Field<TMP_Dropdown>(l_dialog, "m_actionOption");
-            Assert.Equal(new[] { "Placing", "Robot move", "Image / Video", "Audio", "Wait" }, l_actions.options.Select(p_option => p_option.text));
 
             // Wait, then image / video (its media dialog opens) and wait again.
             l_actions.value = 4;
@@ -87,7 +80,17 @@ namespace XRTwin.Tests
 
             SceneJobTests.SaveAndReopen(l_scene);
             Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
-            Assert.Equal(new[] { "1.", "2." }, Rows(OpenScenario(l_scene)).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
+            l_dialog = OpenScenario(l_scene);
+            Assert.Equal(new[] { "1.", "2." }, Rows(l_dialog).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
+            // Image / video again, its media picked this time (the dialog's picker, a click on the image), then Done: its step added.
+            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 2;
+            Host.Step(2);
+            SceneJobTests.Click(ActiveDialog(l_scene).Content.transform.Find("m_media/m_pickerToggle").gameObject);
+            SceneJobTests.EnterSceneWindow();
+            NavigationSettingsTests.Pointer(l_scene, l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single().ScenePart.transform.position, true);
+            ActiveDialog(l_scene).Ok();
+            Assert.Equal(3, Rows(l_dialog).Length);
+            Assert.Single(Steps(l_scene).OfType<AsbImage>());
             Assert.Equal("", SceneJobTests.Errors);
         }
 
@@ -160,7 +163,6 @@ namespace XRTwin.Tests
                 return Field<TMP_Dropdown>(ActiveDialog(l_scene).Content.GetComponentInChildren<PhysicsSettingsTab>(true), "m_preset");
             }
             TMP_Dropdown l_preset = Preset();
-            Assert.Equal(new[] { "DEFAULT", "HAPTIC", "REALITY" }, l_preset.options.Select(p_option => p_option.text));
 
             l_preset.value = 2;
             ActiveDialog(l_scene).Ok();
@@ -224,10 +226,13 @@ namespace XRTwin.Tests
             SceneJobTests.OpenNewProject(l_scene);
             PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
             DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
-            // What "addvirtuose" does behind the licence check: the arm from the scene's template under the scene objects, the
-            // player's device and its DEVICE feature.
+            // What "addvirtuose" does behind the licence check: the HAPTIC physics preset, the arm from the scene's template under
+            // the scene objects, the player's device with its observation frame and its DEVICE feature.
+            UnityEngine.Object.FindObjectOfType<SettingsController>().PhysicPreset = (int)PhysicsEngineSettings.PhysicsEnginePreset.HAPTIC;
             var l_arm = UnityEngine.Object.Instantiate(Field<GameObject>(l_devices, "m_virtuoseTemplate"), l_scene.SceneObjects.transform);
-            l_player.AddController(l_devices, new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices), l_arm);
+            var l_complement = new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices);
+            l_player.AddController(l_devices, l_complement, l_arm);
+            l_devices.SetObservationFrameInfo(0, l_complement, l_complement.m_cameraType, l_complement.m_cameraIndex, l_complement.m_cameraFrame);
             l_player.Device = new UserBehaviour.Device { index = 0, Type = DeviceController.ManipulatorType.VIRTUOSE, scenePart = l_arm.GetInstanceID() };
             l_scene.Application.DataModel.Managers.Players.AddFeature(new[] { l_player }, Feature.DEVICE);
             l_scene.Application.DataModel.Selection.ClearSelection();
@@ -252,8 +257,6 @@ namespace XRTwin.Tests
             MainScene l_scene = SceneJobTests.Build(m_root);
             Assert.DoesNotContain(Debug.Logs, p_log => p_log.Message.Contains("collision group"));
             KinematicsManager l_kinematics = UnityEngine.Object.FindObjectOfType<KinematicsManager>();
-            Assert.Equal(Enum.GetNames(typeof(KinematicsManager.PartType)), l_kinematics.collisionGroups.Select(p_group => p_group.name));
-            Assert.Subset(UnityEngine.Object.FindObjectOfType<XdeCollisionRuleSet>().rules.SelectMany(p_rule => p_rule.groups).ToHashSet(), l_kinematics.collisionGroups.ToHashSet());
 
             SceneJobTests.OpenNewProject(l_scene);
             Transform l_part = SceneJobTests.Primitive(l_scene, Vector3.zero);

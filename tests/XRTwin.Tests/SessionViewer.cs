@@ -75,7 +75,7 @@ namespace XRTwin.Tests
                 LobbyChatDialogContent l_chat = null;
                 Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
                 TMP_InputField l_input = Field<TMP_InputField>(l_chat, "m_messageInputText");
-                l_input.ActivateInputField();
+                SceneJobTests.Click(l_input.gameObject);
                 l_input.text = l_message;
                 Host.KeyDown(KeyCode.Return);
                 Host.Step();
@@ -107,15 +107,24 @@ namespace XRTwin.Tests
             return true;
         }
 
-        /// <summary>What a user does in a text field: focuses it, types, leaves it.</summary>
+        /// <summary>What a user does in a text field: clicks it (focused), types, leaves it.</summary>
         internal static void Type(TMP_InputField p_input, string p_text)
         {
-            p_input.ActivateInputField();
+            SceneJobTests.Click(p_input.gameObject);
             p_input.text = p_text;
             p_input.DeactivateInputField();
         }
 
-        private static T Field<T>(object p_target, string p_name) =>
-            (T)p_target.GetType().GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p_target);
+        /// <summary>p_target's non-public field p_name, declared by its type or a base type.</summary>
+        internal static T Field<T>(object p_target, string p_name)
+        {
+            for (System.Type l_type = p_target.GetType(); l_type != null; l_type = l_type.BaseType)
+            {
+                var l_field = l_type.GetField(p_name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (l_field != null)
+                    return (T)l_field.GetValue(p_target);
+            }
+            throw new MissingFieldException(p_name);
+        }
     }
 }

@@ -67,7 +67,8 @@ namespace RalmeTor.Assembly
         /// <summary>
         /// Sets the part's weldable joint between its body and the body it is mounted on (the first
         /// rigid body above it, the world when none), unless another parent body was set on the
-        /// joint; welded as the joint says at start.
+        /// joint (one not derived here last; at the load's call, before the loaded part is enabled,
+        /// one not the body it is mounted on); welded as the joint says at start.
         /// </summary>
         public void SetJointTypeAndParent()
         {
@@ -76,9 +77,8 @@ namespace RalmeTor.Assembly
                 return;
             joint.childBody = GetComponent<XdeRigidBody>();
             XdeRigidBody mountedOn = transform.parent != null ? transform.parent.GetComponentInParent<XdeRigidBody>() : null;
-            if (joint.parentBody == null || joint.parentBody == m_mountedOn)
-                joint.parentBody = mountedOn;
-            m_mountedOn = mountedOn;
+            bool derived = joint.parentBody == null || joint.parentBody == (enabled ? m_mountedOn : mountedOn);
+            m_mountedOn = derived ? joint.parentBody = mountedOn : null;
             IsWelded = joint.weldAtStart;
             WeldParent = joint.parentBody != null ? joint.parentBody.transform : null;
         }

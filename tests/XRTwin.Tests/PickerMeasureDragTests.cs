@@ -43,7 +43,7 @@ namespace XRTwin.Tests
             return (l_base, l_arm);
         }
 
-        /// <summary>The picked parent also stays through the arm's row dragged onto another fixed part, and from there to the root after the reopen.</summary>
+        /// <summary>The picked parent also stays through the arm's row dragged onto another fixed part, and after the reopen onto the picked part and from there to the root.</summary>
         [Fact]
         public void TheParentPickerMakesTheClickedPhysicalPartTheParentKeptThroughDragsSaveAndReopen()
         {
@@ -61,6 +61,9 @@ namespace XRTwin.Tests
             // Both cubes are named Cube: the arm is the mobile one, under the stand.
             Transform l_reopened = l_scene.SceneObjects.GetComponentInChildren<XdeWeldableJoint>().transform;
             SceneJobTests.Click(SceneJobTests.Tree.Rows.Single(p_row => p_row.transform.Find("m_expander").gameObject.activeSelf).transform.Find("m_expander").gameObject);
+            Transform l_picked = KinematicsManager.GetPartParent(l_reopened);
+            HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_reopened.gameObject), SceneJobTests.Row(l_scene, l_picked.gameObject));
+            SceneJobTests.Click(SceneJobTests.Row(l_scene, l_picked.gameObject).transform.Find("m_expander").gameObject);
             HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_reopened.gameObject), null);
             SceneJobTests.EnterSceneWindow();
             ClickPart(l_scene, l_reopened);

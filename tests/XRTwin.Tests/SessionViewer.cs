@@ -66,7 +66,7 @@ namespace XRTwin.Tests
                 Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
                 Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_port.ToString());
                 Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, l_name);
-                Field<Button>(l_join, "m_joinButton").onClick.Invoke();
+                SceneJobTests.Click(Field<Button>(l_join, "m_joinButton").gameObject);
                 if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.CLIENT || (l_refused && l_application.CurrentNetworkMode == NetworkMode.SOLO)))
                     return 1;
                 if (l_refused)
@@ -83,7 +83,7 @@ namespace XRTwin.Tests
                 Run(() => l_messages >= l_expected);
                 if (l_stay)
                     return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO) ? 0 : 1;
-                Field<Button>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_closeButton").onClick.Invoke();
+                SceneJobTests.Click(Field<Button>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_closeButton").gameObject);
                 Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO);
                 return 0;
             }

@@ -613,7 +613,7 @@ public static class StudioPopups
             help.generateWhenOpening = true; // the legend follows the menus' buttons
             help.gameObject.AddComponent<BoxCollider2D>(); // the popup's background, sized to the legend
         },
-        [typeof(ManipulationPopup)] = p => p.gameObject.AddComponent<BoxCollider2D>(), // the popup's background, grown for the haptic arm's and VR panels
+        [typeof(ManipulationPopup)] = p => p.gameObject.AddComponent<BoxCollider2D>().size = p.GetComponent<RectTransform>().sizeDelta, // the popup's background, grown for the haptic arm's and VR panels
         [typeof(PlayerCalibrationPopup)] = p => p.transform.Find("Valid/ModePanel/Mode").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode)).ToList()), // by CalibrationMode
         [typeof(PrimitivesPopup)] = p => p.transform.Find("PrimitiveDropdown").GetComponent<Dropdown>().AddOptions(Enum.GetNames(typeof(PrimitiveType)).ToList()), // by PrimitiveType
         [typeof(RobotBuilderPopup)] = p => ((RobotBuilderPopup)p).jointPrefab = JointRow(Prefab("JointRow", typeof(RobotBuilderJointForwarder), "Name:Text Position/Slider:Slider Position/Value:InputField")),

@@ -92,6 +92,10 @@ namespace XRTwin.Tests
             Assert.Equal(3, Rows(l_dialog).Length);
             Assert.Single(Steps(l_scene).OfType<AsbImage>());
             Assert.Equal("", SceneJobTests.Errors);
+            // Saved and reopened, the image step is kept and its row shown.
+            ActiveDialog(l_scene).Close();
+            SceneJobTests.SaveAndReopen(l_scene);
+            Assert.Equal(3, Rows(OpenScenario(l_scene)).Length);
         }
 
         /// <summary>

@@ -210,7 +210,7 @@ namespace XRTwin.Physics.UI
             Type l_type = l_entity.EntityType == EntityType.IMAGE ? typeof(AsbImage)
                         : l_entity.EntityType == EntityType.VIDEO ? typeof(AsbVideo) : typeof(AsbAudio);
             GameObject l_object = new GameObject("Show " + p_media.name);
-            l_object.transform.SetParent(p_media.transform, false);
+            l_object.transform.SetParent(m_scenarioManager.sceneObjects.transform, false);
             IAsbMedia l_step = (IAsbMedia)ScenarioManager.CreateComponent(l_object, l_type);
             l_step.Init(m_application, l_entity);
             l_step.DisplayDuration = p_displayDuration;

@@ -59,6 +59,10 @@ namespace XRTwin.Tests
             File.WriteAllBytes(l_png, new Texture2D(6, 3).EncodeToPNG());
             l_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_png);
             SceneJobTests.RunUntil(() => l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Any());
+            string l_wav = Path.Combine(m_root, "beep.wav");
+            File.WriteAllBytes(l_wav, new byte[44]);
+            l_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_wav);
+            SceneJobTests.RunUntil(() => l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Any());
             ScenarioDialog l_dialog = OpenScenario(l_scene);
             TMP_Dropdown l_actions = Field<TMP_Dropdown>(l_dialog, "m_actionOption");
 
@@ -91,11 +95,19 @@ namespace XRTwin.Tests
             ActiveDialog(l_scene).Ok();
             Assert.Equal(3, Rows(l_dialog).Length);
             Assert.Single(Steps(l_scene).OfType<AsbImage>());
+            // Audio, its sound (no shape to click) dropped from its hierarchy row onto the media field, then Done.
+            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 3;
+            Host.Step(2);
+            HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart), null, ActiveDialog(l_scene).Content.transform.Find("m_media").gameObject);
+            ActiveDialog(l_scene).Ok();
+            Assert.Single(Steps(l_scene).OfType<AsbAudio>());
             Assert.Equal("", SceneJobTests.Errors);
-            // Saved and reopened, the image step is kept and its row shown.
+            // Saved and reopened, the media steps are kept and their rows shown, the image's bound to the image.
             ActiveDialog(l_scene).Close();
             SceneJobTests.SaveAndReopen(l_scene);
-            Assert.Equal(3, Rows(OpenScenario(l_scene)).Length);
+            Assert.Equal(new[] { "1.", "2.", "3.", "4." }, Rows(OpenScenario(l_scene)).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
+            Assert.Same(l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single(), Steps(l_scene).OfType<AsbImage>().Single().SceneEntity);
+            Assert.Equal("", SceneJobTests.Errors);
         }
 
         /// <summary>

@@ -40,8 +40,8 @@ namespace XRTwin.Tests
         private static void Pointer<T>(GameObject p_target, ExecuteEvents.EventFunction<T> p_event) where T : IEventSystemHandler =>
             ExecuteEvents.Execute(p_target, new PointerEventData(EventSystem.current), p_event);
 
-        /// <summary>p_row pressed, dragged out of it onto p_target's row (null: the tree's empty space) and released.</summary>
-        internal static void Drag(AbstractTreeViewItem p_row, AbstractTreeViewItem p_target)
+        /// <summary>p_row pressed, dragged out of it onto p_target's row (null: the tree's empty space) and released, or released over p_dropOn outside the tree.</summary>
+        internal static void Drag(AbstractTreeViewItem p_row, AbstractTreeViewItem p_target, GameObject p_dropOn = null)
         {
             Pointer<IPointerEnterHandler>(SceneJobTests.Tree.gameObject, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
             Pointer<IPointerDownHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data));
@@ -49,7 +49,10 @@ namespace XRTwin.Tests
             Pointer<IPointerExitHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
             if (p_target != null)
                 Pointer<IPointerEnterHandler>(p_target.gameObject, (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            if (p_dropOn != null)
+                Pointer<IPointerExitHandler>(SceneJobTests.Tree.gameObject, (p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
             Pointer<IPointerUpHandler>(p_row.gameObject, (p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data));
+            ExecuteEvents.Execute<IDropHandler>(p_dropOn, new PointerEventData(EventSystem.current) { pointerDrag = p_row.gameObject }, (p_handler, p_data) => p_handler.OnDrop((PointerEventData)p_data));
             Host.Step();
         }
 

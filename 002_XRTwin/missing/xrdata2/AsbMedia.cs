@@ -5,8 +5,8 @@ using RalmeTor.Assembly;
 namespace XRTwin
 {
     /// <summary>
-    /// A scenario step showing the media of a scene object: ScenePart is that object's instance
-    /// id, DisplayDuration how long the media is shown, HideWhenCompete whether it is hidden once
+    /// A scenario step showing the media of a scene object: ScenePart is that object's entity id
+    /// (kept by the project), DisplayDuration how long the media is shown, HideWhenCompete whether it is hidden once
     /// the step is complete.
     /// </summary>
     public abstract class AsbMedia : XdeAsbStep, IAsbMedia
@@ -17,7 +17,7 @@ namespace XRTwin
         public bool HideWhenCompete { get; set; }
         public int ScenePart { get; set; } = -1;
 
-        /// <summary>The media's entity (xrsim: the scenario builder binds it through Init).</summary>
+        /// <summary>The media's entity (xrsim: the scenario builder binds it through Init, a loaded step by its ScenePart).</summary>
         public Data.SceneEntity SceneEntity { get; private set; }
 
         /// <summary>Whether the media object is shown.</summary>
@@ -28,7 +28,7 @@ namespace XRTwin
         public void Init(XRApplication p_application, Data.SceneEntity p_entity)
         {
             SceneEntity = p_entity;
-            ScenePart = p_entity?.ScenePart != null ? p_entity.ScenePart.GetInstanceID() : -1;
+            ScenePart = p_entity != null ? p_entity.Id : -1;
             m_initialState = State;
         }
 

@@ -86,7 +86,7 @@ namespace XRTwin.Physics.UI
                 OpenScenarioDialog();
         }
 
-        /// <summary>Opens the builder on the scene's first scenario, creating one when there is none.</summary>
+        /// <summary>Opens the builder on the scene's first scenario, creating one when there is none; its loaded media steps are bound to their media.</summary>
         public ScenarioDialog OpenScenarioDialog()
         {
             XdeAsbScenario l_scenario = m_scenarioManager.GetRelevantScenarios().FirstOrDefault();
@@ -95,6 +95,8 @@ namespace XRTwin.Physics.UI
                 ScenarioManager.AddAssemblyScenario(m_scenarioManager.sceneObjects.transform);
                 l_scenario = m_scenarioManager.GetRelevantScenarios().First();
             }
+            foreach (IAsbMedia l_media in ScenarioManager.GetScenarioSeries(l_scenario).SelectMany(p_serie => p_serie).OfType<IAsbMedia>().Where(p_media => p_media.SceneEntity == null))
+                l_media.Init(m_application, m_application.DataModel.GetEntityById(l_media.ScenePart));
             ScenarioDialog l_dialog = m_application.WindowManager.CreateDialogWindow(SCENARIO_CMD).GetDialogContent<ScenarioDialog>().First();
             l_dialog.Application = m_application;
             l_dialog.ScenarioController = this;

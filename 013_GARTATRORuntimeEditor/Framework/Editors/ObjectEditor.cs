@@ -4,6 +4,7 @@ using System.Reflection;
 using TMPro;
 using Battlehub.RTEditor;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace GARTATRO.RuntimeEditor
@@ -12,9 +13,10 @@ namespace GARTATRO.RuntimeEditor
     /// Editor of an object reference (a Transform, a scene entity, ...). It shows the referenced
     /// object's name; clicking it calls focusOnClick with the object; its picker button asks the
     /// application for a pick (PickerModeChanged), and the picked entity, accepted by
-    /// GetObjectType and turned into the member's value by LoadObject, is written to the targets.
+    /// GetObjectType and turned into the member's value by LoadObject, is written to the targets;
+    /// so is the entity of a hierarchy row dropped on it.
     /// </summary>
-    public class ObjectEditor : PropertyEditor<object>
+    public class ObjectEditor : PropertyEditor<object>, IDropHandler
     {
         [SerializeField] private TMP_Text m_label = null;
         [SerializeField] private Button m_focusButton = null;
@@ -67,6 +69,13 @@ namespace GARTATRO.RuntimeEditor
                     Edit(value);
             }
             DeactivatePicker();
+        }
+
+        public void OnDrop(PointerEventData p_eventData)
+        {
+            AbstractTreeViewItem row = p_eventData.pointerDrag != null ? p_eventData.pointerDrag.GetComponent<AbstractTreeViewItem>() : null;
+            if (row != null)
+                PickEntity(row.Item);
         }
 
         private void SetPicking(bool p_isPicking)

@@ -57,6 +57,7 @@ namespace UnityEngine.EventSystems
         public List<GameObject> hovered = new List<GameObject>();
         public int clickCount { get; set; }
         public InputButton button { get; set; }
+        public GameObject pointerDrag { get; set; }
     }
 
     public partial interface IEventSystemHandler { }
@@ -66,6 +67,7 @@ namespace UnityEngine.EventSystems
     public partial interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public partial interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public partial interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public partial interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
     public partial interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public partial interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public partial interface ISubmitHandler : IEventSystemHandler { }

@@ -355,8 +355,9 @@ namespace XRTwin.Example
             Host.Set(l_application, "m_imageReaderPrefab", MediaReader("ImageReader"));
             Host.Set(l_application, "m_videoReaderPrefab", MediaReader("VideoReader"));
             Host.Set(l_application, "m_virtualCameraPrefab", Host.Prefab("VirtualCamera", p_camera => p_camera.AddComponent<Camera>()));
-            // The UI's input module and the VR input actions (their maps), which the VR controller switches on with a VR camera.
-            Host.Set(l_application, "m_inputModule", Add<UnityEngine.InputSystem.UI.InputSystemUIInputModule>("EventSystem"));
+            // The UI's event system with its input module, and the VR input actions (their maps), which the VR controller switches on with a VR camera.
+            var l_eventSystem = Add<UnityEngine.EventSystems.EventSystem>("EventSystem");
+            Host.Set(l_application, "m_inputModule", l_eventSystem.gameObject.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>());
             var l_vr = new XRTwin.AppLogic.Scene.VRController();
             foreach ((string Field, string Map) l_inputs in new[] { ("m_menuInputs", "Menu"), ("m_navigationVR", "Navigation"), ("m_playerInputs", "Player") })
             {

@@ -18,9 +18,9 @@ using static XRTwin.Tests.SessionViewer;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 56's jobs through the main scene and the host's keys, buttons, pointer and wheel: the
-    /// desktop camera navigation in the UNITY and SOLIDWORKS styles, the hierarchy's arrow keys, the
-    /// hinge's axis pick, and a focused text field holding back Ctrl+S until Enter leaves it.
+    /// The main scene's input through the host's keys, buttons, pointer and wheel: the desktop camera
+    /// navigation in the UNITY and SOLIDWORKS styles, the hierarchy's arrow keys, the hinge's axis
+    /// pick, and a focused text field holding back Ctrl+S until Enter or a click elsewhere leaves it.
     /// </summary>
     public class InputTests : IDisposable
     {
@@ -219,13 +219,29 @@ namespace XRTwin.Tests
             Assert.Equal(InteractiveTool.SELECTION, UnityEngine.Object.FindObjectOfType<ToolsController>().CurrentTool);
         }
 
+        /// <summary>A new part selected by its hierarchy row (the Scene window pressed first), and the inspector's name field.</summary>
+        private TMP_InputField NameFieldOfANewPart(out Transform p_part)
+        {
+            p_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
+            InTheSceneWindow();
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, p_part.gameObject).gameObject);
+            return UnityEngine.Object.FindObjectOfType<XRTwin.UI.Inspector.InspectorHeader>().GetComponentInChildren<StringEditor>().Input;
+        }
+
+        /// <summary>"Tan" typed with the host's keys.</summary>
+        private static void TypeTan()
+        {
+            Host.KeyDown(KeyCode.LeftShift);
+            Hold(KeyCode.T, 1);
+            Host.KeyUp(KeyCode.LeftShift);
+            Hold(KeyCode.A, 1);
+            Hold(KeyCode.N, 1);
+        }
+
         [Fact]
         public void CtrlSDoesNotSaveWhileTheNameFieldIsFocusedAndSavesOnceEnterHasLeftIt()
         {
-            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
-            InTheSceneWindow();
-            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_part.gameObject).gameObject);
-            TMP_InputField l_name = UnityEngine.Object.FindObjectOfType<XRTwin.UI.Inspector.InspectorHeader>().GetComponentInChildren<StringEditor>().Input;
+            TMP_InputField l_name = NameFieldOfANewPart(out _);
             int l_saving = 0, l_saved = 0;
             m_scene.Serialization.SceneSaving += () => l_saving++;
             m_scene.Serialization.SceneSaved += () => l_saved++;
@@ -241,7 +257,7 @@ namespace XRTwin.Tests
             }
 
             SceneJobTests.Click(l_name.gameObject);
-            l_name.text = "Tan";
+            TypeTan();
             float l_end = Time.time + 2f;
             CtrlS(() => Time.time > l_end);
             Assert.Equal(0, l_saving);
@@ -252,6 +268,24 @@ namespace XRTwin.Tests
             SceneJobTests.Reopen(m_scene);
 
             Assert.Equal("Tan", Assert.Single(m_scene.SceneObjects.transform.Cast<Transform>()).name);
+        }
+
+        /// <summary>A name typed in the focused name field is applied when a click in the Scene window leaves the field, and Ctrl+S then saves.</summary>
+        [Fact]
+        public void AClickInTheSceneWindowEndsTheNameFieldsEditAndCtrlSThenSaves()
+        {
+            TMP_InputField l_name = NameFieldOfANewPart(out Transform l_part);
+            int l_saved = 0;
+            m_scene.Serialization.SceneSaved += () => l_saved++;
+            SceneJobTests.Click(l_name.gameObject);
+            TypeTan();
+
+            InTheSceneWindow();
+            Assert.Equal("Tan", l_part.name);
+            Assert.False(l_name.isFocused);
+            Host.KeyDown(KeyCode.LeftControl);
+            Host.KeyDown(KeyCode.S);
+            SceneJobTests.RunUntil(() => l_saved == 1);
         }
     }
 }

@@ -85,14 +85,17 @@ namespace XRTwin.UI
         }
     }
 
-    /// <summary>The hierarchy window's input actions: the arrow keys.</summary>
+    /// <summary>The hierarchy window's input actions: the arrow keys (a 2DVector composite).</summary>
     public class HierarchyInputs
     {
         private readonly InputActionMap m_map = new InputActionMap("Hierarchy");
 
         public HierarchyInputs()
         {
-            Hierarchy = new HierarchyActions(m_map.AddAction("Arrows", InputActionType.Value, "<Keyboard>/arrows"));
+            InputAction l_arrows = m_map.AddAction("Arrows", InputActionType.Value);
+            l_arrows.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow")
+                .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
+            Hierarchy = new HierarchyActions(l_arrows);
         }
 
         public HierarchyActions Hierarchy { get; }

@@ -16,8 +16,9 @@ namespace Interact.Immersion.DesktopNavigation
     }
 
     /// <summary>
-    /// A CAD package's mouse scheme: which buttons orbit and pan (Input System binding paths, a
-    /// modifier joined with '+') and which way the wheel zooms. The styles differ only in these.
+    /// A CAD package's mouse scheme: which buttons orbit and pan (an Input System binding, or a
+    /// OneModifier composite for a modifier held with a button) and which way the wheel zooms. The
+    /// styles differ only in these.
     /// </summary>
     public abstract class Navigation
     {
@@ -27,51 +28,55 @@ namespace Interact.Immersion.DesktopNavigation
         {
         }
 
-        public abstract string OrbitBinding { get; }
-        public abstract string PanBinding { get; }
+        public abstract void BindOrbit(InputAction p_orbit);
+        public abstract void BindPan(InputAction p_pan);
         /// <summary>+1 when wheel-up moves toward the target, -1 when it moves away.</summary>
         public virtual float ZoomDirection => 1f;
+
+        /// <summary>p_button while p_modifier is held.</summary>
+        protected static void BindWithModifier(InputAction p_action, string p_modifier, string p_button) =>
+            p_action.AddCompositeBinding("OneModifier").With("Modifier", p_modifier).With("Binding", p_button);
     }
 
     public class UnityNavigation : Navigation
     {
-        public override string OrbitBinding => "<Keyboard>/alt+<Mouse>/leftButton";
-        public override string PanBinding => "<Mouse>/middleButton";
+        public override void BindOrbit(InputAction p_orbit) => BindWithModifier(p_orbit, "<Keyboard>/alt", "<Mouse>/leftButton");
+        public override void BindPan(InputAction p_pan) => p_pan.AddBinding("<Mouse>/middleButton");
     }
 
     public class CatiaNavigation : Navigation
     {
-        public override string OrbitBinding => "<Mouse>/middleButton+<Mouse>/leftButton";
-        public override string PanBinding => "<Mouse>/middleButton";
+        public override void BindOrbit(InputAction p_orbit) => BindWithModifier(p_orbit, "<Mouse>/middleButton", "<Mouse>/leftButton");
+        public override void BindPan(InputAction p_pan) => p_pan.AddBinding("<Mouse>/middleButton");
     }
 
     public class InventorNavigation : Navigation
     {
-        public override string OrbitBinding => "<Keyboard>/shift+<Mouse>/middleButton";
-        public override string PanBinding => "<Mouse>/middleButton";
+        public override void BindOrbit(InputAction p_orbit) => BindWithModifier(p_orbit, "<Keyboard>/shift", "<Mouse>/middleButton");
+        public override void BindPan(InputAction p_pan) => p_pan.AddBinding("<Mouse>/middleButton");
         public override float ZoomDirection => -1f;
     }
 
     public class RevitNavigation : Navigation
     {
-        public override string OrbitBinding => "<Keyboard>/shift+<Mouse>/middleButton";
-        public override string PanBinding => "<Mouse>/middleButton";
+        public override void BindOrbit(InputAction p_orbit) => BindWithModifier(p_orbit, "<Keyboard>/shift", "<Mouse>/middleButton");
+        public override void BindPan(InputAction p_pan) => p_pan.AddBinding("<Mouse>/middleButton");
     }
 
     public class SolidworksNavigation : Navigation
     {
-        public override string OrbitBinding => "<Mouse>/middleButton";
-        public override string PanBinding => "<Keyboard>/ctrl+<Mouse>/middleButton";
+        public override void BindOrbit(InputAction p_orbit) => p_orbit.AddBinding("<Mouse>/middleButton");
+        public override void BindPan(InputAction p_pan) => BindWithModifier(p_pan, "<Keyboard>/ctrl", "<Mouse>/middleButton");
         public override float ZoomDirection => -1f;
     }
 
     public class SketchupNavigation : Navigation
     {
-        public override string OrbitBinding => "<Mouse>/middleButton";
-        public override string PanBinding => "<Keyboard>/shift+<Mouse>/middleButton";
+        public override void BindOrbit(InputAction p_orbit) => p_orbit.AddBinding("<Mouse>/middleButton");
+        public override void BindPan(InputAction p_pan) => BindWithModifier(p_pan, "<Keyboard>/shift", "<Mouse>/middleButton");
     }
 
-    /// <summary>The navigation actions: Orbit and Pan (the style's buttons), Look (pointer delta), Zoom (wheel), Arrows.</summary>
+    /// <summary>The navigation actions: Orbit and Pan (the style's buttons), Look (pointer delta), Zoom (wheel), Arrows (a 2DVector of the arrow keys).</summary>
     public class DesktopNavigationControls
     {
         public readonly InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
@@ -80,11 +85,15 @@ namespace Interact.Immersion.DesktopNavigation
         public DesktopNavigationControls(Navigation p_navigation)
         {
             InputActionMap l_map = asset.AddActionMap("DesktopNavigation");
-            Orbit = l_map.AddAction("Orbit", InputActionType.Button, p_navigation.OrbitBinding);
-            Pan = l_map.AddAction("Pan", InputActionType.Button, p_navigation.PanBinding);
+            Orbit = l_map.AddAction("Orbit", InputActionType.Button);
+            Pan = l_map.AddAction("Pan", InputActionType.Button);
+            p_navigation.BindOrbit(Orbit);
+            p_navigation.BindPan(Pan);
             Look = l_map.AddAction("Look", binding: "<Mouse>/delta");
             Zoom = l_map.AddAction("Zoom", binding: "<Mouse>/scroll/y");
-            Arrows = l_map.AddAction("Arrows", binding: "<Keyboard>/arrows");
+            Arrows = l_map.AddAction("Arrows");
+            Arrows.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow")
+                .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
         }
     }
 
@@ -135,12 +144,25 @@ namespace Interact.Immersion.DesktopNavigation
             }
         }
 
-        /// <summary>The style's buttons take over orbit and pan.</summary>
+        /// <summary>The style's bindings take over orbit and pan (their actions disabled while they change).</summary>
         public void SetNavigation(Navigation p_navigation)
         {
             m_navigation = p_navigation;
-            m_desktopNavigationControls.Orbit.ApplyBindingOverride(p_navigation.OrbitBinding);
-            m_desktopNavigationControls.Pan.ApplyBindingOverride(p_navigation.PanBinding);
+            InputAction l_orbit = m_desktopNavigationControls.Orbit, l_pan = m_desktopNavigationControls.Pan;
+            bool l_enabled = l_orbit.enabled;
+            foreach (InputAction l_action in new[] { l_orbit, l_pan })
+            {
+                l_action.Disable();
+                while (l_action.bindings.Count > 0)
+                    l_action.ChangeBinding(0).Erase();
+            }
+            p_navigation.BindOrbit(l_orbit);
+            p_navigation.BindPan(l_pan);
+            if (l_enabled)
+            {
+                l_orbit.Enable();
+                l_pan.Enable();
+            }
         }
 
         public void EnableNavigation()
@@ -244,7 +266,7 @@ namespace Interact.Immersion.DesktopNavigation
             // Both held: the binding with more controls wins (SOLIDWORKS pans with ctrl and the middle
             // button it orbits with; CATIA orbits with the left and middle buttons it pans with).
             bool l_pan = m_desktopNavigationControls.Pan.IsPressed();
-            bool l_panFirst = m_navigation.PanBinding.Split('+').Length > m_navigation.OrbitBinding.Split('+').Length;
+            bool l_panFirst = m_desktopNavigationControls.Pan.bindings.Count > m_desktopNavigationControls.Orbit.bindings.Count;
             SetOrbiting(m_desktopNavigationControls.Orbit.IsPressed() && !(l_pan && l_panFirst));
             SetPanning(!m_orbiting && l_pan);
             Vector2 l_delta = m_desktopNavigationControls.Look.ReadValue<Vector2>();

@@ -1,14 +1,16 @@
 // Stands in for Unity's Input System package (UnityEngine.InputSystem: action assets, maps and actions,
 // binding composites, the UI input module) and XR input (UnityEngine.XR devices and settings,
-// UnityEngine.XR.Management, XR Interaction Toolkit's UI module). An enabled action reads its
-// bindings at the start of each frame from the host's keyboard and mouse (UnityEngine.Input: keys and
-// buttons held or pressed in the frame, the pointer's movement over the frame, the wheel): paths
-// <Keyboard>/alt, ctrl, shift (either side), arrows (a Vector2 from the arrow keys), <Mouse>/
-// leftButton, middleButton (buttons read 1 or 0), <Mouse>/delta or <Pointer>/delta,
-// scroll/y; "modifier+...+control" reads the last control while every modifier
-// before it is held. Of several bindings the largest value counts. It raises started and performed
-// when its value leaves rest, performed when a value changes, canceled when it returns to rest (or
-// the action is disabled). No XR device is ever connected.
+// UnityEngine.XR.Management, XR Interaction Toolkit's UI module). An action's bindings are added
+// (AddBinding, AddCompositeBinding(...).With(part, path)) and erased (ChangeBinding(i).Erase()) as the
+// package takes them. An enabled action reads them at the start of each frame from the host's keyboard
+// and mouse (UnityEngine.Input: keys and buttons held or pressed in the frame, the pointer's movement
+// over the frame, the wheel): paths <Keyboard>/alt, ctrl, shift (either side), upArrow, downArrow,
+// leftArrow, rightArrow, <Mouse>/leftButton, middleButton (buttons read 1 or 0), <Mouse>/delta or
+// <Pointer>/delta, scroll/y; composites OneModifier (its Binding's value while its Modifier is held,
+// the order they were pressed in not checked) and 2DVector (Up/Down/Left/Right buttons, a normalized
+// Vector2); other composites read nothing. Of several bindings the largest value counts. It raises
+// started and performed when its value leaves rest, performed when a value changes, canceled when it
+// returns to rest (or the action is disabled). No XR device is ever connected.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,8 +25,8 @@ namespace UnityEngine.InputSystem
     public sealed partial class InputAction : IDisposable
     {
         object m_Value;
-        internal readonly List<string> m_Bindings = new List<string>();
-        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; if (binding != null) m_Bindings.Add(binding); }
+        internal readonly List<InputBinding> m_Bindings = new List<InputBinding>();
+        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null) { this.name = name; if (binding != null) this.AddBinding(binding); }
         public string name { get; }
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
@@ -34,10 +36,24 @@ namespace UnityEngine.InputSystem
         public void Disable() { enabled = false; InputSystem.s_Enabled.Remove(this); Set(null); phase = InputActionPhase.Disabled; }
         public TValue ReadValue<TValue>() where TValue : struct => m_Value is TValue v ? v : default;
         public bool IsPressed() => m_Value is float f ? f > 0.5f : m_Value is bool b && b;
+        public IReadOnlyList<InputBinding> bindings => m_Bindings;
         public void Dispose() { }
 
-        // The frame's value: the largest of the bindings' values.
-        internal void Update() => Set(m_Bindings.Select(InputSystem.Read).OrderByDescending(InputSystem.Magnitude).FirstOrDefault(v => InputSystem.Magnitude(v) > 0f));
+        // The frame's value: the largest of the bindings' values (a composite's read from its parts).
+        internal void Update() => Set(Enumerable.Range(0, m_Bindings.Count).Where(i => !m_Bindings[i].isPartOfComposite).Select(Read)
+            .OrderByDescending(InputSystem.Magnitude).FirstOrDefault(v => InputSystem.Magnitude(v) > 0f));
+        object Read(int index)
+        {
+            if (!m_Bindings[index].isComposite) return InputSystem.Control(m_Bindings[index].path);
+            var parts = m_Bindings.Skip(index + 1).TakeWhile(b => b.isPartOfComposite).ToList();
+            float Part(string name) => parts.Where(b => b.name == name).Select(b => InputSystem.Magnitude(InputSystem.Control(b.path))).DefaultIfEmpty().Max();
+            switch (m_Bindings[index].path)
+            {
+                case "OneModifier": return Part("Modifier") > 0f ? parts.Where(b => b.name == "Binding").Select(b => InputSystem.Control(b.path)).FirstOrDefault() : null;
+                case "2DVector": return new Vector2(Part("Right") - Part("Left"), Part("Up") - Part("Down")).normalized;
+                default: return null;
+            }
+        }
         void Set(object value)
         {
             if (Equals(value, m_Value)) return;
@@ -62,10 +78,39 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public static partial class InputActionRebindingExtensions
+    // A binding: a control's path, a composite (path its name) or one of the composite's parts after it.
+    public partial struct InputBinding
     {
-        // The action's first binding takes newPath in place of its own.
-        public static void ApplyBindingOverride(this InputAction action, string newPath) { if (action.m_Bindings.Count > 0) action.m_Bindings[0] = newPath; }
+        public string name { get; set; }
+        public string path { get; set; }
+        public bool isComposite { get; set; }
+        public bool isPartOfComposite { get; set; }
+    }
+
+    public static partial class InputActionSetupExtensions
+    {
+        public static BindingSyntax AddBinding(this InputAction action, string path) { action.m_Bindings.Add(new InputBinding { path = path }); return new BindingSyntax(action, action.m_Bindings.Count - 1); }
+        public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite) { action.m_Bindings.Add(new InputBinding { path = composite, isComposite = true }); return new CompositeSyntax(action); }
+        public static BindingSyntax ChangeBinding(this InputAction action, int index) => new BindingSyntax(action, index);
+
+        public partial struct BindingSyntax
+        {
+            readonly InputAction m_Action; readonly int m_Index;
+            internal BindingSyntax(InputAction action, int index) { m_Action = action; m_Index = index; }
+            // Removes the binding, and a composite's parts with it.
+            public void Erase()
+            {
+                var b = m_Action.m_Bindings;
+                int count = b[m_Index].isComposite ? 1 + b.Skip(m_Index + 1).TakeWhile(x => x.isPartOfComposite).Count() : 1;
+                b.RemoveRange(m_Index, count);
+            }
+        }
+        public partial struct CompositeSyntax
+        {
+            readonly InputAction m_Action;
+            internal CompositeSyntax(InputAction action) { m_Action = action; }
+            public CompositeSyntax With(string name, string binding) { m_Action.m_Bindings.Add(new InputBinding { name = name, path = binding, isPartOfComposite = true }); return this; }
+        }
     }
 
     public sealed partial class InputActionMap : IDisposable, IEnumerable<InputAction>
@@ -141,14 +186,8 @@ namespace UnityEngine.InputSystem
         internal static void Update() { foreach (var a in s_Enabled.ToArray()) if (a.enabled) a.Update(); }
 
         internal static float Magnitude(object value) => value is float f ? Math.Abs(f) : value is Vector2 v ? v.magnitude : 0f;
-        // A binding path's value: its last control's, while each control before it (a modifier) is held.
-        internal static object Read(string path)
-        {
-            string[] parts = path.Split('+');
-            for (int i = 0; i < parts.Length - 1; i++) if (Magnitude(Control(parts[i])) == 0f) return null;
-            return Control(parts[parts.Length - 1]);
-        }
-        static object Control(string path)
+        // A control path's value (null for a control the stand-in does not read).
+        internal static object Control(string path)
         {
             string control = path.Substring(path.IndexOf('/') + 1);
             switch (control)
@@ -157,7 +196,10 @@ namespace UnityEngine.InputSystem
                 case "middleButton": return Key(KeyCode.Mouse2);
                 case "delta": return (Vector2)Input.s_Delta;
                 case "scroll/y": return Input.mouseScrollDelta.y;
-                case "arrows": return new Vector2(Key(KeyCode.RightArrow) - Key(KeyCode.LeftArrow), Key(KeyCode.UpArrow) - Key(KeyCode.DownArrow));
+                case "upArrow": return Key(KeyCode.UpArrow);
+                case "downArrow": return Key(KeyCode.DownArrow);
+                case "leftArrow": return Key(KeyCode.LeftArrow);
+                case "rightArrow": return Key(KeyCode.RightArrow);
                 case "alt": return Math.Max(Key(KeyCode.LeftAlt), Key(KeyCode.RightAlt));
                 case "ctrl": return Math.Max(Key(KeyCode.LeftControl), Key(KeyCode.RightControl));
                 case "shift": return Math.Max(Key(KeyCode.LeftShift), Key(KeyCode.RightShift));

@@ -1,5 +1,9 @@
 // Stands in for TextMesh Pro (TMPro): text components, TMP_InputField and TMP_Dropdown with real text,
-// value and event state (Enter in a focused field submits it); nothing is laid out or drawn.
+// value and event state; nothing is laid out or drawn. An input field is focused only as the event
+// system's selected object (its click selects it); deselected or disabled it ends its edit. A focused
+// field types the host's keys pressed in a frame without Ctrl or Alt (letters, capitals with Shift,
+// digits, space; Backspace erases), the first replacing the whole text as focusing selects it all;
+// Enter submits it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -131,19 +135,46 @@ namespace TMPro
             caretPosition = Math.Min(caretPosition, value.Length);
             if (sendCallback) onValueChanged.Invoke(value);
         }
-        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
+        bool m_AllSelected;
+        public void ActivateInputField()
+        {
+            var es = EventSystem.current;
+            if (!IsActive() || !IsInteractable() || es == null) return;
+            if (es.currentSelectedGameObject != gameObject) es.SetSelectedGameObject(gameObject);
+            if (!isFocused) m_AllSelected = isFocused = true;
+        }
         public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); }
         public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); onSelect.Invoke(m_Text); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); onDeselect.Invoke(m_Text); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
+        protected override void OnDisable() { DeactivateInputField(); base.OnDisable(); }
         // Enter (the host's Return or keypad Enter) in the focused field ends the edit, then submits
         // it (a submit handler may focus the field again).
         void Update()
         {
-            if (!isFocused || !(Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) return;
+            if (!isFocused) return;
+            Type();
+            if (!(Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) return;
             DeactivateInputField();
             onSubmit.Invoke(m_Text);
+        }
+        void Type()
+        {
+            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) return;
+            bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (!Input.GetKeyDown(k)) continue;
+                string t = m_AllSelected ? "" : m_Text;
+                if (k >= KeyCode.A && k <= KeyCode.Z) t += shift ? char.ToUpperInvariant((char)k) : (char)k;
+                else if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 || k == KeyCode.Space) t += (char)k;
+                else if (k == KeyCode.Backspace) t = t.Substring(0, Math.Max(0, t.Length - 1));
+                else continue;
+                m_AllSelected = false;
+                text = t;
+                caretPosition = m_Text.Length;
+            }
         }
     }
 

@@ -159,7 +159,6 @@ public static class StudioScenes
         synchronizer.sceneObjects = objects;
         var sceneLoader = loaders.AddComponent<SceneLoader>();
         sceneLoader.pluginSerializers = new List<PluginSerializer>(plugins);
-        sceneLoader.postLoadingCollidersMode = SceneSerializer.PostLoadingCollidersCreationMode.NO_CREATION;
         sceneLoader.sceneObjects = objects;
         loaders.AddComponent<LibraryLoader>().pluginSerializers = new List<PluginSerializer>(plugins);
         loaders.AddComponent<SceneRecorder>().pluginRecorders = new List<PluginSerializer>(plugins);

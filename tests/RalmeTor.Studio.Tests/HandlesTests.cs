@@ -6,9 +6,9 @@ using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
 namespace RalmeTor.Studio.Tests
 {
     /// <summary>
-    /// Issue 57's Studio job: the selected part's handles picked and dragged by the pointer, as
-    /// MouseManager hands a press to RuntimeGizmoManager, in each manipulation mode the Preparation
-    /// menu's buttons switch to; its undo button reverts the move; a press beside the handles orbits.
+    /// The selected part's handles picked and dragged by the pointer, as MouseManager hands a press
+    /// to RuntimeGizmoManager, in each manipulation mode the Preparation menu's buttons switch to;
+    /// its undo button reverts the move and the turn; a press beside the handles orbits.
     /// </summary>
     [Collection("Unity host")]
     public class HandlesTests : StudioStart
@@ -34,6 +34,7 @@ namespace RalmeTor.Studio.Tests
             PointerDrag(OnHandle(Vector3.up), new Vector3(0, 100, 0), 10);
             Assert.True(Quaternion.Angle(Quaternion.Euler(0, 20, 0), cube.rotation) < 0.01f, cube.rotation.eulerAngles.ToString());
             StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
+            Assert.True(Quaternion.Angle(Quaternion.identity, cube.rotation) < 0.01f, cube.rotation.eulerAngles.ToString());
             StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/ScaleButton");
             PointerDrag(OnHandle(Vector3.right), new Vector3(100, 0, 0), 10);
             Assert.Equal(new Vector3(0.5f, 0.1f, 0.1f), cube.localScale);

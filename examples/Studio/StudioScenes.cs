@@ -18,6 +18,8 @@ public static class StudioScenes
 {
     public const string Splash = "Splash";
 
+    static IEnumerable<string> GroupNames => Enum.GetNames(typeof(KinematicsManager.PartType)).Concat(new[] { "ENVIRONMENT", "PLAYER" });
+
     // dataPath is Application.dataPath (Settings.xml goes to dataPath/xde_studio/Settings);
     // resources is the folder holding the Resources assets (XdeStudioProjectSettings.xml).
     public static void Register(string dataPath, string resources)
@@ -43,6 +45,8 @@ public static class StudioScenes
         }));
         Host.RegisterResource("ContactPointArrow", () => Host.Prefab("ContactPointArrow")); // shown at a fail-and-retry's contact
         Host.RegisterResource("Ghost", () => new Material(Shader.Find("Standard")) { name = "Ghost" }); // a keypoint's ghost copy
+        foreach (string group in GroupNames) // 01_Main's collision groups (names are guesses), which a loaded scene's bodies find again by name (ScriptableObjectSerializer.FindOrCreate)
+            Host.RegisterResource(group, () => { var g = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>(); g.name = group; return g; });
         foreach (string sprite in new[] { "angularRange", "angularRange360", "Checkbox", "Checkmark" }) // AngularRangeManager's dial, LogPopup's toggles
             Host.RegisterResource(sprite, () => { var s = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero); s.name = sprite; return s; });
         Host.RegisterScene(Splash, s => BuildSplash());
@@ -93,14 +97,9 @@ public static class StudioScenes
         var objects = new GameObject("SceneObjects");
         var context = new GameObject("SceneContext").AddComponent<Zenject.SceneContext>();
         context.Installers = new Zenject.MonoInstaller[] { context.gameObject.AddComponent<RalmeTor.Core.XdeCoreInstaller>(), context.gameObject.AddComponent<RalmeTor.Robots.RobotsInstaller>(), context.gameObject.AddComponent<RalmeTor.Control.RobotControlInstaller>(), context.gameObject.AddComponent<RalmeTor.Haptic.HapticInstaller>(), context.gameObject.AddComponent<ClientSettingsInstaller>() };
-        // the collision groups (assets; names are guesses): one per KinematicsManager.PartType,
+        // the collision groups (assets, resources: see Register): one per KinematicsManager.PartType,
         // which KinematicsManager.collisionGroups lists by type, then the environment's and the players'
-        var groups = Enum.GetNames(typeof(KinematicsManager.PartType)).Concat(new[] { "ENVIRONMENT", "PLAYER" }).Select(n =>
-        {
-            var group = ScriptableObject.CreateInstance<RalmeTor.Core.Collision.XdeCollisionGroup>();
-            group.name = n;
-            return group;
-        }).ToList();
+        var groups = GroupNames.Select(n => Resources.Load<RalmeTor.Core.Collision.XdeCollisionGroup>(n)).ToList();
         var managers = new GameObject("Managers");
         managers.AddComponent<ObjectManager>().sceneObjects = objects;
         managers.AddComponent<ApplicationSettings>();

@@ -155,7 +155,7 @@ namespace RalmeTor.Core.Tests
             holder.rules.Add(extra);
             holder.IntegrateToRuleSet();
             Assert.Equal(collision_mode.interaction_mode_none, engine.modes[("parts", "hands")]);
-            Assert.Equal(collision_mode.interaction_mode_none, ruleSet.GetMode(0, 2));
+            Assert.Equal(new[] { parts, tools }, ruleSet.rules[0].groups); // the scene's rule stays as it is
 
             ruleSet.RemoveGroups(new List<XdeCollisionGroup> { hands });
             Assert.DoesNotContain("hands", engine.groups);

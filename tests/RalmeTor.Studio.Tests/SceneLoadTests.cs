@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using RalmeTor.Core;
+using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -31,6 +34,51 @@ namespace RalmeTor.Studio.Tests
             var right = Objects.sceneObjects.transform.GetChild(1);
             ClickInView(right.position - new Vector3(0, 0, 0.05f));
             Assert.Same(right, Objects.CurrentTarget);
+        }
+
+        // A fixed floor and a mobile box watched by a collision monitor (box in its first group, floor in its second), saved
+        // and loaded twice: each body keeps its type's group (the scene's own) and its monitor group, no more, and the
+        // monitor lists both; the loaded box set fixed holds the fixed group in place of the mobile one
+        [Fact]
+        public void ALoadedSceneKeepsEachBodysGroupsAndItsCollisionMonitorsGroups()
+        {
+            Start(Mode.PREPARATION);
+            foreach (var (x, type) in new[] { (-1f, KinematicsManager.PartType.FIXED), (1f, KinematicsManager.PartType.MOBILE) })
+            {
+                StudioScenes.Click("GUI/PreparationMenu/SelectionButtons/UnselectButton");
+                Primitive(PrimitiveType.Cube).position = new Vector3(x, 0, 0);
+                Physicalize(type);
+            }
+            var monitors = Open<CollisionMonitorPopup>("PreparationMenu");
+            monitors.OnCreateMonitor();
+            ClickInView(new Vector3(1, 0, -0.05f));
+            monitors.OnAddBodyInFirstGroup();
+            ClickInView(new Vector3(-1, 0, -0.05f));
+            monitors.OnAddBodyInSecondGroup();
+            monitors.ClosePopup();
+            XdeRigidBody[] Bodies() => Objects.sceneObjects.GetComponentsInChildren<XdeRigidBody>();
+            string Groups() => string.Join(" | ", Bodies().Select(b => string.Join(", ", b.collisionGroups.Select(g => g.name).OrderBy(n => n))));
+            string groups = Groups();
+            Assert.Equal("Collision Monitor group2, FIXED | Collision Monitor group1, MOBILE", groups);
+
+            for (int i = 0; i < 2; i++)
+            {
+                var popup = Save(Path.Combine(Dir, "cell.xbf"));
+                StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
+                Load(popup, Path.Combine(Dir, "cell.xbf"));
+                Assert.Equal(groups, Groups());
+                popup.ClosePopup();
+            }
+            var kinematics = Find<KinematicsManager>();
+            Assert.Equal(new[] { kinematics.collisionGroups[(int)KinematicsManager.PartType.FIXED], kinematics.collisionGroups[(int)KinematicsManager.PartType.MOBILE] },
+                Bodies().Select(b => b.collisionGroups.Single(g => !g.name.StartsWith("Collision"))));
+            monitors = Open<CollisionMonitorPopup>("PreparationMenu");
+            Assert.Equal((Bodies()[1].name + "\n", Bodies()[0].name + "\n"), (Text(monitors, "Valid/Targets1Text").text, Text(monitors, "Valid/Targets2Text").text));
+            monitors.ClosePopup();
+
+            ClickInView(new Vector3(1, 0, -0.05f));
+            Physicalize(KinematicsManager.PartType.FIXED);
+            Assert.Equal("Collision Monitor group1, FIXED", Groups().Split('|')[1].Trim());
         }
     }
 }

@@ -86,9 +86,10 @@ namespace RalmeTor.Core.Collision
     }
 
     /// <summary>
-    /// The scene's collision rules (on the XdeScene object): rules[0] holds every group and pair
-    /// of the scene, the additional rules being integrated into it. While the simulation runs,
-    /// changes are sent to the engine.
+    /// The scene's collision rules (on the XdeScene object): rules[0] holds the scene's groups and
+    /// pairs; the additional rules integrated (a collision monitor's) are sent to the engine beside
+    /// it and kept out of rules, whose groups a loaded body drops for its type's group
+    /// (KinematicsManager.CheckRigidBodyLayers). While the simulation runs, changes are sent to the engine.
     /// </summary>
     [AddComponentMenu("XDE/Collision/Xde Collision Rule Set")]
     public class XdeCollisionRuleSet : XdeBehaviour
@@ -96,6 +97,8 @@ namespace RalmeTor.Core.Collision
         [Inject] private UCCollisionRuleSet m_component;
 
         public List<XdeCollisionRule> rules = new List<XdeCollisionRule>();
+
+        internal readonly List<XdeCollisionRule> m_integrated = new List<XdeCollisionRule>();
 
         [Inject]
         private void Register()
@@ -133,36 +136,22 @@ namespace RalmeTor.Core.Collision
             m_component?.Apply();
         }
 
-        /// <summary>Adds the groups and pairs of rule to rules[0] (a pair already there takes rule's mode) and sends them to the engine.</summary>
+        /// <summary>Adds rule (an additional rule; rules[0] stays as it is) to the rules sent with rules[0], and sends them to the engine.</summary>
         public void IntegrateRule(XdeCollisionRule rule)
         {
-            var main = Main;
-            if (rule != null && rule != main)
-            {
-                foreach (var g in rule.groups)
-                    if (g != null && !main.groups.Contains(g))
-                        main.groups.Add(g);
-                foreach (var info in rule.infos)
-                {
-                    if (info == null || info.groupA == null || info.groupB == null)
-                        continue;
-                    var mine = main.infos.Find(x => x.Is(info.groupA, info.groupB));
-                    if (mine == null)
-                        main.infos.Add(new CGInfo { groupA = info.groupA, groupB = info.groupB, mode = info.mode });
-                    else
-                        mine.mode = info.mode;
-                }
-            }
+            if (rule != null && rule != Main && !m_integrated.Contains(rule))
+                m_integrated.Add(rule);
             m_component?.Apply();
         }
 
-        /// <summary>Removes the groups, and every pair they are in, from rules[0] and from the engine.</summary>
+        /// <summary>Removes the groups, and every pair they are in, from rules[0], the integrated rules holding them and the engine.</summary>
         public void RemoveGroups(List<XdeCollisionGroup> groups)
         {
             var main = Main;
             foreach (var g in groups.ToArray())
                 main.groups.Remove(g);
             main.CleanUp(false);
+            m_integrated.RemoveAll(r => r.groups.Exists(groups.Contains));
             m_component?.Apply(groups);
         }
     }
@@ -243,6 +232,13 @@ namespace RalmeTor.Core.Component
             for (int i = 0; i < rule.groups.Count; i++)
                 for (int j = i; j < rule.groups.Count; j++)
                     m_icc.set_interaction(rule.groups[i].name, rule.groups[j].name, m_behaviour.GetMode(i, j));
+            foreach (var added in m_behaviour.m_integrated)
+                for (int i = 0; i < added.groups.Count; i++)
+                {
+                    m_icc.add_group(added.groups[i].name);
+                    for (int j = i; j < added.groups.Count; j++)
+                        m_icc.set_interaction(added.groups[i].name, added.groups[j].name, added.GetInfo(i, j)?.mode ?? collision_mode.interaction_mode_collide);
+                }
             m_sent.Clear();
             Write();
         }

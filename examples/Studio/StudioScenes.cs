@@ -312,6 +312,8 @@ public static class StudioScenes
             Child(progress, "Label").AddComponent<Text>().text = "Simulation";
             progress.AddComponent<XdeStudioProgressDisplayer>();
         }
+        if (mode == Mode.COLLABORATION) // the synchronisation with the primary (players, then the scene), which CollaborationMenu shows while the simulation is stopped
+            Button(modeMenu, "SyncButton", () => modeMenu.GetComponent<CollaborationMenu>().OnSynchronizeClient());
         var modeMenuComponent = (Menu)modeMenu.AddComponent(typeof(Menu).Assembly.GetType("RalmeTor.Studio.UI." + StudioPopups.MenuName(mode)));
         // the menus each one closes (the application menu) or freezes (the main and preparation menus) with its own popups
         menu.otherMenus.AddRange(new Menu[] { main, modeMenuComponent });

@@ -17,7 +17,8 @@ namespace XRTwin.Tests
     /// <summary>
     /// Issue 46's jobs through the main scene and the pointer: a part selected by a click in the
     /// Scene window (or on its hierarchy row) and moved by the move handle, its row named, its
-    /// inspector's header renaming, hiding and deleting it.
+    /// inspector's header renaming, hiding and deleting it; the handles under the editor's pivot
+    /// mode and the camera's navigation.
     /// </summary>
     public class SelectionInspectorTests : IDisposable
     {
@@ -69,11 +70,16 @@ namespace XRTwin.Tests
         /// <summary>
         /// A user's drag in the Scene window: the left button pressed at p_from (the host's button, the
         /// window's pointer-down), the pointer moved to p_to over ten frames (the window's drag), released
-        /// there (the host's button, the window's pointer-up).
+        /// there (the host's button, the window's pointer-up). p_held keys are pressed before the button
+        /// and let go before it.
         /// </summary>
-        internal static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to)
+        internal static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to, params KeyCode[] p_held)
         {
             Host.MousePosition(p_from);
+            foreach (KeyCode l_key in p_held)
+                Host.KeyDown(l_key);
+            if (p_held.Length > 0)
+                Host.Step();
             Host.KeyDown(KeyCode.Mouse0);
             Pointer<IPointerDownHandler>((p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data));
             Host.Step();
@@ -83,6 +89,10 @@ namespace XRTwin.Tests
                 Pointer<IDragHandler>((p_handler, p_data) => p_handler.OnDrag((PointerEventData)p_data));
                 Host.Step();
             }
+            foreach (KeyCode l_key in p_held)
+                Host.KeyUp(l_key);
+            if (p_held.Length > 0)
+                Host.Step();
             Host.KeyUp(KeyCode.Mouse0);
             Pointer<IPointerUpHandler>((p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data));
             Host.Step();
@@ -133,6 +143,55 @@ namespace XRTwin.Tests
             DragInTheSceneWindow(l_middle + new Vector3(-20, 20, 0), l_middle + new Vector3(20, -20, 0));
             Assert.Equal(l_turned, l_right.rotation);
             Assert.Equal(new[] { l_left.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+        }
+
+        /// <summary>
+        /// The handles under the editor's pivot mode and the camera's navigation: a point cloud far from
+        /// its transform (its points around (150.5, 0.5, 4.5), the recentring declined), selected from
+        /// its row and panned into view, has its handle at its points' centre; an Alt+left drag on the
+        /// handle's axis (Alt let go before the button) turns the camera only, the cloud staying where
+        /// it was and selected; a drag there moves it, kept after the reopen.
+        /// </summary>
+        [Fact]
+        public void AFarPointCloudsHandleStandsAtItsCentreWhereAnAltDragOnlyOrbitsAndADragMovesItKeptAfterReopen()
+        {
+            string l_file = Path.Combine(Path.GetTempPath(), "xrtwin-far-" + Guid.NewGuid().ToString("N") + ".xyz");
+            File.WriteAllLines(l_file, Enumerable.Range(0, 8).Select(p_corner => $"{150 + p_corner % 2} {p_corner / 2 % 2} {4 + p_corner / 4} 255 0 0"));
+            m_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_file);
+            SceneJobTests.RunUntil(() => Model.Entities.OfType<PointCloudEntity>().Any() && !UnityEngine.Object.FindObjectsOfType<ProgressDialog>().Any());
+            m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Cancel();
+            Transform l_cloud = Model.Entities.OfType<PointCloudEntity>().Single().ScenePart.transform;
+            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_cloud.gameObject).gameObject);
+            SceneJobTests.EnterSceneWindow();
+            // Middle-button drags to the left until the cloud is in the view's middle.
+            Vector3 l_centre = new Vector3(150.5f, 0.5f, 4.5f);
+            for (int l_drags = 0; Screen(l_centre).x > UnityEngine.Screen.width / 2; l_drags++)
+            {
+                Assert.True(l_drags < 20, "the view pans");
+                Host.MousePosition(new Vector3(1500, 500, 0));
+                Host.Step();
+                Host.KeyDown(KeyCode.Mouse2);
+                for (int l_i = 1; l_i <= 10 && Screen(l_centre).x > UnityEngine.Screen.width / 2; l_i++)
+                {
+                    Host.MousePosition(new Vector3(1500 - 100 * l_i, 500, 0));
+                    Host.Step();
+                }
+                Host.KeyUp(KeyCode.Mouse2);
+                Host.Step();
+            }
+
+            Transform l_camera = m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            Quaternion l_view = l_camera.rotation;
+            DragInTheSceneWindow(Screen(l_centre + Vector3.right), Screen(l_centre + 2 * Vector3.right), KeyCode.LeftAlt);
+            Assert.True(Quaternion.Angle(l_view, l_camera.rotation) > 5f);
+            Assert.Equal(Vector3.zero, l_cloud.position);
+            Assert.Equal(new[] { l_cloud.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+            DragInTheSceneWindow(Screen(l_centre + Vector3.right), Screen(l_centre + 2 * Vector3.right));
+            SceneJobTests.SaveAndReopen(m_scene);
+            Host.Step();
+
+            PointCloudEntity l_reopened = Model.Entities.OfType<PointCloudEntity>().Single();
+            Assert.True(Vector3.Distance(l_centre + Vector3.right, l_reopened.TransformHandler.GetBounds(l_reopened).center) < 0.05f, l_reopened.ScenePart.transform.position.ToString());
         }
 
         [Fact]

@@ -59,8 +59,13 @@ namespace GARTATRO.RuntimeEditor
             if (Editor != null)
                 Editor.Selection.SelectionChanged += OnSelectionChanged;
             BoxSelectionInput input = GetComponentInChildren<BoxSelectionInput>(true);
+            BoxSelection box = GetComponentInChildren<BoxSelection>(true);
             if (input != null && input.SelectGO == null)
-                input.SelectGO = p_add => SelectInBox(input.SelectionRect, p_add);
+                input.SelectGO = p_add =>
+                {
+                    if (box == null || box.IsSelecting)
+                        SelectInBox(input.SelectionRect, p_add);
+                };
         }
 
         private void OnDisable()
@@ -110,7 +115,11 @@ namespace GARTATRO.RuntimeEditor
         }
     }
 
-    /// <summary>The rubber-band rectangle of a box selection, from where the pointer went down.</summary>
+    /// <summary>
+    /// The rubber-band rectangle of a box selection, from where the pointer went down. None begins
+    /// while the camera is navigated (the editor's Tools.IsViewing), and one begun by the press
+    /// that starts a navigation (an Alt+left orbit) is dropped: it selects nothing.
+    /// </summary>
     public class BoxSelection : MonoBehaviour
     {
         private Vector2 m_start;
@@ -131,7 +140,13 @@ namespace GARTATRO.RuntimeEditor
         public void BeginSelect()
         {
             m_start = Input.mousePosition;
-            IsSelecting = true;
+            IsSelecting = !Editor.Tools.IsViewing;
+        }
+
+        private void Update()
+        {
+            if (IsSelecting && Editor.Tools.IsViewing)
+                IsSelecting = false;
         }
 
         public void EndSelect() => IsSelecting = false;

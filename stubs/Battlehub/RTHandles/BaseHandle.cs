@@ -1,14 +1,19 @@
 // Stand-in for Battlehub.RTHandles' transform handles (Battlehub Runtime Editor): BaseHandle, the
-// base of the position, rotation and scale handles. No handle is drawn: an axis of a handle is the
-// segment from its first target along the world's x, y or z, HandleLength times the camera's
-// distance long, projected with the camera of the window the handle sits in. A shown handle whose
-// tool is the editor's current one acts on the host's left button pressed over that window: within
-// PickPixels of a projected axis (away from the target's point where they meet) it picks the
-// nearest and begins a drag (BeginDrag; the handle is the editor's active tool until the drop);
-// elsewhere it does nothing. Each frame the button is held, the pointer's motion projected on that
-// axis (in handle lengths) moves, turns or scales every target along it (Drag); the release ends
-// the drag (Drop).
+// base of the position, rotation and scale handles. No handle is drawn: a handle stands where the
+// editor's pivot mode puts it (Pivot: its first target's position; Center: the centre of its
+// targets' bounds, those of the renderers under each, a target without one counting as its
+// position; Custom: the editor's CustomPivotPosition); an axis of a handle is the segment from that
+// point along the world's x, y or z, HandleLength times the camera's distance long, projected with
+// the camera of the window the handle sits in. A shown handle whose tool is the editor's current
+// one acts on the host's left button pressed over that window, unless the camera is being
+// navigated (the editor's Tools.IsViewing): within PickPixels of a projected axis (away from the
+// handle's point where they meet) it picks the nearest and begins a drag (BeginDrag; the handle is
+// the editor's active tool until the drop); elsewhere it does nothing. Each frame the button is
+// held and the camera is not navigated, the pointer's motion projected on that axis (in handle
+// lengths) moves, turns or scales every target along it (Drag); the release ends the drag (Drop).
+// The handle acts after the frame's updates (LateUpdate), so it sees the navigation of the frame.
 using System;
+using System.Linq;
 using Battlehub.RTCommon;
 using UnityEngine;
 using UnityEngine.Events;
@@ -39,7 +44,7 @@ namespace Battlehub.RTHandles
         /// <summary>Moves, turns or scales p_target by p_lengths handle lengths (p_length metres each) along the world axis p_axis.</summary>
         protected abstract void Apply(Transform p_target, Vector3 p_axis, float p_lengths, float p_length);
 
-        private void Update()
+        private void LateUpdate()
         {
             IRTE editor = IOC.Resolve<IRTE>();
             RuntimeWindow window = GetComponentInParent<RuntimeWindow>();
@@ -47,7 +52,7 @@ namespace Battlehub.RTHandles
                 return;
             if (!IsDragging)
             {
-                if (!Input.GetMouseButtonDown(0) || !window.IsPointerOver || editor.Tools.Current != Tool || (m_axis = Pick(window.Camera)) < 0)
+                if (!Input.GetMouseButtonDown(0) || editor.Tools.IsViewing || !window.IsPointerOver || editor.Tools.Current != Tool || (m_axis = Pick(window.Camera)) < 0)
                     return;
                 IsDragging = true;
                 editor.Tools.ActiveTool = this;
@@ -58,7 +63,7 @@ namespace Battlehub.RTHandles
             {
                 Vector2 motion = Input.mousePosition - m_pointer, axis = ScreenAxis(window.Camera, m_axis, out float length);
                 m_pointer = Input.mousePosition;
-                if (motion == Vector2.zero)
+                if (motion == Vector2.zero || editor.Tools.IsViewing)
                     return;
                 foreach (Transform target in Targets)
                     Apply(target, s_axes[m_axis], Vector2.Dot(motion, axis) / axis.sqrMagnitude, length);
@@ -78,13 +83,13 @@ namespace Battlehub.RTHandles
         {
             int picked = -1;
             float nearest = PickPixels;
-            Vector2 start = p_camera.WorldToScreenPoint(Targets[0].position), pointer = Input.mousePosition;
+            Vector2 start = p_camera.WorldToScreenPoint(Pivot), pointer = Input.mousePosition;
             for (int i = 0; i < s_axes.Length; i++)
             {
                 Vector2 handle = ScreenAxis(p_camera, i, out _);
                 float along = Mathf.Clamp01(Vector2.Dot(pointer - start, handle) / handle.sqrMagnitude);
                 float distance = Vector2.Distance(pointer, start + handle * along);
-                // Near the target's point (or an axis seen end-on) the axes are not told apart: none.
+                // Near the handle's point (or an axis seen end-on) the axes are not told apart: none.
                 if (distance <= nearest && along * handle.magnitude >= PickPixels)
                 {
                     nearest = distance;
@@ -94,10 +99,32 @@ namespace Battlehub.RTHandles
             return picked;
         }
 
-        /// <summary>Axis p_index's segment on screen, from the first target's point; p_length its length in metres.</summary>
+        /// <summary>Where the handle stands under the editor's pivot mode.</summary>
+        private Vector3 Pivot
+        {
+            get
+            {
+                RuntimeTools tools = IOC.Resolve<IRTE>().Tools;
+                if (tools.PivotMode == RuntimePivotMode.Custom)
+                    return tools.CustomPivotPosition;
+                if (tools.PivotMode == RuntimePivotMode.Pivot)
+                    return Targets[0].position;
+                Bounds[] parts = Targets.SelectMany(t =>
+                {
+                    Renderer[] renderers = t.GetComponentsInChildren<Renderer>();
+                    return renderers.Length > 0 ? renderers.Select(r => r.bounds) : new[] { new Bounds(t.position, Vector3.zero) };
+                }).ToArray();
+                Bounds bounds = parts[0];
+                foreach (Bounds part in parts)
+                    bounds.Encapsulate(part);
+                return bounds.center;
+            }
+        }
+
+        /// <summary>Axis p_index's segment on screen, from the handle's point; p_length its length in metres.</summary>
         private Vector2 ScreenAxis(Camera p_camera, int p_index, out float p_length)
         {
-            Vector3 origin = Targets[0].position;
+            Vector3 origin = Pivot;
             p_length = HandleLength * Vector3.Distance(p_camera.transform.position, origin);
             return (Vector2)p_camera.WorldToScreenPoint(origin + s_axes[p_index] * p_length) - (Vector2)p_camera.WorldToScreenPoint(origin);
         }

@@ -1,7 +1,7 @@
 // XRTwin's own code, missing from the first commit: the scenario builder's controller. It opens
 // the scenario dialog ("scenario" command) and its step dialogs, creates the assembly steps the
 // dialogs ask for (through RalmeTor's ScenarioManager) and applies the dialog's edits to the
-// scene's scenario; it also prepares and resets the scenarios around a simulation.
+// scene's scenario; it also starts the scenarios when a simulation starts and stops them after it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -96,7 +96,7 @@ namespace XRTwin.Physics.UI
                 l_scenario = m_scenarioManager.GetRelevantScenarios().First();
             }
             foreach (IAsbMedia l_media in ScenarioManager.GetScenarioSeries(l_scenario).SelectMany(p_serie => p_serie).OfType<IAsbMedia>().Where(p_media => p_media.SceneEntity == null))
-                l_media.Init(m_application, m_application.DataModel.GetEntityById(l_media.ScenePart));
+                BindMedia(l_media);
             ScenarioDialog l_dialog = m_application.WindowManager.CreateDialogWindow(SCENARIO_CMD).GetDialogContent<ScenarioDialog>().First();
             l_dialog.Application = m_application;
             l_dialog.ScenarioController = this;
@@ -239,9 +239,33 @@ namespace XRTwin.Physics.UI
             return new List<XdeAsbKeypoint>();
         }
 
-        public Task SetCurrentStateAsInitStateAsync() => m_scenarioManager.SetCurrentStateAsInitStateAsync();
+        /// <summary>
+        /// On entering SIMULATION: the scene's state stored as the initial one, the media steps bound to
+        /// their media (which records how each is shown) and their media hidden, then the scenarios
+        /// reset and started, as the Studio's ObjectManager does.
+        /// </summary>
+        public async Task SetCurrentStateAsInitStateAsync()
+        {
+            await m_scenarioManager.SetCurrentStateAsInitStateAsync();
+            List<IAsbMedia> l_media = MediaSteps();
+            l_media.ForEach(BindMedia);
+            l_media.ForEach(p_media => p_media.Disable());
+            await m_scenarioManager.ResetAllAssemblyScenarios();
+            m_scenarioManager.InitAllAssemblyScenarios();
+        }
 
-        public Task ResetAllAssemblyScenarios() => m_scenarioManager.ResetAllAssemblyScenarios();
+        /// <summary>On leaving SIMULATION: the scenarios reset and stopped (no step runs outside SIMULATION), every media as it was.</summary>
+        public async Task ResetAllAssemblyScenarios()
+        {
+            await m_scenarioManager.ResetAllAssemblyScenarios();
+            ScenarioManager.ClearAllAssemblyScenarios();
+            MediaSteps().ForEach(p_media => p_media.SetAtInitialState());
+        }
+
+        private List<IAsbMedia> MediaSteps() => m_scenarioManager.GetRelevantScenarios().SelectMany(p_scenario => p_scenario.steps).OfType<IAsbMedia>().ToList();
+
+        /// <summary>The step bound to its media, a loaded step by its entity id.</summary>
+        private void BindMedia(IAsbMedia p_media) => p_media.Init(m_application, p_media.SceneEntity ?? m_application.DataModel.GetEntityById(p_media.ScenePart));
 
         private static Transform CreateGhost(Transform p_part)
         {

@@ -16,9 +16,9 @@ using XRTwin.Example;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 50's jobs in the hierarchy window, through the main scene and the pointer: a row's
+    /// Jobs in the hierarchy window, through the main scene and the pointer: a row's
     /// expander, rows dragged to reparent (a merged part's refused), the search field and the entity filters, and the window
-    /// made the active one by a press over it. Issue 55's: a mobile part's joint following its row's drag, Ctrl and Shift
+    /// made the active one by a press over it; a mobile part's joint following its row's drag, Ctrl and Shift
     /// clicks, a filter tag's close button and the tree's controls off while the filter panel is open.
     /// </summary>
     public class HierarchyTests : IDisposable

@@ -16,7 +16,7 @@ using static XRTwin.Tests.SceneJobTests;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 30: the "import" command of the main scene's ResourceController, from the file the
+    /// Importing files: the "import" command of the main scene's ResourceController, from the file the
     /// dialog returns: a loader of its extension copies it into the project's assets and its
     /// manager makes the entity, any other file goes through CadImporter and ModelImporter; the
     /// entity is saved with "savescene" and comes back when the project opens again.

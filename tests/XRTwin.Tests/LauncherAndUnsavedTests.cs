@@ -13,9 +13,9 @@ using XRTwin.UI.Inspector;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 51's launcher and unsaved-state jobs: the launcher panel's edits kept in the project's
+    /// The launcher and unsaved-state jobs: the launcher panel's edits kept in the project's
     /// metadata (and an empty folder not listed), a part added, renamed or deleted marking the
-    /// project unsaved in the top bar, a save marking it saved. Issue 55's: the list showing an edited
+    /// project unsaved in the top bar, a save marking it saved; the list showing an edited
     /// name at once, and each other change the data model reports marking the project unsaved.
     /// </summary>
     public class LauncherAndUnsavedTests : IDisposable

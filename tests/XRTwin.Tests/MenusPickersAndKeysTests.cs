@@ -18,7 +18,7 @@ using XRTwin.Example;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 47's jobs through the main scene, the pointer and the keys: an entity's context menu
+    /// Menus, pickers and keys through the main scene, the pointer and the keys: an entity's context menu
     /// (Move origin), a feature copied and pasted, the inspector's object and colour pickers, a
     /// tool's hint, the launcher's project list and panel, Ctrl+S, and the desktop manipulator.
     /// </summary>

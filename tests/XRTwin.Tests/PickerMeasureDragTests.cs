@@ -13,7 +13,7 @@ using XRTwin.Example;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 51's jobs through the main scene and the pointer: the physics panel's parent picker, the
+    /// Picker, measure and drag jobs through the main scene and the pointer: the physics panel's parent picker, the
     /// measure's first click and the object picker whatever its wake order (the desktop drag of a fixed
     /// part in SIMULATION: MenusPickersAndKeysTests).
     /// </summary>

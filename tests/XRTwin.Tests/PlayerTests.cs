@@ -15,7 +15,7 @@ using XRTwin.PlayerDevice;
 
 namespace XRTwin.Tests
 {
-    /// <summary>Issue 20's player and device jobs, through PlayerEntityManager, PlayerEntity and DeviceController.</summary>
+    /// <summary>The player and device jobs, through PlayerEntityManager, PlayerEntity and DeviceController.</summary>
     public class PlayerTests
     {
         private static PlayerEntity CreatePlayer(DataModel p_model, GameObject p_object)

@@ -18,10 +18,10 @@ using static XRTwin.Tests.SceneJobTests;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 29 through the main scene: a top-level group combined then uncombined gives its parts
+    /// Reopen and service jobs through the main scene: a top-level group combined then uncombined gives its parts
     /// back; web-service
     /// features: a reader kept on reopen, a sensor posting to the web service and a reader
-    /// taking its value from it in SIMULATION. Issue 37: a missing replay refused from the
+    /// taking its value from it in SIMULATION; a missing replay refused from the
     /// launcher, the environment chosen replacing the current one.
     /// </summary>
     public class ReopenAndServicesTests : IDisposable

@@ -19,7 +19,7 @@ using XRTwin.Example;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 29's jobs through the main scene XRTwinScenes builds: every command a first-commit
+    /// Jobs through the main scene XRTwinScenes builds: every command a first-commit
     /// controller registers reaches its handler, the dialogs opened by name, physics kept by a
     /// project reopened and reaching the engine in SIMULATION, a recording of the simulation
     /// replayed in REPORTING from the launcher. Its helpers start, open and save as the other

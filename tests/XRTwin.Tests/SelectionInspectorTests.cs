@@ -15,7 +15,7 @@ using XRTwin.UI.Inspector;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 46's jobs through the main scene and the pointer: a part selected by a click in the
+    /// Selection and inspector jobs through the main scene and the pointer: a part selected by a click in the
     /// Scene window (or on its hierarchy row) and moved by the move handle, its row named, its
     /// inspector's header renaming, hiding and deleting it; the handles under the editor's pivot
     /// mode and the camera's navigation.

@@ -11,7 +11,7 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class LibraryPartTests : StudioStart
     {
-        // LibraryLoaderPopup.OnFileSave / OnFileLoad -> LibraryLoader.SaveLibraryPart / LoadLibraryPart, target = the selected object
+        // LibraryLoaderPopup's save and load buttons -> LibraryLoader.SaveLibraryPart / LoadLibraryPart, target = the selected object
         [Fact]
         public void SavedPartReplacesTheSelectedTargetAtItsPlace()
         {
@@ -31,14 +31,16 @@ namespace RalmeTor.Studio.Tests
             loader.scenePath = Path.Combine(Dir, "wheel.xbf"); // the save dialog's answer
             bool? saved = null;
             loader.SavingEnded += ok => saved = ok;
-            popup.OnFileSave();
+            Click(popup, "LoaderIdle/SaveButton");
             Assert.True(Until(() => saved.HasValue) && saved.Value);
             Assert.Equal("LoaderFinished", Panel());
 
             objects.SelectTarget(slot);
             int postLoaded = 0;
             loader.PostLoadingEnded += () => postLoaded++;
-            popup.OnFileLoad();
+            Click(popup, "CloseButton"); // opened again, it shows its idle panel
+            Open<LibraryLoaderPopup>("MainMenu");
+            Click(popup, "LoaderIdle/LoadButton");
             Assert.True(Until(() => postLoaded > 0));
             Host.Step();
 
@@ -49,7 +51,7 @@ namespace RalmeTor.Studio.Tests
             Assert.StartsWith("Cube", loaded.name);
             Assert.True(Vector3.Distance(new Vector3(5, 0, 0), loaded.position) < 1e-4f, "at " + loaded.position);
             Assert.Equal(new Vector3(0, 1, 0), loaded.Find("Capsule").localPosition);
-            popup.ClosePopup();
+            Click(popup, "CloseButton");
             popup = Open<LibraryLoaderPopup>("MainMenu");
             Assert.Equal("LoaderIdle", Panel());
         }

@@ -215,12 +215,13 @@ namespace RalmeTor.Studio.Tests
             Assert.All(others, b => Assert.True(b.enabled));
 
             Primitive("Cube", Vector3.zero);
+            Physicalize(KinematicsManager.PartType.HINGE); // its parent panel shown
             var kinematics = Open<KinematicsPopup>("PreparationMenu");
             Assert.True(popup.IsOpen); // the main menu's loader, open beside it
-            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
+            Click(kinematics, "Parent/ParentIdle/ChooseButton"); // the parent is picked
             var unselect = GameObject.Find("GUI/PreparationMenu/SelectionButtons/UnselectButton").GetComponent<Button>();
             Assert.Equal((false, false, false, true, false), (others[0].enabled, others[1].enabled, others[2].enabled, unselect.enabled, popup.IsOpen));
-            kinematics.OnSwitchSelectionModeAndCancel(0);
+            Click(kinematics, "Parent/ParentChoose/CancelButton");
             Assert.All(others, b => Assert.True(b.enabled));
         }
     }

@@ -16,7 +16,7 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class ModePanelsTests : StudioStart
     {
-        // TrajectoryPopup: OnAddTrajectoryRecorder on the selected part in Preparation, its line's width and colour set
+        // TrajectoryPopup: its add button on the selected part in Preparation, its line's width and colour typed
         // (OnSetTrajWidth, OnSetTrajColor); under the Simulation menu its record panel's Start and Stop (TrajectoryManager),
         // the line drawn through the recorded positions, then Export to the file the browse dialog gives
         [Fact]
@@ -26,28 +26,26 @@ namespace RalmeTor.Studio.Tests
             var part = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
             var popup = Open<TrajectoryPopup>("PreparationMenu");
-            popup.OnAddTrajectoryRecorder();
-            Field(popup, "Valid/Trajectory/Width").text = "0.05";
-            popup.OnSetTrajWidth();
+            Click(popup, "None/AddButton");
+            Type(popup, "Valid/Trajectory/Width", "0.05");
             foreach (var (channel, value) in new[] { ("R", "0"), ("G", "51"), ("B", "255"), ("A", "255") })
-                Field(popup, "Valid/Trajectory/Color" + channel).text = value;
-            popup.OnSetTrajColor();
+                Type(popup, "Valid/Trajectory/Color" + channel, value);
             var line = part.GetComponent<LineRenderer>();
             Assert.Equal(0.05f, line.startWidth);
             Assert.Equal(new Color(0, 0.2f, 1, 1), line.sharedMaterial.color);
-            popup.ClosePopup();
+            Click(popup, "CloseButton");
             StartSimulation();
 
             popup = Open<TrajectoryPopup>("SimulationMenu");
             Assert.True(popup.transform.Find("Valid/Trajectory/Record/StartRecordButton").gameObject.activeSelf);
             int logs = Debug.Logs.Count;
-            popup.OnStartRecording();
+            Click(popup, "Valid/Trajectory/Record/StartRecordButton");
             Drag(part, 20, 0.1f);
-            popup.OnStopRecording();
+            Click(popup, "Valid/Trajectory/Record/StopRecordButton");
             Drag(part, 5, -1f); // after Stop: not recorded
             string file = Path.Combine(Dir, "part.csv");
             part.GetComponent<TrajectoryData>().exportFile = file; // the browse dialog's answer
-            popup.OnExportTrajectory();
+            Click(popup, "Valid/Trajectory/ExportButton");
 
             Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
             var rows = Rows(file);
@@ -61,13 +59,13 @@ namespace RalmeTor.Studio.Tests
         static GameObject Player()
         {
             var players = Open<PlayerPopup>("PreparationMenu");
-            players.OnCreatePlayer(0);
+            Click(players, "Player1/PlayerNone/CreateButton");
             Host.Step();
-            players.ClosePopup();
+            Click(players, "CloseButton");
             return Find<PlayerManager>().Player(0);
         }
 
-        // PlayerTrajectoryPopup: a recorder on the player's head and right palm (OnCreateRecorder) in Preparation; under the
+        // PlayerTrajectoryPopup: a recorder on the player's head and right palm (its create buttons) in Preparation; under the
         // Simulation menu its record panel's Start and Stop (PlayerTrajectoryManager), then Export to the files the browse
         // dialog gives (one per node: the chosen name, the node's parent and name)
         [Fact]
@@ -76,22 +74,22 @@ namespace RalmeTor.Studio.Tests
             Start(Mode.PREPARATION);
             var player = Player();
             var popup = Open<PlayerTrajectoryPopup>("PreparationMenu");
-            popup.OnCreateRecorder(0);
-            popup.OnCreateRecorder(1);
+            Click(popup, "Valid/Create/CreateButton1");
+            Click(popup, "Valid/Create/CreateButton2");
             Assert.False(popup.transform.Find("Valid/Create/CreateButton1").gameObject.activeSelf);
-            popup.ClosePopup();
+            Click(popup, "CloseButton");
             StartSimulation();
 
             popup = Open<PlayerTrajectoryPopup>("SimulationMenu");
             Assert.True(popup.transform.Find("Valid/Trajectory/Record/StartRecordButton").gameObject.activeSelf);
             int logs = Debug.Logs.Count;
-            popup.OnStartRecording();
+            Click(popup, "Valid/Trajectory/Record/StartRecordButton");
             Drag(player.transform.Find("Devices/HeadPos"), 20, 0.1f);
-            popup.OnStopRecording();
+            Click(popup, "Valid/Trajectory/Record/StopRecordButton");
             Drag(player.transform.Find("Devices/HeadPos"), 5, -1f);
             foreach (var recorder in player.GetComponentsInChildren<TrajectoryRecorder>()) // the browse dialog's answer, run.csv
                 recorder.data.exportFile = Path.Combine(Dir, "run_" + recorder.transform.parent.name + "_" + recorder.name + ".csv");
-            popup.OnExportTrajectory();
+            Click(popup, "Valid/Trajectory/ExportButton");
 
             Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
             var head = Rows(Path.Combine(Dir, "run_Devices_HeadPos.csv"));
@@ -101,9 +99,9 @@ namespace RalmeTor.Studio.Tests
         }
 
         // PlayerCalibrationPopup: its Mode dropdown switched to FRAME (one world node: its frame panel) and back to POINTS
-        // (OnSetCalibToolMode), three parts picked as the calibration points (OnSetWorldNodeToCurrentTarget) in Preparation;
-        // under the Simulation menu the player's tool enabled, the VR rig's tracker laid on each part in turn
-        // (OnNewCalibrationPoint), then Calibrate: the rig moves so that the tracker's points meet the parts
+        // (OnSetCalibToolMode), three parts set as the calibration points (their set buttons) in Preparation; under the
+        // Simulation menu the player's tool enabled, the VR rig's tracker laid on each part in turn (the new point button),
+        // then Calibrate: the rig moves so that the tracker's points meet the parts
         [Fact]
         public void PlayerCalibrationTakesItsPointsAndCalibratesTheRigInSimulation()
         {
@@ -117,26 +115,24 @@ namespace RalmeTor.Studio.Tests
                 return part;
             }).ToArray();
             var popup = Open<PlayerCalibrationPopup>("PreparationMenu");
-            var mode = popup.transform.Find("Valid/ModePanel/Mode").GetComponent<UnityEngine.UI.Dropdown>();
             var frame = popup.transform.Find("Valid/Frame").gameObject;
             foreach (var calibration in new[] { RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode.FRAME, RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode.POINTS })
             {
-                mode.value = (int)calibration;
-                popup.OnSetCalibToolMode();
+                Pick(popup, "Valid/ModePanel/Mode", (int)calibration);
                 Assert.Equal(calibration == RalmeTor.Core.Utils.XdeCalibrationTool.CalibrationMode.FRAME, frame.activeSelf);
             }
             for (int i = 0; i < 3; i++)
             {
                 Find<ObjectManager>().SelectTarget(parts[i]);
-                popup.OnSetWorldNodeToCurrentTarget(i);
+                Click(popup, "Valid/Points/Prepa/SetButton" + (i + 1));
             }
             Assert.Equal(parts[2].name, Text(popup, "Valid/Points/Prepa/WorldNodeName3").text);
-            popup.ClosePopup();
+            Click(popup, "CloseButton");
             StartSimulation();
 
             popup = Open<PlayerCalibrationPopup>("SimulationMenu");
             Assert.True(popup.transform.Find("Valid/Points/Simu").gameObject.activeSelf);
-            popup.OnEnableCalibrationTool();
+            Click(popup, "Valid/EnableButton");
             var rig = player.transform.Find("Devices/HTCVive");
             var tracker = rig.Find("Tracker");
             var offset = new Vector3(0.5f, 0, -0.25f); // the tracking space is turned and off the scene's
@@ -145,17 +141,18 @@ namespace RalmeTor.Studio.Tests
             {
                 tracker.localPosition = Quaternion.Inverse(turn) * (part.position - offset);
                 Host.Step();
-                popup.OnNewCalibrationPoint();
+                Click(popup, "Valid/Points/Simu/NewPointButton");
             }
             Assert.Equal("3", Text(popup, "Valid/Points/Simu/CalibPointId").text);
-            popup.OnCalibrate();
+            Click(popup, "Valid/CalibrateButton");
 
             Assert.True((rig.position - offset).magnitude < 1e-4f, "rig at " + rig.position);
             Assert.True(Quaternion.Angle(turn, rig.rotation) < 0.01f, "rig turned " + rig.rotation.eulerAngles);
         }
 
-        // ManipulationPopup: a custom velocity provider manipulator created in Preparation (OnCreateManipulator), its target
-        // picked (the part, in secondary selection), then a keyboard manipulator (its panel showing its keys); under the
+        // ManipulationPopup: a custom velocity provider manipulator created in Preparation (its create button), its target
+        // picked (the part, in secondary selection), then, on the empty slot past it, a keyboard manipulator (its panel
+        // showing its keys); under the
         // Simulation menu the first one's attach/detach panel: Detach and Attach
         // (ManipulatorManager) let go of the part's body in the engine and take it again; the typed velocity reaches the engine,
         // and so does the keyboard manipulator's (its one velocity provider) while the right arrow key is held
@@ -167,15 +164,16 @@ namespace RalmeTor.Studio.Tests
             var part = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
             var popup = Open<ManipulationPopup>("PreparationMenu");
-            popup.OnCreateManipulator((int)ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM);
-            popup.OnSwitchSelectionModeAndConfirm(7); // MANIPULATION: the target is picked
+            Click(popup, "Manipulator/None/CustomVelocityProviderButton");
+            Click(popup, "Manipulator/Valid/Target/Idle/ChooseButton"); // the target is picked
             objects.SelectTarget(part);
-            popup.OnSwitchSelectionModeAndConfirm(0);
+            Click(popup, "Manipulator/Valid/Target/Choose/ConfirmButton");
             Assert.Equal(part.name, Text(popup, "Manipulator/Valid/Target/Name").text);
-            popup.OnCreateManipulator((int)ManipulatorManager.MANIPULATOR_TYPE.KEYBOARD_VBM);
+            Click(popup, "Manipulator/ScrollUpButton");
+            Click(popup, "Manipulator/None/KeyboardButton");
             Assert.Equal("2", Text(popup, "Manipulator/Valid/Count").text);
             Assert.Equal("UpArrow PageUp", Field(popup, "Manipulator/Valid/Keyboard/Inputs/Up").text + " " + Field(popup, "Manipulator/Valid/Keyboard/Inputs/Front").text);
-            popup.ClosePopup();
+            Click(popup, "CloseButton");
             StartSimulation();
 
             popup = Open<ManipulationPopup>("SimulationMenu");
@@ -184,12 +182,11 @@ namespace RalmeTor.Studio.Tests
             var client = manipulator.Component.ClientComponent;
             Assert.Same(part.GetComponent<XdeRigidBody>().Component.ClientComponent, client.p_body);
             Assert.True(client.attached); // attach at start-up, the popup's default
-            popup.OnDetachManipulator();
+            Click(popup, "Manipulator/Valid/AttachDetach/DetachButton");
             Assert.True(Until(() => !client.attached));
-            popup.OnAttachManipulator();
+            Click(popup, "Manipulator/Valid/AttachDetach/AttachButton");
             Assert.True(Until(() => client.attached));
-            Field(popup, "Manipulator/Valid/VelocityProvider/Inputs/Linear/ValueX").text = "0.25"; // the velocity that drives the part
-            popup.OnChangeCVPVelocity();
+            Type(popup, "Manipulator/Valid/VelocityProvider/Inputs/Linear/ValueX", "0.25"); // the velocity that drives the part
             Assert.True(Until(() => client.device_velocity.linearVelocity.x == 0.25f));
             var keys = objects.sceneObjects.GetComponentInChildren<XdeCustomKeyboard>();
             Assert.Same(Assert.Single(keys.GetComponents<XdeVelocityProvider>()), keys.velocityProvider);
@@ -199,10 +196,11 @@ namespace RalmeTor.Studio.Tests
             Host.KeyUp(KeyCode.RightArrow);
         }
 
-        // CameraPopup: three additional cameras created in Preparation (OnCreateCamera), named, the first two with their window
-        // off (Active); entering Simulation opens the third one's window (CameraOpenGLGenerator, the stereo shaders under the
-        // player's StreamingAssets/XDE); under the Simulation menu the popup steps through the simulation's cameras
-        // (OnChangeCurrentIncr/Decr), each shown with its settings, and does not step away from the one whose window is open
+        // CameraPopup: three additional cameras created in Preparation (its create button, on the empty slot past the last),
+        // named, the first two with their window off (Active); entering Simulation opens the third one's window
+        // (CameraOpenGLGenerator, the stereo shaders under the player's StreamingAssets/XDE); under the Simulation menu the
+        // popup steps through the simulation's cameras (its + and - buttons), each shown with its settings, and does not step
+        // away from the one whose window is open
         [Fact]
         public void CameraPopupStepsThroughTheSimulationsCameras()
         {
@@ -210,13 +208,13 @@ namespace RalmeTor.Studio.Tests
             var popup = Open<CameraPopup>("PreparationMenu");
             foreach (string name in new[] { "Front", "Top", "Side" })
             {
-                popup.OnCreateCamera();
-                Field(popup, "Cameras/Valid/Name/Value").text = name;
-                popup.OnChangeName();
-                popup.transform.Find("Cameras/Valid/Active").GetComponent<UnityEngine.UI.Toggle>().isOn = name == "Side";
-                popup.OnChangeActivation();
+                if (name != "Front") Click(popup, "Cameras/IncrButton");
+                Click(popup, "Cameras/None/CreateButton");
+                Type(popup, "Cameras/Valid/Name/Value", name);
+                if (popup.transform.Find("Cameras/Valid/Active").GetComponent<UnityEngine.UI.Toggle>().isOn != (name == "Side"))
+                    Click(popup, "Cameras/Valid/Active");
             }
-            popup.ClosePopup();
+            Click(popup, "CloseButton");
             int logs = Debug.Logs.Count;
             StartSimulation();
             Assert.Equal("XDE/Stereo", Assert.Single(Object.FindObjectsOfType<XdeStereo.XdeZMQOpenGlWindow>()).shaderPath);
@@ -224,22 +222,22 @@ namespace RalmeTor.Studio.Tests
             popup = Open<CameraPopup>("SimulationMenu");
             string Shown() => Text(popup, "Cameras/Id").text + " " + Field(popup, "Cameras/Valid/Name/Value").text;
             Assert.Equal("1 Front", Shown());
-            popup.OnChangeCurrentIncr();
+            Click(popup, "Cameras/IncrButton");
             Assert.Equal("2 Top", Shown());
-            popup.OnChangeCurrentDecr();
+            Click(popup, "Cameras/DecrButton");
             Assert.Equal("1 Front", Shown());
-            popup.OnChangeCurrentIncr();
-            popup.OnChangeCurrentIncr();
+            Click(popup, "Cameras/IncrButton");
+            Click(popup, "Cameras/IncrButton");
             Assert.Equal("3 Side", Shown());
-            popup.OnChangeCurrentIncr(); // the last camera: no empty slot in Simulation
+            Click(popup, "Cameras/IncrButton"); // the last camera: no empty slot in Simulation
             Assert.Equal("3 Side", Shown());
-            popup.OnChangeCurrentDecr(); // its window is open
+            Click(popup, "Cameras/DecrButton"); // its window is open
             Assert.Equal("3 Side", Shown());
             Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
         }
 
-        // SafetyZonePopup: a zone on the cell (OnCreateSensor), its first level (OnAddSensorLevel: an area above the cell),
-        // the robot part its target (OnBeginChooseTarget/OnAddTarget); DistancePopup: a monitor (OnCreateMonitor, DistanceManager
+        // SafetyZonePopup: a zone on the cell (its create button), its first level (its add button: an area above the cell),
+        // the robot part its target (its choose and add buttons); DistancePopup: a monitor (its create button, DistanceManager
         // adds its DistanceDisplayer) between the robot part and the cell. In Simulation the part is recorded (RecordPopup) while
         // dragged into the area; the Simulation menu's popups show the level's collision and the distance outside the area and,
         // once the record has ended and freed the menus it froze, inside (the zone's popup, left open, empties as the part
@@ -261,22 +259,22 @@ namespace RalmeTor.Studio.Tests
             ClickInView(cell.position);
             int logs = Debug.Logs.Count;
             var zone = Open<SafetyZonePopup>("PreparationMenu");
-            zone.OnCreateSensor();
-            zone.OnAddSensorLevel(0);
-            zone.OnBeginChooseTarget();
+            Click(zone, "None/CreateButton");
+            Click(zone, "Valid/Prepa/AddLevel1");
+            Click(zone, "Valid/SafetyTarget/SafetyTargetIdle/ChooseButton");
             objects.SelectTarget(robot);
-            zone.OnAddTarget();
+            Click(zone, "Valid/SafetyTarget/SafetyTargetChoose/AddButton");
             Assert.Equal(robot.name, Text(zone, "Valid/Prepa/CollidersText").text.Trim());
-            zone.ClosePopup();
+            Click(zone, "CloseButton");
             var distance = Open<DistancePopup>("PreparationMenu");
-            distance.OnCreateMonitor();
+            Click(distance, "None/CreateButton");
             objects.SelectTarget(robot);
-            distance.OnAddBodyInFirstGroup();
+            Click(distance, "Valid/Target/Valid/AddTargets1Button");
             objects.SelectTarget(cell);
-            distance.OnAddBodyInSecondGroup();
+            Click(distance, "Valid/Target/Valid/AddTargets2Button");
             Host.Step(3);
             Assert.Equal(2, objects.sceneObjects.GetComponentInChildren<DistanceDisplayer>().GetComponent<LineRenderer>().positionCount);
-            distance.ClosePopup();
+            Click(distance, "CloseButton");
             objects.UnselectTarget();
             StartSimulation();
 
@@ -294,12 +292,13 @@ namespace RalmeTor.Studio.Tests
             }
             Assert.Equal(" 3000", Shown("SimulationMenu")); // outside the area, 3 m from the cell
             var record = Open<RecordPopup>("MainMenu");
-            record.OnStartRecording(); // the menus frozen, their popups closed, while it records
+            Click(record, "RecorderIdle/RecordButton"); // the menus frozen, their popups closed, while it records
             Assert.True(Until(() => recorder.IsRecording, 100));
             for (int i = 1; i <= 30; i++) { robot.position = new Vector3(3 - i * 0.1f, 0.05f, 0); Host.Step(); } // into the area (0.5 m wide, 0.05 m above the cell)
+            Host.Step(5); // at rest there, the record's last frames
             bool loaded = false;
             recorder.ReplayLoaded += () => loaded = true;
-            record.OnStopRecording();
+            Click(record, "RecorderRecord/StopButton");
             Assert.True(Until(() => loaded && !recorder.IsRecording, 500));
             Assert.Equal(robot.name + " 50", Shown("SimulationMenu"));
             robot.position = new Vector3(3, 0.05f, 0); // out of the area again, the zone's popup open
@@ -316,15 +315,14 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Until(() => loaded, 500));
             var slider = replay.transform.Find("ReplaySlider").GetComponent<UnityEngine.UI.Slider>();
             // the frame chosen with the slider: moved from the start frame (at the start frame it starts nothing), a replay starts
-            // paused at the last frame (the menus frozen), then goes to frame; stopped, it ends there and the menus are free again
+            // paused at the frame it is moved to (the menus frozen), then it is moved to frame; stopped, the replay ends there and
+            // the menus are free again
             string ShownAt(int frame)
             {
-                slider.value = slider.maxValue;
-                replay.OnGoToFrame();
+                Slide(replay, "ReplaySlider", 1);
                 Assert.True(Until(() => recorder.IsReplaying, 100));
-                slider.value = frame;
-                replay.OnGoToFrame();
-                replay.OnStopReplay();
+                Slide(replay, "ReplaySlider", frame);
+                Click(replay, "ReplayerPause/StopButton");
                 Assert.True(Until(() => !recorder.IsReplaying, 500));
                 return Shown("ReportMenu");
             }
@@ -335,7 +333,7 @@ namespace RalmeTor.Studio.Tests
 
         // CollisionMonitorPopup and RobotMonitorPopup: two monitors of each made and named in Preparation (a part watched by each
         // collision monitor; the robot monitors rooted on the parts); under the Report menu each popup browses its monitors
-        // (OnNextMonitor/OnPreviousMonitor, no empty slot past the last), showing each one's name (and the robot's root; the
+        // (its next and previous buttons, no empty slot past the last), showing each one's name (and the robot's root; the
         // collision monitor lists the contacts a replay gives: none, the engine stand-in computes none)
         [Fact]
         public void CollisionAndRobotMonitorsAreBrowsedInReporting()
@@ -346,22 +344,20 @@ namespace RalmeTor.Studio.Tests
             var collision = Open<CollisionMonitorPopup>("PreparationMenu");
             foreach (var (name, seen) in watched)
             {
-                collision.OnNextMonitor(); // the empty slot past the last monitor
-                collision.OnCreateMonitor();
+                Click(collision, "NextButton"); // the empty slot past the last monitor
+                Click(collision, "None/CreateButton");
                 ClickInView(seen);
-                collision.OnAddBodyInFirstGroup();
-                Field(collision, "Valid/MonitorName").text = name;
-                collision.OnSetMonitorName();
+                Click(collision, "Valid/Target/Valid/AddTargets1Button");
+                Type(collision, "Valid/MonitorName", name);
             }
             var robot = Open<RobotMonitorPopup>("PreparationMenu"); // closes the collision popup
             foreach (var (name, seen) in watched)
             {
                 ClickInView(seen);
-                robot.OnNextMonitor();
-                robot.OnAddMonitor();
-                robot.OnSetRoot();
-                Field(robot, "Valid/MonitorName").text = name;
-                robot.OnSetMonitorName();
+                Click(robot, "NextButton");
+                Click(robot, "None/AddButton");
+                Click(robot, "Valid/Prepa/SetRootButton");
+                Type(robot, "Valid/MonitorName", name);
             }
             StudioScenes.Click("GUI/ApplicationMenu/ReportingButton");
             Assert.True(Until(() => GameObject.Find("GUI/ReportMenu") != null));
@@ -379,10 +375,10 @@ namespace RalmeTor.Studio.Tests
             }
             collision = Open<CollisionMonitorPopup>("ReportMenu");
             string Collision() => Text(collision, "MonitorId").text + "/" + Text(collision, "Valid/MonitorCount").text + " " + Field(collision, "Valid/MonitorName").text;
-            Assert.Equal(new[] { "1/2 Base watch", "2/2 Arm watch", "2/2 Arm watch", "1/2 Base watch" }, Browse(Collision, collision.OnNextMonitor, collision.OnPreviousMonitor));
+            Assert.Equal(new[] { "1/2 Base watch", "2/2 Arm watch", "2/2 Arm watch", "1/2 Base watch" }, Browse(Collision, () => Click(collision, "NextButton"), () => Click(collision, "PreviousButton")));
             robot = Open<RobotMonitorPopup>("ReportMenu");
             string Robot() => Text(robot, "MonitorId").text + "/" + Text(robot, "Valid/MonitorCount").text + " " + Field(robot, "Valid/MonitorName").text + ": " + Text(robot, "Valid/RootName").text;
-            Assert.Equal(new[] { "1/2 Base watch: " + part.name, "2/2 Arm watch: " + arm.name, "2/2 Arm watch: " + arm.name, "1/2 Base watch: " + part.name }, Browse(Robot, robot.OnNextMonitor, robot.OnPreviousMonitor));
+            Assert.Equal(new[] { "1/2 Base watch: " + part.name, "2/2 Arm watch: " + arm.name, "2/2 Arm watch: " + arm.name, "1/2 Base watch: " + part.name }, Browse(Robot, () => Click(robot, "NextButton"), () => Click(robot, "PreviousButton")));
         }
 
         /// <summary>The time and x columns of a trajectory file's rows.</summary>

@@ -14,7 +14,7 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class PartDynamicsAndAssemblyStepsTests : StudioStart
     {
-        // RigidBodyPopup's mass, then its compute button (OnComputeDynamicParameters -> XdeRigidBody.ComputeDynamicParametersAsync):
+        // RigidBodyPopup's mass typed, then its compute button (OnComputeDynamicParameters -> XdeRigidBody.ComputeDynamicParametersAsync):
         // the PrimitivesPopup cube (scale 0.1: 0.1 m sides) of 3.5 kg has moments m (a² + a²) / 12 = 0.00583
         [Fact]
         public void ComputedMomentsOfAPrimitiveAreInMetres()
@@ -23,9 +23,8 @@ namespace RalmeTor.Studio.Tests
             Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
             var popup = Open<RigidBodyPopup>("PreparationMenu");
-            Field(popup, "Valid/Mass/MassValue").text = "3.5";
-            popup.OnSetMassValue();
-            popup.OnComputeDynamicParameters();
+            Type(popup, "Valid/Mass/MassValue", "3.5");
+            Click(popup, "Valid/ComputeParamsButton");
             Host.Step();
 
             foreach (string axis in new[] { "X", "Y", "Z" })
@@ -43,43 +42,44 @@ namespace RalmeTor.Studio.Tests
             var slot = Primitive(PrimitiveType.Cube);
             slot.position = new Vector3(1, 0, 0);
             var placing = Open<AssemblyPlacingPopup>("PreparationMenu");
-            placing.OnCreateKeypoint();
+            Click(placing, "Keypoints/CreateButton");
             Find<ObjectManager>().UnselectTarget();
             var peg = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
             peg.position = new Vector3(0, 0.5f, 0);
             placing = Open<AssemblyPlacingPopup>("PreparationMenu");
-            placing.OnCreatePlacing();
-            placing.OnAddInterestPoint(0);
-            placing.OnAddKeypoint(0);
-            placing.ClosePopup();
+            Click(placing, "Placing/PlacingNone/CreateButton");
+            Click(placing, "InterestPoints/Point1/AddButton");
+            Click(placing, "Keypoints/Point1/AddButton");
+            Click(placing, "CloseButton");
             var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
-            preparation.OnAddScenario();
-            preparation.OnAddAssemblyStep(0);
-            preparation.ClosePopup();
+            Click(preparation, "Scenario/ScenarioNone/AddButton");
+            Click(preparation, "AvailableSteps/UnusedStep1/AddButton");
+            Click(preparation, "CloseButton");
 
             StartSimulation();
             var popup = Open<AssemblySimulationPopup>("SimulationMenu");
-            popup.OnAssemblyNextStep();
+            Click(popup, "ScenarioValid/NextStepButton");
             Host.Step(2);
             Assert.Equal(new Vector3(1, 0, 0), peg.position);
             var listener = Open<ScenarioListenerPopup>("SimulationMenu");
             string file = Path.Combine(Dir, "heard.xml");
             Find<ScenarioListener>().xmlFile = file; // the browse dialog's answer
-            listener.OnFileSave();
+            Click(listener, "SaveButton");
             var steps = XDocument.Load(file).Descendants("Steps").Single();
             Assert.Equal("1", steps.Attribute("count").Value);
             Assert.Equal("SceneObjects/" + peg.name, steps.Descendants("StepInterestPoint").Single().Value);
             Assert.Equal("SceneObjects/" + slot.name, steps.Descendants("StepKeypoint").Single().Value);
-            popup.OnAssemblyResetScenario();
+            popup = Open<AssemblySimulationPopup>("SimulationMenu"); // the listener's popup closed it
+            Click(popup, "ScenarioValid/ResetButton");
             Host.Step(2);
             Assert.Equal(new Vector3(0, 0.5f, 0), peg.position);
 
-            popup.OnAssemblyNextStep();
+            Click(popup, "ScenarioValid/NextStepButton");
             Host.Step(2);
             Assert.Equal(new Vector3(1, 0, 0), peg.position);
-            Field(popup, "ScenarioValid/PreviousStep/NbStepBack").text = "1";
-            popup.OnAssemblyPreviousStep();
+            Type(popup, "ScenarioValid/PreviousStep/NbStepBack", "1");
+            Click(popup, "ScenarioValid/PreviousStep/PreviousStepButton");
             Host.Step(2);
             Assert.Equal(new Vector3(0, 0.5f, 0), peg.position);
         }

@@ -18,7 +18,27 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class PopupJobsTests : StudioStart
     {
-        // CheckerPopup OnCheckScene -> CheckerManager.CheckScene, a row per message (a hinge axis typed in KinematicsPopup that
+        // TransformPopup: the x typed in its position field, the field left -> ObjectManager.PositionCurrentTarget; its +X button
+        // steps x by the gizmo's threshold; its Local and Global buttons switch the gizmo's space (RuntimeGizmoManager)
+        [Fact]
+        public void TransformPopupMovesThePartByItsFieldAndStepAndSwitchesTheSpace()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            var gizmos = Find<RuntimeGizmoManager>();
+            var popup = Open<TransformPopup>("PreparationMenu");
+
+            Type(popup, "Container/Position/ValueX", "2.5");
+            Assert.Equal(2.5f, part.position.x);
+            Click(popup, "Container/Position/IncrX");
+            Assert.Equal(2.5f + gizmos.GizmoTranslationThreshold, part.position.x, 5);
+            Click(popup, "Container/Type/Local");
+            Assert.False(gizmos.IsGizmoGlobal);
+            Click(popup, "Container/Type/Global");
+            Assert.True(gizmos.IsGizmoGlobal);
+        }
+
+        // CheckerPopup's check button -> CheckerManager.CheckScene, a row per message (a hinge axis typed in KinematicsPopup that
         // is not a unit vector: a warning); a row's select button -> ObjectManager.SelectTarget
         [Fact]
         public void CheckerPopupListsTheSceneMessagesAndSelectsTheirPart()
@@ -27,24 +47,23 @@ namespace RalmeTor.Studio.Tests
             var objects = Find<ObjectManager>();
             Primitive(PrimitiveType.Cube);
             var kinematics = Open<KinematicsPopup>("PreparationMenu");
-            kinematics.OnPhysicalizeCurrentObject((int)KinematicsManager.PartType.HINGE);
+            Click(kinematics, "Physicalize/PhysicalizeHingeButton");
             foreach (var (field, value) in new[] { ("AxisXValue", "0"), ("AxisYValue", "0"), ("AxisZValue", "2") })
-                Field(kinematics, "JointAxis/" + field).text = value;
-            kinematics.OnSetAxis();
-            kinematics.ClosePopup();
+                Type(kinematics, "JointAxis/" + field, value);
+            Click(kinematics, "CloseButton");
             objects.UnselectTarget();
             var popup = Open<CheckerPopup>("PreparationMenu");
 
-            popup.OnCheckScene();
+            Click(popup, "Valid/CheckButton");
 
             var row = Assert.Single(popup.GetComponentsInChildren<CheckerPopupForwarder>());
             Assert.Equal("Cube has a non unit axis vector", row.transform.Find("Message").GetComponent<Text>().text);
             Assert.True(row.transform.Find("Level/Warning").gameObject.activeSelf);
-            row.OnSelectTarget();
+            Click(row, "Button");
             Assert.Equal("Cube", objects.CurrentTarget.name);
         }
 
-        // RobotBuilderPopup: the typed name, OnCreateRobot -> RobotManager.CreateRobot(selected body, name);
+        // RobotBuilderPopup: the typed name, its create button -> RobotManager.CreateRobot(selected body, name);
         // the root's parent holds other components (the scene objects): a new object takes the root's place
         [Fact]
         public void RobotBuilderPopupBuildsARobotOfTheSelectedJointTree()
@@ -52,9 +71,9 @@ namespace RalmeTor.Studio.Tests
             Start(Mode.PREPARATION);
             var (part, arm) = HingedParts();
             var popup = Open<RobotBuilderPopup>("PreparationMenu");
-            popup.transform.Find("Container/RobotNone/CreateRobot/Name").GetComponent<InputField>().text = "Arm robot";
+            Type(popup, "Container/RobotNone/CreateRobot/Name", "Arm robot");
 
-            popup.OnCreateRobot();
+            Click(popup, "Container/RobotNone/CreateRobot/CreateButton");
 
             Transform robot = RobotManager.GetRobot(arm);
             Assert.Equal("Arm robot", robot.name);
@@ -63,18 +82,15 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { "Cube", "Cylinder" }, popup.GetComponentsInChildren<RobotBuilderJointForwarder>().Select(r => r.transform.Find("Name").GetComponent<Text>().text));
         }
 
-        /// <summary>The torque row of body in RobotMonitorPopup's Torques panel, its value typed and sent (RobotMonitorTorqueLabel.OnSetTorqueValue).</summary>
-        static void TypeTorque(RobotMonitorPopup popup, Transform body, string value)
-        {
-            var row = popup.GetComponentsInChildren<RobotMonitorTorqueLabel>(true).Single(r => r.name == body.name);
-            Field(row, "Value").text = value;
-            row.OnSetTorqueValue();
-        }
+        /// <summary>The torque row of body in RobotMonitorPopup's Torques panel, its value typed (RobotMonitorTorqueLabel.OnSetTorqueValue).</summary>
+        static void TypeTorque(RobotMonitorPopup popup, Transform body, string value) =>
+            Type(popup.GetComponentsInChildren<RobotMonitorTorqueLabel>(true).Single(r => r.name == body.name), "Value", value);
 
-        // RobotMonitorPopup in Preparation: OnAddMonitor, OnSetRoot (the model takes the bodies jointed from the root), a torque
-        // row's limit -> ControlManager (the joint's XdeUnitJointAdditionalParameters); the simulation's start gives the monitor
-        // and its model their engine clients; in Simulation OnStartExport/OnWriteLine/OnStopExport -> ControlManager, a line of
-        // the monitor's values per write while exporting; back in Preparation the limit of the monitor the simulation registered is edited
+        // RobotMonitorPopup in Preparation: its add button, its root's set button (the model takes the bodies jointed from the
+        // root), a torque row's limit -> ControlManager (the joint's XdeUnitJointAdditionalParameters); the simulation's start
+        // gives the monitor and its model their engine clients; in Simulation its export's start, write and stop buttons ->
+        // ControlManager, a line of the monitor's values per write while exporting; back in Preparation the limit of the
+        // monitor the simulation registered is edited
         [Fact]
         public void RobotMonitorKeepsTorqueLimitsAndExportsItsValuesToCsv()
         {
@@ -83,14 +99,14 @@ namespace RalmeTor.Studio.Tests
             var objects = Find<ObjectManager>();
             var control = Find<ControlManager>();
             var popup = Open<RobotMonitorPopup>("PreparationMenu");
-            popup.OnAddMonitor();
+            Click(popup, "None/AddButton");
             ClickInView(part.position);
-            popup.OnSetRoot();
+            Click(popup, "Valid/Prepa/SetRootButton");
             var monitor = objects.sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
             var bodies = new[] { part.GetComponent<XdeRigidBody>(), arm.GetComponent<XdeRigidBody>() };
             Assert.Equal(bodies, monitor.model.bodies);
-            popup.OnShowTorques();
-            popup.OnShowTorques(); // Main -> Pressure -> Torques
+            Click(popup, "Valid/ShowTorquesButton");
+            Click(popup, "Valid/ShowTorquesButton"); // Main -> Pressure -> Torques
 
             TypeTorque(popup, arm, "12.5");
             Assert.Equal(new[] { 0, 12.5 }, control.GetRobotMonitorMaxTorques(monitor));
@@ -104,14 +120,14 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(bodies.Select(b => b.Component.ClientComponent), model.p_bodies);
             string file = Path.Combine(Dir, "monitor.csv");
             control.SetRobotMonitorExportFile(monitor, file); // the file dialog's answer
-            popup.OnStartExport();
+            Click(popup, "Valid/Simu/IsNotExporting/StartExportButton");
             Assert.True(Until(() => control.IsRobotMonitorExporting(monitor)));
-            popup.OnWriteLine();
+            Click(popup, "Valid/Simu/WriteLineButton");
             // read beside the export's background append (File.ReadAllLines would lock the writer out)
             Func<string> text = () => { using (var r = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd(); };
             Assert.True(Until(() => text().Count(ch => ch == '\n') == 2));
-            popup.OnStopExport();
-            popup.OnWriteLine();
+            Click(popup, "Valid/Simu/IsExporting/StopExportButton");
+            Click(popup, "Valid/Simu/WriteLineButton");
             Host.Step(3);
             string[] lines = text().TrimEnd('\n').Split('\n');
             Assert.Equal(2, lines.Length);
@@ -123,14 +139,14 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Until(() => GameObject.Find("GUI/PreparationMenu") != null));
             Assert.NotNull(monitor.UnityComponent);
             popup = Open<RobotMonitorPopup>("PreparationMenu");
-            popup.OnShowTorques();
-            popup.OnShowTorques();
+            Click(popup, "Valid/ShowTorquesButton");
+            Click(popup, "Valid/ShowTorquesButton");
             TypeTorque(popup, arm, "20");
             Assert.Equal(new[] { 0, 20.0 }, control.GetRobotMonitorMaxTorques(monitor));
         }
 
         // AdvancedOptionsPopup in Simulation: the typed thresholds (millimetres, degrees) reach the scene's gizmo
-        // (RuntimeGizmoManager) in metres; the targets panel and OnHideTargets -> ScenarioManager.ShowTargets
+        // (RuntimeGizmoManager) in metres; the targets panel's hide button -> ScenarioManager.ShowTargets
         [Fact]
         public void AdvancedOptionsSetTheGizmoThresholdsAndHideTheTargetsOfAssembly()
         {
@@ -140,14 +156,12 @@ namespace RalmeTor.Studio.Tests
             var popup = Open<AdvancedOptionsPopup>("SimulationMenu");
             var gizmo = Find<RuntimeGizmos.TransformGizmo>();
 
-            Field(popup, "TranslationThresholdValue").text = "5";
-            popup.OnChangeTranslationThreshold();
-            Field(popup, "RotationThresholdValue").text = "15";
-            popup.OnChangeRotationThreshold();
+            Type(popup, "TranslationThresholdValue", "5");
+            Type(popup, "RotationThresholdValue", "15");
             Assert.Equal((0.005f, 15f), (gizmo.moveThreshold, gizmo.rotateThreshold));
 
             Assert.True(popup.transform.Find("ShowTargets").gameObject.activeSelf);
-            popup.OnHideTargets();
+            Click(popup, "ShowTargets/HideButton");
             Assert.False(outline.enabled);
         }
 
@@ -162,17 +176,13 @@ namespace RalmeTor.Studio.Tests
             var popup = Open<LayersPopup>("PreparationMenu");
             var cell = popup.GetComponentsInChildren<LayerPairForwarder>().Single(f => f.transform.Find("TypeToggle") != null && f.layerI == 2 && f.layerJ == 1);
             Assert.Equal(("FIXED", "MOBILE"), (rules.rules[0].groups[2].name, rules.rules[0].groups[1].name));
-            var toggle = cell.transform.Find("TypeToggle").GetComponent<Toggle>();
 
-            toggle.isOn = false;
-            cell.OnCheckLayerInteraction(false);
+            Click(cell, "TypeToggle");
             Assert.Equal(xde_types.core.collision_mode.interaction_mode_interfere, rules.GetMode(2, 1));
-            toggle.isOn = false;
-            cell.OnCheckLayerInteraction(false);
+            Click(cell, "TypeToggle");
             Assert.Equal(xde_types.core.collision_mode.interaction_mode_none, rules.GetMode(2, 1));
 
-            Field(popup, "ArrowSize/Value").text = "0.2";
-            popup.OnSetArrowScale();
+            Type(popup, "ArrowSize/Value", "0.2");
             Assert.Equal(0.2f, Find<PhysicsEngineSettings>().ContactArrowSize);
         }
 
@@ -189,14 +199,14 @@ namespace RalmeTor.Studio.Tests
                 var legend = Open<HelpPopup>("MainMenu").transform.Find("Container");
                 Assert.Equal(buttons, Enumerable.Range(0, legend.childCount).Select(i => legend.GetChild(i).name));
                 Assert.Equal("Primitives Popup Button", legend.Find("PrimitivesPopupButton/Text").GetComponent<Text>().text);
-                legend.GetComponentInParent<HelpPopup>().ClosePopup();
+                Click(legend.GetComponentInParent<HelpPopup>(), "CloseButton");
             }
         }
 
-        // EnvironmentPopup shows an icon per template and OnSwitchEnvironment -> EnvironmentManager
-        // replaces the environment under the scene objects; TrackerPopup (Collaboration) OnCreateTracker
-        // -> TrackerManager adds the ViveTracker resource, its SensorType set to lighthouse (OnSetTrackerType: its sensor id
-        // shown); PlayerPopup OnCreatePlayer -> PlayerManager instantiates the template
+        // EnvironmentPopup shows an icon per template and an icon's click -> EnvironmentManager
+        // replaces the environment under the scene objects; TrackerPopup's (Collaboration) create button
+        // -> TrackerManager adds the ViveTracker resource, its SensorType picked lighthouse (its sensor id
+        // shown); PlayerPopup's create button -> PlayerManager instantiates the template
         [Fact]
         public void EnvironmentTrackerAndPlayerAreCreatedFromTheirPopups()
         {
@@ -204,12 +214,12 @@ namespace RalmeTor.Studio.Tests
             var objects = Find<ObjectManager>();
             var environments = Open<EnvironmentPopup>("MainMenu");
             Assert.True(Enumerable.Range(1, 5).All(i => environments.transform.Find("Env" + i).gameObject.activeSelf));
-            environments.OnSwitchEnvironment(2);
+            Click(environments, "Env3"); // the third template
             Assert.Equal(2, Assert.Single(objects.sceneObjects.GetComponentsInChildren<EnvironmentSingleton>()).TemplateId);
 
             var players = Find<PlayerManager>();
             var playerPopup = Open<PlayerPopup>("PreparationMenu");
-            playerPopup.OnCreatePlayer(0);
+            Click(playerPopup, "Player1/PlayerNone/CreateButton");
             Host.Step();
             Assert.True(players.PlayerIsCreated(0));
             Assert.True(playerPopup.transform.Find("Player1/PlayerValid").gameObject.activeSelf);
@@ -217,11 +227,10 @@ namespace RalmeTor.Studio.Tests
             StudioScenes.Click("GUI/ApplicationMenu/CollaborationButton");
             Host.Step(2);
             var tracker = Open<TrackerPopup>("CollaborationMenu");
-            tracker.OnCreateTracker();
+            Click(tracker, "CreateTrackerButton");
             Assert.True(TrackerManager.IsTrackerValid(objects.CurrentTarget));
             Assert.Same(objects.sceneObjects.transform, objects.CurrentTarget.parent);
-            tracker.transform.Find("Tracker/TrackerValid/SensorType").GetComponent<Dropdown>().value = (int)xde_types.openvr_device.lighthouse;
-            tracker.OnSetTrackerType();
+            Pick(tracker, "Tracker/TrackerValid/SensorType", (int)xde_types.openvr_device.lighthouse);
             Assert.Equal(xde_types.openvr_device.lighthouse, objects.CurrentTarget.GetComponent<Core.XdeOpenVRDevice>().type);
             Assert.True(tracker.transform.Find("Tracker/TrackerValid/SensorId").gameObject.activeSelf);
         }

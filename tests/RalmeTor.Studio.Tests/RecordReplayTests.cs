@@ -11,8 +11,9 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class RecordReplayTests : StudioStart
     {
-        // RecordPopup.OnStartRecording -> SceneRecorder.RecordScene, OnStopRecording -> StopCurrentOperation;
-        // ReplayPopup (its file dialog loads the replay) and its slider -> OnGoToFrame -> GoToFrame
+        // RecordPopup's record button -> SceneRecorder.RecordScene, its stop button -> StopCurrentOperation;
+        // ReplayPopup (its file dialog loads the replay): its play button replays it, its stop button stops it; its slider moved
+        // -> OnGoToFrame -> GoToFrame
         [Fact]
         public void RecordedMotionOfAPhysicalPartIsReplayedAtAChosenFrame()
         {
@@ -25,13 +26,13 @@ namespace RalmeTor.Studio.Tests
             var recorder = Find<SceneRecorder>();
             var record = Open<RecordPopup>("MainMenu");
             recorder.recordPath = Path.Combine(Dir, "run.xrf"); // the dialog's answer
-            record.OnStartRecording();
+            Click(record, "RecorderIdle/RecordButton");
             Assert.True(Until(() => recorder.IsRecording, 100));
             // the part dragged along x (the stand-in engine moves nothing by itself)
             for (int i = 1; i <= 60; i++) { part.position = new Vector3(i * 0.05f, 0, 0); Host.Step(); }
             bool loaded = false;
             recorder.ReplayLoaded += () => loaded = true;
-            record.OnStopRecording();
+            Click(record, "RecorderRecord/StopButton");
             Assert.True(Until(() => loaded && !recorder.IsRecording, 500));
             Assert.True(File.Exists(recorder.recordPath));
             part.position = new Vector3(-5, 0, 0);
@@ -40,16 +41,18 @@ namespace RalmeTor.Studio.Tests
             loaded = false;
             recorder.LoadReplayScene(); // ReplayPopup.OnReplayFileBrowse, the dialog answering the same file
             Assert.True(Until(() => loaded, 500));
+            Click(replay, "ReplayerIdle/PlayButton");
+            Assert.True(Until(() => recorder.IsReplaying && part.position.x > 0, 100), "x: " + part.position.x);
+            Click(replay, "ReplayerReplay/StopButton");
+            Assert.True(Until(() => !recorder.IsReplaying, 500));
             var slider = replay.transform.Find("ReplaySlider").GetComponent<UnityEngine.UI.Slider>();
             Assert.True(recorder.FrameCount > 2, "frames: " + recorder.FrameCount);
             Assert.Equal(recorder.FrameCount - 1, slider.maxValue);
-            slider.value = slider.maxValue;
-            replay.OnGoToFrame();
+            Slide(replay, "ReplaySlider", slider.maxValue);
             Assert.True(Until(() => recorder.IsReplaying, 100));
             Host.Step();
             Assert.True(part.position.x > 2.5f, "x: " + part.position.x);
-            slider.value = 0;
-            replay.OnGoToFrame();
+            Slide(replay, "ReplaySlider", 0);
             Host.Step();
             Assert.True(part.position.x < 0.1f, "x: " + part.position.x);
         }

@@ -36,15 +36,14 @@ namespace RalmeTor.Studio.Tests
             Primitive(PrimitiveType.Cylinder).localPosition = new Vector3(1, 0, 0);
             Physicalize(KinematicsManager.PartType.MOBILE);
             var kinematics = Open<KinematicsPopup>("PreparationMenu");
-            kinematics.GetComponentsInChildren<UnityEngine.UI.InputField>(true).Single(f => f.name == "MassValue").text = "2.5";
-            kinematics.OnSetMassValue();
-            kinematics.ClosePopup();
+            Type(kinematics, "Mass/MassValue", "2.5");
+            Click(kinematics, "CloseButton");
             string saved = Shape(objects.sceneObjects.transform);
             Assert.Contains("Cylinder (1.00, 0.00, 0.00) 100 mass 2.5 MOBILE", saved);
 
             var popup = Save(Path.Combine(Dir, "cell.xbf"));
             Assert.Null(objects.CurrentTarget); // ApplicationEvents drops the selection while the scene saves
-            Find<MainMenu>().OnDeleteAllObjects();
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
             Assert.Null(objects.sceneObjects.transform.Find("Cube"));
             Load(popup, Path.Combine(Dir, "cell.xbf"));
 
@@ -63,13 +62,13 @@ namespace RalmeTor.Studio.Tests
             var objects = Find<ObjectManager>();
             var pcl = Open<PclLoaderPopup>("MainMenu");
             Field(pcl, "LoaderIdle/FileName").text = db; // the dialog's answer
-            pcl.OnFileImport();
+            Click(pcl, "LoaderIdle/ImportButton");
             Host.Step();
             var cloud = objects.sceneObjects.GetComponentInChildren<cysario.unity.OctopclTreeServer>();
             cloud.GetComponent<cysario.unity.OctopclAppearance>().splatSize = 2.5f;
 
             var popup = Save(Path.Combine(Dir, "cloud.xbf"));
-            Find<MainMenu>().OnDeleteAllObjects();
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
             Load(popup, Path.Combine(Dir, "cloud.xbf"));
 
             var loaded = Assert.Single(objects.sceneObjects.GetComponentsInChildren<cysario.unity.OctopclTreeServer>());

@@ -50,12 +50,12 @@ namespace RalmeTor.Studio.Tests
                 Physicalize(type);
             }
             var monitors = Open<CollisionMonitorPopup>("PreparationMenu");
-            monitors.OnCreateMonitor();
+            Click(monitors, "None/CreateButton");
             ClickInView(new Vector3(1, 0, -0.05f));
-            monitors.OnAddBodyInFirstGroup();
+            Click(monitors, "Valid/Target/Valid/AddTargets1Button");
             ClickInView(new Vector3(-1, 0, -0.05f));
-            monitors.OnAddBodyInSecondGroup();
-            monitors.ClosePopup();
+            Click(monitors, "Valid/Target/Valid/AddTargets2Button");
+            Click(monitors, "CloseButton");
             XdeRigidBody[] Bodies() => Objects.sceneObjects.GetComponentsInChildren<XdeRigidBody>();
             string Groups() => string.Join(" | ", Bodies().Select(b => string.Join(", ", b.collisionGroups.Select(g => g.name).OrderBy(n => n))));
             string groups = Groups();
@@ -67,14 +67,14 @@ namespace RalmeTor.Studio.Tests
                 StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
                 Load(popup, Path.Combine(Dir, "cell.xbf"));
                 Assert.Equal(groups, Groups());
-                popup.ClosePopup();
+                Click(popup, "CloseButton");
             }
             var kinematics = Find<KinematicsManager>();
             Assert.Equal(new[] { kinematics.collisionGroups[(int)KinematicsManager.PartType.FIXED], kinematics.collisionGroups[(int)KinematicsManager.PartType.MOBILE] },
                 Bodies().Select(b => b.collisionGroups.Single(g => !g.name.StartsWith("Collision"))));
             monitors = Open<CollisionMonitorPopup>("PreparationMenu");
             Assert.Equal((Bodies()[1].name + "\n", Bodies()[0].name + "\n"), (Text(monitors, "Valid/Targets1Text").text, Text(monitors, "Valid/Targets2Text").text));
-            monitors.ClosePopup();
+            Click(monitors, "CloseButton");
 
             ClickInView(new Vector3(1, 0, -0.05f));
             Physicalize(KinematicsManager.PartType.FIXED);

@@ -33,24 +33,24 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(baseBody, part.GetComponent<XdeFixedJoint>().Component.ClientComponent.p_child);
         }
 
-        // RobotBuilderPopup's create, PD controller and position monitor handlers -> RobotManager; its initial position
-        // page's row: the hinge's (-180..180) slider at 75 -> the joint at 90
+        // RobotBuilderPopup's create, PD controller and position monitor buttons -> RobotManager; its initial position
+        // page's row: the hinge's (-180..180) slider moved to 75 -> the joint at 90
         [Fact]
         public void RobotBuiltInTheStudioIsSimulatedAndItsMonitorReadsItsInitialPosition()
         {
             Start(Mode.PREPARATION);
             var (_, arm) = HingedParts();
             var builder = Open<RobotBuilderPopup>("PreparationMenu");
-            builder.OnCreateRobot();
+            Click(builder, "Container/RobotNone/CreateRobot/CreateButton");
             Transform robot = RobotManager.GetRobot(arm);
             Assert.NotNull(robot);
-            builder.OnChangePanel(1);
+            Click(builder, "Container/RobotValid/InitialPositionTab");
             var row = Assert.Single(builder.GetComponentsInChildren<RobotBuilderJointForwarder>());
-            row.transform.Find("Position/Slider").GetComponent<UnityEngine.UI.Slider>().value = 75; // dragged
-            row.OnSetJointProgress();
-            builder.OnCreatePDController();
+            Slide(row, "Position/Slider", 75);
+            Click(builder, "Container/RobotValid/AdditionalTab");
+            Click(builder, "Container/RobotValid/Additional/Controller/PDControllerCreation");
             Assert.True(Until(() => robot.GetComponent<XdeRobotPDController>() != null));
-            builder.OnCreatePositionMonitor();
+            Click(builder, "Container/RobotValid/Additional/Monitor/PositionMonitorCreation");
 
             StartSimulation();
 
@@ -60,43 +60,45 @@ namespace RalmeTor.Studio.Tests
             Assert.NotNull(Client<xde.client.robots.RobotPositionMonitor, XdeRobotPositionMonitor>(monitor));
             Assert.Equal(90, Assert.Single(monitor.currentPosition), 9);
 
-            // RobotPDControllerPopup under the Simulation menu: the row's gains and Send gain, its typed position and Send position
+            // RobotPDControllerPopup under the Simulation menu: the row's gains and Send gain; reopened (its positions), the row's
+            // typed position, sent when the automatic send is turned on
             var client = Client<xde.client.robots.RobotPDController, XdeRobotPDController>(robot.GetComponent<XdeRobotPDController>());
             var pd = Open<RobotPDControllerPopup>("SimulationMenu");
             Assert.True(pd.transform.Find("Container/RobotValid/RobotGains/GainButton").gameObject.activeSelf);
-            pd.OnShowGainPanels();
+            Click(pd, "Container/RobotValid/GainsTab");
             var joint = Assert.Single(pd.GetComponentsInChildren<RobotPDJointForwarder>(true));
-            Field(joint, "Gains/KpValue").text = "250";
-            joint.OnSetProportionalGain();
-            Field(joint, "Gains/KvValue").text = "12.5";
-            joint.OnSetDerivedGain();
-            pd.OnSendGain();
+            Type(joint, "Gains/KpValue", "250");
+            Type(joint, "Gains/KvValue", "12.5");
+            Click(pd, "Container/RobotValid/RobotGains/GainButton");
             Assert.True(Until(() => client.p_proportional_gain.data.Count == 1 && client.p_proportional_gain.data[0] == 250));
             Assert.Equal(12.5, Assert.Single(client.p_derived_gain.data));
-            pd.OnShowPositionPanels();
-            Field(joint, "Position/Value").text = "30";
-            joint.OnSetJointValue();
-            pd.OnSetJointValues();
+            Click(pd, "CloseButton");
+            pd = Open<RobotPDControllerPopup>("SimulationMenu");
+            joint = Assert.Single(pd.GetComponentsInChildren<RobotPDJointForwarder>());
+            Type(joint, "Position/Value", "30");
+            Click(pd, "Container/RobotValid/RobotPositions/Toggle");
             Assert.Equal(System.Math.PI / 6, Assert.Single(client.desired_state.data), 9);
             Assert.Equal("Copy current position", Text(pd, "Container/RobotValid/RobotPositions/CopyPosition").text);
-            pd.OnCopyPositions(); // the joint where the engine holds it
+            Click(pd, "Container/RobotValid/RobotPositions/CopyPosition"); // the joint where the engine holds it
             Assert.True(Until(() => System.Math.Abs(client.desired_state.data[0] - System.Math.PI / 2) < 1e-9));
         }
 
-        // RobotTrajectoryRecorderPopup.OnAddRecorder in Preparation (recording at start, save-at-stop on, the file the browse
-        // dialog gives); SimulationMenu's StopButton ends the recording, which saves the file; in the next run (its
-        // StartButton, shown once stopped), the popup in Simulation: OnStopRecording, OnExportTrajectory to another file
+        // RobotTrajectoryRecorderPopup's add button in Preparation (recording at start, save-at-stop on, the file the browse
+        // dialog gives), the robot's joint typed at 45 in RobotBuilderPopup; SimulationMenu's StopButton ends the recording,
+        // which saves the file; in the next run (its StartButton, shown once stopped), the popup in Simulation: its stop
+        // button, its export button to another file
         [Fact]
         public void TrajectoryRecorderSavesItsFileWhenTheSimulationStopsAndExportsInSimulation()
         {
             Start(Mode.PREPARATION);
             var (_, arm) = HingedParts();
             var builder = Open<RobotBuilderPopup>("PreparationMenu");
-            builder.OnCreateRobot();
-            builder.OnSetJointValue(0, 45);
+            Click(builder, "Container/RobotNone/CreateRobot/CreateButton");
+            Click(builder, "Container/RobotValid/InitialPositionTab");
+            Type(Assert.Single(builder.GetComponentsInChildren<RobotBuilderJointForwarder>()), "Position/Value", "45");
             var popup = Open<RobotTrajectoryRecorderPopup>("PreparationMenu");
             ClickInView(OnArm(arm));
-            popup.OnAddRecorder();
+            Click(popup, "None/AddButton");
             var recorder = RobotManager.GetRobot(arm).GetComponent<XdeRobotArticularTrajectoryRecorder>();
             string file = Path.Combine(Dir, "recorded.csv");
             recorder.SetFilenameAsync(file).Wait(); // the browse dialog's answer, as OnBrowseExportFile hands it on
@@ -114,19 +116,19 @@ namespace RalmeTor.Studio.Tests
             Assert.True(Until(() => Find<XdeScene>().SimulationState == SIMULATION_STATE.RUNNING));
             Host.Step(30);
             popup = Open<RobotTrajectoryRecorderPopup>("SimulationMenu");
-            popup.OnStopRecording();
+            Click(popup, "Valid/Buttons/Record/StopRecordButton");
             string export = Path.Combine(Dir, "export.csv");
             recorder.SetFilenameAsync(export).Wait();
             Assert.True(popup.transform.Find("Valid/Buttons/ExportButton").gameObject.activeSelf);
-            popup.OnExportTrajectory();
+            Click(popup, "Valid/Buttons/ExportButton");
             Assert.True(File.ReadAllLines(export).Length >= 3);
         }
 
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>
             Client<xde.client.robots.RobotArticularTrajectoryPlayer, XdeRobotArticularTrajectoryPlayer>(Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>());
 
-        // RobotBuilderPopup.OnCreateRobot/OnCreatePDController, RobotTrajectoryReaderPopup.OnAddTrajectoryTracker/OnLoadTrajectorySummary/OnLoadTrajectory,
-        // SceneLoaderPopup's save; the scene loaded again in a new start (SceneLoaderPopup.OnFileLoad)
+        // RobotBuilderPopup's create and PD controller buttons, RobotTrajectoryReaderPopup's add, read and assign buttons (the
+        // typed file), SceneLoaderPopup's save; the scene loaded again in a new start (SceneLoaderPopup's load button)
         [Fact]
         public void TrajectoryLoadedInTheStudioIsPlayedByTheEngineAlsoAfterSaveAndLoad()
         {
@@ -134,17 +136,18 @@ namespace RalmeTor.Studio.Tests
             var (_, arm) = HingedParts();
             var builder = Open<RobotBuilderPopup>("PreparationMenu");
             ClickInView(OnArm(arm));
-            builder.OnCreateRobot();
-            builder.OnCreatePDController();
+            Click(builder, "Container/RobotNone/CreateRobot/CreateButton");
+            Click(builder, "Container/RobotValid/AdditionalTab");
+            Click(builder, "Container/RobotValid/Additional/Controller/PDControllerCreation");
             Host.Step();
             var reader = Open<RobotTrajectoryReaderPopup>("PreparationMenu");
             ClickInView(OnArm(arm));
-            reader.OnAddTrajectoryTracker();
+            Click(reader, "None/AddButton");
             string csv = Path.Combine(Dir, "trajectory.csv");
             File.WriteAllLines(csv, new[] { "Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90" });
-            Field(reader, "Valid/Loader/FileName").text = csv;
-            reader.OnLoadTrajectorySummary();
-            reader.OnLoadTrajectory();
+            Type(reader, "Valid/Loader/FileName", csv);
+            Click(reader, "Valid/Loader/ReadButton");
+            Click(reader, "Valid/Summary/AssignButton");
             Save(Path.Combine(Dir, "cell.xbf"));
 
             StartSimulation();

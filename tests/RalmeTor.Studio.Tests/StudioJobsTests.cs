@@ -120,7 +120,7 @@ namespace RalmeTor.Studio.Tests
             }
         }
 
-        // ---- Kinematics (KinematicsPopup.OnPhysicalizeCurrentObject, its parent selection -> KinematicsManager) ----
+        // ---- Kinematics (KinematicsPopup's type buttons, its parent's pick -> KinematicsManager) ----
 
         [Fact]
         public void PartIsMadePhysicalAsAHingeOnItsParentAndBack()
@@ -139,7 +139,7 @@ namespace RalmeTor.Studio.Tests
             Assert.Null(arm.GetComponent<XdeHingeJoint>());
         }
 
-        // ---- URDF (UrdfImporterPopup.OnFileExport/OnFileImport -> UrdfImporter, target = the selected object) ----
+        // ---- URDF (UrdfImporterPopup's export and import buttons -> UrdfImporter, target = the selected object) ----
 
         [Fact]
         public void UrdfRobotIsExportedAndImportedBack()
@@ -151,7 +151,7 @@ namespace RalmeTor.Studio.Tests
             objects.SelectTarget(part.parent); // the scene objects
             var popup = Open<UrdfImporterPopup>("MainMenu");
             importer.urdfFile = Path.Combine(Dir, "cell.urdf"); // the dialog's answer
-            popup.OnFileExport();
+            Click(popup, "LoaderIdle/ExportButton");
             var exported = new System.Xml.XmlDocument();
             exported.Load(importer.urdfFile);
             var joints = exported.GetElementsByTagName("joint").Cast<System.Xml.XmlElement>().ToList();
@@ -161,7 +161,9 @@ namespace RalmeTor.Studio.Tests
             ClickInView(OnArm(arm));
             Physicalize(KinematicsManager.PartType.NONE);
             objects.SelectTarget(part.parent);
-            popup.OnFileImport();
+            Click(popup, "CloseButton"); // opened again, it shows its idle panel
+            Open<UrdfImporterPopup>("MainMenu");
+            Click(popup, "LoaderIdle/ImportButton");
 
             Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
@@ -180,8 +182,8 @@ namespace RalmeTor.Studio.Tests
             objects.UnselectTarget();
             var popup = Open<MetadataLoaderPopup>("MainMenu");
             metadata.xmlFile = Path.Combine(Dir, "cell.xml"); // the dialog's answer
-            popup.OnExtractMetadata();
-            popup.OnFileExport();
+            Click(popup, "ScenePanel/ExtractButton");
+            Click(popup, "FilePanel/ExportButton");
             Assert.Contains("Cylinder", File.ReadAllText(metadata.xmlFile));
 
             // the same parts, not physical, read the file back
@@ -190,11 +192,11 @@ namespace RalmeTor.Studio.Tests
             ClickInView(part.position);
             Physicalize(KinematicsManager.PartType.NONE);
             objects.UnselectTarget();
-            popup.OnClearMetadata();
+            Click(popup, "MetadataPanel/ClearButton");
             foreach (string toggle in new[] { "ImportPanel/ImportProductToggle", "ImportPanel/ImportProcessToggle" })
-                popup.transform.Find(toggle).GetComponent<Toggle>().isOn = true; // ticked
-            popup.OnFileImport();
-            popup.OnApplyMetadata();
+                if (!popup.transform.Find(toggle).GetComponent<Toggle>().isOn) Click(popup, toggle); // ticked
+            Click(popup, "ImportPanel/ImportButton");
+            Click(popup, "MetadataPanel/ApplyButton");
 
             Assert.Equal(KinematicsManager.PartType.FIXED, KinematicsManager.GetPartType(part));
             Assert.Equal(KinematicsManager.PartType.HINGE, KinematicsManager.GetPartType(arm));
@@ -223,7 +225,7 @@ namespace RalmeTor.Studio.Tests
 
         // ---- History, chronometers and report to xlsx, from the templates the Studio installs (Data/xde_studio/Reporting) ----
 
-        // HistoryPopup.OnFileSave -> HistoryManager.ExportHistory; the item is the one RuntimeGizmoManager adds when
+        // HistoryPopup's save button -> HistoryManager.ExportHistory; the item is the one RuntimeGizmoManager adds when
         // the pointer drags the part's X move handle (100 px: 0.2 m, as in HandlesTests)
         [Fact]
         public void HistoryIsExportedToXlsxFromTheTemplate()
@@ -234,7 +236,7 @@ namespace RalmeTor.Studio.Tests
             PointerDrag(Camera.main.WorldToScreenPoint(part.position + Vector3.right * 0.2f), new Vector3(100, 0, 0), 10);
             var popup = Open<HistoryPopup>("MainMenu");
             history.exportPath = Path.Combine(Dir, "history.xlsx"); // the dialog's answer
-            popup.OnFileSave();
+            Click(popup, "SaveButton");
 
             var sheet = new XSSFWorkbook(history.exportPath).GetSheet("Feuil1");
             Assert.Equal("Cube", sheet.GetRow(2).GetCell(1).StringCellValue);
@@ -242,23 +244,22 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(0.2, sheet.GetRow(2).GetCell(3).NumericCellValue, 5);
         }
 
-        // ChronoPopup: a typed title, OnStartChrono, OnSaveChrono twice, OnStopChrono, OnFileSave -> ChronoManager.ExportChronos
+        // ChronoPopup: a typed title, the first chrono's play, save (twice) and stop buttons, the file's save button -> ChronoManager.ExportChronos
         [Fact]
         public void ChronometersAreExportedToXlsxFromTheTemplate()
         {
             Start(ApplicationManager.ApplicationMode.SIMULATION);
             var chronos = Find<ChronoManager>();
             var popup = Open<ChronoPopup>("SimulationMenu");
-            Field(popup, "Chrono1/Title").text = "Screwing";
-            popup.OnSetChronoTitle(0);
-            popup.OnStartChrono(0);
-            Host.Step(60);
-            popup.OnSaveChrono(0);
-            Host.Step(120);
-            popup.OnSaveChrono(0);
-            popup.OnStopChrono(0);
+            Type(popup, "Chrono1/Title", "Screwing");
+            Click(popup, "Chrono1/PlayButton");
+            Host.Step(59); // 1 s to the click's frame
+            Click(popup, "Chrono1/SaveButton");
+            Host.Step(119);
+            Click(popup, "Chrono1/SaveButton");
+            Click(popup, "Chrono1/StopButton");
             chronos.exportPath = Path.Combine(Dir, "chronos.xlsx"); // the dialog's answer
-            popup.OnFileSave();
+            Click(popup, "SaveButton");
 
             var sheet = new XSSFWorkbook(chronos.exportPath).GetSheet("Feuil1");
             Assert.Equal("Screwing", sheet.GetRow(1).GetCell(1).StringCellValue);
@@ -267,19 +268,18 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal("Chrono 2", sheet.GetRow(3).GetCell(0).StringCellValue);
         }
 
-        // ReportMenu.OnTakeScreenshot -> ReportManager.TakeScreenshot; ReportPopup.OnSetReportItemNote, OnReportExport -> ExportReport
+        // ReportMenu's screenshot button -> ReportManager.TakeScreenshot; ReportPopup's typed note, its export button -> ExportReport
         [Fact]
         public void ReportWithAScreenshotIsExportedToXlsxFromTheTemplate()
         {
             Start(ApplicationManager.ApplicationMode.REPORTING);
             var report = Find<ReportManager>();
-            Find<ReportMenu>().OnTakeScreenshot();
+            StudioScenes.Click("GUI/ReportMenu/ScreenshotButton");
             Host.Step(10);
             var popup = Open<ReportPopup>("ReportMenu");
-            Field(popup, "ReportItem1/Note").text = "gap at the hinge";
-            popup.OnSetReportItemNote(0);
+            Type(popup, "ReportItem1/Note", "gap at the hinge");
             report.reportPath = Path.Combine(Dir, "report.xlsx"); // the dialog's answer
-            popup.OnReportExport();
+            Click(popup, "ExportButton");
 
             var sheet = (XSSFSheet)new XSSFWorkbook(report.reportPath).GetSheet("Feuil1");
             Assert.Equal("Item 1", sheet.GetRow(1).GetCell(1).StringCellValue);

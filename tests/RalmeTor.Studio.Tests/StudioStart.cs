@@ -11,8 +11,9 @@ namespace RalmeTor.Studio.Tests
     /// <summary>
     /// The program started as examples/Studio starts it (StudioScenes, the installed data folder
     /// bin/Data holding the report templates): splash -> start screen (player 1) -> a mode. Jobs
-    /// then go through the popups' handlers; what a user types is set in the popup's fields, a
-    /// file dialog's answer in the path it would set. Dir holds the files the user picks.
+    /// then go through the popups' controls: buttons and toggles clicked, fields typed in and left,
+    /// dropdowns' options picked, sliders moved; a file dialog's answer is set in the path it would
+    /// set. Dir holds the files the user picks.
     /// </summary>
     public abstract class StudioStart : IDisposable
     {
@@ -100,18 +101,18 @@ namespace RalmeTor.Studio.Tests
         protected static Transform Primitive(PrimitiveType type)
         {
             var popup = Open<PrimitivesPopup>("PreparationMenu");
-            popup.transform.Find("PrimitiveDropdown").GetComponent<Dropdown>().value = (int)type;
-            popup.OnCreatePrimitive();
-            popup.ClosePopup();
+            Pick(popup, "PrimitiveDropdown", (int)type);
+            Click(popup, "CreateButton");
+            Click(popup, "CloseButton");
             return Find<ObjectManager>().CurrentTarget;
         }
 
-        /// <summary>The selected object made physical with KinematicsPopup.</summary>
+        /// <summary>The selected object made physical with KinematicsPopup's button of the type.</summary>
         protected static void Physicalize(KinematicsManager.PartType type)
         {
             var popup = Open<KinematicsPopup>("PreparationMenu");
-            popup.OnPhysicalizeCurrentObject((int)type);
-            popup.ClosePopup();
+            Click(popup, "Physicalize/Physicalize" + type.ToString()[0] + type.ToString().Substring(1).ToLower() + "Button");
+            Click(popup, "CloseButton");
         }
 
         /// <summary>Base (a Cube) fixed, and under it Arm (a Cylinder at y = 0.5) hinged on Base (KinematicsPopup, its parent picked), Arm selected.</summary>
@@ -123,17 +124,17 @@ namespace RalmeTor.Studio.Tests
             arm.localPosition = new Vector3(0, 0.5f, 0);
             Physicalize(KinematicsManager.PartType.HINGE);
             var kinematics = Open<KinematicsPopup>("PreparationMenu");
-            kinematics.OnSwitchSelectionModeAndConfirm(1); // PARENT: the parent is picked
+            Click(kinematics, "Parent/ParentIdle/ChooseButton"); // the parent is picked
             Find<ObjectManager>().SelectTarget(part);
-            kinematics.OnSwitchSelectionModeAndConfirm(0);
-            kinematics.ClosePopup();
+            Click(kinematics, "Parent/ParentChoose/ConfirmButton");
+            Click(kinematics, "CloseButton");
             return (part, arm);
         }
 
         /// <summary>Where HingedParts' arm shows in the 3D view: above the base, off the base's y handle.</summary>
         protected static Vector3 OnArm(Transform arm) => arm.position + new Vector3(0.03f, 0.05f, 0);
 
-        /// <summary>The scene saved with the main menu's SceneLoaderPopup (its save button), to the path the save dialog returns.</summary>
+        /// <summary>The scene saved with the main menu's SceneLoaderPopup (its save button), to the path the save dialog returns; the popup opened again.</summary>
         protected static SceneLoaderPopup Save(string file)
         {
             var loader = Find<SceneLoader>();
@@ -144,17 +145,18 @@ namespace RalmeTor.Studio.Tests
             StudioScenes.Click("GUI/Popups/SceneLoaderPopup/LoaderIdle/SaveButton");
             Xunit.Assert.True(Until(() => saved.HasValue) && saved.Value);
             Xunit.Assert.StartsWith("Saving complete", Text(popup, "LoaderFinished/LoadingMessage").text);
-            return popup;
+            Click(popup, "CloseButton"); // opened again, it shows its idle panel
+            return Open<SceneLoaderPopup>("MainMenu");
         }
 
-        /// <summary>A scene file loaded with SceneLoaderPopup.OnFileLoad, the open dialog returning file.</summary>
+        /// <summary>A scene file loaded with SceneLoaderPopup's load button, the open dialog returning file.</summary>
         protected static void Load(SceneLoaderPopup popup, string file)
         {
             var loader = Find<SceneLoader>();
             loader.scenePath = file; // the open dialog's answer
             int postLoaded = 0;
             loader.PostLoadingEnded += () => postLoaded++;
-            popup.OnFileLoad();
+            Click(popup, "LoaderIdle/LoadButton");
             Xunit.Assert.True(Until(() => postLoaded > 0));
             Host.Step();
         }
@@ -162,6 +164,24 @@ namespace RalmeTor.Studio.Tests
         /// <summary>The engine client of a behaviour, once the simulation has registered it.</summary>
         protected static TClient Client<TClient, TBehaviour>(TBehaviour behaviour) where TClient : class, new() where TBehaviour : RalmeTor.Core.XdeBehaviour =>
             ((RalmeTor.Core.Component.UnityComponent<TClient, TBehaviour>)behaviour.UnityComponent)?.ClientComponent;
+
+        /// <summary>A click on the control at path under the popup or row (a button, a toggle).</summary>
+        protected static void Click(Component popup, string path) => StudioScenes.Click(Control(popup, path));
+
+        /// <summary>Text typed in the field at path under the popup or row, the field then left.</summary>
+        protected static void Type(Component popup, string path, string text) => StudioScenes.Type(Control(popup, path), text);
+
+        /// <summary>The option picked in the dropdown at path under the popup.</summary>
+        protected static void Pick(Component popup, string path, int option) => StudioScenes.Pick(Control(popup, path), option);
+
+        /// <summary>The slider at path under the popup or row moved to value.</summary>
+        protected static void Slide(Component popup, string path, float value) => StudioScenes.Slide(Control(popup, path), value);
+
+        static GameObject Control(Component popup, string path)
+        {
+            var control = popup.transform.Find(path)?.gameObject ?? throw new InvalidOperationException("no control " + path);
+            return control.activeInHierarchy ? control : throw new InvalidOperationException(path + " is not shown");
+        }
 
         protected static Text Text(Component popup, string path) => popup.transform.Find(path).GetComponent<Text>();
 

@@ -13,8 +13,8 @@ namespace RalmeTor.Studio.Tests
     [Collection("Unity host")]
     public class SweptVolumeAndLogTests : StudioStart
     {
-        // SweptVolumePopup (resolution 0.05) OnCreateBuilder; in Simulation SweptVolumePopupSimulation OnStartRecord, the cube
-        // dragged 1 m along x, OnStopRecord, OnGenerateVolume -> the volume's mesh covers the path
+        // SweptVolumePopup (resolution 0.05 typed) its create button; in Simulation SweptVolumePopupSimulation's record button,
+        // the cube dragged 1 m along x, its stop and compute buttons -> the volume's mesh covers the path
         [Fact]
         public void RecordedSweptVolumeGeneratesAMeshAlongThePath()
         {
@@ -22,16 +22,16 @@ namespace RalmeTor.Studio.Tests
             var part = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
             var builder = Open<SweptVolumePopup>("PreparationMenu");
-            Field(builder, "Valid/Resolution").text = "0.05";
-            builder.OnCreateBuilder();
-            builder.ClosePopup();
+            Type(builder, "Valid/Resolution", "0.05");
+            Click(builder, "Valid/CreateBuilderButton");
+            Click(builder, "CloseButton");
             StartSimulation();
             var popup = Open<SweptVolumePopupSimulation>("SimulationMenu");
-            popup.OnStartRecord();
+            Click(popup, "Container/Valid/TrajectoryRecordButton");
             Host.Step();
             Drag(part, 20, 0.05f);
-            popup.OnStopRecord();
-            popup.OnGenerateVolume();
+            Click(popup, "Container/Valid/TrajectoryStopRecordButton");
+            Click(popup, "Container/Valid/TrajectoryComputeButton");
             Host.Step();
 
             Mesh mesh = part.GetComponent<XdeSweptVolume>().sweptVolumeMeshFilter.sharedMesh;
@@ -49,8 +49,8 @@ namespace RalmeTor.Studio.Tests
             StartSimulation();
             var speed = Open<SpeedPopup>("SimulationMenu");
             Find<ObjectManager>().SelectTarget(part);
-            speed.OnAddRigidBodyVelocityMonitor();
-            speed.ClosePopup();
+            Click(speed, "None/AddButton");
+            Click(speed, "CloseButton");
             var scene = Find<XdeScene>();
             StudioScenes.Click("GUI/SimulationMenu/StopButton");
             Assert.True(Until(() => scene.SimulationState == SIMULATION_STATE.STOP));
@@ -59,7 +59,7 @@ namespace RalmeTor.Studio.Tests
             return part;
         }
 
-        // SpeedPopup OnAddRigidBodyVelocityMonitor on a part in Simulation, the simulation restarted: it runs the monitor and
+        // SpeedPopup's add button on a part in Simulation, the simulation restarted: it runs the monitor and
         // shows its indicator (VelocityManager), and SpeedDisplayerPopup shows the monitor's velocity: the part's dragged
         // along x at 0.05 m a frame, then 0 once it is left still
         [Fact]
@@ -80,20 +80,20 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal("0.000 0.000 0.000", Speeds());
         }
 
-        // SpeedPopup OnAddRigidBodyVelocityMonitor, the simulation restarted; LogPopup (main menu): the monitor's row ticked,
-        // OnStartRecordingLog, the part dragged along x at 0.05 m a frame then left still, OnStopRecordingLog -> the velocity
-        // rows hold the twist's numbers
+        // SpeedPopup's add button, the simulation restarted; LogPopup (main menu): the monitor's row ticked, its start
+        // button, the part dragged along x at 0.05 m a frame then left still, its stop button -> the velocity rows hold the
+        // twist's numbers
         [Fact]
         public void LogPopupRecordsTheVelocityMonitorsNumbers()
         {
             var part = MonitoredPart();
             var log = Open<LogPopup>("MainMenu");
             Host.Step();
-            Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).isOn = true;
-            log.OnStartRecordingLog();
+            StudioScenes.Click(Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).gameObject);
+            Click(log, "Valid/StartRecordingButton");
             Drag(part, 5, 0.05f);
             Host.Step(2);
-            log.OnStopRecordingLog();
+            Click(log, "Valid/StopRecordingButton");
 
             string text = (string)typeof(LogPopup).GetField("log", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
             var rows = text.Split('\n').Where(r => r.Contains(",velocity,")).ToArray();

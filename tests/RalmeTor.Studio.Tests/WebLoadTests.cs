@@ -53,8 +53,8 @@ namespace RalmeTor.Studio.Tests
         }
 
         // WebLoaderPopup: the typed address, OnRefreshWebFiles (WebLoader lists the folder's .xbf and
-        // .xrf), OnLoadSceneFile -> SceneLoader.LoadSceneObjectsFromWebAsync (the scene loader popup
-        // takes over), OnLoadRecordFile -> SceneRecorder.LoadReplaySceneFromWebAsync
+        // .xrf), its scene's load button -> SceneLoader.LoadSceneObjectsFromWebAsync (the scene loader
+        // popup takes over), its record's load button -> SceneRecorder.LoadReplaySceneFromWebAsync
         [Fact]
         public void SceneAndRecordAreListedAndLoadedFromAWebServer()
         {
@@ -79,22 +79,21 @@ namespace RalmeTor.Studio.Tests
             recorder.StopCurrentOperation();
             Assert.True(Until(() => replayLoaded && !recorder.IsRecording, 500));
             int frames = recorder.FrameCount;
-            Find<MainMenu>().OnDeleteAllObjects();
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
 
             using (var folder = new Folder(Dir))
             {
                 var web = Open<WebLoaderPopup>("MainMenu");
                 var buttons = web.transform.Find("Buttons").gameObject;
-                Field(web, "WebAddress").text = folder.Address; // typed
-                web.OnSetWebAddress();
-                web.OnRefreshWebFiles();
+                Type(web, "WebAddress", folder.Address);
+                web.OnRefreshWebFiles(); // no control: the popup's Awake calls it (its first fetch)
                 Assert.True(Until(() => buttons.activeSelf, 500));
                 Assert.Equal(new[] { "cell.xbf" }, web.transform.Find("SceneFiles").GetComponent<Dropdown>().options.Select(o => o.text));
                 Assert.Equal(new[] { "run.xrf" }, web.transform.Find("RecordFiles").GetComponent<Dropdown>().options.Select(o => o.text));
 
                 int postLoaded = 0;
                 loader.PostLoadingEnded += () => postLoaded++;
-                web.OnLoadSceneFile();
+                Click(web, "Buttons/LoadSceneButton");
                 Assert.True(Until(() => postLoaded > 0, 3000));
                 Assert.True(GameObject.Find("GUI/Popups/SceneLoaderPopup").GetComponent<SceneLoaderPopup>().IsOpen);
                 Assert.Equal(KinematicsManager.PartType.MOBILE, KinematicsManager.GetPartType(objects.sceneObjects.transform.Find("Cube")));
@@ -102,7 +101,7 @@ namespace RalmeTor.Studio.Tests
                 web = Open<WebLoaderPopup>("MainMenu");
                 Assert.True(Until(() => buttons.activeSelf, 500));
                 replayLoaded = false;
-                web.OnLoadRecordFile();
+                Click(web, "Buttons/LoadRecordButton");
                 Assert.True(Until(() => replayLoaded, 3000));
                 Assert.Equal(frames, recorder.FrameCount);
                 Assert.Equal(folder.Address + "/run.xrf", recorder.recordPath);

@@ -63,34 +63,30 @@ namespace RalmeTor.Studio.Tests
         void SetService(string get, string post = "")
         {
             var popup = Open<WebServicePopup>("PreparationMenu");
-            Field(popup, "WebService/URL").text = url;
-            popup.OnSetWSURL();
-            Field(popup, "WebService/Get").text = get;
-            popup.OnSetWSGetterResource();
-            Field(popup, "WebService/Post").text = post;
-            popup.OnSetWSPosterResource();
-            popup.ClosePopup();
+            Type(popup, "WebService/URL", url);
+            Type(popup, "WebService/Get", get);
+            Type(popup, "WebService/Post", post);
+            Click(popup, "CloseButton");
         }
 
-        // WebServicePopup: the topic list loaded from the service's address (OnWSFileLoad, the field naming a URL);
-        // WebServiceCommandsPopup: a command's URL set (OnSetWSURL) and sent (OnSendCommand)
+        // WebServicePopup: the topic list loaded from the service's address (its load button, the field naming a URL);
+        // WebServiceCommandsPopup: a command's URL typed (OnSetWSURL) and sent (its send button)
         [Fact]
         public void TopicsAreLoadedAndACommandIsSent()
         {
             Start(Mode.PREPARATION);
             SetService("/state");
             var popup = Open<WebServicePopup>("PreparationMenu");
-            Field(popup, "WebService/Topics").text = url + "/topics";
-            popup.OnWSFileLoad();
+            Type(popup, "WebService/Topics", url + "/topics");
+            Click(popup, "WebService/Topics/LoadButton");
             var load = Text(popup, "WebService/Topics/LoadButton");
             Assert.True(Until(() => load.text != "Loading", 500));
             Assert.Equal(" OK ", load.text);
             Assert.Equal(new[] { "/color", "/pos", "/vel" }, Find<WebserviceManager>().topics);
 
             var commands = Open<WebServiceCommandsPopup>("PreparationMenu");
-            Field(commands, "Commands/Command1/Url").text = url + "/cmd/start";
-            commands.OnSetWSURL(0);
-            commands.OnSendCommand(0);
+            Type(commands, "Commands/Command1/Url", url + "/cmd/start");
+            Click(commands, "Commands/Command1/SendButton");
             var warning = Text(commands, "WarningMessage");
             Assert.True(Until(() => warning.text != "", 500));
             Assert.Equal("Web request success.", warning.text);
@@ -109,22 +105,18 @@ namespace RalmeTor.Studio.Tests
             var (_, arm) = HingedParts();
             SetService("/joint", "/tags");
             var controller = Open<ControllerPopup>("PreparationMenu");
-            controller.OnAddController();
-            controller.ClosePopup();
+            Click(controller, "Controller/ControllerNone/AddButton");
+            Click(controller, "CloseButton");
             var popup = Open<WebServiceControllerPopup>("PreparationMenu");
-            popup.OnAddWSController();
-            Field(popup, "Controller/ControllerValid/PositionControl/Pointer/Value").text = "/pos";
-            popup.OnSetWSControllerPositionPointer();
-            Field(popup, "Controller/ControllerValid/VelocityControl/Pointer/Value").text = "/vel";
-            popup.OnSetWSControllerVelocityPointer();
-            popup.ClosePopup();
+            Click(popup, "Controller/ControllerNone/AddButton");
+            Type(popup, "Controller/ControllerValid/PositionControl/Pointer/Value", "/pos");
+            Type(popup, "Controller/ControllerValid/VelocityControl/Pointer/Value", "/vel");
+            Click(popup, "CloseButton");
             var publisher = Open<WebServiceJointPublisherPopup>("PreparationMenu");
-            publisher.OnAddWSJointPublisher();
-            Field(publisher, "Publisher/Valid/Topic/Value").text = "armUp";
-            publisher.OnSetWSJointPublisherTopicName();
-            Field(publisher, "Publisher/Valid/Trigger/Value").text = "-1";
-            publisher.OnSetWSJointPublisherTriggerValue();
-            publisher.ClosePopup();
+            Click(publisher, "Publisher/None/AddButton");
+            Type(publisher, "Publisher/Valid/Topic/Value", "armUp");
+            Type(publisher, "Publisher/Valid/Trigger/Value", "-1");
+            Click(publisher, "CloseButton");
             answer = "{\"pos\": 0.6, \"vel\": 0}";
             StartSimulation();
 
@@ -150,15 +142,13 @@ namespace RalmeTor.Studio.Tests
             var part = Primitive(PrimitiveType.Cube);
             Physicalize(KinematicsManager.PartType.MOBILE);
             var color = Open<WebServiceSetColorPopup>("PreparationMenu");
-            color.OnAddWSSetColor();
-            Field(color, "Controller/ControllerValid/ColorControl/Pointer/Value").text = "/color";
-            color.OnSetWSSetColorPointer();
-            color.ClosePopup();
+            Click(color, "Controller/ControllerNone/AddButton");
+            Type(color, "Controller/ControllerValid/ColorControl/Pointer/Value", "/color");
+            Click(color, "CloseButton");
             var duplicate = Open<WebServiceDuplicatePopup>("PreparationMenu");
-            duplicate.OnAddWSDuplicate();
-            Field(duplicate, "Duplicate/DuplicateValid/NumCopies/Value").text = "2";
-            duplicate.OnSetWSDuplicateNumCopies();
-            duplicate.ClosePopup();
+            Click(duplicate, "Duplicate/DuplicateNone/AddButton");
+            Type(duplicate, "Duplicate/DuplicateValid/NumCopies/Value", "2");
+            Click(duplicate, "CloseButton");
             answer = "{\"color\": [1, 1, 1]}";
             StartSimulation();
 

@@ -508,6 +508,9 @@ namespace XRTwin.Example
             GameObject l_network = Child("Network");
             l_scene.Network = l_network.AddComponent<NetworkManager>();
             l_scene.Network.NetworkConfig.NetworkTransport = l_network.AddComponent<UnityTransport>();
+            // Its prefab list: the avatars the host spawns for its users.
+            foreach (PlayerLibrary.PlayerTemplate l_template in l_assets.OfType<PlayerLibrary>().Single().PlayerTemplates)
+                l_scene.Network.NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = l_template.Player });
             l_network.AddComponent<NetworkConnectionController>();
             GameObject l_lobby = Child("Lobby");
             l_lobby.AddComponent<NetworkObject>();
@@ -825,6 +828,10 @@ namespace XRTwin.Example
                 {
                     p_avatar.AddComponent<NetworkObject>();
                     p_avatar.AddComponent<global::Network.NetworkPlayer>(); // tells the players' controller when the avatar leaves the session
+                    // Its user's colour and name label, which the other users see.
+                    var l_label = Child("Label", p_avatar).AddComponent<XRTwin.NetworkLabelBillboard>();
+                    FillWidgets(l_label);
+                    Host.Set(p_avatar.AddComponent<Interact.PlayerInfo>(), "m_playerLabel", l_label);
                     var l_camera = new GameObject("Camera").AddComponent<Camera>();
                     l_camera.transform.SetParent(p_avatar.transform);
                     l_camera.gameObject.AddComponent<AmplifyOcclusion.AmplifyOcclusionEffect>();

@@ -7,6 +7,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GARTATRO.RuntimeEditor;
+using Unity.Netcode;
+using UnityEngine;
 using Xunit;
 using XRTwin.Example;
 using XRTwin.Network;
@@ -77,17 +79,21 @@ namespace XRTwin.Tests
         /// <summary>The threads the host's lobby learnt of its clients' connections on (ServerEvent.ClientConnected), once hosting.</summary>
         private readonly ConcurrentQueue<int> m_connectThreads = new ConcurrentQueue<int>();
 
-        /// <summary>A session hosted on 127.0.0.1 (HOST reached), its chat history followed in p_messages, joined by a Viewer with the host's projects.</summary>
-        private async Task<(MainScene, Process)> HostJoinedByViewer(int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "")
+        /// <summary>
+        /// A session hosted on 127.0.0.1 by p_host (HOST reached), its chat history followed in
+        /// p_messages, joined by a Viewer with the host's projects. The test builds p_host itself: a
+        /// scene built in an async helper would post its awaited work to the test runner's threads
+        /// (the helper's caller gets its own synchronization context back).
+        /// </summary>
+        private async Task<Process> HostJoinedByViewer(MainScene p_host, int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
-            MainScene l_host = Scene();
             ushort l_port = NetworkTests.FreePort();
-            HostSession(l_host, l_port);
-            l_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_messages.Add;
-            await Switch(l_host.Application, NetworkMode.HOST);
-            await Switch(l_host.Application, NetworkMode.HOST);
-            l_host.Network.GetComponent<NetworkConnectionController>().ServerEvent.ClientConnected += (p_id, p_isHost) => m_connectThreads.Enqueue(Thread.CurrentThread.ManagedThreadId);
-            return (l_host, Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", p_expected, p_lines, p_mode));
+            HostSession(p_host, l_port);
+            p_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_messages.Add;
+            await Switch(p_host.Application, NetworkMode.HOST);
+            await Switch(p_host.Application, NetworkMode.HOST);
+            p_host.Network.GetComponent<NetworkConnectionController>().ServerEvent.ClientConnected += (p_id, p_isHost) => m_connectThreads.Enqueue(Thread.CurrentThread.ManagedThreadId);
+            return Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", p_expected, p_lines, p_mode);
         }
 
         /// <summary>The viewer killed if it still runs, the host's network stopped, the viewer's end waited for.</summary>
@@ -188,7 +194,8 @@ namespace XRTwin.Tests
         {
             var l_hostMessages = new List<Message>();
             var l_lines = new ConcurrentQueue<string>();
-            (MainScene l_host, Process l_viewer) = await HostJoinedByViewer(2, l_hostMessages, l_lines);
+            MainScene l_host = Scene();
+            Process l_viewer = await HostJoinedByViewer(l_host, 2, l_hostMessages, l_lines);
             try
             {
                 // The viewer has the host's project: both are in the session, then the viewer speaks.
@@ -217,7 +224,8 @@ namespace XRTwin.Tests
         {
             var l_hostMessages = new List<Message>();
             var l_lines = new ConcurrentQueue<string>();
-            (MainScene l_host, Process l_viewer) = await HostJoinedByViewer(1, l_hostMessages, l_lines, "stay");
+            MainScene l_host = Scene();
+            Process l_viewer = await HostJoinedByViewer(l_host, 1, l_hostMessages, l_lines, "stay");
             try
             {
                 // The viewer is in the lobby once it has spoken; then the host ends the session.
@@ -236,6 +244,46 @@ namespace XRTwin.Tests
             // The session ended with its lobby open logs no exception in the viewer.
             Assert.DoesNotContain(l_lines, p_line => p_line.StartsWith("[Exception]"));
         }
+
+        /// <summary>
+        /// Behind the licence check: the host starts the session its viewer joined ("startcollab",
+        /// the lobby's start button's command). In SIMULATION each has its own avatar as its player
+        /// and sees the other's as a dummy with its name and colour; the viewer's leaves with it.
+        /// </summary>
+        [Fact]
+        public async Task InTheStartedSessionEachPeerHasItsAvatarAndSeesTheOthersUntilItLeaves()
+        {
+            var l_hostMessages = new List<Message>();
+            var l_lines = new ConcurrentQueue<string>();
+            MainScene l_host = Scene();
+            Process l_viewer = await HostJoinedByViewer(l_host, 1, l_hostMessages, l_lines, "play");
+            Transform l_users = SessionViewer.Field<GameObject>(l_host.Application.transform.root.GetComponentInChildren<PlayerController>(true), "m_userRoot").transform;
+            ColorProvider l_colours = l_host.Application.NetworkDataModel.ColorProvider;
+            string[] l_seen, l_left;
+            try
+            {
+                RunUntil(() => l_hostMessages.Count == 1, 60);
+                l_host.Application.OnExecuteCommand("startcollab");
+                RunUntil(() => l_lines.Any(p_line => p_line.StartsWith("DUMMY")) || l_viewer.HasExited, 90);
+                l_seen = l_users.GetComponentsInChildren<NetworkObject>().Select(Avatar).ToArray();
+                Assert.Same(l_host.Application.DataModel.Managers.Players.CurrentPlayer.ScenePart, l_users.GetComponentInChildren<NetworkObject>().gameObject);
+                RunUntil(() => l_viewer.HasExited && l_users.GetComponentsInChildren<NetworkObject>().Length == 1, 60);
+                l_left = l_users.GetComponentsInChildren<NetworkObject>().Select(Avatar).ToArray();
+            }
+            finally
+            {
+                Stop(l_host, l_viewer);
+            }
+
+            Assert.Contains("EXIT 0", l_lines);
+            Assert.Equal(new[] { "PLAYER 1 True", $"DUMMY 0 Host {l_colours.GetColorInfo("red").Value}" }, l_lines.Where(p_line => p_line.StartsWith("PLAYER") || p_line.StartsWith("DUMMY")));
+            Assert.Equal(new[] { $"0 True Host {l_colours.GetColorInfo("red").Value}", $"1 False Viewer {l_colours.GetColorInfo("blue").Value}" }, l_seen);
+            Assert.Equal(new[] { l_seen[0] }, l_left);
+            Assert.DoesNotContain(l_lines, p_line => p_line.StartsWith("[Exception]") || p_line.Contains("[Netcode]"));
+            Assert.Equal("Error: Invalid URI: The URI is empty.", Errors);
+        }
+
+        private static string Avatar(NetworkObject p_avatar) => $"{p_avatar.OwnerClientId} {p_avatar.IsOwner} {p_avatar.GetComponent<Interact.PlayerInfo>().PlayerLabel.Text} {p_avatar.GetComponent<Interact.PlayerInfo>().PlayerColor}";
 
         [Fact]
         public async Task AViewerWithoutTheHostsProjectIsSentBackToSoloAndNeverEntersTheLobby()

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using GARTATRO.RuntimeEditor;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
@@ -18,8 +19,11 @@ namespace XRTwin.Tests
     /// starts it, it joins the session at 127.0.0.1:port through the join dialog as a user fills
     /// it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
     /// through the lobby's close button (with "stay", waits for the host to end the session
-    /// instead). It prints what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST".
-    /// Arguments: projects folder, port, user name, message, expected message count[, stay], then
+    /// instead; with "play", waits for the host's start, in SIMULATION prints its player and the
+    /// avatars it sees, then leaves through the top bar's leave button and its dialog). It prints
+    /// what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST", "PLAYER owner isOwner",
+    /// "DUMMY owner label colour". Arguments: projects folder, port, user name, message, expected
+    /// message count[, stay|play], then
     /// -xdePort and the port of its physics server (ApplicationStartServers reads it). Its result
     /// is printed last, "EXIT code": Mono may end a finished process with 1 when it aborts its timer
     /// thread in the middle of a sort at shutdown.
@@ -38,7 +42,7 @@ namespace XRTwin.Tests
             string l_root = p_args[0], l_name = p_args[2], l_message = p_args[3];
             ushort l_port = ushort.Parse(p_args[1]);
             int l_expected = int.Parse(p_args[4]);
-            bool l_stay = p_args.Length > 5 && p_args[5] == "stay";
+            string l_mode = p_args.Length > 5 ? p_args[5] : "";
             MainScene l_scene = SceneJobTests.StartAsTheExample(l_root, Path.Combine(Path.GetTempPath(), "xrtwin-viewer-" + Guid.NewGuid().ToString("N")));
             XRApplication l_application = l_scene.Application;
             l_application.NetworkModeMachine[NetworkMode.CLIENT].Entered += () => Console.WriteLine("MODE CLIENT");
@@ -81,8 +85,10 @@ namespace XRTwin.Tests
                 Host.Step();
                 Host.KeyUp(KeyCode.Return);
                 Run(() => l_messages >= l_expected);
-                if (l_stay)
+                if (l_mode == "stay")
                     return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO) ? 0 : 1;
+                if (l_mode == "play")
+                    return Play(l_scene) ? 0 : 1;
                 SceneJobTests.Click(Field<Button>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_closeButton").gameObject);
                 Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO);
                 return 0;
@@ -93,10 +99,34 @@ namespace XRTwin.Tests
             }
         }
 
-        /// <summary>Runs frames (10 s at most) until p_done holds.</summary>
-        private static bool Run(Func<bool> p_done)
+        /// <summary>
+        /// Once the host started the session: in SIMULATION, its player (owner and IsOwner of its
+        /// scene part) and the other avatars under the users' root, then it leaves the session.
+        /// </summary>
+        private static bool Play(MainScene p_scene)
         {
-            DateTime l_end = DateTime.UtcNow.AddSeconds(10);
+            XRApplication l_application = p_scene.Application;
+            Transform l_users = Field<GameObject>(p_scene.Application.transform.root.GetComponentInChildren<PlayerController>(true), "m_userRoot").transform;
+            GameObject l_player = null;
+            if (!Run(() => l_application.CurrentMode == XRApplicationMode.SIMULATION && !l_application.ApplicationModeMachine.Processing
+                && (l_player = l_application.DataModel.Managers.Players.CurrentPlayer?.ScenePart) != null && l_users.GetComponentsInChildren<NetworkObject>().Length == 2, 60))
+                return false;
+            Console.WriteLine($"PLAYER {l_player.GetComponent<NetworkObject>().OwnerClientId} {l_player.GetComponent<NetworkObject>().IsOwner}");
+            foreach (NetworkObject l_avatar in l_users.GetComponentsInChildren<NetworkObject>().Where(p_avatar => p_avatar.gameObject != l_player))
+            {
+                var l_info = l_avatar.GetComponent<Interact.PlayerInfo>();
+                Console.WriteLine($"DUMMY {l_avatar.OwnerClientId} {l_info.PlayerLabel.Text} {l_info.PlayerColor}");
+            }
+            SceneJobTests.Click(Field<LS.XRSuite.UI.XRToggle>(p_scene.TopBar, "m_leaveSessionButton").gameObject);
+            Host.Step(2);
+            SceneJobTests.Click(Field<Button>(UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>(), "m_okButton").gameObject);
+            return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO);
+        }
+
+        /// <summary>Runs frames (p_seconds, 10 s by default, at most) until p_done holds.</summary>
+        private static bool Run(Func<bool> p_done, int p_seconds = 10)
+        {
+            DateTime l_end = DateTime.UtcNow.AddSeconds(p_seconds);
             while (!p_done())
             {
                 if (DateTime.UtcNow > l_end)

@@ -2,7 +2,8 @@
 // transport's address and port (TCP), clients connect to it and get an id from the host; the
 // host's connect callback for a client fires in the frame after it came, the disconnect callback in
 // the frame after a peer's connection closed (a client's own, when the host left, before it shuts
-// down), both on the main thread. The connections carry the RPC calls (../xrnet2/NetcodeRpc.cs).
+// down), both on the main thread. The connections carry the RPC calls (../xrnet2/NetcodeRpc.cs) and
+// the objects spawned across peers from the prefab list, NetworkConfig.Prefabs (NetworkSpawnManager.cs).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -16,6 +17,7 @@ namespace Unity.Netcode
     public class NetworkConfig
     {
         public NetworkTransport NetworkTransport;
+        public NetworkPrefabs Prefabs = new NetworkPrefabs();
     }
 
     public abstract class NetworkTransport : MonoBehaviour { }
@@ -144,6 +146,7 @@ namespace Unity.Netcode
             foreach (KeyValuePair<TcpClient, ulong> l_peer in l_connected)
             {
                 lock (m_clients) if (!m_clients.TryGetValue(l_peer.Value, out TcpClient l_client) || l_client != l_peer.Key) continue;
+                SendSpawned(l_peer.Value);
                 OnClientConnectedCallback?.Invoke(l_peer.Value);
                 Task.Run(() => WatchPeer(l_peer.Key, l_peer.Value));
             }
@@ -157,6 +160,7 @@ namespace Unity.Netcode
                         m_clients.Remove(l_peer.Value);
                     }
                     l_peer.Key.Close();
+                    DespawnOwnedBy(l_peer.Value);
                     OnClientDisconnectCallback?.Invoke(l_peer.Value);
                 }
                 else if (IsListening && m_server == l_peer.Key)

@@ -3,9 +3,11 @@
 // methods get that prologue at the first session start (Harmony prefix). A ServerRpc runs on the
 // server (at once when called there, with the caller's id in ServerRpcParams); a ClientRpc, called
 // on the server, runs on each target client (all connected ones by default; the host's own client at
-// once). Remote calls travel as frames (int32 length, then type, object name, method and the
-// arguments: strings, primitives, enums and INetworkSerializable values) over the session's TCP
-// connections, and run in the receiving NetworkManager's next frame.
+// once). Remote calls travel as frames (int32 length, a kind byte: 0 for a call, another for the
+// spawn messages of ../Netcode/NetworkSpawnManager.cs; then type, object name, method and the
+// arguments: strings, primitives, enums and INetworkSerializable values, a NetworkObjectReference as
+// its network id) over the session's TCP connections, and run in the receiving NetworkManager's next
+// frame, in the order they came.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -153,6 +155,7 @@ namespace Unity.Netcode
         {
             var l_buffer = new FastBufferWriter();
             var l_writer = new BufferSerializerWriter(l_buffer);
+            l_buffer.Writer.Write((byte)0);
             string l_type = p_target.GetType().FullName, l_name = p_target.name, l_method = p_method.Name;
             l_writer.SerializeValue(ref l_type);
             l_writer.SerializeValue(ref l_name);
@@ -186,6 +189,12 @@ namespace Unity.Netcode
         {
             var l_buffer = new FastBufferReader(p_frame);
             var l_reader = new BufferSerializerReader(l_buffer);
+            byte l_kind = l_buffer.Reader.ReadByte();
+            if (l_kind != 0)
+            {
+                ReadSpawnFrame(l_buffer.Reader, l_kind);
+                return;
+            }
             string l_type = null, l_name = null, l_methodName = null;
             l_reader.SerializeValue(ref l_type);
             l_reader.SerializeValue(ref l_name);

@@ -81,9 +81,9 @@ namespace XRTwin.Tests
 
         /// <summary>
         /// A session hosted on 127.0.0.1 by p_host (HOST reached), its chat history followed in
-        /// p_messages, joined by a Viewer with the host's projects. The test builds p_host itself: a
-        /// scene built in an async helper would post its awaited work to the test runner's threads
-        /// (the helper's caller gets its own synchronization context back).
+        /// p_messages, joined by a Viewer with a copy of the host's projects. The test builds p_host
+        /// itself: a scene built in an async helper would post its awaited work to the test
+        /// runner's threads (the helper's caller gets its own synchronization context back).
         /// </summary>
         private async Task<Process> HostJoinedByViewer(MainScene p_host, int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
@@ -93,7 +93,19 @@ namespace XRTwin.Tests
             await Switch(p_host.Application, NetworkMode.HOST);
             await Switch(p_host.Application, NetworkMode.HOST);
             p_host.Network.GetComponent<NetworkConnectionController>().ServerEvent.ClientConnected += (p_id, p_isHost) => m_connectThreads.Enqueue(Thread.CurrentThread.ManagedThreadId);
-            return Viewer(Path.Combine(m_root, "Projects"), l_port, "Bonjour", p_expected, p_lines, p_mode);
+            return Viewer(Copy(Path.Combine(m_root, "Projects"), Path.Combine(m_root, "ViewerProjects")), l_port, "Bonjour", p_expected, p_lines, p_mode);
+        }
+
+        /// <summary>p_from's files copied under p_to, as a second machine has its own copy of the projects (two processes saving one project clash).</summary>
+        private static string Copy(string p_from, string p_to)
+        {
+            foreach (string l_file in Directory.GetFiles(p_from, "*", SearchOption.AllDirectories))
+            {
+                string l_copy = p_to + l_file.Substring(p_from.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(l_copy));
+                File.Copy(l_file, l_copy);
+            }
+            return p_to;
         }
 
         /// <summary>The viewer killed if it still runs, the host's network stopped, the viewer's end waited for.</summary>

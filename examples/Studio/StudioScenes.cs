@@ -347,36 +347,64 @@ public static class StudioScenes
 
     static GameObject Find(string path) => GameObject.Find(path)?.GetComponent<Selectable>()?.gameObject ?? throw new System.InvalidOperationException("no control " + path);
 
-    // Text typed in the field during the next frame, as a user types it: the field pressed (the event
-    // system selects it: its edit begins), the text typed, then the field left (the event system selects
-    // nothing: its edit ends).
-    public static void Type(string path, string text) => Next(() => TypeNow(Find(path), text));
-    public static void Type(GameObject field, string text) => Next(() => TypeNow(field, text));
-
-    static void TypeNow(GameObject field, string text)
+    // Text typed in the field as a user types it: the field pressed (the event system selects it: its
+    // edit begins, its text all selected), the host's key of each character pressed in a frame of its
+    // own (Shift held for a capital), then a click elsewhere (MouseManager's release clears the selected
+    // UI object: the edit ends).
+    public static void Type(string path, string text) => Type(Find(path), text);
+    public static void Type(GameObject field, string text)
     {
-        ExecuteEvents.Execute<IPointerDownHandler>(field, Pointer(), (h, e) => h.OnPointerDown((PointerEventData)e));
-        ExecuteEvents.Execute<IPointerUpHandler>(field, Pointer(), (h, e) => h.OnPointerUp((PointerEventData)e));
-        ClickNow(field);
-        field.GetComponent<InputField>().text = text;
-        EventSystem.current.SetSelectedGameObject(null);
+        Next(() => PressNow(field));
+        foreach (char c in text)
+            Keys((KeyCode)char.ToLowerInvariant(c), char.IsUpper(c));
+        Keys(KeyCode.Mouse0, false);
+        Host.Step();
     }
 
-    // The option picked in the dropdown during the next frame: the dropdown clicked (its list shown), then
-    // its value set as the option's item sets it (the stand-in's list has no items).
-    public static void Pick(string path, int option) => Next(() => PickNow(Find(path), option));
-    public static void Pick(GameObject dropdown, int option) => Next(() => PickNow(dropdown, option));
-
-    static void PickNow(GameObject dropdown, int option)
+    static void Keys(KeyCode key, bool shift)
     {
-        ClickNow(dropdown);
-        dropdown.GetComponent<Dropdown>().value = option;
+        if (shift) Host.KeyDown(KeyCode.LeftShift);
+        Host.KeyDown(key);
+        Host.Step();
+        Host.KeyUp(key);
+        if (shift) Host.KeyUp(KeyCode.LeftShift);
     }
 
-    // The slider moved to value during the next frame, as a drag of its handle sets it (the stand-in's
-    // slider takes no drag).
-    public static void Slide(string path, float value) => Next(() => Find(path).GetComponent<Slider>().value = value);
-    public static void Slide(GameObject slider, float value) => Next(() => slider.GetComponent<Slider>().value = value);
+    // The option picked in the dropdown: the dropdown pressed (its list shown), then its option's item.
+    public static void Pick(string path, int option) => Pick(Find(path), option);
+    public static void Pick(GameObject dropdown, int option)
+    {
+        Next(() => PressNow(dropdown));
+        Next(() => PressNow(dropdown.transform.Find("Dropdown List").GetChild(option).gameObject));
+    }
+
+    // The slider dragged to value: the pointer put on the slider where its value lies, the slider pressed,
+    // the pointer moved to where value lies, dragging, then released.
+    public static void Slide(string path, float value) => Slide(Find(path), value);
+    public static void Slide(GameObject slider, float value)
+    {
+        var s = slider.GetComponent<Slider>();
+        Host.MousePosition(Along(s, s.value));
+        Next(() => ExecuteEvents.Execute<IPointerDownHandler>(slider, Pointer(), (h, e) => h.OnPointerDown((PointerEventData)e)));
+        Host.MousePosition(Along(s, value));
+        Next(() => ExecuteEvents.Execute<IDragHandler>(slider, Pointer(), (h, e) => h.OnDrag((PointerEventData)e)));
+        Next(() => ExecuteEvents.Execute<IPointerUpHandler>(slider, Pointer(), (h, e) => h.OnPointerUp((PointerEventData)e)));
+    }
+
+    // The screen point at value along the slider's rect (a screen-space canvas's world plane).
+    static Vector3 Along(Slider slider, float value)
+    {
+        Rect r = ((RectTransform)slider.transform).rect;
+        return slider.transform.TransformPoint(new Vector3(r.xMin + r.width * (value - slider.minValue) / (slider.maxValue - slider.minValue), r.center.y, 0));
+    }
+
+    // A press of the control: pointer down (the event system selects it), up, then click.
+    static void PressNow(GameObject control)
+    {
+        ExecuteEvents.Execute<IPointerDownHandler>(control, Pointer(), (h, e) => h.OnPointerDown((PointerEventData)e));
+        ExecuteEvents.Execute<IPointerUpHandler>(control, Pointer(), (h, e) => h.OnPointerUp((PointerEventData)e));
+        ClickNow(control);
+    }
 
     static void Next(Action input)
     {
@@ -714,6 +742,7 @@ public static class StudioPopups
             Options(p, "Tracker/TrackerValid/SensorType", Names(typeof(xde_types.openvr_device)));
             Options(p, "Tracker/TrackerValid/SensorRole", Names(typeof(xde_types.openvr_role)));
         },
+        [typeof(ReplayPopup)] = p => p.transform.Find("ReplaySlider").GetComponent<Slider>().wholeNumbers = true, // frames
         [typeof(VideoPlayerPopup)] = p => { var v = (VideoPlayerPopup)p; v.videoPlayer = v.gameObject.AddComponent<UnityEngine.Video.VideoPlayer>(); v.videoImage = StudioScenes.Child(v.gameObject, "VideoImage").AddComponent<RawImage>(); },
         [typeof(MoticonPopup)] = p =>
         {

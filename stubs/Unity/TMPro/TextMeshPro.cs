@@ -1,9 +1,8 @@
 // Stands in for TextMesh Pro (TMPro): text components, TMP_InputField and TMP_Dropdown with real text,
 // value and event state; nothing is laid out or drawn. An input field is focused only as the event
 // system's selected object (its click selects it); deselected or disabled it ends its edit. A focused
-// field types the host's keys pressed in a frame without Ctrl or Alt (letters, capitals with Shift,
-// digits, space; Backspace erases), the first replacing the whole text as focusing selects it all;
-// Enter submits it.
+// field types the host's keys as UnityEngine.UI's InputField does (FieldKeys: printable keys, the
+// keypad's, Backspace; the first replacing the whole text as focusing selects it all); Enter submits it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -154,27 +153,10 @@ namespace TMPro
         void Update()
         {
             if (!isFocused) return;
-            Type();
-            if (!(Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) return;
+            if (FieldKeys.Typed(m_Text, ref m_AllSelected) is string t) { text = t; caretPosition = m_Text.Length; }
+            if (!FieldKeys.Entered) return;
             DeactivateInputField();
             onSubmit.Invoke(m_Text);
-        }
-        void Type()
-        {
-            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) return;
-            bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-            foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
-            {
-                if (!Input.GetKeyDown(k)) continue;
-                string t = m_AllSelected ? "" : m_Text;
-                if (k >= KeyCode.A && k <= KeyCode.Z) t += shift ? char.ToUpperInvariant((char)k) : (char)k;
-                else if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 || k == KeyCode.Space) t += (char)k;
-                else if (k == KeyCode.Backspace) t = t.Substring(0, Math.Max(0, t.Length - 1));
-                else continue;
-                m_AllSelected = false;
-                text = t;
-                caretPosition = m_Text.Length;
-            }
         }
     }
 

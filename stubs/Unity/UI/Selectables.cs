@@ -1,6 +1,13 @@
 // Stands in for UnityEngine.UI's controls (Selectable, Button, Toggle, ToggleGroup, Slider, Scrollbar,
 // InputField, Dropdown, ScrollRect): real value state and events; pointer events come through
-// ExecuteEvents (the host clicks with it); nothing is drawn.
+// ExecuteEvents (the host clicks with it); nothing is drawn. An InputField is focused only as the event
+// system's selected object (its click selects it); deselected or disabled it ends its edit; focused, it
+// types the host's keys (FieldKeys, which TMP_InputField reads too) unless read-only, and Enter ends its
+// edit. A Dropdown's click shows its list ("Dropdown List", an "Item i: text" Toggle per option, the
+// shown value's item selected): an item's click picks its option and hides the list, which also hides
+// once the event system's selected object is none of its items (a click elsewhere). A Slider pressed or
+// dragged takes the value at the host's pointer (the pointer events carry no position) along its rect,
+// minValue at its left edge, maxValue at its right.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -126,7 +133,7 @@ namespace UnityEngine.UI
         public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
     }
 
-    public partial class Slider : Selectable
+    public partial class Slider : Selectable, IDragHandler
     {
         [Serializable] public partial class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
@@ -135,6 +142,7 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
+        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
         protected virtual void Set(float input, bool sendCallback)
@@ -144,6 +152,14 @@ namespace UnityEngine.UI
             if (m_Value == v) return;
             m_Value = v;
             if (sendCallback) m_OnValueChanged.Invoke(v);
+        }
+        public override void OnPointerDown(PointerEventData eventData) { base.OnPointerDown(eventData); OnDrag(eventData); }
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            var r = (RectTransform)transform;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(r, Input.mousePosition, null, out Vector2 p);
+            value = Mathf.Lerp(m_MinValue, m_MaxValue, (p.x - r.rect.xMin) / r.rect.width);
         }
     }
 
@@ -191,11 +207,51 @@ namespace UnityEngine.UI
             caretPosition = Math.Min(caretPosition, value.Length);
             if (sendCallback) m_OnValueChanged.Invoke(value);
         }
-        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
+        bool m_AllSelected;
+        public void ActivateInputField()
+        {
+            if (!IsActive() || !IsInteractable() || EventSystem.current == null) return;
+            Select();
+            if (!isFocused) m_AllSelected = isFocused = true;
+        }
         public void DeactivateInputField() { if (!isFocused) return; isFocused = false; m_OnEndEdit.Invoke(m_Text); }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
+        protected override void OnDisable() { DeactivateInputField(); base.OnDisable(); }
+        void Update()
+        {
+            if (!isFocused) return;
+            if (!readOnly && FieldKeys.Typed(m_Text, ref m_AllSelected) is string t) { text = t; caretPosition = m_Text.Length; }
+            if (FieldKeys.Entered) DeactivateInputField();
+        }
+    }
+
+    // The host's keys a focused text field types in a frame, none while Ctrl or Alt is held: a printable
+    // key's character (a letter's capital with Shift), the keypad's digits and . / * - +; Backspace erases
+    // the last. The first key typed into a text all selected (as focusing selects it) replaces it.
+    internal static class FieldKeys
+    {
+        // p_text after the frame's keys; null when no key typed.
+        internal static string Typed(string p_text, ref bool p_allSelected)
+        {
+            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) return null;
+            bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            string typed = null;
+            foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (!Input.GetKeyDown(k)) continue;
+                string t = p_allSelected ? "" : typed ?? p_text;
+                if (k >= KeyCode.Space && k < KeyCode.Delete) t += shift ? char.ToUpperInvariant((char)k) : (char)k;
+                else if (k >= KeyCode.Keypad0 && k <= KeyCode.KeypadPlus) t += "0123456789./*-+"[k - KeyCode.Keypad0];
+                else if (k == KeyCode.Backspace) t = t.Substring(0, Math.Max(0, t.Length - 1));
+                else continue;
+                p_allSelected = false;
+                typed = t;
+            }
+            return typed;
+        }
+        internal static bool Entered => Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
     }
 
     public partial class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
@@ -217,7 +273,7 @@ namespace UnityEngine.UI
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
         public Text captionText { get; set; }
         public Image captionImage { get; set; }
-        public bool IsExpanded { get; private set; }
+        [NonSerialized] GameObject m_List;
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public int value { get => m_Value; set => Set(value, true); }
@@ -236,7 +292,27 @@ namespace UnityEngine.UI
         }
         public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
-        public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || m_List != null) return;
+            m_List = new GameObject("Dropdown List", typeof(RectTransform));
+            m_List.transform.SetParent(transform, false);
+            for (int i = 0; i < options.Count; i++)
+            {
+                int option = i;
+                var item = new GameObject("Item " + i + ": " + options[i].text, typeof(RectTransform)).AddComponent<Toggle>();
+                item.transform.SetParent(m_List.transform, false);
+                item.isOn = i == m_Value;
+                item.onValueChanged.AddListener(on => { value = option; Hide(); });
+                if (item.isOn) item.Select();
+            }
+        }
+        void Hide() { Destroy(m_List); m_List = null; }
+        void Update()
+        {
+            GameObject selected = EventSystem.current?.currentSelectedGameObject;
+            if (m_List != null && (selected == null || !selected.transform.IsChildOf(m_List.transform))) Hide();
+        }
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }
 

@@ -348,7 +348,24 @@ namespace XRTwin.Example
             FillWidgets(l_notification);
             l_notification.m_flashTime = 0.5f;
             Host.Set(l_notification.GetComponentInChildren<ScreenShotAnimation>(true), "m_closeDuration", 3f);
-            Add<MenuCreator>("Menu");
+            // The main menu: an entry (its path, its command) for each command the user chooses from it, enabled while the command's
+            // handler validates it (MainWindowController builds the menu, and builds it again when the licensed features change).
+            Add<MenuCreator>("Menu").Entries.AddRange(new[]
+            {
+                ("File/Import", "import"), ("File/Save", "savescene"), ("File/Load library", "loadlibrary"), ("File/Save library", "savelibrary"),
+                ("File/Settings", "settings"), ("File/Home", "gotolauncher"), ("Edit/Move", "translate"), ("Edit/Rotate", "rotate"), ("Edit/Scale", "scale"),
+                ("Edit/Focus", "focus"), ("Create/Node", "createnode"), ("Create/Primitive", "primitivescreation"), ("Create/Environment", "environment"),
+                ("Create/Player", "player"), ("Create/Scenario", "scenario"), ("Create/Device", "device"), ("Physics/Physicalize", "physics"),
+                ("Physics/Dephysicalize", "dephysicalize"), ("Physics/Actuator", "actuator"), ("Physics/Puppet", "toggle_puppet_instantiation"),
+                ("Tools/Measure", "measure"), ("Tools/Cutting plane", "cuttingplane"), ("Tools/Object snapping", "objectsnapping"),
+                ("Tools/Desktop manipulator", "desktopmanipulator"), ("Tools/Optimize", "optimize"), ("Tools/Merge", "combineselection"),
+                ("Simulation/Start", "gotosimulation"), ("Simulation/Stop", "stopsimulation"), ("Simulation/Start recording", "startrecording"),
+                ("Simulation/Stop recording", "stoprecording"), ("Simulation/Screenshot", "screenshot"),
+                ("Webservice/Controller", "ws_controller"), ("Webservice/Gripper", "ws_gripper"), ("Webservice/Sensor", "ws_sensor"), ("Webservice/Set color", "ws_setcolor"),
+                ("Webservice/Trigger", "ws_trigger"), ("Webservice/Conveyor", "ws_conveyor"), ("Webservice/Assembly", "ws_assembly"),
+                ("Webservice/Set position", "ws_setposition"), ("Webservice/Collider", "ws_collider"), ("Help/About", "about"), ("Help/Documentation", "gotodocumentation"),
+                ("Help/Release notes", "gotoreleasenote"), ("Help/Log folder", "openlogfolder"),
+            }.Select(p_entry => new MenuItemInfo { m_path = p_entry.Item1, m_command = p_entry.Item2 }));
 
             XRApplication l_application = l_scene.Application = Add<XRApplication>("XRApplication");
             Host.Set(l_application, "m_pallet", new[] { "red", "blue", "green", "yellow" }.Select(p_name => Host.Set(Host.Set(new ColorInfo(), "m_ref", p_name), "m_value", (Color)typeof(Color).GetProperty(p_name).GetValue(null))).ToList());
@@ -419,17 +436,18 @@ namespace XRTwin.Example
             l_topBar.RecordButton.gameObject.AddComponent<UIControl>();
             l_topBar.RecordButton.gameObject.AddComponent<Tooltip>();
 
-            // The controllers and command handlers.
+            // The controllers and command handlers, each mode's handlers running in this order: the viewers' before the main
+            // window's, so the viewer cameras are there when REPORTING's point-of-view widget picks the view.
             foreach (Type l_type in new[]
             {
                 typeof(SimulationController), typeof(ScenarioController), typeof(ResourceController), typeof(ReplayController),
                 typeof(SceneSerializationController), typeof(LibrarySerializationController), typeof(XRTwin.Cad.EntityExportController),
                 typeof(Settings.SettingsController), typeof(global::Network.CommsController), typeof(DesktopNavigation),
                 typeof(XRTwin.AppLogic.Scene.Cameras.ViewportController), typeof(ToolsController), typeof(SceneObjectController),
-                typeof(MainWindowController), typeof(PhysicsController), typeof(WebserviceController), typeof(XRNativeWindowController),
+                typeof(XRTwin.AppLogic.Users.ViewerController), typeof(MainWindowController), typeof(PhysicsController), typeof(WebserviceController), typeof(XRNativeWindowController),
                 typeof(CombinedMeshController), typeof(DeviceController), typeof(XRTwin.UI.PrimitivesController), typeof(PuppetController),
                 typeof(RecordController), typeof(ScreenshotController), typeof(XRTwin.Pcl.UI.PointCloudController), typeof(ShortcutController),
-                typeof(XRTwin.AppLogic.Users.ViewerController), typeof(XRTwin.AppLogic.Scene.SelectCameraController), typeof(CuttingPlaneController),
+                typeof(XRTwin.AppLogic.Scene.SelectCameraController), typeof(CuttingPlaneController),
                 typeof(ObjectSnappingController), typeof(MeasureController), typeof(MoveOriginController), typeof(XRTwin.Tools.ColorPickerController),
                 typeof(XRTwin.Tools.ObjectPickerController), typeof(DesktopCameraManipulatorTool), typeof(EnvironmentController),
                 typeof(DialogManager), typeof(XRTwin.License.FloatingLicenseWatchdog), typeof(NetworkEntitiesSynchronizer),
@@ -493,12 +511,32 @@ namespace XRTwin.Example
             Host.Set(l_root.GetComponentInChildren<MeasureController>(true), "m_measureLinePrefab", MeasureLinePrefab());
             ToolsController l_tools = l_root.GetComponentInChildren<ToolsController>(true);
             FillWidgets(l_tools);
-            // The interactive tools the tools controller switches with the modes.
-            Host.Set(l_tools, "m_externalTools", l_root.GetComponentsInChildren<MonoBehaviour>(true).OfType<IInteractiveTool>()
-                .Select(p_tool => new ExternalTool { script = (MonoBehaviour)p_tool, modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING }).ToList());
-            // The tools' toggles and the optimize toggle.
-            foreach (MonoBehaviour l_panel in l_root.GetComponentsInChildren<MonoBehaviour>(true).Where(p_behaviour => p_behaviour is IInteractiveTool || p_behaviour is CombinedMeshController))
+            // The tools' toggles; the optimize toggle is the top bar's.
+            Host.Set(l_combined, "m_toolCombinesMesh", l_topBar.Optimize);
+            foreach (MonoBehaviour l_panel in l_root.GetComponentsInChildren<MonoBehaviour>(true).Where(p_behaviour => p_behaviour is IInteractiveTool))
                 FillWidgets(l_panel, 0);
+            // The interactive tools the tools controller switches with the modes. A tool bar toggle runs its command (a tool's command
+            // switches its tool on, or off back to the selection; the optimize toggle opens the optimize dialog, whose end turns it
+            // off) and is its entry's selectable, shown in the modes the entry names; the statistics toggle is an entry of its own.
+            var l_toolBar = new Dictionary<Type, (string Toggle, string Command, XRApplicationMode Modes)>
+            {
+                [typeof(CuttingPlaneController)] = ("m_cuttingPlaneToogle", "cuttingplane", XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING),
+                [typeof(MeasureController)] = ("m_measureToggle", "measure", XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING),
+                [typeof(ObjectSnappingController)] = ("m_objectSnappingToogle", "objectsnapping", XRApplicationMode.DESIGN),
+                [typeof(DesktopCameraManipulatorTool)] = ("m_toggle", "desktopmanipulator", XRApplicationMode.SIMULATION),
+            };
+            List<ExternalTool> l_externalTools = l_root.GetComponentsInChildren<MonoBehaviour>(true).OfType<IInteractiveTool>().Select(p_tool =>
+            {
+                if (!l_toolBar.TryGetValue(p_tool.GetType(), out var l_entry))
+                    return new ExternalTool { script = (MonoBehaviour)p_tool, modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING };
+                var l_toggle = (Toggle)Field(p_tool, l_entry.Toggle);
+                l_toggle.onValueChanged.AddListener(_ => l_application.OnExecuteCommand(l_entry.Command));
+                return new ExternalTool { script = (MonoBehaviour)p_tool, selectable = l_toggle, modes = l_entry.Modes };
+            }).ToList();
+            l_topBar.Optimize.onValueChanged.AddListener(p_isOn => { if (p_isOn) l_application.OnExecuteCommand("optimize"); });
+            l_externalTools.Add(new ExternalTool { selectable = l_topBar.Optimize, modes = XRApplicationMode.DESIGN });
+            l_externalTools.Add(new ExternalTool { selectable = (Selectable)Field(l_tools, "m_statisticsToggle"), modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION });
+            Host.Set(l_tools, "m_externalTools", l_externalTools);
             // The cutting plane's mask camera, with its shader: off until the tool shows its plane (and gives it the viewport's camera).
             var l_mask = (MaskCamera)Field(l_root.GetComponentInChildren<CuttingPlaneController>(true), "m_maskCamera");
             Host.Set(l_mask, "m_maskShader", Shader.Find("XRTwin/Mask"));
@@ -635,7 +673,7 @@ namespace XRTwin.Example
                 Host.Set(l_handles, l_handle.Field, Child(l_handle.Field, p_window).AddComponent(l_handle.Handle));
             Host.Set(l_handles, "m_grid", Child("Grid", p_window));
             Host.Set(l_view, "m_handlesController", l_handles);
-            Host.Set(Host.Set(p_window.AddComponent<SelectionController>(), "m_window", l_view), "m_camera", l_camera);
+            Host.Set(p_window.AddComponent<SelectionController>(), "m_window", l_view);
             Host.Set(l_view, "m_selectionController", p_window.GetComponent<SelectionController>());
             // The selection tool's box: pressed, then released, over the window (a click: the part under the pointer).
             p_window.AddComponent<BoxSelection>();

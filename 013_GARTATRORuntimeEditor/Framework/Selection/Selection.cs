@@ -44,7 +44,6 @@ namespace GARTATRO.RuntimeEditor
     public class SelectionController : MonoBehaviour
     {
         [SerializeField] private RuntimeWindow m_window = null;
-        [SerializeField] private Camera m_camera = null;
 
         private IRTE m_editor;
 
@@ -85,7 +84,7 @@ namespace GARTATRO.RuntimeEditor
         /// <summary>A box of no size (a plain click) selects the object under its point, or nothing.</summary>
         public void SelectInBox(Rect p_screenRect, bool p_add)
         {
-            Camera camera = m_camera != null ? m_camera : Camera.main;
+            Camera camera = m_window != null && m_window.Camera != null ? m_window.Camera : Camera.main;
             if (camera == null)
                 return;
             if (p_screenRect.width == 0f && p_screenRect.height == 0f)

@@ -62,7 +62,6 @@ namespace Unity.Netcode
         // and despawn when it leaves.
         partial void SpawnSceneObjects()
         {
-            PatchRpcs();
             foreach (NetworkObject networkObject in FindObjectsOfType<NetworkObject>())
                 if (!networkObject.IsSpawned && Owns(networkObject)) { networkObject.SpawnManager = this; networkObject.Spawn(0); }
         }

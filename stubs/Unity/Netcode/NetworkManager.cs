@@ -43,7 +43,12 @@ namespace Unity.Netcode
         private readonly Queue<KeyValuePair<TcpClient, ulong>> m_closed = new Queue<KeyValuePair<TcpClient, ulong>>();
         private ulong m_nextId;
 
-        private void Awake() { s_singleton = this; }
+        // The RPCs get their prologue when the scene's manager wakes, so one called before any session does nothing.
+        private void Awake()
+        {
+            s_singleton = this;
+            PatchRpcs();
+        }
 
         private UnityTransport Transport => (UnityTransport)NetworkConfig.NetworkTransport;
 

@@ -1,6 +1,7 @@
 // Stands in for Unity Netcode's RPC code generation and message delivery. Netcode rewrites every
 // [ServerRpc]/[ClientRpc] method so that calling it sends the call instead of running it; here the
-// methods get that prologue at the first session start (Harmony prefix). A ServerRpc runs on the
+// methods get that prologue when the first NetworkManager wakes (Harmony prefix); called while no
+// network runs, an RPC does nothing, as in Netcode. A ServerRpc runs on the
 // server (at once when called there, with the caller's id in ServerRpcParams); a ClientRpc, called
 // on the server, runs on each target client (all connected ones by default; the host's own client at
 // once). Remote calls travel as frames (int32 length, a kind byte: 0 for a call, another for the
@@ -68,10 +69,7 @@ namespace Unity.Netcode
             }
             NetworkManager l_manager = __instance.NetworkManager;
             if (l_manager == null || !l_manager.IsListening)
-            {
-                Debug.LogError($"[Netcode] {__originalMethod.Name} called while the network is not running.");
                 return false;
-            }
             if (__originalMethod.IsDefined(typeof(ServerRpcAttribute)))
             {
                 if (l_manager.IsServer) Execute(__instance, __originalMethod, __args, l_manager.LocalClientId);

@@ -238,14 +238,15 @@ namespace XRTwin.Example
             l_tag.transform.SetParent(l_prefabs.transform);
             Child("Close", l_tag.gameObject).AddComponent<Button>();
             Inspector(Child("Inspector", l_defaultLayout));
-            // The launcher: its project list (one item per project, the project's name) and the project panel
-            // (name, author, description, tags, size, replays, Open and Create session), hidden until a
-            // project is picked; its buttons that need a licence (the panel's Create session), its
-            // licence tab (a closed page), whose wizard factory shows each licence's wizard (licence
-            // panel and activator), and beside it the application settings tab (a closed page).
+            // The launcher: its project list (one item per project, the project's name), its create button
+            // (a new project) and the project panel (name, author, description, tags, size, replays, Open and
+            // Create session), hidden until a project is picked; its buttons that need a licence (the panel's
+            // Create session), its licence tab (a closed page), whose wizard factory shows each licence's wizard
+            // (licence panel and activator), and beside it the application settings tab (a closed page).
             var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
             var l_projectList = Child("Projects", l_launcher.gameObject).AddComponent<XRLauncherController>();
             Host.Set(l_projectList, "m_itemPrefab", Template("ProjectItem", l_prefabs, typeof(XRLauncherItem)).GetComponent<XRLauncherItem>());
+            Host.Set(l_projectList, "m_createProjectButton", Child("CreateProject", l_launcher.gameObject).AddComponent<LS.XRSuite.UI.XRButton>());
             var l_projectInfo = Child("ProjectInfo", l_launcher.gameObject).AddComponent<XRTwin.UI.XRTwinLauncherItemInfo>();
             FillWidgets(l_projectInfo);
             l_projectInfo.gameObject.SetActive(false);
@@ -264,7 +265,16 @@ namespace XRTwin.Example
             Host.Set(l_licensePage.AddComponent<LicensePage>(), "m_tabButton", l_tab);
             var l_wizards = Child("Wizards", l_licensePage).AddComponent<WizardFactory>();
             Host.Set(l_wizards, "m_content", l_wizards.transform);
-            Host.Set(l_wizards, "m_wizardPrefab", Template("LicenseWizard", l_prefabs, typeof(WizardBase), typeof(XRTWINLicenseController), typeof(XRTWINLicenseActivator)));
+            // The wizard prefab (active, as a prefab asset is): its licence panel and its activator (key and server
+            // fields, activate and connect buttons), each its own object, which each shows or hides whole.
+            var l_wizard = Child("LicenseWizard", l_prefabs).AddComponent<WizardBase>();
+            var l_licencePanel = Child("Licence", l_wizard.gameObject).AddComponent<XRTWINLicenseController>();
+            var l_activator = Child("Activator", l_wizard.gameObject).AddComponent<XRTWINLicenseActivator>();
+            Host.Set(Host.Set(l_wizard, "m_licenceController", l_licencePanel), "m_licenseActivator", l_activator);
+            Host.Set(l_activator, "m_activatorView", l_activator.gameObject);
+            FillWidgets(l_licencePanel);
+            FillWidgets(l_activator);
+            Host.Set(l_wizards, "m_wizardPrefab", l_wizard.gameObject);
             // The application settings page: the projects folder, the import and console options (each in its row, shown in
             // debug mode), the navigation style, the company logo and the avatar outfit colour. Each tab's button shows its
             // page and closes the other.
@@ -431,7 +441,8 @@ namespace XRTwin.Example
             // unless the user's preferences keep a folder already.
             if (PlayerPrefs.GetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, null) == null)
                 PlayerPrefs.SetString(Settings.ApplicationSettings.ROOT_PROJECT_KEY, p_projectsRoot);
-            XRTopBar l_topBar = l_scene.TopBar = Add<XRTopBar>("TopBar");
+            // The top bar, in the default layout (not on the launcher).
+            XRTopBar l_topBar = l_scene.TopBar = Child("TopBar", l_defaultLayout).AddComponent<XRTopBar>();
             FillWidgets(l_topBar);
             l_topBar.RecordButton.gameObject.AddComponent<UIControl>();
             l_topBar.RecordButton.gameObject.AddComponent<Tooltip>();
@@ -719,9 +730,17 @@ namespace XRTwin.Example
             {
                 var l_editor = (XRTwin.UI.Inspector.InspectorEditor)Child(p_entry.Editor.Name, p_panel).AddComponent(p_entry.Editor);
                 FillWidgets(l_editor);
-                // The physics panel's gizmos: the shape its joint's axis pick hovers.
+                // The physics panel's gizmos: the shape its joint's axis pick hovers; its joint panels, each shown for its
+                // part type alone (a mobile part's the free joint's; a fixed part none, a mapped one its mimicked joint's).
                 if (l_editor is PhysicsComponent)
+                {
                     Host.Set(l_editor, "m_gizmoController", l_editor.gameObject.AddComponent<GizmoController>());
+                    var l_joints = new[] { (KinematicsManager.PartType.MOBILE, "m_freeJoint"), (KinematicsManager.PartType.HINGE, "m_hingeJoint"),
+                        (KinematicsManager.PartType.PRISMATIC, "m_prismaticJoint"), (KinematicsManager.PartType.BALL, "m_ballJoint"), (KinematicsManager.PartType.HELICAL, "m_helicalJoint") };
+                    object l_layouts = Field(Field(l_editor, "m_configurator"), "m_configurator");
+                    Host.Set(l_layouts, "m_parts", l_joints.Select(p_joint => new GARTATRO.Tools.Data.KeyGameObjectPair { key = p_joint.Item2, value = ((Component)Field(l_editor, p_joint.Item2)).gameObject }).ToList());
+                    Host.Set(l_layouts, "m_states", l_joints.Select(p_joint => Host.Set(Host.Set(new PhysicsJointConfigurator.PhysicsState(), "m_state", p_joint.Item1), "m_visible", new List<string> { p_joint.Item2 })).ToList());
+                }
                 l_editor.gameObject.SetActive(false);
                 return new XRTwin.UI.Inspector.XRInspectorComplex.FeaturePanel { feature = p_entry.Feature, entityTypes = p_entry.Types, editor = l_editor };
             }).ToList());

@@ -2,9 +2,10 @@
 // item per project of the project manager (the projects found under the projects folder at start
 // and those created since), and its project panel (XRTwinLauncherItemInfo). A project picked in the
 // list becomes the current one and the panel shows it; the panel's Open opens it ("loadscene"), its
-// Create session starts a group session on it ("createsession", licence-gated). Also a project as
-// the launcher lists it (name, author, description, tags, last change and preview image), read
-// from the project's metadata and folder, which LobbySessionDialogContent shows too.
+// Create session starts a group session on it ("createsession", licence-gated); the launcher's create
+// button makes a new project (the project manager's create task), listed once the task ends. Also a
+// project as the launcher lists it (name, author, description, tags, last change and preview image),
+// read from the project's metadata and folder, which LobbySessionDialogContent shows too.
 using System.IO;
 using System.Linq;
 using GARTATRO.RuntimeEditor;
@@ -27,6 +28,7 @@ namespace XRTwin
         [SerializeField] private XRTwinLauncherItemInfo m_itemInfo;
         [SerializeField] private XRButton m_openButton;
         [SerializeField] private XRButton m_createSessionButton;
+        [SerializeField] private XRButton m_createProjectButton;
         [SerializeField] private UnityEngine.UI.Toggle m_editToggle;
 
         private bool m_started;
@@ -38,6 +40,7 @@ namespace XRTwin
             m_projects.UpdateProjectFolder();
             m_openButton.onClick.AddListener(() => m_application.OnExecuteCommand(OPEN_CMD));
             m_createSessionButton.onClick.AddListener(() => m_application.OnExecuteCommand(CREATE_SESSION_CMD));
+            m_createProjectButton.onClick.AddListener(() => m_projects.CreateProject());
             m_started = true;
             Refresh();
         }

@@ -114,6 +114,13 @@ namespace GARTATRO.RuntimeEditor
             return dialog;
         }
 
+        /// <summary>The application starts in its launcher: the launcher layout, when there is one, is the first applied.</summary>
+        private void Start()
+        {
+            if (m_launcherLayout != null)
+                LoadLauncher();
+        }
+
         public void SetDefaultLayout() => ApplyLayout(m_defaultLayout, m_launcherLayout);
 
         public void LoadLauncher() => ApplyLayout(m_launcherLayout, m_defaultLayout);

@@ -1,7 +1,7 @@
 // Stands in for Unity's Instantiate: clones a GameObject tree (or an asset) by copying the fields Unity
 // serializes (public or [SerializeField]; in the stand-in's own components every field not marked
-// [NonSerialized]) and remapping references to objects inside the clone. Other fields keep the values
-// the new component's constructor gives them, as in Unity.
+// [NonSerialized]) and remapping references to objects inside the clone (in serializable classes and
+// structs too). Other fields keep the values the new component's constructor gives them, as in Unity.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -144,7 +144,8 @@ namespace UnityEngine
                 case Delegate _: return false;
             }
             Type type = v.GetType();
-            if (type.IsValueType) return true;
+            // A serializable struct of the project (a panel's widgets) has its references remapped too.
+            if (type.IsValueType && (type.IsPrimitive || type.IsEnum || own || type.Assembly == s_Self || !type.IsSerializable || (type.Namespace ?? "").StartsWith("System"))) return true;
             if (depth > 10) return false;
             if (v is Array a)
             {

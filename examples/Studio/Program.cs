@@ -33,7 +33,7 @@ static class Program
         // the player the mode is for, picked in the network panel: Collaboration is another player's than the first's
         int player = mode == ApplicationManager.ApplicationMode.COLLABORATION ? 2 : 1;
         Console.WriteLine("[host] pick player " + player + " (Settings.xml had player " + ApplicationSettings.settings.playerId + ")");
-        GameObject.Find("StartScreen/NetworkPanel/PlayerIdValue").GetComponent<UnityEngine.UI.Dropdown>().value = player - 1;
+        StudioScenes.Pick("StartScreen/NetworkPanel/PlayerIdValue", player - 1);
         string button = "StartScreen/ModeButtons/" + StudioScenes.ModeName(mode) + "Button";
         if (GameObject.Find(button) == null)
             return Fail("the start screen shows no " + StudioScenes.ModeName(mode) + " button for player " + ApplicationSettings.settings.playerId);

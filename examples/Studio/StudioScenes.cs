@@ -72,6 +72,7 @@ public static class StudioScenes
     {
         var root = new GameObject("StartScreen");
         var screen = root.AddComponent<ApplicationStartScreen>();
+        new GameObject("EventSystem").AddComponent<EventSystem>(); // the UI's event system: the selected UI object (a field's edit, a dropdown's list)
         var modes = Child(root, "ModeButtons");
         Button(modes, "PreparationButton", () => screen.LoadScene((int)ApplicationManager.ApplicationMode.PREPARATION));
         Button(modes, "SimulationButton", () => screen.LoadScene((int)ApplicationManager.ApplicationMode.SIMULATION));

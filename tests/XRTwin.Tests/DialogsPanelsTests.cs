@@ -235,31 +235,41 @@ namespace XRTwin.Tests
             Assert.Equal("", SceneJobTests.Errors);
         }
 
+        /// <summary>
+        /// What "addvirtuose" does behind the licence check: the HAPTIC physics preset, the arm from the scene's template under
+        /// the scene objects, the player's device with its observation frame and its DEVICE feature; then the player's row
+        /// clicked: the arm and the device panel.
+        /// </summary>
+        internal static (GameObject Arm, DeviceComponent Panel) AddVirtuose(MainScene p_scene)
+        {
+            PlayerEntity l_player = p_scene.Application.DataModel.Managers.Players.CurrentPlayer;
+            DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
+            UnityEngine.Object.FindObjectOfType<SettingsController>().PhysicPreset = (int)PhysicsEngineSettings.PhysicsEnginePreset.HAPTIC;
+            var l_arm = UnityEngine.Object.Instantiate(Field<GameObject>(l_devices, "m_virtuoseTemplate"), p_scene.SceneObjects.transform);
+            var l_complement = new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices);
+            l_player.AddController(l_devices, l_complement, l_arm);
+            l_devices.SetObservationFrameInfo(0, l_complement, l_complement.m_cameraType, l_complement.m_cameraIndex, l_complement.m_cameraFrame);
+            l_player.Device = new UserBehaviour.Device { index = 0, Type = DeviceController.ManipulatorType.VIRTUOSE, scenePart = l_arm.GetInstanceID() };
+            p_scene.Application.DataModel.Managers.Players.AddFeature(new[] { l_player }, Feature.DEVICE);
+            p_scene.Application.DataModel.Selection.ClearSelection();
+            SceneJobTests.Click(SceneJobTests.Row(p_scene, l_player.ScenePart).gameObject);
+            return (l_arm, UnityEngine.Object.FindObjectsOfType<DeviceComponent>(true).Single());
+        }
+
         [Fact]
         public void TheDeviceSettingsDialogOpensAndApplySetsTheTypedTranslationFactorOnTheArm()
         {
             MainScene l_scene = SceneJobTests.Build(m_root);
             SceneJobTests.OpenNewProject(l_scene);
-            PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
             DeviceController l_devices = UnityEngine.Object.FindObjectOfType<DeviceController>();
-            // What "addvirtuose" does behind the licence check: the HAPTIC physics preset, the arm from the scene's template under
-            // the scene objects, the player's device with its observation frame and its DEVICE feature.
-            UnityEngine.Object.FindObjectOfType<SettingsController>().PhysicPreset = (int)PhysicsEngineSettings.PhysicsEnginePreset.HAPTIC;
-            var l_arm = UnityEngine.Object.Instantiate(Field<GameObject>(l_devices, "m_virtuoseTemplate"), l_scene.SceneObjects.transform);
-            var l_complement = new ManipulatorComplement(DeviceController.ManipulatorType.VIRTUOSE, UnityEngine.Object.FindObjectOfType<XdeScene>(), l_devices);
-            l_player.AddController(l_devices, l_complement, l_arm);
-            l_devices.SetObservationFrameInfo(0, l_complement, l_complement.m_cameraType, l_complement.m_cameraIndex, l_complement.m_cameraFrame);
-            l_player.Device = new UserBehaviour.Device { index = 0, Type = DeviceController.ManipulatorType.VIRTUOSE, scenePart = l_arm.GetInstanceID() };
-            l_scene.Application.DataModel.Managers.Players.AddFeature(new[] { l_player }, Feature.DEVICE);
-            l_scene.Application.DataModel.Selection.ClearSelection();
-            SceneJobTests.Click(SceneJobTests.Row(l_scene, l_player.ScenePart).gameObject);
-            DeviceComponent l_panel = UnityEngine.Object.FindObjectsOfType<DeviceComponent>(true).Single();
+            DeviceComponent l_panel = AddVirtuose(l_scene).Panel;
             Assert.True(l_panel.gameObject.activeInHierarchy);
 
             SceneJobTests.Click(Field<Button>(l_panel, "m_openSettingDialog").gameObject);
             Host.Step(2);
             Dialog l_dialog = ActiveDialog(l_scene);
             DeviceSettings l_settings = l_dialog.Content.GetComponent<DeviceSettings>();
+            SceneJobTests.Click(Field<Toggle>(l_settings, "m_simulationToggle").gameObject);
             SessionViewer.Type(Field<TMP_InputField>(l_settings, "m_translationFactor"), "2.5");
             l_dialog.Ok();
 

@@ -130,11 +130,19 @@ namespace XRTwin.UI
 
         public string Index { set => m_index.text = value; }
 
-        /// <summary>The duration editor is used by wait steps only; the row starts with it off.</summary>
+        /// <summary>
+        /// The duration editor is used by wait steps only; the row starts with it off. The settings
+        /// button is shown for the steps the dialog opens a settings dialog for (not a wait step), the
+        /// highlight buttons for those with a part and a target (placing, robot move).
+        /// </summary>
         public void Init(ActionType p_actionType)
         {
             m_inputDuration.enabled = false;
             m_inputDuration.SetState(false);
+            m_settings.gameObject.SetActive(p_actionType != ActionType.WAIT);
+            bool l_highlights = p_actionType == ActionType.PLACING || p_actionType == ActionType.ROBOTMOVE;
+            m_highlightObject.gameObject.SetActive(l_highlights);
+            m_highlightTarget.gameObject.SetActive(l_highlights);
         }
 
         /// <summary>A disabled step's row is dimmed.</summary>

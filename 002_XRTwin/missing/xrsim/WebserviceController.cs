@@ -32,12 +32,16 @@ namespace XRTwin
 
         private void OnDestroy() => m_application.UnregisterHandler(this);
 
-        /// <summary>In design, with a selection of entities that do not have the feature yet.</summary>
+        /// <summary>
+        /// In design, with a selection of entities that do not have the feature yet; the controller
+        /// (XRSubscriberControllerComponent drives a physical part's actuator) for physical parts only.
+        /// </summary>
         public bool Validate(MenuItemValidationArgs p_args)
         {
             Feature l_feature = WSFeatures.First(p_feature => CommandOf(p_feature) == p_args.Command);
             List<SceneEntity> l_selection = m_application.DataModel.Selection.Entities.ToList();
-            return m_application.CurrentMode == XRApplicationMode.DESIGN && l_selection.Count > 0 && l_selection.All(p_entity => !p_entity.HasFeature(l_feature));
+            return m_application.CurrentMode == XRApplicationMode.DESIGN && l_selection.Count > 0 && l_selection.All(p_entity => !p_entity.HasFeature(l_feature)
+                && (l_feature != Feature.WS_CONTROLLER || p_entity is RigidBodyEntity));
         }
 
         public void Execute(string p_command)

@@ -302,7 +302,7 @@ namespace XRTwin.Example
             var l_assets = new List<ScriptableObject>(l_libraries.Values.Where(p_library => !(p_library is DeviceLibrary) && p_library.GetType() != typeof(LS.XRSuite.UI.Library)))
             {
                 ScriptableObject.CreateInstance<LayerLayout>(),
-                ScriptableObject.CreateInstance<Settings.ProjectSettings>(),
+                Settings.ProjectSettings.CreateDefault(), // the default settings, which the settings tabs' Reset gives
                 ScriptableObject.CreateInstance<Interact.InteractSettings>(),
                 ModelConfiguration(),
                 ScriptableObject.CreateInstance<UIAppearance>(),
@@ -333,6 +333,30 @@ namespace XRTwin.Example
             Host.Set(l_dialogs.transform.Find("replay").gameObject.AddComponent<ReplayGridController>(), "m_itemPrefab", Template("ReplayItem", l_prefabs, typeof(ReplayItem)).GetComponent<ReplayItem>());
             // The physics page's presets, in their enum's order (the page casts the index).
             ((TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<Settings.PhysicsSettingsTab>(true), "m_preset")).AddOptions(Enum.GetNames(typeof(XRTwin.PhysicsEngineSettings.PhysicsEnginePreset)).ToList());
+            // The graphics and VR pages' ranges: the level of detail in percent, the teleportation range (m), the move speed (m/s),
+            // the acceleration factor and the turn step (degrees).
+            var l_vrTab = l_dialogs.GetComponentInChildren<Settings.VRSettingsTab>(true);
+            foreach ((MonoBehaviour Tab, string Field, float Min, float Max) l_range in new (MonoBehaviour, string, float, float)[] { (l_dialogs.GetComponentInChildren<Settings.GraphicsSettingsTab>(true), "m_lod", 0, 100),
+                (l_vrTab, "m_teleportationRange", 1, 30), (l_vrTab, "m_moveSpeed", 0.1f, 5), (l_vrTab, "m_accelerationFactor", 1, 10), (l_vrTab, "m_turnStep", 5, 90) })
+            {
+                var l_rangeEditor = (RangeEditor)Field(l_range.Tab, l_range.Field);
+                (l_rangeEditor.m_min, l_rangeEditor.m_max) = (l_range.Min, l_range.Max);
+            }
+            // The CAD import dialog's up axes, one or the other; the settings' and the device settings' tabs, one at a time; the device settings' lists
+            // in the order the dialog reads them: the speed control's modes (0 both, 1 translation, 2 rotation) and the gripper's
+            // trigger sources (0 hand, 1 UI, 2 Python, as ManipulatorManager numbers them).
+            var l_cadImport = l_dialogs.GetComponentInChildren<XRTwin.UI.CadImporterCadexDialog>(true);
+            var l_deviceSettings = l_dialogs.GetComponentInChildren<DeviceSettings>(true);
+            foreach ((MonoBehaviour Dialog, string[] Toggles) l_group in new (MonoBehaviour, string[])[] { (l_cadImport, new[] { "m_zUpToggle", "m_yUpToggle" }),
+                (l_dialogs.GetComponentInChildren<Settings.ProjectSettingsDialog>(true), new[] { "m_physicsToggle", "m_graphicsToggle", "m_navigationToggle", "m_vrToggle" }),
+                (l_deviceSettings, new[] { "m_hardwareToggle", "m_simulationToggle", "m_buttonsToggle" }) })
+            {
+                var l_toggles = Child("ToggleGroup", l_group.Dialog.gameObject).AddComponent<ToggleGroup>();
+                foreach (string l_toggle in l_group.Toggles)
+                    Host.Set(Field(l_group.Dialog, l_toggle), "m_Group", l_toggles);
+            }
+            ((TMPro.TMP_Dropdown)Field(l_deviceSettings, "m_controlMode")).AddOptions(new List<string> { "Translation and rotation", "Translation", "Rotation" });
+            ((TMPro.TMP_Dropdown)Field(l_deviceSettings, "m_triggerSource")).AddOptions(new List<string> { "Hand", "UI", "Python" });
             // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one
             // (its placeholder shown), and after each pick it goes back to none.
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
@@ -568,6 +592,10 @@ namespace XRTwin.Example
             var l_controller = l_scene.Controller = Add<ApplicationController>("ApplicationController");
             // The physics server's start: the engine's embedded server on -xdePort (5555 by default).
             Add<XRTwin.ApplicationStartServers>("ApplicationStartServers");
+            // The rows the panels and dialogs show or hide together, under their group.
+            foreach (MonoBehaviour l_panel in l_root.GetComponentsInChildren<MonoBehaviour>(true))
+                if (s_rows.TryGetValue(l_panel.GetType(), out string l_rows))
+                    Rows(l_panel, l_rows);
             Wire(l_root, l_assets);
             foreach (KeyValuePair<string, ScriptableObject> l_library in l_libraries)
             foreach (LibraryDialog l_list in l_dialogs.transform.Find(l_library.Key).GetComponentsInChildren<LibraryDialog>(true))
@@ -721,7 +749,7 @@ namespace XRTwin.Example
                 (Feature.POINTCLOUD, EntityType.ALL, typeof(PointCloudComponent)), (Feature.APPEARANCE, EntityType.POINTCLOUD, typeof(PointCloudAppearanceComponent)),
                 (Feature.CAD_PROPERTIES, EntityType.ALL, typeof(CadPropertiesComponent)), (Feature.TARGET, EntityType.ALL, typeof(TargetComponent)),
                 (Feature.DEVICE, EntityType.ALL, typeof(DeviceComponent)), (Feature.PART_SOURCE, EntityType.ALL, typeof(PartSourceComponent)),
-                (Feature.WS_CONTROLLER, EntityType.ALL, typeof(XRSubscriberControllerComponent)), (Feature.WS_GRIPPER, EntityType.ALL, typeof(WSGripperComponent)),
+                (Feature.WS_CONTROLLER, EntityType.RIGIDBODY, typeof(XRSubscriberControllerComponent)), (Feature.WS_GRIPPER, EntityType.ALL, typeof(WSGripperComponent)),
                 (Feature.WS_SENSOR, EntityType.ALL, typeof(WSSensorComponent)), (Feature.WS_SETCOLOR, EntityType.ALL, typeof(WSSetColorComponent)),
                 (Feature.WS_TRIGGER, EntityType.ALL, typeof(WSTriggerComponent)), (Feature.WS_CONVEYOR, EntityType.ALL, typeof(WSConveyorComponent)),
                 (Feature.WS_ASSEMBLY, EntityType.ALL, typeof(WSAssemblyComponent)), (Feature.WS_SETPOSITION, EntityType.ALL, typeof(WSSetPositionComponent)),
@@ -757,6 +785,45 @@ namespace XRTwin.Example
             l_cadValue.textComponent = Child("Text", l_cadValue.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
             // The colour fields' eye dropper (a colour dialog's), which picks with the colour picker tool.
             p_panel.AddComponent<XRTwin.UI.XRTwinEyeDropper>();
+            // The keypoint panel's "target of" button (a prefab): one per part a step places on (robot it moves to) the keypoint, named on it.
+            var l_targetOf = (GameObject)Field(p_panel.GetComponentInChildren<TargetComponent>(true), "m_targetOf");
+            l_targetOf.transform.SetParent(p_panel.transform.root.Find("Prefabs"));
+            l_targetOf.AddComponent<Button>();
+            Child("Text", l_targetOf).AddComponent<TMPro.TextMeshProUGUI>();
+            // The device panel's controller type is shown, not typed: the Add Manipulator button changes it.
+            ((StringEditor)Field(p_panel.GetComponentInChildren<DeviceComponent>(true), "m_controllerMode")).Input.interactable = false;
+        }
+
+        /// <summary>
+        /// Per panel or dialog type, its groups (the objects it shows or hides) and each group's rows, as "group:row,row ...":
+        /// a keypoint's trajectory or action rows and angles, a device's 3D mouse or Virtuose rows, a point cloud's size and
+        /// gradient rows, a joint actuator's and a web service controller's position and velocity rows, the CAD import's
+        /// options, the settings' and the device settings' tabs, the device settings' speed control.
+        /// </summary>
+        private static readonly Dictionary<Type, string> s_rows = new Dictionary<Type, string>
+        {
+            [typeof(TargetComponent)] = "m_trajectoryHolder:m_linearSpeed,m_angularSpeed m_actionHolder:m_snapToTarget,m_weldTo m_xAnglegb:m_xAngle,m_xSymmetry m_yAnglegb:m_yAngle,m_ySymmetry m_zAnglegb:m_zAngle,m_zSymmetry",
+            [typeof(DeviceComponent)] = "m_configurationSpaceMouse:m_linearSpeed,m_angularSpeed m_configurationVirtuose:m_openSettingDialog,m_configFile,m_configFileBtn,m_saveConfig",
+            [typeof(PointCloudAppearanceComponent)] = "m_automaticSize:m_automaticSizeEditor m_splatSizeGb:m_splatSize m_colorType:m_gradientImage,m_activateGradient",
+            [typeof(JointActuatorComponent)] = "m_positionActuator:m_targetPositionPA,m_positionGainPA,m_currentPositionPA m_velocityActuator:m_targetSpeedPV,m_speedGainPV,m_currentSpeedPV "
+                + "m_positionVelocityActuator:m_targetPositionPVA,m_positionGainPVA,m_targetSpeedPVA,m_speedGainPVA,m_currentPositionPVA,m_currentSpeedPVA",
+            [typeof(XRSubscriberControllerComponent)] = "m_positionProperties:m_controllerPositionPointer,m_controllerPositionUnit,m_scalePosition m_scalePosition:m_controllerPositionScale "
+                + "m_velocityProperties:m_controllerVelocityPointer,m_controllerVelocityUnit,m_scaleVelocity m_scaleVelocity:m_controllerVelocityScale",
+            [typeof(Settings.ProjectSettingsDialog)] = "m_physicsComponent:m_physicsTab m_graphicsComponent:m_graphicsTab m_navigationComponent:m_navigationSettings m_vrComponent:m_vrTab",
+            [typeof(XRTwin.UI.CadImporterCadexDialog)] = "m_qualityDropDownRoot:m_qualityDropdown m_usePoly:m_usePolyRepresentation m_useAltImporter:m_useAlternativeImporter",
+            [typeof(DeviceSettings)] = "m_hardwarePanel:m_ip,m_port,m_connection,m_currentAngle,m_openAngle,m_closeAngle,m_triggerSource,m_triggerInput,m_upSideDown,m_verticalRotation "
+                + "m_simulationPanel:m_forceFactor,m_translationFactor,m_speedControl,m_speedPanel,m_translationStiffness,m_translationDamping,m_rotationonStiffness,m_rotationonDamping "
+                + "m_speedPanel:m_speedFactor,m_controlMode,m_sphereRadiusPanel,m_coneAnglePanel m_sphereRadiusPanel:m_sphereRadius m_coneAnglePanel:m_coneAngle "
+                + "m_buttonsPanel:m_pressedButton,m_attach,m_detach,m_gripperRotPlus,m_gripperRotMinus,m_lock",
+        };
+
+        /// <summary>p_panel's rows under their groups (p_groups: "group:row,row ...").</summary>
+        private static void Rows(MonoBehaviour p_panel, string p_groups)
+        {
+            Transform Of(string p_field) => Field(p_panel, p_field) is GameObject l_object ? l_object.transform : ((Component)Field(p_panel, p_field)).transform;
+            foreach (string[] l_group in p_groups.Split(' ').Select(p_group => p_group.Split(':')))
+                foreach (string l_row in l_group[1].Split(','))
+                    Of(l_row).SetParent(Of(l_group[0]));
         }
 
         /// <summary>An object field's picker (ObjectEditorImpl): the entities of p_types picked in the viewport, not the selected one when p_excludeCurrent.</summary>

@@ -22,7 +22,7 @@ namespace XRTwin.Tests
     /// Jobs through the main scene XRTwinScenes builds: every command a first-commit
     /// controller registers reaches its handler, the dialogs opened by name, physics kept by a
     /// project reopened and reaching the engine in SIMULATION, a recording of the simulation
-    /// replayed in REPORTING from the launcher. Its helpers start, open and save as the other
+    /// loaded in REPORTING from the launcher. Its helpers start, open and save as the other
     /// main-scene tests do.
     /// </summary>
     public class SceneJobTests : IDisposable

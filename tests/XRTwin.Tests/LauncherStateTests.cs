@@ -45,21 +45,28 @@ namespace XRTwin.Tests
             p_scene.Recorder.ReplayLoaded -= l_loaded;
         }
 
+        /// <summary>Two replays of p_project (opened in DESIGN) recorded in SIMULATION, a part moving; then back in the launcher.</summary>
+        internal static string[] RecordTwoReplays(MainScene p_scene, XRTwinProject p_project)
+        {
+            Transform l_part = Primitive(p_scene, Vector3.zero);
+            Save(p_scene);
+            GoToSimulation(p_scene);
+            string[] l_takes = { Path.Combine(p_project.ReplaysPath, "take-1.xrreplay"), Path.Combine(p_project.ReplaysPath, "take-2.xrreplay") };
+            foreach (string l_take in l_takes)
+                Record(p_scene, l_take, l_part);
+            // The web service reader's threaded request (no address set) answered before SIMULATION is left.
+            RunUntil(() => Errors != "");
+            p_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
+            RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !p_scene.Application.ApplicationModeMachine.Processing);
+            return l_takes;
+        }
+
         [Fact]
         public void APickedProjectsReplayButtonListsItsReplaysAndACardsWatchButtonPlaysThatOne()
         {
             MainScene l_scene = Build(m_root);
             XRTwinProject l_recorded = OpenNewProject(l_scene);
-            Transform l_part = Primitive(l_scene, Vector3.zero);
-            Save(l_scene);
-            GoToSimulation(l_scene);
-            string[] l_takes = { Path.Combine(l_recorded.ReplaysPath, "take-1.xrreplay"), Path.Combine(l_recorded.ReplaysPath, "take-2.xrreplay") };
-            foreach (string l_take in l_takes)
-                Record(l_scene, l_take, l_part);
-            // The web service reader's threaded request (no address set) answered before SIMULATION is left.
-            RunUntil(() => Errors != "");
-            l_scene.Application.SwitchMode(XRApplicationMode.LAUNCHER);
-            RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !l_scene.Application.ApplicationModeMachine.Processing);
+            string[] l_takes = RecordTwoReplays(l_scene, l_recorded);
             XRTwinProject l_none = CreateProject(l_scene);
             GameObject l_count = Panel.transform.Find("m_nbReplayText").gameObject, l_button = Panel.transform.Find("Replays").gameObject;
 

@@ -10,26 +10,34 @@ namespace XRTwin
     /// then loads the replay chosen on the launcher (XRTwinProjectManager.SelectedReplay) into
     /// the scene recorder; once it is loaded (heard only while the launcher is active) the
     /// application enters REPORTING. A replay file that does not exist is refused with a warning.
-    /// Leaving stops the replay and goes back to the launcher.
+    /// Leaving stops the replay and goes back to the launcher. "refreshselecteditem", which a
+    /// replay card's deletion runs, shows the launcher's project panel again (its replay count).
     /// </summary>
     public class ReplayController : MonoBehaviour, ICommandHandler
     {
         private const string LOADREPLAY_CMD = "loadreplay";
+        private const string REFRESH_CMD = "refreshselecteditem";
 
         [SerializeField] private XRApplication m_application;
         [SerializeField] private XRTwinProjectManager m_projectManager;
         [SerializeField] private SceneRecorder m_sceneRecorder;
         [SerializeField] private XRTwin.AppLogic.Scene.SceneSerializationController m_sceneSerializationController;
+        [SerializeField] private UI.XRTwinLauncherItemInfo m_itemInfo;
 
-        public string[] Commands => new[] { LOADREPLAY_CMD };
+        public string[] Commands => new[] { LOADREPLAY_CMD, REFRESH_CMD };
 
         private void Start() => m_application.RegisterHandler(this);
         private void OnDestroy() => m_application.UnregisterHandler(this);
 
-        public bool Validate(MenuItemValidationArgs p_args) => !string.IsNullOrEmpty(m_projectManager.SelectedReplay);
+        public bool Validate(MenuItemValidationArgs p_args) => p_args.Command == REFRESH_CMD || !string.IsNullOrEmpty(m_projectManager.SelectedReplay);
 
         public void Execute(string p_cmd)
         {
+            if (p_cmd == REFRESH_CMD)
+            {
+                m_itemInfo.RefreshView();
+                return;
+            }
             // A replay file that is gone is refused before the project opens: the launcher stays as it was.
             if (!System.IO.File.Exists(m_projectManager.SelectedReplay))
             {

@@ -36,8 +36,10 @@ namespace XRTwin.UI
                 m_primitives.Add(i, m_primitivesDescriptor.PrimitiveType.ElementAt(i).m_primitiveType);
             }
 
-            // This is the value used if the user accepts before changing the selection.
+            // This is the value used if the user accepts before changing the selection; its item
+            // is the one marked once the list is made.
             m_primitiveType = ModelManager.PrimitiveType.CAPSULE;
+            m_item.FinishedInitDialog += () => m_item.SetSelectedItemID(m_primitives.First(p_pair => p_pair.Value == m_primitiveType).Key);
             m_item.SelectionChanged += OnSelectionChanged;
             m_item.Accepted += OnCreatePrimitive;
             m_item.DoubleClicked += OnDoubleClicked;

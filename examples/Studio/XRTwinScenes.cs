@@ -293,7 +293,7 @@ namespace XRTwin.Example
             // assets the scene's components refer to (libraries, settings, layouts).
             var l_libraries = new Dictionary<string, ScriptableObject>
             {
-                ["environment"] = Library<XRTwin.UI.EnvironmentLibrary>("m_environments", new[] { (ushort)0, (ushort)1 }, "identifier", p_id => "Environment " + p_id),
+                ["environment"] = Environments(),
                 ["device"] = Library<DeviceLibrary>("m_controllerType", Enum.GetValues(typeof(DeviceController.ManipulatorType)).Cast<DeviceController.ManipulatorType>().Skip(1), "m_controllers", p_type => p_type.ToString()),
                 ["cameraobserver"] = Library<XRTwin.UI.ObserverModeLibrary>("m_cameraFrames", Enum.GetValues(typeof(ManipulatorComplement.CameraFrame)), "m_cameraFrame", p_frame => p_frame.ToString()),
                 ["physics"] = Library<XRTwin.UI.Inspector.LibraryPartTypeDescriptor>("m_partType", Enum.GetValues(typeof(KinematicsManager.PartType)), "m_partType", p_type => p_type.ToString()),
@@ -330,7 +330,10 @@ namespace XRTwin.Example
                 Host.Set(l_navigation, "m_navigationDatas", Enum.GetValues(typeof(Settings.NavigationSoftware)).Cast<Settings.NavigationSoftware>().Select(p_software => new Settings.NavigationDatas
                     { Name = p_software.ToString(), NavigationSoftware = p_software, ControlsDetails = Child(p_software + "Controls", l_navigation.gameObject) }).ToList());
             // The replay dialog's grid: one card per replay (its date, duration, description and watch buttons).
-            Host.Set(l_dialogs.transform.Find("replay").gameObject.AddComponent<ReplayGridController>(), "m_itemPrefab", Template("ReplayItem", l_prefabs, typeof(ReplayItem)).GetComponent<ReplayItem>());
+            // Its delete button asks to delete the card's replay.
+            var l_replayItem = Template("ReplayItem", l_prefabs, typeof(ReplayItem)).GetComponent<ReplayItem>();
+            Host.Set(l_dialogs.transform.Find("replay").gameObject.AddComponent<ReplayGridController>(), "m_itemPrefab", l_replayItem);
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(((Button)Field(l_replayItem, "m_delete")).onClick, l_replayItem.DeleteReplay);
             // The physics page's presets, in their enum's order (the page casts the index).
             ((TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<Settings.PhysicsSettingsTab>(true), "m_preset")).AddOptions(Enum.GetNames(typeof(XRTwin.PhysicsEngineSettings.PhysicsEnginePreset)).ToList());
             // The graphics and VR pages' ranges: the level of detail in percent, the teleportation range (m), the move speed (m/s),
@@ -602,6 +605,8 @@ namespace XRTwin.Example
             {
                 Host.Set(l_list, "m_library", l_library.Value);
                 ((Component)Field(l_list, "m_itemPrefab")).gameObject.SetActive(false);
+                // An item's selection marker is off until the item is selected.
+                ((GameObject)Field(Field(l_list, "m_itemPrefab"), "m_selection")).SetActive(false);
             }
             // The lobby's player menu is a closable panel.
             ((Component)Field(l_dialogs.GetComponentInChildren<XRTwin.Network.UI.LobbyPlayersDialogContent>(true), "m_playerMenuPrefab")).gameObject.AddComponent<LS.XRSuite.UI.ClosablePanel>();
@@ -1000,19 +1005,38 @@ namespace XRTwin.Example
         }
 
         /// <summary>
-        /// The entity types' permissions: a player's avatar stays under the users (its scene part
-        /// is not moved under the scene objects with the tree); other types take the defaults.
+        /// The environment library: environments 0 and 1, each loading its scene (a blank
+        /// placeholder registered with the host: one root object, named as the environment).
+        /// </summary>
+        private static XRTwin.UI.EnvironmentLibrary Environments()
+        {
+            var l_library = Library<XRTwin.UI.EnvironmentLibrary>("m_environments", new[] { (ushort)0, (ushort)1 }, "identifier", p_id => "Environment " + p_id);
+            foreach (XRTwin.UI.EnvironmentLibrary.Environment l_environment in l_library.Environments)
+            {
+                string l_scene = l_environment.Scene = "Environment " + l_environment.identifier;
+                Host.RegisterScene(l_scene, p_scene => new GameObject(l_scene));
+            }
+            return l_library;
+        }
+
+        /// <summary>
+        /// The entity types' permissions: a player's avatar stays under the users and an
+        /// environment's scene part in its own scene (neither is moved under the scene objects with
+        /// the tree); other types take the defaults.
         /// </summary>
         private static XRTwin.Data.XRModelConfiguration ModelConfiguration()
         {
             var l_configuration = ScriptableObject.CreateInstance<XRTwin.Data.XRModelConfiguration>();
             var l_entries = (System.Collections.IList)Field(l_configuration, "m_entityConfigurations");
-            object l_player = Activator.CreateInstance(l_entries.GetType().GetGenericArguments()[0]);
             HierarchyConfiguration l_hierarchy = HierarchyConfiguration.Default();
             l_hierarchy.canReparentScenePart = false;
-            foreach ((string Field, object Value) l_value in new (string, object)[] { ("type", EntityType.PLAYER), ("hierarchyConfiguration", l_hierarchy), ("inspectorConfiguration", InspectorConfiguration.Default()) })
-                l_player.GetType().GetField(l_value.Field).SetValue(l_player, l_value.Value);
-            l_entries.Add(l_player);
+            foreach (EntityType l_type in new[] { EntityType.PLAYER, EntityType.ENVIRONMENT })
+            {
+                object l_entry = Activator.CreateInstance(l_entries.GetType().GetGenericArguments()[0]);
+                foreach ((string Field, object Value) l_value in new (string, object)[] { ("type", l_type), ("hierarchyConfiguration", l_hierarchy), ("inspectorConfiguration", InspectorConfiguration.Default()) })
+                    l_entry.GetType().GetField(l_value.Field).SetValue(l_entry, l_value.Value);
+                l_entries.Add(l_entry);
+            }
             l_configuration.OnAfterDeserialize();
             return l_configuration;
         }
@@ -1041,7 +1065,7 @@ namespace XRTwin.Example
         private static XRTwin.UI.IconLibrary Icons()
         {
             var l_icons = ScriptableObject.CreateInstance<XRTwin.UI.IconLibrary>();
-            Host.Set(l_icons, "m_dialog", new[] { "warning", "import", "error", "info" }.Select(p_name => new XRTwin.UI.DialogSprite { name = p_name }).ToList());
+            Host.Set(l_icons, "m_dialog", new[] { "warning", "import", "error", "info", "error_delete" }.Select(p_name => new XRTwin.UI.DialogSprite { name = p_name }).ToList());
             // The inspector header's: one per entity manager's icon name.
             Host.Set(l_icons, "m_inspector", new[] { "Model", "Node", "Group", "Image", "Audio", "Video", "Environment", "Scenario", "Player", "RigidBody", "PointCloud", "Target", "Camera" }
                 .Select(p_name => new XRTwin.UI.InspectorSprite { name = p_name }).ToList());

@@ -64,6 +64,7 @@ namespace XRTwin.Tests
             SaveAndReopen(l_scene);
             Assert.Equal(((ushort)1, "Environment 1"), Shown(l_scene));
             Assert.Equal(0, l_scene.SceneObjects.transform.childCount);
+            Assert.False(l_scene.Projects.IsDirty);
         }
 
         [Fact]

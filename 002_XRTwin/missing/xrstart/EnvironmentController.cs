@@ -13,13 +13,15 @@ namespace XRTwin
     /// makes the chosen one (OK or a double click) the scene's environment. It is also the
     /// environment manager's ScenePartProvider (which a project's load calls too): an
     /// environment's scene part is the root of its library entry's scene, loaded beside the main
-    /// scene in place of the previous environment's, which the launcher's clear also unloads.
+    /// scene in place of the previous environment's, which the launcher's clear also unloads. The
+    /// part's arrival leaves the project's unsaved state as it was.
     /// </summary>
     public class EnvironmentController : MonoBehaviour, ICommandHandler
     {
         private const string ENVIRONMENT_CMD = "environment";
 
         [SerializeField] private XRApplication m_application;
+        [SerializeField] private XRTwinProjectManager m_projectManager;
 
         private Scene m_scene;
 
@@ -91,8 +93,10 @@ namespace XRTwin
                 EnvironmentEntityManager l_environments = m_application.DataModel.Managers.Environments;
                 if (l_environments.Current != p_environment || !l_scene.isLoaded)
                     return;
+                bool l_dirty = m_projectManager.IsDirty;
                 p_environment.BindScenePart(l_scene.GetRootGameObjects().FirstOrDefault());
                 l_environments.UpdateScenePart(p_environment);
+                m_projectManager.IsDirty = l_dirty;
             };
         }
 

@@ -21,7 +21,7 @@ using ScenarioItem = XRTwin.UI.ScenarioItem;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 60's jobs through the main scene, its dialogs' widgets and the pointer: the scenario
+    /// Dialog and panel jobs through the main scene, its dialogs' widgets and the pointer: the scenario
     /// dialog's actions, the placing and robot-move dialogs' pickers, the physics preset, the cutting
     /// plane's mask, the CAD properties rows, the device settings dialog and the collision groups.
     /// </summary>

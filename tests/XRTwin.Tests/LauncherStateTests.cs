@@ -17,7 +17,7 @@ using static XRTwin.Tests.SceneJobTests;
 namespace XRTwin.Tests
 {
     /// <summary>
-    /// Issue 59 through the main scene: a project's replays chosen from the launcher, the
+    /// Launcher and state jobs through the main scene: a project's replays chosen from the launcher, the
     /// application settings page applied and kept across a restart, the screenshot's notification.
     /// </summary>
     public class LauncherStateTests : IDisposable

@@ -131,8 +131,7 @@ namespace XRTwin.Tests
             SceneJobTests.Click(Field<Toggle>(l_settings, "m_simulationToggle").gameObject);
             SceneJobTests.Click(Field<Toggle>(l_settings, "m_speedControl").gameObject);
             TMP_Dropdown l_mode = Field<TMP_Dropdown>(l_settings, "m_controlMode");
-            SceneJobTests.Click(l_mode.gameObject);
-            l_mode.value = l_mode.options.FindIndex(p_option => p_option.text == "Rotation");
+            SceneJobTests.Pick(l_mode, l_mode.options.FindIndex(p_option => p_option.text == "Rotation"));
             Assert.False(Shown(Field<TMP_InputField>(l_settings, "m_sphereRadius")));
             ActiveDialog.Ok();
 
@@ -152,7 +151,7 @@ namespace XRTwin.Tests
             // A placing step made in its dialog: the part picked by a click, "add target", Done.
             m_scene.Application.OnExecuteCommand("scenario");
             Host.Step(2);
-            Field<TMP_Dropdown>(ActiveDialog.Content.GetComponent<ScenarioDialog>(), "m_actionOption").value = 0;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(ActiveDialog.Content.GetComponent<ScenarioDialog>(), "m_actionOption"), 0);
             Host.Step(2);
             Transform l_placing = ActiveDialog.Content.transform;
             SceneJobTests.Click(l_placing.Find("m_partToPlace/m_pickerToggle").gameObject);
@@ -172,8 +171,7 @@ namespace XRTwin.Tests
             SceneJobTests.RunUntil(() => Vector3.Distance(UnityEngine.Object.FindObjectOfType<DesktopNavigation>().Target.Position, l_bolt.GetComponent<Collider>().bounds.center) < 1e-3f, 5);
             // A placing's keypoint: its action rows, not the trajectory's; in the XZ plane, no y angle.
             Assert.Equal((false, true), (Shown(Field<FloatEditor>(l_panel, "m_linearSpeed")), Shown(Field<BoolEditor>(l_panel, "m_snapToTarget"))));
-            SceneJobTests.Click(Field<TMP_Dropdown>(Field<EnumEditor>(l_panel, "m_orientation"), "m_input").gameObject);
-            Field<TMP_Dropdown>(Field<EnumEditor>(l_panel, "m_orientation"), "m_input").value = (int)TargetPointHandler.Orientation.XZ;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(Field<EnumEditor>(l_panel, "m_orientation"), "m_input"), (int)TargetPointHandler.Orientation.XZ);
             Assert.Equal((true, false, true), (Shown(Field<FloatEditor>(l_panel, "m_xAngle")), Shown(Field<FloatEditor>(l_panel, "m_yAngle")), Shown(Field<FloatEditor>(l_panel, "m_zAngle"))));
             Assert.Equal("", SceneJobTests.Errors);
         }
@@ -195,8 +193,7 @@ namespace XRTwin.Tests
             SceneJobTests.Click(l_automatic.gameObject);
             Assert.Equal(l_sized, Shown(Field<FloatEditor>(l_panel, "m_splatSize")));
             TMP_Dropdown l_colours = Field<TMP_Dropdown>(Field<EnumEditor>(l_panel, "m_colorSourceEditor"), "m_input");
-            SceneJobTests.Click(l_colours.gameObject);
-            l_colours.value = (int)PCAppearanceHandler.ColorType.AQUISITION_COLOR;
+            SceneJobTests.Pick(l_colours, (int)PCAppearanceHandler.ColorType.AQUISITION_COLOR);
             Assert.False(Shown(Field<Button>(l_panel, "m_activateGradient")));
         }
 
@@ -227,7 +224,7 @@ namespace XRTwin.Tests
             Start();
             m_scene.Application.OnExecuteCommand("scenario");
             Host.Step(2);
-            Field<TMP_Dropdown>(ActiveDialog.Content.GetComponent<ScenarioDialog>(), "m_actionOption").value = 4;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(ActiveDialog.Content.GetComponent<ScenarioDialog>(), "m_actionOption"), 4);
             Host.Step();
 
             ScenarioItem l_row = Assert.Single(ActiveDialog.Content.GetComponentsInChildren<ScenarioItem>());

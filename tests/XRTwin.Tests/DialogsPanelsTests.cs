@@ -67,16 +67,16 @@ namespace XRTwin.Tests
             TMP_Dropdown l_actions = Field<TMP_Dropdown>(l_dialog, "m_actionOption");
 
             // Wait, then image / video (its media dialog opens) and wait again.
-            l_actions.value = 4;
+            SceneJobTests.Pick(l_actions, 4);
             Host.Step();
             ScenarioItem l_row = Assert.Single(Rows(l_dialog));
             Assert.NotNull(l_row.transform.Find("m_image").GetComponent<Image>().sprite);
             Assert.Equal("Wait 1 sec", l_row.ActionName.Input.text);
-            l_actions.value = 2;
+            SceneJobTests.Pick(l_actions, 2);
             Host.Step(2);
             Assert.NotNull(ActiveDialog(l_scene).Content.GetComponent<MediaDialog>());
             ActiveDialog(l_scene).Close();
-            l_actions.value = 4;
+            SceneJobTests.Pick(l_actions, 4);
             Host.Step();
             Assert.Equal(2, Rows(l_dialog).Length);
             Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
@@ -87,7 +87,7 @@ namespace XRTwin.Tests
             l_dialog = OpenScenario(l_scene);
             Assert.Equal(new[] { "1.", "2." }, Rows(l_dialog).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
             // Image / video again, its media picked this time (the dialog's picker, a click on the image), then Done: its step added.
-            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 2;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(l_dialog, "m_actionOption"), 2);
             Host.Step(2);
             SceneJobTests.Click(ActiveDialog(l_scene).Content.transform.Find("m_media/m_pickerToggle").gameObject);
             SceneJobTests.EnterSceneWindow();
@@ -96,7 +96,7 @@ namespace XRTwin.Tests
             Assert.Equal(3, Rows(l_dialog).Length);
             Assert.Single(Steps(l_scene).OfType<AsbImage>());
             // Audio, its sound (no shape to click) dropped from its hierarchy row onto the media field, then Done.
-            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 3;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(l_dialog, "m_actionOption"), 3);
             Host.Step(2);
             HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart), null, ActiveDialog(l_scene).Content.transform.Find("m_media").gameObject);
             ActiveDialog(l_scene).Ok();
@@ -116,7 +116,7 @@ namespace XRTwin.Tests
         /// </summary>
         private static T PickPartAddTargetAndDone<T>(MainScene p_scene, ScenarioDialog p_scenario, int p_action, Transform p_part) where T : DialogContent
         {
-            Field<TMP_Dropdown>(p_scenario, "m_actionOption").value = p_action;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(p_scenario, "m_actionOption"), p_action);
             Host.Step(2);
             Dialog l_dialog = ActiveDialog(p_scene);
             T l_content = l_dialog.Content.GetComponent<T>();
@@ -161,7 +161,7 @@ namespace XRTwin.Tests
             Assert.Same(l_robot.parent.Find("Robot_Keypoint"), l_move.keypoints.Single().transform);
             Assert.Equal(2, Rows(l_dialog).Length);
             // Placing again after another pick: its dialog opens again.
-            Field<TMP_Dropdown>(l_dialog, "m_actionOption").value = 0;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(l_dialog, "m_actionOption"), 0);
             Host.Step(2);
             Assert.NotNull(ActiveDialog(l_scene).Content.GetComponent<PlacingDialog>());
             Assert.Equal("", SceneJobTests.Errors);
@@ -180,7 +180,8 @@ namespace XRTwin.Tests
             }
             TMP_Dropdown l_preset = Preset();
 
-            l_preset.value = 2;
+            SceneJobTests.Click(Field<Toggle>(ActiveDialog(l_scene).Content.GetComponent<ProjectSettingsDialog>(), "m_physicsToggle").gameObject);
+            SceneJobTests.Pick(l_preset, 2);
             ActiveDialog(l_scene).Ok();
 
             Assert.Equal(PhysicsEngineSettings.PhysicsEnginePreset.REALITY, ProjectMetadataSerializer.Read(l_project.MetadataPath).Preset);

@@ -135,7 +135,7 @@ namespace XRTwin.Tests
             Host.Step(2);
             Dialog l_dialog = m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
             TMP_Dropdown l_styles = l_dialog.Content.GetComponentInChildren<NavigationSettings>(true).GetComponentInChildren<TMP_Dropdown>(true);
-            l_styles.value = l_styles.options.FindIndex(p_option => p_option.text == "SOLIDWORKS");
+            SceneJobTests.Pick(l_styles, l_styles.options.FindIndex(p_option => p_option.text == "SOLIDWORKS"));
             l_dialog.Ok();
             InTheSceneWindow();
             float l_distance = Navigation.Target.Distance;

@@ -112,7 +112,7 @@ namespace XRTwin.Tests
             Assert.True(l_page.isActiveAndEnabled);
             Assert.Equal(Path.Combine(m_root, "Projects"), l_page.transform.Find("m_rootProjectPath").GetComponent<TMP_Text>().text);
             TMP_Dropdown l_styles = l_page.GetComponentInChildren<NavigationSettings>().GetComponentInChildren<TMP_Dropdown>();
-            l_styles.value = l_styles.options.FindIndex(p_option => p_option.text == "SOLIDWORKS");
+            Pick(l_styles, l_styles.options.FindIndex(p_option => p_option.text == "SOLIDWORKS"));
             OpenNewProject(l_scene);
             Assert.IsType<Interact.Immersion.DesktopNavigation.SolidworksNavigation>(Navigation(l_scene));
 

@@ -29,7 +29,7 @@ namespace XRTwin.Tests
             Toggle l_shadows = l_dialog.Content.GetComponentInChildren<GraphicsSettingsTab>(true).transform.Find("m_shadows").GetComponent<Toggle>();
             Assert.Equal(Enum.GetNames(typeof(NavigationSoftware)), l_styles.options.Select(p_option => p_option.text));
 
-            l_styles.value = l_styles.options.FindIndex(p_option => p_option.text == "CATIA");
+            SceneJobTests.Pick(l_styles, l_styles.options.FindIndex(p_option => p_option.text == "CATIA"));
             l_shadows.isOn = !l_project.Metadata.ShadowsEnabled;
             l_dialog.Ok();
 

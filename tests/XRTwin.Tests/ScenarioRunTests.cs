@@ -33,7 +33,7 @@ namespace XRTwin.Tests
         /// <summary>The dialog's action p_action picked, its dialog opened.</summary>
         private static Transform Pick(MainScene p_scene, ScenarioDialog p_dialog, int p_action)
         {
-            Field<TMP_Dropdown>(p_dialog, "m_actionOption").value = p_action;
+            SceneJobTests.Pick(Field<TMP_Dropdown>(p_dialog, "m_actionOption"), p_action);
             Host.Step(2);
             return ActiveDialog(p_scene).Content.transform;
         }

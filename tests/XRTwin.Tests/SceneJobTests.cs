@@ -187,6 +187,13 @@ namespace XRTwin.Tests
             Host.Step();
         }
 
+        /// <summary>A user's pick of p_dropdown's option p_option: a click on the dropdown, then on the option's item in the list it shows.</summary>
+        internal static void Pick(TMPro.TMP_Dropdown p_dropdown, int p_option)
+        {
+            Click(p_dropdown.gameObject);
+            Click(p_dropdown.transform.Find("Dropdown List").GetChild(p_option).gameObject);
+        }
+
         internal static GameObject MeshObject(string p_name, Transform p_parent)
         {
             var l_object = new GameObject(p_name);

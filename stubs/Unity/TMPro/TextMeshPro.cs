@@ -3,6 +3,8 @@
 // system's selected object (its click selects it); deselected or disabled it ends its edit. A focused
 // field types the host's keys as UnityEngine.UI's InputField does (FieldKeys: printable keys, the
 // keypad's, Backspace; the first replacing the whole text as focusing selects it all); Enter submits it.
+// A TMP_Dropdown's click shows its list as UnityEngine.UI's Dropdown does (DropdownList: an item Toggle per
+// option, an item's click picks it); with a placeholder its value may be -1, nothing picked, no item on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -181,7 +183,6 @@ namespace TMPro
         [SerializeField] Graphic m_Placeholder;
         public TMP_Text captionText { get; set; }
         public Image captionImage { get; set; }
-        public bool IsExpanded { get; private set; }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public int value { get => m_Value; set => Set(value, true); }
@@ -202,7 +203,7 @@ namespace TMPro
         public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
         public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
-        public void Show() { if (IsActive() && IsInteractable()) IsExpanded = true; }
+        public void Show() => DropdownList.Show(this, options.Select(o => o.text), m_Value, v => value = v);
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }
 }

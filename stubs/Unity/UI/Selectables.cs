@@ -3,9 +3,7 @@
 // ExecuteEvents (the host clicks with it); nothing is drawn. An InputField is focused only as the event
 // system's selected object (its click selects it); deselected or disabled it ends its edit; focused, it
 // types the host's keys (FieldKeys, which TMP_InputField reads too) unless read-only, and Enter ends its
-// edit. A Dropdown's click shows its list ("Dropdown List", an "Item i: text" Toggle per option, the
-// shown value's item selected): an item's click picks its option and hides the list, which also hides
-// once the event system's selected object is none of its items (a click elsewhere). A Slider pressed or
+// edit. A Dropdown's click shows its list (DropdownList, which TMP_Dropdown shows too). A Slider pressed or
 // dragged takes the value at the host's pointer (the pointer events carry no position) along its rect,
 // minValue at its left edge, maxValue at its right.
 using System;
@@ -254,6 +252,35 @@ namespace UnityEngine.UI
         internal static bool Entered => Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
     }
 
+    // The list a dropdown (Dropdown, TMPro's TMP_Dropdown) shows on its click: "Dropdown List" under it, an
+    // "Item i: text" Toggle per option, the shown value's item on and selected (the first item selected when
+    // none is picked). An item's click picks its option and hides the list, which also hides once the event
+    // system's selected object is none of its items (a click elsewhere).
+    internal class DropdownList : MonoBehaviour
+    {
+        internal static void Show(Selectable dropdown, IEnumerable<string> texts, int value, Action<int> pick)
+        {
+            if (!dropdown.IsActive() || !dropdown.IsInteractable() || dropdown.GetComponentInChildren<DropdownList>() != null) return;
+            var list = new GameObject("Dropdown List", typeof(RectTransform)).AddComponent<DropdownList>();
+            list.transform.SetParent(dropdown.transform, false);
+            int i = 0;
+            foreach (string text in texts)
+            {
+                int option = i;
+                var item = new GameObject("Item " + i + ": " + text, typeof(RectTransform)).AddComponent<Toggle>();
+                item.transform.SetParent(list.transform, false);
+                item.isOn = i == value;
+                item.onValueChanged.AddListener(on => { pick(option); Destroy(list.gameObject); });
+                if (i++ == Math.Max(value, 0)) item.Select();
+            }
+        }
+        void Update()
+        {
+            GameObject selected = EventSystem.current?.currentSelectedGameObject;
+            if (selected == null || !selected.transform.IsChildOf(transform)) Destroy(gameObject);
+        }
+    }
+
     public partial class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable]
@@ -273,7 +300,6 @@ namespace UnityEngine.UI
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
         public Text captionText { get; set; }
         public Image captionImage { get; set; }
-        [NonSerialized] GameObject m_List;
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public int value { get => m_Value; set => Set(value, true); }
@@ -292,27 +318,7 @@ namespace UnityEngine.UI
         }
         public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { this.options.AddRange(options.Select(o => new OptionData(o))); RefreshShownValue(); }
-        public void Show()
-        {
-            if (!IsActive() || !IsInteractable() || m_List != null) return;
-            m_List = new GameObject("Dropdown List", typeof(RectTransform));
-            m_List.transform.SetParent(transform, false);
-            for (int i = 0; i < options.Count; i++)
-            {
-                int option = i;
-                var item = new GameObject("Item " + i + ": " + options[i].text, typeof(RectTransform)).AddComponent<Toggle>();
-                item.transform.SetParent(m_List.transform, false);
-                item.isOn = i == m_Value;
-                item.onValueChanged.AddListener(on => { value = option; Hide(); });
-                if (item.isOn) item.Select();
-            }
-        }
-        void Hide() { Destroy(m_List); m_List = null; }
-        void Update()
-        {
-            GameObject selected = EventSystem.current?.currentSelectedGameObject;
-            if (m_List != null && (selected == null || !selected.transform.IsChildOf(m_List.transform))) Hide();
-        }
+        public void Show() => DropdownList.Show(this, options.Select(o => o.text), m_Value, v => value = v);
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
     }
 

@@ -109,25 +109,25 @@ static class Program
         bool saved = false;
         main.Serialization.SceneSaved += () => saved = true;
         var launcher = UnityEngine.Object.FindObjectOfType<XRTwin.XRLauncherController>();
-        Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("CreateProject").gameObject);
+        StudioScenes.Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("CreateProject").gameObject);
         Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return saved; }, 2000);
         Console.WriteLine("[host] XRTwin project: " + main.Projects.CurrentProject?.Path);
         Console.WriteLine("[host] XRTwin: the project picked in the launcher's list, then Open (DESIGN)");
         bool loaded = false;
         main.Serialization.SceneLoaded += () => loaded = true;
-        Click(launcher.Items.Single(item => item.Item.Guid == main.Projects.CurrentProject.Guid).gameObject);
-        Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.XRTwinLauncherItemInfo>().transform.Find("m_openProjectButton").gameObject);
+        StudioScenes.Click(launcher.Items.Single(item => item.Item.Guid == main.Projects.CurrentProject.Guid).gameObject);
+        StudioScenes.Click(UnityEngine.Object.FindObjectOfType<XRTwin.UI.XRTwinLauncherItemInfo>().transform.Find("m_openProjectButton").gameObject);
         if (!Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return loaded && app.CurrentMode == XRTwin.XRApplicationMode.DESIGN; }, 2000))
             return Fail("the project did not open in DESIGN");
         Console.WriteLine("[host] XRTwin: the top bar's Play (gotosimulation)");
-        Click(main.TopBar.PlayButton.gameObject);
+        StudioScenes.Click(main.TopBar.PlayButton.gameObject);
         if (!Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return app.CurrentMode == XRTwin.XRApplicationMode.SIMULATION && !app.ApplicationModeMachine.Processing; }, 2000))
             return Fail("SIMULATION was not entered");
         var server = main.XdeServer.ClientDescription;
         Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode + ", physics server: " + (server.useEmbeddedServer ? "embedded" : "executable")
             + " on " + server.connection.serverAddress + ":" + server.connection.serverPort);
         Console.WriteLine("[host] XRTwin: the top bar's Play again (stopsimulation)");
-        Click(main.TopBar.PlayButton.gameObject);
+        StudioScenes.Click(main.TopBar.PlayButton.gameObject);
         if (!Host.RunUntil(() => { System.Threading.Thread.Sleep(5); return app.CurrentMode == XRTwin.XRApplicationMode.DESIGN && !app.ApplicationModeMachine.Processing; }, 2000))
             return Fail("SIMULATION was not left");
         Console.WriteLine("[host] XRTwin mode: " + app.CurrentMode);
@@ -139,16 +139,6 @@ static class Program
     }
 
     static bool Found<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>() != null;
-
-    // A user's click on an XRTwin control: the pointer pressed, released, then the click (Unity's order).
-    static void Click(GameObject target)
-    {
-        var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { clickCount = 1, button = UnityEngine.EventSystems.PointerEventData.InputButton.Left };
-        UnityEngine.EventSystems.ExecuteEvents.Execute<UnityEngine.EventSystems.IPointerDownHandler>(target, data, (h, e) => h.OnPointerDown((UnityEngine.EventSystems.PointerEventData)e));
-        UnityEngine.EventSystems.ExecuteEvents.Execute<UnityEngine.EventSystems.IPointerUpHandler>(target, data, (h, e) => h.OnPointerUp((UnityEngine.EventSystems.PointerEventData)e));
-        UnityEngine.EventSystems.ExecuteEvents.Execute<UnityEngine.EventSystems.IPointerClickHandler>(target, data, (h, e) => h.OnPointerClick((UnityEngine.EventSystems.PointerEventData)e));
-        Host.Step();
-    }
 
     static int Fail(string why)
     {

@@ -27,7 +27,7 @@ namespace XRTwin.Tests
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
         /// <summary>Behind the licence check (startrecording is refused): what the record command does, p_part moving meanwhile.</summary>
-        private static void Record(MainScene p_scene, string p_path, Transform p_part)
+        internal static void Record(MainScene p_scene, string p_path, Transform p_part)
         {
             bool l_recorded = false;
             RalmeTor.Studio.SceneRecorder.ReplayLoadedHandler l_loaded = () => l_recorded = true;

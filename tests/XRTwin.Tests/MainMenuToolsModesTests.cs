@@ -132,16 +132,7 @@ namespace XRTwin.Tests
             Transform l_part = Primitive(m_scene, Vector3.zero);
             Save(m_scene);
             GoToSimulation(m_scene);
-            // Behind the licence check (startrecording is refused): what the record command does, the part moving meanwhile.
-            bool l_recorded = false;
-            m_scene.Recorder.ReplayLoaded += () => l_recorded = true;
-            m_scene.Recorder.recordPath = Path.Combine(m_project.ReplaysPath, "take.xrreplay");
-            m_scene.Recorder.RecordScene();
-            RunUntil(() => m_scene.Recorder.IsRecording);
-            for (int l_frame = 0; l_frame < 10; l_frame++, Host.Step())
-                l_part.position += Vector3.right * 0.1f;
-            m_scene.Recorder.StopCurrentOperation();
-            RunUntil(() => l_recorded);
+            LauncherStateTests.Record(m_scene, Path.Combine(m_project.ReplaysPath, "take.xrreplay"), l_part);
             Click(m_scene.TopBar.PlayButton.gameObject);
             WaitForTheMode(XRApplicationMode.DESIGN);
             LeaveForTheLauncher(m_scene);

@@ -107,7 +107,7 @@ namespace UnityEngine.Video
     {
         public delegate void EventHandler(VideoPlayer source);
         public event EventHandler prepareCompleted, started, loopPointReached, seekCompleted;
-        public string url { get => Native<string>(default(string)); set => SetNative(value); }
+        public string url { get => Native<string>(""); set => SetNative(value); } // empty until set, as in Unity
         public VideoClip clip { get => Native<VideoClip>(default(VideoClip)); set => SetNative(value); }
         public VideoRenderMode renderMode { get => Native<VideoRenderMode>(default(VideoRenderMode)); set => SetNative(value); }
         public RenderTexture targetTexture { get => Native<RenderTexture>(default(RenderTexture)); set => SetNative(value); }

@@ -203,6 +203,73 @@ namespace RalmeTor.Studio.Tests
             }
         }
 
+        // RobotPDControllerPopup in Preparation (a robot with its PD controller, RobotBuilderPopup): its gains tab shows the
+        // rows' gains, its positions tab the positions again, the row's typed position the controller's desired one
+        [Fact]
+        public void PDControllerPopupShowsThePositionsAgainAfterTheGains()
+        {
+            Start(Mode.PREPARATION);
+            var (_, arm) = HingedParts();
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            Click(builder, "Container/RobotNone/CreateRobot/CreateButton");
+            Click(builder, "Container/RobotValid/AdditionalTab");
+            Click(builder, "Container/RobotValid/Additional/Controller/PDControllerCreation");
+            var controller = RobotManager.GetRobot(arm).GetComponent<XdeRobotPDController>();
+            var pd = Open<RobotPDControllerPopup>("PreparationMenu");
+            var joint = Assert.Single(pd.GetComponentsInChildren<RobotPDJointForwarder>());
+            Click(pd, "Container/RobotValid/GainsTab");
+            Assert.False(joint.transform.Find("Position").gameObject.activeSelf);
+
+            Click(pd, "Container/RobotValid/PositionsTab");
+            Assert.True(pd.transform.Find("Container/RobotValid/RobotPositions").gameObject.activeSelf);
+            Type(joint, "Position/Value", "30");
+            Assert.Equal(30, controller.desiredPosition[0], 6);
+        }
+
+        // ManipulationPopup's TargetAccordingScenario toggle (a scenario made with AssemblyPreparationPopup): on, the manipulator's
+        // target follows the scenario (its scenario panel in place of its target's); off again, its own target
+        [Fact]
+        public void ManipulatorTargetFollowsTheScenarioByItsToggle()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
+            Click(preparation, "Scenario/ScenarioNone/AddButton");
+            var popup = Open<ManipulationPopup>("PreparationMenu");
+            Click(popup, "Manipulator/None/CustomVelocityProviderButton");
+
+            Click(popup, "Manipulator/Valid/TargetAccordingScenario");
+            var follower = objects.sceneObjects.GetComponentInChildren<XdeAsbManipulatorTargetAccordingScenario>();
+            Assert.Same(objects.sceneObjects.GetComponentInChildren<XdeAsbScenario>(), follower.Scenario);
+            Assert.Same(follower.GetComponent<XdeVelocityBasedManipulator>(), follower.manipulator);
+            Assert.True(popup.transform.Find("Manipulator/Valid/Scenario").gameObject.activeSelf);
+            Assert.False(popup.transform.Find("Manipulator/Valid/Target").gameObject.activeSelf);
+            Click(popup, "Manipulator/Valid/TargetAccordingScenario");
+            Host.Step();
+            Assert.Null(objects.sceneObjects.GetComponentInChildren<XdeAsbManipulatorTargetAccordingScenario>());
+            Assert.True(popup.transform.Find("Manipulator/Valid/Target").gameObject.activeSelf);
+        }
+
+        // VideoPlayerPopup: a loaded video played, paused, resumed and stopped with the buttons of the panel its state shows
+        [Fact]
+        public void VideoPlayerPlaysPausesResumesAndStopsItsVideo()
+        {
+            Start(Mode.PREPARATION);
+            var popup = Open<VideoPlayerPopup>("PreparationMenu");
+            var video = popup.videoPlayer;
+            video.url = Path.Combine(Dir, "take.mp4"); // the open dialog's answer
+
+            Click(popup, "VideoIdle/PlayButton");
+            Assert.True(video.isPlaying);
+            Click(popup, "VideoReplay/PauseButton");
+            Assert.True(video.isPaused);
+            Click(popup, "VideoPause/ResumeButton");
+            Assert.True(video.isPlaying);
+            Click(popup, "VideoReplay/StopButton");
+            Assert.False(video.isPlaying || video.isPaused);
+            Assert.True(popup.transform.Find("VideoIdle").gameObject.activeSelf);
+        }
+
         // EnvironmentPopup shows an icon per template and an icon's click -> EnvironmentManager
         // replaces the environment under the scene objects; TrackerPopup's (Collaboration) create button
         // -> TrackerManager adds the ViveTracker resource, its SensorType picked lighthouse (its sensor id

@@ -52,7 +52,7 @@ namespace RalmeTor.Studio.Tests
             public void Dispose() { m_Listener.Stop(); m_Serving.Wait(1000); }
         }
 
-        // WebLoaderPopup: the typed address, OnRefreshWebFiles (WebLoader lists the folder's .xbf and
+        // WebLoaderPopup: the typed address, its refresh button -> OnRefreshWebFiles (WebLoader lists the folder's .xbf and
         // .xrf), its scene's load button -> SceneLoader.LoadSceneObjectsFromWebAsync (the scene loader
         // popup takes over), its record's load button -> SceneRecorder.LoadReplaySceneFromWebAsync
         [Fact]
@@ -85,8 +85,9 @@ namespace RalmeTor.Studio.Tests
             {
                 var web = Open<WebLoaderPopup>("MainMenu");
                 var buttons = web.transform.Find("Buttons").gameObject;
+                Assert.True(Until(() => buttons.activeSelf, 500)); // the first fetch, Settings.xml's address (Awake)
                 Type(web, "WebAddress", folder.Address);
-                web.OnRefreshWebFiles(); // no control: the popup's Awake calls it (its first fetch)
+                Click(web, "Buttons/RefreshButton");
                 Assert.True(Until(() => buttons.activeSelf, 500));
                 Assert.Equal(new[] { "cell.xbf" }, web.transform.Find("SceneFiles").GetComponent<Dropdown>().options.Select(o => o.text));
                 Assert.Equal(new[] { "run.xrf" }, web.transform.Find("RecordFiles").GetComponent<Dropdown>().options.Select(o => o.text));

@@ -239,14 +239,16 @@ namespace XRTwin.Example
             Child("Close", l_tag.gameObject).AddComponent<Button>();
             Inspector(Child("Inspector", l_defaultLayout));
             // The launcher: its project list (one item per project, the project's name), its create button
-            // (a new project) and the project panel (name, author, description, tags, size, replays, Open and
-            // Create session), hidden until a project is picked; its buttons that need a licence (the panel's
+            // (a new project), its join button (the join dialog: a session joined needs no project picked) and
+            // the project panel (name, author, description, tags, size, replays, Open and Create session),
+            // hidden until a project is picked; its buttons that need a licence (the panel's
             // Create session), its licence tab (a closed page), whose wizard factory shows each licence's wizard
             // (licence panel and activator), and beside it the application settings tab (a closed page).
             var l_launcher = Child("Launcher", l_launcherLayout).AddComponent<GARTATRO.XRSuite.UI.LauncherController>();
             var l_projectList = Child("Projects", l_launcher.gameObject).AddComponent<XRLauncherController>();
             Host.Set(l_projectList, "m_itemPrefab", Template("ProjectItem", l_prefabs, typeof(XRLauncherItem)).GetComponent<XRLauncherItem>());
             Host.Set(l_projectList, "m_createProjectButton", Child("CreateProject", l_launcher.gameObject).AddComponent<LS.XRSuite.UI.XRButton>());
+            Host.Set(l_projectList, "m_joinSessionButton", Child("JoinSession", l_launcher.gameObject).AddComponent<LS.XRSuite.UI.XRButton>());
             var l_projectInfo = Child("ProjectInfo", l_launcher.gameObject).AddComponent<XRTwin.UI.XRTwinLauncherItemInfo>();
             FillWidgets(l_projectInfo);
             l_projectInfo.gameObject.SetActive(false);
@@ -360,6 +362,11 @@ namespace XRTwin.Example
             }
             ((TMPro.TMP_Dropdown)Field(l_deviceSettings, "m_controlMode")).AddOptions(new List<string> { "Translation and rotation", "Translation", "Rotation" });
             ((TMPro.TMP_Dropdown)Field(l_deviceSettings, "m_triggerSource")).AddOptions(new List<string> { "Hand", "UI", "Python" });
+            // The device settings' speed panel is hidden, as its speed-control toggle (off) shows; the session dialogs' desktop
+            // toggle is on, as their device (DESKTOP) is.
+            ((Component)Field(l_deviceSettings, "m_speedPanel")).gameObject.SetActive(false);
+            foreach (MonoBehaviour l_session in new MonoBehaviour[] { l_dialogs.GetComponentInChildren<XRTwin.Network.UI.CreateSessionDialog>(true), l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true) })
+                ((Toggle)Field(l_session, "m_desktopToggle")).isOn = true;
             // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one
             // (its placeholder shown), and after each pick it goes back to none.
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
@@ -385,9 +392,13 @@ namespace XRTwin.Example
             FillWidgets(l_notification);
             l_notification.m_flashTime = 0.5f;
             Host.Set(l_notification.GetComponentInChildren<ScreenShotAnimation>(true), "m_closeDuration", 3f);
-            // The main menu: an entry (its path, its command) for each command the user chooses from it, enabled while the command's
-            // handler validates it (MainWindowController builds the menu, and builds it again when the licensed features change).
-            Add<MenuCreator>("Menu").Entries.AddRange(new[]
+            // The main menu, in the default layout (not on the launcher): an entry (its path, its command) for each command the user
+            // chooses from it, enabled while the command's handler validates it (MainWindowController builds the menu, and builds it
+            // again when the licensed features change); a button per top-level path (the context menu's entry template) opens
+            // the context menu with that path's entries.
+            var l_menu = Child("Menu", l_defaultLayout).AddComponent<MenuCreator>();
+            Host.Set(l_menu, "m_menuButtonPrefab", l_menuEntry.GetComponent<Button>());
+            l_menu.Entries.AddRange(new[]
             {
                 ("File/Import", "import"), ("File/Save", "savescene"), ("File/Load library", "loadlibrary"), ("File/Save library", "savelibrary"),
                 ("File/Settings", "settings"), ("File/Home", "gotolauncher"), ("Edit/Move", "translate"), ("Edit/Rotate", "rotate"), ("Edit/Scale", "scale"),
@@ -556,6 +567,8 @@ namespace XRTwin.Example
             // The interactive tools the tools controller switches with the modes. A tool bar toggle runs its command (a tool's command
             // switches its tool on, or off back to the selection; the optimize toggle opens the optimize dialog, whose end turns it
             // off) and is its entry's selectable, shown in the modes the entry names; the statistics toggle is an entry of its own.
+            // The tool bar is in the default layout (not on the launcher).
+            Transform l_toolBarPanel = Child("ToolBar", l_defaultLayout).transform;
             var l_toolBar = new Dictionary<Type, (string Toggle, string Command, XRApplicationMode Modes)>
             {
                 [typeof(CuttingPlaneController)] = ("m_cuttingPlaneToogle", "cuttingplane", XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING),
@@ -568,12 +581,15 @@ namespace XRTwin.Example
                 if (!l_toolBar.TryGetValue(p_tool.GetType(), out var l_entry))
                     return new ExternalTool { script = (MonoBehaviour)p_tool, modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION | XRApplicationMode.REPORTING };
                 var l_toggle = (Toggle)Field(p_tool, l_entry.Toggle);
+                l_toggle.transform.SetParent(l_toolBarPanel);
                 l_toggle.onValueChanged.AddListener(_ => l_application.OnExecuteCommand(l_entry.Command));
                 return new ExternalTool { script = (MonoBehaviour)p_tool, selectable = l_toggle, modes = l_entry.Modes };
             }).ToList();
             l_topBar.Optimize.onValueChanged.AddListener(p_isOn => { if (p_isOn) l_application.OnExecuteCommand("optimize"); });
             l_externalTools.Add(new ExternalTool { selectable = l_topBar.Optimize, modes = XRApplicationMode.DESIGN });
-            l_externalTools.Add(new ExternalTool { selectable = (Selectable)Field(l_tools, "m_statisticsToggle"), modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION });
+            var l_statistics = (Selectable)Field(l_tools, "m_statisticsToggle");
+            l_statistics.transform.SetParent(l_toolBarPanel);
+            l_externalTools.Add(new ExternalTool { selectable = l_statistics, modes = XRApplicationMode.DESIGN | XRApplicationMode.SIMULATION });
             Host.Set(l_tools, "m_externalTools", l_externalTools);
             // The cutting plane's mask camera, with its shader: off until the tool shows its plane (and gives it the viewport's camera).
             var l_mask = (MaskCamera)Field(l_root.GetComponentInChildren<CuttingPlaneController>(true), "m_maskCamera");

@@ -2,8 +2,10 @@
 // item per project of the project manager (the projects found under the projects folder at start
 // and those created since), and its project panel (XRTwinLauncherItemInfo). A project picked in the
 // list becomes the current one and the panel shows it; the panel's Open opens it ("loadscene"), its
-// Create session starts a group session on it ("createsession", licence-gated); the launcher's create
-// button makes a new project (the project manager's create task), listed once the task ends. Also a
+// Create session starts a group session on it ("createsession", licence-gated); the launcher's join
+// button opens the join dialog ("joinsession": a session another user hosts, on a project found here
+// once connected, so none is picked first); the launcher's create button makes a new project (the
+// project manager's create task), listed once the task ends. Also a
 // project as the launcher lists it (name, author, description, tags, last change and preview image),
 // read from the project's metadata and folder, which LobbySessionDialogContent shows too.
 using System.IO;
@@ -22,12 +24,14 @@ namespace XRTwin
     {
         private const string OPEN_CMD = "loadscene";
         private const string CREATE_SESSION_CMD = "createsession";
+        private const string JOIN_SESSION_CMD = "joinsession";
 
         [SerializeField] private XRApplication m_application;
         [SerializeField] private XRTwinProjectManager m_projects;
         [SerializeField] private XRTwinLauncherItemInfo m_itemInfo;
         [SerializeField] private XRButton m_openButton;
         [SerializeField] private XRButton m_createSessionButton;
+        [SerializeField] private XRButton m_joinSessionButton;
         [SerializeField] private XRButton m_createProjectButton;
         [SerializeField] private UnityEngine.UI.Toggle m_editToggle;
 
@@ -40,6 +44,7 @@ namespace XRTwin
             m_projects.UpdateProjectFolder();
             m_openButton.onClick.AddListener(() => m_application.OnExecuteCommand(OPEN_CMD));
             m_createSessionButton.onClick.AddListener(() => m_application.OnExecuteCommand(CREATE_SESSION_CMD));
+            m_joinSessionButton.onClick.AddListener(() => m_application.OnExecuteCommand(JOIN_SESSION_CMD));
             m_createProjectButton.onClick.AddListener(() => m_projects.CreateProject());
             m_started = true;
             Refresh();

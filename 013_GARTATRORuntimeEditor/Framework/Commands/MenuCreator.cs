@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Battlehub.RTCommon;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace GARTATRO.RuntimeEditor
 {
@@ -13,14 +17,18 @@ namespace GARTATRO.RuntimeEditor
 
     /// <summary>
     /// Builds the main menu from its entries (path and command each): an entry is enabled while
-    /// the command manager validates its command and runs that command when chosen. Also builds
-    /// context-menu entries from code.
+    /// the command manager validates its command and runs that command when chosen. The menu bar
+    /// (this object) shows a button (m_menuButtonPrefab, named and labelled after the path's first
+    /// part) per top-level path, whose click opens the context menu (ContextMenuPanel) with that
+    /// path's entries. Also builds context-menu entries from code.
     /// </summary>
     public class MenuCreator : MonoBehaviour
     {
         [SerializeField] private List<MenuItemInfo> m_entries = new List<MenuItemInfo>();
+        [SerializeField] private Button m_menuButtonPrefab = null;
 
         private readonly List<IMenuItem> m_menu = new List<IMenuItem>();
+        private readonly List<Button> m_menuButtons = new List<Button>();
 
         /// <summary>The visible entries of the menu as last built.</summary>
         public IReadOnlyList<IMenuItem> Menu => m_menu;
@@ -51,7 +59,21 @@ namespace GARTATRO.RuntimeEditor
                 info.m_validate.AddListener(args => args.IsValid = p_commands.ValidateCommand(command));
                 m_menu.Add(new MenuItem { Info = info });
             }
+            foreach (Button button in m_menuButtons)
+                Destroy(button.gameObject);
+            m_menuButtons.Clear();
+            foreach (string top in m_menu.Select(item => TopLevel(item)).Distinct())
+            {
+                Button button = Instantiate(m_menuButtonPrefab, transform);
+                button.name = top;
+                button.gameObject.SetActive(true);
+                button.GetComponentInChildren<TMP_Text>(true).text = top;
+                button.onClick.AddListener(() => IOC.Resolve<ContextMenuPanel>().Open(m_menu.Where(item => TopLevel(item) == top)));
+                m_menuButtons.Add(button);
+            }
         }
+
+        private static string TopLevel(IMenuItem p_item) => p_item.Info.m_path.Split('/')[0];
 
         /// <summary>
         /// An entry named p_text that runs p_action. With p_validate, the entry is enabled only

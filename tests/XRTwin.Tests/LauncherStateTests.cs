@@ -126,6 +126,22 @@ namespace XRTwin.Tests
             Assert.Equal(Path.Combine(m_root, "Projects"), Path.GetDirectoryName(l_project.Path));
         }
 
+        /// <summary>
+        /// At the start the launcher shows no main menu and no tool bar toggle; its join button opens
+        /// the join dialog, whose desktop toggle is on as its device (DESKTOP) is.
+        /// </summary>
+        [Fact]
+        public void AtTheStartTheLauncherShowsNoMenuOrToolBarAndItsJoinButtonOpensTheJoinDialog()
+        {
+            Build(m_root);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<MenuCreator>());
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Toggle>(), p_toggle => new[] { "m_cuttingPlaneToogle", "m_measureToggle", "m_objectSnappingToogle", "m_statisticsToggle" }.Contains(p_toggle.name));
+
+            Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("JoinSession").gameObject);
+            XRTwin.Network.UI.JoinSessionDialog l_join = UnityEngine.Object.FindObjectsOfType<XRTwin.Network.UI.JoinSessionDialog>().Single();
+            Assert.True(l_join.transform.Find("m_desktopToggle").GetComponent<Toggle>().isOn);
+        }
+
         [Fact]
         public void AScreenshotFlashesTheViewThenShowsTheSavedFilesName()
         {

@@ -33,42 +33,49 @@ namespace XRTwin.Tests
         public void Dispose() => SynchronizationContext.SetSynchronizationContext(null);
 
         private static ToolsController Tools => UnityEngine.Object.FindObjectOfType<ToolsController>();
-        private static IMenuItem Entry(string p_path) => UnityEngine.Object.FindObjectOfType<MenuCreator>().Menu.Single(p_item => p_item.Info.m_path == p_path);
-        /// <summary>The tool bar toggle p_name of the tool T.</summary>
-        private static XRToggle Toggle<T>(string p_name) where T : Component => UnityEngine.Object.FindObjectsOfType<T>(true).Single().transform.Find(p_name).GetComponent<XRToggle>();
-        private static XRToggle Measure => Toggle<MeasureController>("m_measureToggle");
-        private static XRToggle CuttingPlane => Toggle<CuttingPlaneController>("m_cuttingPlaneToogle");
-        private static XRToggle Manipulator => Toggle<DesktopCameraManipulatorTool>("m_toggle");
+        /// <summary>The main menu's entry p_path as its menu shows it: its top-level button clicked, the entry of the context menu it opens.</summary>
+        private static UnityEngine.UI.Button Entry(string p_path)
+        {
+            string[] l_path = p_path.Split('/');
+            Click(UnityEngine.Object.FindObjectOfType<MenuCreator>().transform.Find(l_path[0]).gameObject);
+            return UnityEngine.Object.FindObjectOfType<ContextMenuPanel>().GetComponentsInChildren<UnityEngine.UI.Button>().Single(p_entry => p_entry.GetComponentInChildren<TMPro.TMP_Text>().text == l_path[1]);
+        }
+        private static void Choose(string p_path) => Click(Entry(p_path).gameObject);
+        /// <summary>The tool bar's toggle p_name (the top bar's sibling in the default layout).</summary>
+        private XRToggle Toggle(string p_name) => m_scene.TopBar.transform.parent.Find("ToolBar/" + p_name).GetComponent<XRToggle>();
+        private XRToggle Measure => Toggle("m_measureToggle");
+        private XRToggle CuttingPlane => Toggle("m_cuttingPlaneToogle");
+        private XRToggle Manipulator => Toggle("m_toggle");
         private Dialog ActiveDialog => m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
 
         private void WaitForTheMode(XRApplicationMode p_mode) => RunUntil(() => m_scene.Application.CurrentMode == p_mode && !m_scene.Application.ApplicationModeMachine.Processing);
 
         /// <summary>
-        /// Each entry of the main menu runs a command its handler registers, enabled while the handler
-        /// validates it: Create's primitive opens the primitives dialog (in DESIGN only), Tools' measure
-        /// switches the tool on and off, Simulation starts and stops SIMULATION; the
-        /// device entry stays off behind the licence.
+        /// Each entry of the main menu runs a command its handler registers, shown by its top-level
+        /// button, enabled while the handler validates it and run by its click: Create's primitive opens
+        /// the primitives dialog (in DESIGN only), Tools' measure switches the tool on and off,
+        /// Simulation starts and stops SIMULATION; the device entry stays off behind the licence.
         /// </summary>
         [Fact]
         public void EachMainMenuEntryRunsItsCommandWhileItsHandlerValidatesIt()
         {
             Assert.All(UnityEngine.Object.FindObjectOfType<MenuCreator>().Menu, p_item => Assert.Contains(m_scene.Application.CommandHandlers, p_handler => p_handler.Commands.Contains(p_item.Info.m_command)));
-            Entry("Create/Primitive").Execute();
+            Choose("Create/Primitive");
             Host.Step(2);
             Assert.Single(ActiveDialog.GetDialogContent<XRTwin.UI.PrimitivesDialog>());
             ActiveDialog.Close();
-            Entry("Tools/Measure").Execute();
+            Choose("Tools/Measure");
             Assert.Equal(InteractiveTool.MEASURE, Tools.CurrentTool);
-            Entry("Tools/Measure").Execute();
+            Choose("Tools/Measure");
             Assert.Equal(InteractiveTool.SELECTION, Tools.CurrentTool);
-            Assert.False(Entry("Create/Device").Validate());
+            Assert.False(Entry("Create/Device").interactable);
 
-            Entry("Simulation/Start").Execute();
+            Choose("Simulation/Start");
             WaitForTheMode(XRApplicationMode.SIMULATION);
-            Assert.False(Entry("Create/Primitive").Validate());
-            Entry("Simulation/Stop").Execute();
+            Assert.False(Entry("Create/Primitive").interactable);
+            Choose("Simulation/Stop");
             WaitForTheMode(XRApplicationMode.DESIGN);
-            Assert.True(Entry("Create/Primitive").Validate());
+            Assert.True(Entry("Create/Primitive").interactable);
         }
 
         /// <summary>
@@ -80,7 +87,7 @@ namespace XRTwin.Tests
         [Fact]
         public void EachToolBarToggleRunsItsToolAndShowsInTheModesItsEntryNames()
         {
-            XRToggle l_snapping = Toggle<ObjectSnappingController>("m_objectSnappingToogle");
+            XRToggle l_snapping = Toggle("m_objectSnappingToogle");
             foreach ((XRToggle Toggle, InteractiveTool Tool) l_tool in new[] { (CuttingPlane, InteractiveTool.CUTTINGPLANE), (Measure, InteractiveTool.MEASURE), (l_snapping, InteractiveTool.OBJECTSNAPPING) })
             {
                 Click(l_tool.Toggle.gameObject);

@@ -18,9 +18,11 @@ namespace XRTwin.Tests
 {
     /// <summary>
     /// A project's scenario run in SIMULATION: made in the scenario dialog (a wait and a placing, then
-    /// in a second series an image shown 1 s and hidden once complete, and a sound), saved and
-    /// reopened; each SIMULATION runs its series in order, the image hidden until its step shows it
-    /// and the sound played by its step; in DESIGN no step runs and the media are as they were.
+    /// in a second series an image shown 1 s and hidden once complete, and a sound, then in a third a
+    /// robot move of the part to a target moved 0.5 m by its move handle), saved and reopened; each
+    /// SIMULATION runs its series in order, the image hidden until its step shows it, the sound played
+    /// by its step, the robot's frame moved from its initial pose to the target; in DESIGN no step
+    /// runs and the media are as they were.
     /// </summary>
     public class ScenarioRunTests : IDisposable
     {
@@ -36,6 +38,18 @@ namespace XRTwin.Tests
             SceneJobTests.Pick(Field<TMP_Dropdown>(p_dialog, "m_actionOption"), p_action);
             Host.Step(2);
             return ActiveDialog(p_scene).Content.transform;
+        }
+
+        /// <summary>The dialog's action p_action (a placing or a robot move) on p_part: its picker, a click on the part, add target (at the part's pose), Done.</summary>
+        private static void PickPartAndAddTarget(MainScene p_scene, ScenarioDialog p_dialog, int p_action, Transform p_part)
+        {
+            Transform l_content = Pick(p_scene, p_dialog, p_action);
+            SceneJobTests.Click(l_content.Find("m_partToPlace/m_pickerToggle").gameObject);
+            SceneJobTests.EnterSceneWindow();
+            PickerMeasureDragTests.ClickPart(p_scene, p_part);
+            SceneJobTests.Click(l_content.Find("m_addTarget").gameObject);
+            ActiveDialog(p_scene).Ok();
+            Host.Step();
         }
 
         [Fact]
@@ -59,13 +73,7 @@ namespace XRTwin.Tests
 
             // Series 1: a wait, and the bolt placed on a target at its pose.
             Pick(l_scene, l_dialog, 4);
-            Transform l_placing = Pick(l_scene, l_dialog, 0);
-            SceneJobTests.Click(l_placing.Find("m_partToPlace/m_pickerToggle").gameObject);
-            SceneJobTests.EnterSceneWindow();
-            PickerMeasureDragTests.ClickPart(l_scene, l_bolt);
-            SceneJobTests.Click(l_placing.Find("m_addTarget").gameObject);
-            ActiveDialog(l_scene).Ok();
-            Host.Step();
+            PickPartAndAddTarget(l_scene, l_dialog, 0, l_bolt);
             // Series 2: the image (clicked with the media's picker) shown 1 s and hidden once complete; the sound (its row dropped).
             SceneJobTests.Click(Field<UnityEngine.UI.Button>(l_dialog, "m_addSeries").gameObject);
             Transform l_media = Pick(l_scene, l_dialog, 2);
@@ -78,7 +86,19 @@ namespace XRTwin.Tests
             l_media = Pick(l_scene, l_dialog, 3);
             HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart), null, l_media.Find("m_media").gameObject);
             ActiveDialog(l_scene).Ok();
+            // Series 3: the bolt moved by a robot to a target, the target then moved 0.5 m by its move handle.
+            SceneJobTests.Click(Field<UnityEngine.UI.Button>(l_dialog, "m_addSeries").gameObject);
+            PickPartAndAddTarget(l_scene, l_dialog, 1, l_bolt);
             ActiveDialog(l_scene).Close();
+            Transform l_target = UnityEngine.Object.FindObjectOfType<XdeAsbRobotKeypoint>().transform;
+            SceneJobTests.Click(SceneJobTests.Row(l_scene, l_target.gameObject).gameObject);
+            SceneJobTests.EnterSceneWindow();
+            // The host's button pressed in the Scene window makes it the editor's active one.
+            Host.KeyDown(KeyCode.Mouse0);
+            Host.Step();
+            Host.KeyUp(KeyCode.Mouse0);
+            Vector3 Screen(Vector3 p_point) => l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.WorldToScreenPoint(p_point);
+            SelectionInspectorTests.DragInTheSceneWindow(Screen(l_target.position + new Vector3(0.5f, 0, 0)), Screen(l_target.position + new Vector3(1, 0, 0)));
             SceneJobTests.SaveAndReopen(l_scene);
 
             XdeAsbStep[] l_steps = UnityEngine.Object.FindObjectsOfType<XdeAsbStep>().Where(p_step => !(p_step is XdeAsbScenario)).ToArray();
@@ -86,7 +106,12 @@ namespace XRTwin.Tests
             AsbAudio l_sound = l_steps.OfType<AsbAudio>().Single();
             GameObject l_screen = l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single().ScenePart.GetComponent<MediaPlayer>().Screen;
             AudioSource l_source = l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart.GetComponent<AudioSource>();
-            Assert.Equal(4, l_steps.Length);
+            XdeAsbRobotMove l_move = l_steps.OfType<XdeAsbRobotMove>().Single();
+            Transform l_frame = l_move.robotCoupling.H_ref;
+            Assert.NotNull(l_frame);
+            (Vector3 Start, Vector3 End) l_path = (l_frame.position, l_move.keypoints.Single().transform.position);
+            Assert.Equal(5, l_steps.Length);
+            Assert.Equal(0.5f, Vector3.Distance(l_path.Start, l_path.End), 3);
             for (int l_run = 0; l_run < 2; l_run++)
             {
                 SceneJobTests.GoToSimulation(l_scene);
@@ -98,6 +123,11 @@ namespace XRTwin.Tests
                 SceneJobTests.RunUntil(() => l_show.IsCompleted);
                 Assert.False(l_screen.activeInHierarchy);
                 SceneJobTests.RunUntil(() => l_sound.IsCompleted);
+                SceneJobTests.RunUntil(() => l_move.IsActive);
+                Assert.Equal(0f, Vector3.Distance(l_path.Start, l_frame.position), 4);
+                SceneJobTests.RunUntil(() => UnityEngine.Object.FindObjectOfType<XdeAsbScenario>().IsCompleted);
+                Assert.True(l_move.IsCompleted);
+                Assert.Equal(0f, Vector3.Distance(l_path.End, l_frame.position), 4);
 
                 l_scene.Application.OnExecuteCommand("stopsimulation");
                 SceneJobTests.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.DESIGN && !l_scene.Application.ApplicationModeMachine.Processing);

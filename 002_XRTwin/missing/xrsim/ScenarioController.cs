@@ -192,10 +192,11 @@ namespace XRTwin.Physics.UI
                 p_move.name = "Robot " + p_move.robotCoupling.name + " move to " + p_target.name;
         }
 
-        /// <summary>The robot tool's Cartesian coupling, added when it has none.</summary>
+        /// <summary>The robot tool's Cartesian coupling, made as ScenarioManager makes a robot's (its reference frame at the tool's pose) when it has none.</summary>
         public XdeCartesianPDcoupling CreateRobotCoupling(Transform p_robot)
         {
-            return p_robot.GetComponent<XdeCartesianPDcoupling>() ?? (XdeCartesianPDcoupling)ScenarioManager.CreateComponent(p_robot.gameObject, typeof(XdeCartesianPDcoupling));
+            ScenarioManager.AddRobotToTarget(p_robot);
+            return p_robot.GetComponent<XdeCartesianPDcoupling>();
         }
 
         public TargetEntity CreateRobotMoveTarget(XdeAsbRobotMove p_move, Transform p_robot)
@@ -271,6 +272,8 @@ namespace XRTwin.Physics.UI
         {
             GameObject l_ghost = Instantiate(p_part.gameObject, p_part.parent);
             l_ghost.name = p_part.name + "_Keypoint";
+            // As ScenarioManager.DuplicateTargetAsNewKeypoint: the copy of the part's robot coupling is removed, so the ghost is not driven.
+            ScenarioManager.RemoveComponent(l_ghost, typeof(XdeCartesianPDcoupling));
             foreach (XdeAsbStep l_step in l_ghost.GetComponentsInChildren<XdeAsbStep>())
                 DestroyImmediate(l_step.gameObject == l_ghost ? (UnityEngine.Object)l_step : l_step.gameObject);
             return l_ghost.transform;

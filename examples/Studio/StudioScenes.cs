@@ -272,7 +272,8 @@ public static class StudioScenes
             var panel = Child(modeMenu, "ScreenshotPanel");
             Child(panel, "ScreenshotImage").AddComponent<RawImage>();
             Child(panel, "ScreenshotPath").AddComponent<Text>();
-            Button(modeMenu, "ScreenshotButton", () => modeMenu.GetComponent<ReportMenu>().OnTakeScreenshot());
+            // beside the menu, not under it: the menu's buttons freeze while a replay runs, and a screenshot then takes the replay's time
+            Button(gui, "ScreenshotButton", () => modeMenu.GetComponent<ReportMenu>().OnTakeScreenshot());
         }
         if (mode == Mode.PREPARATION) // PreparationMenu's own buttons: those its Awake looks up by name, the others' names are guesses
         {
@@ -329,7 +330,7 @@ public static class StudioScenes
                 if (popup is WebLoaderPopup web)
                     web.sceneLoaderPopup = loader; // the main menu's scene loader popup, which takes over while a scene loads
                 if (popup is HelpPopup help)
-                    help.menus = new[] { menuObject.transform, mainObject.transform, modeMenu.transform }; // the menus whose buttons it lists
+                    help.menus = new[] { menuObject.transform, mainObject.transform, modeMenu.transform, gui.transform.Find("ScreenshotButton") }; // the menus whose buttons it lists, and the report menu's screenshot button
                 Button(popupMode == null ? mainButtons : modeButtons, type.Name + "Button", () => owner.OpenOrClosePopup(id));
             }
     }

@@ -135,7 +135,7 @@ namespace RalmeTor.Studio.Tests
             Host.Step(2);
             var reports = Find<ReportManager>();
             reports.screenshotPath = Dir; // the folder the report's folder dialog returns
-            Button("ReportMenu/ScreenshotButton");
+            Button("ScreenshotButton");
             var item = Assert.Single(reports.items);
             Assert.True(Until(() => File.Exists(item.screenshotPath)));
             Assert.True(Until(() => Active("ReportMenu/ScreenshotPanel")));

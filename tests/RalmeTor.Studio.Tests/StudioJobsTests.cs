@@ -274,7 +274,7 @@ namespace RalmeTor.Studio.Tests
         {
             Start(ApplicationManager.ApplicationMode.REPORTING);
             var report = Find<ReportManager>();
-            StudioScenes.Click("GUI/ReportMenu/ScreenshotButton");
+            StudioScenes.Click("GUI/ScreenshotButton");
             Host.Step(10);
             var popup = Open<ReportPopup>("ReportMenu");
             Type(popup, "ReportItem1/Note", "gap at the hinge");

@@ -55,8 +55,29 @@ namespace XRTwin.Tests
 
         private static GameObject SceneView => UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject;
 
-        private static void Pointer<T>(ExecuteEvents.EventFunction<T> p_event) where T : IEventSystemHandler =>
-            ExecuteEvents.Execute(SceneView, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, p_event);
+        private static void Pointer<T>(ExecuteEvents.EventFunction<T> p_event, KeyCode p_button = KeyCode.Mouse0) where T : IEventSystemHandler =>
+            ExecuteEvents.Execute(SceneView, new PointerEventData(EventSystem.current) { button = (PointerEventData.InputButton)(p_button - KeyCode.Mouse0) }, p_event);
+
+        /// <summary>
+        /// A user's click on p_part's row: the pointer moved from the Scene window into the hierarchy, the host's
+        /// left button held through the row's click (so the editor makes the hierarchy its active window).
+        /// </summary>
+        internal static void ClickRow(MainScene p_scene, GameObject p_part)
+        {
+            Pointer<IPointerExitHandler>((p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
+            ExecuteEvents.Execute<IPointerEnterHandler>(SceneJobTests.Tree.transform.parent.gameObject, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
+            Host.KeyDown(KeyCode.Mouse0);
+            SceneJobTests.Click(SceneJobTests.Row(p_scene, p_part).gameObject);
+            Host.KeyUp(KeyCode.Mouse0);
+            Host.Step();
+        }
+
+        /// <summary>The pointer moved from the hierarchy into the Scene window's corner.</summary>
+        private static void BackInTheSceneWindow()
+        {
+            ExecuteEvents.Execute<IPointerExitHandler>(SceneJobTests.Tree.transform.parent.gameObject, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
+            SceneJobTests.EnterSceneWindow();
+        }
 
         /// <summary>A click in the Scene window with the host's left button held through it (so the editor makes the window its active one).</summary>
         internal static void PressedClick()
@@ -73,28 +94,31 @@ namespace XRTwin.Tests
         /// there (the host's button, the window's pointer-up). p_held keys are pressed before the button
         /// and let go before it.
         /// </summary>
-        internal static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to, params KeyCode[] p_held)
+        internal static void DragInTheSceneWindow(Vector3 p_from, Vector3 p_to, params KeyCode[] p_held) => DragInTheSceneWindow(KeyCode.Mouse0, p_from, p_to, p_held);
+
+        /// <summary>The same drag with the host's button p_button (Mouse0, Mouse1 or Mouse2) and the window's events for it.</summary>
+        private static void DragInTheSceneWindow(KeyCode p_button, Vector3 p_from, Vector3 p_to, params KeyCode[] p_held)
         {
             Host.MousePosition(p_from);
             foreach (KeyCode l_key in p_held)
                 Host.KeyDown(l_key);
             if (p_held.Length > 0)
                 Host.Step();
-            Host.KeyDown(KeyCode.Mouse0);
-            Pointer<IPointerDownHandler>((p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data));
+            Host.KeyDown(p_button);
+            Pointer<IPointerDownHandler>((p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data), p_button);
             Host.Step();
             for (int l_i = 1; l_i <= 10; l_i++)
             {
                 Host.MousePosition(Vector3.Lerp(p_from, p_to, l_i / 10f));
-                Pointer<IDragHandler>((p_handler, p_data) => p_handler.OnDrag((PointerEventData)p_data));
+                Pointer<IDragHandler>((p_handler, p_data) => p_handler.OnDrag((PointerEventData)p_data), p_button);
                 Host.Step();
             }
             foreach (KeyCode l_key in p_held)
                 Host.KeyUp(l_key);
             if (p_held.Length > 0)
                 Host.Step();
-            Host.KeyUp(KeyCode.Mouse0);
-            Pointer<IPointerUpHandler>((p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data));
+            Host.KeyUp(p_button);
+            Pointer<IPointerUpHandler>((p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data), p_button);
             Host.Step();
         }
 
@@ -124,6 +148,38 @@ namespace XRTwin.Tests
             Assert.Contains(m_scene.SceneObjects.transform.Cast<Transform>(), p_part => Vector3.Distance(p_part.position, l_moved) < 1e-4f);
         }
 
+        /// <summary>
+        /// A part picked by a click on its row (the hierarchy the active window), then the first press in the
+        /// Scene window: an Alt+left orbit and a middle-button pan keep it selected, and a drag on its move
+        /// handle's x axis moves it along x by the pointer's 0.5 m (as the turned view shows it).
+        /// </summary>
+        [Fact]
+        public void AfterARowClickAnAltOrbitAndAMiddlePanKeepThePartSelectedAndItsHandleDragsIt()
+        {
+            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero), l_camera = m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            Vector3 l_corner = new Vector3(40, 40, 0), l_at = l_camera.position;
+            Quaternion l_view = l_camera.rotation;
+
+            ClickRow(m_scene, l_part.gameObject);
+            BackInTheSceneWindow();
+            DragInTheSceneWindow(l_corner, l_corner + new Vector3(120, 0, 0), KeyCode.LeftAlt);
+            Assert.True(Quaternion.Angle(l_view, l_camera.rotation) > 5f);
+            Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+            ClickRow(m_scene, l_part.gameObject);
+            BackInTheSceneWindow();
+            l_at = l_camera.position;
+            DragInTheSceneWindow(KeyCode.Mouse2, l_corner, l_corner + new Vector3(0, 100, 0));
+            Assert.True(Vector3.Distance(l_at, l_camera.position) > 0.5f);
+            Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+            ClickRow(m_scene, l_part.gameObject);
+            BackInTheSceneWindow();
+            l_at = l_part.position;
+            DragInTheSceneWindow(Screen(l_at + new Vector3(0.5f, 0, 0)), Screen(l_at + new Vector3(1, 0, 0)));
+
+            Assert.Equal(0.5f, l_part.position.x - l_at.x, 1);
+            Assert.Equal((l_at.y, l_at.z), (l_part.position.y, l_part.position.z));
+        }
+
         [Fact]
         public void UnderTheRotateToolADragOnAHandleAxisTurnsThePartAboutItAndADragBesideTheHandlesBoxSelectsAsBefore()
         {
@@ -147,22 +203,23 @@ namespace XRTwin.Tests
 
         /// <summary>
         /// The handles under the editor's pivot mode and the camera's navigation: a point cloud far from
-        /// its transform (its points around (150.5, 0.5, 4.5), the recentring declined), selected from
-        /// its row and panned into view, has its handle at its points' centre; an Alt+left drag on the
-        /// handle's axis (Alt let go before the button) turns the camera only, the cloud staying where
-        /// it was and selected; a drag there moves it, kept after the reopen.
+        /// its transform (a .pts, its points around (150.5, 0.5, 4.5), the recentring declined), selected
+        /// by a click on its row and panned into view (the first press in the Scene window keeping it
+        /// selected), has its handle at its points' centre; an Alt+left drag on the handle's axis (Alt
+        /// let go before the button) turns the camera only, the cloud staying where it was and selected;
+        /// a drag there moves it, kept after the reopen.
         /// </summary>
         [Fact]
         public void AFarPointCloudsHandleStandsAtItsCentreWhereAnAltDragOnlyOrbitsAndADragMovesItKeptAfterReopen()
         {
-            string l_file = Path.Combine(Path.GetTempPath(), "xrtwin-far-" + Guid.NewGuid().ToString("N") + ".xyz");
-            File.WriteAllLines(l_file, Enumerable.Range(0, 8).Select(p_corner => $"{150 + p_corner % 2} {p_corner / 2 % 2} {4 + p_corner / 4} 255 0 0"));
+            string l_file = Path.Combine(Path.GetTempPath(), "xrtwin-far-" + Guid.NewGuid().ToString("N") + ".pts");
+            File.WriteAllLines(l_file, new[] { "8" }.Concat(Enumerable.Range(0, 8).Select(p_corner => $"{150 + p_corner % 2} {p_corner / 2 % 2} {4 + p_corner / 4} 200 255 0 0")));
             m_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_file);
             SceneJobTests.RunUntil(() => Model.Entities.OfType<PointCloudEntity>().Any() && !UnityEngine.Object.FindObjectsOfType<ProgressDialog>().Any());
             m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Cancel();
             Transform l_cloud = Model.Entities.OfType<PointCloudEntity>().Single().ScenePart.transform;
-            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_cloud.gameObject).gameObject);
-            SceneJobTests.EnterSceneWindow();
+            ClickRow(m_scene, l_cloud.gameObject);
+            BackInTheSceneWindow();
             // Middle-button drags to the left until the cloud is in the view's middle.
             Vector3 l_centre = new Vector3(150.5f, 0.5f, 4.5f);
             for (int l_drags = 0; Screen(l_centre).x > UnityEngine.Screen.width / 2; l_drags++)
@@ -171,12 +228,15 @@ namespace XRTwin.Tests
                 Host.MousePosition(new Vector3(1500, 500, 0));
                 Host.Step();
                 Host.KeyDown(KeyCode.Mouse2);
+                Pointer<IPointerDownHandler>((p_handler, p_data) => p_handler.OnPointerDown((PointerEventData)p_data), KeyCode.Mouse2);
                 for (int l_i = 1; l_i <= 10 && Screen(l_centre).x > UnityEngine.Screen.width / 2; l_i++)
                 {
                     Host.MousePosition(new Vector3(1500 - 100 * l_i, 500, 0));
+                    Pointer<IDragHandler>((p_handler, p_data) => p_handler.OnDrag((PointerEventData)p_data), KeyCode.Mouse2);
                     Host.Step();
                 }
                 Host.KeyUp(KeyCode.Mouse2);
+                Pointer<IPointerUpHandler>((p_handler, p_data) => p_handler.OnPointerUp((PointerEventData)p_data), KeyCode.Mouse2);
                 Host.Step();
             }
 

@@ -119,11 +119,13 @@ namespace XRTwin.UI.Scene
         public void OnPointerUp(PointerEventData p_eventData) => PointerRelease?.Invoke(p_eventData);
 
         /// <summary>
-        /// A press is the tools' click (their Click interactions are the pointer's down action, its
-        /// release their Release): a selection box begins where the pointer goes down.
+        /// A press makes the window the active one, then is the tools' click (their Click interactions
+        /// are the pointer's down action, its release their Release): a selection box begins where the
+        /// pointer goes down.
         /// </summary>
         public void OnPointerDown(PointerEventData p_eventData)
         {
+            (Editor as RTEBase)?.ActivateWindow(this);
             PointerClick?.Invoke(p_eventData);
             if (p_eventData.clickCount == 2)
                 OnDoubleClick?.Invoke(p_eventData);

@@ -180,6 +180,30 @@ namespace XRTwin.Tests
             Assert.Equal((l_at.y, l_at.z), (l_part.position.y, l_part.position.z));
         }
 
+        /// <summary>
+        /// The first physical part selected since the start, clicked in the Scene window in SIMULATION (the top
+        /// bar's Play; the desktop manipulator switched off by its toggle), where the inspector is closed: it is
+        /// selected and no exception is logged.
+        /// </summary>
+        [Fact]
+        public void APhysicalPartSelectedInSimulationWhereTheInspectorIsClosedLogsNoError()
+        {
+            Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.zero);
+            // The new part, selected, left for none before it is physicalised (its physics panel never shown).
+            SceneJobTests.EnterSceneWindow();
+            ClickOffTheParts();
+            SceneJobTests.Physicalise(m_scene, l_part.gameObject, RalmeTor.Studio.KinematicsManager.PartType.MOBILE);
+            SceneJobTests.Save(m_scene);
+            SceneJobTests.Click(m_scene.TopBar.PlayButton.gameObject);
+            SceneJobTests.RunUntil(() => m_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !m_scene.Application.ApplicationModeMachine.Processing);
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<DesktopCameraManipulatorTool>().transform.Find("m_toggle").gameObject);
+            SceneJobTests.InFrontOfTheCamera(m_scene, l_part, Vector3.zero);
+            NavigationSettingsTests.Pointer(m_scene, l_part.position, true);
+
+            Assert.Equal(new[] { l_part.gameObject }, IOC.Resolve<IRTE>().Selection.gameObjects);
+            Assert.DoesNotContain(Debug.Logs, p_log => p_log.Type == LogType.Exception);
+        }
+
         [Fact]
         public void UnderTheRotateToolADragOnAHandleAxisTurnsThePartAboutItAndADragBesideTheHandlesBoxSelectsAsBefore()
         {

@@ -37,8 +37,10 @@ namespace XRTwin.UI.Inspector
                 l_manager.FeaturesUpdated += Refresh;
                 l_manager.EntitiesDataUpdated += OnEntityDataUpdated;
             }
-            Refresh();
         }
+
+        /// <summary>Shown (the inspector's panel opened), it shows the selection as it is now.</summary>
+        private void OnEnable() => Refresh();
 
         private void OnDestroy()
         {
@@ -62,7 +64,7 @@ namespace XRTwin.UI.Inspector
                 Refresh();
         }
 
-        /// <summary>The shown editors deactivated and hidden, then the selection's header and its features' panels shown and activated.</summary>
+        /// <summary>The shown editors deactivated and hidden, then, while the inspector is shown, the selection's header and its features' panels shown and activated.</summary>
         private void Refresh()
         {
             foreach (InspectorEditor l_editor in m_active)
@@ -72,7 +74,7 @@ namespace XRTwin.UI.Inspector
             }
             m_active.Clear();
             SceneEntity[] l_entities = m_application.DataModel.Selection.Entities.ToArray();
-            if (l_entities.Length == 0)
+            if (l_entities.Length == 0 || !isActiveAndEnabled)
                 return;
             m_active.Add(m_header);
             m_active.AddRange(Panels(l_entities));

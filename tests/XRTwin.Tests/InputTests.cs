@@ -166,14 +166,7 @@ namespace XRTwin.Tests
             Transform l_first = SceneJobTests.Primitive(m_scene, Vector3.left);
             Transform l_second = SceneJobTests.Primitive(m_scene, Vector3.right);
             InTheSceneWindow();
-            GameObject l_hierarchy = SceneJobTests.Tree.transform.parent.gameObject;
-            ExecuteEvents.Execute<IPointerExitHandler>(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
-            ExecuteEvents.Execute<IPointerEnterHandler>(l_hierarchy, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
-            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_first.gameObject).gameObject);
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
+            SelectionInspectorTests.ClickRow(m_scene, l_first.gameObject);
             Entity Selected() => Assert.Single(m_scene.Application.DataModel.Selection.Entities);
             Assert.Same(m_scene.Application.DataModel.GetEntityFromObject(l_first.gameObject), Selected());
             Vector3 l_position = Camera.position;
@@ -268,6 +261,23 @@ namespace XRTwin.Tests
             SceneJobTests.Reopen(m_scene);
 
             Assert.Equal("Tan", Assert.Single(m_scene.SceneObjects.transform.Cast<Transform>()).name);
+        }
+
+        /// <summary>With the hierarchy active (a row clicked), Down while "Tan" is typed in the name field leaves the selection and the edit; Enter then names the part.</summary>
+        [Fact]
+        public void WhileTheNameFieldIsFocusedTheHierarchysArrowsLeaveTheSelectionAndTheEdit()
+        {
+            TMP_InputField l_name = NameFieldOfANewPart(out Transform l_part);
+            SceneJobTests.Primitive(m_scene, Vector3.right);
+            SelectionInspectorTests.ClickRow(m_scene, l_part.gameObject);
+            SceneJobTests.Click(l_name.gameObject);
+            TypeTan();
+
+            Hold(KeyCode.DownArrow, 1);
+            Assert.Equal(new[] { l_part.gameObject }, Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>().Selection.gameObjects);
+            Assert.True(l_name.isFocused);
+            Hold(KeyCode.Return, 1);
+            Assert.Equal("Tan", l_part.name);
         }
 
         /// <summary>A name typed in the focused name field is applied when a click in the Scene window leaves the field, and Ctrl+S then saves.</summary>

@@ -67,11 +67,11 @@ namespace XRTwin.UI
             Battlehub.RTCommon.IOC.Resolve<ContextMenuPanel>().Open(l_menu);
         }
 
-        /// <summary>Up and down arrows select the previous or next row (on press only).</summary>
+        /// <summary>Up and down arrows select the previous or next row (on press only), not while a text field is focused.</summary>
         public void MoveSelection(InputAction.CallbackContext p_context)
         {
             float l_direction = p_context.ReadValue<Vector2>().y;
-            if (l_direction == 0f || m_treeView.Rows.Count == 0)
+            if (l_direction == 0f || m_treeView.Rows.Count == 0 || Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>().IsInputFieldFocused)
                 return;
             List<object> l_items = m_treeView.Rows.Select(p_row => p_row.Item).ToList();
             SceneEntity l_current = m_application.DataModel.Selection.Entities.LastOrDefault();

@@ -25,10 +25,13 @@ namespace XRTwin.Tests
     public class InputTests : IDisposable
     {
         private readonly MainScene m_scene;
+        /// <summary>The main thread's context as the host installs it (xUnit puts its own in front of it for a test's body).</summary>
+        private readonly SynchronizationContext m_mainThread;
 
         public InputTests()
         {
             m_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-input-" + Guid.NewGuid().ToString("N")));
+            m_mainThread = SynchronizationContext.Current;
             SceneJobTests.OpenNewProject(m_scene);
         }
 
@@ -278,6 +281,26 @@ namespace XRTwin.Tests
             Assert.True(l_name.isFocused);
             Hold(KeyCode.Return, 1);
             Assert.Equal("Tan", l_part.name);
+        }
+
+        /// <summary>
+        /// Help/Log folder's command (openlogfolder, the menu entry's) twice on the main thread's context, its
+        /// Process.Start throwing under Mono, with Up held in the Scene window: both exceptions, posted to the main
+        /// thread by the async command, are logged, and the frame goes on (the camera moves forward).
+        /// </summary>
+        [Fact]
+        public void AnExceptionFromWorkPostedToTheMainThreadIsLoggedAndTheFrameGoesOn()
+        {
+            InTheSceneWindow();
+            Vector3 l_position = Camera.position;
+            SynchronizationContext.SetSynchronizationContext(m_mainThread);
+            m_scene.Application.OnExecuteCommand("openlogfolder");
+            m_scene.Application.OnExecuteCommand("openlogfolder");
+            Host.KeyDown(KeyCode.UpArrow);
+            Host.Step();
+
+            Assert.Equal(2, Debug.Logs.Count(p_log => p_log.Type == LogType.Exception && p_log.Message.Contains("Win32Exception")));
+            Assert.True(Vector3.Dot(Camera.position - l_position, Camera.forward) > 0f);
         }
 
         /// <summary>A name typed in the focused name field is applied when a click in the Scene window leaves the field, and Ctrl+S then saves.</summary>

@@ -39,12 +39,17 @@ namespace UnityEngine
             }
         }
 
-        // Runs what was posted before this frame began.
+        // Runs what was posted before this frame began; an exception one throws is logged, as Unity
+        // logs it, and the rest runs.
         internal static void Pump()
         {
             KeyValuePair<SendOrPostCallback, object>[] work;
             lock (s_Queue) { work = s_Queue.ToArray(); s_Queue.Clear(); }
-            foreach (var w in work) w.Key(w.Value);
+            foreach (var w in work)
+            {
+                try { w.Key(w.Value); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
         }
         // Forgets what was posted and not run (a new process has nothing queued).
         internal static void Clear() { lock (s_Queue) s_Queue.Clear(); }

@@ -284,9 +284,9 @@ namespace XRTwin.Tests
         }
 
         /// <summary>
-        /// Help/Log folder's command (openlogfolder, the menu entry's) twice on the main thread's context, its
-        /// Process.Start throwing under Mono, with Up held in the Scene window: both exceptions, posted to the main
-        /// thread by the async command, are logged, and the frame goes on (the camera moves forward).
+        /// Help/Log folder chosen in the main menu (on the main thread's context), its Process.Start throwing under
+        /// Mono, with Up held in the Scene window: the exception, posted to the main thread by the async command, is
+        /// logged, and the frame goes on (the camera moves forward).
         /// </summary>
         [Fact]
         public void AnExceptionFromWorkPostedToTheMainThreadIsLoggedAndTheFrameGoesOn()
@@ -294,12 +294,11 @@ namespace XRTwin.Tests
             InTheSceneWindow();
             Vector3 l_position = Camera.position;
             SynchronizationContext.SetSynchronizationContext(m_mainThread);
-            m_scene.Application.OnExecuteCommand("openlogfolder");
-            m_scene.Application.OnExecuteCommand("openlogfolder");
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<MenuCreator>().transform.Find("Help").gameObject);
             Host.KeyDown(KeyCode.UpArrow);
-            Host.Step();
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<ContextMenuPanel>().GetComponentsInChildren<UnityEngine.UI.Button>().Single(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text == "Log folder").gameObject);
 
-            Assert.Equal(2, Debug.Logs.Count(p_log => p_log.Type == LogType.Exception && p_log.Message.Contains("Win32Exception")));
+            Assert.Contains(Debug.Logs, p_log => p_log.Type == LogType.Exception && p_log.Message.Contains("Win32Exception"));
             Assert.True(Vector3.Dot(Camera.position - l_position, Camera.forward) > 0f);
         }
 

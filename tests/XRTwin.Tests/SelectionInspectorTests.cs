@@ -196,7 +196,7 @@ namespace XRTwin.Tests
             SceneJobTests.Save(m_scene);
             SceneJobTests.Click(m_scene.TopBar.PlayButton.gameObject);
             SceneJobTests.RunUntil(() => m_scene.Application.CurrentMode == XRApplicationMode.SIMULATION && !m_scene.Application.ApplicationModeMachine.Processing);
-            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<DesktopCameraManipulatorTool>().transform.Find("m_toggle").gameObject);
+            SceneJobTests.Click(m_scene.TopBar.transform.parent.Find("ToolBar/m_toggle").gameObject);
             SceneJobTests.InFrontOfTheCamera(m_scene, l_part, Vector3.zero);
             NavigationSettingsTests.Pointer(m_scene, l_part.position, true);
 

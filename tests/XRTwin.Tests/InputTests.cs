@@ -25,10 +25,13 @@ namespace XRTwin.Tests
     public class InputTests : IDisposable
     {
         private readonly MainScene m_scene;
+        /// <summary>The main thread's context as the host installs it (xUnit puts its own in front of it for a test's body).</summary>
+        private readonly SynchronizationContext m_mainThread;
 
         public InputTests()
         {
             m_scene = SceneJobTests.Build(Path.Combine(Path.GetTempPath(), "xrtwin-input-" + Guid.NewGuid().ToString("N")));
+            m_mainThread = SynchronizationContext.Current;
             SceneJobTests.OpenNewProject(m_scene);
         }
 
@@ -166,14 +169,7 @@ namespace XRTwin.Tests
             Transform l_first = SceneJobTests.Primitive(m_scene, Vector3.left);
             Transform l_second = SceneJobTests.Primitive(m_scene, Vector3.right);
             InTheSceneWindow();
-            GameObject l_hierarchy = SceneJobTests.Tree.transform.parent.gameObject;
-            ExecuteEvents.Execute<IPointerExitHandler>(UnityEngine.Object.FindObjectOfType<XRTwin.UI.Scene.XRSceneView>().gameObject, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerExit((PointerEventData)p_data));
-            ExecuteEvents.Execute<IPointerEnterHandler>(l_hierarchy, new PointerEventData(EventSystem.current), (p_handler, p_data) => p_handler.OnPointerEnter((PointerEventData)p_data));
-            SceneJobTests.Click(SceneJobTests.Row(m_scene, l_first.gameObject).gameObject);
-            Host.KeyDown(KeyCode.Mouse0);
-            Host.Step();
-            Host.KeyUp(KeyCode.Mouse0);
-            Host.Step();
+            SelectionInspectorTests.ClickRow(m_scene, l_first.gameObject);
             Entity Selected() => Assert.Single(m_scene.Application.DataModel.Selection.Entities);
             Assert.Same(m_scene.Application.DataModel.GetEntityFromObject(l_first.gameObject), Selected());
             Vector3 l_position = Camera.position;
@@ -268,6 +264,42 @@ namespace XRTwin.Tests
             SceneJobTests.Reopen(m_scene);
 
             Assert.Equal("Tan", Assert.Single(m_scene.SceneObjects.transform.Cast<Transform>()).name);
+        }
+
+        /// <summary>With the hierarchy active (a row clicked), Down while "Tan" is typed in the name field leaves the selection and the edit; Enter then names the part.</summary>
+        [Fact]
+        public void WhileTheNameFieldIsFocusedTheHierarchysArrowsLeaveTheSelectionAndTheEdit()
+        {
+            TMP_InputField l_name = NameFieldOfANewPart(out Transform l_part);
+            SceneJobTests.Primitive(m_scene, Vector3.right);
+            SelectionInspectorTests.ClickRow(m_scene, l_part.gameObject);
+            SceneJobTests.Click(l_name.gameObject);
+            TypeTan();
+
+            Hold(KeyCode.DownArrow, 1);
+            Assert.Equal(new[] { l_part.gameObject }, Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>().Selection.gameObjects);
+            Assert.True(l_name.isFocused);
+            Hold(KeyCode.Return, 1);
+            Assert.Equal("Tan", l_part.name);
+        }
+
+        /// <summary>
+        /// Help/Log folder chosen in the main menu (on the main thread's context), its Process.Start throwing under
+        /// Mono, with Up held in the Scene window: the exception, posted to the main thread by the async command, is
+        /// logged, and the frame goes on (the camera moves forward).
+        /// </summary>
+        [Fact]
+        public void AnExceptionFromWorkPostedToTheMainThreadIsLoggedAndTheFrameGoesOn()
+        {
+            InTheSceneWindow();
+            Vector3 l_position = Camera.position;
+            SynchronizationContext.SetSynchronizationContext(m_mainThread);
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<MenuCreator>().transform.Find("Help").gameObject);
+            Host.KeyDown(KeyCode.UpArrow);
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<ContextMenuPanel>().GetComponentsInChildren<UnityEngine.UI.Button>().Single(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text == "Log folder").gameObject);
+
+            Assert.Contains(Debug.Logs, p_log => p_log.Type == LogType.Exception && p_log.Message.Contains("Win32Exception"));
+            Assert.True(Vector3.Dot(Camera.position - l_position, Camera.forward) > 0f);
         }
 
         /// <summary>A name typed in the focused name field is applied when a click in the Scene window leaves the field, and Ctrl+S then saves.</summary>

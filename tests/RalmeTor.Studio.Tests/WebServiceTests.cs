@@ -160,5 +160,26 @@ namespace RalmeTor.Studio.Tests
             Host.Step(5);
             Assert.Equal(new[] { Color.red, Color.green, Color.red }, new[] { part.GetComponent<MeshRenderer>() }.Concat(copies).Select(r => r.materials[0].color));
         }
+
+        // WebServiceSetColorPopup's second colour row typed as (0, 0.5, 1, 1), its 0..1 channels: in Simulation the
+        // service's /color answering 1 gives the cube that colour
+        [Fact]
+        public void ATypedColourRowIsTheColourThePartTakes()
+        {
+            Start(Mode.PREPARATION);
+            SetService("/state");
+            var part = Primitive(PrimitiveType.Cube);
+            var color = Open<WebServiceSetColorPopup>("PreparationMenu");
+            Click(color, "Controller/ControllerNone/AddButton");
+            Type(color, "Controller/ControllerValid/ColorControl/Pointer/Value", "/color");
+            foreach (var (channel, value) in new[] { ("R", "0"), ("G", "0.5"), ("B", "1"), ("A", "1") })
+                Type(color, "Controller/ControllerValid/Color/Color1/Color" + channel + "/Value", value);
+            Click(color, "CloseButton");
+            answer = "{\"color\": 1}";
+            StartSimulation();
+
+            var renderer = part.GetComponent<MeshRenderer>();
+            Assert.True(Until(() => renderer.materials[0].color == new Color(0, 0.5f, 1, 1), 1000), "colour " + renderer.materials[0].color);
+        }
     }
 }

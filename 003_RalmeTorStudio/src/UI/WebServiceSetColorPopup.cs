@@ -313,7 +313,7 @@ namespace RalmeTor.Studio.UI
          float.TryParse(colorsValues[colorId][2].text, numberStyle, cultureInfo, out float valueAsFloatB) &&
          float.TryParse(colorsValues[colorId][3].text, numberStyle, cultureInfo, out float valueAsFloatA))
       {
-        WebserviceManager.SetTargetWSSetColorColor(objectManager.CurrentTarget, colorId, new Color((byte)valueAsFloatR, (byte)valueAsFloatG, (byte)valueAsFloatB, (byte)valueAsFloatA));
+        WebserviceManager.SetTargetWSSetColorColor(objectManager.CurrentTarget, colorId, new Color(valueAsFloatR, valueAsFloatG, valueAsFloatB, valueAsFloatA));
       }
     }
 

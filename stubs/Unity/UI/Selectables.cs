@@ -226,10 +226,13 @@ namespace UnityEngine.UI
     }
 
     // The host's keys a focused text field types in a frame, none while Ctrl or Alt is held: a printable
-    // key's character (a letter's capital with Shift), the keypad's digits and . / * - +; Backspace erases
-    // the last. The first key typed into a text all selected (as focusing selects it) replaces it.
+    // key's character (with Shift, a letter's capital or what a US keyboard gives on a digit or punctuation
+    // key), the keypad's digits and . / * - +; Backspace erases the last. The first key typed into a text
+    // all selected (as focusing selects it) replaces it.
     internal static class FieldKeys
     {
+        // A key's character with Shift on a US keyboard.
+        static char Shifted(char c) => "`1234567890-=[]\\;',./".IndexOf(c) is int i && i >= 0 ? "~!@#$%^&*()_+{}|:\"<>?"[i] : char.ToUpperInvariant(c);
         // p_text after the frame's keys; null when no key typed.
         internal static string Typed(string p_text, ref bool p_allSelected)
         {
@@ -240,7 +243,7 @@ namespace UnityEngine.UI
             {
                 if (!Input.GetKeyDown(k)) continue;
                 string t = p_allSelected ? "" : typed ?? p_text;
-                if (k >= KeyCode.Space && k < KeyCode.Delete) t += shift ? char.ToUpperInvariant((char)k) : (char)k;
+                if (k >= KeyCode.Space && k < KeyCode.Delete) t += shift ? Shifted((char)k) : (char)k;
                 else if (k >= KeyCode.Keypad0 && k <= KeyCode.KeypadPlus) t += "0123456789./*-+"[k - KeyCode.Keypad0];
                 else if (k == KeyCode.Backspace) t = t.Substring(0, Math.Max(0, t.Length - 1));
                 else continue;

@@ -23,6 +23,9 @@ namespace GARTATRO.RuntimeEditor.Tests
             var handler = new Handler();
             window.RegisterHandler(handler);
             var menu = new UnityEngine.GameObject("Menu").AddComponent<MenuCreator>();
+            var button = new UnityEngine.GameObject("MenuButton").AddComponent<UnityEngine.UI.Button>(); // the menu bar's button template, with its label
+            TestUtil.Child(button.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+            TestUtil.Set(menu, "m_menuButtonPrefab", button);
             menu.Entries.Add(new MenuItemInfo { m_path = "Record/Start", m_command = "startrecording" });
             menu.Entries.Add(new MenuItemInfo { m_path = "Record/Hidden", m_command = "stoprecording", m_isVisible = false });
             menu.InitMenu(window);

@@ -39,7 +39,7 @@ namespace XRTwin.UI
             // This is the value used if the user accepts before changing the selection; its item
             // is the one marked once the list is made.
             m_primitiveType = ModelManager.PrimitiveType.CAPSULE;
-            m_item.FinishedInitDialog += () => m_item.SetSelectedItemID(m_primitives.First(p_pair => p_pair.Value == m_primitiveType).Key);
+            m_item.FinishedInitDialog += OnFinishedInitDialog;
             m_item.SelectionChanged += OnSelectionChanged;
             m_item.Accepted += OnCreatePrimitive;
             m_item.DoubleClicked += OnDoubleClicked;
@@ -47,9 +47,15 @@ namespace XRTwin.UI
 
         private void OnDestroy()
         {
+            m_item.FinishedInitDialog -= OnFinishedInitDialog;
             m_item.SelectionChanged -= OnSelectionChanged;
             m_item.Accepted -= OnCreatePrimitive;
             m_item.DoubleClicked -= OnDoubleClicked;
+        }
+
+        private void OnFinishedInitDialog()
+        {
+            m_item.SetSelectedItemID(m_primitives.First(p_pair => p_pair.Value == m_primitiveType).Key);
         }
 
         private void OnSelectionChanged(int p_index)

@@ -70,7 +70,7 @@ namespace XRTwin.Tests
 
             Type(Range(l_vr, "m_teleportationRange"), "10");
             Type(Range(l_vr, "m_moveSpeed"), "2.5");
-            ActiveDialog.Ok();
+            ClickButton(ActiveDialog, "m_okButton");
             Assert.Equal((10f, 2.5f), (m_scene.Projects.CurrentProject.Metadata.TeleportationRange, m_scene.Projects.CurrentProject.Metadata.MoveSpeed));
             l_vr = OpenVR();
             Assert.Equal("10", Range(l_vr, "m_teleportationRange").text);
@@ -99,7 +99,7 @@ namespace XRTwin.Tests
             Assert.False(Shown(Field<TMP_Dropdown>(l_dialog, "m_qualityDropdown")) || Shown(Field<Toggle>(l_dialog, "m_usePolyRepresentation")));
             SceneJobTests.Click(Field<Toggle>(l_dialog, "m_yUpToggle").gameObject);
             Assert.False(Field<Toggle>(l_dialog, "m_zUpToggle").isOn);
-            ActiveDialog.Ok();
+            ClickButton(ActiveDialog, "m_okButton");
             SceneJobTests.RunUntil(() => m_scene.Application.DataModel.Entities.OfType<ModelEntity>().Any() && !UnityEngine.Object.FindObjectsOfType<ProgressDialog>().Any());
 
             Mesh l_mesh = m_scene.Application.DataModel.Entities.OfType<ModelEntity>().Single().ScenePart.GetComponent<MeshFilter>().sharedMesh;
@@ -133,7 +133,7 @@ namespace XRTwin.Tests
             TMP_Dropdown l_mode = Field<TMP_Dropdown>(l_settings, "m_controlMode");
             SceneJobTests.Pick(l_mode, l_mode.options.FindIndex(p_option => p_option.text == "Rotation"));
             Assert.False(Shown(Field<TMP_InputField>(l_settings, "m_sphereRadius")));
-            ActiveDialog.Ok();
+            ClickButton(ActiveDialog, "m_okButton");
 
             XdeVirtuose l_virtuose = l_arm.GetComponent<XdeVirtuose>();
             Assert.Equal((false, true), (l_virtuose.speedControlTranslationActive, l_virtuose.speedControlRotationActive));
@@ -158,9 +158,9 @@ namespace XRTwin.Tests
             SceneJobTests.EnterSceneWindow();
             NavigationSettingsTests.Pointer(m_scene, l_bolt.GetComponent<Collider>().bounds.center, true);
             SceneJobTests.Click(l_placing.Find("m_addTarget").gameObject);
-            ActiveDialog.Ok();
+            ClickButton(ActiveDialog, "m_okButton");
             Host.Step();
-            ActiveDialog.Close();
+            ClickButton(ActiveDialog, "m_closeButton");
             GameObject l_keypoint = l_bolt.parent.Find("Bolt_Keypoint").gameObject;
             m_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform.position += new Vector3(0, 5, -20);
 

@@ -63,7 +63,7 @@ namespace XRTwin.Tests
             Choose("Create/Primitive");
             Host.Step(2);
             Assert.Single(ActiveDialog.GetDialogContent<XRTwin.UI.PrimitivesDialog>());
-            ActiveDialog.Close();
+            SessionViewer.ClickButton(ActiveDialog, "m_closeButton");
             Choose("Tools/Measure");
             Assert.Equal(InteractiveTool.MEASURE, Tools.CurrentTool);
             Choose("Tools/Measure");
@@ -97,7 +97,7 @@ namespace XRTwin.Tests
             }
             Click(m_scene.TopBar.Optimize.gameObject);
             Assert.Single(ActiveDialog.GetDialogContent<OptimizeDialog>());
-            ActiveDialog.Cancel();
+            SessionViewer.ClickButton(ActiveDialog, "m_cancelButton");
             Assert.False(m_scene.TopBar.Optimize.isOn);
             Assert.False(Manipulator.gameObject.activeInHierarchy);
 

@@ -63,10 +63,10 @@ namespace XRTwin.Tests
             };
             try
             {
-                l_application.OnExecuteCommand("joinsession");
-                Host.Step(2);
+                SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("JoinSession").gameObject);
                 JoinSessionDialog l_join = UnityEngine.Object.FindObjectOfType<JoinSessionDialog>();
-                Field<Toggle>(l_join, "m_toggleOnline").isOn = false;
+                // The online toggle (on: relay) clicked off: the IP and port fields.
+                SceneJobTests.Click(Field<Toggle>(l_join, "m_toggleOnline").gameObject);
                 Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
                 Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_port.ToString());
                 Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, l_name);
@@ -75,15 +75,10 @@ namespace XRTwin.Tests
                     return 1;
                 if (l_refused)
                     return 0;
-                // The user speaks as soon as the lobby shows its chat: types the line in its field and presses Enter.
+                // The user speaks as soon as the lobby shows its chat: types the line in its field (Enter sends it).
                 LobbyChatDialogContent l_chat = null;
                 Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
-                TMP_InputField l_input = Field<TMP_InputField>(l_chat, "m_messageInputText");
-                SceneJobTests.Click(l_input.gameObject);
-                l_input.text = l_message;
-                Host.KeyDown(KeyCode.Return);
-                Host.Step();
-                Host.KeyUp(KeyCode.Return);
+                Type(Field<TMP_InputField>(l_chat, "m_messageInputText"), l_message);
                 Run(() => l_messages >= l_expected);
                 if (l_mode == "stay")
                     return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO) ? 0 : 1;
@@ -137,13 +132,42 @@ namespace XRTwin.Tests
             return true;
         }
 
-        /// <summary>What a user does in a text field: clicks it (focused), types, leaves it.</summary>
+        /// <summary>
+        /// What a user does in a text field: clicks it (its edit begins, its text all selected), types
+        /// p_text with the host's keys (Backspace for no text), then presses Enter, which ends the edit.
+        /// </summary>
         internal static void Type(TMP_InputField p_input, string p_text)
         {
             SceneJobTests.Click(p_input.gameObject);
-            p_input.text = p_text;
-            p_input.DeactivateInputField();
+            if (p_text.Length == 0)
+                Press(KeyCode.Backspace);
+            Keys(p_text);
+            Press(KeyCode.Return);
         }
+
+        /// <summary>p_text typed with the host's keys, a key a frame (Shift held for a capital).</summary>
+        internal static void Keys(string p_text)
+        {
+            foreach (char l_char in p_text)
+            {
+                bool l_shift = char.IsUpper(l_char);
+                if (l_shift)
+                    Host.KeyDown(KeyCode.LeftShift);
+                Press((KeyCode)char.ToLowerInvariant(l_char));
+                if (l_shift)
+                    Host.KeyUp(KeyCode.LeftShift);
+            }
+        }
+
+        private static void Press(KeyCode p_key)
+        {
+            Host.KeyDown(p_key);
+            Host.Step();
+            Host.KeyUp(p_key);
+        }
+
+        /// <summary>A user's click on p_dialog's own button p_button (m_okButton, m_cancelButton or m_closeButton).</summary>
+        internal static void ClickButton(Dialog p_dialog, string p_button) => SceneJobTests.Click(p_dialog.transform.Find(p_button).gameObject);
 
         /// <summary>p_target's non-public field p_name, declared by its type or a base type.</summary>
         internal static T Field<T>(object p_target, string p_name)

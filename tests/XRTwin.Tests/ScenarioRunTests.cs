@@ -48,7 +48,7 @@ namespace XRTwin.Tests
             SceneJobTests.EnterSceneWindow();
             PickerMeasureDragTests.ClickPart(p_scene, p_part);
             SceneJobTests.Click(l_content.Find("m_addTarget").gameObject);
-            ActiveDialog(p_scene).Ok();
+            ClickButton(ActiveDialog(p_scene), "m_okButton");
             Host.Step();
         }
 
@@ -82,14 +82,14 @@ namespace XRTwin.Tests
             NavigationSettingsTests.Pointer(l_scene, l_image.position, true);
             Type(l_media.GetComponentInChildren<FloatEditor>().Input, "1");
             SceneJobTests.Click(Field<UnityEngine.UI.Toggle>(l_media.GetComponentInChildren<BoolEditor>(), "m_toggle").gameObject);
-            ActiveDialog(l_scene).Ok();
+            ClickButton(ActiveDialog(l_scene), "m_okButton");
             l_media = Pick(l_scene, l_dialog, 3);
             HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart), null, l_media.Find("m_media").gameObject);
-            ActiveDialog(l_scene).Ok();
+            ClickButton(ActiveDialog(l_scene), "m_okButton");
             // Series 3: the bolt moved by a robot to a target, the target then moved 0.5 m by its move handle.
             SceneJobTests.Click(Field<UnityEngine.UI.Button>(l_dialog, "m_addSeries").gameObject);
             PickPartAndAddTarget(l_scene, l_dialog, 1, l_bolt);
-            ActiveDialog(l_scene).Close();
+            ClickButton(ActiveDialog(l_scene), "m_closeButton");
             Transform l_target = UnityEngine.Object.FindObjectOfType<XdeAsbRobotKeypoint>().transform;
             SceneJobTests.Click(SceneJobTests.Row(l_scene, l_target.gameObject).gameObject);
             SceneJobTests.EnterSceneWindow();

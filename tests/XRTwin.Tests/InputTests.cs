@@ -139,7 +139,7 @@ namespace XRTwin.Tests
             Dialog l_dialog = m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
             TMP_Dropdown l_styles = l_dialog.Content.GetComponentInChildren<NavigationSettings>(true).GetComponentInChildren<TMP_Dropdown>(true);
             SceneJobTests.Pick(l_styles, l_styles.options.FindIndex(p_option => p_option.text == "SOLIDWORKS"));
-            l_dialog.Ok();
+            ClickButton(l_dialog, "m_okButton");
             InTheSceneWindow();
             float l_distance = Navigation.Target.Distance;
             Vector3 l_target = Navigation.Target.Position, l_position = Camera.position;
@@ -224,16 +224,6 @@ namespace XRTwin.Tests
             return UnityEngine.Object.FindObjectOfType<XRTwin.UI.Inspector.InspectorHeader>().GetComponentInChildren<StringEditor>().Input;
         }
 
-        /// <summary>"Tan" typed with the host's keys.</summary>
-        private static void TypeTan()
-        {
-            Host.KeyDown(KeyCode.LeftShift);
-            Hold(KeyCode.T, 1);
-            Host.KeyUp(KeyCode.LeftShift);
-            Hold(KeyCode.A, 1);
-            Hold(KeyCode.N, 1);
-        }
-
         [Fact]
         public void CtrlSDoesNotSaveWhileTheNameFieldIsFocusedAndSavesOnceEnterHasLeftIt()
         {
@@ -253,7 +243,7 @@ namespace XRTwin.Tests
             }
 
             SceneJobTests.Click(l_name.gameObject);
-            TypeTan();
+            Keys("Tan");
             float l_end = Time.time + 2f;
             CtrlS(() => Time.time > l_end);
             Assert.Equal(0, l_saving);
@@ -274,7 +264,7 @@ namespace XRTwin.Tests
             SceneJobTests.Primitive(m_scene, Vector3.right);
             SelectionInspectorTests.ClickRow(m_scene, l_part.gameObject);
             SceneJobTests.Click(l_name.gameObject);
-            TypeTan();
+            Keys("Tan");
 
             Hold(KeyCode.DownArrow, 1);
             Assert.Equal(new[] { l_part.gameObject }, Battlehub.RTCommon.IOC.Resolve<Battlehub.RTCommon.IRTE>().Selection.gameObjects);
@@ -310,7 +300,7 @@ namespace XRTwin.Tests
             int l_saved = 0;
             m_scene.Serialization.SceneSaved += () => l_saved++;
             SceneJobTests.Click(l_name.gameObject);
-            TypeTan();
+            Keys("Tan");
 
             InTheSceneWindow();
             Assert.Equal("Tan", l_part.name);

@@ -240,7 +240,7 @@ namespace XRTwin.Tests
             File.WriteAllLines(l_file, new[] { "8" }.Concat(Enumerable.Range(0, 8).Select(p_corner => $"{150 + p_corner % 2} {p_corner / 2 % 2} {4 + p_corner / 4} 200 255 0 0")));
             m_scene.Application.CommandHandlers.OfType<ResourceController>().Single().Import(l_file);
             SceneJobTests.RunUntil(() => Model.Entities.OfType<PointCloudEntity>().Any() && !UnityEngine.Object.FindObjectsOfType<ProgressDialog>().Any());
-            m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Cancel();
+            SessionViewer.ClickButton(m_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>(), "m_cancelButton");
             Transform l_cloud = Model.Entities.OfType<PointCloudEntity>().Single().ScenePart.transform;
             ClickRow(m_scene, l_cloud.gameObject);
             BackInTheSceneWindow();

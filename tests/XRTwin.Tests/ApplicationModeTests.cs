@@ -105,7 +105,7 @@ namespace XRTwin.Tests
 
             Assert.Equal(XRApplicationMode.DESIGN, Switch(l_scene, XRApplicationMode.SIMULATION));
             WarningDialog l_warning = UnityEngine.Object.FindObjectsOfType<WarningDialog>().Single(p_dialog => p_dialog.SecondText.Contains("scenario"));
-            l_warning.GetComponentInParent<Dialog>().Ok();
+            SessionViewer.ClickButton(l_warning.GetComponentInParent<Dialog>(), "m_okButton");
 
             Assert.True(Host.RunUntil(() => l_scene.Application.CurrentMode == XRApplicationMode.SIMULATION, 200));
             Assert.Empty(l_scenario.steps);

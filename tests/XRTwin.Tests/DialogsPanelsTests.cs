@@ -75,12 +75,12 @@ namespace XRTwin.Tests
             SceneJobTests.Pick(l_actions, 2);
             Host.Step(2);
             Assert.NotNull(ActiveDialog(l_scene).Content.GetComponent<MediaDialog>());
-            ActiveDialog(l_scene).Close();
+            ClickButton(ActiveDialog(l_scene), "m_closeButton");
             SceneJobTests.Pick(l_actions, 4);
             Host.Step();
             Assert.Equal(2, Rows(l_dialog).Length);
             Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
-            ActiveDialog(l_scene).Close();
+            ClickButton(ActiveDialog(l_scene), "m_closeButton");
 
             SceneJobTests.SaveAndReopen(l_scene);
             Assert.Equal(2, Steps(l_scene).OfType<XdeAsbTempo>().Count());
@@ -92,18 +92,18 @@ namespace XRTwin.Tests
             SceneJobTests.Click(ActiveDialog(l_scene).Content.transform.Find("m_media/m_pickerToggle").gameObject);
             SceneJobTests.EnterSceneWindow();
             NavigationSettingsTests.Pointer(l_scene, l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single().ScenePart.transform.position, true);
-            ActiveDialog(l_scene).Ok();
+            ClickButton(ActiveDialog(l_scene), "m_okButton");
             Assert.Equal(3, Rows(l_dialog).Length);
             Assert.Single(Steps(l_scene).OfType<AsbImage>());
             // Audio, its sound (no shape to click) dropped from its hierarchy row onto the media field, then Done.
             SceneJobTests.Pick(Field<TMP_Dropdown>(l_dialog, "m_actionOption"), 3);
             Host.Step(2);
             HierarchyTests.Drag(SceneJobTests.Row(l_scene, l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart), null, ActiveDialog(l_scene).Content.transform.Find("m_media").gameObject);
-            ActiveDialog(l_scene).Ok();
+            ClickButton(ActiveDialog(l_scene), "m_okButton");
             Assert.Single(Steps(l_scene).OfType<AsbAudio>());
             Assert.Equal("", SceneJobTests.Errors);
             // Saved and reopened, the media steps are kept and their rows shown, the image's bound to the image.
-            ActiveDialog(l_scene).Close();
+            ClickButton(ActiveDialog(l_scene), "m_closeButton");
             SceneJobTests.SaveAndReopen(l_scene);
             Assert.Equal(new[] { "1.", "2.", "3.", "4." }, Rows(OpenScenario(l_scene)).Select(p_row => p_row.transform.Find("m_index").GetComponent<TMP_Text>().text));
             Assert.Same(l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single(), Steps(l_scene).OfType<AsbImage>().Single().SceneEntity);
@@ -131,7 +131,7 @@ namespace XRTwin.Tests
             Assert.True(l_addTarget.interactable);
             SceneJobTests.Click(l_addTarget.gameObject);
             Assert.Equal(p_part.name + "_Keypoint", l_content.transform.Find("m_targetKeyPoint/m_label").GetComponent<TMP_Text>().text);
-            l_dialog.Ok();
+            ClickButton(l_dialog, "m_okButton");
             Host.Step();
             return l_content;
         }
@@ -182,7 +182,7 @@ namespace XRTwin.Tests
 
             SceneJobTests.Click(Field<Toggle>(ActiveDialog(l_scene).Content.GetComponent<ProjectSettingsDialog>(), "m_physicsToggle").gameObject);
             SceneJobTests.Pick(l_preset, 2);
-            ActiveDialog(l_scene).Ok();
+            ClickButton(ActiveDialog(l_scene), "m_okButton");
 
             Assert.Equal(PhysicsEngineSettings.PhysicsEnginePreset.REALITY, ProjectMetadataSerializer.Read(l_project.MetadataPath).Preset);
             Assert.Equal(2, Preset().value);
@@ -272,7 +272,7 @@ namespace XRTwin.Tests
             DeviceSettings l_settings = l_dialog.Content.GetComponent<DeviceSettings>();
             SceneJobTests.Click(Field<Toggle>(l_settings, "m_simulationToggle").gameObject);
             SessionViewer.Type(Field<TMP_InputField>(l_settings, "m_translationFactor"), "2.5");
-            l_dialog.Ok();
+            ClickButton(l_dialog, "m_okButton");
 
             Assert.Equal(2.5, l_devices.GetTranslationFactor(0));
             Assert.Equal("", SceneJobTests.Errors);

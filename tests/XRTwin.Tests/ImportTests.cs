@@ -166,7 +166,7 @@ namespace XRTwin.Tests
                 " facet normal 0 0 0\n  outer loop\n" + string.Concat(p_facet.Select(p_corner => "   vertex " + l_corners[p_corner] + "\n")) + "  endloop\n endfacet\n")) + "endsolid tetra\n");
 
             // CadImporterCadEx's settings dialog, accepted as it opens.
-            List<SceneEntity> l_imported = Import(l_scene, l_stl, () => l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>().Ok());
+            List<SceneEntity> l_imported = Import(l_scene, l_stl, () => SessionViewer.ClickButton(l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>(), "m_okButton"));
             ModelEntity l_model = l_imported.OfType<ModelEntity>().Single();
             Assert.Equal(4, l_model.ScenePart.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
             SaveAndReopen(l_scene);
@@ -218,7 +218,7 @@ namespace XRTwin.Tests
             WarningDialog l_warning = UnityEngine.Object.FindObjectsOfType<WarningDialog>().Single();
             Assert.Equal("Loading Image file", l_warning.GetComponentInParent<Dialog>().HeaderText);
             Assert.Contains(l_missing, l_warning.Text);
-            l_warning.GetComponentInParent<Dialog>().Ok();
+            SessionViewer.ClickButton(l_warning.GetComponentInParent<Dialog>(), "m_okButton");
 
             l_resources.Import(Path.Combine(m_root, "notes.abc"));
             UnityEngine.Application.logMessageReceived -= l_log;

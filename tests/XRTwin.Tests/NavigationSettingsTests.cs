@@ -31,7 +31,7 @@ namespace XRTwin.Tests
 
             SceneJobTests.Pick(l_styles, l_styles.options.FindIndex(p_option => p_option.text == "CATIA"));
             l_shadows.isOn = !l_project.Metadata.ShadowsEnabled;
-            l_dialog.Ok();
+            SessionViewer.ClickButton(l_dialog, "m_okButton");
 
             Assert.True(l_dialog.IsClosed);
             Assert.Equal((int)NavigationSoftware.CATIA, PlayerPrefs.GetInt(ApplicationSettings.NAVIGATION_KEY));

@@ -34,7 +34,7 @@ namespace XRTwin.Tests
             Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
             foreach (string l_toggle in new[] { "m_vrToggle", "m_controllersToggle" })
                 l_dialog.Content.transform.Find(l_toggle).GetComponent<UnityEngine.UI.Toggle>().isOn = true;
-            l_dialog.Ok();
+            SessionViewer.ClickButton(l_dialog, "m_okButton");
             PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
             SceneJobTests.RunUntil(() => l_player.ScenePart != null && l_player.ScenePart.transform.Find("Avatar/Armature") != null, 5);
             // In DESIGN the VR avatar shows its T-pose dummy, not its animated armature.

@@ -123,7 +123,7 @@ namespace XRTwin.Tests
                 Host.Step(2);
                 Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
                 l_dialog.GetComponentsInChildren<LibraryItem>()[l_choice].OnPointerClick(null);
-                l_dialog.Ok();
+                SessionViewer.ClickButton(l_dialog, "m_okButton");
                 Host.Step();
             }
 

@@ -138,7 +138,7 @@ namespace XRTwin.Tests
             Dialog l_dialog = p_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
             if (p_item != null)
                 Click(l_dialog.GetComponentsInChildren<LibraryItem>().Single(p_entry => p_entry.Title.text == p_item).gameObject);
-            l_dialog.Ok();
+            SessionViewer.ClickButton(l_dialog, "m_okButton");
             Host.Step(2);
             Transform l_part = p_scene.SceneObjects.transform.GetChild(p_scene.SceneObjects.transform.childCount - 1);
             InFrontOfTheCamera(p_scene, l_part, p_offset);
@@ -165,7 +165,7 @@ namespace XRTwin.Tests
         {
             p_scene.Application.OnExecuteCommand("gotolauncher");
             Host.Step(2);
-            UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>().Ok();
+            SessionViewer.ClickButton(UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>(), "m_okButton");
             RunUntil(() => p_scene.Application.CurrentMode == XRApplicationMode.LAUNCHER && !p_scene.Application.ApplicationModeMachine.Processing);
         }
 
@@ -270,7 +270,7 @@ namespace XRTwin.Tests
                 Host.Step(2);
                 Dialog l_open = l_window.ActiveWindowGameObject.GetComponent<Dialog>();
                 Assert.NotNull(l_open.Content.GetComponent(l_dialog.Content));
-                l_open.Close();
+                SessionViewer.ClickButton(l_open, "m_closeButton");
             }
             Assert.Equal("", Errors);
         }

@@ -30,7 +30,9 @@ namespace XRTwin.Tests
             Assert.Equal(Enum.GetNames(typeof(NavigationSoftware)), l_styles.options.Select(p_option => p_option.text));
 
             SceneJobTests.Pick(l_styles, l_styles.options.FindIndex(p_option => p_option.text == "CATIA"));
-            l_shadows.isOn = !l_project.Metadata.ShadowsEnabled;
+            // The graphics tab clicked, then its shadows toggle.
+            SceneJobTests.Click(l_dialog.Content.transform.Find("m_graphicsToggle").gameObject);
+            SceneJobTests.Click(l_shadows.gameObject);
             SessionViewer.ClickButton(l_dialog, "m_okButton");
 
             Assert.True(l_dialog.IsClosed);

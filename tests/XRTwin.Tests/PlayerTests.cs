@@ -33,7 +33,7 @@ namespace XRTwin.Tests
             Host.Step(2);
             Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
             foreach (string l_toggle in new[] { "m_vrToggle", "m_controllersToggle" })
-                l_dialog.Content.transform.Find(l_toggle).GetComponent<UnityEngine.UI.Toggle>().isOn = true;
+                SceneJobTests.Click(l_dialog.Content.transform.Find(l_toggle).gameObject);
             SessionViewer.ClickButton(l_dialog, "m_okButton");
             PlayerEntity l_player = l_scene.Application.DataModel.Managers.Players.CurrentPlayer;
             SceneJobTests.RunUntil(() => l_player.ScenePart != null && l_player.ScenePart.transform.Find("Avatar/Armature") != null, 5);

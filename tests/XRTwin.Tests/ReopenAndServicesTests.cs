@@ -122,7 +122,7 @@ namespace XRTwin.Tests
                 l_scene.Application.OnExecuteCommand("environment");
                 Host.Step(2);
                 Dialog l_dialog = l_scene.Application.WindowManager.ActiveWindowGameObject.GetComponent<Dialog>();
-                l_dialog.GetComponentsInChildren<LibraryItem>()[l_choice].OnPointerClick(null);
+                Click(l_dialog.GetComponentsInChildren<LibraryItem>()[l_choice].gameObject);
                 SessionViewer.ClickButton(l_dialog, "m_okButton");
                 Host.Step();
             }

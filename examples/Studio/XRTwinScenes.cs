@@ -367,6 +367,18 @@ namespace XRTwin.Example
             ((Component)Field(l_deviceSettings, "m_speedPanel")).gameObject.SetActive(false);
             foreach (MonoBehaviour l_session in new MonoBehaviour[] { l_dialogs.GetComponentInChildren<XRTwin.Network.UI.CreateSessionDialog>(true), l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true) })
                 ((Toggle)Field(l_session, "m_desktopToggle")).isOn = true;
+            // The session dialogs' and the lobby's connection layouts: relay shows the session id's row, an IP address the address and
+            // port rows (their errors in them); the online toggle (the lobby, its session's method) switches them.
+            foreach ((MonoBehaviour Dialog, string Relay, string Ip) l_layout in new (MonoBehaviour, string, string)[] {
+                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true), "m_sessionIdEditor", "m_ipEditor m_portEditor"),
+                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.CreateSessionDialog>(true), "m_sessionID", "m_ipEditor m_portEditor"),
+                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.LobbySessionDialogContent>(true), "m_sessionIdText", "m_addressText m_portText") })
+            {
+                var l_states = new[] { (ConnectionMethod.RELAY, l_layout.Relay.Split(' ')), (ConnectionMethod.IP_ADDRESS, l_layout.Ip.Split(' ')) };
+                object l_configurator = Field(Field(l_layout.Dialog, "m_connectionMethodConfigurator"), "m_configurator");
+                Host.Set(l_configurator, "m_parts", l_states.SelectMany(p_state => p_state.Item2).Select(p_row => new GARTATRO.Tools.Data.KeyGameObjectPair { key = p_row, value = ((Component)Field(l_layout.Dialog, p_row)).gameObject }).ToList());
+                Host.Set(l_configurator, "m_states", l_states.Select(p_state => Host.Set(Host.Set(new XRTwin.Network.UI.ConnectionMethodConfigurator.NetworkState(), "m_state", p_state.Item1), "m_visible", p_state.Item2.ToList())).ToList());
+            }
             // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one
             // (its placeholder shown), and after each pick it goes back to none.
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
@@ -819,7 +831,8 @@ namespace XRTwin.Example
         /// Per panel or dialog type, its groups (the objects it shows or hides) and each group's rows, as "group:row,row ...":
         /// a keypoint's trajectory or action rows and angles, a device's 3D mouse or Virtuose rows, a point cloud's size and
         /// gradient rows, a joint actuator's and a web service controller's position and velocity rows, the CAD import's
-        /// options, the settings' and the device settings' tabs, the device settings' speed control.
+        /// options, the settings' and the device settings' tabs, the device settings' speed control, the session dialogs' address,
+        /// port and session id rows with their errors.
         /// </summary>
         private static readonly Dictionary<Type, string> s_rows = new Dictionary<Type, string>
         {
@@ -832,6 +845,8 @@ namespace XRTwin.Example
                 + "m_velocityProperties:m_controllerVelocityPointer,m_controllerVelocityUnit,m_scaleVelocity m_scaleVelocity:m_controllerVelocityScale",
             [typeof(Settings.ProjectSettingsDialog)] = "m_physicsComponent:m_physicsTab m_graphicsComponent:m_graphicsTab m_navigationComponent:m_navigationSettings m_vrComponent:m_vrTab",
             [typeof(XRTwin.UI.CadImporterCadexDialog)] = "m_qualityDropDownRoot:m_qualityDropdown m_usePoly:m_usePolyRepresentation m_useAltImporter:m_useAlternativeImporter",
+            [typeof(XRTwin.Network.UI.JoinSessionDialog)] = "m_ipEditor:m_ipError m_portEditor:m_portError m_sessionIdEditor:m_sessionIdError",
+            [typeof(XRTwin.Network.UI.CreateSessionDialog)] = "m_ipEditor:m_ipError m_portEditor:m_portError",
             [typeof(DeviceSettings)] = "m_hardwarePanel:m_ip,m_port,m_connection,m_currentAngle,m_openAngle,m_closeAngle,m_triggerSource,m_triggerInput,m_upSideDown,m_verticalRotation "
                 + "m_simulationPanel:m_forceFactor,m_translationFactor,m_speedControl,m_speedPanel,m_translationStiffness,m_translationDamping,m_rotationonStiffness,m_rotationonDamping "
                 + "m_speedPanel:m_speedFactor,m_controlMode,m_sphereRadiusPanel,m_coneAnglePanel m_sphereRadiusPanel:m_sphereRadius m_coneAnglePanel:m_coneAngle "

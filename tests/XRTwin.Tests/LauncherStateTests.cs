@@ -128,7 +128,7 @@ namespace XRTwin.Tests
 
         /// <summary>
         /// At the start the launcher shows no main menu and no tool bar toggle; its join button opens
-        /// the join dialog, whose desktop toggle is on as its device (DESKTOP) is.
+        /// the join dialog, whose desktop toggle is on as its device (DESKTOP) is and whose online toggle switches its rows.
         /// </summary>
         [Fact]
         public void AtTheStartTheLauncherShowsNoMenuOrToolBarAndItsJoinButtonOpensTheJoinDialog()
@@ -140,6 +140,11 @@ namespace XRTwin.Tests
             Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("JoinSession").gameObject);
             XRTwin.Network.UI.JoinSessionDialog l_join = UnityEngine.Object.FindObjectsOfType<XRTwin.Network.UI.JoinSessionDialog>().Single();
             Assert.True(l_join.transform.Find("m_desktopToggle").GetComponent<Toggle>().isOn);
+            // Its online toggle (on: relay) shows the session id's row, not the address and port rows; clicked off, the reverse.
+            GameObject[] l_rows = new[] { "m_sessionIdEditor", "m_ipEditor", "m_portEditor" }.Select(p_row => l_join.transform.Find(p_row).gameObject).ToArray();
+            Assert.Equal(new[] { true, false, false }, l_rows.Select(p_row => p_row.activeInHierarchy));
+            Click(l_join.transform.Find("m_toggleOnline").gameObject);
+            Assert.Equal(new[] { false, true, true }, l_rows.Select(p_row => p_row.activeInHierarchy));
         }
 
         [Fact]

@@ -206,12 +206,16 @@ namespace XRTwin.Tests
             Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.right);
             SceneEntity l_physical = SceneJobTests.Physicalise(m_scene, l_part.gameObject, KinematicsManager.PartType.MOBILE);
 
-            IMenuItem l_entry = UnityEngine.Object.FindObjectOfType<MenuCreator>().Menu.Single(p_item => p_item.Info.m_path == "Webservice/Controller");
+            // The main menu's Webservice button clicked, its context menu's Controller entry.
+            Button Entry()
+            {
+                SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<MenuCreator>().transform.Find("Webservice").gameObject);
+                return UnityEngine.Object.FindObjectOfType<ContextMenuPanel>().GetComponentsInChildren<Button>().Single(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text == "Controller");
+            }
             Inspect<XRSubscriberControllerComponent>(m_scene.Application.DataModel.GetEntityFromObject(l_model.gameObject));
-            Assert.False(l_entry.Validate());
+            Assert.False(Entry().interactable);
             XRSubscriberControllerComponent l_panel = Inspect<XRSubscriberControllerComponent>(l_physical);
-            l_entry.Execute();
-            Host.Step();
+            SceneJobTests.Click(Entry().gameObject);
 
             Assert.True(l_panel.gameObject.activeInHierarchy);
             Assert.Equal(new[] { "m", "mm", "custom" }, Field<TMP_Dropdown>(Field<OptionsEditorUnit>(l_panel, "m_controllerPositionUnit"), "m_input").options.Select(p_option => p_option.text));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -45,10 +44,10 @@ namespace XRTwin.Tests
             l_scene.Application.OnExecuteCommand("combineselection");
             RunUntil(() => l_model.Selection.Entities.FirstOrDefault() is GroupEntity);
             GroupEntity l_group = l_model.Managers.Groups.Entities.Single();
-            var l_menu = new List<IMenuItem>();
-            l_model.Managers.Groups.ContextMenuRequest(l_group, l_menu);
 
-            l_menu.Single(p_item => p_item.Info.m_path == "Unmerge").Execute();
+            // The group's row right-clicked, its context menu's Unmerge entry clicked.
+            Click(Tree.Rows.Single(p_row => p_row.Item == l_group).gameObject, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Click(UnityEngine.Object.FindObjectOfType<ContextMenuPanel>().GetComponentsInChildren<UnityEngine.UI.Button>().Single(p_entry => p_entry.GetComponentInChildren<TMPro.TMP_Text>().text == "Unmerge").gameObject);
             RunUntil(() => l_model.Managers.Groups.Entities.Count == 0);
             Host.Step();
 

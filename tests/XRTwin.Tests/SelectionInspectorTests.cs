@@ -303,8 +303,7 @@ namespace XRTwin.Tests
 
             TMPro.TMP_InputField l_name = Header.transform.Find("m_stringEditor").GetComponent<StringEditor>().Input;
             Assert.Equal("Capsule", l_name.text);
-            l_name.text = "Pump";
-            l_name.onEndEdit.Invoke(l_name.text);
+            SessionViewer.Type(l_name, "Pump");
             Assert.Equal(("Pump", "Pump"), (l_kept.name, SceneJobTests.Row(m_scene, l_kept.gameObject).Text));
             SceneJobTests.Click(Header.transform.Find("m_isActiveEditor").gameObject);
             Assert.False(l_kept.gameObject.activeSelf);

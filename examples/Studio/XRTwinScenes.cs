@@ -379,6 +379,11 @@ namespace XRTwin.Example
                 Host.Set(l_configurator, "m_parts", l_states.SelectMany(p_state => p_state.Item2).Select(p_row => new GARTATRO.Tools.Data.KeyGameObjectPair { key = p_row, value = ((Component)Field(l_layout.Dialog, p_row)).gameObject }).ToList());
                 Host.Set(l_configurator, "m_states", l_states.Select(p_state => Host.Set(Host.Set(new XRTwin.Network.UI.ConnectionMethodConfigurator.NetworkState(), "m_state", p_state.Item1), "m_visible", p_state.Item2.ToList())).ToList());
             }
+            // Their error markers and the join dialog's connecting feedback (its spinner in it) are hidden until a check or the connection shows them.
+            foreach ((MonoBehaviour Dialog, string Markers) l_markers in new (MonoBehaviour, string)[] { (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.CreateSessionDialog>(true), "m_error m_ipError m_portError m_usernameError"),
+                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true), "m_error m_ipError m_portError m_usernameError m_sessionIdError m_loggingFeedback") })
+                foreach (string l_marker in l_markers.Markers.Split(' '))
+                    ((GameObject)Field(l_markers.Dialog, l_marker)).SetActive(false);
             // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one
             // (its placeholder shown), and after each pick it goes back to none.
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
@@ -832,7 +837,7 @@ namespace XRTwin.Example
         /// a keypoint's trajectory or action rows and angles, a device's 3D mouse or Virtuose rows, a point cloud's size and
         /// gradient rows, a joint actuator's and a web service controller's position and velocity rows, the CAD import's
         /// options, the settings' and the device settings' tabs, the device settings' speed control, the session dialogs' address,
-        /// port and session id rows with their errors.
+        /// port and session id rows with their errors, the join dialog's connecting feedback.
         /// </summary>
         private static readonly Dictionary<Type, string> s_rows = new Dictionary<Type, string>
         {
@@ -845,7 +850,7 @@ namespace XRTwin.Example
                 + "m_velocityProperties:m_controllerVelocityPointer,m_controllerVelocityUnit,m_scaleVelocity m_scaleVelocity:m_controllerVelocityScale",
             [typeof(Settings.ProjectSettingsDialog)] = "m_physicsComponent:m_physicsTab m_graphicsComponent:m_graphicsTab m_navigationComponent:m_navigationSettings m_vrComponent:m_vrTab",
             [typeof(XRTwin.UI.CadImporterCadexDialog)] = "m_qualityDropDownRoot:m_qualityDropdown m_usePoly:m_usePolyRepresentation m_useAltImporter:m_useAlternativeImporter",
-            [typeof(XRTwin.Network.UI.JoinSessionDialog)] = "m_ipEditor:m_ipError m_portEditor:m_portError m_sessionIdEditor:m_sessionIdError",
+            [typeof(XRTwin.Network.UI.JoinSessionDialog)] = "m_ipEditor:m_ipError m_portEditor:m_portError m_sessionIdEditor:m_sessionIdError m_loggingFeedback:m_spinner",
             [typeof(XRTwin.Network.UI.CreateSessionDialog)] = "m_ipEditor:m_ipError m_portEditor:m_portError",
             [typeof(DeviceSettings)] = "m_hardwarePanel:m_ip,m_port,m_connection,m_currentAngle,m_openAngle,m_closeAngle,m_triggerSource,m_triggerInput,m_upSideDown,m_verticalRotation "
                 + "m_simulationPanel:m_forceFactor,m_translationFactor,m_speedControl,m_speedPanel,m_translationStiffness,m_translationDamping,m_rotationonStiffness,m_rotationonDamping "

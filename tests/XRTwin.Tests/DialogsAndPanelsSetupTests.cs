@@ -206,12 +206,7 @@ namespace XRTwin.Tests
             Transform l_part = SceneJobTests.Primitive(m_scene, Vector3.right);
             SceneEntity l_physical = SceneJobTests.Physicalise(m_scene, l_part.gameObject, KinematicsManager.PartType.MOBILE);
 
-            // The main menu's Webservice button clicked, its context menu's Controller entry.
-            Button Entry()
-            {
-                SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<MenuCreator>().transform.Find("Webservice").gameObject);
-                return UnityEngine.Object.FindObjectOfType<ContextMenuPanel>().GetComponentsInChildren<Button>().Single(p_entry => p_entry.GetComponentInChildren<TMP_Text>().text == "Controller");
-            }
+            Button Entry() => MainMenuToolsModesTests.Entry("Webservice/Controller");
             Inspect<XRSubscriberControllerComponent>(m_scene.Application.DataModel.GetEntityFromObject(l_model.gameObject));
             Assert.False(Entry().interactable);
             XRSubscriberControllerComponent l_panel = Inspect<XRSubscriberControllerComponent>(l_physical);

@@ -34,7 +34,7 @@ namespace XRTwin.Tests
 
         private static ToolsController Tools => UnityEngine.Object.FindObjectOfType<ToolsController>();
         /// <summary>The main menu's entry p_path as its menu shows it: its top-level button clicked, the entry of the context menu it opens.</summary>
-        private static UnityEngine.UI.Button Entry(string p_path)
+        internal static UnityEngine.UI.Button Entry(string p_path)
         {
             string[] l_path = p_path.Split('/');
             Click(UnityEngine.Object.FindObjectOfType<MenuCreator>().transform.Find(l_path[0]).gameObject);

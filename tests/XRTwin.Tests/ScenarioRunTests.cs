@@ -21,8 +21,8 @@ namespace XRTwin.Tests
     /// in a second series an image shown 1 s and hidden once complete, and a sound, then in a third a
     /// robot move of the part to a target moved 0.5 m by its move handle), saved and reopened; each
     /// SIMULATION runs its series in order, the image hidden until its step shows it, the sound played
-    /// by its step, the robot's frame moved from its initial pose to the target; in DESIGN no step
-    /// runs and the media are as they were.
+    /// by its step, the robot's frame moved from its initial pose to the target, the targets' ghosts
+    /// neither engine bodies nor identities; in DESIGN no step runs and the media are as they were.
     /// </summary>
     public class ScenarioRunTests : IDisposable
     {
@@ -107,6 +107,7 @@ namespace XRTwin.Tests
             GameObject l_screen = l_scene.Application.DataModel.Entities.OfType<ImageEntity>().Single().ScenePart.GetComponent<MediaPlayer>().Screen;
             AudioSource l_source = l_scene.Application.DataModel.Entities.OfType<AudioEntity>().Single().ScenePart.GetComponent<AudioSource>();
             XdeAsbRobotMove l_move = l_steps.OfType<XdeAsbRobotMove>().Single();
+            XdeAsbKeypoint[] l_ghosts = { l_steps.OfType<XdeAsbPlacing>().Single().keypoints.Single(), l_move.keypoints.Single() };
             Transform l_frame = l_move.robotCoupling.H_ref;
             Assert.NotNull(l_frame);
             (Vector3 Start, Vector3 End) l_path = (l_frame.position, l_move.keypoints.Single().transform.position);
@@ -115,6 +116,7 @@ namespace XRTwin.Tests
             for (int l_run = 0; l_run < 2; l_run++)
             {
                 SceneJobTests.GoToSimulation(l_scene);
+                Assert.DoesNotContain(l_ghosts, p_ghost => p_ghost.GetComponent<RalmeTor.Core.XdeRigidBody>() != null || p_ghost.GetComponent<XdeNetwork.XdeIdentity>() != null);
                 Assert.True(l_steps.OfType<XdeAsbTempo>().Single().IsActive);
                 Assert.False(l_show.IsActive || l_screen.activeInHierarchy);
                 SceneJobTests.RunUntil(() => l_show.IsActive);

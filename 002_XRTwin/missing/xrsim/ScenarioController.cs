@@ -272,10 +272,13 @@ namespace XRTwin.Physics.UI
         {
             GameObject l_ghost = Instantiate(p_part.gameObject, p_part.parent);
             l_ghost.name = p_part.name + "_Keypoint";
-            // As ScenarioManager.DuplicateTargetAsNewKeypoint: the copy of the part's robot coupling is removed, so the ghost is not driven.
+            // As ScenarioManager.DuplicateTargetAsNewKeypoint: the copy of the part's robot coupling (and the identity made with it) is removed, so the ghost is not driven,
+            // and the copy, its steps gone, is dephysicalised, so it is no engine body.
             ScenarioManager.RemoveComponent(l_ghost, typeof(XdeCartesianPDcoupling));
+            ScenarioManager.RemoveComponent(l_ghost, typeof(XdeNetwork.XdeIdentity));
             foreach (XdeAsbStep l_step in l_ghost.GetComponentsInChildren<XdeAsbStep>())
                 DestroyImmediate(l_step.gameObject == l_ghost ? (UnityEngine.Object)l_step : l_step.gameObject);
+            KinematicsManager.DephysicalizeTarget(l_ghost.transform, true);
             return l_ghost.transform;
         }
     }

@@ -341,7 +341,7 @@ public static class StudioScenes
 
     // A click on the control at path (a button, toggle, field or dropdown), or on the control given, sent
     // during the next frame as the event system sends it.
-    public static void Click(string path) => Next(() => ClickNow(Find(path)));
+    public static void Click(string path) => Click(Find(path));
     public static void Click(GameObject control) => Next(() => ClickNow(control));
 
     static void ClickNow(GameObject control) =>

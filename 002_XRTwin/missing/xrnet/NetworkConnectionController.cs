@@ -1,7 +1,8 @@
 // XRTwin's connection controller (missing from the first commit), written from its callers
 // (NetworkStateMachine, NetworkStates, NetworkLobbyController, CreateSessionDialog): it starts a
-// host or a client on Netcode's NetworkManager at the address and port of the session data and
-// turns Netcode's callbacks into client and server events.
+// host or a client on Netcode's NetworkManager at the address and port of the session data (for a
+// relay session, those of the relay's allocation: the host's session gets its join code, a joiner's
+// code is resolved to the host's) and turns Netcode's callbacks into client and server events.
 using System;
 using System.Linq;
 using System.Net;
@@ -9,6 +10,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
+using Unity.Services.Relay;
 using UnityEngine;
 
 namespace XRTwin.Network
@@ -50,28 +52,53 @@ namespace XRTwin.Network
         public ClientEvent ClientEvent { get; } = new ClientEvent();
         public ServerEvent ServerEvent { get; } = new ServerEvent();
 
-        /// <summary>Hosts at the session's connection address and port.</summary>
-        public Task StartHost()
+        /// <summary>Hosts at the session's connection address and port (a relay session: at its allocation, under its join code).</summary>
+        public async Task StartHost()
         {
+            if (NetworkDataModel.Session.connection.isRelay)
+            {
+                Allocation l_allocation = await RelayService.Instance.CreateAllocationAsync();
+                SetConnection(l_allocation.RelayServer, await RelayService.Instance.GetJoinCodeAsync(l_allocation.AllocationId));
+            }
             NetworkManager l_manager = Prepare();
             if (!l_manager.StartHost())
             {
                 Release(l_manager);
                 ClientEvent.RaiseRefused(Error.Code.HOST_FAILED);
             }
-            return Task.CompletedTask;
         }
 
-        /// <summary>Joins the session at the connection address and port.</summary>
-        public Task StartClient()
+        /// <summary>Joins the session at the connection address and port (a relay session: the host's, found by its join code).</summary>
+        public async Task StartClient()
         {
+            if (NetworkDataModel.Session.connection.isRelay)
+            {
+                try
+                {
+                    SetConnection((await RelayService.Instance.JoinAllocationAsync(NetworkDataModel.Session.connection.joinCode)).RelayServer, NetworkDataModel.Session.connection.joinCode);
+                }
+                catch (RelayServiceException)
+                {
+                    ClientEvent.RaiseRefused(Error.Code.SESSION_NOT_FOUND);
+                    return;
+                }
+            }
             NetworkManager l_manager = Prepare();
             if (!l_manager.StartClient())
             {
                 Release(l_manager);
                 ClientEvent.RaiseRefused(Error.Code.CONNECTION_FAILED);
             }
-            return Task.CompletedTask;
+        }
+
+        /// <summary>The session connects at the relay's endpoint, under p_joinCode.</summary>
+        private void SetConnection(RelayServer p_server, string p_joinCode)
+        {
+            Session l_session = NetworkDataModel.Session;
+            l_session.connection.address = p_server.IpV4;
+            l_session.connection.port = (ushort)p_server.Port;
+            l_session.connection.joinCode = p_joinCode;
+            NetworkDataModel.Session = l_session;
         }
 
         /// <summary>

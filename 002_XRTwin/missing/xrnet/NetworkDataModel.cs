@@ -74,6 +74,7 @@ namespace XRTwin.Network
             HOST_FAILED,
             CONNECTION_FAILED,
             CLIENT_SCENE_MISMATCH,
+            SESSION_NOT_FOUND,
         }
 
         public static string GetErrorMessage(Code p_code)
@@ -83,6 +84,7 @@ namespace XRTwin.Network
                 case Code.HOST_FAILED: return "The session could not be created on this address and port.";
                 case Code.CONNECTION_FAILED: return "No session answered at this address and port.";
                 case Code.CLIENT_SCENE_MISMATCH: return "The session's project is not in your project launcher.";
+                case Code.SESSION_NOT_FOUND: return "No session has this session id.";
                 default: return "The connection failed.";
             }
         }

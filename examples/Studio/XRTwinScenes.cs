@@ -384,6 +384,16 @@ namespace XRTwin.Example
                 (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true), "m_error m_ipError m_portError m_usernameError m_sessionIdError m_loggingFeedback") })
                 foreach (string l_marker in l_markers.Markers.Split(' '))
                     ((GameObject)Field(l_markers.Dialog, l_marker)).SetActive(false);
+            // The create dialog's network modes, on parts its layouts leave alone: the spinner while connecting, the session's result (a row
+            // with the session id, "Generating session id" meanwhile) then and once hosting, with Join lobby; none in SOLO, which the prefab
+            // is saved in (the opening) and an error goes back to.
+            var l_create = l_dialogs.GetComponentInChildren<XRTwin.Network.UI.CreateSessionDialog>(true);
+            ((Component)Field(l_create, "m_sessionID")).transform.SetParent(Child("Result", l_create.gameObject).transform);
+            var l_modes = new[] { (NetworkMode.CONNECTING, new List<string> { "m_spinner", "Result" }), (NetworkMode.HOST, new List<string> { "Result", "m_joinLobbyButton" }) };
+            object l_modeConfigurator = Field(Field(l_create, "m_configurator"), "m_configurator");
+            Host.Set(l_modeConfigurator, "m_parts", new[] { "m_spinner", "Result", "m_joinLobbyButton" }.Select(p_part => new GARTATRO.Tools.Data.KeyGameObjectPair { key = p_part, value = l_create.transform.Find(p_part).gameObject }).ToList());
+            Host.Set(l_modeConfigurator, "m_states", l_modes.Select(p_mode => Host.Set(Host.Set(new XRTwin.Network.UI.CreateSessionDialogConfigurator.NetworkState(), "m_state", p_mode.Item1), "m_visible", p_mode.Item2)).ToList());
+            ((XRTwin.Network.UI.CreateSessionDialogConfigurator)Field(l_create, "m_configurator")).ApplyState(NetworkMode.SOLO);
             // The scenario dialog's actions, in the order its AddActionFromList takes them; none is picked until the user picks one
             // (its placeholder shown), and after each pick it goes back to none.
             var l_actions = (TMPro.TMP_Dropdown)Field(l_dialogs.GetComponentInChildren<XRTwin.UI.ScenarioDialog>(true), "m_actionOption");
@@ -651,6 +661,15 @@ namespace XRTwin.Example
             var l_history = (Component)Field(l_chat, "m_historyScrollRect");
             Host.Set(l_history, "m_itemTemplate", l_messageItem.GetComponent<RectTransform>());
             Host.Set(l_history, "m_content", l_history.GetComponent<RectTransform>());
+            // The controls each UIControl greys: the join dialog's fields, toggles and Join button; the create dialog's Create and Join lobby
+            // buttons and its toggles (which an error gives back), the online toggle also the connection method's; each microphone toggle's
+            // toggle (the top bar's, the lobby chat's); the licence activator's activate button.
+            foreach ((object Owner, string Control, string Controls) l_control in new (object, string, string)[] {
+                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true), "m_control", "m_ipEditor m_portEditor m_sessionIdEditor m_passwordEditor m_usernameEditor m_toggleOnline m_desktopToggle m_joinButton"),
+                (l_create, "m_createSessionBtn", "m_createSessionButton"), (l_create, "m_joinLobbyBtn", "m_joinLobbyButton"), (l_create, "m_toggleStateControl", "m_toggleOnline m_desktopToggle"),
+                (l_create, "m_connectionMethodControl", "m_toggleOnline"), (l_topBar.Microphone, "m_control", "m_toggle"), (Field(l_chat, "m_microToggle"), "m_control", "m_toggle"),
+                (l_activator, "m_activateUIControl", "m_activateNodelockButton") })
+                Host.Set(Field(l_control.Owner, l_control.Control), "m_selectables", l_control.Controls.Split(' ').SelectMany(p_field => ((Component)Field(l_control.Owner, p_field)).GetComponentsInChildren<Selectable>(true)).ToArray());
             Host.Set(l_controller, "m_controllerCache", Cache<ControllerCache>(l_root));
             Host.Set(l_controller, "m_networkControllerCache", Cache<NetworkControllerCache>(l_root));
 

@@ -7,11 +7,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GARTATRO.RuntimeEditor;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using XRTwin.Example;
 using XRTwin.Network;
+using XRTwin.Network.UI;
 using static XRTwin.Tests.SceneJobTests;
 
 namespace XRTwin.Tests
@@ -52,6 +55,23 @@ namespace XRTwin.Tests
             l_model.Session = l_session;
         }
 
+        /// <summary>
+        /// Behind the licence check: the create-session dialog as "createsession" opens it, used as a
+        /// user does ("Host" typed as the user name, the online toggle left on: relay, Create
+        /// clicked); once hosting, the session id it shows.
+        /// </summary>
+        private static string HostRelaySession(MainScene p_host)
+        {
+            NetworkLobbyController l_lobby = p_host.Network.transform.root.GetComponentInChildren<NetworkLobbyController>();
+            CreateSessionDialog l_create = SessionViewer.Field<NetworkDialogService>(l_lobby, "m_networkDialogService")
+                .CreateNewSessionDialog(p_host.Projects, p_host.Network.GetComponent<NetworkConnectionController>().ClientEvent).GetDialogContent<CreateSessionDialog>().First();
+            UnityStandIn.Host.Step(2);
+            SessionViewer.Type(SessionViewer.Field<StringEditor>(l_create, "m_usernameEditor").Input, "Host");
+            Click(SessionViewer.Field<Button>(l_create, "m_createSessionButton").gameObject);
+            RunUntil(() => p_host.Application.CurrentNetworkMode == NetworkMode.HOST && !p_host.Application.NetworkModeMachine.Processing);
+            return SessionViewer.Field<TextMeshProUGUI>(l_create, "m_sessionID").text;
+        }
+
         private static async Task Switch(XRApplication p_application, NetworkMode p_mode)
         {
             Task l_switch = p_application.SwitchNetworkMode(p_mode);
@@ -59,10 +79,10 @@ namespace XRTwin.Tests
             await l_switch;
         }
 
-        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_port as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort); its output and log lines (errors and exceptions, on stderr) go to p_lines.</summary>
-        private static Process Viewer(string p_projects, ushort p_port, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "")
+        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_session (a port, or a relay session's id) as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort); its output and log lines (errors and exceptions, on stderr) go to p_lines.</summary>
+        private static Process Viewer(string p_projects, string p_session, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "")
         {
-            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_port} Viewer {p_message} {p_expected} {p_mode} -xdePort {NetworkTests.FreePort()}")
+            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_session} Viewer {p_message} {p_expected} {p_mode} -xdePort {NetworkTests.FreePort()}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -80,20 +100,24 @@ namespace XRTwin.Tests
         private readonly ConcurrentQueue<int> m_connectThreads = new ConcurrentQueue<int>();
 
         /// <summary>
-        /// A session hosted on 127.0.0.1 by p_host (HOST reached), its chat history followed in
+        /// A session hosted on 127.0.0.1 by p_host (HOST reached; with p_relay, a relay session made by
+        /// the create-session dialog, joined by its id), its chat history followed in
         /// p_messages, joined by a Viewer with a copy of the host's projects. The test builds p_host
         /// itself: a scene built in an async helper would post its awaited work to the test
         /// runner's threads (the helper's caller gets its own synchronization context back).
         /// </summary>
-        private async Task<Process> HostJoinedByViewer(MainScene p_host, int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "")
+        private async Task<Process> HostJoinedByViewer(MainScene p_host, int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "", bool p_relay = false)
         {
-            ushort l_port = NetworkTests.FreePort();
-            HostSession(p_host, l_port);
             p_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_messages.Add;
-            await Switch(p_host.Application, NetworkMode.HOST);
-            await Switch(p_host.Application, NetworkMode.HOST);
+            string l_session = p_relay ? HostRelaySession(p_host) : NetworkTests.FreePort().ToString();
+            if (!p_relay)
+            {
+                HostSession(p_host, ushort.Parse(l_session));
+                await Switch(p_host.Application, NetworkMode.HOST);
+                await Switch(p_host.Application, NetworkMode.HOST);
+            }
             p_host.Network.GetComponent<NetworkConnectionController>().ServerEvent.ClientConnected += (p_id, p_isHost) => m_connectThreads.Enqueue(Thread.CurrentThread.ManagedThreadId);
-            return Viewer(Copy(Path.Combine(m_root, "Projects"), Path.Combine(m_root, "ViewerProjects")), l_port, "Bonjour", p_expected, p_lines, p_mode);
+            return Viewer(Copy(Path.Combine(m_root, "Projects"), Path.Combine(m_root, "ViewerProjects")), l_session, "Bonjour", p_expected, p_lines, p_mode);
         }
 
         /// <summary>p_from's files copied under p_to, as a second machine has its own copy of the projects (two processes saving one project clash).</summary>
@@ -231,6 +255,41 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
         }
 
+        /// <summary>
+        /// A relay session (the create-session dialog's default): the viewer types the id the host's
+        /// dialog shows in its join dialog, relay left on (no address or port), and joins; the host
+        /// opens its lobby, which shares that id, and answers in its chat.
+        /// </summary>
+        [Fact]
+        public async Task ASecondProcessJoinsARelaySessionByTheIdItsHostsDialogShows()
+        {
+            var l_hostMessages = new List<Message>();
+            var l_lines = new ConcurrentQueue<string>();
+            MainScene l_host = Scene();
+            Process l_viewer = await HostJoinedByViewer(l_host, 2, l_hostMessages, l_lines, p_relay: true);
+            CreateSessionDialog l_create = UnityEngine.Object.FindObjectOfType<CreateSessionDialog>();
+            string l_id = SessionViewer.Field<TextMeshProUGUI>(l_create, "m_sessionID").text;
+            try
+            {
+                Click(SessionViewer.Field<Button>(l_create, "m_joinLobbyButton").gameObject);
+                RunUntil(() => UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>() != null);
+                Click(SessionViewer.Field<Button>(UnityEngine.Object.FindObjectOfType<LobbySessionDialogContent>(), "m_copyButton").gameObject);
+                RunUntil(() => l_hostMessages.Count == 1, 60);
+                SessionViewer.Type(SessionViewer.Field<TMP_InputField>(UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>(), "m_messageInputText"), "Salut");
+                RunUntil(() => l_viewer.HasExited, 60);
+            }
+            finally
+            {
+                Stop(l_host, l_viewer);
+            }
+
+            Assert.Equal(6, l_id.Length);
+            Assert.Equal($"Session ID : {l_id}\nPassword : -", GUIUtility.systemCopyBuffer);
+            Assert.Contains("EXIT 0", l_lines);
+            Assert.Equal(new[] { "Viewer: Bonjour", "Host: Salut" }, l_hostMessages.Select(p_message => p_message.ownerName + ": " + p_message.content));
+            Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
+        }
+
         [Fact]
         public async Task WhenTheHostEndsTheSessionTheViewerLosesItsConnectionAndGoesBackToSolo()
         {
@@ -306,7 +365,7 @@ namespace XRTwin.Tests
             await Switch(l_host.Application, NetworkMode.HOST);
             await Switch(l_host.Application, NetworkMode.HOST);
             var l_lines = new ConcurrentQueue<string>();
-            Process l_viewer = Viewer(Path.Combine(m_root, "OtherProjects"), l_port, "Bonjour", 2, l_lines);
+            Process l_viewer = Viewer(Path.Combine(m_root, "OtherProjects"), l_port.ToString(), "Bonjour", 2, l_lines);
             string[] l_peers;
             try
             {

@@ -16,13 +16,13 @@ namespace XRTwin.Tests
 {
     /// <summary>
     /// A second XRTwin process (this assembly run as a program): XRTwin started as the example
-    /// starts it, it joins the session at 127.0.0.1:port through the join dialog as a user fills
-    /// it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
+    /// starts it, it joins the session at 127.0.0.1:port (or the relay session of a 6-character
+    /// session id, the online toggle left on) through the join dialog as a user fills it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
     /// through the lobby's close button (with "stay", waits for the host to end the session
     /// instead; with "play", waits for the host's start, in SIMULATION prints its player and the
     /// avatars it sees, then leaves through the top bar's leave button and its dialog). It prints
     /// what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST", "PLAYER owner isOwner",
-    /// "DUMMY owner label colour". Arguments: projects folder, port, user name, message, expected
+    /// "DUMMY owner label colour". Arguments: projects folder, port or session id, user name, message, expected
     /// message count[, stay|play], then
     /// -xdePort and the port of its physics server (ApplicationStartServers reads it). Its result
     /// is printed last, "EXIT code": Mono may end a finished process with 1 when it aborts its timer
@@ -39,8 +39,7 @@ namespace XRTwin.Tests
 
         private static int Join(string[] p_args)
         {
-            string l_root = p_args[0], l_name = p_args[2], l_message = p_args[3];
-            ushort l_port = ushort.Parse(p_args[1]);
+            string l_root = p_args[0], l_session = p_args[1], l_name = p_args[2], l_message = p_args[3];
             int l_expected = int.Parse(p_args[4]);
             string l_mode = p_args.Length > 5 ? p_args[5] : "";
             MainScene l_scene = SceneJobTests.StartAsTheExample(l_root, Path.Combine(Path.GetTempPath(), "xrtwin-viewer-" + Guid.NewGuid().ToString("N")));
@@ -65,10 +64,16 @@ namespace XRTwin.Tests
             {
                 SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("JoinSession").gameObject);
                 JoinSessionDialog l_join = UnityEngine.Object.FindObjectOfType<JoinSessionDialog>();
-                // The online toggle (on: relay) clicked off: the IP and port fields.
-                SceneJobTests.Click(Field<Toggle>(l_join, "m_toggleOnline").gameObject);
-                Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
-                Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_port.ToString());
+                // A session id (6 characters, a port has 5 at most) in the session id field, the online toggle left on (relay).
+                if (l_session.Length == 6)
+                    Type(Field<StringEditor>(l_join, "m_sessionIdEditor").Input, l_session);
+                else
+                {
+                    // The online toggle (on: relay) clicked off: the IP and port fields.
+                    SceneJobTests.Click(Field<Toggle>(l_join, "m_toggleOnline").gameObject);
+                    Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
+                    Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_session);
+                }
                 Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, l_name);
                 SceneJobTests.Click(Field<Button>(l_join, "m_joinButton").gameObject);
                 if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.CLIENT || (l_refused && l_application.CurrentNetworkMode == NetworkMode.SOLO)))

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using GARTATRO.RuntimeEditor;
 using TMPro;
 using UnityEngine;
@@ -129,11 +132,13 @@ namespace XRTwin.Tests
         /// <summary>
         /// At the start the launcher shows no main menu and no tool bar toggle; its join button opens
         /// the join dialog, whose desktop toggle is on as its device (DESKTOP) is and whose online toggle switches its rows.
+        /// Joined to a host on 127.0.0.1 that gives the client its id and answers no more, the dialog connects: its
+        /// fields, toggles and Join button take no click; the host gone, the join is refused and they take clicks again.
         /// </summary>
         [Fact]
         public void AtTheStartTheLauncherShowsNoMenuOrToolBarAndItsJoinButtonOpensTheJoinDialog()
         {
-            Build(m_root);
+            MainScene l_scene = Build(m_root);
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<MenuCreator>());
             Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Toggle>(), p_toggle => new[] { "m_cuttingPlaneToogle", "m_measureToggle", "m_objectSnappingToogle", "m_statisticsToggle" }.Contains(p_toggle.name));
 
@@ -145,6 +150,35 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { true, false, false }, l_rows.Select(p_row => p_row.activeInHierarchy));
             Click(l_join.transform.Find("m_toggleOnline").gameObject);
             Assert.Equal(new[] { false, true, true }, l_rows.Select(p_row => p_row.activeInHierarchy));
+
+            // A host on 127.0.0.1 that gives the joining client its id and answers no more: the join stays in flight.
+            var l_host = new TcpListener(IPAddress.Loopback, 0);
+            l_host.Start();
+            Task<TcpClient> l_client = Task.Run(() =>
+            {
+                TcpClient l_accepted = l_host.AcceptTcpClient();
+                l_accepted.GetStream().Write(BitConverter.GetBytes(1UL), 0, 8);
+                return l_accepted;
+            });
+            SessionViewer.Type(l_rows[1].GetComponent<StringEditor>().Input, "127.0.0.1");
+            SessionViewer.Type(l_rows[2].GetComponent<StringEditor>().Input, ((IPEndPoint)l_host.LocalEndpoint).Port.ToString());
+            Selectable[] l_controls = new[] { "m_sessionIdEditor", "m_ipEditor", "m_portEditor", "m_passwordEditor", "m_usernameEditor" }
+                .Select(p_field => (Selectable)l_join.transform.Find(p_field).GetComponent<StringEditor>().Input)
+                .Concat(new[] { "m_toggleOnline", "m_desktopToggle", "m_joinButton" }.Select(p_control => l_join.transform.Find(p_control).GetComponent<Selectable>())).ToArray();
+            Click(l_controls.Last().gameObject);
+            Assert.Equal(NetworkMode.CONNECTING, l_scene.Application.CurrentNetworkMode);
+            // Connecting: none takes a click (the online toggle clicked leaves the rows as they are).
+            Assert.DoesNotContain(l_controls, p_control => p_control.IsInteractable());
+            Click(l_controls[5].gameObject);
+            Assert.Equal(new[] { false, true, true }, l_rows.Select(p_row => p_row.activeInHierarchy));
+            // The host gone: the join is refused, and each takes a click again (the online toggle switches the rows back).
+            l_client.Result.Close();
+            RunUntil(() => l_scene.Application.CurrentNetworkMode == NetworkMode.SOLO);
+            l_host.Stop();
+            Assert.True(l_join.transform.Find("m_error").gameObject.activeSelf);
+            Assert.All(l_controls, p_control => Assert.True(p_control.IsInteractable()));
+            Click(l_controls[5].gameObject);
+            Assert.Equal(new[] { true, false, false }, l_rows.Select(p_row => p_row.activeInHierarchy));
         }
 
         [Fact]

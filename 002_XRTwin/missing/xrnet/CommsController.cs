@@ -20,6 +20,7 @@ namespace Network
 
         private readonly List<IVoiceService> m_services = new List<IVoiceService>();
         private readonly Dictionary<string, VoiceUser> m_users = new Dictionary<string, VoiceUser>();
+        private readonly HashSet<MicroToggle> m_microToggles = new HashSet<MicroToggle>();
         private AudioSettings m_audioSettings;
         private bool m_microEnabled = true;
 
@@ -29,6 +30,7 @@ namespace Network
         {
             var l_vivox = new VivoxService();
             l_vivox.Init();
+            l_vivox.VivoxStateChanged += p_state => m_microToggles.Where(p_toggle => p_toggle != null).ToList().ForEach(p_toggle => p_toggle.SetControlState(p_state == VivoxStateName.READY_TO_TALK));
             m_services.Add(l_vivox);
             Unity.Services.Vivox.VivoxService.Instance.ParticipantAddedToChannel += AddUser;
             Unity.Services.Vivox.VivoxService.Instance.ParticipantRemovedFromChannel += RemoveUser;
@@ -47,9 +49,10 @@ namespace Network
             return p_service != null;
         }
 
-        /// <summary>The toggle shows the microphone state, drives it, and is usable once voice is ready.</summary>
+        /// <summary>The toggle shows the microphone state, drives it, and is usable once voice is ready (and while it stays so).</summary>
         public void InitializeMicroToggle(MicroToggle p_toggle)
         {
+            m_microToggles.Add(p_toggle);
             p_toggle.SetToggleWithoutNotify(m_microEnabled);
             p_toggle.ValueChanged += EnableMicro;
             p_toggle.SetControlState(TryGetService(out VivoxService l_vivox) && l_vivox.VivoxState == VivoxStateName.READY_TO_TALK);

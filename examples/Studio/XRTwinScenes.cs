@@ -661,11 +661,11 @@ namespace XRTwin.Example
             var l_history = (Component)Field(l_chat, "m_historyScrollRect");
             Host.Set(l_history, "m_itemTemplate", l_messageItem.GetComponent<RectTransform>());
             Host.Set(l_history, "m_content", l_history.GetComponent<RectTransform>());
-            // The controls each UIControl greys: the join dialog's fields, toggles and Join button; the create dialog's Create and Join lobby
+            // The controls each UIControl greys: the join dialog's fields, toggles, Join and Cancel buttons; the create dialog's Create and Join lobby
             // buttons and its toggles (which an error gives back), the online toggle also the connection method's; each microphone toggle's
             // toggle (the top bar's, the lobby chat's); the licence activator's activate button.
             foreach ((object Owner, string Control, string Controls) l_control in new (object, string, string)[] {
-                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true), "m_control", "m_ipEditor m_portEditor m_sessionIdEditor m_passwordEditor m_usernameEditor m_toggleOnline m_desktopToggle m_joinButton"),
+                (l_dialogs.GetComponentInChildren<XRTwin.Network.UI.JoinSessionDialog>(true), "m_control", "m_ipEditor m_portEditor m_sessionIdEditor m_passwordEditor m_usernameEditor m_toggleOnline m_desktopToggle m_joinButton m_cancelButton"),
                 (l_create, "m_createSessionBtn", "m_createSessionButton"), (l_create, "m_joinLobbyBtn", "m_joinLobbyButton"), (l_create, "m_toggleStateControl", "m_toggleOnline m_desktopToggle"),
                 (l_create, "m_connectionMethodControl", "m_toggleOnline"), (l_topBar.Microphone, "m_control", "m_toggle"), (Field(l_chat, "m_microToggle"), "m_control", "m_toggle"),
                 (l_activator, "m_activateUIControl", "m_activateNodelockButton") })

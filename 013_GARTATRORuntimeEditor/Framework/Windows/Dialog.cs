@@ -18,7 +18,8 @@ namespace GARTATRO.RuntimeEditor
     /// <summary>
     /// A popup window: header, content and OK/Cancel/close buttons. OK runs OkAction, then (unless
     /// cancelled) raises Accepted on the contents and closes; Cancel does the same with
-    /// CancelAction and Rejected. Every close raises the contents' Closed once and destroys it.
+    /// CancelAction and Rejected; the close button runs CancelAction, then (unless cancelled) closes
+    /// as cancelled. Every close raises the contents' Closed once and destroys it.
     /// </summary>
     public class Dialog : MonoBehaviour
     {
@@ -42,7 +43,7 @@ namespace GARTATRO.RuntimeEditor
         public DialogAction<DialogCancelArgs> OkAction;
         public DialogAction<DialogCancelArgs> CancelAction;
 
-        /// <summary>Raised once when the dialog closes; p_cancelled tells Cancel from OK/close.</summary>
+        /// <summary>Raised once when the dialog closes; p_cancelled tells Cancel and the close button from OK/Close().</summary>
         public event Action<Dialog, bool> Closed;
 
         public GameObject Content { get; private set; }
@@ -97,7 +98,7 @@ namespace GARTATRO.RuntimeEditor
         {
             if (m_okButton != null) m_okButton.onClick.AddListener(Ok);
             if (m_cancelButton != null) m_cancelButton.onClick.AddListener(Cancel);
-            if (m_closeButton != null) m_closeButton.onClick.AddListener(() => Close());
+            if (m_closeButton != null) m_closeButton.onClick.AddListener(() => { var args = new DialogCancelArgs(); CancelAction?.Invoke(this, args); if (!args.Cancel) Close(true); });
         }
 
         /// <summary>Puts p_content under the dialog and makes it the dialog's content.</summary>

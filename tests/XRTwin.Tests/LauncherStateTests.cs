@@ -133,7 +133,8 @@ namespace XRTwin.Tests
         /// At the start the launcher shows no main menu and no tool bar toggle; its join button opens
         /// the join dialog, whose desktop toggle is on as its device (DESKTOP) is and whose online toggle switches its rows.
         /// Joined to a host on 127.0.0.1 that gives the client its id and answers no more, the dialog connects: its
-        /// fields, toggles and Join button take no click; the host gone, the join is refused and they take clicks again.
+        /// fields, toggles, Cancel and Join buttons take no click (Cancel leaves it open, connecting); the host gone, the
+        /// join is refused and they take clicks again (Cancel closes it).
         /// </summary>
         [Fact]
         public void AtTheStartTheLauncherShowsNoMenuOrToolBarAndItsJoinButtonOpensTheJoinDialog()
@@ -164,14 +165,18 @@ namespace XRTwin.Tests
             SessionViewer.Type(l_rows[2].GetComponent<StringEditor>().Input, ((IPEndPoint)l_host.LocalEndpoint).Port.ToString());
             Selectable[] l_controls = new[] { "m_sessionIdEditor", "m_ipEditor", "m_portEditor", "m_passwordEditor", "m_usernameEditor" }
                 .Select(p_field => (Selectable)l_join.transform.Find(p_field).GetComponent<StringEditor>().Input)
-                .Concat(new[] { "m_toggleOnline", "m_desktopToggle", "m_joinButton" }.Select(p_control => l_join.transform.Find(p_control).GetComponent<Selectable>())).ToArray();
+                .Concat(new[] { "m_toggleOnline", "m_desktopToggle", "m_cancelButton", "m_joinButton" }.Select(p_control => l_join.transform.Find(p_control).GetComponent<Selectable>())).ToArray();
             Click(l_controls.Last().gameObject);
             Assert.Equal(NetworkMode.CONNECTING, l_scene.Application.CurrentNetworkMode);
-            // Connecting: none takes a click (the online toggle clicked leaves the rows as they are).
+            // Connecting: none takes a click (the online toggle clicked leaves the rows as they are, Cancel the dialog open).
             Assert.DoesNotContain(l_controls, p_control => p_control.IsInteractable());
             Click(l_controls[5].gameObject);
             Assert.Equal(new[] { false, true, true }, l_rows.Select(p_row => p_row.activeInHierarchy));
-            // The host gone: the join is refused, and each takes a click again (the online toggle switches the rows back).
+            Dialog l_dialog = l_join.GetComponentInParent<Dialog>();
+            Click(l_controls[7].gameObject);
+            Assert.False(l_dialog.IsClosed);
+            Assert.Equal(NetworkMode.CONNECTING, l_scene.Application.CurrentNetworkMode);
+            // The host gone: the join is refused, and each takes a click again (the online toggle switches the rows back, Cancel closes the dialog).
             l_client.Result.Close();
             RunUntil(() => l_scene.Application.CurrentNetworkMode == NetworkMode.SOLO);
             l_host.Stop();
@@ -179,6 +184,8 @@ namespace XRTwin.Tests
             Assert.All(l_controls, p_control => Assert.True(p_control.IsInteractable()));
             Click(l_controls[5].gameObject);
             Assert.Equal(new[] { true, false, false }, l_rows.Select(p_row => p_row.activeInHierarchy));
+            Click(l_controls[7].gameObject);
+            Assert.True(l_dialog.IsClosed);
         }
 
         [Fact]

@@ -2,11 +2,14 @@
 // (NetworkStateMachine, NetworkStates, NetworkLobbyController, CreateSessionDialog): it starts a
 // host or a client on Netcode's NetworkManager at the address and port of the session data (for a
 // relay session, those of the relay's allocation: the host's session gets its join code, a joiner's
-// code is resolved to the host's) and turns Netcode's callbacks into client and server events.
+// code is resolved to the host's) and turns Netcode's callbacks into client and server events. A
+// joiner gives its session's password with its connection; the host admits it only if the password
+// is its session's (or its session has none), else refuses it with WRONG_PASSWORD.
 using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
@@ -159,10 +162,21 @@ namespace XRTwin.Network
             NetworkManager l_manager = m_manager = NetworkManager.Singleton;
             Connection l_connection = NetworkDataModel.Session.connection;
             ((UnityTransport)l_manager.NetworkConfig.NetworkTransport).SetConnectionData(l_connection.address, l_connection.port);
+            l_manager.NetworkConfig.ConnectionApproval = true;
+            l_manager.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(NetworkDataModel.Session.validation.password ?? string.Empty);
+            l_manager.ConnectionApprovalCallback = Approve;
             m_connecting = true;
             l_manager.OnClientConnectedCallback += OnClientConnected;
             l_manager.OnClientDisconnectCallback += OnClientDisconnected;
             return l_manager;
+        }
+
+        /// <summary>On the host: a joiner is admitted if it gave the session's password, or the session has none.</summary>
+        private void Approve(NetworkManager.ConnectionApprovalRequest p_request, NetworkManager.ConnectionApprovalResponse p_response)
+        {
+            string l_password = NetworkDataModel.Session.validation.password;
+            p_response.Approved = string.IsNullOrEmpty(l_password) || Encoding.UTF8.GetString(p_request.Payload) == l_password;
+            p_response.Reason = Error.Code.WRONG_PASSWORD.ToString();
         }
 
         private void Release(NetworkManager p_manager)
@@ -206,7 +220,7 @@ namespace XRTwin.Network
             if (m_connecting)
             {
                 m_connecting = false;
-                ClientEvent.RaiseRefused(Error.Code.CONNECTION_FAILED);
+                ClientEvent.RaiseRefused(Enum.TryParse(l_manager.DisconnectReason, out Error.Code l_code) ? l_code : Error.Code.CONNECTION_FAILED);
             }
             else
             {

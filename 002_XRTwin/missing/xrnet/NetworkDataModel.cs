@@ -75,6 +75,7 @@ namespace XRTwin.Network
             CONNECTION_FAILED,
             CLIENT_SCENE_MISMATCH,
             SESSION_NOT_FOUND,
+            WRONG_PASSWORD,
         }
 
         public static string GetErrorMessage(Code p_code)
@@ -85,6 +86,7 @@ namespace XRTwin.Network
                 case Code.CONNECTION_FAILED: return "No session answered at this address and port.";
                 case Code.CLIENT_SCENE_MISMATCH: return "The session's project is not in your project launcher.";
                 case Code.SESSION_NOT_FOUND: return "No session has this session id.";
+                case Code.WRONG_PASSWORD: return "The password does not match the session's.";
                 default: return "The connection failed.";
             }
         }

@@ -1,13 +1,19 @@
 // Stands in for Unity Netcode's NetworkManager and UnityTransport: a host listens on the
-// transport's address and port (TCP), clients connect to it and get an id from the host; the
-// host's connect callback for a client fires in the frame after it came, the disconnect callback in
+// transport's address and port (TCP), clients connect to it, send it their approval payload
+// (NetworkConfig.ConnectionData) and get an id from the host. In the frame after a client came, on
+// the main thread, the host with NetworkConfig.ConnectionApproval has its ConnectionApprovalCallback
+// judge the payload: a refused client gets the response's Reason in place of an id (its
+// DisconnectReason; its disconnect callback fires in StartClient) and is closed unreported; the
+// host's connect callback for a client fires in that frame, the disconnect callback in
 // the frame after a peer's connection closed (a client's own, when the host left, before it shuts
 // down), both on the main thread. The connections carry the RPC calls (../xrnet2/NetcodeRpc.cs) and
 // the objects spawned across peers from the prefab list, NetworkConfig.Prefabs (NetworkSpawnManager.cs).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
@@ -18,6 +24,8 @@ namespace Unity.Netcode
     {
         public NetworkTransport NetworkTransport;
         public NetworkPrefabs Prefabs = new NetworkPrefabs();
+        public bool ConnectionApproval;
+        public byte[] ConnectionData;
     }
 
     public abstract class NetworkTransport : MonoBehaviour { }
@@ -35,11 +43,26 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
+        public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
+        /// <summary>A refused client's: the host's reason.</summary>
+        public string DisconnectReason { get; private set; }
+
+        public struct ConnectionApprovalRequest
+        {
+            public byte[] Payload;
+        }
+
+        public class ConnectionApprovalResponse
+        {
+            public bool Approved;
+            public string Reason;
+        }
 
         private TcpListener m_listener;
         private TcpClient m_server;
         private readonly Dictionary<ulong, TcpClient> m_clients = new Dictionary<ulong, TcpClient>();
-        private readonly Queue<KeyValuePair<TcpClient, ulong>> m_connected = new Queue<KeyValuePair<TcpClient, ulong>>();
+        /// <summary>The clients that came, with their payload and the listener that took them.</summary>
+        private readonly Queue<(TcpClient Peer, ulong Id, byte[] Payload, TcpListener Listener)> m_connected = new Queue<(TcpClient, ulong, byte[], TcpListener)>();
         private readonly Queue<KeyValuePair<TcpClient, ulong>> m_closed = new Queue<KeyValuePair<TcpClient, ulong>>();
         private ulong m_nextId;
 
@@ -80,14 +103,25 @@ namespace Unity.Netcode
         {
             if (IsListening) return false;
             var client = new TcpClient();
+            LocalClientId = 0;
+            DisconnectReason = null;
             try
             {
                 client.Connect(Transport.ConnectionData.Address, Transport.ConnectionData.Port);
-                LocalClientId = BitConverter.ToUInt64(ReadExactly(client.GetStream(), 8), 0);
+                NetworkStream l_stream = client.GetStream();
+                byte[] l_payload = NetworkConfig.ConnectionData ?? new byte[0];
+                l_stream.Write(BitConverter.GetBytes(l_payload.Length).Concat(l_payload).ToArray(), 0, 4 + l_payload.Length);
+                // The host answers in its frame: it runs in another process (one here would wait forever).
+                LocalClientId = BitConverter.ToUInt64(ReadExactly(l_stream, 8), 0);
+                // The id 0 (the host's own) refuses the client; the host's reason follows.
+                if (LocalClientId == 0) DisconnectReason = Encoding.UTF8.GetString(ReadExactly(l_stream, BitConverter.ToInt32(ReadExactly(l_stream, 4), 0)));
             }
             catch (Exception e) when (e is SocketException || e is System.IO.IOException || e is ArgumentException)
             {
                 Debug.LogError($"[Netcode] Client could not connect: {e.Message}");
+            }
+            if (LocalClientId == 0)
+            {
                 client.Close();
                 OnClientDisconnectCallback?.Invoke(LocalClientId);
                 return true;
@@ -126,9 +160,13 @@ namespace Unity.Netcode
                 try { client = p_listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
                 ulong id = m_nextId++;
-                client.GetStream().Write(BitConverter.GetBytes(id), 0, 8);
-                lock (m_clients) m_clients[id] = client;
-                lock (m_connected) m_connected.Enqueue(new KeyValuePair<TcpClient, ulong>(client, id));
+                Task.Run(() =>
+                {
+                    byte[] payload;
+                    try { payload = ReadExactly(client.GetStream(), BitConverter.ToInt32(ReadExactly(client.GetStream(), 4), 0)); }
+                    catch (Exception) { client.Close(); return; }
+                    lock (m_connected) m_connected.Enqueue((client, id, payload, p_listener));
+                });
             }
         }
 
@@ -141,19 +179,31 @@ namespace Unity.Netcode
             lock (m_closed) m_closed.Enqueue(new KeyValuePair<TcpClient, ulong>(p_peer, p_id));
         }
 
-        // On the main thread, for a peer of the running session: the host reports the clients that
-        // came (what they send is read from then on), closes its side of a client that left and
-        // reports it gone; a client reports itself gone (the host left), then shuts down.
+        // On the main thread, for a peer of the running session: the host approves the clients that
+        // came (or refuses them, giving the reason, and closes them), gives each approved one its id
+        // and reports it (what they send is read from then on), closes its side of a client that
+        // left and reports it gone; a client reports itself gone (the host left), then shuts down.
         private void HandlePeers(KeyValuePair<TcpClient, ulong>[] p_closed)
         {
-            KeyValuePair<TcpClient, ulong>[] l_connected;
+            (TcpClient Peer, ulong Id, byte[] Payload, TcpListener Listener)[] l_connected;
             lock (m_connected) { l_connected = m_connected.ToArray(); m_connected.Clear(); }
-            foreach (KeyValuePair<TcpClient, ulong> l_peer in l_connected)
+            foreach (var l_peer in l_connected)
             {
-                lock (m_clients) if (!m_clients.TryGetValue(l_peer.Value, out TcpClient l_client) || l_client != l_peer.Key) continue;
-                SendSpawned(l_peer.Value);
-                OnClientConnectedCallback?.Invoke(l_peer.Value);
-                Task.Run(() => WatchPeer(l_peer.Key, l_peer.Value));
+                var l_response = new ConnectionApprovalResponse { Approved = l_peer.Listener == m_listener && !NetworkConfig.ConnectionApproval };
+                if (l_peer.Listener == m_listener && NetworkConfig.ConnectionApproval) ConnectionApprovalCallback?.Invoke(new ConnectionApprovalRequest { Payload = l_peer.Payload }, l_response);
+                byte[] l_reason = Encoding.UTF8.GetBytes(l_response.Reason ?? string.Empty);
+                byte[] l_answer = l_response.Approved ? BitConverter.GetBytes(l_peer.Id) : new byte[8].Concat(BitConverter.GetBytes(l_reason.Length)).Concat(l_reason).ToArray();
+                try { l_peer.Peer.GetStream().Write(l_answer, 0, l_answer.Length); }
+                catch (Exception) { l_response.Approved = false; }
+                if (!l_response.Approved)
+                {
+                    l_peer.Peer.Close();
+                    continue;
+                }
+                lock (m_clients) m_clients[l_peer.Id] = l_peer.Peer;
+                SendSpawned(l_peer.Id);
+                OnClientConnectedCallback?.Invoke(l_peer.Id);
+                Task.Run(() => WatchPeer(l_peer.Peer, l_peer.Id));
             }
             foreach (KeyValuePair<TcpClient, ulong> l_peer in p_closed)
             {

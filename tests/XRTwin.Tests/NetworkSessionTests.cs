@@ -57,16 +57,18 @@ namespace XRTwin.Tests
 
         /// <summary>
         /// Behind the licence check: the create-session dialog as "createsession" opens it, used as a
-        /// user does ("Host" typed as the user name, the online toggle left on: relay, Create
-        /// clicked); once hosting, the session id it shows.
+        /// user does ("Host" typed as the user name, p_password, if any, as the password, the online
+        /// toggle left on: relay, Create clicked); once hosting, the session id it shows.
         /// </summary>
-        private static string HostRelaySession(MainScene p_host)
+        private static string HostRelaySession(MainScene p_host, string p_password)
         {
             NetworkLobbyController l_lobby = p_host.Network.transform.root.GetComponentInChildren<NetworkLobbyController>();
             CreateSessionDialog l_create = SessionViewer.Field<NetworkDialogService>(l_lobby, "m_networkDialogService")
                 .CreateNewSessionDialog(p_host.Projects, p_host.Network.GetComponent<NetworkConnectionController>().ClientEvent).GetDialogContent<CreateSessionDialog>().First();
             UnityStandIn.Host.Step(2);
             SessionViewer.Type(SessionViewer.Field<StringEditor>(l_create, "m_usernameEditor").Input, "Host");
+            if (p_password != null)
+                SessionViewer.Type(SessionViewer.Field<StringEditor>(l_create, "m_passwordEditor").Input, p_password);
             Click(SessionViewer.Field<Button>(l_create, "m_createSessionButton").gameObject);
             RunUntil(() => p_host.Application.CurrentNetworkMode == NetworkMode.HOST && !p_host.Application.NetworkModeMachine.Processing);
             return SessionViewer.Field<TextMeshProUGUI>(l_create, "m_sessionID").text;
@@ -79,10 +81,11 @@ namespace XRTwin.Tests
             await l_switch;
         }
 
-        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_session (a port, or a relay session's id) as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort); its output and log lines (errors and exceptions, on stderr) go to p_lines.</summary>
-        private static Process Viewer(string p_projects, string p_session, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "")
+        /// <summary>A second XRTwin process (this assembly as a program) joining 127.0.0.1:p_session (a port, or a relay session's id) as "Viewer" with its projects under p_projects, its physics server on another port (-xdePort), typing p_password if any; its output and log lines (errors and exceptions, on stderr) go to p_lines.</summary>
+        private static Process Viewer(string p_projects, string p_session, string p_message, int p_expected, ConcurrentQueue<string> p_lines, string p_mode = "", string p_password = null)
         {
-            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_session} Viewer {p_message} {p_expected} {p_mode} -xdePort {NetworkTests.FreePort()}")
+            var l_info = new ProcessStartInfo("mono", $"\"{typeof(SessionViewer).Assembly.Location}\" \"{p_projects}\" {p_session} Viewer {p_message} {p_expected} {p_mode} -xdePort {NetworkTests.FreePort()}"
+                + (p_password == null ? "" : " -password " + p_password))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -101,15 +104,15 @@ namespace XRTwin.Tests
 
         /// <summary>
         /// A session hosted on 127.0.0.1 by p_host (HOST reached; with p_relay, a relay session made by
-        /// the create-session dialog, joined by its id), its chat history followed in
+        /// the create-session dialog with p_password, if any, joined by its id with p_typed, if any), its chat history followed in
         /// p_messages, joined by a Viewer with a copy of the host's projects. The test builds p_host
         /// itself: a scene built in an async helper would post its awaited work to the test
         /// runner's threads (the helper's caller gets its own synchronization context back).
         /// </summary>
-        private async Task<Process> HostJoinedByViewer(MainScene p_host, int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "", bool p_relay = false)
+        private async Task<Process> HostJoinedByViewer(MainScene p_host, int p_expected, List<Message> p_messages, ConcurrentQueue<string> p_lines, string p_mode = "", bool p_relay = false, string p_password = null, string p_typed = null)
         {
             p_host.Application.NetworkDataModel.ReadOnlyMessageHistory.MessageAdded += p_messages.Add;
-            string l_session = p_relay ? HostRelaySession(p_host) : NetworkTests.FreePort().ToString();
+            string l_session = p_relay ? HostRelaySession(p_host, p_password) : NetworkTests.FreePort().ToString();
             if (!p_relay)
             {
                 HostSession(p_host, ushort.Parse(l_session));
@@ -117,7 +120,7 @@ namespace XRTwin.Tests
                 await Switch(p_host.Application, NetworkMode.HOST);
             }
             p_host.Network.GetComponent<NetworkConnectionController>().ServerEvent.ClientConnected += (p_id, p_isHost) => m_connectThreads.Enqueue(Thread.CurrentThread.ManagedThreadId);
-            return Viewer(Copy(Path.Combine(m_root, "Projects"), Path.Combine(m_root, "ViewerProjects")), l_session, "Bonjour", p_expected, p_lines, p_mode);
+            return Viewer(Copy(Path.Combine(m_root, "Projects"), Path.Combine(m_root, "ViewerProjects")), l_session, "Bonjour", p_expected, p_lines, p_mode, p_typed);
         }
 
         /// <summary>p_from's files copied under p_to, as a second machine has its own copy of the projects (two processes saving one project clash).</summary>
@@ -380,6 +383,38 @@ namespace XRTwin.Tests
             Assert.Contains("EXIT 0", l_lines);
             Assert.Equal(new[] { "REFUSED " + Error.Code.CLIENT_SCENE_MISMATCH, "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("REFUSED ")));
             Assert.Equal(new[] { "Host" }, l_peers);
+        }
+
+        /// <summary>
+        /// A relay session with a password ("Sesame" typed in the create-session dialog): a viewer
+        /// typing another in its join dialog is refused with the dialog's error and goes back to
+        /// SOLO; the host's registry never lists it, nor does its lobby.
+        /// </summary>
+        [Fact]
+        public async Task AViewerTypingAWrongPasswordIsRefusedAndTheHostsLobbyListsNoViewer()
+        {
+            var l_lines = new ConcurrentQueue<string>();
+            MainScene l_host = Scene();
+            Process l_viewer = await HostJoinedByViewer(l_host, 1, new List<Message>(), l_lines, p_relay: true, p_password: "Sesame", p_typed: "Sesam");
+            var l_peers = new List<string>();
+            l_host.Application.NetworkDataModel.ReadOnlyClientRegistry.ClientRegistryUpdated += p_registry => l_peers.AddRange(p_registry.Select(p_client => p_client.Value.name));
+            int l_listed;
+            try
+            {
+                Click(SessionViewer.Field<Button>(UnityEngine.Object.FindObjectOfType<CreateSessionDialog>(), "m_joinLobbyButton").gameObject);
+                RunUntil(() => l_viewer.HasExited, 60);
+                l_listed = SessionViewer.Field<Transform>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_viewersParent").childCount;
+            }
+            finally
+            {
+                Stop(l_host, l_viewer);
+            }
+
+            Assert.Contains("EXIT 0", l_lines);
+            Assert.Equal(new[] { "REFUSED " + Error.Code.WRONG_PASSWORD, "MODE SOLO", "ERROR " + Error.GetErrorMessage(Error.Code.WRONG_PASSWORD) },
+                l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("REFUSED ") || p_line.StartsWith("ERROR ")));
+            Assert.DoesNotContain("Viewer", l_peers);
+            Assert.Equal(0, l_listed);
         }
     }
 }

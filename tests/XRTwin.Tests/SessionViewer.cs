@@ -21,10 +21,10 @@ namespace XRTwin.Tests
     /// through the lobby's close button (with "stay", waits for the host to end the session
     /// instead; with "play", waits for the host's start, in SIMULATION prints its player and the
     /// avatars it sees, then leaves through the top bar's leave button and its dialog). It prints
-    /// what it sees: "MODE x", "REFUSED code", "MSG owner: content", "LOST", "PLAYER owner isOwner",
+    /// what it sees: "MODE x", "REFUSED code", "ERROR the join dialog's error", "MSG owner: content", "LOST", "PLAYER owner isOwner",
     /// "DUMMY owner label colour". Arguments: projects folder, port or session id, user name, message, expected
     /// message count[, stay|play], then
-    /// -xdePort and the port of its physics server (ApplicationStartServers reads it). Its result
+    /// -xdePort and the port of its physics server (ApplicationStartServers reads it)[, -password and the password it types]. Its result
     /// is printed last, "EXIT code": Mono may end a finished process with 1 when it aborts its timer
     /// thread in the middle of a sort at shutdown.
     /// </summary>
@@ -42,6 +42,7 @@ namespace XRTwin.Tests
             string l_root = p_args[0], l_session = p_args[1], l_name = p_args[2], l_message = p_args[3];
             int l_expected = int.Parse(p_args[4]);
             string l_mode = p_args.Length > 5 ? p_args[5] : "";
+            int l_password = Array.IndexOf(p_args, "-password");
             MainScene l_scene = SceneJobTests.StartAsTheExample(l_root, Path.Combine(Path.GetTempPath(), "xrtwin-viewer-" + Guid.NewGuid().ToString("N")));
             XRApplication l_application = l_scene.Application;
             l_application.NetworkModeMachine[NetworkMode.CLIENT].Entered += () => Console.WriteLine("MODE CLIENT");
@@ -75,11 +76,17 @@ namespace XRTwin.Tests
                     Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_session);
                 }
                 Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, l_name);
+                if (l_password > 0)
+                    Type(Field<StringEditor>(l_join, "m_passwordEditor").Input, p_args[l_password + 1]);
                 SceneJobTests.Click(Field<Button>(l_join, "m_joinButton").gameObject);
                 if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.CLIENT || (l_refused && l_application.CurrentNetworkMode == NetworkMode.SOLO)))
                     return 1;
                 if (l_refused)
+                {
+                    if (Field<GameObject>(l_join, "m_error").activeInHierarchy)
+                        Console.WriteLine("ERROR " + Field<TextMeshProUGUI>(l_join, "m_errorText").text);
                     return 0;
+                }
                 // The user speaks as soon as the lobby shows its chat: types the line in its field (Enter sends it).
                 LobbyChatDialogContent l_chat = null;
                 Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);

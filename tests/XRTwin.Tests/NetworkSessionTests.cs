@@ -261,7 +261,8 @@ namespace XRTwin.Tests
         /// <summary>
         /// A relay session (the create-session dialog's default): the viewer types the id the host's
         /// dialog shows in its join dialog, relay left on (no address or port), and joins; the host
-        /// opens its lobby, which shares that id, and answers in its chat.
+        /// opens its lobby, which shares that id, and answers in its chat. Before it, a first session's
+        /// dialog closed by its X once hosting ends that session (SOLO, not listening).
         /// </summary>
         [Fact]
         public async Task ASecondProcessJoinsARelaySessionByTheIdItsHostsDialogShows()
@@ -269,6 +270,10 @@ namespace XRTwin.Tests
             var l_hostMessages = new List<Message>();
             var l_lines = new ConcurrentQueue<string>();
             MainScene l_host = Scene();
+            HostRelaySession(l_host, null);
+            Click(SessionViewer.Field<Button>(UnityEngine.Object.FindObjectOfType<CreateSessionDialog>().GetComponentInParent<Dialog>(), "m_closeButton").gameObject);
+            RunUntil(() => l_host.Application.CurrentNetworkMode == NetworkMode.SOLO && !l_host.Application.NetworkModeMachine.Processing);
+            Assert.False(l_host.Network.IsListening);
             Process l_viewer = await HostJoinedByViewer(l_host, 2, l_hostMessages, l_lines, p_relay: true);
             CreateSessionDialog l_create = UnityEngine.Object.FindObjectOfType<CreateSessionDialog>();
             string l_id = SessionViewer.Field<TextMeshProUGUI>(l_create, "m_sessionID").text;

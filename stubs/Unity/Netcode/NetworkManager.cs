@@ -40,6 +40,8 @@ namespace Unity.Netcode
         public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
         public ulong LocalClientId { get; private set; }
+        /// <summary>How many hosts this manager started (or tried to): the relay stand-in's sessions.</summary>
+        internal int HostsStarted;
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
@@ -78,6 +80,7 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             if (IsListening) return false;
+            HostsStarted++;
             try
             {
                 m_listener = new TcpListener(IPAddress.Parse(Transport.ConnectionData.Address), Transport.ConnectionData.Port);

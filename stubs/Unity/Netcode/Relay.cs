@@ -4,7 +4,7 @@
 // capitals or digits written as an entry in a registry folder shared by the processes of this
 // machine (<temp>/xrtwin-relay/<code>, holding the port); a joiner gets the host's endpoint for the
 // code, or a RelayServiceException if no session has it. The entry goes away once the host's
-// session that started after it stops (the scene's NetworkManager no longer listening).
+// session that started after it stops (the scene's NetworkManager no longer listening), or failed to start.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,10 +66,11 @@ namespace Unity.Services.Relay
             Directory.CreateDirectory(s_registry);
             File.WriteAllText(l_entry, m_ports[allocationId].ToString());
             NetworkManager l_manager = NetworkManager.Singleton;
+            int l_hosts = l_manager.HostsStarted;
             Task.Run(async () =>
             {
-                while (!l_manager.IsListening) await Task.Delay(100);
-                while (l_manager.IsListening) await Task.Delay(100);
+                while (l_manager.HostsStarted == l_hosts) await Task.Delay(100);
+                while (l_manager.IsListening && l_manager.HostsStarted == l_hosts + 1) await Task.Delay(100);
                 File.Delete(l_entry);
             });
             return Task.FromResult(l_code);

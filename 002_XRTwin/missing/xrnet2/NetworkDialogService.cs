@@ -39,6 +39,7 @@ namespace XRTwin.Network
         public Dialog CreateNewSessionDialog(XRTwinProjectManager p_projectManager, ClientEvent p_clientEvent)
         {
             Dialog l_dialog = m_application.WindowManager.CreateDialogWindow(CREATE_SESSION_DIALOG);
+            l_dialog.IsOkVisible = l_dialog.IsCancelVisible = false; // its own buttons lead through it
             CreateSessionDialog l_content = l_dialog.GetDialogContent<CreateSessionDialog>().First();
             m_createSessionDialog = l_content;
 
@@ -74,6 +75,7 @@ namespace XRTwin.Network
         public Dialog CreateJoinSessionDialog(ClientEvent p_clientEvent)
         {
             Dialog l_dialog = m_application.WindowManager.CreateDialogWindow(JOIN_SESSION_DIALOG);
+            l_dialog.IsOkVisible = l_dialog.IsCancelVisible = false; // its own buttons lead through it
             JoinSessionDialog l_content = l_dialog.GetDialogContent<JoinSessionDialog>().First();
 
             ClientEvent.ConnectionSucceedeedHandler l_succeeded = () => { l_content.OnConnectionSucceeded(); MoveOn(NetworkMode.CLIENT); };
@@ -137,12 +139,15 @@ namespace XRTwin.Network
         private Dialog CreateLobbyDialog(Action<ClientData> p_updateSelfClientData, CommsController p_commsController, bool p_isHost)
         {
             Dialog l_dialog = m_application.WindowManager.CreateDialogWindow(LOBBY_DIALOG);
+            l_dialog.IsOkVisible = l_dialog.IsCancelVisible = false; // its own buttons lead through it
             // Leaving closes the lobby first: the session's model is reset as the network stops.
             Action l_leave = () =>
             {
                 l_dialog.Close();
                 LeaveSession();
             };
+            // Its X (which runs the cancel action) leaves as its close button does, once.
+            l_dialog.CancelAction = (p_sender, p_args) => { p_args.Cancel = true; l_leave(); };
             foreach (LobbyPlayersDialogContent l_players in l_dialog.GetDialogContent<LobbyPlayersDialogContent>())
             {
                 l_players.TryUpdateSelfClientData = p_updateSelfClientData;

@@ -397,6 +397,7 @@ namespace XRTwin.Network
         /// </summary>
         private void DisconnectingEntered()
         {
+            m_lobbyDialog?.Close(); // a client's lobby ends with its session (already closed if it left)
             if(m_application.ApplicationModeMachine.CurrentState.Mode != XRApplicationMode.LAUNCHER)
             {
                 m_mainWindow.AfterLayout += OnLauncherLayoutLoaded;

@@ -133,7 +133,7 @@ namespace XRTwin.Tests
         /// At the start the launcher shows no main menu and no tool bar toggle; its join button opens
         /// the join dialog, whose desktop toggle is on as its device (DESKTOP) is and whose online toggle switches its rows.
         /// Joined to a host on 127.0.0.1 that gives the client its id and answers no more, the dialog connects: its
-        /// fields, toggles, Cancel and Join buttons take no click (Cancel leaves it open, connecting); the host gone, the
+        /// fields, toggles, Cancel and Join buttons take no click (Cancel leaves it open, connecting), its frame shows no OK or Cancel; the host gone, the
         /// join is refused and they take clicks again (Cancel closes it).
         /// </summary>
         [Fact]
@@ -173,6 +173,7 @@ namespace XRTwin.Tests
             Click(l_controls[5].gameObject);
             Assert.Equal(new[] { false, true, true }, l_rows.Select(p_row => p_row.activeInHierarchy));
             Dialog l_dialog = l_join.GetComponentInParent<Dialog>();
+            Assert.Equal(new[] { false, false }, SessionViewer.FrameButtons(l_dialog));
             Click(l_controls[7].gameObject);
             Assert.False(l_dialog.IsClosed);
             Assert.Equal(NetworkMode.CONNECTING, l_scene.Application.CurrentNetworkMode);

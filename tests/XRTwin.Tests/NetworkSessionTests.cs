@@ -90,6 +90,7 @@ namespace XRTwin.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                RedirectStandardInput = true,
             };
             Process l_process = Process.Start(l_info);
             l_process.OutputDataReceived += (p_sender, p_line) => { if (p_line.Data != null) p_lines.Enqueue(p_line.Data); };
@@ -262,7 +263,7 @@ namespace XRTwin.Tests
         /// A relay session (the create-session dialog's default): the viewer types the id the host's
         /// dialog shows in its join dialog, relay left on (no address or port), and joins; the host
         /// opens its lobby, which shares that id, and answers in its chat. Before it, a first session's
-        /// dialog closed by its X once hosting ends that session (SOLO, not listening).
+        /// dialog (no frame OK or Cancel shown) closed by its X once hosting ends that session (SOLO, not listening).
         /// </summary>
         [Fact]
         public async Task ASecondProcessJoinsARelaySessionByTheIdItsHostsDialogShows()
@@ -271,7 +272,9 @@ namespace XRTwin.Tests
             var l_lines = new ConcurrentQueue<string>();
             MainScene l_host = Scene();
             HostRelaySession(l_host, null);
-            Click(SessionViewer.Field<Button>(UnityEngine.Object.FindObjectOfType<CreateSessionDialog>().GetComponentInParent<Dialog>(), "m_closeButton").gameObject);
+            Dialog l_first = UnityEngine.Object.FindObjectOfType<CreateSessionDialog>().GetComponentInParent<Dialog>();
+            Assert.Equal(new[] { false, false }, SessionViewer.FrameButtons(l_first));
+            Click(SessionViewer.Field<Button>(l_first, "m_closeButton").gameObject);
             RunUntil(() => l_host.Application.CurrentNetworkMode == NetworkMode.SOLO && !l_host.Application.NetworkModeMachine.Processing);
             Assert.False(l_host.Network.IsListening);
             Process l_viewer = await HostJoinedByViewer(l_host, 2, l_hostMessages, l_lines, p_relay: true);
@@ -298,6 +301,10 @@ namespace XRTwin.Tests
             Assert.Equal(new[] { "MODE CLIENT", "MSG Viewer: Bonjour", "MSG Host: Salut", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line.StartsWith("MSG ")));
         }
 
+        /// <summary>
+        /// The host ends the session its viewer is in the lobby of: the viewer, back in SOLO, has its lobby
+        /// closed, and its next join reaches the host's next session (on another port).
+        /// </summary>
         [Fact]
         public async Task WhenTheHostEndsTheSessionTheViewerLosesItsConnectionAndGoesBackToSolo()
         {
@@ -310,7 +317,15 @@ namespace XRTwin.Tests
                 // The viewer is in the lobby once it has spoken; then the host ends the session.
                 RunUntil(() => l_hostMessages.Count == 1, 60);
                 await Switch(l_host.Application, NetworkMode.SOLO);
-                RunUntil(() => l_viewer.HasExited, 30);
+                // Back in SOLO, the viewer tells whether its lobby is open, then joins the host's next session (its port written to it).
+                RunUntil(() => l_lines.Any(p_line => p_line.StartsWith("LOBBY ")) || l_viewer.HasExited, 30);
+                ushort l_port = NetworkTests.FreePort();
+                HostSession(l_host, l_port);
+                await Switch(l_host.Application, NetworkMode.HOST);
+                await Switch(l_host.Application, NetworkMode.HOST);
+                if (!l_viewer.HasExited)
+                    l_viewer.StandardInput.WriteLine(l_port);
+                RunUntil(() => l_viewer.HasExited, 60);
             }
             finally
             {
@@ -319,7 +334,7 @@ namespace XRTwin.Tests
 
             Assert.Contains("EXIT 0", l_lines);
             // The machine's own ConnectionLost handler (subscribed when the scene starts) brings it to SOLO before the viewer prints LOST.
-            Assert.Equal(new[] { "MODE CLIENT", "MODE SOLO", "LOST" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line == "LOST"));
+            Assert.Equal(new[] { "MODE CLIENT", "MODE SOLO", "LOST", "LOBBY closed", "MODE CLIENT", "MODE SOLO" }, l_lines.Where(p_line => p_line.StartsWith("MODE ") || p_line == "LOST" || p_line.StartsWith("LOBBY ")));
             // The session ended with its lobby open logs no exception in the viewer.
             Assert.DoesNotContain(l_lines, p_line => p_line.StartsWith("[Exception]"));
         }
@@ -393,7 +408,8 @@ namespace XRTwin.Tests
         /// <summary>
         /// A relay session with a password ("Sesame" typed in the create-session dialog): a viewer
         /// typing another in its join dialog is refused with the dialog's error and goes back to
-        /// SOLO; the host's registry never lists it, nor does its lobby.
+        /// SOLO; the host's registry never lists it, nor does its lobby, which shows no frame OK or Cancel.
+        /// The lobby's X then ends the session: SOLO, not listening, no lobby open.
         /// </summary>
         [Fact]
         public async Task AViewerTypingAWrongPasswordIsRefusedAndTheHostsLobbyListsNoViewer()
@@ -409,6 +425,12 @@ namespace XRTwin.Tests
                 Click(SessionViewer.Field<Button>(UnityEngine.Object.FindObjectOfType<CreateSessionDialog>(), "m_joinLobbyButton").gameObject);
                 RunUntil(() => l_viewer.HasExited, 60);
                 l_listed = SessionViewer.Field<Transform>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_viewersParent").childCount;
+                Dialog l_lobby = UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>().GetComponentInParent<Dialog>();
+                Assert.Equal(new[] { false, false }, SessionViewer.FrameButtons(l_lobby));
+                Click(SessionViewer.Field<Button>(l_lobby, "m_closeButton").gameObject);
+                RunUntil(() => l_host.Application.CurrentNetworkMode == NetworkMode.SOLO && !l_host.Application.NetworkModeMachine.Processing, 10);
+                Assert.False(l_host.Network.IsListening);
+                Assert.Null(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>());
             }
             finally
             {

@@ -19,7 +19,7 @@ namespace XRTwin.Tests
     /// starts it, it joins the session at 127.0.0.1:port (or the relay session of a 6-character
     /// session id, the online toggle left on) through the join dialog as a user fills it, says p_message in the lobby chat once joined, waits for p_expected messages, then leaves
     /// through the lobby's close button (with "stay", waits for the host to end the session
-    /// instead; with "play", waits for the host's start, in SIMULATION prints its player and the
+    /// instead, prints "LOBBY open|closed", joins the port read from its input and leaves that lobby; with "play", waits for the host's start, in SIMULATION prints its player and the
     /// avatars it sees, then leaves through the top bar's leave button and its dialog). It prints
     /// what it sees: "MODE x", "REFUSED code", "ERROR the join dialog's error", "MSG owner: content", "LOST", "PLAYER owner isOwner",
     /// "DUMMY owner label colour". Arguments: projects folder, port or session id, user name, message, expected
@@ -63,22 +63,7 @@ namespace XRTwin.Tests
             };
             try
             {
-                SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("JoinSession").gameObject);
-                JoinSessionDialog l_join = UnityEngine.Object.FindObjectOfType<JoinSessionDialog>();
-                // A session id (6 characters, a port has 5 at most) in the session id field, the online toggle left on (relay).
-                if (l_session.Length == 6)
-                    Type(Field<StringEditor>(l_join, "m_sessionIdEditor").Input, l_session);
-                else
-                {
-                    // The online toggle (on: relay) clicked off: the IP and port fields.
-                    SceneJobTests.Click(Field<Toggle>(l_join, "m_toggleOnline").gameObject);
-                    Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
-                    Type(Field<StringEditor>(l_join, "m_portEditor").Input, l_session);
-                }
-                Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, l_name);
-                if (l_password > 0)
-                    Type(Field<StringEditor>(l_join, "m_passwordEditor").Input, p_args[l_password + 1]);
-                SceneJobTests.Click(Field<Button>(l_join, "m_joinButton").gameObject);
+                JoinSessionDialog l_join = OpenAndJoin(l_session, l_name, l_password > 0 ? p_args[l_password + 1] : null);
                 if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.CLIENT || (l_refused && l_application.CurrentNetworkMode == NetworkMode.SOLO)))
                     return 1;
                 if (l_refused)
@@ -90,10 +75,20 @@ namespace XRTwin.Tests
                 // The user speaks as soon as the lobby shows its chat: types the line in its field (Enter sends it).
                 LobbyChatDialogContent l_chat = null;
                 Run(() => (l_chat = UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>()) != null);
+                Dialog l_lobby = l_chat.GetComponentInParent<Dialog>();
                 Type(Field<TMP_InputField>(l_chat, "m_messageInputText"), l_message);
                 Run(() => l_messages >= l_expected);
                 if (l_mode == "stay")
-                    return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO) ? 0 : 1;
+                {
+                    // The host ended the session: back in SOLO, is the lobby still open? Then the port of the
+                    // host's next session (a line on its input) joined, and that lobby left by its close button.
+                    if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO && !l_application.NetworkModeMachine.Processing))
+                        return 1;
+                    Console.WriteLine("LOBBY " + (l_lobby.IsClosed ? "closed" : "open"));
+                    OpenAndJoin(Console.ReadLine(), l_name, null);
+                    if (!Run(() => l_application.CurrentNetworkMode == NetworkMode.CLIENT && UnityEngine.Object.FindObjectOfType<LobbyChatDialogContent>() != null))
+                        return 1;
+                }
                 if (l_mode == "play")
                     return Play(l_scene) ? 0 : 1;
                 SceneJobTests.Click(Field<Button>(UnityEngine.Object.FindObjectOfType<LobbyPlayersDialogContent>(), "m_closeButton").gameObject);
@@ -104,6 +99,28 @@ namespace XRTwin.Tests
             {
                 l_scene.Network.Shutdown();
             }
+        }
+
+        /// <summary>The launcher's join button clicked, its dialog filled as a user does for p_session (a port, or a relay session's id), Join clicked.</summary>
+        private static JoinSessionDialog OpenAndJoin(string p_session, string p_name, string p_password)
+        {
+            SceneJobTests.Click(UnityEngine.Object.FindObjectOfType<GARTATRO.XRSuite.UI.LauncherController>().transform.Find("JoinSession").gameObject);
+            JoinSessionDialog l_join = UnityEngine.Object.FindObjectOfType<JoinSessionDialog>();
+            // A session id (6 characters, a port has 5 at most) in the session id field, the online toggle left on (relay).
+            if (p_session.Length == 6)
+                Type(Field<StringEditor>(l_join, "m_sessionIdEditor").Input, p_session);
+            else
+            {
+                // The online toggle (on: relay) clicked off: the IP and port fields.
+                SceneJobTests.Click(Field<Toggle>(l_join, "m_toggleOnline").gameObject);
+                Type(Field<StringEditor>(l_join, "m_ipEditor").Input, "127.0.0.1");
+                Type(Field<StringEditor>(l_join, "m_portEditor").Input, p_session);
+            }
+            Type(Field<StringEditor>(l_join, "m_usernameEditor").Input, p_name);
+            if (p_password != null)
+                Type(Field<StringEditor>(l_join, "m_passwordEditor").Input, p_password);
+            SceneJobTests.Click(Field<Button>(l_join, "m_joinButton").gameObject);
+            return l_join;
         }
 
         /// <summary>
@@ -180,6 +197,9 @@ namespace XRTwin.Tests
 
         /// <summary>A user's click on p_dialog's own button p_button (m_okButton, m_cancelButton or m_closeButton).</summary>
         internal static void ClickButton(Dialog p_dialog, string p_button) => SceneJobTests.Click(p_dialog.transform.Find(p_button).gameObject);
+
+        /// <summary>Whether p_dialog's frame shows its OK and its Cancel button.</summary>
+        internal static bool[] FrameButtons(Dialog p_dialog) => new[] { "m_okButton", "m_cancelButton" }.Select(p_button => Field<Button>(p_dialog, p_button).gameObject.activeInHierarchy).ToArray();
 
         /// <summary>p_target's non-public field p_name, declared by its type or a base type.</summary>
         internal static T Field<T>(object p_target, string p_name)

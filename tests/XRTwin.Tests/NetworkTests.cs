@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using Unity.Netcode;
+using UnityStandIn;
 using Xunit;
 using XRTwin.Network;
 
@@ -62,6 +63,7 @@ namespace XRTwin.Tests
         [Fact]
         public void VoiceStatesFollowTheServiceFromLoginToTalkAndBackToLogout()
         {
+            Host.Reset(); // a new program start: the earlier scenes' voice machines end with their scene
             var l_voice = new global::Network.VivoxService();
             var l_states = new BlockingCollection<VivoxStateName>();
             l_voice.VivoxStateChanged += l_states.Add;

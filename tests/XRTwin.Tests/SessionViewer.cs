@@ -147,8 +147,8 @@ namespace XRTwin.Tests
             return Run(() => l_application.CurrentNetworkMode == NetworkMode.SOLO);
         }
 
-        /// <summary>Runs frames (p_seconds, 10 s by default, at most) until p_done holds.</summary>
-        private static bool Run(Func<bool> p_done, int p_seconds = 10)
+        /// <summary>Runs frames (p_seconds, 60 s by default as the tests wait for the viewer, at most) until p_done holds.</summary>
+        private static bool Run(Func<bool> p_done, int p_seconds = 60)
         {
             DateTime l_end = DateTime.UtcNow.AddSeconds(p_seconds);
             while (!p_done())

@@ -31,6 +31,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            foreach (var g in Live().Where(g => g.transform.m_Parent == null)) DestroyObject(g); // their OnDisable, OnDestroy
             foreach (var g in s_Objects.ToArray()) g.m_Destroyed = true;
             foreach (var c in s_Objects.SelectMany(g => g.m_Components)) c.m_Destroyed = true;
             s_Objects.Clear(); s_Assets.Clear(); s_PendingDestroy.Clear(); s_EndOfFrame.Clear(); s_Operations.Clear();

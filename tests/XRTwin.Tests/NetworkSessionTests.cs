@@ -360,6 +360,7 @@ namespace XRTwin.Tests
                 l_host.Application.OnExecuteCommand("startcollab");
                 RunUntil(() => l_lines.Any(p_line => p_line.StartsWith("DUMMY")) || l_viewer.HasExited, 90);
                 l_seen = l_users.GetComponentsInChildren<NetworkObject>().Select(Avatar).ToArray();
+                l_viewer.StandardInput.WriteLine(); // the viewer leaves once the host has read them
                 Assert.Same(l_host.Application.DataModel.Managers.Players.CurrentPlayer.ScenePart, l_users.GetComponentInChildren<NetworkObject>().gameObject);
                 RunUntil(() => l_viewer.HasExited && l_users.GetComponentsInChildren<NetworkObject>().Length == 1, 60);
                 l_left = l_users.GetComponentsInChildren<NetworkObject>().Select(Avatar).ToArray();

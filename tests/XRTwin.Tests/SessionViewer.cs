@@ -125,7 +125,7 @@ namespace XRTwin.Tests
 
         /// <summary>
         /// Once the host started the session: in SIMULATION, its player (owner and IsOwner of its
-        /// scene part) and the other avatars under the users' root, then it leaves the session.
+        /// scene part) and the other avatars under the users' root, then, once the host has read its own (a line on its input), it leaves the session.
         /// </summary>
         private static bool Play(MainScene p_scene)
         {
@@ -141,6 +141,7 @@ namespace XRTwin.Tests
                 var l_info = l_avatar.GetComponent<Interact.PlayerInfo>();
                 Console.WriteLine($"DUMMY {l_avatar.OwnerClientId} {l_info.PlayerLabel.Text} {l_info.PlayerColor}");
             }
+            Console.ReadLine(); // the host has read its avatars
             SceneJobTests.Click(Field<LS.XRSuite.UI.XRToggle>(p_scene.TopBar, "m_leaveSessionButton").gameObject);
             Host.Step(2);
             SceneJobTests.Click(Field<Button>(UnityEngine.Object.FindObjectOfType<WarningDialog>().GetComponentInParent<Dialog>(), "m_okButton").gameObject);

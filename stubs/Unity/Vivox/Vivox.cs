@@ -100,7 +100,10 @@ namespace Unity.Services.Vivox
 
     public static class VivoxService
     {
-        public static IVivoxService Instance { get; } = new LocalVivoxService();
+        public static IVivoxService Instance { get; private set; } = new LocalVivoxService();
+
+        // A new program start's service: the earlier one's subscribers and pending events stay with it (UnityStandIn.Host.Reset).
+        internal static void Reset() => Instance = new LocalVivoxService();
 
         private class LocalVivoxService : IVivoxService
         {

@@ -80,7 +80,6 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             if (IsListening) return false;
-            HostsStarted++;
             try
             {
                 m_listener = new TcpListener(IPAddress.Parse(Transport.ConnectionData.Address), Transport.ConnectionData.Port);
@@ -90,9 +89,12 @@ namespace Unity.Netcode
             {
                 Debug.LogError($"[Netcode] Host could not listen: {e.Message}");
                 m_listener = null;
+                HostsStarted++;
                 return false;
             }
             IsListening = IsServer = IsHost = true;
+            // Counted once listening: the relay's watcher never sees a started host that does not listen yet.
+            System.Threading.Interlocked.Increment(ref HostsStarted);
             LocalClientId = 0;
             m_nextId = 1;
             TcpListener listener = m_listener;

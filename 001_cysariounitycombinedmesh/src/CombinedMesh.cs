@@ -1258,18 +1258,19 @@ namespace cysario.unity.combinedmesh
                         int indexStart = instanceCM._subMeshes.Count == 0 ? 0 : 
                             instanceCM._subMeshes.Last().indexStart + instanceCM._subMeshes.Last().indexCount;
 
+                        int indexCount = 0;
                         for (int i = 0; i < mesh.subMeshCount; i++)
                         {
-                            var subMesh = mesh.GetSubMesh(i);
-                            instanceCM._subMeshes.Add(new CombinedMesh.SubMesh()
-                            {
-                                id = i + subMeshesOffset,
-                                vertexStart = subMesh.firstVertex + vertexStart,
-                                indexStart = subMesh.indexStart + indexStart,
-                                vertexCount = subMesh.vertexCount,
-                                indexCount = subMesh.indexCount,
-                            });
+                            indexCount += (int)mesh.GetIndexCount(i);
                         }
+                        instanceCM._subMeshes.Add(new CombinedMesh.SubMesh()
+                        {
+                            id = subMeshesOffset,
+                            vertexStart = vertexStart,
+                            indexStart = indexStart,
+                            vertexCount = mesh.vertexCount,
+                            indexCount = indexCount,
+                        });
 
                         meshFilters.Add(goc.GetComponent<MeshFilter>());
 
@@ -1383,7 +1384,18 @@ namespace cysario.unity.combinedmesh
             {
                 // Submesh j of each mesh is paired with material j, so each renderer needs at
                 // least as many materials as its mesh has submeshes.
-                var mesh = meshFilters[i].gameObject.GetComponent<MeshRenderer>().sharedMaterials;
+                var mesh = GetMaterials(meshFilters[i].gameObject);
+                if (mesh.Length == 0)
+                {
+                    // A mesh without renderer adds no material group; its ranges are skipped.
+                    for (int k = 0; k < cmMeshJob.meshData[i].subMeshCount; k++)
+                    {
+                        var skipped = cmMeshJob.meshData[i].GetSubMesh(k);
+                        subMeshIndexStart += skipped.indexCount;
+                        firstVertex += skipped.vertexCount;
+                    }
+                    continue;
+                }
 
                 // For each materials
                 int j = 0;
@@ -1397,7 +1409,8 @@ namespace cysario.unity.combinedmesh
 
                     // Seek last merged material
 
-                    if (materials.Any() && materials.Last().GetInstanceID() == material.GetInstanceID())
+                    if (materials.Any() && materials.Last().GetInstanceID() == material.GetInstanceID()
+                        && descriptors.Last().indexStart + descriptors.Last().indexCount == subMeshIndexStart)
                     {
                         // Update
                         var lastDescriptor = descriptors.Last();
@@ -1643,6 +1656,7 @@ namespace cysario.unity.combinedmesh
                 var mesh = meshData[index];
                 int vertexCount = mesh.vertexCount;
                 var xform_ = xform[index];
+                var normalXform_ = math.transpose(math.inverse(xform_));
                 int vertexStart_ = vertexStart[index];
 
                 // The temp buffers live in the job struct and only grow, so later Execute calls on
@@ -1683,7 +1697,7 @@ namespace cysario.unity.combinedmesh
                     // Normals take w = 0 so the translation column is ignored; they are
                     // renormalized because xform may carry scale, which would otherwise change
                     // their length.
-                    n = math.normalize(math.mul(xform_, new float4(n, 0)).xyz);
+                    n = math.normalize(math.mul(normalXform_, new float4(n, 0)).xyz);
                     normals[i + vertexStart_] = n;
                     bounds_.c0 = math.min(bounds_.c0, v);
                     bounds_.c1 = math.max(bounds_.c1, v);

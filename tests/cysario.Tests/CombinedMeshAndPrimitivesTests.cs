@@ -83,6 +83,38 @@ namespace cysario.Tests
         }
 
         [Fact]
+        public void CombineSkipsAMeshWithoutRendererAndKeepsNormalsOfAScaledRotatedCube()
+        {
+            var material = new Material(Shader.Find("Standard"));
+            var root = new GameObject("root");
+            var scaled = new GameObject("scaled");
+            scaled.transform.SetParent(root.transform, false);
+            scaled.transform.localScale = new Vector3(3, 1, 1);
+            GameObject cube = CubeObject("a", scaled.transform, Vector3.zero, material);
+            cube.transform.localRotation = Quaternion.Euler(0, 0, 45);
+            CombinedMesh.Create(scaled);
+            Object.DestroyImmediate(scaled);
+            var hidden = new GameObject("hidden");
+            hidden.transform.SetParent(root.transform, false);
+            hidden.AddComponent<MeshFilter>().sharedMesh = Cube();
+            CubeObject("b", root.transform, new Vector3(5, 0, 0), material);
+
+            GameObject combined = CombinedMesh.Combine(root);
+
+            Mesh mesh = combined.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(72, mesh.vertexCount);
+            int[] t = mesh.triangles;
+            Vector3[] v = mesh.vertices, n = mesh.normals;
+            Assert.Equal(72, t.Length);
+            Assert.Equal(36, t.Count(i => v[i].x > 4));
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                Vector3 face = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).normalized;
+                Assert.InRange(Mathf.Abs(Vector3.Dot(face, n[t[i]])), 0.9999f, 1.0001f);
+            }
+        }
+
+        [Fact]
         public void PrimitiveDetectionOnAnEmptyTreeYieldsNoPrimitives()
         {
             var cloud = new GameObject("cloud");

@@ -237,7 +237,7 @@ namespace cysario.unity.combinedmesh {
 
         /// <summary>
         ///     Clean up all memory resources and GPU rersources of this utility class. All subsequent calls to any method of this
-        ///     utility class will have unspecified behaviour. Be sure to clean up before hotswapping e.g. the underlying combined
+        ///     utility class but Init will have unspecified behaviour. Be sure to clean up before hotswapping e.g. the underlying combined
         ///     mesh data structare.
         /// </summary>
         public void Cleanup() {
@@ -249,6 +249,7 @@ namespace cysario.unity.combinedmesh {
             _rt.Release();
             UnityEngine.Object.DestroyImmediate(_readback);
             UnityEngine.Object.DestroyImmediate(_material);
+            _init = false;
         }
     }
 }

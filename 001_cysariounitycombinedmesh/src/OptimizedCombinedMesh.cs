@@ -1039,7 +1039,7 @@ public class OptimizedCombinedMesh : CombinedMesh
 			yield return progress.Update(coroutine.Current, "Cloning branch ...");
 		}
 
-		if (coroutine.Current.Result == null)
+		if (coroutine.Current == null)
 		{
 			yield return progress.Complete(null);
 		}

@@ -22,6 +22,7 @@ namespace cysario.unity.combinedmesh.demo
         private CombinedMeshNodeRaycast _raycast;
         private OptimizedCombinedMeshTriangleConverter _converter;
         private Material _triangleMaterial;
+        private Mesh _triangleMesh;
         private bool _init;
 
         private ProfilerMarker _profilerRaycast = new("Raycast");
@@ -90,7 +91,12 @@ namespace cysario.unity.combinedmesh.demo
                 it = _serialized.Combined.Nodes[it.parentId];
             }
             
-            var temp_mesh = new Mesh();
+            if (_triangleMesh == null)
+            {
+                _triangleMesh = new Mesh();
+            }
+            var temp_mesh = _triangleMesh;
+            temp_mesh.Clear();
             temp_mesh.vertices = GetTriangleVertices(mesh, triangle_id);
             temp_mesh.triangles = new[] { 0, 1, 2 };
 
@@ -123,6 +129,10 @@ namespace cysario.unity.combinedmesh.demo
         private void OnDestroy()
         {
             DestroyImmediate(_triangleMaterial);
+            if (_triangleMesh != null)
+            {
+                DestroyImmediate(_triangleMesh);
+            }
             _raycast?.Cleanup();
             _serialized?.Dispose();
         }

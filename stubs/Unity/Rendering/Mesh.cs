@@ -51,7 +51,7 @@ namespace UnityEngine
             set { Clear(true, false); SetTriangles(value, 0); }
         }
 
-        public void Clear(bool keepVertexLayout) => Clear(keepVertexLayout, true);
+        public void Clear(bool keepVertexLayout = true) => Clear(keepVertexLayout, true);
         void Clear(bool keep, bool vertices)
         {
             if (vertices)

@@ -30,7 +30,7 @@ namespace XRTwin
 			var t_count_recordNotes = p_value.m_Notes.Count;
 
 			// Header
-			t_size += xsm_headers.headerSize3(2 + t_count_recordActivities + t_count_recordNotes);
+			t_size += xsm_headers.headerSize3(3 + t_count_recordActivities + t_count_recordNotes);
 			t_size += xde_int.size(ref version);
 			t_size += xde_int.size(ref t_count_recordActivities);
 			t_size += xde_int.size(ref t_count_recordNotes);

@@ -148,6 +148,10 @@ namespace XRTwin
                 {
                     // Going through the Preview setter with null puts back the original material
                     // on the current screen.
+                    if (m_created)
+                    {
+                        RPCKill();
+                    }
                     Preview = null;
                     m_camera.enabled = true;
                 }

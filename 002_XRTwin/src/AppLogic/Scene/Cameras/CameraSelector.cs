@@ -329,6 +329,9 @@ namespace XRTwin.AppLogic.Scene.Cameras
             var cameraRuleReportingToReportingVR =
                 new CameraRule(new ContextCondition(XRApplicationMode.REPORTING, ViewType.VR,
                     ViewType.VR), new CameraFilter(ViewType.VR, Role.VIEWER, Mode.EDITOR));
+            var cameraRuleReportingToReportingVR2 =
+                new CameraRule(new ContextCondition(XRApplicationMode.REPORTING, ViewType.VR,
+                    null), new CameraFilter(ViewType.VR, Role.VIEWER, Mode.EDITOR));
             var cameraRuleReportingToReportingDesktopFromVR =
                 new CameraRule(new ContextCondition(XRApplicationMode.REPORTING, ViewType.VR,
                     ViewType.DESKTOP), new CameraFilter(ViewType.VR, Role.VIEWER, Mode.EDITOR));
@@ -351,6 +354,7 @@ namespace XRTwin.AppLogic.Scene.Cameras
             p_activeCameraRules.Add(cameraRuleReportingToReportingVRFromDesktop);
             p_activeCameraRules.Add(cameraRuleReportingDesktopToReportingDesktop);
             p_activeCameraRules.Add(cameraRuleReportingToReportingVR);
+            p_activeCameraRules.Add(cameraRuleReportingToReportingVR2);
             
             
             p_activeCameraRules.Add(cameraRuleDesignToDesignSimulatorDesktop);
@@ -371,6 +375,7 @@ namespace XRTwin.AppLogic.Scene.Cameras
             p_displayedCameraRules.Add(cameraRuleReportingToReportingVRFromDesktop);
             p_displayedCameraRules.Add(cameraRuleReportingDesktopToReportingDesktop);
             p_displayedCameraRules.Add(cameraRuleReportingToReportingVR);
+            p_displayedCameraRules.Add(cameraRuleReportingToReportingVR2);
             
             p_displayedCameraRules.Add(cameraRuleDesignToDesignSimulatorDesktop);
             p_displayedCameraRules.Add(cameraRuleSimulationDesktopToDesktop2);
@@ -390,6 +395,7 @@ namespace XRTwin.AppLogic.Scene.Cameras
             p_priorityCameraRules.Add(cameraRuleReportingToReportingVRFromDesktop);
             p_priorityCameraRules.Add(cameraRuleReportingDesktopToReportingDesktop);
             p_priorityCameraRules.Add(cameraRuleReportingToReportingVR);
+            p_priorityCameraRules.Add(cameraRuleReportingToReportingVR2);
             
             p_priorityCameraRules.Add(cameraRuleDesignToDesignSimulatorDesktop);
             p_priorityCameraRules.Add(cameraRuleSimulationDesktopToDesktop2);

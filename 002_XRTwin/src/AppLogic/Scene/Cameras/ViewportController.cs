@@ -79,7 +79,7 @@ namespace XRTwin.AppLogic.Scene.Cameras
                 m_application.SceneCameraManager.CameraInventory.AddCameraData(mainCamera);
                 ConfigureViewport(p_viewport);
             }
-            else if (m_hasViewport)
+            else if (p_viewport == null && m_hasViewport)
             {
                 m_application.NavigationController.Configuration.RemoveCameraForConfigRestore(new Tuple<Role,Mode,ViewType>(Role.ACTOR, Mode.EDITOR, ViewType.DESKTOP));
                 m_hasViewport = false;
@@ -171,13 +171,14 @@ namespace XRTwin.AppLogic.Scene.Cameras
         }
 
         /// <summary>
-        /// Called on every hover or camera change. Subscribing again when already enabled would add
-        /// OnDoubleClick again, since subscriptions are not checked.
+        /// Called on every hover or camera change. Any earlier OnDoubleClick subscription is removed
+        /// before subscribing, since subscriptions are not checked.
         /// </summary>
         private void EnableDesktopInteraction(bool p_isEnabled)
         {
             if (p_isEnabled)
             {
+                m_viewport.OnDoubleClick -= OnDoubleClick;
                 m_viewport.OnDoubleClick += OnDoubleClick;
                 m_viewport.NavigationGizmo.GoTo = m_application.NavigationController.SlerpGoto;
                 m_viewport.NavigationGizmo.SetOrthographicMode = p_value =>

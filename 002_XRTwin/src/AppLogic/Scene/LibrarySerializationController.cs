@@ -324,10 +324,10 @@ namespace XRTwin.AppLogic.Scene
         }
         private void OnClosedProgress(DialogContent p_obj)
         {
-            // Both references are cleared whichever dialog closed, so a close during overlapping
-            // load and save also stops updates for the other one.
-            m_loadingLibraryProgress = null;
-            m_savingLibraryProgress = null;
+            // Only the reference of the dialog that closed is cleared, so an overlapping load or
+            // save keeps its own dialog.
+            if (p_obj == m_loadingLibraryProgress) m_loadingLibraryProgress = null;
+            if (p_obj == m_savingLibraryProgress) m_savingLibraryProgress = null;
         }
 
         ////////////////////////////////////////////////////////////

@@ -121,7 +121,7 @@ namespace XRTwin.AppLogic.Scene
             {
                 await m_sceneLoader.SaveSceneObjectsAsync();
             }
-            catch (OutOfMemoryException ex)
+            catch (Exception ex)
             {
                 UnityEngine.Debug.Log(ex.Message);
                 OnSavingXrsceneEnd(false);

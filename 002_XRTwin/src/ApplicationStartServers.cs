@@ -147,19 +147,20 @@ namespace XRTwin
                     continue;
                 }
 
-                // Only the argument right after -xdePort is considered; parsing stops there
-                // whether it is valid or not, keeping 5555 if invalid.
+                // Only the argument right after -xdePort is read as the port, whether it is
+                // valid or not, keeping 5555 if invalid.
                 if (!printPortNext) continue;
 
                 int res;
                 if (Int32.TryParse(a, out res))
                 {
                     p.port = res;
-                    break;
+                    printPortNext = false;
+                    continue;
                 }
                 Debug.LogWarning("ApplicationStartServers::ParseCommandArgs: Found -xdePort command args but "
                                  + a + " is not a valid port.");
-                break;
+                printPortNext = false;
             }
 
             return p;

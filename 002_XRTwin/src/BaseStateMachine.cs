@@ -98,15 +98,21 @@ namespace XRTwin
                     // Set before the first await so a reentrant EvaluateAsync call during the
                     // transition returns early with a warning.
                     m_processing = true;
-                    // The order is exit origin, process, enter target, then set CurrentState.
-                    // While the target's OnEnterAsync runs, CurrentState still reports the origin.
-                    await l_transition.OriginState.OnExitAsync();
-                    await l_transition.OnProcessAsync();
-                    await l_transition.TargetState.OnEnterAsync();
-                    CurrentState = l_transition.TargetState;
-                    // Without try/finally, an exception from any awaited step leaves m_processing
-                    // true, and every later EvaluateAsync is refused.
-                    m_processing = false;
+                    try
+                    {
+                        // The order is exit origin, process, enter target, then set CurrentState.
+                        // While the target's OnEnterAsync runs, CurrentState still reports the origin.
+                        await l_transition.OriginState.OnExitAsync();
+                        await l_transition.OnProcessAsync();
+                        await l_transition.TargetState.OnEnterAsync();
+                        CurrentState = l_transition.TargetState;
+                    }
+                    finally
+                    {
+                        // Cleared in finally, so an exception from any awaited step does not leave
+                        // m_processing true.
+                        m_processing = false;
+                    }
                     return;
                 }
             }

@@ -35,9 +35,12 @@ namespace XRTwin
                 m_bodyPartsToggless = new List<Toggle>();
                 foreach (string l_part in m_bodyParts)
                 {
-                    // Find returns null for a name with no toggle, and that null is then added to
-                    // the list and read below.
-                    m_bodyPartsToggless.Add(m_bodyPartsToggles.Find(p_toggle => p_toggle.name == l_part));
+                    // Find returns null for a name with no toggle; such names are skipped.
+                    Toggle l_found = m_bodyPartsToggles.Find(p_toggle => p_toggle.name == l_part);
+                    if (l_found != null)
+                    {
+                        m_bodyPartsToggless.Add(l_found);
+                    }
                 }
 
                 foreach (Toggle l_toggle in m_bodyPartsToggless)

@@ -59,7 +59,7 @@ namespace XRTwin.Cad
 
         public void Cancel()
         {
-            m_cancellationSource.Cancel();
+            m_cancellationSource?.Cancel();
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ namespace XRTwin.Cad
             AppendSeparator(p_sb, p_hasContent);
             // Unlike the other sections, this writes a plain top-level string value, not a nested
             // object.
-            AppendString(p_sb, "jointType", l_rigidBody.m_partType.ToString(), false);
+            AppendString(p_sb, "jointType", l_rigidBody.m_jointType, false);
             return true;
         }
 

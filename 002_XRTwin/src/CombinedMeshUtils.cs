@@ -264,14 +264,16 @@ namespace XRTwin
                 IEntityManager l_entityManager = l_current.Manager;
 
                 // p_managers is shared across calls, so a manager already begun elsewhere is not
-                // begun again. Its entities are then not added to l_toUpdateByManager in this
-                // call, and the indexer below throws for them.
+                // begun again. Its entities still get their own list in l_toUpdateByManager for
+                // this call.
                 if (!p_managers.Contains(l_entityManager))
                 {
                     l_entityManager.BeginOperation(EntityOperation.UPDATE_GAME_OBJECT);
                     p_managers.Add(l_entityManager);
-                    l_toUpdateByManager.Add(l_entityManager, new List<Entity>());
                 }
+
+                if (!l_toUpdateByManager.ContainsKey(l_entityManager))
+                    l_toUpdateByManager.Add(l_entityManager, new List<Entity>());
 
                 l_current.BindScenePart(l_currentGo, false);
 

@@ -98,11 +98,14 @@ namespace XRTwin
 
             m_sizeEmitter.DimensionsChanged -= TryResize;
             //--
+            RenderTexture oldTarget = m_image.texture as RenderTexture;
             m_image.color = Color.clear;
             m_image.texture = null;
             m_image = null;
+            if (oldTarget != null) { oldTarget.Release(); Destroy(oldTarget); }
             //--
             m_camera.RemoveAllCommandBuffers();
+            if (m_cmdBuffer != null) { m_cmdBuffer.Release(); m_cmdBuffer = null; }
             //--
             m_isCopying = false;
             m_camera.enabled = m_isCopying;
@@ -115,7 +118,12 @@ namespace XRTwin
         private void CreateCommandBuffer(bool p_clean = false)
         {
             if (p_clean)
+            {
                 m_camera.RemoveAllCommandBuffers();
+                if (m_cmdBuffer != null) m_cmdBuffer.Release();
+                RenderTexture oldTarget = m_image.texture as RenderTexture;
+                if (oldTarget != null) { oldTarget.Release(); Destroy(oldTarget); }
+            }
 
             // Create output texture, use same depth as main target
             RenderTexture target = new RenderTexture(m_screenWidth, m_screenHeight, 32, RenderTextureFormat.ARGB32);

@@ -147,6 +147,7 @@ namespace UnityEngine.Rendering
     {
         public string name { get; set; } = "";
         public void Dispose() { }
+        public void Release() => Dispose();
         public void Blit(Texture source, RenderTargetIdentifier dest) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }

@@ -36,6 +36,7 @@ namespace XRTwin
 
         private bool m_isAxisSnapped;
         private Quaternion m_snappedRotation;
+        private Quaternion m_snapDrag;
         private static readonly Vector3[] s_snapAxes =
         {
             Vector3.right, Vector3.up, Vector3.forward,
@@ -136,13 +137,20 @@ namespace XRTwin
                 // When there is no rotation handle, the plane stays snapped.
                 if (l_handleTransform != null)
                 {
-                    float l_handleAngle = Quaternion.Angle(l_handleTransform.rotation,
-                        m_cuttingPlaneGO.transform.rotation);
-                    // The handle is measured against the snapped plane, so the snap releases only
+                    // The handle turns the plane a step each frame; the steps add up in m_snapDrag
+                    // while the plane is held at the snapped rotation.
+                    m_snapDrag = m_cuttingPlaneGO.transform.rotation * Quaternion.Inverse(m_snappedRotation) * m_snapDrag;
+                    float l_handleAngle = Quaternion.Angle(m_snapDrag, Quaternion.identity);
+                    // The drag is measured against the snapped plane, so the snap releases only
                     // after a drag of more than 20° away from it.
                     if (l_handleAngle > SNAP_OUT_THRESHOLD)
                     {
                         m_isAxisSnapped = false;
+                        m_cuttingPlaneGO.transform.rotation = m_snapDrag * m_snappedRotation;
+                    }
+                    else
+                    {
+                        m_cuttingPlaneGO.transform.rotation = m_snappedRotation;
                     }
                 }
             }
@@ -156,6 +164,7 @@ namespace XRTwin
                     if (Vector3.Angle(l_planeUp, l_snapAxis) <= SNAP_IN_THRESHOLD)
                     {
                         m_snappedRotation = Quaternion.FromToRotation(Vector3.up, l_snapAxis);
+                        m_snapDrag = Quaternion.identity;
                         m_isAxisSnapped = true;
                         m_cuttingPlaneGO.transform.rotation = m_snappedRotation;
                         return;

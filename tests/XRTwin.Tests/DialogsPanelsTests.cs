@@ -208,6 +208,37 @@ namespace XRTwin.Tests
         }
 
         [Fact]
+        public void TheCuttingPlaneHeldSnappedByA15DegreeTurnOfItsRotationHandleLeavesItAt30()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            SceneJobTests.Primitive(l_scene, Vector3.zero);
+            l_scene.Application.OnExecuteCommand("cuttingplane");
+            l_scene.Application.OnExecuteCommand("rotate");
+            Host.Step(2);
+            Transform l_plane = GameObject.Find("CuttingPlane").transform;
+            Camera l_camera = UnityEngine.Object.FindObjectOfType<Battlehub.RTHandles.RotationHandle>().GetComponentInParent<Battlehub.RTCommon.RuntimeWindow>().Camera;
+            // The handle's x axis on screen, a quarter of the camera's distance long; a drag along it of an axis' length turns the plane a radian.
+            Vector3 l_start = l_camera.WorldToScreenPoint(l_plane.position);
+            Vector3 l_axis = l_camera.WorldToScreenPoint(l_plane.position + Vector3.right * 0.25f * Vector3.Distance(l_camera.transform.position, l_plane.position)) - l_start;
+            SceneJobTests.EnterSceneWindow();
+            float Turn()
+            {
+                Host.MousePosition(l_start + l_axis * 0.5f);
+                Host.KeyDown(KeyCode.Mouse0);
+                Host.Step();
+                Host.MousePosition(l_start + l_axis * (0.5f + 15f * Mathf.Deg2Rad));
+                Host.Step();
+                Host.KeyUp(KeyCode.Mouse0);
+                Host.Step(2);
+                return Vector3.Angle(Vector3.up, l_plane.up);
+            }
+
+            Assert.InRange(Turn(), 0f, 0.01f);
+            Assert.InRange(Turn(), 29.9f, 30.1f);
+        }
+
+        [Fact]
         public void TheCadPropertiesPanelShowsOneRowPerPropertyFiveThenAllSeven()
         {
             MainScene l_scene = SceneJobTests.Build(m_root);

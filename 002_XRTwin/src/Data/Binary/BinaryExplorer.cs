@@ -181,6 +181,11 @@ namespace XRTwin.Data.Binary
             {
                 throw new RequestSizeTooBigException(DESIRED_WINDOW_SIZE, p_amount);
             }
+            // Only the first m_bufferSize bytes of the window hold data from the file.
+            if (m_bufferPosition + p_amount > m_bufferSize)
+            {
+                throw new EndOfStreamException($"Asked {p_amount} amount of bytes but only {m_bufferSize - m_bufferPosition} remain in file");
+            }
             // The segment points into the shared window buffer, which the next reload overwrites.
             // Copy it before reading further if it must be kept.
             var result = new ArraySegment<byte>(m_bufferContent, (int)m_bufferPosition, (int)p_amount);
@@ -199,7 +204,7 @@ namespace XRTwin.Data.Binary
 
         public bool Move(uint p_amount)
         {
-            if (m_bufferPosition + p_amount > m_fileStream.Length) return false;
+            if (m_bufferFilePosition + m_bufferPosition + p_amount > m_fileStream.Length) return false;
             
             m_bufferPosition += p_amount;
             

@@ -62,9 +62,9 @@ namespace XRTwin.Data
         public override async void RemoveEntity(Entity p_entity)
         {
             base.RemoveEntity(p_entity);
-            // Current is cleared whichever entity was removed, so removing any entity here leaves
-            // no current environment.
-            m_currentEnv = null;
+            // Current is cleared only when the removed entity is the current environment.
+            if (ReferenceEquals(p_entity, m_currentEnv))
+                m_currentEnv = null;
         }
 
         protected override EnvironmentEntity CreateEntityFromData(List<Behaviour> p_data)

@@ -55,11 +55,11 @@ namespace XRTwin.Data
                     return !m_hasFeature;
                 case Scope.CHILDREN:
                     // With m_hasFeature true, this means "some descendant has it". With false, it
-                    // returns false at the first descendant lacking it, so true only if every
+                    // returns false at the first descendant holding it, so true only if no
                     // descendant has it or there are none.
                     foreach(var child in p_entity.GetDeepChildren())
                     {
-                        if (child.HasFeature(m_feature) == m_hasFeature)
+                        if (child.HasFeature(m_feature))
                             return m_hasFeature;
                     }
                     return !m_hasFeature;

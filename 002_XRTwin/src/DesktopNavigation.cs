@@ -152,8 +152,11 @@ namespace XRTwin
                 if (m_configurationManager.DoesCameraNeedsReconfig(p_cameraData))
                 {
                     var cameraId = new Tuple<AppLogic.Scene.Cameras.Role, AppLogic.Scene.Cameras.Mode, AppLogic.Scene.Cameras.ViewType>(p_cameraData.Role, p_cameraData.Mode, p_cameraData.ViewType);
-                    if (m_configurationManager.TryGetCameraConfiguration(cameraId, out navConfig))
+                    if (m_configurationManager.TryGetCameraConfiguration(cameraId, out var savedConfig))
+                    {
+                        navConfig = savedConfig;
                         Debug.Log("**-- Apply camera config(" + cameraId + ") config : " + navConfig);
+                    }
                 }
                 // Set after the lookup, so the saved lookup does not re-save the camera being
                 // entered.

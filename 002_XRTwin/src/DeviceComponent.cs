@@ -119,8 +119,9 @@ namespace XRTwin
             }
             UpdateUI();
 
-            // m_device stays as it was if the player has no user behaviour, and later callbacks
-            // write to it.
+            // m_device is cleared if the player has no user behaviour, and later callbacks then
+            // leave it untouched.
+            m_device = null;
             if (m_playerEntities[0].TryGetBehaviour<UserBehaviour>(Feature.USER, out var userBehaviour))
             {
                 m_device = userBehaviour.devices.ElementAt(m_index);
@@ -157,7 +158,10 @@ namespace XRTwin
 
         private void OnDataUpdated(Entity obj)
         {
-            Init();
+            if (m_targets.Length > 0)
+            {
+                Init();
+            }
         }
 
         private void OpenControllerTypeDialog()
@@ -221,12 +225,15 @@ namespace XRTwin
             }
             // The claw and trigger settings are mirrored into the user's device so the behaviour
             // matches the controller.
-            m_device.m_closeAngle = m_virtuoseConfig.clawMin;
-            m_device.m_openAngle = m_virtuoseConfig.clawMax;
-            m_device.m_positiveRotationButton = m_virtuoseConfig.clawPlusButton;
-            m_device.m_negativeRotationButton = m_virtuoseConfig.clawMinusButton;
-            m_device.m_triggerSource = m_virtuoseConfig.triggerSource;
-            m_device.m_triggerIndex = m_virtuoseConfig.triggerIndex;
+            if (m_device != null)
+            {
+                m_device.m_closeAngle = m_virtuoseConfig.clawMin;
+                m_device.m_openAngle = m_virtuoseConfig.clawMax;
+                m_device.m_positiveRotationButton = m_virtuoseConfig.clawPlusButton;
+                m_device.m_negativeRotationButton = m_virtuoseConfig.clawMinusButton;
+                m_device.m_triggerSource = m_virtuoseConfig.triggerSource;
+                m_device.m_triggerIndex = m_virtuoseConfig.triggerIndex;
+            }
         }
 
         private void OnObserverChanged(CameraFrame p_cameraFrame)
@@ -234,7 +241,10 @@ namespace XRTwin
             // The frame is kept both as text for the inspector field and as the enum on the
             // device.
             m_controllersHandler.CameraFrame = p_cameraFrame.ToString();
-            m_device.CameraFrame = p_cameraFrame;
+            if (m_device != null)
+            {
+                m_device.CameraFrame = p_cameraFrame;
+            }
 
         }
 

@@ -934,12 +934,17 @@ namespace XRTwin
             foreach (PlayerEntity l_player in m_application.DataModel.Managers.Players.Entities)
             {
                 // Removes the device at p_index for every player, not only the first one; indexes
-                // of the remaining handlers are not updated here.
+                // of the remaining handlers are renumbered afterwards.
                 DeviceHandler l_deviceHandler = l_player.DeviceHandler[p_index];
 
                 DestroyManipulator(l_deviceHandler);
                 l_deviceHandler.RemoveDevice();
                 l_player.RemoveController(p_index);
+
+                for (int i = 0; i < l_player.DeviceHandler.Count; i++)
+                {
+                    l_player.DeviceHandler[i].UpdateIndex(i);
+                }
             }
 
             // The preset is chosen before the replacement device is added; OnAddManipulator then

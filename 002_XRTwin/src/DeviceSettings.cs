@@ -185,6 +185,7 @@ namespace XRTwin
             new InputFieldConvertDecimalSeparator(m_verticalRotation);
             new InputFieldConvertDecimalSeparator(m_translationFactor);
             new InputFieldConvertDecimalSeparator(m_forceFactor);
+            new InputFieldConvertDecimalSeparator(m_speedFactor);
             new InputFieldConvertDecimalSeparator(m_sphereRadius);
             new InputFieldConvertDecimalSeparator(m_coneAngle);
             new InputFieldConvertDecimalSeparator(m_translationStiffness);
@@ -304,7 +305,7 @@ namespace XRTwin
                 {
                     string[] l_addressData = l_ipPercentPort.Split(':');
                     m_ipAddress = l_addressData[0];
-                    m_portAddress = string.Empty;
+                    m_portAddress = l_addressData.Length == 2 ? l_addressData[1] : string.Empty;
                 }
                 else
                 {
@@ -340,7 +341,7 @@ namespace XRTwin
                 {
                     string[] l_addressData = l_ipPercentPort.Split(':');
                     m_ipAddress = l_addressData[0];
-                    m_portAddress = string.Empty;
+                    m_portAddress = l_addressData.Length == 2 ? l_addressData[1] : string.Empty;
                 }
                 else
                 {
@@ -381,7 +382,7 @@ namespace XRTwin
                 m_lock.text = l_lockButton.ToString(m_cultureInfo);
 
                 Vector3 l_baseFramePost = m_deviceController.GetVirtuoseBaseFrame(m_index);
-                m_upSideDown.isOn = (l_baseFramePost.x.Equals(90.0f));
+                m_upSideDown.isOn = l_baseFramePost.x.Equals(90.0f) || l_baseFramePost.x.Equals(-270.0f);
                 m_verticalRotation.text = l_baseFramePost.y.ToString(m_cultureInfo);
 
                 m_virtuoseConfigTemp.attachButton = l_attachButton;

@@ -43,6 +43,8 @@ namespace XRTwin
             
             // Subscribing here, not in Start, keeps refreshes from running while no gizmo
             // controller exists.
+            m_application.DataModel.Selection.SelectionChanged -= OnSelectionChanged;
+            m_application.DataModel.DataUpdated -= OnDataUpdated;
             m_application.DataModel.Selection.SelectionChanged += OnSelectionChanged;
             m_application.DataModel.DataUpdated += OnDataUpdated;
             RefreshGizmo();

@@ -141,9 +141,8 @@ namespace XRTwin
             // the context-menu button.
             new ComponentOption(m_application, Data.Feature.ACTUATOR, m_openContextMenu);
 
-            // Runs even when the selection is empty, and then dereferences
-            // m_firstRigidBodyHandler, which is only set inside the branch above, so an empty
-            // first activation fails here.
+            // Runs even when the selection is empty; OnActuatorModeChanged does nothing while
+            // m_firstRigidBodyHandler, which is only set inside the branch above, is unset.
             OnActuatorModeChanged();
 
             m_componentBehaviour.SetMode(true, Theme.Light_White);
@@ -192,6 +191,10 @@ namespace XRTwin
 
         private void OnActuatorModeChanged()
         {
+            if (m_firstRigidBodyHandler == null)
+            {
+                return;
+            }
             CouplingMode mode = m_firstRigidBodyHandler.ActuatorMode;
             // Panels switch only when every selected handler shares the first one's mode; with
             // mixed modes the previously shown panel stays as it was.

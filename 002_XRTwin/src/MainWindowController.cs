@@ -91,8 +91,7 @@ namespace XRTwin
         {
             //Register for mode changes
             m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered += OnLauncherEntered;
-            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered += OnLauncherExited;
-            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Exited += OnLauncherEntered;
+            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Exited += OnLauncherExited;
 
             m_application.ApplicationModeMachine[XRApplicationMode.DESIGN].Entered += OnDesignEntered;
             m_application.ApplicationModeMachine[XRApplicationMode.DESIGN].Exited += OnDesignExited;
@@ -124,8 +123,7 @@ namespace XRTwin
         {
             //Unregister to mode changes
             m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered -= OnLauncherEntered;
-            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Entered -= OnLauncherExited;
-            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Exited -= OnLauncherEntered;
+            m_application.ApplicationModeMachine[XRApplicationMode.LAUNCHER].Exited -= OnLauncherExited;
 
             m_application.ApplicationModeMachine[XRApplicationMode.DESIGN].Entered -= OnDesignEntered;
             m_application.ApplicationModeMachine[XRApplicationMode.DESIGN].Exited -= OnDesignExited;

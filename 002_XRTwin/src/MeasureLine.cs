@@ -66,6 +66,8 @@ namespace XRTwin
         [SerializeField] MeasureAnchor m_pointEnd;
 
         bool m_isHoveringLabel;
+        bool m_anchorsSetup;
+        SceneObjectController m_sceneController;
         public bool HideMeasure { get; private set; }
         public bool IsEditing { get; set; }
         public bool IsHoveringDelete => m_isHoveringLabel || m_measureDeleter.IsHovered;
@@ -118,7 +120,7 @@ namespace XRTwin
                 return;
             }
 
-            if (m_pointStart.gameObject.activeSelf != HideMeasure)
+            if (m_anchorsSetup && m_pointStart.gameObject.activeSelf == HideMeasure)
             {
                 m_pointStart.gameObject.SetActive(!HideMeasure);
                 m_pointEnd.gameObject.SetActive(!HideMeasure);
@@ -140,6 +142,12 @@ namespace XRTwin
             // Mirrors the TransformUpdated subscriptions made by the entity and shape setters.
             if (m_pointStart != null && m_pointStart.Entity != null) m_pointStart.Entity.TransformUpdated -= UpdateLineLabel;
             if (m_pointEnd != null && m_pointEnd.Entity != null) m_pointEnd.Entity.TransformUpdated -= UpdateLineLabel;
+            if (m_sceneController != null && m_sceneController.ObjectHandlesController != null)
+            {
+                m_sceneController.ObjectHandlesController.PositionHandle.Drag.RemoveListener(UpdateLineLabel);
+                m_sceneController.ObjectHandlesController.RotationHandle.Drag.RemoveListener(UpdateLineLabel);
+                m_sceneController.ObjectHandlesController.ScaleHandle.Drag.RemoveListener(UpdateLineLabel);
+            }
         }
 
         void UpdateMeasureLine()
@@ -340,6 +348,7 @@ namespace XRTwin
         }
         public void SetRuntimeSceneComponent(SceneObjectController p_sceneController)
         {
+            m_sceneController = p_sceneController;
             p_sceneController.ObjectHandlesController.PositionHandle.Drag.AddListener(UpdateLineLabel);
             p_sceneController.ObjectHandlesController.RotationHandle.Drag.AddListener(UpdateLineLabel);
             p_sceneController.ObjectHandlesController.ScaleHandle.Drag.AddListener(UpdateLineLabel);
@@ -400,6 +409,7 @@ namespace XRTwin
         }
         public void SetupAnchor()
         {
+            m_anchorsSetup = true;
             m_pointStart.gameObject.SetActive(true);
             m_pointEnd.gameObject.SetActive(true);
         }

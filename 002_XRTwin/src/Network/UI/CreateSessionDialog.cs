@@ -207,6 +207,7 @@ namespace XRTwin.Network.UI
             m_spinnerAnimation.Stop();
             m_createSessionBtn.SetState(true);
             m_toggleStateControl.SetState(true);
+            m_connectionMethodControl.SetState(true);
             ForceRebuildDialogLayout();
         }
 

@@ -66,6 +66,7 @@ namespace XRTwin.Network.UI
         /// microphone toggles stay unbound.
         /// </summary>
         public void Initialize(CommsController p_commsController) {
+            UnsubscribeVivox();
             m_commsController = p_commsController;
             if (m_commsController.TryGetService(out VivoxService vivoxService)) {
                 vivoxService.VivoxStateChanged += OnVivoxStateChanged;
@@ -75,6 +76,16 @@ namespace XRTwin.Network.UI
                 m_settingsToggle.SetState(isReady);
                 m_settingsToggle.GetComponent<Toggle>().onValueChanged.AddListener(DisplayAudioSettings);
                 m_commsController.InitializeMicroToggle(m_microToggle);
+            }
+        }
+
+        protected override void OnDestroy() {
+            UnsubscribeVivox();
+        }
+
+        void UnsubscribeVivox() {
+            if (m_commsController != null && m_commsController.TryGetService(out VivoxService vivoxService)) {
+                vivoxService.VivoxStateChanged -= OnVivoxStateChanged;
             }
         }
 

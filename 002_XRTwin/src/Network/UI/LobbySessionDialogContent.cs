@@ -175,19 +175,19 @@ namespace XRTwin.Network.UI
         private void SendSessionInfos()
         {
             //create mail buffer
-            String l_subject = "[XR Twin] XR session invitation " + m_sessionIdText.text;
+            String l_subject = Uri.EscapeDataString("[XR Twin] XR session invitation " + m_sessionIdText.text);
 
             StringBuilder l_content = new StringBuilder();
             // The body is built for a mailto URL, so line breaks are written as the encoded
             // "%0D%0A" instead of raw newlines.
-            l_content.AppendFormat("{0} invites you to an XR Twin meeting.", m_application.NetworkDataModel.CurrentClient.name);
+            l_content.AppendFormat("{0} invites you to an XR Twin meeting.", Uri.EscapeDataString(m_application.NetworkDataModel.CurrentClient.name));
             l_content.AppendFormat(
                 "{0}{0}{1}" +
                 "{0}{0}{2}" +
                 "{0}{3}",
                 "%0D%0A",
-                GetSessionInfos(),
-                "Make sure that project '"+ m_projectNameText.text + "' is imported in your XR Twin project launcher before joining the meeting.",
+                string.Join("\n", GetSessionInfos().Split('\n').Select(Uri.EscapeDataString)),
+                "Make sure that project '"+ Uri.EscapeDataString(m_projectNameText.text) + "' is imported in your XR Twin project launcher before joining the meeting.",
                 "https://docs.example/documentation/xrtwin/multiuserCollaboration.html"    
             );
             // Turns the "\n" breaks from GetSessionInfos into the same encoded breaks used in the

@@ -292,10 +292,12 @@ namespace XRTwin.Physics.UI
             }
             else
             {
-                // Entities are added to the conversion list even when PhysicalizeObject returns
-                // false, for example for robot parts or when the feature is unavailable.
-                PhysicalizeObject(p_partType, item);
-                l_modelEntitiesToPhysicalize.Add(item);
+                // Entities are added to the conversion list only when PhysicalizeObject succeeds;
+                // robot parts or an unavailable feature are skipped.
+                if (PhysicalizeObject(p_partType, item))
+                {
+                    l_modelEntitiesToPhysicalize.Add(item);
+                }
             }
         }
 
@@ -425,8 +427,11 @@ namespace XRTwin.Physics.UI
             {
                 var l_rigidbodyEntity = p_entity as SceneEntity;
                 // PartType.NONE strips the joint configuration from the part; for robot parts this
-                // returns false, yet the entity is still reported as converted.
-                PhysicalizeObject(KinematicsManager.PartType.NONE, l_rigidbodyEntity);
+                // returns false and the entity is not reported as converted.
+                if (!PhysicalizeObject(KinematicsManager.PartType.NONE, l_rigidbodyEntity) && RobotManager.IsPartOfRobot(l_rigidbodyEntity.ScenePart.transform))
+                {
+                    return false;
+                }
 
                 if (p_entity.HasFeature(XRTwin.Data.Feature.ACTUATOR))
                 {

@@ -114,8 +114,8 @@ namespace XRTwin
                 p_p.GetType() == typeof(PhysicsController)) as PhysicsController;
             // Avoids a second enumeration when the caller already passes an array.
             var entitiesArray = p_entities as SceneEntity[] ?? p_entities.ToArray();
-            // With an empty selection the handler fields keep their previous values, and
-            // OnJointTypeChanged below still reads them.
+            // With an empty selection the handler fields are cleared, and OnJointTypeChanged
+            // below shows the select-one state.
             if (entitiesArray.Length != 0)
             {
                 m_index = p_index;
@@ -140,6 +140,12 @@ namespace XRTwin
                 m_prismaticJoint.Initialize(m_rigidBodyHandlers, m_firstRigidBodyHandler, FocusOnClick);
                 m_helicalJoint.Initialize(m_rigidBodyHandlers, m_firstRigidBodyHandler, FocusOnClick);
                 m_ballJoint.Initialize(m_rigidBodyHandlers, m_firstRigidBodyHandler, FocusOnClick);
+            }
+            else
+            {
+                m_rbEntities = Array.Empty<RigidBodyEntity>();
+                m_rigidBodyHandlers = Array.Empty<RigidBodyHandler>();
+                m_firstRigidBodyHandler = null;
             }
 
             // Paired with the removal in OnDeactivation; activating twice without deactivating
@@ -354,6 +360,11 @@ namespace XRTwin
         /// </summary>
         void OnJointTypeChanged()
         {
+            if (m_firstRigidBodyHandler == null)
+            {
+                m_configurator.ApplyState(KinematicsManager.PartType.NONE);
+                return;
+            }
             var l_jointName = m_firstRigidBodyHandler.JointType;
             if (m_rigidBodyHandlers.All(p_rigidBody => p_rigidBody.JointType == l_jointName))
             {

@@ -1331,9 +1331,9 @@ namespace XRTwin
                 return;
             }
 
-            // The returned task is not awaited. Cotation is stopped and reset before the trackers
+            // The calibration process is reset first. Cotation is stopped and reset before the trackers
             // are detached.
-            m_ergoCalibration.StartCalibration();
+            CalibrationManager.ResetCalibrationProcess();
 
             StopUserCotation(p_entity.ScenePart);
 

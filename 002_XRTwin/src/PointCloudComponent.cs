@@ -141,13 +141,13 @@ namespace XRTwin
 				if (m_application.DataModel.Selection.Entities.Count() == 1)
 				{
 					max = Math.Min(pointCloud.PointCountValue, HardwareDependentPointBudget.Budget);
-					// PointCount is parsed as a float and throws if it is null or not numeric.
-					m_rangeEditor.m_max = float.Parse(pointCloud.PointCount);
+					// The slider is capped at the smaller of the point count and the hardware budget.
+					m_rangeEditor.m_max = max;
 				}
 				else if (m_rangeEditor.HasMixedValues())
 				{
 					max = Math.Min(m_pointCloudHandlers.Max(p_p => p_p.PointBudget), HardwareDependentPointBudget.Budget);
-					m_rangeEditor.m_max = float.Parse(m_pointCloudHandlers.Max(p_p =>p_p.PointCount));
+					m_rangeEditor.m_max = m_pointCloudHandlers.Max(p_p => float.Parse(p_p.PointCount));
 				}
 				else
 				{

@@ -116,9 +116,11 @@ namespace XRTwin
                 {
                     // This goes through the notifying setter, so the toggle is expected to send
                     // the command again, and TogglePuppetInstantiation then removes the puppet.
-                    // m_viewport is dereferenced without a null check here, unlike the call in
-                    // TogglePuppetInstantiation.
-                    m_viewport.AddObject.SetToggleIsOn(TOGGLE_PUPPET_INSTANTIATION_CMD, false);
+                    // Without a viewport there is no toggle, so the puppet is removed directly.
+                    if (m_viewport != null)
+                        m_viewport.AddObject.SetToggleIsOn(TOGGLE_PUPPET_INSTANTIATION_CMD, false);
+                    else
+                        RemoveErgoPuppet();
 
                     ShowVrOnlyWarning();
                 }

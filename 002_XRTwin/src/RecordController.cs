@@ -136,7 +136,7 @@ namespace XRTwin
 
 			// m_viewport is only set once a viewport has spawned; before that, or after despawn,
 			// this call has nothing to act on.
-			m_viewport.EnableOutineRecord(true);
+			m_viewport?.EnableOutineRecord(true);
 		}
 
 		private void OnStopRecording()
@@ -151,7 +151,7 @@ namespace XRTwin
 
 		private void OnRecordEnded()
 		{
-            m_viewport.EnableOutineRecord(false);
+            m_viewport?.EnableOutineRecord(false);
 
 			m_topBar.RecordButton.Label = "Record";
 

@@ -178,6 +178,7 @@ namespace XRTwin
             OpenFileDialog l_selectFileWindow = new OpenFileDialog();
             l_selectFileWindow.AutoUpgradeEnabled = false;
             l_selectFileWindow.RestoreDirectory = true;
+            l_selectFileWindow.CheckFileExists = false;
             // Starts in the project data folder when no file is set, otherwise in the current
             // file's folder.
             l_selectFileWindow.InitialDirectory = m_sceneRecorder.recordPath.Length == 0 ? Application.dataPath : Path.GetDirectoryName(m_sceneRecorder.recordPath);

@@ -98,8 +98,18 @@ namespace XRTwin
                 Process.Start(psi);
                 // Typing the file name into the newly opened folder window is meant to jump to the
                 // file; this depends on that window having focus.
-                SendKeys.SendWait(file.Name);
+                StartCoroutine(SendKeysWhenUnfocused(file.Name));
             }
+        }
+
+        private IEnumerator SendKeysWhenUnfocused(string p_keys)
+        {
+            // The keys wait until the application has lost focus to the folder window.
+            while (UnityEngine.Application.isFocused)
+            {
+                yield return null;
+            }
+            SendKeys.SendWait(p_keys);
         }
         
         private IEnumerator FlashCoroutine()

@@ -16,6 +16,7 @@ namespace UnityEngine
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "PersistentData");
         public static string streamingAssetsPath { get; internal set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Data", "StreamingAssets");
         public static bool isPlaying { get; internal set; } = true;
+        public static bool isFocused { get; internal set; } = true;
         public static bool isEditor => false;
         public static string productName { get; internal set; } = "XRTwin";
         public static string version { get; internal set; } = "1.0";

@@ -95,21 +95,21 @@ namespace XRTwin.Scripts.Scene
 
         private void UpdateListeners(IEnumerable<SceneEntity> p_selected, IEnumerable<SceneEntity> p_unselected)
         {
-            // Only entities that left the selection are unsubscribed. Entities that stay keep
-            // their handler.
+            // Entities that left the selection are unsubscribed. Entities that stay keep their
+            // handler unless the mode leaves Custom.
             if (m_previousPivotMode == Custom)
             {
-                foreach(var entity in p_unselected)
+                foreach(var entity in m_currentPivotMode == Custom ? p_unselected : p_unselected.Concat(m_selection))
                 {
                     entity.TransformHandler.Updated -= OnTransformUpdated;
                 }
             }
 
-            // Only newly added entities are subscribed, so each entity holds the handler at most
-            // once while it stays selected.
+            // Newly added entities are subscribed, or the whole selection when the mode enters
+            // Custom, so each entity holds the handler at most once while it stays selected.
             if(m_currentPivotMode == Custom)
             {
-                foreach(var entity in p_selected)
+                foreach(var entity in m_previousPivotMode == Custom ? p_selected : m_selection)
                 {
                     entity.TransformHandler.Updated += OnTransformUpdated;
                 }

@@ -52,12 +52,16 @@ namespace XRTwin.Settings
         /// <returns>true if the import was successful, false otherwise</returns>
         public bool ImportCompanyLogo(string p_sourcePath)
         {
-            // Read and decode errors from the source file are not caught here and reach the
-            // caller.
+            // Read errors from the source file are not caught here and reach the caller.
+            // A file that cannot be decoded as an image makes this return false.
             byte[] data = File.ReadAllBytes(p_sourcePath);
 
             var rawTexture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            rawTexture.LoadImage(data, false);
+            if (!rawTexture.LoadImage(data, false))
+            {
+                Debug.LogWarning("[SettingsController] Failed to decode company logo: " + p_sourcePath);
+                return false;
+            }
 
             // we add a small margin to the initial texture to fit in the 512x512
             const float marginSize = 1f;

@@ -98,20 +98,25 @@ namespace XRTwin
             }
 
             // Runs even when no entities were passed; the subscription and button rebuild below
-            // then use m_scenarioController and m_targets[0], which are only set on the non-empty
-            // path.
+            // use m_scenarioController and m_targets[0], so they run only on the non-empty path.
             m_componentBehaviour.SetMode(true, Theme.Light);
             // Rebuilding whenever an action is added keeps the list current; OnDeactivation
             // removes this handler, so activation and deactivation must stay paired or the handler
             // is added twice.
-            m_scenarioController.ActionAdded += InitTargetofButtons;
+            if (m_targets.Length > 0)
+            {
+                m_scenarioController.ActionAdded += InitTargetofButtons;
 
-            InitTargetofButtons();
+                InitTargetofButtons();
+            }
         }
 
         protected override void OnDeactivation()
         {
-            m_scenarioController.ActionAdded -= InitTargetofButtons;
+            if (m_scenarioController != null)
+            {
+                m_scenarioController.ActionAdded -= InitTargetofButtons;
+            }
 
             m_componentBehaviour.SetMode(false, Theme.Dark);
         }

@@ -100,7 +100,7 @@ namespace XRTwin.UI.Inspector
 			// In restricted mode the toggle stays visible; otherwise it is shown only if every
 			// target can be hidden.
 			m_isActiveEditor.gameObject.SetActive(p_isRestricted || CheckCanHide(m_targets));
-			m_icon.sprite = p_isRestricted ? m_currentIcon.disabled : GetIcon(m_targets);
+			m_icon.sprite = m_targets.Length == 0 ? null : p_isRestricted ? m_currentIcon.disabled : GetIcon(m_targets);
 		}
 
 		private void OnVisibilityValueChange(bool p_value)

@@ -227,12 +227,12 @@ namespace XRTwin.UI
             // We set the offset for each primitive type.
             float vertexHorizontalOffset = 0; // No need to move pivot
             // The offset is half the mesh height, so the lowest vertex lands on y = 0. For
-            // example, a cube spanning -0.5..0.5 moves to 0..1. Sphere, plane and pyramid keep an
+            // example, a cube spanning -0.5..0.5 moves to 0..1. Plane and pyramid keep an
             // offset of 0.
             if (p_primitiveType == ModelManager.PrimitiveType.CUBE) vertexHorizontalOffset = 0.5f; // Unity cube is between -0.5 and 0.5
             if (p_primitiveType == ModelManager.PrimitiveType.CAPSULE) vertexHorizontalOffset = 1f; // Unity Capsule is between -1 and 1
             if (p_primitiveType == ModelManager.PrimitiveType.CYLINDER) vertexHorizontalOffset = 1; // Unity Cylinder is between -1 and 1
-            if (p_primitiveType == ModelManager.PrimitiveType.CUBE) vertexHorizontalOffset = 0.5f;
+            if (p_primitiveType == ModelManager.PrimitiveType.SPHERE) vertexHorizontalOffset = 0.5f; // Unity Sphere is between -0.5 and 0.5
 
             // we move the vertices
             Vector3[] vertices = p_primitive.vertices;

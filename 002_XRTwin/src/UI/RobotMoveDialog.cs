@@ -143,7 +143,8 @@ namespace XRTwin.UI
         }
 
         /// <summary>
-        /// Only the first matching flag is applied: creation, part change, target change, removal.
+        /// Only the first matching flag is applied: creation, part change (with any target change),
+        /// target change, removal.
         /// </summary>
         private void OnClosed(DialogContent p_obj)
         {
@@ -165,6 +166,10 @@ namespace XRTwin.UI
                 if (!m_moveStep.robotCoupling)
                 {
                     m_moveStep.robotCoupling = m_scenarioController.CreateRobotCoupling(m_pointHandler.PartToPlace);
+                }
+                if (m_targetChanged)
+                {
+                    m_scenarioController.BindRobotMoveTarget(m_moveStep, m_pointHandler.Target);
                 }
                 OnPartToPlaceChanged(m_moveStep);
             }

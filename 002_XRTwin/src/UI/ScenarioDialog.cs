@@ -482,7 +482,7 @@ namespace XRTwin.UI
             // pattern stay as they are.
             p_scenarioItem.InputDuration.Init(p_action, p_action, Strong.MemberInfo((XdeAsbTempo p_action) => p_action.tempo), null, string.Empty, null, null, () =>
             {
-                p_scenarioItem.ActionName.SetValue(Regex.Replace(p_action.name, "(\\d+) sec", p_action.tempo.ToString() + " sec"));
+                p_scenarioItem.ActionName.SetValue(Regex.Replace(p_action.name, "(\\d+(?:[.,]\\d+)?) sec", p_action.tempo.ToString() + " sec"));
             }, true);
 
             //Name

@@ -297,7 +297,7 @@ namespace XRTwin.Utilities
             {
                 Proxy l_proxy = m_proxies[i];
                 l_proxy.holderIndex = -1;
-                l_proxy.generation = 0;
+                l_proxy.generation++;
                 m_proxies[i] = l_proxy;
                 m_freeProxies.Enqueue(i);
             }

@@ -36,19 +36,19 @@ namespace XRTwin
         public void ChangeXValue(int p_sign)
         {
             if (float.TryParse(m_xInput.text, NumberStyles.Any, CultureInfo.InvariantCulture, out float result))
-                m_xInput.text = (Math.Round((double)result, m_decimals) + p_sign * m_incrementFactor).ToString(CultureInfo.InvariantCulture);
+                m_xInput.text = Math.Round(Math.Round((double)result, m_decimals) + p_sign * m_incrementFactor, m_decimals).ToString(CultureInfo.InvariantCulture);
         }
 
         public void ChangeYValue(int p_sign)
         {
             if (float.TryParse(m_yInput.text, NumberStyles.Any, CultureInfo.InvariantCulture, out float result))
-                m_yInput.text = (Math.Round((double)result, m_decimals) + p_sign * m_incrementFactor).ToString(CultureInfo.InvariantCulture);
+                m_yInput.text = Math.Round(Math.Round((double)result, m_decimals) + p_sign * m_incrementFactor, m_decimals).ToString(CultureInfo.InvariantCulture);
         }
 
         public void ChangeZValue(int p_sign)
         {
             if (float.TryParse(m_zInput.text, NumberStyles.Any, CultureInfo.InvariantCulture, out float result))
-                m_zInput.text = (Math.Round((double)result, m_decimals) + p_sign * m_incrementFactor).ToString(CultureInfo.InvariantCulture);
+                m_zInput.text = Math.Round(Math.Round((double)result, m_decimals) + p_sign * m_incrementFactor, m_decimals).ToString(CultureInfo.InvariantCulture);
         }
     }
 }

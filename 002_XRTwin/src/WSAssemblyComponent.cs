@@ -143,12 +143,22 @@ namespace XRTwin
         }
         private void RemoveAssemblyTarget()
         {
+            List<string> firstTargets = m_subHandler.First().AssemblyTargets;
+            int selected = m_assemblyTargetDropdown.value;
+            if (selected < 0 || selected >= firstTargets.Count)
+            {
+                return;
+            }
+            string target = firstTargets[selected];
             foreach (NetworkSubscriberHandler handler in m_subHandler)
             {
-                // The dropdown index comes from the first handler's list but is sent to every
-                // selected handler. Each one removes whatever sits at that position in its own
-                // list.
-                handler.AssemblyRemoveTarget(m_assemblyTargetDropdown.value);
+                // The dropdown index comes from the first handler's list, so the chosen target is
+                // looked up by name in each selected handler's own list.
+                int index = handler.AssemblyTargets.IndexOf(target);
+                if (index >= 0)
+                {
+                    handler.AssemblyRemoveTarget(index);
+                }
             }
         }
 

@@ -83,6 +83,33 @@ namespace XRTwin.Tests
             Assert.Null(l_reopened.ScenePart.GetComponent<XdeWSCuller>());
         }
 
+        /// <summary>
+        /// Two parts' assemblies holding the same targets in other orders, both selected: the target picked in the
+        /// panel's list and removed goes from each, the other target stays on each.
+        /// </summary>
+        [Fact]
+        public void AssemblyTargetPickedAndRemovedGoesFromEverySelectedPartAndOnlyIt()
+        {
+            MainScene l_scene = Build(m_root);
+            OpenNewProject(l_scene);
+            DataModel l_model = l_scene.Application.DataModel;
+            SceneEntity[] l_parts = new[] { "Press", "Robot", "Bolt", "Nut" }.Select(p_name => (SceneEntity)l_model.ParseObject(MeshObject(p_name, l_scene.SceneObjects.transform))).ToArray();
+            l_model.Selection.UpdateSelectionIfNecessary(l_parts.Take(2).ToArray());
+            l_scene.Application.OnExecuteCommand("ws_assembly");
+            // What the panel's target picker does with the parts picked: Bolt then Nut on the press, Nut then Bolt on the robot.
+            l_parts[0].NetworkSubscriberHandler.AssemblyTarget = l_parts[2].ScenePart.transform;
+            l_parts[0].NetworkSubscriberHandler.AssemblyTarget = l_parts[3].ScenePart.transform;
+            l_parts[1].NetworkSubscriberHandler.AssemblyTarget = l_parts[3].ScenePart.transform;
+            l_parts[1].NetworkSubscriberHandler.AssemblyTarget = l_parts[2].ScenePart.transform;
+            Transform l_panel = UnityEngine.Object.FindObjectsOfType<WSAssemblyComponent>().Single().transform;
+            TMPro.TMP_Dropdown l_targets = l_panel.Find("m_assemblyTargetDropdown").GetComponent<TMPro.TMP_Dropdown>();
+
+            Pick(l_targets, l_targets.options.FindIndex(p_option => p_option.text == "Bolt"));
+            Click(l_panel.Find("m_assemblyRemoveTargetBtn").gameObject);
+
+            Assert.All(l_parts.Take(2), p_part => Assert.Equal(new[] { "Nut" }, p_part.NetworkSubscriberHandler.AssemblyTargets));
+        }
+
         [Fact]
         public void LoadReplayOfAMissingFileWarnsAndLeavesTheLauncherAsItWas()
         {

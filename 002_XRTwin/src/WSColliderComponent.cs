@@ -140,12 +140,16 @@ namespace XRTwin
         }
         private void RemoveColliderTargets()
         {
+            string target = m_pubHandler.First().ColliderTargets2.ElementAtOrDefault(m_colliderTargetsDropdown.value);
             foreach (NetworkPublisherHandler handler in m_pubHandler)
             {
-                // The dropdown index refers to the first handler's list, yet the same index goes
-                // to every selected handler. Each one removes the entry at that position in its
-                // own list.
-                handler.ColliderRemoveTarget2(m_colliderTargetsDropdown.value);
+                // The dropdown index refers to the first handler's list. The chosen target is
+                // looked up in each handler's own list and removed at its position there.
+                int index = handler.ColliderTargets2.IndexOf(target);
+                if (index >= 0)
+                {
+                    handler.ColliderRemoveTarget2(index);
+                }
             }
         }
         private void ColliderTargetsChanged()

@@ -71,6 +71,7 @@ namespace XRTwin
             // The option object is not stored; whatever it wires up to the context-menu button has
             // to keep itself alive.
             ComponentOption componentOption = new ComponentOption(m_application, Feature.WS_TRIGGER, m_openContextMenu);
+            m_componentBehaviour.SetMode(true, Theme.Default);
         }
 
         protected override void OnDeactivation()

@@ -80,7 +80,7 @@ namespace XRTwin
             m_isSelecting = false;
             if (m_editor.PointerOverWindow == m_selectionController.Window && m_boxSelection.enabled)
             {
-                if (m_editor.Tools.ActiveTool == null || m_editor.Tools.ActiveTool != m_boxSelection)
+                if (m_editor.Tools.ActiveTool == null || m_editor.Tools.ActiveTool == m_boxSelection)
                 {
                     m_boxSelection.BeginSelect();
                     m_isSelecting = true;

@@ -193,7 +193,8 @@ namespace RalmeTor.Studio
 			if (ApplicationSettings.settings.isViewer) return;
 
 			// The old scene must be unloaded while CurrentMode still names it.
-			SceneManager.UnloadSceneAsync(ApplicationScenes[(int)CurrentMode]);
+			if (!hidden)
+				SceneManager.UnloadSceneAsync(ApplicationScenes[(int)CurrentMode]);
 
 			ApplicationMode previousMode = CurrentMode;
 			CurrentMode = newMode;

@@ -719,7 +719,14 @@ namespace RalmeTor.Studio
                 {
                     Debug.Log("Web request success");
                     // false means the text is XML content and not a path.
-                    ImportSettingsFile(webRequest.downloadHandler.text, false);
+                    try
+                    {
+                        ImportSettingsFile(webRequest.downloadHandler.text, false);
+                    }
+                    finally
+                    {
+                        isImportingWebSettings = false;
+                    }
                 }
             }
             isImportingWebSettings = false;

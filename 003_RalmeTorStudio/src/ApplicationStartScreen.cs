@@ -129,18 +129,33 @@ namespace RalmeTor.Studio
             routerAddress.gameObject.SetActive(ApplicationSettings.settings.useWan);
             routerPort.gameObject.SetActive(ApplicationSettings.settings.useWan);
             routerRealm.gameObject.SetActive(ApplicationSettings.settings.useWan);
-            routerWss.gameObject.SetActive(ApplicationSettings.settings.useWan);
+            if (routerWss != null)
+            {
+                routerWss.gameObject.SetActive(ApplicationSettings.settings.useWan);
+            }
             routerAddress.interactable = !closed && !viewer;
             routerPort.interactable = !closed && !viewer;
             routerRealm.interactable = !closed && !viewer;
-            routerWss.interactable = !closed && !viewer;
-            routerUseWan.interactable = !closed && !viewer;
+            if (routerWss != null)
+            {
+                routerWss.interactable = !closed && !viewer;
+            }
+            if (routerUseWan != null)
+            {
+                routerUseWan.interactable = !closed && !viewer;
+            }
 
             routerAddress.text = ApplicationSettings.settings.routerAddress;
             routerPort.text = ApplicationSettings.settings.routerPort.ToString();
             routerRealm.text = ApplicationSettings.settings.routerRealm;
-            routerWss.value = ApplicationSettings.settings.useWss ? 1 : 0;
-            routerUseWan.isOn = ApplicationSettings.settings.useWan;
+            if (routerWss != null)
+            {
+                routerWss.value = ApplicationSettings.settings.useWss ? 1 : 0;
+            }
+            if (routerUseWan != null)
+            {
+                routerUseWan.isOn = ApplicationSettings.settings.useWan;
+            }
 
             if (mode != null)
             {
@@ -277,7 +292,14 @@ namespace RalmeTor.Studio
                 else
                 {
                     Debug.Log("Web request success");
-                    ApplicationSettings.ImportSettingsFile(webRequest.downloadHandler.text, false);
+                    try
+                    {
+                        ApplicationSettings.ImportSettingsFile(webRequest.downloadHandler.text, false);
+                    }
+                    finally
+                    {
+                        isImportingWebSettings = false;
+                    }
                 }
             }
             isImportingWebSettings = false;

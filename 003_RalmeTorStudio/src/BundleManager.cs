@@ -129,7 +129,7 @@ namespace RalmeTor.Studio
                             // The new popup is created under the same parent as the old one, so it
                             // takes its place in the hierarchy.
                             GameObject newMenu = Instantiate(newPrefabs[k], oldMenu.transform.parent);
-                            DestroyImmediate(menus[i].popups[j]);
+                            DestroyImmediate(oldMenu);
 
                             UI.Popup p = newMenu.GetComponent<UI.Popup>();
                             // Prefabs lacking a Popup component get one added, so the slot always

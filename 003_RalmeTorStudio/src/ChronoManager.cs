@@ -293,6 +293,7 @@ namespace RalmeTor.Studio
             public void Reset()
             {
                 currentTimer = 0;
+                previousTimer = 0;
             }
 
             public void Update(float deltaTime)

@@ -129,8 +129,13 @@ namespace RalmeTor.Studio
         {
             exportTemplatePath = ApplicationSettings.HistoryTemplateFile;
             
-            // Static event subscription; it is never removed.
+            // Static event subscription; it is removed in OnDestroy.
             KinematicsManager.ObjectsChecked += CheckHistory;
+        }
+
+        private void OnDestroy()
+        {
+            KinematicsManager.ObjectsChecked -= CheckHistory;
         }
         #endregion
 

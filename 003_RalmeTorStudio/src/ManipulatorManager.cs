@@ -1524,8 +1524,7 @@ namespace RalmeTor.Studio
 			// 1.0.
 			SetVirtuoseSpeedControl(manipulator, 1.0, model.controlTranslationActive, model.controlRadius, model.controlRotationActive, model.controlAngle);
 
-			// The template label becomes the description. Saving then writes it back as the name,
-			// so labels survive a save and load round trip.
+			// The template label becomes the description.
 			SetManipulatorDescription(manipulator, label);
 			SetVirtuoseClawConfiguration(manipulator, model.clawMin, model.clawMax, model.clawPlusButton, model.clawMinusButton, model.triggerSource, model.triggerIndex);
         }
@@ -1714,7 +1713,7 @@ namespace RalmeTor.Studio
 				VirtuoseConfig modelConfig = model.Value;
 				// Names and addresses are written without XML escaping, so quotes or angle
 				// brackets in them produce a file that cannot be loaded back.
-				sb.Append("  <Virtuose name=\"").Append(modelConfig.description).Append("\">" + "\n");
+				sb.Append("  <Virtuose name=\"").Append(model.Key).Append("\">" + "\n");
 				sb.Append("    <Ip address=\"").Append(modelConfig.address).Append("\"/>" + "\n");
 				
 				// Booleans are written as "True" or "False", which ParseBool reads back. Numbers

@@ -140,6 +140,7 @@ namespace RalmeTor.Studio
             }
 
             measures.Clear();
+            isMeasuring = false;
         }
     }
 }

@@ -341,7 +341,7 @@ namespace RalmeTor.Studio
             // Yaw goes into xRotation and pitch into yRotation, matching the order in
             // Quaternion.Euler(yRotation, xRotation, 0).
             xRotation = sceneCamera.transform.eulerAngles.y;
-            yRotation = sceneCamera.transform.eulerAngles.x;
+            yRotation = Mathf.DeltaAngle(0f, sceneCamera.transform.eulerAngles.x);
         }
 
         /// <summary>

@@ -55,5 +55,18 @@ namespace RalmeTor.Studio.Tests
             PointerDrag(View, Vector3.zero, 0);
             Assert.Null(Find<ObjectManager>().CurrentTarget);
         }
+
+        // The camera dragged to look up (eulerAngles.x then reads 315), PreparationMenu's RecenterCameraButton with nothing
+        // selected, then a small drag down: the camera turns by 1.2 degrees instead of snapping to look down
+        [Fact]
+        public void ACameraLookingUpKeepsItsPitchAfterARecenterAndADrag()
+        {
+            Start(Mode.PREPARATION);
+            PointerDrag(View, new Vector3(0, 500, 0), 10);
+            Assert.Equal(315, Camera.eulerAngles.x, 2);
+            StudioScenes.Click("GUI/PreparationMenu/EditButtons/RecenterCameraButton");
+            PointerDrag(View, new Vector3(0, -10, 0), 1);
+            Assert.Equal(316.2f, Camera.eulerAngles.x, 2);
+        }
     }
 }

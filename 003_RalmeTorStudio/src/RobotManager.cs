@@ -108,9 +108,9 @@ namespace RalmeTor.Studio
 
             // The scenario step is removed before the player is destroyed, so the scenario never
             // keeps a step that points at a destroyed player.
-            RemoveTargetTrajectoryReaderStep(target);
+            RemoveTargetTrajectoryReaderStep(GetArticularTrajectoryPlayer(target));
 
-            Component trajectoryTracker = target.gameObject.GetComponent<XdeRobotArticularTrajectoryPlayer>();
+            Component trajectoryTracker = target.gameObject.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>();
 
             if (trajectoryTracker != null)
             {
@@ -492,7 +492,7 @@ namespace RalmeTor.Studio
             if (ObjectManager.IsPartValid(target, out XdeRobotPDController _) &&
                 ObjectManager.IsPartValid(target, out controller))
             {
-                return false;
+                return true;
             }
             controller = null;
             return false;
@@ -718,13 +718,13 @@ namespace RalmeTor.Studio
 
             // Every player in the scene is scanned and kept only when its controller is the
             // target's PD controller. Duplicates are filtered out. A player with no controller is
-            // not expected here.
+            // skipped.
             var arrayTrajectoryPlayers = objectManager.sceneObjects.GetComponentsInChildren<XdeRobotArticularTrajectoryPlayer>();
             target =GetRobotPDController(target);
 
             for (int i = 0; i < arrayTrajectoryPlayers.Length; i++)
             {
-                if (arrayTrajectoryPlayers[i].controller.transform == target && !trajectoryPlayers.Contains(arrayTrajectoryPlayers[i].transform))
+                if (arrayTrajectoryPlayers[i].controller != null && arrayTrajectoryPlayers[i].controller.transform == target && !trajectoryPlayers.Contains(arrayTrajectoryPlayers[i].transform))
                 {
                     trajectoryPlayers.Add(arrayTrajectoryPlayers[i].transform);
                 }
@@ -1100,7 +1100,6 @@ namespace RalmeTor.Studio
                 manualGripperController.closeAngle = 0;
                 manualGripperController.openAngle = 1;
                 await robotController.SetGripperControllerAsync(manualGripperController);
-                return;
             }
 
             if (robotController is XdeRobotSimpleController simpleRobotController)
@@ -1295,6 +1294,7 @@ namespace RalmeTor.Studio
                 return;
             }
             var virtuoseGripperController = robotController.gameObject.GetComponent<XdeVirtuoseGripperController>();
+            if (virtuoseGripperController != null)
             {
                 virtuoseGripperController.closeAngle = closeAngle;
                 virtuoseGripperController.openAngle = openAngle;

@@ -38,16 +38,15 @@ namespace RalmeTor.Studio
 
         public override bool IsGizmoGlobal
         {
-            // With no gizmo the space reads as global, but the setter still dereferences the
-            // gizmo.
+            // With no gizmo the space reads as global, and the setter is ignored.
             get { return transformGizmo == null || transformGizmo.space == TransformSpace.Global; }
-            set { transformGizmo.space = (value) ? TransformSpace.Global : TransformSpace.Local; }
+            set { if (transformGizmo != null) transformGizmo.space = (value) ? TransformSpace.Global : TransformSpace.Local; }
         }
 
         public override bool IsGizmoTransforming
         {
-            // Unlike the other properties this does not guard against a missing gizmo.
-            get { return transformGizmo.IsTransforming; }
+            // With no gizmo no transform is reported as in progress.
+            get { return transformGizmo != null && transformGizmo.IsTransforming; }
         }
 
         public override bool GizmoUseThresholds

@@ -267,12 +267,23 @@ namespace RalmeTor.Studio
 			// On failure isAttached stays false and the timer restarts, so attachment is retried.
 			isAttached = attachSuccess;
 
+			if (!attachSuccess && detachWhenOutOfField && outfieldTracker != null)
+			{
+				await outfieldTracker.AttachAsync();
+			}
+
 			if (isAttached && bodyTracker != null)
 			{
 				await ((XdeManipulator)bodyTracker).AttachAsync();
 			}
 
 			isAttaching = false;
+
+			// Disabled while the attach was in progress: release the hand now.
+			if (!isEnabled && isAttached)
+			{
+				await DetachAsync();
+			}
 		}
 
 		private async Task DetachAsync()

@@ -122,7 +122,7 @@ namespace RalmeTor.Studio
 			/// <summary> Scale to convert an angular position to degrees </summary>
 			public float AngularPositionScale => angularPositionUnit == ANGULAR_POSITION_UNIT.DEGREE ? 1f : Mathf.Rad2Deg;
 			/// <summary> Scale to apply to an angular velocity </summary>
-			public float AngularVelocityScale => angularVelocityUnit == ANGULAR_VELOCITY_UNIT.DEGREE_SECOND ? 1f : 1f / 60f;
+			public float AngularVelocityScale => angularVelocityUnit == ANGULAR_VELOCITY_UNIT.DEGREE_SECOND ? 1f : 6f;
 			/// <summary> Scale to convert an angular acceleration to degree/sec2 </summary>
 			public float AngularAccelerationScale => angularAccelerationUnit == ANGULAR_ACCELERATION_UNIT.DEGREE_SECOND2 ? 1f : Mathf.Rad2Deg;
 		}
@@ -143,7 +143,7 @@ namespace RalmeTor.Studio
 			if (cellValue.StartsWith("Command.") || cellValue.StartsWith("Commande."))
             {
 				// cell contains a robot dof position command
-				if (cellValue.StartsWith("Command.1(") || cellValue.StartsWith("Commande.1"))
+				if (cellValue.StartsWith("Command.1(") || cellValue.StartsWith("Commande.1("))
 				{   // this is the first cell of the serie. It stores useful information about units
 					// Only the first position cell records where the block starts and which unit
 					// it uses. The following dofs are assumed to be contiguous.

@@ -165,5 +165,29 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(45, keypoints[1].positions.data.Single());
             Assert.Equal(90, keypoints[1].velocities.data.Single());
         }
+
+        // RobotTrajectoryReaderPopup's read and assign buttons, the file's speeds in turns per minute: 15 turn/min is 90 deg/s
+        [Fact]
+        public void TrajectorySpeedsInTurnsPerMinuteReachThePlayerInDegreesPerSecond()
+        {
+            Start(Mode.PREPARATION);
+            var (_, arm) = HingedParts();
+            var builder = Open<RobotBuilderPopup>("PreparationMenu");
+            ClickInView(OnArm(arm));
+            Click(builder, "Container/RobotNone/CreateRobot/CreateButton");
+            Click(builder, "Container/RobotValid/AdditionalTab");
+            Click(builder, "Container/RobotValid/Additional/Controller/PDControllerCreation");
+            Host.Step();
+            var reader = Open<RobotTrajectoryReaderPopup>("PreparationMenu");
+            ClickInView(OnArm(arm));
+            Click(reader, "None/AddButton");
+            string csv = Path.Combine(Dir, "trajectory.csv");
+            File.WriteAllLines(csv, new[] { "Time(s),Command.1(deg),Speed-Command.1(turn_mn)", "0,0,0", "1,90,15" });
+            Type(reader, "Valid/Loader/FileName", csv);
+            Click(reader, "Valid/Loader/ReadButton");
+            Click(reader, "Valid/Summary/AssignButton");
+            var player = Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>();
+            Assert.Equal(90, player.keypoints[1].velocities.Single(), 4);
+        }
     }
 }

@@ -74,8 +74,8 @@ namespace RalmeTor.Studio.UI
         /// </summary>
         void OnEnable()
         {
-            // Subscribing only when the scene exists allows for a missing XdeScene. The call below
-            // still dereferences xdeScene, so enabling the popup without one throws.
+            // Subscribing only when the scene exists allows for a missing XdeScene. The state
+            // refresh below is guarded the same way.
             if (xdeScene != null)
             {
                 xdeScene.SimulationStateChangedEvent += RefreshSimulationState;
@@ -87,7 +87,10 @@ namespace RalmeTor.Studio.UI
             RefreshLODCullingThreshold();
             // Sets the show-all controls at once, since the event only fires on the next state
             // change.
-            RefreshSimulationState(xdeScene.SimulationState);
+            if (xdeScene != null)
+            {
+                RefreshSimulationState(xdeScene.SimulationState);
+            }
             RefreshShowTargets();
         }
 

@@ -83,5 +83,26 @@ namespace RalmeTor.Studio.Tests
             Host.Step(2);
             Assert.Equal(new Vector3(0, 0.5f, 0), peg.position);
         }
+
+        // AssemblyFailAndRetryPopup on a scenario (AssemblyPreparationPopup's add button): two fail-and-retries made, the
+        // first's max retries typed, the first deleted -> the fields show the one now selected
+        [Fact]
+        public void DeletedFailAndRetryLeavesTheFieldsOfTheNextOne()
+        {
+            Start(Mode.PREPARATION);
+            var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
+            Click(preparation, "Scenario/ScenarioNone/AddButton");
+            Click(preparation, "CloseButton");
+            StartSimulation();
+            var popup = Open<AssemblyFailAndRetryPopup>("SimulationMenu");
+            Click(popup, "Scenario/ScenarioValid/FailAndRetryNone/CreateButton");
+            Type(popup, "Scenario/ScenarioValid/FailAndRetryValid/NbMaxRetry", "5");
+            Click(popup, "Scenario/ScenarioValid/FailAndRetryIdUpButton");
+            Click(popup, "Scenario/ScenarioValid/FailAndRetryNone/CreateButton");
+            Click(popup, "Scenario/ScenarioValid/FailAndRetryIdDownButton");
+            Assert.Equal("5", Field(popup, "Scenario/ScenarioValid/FailAndRetryValid/NbMaxRetry").text);
+            Click(popup, "Scenario/ScenarioValid/FailAndRetryValid/DeleteButton");
+            Assert.Equal("3", Field(popup, "Scenario/ScenarioValid/FailAndRetryValid/NbMaxRetry").text);
+        }
     }
 }

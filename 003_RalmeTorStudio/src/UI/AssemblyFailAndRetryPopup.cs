@@ -608,8 +608,9 @@ namespace RalmeTor.Studio.UI
         {
             failAndRetryManager.DestroyFailAndRetry(failAndRetryId);
             // Deleting shifts later entries down, and the refresh clamps the id to the new count.
-            // The detail fields are not refreshed here.
+            // The detail fields are then refreshed for the entry now selected.
             RefreshFailAndRetries();
+            RefreshFailAndRetry();
         }
 
         #endregion

@@ -114,9 +114,8 @@ namespace RalmeTor.Studio.UI
 						AddLog(d.message, d.obj?.transform, 2);
 			}
 
-			// Content height uses 43 per row while rows are spaced 50 apart, so the scroll height
-			// does not exactly track row placement.
-			contentPanel.GetComponent<RectTransform>().sizeDelta = new Vector2(0, logs.Count * 43);
+			// Content height follows row placement: the top offset plus one span per row.
+			contentPanel.GetComponent<RectTransform>().sizeDelta = new Vector2(0, 50 + logs.Count * hspan);
 		}
 
 		// ----------------------------------------------

@@ -498,10 +498,13 @@ namespace RalmeTor.Studio.UI
             {
                 return;
             }
-            // Unlike RefreshBodiesPanel, entries are not null-checked here, so a null body throws.
+            // As in RefreshBodiesPanel, null entries are skipped here.
             for (int i = 0; i < currentMonitor.targetRigidBody1.Length; i++)
             {
-                objectManager.TiltTarget(currentMonitor.targetRigidBody1[i].transform);
+                if (currentMonitor.targetRigidBody1[i] != null)
+                {
+                    objectManager.TiltTarget(currentMonitor.targetRigidBody1[i].transform);
+                }
             }
         }
         /// <summary>
@@ -515,7 +518,10 @@ namespace RalmeTor.Studio.UI
             }
             for (int i = 0; i < currentMonitor.targetRigidBody2.Length; i++)
             {
-                objectManager.TiltTarget(currentMonitor.targetRigidBody2[i].transform);
+                if (currentMonitor.targetRigidBody2[i] != null)
+                {
+                    objectManager.TiltTarget(currentMonitor.targetRigidBody2[i].transform);
+                }
             }
         }
         /// <summary>

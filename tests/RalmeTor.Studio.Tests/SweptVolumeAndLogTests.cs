@@ -100,5 +100,29 @@ namespace RalmeTor.Studio.Tests
             Assert.Contains(rows, r => r.EndsWith(",velocity,(0.000 0.000 0.000) (" + (0.05f / Host.DeltaTime).ToString("F3") + " 0.000 0.000)"));
             Assert.EndsWith(",velocity,(0.000 0.000 0.000) (0.000 0.000 0.000)", rows.Last());
         }
+
+        // LogPopup: the monitor's row ticked, start, stop, start again (the list rebuilt, its row unticked), the row ticked
+        // again -> a velocity row a frame, the monitor's type then its name in the type and name columns
+        [Fact]
+        public void LogPopupLogsATickedMonitorOnceAFrameUnderItsTypeAndName()
+        {
+            var part = MonitoredPart();
+            var log = Open<LogPopup>("MainMenu");
+            Host.Step();
+            StudioScenes.Click(Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).gameObject);
+            Click(log, "Valid/StartRecordingButton");
+            Click(log, "Valid/StopRecordingButton");
+            Click(log, "Valid/StartRecordingButton");
+            Host.Step(2);
+            StudioScenes.Click(Assert.Single(log.GetComponentsInChildren<UnityEngine.UI.Toggle>()).gameObject);
+            Host.Step(3);
+            Click(log, "Valid/StopRecordingButton");
+
+            string text = (string)typeof(LogPopup).GetField("log", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
+            var rows = text.Split('\n').Where(r => r.Contains(",velocity,")).ToArray();
+            string monitor = part.GetComponent<Core.Monitoring.XdeRigidBodyVelocityMonitor>().GetType() + "," + part.name;
+            Assert.All(rows, r => Assert.Equal(monitor, string.Join(",", r.Split(',').Skip(1).Take(2))));
+            Assert.Equal(rows.Length, rows.Select(r => r.Split(',')[0]).Distinct().Count());
+        }
     }
 }

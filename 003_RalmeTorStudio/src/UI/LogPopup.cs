@@ -41,7 +41,10 @@ namespace RalmeTor.Studio.UI
         public void OnToggleClicked(Toggle toggleComponent, Component element)
         {
             if (toggleComponent.isOn)
-                toMonitor.Add(element);
+            {
+                if (!toMonitor.Contains(element))
+                    toMonitor.Add(element);
+            }
             else
                 toMonitor.Remove(element);
         }
@@ -127,9 +130,9 @@ namespace RalmeTor.Studio.UI
             StringBuilder path = new StringBuilder(logFileNameInputField.text);
             if (path.Length == 0)
             {
-                // DateTime's default ToString can contain slashes and colons, which may be read as
-                // directory separators or be invalid in file names.
-                path = new StringBuilder("logAt" + System.DateTime.UtcNow);
+                // A fixed date format without slashes or colons keeps the name valid as a file
+                // name.
+                path = new StringBuilder("logAt" + System.DateTime.UtcNow.ToString("yyyyMMdd_HHmmss"));
             }
             // An existing file is never overwritten; the log is simply not written and stays in
             // memory.
@@ -185,11 +188,11 @@ namespace RalmeTor.Studio.UI
 				{
                     try
                     {
-                        // The first two arguments go in swapped: the component name fills the
-                        // "type" column and the type name fills the "name" column. Null field
+                        // The type name fills the "type" column and the component name fills
+                        // the "name" column. Null field
                         // values throw on ToString and, like reflection failures, are skipped, so
                         // a row can lack some fields.
-                        AddLogEntry(component.name, type.ToString(), info.Name, info.GetValue(component).ToString());
+                        AddLogEntry(type.ToString(), component.name, info.Name, info.GetValue(component).ToString());
 					}
 					catch (Exception)
                     {

@@ -223,6 +223,32 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { 1, 0.5, 0.25, 2, 0.125, 3 }, new[] { m.m11, m.m12, m.m13, m.m22, m.m23, m.m33 });
         }
 
+        // MetadataPopup: a keyword added to a sphere, seven to a cube (the list scrolls to the last), the sphere then
+        // clicked in the view -> its keyword shows in the first slot
+        [Fact]
+        public void MetadataPopupShowsTheFirstEntryOfANewlySelectedPart()
+        {
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var cube = Primitive(PrimitiveType.Cube);
+            Type(Open<TransformPopup>("PreparationMenu"), "Container/Position/ValueX", "3");
+            StudioScenes.Click("GUI/PreparationMenu/SelectionButtons/UnselectButton");
+            var sphere = Primitive(PrimitiveType.Sphere);
+            var popup = Open<MetadataPopup>("PreparationMenu");
+            foreach (var (part, count) in new[] { (sphere, 1), (cube, 7) })
+            {
+                ClickInView(part.position);
+                for (int i = 0; i < count; i++)
+                {
+                    Type(popup, "Valid/AddKeywordValue", "Key" + i);
+                    Click(popup, "Valid/AddKeywordButton");
+                }
+            }
+            ClickInView(sphere.position);
+            Assert.Same(sphere, Find<ObjectManager>().CurrentTarget);
+            Assert.True(popup.transform.Find("Valid/MetadataItems/MetadataItem1").gameObject.activeSelf);
+            Assert.Equal(MetadataManager.GetMetadata(sphere.gameObject).values[0].keyword, Text(popup, "Valid/MetadataItems/MetadataItem1/Keyword").text);
+        }
+
         // ---- History, chronometers and report to xlsx, from the templates the Studio installs (Data/xde_studio/Reporting) ----
 
         // HistoryPopup's save button -> HistoryManager.ExportHistory; the item is the one RuntimeGizmoManager adds when

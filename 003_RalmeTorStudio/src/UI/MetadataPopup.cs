@@ -34,6 +34,7 @@ namespace RalmeTor.Studio.UI
 		/// Index of the entry shown in the first slot.
 		/// </summary>
 		private int initItemId = 0;
+		private Transform shownTarget;
 
 		private void Awake()
 		{
@@ -84,6 +85,11 @@ namespace RalmeTor.Studio.UI
 		private void RefreshTargetPanel()
 		{
 			Transform target = objectManager.CurrentTarget;
+			if (target != shownTarget)
+			{
+				shownTarget = target;
+				initItemId = 0;
+			}
 			targetPanel.SetActive(target != null);
 			targetName.text = target == null ? "" : target.name;
 

@@ -88,7 +88,8 @@ namespace RalmeTor.Studio.UI
 				SetState(State.IDLE);
 			else
 				SetState(State.OPERATING);
-			RefreshSimulationState(xdeScene.SimulationState);
+			if (xdeScene != null)
+				RefreshSimulationState(xdeScene.SimulationState);
 		}
 
 		private void OnDisable()

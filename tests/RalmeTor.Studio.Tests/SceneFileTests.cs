@@ -79,6 +79,30 @@ namespace RalmeTor.Studio.Tests
             Assert.NotNull(loaded.GetComponent<cysario.unity.OctopclTreeCollider>());
         }
 
+        // Two databases imported (PclLoaderPopup); PclPopup's scroll up to the second cloud, the popup closed and reopened
+        // -> the second cloud stays selected
+        [Fact]
+        public void PclPopupKeepsTheLastCloudSelectedWhenReopened()
+        {
+            Start(Mode.PREPARATION);
+            foreach (string name in new[] { "first", "second" })
+            {
+                string db = Path.Combine(Dir, name + ".db");
+                File.WriteAllLines(db, new[] { "0 0 0 255 0 0", "1 0 0 0 255 0" });
+                var loader = Open<PclLoaderPopup>("MainMenu");
+                Field(loader, "LoaderIdle/FileName").text = db; // the dialog's answer
+                Click(loader, "LoaderIdle/ImportButton");
+                Host.Step();
+                Click(loader, "CloseButton");
+            }
+            var popup = Open<PclPopup>("PreparationMenu");
+            Click(popup, "Container/Title/ScrollUpButton");
+            Assert.StartsWith("Point Cloud n\u00b02/2", Text(popup, "Container/Title/Target").text);
+            Click(popup, "CloseButton");
+            popup = Open<PclPopup>("PreparationMenu");
+            Assert.StartsWith("Point Cloud n\u00b02/2", Text(popup, "Container/Title/Target").text);
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {

@@ -75,7 +75,7 @@ namespace RalmeTor.Studio.UI
 			
 			// Resets an index that went out of range since the last time the popup was open. With
 			// no servers this becomes 1, and SetCurrent then selects nothing.
-			if( currentIndex <= 0 || currentIndex >= PclServersLength )
+			if( currentIndex <= 0 || currentIndex > PclServersLength )
 			{
 				currentIndex = 1;
 			}

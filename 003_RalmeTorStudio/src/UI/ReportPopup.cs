@@ -28,6 +28,7 @@ namespace RalmeTor.Studio.UI
         private List<Text> reportNoteTexts = new List<Text>();
         private List<InputField> reportNoteFields = new List<InputField>();
         private List<Text> reportTimes = new List<Text>();
+        private List<Texture2D> reportTextures = new List<Texture2D>();
 
         private InputField reportFile;
         private Text warningMessage;
@@ -46,6 +47,7 @@ namespace RalmeTor.Studio.UI
                 reportNoteTexts.Add(reportNotes[i].transform.Find("Viewport/Content/Text").GetComponent<Text>());
                 reportNoteFields.Add(reportNotes[i].GetComponentInChildren<InputField>());
                 reportTimes.Add(reportItems[i].transform.Find("Time").GetComponent<Text>());
+                reportTextures.Add(null);
             }
             reportFile = transform.Find("File").GetComponent<InputField>();
             warningMessage = transform.Find("WarningMessage").GetComponent<Text>();
@@ -86,6 +88,12 @@ namespace RalmeTor.Studio.UI
                     reportTitles[i].text = "REPORT ITEM " + (reportInitItem + i + 1);
                     // The screenshot is read from disk on each refresh; a missing file clears the
                     // image but leaves its object active or inactive as before.
+                    if (reportTextures[i] != null)
+                    {
+                        reportImages[i].texture = null;
+                        Destroy(reportTextures[i]);
+                        reportTextures[i] = null;
+                    }
                     if (File.Exists(items[reportInitItem+i].screenshotPath))
                     {
                         byte[] bytes = File.ReadAllBytes(items[reportInitItem + i].screenshotPath);
@@ -97,6 +105,7 @@ namespace RalmeTor.Studio.UI
                         {
                             reportImages[i].gameObject.SetActive(true);
                             reportImages[i].texture = tex;
+                            reportTextures[i] = tex;
                         }
                     }
                     else

@@ -418,9 +418,15 @@ namespace RalmeTor.Studio.UI
                 RefreshPanels();
                 // The file is written to the folder set in the physics settings, the same folder
                 // that the existence check and the removal use.
-                await RigidBodyManager.GenerateMeshPersistenceFileAsync(objectManager.CurrentTarget, physicsSettings.PersistenceFolder);
-                computing = STATUS.IDLE;
-                RefreshPanels();
+                try
+                {
+                    await RigidBodyManager.GenerateMeshPersistenceFileAsync(objectManager.CurrentTarget, physicsSettings.PersistenceFolder);
+                }
+                finally
+                {
+                    computing = STATUS.IDLE;
+                    RefreshPanels();
+                }
             }
 
             public void OnRemoveMeshPersistenceFile()

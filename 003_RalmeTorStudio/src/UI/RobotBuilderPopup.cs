@@ -453,7 +453,7 @@ namespace RalmeTor.Studio.UI {
                 var b = r.robotBodies[++rigidBodyIndex];
                 // Skips bodies without a unit joint; rigidBodyIndex keeps running across rows, so
                 // each row takes the next jointed body.
-                while (b != null && b.body.GetComponent<XdeUnitJoint>() == null) {
+                while (b != null && b.body != null && b.body.GetComponent<XdeUnitJoint>() == null) {
                     b = r.robotBodies[++rigidBodyIndex];
                 }
 

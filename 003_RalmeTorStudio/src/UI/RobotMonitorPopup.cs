@@ -168,7 +168,7 @@ namespace RalmeTor.Studio.UI
 			speedMax = validPanel.transform.Find("ToolVelocityMax").GetComponent<InputField>();
 			energyMax = validPanel.transform.Find("KineticEnergyMax").GetComponent<InputField>();
 			// pressureMax, pressureArea and pressureValue are null when there is no Pressure
-			// panel, yet RefreshPanels and RefreshMonitorValues write to them without a check.
+			// panel, so RefreshPanels and RefreshMonitorValues check for it before writing to them.
 			pressureMax = pressurePanel?.transform.Find("PressureMax").GetComponent<InputField>();
 			pressureArea = pressurePanel?.transform.Find("PressureArea").GetComponent<InputField>();
 
@@ -284,8 +284,11 @@ namespace RalmeTor.Studio.UI
 				// as 250; OnSetVelocityMax does the inverse.
 				speedMax.text = (currentMonitor.maxSpeed * 1000).ToString(cultureInfo);
 				energyMax.text = currentMonitor.maxEnergy.ToString(cultureInfo);
-				pressureMax.text = currentMonitor.maxPressure.ToString(cultureInfo);
-				pressureArea.text = currentMonitor.contactArea.ToString(cultureInfo);
+				if (pressurePanel != null)
+				{
+					pressureMax.text = currentMonitor.maxPressure.ToString(cultureInfo);
+					pressureArea.text = currentMonitor.contactArea.ToString(cultureInfo);
+				}
 			}
 
 			if (currentDisplayer)
@@ -332,12 +335,18 @@ namespace RalmeTor.Studio.UI
             // used for the speed limit.
             toolVelocityValue.text = Mathf.Floor((float)(filteredVelocity.linearVelocity.magnitude * 1000)).ToString(cultureInfo);
 
-			pressureValue.text = (Mathf.Floor(currentMonitor.effectivePressure * 1000) / 1000).ToString(cultureInfo);
+			if (pressureValue != null)
+			{
+				pressureValue.text = (Mathf.Floor(currentMonitor.effectivePressure * 1000) / 1000).ToString(cultureInfo);
+			}
 
 			kineticEnergyValue.color = currentMonitor.isEnergyDangerous ? dangerColor : safetyColor;
 			effortValue.color = currentMonitor.isEffortDangerous ? dangerColor : safetyColor;
 			toolVelocityValue.color = currentMonitor.isSpeedDangerous ? dangerColor : safetyColor;
-			pressureValue.color = currentMonitor.isPressureDangerous ? dangerColor : safetyColor;
+			if (pressureValue != null)
+			{
+				pressureValue.color = currentMonitor.isPressureDangerous ? dangerColor : safetyColor;
+			}
 		}
 
 		/// <summary>
@@ -355,6 +364,11 @@ namespace RalmeTor.Studio.UI
             if (torqueLabelPrefab == null)
             {
 				Debug.LogWarning("Missing torque label prefab in RobotMonitorPopup");
+				return;
+            }
+
+            if (torquesPanel == null)
+            {
 				return;
             }
 

@@ -145,6 +145,24 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { 0, 20.0 }, control.GetRobotMonitorMaxTorques(monitor));
         }
 
+        // RobotMonitorPopup's torque row: a limit typed in exponent form is taken, a text that does not parse keeps the limit
+        [Fact]
+        public void RobotMonitorTorqueRowTakesExponentsAndKeepsTheLimitOnBadText()
+        {
+            Start(Mode.PREPARATION);
+            var (part, arm) = HingedParts();
+            var popup = Open<RobotMonitorPopup>("PreparationMenu");
+            Click(popup, "None/AddButton");
+            ClickInView(part.position);
+            Click(popup, "Valid/Prepa/SetRootButton");
+            var monitor = Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
+            Click(popup, "Valid/ShowTorquesButton");
+            Click(popup, "Valid/ShowTorquesButton");
+            TypeTorque(popup, arm, "1.5E+2");
+            TypeTorque(popup, arm, "high");
+            Assert.Equal(new[] { 0, 150.0 }, Find<ControlManager>().GetRobotMonitorMaxTorques(monitor));
+        }
+
         // AdvancedOptionsPopup in Simulation: the typed thresholds (millimetres, degrees) reach the scene's gizmo
         // (RuntimeGizmoManager) in metres; the targets panel's hide button -> ScenarioManager.ShowTargets
         [Fact]

@@ -43,8 +43,9 @@ namespace RalmeTor.Studio.UI
 
 		public void OnSetTorqueValue()
 		{
-			// A text that does not parse sends 0 as the limit.
-			float.TryParse(torqueValue.text, numberStyle, cultureInfo, out float val);
+			// A text that does not parse is not sent as the limit.
+			if (!float.TryParse(torqueValue.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out float val))
+				return;
             popup.OnSetTorqueValue(body, val);
 		}
 

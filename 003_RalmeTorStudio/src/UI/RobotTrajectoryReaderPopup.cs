@@ -462,6 +462,7 @@ namespace RalmeTor.Studio.UI
         {
             trajManager.RemoveTrajectoryDisplayer(controller.transform);
             parser.displayer = null;
+            displayer = null;
             RefreshPanels();
         }
 

@@ -319,5 +319,24 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(xde_types.openvr_device.lighthouse, objects.CurrentTarget.GetComponent<Core.XdeOpenVRDevice>().type);
             Assert.True(tracker.transform.Find("Tracker/TrackerValid/SensorId").gameObject.activeSelf);
         }
+
+        // TrackerPopup (Collaboration): a tracker and a manip made, its x offset typed 0.00001 (shown as 1E-05 once the
+        // popup is reopened), then its y offset typed 2 -> the offset takes both
+        [Fact]
+        public void TrackerManipOffsetIsEditedBesideAnExponentValue()
+        {
+            Start(Mode.PREPARATION);
+            StudioScenes.Click("GUI/ApplicationMenu/CollaborationButton");
+            Host.Step(2);
+            var tracker = Open<TrackerPopup>("CollaborationMenu");
+            Click(tracker, "CreateTrackerButton");
+            Click(tracker, "ManipTitle/ManipTitleNew/AddButton");
+            Type(tracker, "Manip/ManipValid/ManipIdle/OffsetX", "0.00001");
+            Click(tracker, "CloseButton");
+            tracker = Open<TrackerPopup>("CollaborationMenu");
+            Assert.Equal("1E-05", Field(tracker, "Manip/ManipValid/ManipIdle/OffsetX").text);
+            Type(tracker, "Manip/ManipValid/ManipIdle/OffsetY", "2");
+            Assert.Equal(new Vector3(0.00001f, 2, 0), TrackerManager.GetTrackerManipOffset(Find<ObjectManager>().CurrentTarget, 0).position);
+        }
     }
 }

@@ -368,12 +368,12 @@ namespace RalmeTor.Studio.UI
 
             // The offset is applied only if all six fields parse. One bad field discards the whole
             // edit.
-            if (Single.TryParse(offsetX.text, numberStyle, cultureInfo, out px)
-                && Single.TryParse(offsetY.text, numberStyle, cultureInfo, out py)
-                && Single.TryParse(offsetZ.text, numberStyle, cultureInfo, out pz)
-                && Single.TryParse(offsetRX.text, numberStyle, cultureInfo, out rx)
-                && Single.TryParse(offsetRY.text, numberStyle, cultureInfo, out ry)
-                && Single.TryParse(offsetRZ.text, numberStyle, cultureInfo, out rz)
+            if (Single.TryParse(offsetX.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out px)
+                && Single.TryParse(offsetY.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out py)
+                && Single.TryParse(offsetZ.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out pz)
+                && Single.TryParse(offsetRX.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out rx)
+                && Single.TryParse(offsetRY.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out ry)
+                && Single.TryParse(offsetRZ.text, numberStyle | NumberStyles.AllowExponent, cultureInfo, out rz)
             )
             {
                 Displacement d = Displacement.identity;

@@ -96,8 +96,8 @@ namespace RalmeTor.Studio.UI
 			exportFile = trajPanel.transform.Find("FileName").GetComponent<InputField>();
 			warningMessage = validPanel.transform.Find("WarningMessage").GetComponent<Text>();
 
-			// Recorders are gathered once, when the popup wakes. Recorders added to the scene
-			// later are not part of this list or its count.
+			// Recorders are gathered when the popup wakes, and gathered again when it is shown
+			// and when the panels refresh in preparation mode.
 			trajs = FindObjectsOfType<TrajectoryRecorder>();
 		}
 
@@ -106,8 +106,9 @@ namespace RalmeTor.Studio.UI
 			// Subscribing here and unsubscribing in OnDisable means target changes refresh the
 			// panels only while the popup is shown.
 			objectManager.TargetChanged += RefreshPanels;
-			// Selects the first recorder gathered in Awake. When none were found, SetCurrent
+			// Selects the first recorder gathered here. When none were found, SetCurrent
 			// rejects index 1 and the label and current recorder stay as they were.
+			trajs = FindObjectsOfType<TrajectoryRecorder>();
 			SetCurrent(1);
 			RefreshPanels();
 		}
@@ -124,6 +125,7 @@ namespace RalmeTor.Studio.UI
 
 			if (ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION)
 			{
+				trajs = FindObjectsOfType<TrajectoryRecorder>();
 				bool targetExist = target != null;
 				bool trajExist = TrajectoryManager.IsPartTrajectoryRecorderValid(target);
 

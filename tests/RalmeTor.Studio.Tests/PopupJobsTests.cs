@@ -38,6 +38,24 @@ namespace RalmeTor.Studio.Tests
             Assert.True(gizmos.IsGizmoGlobal);
         }
 
+        // TransformPopup: y rotation 10 typed, the part turned 20 degrees more by a drag on its handle, the Preparation
+        // menu's undo -> the rotation field shows 10 again
+        [Fact]
+        public void TransformPopupShowsTheRotationAnUndoPutsBack()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            var popup = Open<TransformPopup>("PreparationMenu");
+            Type(popup, "Container/Rotation/ValueY", "10");
+            StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/RotationButton");
+            PointerDrag(Camera.main.WorldToScreenPoint(part.position + Vector3.up * 0.2f), new Vector3(0, 100, 0), 10);
+            Host.Step();
+            Assert.Equal(30, float.Parse(Field(popup, "Container/Rotation/ValueY").text, System.Globalization.CultureInfo.InvariantCulture), 3);
+            StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
+            Host.Step();
+            Assert.Equal(10, float.Parse(Field(popup, "Container/Rotation/ValueY").text, System.Globalization.CultureInfo.InvariantCulture), 3);
+        }
+
         // CheckerPopup's check button -> CheckerManager.CheckScene, a row per message (a hinge axis typed in KinematicsPopup that
         // is not a unit vector: a warning); a row's select button -> ObjectManager.SelectTarget
         [Fact]

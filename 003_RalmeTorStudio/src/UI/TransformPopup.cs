@@ -166,6 +166,7 @@ namespace RalmeTor.Studio.UI
             // It can return 180 - 175 then 175 - 170 for example in successive calls
             // Converting quaternion to Euler seems to give better results
             if (lastQuaternion == quaternion && lastTarget == target) return;
+            lastQuaternion = quaternion;
 
             Vector3 worldRotation = quaternion.eulerAngles;
             rotationXValue.text = ((decimal)worldRotation.x).ToString(CultureInfo.InvariantCulture.NumberFormat);

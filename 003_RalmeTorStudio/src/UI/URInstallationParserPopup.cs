@@ -108,7 +108,7 @@ namespace RalmeTor.Studio.UI
                 openFile.InitialDirectory = Path.GetDirectoryName(filePath);
             }
 
-            openFile.Filter = "Installation files (*.installation) | *.installation | All files (*) | *";
+            openFile.Filter = "Installation files (*.installation)|*.installation|All files (*)|*";
             if (openFile.ShowDialog() == DialogResult.OK)
             {
                 // Only changed when the dialog is confirmed, so cancelling keeps the previous

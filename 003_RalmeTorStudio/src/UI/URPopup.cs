@@ -125,7 +125,8 @@ namespace RalmeTor.Studio.UI
 			// Bridge state is read again on every refresh, so the label does not keep a result
 			// from an earlier process exit.
 			RefreshBridgeState(BridgeState());
-			RefreshController(xdeScene.SimulationState);
+			if (xdeScene != null)
+				RefreshController(xdeScene.SimulationState);
 		}
 
 		public void OnScrollDown()

@@ -131,6 +131,20 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(10.1 - 2 * Math.PI, client.desired_position, 6);
         }
 
+        // WebServiceJointPublisherPopup's add button on a hinged arm, its trigger typed -1 then 0,5 (a decimal comma) -> the
+        // comma is refused and the trigger stays -1
+        [Fact]
+        public void JointPublisherRefusesADecimalCommaInItsTrigger()
+        {
+            Start(Mode.PREPARATION);
+            HingedParts();
+            var popup = Open<WebServiceJointPublisherPopup>("PreparationMenu");
+            Click(popup, "Publisher/None/AddButton");
+            Type(popup, "Publisher/Valid/Trigger/Value", "-1");
+            Type(popup, "Publisher/Valid/Trigger/Value", "0,5");
+            Assert.Equal(-1, WebserviceManager.GetPartWSJointPublisherPositionTriggerValue(Find<ObjectManager>().CurrentTarget));
+        }
+
         // A mobile cube coloured by the service (WebServiceSetColorPopup: /color, its colours green and red) and duplicated
         // twice (WebServiceDuplicatePopup): entering Simulation makes the copies, each reading its own element of /color;
         // after [1, 1, 1] then [1, 0, 1] the copies show red and green, the first copy's own colour

@@ -40,7 +40,7 @@ namespace RalmeTor.Studio.UI {
         /// Parse rules shared by every numeric field in this popup. Together with the invariant
         /// culture, "-1.5" parses while "-1,5" does not, whatever the system locale.
         /// </summary>
-        NumberStyles numberStyle    = NumberStyles.Number 
+        NumberStyles numberStyle    = (NumberStyles.Number & ~NumberStyles.AllowThousands)
                                     | NumberStyles.AllowLeadingSign 
                                     | NumberStyles.AllowDecimalPoint;
 

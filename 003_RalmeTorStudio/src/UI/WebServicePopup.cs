@@ -162,13 +162,13 @@ namespace RalmeTor.Studio.UI
         /// </summary>
         public async void OnWSFileLoad() {
             webserviceTopicsLoadTxt.text = "Loading";
-            if (string.IsNullOrEmpty(webserviceTopicsFilename.text)) {
+            if (string.IsNullOrEmpty(webserviceTopicsFilename.text) || webserviceManager == null) {
                 webserviceTopicsLoadTxt.text = "Fail";
                 StartCoroutine(WaitAndRefreshLoadingState());
                 return;
             }
 
-            // Assumes webserviceManager was found in Awake.
+            // webserviceManager is known to be present here.
             if (await webserviceManager.LoadTopicsAsync(webserviceTopicsFilename.text)) {
                 webserviceTopicsLoadTxt.text = " OK ";
             } else {

@@ -145,6 +145,20 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(-1, WebserviceManager.GetPartWSJointPublisherPositionTriggerValue(Find<ObjectManager>().CurrentTarget));
         }
 
+        // WebServiceRaycastPublisherPopup's add button on a cube, its direction's x typed 0.5 then 0,5 (a decimal comma)
+        // -> the comma is refused and x stays 0.5
+        [Fact]
+        public void RaycastPublisherRefusesADecimalCommaInItsDirection()
+        {
+            Start(Mode.PREPARATION);
+            Primitive(PrimitiveType.Cube);
+            var popup = Open<WebServiceRaycastPublisherPopup>("PreparationMenu");
+            Click(popup, "Publisher/None/AddButton");
+            Type(popup, "Publisher/Valid/DirX/Value", "0.5");
+            Type(popup, "Publisher/Valid/DirX/Value", "0,5");
+            Assert.Equal(0.5f, WebserviceManager.GetPartWSRaycastPublisherRaycastDirection(Find<ObjectManager>().CurrentTarget).x);
+        }
+
         // A mobile cube coloured by the service (WebServiceSetColorPopup: /color, its colours green and red) and duplicated
         // twice (WebServiceDuplicatePopup): entering Simulation makes the copies, each reading its own element of /color;
         // after [1, 1, 1] then [1, 0, 1] the copies show red and green, the first copy's own colour

@@ -49,7 +49,7 @@ namespace RalmeTor.Studio.UI {
         /// Shared parse rules for the direction and colour fields, read with the invariant culture,
         /// so "0.5" parses but "0,5" is rejected.
         /// </summary>
-        NumberStyles numberStyle    = NumberStyles.Number 
+        NumberStyles numberStyle    = (NumberStyles.Number & ~NumberStyles.AllowThousands)
                                     | NumberStyles.AllowLeadingSign 
                                     | NumberStyles.AllowDecimalPoint;
 
@@ -261,7 +261,10 @@ namespace RalmeTor.Studio.UI {
         public void OnSetWSPublisherLengthValue() {
             // Uses the invariant culture to match how the length text is written in
             // RefreshPublisherPanel.
-            WebserviceManager.SetTargetWSRaycastPublisherRaycastLength(objectManager.CurrentTarget, float.Parse(lengthValue.text, CultureInfo.InvariantCulture.NumberFormat));
+            float length;
+            if (float.TryParse(lengthValue.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture.NumberFormat, out length)) {
+                WebserviceManager.SetTargetWSRaycastPublisherRaycastLength(objectManager.CurrentTarget, length);
+            }
         }
 
         /**

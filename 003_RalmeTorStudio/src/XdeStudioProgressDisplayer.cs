@@ -62,8 +62,8 @@ namespace RalmeTor.Studio
             {
                 text = GetComponentInChildren<Text>();
             }
-            // Without injection, the manager is taken from the scene; scene is only set on this
-            // path, and EndSimulation reads it.
+            // Without injection, the manager is taken from the scene; scene is set on this path,
+            // and EndSimulation looks it up when it was not set here.
             if (manager == null)
             {
                 scene = FindObjectOfType<XdeScene>();
@@ -192,6 +192,10 @@ namespace RalmeTor.Studio
         {
             // Loading that ends still UNINITIALIZED counts as failed, and the last step reported
             // is taken as the one that failed.
+            if (scene == null)
+            {
+                scene = FindObjectOfType<XdeScene>();
+            }
             if (scene.SimulationState == SIMULATION_STATE.UNINITIALIZED)
             {
                 failed = true;

@@ -104,7 +104,7 @@ namespace RalmeTor.Core
       {
         // Sets LD_LIBRARY_PATH in this process's environment, which the child process inherits, so
         // the server can find the plugin libraries.
-        Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", pluginPath);
+        Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", Path.Combine(Application.dataPath, pluginPath));
         xdeProcess.StartInfo.FileName = "/usr/bin/gnome-terminal";
         // The 10-second sleep keeps the terminal open briefly after the server exits, so its
         // output can be read.

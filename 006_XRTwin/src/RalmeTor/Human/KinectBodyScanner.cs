@@ -224,7 +224,7 @@ namespace RalmeTor.Human
             // Reads the current parameters, overwrites only the measured lengths, and writes the
             // result back, so any field not measured here keeps its existing value.
             xde_types.human.morphological_parameters oldParams = morphoParams.internalParams.FromUnityToXsmParams();
-            CopyKinectMorphoParams(ref oldParams);
+            CopyKinectMorphoParams(ref oldParams, bodyId);
             morphoParams.internalParams.FromXsmToUnityParams(oldParams);
             morphoParams.generatorMode = xde_types.human.morpho_parameters_generator.FROM_KINECT;
             // When the simulation is inactive the humanoid's sub-components are regenerated; when

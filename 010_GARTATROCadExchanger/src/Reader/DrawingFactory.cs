@@ -49,6 +49,8 @@ namespace GARTATRO.CadExchanger.Reader
         private CreationFailedHandler m_failedCallback;
         private CreationCanceledHandler m_canceledCallback;
 
+        private bool m_parseFailed;
+
         // Contains meshes for each layer
         private Dictionary<string, Dictionary<Color, DrawingLayerCreator.SimpleMesh>> m_meshesData;
         private Dictionary<string, List<DrawingTextData>> m_textsData;
@@ -92,6 +94,7 @@ namespace GARTATRO.CadExchanger.Reader
             m_completedCallback = p_completedCallback;
             m_failedCallback = p_failedCallback;
             m_canceledCallback = p_canceledHandler;
+            m_parseFailed = false;
 
             var drawing = m_model.Drawing();
             if (drawing is null)
@@ -122,11 +125,10 @@ namespace GARTATRO.CadExchanger.Reader
             object p_args)
         {
             // A cancel before parsing clears the mesh data so nothing is created later; the
-            // canceled callback may still fire again from the completion step.
+            // canceled callback fires from the completion step.
             if (m_progressStatus.WasCanceled())
             {
                 m_meshesData = null;
-                m_canceledCallback?.Invoke();
                 return;
             }
 
@@ -157,7 +159,6 @@ namespace GARTATRO.CadExchanger.Reader
                 {
                     if (m_progressStatus.WasCanceled())
                     {
-                        m_canceledCallback?.Invoke();
                         m_meshesData = null;
                         return;
                     }
@@ -192,8 +193,8 @@ namespace GARTATRO.CadExchanger.Reader
             }
             catch (Exception e)
             {
-                // A failure reported here still leads to the completion step, which may report
-                // again from partial or empty data.
+                // A failure reported here is marked so the completion step reports nothing more.
+                m_parseFailed = true;
                 m_failedCallback?.Invoke(new ExceptionResponse(e.Message));
             }
         }
@@ -214,6 +215,11 @@ namespace GARTATRO.CadExchanger.Reader
             if (m_progressStatus.WasCanceled())
             {
                 m_canceledCallback?.Invoke();
+                return;
+            }
+
+            if (m_parseFailed)
+            {
                 return;
             }
 
@@ -452,10 +458,8 @@ namespace GARTATRO.CadExchanger.Reader
                 // Relative offset to the anchor of the text bounding box
                 var relativeOffset = (GetAnchor(text.Justification) * 2 - Vector2.one) * (size / 2);
 
-                // Relative offset for normal orientation
-                var offset = (Math.Abs(text.Rotation - 90) < 0.1f) || (Math.Abs(text.Rotation + 90) < 0.1f)
-                    ? new Vector3(relativeOffset.y, 0, relativeOffset.x)
-                    : new Vector3(relativeOffset.x, 0, relativeOffset.y);
+                // Relative offset turned with the text
+                var offset = Quaternion.Euler(90, text.Rotation, 0) * new Vector3(relativeOffset.x, relativeOffset.y, 0);
 
                 // Set the size of the container for rendering
                 if (p_tmpComponent.transform is RectTransform container)

@@ -89,6 +89,14 @@ namespace GARTATRO.CadExchanger.Reader
                     return;
                 }
 
+                if (p_args.Error != null)
+                {
+                    Log("Exception : [" + p_args.Error.Message + "] caught during model preparation, CreationFailed raise", LogType.Error);
+                    var cadExError = p_args.Error as cadex.Base_Exception;
+                    OnModelCreationFailed(cadExError != null ? ExceptionHandler.CreateResponse(cadExError) : new ExceptionResponse(p_args.Error.Message));
+                    return;
+                }
+
                 m_factory = new cadex.Unity_ObjectFactory();
                 m_factory.SetParameters(p_parameters);
 

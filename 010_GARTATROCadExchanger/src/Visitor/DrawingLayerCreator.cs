@@ -24,6 +24,7 @@ namespace GARTATRO.CadExchanger.Visitor
         private readonly List<DrawingTextData> m_texts;
         private Base_ProgressScope m_progressScope;
         private readonly float m_scaleFactor;
+        private int m_contourIndexStart;
 
         public Color CurrentLayerColor { get; set; }
 
@@ -99,6 +100,7 @@ namespace GARTATRO.CadExchanger.Visitor
             {
                 Color l_elementColor = GetElementColor(p_element);
                 SimpleMesh l_mesh = GetOrCreateColorMesh(l_elementColor);
+                m_contourIndexStart = l_mesh.Indices.Count;
 
                 ProcessCurveCollection(p_element.NumberOfCurves(), p_element.Curve, l_mesh);
                 
@@ -116,6 +118,7 @@ namespace GARTATRO.CadExchanger.Visitor
             {
                 Color l_elementColor = GetElementColor(p_element);
                 SimpleMesh l_mesh = GetOrCreateColorMesh(l_elementColor);
+                m_contourIndexStart = l_mesh.Indices.Count;
 
                 ProcessCurveCollection(p_element.NumberOfCurves(), p_element.Curve, l_mesh);
                 
@@ -210,20 +213,19 @@ namespace GARTATRO.CadExchanger.Visitor
         }
 
         /// <summary>
-        /// Adds a segment from the last index back to the first index of the mesh. Because the mesh
-        /// is shared per colour, "first" is the first vertex of that colour's mesh, not necessarily
-        /// of this contour.
+        /// Adds a segment from the last index back to the first index added for the current
+        /// contour. Because the mesh is shared per colour, "first" is taken from m_contourIndexStart.
         /// </summary>
         private void CloseContour(SimpleMesh p_mesh)
         {
             // With fewer than two vertices or indices there is no segment to close, so the mesh is
             // left unchanged.
-            if (p_mesh.Vertices.Count < 2 || p_mesh.Indices.Count < 2)
+            if (p_mesh.Vertices.Count < 2 || p_mesh.Indices.Count - m_contourIndexStart < 2)
             {
                 return;
             }
 
-                int l_firstIndex = p_mesh.Indices[0];
+                int l_firstIndex = p_mesh.Indices[m_contourIndexStart];
                 int l_lastIndex = p_mesh.Indices[p_mesh.Indices.Count - 1];
             
             if (l_firstIndex != l_lastIndex)

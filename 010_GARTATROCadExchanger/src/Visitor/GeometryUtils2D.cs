@@ -200,13 +200,14 @@ namespace GARTATRO.CadExchanger.Visitor
 
             // Создаём сегменты между пересечениями
             var l_segments = new List<(Vector2, Vector2)>();
-            for (int i = 0; i < l_intersections.Count - 1; i += 2)
+            for (int i = 0; i < l_intersections.Count - 1; i++)
             {
                 Vector2 segStart = l_intersections[i];
                 Vector2 segEnd = l_intersections[i + 1];
                 
                 // Пропускаем слишком маленькие сегменты
-                if (Vector2.Distance(segStart, segEnd) > EPSILON)
+                if (Vector2.Distance(segStart, segEnd) > EPSILON &&
+                    IsPointInPolygon((segStart + segEnd) * 0.5f, p_polygon))
                 {
                     l_segments.Add((segStart, segEnd));
                 }
@@ -283,7 +284,7 @@ namespace GARTATRO.CadExchanger.Visitor
                 });
 
                 // Создаём сегменты которые НЕ в "дыре"
-                for (int i = 0; i < l_intersections.Count - 1; i += 2)
+                for (int i = 0; i < l_intersections.Count - 1; i++)
                 {
                     Vector2 segStart = l_intersections[i];
                     Vector2 segEnd = l_intersections[i + 1];

@@ -246,9 +246,9 @@ namespace GARTATRO.Tools
                 if (s_currentlyOpenedDropDown != controlId)
                 {
                     s_currentlyOpenedDropDown = controlId;
-                    // The button rect is only stored during the Layout event, and the later area
+                    // The button rect is only stored outside the Layout event, and the later area
                     // position is taken from it.
-                    if(Event.current.type == EventType.Layout)
+                    if(Event.current.type != EventType.Layout)
                         s_currentlyOpenedDropDownRect = GUILayoutUtility.GetLastRect();
                 }
                 else

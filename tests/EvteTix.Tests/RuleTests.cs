@@ -132,5 +132,32 @@ namespace EvteTix.Tests
             Assert.Contains(l_nodes[1], l_group.Nodes);
             Assert.DoesNotContain(l_nodes[2], l_group.Nodes);
         }
+
+        [Fact]
+        public void Rigid_instancing_keeps_a_rotated_copy_in_place_under_non_uniform_scale()
+        {
+            Vector3[] l_tetra = { new Vector3(0, 0, 0), new Vector3(2, 0, 0), new Vector3(0.3f, 1, 0), new Vector3(0.5f, 0.4f, 1.5f) };
+            var l_rotation = Quaternion.CreateFromYawPitchRoll(0.7f, -0.3f, 1.1f);
+            GeoMesh Make(Func<Vector3, Vector3> f) =>
+                GeoMesh.FromArrays(l_tetra.Select(f).SelectMany(v => new[] { v.X, v.Y, v.Z }).ToArray(), new[] { 0, 2, 1, 0, 1, 3, 1, 2, 3, 0, 3, 2 });
+            Matrix4x4 Local(GeoNode n) => Matrix4x4.CreateScale(n.Scale) * Matrix4x4.CreateFromQuaternion(n.Rotation) * Matrix4x4.CreateTranslation(n.Translation);
+            Vector3[] World(GeoNode n, Matrix4x4 parent)
+            {
+                Matrix4x4 l_m = Local(n) * parent;
+                float[] p = n.Mesh?.Positions?.AsSpan().ToArray() ?? new float[0];
+                return Enumerable.Range(0, p.Length / 3).Select(i => Vector3.Transform(new Vector3(p[i * 3], p[i * 3 + 1], p[i * 3 + 2]), l_m))
+                    .Concat(n.Children.SelectMany(c => World(c, l_m))).ToArray();
+            }
+            var l_copy = new GeoNode { Mesh = Make(v => Vector3.Transform(v, l_rotation)), Scale = new Vector3(1, 2, 3), Translation = new Vector3(4, 0, 0) };
+            Vector3[] l_before = World(l_copy, Matrix4x4.Identity);
+
+            InstanceDetector.ApplyInstancing(InstanceDetector.DetectInstances(
+                new System.Collections.Generic.List<GeoNode> { new GeoNode { Mesh = Make(v => v) }, l_copy }, new InstanceDetectorOptions { UseRigidTransform = true }));
+
+            Vector3[] l_after = World(l_copy, Matrix4x4.Identity);
+            Assert.Equal(4, l_after.Length);
+            for (int i = 0; i < 4; i++)
+                Assert.True(Vector3.Distance(l_before[i], l_after[i]) < 1e-3f, $"{l_before[i]} moved to {l_after[i]}");
+        }
     }
 }

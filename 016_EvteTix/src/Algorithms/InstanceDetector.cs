@@ -212,8 +212,8 @@ namespace EvteTix.Algorithms
         /// Handles per-node transforms: when rigid-transform instancing maps a mesh
         /// onto its prototype with a different pose, the residual transform is
         /// combined with the node's local transform:
-        /// - Leaf nodes get the residual composed into their TRS.
-        /// - Bearer nodes (with children) get the mesh moved to a new child node
+        /// - Leaf nodes with uniform scale get the residual composed into their TRS.
+        /// - Other nodes (with children or non-uniform scale) get the mesh moved to a new child node
         ///   carrying the residual, preserving bearer transform semantics.
         /// </summary>
         /// <param name="result">Instancing result from <see cref="DetectInstances(IReadOnlyList{GeoNode})"/>.</param>
@@ -244,8 +244,10 @@ namespace EvteTix.Algorithms
                     }
 
                     // A node with children cannot absorb the residual, because changing its TRS
-                    // would move every descendant.
-                    if (l_node.Children.Count > 0)
+                    // would move every descendant; a node with non-uniform scale cannot absorb it
+                    // without shear.
+                    if (l_node.Children.Count > 0
+                        || l_node.Scale.X != l_node.Scale.Y || l_node.Scale.Y != l_node.Scale.Z)
                     {
                         // Bearer node: cannot change own transform without affecting
                         // descendants. Move mesh to a child node carrying the residual.
@@ -276,8 +278,8 @@ namespace EvteTix.Algorithms
                     // System.Numerics uses row vectors, so residual * old applies the residual
                     // first, in mesh space, and then the node's TRS.
                     Matrix4x4 l_new = l_residual * l_old;
-                    // Decompose keeps only scale, rotation and translation; any shear in l_new
-                    // cannot be represented and is lost.
+                    // Decompose keeps only scale, rotation and translation; with the node's
+                    // uniform scale l_new has no shear.
                     Matrix4x4.Decompose(l_new,
                         out Vector3 l_newSc, out Quaternion l_newRot, out Vector3 l_newTrans);
                     l_node.Scale = l_newSc;

@@ -65,6 +65,12 @@ namespace EvteTix.Tests
         }
 
         [Fact]
+        public void Nut_size_is_the_closest_of_overlapping_tolerance_bands()
+        {
+            Assert.Equal("7/16\"", HexagonNutSizes.MatchSize(16.67f)); // also inside "M10" at 17.0 +- 0.4
+        }
+
+        [Fact]
         public void Mass_properties_of_a_unit_cube()
         {
             SolidProperties l_props = SolidPropertiesComputer.Compute(Meshes.Cube(), 2.0);

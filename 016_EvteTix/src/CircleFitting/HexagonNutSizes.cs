@@ -3,8 +3,8 @@ using System;
 namespace EvteTix.CircleFitting
 {
     /// <summary>
-    /// Table lookup is first-match in declaration order, so where two entries' tolerance bands
-    /// overlap the earlier one wins; reordering entries changes results.
+    /// Table lookup picks the entry closest to the measurement among those whose tolerance band
+    /// contains it; only on an exact tie does the earlier entry in declaration order win.
     /// </summary>
     public static class HexagonNutSizes
     {
@@ -47,17 +47,22 @@ namespace EvteTix.CircleFitting
         /// <returns>Size name or null (e.g., "M6", "M12", "3/8\"").</returns>
         public static string? MatchSize(float acrossFlatsMM)
         {
-            // Linear scan returns the first size within tolerance rather than the closest, e.g.
-            // 16.6 matches "M10" (16.0 ± 0.4 is 15.6..16.4, so no) then "M10" at 17.0 before
-            // "7/16\"" at 16.67.
+            // Linear scan keeps the closest size within tolerance, e.g. 16.6 lies within both
+            // "M10" at 17.0 and "7/16\"" at 16.67, and "7/16\"" is chosen as the nearer.
+            string? best = null;
+            float bestDiff = float.MaxValue;
             foreach (var (name, expected, tolerance) in StandardSizes)
             {
-                if (Math.Abs(acrossFlatsMM - expected) <= tolerance)
-                    return name;
+                float diff = Math.Abs(acrossFlatsMM - expected);
+                if (diff <= tolerance && diff < bestDiff)
+                {
+                    best = name;
+                    bestDiff = diff;
+                }
             }
             // Null means no entry's band contains the value, including NaN input since every
             // comparison with NaN is false.
-            return null;
+            return best;
         }
     }
 }

@@ -78,6 +78,17 @@ namespace EvteTix.Tests
         }
 
         [Fact]
+        public void Plane_fit_of_an_elongated_tilted_loop_finds_its_normal()
+        {
+            Vector3 n = Vector3.Normalize(new Vector3(0, 0.3f, 1)), u = Vector3.Normalize(new Vector3(0, 1, -0.3f)), v = Vector3.Cross(n, u);
+            foreach (float l_aspect in new[] { 5f, 400f })
+            {
+                var l_loop = Enumerable.Range(0, 16).Select(i => u * l_aspect * (float)Math.Cos(i * Math.PI / 8) + v * (float)Math.Sin(i * Math.PI / 8)).ToList();
+                Assert.True(Math.Abs(Vector3.Dot(PlaneFitting.FitPlane(l_loop).Plane.Normal, n)) > 0.9999f, l_aspect.ToString());
+            }
+        }
+
+        [Fact]
         public void Mass_properties_do_not_depend_on_placement_and_reject_bad_input()
         {
             SolidProperties l_far = SolidPropertiesComputer.Compute(Meshes.Cube(100, -50, 7, 2), 8.0);

@@ -182,7 +182,7 @@ namespace EvteTix.CircleFitting
             // Average the covariance values
             xx /= n;
             // Dividing by n only scales the matrix; the eigenvectors and therefore the normal are
-            // unchanged, but the shift thresholds below depend on this scale.
+            // unchanged.
             yy /= n;
             zz /= n;
             xy /= n;
@@ -222,18 +222,22 @@ namespace EvteTix.CircleFitting
 
             // First, find an initial estimate of the smallest eigenvalue
             double trace = xx + yy + zz;
-            // The smallest diagonal entry is an upper bound on the smallest eigenvalue of a
-            // symmetric matrix, so half of it is a shift at or below the target.
-            double minDiagonal = Math.Min(Math.Min(xx, yy), zz);
+            // Scaling by the trace keeps the eigenvectors and makes the shift below and the
+            // solver's 1e-10 singularity check independent of the point set's size.
+            if (trace > 0) { xx /= trace; yy /= trace; zz /= trace; xy /= trace; xz /= trace; yz /= trace; trace = 1; }
+            // A negative shift lies below every eigenvalue of the positive semidefinite
+            // covariance matrix, so the smallest eigenvalue is always the one nearest the shift;
+            // it is kept tiny so that even an elongated set's small middle eigenvalue lies far
+            // from it.
             
-            double shift = minDiagonal * 0.5; // Use 1/2 of min diagonal as shift for inverse iteration
+            double shift = -trace * 1e-8; // Tiny negative shift (1e-8 of trace) for inverse iteration
 
-            // If shift is too small, use a different strategy
-            if (shift < 1e-10)
+            // If shift is too close to zero, use a different strategy
+            if (shift > -1e-10)
             {
-                // For an exactly planar axis-aligned loop the min diagonal is zero; a small
-                // fraction of the trace still gives a nonzero shift, e.g. trace 3.0 gives 0.003.
-                shift = trace * 0.001; // 0.1% of trace as fallback
+                // When all points coincide the trace is zero; a minimal negative shift keeps the
+                // shifted matrix nonsingular.
+                shift = -1e-10;
             }
 
             // Initialize with a non-zero starting vector

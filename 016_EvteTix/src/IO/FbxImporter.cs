@@ -231,8 +231,8 @@ public static class FbxImporter
 
         if (UfbxWrapper.TryGetBaseColor(l_materialPtr, out Vector3 color))
         {
-            // Opacity is read only when a base colour exists; if TryGetOpacity fails the alpha is
-            // the default float, 0.
+            // Opacity is read only when a base colour exists; if TryGetOpacity fails it gives 1,
+            // fully opaque.
             UfbxWrapper.TryGetOpacity(l_materialPtr, out float opacity);
             material.BaseColorFactor = new Vector4(color, opacity);
         }

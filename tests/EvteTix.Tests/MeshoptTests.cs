@@ -90,5 +90,23 @@ namespace EvteTix.Tests
 
             Assert.Throws<InvalidOperationException>(() => GlbImporter.Import(l_path));
         }
+
+        [Fact]
+        public void Meshopt_export_keeps_rgb_and_rgba_vertex_colours_of_two_meshes()
+        {
+            var l_root = new GeoNode { Name = "root" };
+            foreach (int l_arity in new[] { 3, 4 })
+            {
+                GeoMesh l_mesh = Meshes.Cube();
+                l_mesh.Colors0 = new GeoAttribute<float>(Enumerable.Range(0, l_mesh.VertexCount * l_arity).Select(i => (i % 7) / 7f).ToArray(), l_arity);
+                l_root.Children.Add(new GeoNode { Name = "c" + l_arity, Mesh = l_mesh });
+            }
+            string l_path = Path.Combine(m_dir, "colours.glb");
+            GlbExporter.Export(l_root, l_path, new GlbExportOptions { MeshoptCompression = true });
+
+            GeoNode l_back = Assert.Single(GlbImporter.Import(l_path));
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(l_root.Children[i].Mesh!.Colors0!.AsSpan().ToArray(), l_back.Children[i].Mesh!.Colors0!.AsSpan().ToArray());
+        }
     }
 }

@@ -559,23 +559,30 @@ public static class GlbExporter
         {
             var staging = rawBuffer[colorOff .. (colorOff + colorSize)];
             int compSz = 0;
-            // The first primitive that has colors sets the stride for the whole color stream, so
-            // this assumes every primitive uses the same color arity.
+            bool mixedColorArity = false;
+            // The first primitive that has colors sets the stride for the whole color stream; if
+            // later primitives use another arity, the stream is encoded as single 4-byte floats.
             foreach (var meshInfo in infos)
             {
                 foreach (var prim in meshInfo)
-                    if (prim.Color0Count > 0) { compSz = prim.Color0ComponentCount * 4; break; }
-                if (compSz > 0) break;
+                    if (prim.Color0Count > 0)
+                    {
+                        int primSz = prim.Color0ComponentCount * 4;
+                        if (compSz == 0) compSz = primSz;
+                        else if (primSz != compSz) mixedColorArity = true;
+                    }
             }
 
             // If no primitive reports colors, no compressed color view is made and colorBvIdx
             // stays -1.
             if (compSz > 0)
             {
-                var compColor = MeshEncoder.EncodeVertexBufferLevel(staging, totalColorCount, compSz, level);
+                int colorStride = mixedColorArity ? 4 : compSz;
+                int colorCount  = mixedColorArity ? colorSize / 4 : totalColorCount;
+                var compColor = MeshEncoder.EncodeVertexBufferLevel(staging, colorCount, colorStride, level);
                 int off       = WriteAligned(ms, compColor);
-                colorBvIdx    = AddMeshoptBufferView(model, colorSize, compSz, 34962, off, compColor.Length, totalColorCount,
-                                                     "ATTRIBUTES", ref fallbackCursor);
+                colorBvIdx    = AddMeshoptBufferView(model, colorSize, mixedColorArity ? 0 : compSz, 34962, off, compColor.Length, colorCount,
+                                                     "ATTRIBUTES", ref fallbackCursor, extByteStride: colorStride);
             }
         }
 

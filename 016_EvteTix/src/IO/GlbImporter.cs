@@ -492,7 +492,7 @@ namespace EvteTix.IO
                     cache[cacheKey] = decompData;
                 }
 
-                int avail = info.AccessorByteOffset / 4;
+                int avail = info.AccessorByteOffset / info.Stride;
                 if (avail < 0 || (long)avail + (long)indexCount > decompData.Length)
                     throw new InvalidOperationException(
                         $"Meshopt decompressed index count too small: need {avail + (int)indexCount} " +

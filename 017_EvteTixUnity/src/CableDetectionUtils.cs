@@ -96,6 +96,16 @@ namespace EvteTix.Unity
 
                             // Create visualization: line mesh
                             CreateLineRendererVisualization(result, p_root);
+                            if (result.Polyline.Count >= 2)
+                            {
+                                // The polyline is in the mesh's local space, so the line takes the
+                                // mesh transform relative to the root.
+                                Transform vizTransform = p_root.transform.GetChild(p_root.transform.childCount - 1);
+                                Matrix4x4 meshToRoot = p_root.transform.worldToLocalMatrix * meshFilter.transform.localToWorldMatrix;
+                                vizTransform.localPosition = meshToRoot.GetColumn(3);
+                                vizTransform.localRotation = meshToRoot.rotation;
+                                vizTransform.localScale = meshToRoot.lossyScale;
+                            }
 
 
                             return true;
@@ -117,7 +127,7 @@ namespace EvteTix.Unity
 
         /// <summary>
         /// Builds a line-topology mesh from the polyline and parents it to the root with an
-        /// identity local transform, so the points are treated as local to the root.
+        /// identity local transform, which the caller replaces with the mesh's.
         /// </summary>
         private static void CreateLineRendererVisualization(MedialAxisResult p_result, GameObject p_parent)
         {

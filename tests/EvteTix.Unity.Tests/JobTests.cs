@@ -261,6 +261,21 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
+        public void Cable_centreline_of_a_moved_child_lies_on_the_child_tube()
+        {
+            var l_root = new GameObject("root");
+            GameObject l_cable = Scenes.WithMesh("cable", Scenes.Tube(0.5f, 10f, 24, 40), Scenes.Standard(Color.gray), l_root.transform);
+            l_cable.transform.localPosition = new Vector3(3, 0, 0);
+            l_cable.transform.localRotation = Quaternion.Euler(0, 90, 0);
+
+            Assert.True(CableDetectionUtils.DetectCableAndVisualize(l_root));
+
+            Transform l_axis = l_root.transform.Find("root_Cable_Medial_Axis");
+            Assert.All(l_axis.GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => l_cable.transform.InverseTransformPoint(l_axis.TransformPoint(v))),
+                v => Assert.True(new Vector2(v.x, v.y).magnitude < 0.05f, v.ToString()));
+        }
+
+        [Fact]
         public void Slicing_a_moved_cube_gives_one_closed_square_of_lines()
         {
             GameObject l_go = Scenes.WithMesh("cube", Scenes.Cube(), Scenes.Standard(Color.gray));

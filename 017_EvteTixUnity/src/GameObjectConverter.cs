@@ -57,8 +57,7 @@ namespace EvteTix.Unity
             List<string> diagnostics = new List<string>();
             ValidateGameObjectHierarchy(allGameObjects, diagnostics);
 
-            // Every finding from validation counts as an error, including a mesh without a
-            // renderer, so the whole conversion is refused.
+            // Every finding from validation counts as an error, so the whole conversion is refused.
             if (diagnostics.Count > 0)
             {
                 throw new ConversionException($"GameObject hierarchy '{p_root.name}' has validation errors", diagnostics);
@@ -183,7 +182,7 @@ namespace EvteTix.Unity
 
                 if (meshFilter != null && meshRenderer == null)
                 {
-                    p_diagnostics.Add($"GameObject '{go.name}' has MeshFilter but no MeshRenderer (mesh will be converted but not rendered in editor)");
+                    UnityEngine.Debug.LogWarning($"[EvteTix] GameObject '{go.name}' has MeshFilter but no MeshRenderer (mesh will be converted but not rendered in editor)");
                 }
 
                 if (meshRenderer != null && meshFilter == null)
@@ -233,19 +232,25 @@ namespace EvteTix.Unity
             {
                 // Assign a material to each primitive based on the GameObject's
                 // sub‑mesh materials.
+                // Skipped submeshes (empty or not triangles) have no primitive, so materials are
+                // matched by submesh index.
+                Mesh l_mesh = p_gameObject.GetComponent<MeshFilter>().sharedMesh;
                 GeoMaterial[] perSubmeshMaterials =
-                    GetGeoMaterialsPerSubmesh(p_gameObject, geoMesh.Primitives.Count, p_materialMap);
-                // Both bounds are checked because a renderer may have fewer or more materials than
-                // the mesh has primitives; primitives beyond the material count keep their default
-                // material.
-                for (int i = 0; i < geoMesh.Primitives.Count && i < perSubmeshMaterials.Length; i++)
+                    GetGeoMaterialsPerSubmesh(p_gameObject, l_mesh.subMeshCount, p_materialMap);
+                // A renderer may have fewer or more materials than the mesh has submeshes;
+                // primitives beyond the material count keep their default material.
+                int l_primitive = 0;
+                for (int i = 0; i < l_mesh.subMeshCount && l_primitive < geoMesh.Primitives.Count; i++)
                 {
+                    if (l_mesh.GetTopology(i) != MeshTopology.Triangles || l_mesh.GetIndexCount(i) == 0)
+                        continue;
                     // Slots whose material was missing or failed to convert stay null and leave
                     // the primitive's material unchanged.
-                    if (perSubmeshMaterials[i] != null)
+                    if (i < perSubmeshMaterials.Length && perSubmeshMaterials[i] != null)
                     {
-                        geoMesh.Primitives[i].Material = perSubmeshMaterials[i];
+                        geoMesh.Primitives[l_primitive].Material = perSubmeshMaterials[i];
                     }
+                    l_primitive++;
                 }
 
                 node.Mesh = geoMesh;
@@ -263,18 +268,18 @@ namespace EvteTix.Unity
 
         /// <summary>
         /// Gathers all <see cref="GeoMaterial"/> objects for the sub‑mesh slots of a
-        /// GameObject's <see cref="MeshRenderer"/>, in the same order as the sub‑mesh
-        /// primitives. Each converted material is also registered in <paramref name="p_materialMap"/>
+        /// GameObject's <see cref="MeshRenderer"/>, indexed by sub‑mesh rather than by
+        /// primitive. Each converted material is also registered in <paramref name="p_materialMap"/>
         /// for the round‑trip Editor export path.
         /// </summary>
         /// <param name="p_gameObject">The GameObject that owns the MeshRenderer.</param>
-        /// <param name="p_submeshCount">The number of converted primitives/submeshes.</param>
+        /// <param name="p_submeshCount">The number of submeshes of the mesh.</param>
         /// <param name="p_materialMap">
         /// The Dictionary to register each converted <see cref="GeoMaterial"/> into.  May be null,
         /// in which case the map is simply not updated.
         /// </param>
         /// <returns>
-        /// An array of <see cref="GeoMaterial"/> matching the primitive indices, or an empty array
+        /// An array of <see cref="GeoMaterial"/> matching the submesh indices, or an empty array
         /// if the GameObject has no MeshRenderer.
         /// </returns>
         private static GeoMaterial[] GetGeoMaterialsPerSubmesh(GameObject p_gameObject, int p_submeshCount, Dictionary<GeoMaterial, Material>? p_materialMap)
@@ -286,8 +291,8 @@ namespace EvteTix.Unity
             }
 
             Material[] unityMaterials = meshRenderer.sharedMaterials;
-            // Extra renderer materials beyond the primitive count are ignored, for example 3
-            // materials on 2 primitives gives an array of 2.
+            // Extra renderer materials beyond the submesh count are ignored, for example 3
+            // materials on 2 submeshes gives an array of 2.
             int count = Math.Min(p_submeshCount, unityMaterials.Length);
             GeoMaterial[] result = new GeoMaterial[count];
 

@@ -272,7 +272,8 @@ namespace EvteTix.Unity
                 // it.
                 for (int i = 0; i < l_mesh.subMeshCount; i++)
                 {
-                    l_meshData.SubMeshIndices[i] = l_mesh.GetIndices(i);
+                    // Only triangle submeshes can be converted; others are captured empty and skipped.
+                    l_meshData.SubMeshIndices[i] = l_mesh.GetTopology(i) == MeshTopology.Triangles ? l_mesh.GetIndices(i) : Array.Empty<int>();
                 }
                 l_captured.MeshData = l_meshData;
             }
@@ -348,7 +349,7 @@ namespace EvteTix.Unity
 
             if (l_hasMesh && !l_hasMaterial)
             {
-                p_errors.Add($"GameObject '{p_captured.Name}' has MeshFilter but no MeshRenderer (mesh will be converted but not rendered in editor)");
+                Debug.LogWarning($"[EvteTix] GameObject '{p_captured.Name}' has MeshFilter but no MeshRenderer (mesh will be converted but not rendered in editor)");
             }
 
             if (!l_hasMesh && l_hasMaterial)
@@ -402,14 +403,19 @@ namespace EvteTix.Unity
                 if (geoMesh != null && geoMesh.Primitives.Count > 0)
                 {
                     GeoMaterial[] perSubmeshMaterials =
-                        GetMaterialsForSubmeshes(p_captured, geoMesh.Primitives.Count, p_materialMap);
+                        GetMaterialsForSubmeshes(p_captured, p_captured.MeshData.SubMeshCount, p_materialMap);
                     // Primitives beyond the available materials keep their default material.
-                    for (int i = 0; i < geoMesh.Primitives.Count && i < perSubmeshMaterials.Length; i++)
+                    int l_primitive = 0;
+                    for (int i = 0; i < p_captured.MeshData.SubMeshCount && l_primitive < geoMesh.Primitives.Count; i++)
                     {
-                        if (perSubmeshMaterials[i] != null)
+                        int[] l_subIndices = p_captured.MeshData.SubMeshIndices[i];
+                        if (l_subIndices == null || l_subIndices.Length == 0)
+                            continue;
+                        if (i < perSubmeshMaterials.Length && perSubmeshMaterials[i] != null)
                         {
-                            geoMesh.Primitives[i].Material = perSubmeshMaterials[i];
+                            geoMesh.Primitives[l_primitive].Material = perSubmeshMaterials[i];
                         }
+                        l_primitive++;
                     }
                     node.Mesh = geoMesh;
                 }
@@ -447,7 +453,7 @@ namespace EvteTix.Unity
             var l_geoMesh = new GeoMesh();
 
             // Empty submeshes are skipped, so primitive indices no longer line up with submesh
-            // indices once one is skipped, and materials are matched by primitive position.
+            // indices once one is skipped; the caller maps materials back by submesh index.
             for (int i = 0; i < p_data.SubMeshCount; i++)
             {
                 int[] l_subIndices = p_data.SubMeshIndices[i];
@@ -480,7 +486,7 @@ namespace EvteTix.Unity
             if (p_captured.Materials == null)
                 return Array.Empty<GeoMaterial>();
 
-            // Extra material slots beyond the primitive count are dropped.
+            // Extra material slots beyond the submesh count are dropped.
             int l_count = Math.Min(p_submeshCount, p_captured.Materials.Length);
             GeoMaterial[] l_result = new GeoMaterial[l_count];
 

@@ -22,20 +22,24 @@ namespace EvteTix.Unity.Tests
         public void Dispose() => Directory.Delete(m_dir, true);
 
         [Fact]
-        public void Conversion_refuses_meshes_without_renderer_and_renderers_without_material()
+        public void Conversion_takes_meshes_without_renderer_and_refuses_renderers_without_material()
         {
             var l_root = new GameObject("root");
             new GameObject("bare").AddComponent<MeshFilter>().sharedMesh = Scenes.Cube();
             GameObject.Find("bare").transform.SetParent(l_root.transform, false);
             Scenes.WithMesh("nomat", Scenes.Cube(), null, l_root.transform);
+            new GameObject("nofilter").AddComponent<MeshRenderer>().transform.SetParent(l_root.transform, false);
 
+            // A mesh without a renderer is only a warning: it is converted.
             var l_err = Assert.Throws<ConversionException>(() => GameObjectConverter.GameObjectToGeoNode(l_root));
-            Assert.Contains(l_err.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
+            Assert.DoesNotContain(l_err.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
             Assert.Contains(l_err.Diagnostics, d => d.Contains("'nomat' has MeshRenderer but no material"));
+            Assert.NotNull(GameObjectConverter.GameObjectToGeoNode(l_root.transform.Find("bare").gameObject).Mesh);
 
             // The async converter checks on the caller's thread, before any task starts.
             var l_async = Assert.IsType<ConversionException>(Record.Exception(() => { GameObjectConverterAsync.GameObjectToGeoNodeAsync(l_root); }));
-            Assert.Contains(l_async.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
+            Assert.DoesNotContain(l_async.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
+            Assert.Contains(l_async.Diagnostics, d => d.Contains("'nofilter' has MeshRenderer but no MeshFilter"));
         }
 
         [Fact]

@@ -66,9 +66,9 @@ namespace EvteTix.Unity
         /// </summary>
         private static RenderPipelineType GetActivePipeline()
         {
-            // Only the default pipeline asset in GraphicsSettings is examined here. With no asset
-            // assigned, the built-in pipeline is assumed.
-            var activeRenderPipeline = GraphicsSettings.defaultRenderPipeline;
+            // The current pipeline asset is examined, which prefers the quality level's asset over
+            // the default one. With no asset assigned, the built-in pipeline is assumed.
+            var activeRenderPipeline = GraphicsSettings.currentRenderPipeline;
 
             if (activeRenderPipeline == null)
                 return RenderPipelineType.BuiltIn;
@@ -554,9 +554,10 @@ namespace EvteTix.Unity
 
                 case GeoAlphaMode.AlphaCutoff:
                     // In the Standard shader, _Mode 0 means opaque, 1 means cutout and 2 means
-                    // fade. Only the float and tag are set here, with no blend-state keywords.
+                    // fade. Clipping is switched on through the alpha-test keyword.
                     p_material.SetFloat("_Mode", 1f);
                     p_material.SetFloat("_Cutoff", p_geoMaterial.AlphaCutoff);
+                    p_material.EnableKeyword("_ALPHATEST_ON");
                     p_material.SetOverrideTag("RenderType", "TransparentCutout");
                     // 2450 is Unity's AlphaTest queue, which sits between opaque geometry at 2000
                     // and transparent geometry at 3000.
@@ -565,6 +566,10 @@ namespace EvteTix.Unity
 
                 case GeoAlphaMode.Blend:
                     p_material.SetFloat("_Mode", 2f);
+                    p_material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+                    p_material.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
+                    p_material.SetFloat("_ZWrite", 0f);
+                    p_material.EnableKeyword("_ALPHABLEND_ON");
                     p_material.SetOverrideTag("RenderType", "Transparent");
                     p_material.renderQueue = 3000;
                     break;
@@ -597,6 +602,9 @@ namespace EvteTix.Unity
 
                 case GeoAlphaMode.Blend:
                     p_material.SetFloat("_Surface", 1f);
+                    p_material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+                    p_material.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
+                    p_material.SetFloat("_ZWrite", 0f);
                     p_material.SetOverrideTag("RenderType", "Transparent");
                     p_material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                     p_material.renderQueue = 3000;

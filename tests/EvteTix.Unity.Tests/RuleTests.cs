@@ -124,6 +124,16 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
+        public void Blend_and_cutoff_materials_get_their_blend_state()
+        {
+            Material l_blend = MaterialConverter.GeoMaterialToUnityMaterial(new GeoMaterial { Name = "b", AlphaMode = GeoAlphaMode.Blend });
+            Assert.Equal((float)BlendMode.SrcAlpha, l_blend.GetFloat("_SrcBlend"));
+            Assert.Equal((float)BlendMode.OneMinusSrcAlpha, l_blend.GetFloat("_DstBlend"));
+            Assert.True(l_blend.IsKeywordEnabled("_ALPHABLEND_ON"));
+            Assert.True(MaterialConverter.GeoMaterialToUnityMaterial(new GeoMaterial { Name = "c", AlphaMode = GeoAlphaMode.AlphaCutoff }).IsKeywordEnabled("_ALPHATEST_ON"));
+        }
+
+        [Fact]
         public void Context_adds_extensions_and_joint_frames_and_skips_joints_without_definition()
         {
             GameObject l_arm = Scenes.WithMesh("arm", Scenes.Cube(), Scenes.Standard(Color.gray));

@@ -5,5 +5,7 @@ namespace UnityEngine.Rendering
     public static partial class GraphicsSettings
     {
         public static RenderPipelineAsset defaultRenderPipeline { get => renderPipelineAsset; set => renderPipelineAsset = value; }
+        // No quality levels are stood in for, so the current asset is the default one.
+        public static RenderPipelineAsset currentRenderPipeline => defaultRenderPipeline;
     }
 }

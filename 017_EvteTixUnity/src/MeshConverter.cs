@@ -153,6 +153,17 @@ namespace EvteTix.Unity
             string p_meshName
         )
         {
+            // Only triangle submeshes can be represented as GeoPrimitive indices; others are logged
+            // and dropped like empty submeshes.
+            MeshTopology l_topology = p_unityMesh.GetTopology(p_submeshIndex);
+            if (l_topology != MeshTopology.Triangles)
+            {
+                UnityEngine.Debug.LogWarning(
+                    $"[EvteTix] Mesh '{p_meshName}' submesh {p_submeshIndex} has {l_topology} topology; only triangles can be converted, skipping submesh."
+                );
+                return null;
+            }
+
             // Get indices for this submesh
             int[] l_indices = p_unityMesh.GetIndices(p_submeshIndex);
             // An empty submesh is logged and dropped rather than thrown, so one empty submesh does

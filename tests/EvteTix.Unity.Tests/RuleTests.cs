@@ -43,6 +43,24 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
+        public void Materials_stay_with_their_submesh_when_empty_or_line_submeshes_are_skipped()
+        {
+            var l_mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up, Vector3.forward } };
+            l_mesh.subMeshCount = 4;
+            l_mesh.SetTriangles(new[] { 0, 1, 2 }, 0);
+            l_mesh.SetIndices(new[] { 0, 3 }, MeshTopology.Lines, 2);
+            l_mesh.SetTriangles(new[] { 0, 2, 3 }, 3);
+            GameObject l_go = Scenes.WithMesh("parts", l_mesh, null);
+            l_go.GetComponent<MeshRenderer>().sharedMaterials = new[] { Color.red, Color.green, Color.yellow, Color.blue }.Select(c => Scenes.Standard(c)).ToArray();
+            var l_expected = new[] { new System.Numerics.Vector4(1, 0, 0, 1), new System.Numerics.Vector4(0, 0, 1, 1) };
+
+            GeoNode l_node = GameObjectConverter.GameObjectToGeoNode(l_go);
+            Assert.Equal(l_expected, l_node.Mesh!.Primitives.Select(p => p.Material!.BaseColorFactor));
+            GeoNode l_async = GameObjectConverterAsync.GameObjectToGeoNodeAsync(l_go).GetAwaiter().GetResult();
+            Assert.Equal(l_expected, l_async.Mesh!.Primitives.Select(p => p.Material!.BaseColorFactor));
+        }
+
+        [Fact]
         public void Submeshes_become_compact_primitives_and_uvs_flip_both_ways()
         {
             var l_mesh = new Mesh();

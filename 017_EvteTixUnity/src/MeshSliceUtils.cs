@@ -67,7 +67,7 @@ namespace EvteTix.Unity
             // Transform world-space plane to local (mesh) space by hand:
             // plane surface: dot(n_w, x_w) + d_w = 0.
             // Local surface: dot(n_l, x_l) + d_l = 0.
-            // Invariants: n_l = worldToLocal.transformDirection(n_w).normalized,p_l = worldToLocal.transformPoint(p_w)
+            // Invariants: n_l = (transpose(localToWorld) * n_w).normalized,p_l = worldToLocal.transformPoint(p_w)
             // Since d = -dot(n, p): d_l = -dot(n_l, p_l)
             Plane3D l_localPlane = TransformWorldPlaneToLocal(p_worldPlane, p_sourceMeshFilter.transform);
 
@@ -124,7 +124,7 @@ namespace EvteTix.Unity
 
             // Re-normalised because a scaled transform changes the direction's length; the offset
             // below depends on a unit normal.
-            Vector3 l_ln = p_meshTransform.InverseTransformDirection(l_wn).normalized;
+            Vector3 l_ln = p_meshTransform.localToWorldMatrix.transpose.MultiplyVector(l_wn).normalized;
             Vector3 l_lp = p_meshTransform.InverseTransformPoint(l_wp);
 
             float l_offset = -Vector3.Dot(l_ln, l_lp);

@@ -293,5 +293,18 @@ namespace EvteTix.Unity.Tests
             foreach (int i in l_slice.GetIndices(0)) l_degree[i]++;
             Assert.All(l_degree, d => Assert.Equal(2, d));
         }
+
+        [Fact]
+        public void Slicing_a_stretched_cube_with_a_tilted_plane_cuts_along_that_plane()
+        {
+            GameObject l_go = Scenes.WithMesh("cube", Scenes.Cube(), Scenes.Standard(Color.gray));
+            l_go.transform.localScale = new Vector3(1, 4, 1);
+            var l_plane = new Plane(new Vector3(0, 1, 1).normalized, Vector3.zero);
+
+            Mesh l_slice = MeshSliceUtils.SliceMesh(l_go.GetComponent<MeshFilter>(), l_plane);
+
+            Assert.True(l_slice.vertexCount >= 4);
+            Assert.All(l_slice.vertices, v => Assert.True(Mathf.Abs(Vector3.Dot(l_plane.normal, l_go.transform.TransformPoint(v)) + l_plane.distance) < 1e-4f, v.ToString()));
+        }
     }
 }

@@ -1540,7 +1540,10 @@ namespace RalmeTor.Studio
                     if (metadata.HasMetadata(BasicKeyword.StepActionScenarioId.ToString()))
                     {
                         int init = (int)metadata.GetMetadata(BasicKeyword.StepActionScenarioId.ToString());
-                        metadata.AddMetadata(scenarioIndexes[init], BasicKeyword.StepActionScenarioId.ToString());
+                        if (scenarioIndexes.TryGetValue(init, out int mappedInit))
+                        {
+                            metadata.AddMetadata(mappedInit, BasicKeyword.StepActionScenarioId.ToString());
+                        }
                     }
                     AddMetadata(target, metadata);
                 }
@@ -1563,7 +1566,7 @@ namespace RalmeTor.Studio
                 }
                 target = new GameObject();
                 target.transform.parent = finalParent.transform;
-                SetName(target.transform, shortName);
+                SetName(target.transform, shortName ?? fullname.Split('/').Last());
                 localPosition.ToTransformLocal(target.transform);
                 data.AddMetadata(target.name, BasicKeyword.InstanceName.ToString());
                 data.AddMetadata(GetFullName(target.transform), BasicKeyword.InstanceFullName.ToString());
@@ -1916,10 +1919,10 @@ namespace RalmeTor.Studio
                         int depId = (int)target.data.values[i].value;
                         // Dependencies are resolved only among steps of the same scenario, matched
                         // on StepId and StepScenarioId.
-                        Assembly.XdeAsbStep dep = FindStep(depId, scenarioId).GetComponent<Assembly.XdeAsbStep>();
+                        Assembly.XdeAsbStep dep = FindStep(depId, scenarioId)?.GetComponent<Assembly.XdeAsbStep>();
                         // Guards against the same dependency being added twice when a
                         // MandatoryStepId repeats or metadata is applied again.
-                        if (!step.dependencies.Contains(dep))
+                        if (dep != null && !step.dependencies.Contains(dep))
                         {
                             step.dependencies.Add(dep);
                         }
@@ -2022,7 +2025,7 @@ namespace RalmeTor.Studio
                     if (target.data.HasMetadata(BasicKeyword.StepActionScenarioId.ToString()))
                     {
                         int id = (int)target.data.GetMetadata(BasicKeyword.StepActionScenarioId.ToString());
-                        action.scenario = FindScenario(id).GetComponent<Assembly.XdeAsbScenario>();
+                        action.scenario = FindScenario(id)?.GetComponent<Assembly.XdeAsbScenario>();
                     }
                     break;
                 default:
@@ -2968,14 +2971,25 @@ namespace RalmeTor.Studio
         private static void WriteUnbasicMetadataToXml(string prefix, StringWriter sw, ref Metadata.MetadataSet data)
         {
             Metadata.MetadataSet userMetadata = data.GetUnbasicMetadata();
+            List<string> writtenLists = new List<string>();
             for (int i = 0; i < userMetadata.values.Count; i++)
             {
+                string keyword = userMetadata.values[i].keyword;
+                if (!IsMetadataUnique(keyword))
+                {
+                    if (!writtenLists.Contains(keyword))
+                    {
+                        writtenLists.Add(keyword);
+                        WriteMetadataListToXml(prefix, sw, ref data, keyword);
+                    }
+                    continue;
+                }
                 WriteMetadataToXml(prefix, sw, ref data, userMetadata.values[i].keyword);
             }
         }
         private static string StringToXml(string prefix, string s, string paramName)
         {
-            return prefix + "<" + paramName + ">" + s + "</" + paramName + ">";
+            return prefix + "<" + paramName + ">" + System.Security.SecurityElement.Escape(s) + "</" + paramName + ">";
         }
         private static string Vector3ToXml(string prefix, Vector3 v, string paramName)
         {

@@ -46,6 +46,7 @@ namespace RalmeTor.Studio
         public float Progress { get; private set; }
 
         private Thread importingThread;
+        private Process encoderProcess;
         private string pclDbPath;
         private Camera viewCamera;
         private STATE state = STATE.IDLE;
@@ -191,6 +192,7 @@ namespace RalmeTor.Studio
                 pclToDBProcess.StartInfo.Arguments = "-i \"" + path + "\" -o \"" + pclDbPath + "\" -b -v";
                 pclToDBProcess.StartInfo.Arguments += licenceArgs;
                 pclToDBProcess.Start();
+                encoderProcess = pclToDBProcess;
 
                 // The encoder is awaited off the main thread; Update notices when this thread ends
                 // and then loads the database on the main thread.
@@ -250,11 +252,20 @@ namespace RalmeTor.Studio
 
         public void CancelImport()
         {
-            // The file is deleted only when cancelling while the database is being built;
-            // cancelling in other states only resets the state and raises the event.
-            if (state == STATE.CREATING_DATABASE && importingThread != null)
+            // The encoder is stopped and the file deleted only when cancelling while the encoder
+            // runs; cancelling in other states only resets the state and raises the event.
+            if ((state == STATE.PREPARING_CREATION || state == STATE.PROCESSING_FILE || state == STATE.CREATING_DATABASE) && importingThread != null)
             {
+                try
+                {
+                    if (!encoderProcess.HasExited)
+                        encoderProcess.Kill();
+                    encoderProcess.WaitForExit();
+                }
+                catch (InvalidOperationException) { }
+                catch (System.ComponentModel.Win32Exception) { }
                 importingThread.Abort();
+                importingThread.Join();
                 if (System.IO.File.Exists(pclDbPath))
                     System.IO.File.Delete(pclDbPath);
             }
@@ -269,14 +280,18 @@ namespace RalmeTor.Studio
         /// </summary>
         void Update()
         {
-            if (state == STATE.CREATING_DATABASE)
+            if (state == STATE.PREPARING_CREATION || state == STATE.PROCESSING_FILE || state == STATE.CREATING_DATABASE)
             {
                 // A cancel that is processed first changes the state to IDLE, so a database the
                 // user cancelled is not loaded here.
-                if (importingThread == null || !importingThread.IsAlive)
+                if (importingThread != null && !importingThread.IsAlive)
                 {
                     importingThread.Join();
-                    ImportPclDatabase(pclDbPath);
+                    encoderProcess.WaitForExit();
+                    if (state == STATE.CREATING_DATABASE && encoderProcess.ExitCode == 0 && System.IO.File.Exists(pclDbPath))
+                        ImportPclDatabase(pclDbPath);
+                    else
+                        ImportPclCanceled?.Invoke("Point Cloud database creation failed");
                     pclDbPath = "";
                     state = STATE.IDLE;
                 }

@@ -250,7 +250,7 @@ namespace RalmeTor.Studio {
                         // by the fixed frame size. For example, 10000 bytes left with a frameSize
                         // of 400 gives 25 frames. A partly written last frame is dropped by the
                         // truncation.
-                        infos.numFrames = (int)(Mathf.Max(0f, (float)(fileSize - offset)) / header.frameSize);
+                        infos.numFrames = (int)(Math.Max(0L, fileSize - offset) / (long)header.frameSize);
                     }
                 }
                 if (recomputeHeader) {

@@ -358,6 +358,13 @@ namespace RalmeTor.Studio
 
         void OnDestroy()
         {
+            if (isSerializing)
+            {
+                serializingFile.Close();
+                isSerializing = false;
+                SceneSerializer.ReleaseBatchBuffer();
+                SceneProcessor.UpdateReplayHeader(recordPath);
+            }
             StopCurrentOperation();
         }
 

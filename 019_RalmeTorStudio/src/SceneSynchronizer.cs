@@ -136,8 +136,9 @@ namespace RalmeTor.Studio
 
             SavingStarted += MasterSynchronizationStarted;
             // The scene is saved before anything is sent, so the batches go out only once saving
-            // has ended and sceneSynchronizingData holds the saved bytes.
-            SavingEnded += async (bool v) => await MasterSynchronizationEnded();
+            // has ended and sceneSynchronizingData holds the saved bytes. A failed save can end
+            // before its result is stored, and sends nothing.
+            SavingEnded += async (bool v) => { if (v) await MasterSynchronizationEnded(); };
             // On a client, loading the received bytes ends in PostLoadingEnded, and that is what
             // sends the completion report back to the master.
             PostLoadingEnded += ClientSynchronizationEnded;
@@ -441,6 +442,8 @@ namespace RalmeTor.Studio
                 return;
 
             // Ensure all idles.
+            isWaitingForClients = false;
+            isWaitingForMaster = false;
             StopCurrentOperation();
 
             // Query all others to stop.
@@ -450,6 +453,8 @@ namespace RalmeTor.Studio
         [XdeRPC]
         private void RPCStopCurrentOperation()
         {
+            isWaitingForClients = false;
+            isWaitingForMaster = false;
             StopCurrentOperation();
         }
 

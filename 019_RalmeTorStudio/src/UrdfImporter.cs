@@ -532,9 +532,9 @@ namespace RalmeTor.Studio {
             joint.originPos = parentDisplacement.inverse * axisReferentialDisplacement * KinematicsManager.GetPartAxisCenter(part);
             joint.damping = KinematicsManager.GetPartAxisDampingValue(part);
             joint.friction = KinematicsManager.GetPartAxisFrictionValue(part);
-            // Mirrors the import: hinge limits go from degrees to radians, while mapped rotation
-            // parts keep their values as stored.
-            if (type == KinematicsManager.PartType.HINGE)
+            // Mirrors the import: limits of parts written as revolute go from degrees to radians,
+            // while other parts keep their values as stored.
+            if (joint.type == 3)
             {
                 joint.lower = Mathf.Deg2Rad * KinematicsManager.GetPartAxisMinValue(part);
                 joint.upper = Mathf.Deg2Rad * KinematicsManager.GetPartAxisMaxValue(part);
@@ -654,7 +654,8 @@ namespace RalmeTor.Studio {
                     }
                     else
                     {
-                        outFile.WriteLine("      <mimic joint=\"" + urdfJointsToExport[i].mimicJoint.name + "\" multiplier=\"" + FloatToString(urdfJointsToExport[i].mimicMultiplier) + "\" offset=\"" + FloatToString(urdfJointsToExport[i].mimicOffset) + "\"/>");
+                        int mimicIndex = urdfJointsToExport.FindIndex(j => j.child == urdfJointsToExport[i].mimicJoint);
+                        outFile.WriteLine("      <mimic joint=\"" + (mimicIndex < 0 ? "" : "Joint" + (mimicIndex + 1).ToString()) + "\" multiplier=\"" + FloatToString(urdfJointsToExport[i].mimicMultiplier) + "\" offset=\"" + FloatToString(urdfJointsToExport[i].mimicOffset) + "\"/>");
                     }
                     // Speed is never set on export, so it is written as 0.
                     outFile.WriteLine("      <speed value=\"" + FloatToString(urdfJointsToExport[i].speed) + "\"/>");

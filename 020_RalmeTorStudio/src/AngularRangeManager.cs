@@ -52,10 +52,10 @@ namespace RalmeTor.Studio
             angularIndicatorImage = go.AddComponent<Image>();
             angularIndicatorImage.sprite = Resources.Load<Sprite>("angularRange");
             angularIndicatorImage.type = Image.Type.Filled;
-            // The 180-degree radial fill starts at the left and runs counter-clockwise, so a fill
+            // The 360-degree radial fill starts at the left and runs counter-clockwise, so a fill
             // of 1 covers the full range from -180 to 180.
-            angularIndicatorImage.fillMethod = Image.FillMethod.Radial180;
-            angularIndicatorImage.fillOrigin = (int)Image.Origin180.Left;
+            angularIndicatorImage.fillMethod = Image.FillMethod.Radial360;
+            angularIndicatorImage.fillOrigin = (int)Image.Origin360.Left;
             angularIndicatorImage.fillClockwise = false;
 
             go = new GameObject("AngularScale1");

@@ -112,9 +112,9 @@ namespace RalmeTor.Studio
         {
             if (0 <= failAndRetryId && failAndRetryId < failAndRetries.Count)
             {
-                // Unlike Set, this does not check manipulatedParts for null before reading its
+                // Like Set, this checks manipulatedParts for null before reading its
                 // length.
-                if (0 <= partId && partId < failAndRetries[failAndRetryId].manipulatedParts.Length)
+                if (failAndRetries[failAndRetryId].manipulatedParts != null && 0 <= partId && partId < failAndRetries[failAndRetryId].manipulatedParts.Length)
                 {
                     return failAndRetries[failAndRetryId].manipulatedParts[partId];
                 }
@@ -133,8 +133,8 @@ namespace RalmeTor.Studio
         {
             if (0 <= failAndRetryId && failAndRetryId < failAndRetries.Count)
             {
-                // Same as GetManipulatedPart, doNotTouchBodies is read without a null check.
-                if (0 <= bodyId && bodyId < failAndRetries[failAndRetryId].doNotTouchBodies.Length)
+                // Same as GetManipulatedPart, doNotTouchBodies is checked for null before it is read.
+                if (failAndRetries[failAndRetryId].doNotTouchBodies != null && 0 <= bodyId && bodyId < failAndRetries[failAndRetryId].doNotTouchBodies.Length)
                 {
                     return failAndRetries[failAndRetryId].doNotTouchBodies[bodyId];
                 }

@@ -562,8 +562,8 @@ namespace RalmeTor.Studio
         {
             MeshFilter mf = go.GetComponent<MeshFilter>();
             // Only triangle meshes with no existing XdeMeshCollider get one. Submesh 0 decides the
-            // topology, and the shared mesh is assumed non-null when a MeshFilter exists.
-            if (go.GetComponent<XdeMeshCollider>() == null && mf != null && mf.sharedMesh.GetTopology(0) == MeshTopology.Triangles)
+            // topology; a MeshFilter with no mesh gets none.
+            if (go.GetComponent<XdeMeshCollider>() == null && mf != null && mf.sharedMesh != null && mf.sharedMesh.GetTopology(0) == MeshTopology.Triangles)
             {
                 // A mesh with no vertices gets only a warning and no collider.
                 if (mf.sharedMesh.vertexCount == 0)
@@ -1197,14 +1197,14 @@ namespace RalmeTor.Studio
                 if (parent != null)
                 {
                     // The stored center is a point in the parent's frame, so the full displacement
-                    // is applied, not just the rotation. The parent's lossy scale is then applied
-                    // per axis.
-                    center = Displacement.FromTransformWorld(target).inverse * Displacement.FromTransformWorld(parent) * center;
-                    // For example, a stored x of 0.5 under a parent with lossyScale.x 2 reports as
-                    // 1.0 in the target frame.
+                    // is applied, not just the rotation. The parent's lossy scale is applied
+                    // per axis first.
+                    // For example, a stored x of 0.5 under a parent with lossyScale.x 2 becomes
+                    // 1.0 before the frame change.
                     center = new Vector3(center.x * parent.lossyScale.x,
                         center.y * parent.lossyScale.y,
                         center.z * parent.lossyScale.z);
+                    center = Displacement.FromTransformWorld(target).inverse * Displacement.FromTransformWorld(parent) * center;
                 }
                 else
                 {

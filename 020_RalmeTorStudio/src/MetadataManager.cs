@@ -1569,7 +1569,10 @@ namespace RalmeTor.Studio
                     if (step.HasMetadata(BasicKeyword.StepActionScenarioId.ToString()))
                     {
                         int targetStepId = (int)step.GetMetadata(BasicKeyword.StepActionScenarioId.ToString());
-                        step.AddMetadata(scenariosToStepsId[targetStepId], BasicKeyword.StepActionScenarioId.ToString());
+                        if (scenariosToStepsId.TryGetValue(targetStepId, out int mappedStepId))
+                        {
+                            step.AddMetadata(mappedStepId, BasicKeyword.StepActionScenarioId.ToString());
+                        }
                     }
 
                     AddMetadata(targetStep, step);
@@ -1598,7 +1601,7 @@ namespace RalmeTor.Studio
 
                 target = new GameObject();
                 target.transform.parent = parent.transform;
-                SetName(target.transform, shortName);
+                SetName(target.transform, shortName ?? fullname.Split('/').Last());
                 // The stored pose is applied in the parent's local frame.
                 localPosition.ToTransformLocal(target.transform);
                 data.AddMetadata(target.name, BasicKeyword.InstanceName.ToString());
@@ -1950,8 +1953,8 @@ namespace RalmeTor.Studio
                         int stepId = (int)target.data.values[i].value;
                         // Dependencies are resolved only within the same scenario, and duplicates
                         // are ignored.
-                        XdeAsbStep dependency = FindStep(stepId, scenarioId).GetComponent<XdeAsbStep>();
-                        if (!step.dependencies.Contains(dependency))
+                        XdeAsbStep dependency = FindStep(stepId, scenarioId)?.GetComponent<XdeAsbStep>();
+                        if (dependency != null && !step.dependencies.Contains(dependency))
                         {
                             step.dependencies.Add(dependency);
                         }
@@ -2047,7 +2050,7 @@ namespace RalmeTor.Studio
                         int targetId = (int)target.data.GetMetadata(BasicKeyword.StepActionScenarioId.ToString());
                         // The action's scenario is found by the remapped scene id written in
                         // GenerateMetadata.
-                        action.scenario = FindScenario(targetId).GetComponent<XdeAsbScenario>();
+                        action.scenario = FindScenario(targetId)?.GetComponent<XdeAsbScenario>();
                     }
                     break;
                 default:
@@ -2512,7 +2515,7 @@ namespace RalmeTor.Studio
                 var parts2 = GameObject.Find((string)GetMetadata(intpoints[i], BasicKeyword.InterestPointParent.ToString()));
                 // The parent is resolved by its stored full path. Interest points whose parent is
                 // not a part under this root are dropped.
-                if (partNamesToId.ContainsKey(parts2))
+                if (parts2 != null && partNamesToId.ContainsKey(parts2))
                 {
                     var id = partNamesToId[parts2];
                     sceneMetadata.parts[id].intpoints.Add(GetMetadata(intpoints[i]));
@@ -2980,8 +2983,7 @@ namespace RalmeTor.Studio
                     sw.Write(Matrix3sToXml(prefix, (Matrix3s)data.GetMetadata(keyword), keyword));
                     break;
                 default:
-                    // Scalars are written from their stored string form with no XML escaping, so
-                    // the text must not contain '<' or '&'.
+                    // Scalars are written from their stored string form, escaped for XML.
                     sw.WriteLine(StringToXml(prefix, data.GetMetadataValue(keyword), keyword));
                     break;
             }
@@ -3029,11 +3031,10 @@ namespace RalmeTor.Studio
             // Only non-basic keywords are written here; basic ones are placed explicitly in their
             // sections by ToString.
             var unbasic = data.GetUnbasicMetadata().values;
-            foreach (var item in unbasic)
+            foreach (var keyword in unbasic.Select(item => item.keyword).Distinct())
             {
-                // A keyword listed in the non-basic set is written through the single-value path,
-                // so only one value per keyword reaches the file.
-                WriteMetadataToXml(prefix, sw, ref data, item.keyword);
+                // Each non-basic keyword is written once, with all of its values.
+                WriteMetadataListToXml(prefix, sw, ref data, keyword);
             }
         }
 
@@ -3041,7 +3042,7 @@ namespace RalmeTor.Studio
         {
             // The element name is the keyword itself, so a custom keyword must be a valid XML name
             // for the file to load again.
-            string output = prefix + "<" + paramName + ">" + s + "</" + paramName + ">";
+            string output = prefix + "<" + paramName + ">" + System.Security.SecurityElement.Escape(s) + "</" + paramName + ">";
             return output;
         }
 

@@ -203,6 +203,24 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
         }
 
+        // A scenario named with an ampersand (AssemblyPreparationPopup's name field) is exported as well-formed XML
+        [Fact]
+        public void MetadataExportOfAScenarioNamedWithAnAmpersandReadsBack()
+        {
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
+            Click(preparation, "Scenario/ScenarioNone/AddButton");
+            Type(preparation, "Scenario/ScenarioValid/ScenarioName", "Pick & place");
+            Click(preparation, "CloseButton");
+            var metadata = Find<MetadataManager>();
+            var popup = Open<MetadataLoaderPopup>("MainMenu");
+            metadata.xmlFile = Path.Combine(Dir, "cell.xml"); // the dialog's answer
+            Click(popup, "ScenePanel/ExtractButton");
+            Click(popup, "FilePanel/ExportButton");
+
+            Assert.Contains("Pick & place", System.Xml.Linq.XDocument.Load(metadata.xmlFile).Descendants("InstanceName").Select(e => e.Value));
+        }
+
         // MetadataPopup shows each value as text and sends the edited text back
         // (OnSetMetadataValue -> MetadataManager.SetTargetMetadataValue): an inertia matrix comes back unchanged.
         [Fact]

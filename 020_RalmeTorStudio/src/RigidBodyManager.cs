@@ -269,14 +269,20 @@ namespace RalmeTor.Studio
 
         public static async Task ComputeDynamicParametersAsync(Transform target)
         {
-            // A concurrent call is dropped rather than awaited. The flag is reset only on normal
-            // completion, so an exception leaves it set and blocks later computations.
+            // A concurrent call is dropped rather than awaited. The flag is reset when the
+            // computation ends, whether it completes normally or throws.
             if (!IsPartValid(target, out XdeRigidBody body) || computing)
                 return;
 
             computing = true;
-            await body.ComputeDynamicParametersAsync();
-            computing = false;
+            try
+            {
+                await body.ComputeDynamicParametersAsync();
+            }
+            finally
+            {
+                computing = false;
+            }
         }
 
         public static async Task GenerateMeshPersistenceFileAsync(Transform target, string folder)
@@ -285,8 +291,14 @@ namespace RalmeTor.Studio
                 return;
 
             computing = true;
-            await body.GenerateCompositePersistenceFileAsync();
-            computing = false;
+            try
+            {
+                await body.GenerateCompositePersistenceFileAsync();
+            }
+            finally
+            {
+                computing = false;
+            }
         }
 
         public static void RemoveMeshPersistenceFile(Transform target, string folder)

@@ -75,12 +75,14 @@ namespace RalmeTor.Studio
                 for (int i = 0; i < targets.Count; i++)
                 {
                     bool collide = false;
+                    Collider targetCollider = targets[i].GetComponent<Collider> ();
+                    if (targetCollider == null) continue;
                     for (int k = 0; k < safetyAreaColliders.Length; k++)
                     {
                         // Compares world-space bounding boxes, not exact shapes, so a target can
-                        // count as inside while only near a corner. Every target needs a Collider
-                        // on its own object, or this throws.
-                        if (targets[i].GetComponent<Collider> ().bounds.Intersects (safetyAreaColliders[k].bounds))
+                        // count as inside while only near a corner. A target without a Collider on
+                        // its own object is skipped.
+                        if (targetCollider.bounds.Intersects (safetyAreaColliders[k].bounds))
                         {
                             collide = true;
                             break;

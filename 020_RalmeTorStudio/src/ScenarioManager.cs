@@ -419,13 +419,15 @@ namespace RalmeTor.Studio
             MeshRenderer[] renderers = cloneObj.GetComponentsInChildren<MeshRenderer>();
             for (int i = 0; i < renderers.Length; i++)
             {
-                // The sharedMaterials getter returns a copied array, so the inner loop does not
-                // change the renderer. Only sharedMaterial takes effect.
+                // The sharedMaterials getter returns a copied array, so the copy is filled and
+                // assigned back to the renderer.
                 renderers[i].sharedMaterial = ghostMaterial;
-                for (int j = 0; j < renderers[i].sharedMaterials.Length; j++)
+                Material[] ghostMaterials = renderers[i].sharedMaterials;
+                for (int j = 0; j < ghostMaterials.Length; j++)
                 {
-                    renderers[i].sharedMaterials[j] = ghostMaterial;
+                    ghostMaterials[j] = ghostMaterial;
                 }
+                renderers[i].sharedMaterials = ghostMaterials;
             }
 
             // add the keypoint

@@ -473,6 +473,11 @@ namespace RalmeTor.Studio {
 		/// Raises the destroy event.
 		/// </summary>
 		void OnDestroy () {
+			if (isSerializing) {
+				serializingFile.Close ();
+				isSerializing = false;
+				SceneProcessor.UpdateReplayHeader(recordPath);
+			}
 			StopCurrentOperation ();
 		}
 	

@@ -538,6 +538,7 @@ namespace RalmeTor.Studio
             {
                 return false;
             }
+            isSaving = true;
 
             header.serializationMode = SerializerMode;
 
@@ -552,7 +553,16 @@ namespace RalmeTor.Studio
                 SceneProcessor.SceneInfos infos = new SceneProcessor.SceneInfos();
                 // Metadata already stored in the target file is kept by reading it back before the
                 // file is overwritten; if the file cannot be read the metadata stays empty.
-                bool checked_ = await SceneProcessor.GetSceneInfosFromFileAsync(scenePath, infos, false);
+                bool checked_;
+                try
+                {
+                    checked_ = await SceneProcessor.GetSceneInfosFromFileAsync(scenePath, infos, false);
+                }
+                catch (Exception)
+                {
+                    isSaving = false;
+                    throw;
+                }
                 if (checked_)
                 {
                     header.metadata = infos.metadata;
@@ -574,6 +584,7 @@ namespace RalmeTor.Studio
                 sb.Append("Something went wrong in the serialization process: cannot estimate size.").Append("\n");
                 sb.Append(e.Message);
                 Debug.LogError(sb.ToString());
+                isSaving = false;
                 SavingEnded?.Invoke(false);
                 return false;
             }
@@ -588,6 +599,7 @@ namespace RalmeTor.Studio
                 Debug.LogError("SceneSerializer serialization: minBufferSize is too big " + minBufferSize);
                 // This throws instead of returning false, so the caller's task faults and
                 // SavingEnded is never raised for this case.
+                isSaving = false;
                 throw new OutOfMemoryException("SceneSerializer serialization: minBufferSize is too big.");
             }
             if (minBufferSize > batchBuffer.Length)
@@ -863,7 +875,7 @@ namespace RalmeTor.Studio
 
                 // Versions are matched with exact float equality, which works because the version
                 // was written and read back as the same float; a file with any other version below
-                // 8 matches no branch and leaves isLoading set without starting a coroutine.
+                // 8 is reported as unknown and the load is stopped.
                 if (version == 4.0f)
                 {
                     DeserializeV4(buffer, scenePart);
@@ -895,6 +907,11 @@ namespace RalmeTor.Studio
                 else if (version == 7.3f)
                 {
                     DeserializeV7(buffer, scenePart, 3);
+                }
+                else
+                {
+                    Debug.Log("Scene serializer: unknown version");
+                    StopLoadScene(false);
                 }
             }
             else if(version == 8.0f) // deserialize from multiple memory buffers
@@ -1166,15 +1183,27 @@ namespace RalmeTor.Studio
             while (next)
             {
                 batchSize = serializer.SerializingBatchSize;
-                if (serializeInFile)
+                try
                 {
-                    serializingFile.Write(batchBuffer, 0, batchSize);
+                    if (serializeInFile)
+                    {
+                        serializingFile.Write(batchBuffer, 0, batchSize);
+                    }
+                    else
+                    {
+                        byte[] batch = new byte[batchSize];
+                        Array.Copy(batchBuffer, 0, batch, 0, batchSize);
+                        serializingData.Add(batch);
+                    }
                 }
-                else
+                catch (Exception e)
                 {
-                    byte[] batch = new byte[batchSize];
-                    Array.Copy(batchBuffer, 0, batch, 0, batchSize);
-                    serializingData.Add(batch);
+                    StringBuilder sb = new StringBuilder();
+                    sb.Append("Something went wrong in the serialization process: components writing.").Append("\n");
+                    sb.Append(e.Message);
+                    Debug.LogError(sb.ToString());
+                    StopSaveScene(false);
+                    yield break;
                 }
                 {
                     serializingOffset = startSerializingOffset + serializer.SerializingOffset;
@@ -1200,15 +1229,27 @@ namespace RalmeTor.Studio
             }
             // write remaining batch
             batchSize = serializer.SerializingBatchSize;
-            if (serializeInFile)
+            try
             {
-                serializingFile.Write(batchBuffer, 0, batchSize);
+                if (serializeInFile)
+                {
+                    serializingFile.Write(batchBuffer, 0, batchSize);
+                }
+                else
+                {
+                    byte[] batch = new byte[batchSize];
+                    Array.Copy(batchBuffer, 0, batch, 0, batchSize);
+                    serializingData.Add(batch);
+                }
             }
-            else
+            catch (Exception e)
             {
-                byte[] batch = new byte[batchSize];
-                Array.Copy(batchBuffer, 0, batch, 0, batchSize);
-                serializingData.Add(batch);
+                StringBuilder sb = new StringBuilder();
+                sb.Append("Something went wrong in the serialization process: components writing.").Append("\n");
+                sb.Append(e.Message);
+                Debug.LogError(sb.ToString());
+                StopSaveScene(false);
+                yield break;
             }
             serializingOffset = startSerializingOffset + serializer.SerializingOffset;
             yield return null;

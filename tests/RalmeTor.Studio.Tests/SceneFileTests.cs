@@ -118,5 +118,23 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(new[] { false }, loaded);
             Assert.NotNull(objects.sceneObjects.transform.Find("Cube"));
         }
+
+        // A scene of a version older than those the Studio reads (3): its load is refused and ends, so the scene saves after
+        [Fact]
+        public void ASceneOfAnUnreadOldVersionIsRefusedAndTheSceneSavesAfter()
+        {
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), new byte[] { 3, 0, 0, 0, 0, 0, 0, 0 }); // version 3
+            Start(Mode.PREPARATION);
+            Primitive(PrimitiveType.Cube);
+            var loaded = new System.Collections.Generic.List<bool>();
+            Find<SceneLoader>().LoadingEnded += ok => loaded.Add(ok);
+            var popup = Open<SceneLoaderPopup>("MainMenu");
+
+            Load(popup, Path.Combine(Dir, "old.xbf"));
+
+            Assert.Equal(new[] { false }, loaded);
+            Click(popup, "CloseButton");
+            Save(Path.Combine(Dir, "scene.xbf"));
+        }
     }
 }

@@ -74,8 +74,9 @@ namespace RalmeTor.Studio {
 
             SavingStarted += MasterSynchronizationStarted;
             // The saved batches only exist once saving has ended, so sending starts here rather
-            // than in RPCSynchronizeMaster.
-            SavingEnded += async (bool v) => { await MasterSynchronizationEnded(); };
+            // than in RPCSynchronizeMaster. A failed save can end before its result is stored, and
+            // sends nothing.
+            SavingEnded += async (bool v) => { if (v) { await MasterSynchronizationEnded(); } };
             // A peer reports to the primary only after its own load has finished, so the primary's
             // count matches finished rebuilds.
             PostLoadingEnded += ClientSynchronizationEnded;
@@ -307,6 +308,8 @@ namespace RalmeTor.Studio {
         private void RPCAbortSynchronization()
         {
             if (!xdeClientConfig.desc.isPrimary) { return; }
+            isWaitingForClients = false;
+            isWaitingForMaster = false;
             StopCurrentOperation();
             xdeIdentity.CallRPC("RPCStopCurrentOperation", XdeRPCMode.OTHERS);
         }
@@ -314,6 +317,8 @@ namespace RalmeTor.Studio {
         [XdeRPC]
         private void RPCStopCurrentOperation()
         {
+            isWaitingForClients = false;
+            isWaitingForMaster = false;
             StopCurrentOperation();
         }
 

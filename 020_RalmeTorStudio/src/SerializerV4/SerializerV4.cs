@@ -347,6 +347,8 @@ namespace RalmeTor.Studio.SerializerV4
             }
 
             // Fill
+            if (verts.Length > 65535)
+                mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.vertices = verts;
             mesh.normals = normals;
             mesh.colors32 = colors;
@@ -698,12 +700,13 @@ namespace RalmeTor.Studio.SerializerV4
             string contactMaterial = rb.contactMaterial != null ? rb.contactMaterial.name : "";
             size += xde_string.size(ref contactMaterial);
 
-            int cgSize = rb.collisionGroups.Count;
+            int cgSize = rb.collisionGroups.FindAll(g => g != null).Count;
             size += xde_int.size(ref cgSize);
 
             var cRules = Object.FindObjectOfType<Core.XdeScene>().GetComponent<Core.Collision.XdeCollisionRuleSet>();
             for (int i = 0; i < rb.collisionGroups.Count; ++i)
             {
+                if (rb.collisionGroups[i] == null) continue;
                 int id = -1;
                 size += xde_int.size(ref id);
                 int cgrpId = cRules.rules[0].GetGroupIndex(rb.collisionGroups[i]);
@@ -726,12 +729,13 @@ namespace RalmeTor.Studio.SerializerV4
             string contactMaterial = rb.contactMaterial != null ? rb.contactMaterial.name : "";
             offset += xde_string.serialize(dest, contactMaterial, offset);
 
-            int cgSize = rb.collisionGroups.Count;
+            int cgSize = rb.collisionGroups.FindAll(g => g != null).Count;
             offset += xde_int.serialize(dest, cgSize, offset);
 
             var cRules = Object.FindObjectOfType<Core.XdeScene>().GetComponent<Core.Collision.XdeCollisionRuleSet>();
             for (int i = 0; i < rb.collisionGroups.Count; ++i)
             {
+                if (rb.collisionGroups[i] == null) continue;
                 int id = -1;
                 offset += xde_int.serialize(dest, id, offset);
                 int cgrpId = cRules.rules[0].GetGroupIndex(rb.collisionGroups[i]);

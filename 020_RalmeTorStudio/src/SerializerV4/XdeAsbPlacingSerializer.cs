@@ -28,8 +28,8 @@ namespace RalmeTor.Studio.SerializerV4
 
                 for (int i = 0; i < numberKeypoints; i++)
                 {
-                    // Every entry is dereferenced, so a null keypoint in the list throws here.
-                    int keypoint_id = placing.keypoints[i].gameObject.GetInstanceID();
+                    // A null keypoint in the list is written as -1.
+                    int keypoint_id = placing.keypoints[i] != null ? placing.keypoints[i].gameObject.GetInstanceID() : -1;
                     size += xde_int.size(ref keypoint_id);
                 }
 
@@ -39,7 +39,7 @@ namespace RalmeTor.Studio.SerializerV4
                 for (int i = 0; i < numberParts; i++)
                 {
                     // Interest points are stored as the old game object IDs of their parts.
-                    int part_id = placing.interestPoints[i].gameObject.GetInstanceID();
+                    int part_id = placing.interestPoints[i] != null ? placing.interestPoints[i].gameObject.GetInstanceID() : -1;
                     size += xde_int.size(ref part_id);
                 }
 
@@ -61,7 +61,7 @@ namespace RalmeTor.Studio.SerializerV4
 
                 for (int i = 0; i < numberKeypoints; i++)
                 {
-                    offset += xde_int.serialize(dest, placing.keypoints[i].gameObject.GetInstanceID(), offset);
+                    offset += xde_int.serialize(dest, placing.keypoints[i] != null ? placing.keypoints[i].gameObject.GetInstanceID() : -1, offset);
                 }
 
                 int numberParts = placing.interestPoints.Count;
@@ -69,7 +69,7 @@ namespace RalmeTor.Studio.SerializerV4
 
                 for (int i = 0; i < numberParts; i++)
                 {
-                    offset += xde_int.serialize(dest, placing.interestPoints[i].gameObject.GetInstanceID(), offset);
+                    offset += xde_int.serialize(dest, placing.interestPoints[i] != null ? placing.interestPoints[i].gameObject.GetInstanceID() : -1, offset);
                 }
             }
 

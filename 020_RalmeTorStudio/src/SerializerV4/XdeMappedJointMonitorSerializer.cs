@@ -23,6 +23,12 @@ namespace RalmeTor.Studio.SerializerV4
                 size += xde_int.size(ref target_id);
             }
 
+            // version 0.4.58
+            {
+                bool dummy = false;
+                size += xde_bool.size(ref dummy);
+            }
+
             return size;
         }
         public override int Serialize(byte[] dest, XdeMappedJointMonitor mapped_monitor, int offset)
@@ -34,6 +40,11 @@ namespace RalmeTor.Studio.SerializerV4
                 // The ID written is this session's instance ID; on load it is resolved through
                 // SceneSerializer.oldUidToNewGO.
                 offset += xde_int.serialize(dest, mapped_monitor.targetJoint.gameObject.GetInstanceID(), offset);
+            }
+
+            // version 0.4.58
+            {
+                offset += xde_bool.serialize(dest, false, offset);
             }
 
             return offset - startOffset;

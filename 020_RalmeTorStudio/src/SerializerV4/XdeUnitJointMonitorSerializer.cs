@@ -7,8 +7,8 @@ using RalmeTor.Studio.SerializerV8;
 namespace RalmeTor.Studio.SerializerV4
 {
     /// <summary>
-    /// Saves only the id of the target joint; targetJoint must be set before Size or Serialize is
-    /// called.
+    /// Saves the id of the target joint and a placeholder bool; targetJoint must be set before Size
+    /// or Serialize is called.
     /// </summary>
     public class XdeUnitJointMonitorSerializer : ComponentSerializer<XdeUnitJointMonitor>
     {
@@ -18,6 +18,7 @@ namespace RalmeTor.Studio.SerializerV4
 
             int targetJoint = joint_monitor.targetJoint.gameObject.GetInstanceID();
             n += xde_types.xde_int.size(targetJoint);
+            n += xde_types.xde_bool.size(false);
 
             return n;
         }
@@ -27,6 +28,7 @@ namespace RalmeTor.Studio.SerializerV4
 
             int targetJoint = joint_monitor.targetJoint.gameObject.GetInstanceID();
             offset += xde_types.xde_int.serialize(dest, targetJoint, offset);
+            offset += xde_types.xde_bool.serialize(dest, false, offset);
 
             return offset - bufferOffset;
         }
@@ -44,8 +46,8 @@ namespace RalmeTor.Studio.SerializerV4
             {
                 Debug.Log("There was a missing target reference when deserializing XdeUnitJointMonitor " + joint_monitor.name);
             }
-            // Reads one more bool after the target id that Size and Serialize never produce, so
-            // buffers written by Serialize are one bool short of what this method consumes.
+            // Reads one more bool after the target id, matching the placeholder bool that Size
+            // and Serialize write.
             bool false_data = false;
             // The value read is thrown away; only the offset advance has any effect.
             offset += xde_types.xde_bool.deserialize(src, ref false_data, offset);

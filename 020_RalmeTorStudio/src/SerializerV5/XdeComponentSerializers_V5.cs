@@ -42,6 +42,8 @@ namespace RalmeTor.Studio.SerializerV5
             // targetJoint must be set here, since its GameObject is read without a null check.
             int targetId = mapped_monitor.targetJoint.gameObject.GetInstanceID();
             size += xde_int.size(ref targetId);
+            bool value = false;
+            size += xde_bool.size(ref value);
 
             return size;
         }
@@ -51,13 +53,14 @@ namespace RalmeTor.Studio.SerializerV5
             int start = offset;
 
             offset += xde_int.serialize(dest, mapped_monitor.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_bool.serialize(dest, false, offset);
 
             return offset - start;
         }
         
         /// <summary>
-        /// Reads one int and then one bool, so the input holds one field more than Serialize
-        /// writes; the bool is read only to move the offset past it.
+        /// Reads one int and then one bool, the placeholder bool Serialize writes as false; the
+        /// bool is read only to move the offset past it.
         /// </summary>
         public override int Deserialize(byte[] src, XdeMappedJointMonitor mapped_monitor, int offset)
         {
@@ -544,7 +547,7 @@ namespace RalmeTor.Studio.SerializerV5
                     size += xde_int.size(ref keyCount);
                     for (int i = 0; i < keyCount; ++i)
                     {
-                        int keyUID = placing.keypoints[i].gameObject.GetInstanceID();
+                        int keyUID = (placing.keypoints[i] != null ? placing.keypoints[i].gameObject.GetInstanceID() : -1);
                         size += xde_int.size(ref keyUID);
                     }
 
@@ -552,7 +555,7 @@ namespace RalmeTor.Studio.SerializerV5
                     size += xde_int.size(ref interestCount);
                     for (int i = 0; i < interestCount; ++i)
                     {
-                        int interestUID = placing.interestPoints[i].gameObject.GetInstanceID();
+                        int interestUID = (placing.interestPoints[i] != null ? placing.interestPoints[i].gameObject.GetInstanceID() : -1);
                         size += xde_int.size(ref interestUID);
                     }
                     
@@ -603,14 +606,14 @@ namespace RalmeTor.Studio.SerializerV5
                     offset += xde_int.serialize(dest, keyCount, offset);
                     for (int i = 0; i < keyCount; ++i)
                     {
-                        offset += xde_int.serialize(dest, placing.keypoints[i].gameObject.GetInstanceID(), offset);
+                        offset += xde_int.serialize(dest, (placing.keypoints[i] != null ? placing.keypoints[i].gameObject.GetInstanceID() : -1), offset);
                     }
 
                     int interestCount = placing.interestPoints.Count;
                     offset += xde_int.serialize(dest, interestCount, offset);
                     for (int i = 0; i < interestCount; ++i)
                     {
-                        offset += xde_int.serialize(dest, placing.interestPoints[i].gameObject.GetInstanceID(), offset);
+                        offset += xde_int.serialize(dest, (placing.interestPoints[i] != null ? placing.interestPoints[i].gameObject.GetInstanceID() : -1), offset);
                     }
                     
                     break;
@@ -818,8 +821,8 @@ namespace RalmeTor.Studio.SerializerV5
                     }
 
                     // Every step in a row depends on all steps of the row before it; a missing
-                    // step is null, so adding its dependencies throws.
-                    if (i > 0)
+                    // step is null, so it gets no dependencies.
+                    if (i > 0 && row[j] != null)
                     {
                         for (int k = 0; k < steps[i - 1].Count; ++k)
                         {

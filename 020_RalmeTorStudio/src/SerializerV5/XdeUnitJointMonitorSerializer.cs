@@ -8,7 +8,7 @@ using xde;
 namespace RalmeTor.Studio.SerializerV5
 {
     /// <summary>
-    /// Stores only the target joint, as the instance ID of its GameObject.
+    /// Stores the target joint, as the instance ID of its GameObject, and a placeholder bool.
     /// </summary>
     public class XdeUnitJointMonitorSerializer : ComponentSerializer<XdeUnitJointMonitor>
     {
@@ -19,6 +19,8 @@ namespace RalmeTor.Studio.SerializerV5
             // targetJoint must be assigned, because no sentinel is written for an empty target.
             int joint = joint_monitor.targetJoint.gameObject.GetInstanceID();
             s += xde_int.size(ref joint);
+            bool isRotational = false;
+            s += xde_bool.size(ref isRotational);
                                 
             return s;
         }
@@ -28,6 +30,7 @@ namespace RalmeTor.Studio.SerializerV5
             var start = offset;
 
             offset += xde_int.serialize(dest, joint_monitor.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_bool.serialize(dest, false, offset);
             
             return offset - start;
         }

@@ -185,9 +185,6 @@ namespace RalmeTor.Studio.SerializerV6
 
             int objRefId = 0;
             offset += xde_types.xde_int.deserialize(src, ref objRefId, offset);
-            if (SceneSerializer.oldUidToNewGO.ContainsKey(objRefId) == false)
-                return offset - initOffset;
-            GameObject go = SceneSerializer.oldUidToNewGO[objRefId];
 
             int compId = 0;
             offset += xde_types.xde_int.deserialize(src, ref compId, offset);
@@ -197,6 +194,9 @@ namespace RalmeTor.Studio.SerializerV6
             // The content length lets an unregistered component's configuration be skipped without
             // knowing its layout.
             offset += xde_types.xde_int.deserialize(src, ref contentLength, offset);
+            if (SceneSerializer.oldUidToNewGO.ContainsKey(objRefId) == false)
+                return offset - initOffset + contentLength;
+            GameObject go = SceneSerializer.oldUidToNewGO[objRefId];
 
             // Test the serializer
             if (serializers.ContainsKey(compId))

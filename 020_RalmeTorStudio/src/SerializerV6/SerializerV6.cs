@@ -612,14 +612,14 @@ namespace RalmeTor.Studio.SerializerV6 {
         static int version = 0;
 
         /// <summary>
-        /// Must count the same fields Serialize writes. The target joint id is taken from
-        /// targetJoint with no null check, unlike the other references in this file.
+        /// Must count the same fields Serialize writes. A missing target joint is stored as -1,
+        /// like the other references in this file.
         /// </summary>
         public override int Size(RalmeTor.Core.XdeUnitJointPDController jpdc) {
             int size = 0;
             size += xde_types.xde_int.size(ref version);
 
-            int jointID = jpdc.targetJoint.gameObject.GetInstanceID();
+            int jointID = (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1);
             size += xde_types.xde_int.size(ref jointID);
 
             // The mode enum is counted and written as an int.
@@ -646,7 +646,7 @@ namespace RalmeTor.Studio.SerializerV6 {
             offset += xde_types.xde_int.serialize(dest, version, offset);
 
 
-            offset += xde_types.xde_int.serialize(dest, jpdc.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_types.xde_int.serialize(dest, (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1), offset);
             offset += xde_types.xde_int.serialize(dest, (int)jpdc.mode, offset);
 
             offset += xde_types.xde_double.serialize(dest, jpdc.desiredPosition, offset);

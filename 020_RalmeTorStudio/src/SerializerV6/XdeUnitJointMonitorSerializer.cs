@@ -10,7 +10,7 @@ namespace RalmeTor.Studio.SerializerV6
 
 /// <summary>
 /// Writes a joint monitor as a version number followed by the instance ID of its target joint's
-/// GameObject; reading relinks that ID through SceneSerializer.oldUidToNewGO.
+/// GameObject and a placeholder bool; reading relinks that ID through SceneSerializer.oldUidToNewGO.
 /// </summary>
 public class XdeUnitJointMonitorSerializer : SerializerV8.ComponentSerializer<XdeUnitJointMonitor>
 {    static int version = 0;
@@ -24,6 +24,8 @@ public class XdeUnitJointMonitorSerializer : SerializerV8.ComponentSerializer<Xd
          // of every following object in the buffer shift.
          int id = joint_monitor.targetJoint.gameObject.GetInstanceID();
          size += xde_int.size(ref id);
+         bool old_force_applied = false;
+         size += xde_bool.size(ref old_force_applied);
 
          return size;
      }
@@ -32,6 +34,7 @@ public class XdeUnitJointMonitorSerializer : SerializerV8.ComponentSerializer<Xd
         int first_offset = offset;
         offset += xde_int.serialize(dest,version,offset);
         offset += xde_int.serialize(dest,joint_monitor.targetJoint.gameObject.GetInstanceID(),offset);
+        offset += xde_bool.serialize(dest,false,offset);
         return offset-first_offset;
      }
 
@@ -72,8 +75,8 @@ public class XdeUnitJointMonitorSerializer : SerializerV8.ComponentSerializer<Xd
           Debug.Log("There was a missing target reference when deserializing XdeUnitJointMonitor "+joint_monitor.name);
          }
 
-         // Version 0 data carries one extra bool after the joint ID that this Serialize no longer
-         // writes; it is read and discarded to keep the offset aligned with that data.
+         // Version 0 data carries one extra bool after the joint ID that Serialize writes as false;
+         // it is read and discarded to keep the offset aligned with that data.
          bool old_force_applied = false;
          offset += xde_bool.deserialize(src, ref old_force_applied, offset );
 
@@ -96,6 +99,8 @@ public class XdeMappedJointMonitorSerializer : SerializerV8.ComponentSerializer<
       size += xde_int.size(ref version);
       int id = mapped_monitor.targetJoint.gameObject.GetInstanceID();
       size += xde_int.size(ref id);
+      bool old_force_applied = false;
+      size += xde_bool.size(ref old_force_applied);
 
       return size;
   }
@@ -104,6 +109,7 @@ public class XdeMappedJointMonitorSerializer : SerializerV8.ComponentSerializer<
     int first_offset = offset;
     offset += xde_int.serialize(dest,version,offset);
     offset += xde_int.serialize(dest,mapped_monitor.targetJoint.gameObject.GetInstanceID(),offset);
+    offset += xde_bool.serialize(dest,false,offset);
     return offset-first_offset;
   }
 
@@ -140,7 +146,7 @@ public class XdeMappedJointMonitorSerializer : SerializerV8.ComponentSerializer<
 
 
      // Consumes the trailing bool of version 0 data so the returned size covers it; Size and
-     // Serialize do not produce it.
+     // Serialize produce it as false.
      bool old_force_applied = false;
      offset += xde_bool.deserialize(src, ref old_force_applied, offset );
 

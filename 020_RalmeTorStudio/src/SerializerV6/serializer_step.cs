@@ -121,14 +121,14 @@ namespace RalmeTor.Studio.SerializerV6 {
                         // Object references are stored as instance ids of the referenced
                         // GameObjects. On load they are resolved through
                         // SceneSerializer.oldUidToNewGO.
-                        int uid = placing.keypoints[i].gameObject.GetInstanceID();
+                        int uid = (placing.keypoints[i] != null ? placing.keypoints[i].gameObject.GetInstanceID() : -1);
                         size += xde_int.size(ref uid);
                     }
                     int parts = placing.interestPoints.Count;
                     size += xde_int.size(ref parts);
                     for (int i = 0; i < parts; i++)
                     {
-                        int uid = placing.interestPoints[i].gameObject.GetInstanceID();
+                        int uid = (placing.interestPoints[i] != null ? placing.interestPoints[i].gameObject.GetInstanceID() : -1);
                         size += xde_int.size(ref uid);
                     }
 
@@ -189,13 +189,13 @@ namespace RalmeTor.Studio.SerializerV6 {
                     offset += xde_int.serialize(dest, placings, offset);
                     for (int i = 0; i < placings; i++)
                     {
-                        offset += xde_int.serialize(dest, placing.keypoints[i].gameObject.GetInstanceID(), offset);
+                        offset += xde_int.serialize(dest, (placing.keypoints[i] != null ? placing.keypoints[i].gameObject.GetInstanceID() : -1), offset);
                     }
                     int parts = placing.interestPoints.Count;
                     offset += xde_int.serialize(dest, parts, offset);
                     for (int i = 0; i < parts; i++)
                     {
-                        offset += xde_int.serialize(dest, placing.interestPoints[i].gameObject.GetInstanceID(), offset);
+                        offset += xde_int.serialize(dest, (placing.interestPoints[i] != null ? placing.interestPoints[i].gameObject.GetInstanceID() : -1), offset);
                     }
                     
                     break;
@@ -351,8 +351,8 @@ namespace RalmeTor.Studio.SerializerV6 {
     }
 
     /// <summary>
-    /// The writer produces version 1, which is the setStepsFromHierarchy bool followed by the loop
-    /// bool. The readers below expect step groups between those two bools.
+    /// The writer produces version 1, which is the setStepsFromHierarchy bool, a step group count
+    /// of zero and the loop bool, matching the layout the readers below expect.
     /// </summary>
     public class XdeAsbScenarioSerializer : SerializerV8.ComponentSerializer<XdeAsbScenario>
     {
@@ -364,6 +364,8 @@ namespace RalmeTor.Studio.SerializerV6 {
 
             size += xde_int.size(ref version); // XdeAsbScenario version
             size += xde_bool.size(ref scenario.setStepsFromHierarchy);
+            int groups = 0;
+            size += xde_int.size(ref groups);
             size += xde_bool.size(ref scenario.loop);
             return size;
         }
@@ -374,6 +376,7 @@ namespace RalmeTor.Studio.SerializerV6 {
 
             offset += xde_int.serialize(dest, version, offset); // XdeAsbScenario version
             offset += xde_bool.serialize(dest, scenario.setStepsFromHierarchy, offset);
+            offset += xde_int.serialize(dest, 0, offset);
             offset += xde_bool.serialize(dest, scenario.loop, offset);
             
             return offset - offsetEnd;

@@ -24,7 +24,7 @@ namespace RalmeTor.Studio.SerializerV7
             size += xde_types.xde_int.size(ref version);
             
             // target object
-            int refId = displayer.distanceMonitor.gameObject.GetInstanceID();
+            int refId = displayer.distanceMonitor != null ? displayer.distanceMonitor.gameObject.GetInstanceID() : 0;
             // Only the monitor's instance id is stored, not the monitor itself. On load it is
             // resolved through SceneSerializer.oldUidToNewGO, so the referenced object must
             // already be registered there.
@@ -46,7 +46,7 @@ namespace RalmeTor.Studio.SerializerV7
             offset += xde_types.xde_int.serialize(dest, version, offset);
 
             // target object
-            int refId = displayer.distanceMonitor.gameObject.GetInstanceID();
+            int refId = displayer.distanceMonitor != null ? displayer.distanceMonitor.gameObject.GetInstanceID() : 0;
             offset += xde_types.xde_int.serialize(dest, refId, offset);
 
             // line width and color

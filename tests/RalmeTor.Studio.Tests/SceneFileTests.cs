@@ -103,6 +103,34 @@ namespace RalmeTor.Studio.Tests
             Assert.StartsWith("Point Cloud n\u00b02/2", Text(popup, "Container/Title/Target").text);
         }
 
+        // A scene file of the older 7.1 format, as kept from an earlier version: one object, then a configuration
+        // record (3 bytes of content) for an object the file does not hold; it loads, its object in the scene
+        [Fact]
+        public void AnOldSceneWithASettingForAMissingObjectLoads()
+        {
+            var b = new byte[128];
+            int o = xde_types.xde_float.serialize(b, 7.1f, 0);
+            o += xde_types.xde_int.serialize(b, 0, o); // object: version, id, tag, name, static, active
+            o += xde_types.xde_int.serialize(b, 1, o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, "OldPart", o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += xde_types.xde_int.serialize(b, 0, o); // its transform
+            o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
+            o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
+            foreach (int i in new[] { 0, 0, 0, 999, 5, 3 }) // no component, no child; setting: version, object, component, size
+                o += xde_types.xde_int.serialize(b, i, o);
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o + 3).ToArray());
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            Assert.Contains(objects.sceneObjects.GetComponentsInChildren<Transform>(), t => t.name == "OldPart");
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {

@@ -119,8 +119,12 @@ namespace RalmeTor.Studio.SerializerV7
             offset += xde_int.deserialize(src, ref tmpTargetUID, offset);
             if (!SceneSerializer.oldUidToNewGO.ContainsKey(tmpTargetUID))
             {
-                // If the target object is unknown, only the version and id are consumed; the
-                // component id, size and body are not skipped.
+                // If the target object is unknown, the component id, size and body are skipped.
+                int skipCompId = -1;
+                offset += xde_int.deserialize(src, ref skipCompId, offset);
+                int skipCompSize = 0;
+                offset += xde_int.deserialize(src, ref skipCompSize, offset);
+                offset += skipCompSize;
                 return offset - oldOffset;
             }
 

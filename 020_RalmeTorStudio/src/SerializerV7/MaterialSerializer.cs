@@ -49,9 +49,9 @@ namespace RalmeTor.Studio.SerializerV7
                 size += xde_float.size(ref color.b);
             }
 
-            // Texture data is written only when a main texture is actually assigned; a declared
-            // but empty _MainTex slot writes just the false flag.
-            bool hasTexture = mat.HasProperty("_MainTex") && mat.mainTexture != null;
+            // Texture data is written only when a 2D main texture is actually assigned; a declared
+            // but empty _MainTex slot, or one holding another texture kind, writes just the false flag.
+            bool hasTexture = mat.HasProperty("_MainTex") && mat.mainTexture is Texture2D;
             size += xde_bool.size(ref hasTexture);
 
             if (hasTexture)
@@ -163,7 +163,7 @@ namespace RalmeTor.Studio.SerializerV7
                 offset += xde_float.serialize(dest, color.b, offset);
             }
 
-            bool hasTexture = mat.HasProperty("_MainTex") && mat.mainTexture != null;
+            bool hasTexture = mat.HasProperty("_MainTex") && mat.mainTexture is Texture2D;
             offset += xde_bool.serialize(dest, hasTexture, offset);
 
             if (hasTexture)

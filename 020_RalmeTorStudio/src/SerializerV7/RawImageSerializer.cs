@@ -21,7 +21,7 @@ namespace RalmeTor.Studio.SerializerV7
             // Values
             Color _color = rawImage.color;
             bool _raycastTarget = rawImage.raycastTarget;
-            bool hasTexture = (rawImage.texture != null);
+            bool hasTexture = (rawImage.texture is Texture2D);
             // The presence flags are written material first, then texture, but the payloads follow
             // in the opposite order: texture bytes, then material.
             bool hasMaterial = (rawImage.material != null);
@@ -71,7 +71,7 @@ namespace RalmeTor.Studio.SerializerV7
             int oldOffset = offset;
             offset += xde_int.serialize(dest, version, offset);
             // Values
-            bool hasTexture = (rawImage.texture != null);
+            bool hasTexture = (rawImage.texture is Texture2D);
             bool hasMaterial = (rawImage.material != null);
             offset += xde_float.serialize(dest, rawImage.color.r, offset);
             offset += xde_float.serialize(dest, rawImage.color.g, offset);

@@ -29,9 +29,9 @@ namespace RalmeTor.Studio.SerializerV7
         {
             int res = 0;
             res += xde_int.size(ref version); 
-            // targetJoint must be set here; a null target throws instead of writing a placeholder
-            // id.
-            int id = jpdc.targetJoint.gameObject.GetInstanceID();
+            // A missing targetJoint is written as the placeholder
+            // id -1.
+            int id = (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1);
             res += xde_int.size(ref id);
             int mode = (int)jpdc.mode;
             res += xde_int.size(ref mode);
@@ -50,7 +50,7 @@ namespace RalmeTor.Studio.SerializerV7
             // own running offset.
             int initial_offset = offset;
             offset += xde_int.serialize(dest, version, offset);
-            offset += xde_int.serialize(dest, jpdc.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_int.serialize(dest, (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1), offset);
             offset += xde_int.serialize(dest, (int)jpdc.mode, offset);
             offset += xde_double.serialize(dest, jpdc.desiredPosition, offset);
             offset += xde_double.serialize(dest, jpdc.desiredVelocity, offset);
@@ -108,8 +108,8 @@ namespace RalmeTor.Studio.SerializerV7
 
 
     /// <summary>
-    /// Writes a version tag and the target joint's GameObject id. targetJoint must not be null when
-    /// saving.
+    /// Writes a version tag, the target joint's GameObject id and a placeholder bool. targetJoint must
+    /// not be null when saving.
     /// </summary>
     public class XdeUnitJointMonitorSerializer : ComponentSerializer<XdeUnitJointMonitor>
     {
@@ -121,6 +121,8 @@ namespace RalmeTor.Studio.SerializerV7
             res += xde_int.size(ref version);
             int id = joint_monitor.targetJoint.gameObject.GetInstanceID();
             res += xde_int.size(ref id);
+            bool isPlane = false;
+            res += xde_bool.size(ref isPlane);
             return res;
         }
 
@@ -129,6 +131,7 @@ namespace RalmeTor.Studio.SerializerV7
             int initial_offset = offset;
             offset += xde_int.serialize(dest, version, offset);
             offset += xde_int.serialize(dest, joint_monitor.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_bool.serialize(dest, false, offset);
             return offset - initial_offset;
         }
 
@@ -179,6 +182,8 @@ namespace RalmeTor.Studio.SerializerV7
             res += xde_int.size(ref version);
             int id = mapped_monitor.targetJoint.gameObject.GetInstanceID();
             res += xde_int.size(ref id);
+            bool isPlane = false;
+            res += xde_bool.size(ref isPlane);
             return res;
         }
 
@@ -187,6 +192,7 @@ namespace RalmeTor.Studio.SerializerV7
             int initial_offset = offset;
             offset += xde_int.serialize(dest, version, offset);
             offset += xde_int.serialize(dest, mapped_monitor.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_bool.serialize(dest, false, offset);
             return offset - initial_offset;
         }
 
@@ -560,13 +566,14 @@ namespace RalmeTor.Studio.SerializerV7
             string url = "";
             offset += xde_string.deserialize(src, ref url, offset);
 
-            if (url != null)
+            if (!string.IsNullOrEmpty(url))
             {
                 // The url is applied to whichever XdeWebService FindObjectOfType returns first. It
                 // is not a per-component reference, so every getter loaded this way writes to that
                 // same service.
                 comp.webservice = UnityEngine.Object.FindObjectOfType<XdeWebService>();
-                comp.webservice.url = url;
+                if (comp.webservice != null)
+                    comp.webservice.url = url;
             }
             offset += xde_string.deserialize(src, ref comp.resource, offset);
             return offset - initial_offset;

@@ -143,8 +143,8 @@ namespace RalmeTor.Studio.SerializerV7 {
 					}
 					
 					// Every step of the current group depends on all steps of the previous group;
-					// a missing step added as null above makes this line throw.
-					if(i > 0) {
+					// a missing step added as null above gets no dependencies.
+					if(i > 0 && scenariosteps[j] != null) {
 						for (int k=0; k < scenariostepsarray[i-1].Count; k++) {
 							scenariosteps[j].dependencies.Add(scenariostepsarray[i-1][k]);
 						}
@@ -186,7 +186,7 @@ namespace RalmeTor.Studio.SerializerV7 {
 						scenariosteps.Add(null);
 					}
 					
-					if(i > 0) {
+					if(i > 0 && scenariosteps[j] != null) {
 						for (int k=0; k < scenariostepsarray[i-1].Count; k++) {
 							scenariosteps[j].dependencies.Add(scenariostepsarray[i-1][k]);
 						}

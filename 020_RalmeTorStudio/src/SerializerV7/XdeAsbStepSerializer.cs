@@ -177,6 +177,8 @@ namespace RalmeTor.Studio.SerializerV7
 				gameObjectID = step.dependencies[i].gameObject.GetInstanceID();
 				size += xde_types.xde_int.size(ref gameObjectID);
 			}
+			int preceedingStepNb = 0;	// empty preceding step list, read by DeserializeV4
+			size += xde_types.xde_int.size(ref preceedingStepNb);
 
 			// This uses the same type dispatch as Serialize, so both take the same branch for a
 			// given step.
@@ -194,7 +196,7 @@ namespace RalmeTor.Studio.SerializerV7
                         size += xde_types.xde_int.size(ref nb);
                         for (int i = 0; i < nb; i++)
                         {
-                            gameObjectID = comp.keypoints[i].gameObject.GetInstanceID();
+                            gameObjectID = (comp.keypoints[i] != null ? comp.keypoints[i].gameObject.GetInstanceID() : -1);
                             size += xde_types.xde_int.size(ref gameObjectID);
                         }
 
@@ -202,7 +204,7 @@ namespace RalmeTor.Studio.SerializerV7
                         size += xde_types.xde_int.size(ref nb);
                         for (int i = 0; i < nb; i++)
                         {
-                            gameObjectID = comp.interestPoints[i].gameObject.GetInstanceID();
+                            gameObjectID = (comp.interestPoints[i] != null ? comp.interestPoints[i].gameObject.GetInstanceID() : -1);
                             size += xde_types.xde_int.size(ref gameObjectID);
                         }
                     }
@@ -284,6 +286,7 @@ namespace RalmeTor.Studio.SerializerV7
 				// old ids to look up, not as lasting keys.
 				offset += xde_types.xde_int.serialize(dest, step.dependencies[i].gameObject.GetInstanceID(), offset);
 			}
+			offset += xde_types.xde_int.serialize(dest, 0, offset);	// empty preceding step list, read by DeserializeV4
 
 			XdeAsbStepComponent type = SerializerV7.XdeAsbStepSerializer.GetId(step);
             switch (type)
@@ -299,14 +302,14 @@ namespace RalmeTor.Studio.SerializerV7
                         offset += xde_types.xde_int.serialize(dest, nb, offset);
                         for (int i = 0; i < nb; i++)
                         {
-                            offset += xde_types.xde_int.serialize(dest, comp.keypoints[i].gameObject.GetInstanceID(), offset);
+                            offset += xde_types.xde_int.serialize(dest, (comp.keypoints[i] != null ? comp.keypoints[i].gameObject.GetInstanceID() : -1), offset);
                         }
 
                         nb = comp.interestPoints.Count;
                         offset += xde_types.xde_int.serialize(dest, nb, offset);
                         for (int i = 0; i < nb; i++)
                         {
-                            offset += xde_types.xde_int.serialize(dest, comp.interestPoints[i].gameObject.GetInstanceID(), offset);
+                            offset += xde_types.xde_int.serialize(dest, (comp.interestPoints[i] != null ? comp.interestPoints[i].gameObject.GetInstanceID() : -1), offset);
                         }
                     }
                     break;
@@ -1060,6 +1063,7 @@ namespace RalmeTor.Studio.SerializerV7
             XdeAsbStepComponent type = SerializerV7.XdeAsbStepSerializer.GetId(step);
             switch (type)
             {
+                case XdeAsbStepComponent.ENDLESS_PLACING:
                 case XdeAsbStepComponent.PLACING:
                     {
                         XdeAsbPlacing comp = step as XdeAsbPlacing;

@@ -7,7 +7,7 @@ using RalmeTor.Studio.SerializerV8;
 namespace RalmeTor.Studio.SerializerV7
 {
     /// <summary>
-    /// Stores only the instance id of the monitored rigid body; targetBody must be set when saving.
+    /// Stores only the instance id of the monitored rigid body, or -1 when targetBody is not set.
     /// </summary>
     public class XdeRBVelocityMonitorSerializer : ComponentSerializer<XdeRigidBodyVelocityMonitor>
     {
@@ -17,7 +17,7 @@ namespace RalmeTor.Studio.SerializerV7
         {
             var size = 0 + xde_types.xde_int.size(ref version);
 
-            var id = monitor.targetBody.gameObject.GetInstanceID();
+            var id = monitor.targetBody != null ? monitor.targetBody.gameObject.GetInstanceID() : -1;
             size += xde_types.xde_int.size(ref id);
             
             return size;
@@ -28,7 +28,7 @@ namespace RalmeTor.Studio.SerializerV7
             var beginOffset = offset;
             
             offset += xde_types.xde_int.serialize(dest, version, offset);
-            offset += xde_types.xde_int.serialize(dest, monitor.targetBody.gameObject.GetInstanceID(), offset);
+            offset += xde_types.xde_int.serialize(dest, monitor.targetBody != null ? monitor.targetBody.gameObject.GetInstanceID() : -1, offset);
             
             return offset - beginOffset;
         }

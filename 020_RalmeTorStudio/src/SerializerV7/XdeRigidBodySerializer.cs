@@ -68,7 +68,7 @@ namespace RalmeTor.Studio.SerializerV7
 
 			// Collision Channel(s)
 			int nGroups = rb.collisionGroups.Count;
-			for (int i = 0; i < nGroups; i++)
+			for (int i = 0; i < rb.collisionGroups.Count; i++)
 			{
 				if (rb.collisionGroups[i] == null)
 					nGroups--;
@@ -77,6 +77,8 @@ namespace RalmeTor.Studio.SerializerV7
 			XdeCollisionRuleSet ruleSet = UnityEngine.Object.FindObjectOfType<XdeScene>().GetComponent<XdeCollisionRuleSet>();
 			for(int i = 0; i < rb.collisionGroups.Count; i++)
 			{
+				if (rb.collisionGroups[i] == null)
+					continue;
 				int dummy = -1;		// XdeRigidBodySerializer.SerializationVersion2
 				size += xde_int.size(ref dummy);
 				int index = ruleSet.rules[0].GetGroupIndex(rb.collisionGroups[i]);
@@ -136,9 +138,9 @@ namespace RalmeTor.Studio.SerializerV7
 
 			// Collision Channel(s), unused now apart from group index
 			int nGroups = rb.collisionGroups.Count;
-			for (int i = 0; i < nGroups; i++)
+			for (int i = 0; i < rb.collisionGroups.Count; i++)
 			{
-				if (rb.collisionGroups == null)
+				if (rb.collisionGroups[i] == null)
 					nGroups--;
 			}
 
@@ -146,6 +148,8 @@ namespace RalmeTor.Studio.SerializerV7
 			XdeCollisionRuleSet ruleSet = UnityEngine.Object.FindObjectOfType<XdeScene>().GetComponent<XdeCollisionRuleSet>();
 			for (int i = 0; i < rb.collisionGroups.Count; i++)
 			{
+				if (rb.collisionGroups[i] == null)
+					continue;
 				offset += xde_int.serialize(dest, -1, offset);		// XdeRigidBodySerializer.SerializationVersion2
 				offset += xde_int.serialize(dest, ruleSet.rules[0].GetGroupIndex(rb.collisionGroups[i]), offset);
 			}

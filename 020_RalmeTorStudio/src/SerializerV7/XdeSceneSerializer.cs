@@ -31,6 +31,9 @@ namespace RalmeTor.Studio.SerializerV7
             size += xde_double.size(ref xdeScene.LMDmax);
             size += xde_double.size(ref xdeScene.angleTolerance);
             size += xde_double.size(ref xdeScene.contactPenaltyStiffness);
+            double unusedValue = 0;
+            size += xde_double.size(ref unusedValue);
+            size += xde_double.size(ref unusedValue);
             size += xde_int.size(ref xdeScene.gaussSeidelMinIter);
             size += xde_int.size(ref xdeScene.gaussSeidelMaxIter);
             // The persistence subfolder string ends the scalar block. The collision-rule section
@@ -80,6 +83,8 @@ namespace RalmeTor.Studio.SerializerV7
             offset += xde_double.serialize(dest, xdeScene.LMDmax, offset);
             offset += xde_double.serialize(dest, xdeScene.angleTolerance, offset);
             offset += xde_double.serialize(dest, xdeScene.contactPenaltyStiffness, offset);
+            offset += xde_double.serialize(dest, 0.0, offset);
+            offset += xde_double.serialize(dest, 0.0, offset);
             offset += xde_int.serialize(dest, xdeScene.gaussSeidelMinIter, offset);
             offset += xde_int.serialize(dest, xdeScene.gaussSeidelMaxIter, offset);
             offset += xde_string.serialize(dest, xdeScene.persistenceSceneCustomSubFolder, offset);

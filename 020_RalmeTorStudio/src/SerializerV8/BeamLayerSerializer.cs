@@ -41,10 +41,10 @@ public class BeamLayerSerializer {
 		int _begin_offset_ = offset;
 		
 		int size = 0;
-		offset += xsm_headers.deserializeArrayHeader( src, offset, out size );
+		offset += xsm_headers.deserializeArrayHeader( src, offset, ref size );
 		
 		int version = 0;
-		offset += xde_int.deserialize( src, out version, offset );
+		offset += xde_int.deserialize( src, ref version, offset );
 		// Only version 0 is read. Other versions are logged and the layer keeps its current
 		// values.
 		if( version == 0 ) {
@@ -58,10 +58,10 @@ public class BeamLayerSerializer {
 	
 	private static int DeserializeV0( byte[] src, BeamLayer comp, int offset ) {
 		int _begin_offset_ = offset;
-		offset += xde_double.deserialize( src, out comp.young, offset );
-		offset += xde_double.deserialize( src, out comp.poissonRatio, offset );
-		offset += xde_double.deserialize( src, out comp.radius, offset );
-		offset += xde_float.deserialize( src, out comp.density, offset );
+		offset += xde_double.deserialize( src, ref comp.young, offset );
+		offset += xde_double.deserialize( src, ref comp.poissonRatio, offset );
+		offset += xde_double.deserialize( src, ref comp.radius, offset );
+		offset += xde_float.deserialize( src, ref comp.density, offset );
 		
 		return offset - _begin_offset_;
 	}

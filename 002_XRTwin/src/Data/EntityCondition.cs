@@ -58,11 +58,11 @@ namespace XRTwin.Data
                     return !m_hasType;
                 case Scope.CHILDREN:
                     // With m_hasType true, this means "some descendant matches". With false, it
-                    // returns false at the first descendant outside the set, so true only if all
-                    // descendants match or there are none.
+                    // returns false at the first descendant in the set, so true only if no
+                    // descendant matches or there are none.
                     foreach (var child in p_entity.GetDeepChildren())
                     {
-                        if(m_typeFlag.HasFlag(child.EntityType) == m_hasType)
+                        if(m_typeFlag.HasFlag(child.EntityType))
                             return m_hasType;
                     }
                     return !m_hasType;

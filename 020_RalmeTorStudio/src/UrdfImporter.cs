@@ -640,7 +640,8 @@ namespace RalmeTor.Studio
                }
                else
                {
-                  writter.WriteLine("      <mimic joint=\"" + urdfJointsToExport[i].mimicJoint.name + "\" multiplier=\"" + FloatToString(urdfJointsToExport[i].mimicMultiplier) + "\" offset=\"" + FloatToString(urdfJointsToExport[i].mimicOffset) + "\"/>");
+                  int mimicIndex = urdfJointsToExport.FindIndex(j => j.child == urdfJointsToExport[i].mimicJoint);
+                  writter.WriteLine("      <mimic joint=\"" + (mimicIndex < 0 ? "" : "Joint" + (mimicIndex + 1)) + "\" multiplier=\"" + FloatToString(urdfJointsToExport[i].mimicMultiplier) + "\" offset=\"" + FloatToString(urdfJointsToExport[i].mimicOffset) + "\"/>");
                }
                // speed
                writter.WriteLine("      <speed value=\"" + FloatToString(urdfJointsToExport[i].speed) + "\"/>");

@@ -16,8 +16,8 @@ namespace RalmeTor.Studio.SerializerV4
         {
             int n = 0;
 
-            // targetJoint must be set; there is no -1 placeholder for a missing target.
-            int targetJoint = jpdc.targetJoint.gameObject.GetInstanceID();
+            // A missing targetJoint is stored as -1.
+            int targetJoint = (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1);
             n += xde_types.xde_int.size(targetJoint);
             // mode is stored as an int, so its enum values must stay stable across saves.
             int mode = (int) jpdc.mode;
@@ -35,7 +35,7 @@ namespace RalmeTor.Studio.SerializerV4
         {
             int bufferOffset = offset;
 
-            int targetJoint = jpdc.targetJoint.gameObject.GetInstanceID();
+            int targetJoint = (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1);
             offset += xde_types.xde_int.serialize(dest, targetJoint, offset);
             int mode = (int) jpdc.mode;
             offset += xde_types.xde_int.serialize(dest, mode, offset);

@@ -16,9 +16,9 @@ namespace RalmeTor.Studio.SerializerV5
         {
             var s = 0;
 
-            // targetJoint must be assigned, because there is no -1 fallback. The gains and
+            // A missing targetJoint is stored as -1. The gains and
             // positions are doubles, at eight bytes each if xde_double matches C# double.
-            int joint = jpdc.targetJoint.gameObject.GetInstanceID();
+            int joint = (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1);
             s += xde_int.size(ref joint);
             int mode = (int)jpdc.mode;
             s += xde_int.size(ref mode);         
@@ -36,7 +36,7 @@ namespace RalmeTor.Studio.SerializerV5
         {
             var start = offset;
 
-            offset += xde_int.serialize(dest, jpdc.targetJoint.gameObject.GetInstanceID(), offset);
+            offset += xde_int.serialize(dest, (jpdc.targetJoint != null ? jpdc.targetJoint.gameObject.GetInstanceID() : -1), offset);
             offset += xde_int.serialize(dest, (int)jpdc.mode, offset);
             offset += xde_double.serialize(dest, jpdc.desiredPosition, offset);
             offset += xde_double.serialize(dest, jpdc.desiredVelocity, offset);

@@ -18,10 +18,11 @@ namespace RalmeTor.Studio.SerializerV5
             size += xde_bool.size(ref weightEnabled);
             string contactMaterial = rb.contactMaterial != null ? rb.contactMaterial.name : "";
             size += xde_string.size(ref contactMaterial);
-            int collGroupChilds = rb.collisionGroups.Count;
+            int collGroupChilds = rb.collisionGroups.FindAll(g => g != null).Count;
             size += xde_int.size(ref collGroupChilds);
             XdeCollisionRuleSet ruleset = UnityEngine.Object.FindObjectOfType<XdeScene>().GetComponent<XdeCollisionRuleSet>();
             for (int i = 0; i < rb.collisionGroups.Count; ++i) {
+                if (rb.collisionGroups[i] == null) continue;
                 int assemblyId = -1; 
                 size += xde_int.size(ref assemblyId);
                 int groupIdx = ruleset.rules[0].GetGroupIndex(rb.collisionGroups[i]);
@@ -36,10 +37,11 @@ namespace RalmeTor.Studio.SerializerV5
             offset += xde_bool.serialize(dest, rb.weightEnabledOnStart, offset);
             string contactMaterial = rb.contactMaterial != null ? rb.contactMaterial.name : "";
             offset += xde_string.serialize(dest, contactMaterial, offset);
-            int collGroupChilds = rb.collisionGroups.Count;
+            int collGroupChilds = rb.collisionGroups.FindAll(g => g != null).Count;
             offset += xde_int.serialize(dest, collGroupChilds, offset);
             XdeCollisionRuleSet ruleset = UnityEngine.Object.FindObjectOfType<XdeScene>().GetComponent<XdeCollisionRuleSet>();
             for (int i = 0; i < rb.collisionGroups.Count; ++i) {                
+                if (rb.collisionGroups[i] == null) continue;
                 offset += xde_int.serialize(dest, -1, offset);
                 offset += xde_int.serialize(dest, ruleset.rules[0].GetGroupIndex(rb.collisionGroups[i]), offset);
             }

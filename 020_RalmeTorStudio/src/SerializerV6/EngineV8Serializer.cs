@@ -192,11 +192,12 @@ namespace RalmeTor.Studio.SerializerV6
             string matName = rb.contactMaterial != null ? rb.contactMaterial.name : "";
             sz += xde_string.size(ref matName);
 
-            int count = rb.collisionGroups.Count;
+            int count = rb.collisionGroups.FindAll(g => g != null).Count;
             sz += xde_int.size(ref count);
             XdeCollisionRuleSet ruleSet = UnityEngine.Object.FindObjectOfType<XdeScene>().GetComponent<XdeCollisionRuleSet>();
             for(int i = 0; i < rb.collisionGroups.Count; i++)
             {
+                if (rb.collisionGroups[i] == null) continue;
                 int refUid = -1;
                 sz += xde_int.size(ref refUid);
 
@@ -248,11 +249,12 @@ namespace RalmeTor.Studio.SerializerV6
             string matName = rb.contactMaterial != null ? rb.contactMaterial.name : "";
             offset += xde_string.serialize(dest, matName, offset);
 
-            int count = rb.collisionGroups.Count;
+            int count = rb.collisionGroups.FindAll(g => g != null).Count;
             offset += xde_int.serialize(dest, count, offset);
             XdeCollisionRuleSet ruleSet = UnityEngine.Object.FindObjectOfType<XdeScene>().GetComponent<XdeCollisionRuleSet>();
             for (int i = 0; i < rb.collisionGroups.Count; i++)
             {
+                if (rb.collisionGroups[i] == null) continue;
                 offset += xde_int.serialize(dest, -1, offset);
 
                 offset += xde_int.serialize(dest, ruleSet.rules[0].GetGroupIndex(rb.collisionGroups[i]), offset);

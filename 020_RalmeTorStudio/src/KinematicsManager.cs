@@ -27,6 +27,11 @@ namespace RalmeTor.Studio
             xdeIdentity = GetComponent<XdeIdentity>();
         }
 
+        private void OnDestroy()
+        {
+            KinematicsManager.ObjectsChecked -= CheckObjects;
+        }
+
         /// <summary>
         /// On simulation initialisation every monitor in the scene has its gap and both closest
         /// points reset to zero, so readings from an earlier run are not shown.

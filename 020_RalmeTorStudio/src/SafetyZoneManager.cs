@@ -26,6 +26,11 @@ namespace RalmeTor.Studio
             xdeScene.SimulationStateChangedEvent += SimulationStateChanged;
         }
 
+        private void OnDestroy()
+        {
+            KinematicsManager.ObjectsChecked -= CheckObjects;
+        }
+
 
         public void SimulationStateChanged (SIMULATION_STATE state)
         {

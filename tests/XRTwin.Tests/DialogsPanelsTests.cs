@@ -167,6 +167,50 @@ namespace XRTwin.Tests
             Assert.Equal("", SceneJobTests.Errors);
         }
 
+        /// <summary>
+        /// Two placing steps, then two robot move steps; the first of each edited in its dialog: the second's part
+        /// (robot) picked by a click, its target dragged from the hierarchy, then Done: the step takes both.
+        /// </summary>
+        [Fact]
+        public void APlacingOrRobotMoveStepEditedToAnotherPartAndTargetKeepsBoth()
+        {
+            MainScene l_scene = SceneJobTests.Build(m_root);
+            SceneJobTests.OpenNewProject(l_scene);
+            Transform l_camera = l_scene.Application.SceneCameraManager.CameraSelector.DisplayedCamera.Camera.transform;
+            Transform[] l_parts = new[] { "Bolt", "Nut", "Robot", "Other" }.Select((p_name, p_i) =>
+            {
+                Transform l_part = SceneJobTests.Primitive(l_scene, (1.5f * p_i - 2.25f) * l_camera.right, "CUBE");
+                l_part.name = p_name;
+                SceneJobTests.Physicalise(l_scene, l_part.gameObject, KinematicsManager.PartType.MOBILE);
+                return l_part;
+            }).ToArray();
+            ScenarioDialog l_scenario = OpenScenario(l_scene);
+            void EditTheFirstToTheSecond<T>(int p_action, Transform p_first, Transform p_second) where T : DialogContent
+            {
+                PickPartAddTargetAndDone<T>(l_scene, l_scenario, p_action, p_first);
+                PickPartAddTargetAndDone<T>(l_scene, l_scenario, p_action, p_second);
+                SceneJobTests.Click(Rows(l_scenario)[2 * p_action].Settings.gameObject);
+                Host.Step(2);
+                Dialog l_dialog = ActiveDialog(l_scene);
+                SceneJobTests.Click(l_dialog.Content.transform.Find("m_partToPlace/m_pickerToggle").gameObject);
+                SceneJobTests.EnterSceneWindow();
+                NavigationSettingsTests.Pointer(l_scene, p_second.GetComponent<Collider>().bounds.center, true);
+                HierarchyTests.Drag(SceneJobTests.Row(l_scene, p_second.parent.Find(p_second.name + "_Keypoint").gameObject), null, l_dialog.Content.transform.Find("m_targetKeyPoint").gameObject);
+                ClickButton(l_dialog, "m_okButton");
+                Host.Step();
+            }
+
+            EditTheFirstToTheSecond<PlacingDialog>(0, l_parts[0], l_parts[1]);
+            EditTheFirstToTheSecond<RobotMoveDialog>(1, l_parts[2], l_parts[3]);
+
+            XdeAsbPlacing l_placing = Steps(l_scene).OfType<XdeAsbPlacing>().First();
+            Assert.Same(l_parts[1], l_placing.interestPoints.Single().transform);
+            Assert.Same(l_parts[1].parent.Find("Nut_Keypoint"), l_placing.keypoints.Single().transform);
+            XdeAsbRobotMove l_move = Steps(l_scene).OfType<XdeAsbRobotMove>().First();
+            Assert.Same(l_parts[3], l_move.robotCoupling.transform);
+            Assert.Same(l_parts[3].parent.Find("Other_Keypoint"), l_move.keypoints.Single().transform);
+        }
+
         [Fact]
         public void ThePhysicsPresetChosenIsAppliedToTheProjectAndShownWhenTheTabReopens()
         {

@@ -150,8 +150,8 @@ namespace XRTwin.UI
 
         private void OnClosed(DialogContent p_obj)
         {
-            // The flags are checked in priority order: creation, then part change, then target
-            // change, then removal; only the first that holds is applied.
+            // The flags are checked in priority order: creation, then part change (with any target
+            // change), then target change, then removal; only the first that holds is applied.
             if (m_stepCreated)
             {
                 // A new step needs both a part and a target; otherwise nothing is created.
@@ -167,6 +167,10 @@ namespace XRTwin.UI
                 // The step keeps exactly one interest point, replaced by the newly chosen part.
                 m_placingStep.interestPoints.Clear();
                 m_placingStep.interestPoints.Add(m_pointHandler.PartToPlace.GetComponent<XdeAsbPart>());
+                if (m_targetChanged)
+                {
+                    m_scenarioController.BindPlacingTarget(m_placingStep, m_pointHandler.Target);
+                }
                 OnPartToPlaceChanged(m_placingStep);
             }
             else if (m_targetChanged)

@@ -261,6 +261,21 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
+        public void Cable_centreline_of_a_moved_child_lies_on_the_child_tube()
+        {
+            var l_root = new GameObject("root");
+            GameObject l_cable = Scenes.WithMesh("cable", Scenes.Tube(0.5f, 10f, 24, 40), Scenes.Standard(Color.gray), l_root.transform);
+            l_cable.transform.localPosition = new Vector3(3, 0, 0);
+            l_cable.transform.localRotation = Quaternion.Euler(0, 90, 0);
+
+            Assert.True(CableDetectionUtils.DetectCableAndVisualize(l_root));
+
+            Transform l_axis = l_root.transform.Find("root_Cable_Medial_Axis");
+            Assert.All(l_axis.GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => l_cable.transform.InverseTransformPoint(l_axis.TransformPoint(v))),
+                v => Assert.True(new Vector2(v.x, v.y).magnitude < 0.05f, v.ToString()));
+        }
+
+        [Fact]
         public void Slicing_a_moved_cube_gives_one_closed_square_of_lines()
         {
             GameObject l_go = Scenes.WithMesh("cube", Scenes.Cube(), Scenes.Standard(Color.gray));
@@ -277,6 +292,19 @@ namespace EvteTix.Unity.Tests
             int[] l_degree = new int[8];
             foreach (int i in l_slice.GetIndices(0)) l_degree[i]++;
             Assert.All(l_degree, d => Assert.Equal(2, d));
+        }
+
+        [Fact]
+        public void Slicing_a_stretched_cube_with_a_tilted_plane_cuts_along_that_plane()
+        {
+            GameObject l_go = Scenes.WithMesh("cube", Scenes.Cube(), Scenes.Standard(Color.gray));
+            l_go.transform.localScale = new Vector3(1, 4, 1);
+            var l_plane = new Plane(new Vector3(0, 1, 1).normalized, Vector3.zero);
+
+            Mesh l_slice = MeshSliceUtils.SliceMesh(l_go.GetComponent<MeshFilter>(), l_plane);
+
+            Assert.True(l_slice.vertexCount >= 4);
+            Assert.All(l_slice.vertices, v => Assert.True(Mathf.Abs(Vector3.Dot(l_plane.normal, l_go.transform.TransformPoint(v)) + l_plane.distance) < 1e-4f, v.ToString()));
         }
     }
 }

@@ -22,20 +22,42 @@ namespace EvteTix.Unity.Tests
         public void Dispose() => Directory.Delete(m_dir, true);
 
         [Fact]
-        public void Conversion_refuses_meshes_without_renderer_and_renderers_without_material()
+        public void Conversion_takes_meshes_without_renderer_and_refuses_renderers_without_material()
         {
             var l_root = new GameObject("root");
             new GameObject("bare").AddComponent<MeshFilter>().sharedMesh = Scenes.Cube();
             GameObject.Find("bare").transform.SetParent(l_root.transform, false);
             Scenes.WithMesh("nomat", Scenes.Cube(), null, l_root.transform);
+            new GameObject("nofilter").AddComponent<MeshRenderer>().transform.SetParent(l_root.transform, false);
 
+            // A mesh without a renderer is only a warning: it is converted.
             var l_err = Assert.Throws<ConversionException>(() => GameObjectConverter.GameObjectToGeoNode(l_root));
-            Assert.Contains(l_err.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
+            Assert.DoesNotContain(l_err.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
             Assert.Contains(l_err.Diagnostics, d => d.Contains("'nomat' has MeshRenderer but no material"));
+            Assert.NotNull(GameObjectConverter.GameObjectToGeoNode(l_root.transform.Find("bare").gameObject).Mesh);
 
             // The async converter checks on the caller's thread, before any task starts.
             var l_async = Assert.IsType<ConversionException>(Record.Exception(() => { GameObjectConverterAsync.GameObjectToGeoNodeAsync(l_root); }));
-            Assert.Contains(l_async.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
+            Assert.DoesNotContain(l_async.Diagnostics, d => d.Contains("'bare' has MeshFilter but no MeshRenderer"));
+            Assert.Contains(l_async.Diagnostics, d => d.Contains("'nofilter' has MeshRenderer but no MeshFilter"));
+        }
+
+        [Fact]
+        public void Materials_stay_with_their_submesh_when_empty_or_line_submeshes_are_skipped()
+        {
+            var l_mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up, Vector3.forward } };
+            l_mesh.subMeshCount = 4;
+            l_mesh.SetTriangles(new[] { 0, 1, 2 }, 0);
+            l_mesh.SetIndices(new[] { 0, 3 }, MeshTopology.Lines, 2);
+            l_mesh.SetTriangles(new[] { 0, 2, 3 }, 3);
+            GameObject l_go = Scenes.WithMesh("parts", l_mesh, null);
+            l_go.GetComponent<MeshRenderer>().sharedMaterials = new[] { Color.red, Color.green, Color.yellow, Color.blue }.Select(c => Scenes.Standard(c)).ToArray();
+            var l_expected = new[] { new System.Numerics.Vector4(1, 0, 0, 1), new System.Numerics.Vector4(0, 0, 1, 1) };
+
+            GeoNode l_node = GameObjectConverter.GameObjectToGeoNode(l_go);
+            Assert.Equal(l_expected, l_node.Mesh!.Primitives.Select(p => p.Material!.BaseColorFactor));
+            GeoNode l_async = GameObjectConverterAsync.GameObjectToGeoNodeAsync(l_go).GetAwaiter().GetResult();
+            Assert.Equal(l_expected, l_async.Mesh!.Primitives.Select(p => p.Material!.BaseColorFactor));
         }
 
         [Fact]
@@ -117,6 +139,16 @@ namespace EvteTix.Unity.Tests
             }
             finally { GraphicsSettings.defaultRenderPipeline = null; }
             Assert.Equal("Standard", MaterialConverter.GeoMaterialToUnityMaterial(l_geo).shader.name);
+        }
+
+        [Fact]
+        public void Blend_and_cutoff_materials_get_their_blend_state()
+        {
+            Material l_blend = MaterialConverter.GeoMaterialToUnityMaterial(new GeoMaterial { Name = "b", AlphaMode = GeoAlphaMode.Blend });
+            Assert.Equal((float)BlendMode.SrcAlpha, l_blend.GetFloat("_SrcBlend"));
+            Assert.Equal((float)BlendMode.OneMinusSrcAlpha, l_blend.GetFloat("_DstBlend"));
+            Assert.True(l_blend.IsKeywordEnabled("_ALPHABLEND_ON"));
+            Assert.True(MaterialConverter.GeoMaterialToUnityMaterial(new GeoMaterial { Name = "c", AlphaMode = GeoAlphaMode.AlphaCutoff }).IsKeywordEnabled("_ALPHATEST_ON"));
         }
 
         [Fact]

@@ -38,6 +38,24 @@ namespace RalmeTor.Studio.Tests
             Assert.True(gizmos.IsGizmoGlobal);
         }
 
+        // TransformPopup: y rotation 10 typed, the part turned 20 degrees more by a drag on its handle, the Preparation
+        // menu's undo -> the rotation field shows 10 again
+        [Fact]
+        public void TransformPopupShowsTheRotationAnUndoPutsBack()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            var popup = Open<TransformPopup>("PreparationMenu");
+            Type(popup, "Container/Rotation/ValueY", "10");
+            StudioScenes.Click("GUI/PreparationMenu/ManipulationButtons/RotationButton");
+            PointerDrag(Camera.main.WorldToScreenPoint(part.position + Vector3.up * 0.2f), new Vector3(0, 100, 0), 10);
+            Host.Step();
+            Assert.Equal(30, float.Parse(Field(popup, "Container/Rotation/ValueY").text, System.Globalization.CultureInfo.InvariantCulture), 3);
+            StudioScenes.Click("GUI/PreparationMenu/EditButtons/UndoButton");
+            Host.Step();
+            Assert.Equal(10, float.Parse(Field(popup, "Container/Rotation/ValueY").text, System.Globalization.CultureInfo.InvariantCulture), 3);
+        }
+
         // CheckerPopup's check button -> CheckerManager.CheckScene, a row per message (a hinge axis typed in KinematicsPopup that
         // is not a unit vector: a warning); a row's select button -> ObjectManager.SelectTarget
         [Fact]
@@ -143,6 +161,24 @@ namespace RalmeTor.Studio.Tests
             Click(popup, "Valid/ShowTorquesButton");
             TypeTorque(popup, arm, "20");
             Assert.Equal(new[] { 0, 20.0 }, control.GetRobotMonitorMaxTorques(monitor));
+        }
+
+        // RobotMonitorPopup's torque row: a limit typed in exponent form is taken, a text that does not parse keeps the limit
+        [Fact]
+        public void RobotMonitorTorqueRowTakesExponentsAndKeepsTheLimitOnBadText()
+        {
+            Start(Mode.PREPARATION);
+            var (part, arm) = HingedParts();
+            var popup = Open<RobotMonitorPopup>("PreparationMenu");
+            Click(popup, "None/AddButton");
+            ClickInView(part.position);
+            Click(popup, "Valid/Prepa/SetRootButton");
+            var monitor = Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeControlRobotMonitor>();
+            Click(popup, "Valid/ShowTorquesButton");
+            Click(popup, "Valid/ShowTorquesButton");
+            TypeTorque(popup, arm, "1.5E+2");
+            TypeTorque(popup, arm, "high");
+            Assert.Equal(new[] { 0, 150.0 }, Find<ControlManager>().GetRobotMonitorMaxTorques(monitor));
         }
 
         // AdvancedOptionsPopup in Simulation: the typed thresholds (millimetres, degrees) reach the scene's gizmo
@@ -300,6 +336,25 @@ namespace RalmeTor.Studio.Tests
             Pick(tracker, "Tracker/TrackerValid/SensorType", (int)xde_types.openvr_device.lighthouse);
             Assert.Equal(xde_types.openvr_device.lighthouse, objects.CurrentTarget.GetComponent<Core.XdeOpenVRDevice>().type);
             Assert.True(tracker.transform.Find("Tracker/TrackerValid/SensorId").gameObject.activeSelf);
+        }
+
+        // TrackerPopup (Collaboration): a tracker and a manip made, its x offset typed 0.00001 (shown as 1E-05 once the
+        // popup is reopened), then its y offset typed 2 -> the offset takes both
+        [Fact]
+        public void TrackerManipOffsetIsEditedBesideAnExponentValue()
+        {
+            Start(Mode.PREPARATION);
+            StudioScenes.Click("GUI/ApplicationMenu/CollaborationButton");
+            Host.Step(2);
+            var tracker = Open<TrackerPopup>("CollaborationMenu");
+            Click(tracker, "CreateTrackerButton");
+            Click(tracker, "ManipTitle/ManipTitleNew/AddButton");
+            Type(tracker, "Manip/ManipValid/ManipIdle/OffsetX", "0.00001");
+            Click(tracker, "CloseButton");
+            tracker = Open<TrackerPopup>("CollaborationMenu");
+            Assert.Equal("1E-05", Field(tracker, "Manip/ManipValid/ManipIdle/OffsetX").text);
+            Type(tracker, "Manip/ManipValid/ManipIdle/OffsetY", "2");
+            Assert.Equal(new Vector3(0.00001f, 2, 0), TrackerManager.GetTrackerManipOffset(Find<ObjectManager>().CurrentTarget, 0).position);
         }
     }
 }

@@ -79,6 +79,58 @@ namespace RalmeTor.Studio.Tests
             Assert.NotNull(loaded.GetComponent<cysario.unity.OctopclTreeCollider>());
         }
 
+        // Two databases imported (PclLoaderPopup); PclPopup's scroll up to the second cloud, the popup closed and reopened
+        // -> the second cloud stays selected
+        [Fact]
+        public void PclPopupKeepsTheLastCloudSelectedWhenReopened()
+        {
+            Start(Mode.PREPARATION);
+            foreach (string name in new[] { "first", "second" })
+            {
+                string db = Path.Combine(Dir, name + ".db");
+                File.WriteAllLines(db, new[] { "0 0 0 255 0 0", "1 0 0 0 255 0" });
+                var loader = Open<PclLoaderPopup>("MainMenu");
+                Field(loader, "LoaderIdle/FileName").text = db; // the dialog's answer
+                Click(loader, "LoaderIdle/ImportButton");
+                Host.Step();
+                Click(loader, "CloseButton");
+            }
+            var popup = Open<PclPopup>("PreparationMenu");
+            Click(popup, "Container/Title/ScrollUpButton");
+            Assert.StartsWith("Point Cloud n\u00b02/2", Text(popup, "Container/Title/Target").text);
+            Click(popup, "CloseButton");
+            popup = Open<PclPopup>("PreparationMenu");
+            Assert.StartsWith("Point Cloud n\u00b02/2", Text(popup, "Container/Title/Target").text);
+        }
+
+        // A scene file of the older 7.1 format, as kept from an earlier version: one object, then a configuration
+        // record (3 bytes of content) for an object the file does not hold; it loads, its object in the scene
+        [Fact]
+        public void AnOldSceneWithASettingForAMissingObjectLoads()
+        {
+            var b = new byte[128];
+            int o = xde_types.xde_float.serialize(b, 7.1f, 0);
+            o += xde_types.xde_int.serialize(b, 0, o); // object: version, id, tag, name, static, active
+            o += xde_types.xde_int.serialize(b, 1, o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, "OldPart", o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += xde_types.xde_int.serialize(b, 0, o); // its transform
+            o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
+            o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
+            foreach (int i in new[] { 0, 0, 0, 999, 5, 3 }) // no component, no child; setting: version, object, component, size
+                o += xde_types.xde_int.serialize(b, i, o);
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o + 3).ToArray());
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            Assert.Contains(objects.sceneObjects.GetComponentsInChildren<Transform>(), t => t.name == "OldPart");
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {
@@ -93,6 +145,24 @@ namespace RalmeTor.Studio.Tests
 
             Assert.Equal(new[] { false }, loaded);
             Assert.NotNull(objects.sceneObjects.transform.Find("Cube"));
+        }
+
+        // A scene of a version older than those the Studio reads (3): its load is refused and ends, so the scene saves after
+        [Fact]
+        public void ASceneOfAnUnreadOldVersionIsRefusedAndTheSceneSavesAfter()
+        {
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), new byte[] { 3, 0, 0, 0, 0, 0, 0, 0 }); // version 3
+            Start(Mode.PREPARATION);
+            Primitive(PrimitiveType.Cube);
+            var loaded = new System.Collections.Generic.List<bool>();
+            Find<SceneLoader>().LoadingEnded += ok => loaded.Add(ok);
+            var popup = Open<SceneLoaderPopup>("MainMenu");
+
+            Load(popup, Path.Combine(Dir, "old.xbf"));
+
+            Assert.Equal(new[] { false }, loaded);
+            Click(popup, "CloseButton");
+            Save(Path.Combine(Dir, "scene.xbf"));
         }
     }
 }

@@ -203,6 +203,24 @@ namespace RalmeTor.Studio.Tests
             Assert.Same(part, KinematicsManager.GetPartParent(arm));
         }
 
+        // A scenario named with an ampersand (AssemblyPreparationPopup's name field) is exported as well-formed XML
+        [Fact]
+        public void MetadataExportOfAScenarioNamedWithAnAmpersandReadsBack()
+        {
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
+            Click(preparation, "Scenario/ScenarioNone/AddButton");
+            Type(preparation, "Scenario/ScenarioValid/ScenarioName", "Pick & place");
+            Click(preparation, "CloseButton");
+            var metadata = Find<MetadataManager>();
+            var popup = Open<MetadataLoaderPopup>("MainMenu");
+            metadata.xmlFile = Path.Combine(Dir, "cell.xml"); // the dialog's answer
+            Click(popup, "ScenePanel/ExtractButton");
+            Click(popup, "FilePanel/ExportButton");
+
+            Assert.Contains("Pick & place", System.Xml.Linq.XDocument.Load(metadata.xmlFile).Descendants("InstanceName").Select(e => e.Value));
+        }
+
         // MetadataPopup shows each value as text and sends the edited text back
         // (OnSetMetadataValue -> MetadataManager.SetTargetMetadataValue): an inertia matrix comes back unchanged.
         [Fact]
@@ -221,6 +239,32 @@ namespace RalmeTor.Studio.Tests
 
             var m = (cysario.unity.utils.Matrix3s)metadata.data.GetMetadata("PartInertiaMatrix");
             Assert.Equal(new[] { 1, 0.5, 0.25, 2, 0.125, 3 }, new[] { m.m11, m.m12, m.m13, m.m22, m.m23, m.m33 });
+        }
+
+        // MetadataPopup: a keyword added to a sphere, seven to a cube (the list scrolls to the last), the sphere then
+        // clicked in the view -> its keyword shows in the first slot
+        [Fact]
+        public void MetadataPopupShowsTheFirstEntryOfANewlySelectedPart()
+        {
+            Start(ApplicationManager.ApplicationMode.PREPARATION);
+            var cube = Primitive(PrimitiveType.Cube);
+            Type(Open<TransformPopup>("PreparationMenu"), "Container/Position/ValueX", "3");
+            StudioScenes.Click("GUI/PreparationMenu/SelectionButtons/UnselectButton");
+            var sphere = Primitive(PrimitiveType.Sphere);
+            var popup = Open<MetadataPopup>("PreparationMenu");
+            foreach (var (part, count) in new[] { (sphere, 1), (cube, 7) })
+            {
+                ClickInView(part.position);
+                for (int i = 0; i < count; i++)
+                {
+                    Type(popup, "Valid/AddKeywordValue", "Key" + i);
+                    Click(popup, "Valid/AddKeywordButton");
+                }
+            }
+            ClickInView(sphere.position);
+            Assert.Same(sphere, Find<ObjectManager>().CurrentTarget);
+            Assert.True(popup.transform.Find("Valid/MetadataItems/MetadataItem1").gameObject.activeSelf);
+            Assert.Equal(MetadataManager.GetMetadata(sphere.gameObject).values[0].keyword, Text(popup, "Valid/MetadataItems/MetadataItem1/Keyword").text);
         }
 
         // ---- History, chronometers and report to xlsx, from the templates the Studio installs (Data/xde_studio/Reporting) ----

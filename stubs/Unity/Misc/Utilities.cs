@@ -56,7 +56,7 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum CullMode { Off, Front, Back }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public partial struct GlobalKeyword
     {
         public readonly string name;

@@ -127,10 +127,9 @@ namespace RalmeTor.Studio.Tests
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>
             Client<xde.client.robots.RobotArticularTrajectoryPlayer, XdeRobotArticularTrajectoryPlayer>(Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>());
 
-        // RobotBuilderPopup's create and PD controller buttons, RobotTrajectoryReaderPopup's add, read and assign buttons (the
-        // typed file), SceneLoaderPopup's save; the scene loaded again in a new start (SceneLoaderPopup's load button)
-        [Fact]
-        public void TrajectoryLoadedInTheStudioIsPlayedByTheEngineAlsoAfterSaveAndLoad()
+        // A hinged arm made a robot with its PD controller (RobotBuilderPopup), then RobotTrajectoryReaderPopup's add,
+        // read and assign buttons on the file of these lines
+        void AssignTrajectory(params string[] lines)
         {
             Start(Mode.PREPARATION);
             var (_, arm) = HingedParts();
@@ -144,10 +143,18 @@ namespace RalmeTor.Studio.Tests
             ClickInView(OnArm(arm));
             Click(reader, "None/AddButton");
             string csv = Path.Combine(Dir, "trajectory.csv");
-            File.WriteAllLines(csv, new[] { "Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90" });
+            File.WriteAllLines(csv, lines);
             Type(reader, "Valid/Loader/FileName", csv);
             Click(reader, "Valid/Loader/ReadButton");
             Click(reader, "Valid/Summary/AssignButton");
+        }
+
+        // RobotBuilderPopup's create and PD controller buttons, RobotTrajectoryReaderPopup's add, read and assign buttons (the
+        // typed file), SceneLoaderPopup's save; the scene loaded again in a new start (SceneLoaderPopup's load button)
+        [Fact]
+        public void TrajectoryLoadedInTheStudioIsPlayedByTheEngineAlsoAfterSaveAndLoad()
+        {
+            AssignTrajectory("Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90");
             Save(Path.Combine(Dir, "cell.xbf"));
 
             StartSimulation();
@@ -170,22 +177,7 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void TrajectorySpeedsInTurnsPerMinuteReachThePlayerInDegreesPerSecond()
         {
-            Start(Mode.PREPARATION);
-            var (_, arm) = HingedParts();
-            var builder = Open<RobotBuilderPopup>("PreparationMenu");
-            ClickInView(OnArm(arm));
-            Click(builder, "Container/RobotNone/CreateRobot/CreateButton");
-            Click(builder, "Container/RobotValid/AdditionalTab");
-            Click(builder, "Container/RobotValid/Additional/Controller/PDControllerCreation");
-            Host.Step();
-            var reader = Open<RobotTrajectoryReaderPopup>("PreparationMenu");
-            ClickInView(OnArm(arm));
-            Click(reader, "None/AddButton");
-            string csv = Path.Combine(Dir, "trajectory.csv");
-            File.WriteAllLines(csv, new[] { "Time(s),Command.1(deg),Speed-Command.1(turn_mn)", "0,0,0", "1,90,15" });
-            Type(reader, "Valid/Loader/FileName", csv);
-            Click(reader, "Valid/Loader/ReadButton");
-            Click(reader, "Valid/Summary/AssignButton");
+            AssignTrajectory("Time(s),Command.1(deg),Speed-Command.1(turn_mn)", "0,0,0", "1,90,15");
             var player = Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>();
             Assert.Equal(90, player.keypoints[1].velocities.Single(), 4);
         }

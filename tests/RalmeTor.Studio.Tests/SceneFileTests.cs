@@ -51,6 +51,27 @@ namespace RalmeTor.Studio.Tests
             Assert.StartsWith("Loading complete", Text(popup, "LoaderFinished/LoadingMessage").text);
         }
 
+        // A disabled button in the scene (Unity's default colours), saved and loaded back: it keeps the default disabled
+        // colour (half transparent grey, not fully transparent), selected colour and fade, which the file does not hold
+        [Fact]
+        public void ALoadedDisabledButtonKeepsTheDefaultDisabledColour()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var button = new GameObject("StopButton").AddComponent<UnityEngine.UI.Button>();
+            button.transform.SetParent(objects.sceneObjects.transform);
+            button.interactable = false;
+
+            var popup = Save(Path.Combine(Dir, "button.xbf"));
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
+            Load(popup, Path.Combine(Dir, "button.xbf"));
+
+            var loaded = objects.sceneObjects.transform.Find("StopButton").GetComponent<UnityEngine.UI.Button>();
+            var colours = UnityEngine.UI.ColorBlock.defaultColorBlock;
+            Assert.Equal((false, colours.disabledColor, colours.selectedColor, colours.fadeDuration),
+                (loaded.interactable, loaded.colors.disabledColor, loaded.colors.selectedColor, loaded.colors.fadeDuration));
+        }
+
         // PclLoaderPopup imports a database (PclLoader); the scene is saved and loaded through
         // OctopclSerializer, then ApplicationEvents has PclLoader load the databases again.
         [Fact]

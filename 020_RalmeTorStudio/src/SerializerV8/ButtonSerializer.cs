@@ -91,9 +91,9 @@ namespace RalmeTor.Studio.SerializerV8
             offset += xde_types.xde_bool.deserialize(src, ref interact, offset);
             comp.interactable = interact;
 
-            // The block is built from a new ColorBlock, so any field not read here takes its
-            // default value and not the button's current one.
-            ColorBlock colorBlock = new ColorBlock();
+            // The block starts from the button's current ColorBlock, so any field not read here
+            // keeps the button's current value.
+            ColorBlock colorBlock = comp.colors;
             float colorMultiplier = 0.0f;
             Color normal = Color.white;
             Color pressed = Color.white;

@@ -51,6 +51,26 @@ namespace RalmeTor.Studio.Tests
             Assert.StartsWith("Loading complete", Text(popup, "LoaderFinished/LoadingMessage").text);
         }
 
+        // A Cube (its box collider, resized) that also holds a mesh collider, saved and loaded back: the cube has its
+        // box collider of that size again beside its mesh collider
+        [Fact]
+        public void APartWithABoxAndAMeshColliderLoadsBackWithBoth()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            var cube = Primitive(PrimitiveType.Cube);
+            cube.GetComponent<BoxCollider>().size = new Vector3(2, 1, 1);
+            cube.gameObject.AddComponent<MeshCollider>(); // as a part of an imported model holds it
+
+            var popup = Save(Path.Combine(Dir, "colliders.xbf"));
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
+            Load(popup, Path.Combine(Dir, "colliders.xbf"));
+
+            var loaded = objects.sceneObjects.transform.Find("Cube");
+            Assert.Equal(new Vector3(2, 1, 1), loaded.GetComponent<BoxCollider>()?.size);
+            Assert.NotNull(loaded.GetComponent<MeshCollider>());
+        }
+
         // A disabled button in the scene (Unity's default colours), saved and loaded back: it keeps the default disabled
         // colour (half transparent grey, not fully transparent), selected colour and fade, which the file does not hold
         [Fact]

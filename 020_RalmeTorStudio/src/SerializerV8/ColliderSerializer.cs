@@ -17,7 +17,7 @@ namespace RalmeTor.Studio.SerializerV8
 
 
         /// <summary>
-        /// Order decides which type is chosen when a GameObject has more than one collider kind.
+        /// The listed collider kinds, checked in order against the component's own type.
         /// </summary>
         private List<Type> colliderTypes = new List<Type>(){
             typeof(UnityEngine.MeshCollider),
@@ -26,14 +26,14 @@ namespace RalmeTor.Studio.SerializerV8
             typeof(UnityEngine.CapsuleCollider)
         };
         /// <summary>
-        /// This looks for the collider kind on the whole GameObject, not only on this component,
+        /// This looks for the collider kind of this component only,
         /// and returns null when none of the listed kinds is found.
         /// </summary>
         private Type GetColliderType(Collider value)
         {
             for (int i = 0; i < colliderTypes.Count; i++)
             {
-                if (value.GetComponent(colliderTypes[i]) != null)
+                if (colliderTypes[i].IsInstanceOfType(value))
                 {
                     return colliderTypes[i];
                 }

@@ -842,6 +842,7 @@ namespace RalmeTor.Studio.SerializerV8
 
                 }
 
+                deserializingFormerOffset = 0;
                 for (int i = 0; i < numComponents; i++)
                 {
                     SceneSerializer.ComputeBatchBuffer(src, configOffset,

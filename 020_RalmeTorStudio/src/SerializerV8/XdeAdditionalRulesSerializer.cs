@@ -142,7 +142,7 @@ namespace RalmeTor.Studio.SerializerV8
             int start = offset;
 
             // ruleSet may be null; rules are then still read to advance the offset but are not
-            // kept. IntegrateToRuleSet below is still called on it in play mode.
+            // kept. IntegrateToRuleSet below is then skipped.
             if (ruleSet != null)
                 ruleSet.rules.Clear();
 
@@ -160,7 +160,7 @@ namespace RalmeTor.Studio.SerializerV8
                     ruleSet.rules.Add(rule);
             }
 
-            if (Application.isPlaying)
+            if (Application.isPlaying && ruleSet != null)
                 ruleSet.IntegrateToRuleSet();
 
             return offset - start;

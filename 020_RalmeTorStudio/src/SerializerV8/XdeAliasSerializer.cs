@@ -33,10 +33,10 @@ public class XdeAliasSerializer : ComponentSerializer<XdeAlias> {
 		int _begin_offset_ = offset;
 		
 		int size = 0;
-		offset += xsm_headers.deserializeArrayHeader( src, offset, out size );
+		offset += xsm_headers.deserializeArrayHeader( src, offset, ref size );
 		
 		int version = 0;
-		offset += xde_int.deserialize( src, out version, offset );
+		offset += xde_int.deserialize( src, ref version, offset );
 		// Only version 0 exists, and it holds just the alias string.
 		if( version == 0 ) {
 			offset += DeserializeV0( src, comp, offset );

@@ -56,10 +56,10 @@ namespace RalmeTor.Studio.SerializerV8
             int q = 0; // number of serialized params
 
             // header
-            offset += xsm_headers.deserializeArrayHeader(src, offset, out q);
+            offset += xsm_headers.deserializeArrayHeader(src, offset, ref q);
 
             int version = 0;
-            offset += xde_int.deserialize(src, out version, offset);
+            offset += xde_int.deserialize(src, ref version, offset);
 
             // Only version 0 is known here. Any other value logs an error and leaves gap and
             // positions unchanged.
@@ -76,13 +76,13 @@ namespace RalmeTor.Studio.SerializerV8
             int offset0 = offset; // initial offset
 
             // gap
-            offset += xde_float.deserialize(src, out monitor.gap, offset);
+            offset += xde_float.deserialize(src, ref monitor.gap, offset);
 
             // pos1
-            offset += xde_vector3f.deserialize(src, out monitor.pos1, offset);
+            offset += xde_vector3f.deserialize(src, ref monitor.pos1, offset);
             
             // pos2
-            offset += xde_vector3f.deserialize(src, out monitor.pos2, offset);
+            offset += xde_vector3f.deserialize(src, ref monitor.pos2, offset);
             
             return offset - offset0;
         }

@@ -80,5 +80,22 @@ namespace RalmeTor.Studio.Tests
             Physicalize(KinematicsManager.PartType.FIXED);
             Assert.Equal("Collision Monitor group1, FIXED", Groups().Split('|')[1].Trim());
         }
+
+        // PhysicsEnginePopup: a minimum of Gauss-Seidel iterations typed above the maximum; the scene saved and loaded back
+        // -> the loaded solver settings are checked as the older formats' readers check them (the minimum set back to 10)
+        [Fact]
+        public void ALoadedSceneHasItsSolverSettingsChecked()
+        {
+            Start(Mode.PREPARATION);
+            var physics = Open<PhysicsEnginePopup>("PreparationMenu");
+            Type(physics, "Gauss Seidel/MinValue", "20000");
+            Click(physics, "CloseButton");
+            var scene = Find<XdeScene>();
+            Assert.Equal(20000, scene.gaussSeidelMinIter);
+
+            Load(Save(Path.Combine(Dir, "solver.xbf")), Path.Combine(Dir, "solver.xbf"));
+
+            Assert.Equal((10, 10000), (scene.gaussSeidelMinIter, scene.gaussSeidelMaxIter));
+        }
     }
 }

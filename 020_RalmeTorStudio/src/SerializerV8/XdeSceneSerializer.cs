@@ -814,6 +814,7 @@ namespace RalmeTor.Studio.SerializerV8
                     xdeScene.engine = (collision_solver) 0;
                     Debug.LogError("Engine " + engine + " is unknown. Using LMD by default");
                 }
+                XdeCoreSerializer.Utils.CheckSolverParameters(xdeScene);
             }
 
             XdeCollisionRuleSet xdeCollisionRuleSet = xdeScene?.GetComponent<XdeCollisionRuleSet>();

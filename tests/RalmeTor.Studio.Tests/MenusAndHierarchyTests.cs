@@ -39,16 +39,6 @@ namespace RalmeTor.Studio.Tests
             return (left, right);
         }
 
-        /// <summary>A click on a hierarchy row as the event system sends it (pressed, released, clicked; clicks = 2 for a double-click's second).</summary>
-        static void ClickRow(HierarchyRow row, int clicks = 1)
-        {
-            var data = new PointerEventData(EventSystem.current) { clickCount = clicks };
-            ExecuteEvents.Execute<IPointerDownHandler>(row.gameObject, data, (h, d) => h.OnPointerDown((PointerEventData)d));
-            ExecuteEvents.Execute<IPointerUpHandler>(row.gameObject, data, (h, d) => h.OnPointerUp((PointerEventData)d));
-            ExecuteEvents.Execute<IPointerClickHandler>(row.gameObject, data, (h, d) => h.OnPointerClick((PointerEventData)d));
-            Host.Step();
-        }
-
         static bool Active(string path) => GameObject.Find("GUI/" + path) != null;
 
         // PreparationMenu's buttons: a primitive by type, duplicate, hide/show and disable/enable (each button swapped for

@@ -2,7 +2,9 @@ using System.IO;
 using System.Linq;
 using RalmeTor.Core;
 using RalmeTor.Studio.UI;
+using RuntimeInspectorNamespace;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityStandIn;
 using Xunit;
 using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
@@ -97,5 +99,44 @@ namespace RalmeTor.Studio.Tests
 
             Assert.Equal((10, 10000), (scene.gaussSeidelMinIter, scene.gaussSeidelMaxIter));
         }
+
+        // A point cloud imported (PclLoaderPopup) and made fixed: its colliders' object, which is not saved, picked in the
+        // hierarchy window and saved as a library part (LibraryLoaderPopup) writes a hierarchy of no object; loaded back onto
+        // the cloud, the load reads the components' record that follows and completes
+        [Fact]
+        public void ALibraryPartOfAnUnsavedObjectLoadsBack()
+        {
+            string db = Path.Combine(Dir, "cloud.db");
+            File.WriteAllLines(db, new[] { "0 0 0 255 0 0", "1 0 0 0 255 0" });
+            Start(Mode.PREPARATION);
+            var pcl = Open<PclLoaderPopup>("MainMenu");
+            Field(pcl, "LoaderIdle/FileName").text = db; // the dialog's answer
+            Click(pcl, "LoaderIdle/ImportButton");
+            Host.Step();
+            Click(pcl, "CloseButton");
+            ClickRow("Hierarchy"); // the folded tree unfolded
+            ClickRow("cloud");
+            Physicalize(KinematicsManager.PartType.FIXED);
+            ClickRow("pcl-colliders");
+            var loader = Find<LibraryLoader>();
+            var popup = Open<LibraryLoaderPopup>("MainMenu");
+            loader.scenePath = Path.Combine(Dir, "colliders.xbf"); // the save dialog's answer
+            bool? saved = null;
+            loader.SavingEnded += ok => saved = ok;
+            Click(popup, "LoaderIdle/SaveButton");
+            Assert.True(Until(() => saved.HasValue) && saved.Value);
+            Click(popup, "CloseButton");
+
+            ClickRow("cloud");
+            var loaded = new System.Collections.Generic.List<bool>();
+            loader.LoadingEnded += ok => loaded.Add(ok);
+            Click(Open<LibraryLoaderPopup>("MainMenu"), "LoaderIdle/LoadButton");
+            Assert.True(Until(() => loaded.Count > 0));
+
+            Assert.Equal(new[] { true }, loaded);
+        }
+
+        /// <summary>A click on the hierarchy window's row of the name.</summary>
+        static void ClickRow(string name) => ClickRow(Find<StudioRuntimeHierarchy>().GetComponentsInChildren<HierarchyRow>().First(r => r.name == name));
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using RalmeTor.Studio.UI;
+using RuntimeInspectorNamespace;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityStandIn;
 using Mode = RalmeTor.Studio.ApplicationManager.ApplicationMode;
@@ -133,6 +135,16 @@ namespace RalmeTor.Studio.Tests
 
         /// <summary>Where HingedParts' arm shows in the 3D view: above the base, off the base's y handle.</summary>
         protected static Vector3 OnArm(Transform arm) => arm.position + new Vector3(0.03f, 0.05f, 0);
+
+        /// <summary>A click on a hierarchy row as the event system sends it (pressed, released, clicked; clicks = 2 for a double-click's second).</summary>
+        protected static void ClickRow(HierarchyRow row, int clicks = 1)
+        {
+            var data = new PointerEventData(EventSystem.current) { clickCount = clicks };
+            ExecuteEvents.Execute<IPointerDownHandler>(row.gameObject, data, (h, d) => h.OnPointerDown((PointerEventData)d));
+            ExecuteEvents.Execute<IPointerUpHandler>(row.gameObject, data, (h, d) => h.OnPointerUp((PointerEventData)d));
+            ExecuteEvents.Execute<IPointerClickHandler>(row.gameObject, data, (h, d) => h.OnPointerClick((PointerEventData)d));
+            Host.Step();
+        }
 
         /// <summary>The scene saved with the main menu's SceneLoaderPopup (its save button), to the path the save dialog returns; the popup opened again.</summary>
         protected static SceneLoaderPopup Save(string file)

@@ -174,7 +174,8 @@ namespace RalmeTor.Studio.SerializerV8
 
             int numObject = 0;
             offset += xde_int.deserialize(src, out numObject, offset);
-            offset += GameObjectSerializer.Deserialize(src, value, offset);
+            if (numObject > 0)
+                offset += GameObjectSerializer.Deserialize(src, value, offset);
             // Zero or one object means no new objects are created.
             for (int i = 0; i < numObject - 1; ++i)
             {

@@ -40,8 +40,8 @@ namespace RalmeTor.Studio
                 XdeTransform xdeTransform = trackerDevices[i].GetComponent<XdeTransform>();
                 XdePositionBasedManipulator[] trackedTargetTools = trackerDevices[i].GetComponentsInChildren<XdePositionBasedManipulator>();
                 GameObject player = null;
-                // A userId of 0 or below makes the index negative and throws.
-                if (trackerDevices[i].userId - 1 < players.Count)
+                // A userId of 0 or below leaves the tracker without a player.
+                if (trackerDevices[i].userId >= 1 && trackerDevices[i].userId - 1 < players.Count)
                     player = players[trackerDevices[i].userId - 1];
                 // Missing players and desktop players with a "DesktopCamera" child leave trackers
                 // unframed.

@@ -356,5 +356,29 @@ namespace RalmeTor.Studio.Tests
             Type(tracker, "Manip/ManipValid/ManipIdle/OffsetY", "2");
             Assert.Equal(new Vector3(0.00001f, 2, 0), TrackerManager.GetTrackerManipOffset(Find<ObjectManager>().CurrentTarget, 0).position);
         }
+
+        // TrackerPopup (Collaboration): a tracker's player typed 0, a second tracker left to player 1 (made with PlayerPopup);
+        // the simulation started -> TrackerManager.UpdateTrackersReferential leaves the first unframed and frames the second
+        // in player 1
+        [Fact]
+        public void TrackerOfPlayerZeroLeavesTheNextTrackerFramedInItsPlayer()
+        {
+            Start(Mode.PREPARATION);
+            Click(Open<PlayerPopup>("PreparationMenu"), "Player1/PlayerNone/CreateButton");
+            Host.Step();
+            StudioScenes.Click("GUI/ApplicationMenu/CollaborationButton");
+            Host.Step(2);
+            var objects = Find<ObjectManager>();
+            var tracker = Open<TrackerPopup>("CollaborationMenu");
+            Click(tracker, "CreateTrackerButton");
+            var first = objects.CurrentTarget.GetComponent<Core.Device.OpenVRTransform>();
+            Type(tracker, "Tracker/TrackerValid/PlayerId", "0");
+            Click(tracker, "CreateTrackerButton");
+            var second = objects.CurrentTarget.GetComponent<Core.Device.OpenVRTransform>();
+            Click(tracker, "CloseButton");
+            StartSimulation();
+            Assert.Null(first.baseFrame);
+            Assert.Same(Find<PlayerManager>().Players[0].transform, second.baseFrame);
+        }
     }
 }

@@ -140,17 +140,17 @@ namespace RalmeTor.Studio
 			List<Matrix4x4> xArrowList = new List<Matrix4x4>();
 			List<Matrix4x4> yArrowList = new List<Matrix4x4>();
 			List<Matrix4x4> zArrowList = new List<Matrix4x4>();
-			// DrawMeshInstanced draws at most 1023 instances per call, which bounds how many
-			// samples can show as arrows.
+			// DrawMeshInstanced draws at most 1023 instances per call, so the arrows are drawn
+			// in batches.
 			for (int i = 0; i < data.States.Count; i+=displayOffset)
 			{
 				xArrowList.Add(Matrix4x4.TRS(data.States[i].position, data.States[i].rotation * fromZtoX, scaler));
 				yArrowList.Add(Matrix4x4.TRS(data.States[i].position, data.States[i].rotation * fromZtoY, scaler));
 				zArrowList.Add(Matrix4x4.TRS(data.States[i].position, data.States[i].rotation, scaler));
 			}
-			Graphics.DrawMeshInstanced(arrowMesh, 0, materialXArrow, xArrowList);
-			Graphics.DrawMeshInstanced(arrowMesh, 0, materialYArrow, yArrowList);
-			Graphics.DrawMeshInstanced(arrowMesh, 0, materialZArrow, zArrowList);
+			DrawArrowBatches(materialXArrow, xArrowList);
+			DrawArrowBatches(materialYArrow, yArrowList);
+			DrawArrowBatches(materialZArrow, zArrowList);
 		}
 
 		// display linear velocities only
@@ -166,7 +166,16 @@ namespace RalmeTor.Studio
 				// hides the arrow anyway.
 				velArrowList.Add(Matrix4x4.TRS(data.States[i].position, Quaternion.LookRotation(data.States[i].linearVelocity), scaler));
 			}
-			Graphics.DrawMeshInstanced(arrowMesh, 0, materialVelocityArrow, velArrowList);
+			DrawArrowBatches(materialVelocityArrow, velArrowList);
+		}
+
+		private void DrawArrowBatches(Material material, List<Matrix4x4> matrices)
+		{
+			for (int start = 0; start < matrices.Count; start += 1023)
+			{
+				int count = Mathf.Min(1023, matrices.Count - start);
+				Graphics.DrawMeshInstanced(arrowMesh, 0, material, matrices.GetRange(start, count));
+			}
 		}
 	}
 } // end namespace

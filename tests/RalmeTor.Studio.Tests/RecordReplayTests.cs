@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using RalmeTor.Studio.UI;
 using UnityEngine;
 using UnityStandIn;
@@ -55,6 +56,30 @@ namespace RalmeTor.Studio.Tests
             Slide(replay, "ReplaySlider", 0);
             Host.Step();
             Assert.True(part.position.x < 0.1f, "x: " + part.position.x);
+        }
+
+        // TrajectoryPopup: a part's trajectory recorded in Simulation past 1023 samples (a sample per 0.05 s), then its
+        // ShowTrajFrames and ShowTrajVel toggles -> TrajectoryDisplayer draws the arrows in calls of at most 1023
+        [Fact]
+        public void LongTrajectoryShowsItsFramesAndVelocities()
+        {
+            Start(Mode.PREPARATION);
+            var part = Primitive(PrimitiveType.Cube);
+            var popup = Open<TrajectoryPopup>("PreparationMenu");
+            Click(popup, "None/AddButton");
+            Click(popup, "CloseButton");
+            StartSimulation();
+            popup = Open<TrajectoryPopup>("SimulationMenu");
+            Click(popup, "Valid/Trajectory/Record/StartRecordButton");
+            Drag(part, 4200, 0.001f); // 70 s at 60 frames a second
+            Click(popup, "Valid/Trajectory/Record/StopRecordButton");
+            Assert.True(part.GetComponent<TrajectoryData>().States.Count > 1023, "samples: " + part.GetComponent<TrajectoryData>().States.Count);
+            int logs = Debug.Logs.Count;
+            Click(popup, "Valid/Trajectory/ShowTrajFrames");
+            Host.Step();
+            Click(popup, "Valid/Trajectory/ShowTrajVel");
+            Host.Step();
+            Assert.Empty(Debug.Logs.Skip(logs).Where(l => l.Type == LogType.Exception).Select(l => l.Message));
         }
 
         // CollisionMonitorPopup during a replay: XdeColliderMonitorRecorder's frame (a body in contact) stays after the frame ends

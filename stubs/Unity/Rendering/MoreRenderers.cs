@@ -101,7 +101,11 @@ namespace UnityEngine
     public static partial class Graphics
     {
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices) { }
+        // Unity refuses more than 1023 instances in one call.
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices)
+        {
+            if (matrices.Count > 1023) throw new ArgumentOutOfRangeException("matrices", "Matrix list count must be in the range of 0 to 1023.");
+        }
         public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
         public static void Blit(Texture source, RenderTexture dest) { }
     }

@@ -34,6 +34,9 @@ namespace RalmeTor.Studio
                 return;
             }
 
+            // The bare pointers are saved only while no copies exist yet.
+            bool saveBarePointers = targetCopies.Count == 0;
+
             //create copies
             for (int i = 0; i < numCopies; i++)
             {
@@ -65,9 +68,8 @@ namespace RalmeTor.Studio
                     //assembly
                     XdeWSToWeldableJoint rw = target.GetComponent<XdeWSToWeldableJoint>();
                     // The bare pointer is saved so DeleteCopies can restore it, and the target
-                    // itself becomes element [0]. Calling CreateCopies twice saves the already
-                    // indexed pointer.
-                    assemblyPointer = rw != null ? rw.partPointer : "";
+                    // itself becomes element [0]. A later call keeps the pointer saved first.
+                    if (saveBarePointers) { assemblyPointer = rw != null ? rw.partPointer : ""; }
                     for (int i = 0; i < targetCopies.Count; i++)
                     {
                         XdeWSToWeldableJoint iwsTargetCopie = targetCopies[i].GetComponent<XdeWSToWeldableJoint>();
@@ -81,7 +83,7 @@ namespace RalmeTor.Studio
 
                     //pos
                     XdeWSToSetPosition rsp = target.GetComponent<XdeWSToSetPosition>();
-                    posPointer = rsp != null ? rsp.posPointer : "";
+                    if (saveBarePointers) { posPointer = rsp != null ? rsp.posPointer : ""; }
                     for (int i = 0; i < targetCopies.Count; i++)
                     {
                         XdeWSToSetPosition iwsTargetCopie = targetCopies[i].GetComponent<XdeWSToSetPosition>();
@@ -94,7 +96,7 @@ namespace RalmeTor.Studio
 
                     //color
                     XdeWSToSetColor rss = target.GetComponent<XdeWSToSetColor>();
-                    colorPointer = rss != null ? rss.intPointer : "";
+                    if (saveBarePointers) { colorPointer = rss != null ? rss.intPointer : ""; }
                     for (int i = 0; i < targetCopies.Count; i++)
                     {
                         XdeWSToSetColor iwsTargetCopie = targetCopies[i].GetComponent<XdeWSToSetColor>();

@@ -324,7 +324,7 @@ namespace RalmeTor.Core.Tests
                 // Forced on INITIALIZED and ACTIVE, then one post per flip.
                 lock (posts)
                     Assert.Equal(new[] { "false", "false", "true", "false" }, posts.ConvertAll(p => p.Contains("true") ? "true" : "false"));
-                Assert.Contains("\\\"touch\\\" : true", posts[2]);
+                Assert.Contains("\"touch\" : true", posts[2]);
             }
             finally
             {

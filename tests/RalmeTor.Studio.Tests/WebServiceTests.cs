@@ -4,8 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
 using RalmeTor.Core;
 using RalmeTor.Studio.UI;
 using UnityEngine;
@@ -129,6 +132,27 @@ namespace RalmeTor.Studio.Tests
             answer = "{\"pos\": 10.1, \"vel\": 0}";
             Assert.True(Until(() => client.desired_position != 0.6, 3000));
             Assert.Equal(10.1 - 2 * Math.PI, client.desired_position, 6);
+        }
+
+        // WebServiceJointPublisherPopup's data prefix unticked on a hinged arm: in Simulation the poster's resource gets
+        // the arm's state as a JSON object keyed by the topic, which the service parses
+        [Fact]
+        public void UnwrappedJointPublisherPostsAJsonObject()
+        {
+            Start(Mode.PREPARATION);
+            HingedParts();
+            SetService("/joint", "/tags");
+            var publisher = Open<WebServiceJointPublisherPopup>("PreparationMenu");
+            Click(publisher, "Publisher/None/AddButton");
+            Type(publisher, "Publisher/Valid/Topic/Value", "armUp");
+            Click(publisher, "Publisher/Valid/DataPrefix");
+            Click(publisher, "CloseButton");
+            StartSimulation();
+
+            Assert.True(Until(() => Requests("POST /tags").Any(), 500));
+            byte[] body = Encoding.UTF8.GetBytes(Requests("POST /tags ").Last().Substring("POST /tags ".Length));
+            var json = XElement.Load(JsonReaderWriterFactory.CreateJsonReader(body, XmlDictionaryReaderQuotas.Max));
+            Assert.Equal("false", json.Element("armUp").Value);
         }
 
         // WebServiceJointPublisherPopup's add button on a hinged arm, its trigger typed -1 then 0,5 (a decimal comma) -> the

@@ -96,9 +96,8 @@ namespace RalmeTor.Core {
                 // string, not an object.
                 return "{ \"data\" : \" " + content + "\" }";
             }
-            // Unwrapped, the key keeps its backslash-escaped quotes, so the receiver sees them
-            // literally.
-            return content;
+            // Unwrapped, the key uses plain quotes, so the receiver gets a JSON object.
+            return " { \"" + topicName + "\" : " + ToJson(value) + "}";
         }
 
         /// <summary>

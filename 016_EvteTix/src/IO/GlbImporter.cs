@@ -467,7 +467,7 @@ namespace EvteTix.IO
                         $"(offset={byteOffset}), got {decompData.Length}.");
                 fixed (byte* src = decompData)
                 {
-                    Buffer.MemoryCopy((byte*)src + byteOffset, (byte*)output,
+                    Buffer.MemoryCopy(src + byteOffset, (byte*)output,
                         byteCount, byteCount);
                 }
             }
@@ -510,14 +510,14 @@ namespace EvteTix.IO
         // Returns the raw decompressed buffer bytes (before filter application).
         private static unsafe byte[] DecompressVertexBuffer(CgltfNative.MeshoptInfo info)
         {
-            var srcSpan = new ReadOnlySpan<byte>((byte*)(IntPtr)info.BufferData + info.CompressedOffset, info.CompressedSize);
+            var srcSpan = new ReadOnlySpan<byte>((byte*)info.BufferData + info.CompressedOffset, info.CompressedSize);
             return MeshEncoder.DecodeVertexBuffer(srcSpan, info.Count, info.Stride);
         }
 
         // Decompress a meshopt-compressed index buffer.
         private static unsafe uint[] DecompressIndexBuffer(CgltfNative.MeshoptInfo info)
         {
-            var srcSpan = new ReadOnlySpan<byte>((byte*)(IntPtr)info.BufferData + info.CompressedOffset, info.CompressedSize);
+            var srcSpan = new ReadOnlySpan<byte>((byte*)info.BufferData + info.CompressedOffset, info.CompressedSize);
             return MeshEncoder.DecodeIndexBuffer(srcSpan, info.Count);
         }
 

@@ -100,7 +100,7 @@ namespace EvteTix.IO
             // The length is fetched separately because the name is decoded by byte count, not by a
             // terminator.
             int len = (int)UfbxNative.ufbx_node_get_name_length(node);
-            string raw = Encoding.UTF8.GetString((byte*)ptr, len);
+            string raw = Encoding.UTF8.GetString(ptr, len);
             return DecodeFbxEscapes(raw);
         }
 
@@ -247,7 +247,7 @@ namespace EvteTix.IO
         {
             // The buffer is sized for the worst-case face in the mesh, so one allocation fits any
             // face passed in.
-            nuint maxTriangles = (nuint)UfbxNative.ufbx_mesh_get_max_face_triangles(mesh) * 3;
+            nuint maxTriangles = UfbxNative.ufbx_mesh_get_max_face_triangles(mesh) * 3;
             // checked turns an oversized count into an OverflowException instead of a negative
             // array length.
             uint[] buffer = new uint[checked((int)maxTriangles)];
@@ -286,7 +286,7 @@ namespace EvteTix.IO
             var ptr = UfbxNative.ufbx_material_get_name(material);
             if (ptr == null) return string.Empty;
             int len = (int)UfbxNative.ufbx_material_get_name_length(material);
-            string raw = Encoding.UTF8.GetString((byte*)ptr, len);
+            string raw = Encoding.UTF8.GetString(ptr, len);
             return DecodeFbxEscapes(raw);
         }
 
@@ -413,7 +413,7 @@ namespace EvteTix.IO
             int len = (int)UfbxNative.ufbx_texture_get_relative_filename_length(texture);
             // An empty filename is reported as null, the same as having no filename at all.
             if (len == 0) return null;
-            return Encoding.UTF8.GetString((byte*)ptr, len);
+            return Encoding.UTF8.GetString(ptr, len);
         }
 
         /// <summary>

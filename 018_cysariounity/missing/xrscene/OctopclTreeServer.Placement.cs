@@ -1,6 +1,6 @@
 // cysario's octopcl tree server, missing from the first commit: the members XRTwin's point-cloud
 // controller and inspector use beside the loading (OctopclTreeServer.cs; the view camera and the
-// smallest projected size are in missing/studio3): the file's point count, and the placement of the
+// smallest projected size are in OctopclPool.cs): the file's point count, and the placement of the
 // cloud at the scene origin and on the floor.
 using System.Globalization;
 using System.IO;

@@ -141,7 +141,7 @@ namespace cysario.unity
                     MeshFilter meshFilter = plane_go.AddComponent<MeshFilter>();
                     meshFilter.sharedMesh = mesh;
                     MeshRenderer meshRenderer = plane_go.AddComponent<MeshRenderer>();
-                    // Every mesh gets its own Material instance, so the colour set on line 125
+                    // Every mesh gets its own Material instance, so the colour set below
                     // affects only this mesh.
                     meshRenderer.sharedMaterial = new Material(Shader.Find(doubleSidedMaterialName));
                     byte a = (byte)r.Next(0, 255);

@@ -95,7 +95,7 @@ namespace EvteTix.Unity
                             UnityEngine.Debug.Log($"[EvteTix]   Tubular: {result.IsTubular}");
 
                             // Create visualization: line mesh
-                            CreateLineRendererVisualization(result, p_root);
+                            CreateLineMeshVisualization(result, p_root);
                             if (result.Polyline.Count >= 2)
                             {
                                 // The polyline is in the mesh's local space, so the line takes the
@@ -129,7 +129,7 @@ namespace EvteTix.Unity
         /// Builds a line-topology mesh from the polyline and parents it to the root with an
         /// identity local transform, which the caller replaces with the mesh's.
         /// </summary>
-        private static void CreateLineRendererVisualization(MedialAxisResult p_result, GameObject p_parent)
+        private static void CreateLineMeshVisualization(MedialAxisResult p_result, GameObject p_parent)
         {
             // Convert polyline to Unity Vector3 array
             int pointCount = p_result.Polyline.Count;

@@ -422,11 +422,10 @@ namespace GARTATRO.FbxImporter
 
         unsafe Metadata ConvertMetadata(SdkMetadata* p_sdkMetadata)
         {
-            Metadata metadata = new Metadata()
+            return new Metadata()
             {
                 version = GetString(p_sdkMetadata->version)
             };
-            return metadata;
         }
         
         /// <summary>
@@ -514,7 +513,7 @@ namespace GARTATRO.FbxImporter
         /// </summary>
         unsafe SubMeshDescriptor ConvertSubmesh(SdkSubmesh* p_sdkSubmesh)
         {
-            var data = new SubMeshDescriptor()
+            return new SubMeshDescriptor()
             {
                 topology = MeshTopology.Triangles,
                 indexStart = p_sdkSubmesh->index_start,
@@ -528,7 +527,6 @@ namespace GARTATRO.FbxImporter
                     max = new Vector3(p_sdkSubmesh->max_x, p_sdkSubmesh->max_y, p_sdkSubmesh->max_z)
                 }
             };
-            return data;
         }
 
         public int MaterialCount()
@@ -538,7 +536,7 @@ namespace GARTATRO.FbxImporter
 
         unsafe Material ConvertMaterial(SdkMaterial* p_sdkMaterial)
         {
-            var data = new Material()
+            return new Material()
             {
                 id = p_sdkMaterial->id,
                 name = GetString(p_sdkMaterial->name),
@@ -552,7 +550,6 @@ namespace GARTATRO.FbxImporter
                 alpha_mode = (Material.AlphaMode)p_sdkMaterial->alpha_mode,
                 alpha_cutoff = p_sdkMaterial->alpha_cutoff,
             };
-            return data;
         }
 
         public unsafe Material GetMaterial(int p_id)

@@ -31,7 +31,7 @@ namespace GARTATRO.FbxImporter
     [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
     internal delegate void ImportProgressCallbackInternal(IntPtr p_sdk, float p_progress);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-    internal delegate void ImportEndedCallbackInternal(IntPtr p_sdk, SdkResult p_success);
+    internal delegate void ImportEndedCallbackInternal(IntPtr p_sdk, SdkResult p_result);
 
     /// <summary>
     /// Field order and types mirror the native layout read through pointers, so fields must not be
@@ -571,30 +571,30 @@ namespace GARTATRO.FbxImporter
         /// </summary>
         unsafe int GetTextureByteSize(SdkTexture* p_sdkTexture)
         {
-            int data = p_sdkTexture->width * p_sdkTexture->height;
+            int byteSize = p_sdkTexture->width * p_sdkTexture->height;
             switch ((SdkTexture.Format)p_sdkTexture->format)
             {
                 case SdkTexture.Format.R8:
                     break;
 
                 case SdkTexture.Format.RG16:
-                    data *= 2;
+                    byteSize *= 2;
                     break;
 
                 case SdkTexture.Format.RGB24:
-                    data *= 3;
+                    byteSize *= 3;
                     break;
 
                 case SdkTexture.Format.RGBA32:
-                    data *= 4;
+                    byteSize *= 4;
                     break;
 
                 default:
-                    data = 0;
+                    byteSize = 0;
                     break;
             }
 
-            return data;
+            return byteSize;
         }
 
         /// <summary>
@@ -733,18 +733,18 @@ namespace GARTATRO.FbxImporter
                 name = GetString(ptr->name),
             };
 
-            var meshData = Mesh.AllocateWritableMeshData(1);
-            var meshDataArray = meshData[0];
+            var meshDataArray = Mesh.AllocateWritableMeshData(1);
+            var meshData = meshDataArray[0];
             var layout = GetMeshLayout(ptr);
             // The vertex buffer must be sized here before GetVertexData, and its length is
             // vertex_count times the stride of this layout.
-            meshDataArray.SetVertexBufferParams(ptr->vertex_count, layout);
+            meshData.SetVertexBufferParams(ptr->vertex_count, layout);
 
-            var vbuffer = meshDataArray.GetVertexData<byte>(0);
+            var vbuffer = meshData.GetVertexData<byte>(0);
             var vbufferMemory = vbuffer.GetUnsafePtr();
-            var stride = meshDataArray.GetVertexBufferStride(0);
+            var stride = meshData.GetVertexBufferStride(0);
             Profiler.BeginSample("_GetMeshVertices");
-            var positionOffset = meshDataArray.GetVertexAttributeOffset(VertexAttribute.Position);
+            var positionOffset = meshData.GetVertexAttributeOffset(VertexAttribute.Position);
             // Each native fill writes one attribute into the shared interleaved buffer at its
             // offset, stepping by stride per vertex.
             _GetMeshVertices(m_sdk, ptr, vbufferMemory, positionOffset, stride);
@@ -752,7 +752,7 @@ namespace GARTATRO.FbxImporter
             if (ptr->has_normals)
             {
                 Profiler.BeginSample("_GetMeshNormals");
-                var normalsOffset = meshDataArray.GetVertexAttributeOffset(VertexAttribute.Normal);
+                var normalsOffset = meshData.GetVertexAttributeOffset(VertexAttribute.Normal);
                 _GetMeshNormals(m_sdk, ptr, vbufferMemory, normalsOffset, stride);
                 Profiler.EndSample();
             }
@@ -760,7 +760,7 @@ namespace GARTATRO.FbxImporter
             if (ptr->has_tangents)
             {
                 Profiler.BeginSample("_GetMeshTangents");
-                var tangentsOffset = meshDataArray.GetVertexAttributeOffset(VertexAttribute.Tangent);
+                var tangentsOffset = meshData.GetVertexAttributeOffset(VertexAttribute.Tangent);
                 _GetMeshTangents(m_sdk, ptr, vbufferMemory, tangentsOffset, stride);
                 Profiler.EndSample();
             }
@@ -768,7 +768,7 @@ namespace GARTATRO.FbxImporter
             for (int i = 0; i < ptr->uv_count; i++)
             {
                 Profiler.BeginSample("_GetMeshUvs");
-                var uvOffset = meshDataArray.GetVertexAttributeOffset(VertexAttribute.TexCoord0 + i);
+                var uvOffset = meshData.GetVertexAttributeOffset(VertexAttribute.TexCoord0 + i);
                 _GetMeshUvs(m_sdk, ptr, i, vbufferMemory, uvOffset, stride);
                 Profiler.EndSample();
             }
@@ -776,23 +776,23 @@ namespace GARTATRO.FbxImporter
             if (ptr->has_colors)
             {
                 Profiler.BeginSample("_GetMeshColors");
-                var colorOffset = meshDataArray.GetVertexAttributeOffset(VertexAttribute.Color);
+                var colorOffset = meshData.GetVertexAttributeOffset(VertexAttribute.Color);
                 _GetMeshColors(m_sdk, ptr, vbufferMemory, colorOffset, stride);
                 Profiler.EndSample();
             }
 
             // UInt32 indices let a mesh reference more than 65535 vertices. The index buffer must
             // be sized before GetIndexData is called.
-            meshDataArray.SetIndexBufferParams(ptr->index_count, IndexFormat.UInt32);
+            meshData.SetIndexBufferParams(ptr->index_count, IndexFormat.UInt32);
             Profiler.BeginSample("_GetMeshIndices");
-            var ibuffer = meshDataArray.GetIndexData<UInt32>();
+            var ibuffer = meshData.GetIndexData<UInt32>();
             var ibufferMemory = ibuffer.GetUnsafePtr();
             _GetMeshIndices(m_sdk, ptr, ibufferMemory);
             Profiler.EndSample();
 
             // subMeshCount must be set before SetSubMesh is called for indices 0 to submesh_count
             // - 1.
-            meshDataArray.subMeshCount = ptr->submesh_count;
+            meshData.subMeshCount = ptr->submesh_count;
 
             for (int i = 0; i < ptr->submesh_count; i++)
             {
@@ -800,8 +800,8 @@ namespace GARTATRO.FbxImporter
                 // Bounds are requested from native code, but validation and bound recalculation
                 // are skipped for speed; RecalculateBounds runs after apply anyway.
                 var sm = _GetSubmesh(m_sdk, ptr, i, true);
-                var data2 = ConvertSubmesh(sm);
-                meshDataArray.SetSubMesh(i, data2,
+                var submesh = ConvertSubmesh(sm);
+                meshData.SetSubMesh(i, submesh,
                     MeshUpdateFlags.DontRecalculateBounds |
                     MeshUpdateFlags.DontValidateIndices);
                 // Each submesh is released right after conversion, inside the loop, so only one is
@@ -811,9 +811,9 @@ namespace GARTATRO.FbxImporter
             }
 
             Profiler.BeginSample("ApplyAndDisposeWritableMeshData");
-            // Transfers the written data to the Mesh and disposes meshData; vbuffer and ibuffer
-            // must not be touched after this.
-            Mesh.ApplyAndDisposeWritableMeshData(meshData, data, MeshUpdateFlags.Default);
+            // Transfers the written data to the Mesh and disposes meshDataArray; vbuffer and
+            // ibuffer must not be touched after this.
+            Mesh.ApplyAndDisposeWritableMeshData(meshDataArray, data, MeshUpdateFlags.Default);
             Profiler.EndSample();
             
             // Normals are rebuilt before tangents because tangent recalculation reads the normals.

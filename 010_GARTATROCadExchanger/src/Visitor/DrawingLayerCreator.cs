@@ -176,7 +176,7 @@ namespace GARTATRO.CadExchanger.Visitor
             {
                 ModelData_Color l_color = l_appearance.GenericColor().Value();
                 // Alpha is left at Color's default, so meshes are keyed by RGB only.
-                l_elementColor = new Color((float)l_color.R(), (float)l_color.G(), (float)l_color.B());
+                l_elementColor = new Color(l_color.R(), l_color.G(), l_color.B());
             }
 
             return l_elementColor;

@@ -62,9 +62,9 @@ namespace GARTATRO.CadExchanger.Reader
             p_response = new ExceptionResponse(string.Empty);
 
             // search for a suitable reader
-            var reader = ReaderFactory.OpenReader(out var readerOutput, out p_response, p_cadFileName, false);
+            var readerFlag = ReaderFactory.OpenReader(out var reader, out p_response, p_cadFileName, false);
 
-            if (reader == ReaderFlag.READER_BYPASSED)
+            if (readerFlag == ReaderFlag.READER_BYPASSED)
             {
                 // ProgressStatus must be set before Read, since cancellation is checked on it in
                 // every branch.
@@ -89,7 +89,7 @@ namespace GARTATRO.CadExchanger.Reader
                     }
                 }
             }
-            else if (readerOutput == null)
+            else if (reader == null)
             {
                 p_response = string.IsNullOrEmpty(p_response.Message) ? new ExceptionResponse("No reader for file " + p_cadFileName) : p_response; // keeps a failed Creo header read
                 return false;
@@ -99,16 +99,16 @@ namespace GARTATRO.CadExchanger.Reader
                 // read file
                 if (!ProgressStatus.WasCanceled())
                 {
-                    readerOutput.SetProgressStatus(ProgressStatus);
+                    reader.SetProgressStatus(ProgressStatus);
                     // Reading the file is weighted 20 progress units and the transfer 10.
                     using (new Base_ProgressScope(ProgressStatus, 20))
                     {
                         try
                         {
-                            if (!readerOutput.ReadFile(new Base_UTF16String(p_cadFileName)))
+                            if (!reader.ReadFile(new Base_UTF16String(p_cadFileName)))
                             {
                                 Model.Clear();
-                                string text = "Reader (" + readerOutput.GetType().FullName + ") can't read file " + p_cadFileName;
+                                string text = "Reader (" + reader.GetType().FullName + ") can't read file " + p_cadFileName;
                                 p_response = new ExceptionResponse(text);
                                 return false;
                             }
@@ -129,10 +129,10 @@ namespace GARTATRO.CadExchanger.Reader
                     {
                         try
                         {
-                            if (!readerOutput.Transfer(Model))
+                            if (!reader.Transfer(Model))
                             {
                                 Model.Clear();
-                                string text = "Reader (" + readerOutput.GetType().FullName + ") can't create model for " + p_cadFileName;
+                                string text = "Reader (" + reader.GetType().FullName + ") can't create model for " + p_cadFileName;
                                 p_response = new ExceptionResponse(text);
                                 return false;
                             }

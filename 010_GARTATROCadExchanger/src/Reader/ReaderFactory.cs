@@ -99,7 +99,7 @@ namespace GARTATRO.CadExchanger.Reader
             p_reader = null;
             // Lower-casing lets "Part.STEP" match ".step"; for a versioned Creo name such as
             // "a.prt.3", GetExtension returns ".3".
-            string l_modelExpansion = Path.GetExtension(p_cadFileName).ToLower();
+            string l_extension = Path.GetExtension(p_cadFileName).ToLower();
             p_response = new ExceptionResponse(string.Empty);
 
             // Matches names ending in .asm or .prt with an optional numeric suffix, for example
@@ -108,7 +108,7 @@ namespace GARTATRO.CadExchanger.Reader
             {
                 // A numbered suffix is taken as Creo without reading the file; a bare ".prt" or
                 // ".asm" is shared with NX and Solid Edge, so the header must prove it is Creo.
-                bool l_parsed = (l_modelExpansion != ".prt" && l_modelExpansion != ".asm") || TryParseCreoHeader(p_cadFileName, out p_response);
+                bool l_parsed = (l_extension != ".prt" && l_extension != ".asm") || TryParseCreoHeader(p_cadFileName, out p_response);
                 if (l_parsed)
                 {
                     // The Creo branch ignores the table entirely, so on a failed header check a
@@ -122,14 +122,14 @@ namespace GARTATRO.CadExchanger.Reader
             {
                 // When nothing matches, FirstOrDefault returns a default pair whose Value is null,
                 // so that case must be tested on Value rather than on the pair.
-                var readerEntry = m_readers.FirstOrDefault(entry => entry.Key.Contains(l_modelExpansion));
+                var readerEntry = m_readers.FirstOrDefault(entry => entry.Key.Contains(l_extension));
                 if (readerEntry.Value != null)
                 {
                     // Each call builds a new reader with new parameters; no instance is shared
                     // between files.
                     p_reader = readerEntry.Value(p_importPmi);
                 }
-                else if (l_modelExpansion == ".xml" || l_modelExpansion == ".cdx")
+                else if (l_extension == ".xml" || l_extension == ".cdx")
                 {
                     return ReaderFlag.READER_BYPASSED;
                 }

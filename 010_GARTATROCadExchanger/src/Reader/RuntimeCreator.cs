@@ -18,7 +18,7 @@ namespace GARTATRO.CadExchanger.Reader
     {
         private cadex.Unity_ObjectFactory m_factory = null;
         private Dictionary<GameObject, cadex.ModelData_SceneGraphElement> m_sceneGraphElements = null;
-        private Dictionary<cadex.ModelData_Part, bool> m_partHiddenStates = null;
+        private Dictionary<cadex.ModelData_Part, bool> m_partVisibilityStates = null;
         private Dictionary<int, PropertiesData> m_properties = null;
 
 
@@ -76,7 +76,7 @@ namespace GARTATRO.CadExchanger.Reader
                 var visibleVisitor = new VisiblityVisitor();
                 Model.Accept(visibleVisitor);
                 // Copied so later visitor changes cannot alter the states applied after creation.
-                m_partHiddenStates = new Dictionary<cadex.ModelData_Part, bool>((IDictionary<cadex.ModelData_Part, bool>)visibleVisitor.PartVisiblityStates);
+                m_partVisibilityStates = new Dictionary<cadex.ModelData_Part, bool>((IDictionary<cadex.ModelData_Part, bool>)visibleVisitor.PartVisiblityStates);
             };
 
             prepareWorker.RunWorkerCompleted += (p_sender, p_args) =>
@@ -107,9 +107,9 @@ namespace GARTATRO.CadExchanger.Reader
                 {
                     m_sceneGraphElements = new Dictionary<GameObject, cadex.ModelData_SceneGraphElement>();
                     // The element map is only filled when properties or visibility need it; since
-                    // the hidden-state map is always set by the worker, this branch is normally
+                    // the visibility map is always set by the worker, this branch is normally
                     // taken.
-                    if (ReadProperties || m_partHiddenStates != null)
+                    if (ReadProperties || m_partVisibilityStates != null)
                     {
                         m_factory.CreateAsync(Model, p_name, OnFactoryCompleted, m_sceneGraphElements);
                     }
@@ -135,7 +135,7 @@ namespace GARTATRO.CadExchanger.Reader
             // Properties are parsed after the factory finishes, since the element map is complete
             // only then.
             m_properties = ReadProperties ? ParseProperties(m_sceneGraphElements) : null;
-            ApplyVisibilityState(m_sceneGraphElements, m_partHiddenStates);
+            ApplyVisibilityState(m_sceneGraphElements, m_partVisibilityStates);
             OnModelCreationCompleted(p_object);
         }
 

@@ -110,8 +110,8 @@ namespace GARTATRO.CadExchanger.Visitor
 						// are listed by name only.
 						if (shape.TypeId() == ModelData_IndexedTriangleSet.GetTypeId())
 						{
-							ModelData_IndexedTriangleSet cast = ModelData_IndexedTriangleSet.Cast(shape);
-							Stats.Triangles += (int)cast.NumberOfFaces();
+							ModelData_IndexedTriangleSet triangleSet = ModelData_IndexedTriangleSet.Cast(shape);
+							Stats.Triangles += (int)triangleSet.NumberOfFaces();
 							names.Add("TriangleSet \"" + shape.Name() + "\"");
 						}
 						else

@@ -15,10 +15,10 @@ namespace GARTATRO.CadExchanger.Visitor
         private int m_elementCount = 0;
 
         /// <summary>
-        /// Despite its name, this is the number of visited drawing elements of those kinds, not the
-        /// number of curves inside them.
+        /// The number of visited drawing elements of those kinds, not the number of curves inside
+        /// them.
         /// </summary>
-        public int CurveCount => m_elementCount;
+        public int ElementCount => m_elementCount;
 
         // ============ DRAWING ELEMENTS (Main API) ============
 

@@ -69,7 +69,7 @@ namespace GARTATRO.CadExchanger.Visitor
             p_layer.Accept(l_counter);
 
             // Must run before any Apply, because each Apply opens a child of m_progressScope.
-            m_progressScope.SetRange(0, l_counter.CurveCount);
+            m_progressScope.SetRange(0, l_counter.ElementCount);
         }
 
         public override void Apply(ModelData_DrawingCurveSet p_element)

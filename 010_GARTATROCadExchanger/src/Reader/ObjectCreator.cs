@@ -253,7 +253,7 @@ namespace GARTATRO.CadExchanger.Reader
         /// UI drawing creation logic.
         /// </summary>
         /// <param name="p_name">Name of the model.</param>
-        /// <param name="p_scaleFactor">Resolution of the generated texture.</param>
+        /// <param name="p_scaleFactor">Factor applied to the drawing scale.</param>
         protected abstract void CreateDrawingInternal(string p_name, float p_scaleFactor);
 
         /// <summary>

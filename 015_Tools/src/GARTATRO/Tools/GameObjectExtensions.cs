@@ -31,14 +31,14 @@ namespace GARTATRO.Tools
                 if (component.GetType() == typeof(Transform))
                     continue;
 
-                var old_component = clone.AddComponent(component.GetType());
+                var newComponent = clone.AddComponent(component.GetType());
                 foreach (var field in component.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
                 {
                     // Constants cannot be set through reflection, so they are skipped.
                     if (field.IsLiteral && !field.IsInitOnly)
                         continue;
 
-                    field.SetValue(old_component, field.GetValue(component));
+                    field.SetValue(newComponent, field.GetValue(component));
                 }
             }
 
@@ -77,22 +77,22 @@ namespace GARTATRO.Tools
                 for (int i = 0; i < count; i++)
                 {
                     var material = materials[i];
-                    var val = sharedMesh.GetTriangles(i);
+                    var triangles = sharedMesh.GetTriangles(i);
                     // Two submeshes with the same material are joined here, for example materials
                     // [A, B, A] become A with the triangles of submeshes 0 and 2, then B with
                     // those of submesh 1.
                     if (materialToTriangles.ContainsKey(material))
-                        materialToTriangles[material].AddRange(val);
+                        materialToTriangles[material].AddRange(triangles);
                     else
-                        materialToTriangles.Add(material, new System.Collections.Generic.List<int>(val));
+                        materialToTriangles.Add(material, new System.Collections.Generic.List<int>(triangles));
                 }
 
                 int j = 0;
-                var newRenderers = new Material[materialToTriangles.Count];
+                var newMaterials = new Material[materialToTriangles.Count];
                 foreach (var pair in materialToTriangles)
                 {
                     sharedMesh.SetTriangles(pair.Value, j);
-                    newRenderers[j] = pair.Key;
+                    newMaterials[j] = pair.Key;
 
                     j++;
                 }
@@ -106,7 +106,7 @@ namespace GARTATRO.Tools
                     if (renderer == null)
                         continue;
 
-                    renderer.sharedMaterials = newRenderers;
+                    renderer.sharedMaterials = newMaterials;
                 }
             }
         }
@@ -117,14 +117,14 @@ namespace GARTATRO.Tools
         /// </summary>
         public static Bounds GetWorldBounds(this GameObject obj)
         {
-            var filters = obj.GetComponentsInChildren<MeshRenderer>(false);
-            if (filters.Length > 0)
+            var renderers = obj.GetComponentsInChildren<MeshRenderer>(false);
+            if (renderers.Length > 0)
             {
-                var bounds = filters[0].bounds;  
-                for (int i = 1; i < filters.Length; i++)
+                var bounds = renderers[0].bounds;  
+                for (int i = 1; i < renderers.Length; i++)
                 {
-                    var f = filters[i];
-                    bounds.Encapsulate(f.bounds);
+                    var renderer = renderers[i];
+                    bounds.Encapsulate(renderer.bounds);
                 }
                 return bounds;
             }
@@ -210,7 +210,7 @@ namespace GARTATRO.Tools
 
         public static Transform[] FindAllEnumerate(this Transform self, string baseName)
         {
-            var arr = new System.Collections.Generic.List<Transform>();
+            var children = new System.Collections.Generic.List<Transform>();
             // The base name is put into the pattern unescaped, so regex characters in it act as
             // pattern syntax. The name may sit alone or beside a number on either side, for
             // example "Wheel2" or "2_Wheel".
@@ -220,11 +220,11 @@ namespace GARTATRO.Tools
                 var match = regex.Match(self.GetChild(i).name);
                 if (match.Success)
                 {
-                    arr.Add(self.GetChild(i));
+                    children.Add(self.GetChild(i));
                 }
             }
 
-            return arr.ToArray();
+            return children.ToArray();
         }
             
         /// <summary>

@@ -115,14 +115,14 @@ namespace GARTATRO.Tools
                 el.value.SetActive(false);
             }
 
-            foreach (KeyGraphicPair colorPair in m_graphics)
+            foreach (KeyGraphicPair graphicPair in m_graphics)
             {
-                colorPair.value.color = Color.white;
+                graphicPair.value.color = Color.white;
             }
 
-            foreach (KeySelectablePair selectable in m_selectables)
+            foreach (KeySelectablePair selectablePair in m_selectables)
             {
-                selectable.value.interactable = false;
+                selectablePair.value.interactable = false;
             }
         }
     }

@@ -12,7 +12,7 @@ namespace GARTATRO.RuntimeEditor
             Vector2 _pivotDifference = p_rectTransform.pivot - p_pivot;
             // Offset the pivot change would cause, e.g. pivot 0.5 to 0 on a 200 wide rect gives
             // 100.
-            Vector3 _newPositionOfCurrentPosition = new Vector3(_pivotDifference.x * p_rectTransform.rect.size.x, _pivotDifference.y * p_rectTransform.rect.size.y, 0f);
+            Vector3 _pivotOffset = new Vector3(_pivotDifference.x * p_rectTransform.rect.size.x, _pivotDifference.y * p_rectTransform.rect.size.y, 0f);
             p_rectTransform.pivot = p_pivot;
             p_rectTransform.anchorMin = p_anchorMin;
             p_rectTransform.anchorMax = p_anchorMax;
@@ -20,7 +20,7 @@ namespace GARTATRO.RuntimeEditor
             // Restoring world position first, then subtracting the offset, keeps the rect visually
             // in place.
             p_rectTransform.position = _currentPosition;
-            p_rectTransform.localPosition -= _newPositionOfCurrentPosition;
+            p_rectTransform.localPosition -= _pivotOffset;
         }
 
         public static void ForceRebuildLayoutsRecursive(Transform p_parent)

@@ -32,9 +32,9 @@ public class ExampleToggleUse : MonoBehaviour
             m_togglePOV.ToggleItemChanged -= OnChanged;
     }
 
-    void OnChanged(int p_obj)
+    void OnChanged(int p_index)
     {
-        Debug.Log($"<color=yellow>Test Widget</color> Toggle value changed to {p_obj}");
+        Debug.Log($"<color=yellow>Test Widget</color> Toggle value changed to {p_index}");
     }
     /// <summary>
     /// Nothing here starts this coroutine; it would need StartCoroutine to run.

@@ -58,9 +58,9 @@ namespace LicenseManager.Utilities
                 throw new ArgumentNullException("p_gameobject");
 
             List<MaskableGraphic> l_graphics = GetMaskableGraphic(p_gameobject);
-            foreach (MaskableGraphic l_grpah in l_graphics)
+            foreach (MaskableGraphic l_graphic in l_graphics)
             {
-                l_grpah.color = p_color;
+                l_graphic.color = p_color;
             }
         }
 

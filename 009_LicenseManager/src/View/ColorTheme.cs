@@ -19,20 +19,20 @@ namespace LicenseManager.View
         /// Returns the first entry whose name matches the given value. Duplicate entries are
         /// ignored after the first.
         /// </summary>
-        public Color GetColor(Theme m_colorName)
+        public Color GetColor(Theme p_colorName)
         {
-            if (m_theme != null && m_theme.Exists(x => x.Name == m_colorName))
+            if (m_theme != null && m_theme.Exists(x => x.Name == p_colorName))
             {
-                ColorItem r_colorItem = m_theme.Find(x => x.Name == m_colorName);
+                ColorItem l_colorItem = m_theme.Find(x => x.Name == p_colorName);
 
-                if (r_colorItem != null)
+                if (l_colorItem != null)
                 {
-                    return r_colorItem.Color;
+                    return l_colorItem.Color;
                 }
             }
             // Throws when the asset has no entry for the value, so every Theme a holder can hold
             // must be listed.
-            throw new System.Exception("No color named " + m_colorName);
+            throw new System.Exception("No color named " + p_colorName);
         }
 
         #endregion

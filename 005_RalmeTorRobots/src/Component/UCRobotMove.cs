@@ -71,7 +71,7 @@ namespace RalmeTor.Robots.Component {
 					timing = scene.timeStep;
 
                 xde_types.vector_double q = new xde_types.vector_double();
-                q.data = new XSMList<double>((int)pos.Length);
+                q.data = new XSMList<double>(pos.Length);
                 for (int i = 0; i < pos.Length; ++i)
                 {
                     // Targets are divided by the joint scale before sending; with a scale of 2 and
@@ -96,7 +96,7 @@ namespace RalmeTor.Robots.Component {
             if (m_icc != null)
             {
                 xde_types.vector_double q = new xde_types.vector_double();
-                q.data = new XSMList<double>((int)pos.Length);
+                q.data = new XSMList<double>(pos.Length);
                 for (int i = 0; i < pos.Length; ++i)
                 {
                     q.data.Add(pos[i] / jointScales[i]);

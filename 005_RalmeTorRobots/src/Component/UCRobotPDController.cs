@@ -57,18 +57,18 @@ namespace RalmeTor.Robots.Component {
 			m_icc.robot = rob.Component;
 
 			m_icc.p_derived_gain = new xde_types.vector_double();
-			m_icc.p_derived_gain.data = new XSMList<double>((int)m_behaviour.derivedGain.Length);
+			m_icc.p_derived_gain.data = new XSMList<double>(m_behaviour.derivedGain.Length);
 			for (int i = 0; i < m_behaviour.derivedGain.Length; ++i)
-				m_icc.p_derived_gain.data.Add((double)m_behaviour.derivedGain[i]);
+				m_icc.p_derived_gain.data.Add(m_behaviour.derivedGain[i]);
 
 			m_icc.p_proportional_gain = new xde_types.vector_double();
-			m_icc.p_proportional_gain.data = new XSMList<double>((int)m_behaviour.proportionalGain.Length);
+			m_icc.p_proportional_gain.data = new XSMList<double>(m_behaviour.proportionalGain.Length);
 			for (int i = 0; i < m_behaviour.proportionalGain.Length; ++i)
-				m_icc.p_proportional_gain.data.Add((double)m_behaviour.proportionalGain[i]);
+				m_icc.p_proportional_gain.data.Add(m_behaviour.proportionalGain[i]);
 			m_icc.p_enable_at_start = new xde_types.vector_bool();
-			m_icc.p_enable_at_start.data = new XSMList<bool>((int)m_behaviour.enableOnStart.Length);
+			m_icc.p_enable_at_start.data = new XSMList<bool>(m_behaviour.enableOnStart.Length);
 			for (int i = 0; i < m_behaviour.enableOnStart.Length; ++i)
-				m_icc.p_enable_at_start.data.Add((bool)m_behaviour.enableOnStart[i]);
+				m_icc.p_enable_at_start.data.Add(m_behaviour.enableOnStart[i]);
 
 			// The desired vectors are filled with zeros once here so that Write can assign by
 			// index without adding entries.
@@ -119,7 +119,7 @@ namespace RalmeTor.Robots.Component {
 			if (m_icc != null)
 			{
 				xde_types.vector_bool v = new xde_types.vector_bool();
-				v.data = new XSMList<bool>((int)(value.Length));
+				v.data = new XSMList<bool>(value.Length);
 				for (int i = 0; i < value.Length; i++)
 				{
 					v.data.Add(value[i]);

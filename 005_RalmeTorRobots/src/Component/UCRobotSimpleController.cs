@@ -41,12 +41,12 @@ namespace RalmeTor.Robots.Component {
 
             // Before creation nothing is sent. The result only reports whether the gripper is
             // enabled in the hierarchy.
-            bool onwer_gripper_not_null = XdeBehaviour.EnabledInHierarchy(gripper);
-            if (!onwer_gripper_not_null)
+            bool gripperEnabled = XdeBehaviour.EnabledInHierarchy(gripper);
+            if (!gripperEnabled)
             {
                 Debug.LogError("[" + m_behaviour.name + "] XdeRobotSimpleController : The assigned gripper is null", m_behaviour);
             }
-			return onwer_gripper_not_null;
+			return gripperEnabled;
 		}
 
 		//---
@@ -55,9 +55,9 @@ namespace RalmeTor.Robots.Component {
 		{
 			if (m_icc != null)
 			{
-				bool eia = XdeBehaviour.EnabledInHierarchy(gc) && gc.Component != null;
+				bool controllerUsable = XdeBehaviour.EnabledInHierarchy(gc) && gc.Component != null;
 				// When the controller is disabled or has no component, -1 is sent as its id.
-				return await m_icc.call_set_gripper_controllerAsync(eia ? gc.Component.getId() : -1);
+				return await m_icc.call_set_gripper_controllerAsync(controllerUsable ? gc.Component.getId() : -1);
 			}
             
 			// Before creation this only reports whether the controller is enabled.

@@ -85,8 +85,8 @@ namespace RalmeTor.Core
       CloseXdeProcesses();
 
       var pluginPath = Plugins.Path;
-      var execName = Plugins.ExecutableExtension;
-      var xdeServer = Path.Combine(Application.dataPath, pluginPath + xdeServerName + execName);
+      var execExtension = Plugins.ExecutableExtension;
+      var xdeServer = Path.Combine(Application.dataPath, pluginPath + xdeServerName + execExtension);
       if (!File.Exists(xdeServer))
       {
         UnityEngine.Debug.LogError("XDE server was not found at " + xdeServer);

@@ -1,5 +1,4 @@
-// Members of RalmeTor.Core that the Studio's scene serializers use (written on branch studio;
-// the RalmeTor.Core owner may move them beside their siblings).
+// Members of RalmeTor.Core that the Studio's scene serializers use.
 using cysario.unity.utils;
 
 namespace RalmeTor.Core.Utils

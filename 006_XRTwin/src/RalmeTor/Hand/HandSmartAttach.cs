@@ -63,8 +63,8 @@ namespace RalmeTor.Hand
             switch (state)
             {
                 case SIMULATION_STATE.INACTIVE:
-                    // Leaving the simulation resets the state without calling any detach, so a new
-                    // session starts from unattached.
+                    // Leaving the simulation resets the state without calling any detach, so the next
+                    // simulation starts from unattached.
                     isAttached = false;
                     isAttaching = false;
                     attachTime = 0f;

@@ -5,7 +5,7 @@
 // server spawns as a player object reaches every peer (NetworkSpawnManager.cs), and a reference to
 // it travels as its network id, which TryGet looks up among the peer's spawned objects. An exception
 // in a behaviour's OnNetworkDespawn is logged and the despawn goes on, as in Netcode. RPC calls go
-// where Netcode sends them (../xrnet2/NetcodeRpc.cs).
+// where Netcode sends them (NetcodeRpc.cs).
 using System;
 using System.Linq;
 using UnityEngine;

@@ -6,7 +6,7 @@
 // DisconnectReason; its disconnect callback fires in StartClient) and is closed unreported; the
 // host's connect callback for a client fires in that frame, the disconnect callback in
 // the frame after a peer's connection closed (a client's own, when the host left, before it shuts
-// down), both on the main thread. The connections carry the RPC calls (../xrnet2/NetcodeRpc.cs) and
+// down), both on the main thread. The connections carry the RPC calls (NetcodeRpc.cs) and
 // the objects spawned across peers from the prefab list, NetworkConfig.Prefabs (NetworkSpawnManager.cs).
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Stands in for UnityEngine's physics module (Collider types, Rigidbody, Physics queries, RaycastHit,
 // LayerMask): colliders hold their shape settings and bounds; Physics.Raycast and RaycastAll test
-// those bounds (B5/PhysicsRaycast.cs).
+// those bounds (PhysicsRaycast.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;

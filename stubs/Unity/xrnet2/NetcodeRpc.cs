@@ -5,7 +5,7 @@
 // server (at once when called there, with the caller's id in ServerRpcParams); a ClientRpc, called
 // on the server, runs on each target client (all connected ones by default; the host's own client at
 // once). Remote calls travel as frames (int32 length, a kind byte: 0 for a call, another for the
-// spawn messages of ../Netcode/NetworkSpawnManager.cs; then type, object name, method and the
+// spawn messages of NetworkSpawnManager.cs; then type, object name, method and the
 // arguments: strings, primitives, enums and INetworkSerializable values, a NetworkObjectReference as
 // its network id) over the session's TCP connections, and run in the receiving NetworkManager's next
 // frame, in the order they came.

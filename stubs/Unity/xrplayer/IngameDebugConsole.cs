@@ -2,5 +2,5 @@
 // suite's files import its namespace and take no type from it.
 namespace IngameDebugConsole
 {
-    internal static class XrPlayerNamespacePlaceholder { }
+    internal static class NamespacePlaceholder { }
 }

@@ -2,5 +2,5 @@
 // namespace QFSW.QC and takes no type from it.
 namespace QFSW.QC
 {
-    internal static class XrPlayerNamespacePlaceholder { }
+    internal static class NamespacePlaceholder { }
 }

@@ -248,16 +248,9 @@ namespace UnityEngine.XR
     }
     public static partial class CommonUsages
     {
-        public static InputFeatureUsage<bool> primaryButton = new InputFeatureUsage<bool>("PrimaryButton");
-        public static InputFeatureUsage<bool> secondaryButton = new InputFeatureUsage<bool>("SecondaryButton");
-        public static InputFeatureUsage<bool> triggerButton = new InputFeatureUsage<bool>("TriggerButton");
-        public static InputFeatureUsage<bool> gripButton = new InputFeatureUsage<bool>("GripButton");
         public static InputFeatureUsage<bool> primary2DAxisClick = new InputFeatureUsage<bool>("Primary2DAxisClick");
         public static InputFeatureUsage<Vector2> primary2DAxis = new InputFeatureUsage<Vector2>("Primary2DAxis");
         public static InputFeatureUsage<float> trigger = new InputFeatureUsage<float>("Trigger");
-        public static InputFeatureUsage<float> grip = new InputFeatureUsage<float>("Grip");
-        public static InputFeatureUsage<Vector3> devicePosition = new InputFeatureUsage<Vector3>("DevicePosition");
-        public static InputFeatureUsage<Quaternion> deviceRotation = new InputFeatureUsage<Quaternion>("DeviceRotation");
     }
     public partial struct InputDevice
     {

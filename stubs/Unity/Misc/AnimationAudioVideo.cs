@@ -106,7 +106,7 @@ namespace UnityEngine.Video
     public sealed partial class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
-        public event EventHandler prepareCompleted, started, loopPointReached, seekCompleted;
+        public event EventHandler prepareCompleted, started, loopPointReached;
         public string url { get => Native<string>(""); set => SetNative(value); } // empty until set, as in Unity
         public VideoClip clip { get => Native<VideoClip>(default(VideoClip)); set => SetNative(value); }
         public VideoRenderMode renderMode { get => Native<VideoRenderMode>(default(VideoRenderMode)); set => SetNative(value); }

@@ -21,11 +21,6 @@ namespace UnityEngine.Networking
     public sealed partial class DownloadHandlerBuffer : DownloadHandler
     {
     }
-    public sealed partial class DownloadHandlerFile : DownloadHandler
-    {
-        readonly string m_Path;
-        internal override void Complete(UnityWebRequest request) { if (m_Data != null && request.result == UnityWebRequest.Result.Success) File.WriteAllBytes(m_Path, m_Data); }
-    }
     // No audio decoding: the clip carries the file's name only.
     public sealed partial class DownloadHandlerAudioClip : DownloadHandler
     {
@@ -52,7 +47,7 @@ namespace UnityEngine.Networking
     public partial class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
+        public const string kHttpVerbGET = "GET";
         readonly Dictionary<string, string> m_Headers = new Dictionary<string, string>();
         Dictionary<string, string> m_ResponseHeaders = new Dictionary<string, string>();
         Task m_Task;

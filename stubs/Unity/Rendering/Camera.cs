@@ -96,7 +96,6 @@ namespace UnityEngine
     }
 
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public static partial class Screen
     {
         public static int width { get; internal set; } = 1920;

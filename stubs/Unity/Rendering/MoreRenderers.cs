@@ -80,7 +80,6 @@ namespace UnityEngine
 
     public sealed partial class MaterialPropertyBlock
     {
-        readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
     }
     public partial class Renderer
     {

@@ -31,7 +31,7 @@ namespace TMPro
     }
     public partial class TMP_TextInfo
     {
-        public int characterCount, wordCount, lineCount, pageCount = 1;
+        public int characterCount, wordCount, lineCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
         public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[1];
     }

@@ -35,7 +35,6 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler

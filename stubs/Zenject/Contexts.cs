@@ -80,7 +80,6 @@ namespace Zenject
             InstallInstallers();
             Container.ResolveRoots();
         }
-        public void EnsureIsInitialized() { }
     }
 
     [DefaultExecutionOrder(-9999)]

@@ -83,7 +83,7 @@ namespace xde.client.core
             {
                 float dt = Time.time - m_time;
                 bool moved = p_body != null && p_body == m_read && dt > 0 && (p_body.position.position != m_pose.position || p_body.position.rotation != m_pose.rotation);
-                m_moving = moved ? Between(m_pose, p_body.position, dt) : (Twist?)null;
+                m_moving = moved ? Between(m_pose, p_body.position, dt) : null;
                 m_read = p_body;
                 m_pose = p_body?.position ?? Displacement.identity;
                 m_time = Time.time;

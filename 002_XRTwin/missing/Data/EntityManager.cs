@@ -374,11 +374,11 @@ namespace XRTwin.Data
             FeaturesUpdated?.Invoke();
         }
 
-        /// <summary>Raised after RemoveFeature with the feature's index, the entities and the feature (xrsim).</summary>
+        /// <summary>Raised after RemoveFeature with the feature's index, the entities and the feature.</summary>
         public event Action<int, IEnumerable<Entity>, Feature> ComponentRemoved;
 
         /// <summary>
-        /// Adds the feature to each entity (xrsim: inspectors and controllers add features through the
+        /// Adds the feature to each entity (inspectors and controllers add features through the
         /// manager). Features held several times (DEVICE per device, ACTUATOR per actuator) get one
         /// more each call, as RemoveFeature's index and DeviceController's per-device add expect.
         /// </summary>

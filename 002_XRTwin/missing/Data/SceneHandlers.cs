@@ -38,7 +38,7 @@ namespace XRTwin.Data
         {
         }
 
-        /// <summary>How many copies of the part the source makes (xrsim: edited in PartSourceComponent).</summary>
+        /// <summary>How many copies of the part the source makes (edited in PartSourceComponent).</summary>
         public int DuplicateNumCopies { get; set; } = 1;
     }
 }

@@ -20,7 +20,7 @@ namespace XRTwin
         public bool HideWhenCompete { get; set; }
         public int ScenePart { get; set; } = -1;
 
-        /// <summary>The media's entity (xrsim: the scenario builder binds it through Init, a loaded step by its ScenePart).</summary>
+        /// <summary>The media's entity (the scenario builder binds it through Init, a loaded step by its ScenePart).</summary>
         public Data.SceneEntity SceneEntity { get; private set; }
 
         /// <summary>Whether the media object is shown.</summary>

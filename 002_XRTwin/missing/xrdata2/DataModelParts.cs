@@ -17,7 +17,7 @@ namespace XRTwin.Data
             CreateWebserviceBehaviour(p_feature, ref p_behaviour);
         }
 
-        /// <summary>The webservice behaviours (xrsim: Webservices.cs).</summary>
+        /// <summary>The webservice behaviours (Webservices.cs).</summary>
         static partial void CreateWebserviceBehaviour(Feature p_feature, ref Behaviour p_behaviour);
 
         /// <summary>The virtual camera's behaviour (CameraBehaviour.cs, built with AdditionalCamera).</summary>

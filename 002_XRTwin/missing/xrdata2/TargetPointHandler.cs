@@ -175,7 +175,7 @@ namespace XRTwin.Data
             }
         }
 
-        /// <summary>Back to a new target's tolerances (xrsim: a robot target just created), written to the keypoint.</summary>
+        /// <summary>Back to a new target's tolerances (as RobotMoveDialog sets a robot target just created), written to the keypoint.</summary>
         public void SetDefaultValues()
         {
             m_distance = 0.01f;

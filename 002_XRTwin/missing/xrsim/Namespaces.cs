@@ -1,4 +1,4 @@
-// XRTwin's own namespaces that xrsim's files import but take no type from: one placeholder each.
+// XRTwin's own namespaces that IAsbMedia and CombinedMeshController import but take no type from: one placeholder each.
 namespace XRTwin.Controllers.Output.UIElements { internal static class NamespacePlaceholder { } }
 namespace XRTwin.ApplicationModel.Models { internal static class NamespacePlaceholder { } }
 namespace XRTwin.Logging

@@ -219,7 +219,7 @@ namespace XRTwin
             // The body tracker follows only if the hand actually attached.
             if (m_isAttached && m_bodyTracker != null)
             {
-                await ((XdeManipulator)m_bodyTracker).AttachAsync();
+                await m_bodyTracker.AttachAsync();
             }
 
             m_isAttaching = false;
@@ -236,7 +236,7 @@ namespace XRTwin
             await m_handTracker.DetachAsync();
             if (m_bodyTracker != null)
             {
-                await ((XdeManipulator)m_bodyTracker).DetachAsync();
+                await m_bodyTracker.DetachAsync();
             }
             
             // Hands control back to the out-of-field tracker after the hand is released.

@@ -92,7 +92,7 @@ namespace XRTwin
                     m_distance.Init(l_targetPointHandlers, Strong.MemberInfo((TargetPointHandler x) => x.Distance));
                     // InitProperties is passed as the change callback, so switching the main axis
                     // rebinds the angle editors and toggles their rows.
-                    m_orientation.Init(l_targetPointHandlers as object, l_targetPointHandlers as object, Strong.MemberInfo((TargetPointHandler x) => x.MainAxis), null, string.Empty, null, null, InitProperties, true);
+                    m_orientation.Init(l_targetPointHandlers, l_targetPointHandlers, Strong.MemberInfo((TargetPointHandler x) => x.MainAxis), null, string.Empty, null, null, InitProperties, true);
                     InitProperties();
                 }
             }

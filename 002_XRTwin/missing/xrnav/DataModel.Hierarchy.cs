@@ -1,6 +1,5 @@
 // XRTwin's own data-model code, missing from the first commit: the working-tree check the node and
 // primitive commands run before creating an entity at the root of the tree.
-using System.Collections.Generic;
 
 namespace XRTwin.Data
 {
@@ -16,7 +15,7 @@ namespace XRTwin.Data
         {
             if (HierarchyRules == null)
                 return new ResultHolder(true);
-            return HierarchyRules.EvaluateActions(p_type, m_root, (IEnumerable<HierarchyOperator>)s_adding);
+            return HierarchyRules.EvaluateActions(p_type, m_root, s_adding);
         }
     }
 }

@@ -341,7 +341,7 @@ namespace XRTwin.Settings
         /// </summary>
         private void OnApplicationSettingsChanged()
         {
-            ((DesktopProjectManager)m_project).RootDirectory = m_applicationSettings.RootProjectFolder;
+            m_project.RootDirectory = m_applicationSettings.RootProjectFolder;
             // if use company logo option is selected, load new logo file from path
             if (m_applicationSettings.UseCompanyLogo && !m_logoService.LoadLogoTexture())
             {

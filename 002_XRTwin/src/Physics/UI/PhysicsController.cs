@@ -270,7 +270,7 @@ namespace XRTwin.Physics.UI
     {
         // Takes the first selected entity as the dialog's initial joint type; with an empty
         // selection, First throws.
-        var l_entity = m_application.DataModel.Selection.Entities.First() as SceneEntity;
+        var l_entity = m_application.DataModel.Selection.Entities.First();
 
         if (l_entity.EntityType == EntityType.RIGIDBODY)
         {

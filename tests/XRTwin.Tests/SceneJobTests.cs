@@ -279,7 +279,7 @@ namespace XRTwin.Tests
         internal static RigidBodyEntity Physicalise(MainScene p_scene, GameObject p_part, KinematicsManager.PartType p_type)
         {
             p_scene.SceneObjects.transform.parent.GetComponentInChildren<KinematicsManager>().PhysicalizeTarget(p_part.transform, p_type, false);
-            return (RigidBodyEntity)p_scene.Application.DataModel.Managers.RigidBodies.ChangeEntityType(new[] { (SceneEntity)p_scene.Application.DataModel.GetEntityFromObject(p_part) })[0];
+            return (RigidBodyEntity)p_scene.Application.DataModel.Managers.RigidBodies.ChangeEntityType(new[] { p_scene.Application.DataModel.GetEntityFromObject(p_part) })[0];
         }
 
         /// <summary>A fixed base and an arm on it made a hinge around up by the joint inspector (and, named p_mobile, a mobile part on it).</summary>

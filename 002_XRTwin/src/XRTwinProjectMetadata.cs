@@ -161,7 +161,7 @@ namespace XRTwin
         /// </summary>
         public static XRTwinProjectMetadata Default()
         {
-            XRTwinProjectMetadata metadata = new XRTwinProjectMetadata()
+            return new XRTwinProjectMetadata()
             {
                 m_author = "Unknown",
                 m_name = "Unknown",
@@ -183,7 +183,6 @@ namespace XRTwin
                 m_accelerationFactor = 3.0f,
                 m_turnStep = 30.0f
             };
-            return metadata;
         }
     }
 }

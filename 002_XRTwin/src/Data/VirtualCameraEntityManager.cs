@@ -35,9 +35,7 @@ namespace XRTwin.Data
         /// </summary>
         public GameObject CreateVirtualCamera()
         {
-            GameObject l_gameObject = GameObject.Instantiate(m_prefab);
-
-            return l_gameObject;
+            return GameObject.Instantiate(m_prefab);
         }
 
         public VirtualCameraEntity OnCreateAdditionCamera(bool p_select = false)

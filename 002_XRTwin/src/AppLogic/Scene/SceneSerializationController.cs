@@ -144,8 +144,7 @@ namespace XRTwin.AppLogic.Scene
         {
             // Only the save command is gated. Every other command always validates, and saving is
             // allowed only while DESIGN or REPORTING mode is active.
-            bool v_result = (p_args.Command != SAVE_SCENE_CMD || m_canSaveScene);
-            return v_result;
+            return p_args.Command != SAVE_SCENE_CMD || m_canSaveScene;
         }
 
         /// <inheritdoc cref="ICommandHandler" />

@@ -99,9 +99,9 @@ namespace XRTwin{
         static int DeserializeV0(byte[] p_src, AsbAudio  p_value, int p_offset)
         { 
             var beginOffset = p_offset;
-            int p_size = 0;
-            p_offset += xde_int.deserialize(p_src, ref p_size, p_offset);
-            for (int vind = 0; vind < p_size; vind++)
+            int dependencies_length = 0;
+            p_offset += xde_int.deserialize(p_src, ref dependencies_length, p_offset);
+            for (int vind = 0; vind < dependencies_length; vind++)
             {
                 RalmeTor.Assembly.XdeAsbStep item = null;
                 p_offset += RalmeTor.Studio.SerializerV8.ComponentIdSerializer.Deserialize<RalmeTor.Assembly.XdeAsbStep>(p_src, ref item, p_offset);

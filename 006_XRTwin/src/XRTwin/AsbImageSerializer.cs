@@ -29,12 +29,12 @@ namespace XRTwin
 				size += ComponentIdSerializer.Size(p_value.dependencies[i]);
 			}
 
-			float content1 = p_value.DisplayDuration;
-			size += xde_types.xde_float.size(ref content1);
-			bool content2 = p_value.HideWhenCompete;
-			size += xde_types.xde_bool.size(ref content2);
-			int content3 = p_value.ScenePart;
-			size += xde_types.xde_int.size(ref content3);
+			float displayDuration = p_value.DisplayDuration;
+			size += xde_types.xde_float.size(ref displayDuration);
+			bool hideWhenCompete = p_value.HideWhenCompete;
+			size += xde_types.xde_bool.size(ref hideWhenCompete);
+			int scenePart = p_value.ScenePart;
+			size += xde_types.xde_int.size(ref scenePart);
 			return size;
 		}
 
@@ -60,12 +60,12 @@ namespace XRTwin
 				p_offset += ComponentIdSerializer.Serialize(p_dest, p_value.dependencies[i], p_offset);
 			}
 
-			float content1 = p_value.DisplayDuration;
-			p_offset += xde_types.xde_float.serialize(p_dest, content1, p_offset);
-			bool content2 = p_value.HideWhenCompete;
-			p_offset += xde_types.xde_bool.serialize(p_dest, content2, p_offset);
-			int content3 = p_value.ScenePart;
-			p_offset += xde_types.xde_int.serialize(p_dest, content3, p_offset);
+			float displayDuration = p_value.DisplayDuration;
+			p_offset += xde_types.xde_float.serialize(p_dest, displayDuration, p_offset);
+			bool hideWhenCompete = p_value.HideWhenCompete;
+			p_offset += xde_types.xde_bool.serialize(p_dest, hideWhenCompete, p_offset);
+			int scenePart = p_value.ScenePart;
+			p_offset += xde_types.xde_int.serialize(p_dest, scenePart, p_offset);
 			// Returns bytes written, not the final offset.
 			return p_offset - origPOffset;
 		}
@@ -125,16 +125,16 @@ namespace XRTwin
 				p_value.dependencies.Add(content);
 			}
 
-			float content1 = 0f;
-			p_offset += xde_types.xde_float.deserialize(p_src, out content1, p_offset);
-			bool content2 = false;
-			p_offset += xde_types.xde_bool.deserialize(p_src, out content2, p_offset);
-			int content3 = 0;
-			p_offset += xde_types.xde_int.deserialize(p_src, out content3, p_offset);
+			float displayDuration = 0f;
+			p_offset += xde_types.xde_float.deserialize(p_src, out displayDuration, p_offset);
+			bool hideWhenCompete = false;
+			p_offset += xde_types.xde_bool.deserialize(p_src, out hideWhenCompete, p_offset);
+			int scenePart = 0;
+			p_offset += xde_types.xde_int.deserialize(p_src, out scenePart, p_offset);
 			// Fields are assigned only after all three values are read.
-			p_value.DisplayDuration = content1;
-			p_value.HideWhenCompete = content2;
-			p_value.ScenePart = content3;
+			p_value.DisplayDuration = displayDuration;
+			p_value.HideWhenCompete = hideWhenCompete;
+			p_value.ScenePart = scenePart;
 			return p_offset - offset;
 		}
 	}

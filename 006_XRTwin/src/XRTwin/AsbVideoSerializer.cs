@@ -105,9 +105,9 @@ namespace XRTwin{
         static int DeserializeV0(byte[] p_src, AsbVideo  p_value, int p_offset)
         { 
             var beginOffset = p_offset;
-            int p_size = 0;
-            p_offset += xde_int.deserialize(p_src, ref p_size, p_offset);
-            for (int vind = 0; vind < p_size; vind++)
+            int dependencies_length = 0;
+            p_offset += xde_int.deserialize(p_src, ref dependencies_length, p_offset);
+            for (int vind = 0; vind < dependencies_length; vind++)
             {
                 // Starts as null and is filled through the ref argument.
                 RalmeTor.Assembly.XdeAsbStep item = null;

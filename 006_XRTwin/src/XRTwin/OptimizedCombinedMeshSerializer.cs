@@ -84,8 +84,8 @@ namespace XRTwin
                     size += xde_int.size(ref childrenIds_length);
                     for (int i2 = 0; i2 < data.childrenIds.Count; i2++)
                     {
-                        int data2 = data.childrenIds[i2];
-                        size += xde_int.size(ref data2);
+                        int childId = data.childrenIds[i2];
+                        size += xde_int.size(ref childId);
                     }
                     size += Matrix4x4Serializer.Size(data.localMatrix);
                     {
@@ -96,8 +96,8 @@ namespace XRTwin
                     size += xde_int.size(ref subMeshIds_length);
                     for (int i2 = 0; i2 < subMeshIds_length; i2++)
                     {
-                        int data2 = data.subMeshIds[i2];
-                        size += xde_int.size(ref data2);
+                        int subMeshId = data.subMeshIds[i2];
+                        size += xde_int.size(ref subMeshId);
                     }
                 }
             }
@@ -156,8 +156,8 @@ namespace XRTwin
                     p_offset += xde_int.serialize(p_dest, data.childrenIds.Count, p_offset);
                     for (int i2 = 0; i2 < data.childrenIds.Count; i2++)
                     {
-                        int data2 = data.childrenIds[i2];
-                        p_offset += xde_int.serialize(p_dest, data2, p_offset);
+                        int childId = data.childrenIds[i2];
+                        p_offset += xde_int.serialize(p_dest, childId, p_offset);
                     }
                     // 16 floats with no length prefix, as defined by Matrix4x4Serializer.
                     p_offset += Matrix4x4Serializer.Serialize(p_dest, data.localMatrix, p_offset);
@@ -168,8 +168,8 @@ namespace XRTwin
                     p_offset += xde_int.serialize(p_dest, subMeshIds_length, p_offset);
                     for (int i2 = 0; i2 < subMeshIds_length; i2++)
                     {
-                        int data2 = data.subMeshIds[i2];
-                        p_offset += xde_int.serialize(p_dest, data2, p_offset);
+                        int subMeshId = data.subMeshIds[i2];
+                        p_offset += xde_int.serialize(p_dest, subMeshId, p_offset);
                     }
                 }
             }
@@ -266,9 +266,9 @@ namespace XRTwin
                         p_offset += xde_int.deserialize(p_src, ref childrenIds_length, p_offset);
                         for (int i2 = 0; i2 < childrenIds_length; i2++)
                         {
-                            int data2 = 0;
-                            p_offset += xde_int.deserialize(p_src, ref data2, p_offset);
-                            data.childrenIds.Add(data2);
+                            int childId = 0;
+                            p_offset += xde_int.deserialize(p_src, ref childId, p_offset);
+                            data.childrenIds.Add(childId);
                         }
                         {
                             Matrix4x4 localMatrix = default;
@@ -289,9 +289,9 @@ namespace XRTwin
                         data.subMeshIds.Clear();
                         for (int i2 = 0; i2 < subMeshIds_length; i2++)
                         {
-                            int data2 = 0;
-                            p_offset += xde_int.deserialize(p_src, ref data2, p_offset);
-                            data.subMeshIds.Add(data2);
+                            int subMeshId = 0;
+                            p_offset += xde_int.deserialize(p_src, ref subMeshId, p_offset);
+                            data.subMeshIds.Add(subMeshId);
                         }
                         p_value.Nodes.Add(data);
                     }

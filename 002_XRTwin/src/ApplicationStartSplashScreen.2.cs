@@ -37,14 +37,14 @@ namespace XRTwin
 
         private void LoadText(string p_path)
         {
-            string[] m_textTxt = new string[] { };
+            string[] lines = new string[] { };
             if (CheckFile(p_path))
             {
-                m_textTxt = File.ReadAllLines(p_path);
+                lines = File.ReadAllLines(p_path);
 
-                if (m_textTxt != null && m_textTxt.Length > 0)
+                if (lines != null && lines.Length > 0)
                 {
-                    foreach (var item in m_textTxt)
+                    foreach (var item in lines)
                     {
                         m_text.text += item + "\n";
                     }

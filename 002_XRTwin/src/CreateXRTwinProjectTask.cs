@@ -31,7 +31,7 @@ namespace XRTwin
             // TaskStarted is raised before any directory work. An IO exception after it leaves the
             // task started with no completion raised.
             this.OnTaskStarted();
-            DirectoryInfo l_p_projectDir = new DirectoryInfo(Project.Path);
+            DirectoryInfo l_projectDir = new DirectoryInfo(Project.Path);
             // CreateDirectory creates missing parents and does nothing for folders that already
             // exist, so rerunning it on an existing project is harmless.
             Directory.CreateDirectory(Project.Path);

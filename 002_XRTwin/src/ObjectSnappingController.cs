@@ -321,12 +321,12 @@ namespace XRTwin
             {
                 // Every material slot is replaced so the whole ghost draws with the ghost
                 // material.
-                Material[] test = new Material[meshRenderer.materials.Length];
+                Material[] ghostMaterials = new Material[meshRenderer.materials.Length];
                 for (int i = 0; i < meshRenderer.materials.Length; i++)
                 {
-                    test[i] = m_ghostMat;
+                    ghostMaterials[i] = m_ghostMat;
                 }
-                meshRenderer.materials = test;
+                meshRenderer.materials = ghostMaterials;
             }
             m_ghost.SetActive(false);
 

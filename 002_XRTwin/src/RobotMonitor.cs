@@ -431,9 +431,9 @@ namespace XRTwin {
 		/// </summary>
 		public void OnSetVelocityMax () {
 			if (currentMonitor == null) return;
-			float tmp = 0;
-			if (float.TryParse(m_speedMax.text, m_numberStyle, m_cultureInfo, out tmp))
-				currentMonitor.maxSpeed = tmp / 1000f;
+			float speedMax = 0;
+			if (float.TryParse(m_speedMax.text, m_numberStyle, m_cultureInfo, out speedMax))
+				currentMonitor.maxSpeed = speedMax / 1000f;
 			m_controlManager.UpdateMonitorParams(currentMonitor);
 		}
 

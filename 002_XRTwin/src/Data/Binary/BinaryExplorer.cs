@@ -72,8 +72,8 @@ namespace XRTwin.Data.Binary
             m_version = new Version(BitConverter.ToUInt16(headerBuffer, MAJOR_OFFSET), BitConverter.ToUInt16(headerBuffer, MINOR_OFFSET), BitConverter.ToUInt16(headerBuffer, PATCH_OFFSET));
             // When all three version parts equal the low 16 bits of the size field, the file is
             // treated as unversioned and SceneVersion is null.
-            var test = (ushort) m_hierarchySize;
-            if (m_version.Major == test && m_version.Minor == test && m_version.Build == test)
+            var sizeLowBits = (ushort) m_hierarchySize;
+            if (m_version.Major == sizeLowBits && m_version.Minor == sizeLowBits && m_version.Build == sizeLowBits)
             {
                 m_version = null;
             }

@@ -109,16 +109,16 @@ namespace XRTwin.Utilities
             switch (p_unit)
             {
                 case UnitType.METERS:
-                    l_res       = 1f;
+                    l_res       = UNIT_METERS;
                     break;
                 case UnitType.MILLIMETERS:
-                    l_res       = 1000f;
+                    l_res       = UNIT_MILLIMETERS;
                     break;
                 case UnitType.DEGREE:
                     l_res       = UNIT_DEGREE;
                     break;
                 case UnitType.RADIAN:
-                    l_res       = 1f;
+                    l_res       = UNIT_RADIAN;
                     break;
                 default:
                     l_res       = p_customScale;
@@ -135,16 +135,16 @@ namespace XRTwin.Utilities
             switch (p_unit)
             {
                 case UnitType.METERS_PER_SEC:
-                    l_res = 1f;
+                    l_res = UNIT_METERS;
                     break;
                 case UnitType.MILLIMETERS_PER_SEC:
-                    l_res = 1000f;
+                    l_res = UNIT_MILLIMETERS;
                     break;
                 case UnitType.DEGREE_PER_SEC:
                     l_res = UNIT_DEGREE;
                     break;
                 case UnitType.RADIAN_PER_SEC:
-                    l_res = 1f;
+                    l_res = UNIT_RADIAN;
                     break;
                 default:
                     l_res = p_customScale;

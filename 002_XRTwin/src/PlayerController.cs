@@ -694,9 +694,8 @@ namespace XRTwin
         {
            var camera = GetPlayerCamera(p_playerGO);
 
-           // The value 1 is compared against the cast DisplayDevice. Any other value gets a VR
-           // play camera.
-           return p_displayDevice == 1
+           // DESKTOP gets a desktop play camera; any other value gets a VR play camera.
+           return p_displayDevice == (int)PlayerDevice.DisplayDevice.DESKTOP
                 ? m_application.SceneCameraManager.CameraFactory.CreateActorDesktopPlay(p_playerGO, camera)
                 : m_application.SceneCameraManager.CameraFactory.CreateActorVRPlay(p_playerGO, camera);
         }

@@ -114,8 +114,8 @@ namespace XRTwin.Network.UI
                 LobbyPlayerItem.IsOwner = isOwner;
                 LobbyPlayerItem.Name = entry.Value.name;
                 LobbyPlayerItem.Color = m_application.NetworkDataModel.ColorProvider.GetColorInfo(entry.Value.color).Value;
-                // displayDevice 1 shows the desktop sprite; any other value shows the VR sprite.
-                LobbyPlayerItem.DeviceSprite = entry.Value.displayDevice == 1 ? m_desktopSprite : m_vrSprite;
+                // A DESKTOP displayDevice shows the desktop sprite; any other value shows the VR sprite.
+                LobbyPlayerItem.DeviceSprite = entry.Value.displayDevice == (int)DisplayDevice.DESKTOP ? m_desktopSprite : m_vrSprite;
                 LobbyPlayerItem.OpenPlayerMenu += OpenPlayerMenu;
                 // Only the local player's item is linked to the menu panel; its Destroyed handler
                 // unhooks the dead zone and PanelHidden handler so redraws do not pile them up.

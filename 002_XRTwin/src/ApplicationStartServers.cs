@@ -132,14 +132,14 @@ namespace XRTwin
         /// <returns>The parsed arguments; default values are kept for anything not found or invalid.</returns>
         private XdeArgs ParseCommandArgs()
         {
-            XdeArgs p = XdeArgs.Default();
+            XdeArgs xdeArgs = XdeArgs.Default();
 
             string[] args = System.Environment.GetCommandLineArgs();
             bool printPortNext = false;
             foreach (var a in args)
             {
                 // The flag is checked on every argument, so it may come before or after the port.
-                if (a.Equals("-xdeExe")) p.useExe = true;
+                if (a.Equals("-xdeExe")) xdeArgs.useExe = true;
                 
                 if (a.Equals("-xdePort"))
                 {
@@ -154,7 +154,7 @@ namespace XRTwin
                 int res;
                 if (Int32.TryParse(a, out res))
                 {
-                    p.port = res;
+                    xdeArgs.port = res;
                     printPortNext = false;
                     continue;
                 }
@@ -163,7 +163,7 @@ namespace XRTwin
                 printPortNext = false;
             }
 
-            return p;
+            return xdeArgs;
         }
     }
 }

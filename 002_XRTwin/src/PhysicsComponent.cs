@@ -235,11 +235,11 @@ namespace XRTwin
                 // When the world transformation changed, we need to unset the reference transform to recalculate the center point
                 m_firstRigidBodyHandler.ReferenceTransform = refTf;
                 // Shape center goes shape-local to world to the reference part's local space.
-                var l = refTf.InverseTransformPoint(m_selectedShape.m_tf.TransformPoint(m_selectedShape.m_shape.center));
+                var localCenter = refTf.InverseTransformPoint(m_selectedShape.m_tf.TransformPoint(m_selectedShape.m_shape.center));
                 var scale = refTf.lossyScale;
                 // Local point is multiplied by lossy scale, so the center is unscaled-local; for
                 // example local (1,0,0) with scale 2 gives (2,0,0).
-                m_firstRigidBodyHandler.Center = RoundVector(Vector3.Scale(new Vector3(scale.x, scale.y, scale.z), l));
+                m_firstRigidBodyHandler.Center = RoundVector(Vector3.Scale(new Vector3(scale.x, scale.y, scale.z), localCenter));
                 // Directions ignore translation and scale, so only rotation between the two
                 // transforms affects the axis.
                 var newAxis = refTf.InverseTransformDirection(m_selectedShape.m_tf.TransformDirection(m_selectedShape.m_shape.axis));

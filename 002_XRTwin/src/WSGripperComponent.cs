@@ -163,10 +163,10 @@ namespace XRTwin
         {
             // Both the text list and the dropdown come from the first handler only.
             m_gripperTargetList.text = m_subHandler.First().GripperTargetList;
-            var t = m_subHandler.First().GripperTargets;
+            var targets = m_subHandler.First().GripperTargets;
             var targetNames = new System.Collections.Generic.List<TMP_Dropdown.OptionData>();
 
-            foreach (var target in t)
+            foreach (var target in targets)
             {
                 targetNames.Add(new TMP_Dropdown.OptionData(target));
             }

@@ -91,11 +91,11 @@ namespace XRTwin.Data
             GameObject mediaPlayer = Object.Instantiate(ImageReaderPrefab, Source);
             mediaPlayer.name = "Image " + Path.GetFileNameWithoutExtension(p_path);
 
-            MediaPlayer p = mediaPlayer.GetComponent<MediaPlayer>();
-            p.MediaType = MediaPlayer.Media.IMAGE;
+            MediaPlayer player = mediaPlayer.GetComponent<MediaPlayer>();
+            player.MediaType = MediaPlayer.Media.IMAGE;
 
             Texture2D tex = LoadImage(p_path);
-            Material material = p.ScreenMeshRenderer.material;
+            Material material = player.ScreenMeshRenderer.material;
             // Base colour is black and the texture goes into emission, so the image shows at full
             // brightness regardless of scene lighting.
             material.color = Color.black;
@@ -105,10 +105,10 @@ namespace XRTwin.Data
 
             // The screen width is scaled by the aspect ratio, e.g. a 1920x1080 image on a unit
             // screen gives x = 1.78.
-            p.Screen.transform.localScale =
-                new Vector3(p.Screen.transform.localScale.x * tex.width / tex.height,
-                    p.Screen.transform.localScale.y,
-                    p.Screen.transform.localScale.z);
+            player.Screen.transform.localScale =
+                new Vector3(player.Screen.transform.localScale.x * tex.width / tex.height,
+                    player.Screen.transform.localScale.y,
+                    player.Screen.transform.localScale.z);
 
             return mediaPlayer;
         }

@@ -78,13 +78,13 @@ namespace XRTwin
 
             // Removing first keeps a single subscription if this runs more than once, for example
             // from repeated Enter presses.
-            m_video.loopPointReached -= CheckOver;
-            m_video.loopPointReached += CheckOver;
+            m_video.loopPointReached -= OnVideoFinished;
+            m_video.loopPointReached += OnVideoFinished;
         }
 
         private void OnDestroy()
         {
-            m_video.loopPointReached -= CheckOver;
+            m_video.loopPointReached -= OnVideoFinished;
         }
 
 
@@ -94,7 +94,7 @@ namespace XRTwin
 
         }
 
-        private void CheckOver(VideoPlayer p_vp)
+        private void OnVideoFinished(VideoPlayer p_vp)
         {
             ApplicationManager.LoadStartScene();
         }

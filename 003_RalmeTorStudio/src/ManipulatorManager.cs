@@ -742,7 +742,7 @@ namespace RalmeTor.Studio
 			out KeyCode backKey, out KeyCode frontKey)
 		{
 			XdeCustomKeyboard t = trans?.GetComponent<XdeCustomKeyboard>();
-			XdeCustomKeyboard result = t as XdeCustomKeyboard;
+			XdeCustomKeyboard result = t;
 			if (!IsPartValid<XdeCustomKeyboard>(trans, out result))
 			{
 				upKey = downKey = leftKey = rightKey = backKey = frontKey = KeyCode.None;
@@ -1678,8 +1678,8 @@ namespace RalmeTor.Studio
 					lockButton = lockButton,
 					triggerSource = triggerSource,
 					triggerIndex = triggerIndex,
-					clawMax = (float)clawMax,
-					clawMin = (float)clawMin,
+					clawMax = clawMax,
+					clawMin = clawMin,
 					address = address,
 					buttonMode = buttonMode,
 					baseFrame = new Vector3(x, y, z),

@@ -23,8 +23,7 @@ namespace RalmeTor.Studio.SerializerV8
             //  version
             size += xde_int.size(ref version);
             // id
-            int id = (int)env.TemplateId;
-            // TemplateId is cast to int for writing, so it round-trips only if it fits in an int.
+            int id = env.TemplateId;
             size += xde_int.size(ref id);
 
             return size;
@@ -40,7 +39,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += xde_int.serialize(dest, version, offset);
 
             // id
-            int id = (int)env.TemplateId;
+            int id = env.TemplateId;
             offset += xde_int.serialize(dest, id, offset);
 
 

@@ -478,7 +478,7 @@ namespace RalmeTor.Studio.UI
 			bool isInVFX = index > 0 && index <= allCameras.Count;
 			if (isInVFX)
 			{
-				current = allCameras[index - 1] as CameraOpenGLGenerator;
+				current = allCameras[index - 1];
 				currentValue.text = index.ToString();
 				RefreshPanels();
 			}

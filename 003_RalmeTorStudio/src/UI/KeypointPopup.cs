@@ -445,7 +445,7 @@ namespace RalmeTor.Studio.UI
             float result;
             // Unparsable input is ignored and the stored value is kept. The field shows the stored
             // value again at the next refresh.
-            if (float.TryParse((string)keypointDistanceValue.text, numberStyle, cultureInfo, out result))
+            if (float.TryParse(keypointDistanceValue.text, numberStyle, cultureInfo, out result))
             {
                 // Converts display units back to meters. For example, 2 becomes 0.002.
                 ScenarioManager.SetKeypointDistanceTolerance(targetKeypoint, result / distanceUnit);
@@ -454,7 +454,7 @@ namespace RalmeTor.Studio.UI
         public void OnSetKeypointAngle1Tolerance()
         {
             float result;
-            if (float.TryParse((string)keypointAngle1Value.text, numberStyle, cultureInfo, out result))
+            if (float.TryParse(keypointAngle1Value.text, numberStyle, cultureInfo, out result))
             {
                 ScenarioManager.SetKeypointAngle1Tolerance(targetKeypoint, result);
             }
@@ -466,7 +466,7 @@ namespace RalmeTor.Studio.UI
         public void OnSetKeypointAngle2Tolerance()
         {
             float result;
-            if (float.TryParse((string)keypointAngle2Value.text, numberStyle, cultureInfo, out result))
+            if (float.TryParse(keypointAngle2Value.text, numberStyle, cultureInfo, out result))
             {
                 ScenarioManager.SetKeypointAngle2Tolerance(targetKeypoint, result);
             }

@@ -173,10 +173,10 @@ namespace RalmeTor.Studio.UI
             separatorPanel.sizeDelta = new Vector2(containerSize.x + 10, 1);
 
             // The popup is 70 wider and 120 taller than the container so the frame surrounds it.
-            RectTransform rt = gameObject.GetComponent<RectTransform>() as RectTransform;
+            RectTransform rt = gameObject.GetComponent<RectTransform>();
             rt.sizeDelta = containerSize + new Vector2(70, 120);
 
-            BoxCollider2D cl = rt.GetComponent<BoxCollider2D>() as BoxCollider2D;
+            BoxCollider2D cl = rt.GetComponent<BoxCollider2D>();
 
             if (rt != null && cl != null)
             {
@@ -216,7 +216,7 @@ namespace RalmeTor.Studio.UI
             int k = -1;
             for (int i = 0; i < jointCount; i++)
             {
-                GameObject go = GameObject.Instantiate(jointPrefab) as GameObject;
+                GameObject go = GameObject.Instantiate(jointPrefab);
                 go.transform.SetParent(validPanel.transform, false);
                 // Rows stack downward by hspan, starting one row below the 100-unit header offset.
                 go.transform.localPosition = new Vector3(245, -(100 + (i + 1) * hspan), 0);

@@ -308,7 +308,7 @@ namespace RalmeTor.Studio.UI
         {
             // The cast selects the Transform GetComponent, and ?. passes null to DeleteKeypoint
             // when there is no target.
-            ScenarioManager.DeleteKeypoint(((Transform)objectManager.CurrentTarget)?.GetComponent<XdeAsbKeypoint>());
+            ScenarioManager.DeleteKeypoint(objectManager.CurrentTarget?.GetComponent<XdeAsbKeypoint>());
             RefreshPanels();
         }
     }

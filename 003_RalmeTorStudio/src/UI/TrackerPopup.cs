@@ -302,12 +302,12 @@ namespace RalmeTor.Studio.UI
                 // The secondary target is committed as the manip body before returning to main
                 // mode. Cancel skips this step.
                 trackerManager.SetTargetTrackerManipBody(objectManager.CurrentTarget, objectManager.SecondaryTarget, manipId);
-                objectManager.SwitchSelectionMode((ObjectManager.SelectionMode)((int)ObjectManager.SelectionMode.MAIN));
+                objectManager.SwitchSelectionMode(ObjectManager.SelectionMode.MAIN);
             }
         }
         public void OnSwitchSelectionModeAndCancel(int mode)
         {
-            objectManager.SwitchSelectionMode((ObjectManager.SelectionMode)((int)ObjectManager.SelectionMode.MAIN));
+            objectManager.SwitchSelectionMode(ObjectManager.SelectionMode.MAIN);
         }
 
         public void OnCreateTracker()

@@ -1477,7 +1477,7 @@ namespace RalmeTor.Studio
             XdeManipulator m = target?.GetComponentInChildren<XdeManipulator>();
             if (m != null)
             {
-                XdeRigidBody rb = m.TargetRigidBody as XdeRigidBody;
+                XdeRigidBody rb = m.TargetRigidBody;
                 if (rb == null)
                     return null;
                 return rb.transform;

@@ -1204,7 +1204,7 @@ namespace RalmeTor.Studio
             // The file must have a Version element, and its text is read with the current culture.
             // Exactly 1.0 picks the V1 layout and 2.0 or more picks V2. Any other value, such as
             // 1.5 or 0.9, parses nothing, so the returned SceneMetadata stays empty.
-            float version = float.Parse((root as XmlElement).GetElementsByTagName("Version")[0].InnerText);
+            float version = float.Parse(root.GetElementsByTagName("Version")[0].InnerText);
             if (version == 1.0f)
             {
                 ParseMetadataFileV1(root, importProduct, importProcess, ref importedMetadata);

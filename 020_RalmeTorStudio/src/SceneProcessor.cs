@@ -305,7 +305,7 @@ namespace RalmeTor.Studio {
                         // with integer division dropping any partial trailing frame. For example,
                         // 10,250 bytes left with a frameSize of 1000 gives 10 frames. A frameSize
                         // of 0 throws here and the catch makes the method return false.
-                        infos.numFrames = (int)(Math.Max(0L, (numBytesTotal - (long)srcHeadPos)) / header.frameSize);
+                        infos.numFrames = (int)(Math.Max(0L, (numBytesTotal - srcHeadPos)) / header.frameSize);
                     }
                 }
                 if (recomputeHeader) { // Read last frame timestamp

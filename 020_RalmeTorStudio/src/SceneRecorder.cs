@@ -830,7 +830,7 @@ namespace RalmeTor.Studio {
 			// The frame id is clamped to the range 0 to FrameCount - 1. Example: frame 5000 out of
 			// 2000 frames maps to the last frame. With no frames, the clamp gives frame 0, which
 			// is the frame data start.
-			return (long)deserializingFrameOffset + (long)Mathf.Max (0, Mathf.Min (frameId, FrameCount - 1)) * (long)header.frameSize;
+			return deserializingFrameOffset + (long)Mathf.Max (0, Mathf.Min (frameId, FrameCount - 1)) * (long)header.frameSize;
 		}
 	
 		/// <summary>

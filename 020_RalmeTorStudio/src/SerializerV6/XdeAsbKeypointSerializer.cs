@@ -99,7 +99,7 @@ namespace RalmeTor.Studio.SerializerV6
           int caxis = (int)keypoint.mainAxis;
           // The alignment slot is always written as 0; readers pass it to
           // ScenarioManager.ConvertAlignment.
-          int calign = (int)0;
+          int calign = 0;
           size += xde_int.size(ref caxis);
           size += xde_int.size(ref calign);
           size += xde_float.size(ref keypoint.distanceTolerance);

@@ -195,7 +195,7 @@ namespace RalmeTor.Studio.SerializerV7
 			Mesh mesh = mf.sharedMesh;
 			// This flag byte tells readers whether mesh data follows; its value must agree with
 			// Size's null check.
-			dest[offset] = (byte)(mesh == null ? (byte)0 : (byte)1);
+			dest[offset] = mesh == null ? (byte)0 : (byte)1;
 			offset += 1;
 			if (mesh == null)
 			{

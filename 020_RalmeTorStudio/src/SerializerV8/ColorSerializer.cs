@@ -40,7 +40,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += xsm_headers.serializeArrayHeader(dest, 1, offset);
             byte[] temp = { c.a, c.r, c.g, c.b };
             offset += xde_bin.serialize(dest, temp, offset);
-            return (int)(offset - bdebut);
+            return offset - bdebut;
         }
 
         public static int Serialize(byte[] dest, Color c, int offset)
@@ -51,7 +51,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += xde_float.serialize(dest, c.g, offset);
             offset += xde_float.serialize(dest, c.b, offset);
             offset += xde_float.serialize(dest, c.a, offset);
-            return (int)(offset - bdebut);
+            return offset - bdebut;
         }
 
         public static int Deserialize(byte[] src, ref Color32 c, int offset)
@@ -77,7 +77,7 @@ namespace RalmeTor.Studio.SerializerV8
                 c.g = temp[2];
                 c.b = temp[3];
             }
-            return (int)(offset - bdebut);
+            return offset - bdebut;
         }
 
         public static int Deserialize(byte[] src, ref Color c, int offset)
@@ -90,7 +90,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += xde_float.deserialize(src, ref c.g, offset);
             offset += xde_float.deserialize(src, ref c.b, offset);
             offset += xde_float.deserialize(src, ref c.a, offset);
-            return (int)(offset - bdebut);
+            return offset - bdebut;
         }
 
     }

@@ -28,7 +28,7 @@ namespace RalmeTor.Studio.SerializerV8
             // With no font assigned, style 0 and size 1 are written as placeholders so the layout
             // stays fixed. The reader ignores them when the flag is false.
             int fontStyle = usePerso ? (int)value.fontStyle : 0;
-            int fontSize = usePerso ? (int)value.fontSize : 1;
+            int fontSize = usePerso ? value.fontSize : 1;
             s += xde_types.xde_int.size(ref fontStyle);
             s += xde_types.xde_int.size(ref fontSize);
 			
@@ -77,7 +77,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += xde_types.xde_bool.serialize(dest, usePerso, offset);
 
             int fontStyle = usePerso ? (int)value.fontStyle : 0;
-            int fontSize = usePerso ? (int)value.fontSize : 1;
+            int fontSize = usePerso ? value.fontSize : 1;
             offset += xde_types.xde_int.serialize(dest, fontStyle, offset);
             offset += xde_types.xde_int.serialize(dest, fontSize, offset);
 

@@ -83,7 +83,7 @@ namespace RalmeTor.Studio.SerializerV8
                 offset += value.serializers[id].Serialize(dest, offset);
             }
 
-            return (int)(offset - bdebut);
+            return offset - bdebut;
         }
 
         /// <summary>

@@ -163,8 +163,7 @@ namespace RalmeTor.Studio
 
         public double[] GetPlayerMorphoParams(int playerId)
         {
-            double[] dolParams = new double[21];
-            return dolParams;
+            return new double[21];
         }
 
         public bool CheckPlayerMorpho(int playerId)

@@ -94,16 +94,14 @@ namespace RalmeTor.Studio
             get
             {
                 // No components are registered for V5 or V4 files.
-                Dictionary<int, LegacyComponentSerializer> ret = new Dictionary<int, LegacyComponentSerializer>();
-                return ret;
+                return new Dictionary<int, LegacyComponentSerializer>();
             }
         }
         public override Dictionary<int, LegacyComponentSerializer> SerializersV4
         {
             get
             {
-                Dictionary<int, LegacyComponentSerializer> ret = new Dictionary<int, LegacyComponentSerializer>();
-                return ret;
+                return new Dictionary<int, LegacyComponentSerializer>();
             }
         }
 

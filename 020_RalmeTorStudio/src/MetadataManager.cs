@@ -3042,8 +3042,7 @@ namespace RalmeTor.Studio
         {
             // The element name is the keyword itself, so a custom keyword must be a valid XML name
             // for the file to load again.
-            string output = prefix + "<" + paramName + ">" + System.Security.SecurityElement.Escape(s) + "</" + paramName + ">";
-            return output;
+            return prefix + "<" + paramName + ">" + System.Security.SecurityElement.Escape(s) + "</" + paramName + ">";
         }
 
         static string Vector3ToXml(string prefix, Vector3 v, string paramName)

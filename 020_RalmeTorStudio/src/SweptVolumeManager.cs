@@ -26,8 +26,7 @@ namespace RalmeTor.Studio
             }
             // The new object is parented under sceneObjects so it lives with the rest of the
             // scenario content.
-            var sweptVolumeGO = new GameObject(goName + " Swept Volume") { transform = { parent = sceneObjects.transform } };
-            return sweptVolumeGO;
+            return new GameObject(goName + " Swept Volume") { transform = { parent = sceneObjects.transform } };
         }
 
         public static async Task ComputeSweptVolumeAsync(Transform target)

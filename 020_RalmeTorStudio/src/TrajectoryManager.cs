@@ -42,8 +42,7 @@ namespace RalmeTor.Studio
 			{
 				return null;
 			}
-			TrajectoryDisplayer traj = target.gameObject.AddComponent<TrajectoryDisplayer>();
-			return traj;
+			return target.gameObject.AddComponent<TrajectoryDisplayer>();
 		}
 
 		public void RemoveTrajectoryRecorder(Transform target)

@@ -29,8 +29,7 @@ namespace RalmeTor.Studio
         /// </summary>
         public static bool IsPartValid<T>(Transform target) where T : Component
         {
-            var part = target?.GetComponent<T>();
-            return part;
+            return target?.GetComponent<T>();
         }
 
         /// <summary>

@@ -56,8 +56,7 @@ namespace RalmeTor.Studio.SerializerV8
 
             offset += ComponentIdSerializer.Serialize(dest, value.targetGraphic, offset);
 
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
 
         public override int Deserialize(byte[] src, Button value, int offset)
@@ -79,8 +78,7 @@ namespace RalmeTor.Studio.SerializerV8
 		        Debug.LogError("Cannot deserialize Button : version " + version + " not supported");
 		    }
             
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
         
         static int DeserializeV0(byte[] src, Button comp, int offset)
@@ -119,8 +117,7 @@ namespace RalmeTor.Studio.SerializerV8
             // take effect.
             comp.colors = colorBlock;
             
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
     }
 }

@@ -39,8 +39,7 @@ namespace RalmeTor.Studio.SerializerV8
 			offset += xde_types.xde_int.serialize(dest, mode, offset);
 			offset += ComponentIdSerializer.Serialize(dest, value.worldCamera, offset);
 			
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
 		}
 
 		public override int Deserialize (byte[] src, Canvas value, int offset)
@@ -62,8 +61,7 @@ namespace RalmeTor.Studio.SerializerV8
 					UnityEngine.Debug.LogError("Cannot deserialize Canvas : version " + version + " not supported");
 				}
 			
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
 		}
 		
 		static int DeserializeV0(byte[] src, Canvas comp, int offset)

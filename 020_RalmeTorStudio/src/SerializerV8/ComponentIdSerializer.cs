@@ -21,8 +21,7 @@ namespace RalmeTor.Studio.SerializerV8
         public static int Serialize<T>(byte[] dest, T value, int offset)  where T : Component
         {
             int iid = value != null ? value.gameObject.GetInstanceID() : -1;
-            var r = xde_int.serialize(dest, iid, offset);
-            return r;
+            return xde_int.serialize(dest, iid, offset);
         }
         public static int Deserialize<T>(byte[] src, ref T value, int offset, String errorMessage = null) where T : Component
         {

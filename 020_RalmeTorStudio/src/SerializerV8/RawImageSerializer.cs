@@ -78,8 +78,7 @@ namespace RalmeTor.Studio.SerializerV8
             
             offset += MaterialSerializer.Serialize(dest, value.material, offset);
             
-            int size = offset - beginOffset;
-			return size;
+            return offset - beginOffset;
         }
 
         public override int Deserialize(byte[] src, RawImage value, int offset)
@@ -101,8 +100,7 @@ namespace RalmeTor.Studio.SerializerV8
 				Debug.LogError("Cannot deserialize RawImage : version " + version + " not supported");
 			}
 			
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
         }
 
         static int DeserializeV0(byte[] src, RawImage comp, int offset)
@@ -142,8 +140,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += MaterialSerializer.Deserialize(src, ref mat, offset);
             comp.material = mat;
             
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
     }
 }

@@ -43,8 +43,7 @@ namespace RalmeTor.Studio.SerializerV8
 			offset += xde_types.xde_float.serialize(dest, value.width, offset);
 			offset += xde_types.xde_float.serialize(dest, value.height, offset);
 			
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
         } 
 
         /// <summary>
@@ -70,8 +69,7 @@ namespace RalmeTor.Studio.SerializerV8
 		        Debug.LogError("Cannot deserialize Rect : version " + version + " not supported");
 			}
 			
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
 		}
         
         static int DeserializeV0(byte[] src, ref Rect value, int offset)
@@ -96,8 +94,7 @@ namespace RalmeTor.Studio.SerializerV8
             value.width = w;
             value.height = h;
 			
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
         }
     }
 }

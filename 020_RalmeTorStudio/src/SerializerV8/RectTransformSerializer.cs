@@ -61,8 +61,7 @@ namespace RalmeTor.Studio.SerializerV8
 			offset += xde_types.xde_vector2f.serialize(dest, value.pivot, offset);
 			offset += xde_types.xde_vector2f.serialize(dest, value.sizeDelta, offset);
 
-			var size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
 		}
 
 		/// <summary>
@@ -89,8 +88,7 @@ namespace RalmeTor.Studio.SerializerV8
 				UnityEngine.Debug.LogError("Cannot deserialize Rect Transform : version " + version + " not supported");
 			}
 			
-			var size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
 		}
 		
 		/// <summary>
@@ -129,8 +127,7 @@ namespace RalmeTor.Studio.SerializerV8
 			offset += xde_types.xde_vector2f.deserialize(src, ref sizeDelta, offset);
 			comp.sizeDelta = sizeDelta;
 
-			int size = offset - beginOffset;
-			return size;
+			return offset - beginOffset;
 		}
 	}
 }

@@ -96,8 +96,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += ColorSerializer.Serialize(dest, value.color, offset);
             offset += MaterialSerializer.Serialize(dest, value.material, offset);
             
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
 
         public override int Deserialize (byte[] src, Text value, int offset)
@@ -119,8 +118,7 @@ namespace RalmeTor.Studio.SerializerV8
 			    Debug.LogError("Cannot deserialize Text : version " + version + " not supported");
 		    }
             
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
         
         static int DeserializeV0(byte[] src, Text comp, int offset)
@@ -195,8 +193,7 @@ namespace RalmeTor.Studio.SerializerV8
             offset += MaterialSerializer.Deserialize(src, ref mat, offset);
             comp.material = mat;
             
-            int size = offset - beginOffset;
-            return size;
+            return offset - beginOffset;
         }
     }
 }

@@ -2625,87 +2625,87 @@ namespace RalmeTor.Studio
             switch (type)
             {
                 case Metadata.KeywordType.String:
-                    if (ParseString(node, paramName, out string temp, id))
+                    if (ParseString(node, paramName, out string stringValue, id))
                     {
-                        data.AddMetadata(temp, keyword);
+                        data.AddMetadata(stringValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Bool:
-                    if (ParseBool(node, paramName, out bool temp3, id))
+                    if (ParseBool(node, paramName, out bool boolValue, id))
                     {
-                        data.AddMetadata(temp3, keyword);
+                        data.AddMetadata(boolValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Int:
-                    if (ParseInt(node, paramName, out int temp5, id))
+                    if (ParseInt(node, paramName, out int intValue, id))
                     {
-                        data.AddMetadata(temp5, keyword);
+                        data.AddMetadata(intValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Float:
-                    if (ParseFloat(node, paramName, out float temp4, id))
+                    if (ParseFloat(node, paramName, out float floatValue, id))
                     {
-                        data.AddMetadata(temp4, keyword);
+                        data.AddMetadata(floatValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Double:
-                    if (ParseDouble(node, paramName, out double temp6, id))
+                    if (ParseDouble(node, paramName, out double doubleValue, id))
                     {
-                        data.AddMetadata(temp6, keyword);
+                        data.AddMetadata(doubleValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Vector3:
-                    if (ParseVector3(node, paramName, out Vector3 temp2, id))
+                    if (ParseVector3(node, paramName, out Vector3 vector3Value, id))
                     {
-                        data.AddMetadata(temp2, keyword);
+                        data.AddMetadata(vector3Value, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Displacement:
-                    if (ParseDisplacement(node, paramName, out Displacement temp7, id))
+                    if (ParseDisplacement(node, paramName, out Displacement displacementValue, id))
                     {
-                        data.AddMetadata(temp7, keyword);
+                        data.AddMetadata(displacementValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Matrix3:
-                    if (ParseMatrix3(node, paramName, out Matrix3 temp8, id))
+                    if (ParseMatrix3(node, paramName, out Matrix3 matrix3Value, id))
                     {
-                        data.AddMetadata(temp8, keyword);
+                        data.AddMetadata(matrix3Value, keyword);
                     }
                     break;
                 case Metadata.KeywordType.Matrix3s:
-                    if (ParseMatrix3s(node, paramName, out Matrix3s temp9, id))
+                    if (ParseMatrix3s(node, paramName, out Matrix3s matrix3sValue, id))
                     {
-                        data.AddMetadata(temp9, keyword);
+                        data.AddMetadata(matrix3sValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.StringArray:
-                    if (ParseStringArray(node, paramName, out string[] temp10, id))
+                    if (ParseStringArray(node, paramName, out string[] stringArrayValue, id))
                     {
-                        data.AddMetadata(temp10, keyword);
+                        data.AddMetadata(stringArrayValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.BoolArray:
-                    if (ParseBoolArray(node, paramName, out bool[] temp11, id))
+                    if (ParseBoolArray(node, paramName, out bool[] boolArrayValue, id))
                     {
-                        data.AddMetadata(temp11, keyword);
+                        data.AddMetadata(boolArrayValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.IntArray:
-                    if (ParseIntArray(node, paramName, out int[] temp12, id))
+                    if (ParseIntArray(node, paramName, out int[] intArrayValue, id))
                     {
-                        data.AddMetadata(temp12, keyword);
+                        data.AddMetadata(intArrayValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.DoubleArray:
-                    if (ParseDoubleArray(node, paramName, out double[] temp13, id))
+                    if (ParseDoubleArray(node, paramName, out double[] doubleArrayValue, id))
                     {
-                        data.AddMetadata(temp13, keyword);
+                        data.AddMetadata(doubleArrayValue, keyword);
                     }
                     break;
                 case Metadata.KeywordType.ByteArray:
-                    if (ParseByteArray(node, paramName, out byte[] temp14, id))
+                    if (ParseByteArray(node, paramName, out byte[] byteArrayValue, id))
                     {
-                        data.AddMetadata(temp14, keyword);
+                        data.AddMetadata(byteArrayValue, keyword);
                     }
                     break;
                 default:

@@ -340,21 +340,21 @@ namespace RalmeTor.Studio
 
       SampleReplayMetadata sampleReplayMetadata= new SampleReplayMetadata();
 
-      object tmp1 = metadataSet.GetMetadata("Sample_User_Name");
-      object tmp2 = metadataSet.GetMetadata("Sample_User_RightHanded");
-      object tmp3 = metadataSet.GetMetadata("Sample_User_Age");
-      object tmp4 = metadataSet.GetMetadata("Sample_User_Height");
-      object tmp5 = metadataSet.GetMetadata("Sample_Replay_Keypoints");
-      object tmp6 = metadataSet.GetMetadata("Sample_Activities");
+      object userName = metadataSet.GetMetadata("Sample_User_Name");
+      object rightHanded = metadataSet.GetMetadata("Sample_User_RightHanded");
+      object userAge = metadataSet.GetMetadata("Sample_User_Age");
+      object userHeight = metadataSet.GetMetadata("Sample_User_Height");
+      object replayKeypoints = metadataSet.GetMetadata("Sample_Replay_Keypoints");
+      object activities = metadataSet.GetMetadata("Sample_Activities");
 
       // The casts throw if a stored value's type differs from the KeywordType declared for that
       // key.
-      if (tmp1 != null) { sampleReplayMetadata.userName = (string)tmp1; }
-      if (tmp2 != null) { sampleReplayMetadata.isRightHanded = (bool)tmp2; }
-      if (tmp3 != null) { sampleReplayMetadata.userAge = (int)tmp3; }
-      if (tmp4 != null) { sampleReplayMetadata.userHeight = (double)tmp4; }
-      if (tmp5 != null) { sampleReplayMetadata.replayKeypoints = (double[])tmp5; }
-      if (tmp6 != null) { SampleActivitiesSerializer.Deserialize((byte[])tmp6, sampleReplayMetadata.replayActivities, 0); }
+      if (userName != null) { sampleReplayMetadata.userName = (string)userName; }
+      if (rightHanded != null) { sampleReplayMetadata.isRightHanded = (bool)rightHanded; }
+      if (userAge != null) { sampleReplayMetadata.userAge = (int)userAge; }
+      if (userHeight != null) { sampleReplayMetadata.userHeight = (double)userHeight; }
+      if (replayKeypoints != null) { sampleReplayMetadata.replayKeypoints = (double[])replayKeypoints; }
+      if (activities != null) { SampleActivitiesSerializer.Deserialize((byte[])activities, sampleReplayMetadata.replayActivities, 0); }
 
       Debug.Log($"Read metadata completed");
       Debug.Log($"{sampleReplayMetadata}");

@@ -713,7 +713,7 @@ namespace RalmeTor.Studio.SerializerV8
                 // back to the enum's zero value, and the error is logged.
                 if (!foundEngine)
                 {
-                    xdeScene.engine = (collision_solver) 0;
+                    xdeScene.engine = collision_solver.LEAST_MOVEMENT_DIRECTION;
                     Debug.LogError("Engine " + engine + " is unknown. Using LMD by default");
                 }
                 // Validation runs after the engine fallback, so it sees the solver that will
@@ -811,7 +811,7 @@ namespace RalmeTor.Studio.SerializerV8
                 // error is logged.
                 if (!foundEngine)
                 {
-                    xdeScene.engine = (collision_solver) 0;
+                    xdeScene.engine = collision_solver.LEAST_MOVEMENT_DIRECTION;
                     Debug.LogError("Engine " + engine + " is unknown. Using LMD by default");
                 }
                 XdeCoreSerializer.Utils.CheckSolverParameters(xdeScene);

@@ -22,3 +22,26 @@ namespace RalmeTor.Studio.Data { internal static class XRTwinNamespacePlaceholde
 namespace RalmeTor.Studio.Design { internal static class XRTwinNamespacePlaceholder { } }
 namespace RalmeTor.Studio.Model { internal static class XRTwinNamespacePlaceholder { } }
 namespace Interact.Server { internal static class XRTwinNamespacePlaceholder { } }
+
+// A namespace CadImporterEvteTix imports and takes no type from. It is GARTATRO.CadEx's, but it
+// cannot be declared in GARTATRO.CadExchanger, where it would hide the FileReader class from the
+// GARTATRO.CadEx.* namespaces; here it only serves XRTwin's import.
+namespace GARTATRO.CadEx.FileReader { internal static class NamespacePlaceholder { } }
+
+// XRTwin namespace SceneLoaderService imports and takes no type from.
+namespace XRTwin.UI.MeshLibrary { internal static class XRProjectNamespacePlaceholder { } }
+
+// XRTwin's own namespaces that IAsbMedia and CombinedMeshController import but take no type from: one placeholder each.
+namespace XRTwin.Controllers.Output.UIElements { internal static class NamespacePlaceholder { } }
+namespace XRTwin.ApplicationModel.Models { internal static class NamespacePlaceholder { } }
+namespace XRTwin.Logging
+{
+    // CombinedMeshController aliases these two names and uses neither.
+    internal interface ILogger { }
+    internal static class Logger { }
+}
+
+// XRTwin's own namespaces that the mode states import but take no type from: one placeholder each
+// so the imports resolve.
+namespace XRTwin.Titan { internal static class NamespacePlaceholder { } }
+namespace XRTwin.UI.Tooltips.LayoutInfo { internal static class NamespacePlaceholder { } }

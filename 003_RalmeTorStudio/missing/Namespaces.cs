@@ -26,3 +26,24 @@ namespace RalmeTor.Studio.Settings { /// <summary>Placeholder: the namespace is 
     public static class Placeholder { } }
 namespace RalmeTor.Studio.XdeAPI { /// <summary>Placeholder: the namespace is imported, none of its types is used.</summary>
     public static class Placeholder { } }
+
+// cysario.unity.tools is imported by XdeAsbTrajectoryReader (which ObjectManager uses) but none of
+// its types is used: one placeholder type so that the using directive resolves.
+namespace cysario.unity.tools { /// <summary>Placeholder: the namespace is imported, none of its types is used.</summary>
+    internal static class Placeholder { } }
+
+// Namespace Brain: imported by XdeRigidBodySerializer (V5), none of its types is used.
+namespace Brain { /// <summary>Placeholder: the namespace is imported, none of its types is used.</summary>
+    public static class Placeholder { } }
+// Namespace cysario.unity._internal: imported by SerializerV7/XdeRigidBodySerializer, none of its types is used.
+namespace cysario.unity._internal { /// <summary>Placeholder: the namespace is imported, none of its types is used.</summary>
+    public static class Placeholder { } }
+
+// RalmeTor.Studio namespace that XRTwin's CadexSettings imports but takes no type from.
+namespace RalmeTor.Studio.Editor { /// <summary>Placeholder: the namespace is imported, none of its types is used.</summary>
+    public static class EditorNamespacePlaceholder { } }
+
+// A cysario namespace EnvironmentManager imports and takes no type from (its types are in
+// cysario.unity.utils); declared here so the environment classes XRTwin's scene loader uses
+// build.
+namespace cysario.unity.util { internal static class StudioNamespacePlaceholder { } }

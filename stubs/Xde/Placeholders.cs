@@ -41,3 +41,7 @@ namespace xde_types.synthesis { public static class XdeNamespacePlaceholder { } 
 namespace xde_types.core.monitoring { public static class XdeNamespacePlaceholder { } }
 namespace xsm.serialization { public static class XdeNamespacePlaceholder { } }
 namespace BulletXde { public static class XdeNamespacePlaceholder { } }
+
+// Stands in for the XDE engine's `cs` namespace, which PlayerAttach imports beside xsm and takes
+// no type from: one placeholder type, so that the import resolves.
+namespace cs { public static class XdeNamespacePlaceholder { } }

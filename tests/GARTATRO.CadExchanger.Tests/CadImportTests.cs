@@ -37,7 +37,7 @@ namespace GARTATRO.CadExchanger.Tests
         private static MeshFilter[] Meshes(GameObject p_model) => p_model.GetComponentsInChildren<MeshFilter>();
 
         [Fact]
-        public void C1_StlImport_AsciiAndBinary_GivesTheFileTrianglesAndBounds()
+        public void StlImport_AsciiAndBinary_GivesTheFileTrianglesAndBounds()
         {
             foreach (string l_path in new[] { Files.AsciiStl(), Files.BinaryStl() })
             {
@@ -57,7 +57,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C1_UnsupportedFormats_EndInAFailureResponse()
+        public void UnsupportedFormats_EndInAFailureResponse()
         {
             string l_step = Files.Temp("part.step");
             File.WriteAllText(l_step, "ISO-10303-21;");
@@ -72,7 +72,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C1_CancelDuringRead_EndsInACanceledFailure()
+        public void CancelDuringRead_EndsInACanceledFailure()
         {
             var l_importer = new CadexModelImporter<RuntimeCreator, RuntimeInitializer>();
             var l_progress = new List<float>();
@@ -85,7 +85,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C1_CancelDuringCreation_EndsInACanceledFailure()
+        public void CancelDuringCreation_EndsInACanceledFailure()
         {
             // The file is read; the cancel reaches the creator before its objects are built. The
             // creator once ended silently (CreationCanceled never raised) and the import hung.
@@ -104,7 +104,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C2_DrawingOfAModelWithoutDrawing_FailsInsteadOfHanging()
+        public void DrawingOfAModelWithoutDrawing_FailsInsteadOfHanging()
         {
             // DWG files are imported as ASSEMBLY: the model, then the drawing. An STL has no drawing.
             var l_outcome = Import(new CadexModelImporter<RuntimeCreator, RuntimeInitializer>(), Files.AsciiStl(), ImportData.ASSEMBLY);

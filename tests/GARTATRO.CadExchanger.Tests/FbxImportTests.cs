@@ -24,7 +24,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C3_FbxImport_GivesNodeTreeMeshAndMaterial()
+        public void FbxImport_GivesNodeTreeMeshAndMaterial()
         {
             var l_importer = new FbxModelImporter { IsZup = false, MergeVertices = true, ScaleFactor = 2f };
             var (l_result, l_failure) = Import(l_importer, Files.AsciiFbx());
@@ -49,7 +49,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C3_FbxZupImport_PutsTheFileUpOnUnityUp()
+        public void FbxZupImport_PutsTheFileUpOnUnityUp()
         {
             var (l_result, _) = Import(new FbxModelImporter { IsZup = true }, Files.AsciiFbx());
             var l_tetra = l_result.Value.model.transform.GetChild(0).GetChild(0).GetChild(0);
@@ -59,7 +59,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C3_FbxLoadFailures_EndInAFailureResponse()
+        public void FbxLoadFailures_EndInAFailureResponse()
         {
             // The native load refuses a missing file at once (Sdk.Load throws with its error).
             string l_missing = Files.Temp("missing.fbx");

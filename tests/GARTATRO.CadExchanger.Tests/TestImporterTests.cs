@@ -11,7 +11,7 @@ namespace GARTATRO.CadExchanger.Tests
     public class TestImporterTests
     {
         [Fact]
-        public void C5_TestImporter_ImportsAnStlIntoOneMergedModel()
+        public void TestImporter_ImportsAnStlIntoOneMergedModel()
         {
             string l_path = Files.BinaryStl();
             var l_importer = new TestImporter<RuntimeCreator>();
@@ -29,7 +29,7 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
-        public void C4_ExportToStl_WritesTheMeshTriangles()
+        public void ExportToStl_WritesTheMeshTriangles()
         {
             var l_object = new GameObject("cube");
             var l_mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };

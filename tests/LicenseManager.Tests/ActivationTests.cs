@@ -4,7 +4,7 @@ using Xunit;
 namespace LicenseManager.Tests
 {
     /// <summary>
-    /// The key format rule of activation (L2): a malformed key is rejected before the licence
+    /// The key format rule of activation: a malformed key is rejected before the licence
     /// library is called (that would answer 20), with the service's own code.
     /// </summary>
     public class ActivationTests

@@ -8,9 +8,9 @@ using Xunit;
 namespace LicenseManager.Tests
 {
     /// <summary>
-    /// L1 and L9: the licence checker the host starts, on a player's plugin folder holding the
-    /// refusing licence libraries. Each test uses its own product: the service manager is one per
-    /// process.
+    /// The licence checker the host starts (its start-up check and its release at quit), on a
+    /// player's plugin folder holding the refusing licence libraries. Each test uses its own product:
+    /// the service manager is one per process.
     /// </summary>
     public class CheckerTests
     {

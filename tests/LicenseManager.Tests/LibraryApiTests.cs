@@ -4,7 +4,7 @@ using Xunit;
 namespace LicenseManager.Tests
 {
     /// <summary>
-    /// L8: the library API without Unity. On Linux the library's signature cannot be checked
+    /// The library API without Unity. On Linux the library's signature cannot be checked
     /// (no Authenticode), so the request stops there and reports no valid licence.
     /// </summary>
     public class LibraryApiTests

@@ -8,9 +8,9 @@ namespace LicenseManager.Tests
 {
     /// <summary>
     /// The other licence paths of LicenseService, as the wizard and controller call them, against
-    /// the refusing licence library: file activation (L3, whose paths come from file dialogs),
-    /// deactivation and refresh (L6, whose buttons show only with an activated licence), and the
-    /// server input rule of L4.
+    /// the refusing licence library: file activation (whose paths come from file dialogs),
+    /// deactivation and refresh (whose buttons show only with an activated licence), and the
+    /// server input rule of a floating licence.
     /// </summary>
     public class ServiceTests
     {

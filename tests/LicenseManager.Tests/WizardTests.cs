@@ -9,9 +9,9 @@ using Xunit;
 namespace LicenseManager.Tests
 {
     /// <summary>
-    /// The licence wizard on a validator the checker started (one product per test): mode switch
-    /// (L5), key activation (L2), a floating licence from a server (L4), all refused by the licence
-    /// libraries, and the banner view (L7) showing the refusal.
+    /// The licence wizard on a validator the checker started (one product per test): mode switch,
+    /// key activation, a floating licence from a server, all refused by the licence
+    /// libraries, and the banner view showing the refusal.
     /// </summary>
     public class WizardTests
     {

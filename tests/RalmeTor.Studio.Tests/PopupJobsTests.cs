@@ -286,6 +286,29 @@ namespace RalmeTor.Studio.Tests
             Assert.True(popup.transform.Find("Manipulator/Valid/Target").gameObject.activeSelf);
         }
 
+        // ManipulationPopup in Preparation: two keyboard manipulators, their startup toggles clicked off, and between them a
+        // force-feedback one (attached at startup, no startup panel); scrolled from the third to the first, the toggle shows off
+        [Fact]
+        public void ManipulatorStartupToggleShowsTheScrolledManipulatorsValue()
+        {
+            Start(Mode.PREPARATION);
+            var popup = Open<ManipulationPopup>("PreparationMenu");
+            var toggle = popup.transform.Find("Manipulator/Valid/AttachAtStartup/Toggle").GetComponent<Toggle>();
+            Click(popup, "Manipulator/None/KeyboardButton");
+            Click(popup, "Manipulator/Valid/AttachAtStartup/Toggle");
+            Click(popup, "Manipulator/ScrollUpButton");
+            Click(popup, "Manipulator/None/VirtuoseButton");
+            Assert.False(popup.transform.Find("Manipulator/Valid/AttachAtStartup").gameObject.activeSelf);
+            Click(popup, "Manipulator/ScrollUpButton");
+            Click(popup, "Manipulator/None/KeyboardButton");
+            Click(popup, "Manipulator/Valid/AttachAtStartup/Toggle");
+            Assert.False(toggle.isOn);
+            Click(popup, "Manipulator/ScrollDownButton");
+            Click(popup, "Manipulator/ScrollDownButton");
+            Assert.Equal("1", Text(popup, "Manipulator/Id").text);
+            Assert.False(toggle.isOn);
+        }
+
         // VideoPlayerPopup: a loaded video played, paused, resumed and stopped with the buttons of the panel its state shows
         [Fact]
         public void VideoPlayerPlaysPausesResumesAndStopsItsVideo()

@@ -637,7 +637,6 @@ namespace RalmeTor.Studio.UI
             countValue.text = manipulatorManager.ManipulatorCount.ToString();
             RefreshPanels(objectManager.CurrentTarget, objectManager.SecondaryTarget, objectManager.SelectMode);
             RefreshPlayerIndex();
-            RefreshAttachAtStartup();
             RefreshTargetManipulatorScenario();
             RefreshTargetAccordingScenario();
             RefreshScenario();
@@ -646,6 +645,7 @@ namespace RalmeTor.Studio.UI
             // Player selection only applies to the velocity-provider, keyboard and VR types.
             playerIndexPanel.SetActive(manipulatorManager.ManipulatorType == ManipulatorManager.MANIPULATOR_TYPE.CUSTOM_VELOCITY_PROVIDER_VBM || manipulatorManager.ManipulatorType == ManipulatorManager.MANIPULATOR_TYPE.KEYBOARD_VBM || manipulatorManager.ManipulatorType == ManipulatorManager.MANIPULATOR_TYPE.STEAM_VR_VBM);
             attachAtStartupPanel.SetActive(ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION && manipulatorManager.ManipulatorType != ManipulatorManager.MANIPULATOR_TYPE.VIRTUOSE_HBM);
+            RefreshAttachAtStartup();
             attachDetachPanel.SetActive(ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.SIMULATION && manipulatorManager.ManipulatorType != ManipulatorManager.MANIPULATOR_TYPE.VIRTUOSE_HBM);
             targetAccordingScenarioPanel.SetActive(ApplicationManager.CurrentMode == ApplicationManager.ApplicationMode.PREPARATION);
 

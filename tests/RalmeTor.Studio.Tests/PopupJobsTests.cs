@@ -201,6 +201,21 @@ namespace RalmeTor.Studio.Tests
             Assert.False(outline.enabled);
         }
 
+        // PhysicsEnginePopup: a typed timestep reaches the scene; text that does not parse, in it or in the Gauss-Seidel
+        // minimum, keeps the scene's value
+        [Fact]
+        public void PhysicsEnginePopupKeepsTheSolverSettingsOnBadText()
+        {
+            Start(Mode.PREPARATION);
+            var scene = Find<XdeScene>();
+            var physics = Open<PhysicsEnginePopup>("PreparationMenu");
+            Type(physics, "Timestep/Value", "0.002");
+            Type(physics, "Timestep/Value", "0.00.1");
+            int iterations = scene.gaussSeidelMinIter;
+            Type(physics, "Gauss Seidel/MinValue", "ten");
+            Assert.Equal((0.002, iterations), (scene.timeStep, scene.gaussSeidelMinIter));
+        }
+
         // LayersPopup shows the scene rule's groups; a click on a pair's cell turns collide into
         // interfere, a second into none (LayerPairForwarder -> XdeCollisionRuleSet.SetInteractionMode);
         // the typed arrow size reaches the contacts display

@@ -253,41 +253,62 @@ namespace RalmeTor.Studio.UI
 
         public void OnChangeTimestep()
         {
-            // TryParse writes straight into the scene field, so invalid text sets it to 0 rather
-            // than keeping the old value. The same applies to every handler below.
-            double.TryParse(timestepValue.text, numberStyle, cultureInfo, out xdeScene.timeStep);
+            // Text that does not parse is ignored and leaves the scene value unchanged. The same
+            // applies to every handler below.
+            if (double.TryParse(timestepValue.text, numberStyle, cultureInfo, out double res))
+            {
+                xdeScene.timeStep = res;
+            }
         }
 
         public void OnChangeVoxelSize()
         {
-            double.TryParse(voxelSizeValue.text, numberStyle, cultureInfo, out xdeScene.voxelSize);
+            if (double.TryParse(voxelSizeValue.text, numberStyle, cultureInfo, out double res))
+            {
+                xdeScene.voxelSize = res;
+            }
         }
 
         public void OnChangeLMDMax()
         {
-            double.TryParse(lmdMaxValue.text, numberStyle, cultureInfo, out xdeScene.LMDmax);
+            if (double.TryParse(lmdMaxValue.text, numberStyle, cultureInfo, out double res))
+            {
+                xdeScene.LMDmax = res;
+            }
         }
 
         public void OnChangeAngleTolerance()
         {
-            double.TryParse(angleToleranceValue.text, numberStyle, cultureInfo, out xdeScene.angleTolerance);
+            if (double.TryParse(angleToleranceValue.text, numberStyle, cultureInfo, out double res))
+            {
+                xdeScene.angleTolerance = res;
+            }
         }
 
         public void OnChangeContactPenaltyStiffness()
         {
-            double.TryParse(contactPenaltyStiffnessValue.text, numberStyle, cultureInfo, out xdeScene.contactPenaltyStiffness);
+            if (double.TryParse(contactPenaltyStiffnessValue.text, numberStyle, cultureInfo, out double res))
+            {
+                xdeScene.contactPenaltyStiffness = res;
+            }
         }
 
         public void OnChangeGaussSeidelMinIter()
         {
             // NumberStyles.Number allows a decimal point, so "10.0" parses, but "10.5" fails and
-            // sets the iteration count to 0.
-            int.TryParse(gaussSeidelMinFactorValue.text, numberStyle, cultureInfo, out xdeScene.gaussSeidelMinIter);
+            // keeps the iteration count.
+            if (int.TryParse(gaussSeidelMinFactorValue.text, numberStyle, cultureInfo, out int res))
+            {
+                xdeScene.gaussSeidelMinIter = res;
+            }
         }
 
         public void OnChangeGaussSeidelMaxIter()
         {
-            int.TryParse(gaussSeidelMaxFactorValue.text, numberStyle, cultureInfo, out xdeScene.gaussSeidelMaxIter);
+            if (int.TryParse(gaussSeidelMaxFactorValue.text, numberStyle, cultureInfo, out int res))
+            {
+                xdeScene.gaussSeidelMaxIter = res;
+            }
         }
 
         public void OnChangePersistenceSubFolder()

@@ -91,9 +91,8 @@ namespace RalmeTor.Studio
         {
             previousIndex = 0;
 
-            // With looping enabled the step is neither uncompleted nor deactivated.
-            if (trajectoryPlayer.LoopEnabled) return;
-
+            // Looping or not, the player is stopped and the step put back, so it plays again once
+            // reactivated.
             if (clientConfig != null && clientConfig.isPrimary)
                 trajectoryPlayer.Stop();
 

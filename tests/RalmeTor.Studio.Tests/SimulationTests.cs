@@ -127,9 +127,9 @@ namespace RalmeTor.Studio.Tests
         static xde.client.robots.RobotArticularTrajectoryPlayer PlayerClient() =>
             Client<xde.client.robots.RobotArticularTrajectoryPlayer, XdeRobotArticularTrajectoryPlayer>(Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>());
 
-        // A hinged arm made a robot with its PD controller (RobotBuilderPopup), then RobotTrajectoryReaderPopup's add,
-        // read and assign buttons on the file of these lines
-        void AssignTrajectory(params string[] lines)
+        // A hinged arm made a robot with its PD controller (RobotBuilderPopup), then RobotTrajectoryReaderPopup's add
+        // (as a scenario step when step), read and assign buttons on the file of these lines
+        void AssignTrajectory(bool step, params string[] lines)
         {
             Start(Mode.PREPARATION);
             var (_, arm) = HingedParts();
@@ -141,6 +141,8 @@ namespace RalmeTor.Studio.Tests
             Host.Step();
             var reader = Open<RobotTrajectoryReaderPopup>("PreparationMenu");
             ClickInView(OnArm(arm));
+            if (step)
+                Click(reader, "None/AddStep");
             Click(reader, "None/AddButton");
             string csv = Path.Combine(Dir, "trajectory.csv");
             File.WriteAllLines(csv, lines);
@@ -154,7 +156,7 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void TrajectoryLoadedInTheStudioIsPlayedByTheEngineAlsoAfterSaveAndLoad()
         {
-            AssignTrajectory("Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90");
+            AssignTrajectory(false, "Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90");
             Save(Path.Combine(Dir, "cell.xbf"));
 
             StartSimulation();
@@ -177,9 +179,31 @@ namespace RalmeTor.Studio.Tests
         [Fact]
         public void TrajectorySpeedsInTurnsPerMinuteReachThePlayerInDegreesPerSecond()
         {
-            AssignTrajectory("Time(s),Command.1(deg),Speed-Command.1(turn_mn)", "0,0,0", "1,90,15");
+            AssignTrajectory(false, "Time(s),Command.1(deg),Speed-Command.1(turn_mn)", "0,0,0", "1,90,15");
             var player = Find<ObjectManager>().sceneObjects.GetComponentInChildren<XdeRobotArticularTrajectoryPlayer>();
             Assert.Equal(90, player.keypoints[1].velocities.Single(), 4);
+        }
+
+        // A trajectory step (RobotTrajectoryReaderPopup's AddStep) in a scenario (AssemblyPreparationPopup), its player set to
+        // loop in Simulation (RobotTrajectoryPlayerPopup's Loop); once the step is done, AssemblySimulationPopup's Reset puts
+        // it back to run again
+        [Fact]
+        public void LoopingTrajectoryStepIsPutBackByTheScenariosReset()
+        {
+            AssignTrajectory(true, "Time(s),Command.1(deg),Speed-Command.1(deg_s)", "0,0,0", "0.5,45,90", "1,90,90");
+            var preparation = Open<AssemblyPreparationPopup>("PreparationMenu");
+            Click(preparation, "Scenario/ScenarioNone/AddButton");
+            Click(preparation, "AvailableSteps/UnusedStep1/AddButton");
+            Click(preparation, "CloseButton");
+            StartSimulation();
+            var step = Find<XdeAsbTrajectoryReader>();
+            Click(Open<RobotTrajectoryPlayerPopup>("SimulationMenu"), "Valid/Run/Loop");
+            Assert.True(step.trajectoryPlayer.LoopEnabled);
+            Assert.True(Until(() => step.IsCompleted));
+
+            Click(Open<AssemblySimulationPopup>("SimulationMenu"), "ScenarioValid/ResetButton");
+            Assert.False(step.IsCompleted);
+            Assert.True(Until(() => step.IsCompleted));
         }
     }
 }

@@ -265,12 +265,15 @@ namespace RalmeTor.Core.Tests
             Assert.True(Host.RunUntil(() => toInt.intState == 7, 10));
         }
 
-        [Fact]
-        public async Task SetColorRecoloursThePartFromTheServiceAndRestoresItOnStop()
+        // Index 0 as the first value, and the same index again after a stop and a restart, are applied too.
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0)]
+        public async Task SetColorRecoloursThePartFromTheServiceRestoresItOnStopAndRecoloursItOnRestart(int index)
         {
             XdeWSToSetColor setColor = null;
             MeshRenderer renderer = null;
-            m_service.Answer = "{\"color\":1}";
+            m_service.Answer = "{\"color\":" + index + "}";
             Load(() =>
             {
                 var getter = Getter("/colors");
@@ -284,11 +287,14 @@ namespace RalmeTor.Core.Tests
                 setColor.intPointer = "/color";
                 setColor.partColors = new List<Color> { Color.red, Color.green };
             });
+            Color colour = setColor.partColors[index];
             await m_scene.StartPhysicAsync();
-            Assert.True(Host.RunUntil(() => renderer.materials[0].color == Color.green, 10));
+            Assert.True(Host.RunUntil(() => renderer.materials[0].color == colour, 10));
 
             await m_scene.StopPhysicAsync();
             Assert.Equal(Color.white, renderer.materials[0].color);
+            await m_scene.StartPhysicAsync();
+            Assert.True(Host.RunUntil(() => renderer.materials[0].color == colour, 10));
         }
 
         [Fact]

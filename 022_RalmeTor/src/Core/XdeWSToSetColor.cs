@@ -59,9 +59,9 @@ namespace RalmeTor.Core {
         private XdeScene xdeScene;
 
         /// <summary>
-        /// The old setColor value.
+        /// The old setColor value; -1, an index SetColor refuses, while the original colours show.
         /// </summary>
-        private int oldIntState;
+        private int oldIntState = -1;
         #endregion // MEMBERS
 
         #region EVENTS
@@ -73,6 +73,8 @@ namespace RalmeTor.Core {
             // A private Awake here; this type defines no Awake to hide.
             xdeScene = XdeScene.Instance;
             xdeScene.SimulationStateChangedEvent += SimulationStateChangedEvent;
+            // No index received yet, so the first one received is applied, index 0 too.
+            intState = oldIntState;
 
             // Base colours are captured at Awake, before any index arrives, so Clean can restore
             // them.
@@ -164,7 +166,12 @@ namespace RalmeTor.Core {
         private void SimulationStateChangedEvent(SIMULATION_STATE state)
         {
             // Only a stop restores the original colours; pause and start keep the current colour.
-            if (state == SIMULATION_STATE.STOPPED) Clean();
+            // Forgetting the index makes the next run apply its first index, even the same one.
+            if (state == SIMULATION_STATE.STOPPED)
+            {
+                Clean();
+                intState = oldIntState = -1;
+            }
         }
 
         /// <summary>
@@ -178,8 +185,6 @@ namespace RalmeTor.Core {
                 // An invalid index restores the original colours rather than keeping the last one.
                 if (!SetColor(intState)) Clean();
             }
-            // oldIntState starts at 0, so an initial index of 0 is not applied until the value
-            // changes.
             oldIntState = intState;
         }
         #endregion // METHODS

@@ -715,11 +715,11 @@ namespace GARTATRO.FbxImporter
                 layout.Add(new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3, 0));
             if (p_sdkMesh->has_tangents)
                 layout.Add(new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float32, 4, 0));
+            if (p_sdkMesh->has_colors)
+                layout.Add(new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.Float32, 4, 0));
             for (int i = 0; i < p_sdkMesh->uv_count; i++)
                 layout.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0 + i, VertexAttributeFormat.Float32,
                     2, 0));
-            if (p_sdkMesh->has_colors)
-                layout.Add(new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.Float32, 4, 0));
             return layout.ToArray();
         }
 

@@ -49,6 +49,19 @@ namespace GARTATRO.CadExchanger.Tests
         }
 
         [Fact]
+        public void FbxMeshWithColorsAndUvs_KeepsBoth()
+        {
+            // Unity wants the layout's attributes in enum order: colour before the UV channels.
+            var (l_result, l_failure) = Import(new FbxModelImporter(), Files.AsciiFbxWithColorsAndUvs());
+
+            Assert.Null(l_failure?.Message);
+            var l_mesh = l_result.Value.model.transform.GetChild(0).GetChild(0).GetChild(0).GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(l_mesh.vertexCount, l_mesh.colors.Count(c => c == Color.green));
+            Assert.Equal(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 0), new Vector2(1, 1) },
+                l_mesh.uv.Distinct().OrderBy(u => u.x).ThenBy(u => u.y));
+        }
+
+        [Fact]
         public void FbxZupImport_PutsTheFileUpOnUnityUp()
         {
             var (l_result, _) = Import(new FbxModelImporter { IsZup = true }, Files.AsciiFbx());

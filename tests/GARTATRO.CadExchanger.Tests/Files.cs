@@ -110,6 +110,36 @@ Connections:  {
 ");
             return l_path;
         }
+
+        /// <summary>The same FBX with a vertex colour (all green) and one UV channel on the tetrahedron.</summary>
+        public static string AsciiFbxWithColorsAndUvs()
+        {
+            string l_path = AsciiFbx();
+            File.WriteAllText(l_path, File.ReadAllText(l_path).Replace("\t\tLayer: 0 {", @"		LayerElementColor: 0 {
+			MappingInformationType: ""ByVertice""
+			ReferenceInformationType: ""Direct""
+			Colors: *16 {
+				a: 0,1,0,1,0,1,0,1,0,1,0,1,0,1,0,1
+			}
+		}
+		LayerElementUV: 0 {
+			MappingInformationType: ""ByVertice""
+			ReferenceInformationType: ""Direct""
+			UV: *8 {
+				a: 0,0,1,0,0,1,1,1
+			}
+		}
+		Layer: 0 {
+			LayerElement:  {
+				Type: ""LayerElementColor""
+				TypedIndex: 0
+			}
+			LayerElement:  {
+				Type: ""LayerElementUV""
+				TypedIndex: 0
+			}"));
+            return l_path;
+        }
     }
 
     /// <summary>Runs the work that import callbacks post (BackgroundWorker completions) on the test thread.</summary>

@@ -43,6 +43,12 @@ namespace UnityEngine
             return -1;
         }
         internal static int Stride(VertexAttributeDescriptor[] layout, int stream) => layout.Where(x => x.stream == stream).Sum(x => FormatSize(x.format) * x.dimension);
+        // Unity refuses a layout whose attributes are not in the order of the VertexAttribute enum.
+        static void CheckOrder(VertexAttributeDescriptor[] layout)
+        {
+            for (int i = 1; i < layout.Length; i++)
+                if (layout[i].attribute < layout[i - 1].attribute) throw new ArgumentException($"Invalid vertex attribute order: {layout[i].attribute} comes after {layout[i - 1].attribute}; attributes must follow the VertexAttribute enum order");
+        }
 
         // The layout Unity gives a mesh built through the array setters: one interleaved stream.
         internal VertexAttributeDescriptor[] Layout
@@ -63,6 +69,7 @@ namespace UnityEngine
         // Sizes every attribute of the layout to vertexCount and drops the others.
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
+            CheckOrder(attributes);
             m_Layout = (VertexAttributeDescriptor[])attributes.Clone();
             bool Has(VertexAttribute a) => attributes.Any(x => x.attribute == a);
             T[] Size<T>(T[] a, bool keep) { if (!keep) return new T[0]; Array.Resize(ref a, vertexCount); return a; }
@@ -270,6 +277,7 @@ namespace UnityEngine
 
             public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
             {
+                CheckOrder(attributes);
                 m_Store.Layout = (VertexAttributeDescriptor[])attributes.Clone();
                 m_Store.VertexCount = vertexCount;
                 m_Store.AllocStreams();

@@ -145,6 +145,33 @@ namespace EvteTix.Tests
         }
 
         [Fact]
+        public void Rigid_instancing_keeps_apart_copies_whose_triangles_or_attributes_differ()
+        {
+            Vector3[] l_tetra = { new Vector3(0, 0, 0), new Vector3(2, 0, 0), new Vector3(0.3f, 1, 0), new Vector3(0.5f, 0.4f, 1.5f) };
+            Vector3[] l_normals = { -Vector3.UnitZ, Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ };
+            int[] l_idx = { 0, 2, 1, 0, 1, 3, 1, 2, 3, 0, 3, 2 };
+            float[] Flat(Vector3[] vs, Func<Vector3, Vector3> f) => vs.Select(f).SelectMany(v => new[] { v.X, v.Y, v.Z }).ToArray();
+            var l_rotation = Quaternion.CreateFromYawPitchRoll(0.7f, -0.3f, 1.1f);
+            Func<Vector3, Vector3> l_same = v => v, l_turn = v => Vector3.Transform(v, l_rotation);
+            GeoMesh l_twoParts = GeoMesh.FromArrays(Flat(l_tetra, l_same), l_idx, Flat(l_normals, l_same));
+            l_twoParts.Primitives.Add(GeoPrimitive.FromArrays(Flat(l_tetra, v => v * 3), l_idx));
+            var l_nodes = new System.Collections.Generic.List<GeoNode>
+            {
+                new GeoNode { Mesh = GeoMesh.FromArrays(Flat(l_tetra, l_same), l_idx, Flat(l_normals, l_same)) },
+                new GeoNode { Mesh = GeoMesh.FromArrays(Flat(l_tetra, l_turn), l_idx, Flat(l_normals, l_turn)) },
+                new GeoNode { Mesh = GeoMesh.FromArrays(Flat(l_tetra, l_turn), l_idx, Flat(l_normals, l_same)) },
+                new GeoNode { Mesh = GeoMesh.FromArrays(Flat(l_tetra, l_same), Enumerable.Reverse(l_idx).ToArray(), Flat(l_normals, l_same)) },
+                new GeoNode { Mesh = GeoMesh.FromArrays(Flat(l_tetra, l_same), l_idx, Flat(l_normals, l_same), new float[8]) },
+                new GeoNode { Mesh = l_twoParts }
+            };
+
+            InstancingResult l_result = InstanceDetector.DetectInstances(l_nodes, new InstanceDetectorOptions { UseRigidTransform = true });
+
+            Assert.Equal(5, l_result.UniqueMeshCount);
+            Assert.Equal(new[] { l_nodes[0], l_nodes[1] }, Assert.Single(l_result.Groups).Nodes);
+        }
+
+        [Fact]
         public void Rigid_instancing_keeps_a_rotated_copy_in_place_under_non_uniform_scale()
         {
             Vector3[] l_tetra = { new Vector3(0, 0, 0), new Vector3(2, 0, 0), new Vector3(0.3f, 1, 0), new Vector3(0.5f, 0.4f, 1.5f) };

@@ -431,9 +431,10 @@ namespace EvteTix.Algorithms
             for (int i = 0; i < p_reps.Count; i++)
             {
                 var l_mesh = p_reps[i].Mesh;
-                // A mesh without positions cannot be aligned; it never enters a bucket but can
-                // still be emitted as an exact group below.
-                if (l_mesh.Positions == null)
+                // A mesh without positions cannot be aligned, and only the first primitive is
+                // compared; such meshes never enter a bucket but can still be emitted as an exact
+                // group below.
+                if (l_mesh.Positions == null || l_mesh.Primitives.Count != 1)
                     continue;
 
                 int l_posCount = l_mesh.Positions.Count;
@@ -583,6 +584,8 @@ namespace EvteTix.Algorithms
         /// with uniform scaling (scale is absorbed by intentional instancing).
         /// Negative scale (reflection) is rejected.
         /// Translation is extracted from centroid difference.
+        /// Triangle indices, texture coordinates and colours must be equal, and normals and
+        /// tangents must match once rotated, since the target takes the source's mesh.
         /// </summary>
         private static bool TryComputeRigidTransform(
             GeoMesh p_source,
@@ -591,6 +594,12 @@ namespace EvteTix.Algorithms
             out Matrix4x4 p_meshTransform,
             out float p_geometricScale)
         {
+            p_meshTransform = Matrix4x4.Identity;
+            p_geometricScale = 1f;
+            if (!SameData(p_source.Indices, p_target.Indices) || !SameData(p_source.TexCoords0, p_target.TexCoords0)
+                || !SameData(p_source.TexCoords1, p_target.TexCoords1) || !SameData(p_source.Colors0, p_target.Colors0))
+                return false;
+
             // Step 0: Procrustes rotation (proper only; reject reflections)
             Matrix4x4 l_rot = KabschSolver.ComputeRotation(p_source, p_target);
 
@@ -650,6 +659,11 @@ namespace EvteTix.Algorithms
                 }
             }
 
+            // Normals and tangents turn with the mesh, so they are compared after the rotation.
+            if (!RotatedMatch(p_source.Normals, p_target.Normals, l_rot, l_toleranceSq)
+                || !RotatedMatch(p_source.Tangents, p_target.Tangents, l_rot, l_toleranceSq))
+                return false;
+
             // Step 3: compose mesh-space transform mapping target into source space.
             if (!Matrix4x4.Invert(l_rot, out Matrix4x4 l_rotInv))
             {
@@ -663,6 +677,32 @@ namespace EvteTix.Algorithms
                             * l_rotInv
                             * Matrix4x4.CreateScale(l_geometricScale)
                             * Matrix4x4.CreateTranslation(l_srcCentroid);
+            return true;
+        }
+
+        private static bool SameData(int[] p_a, int[] p_b) =>
+            p_a == null ? p_b == null : p_b != null && p_a.AsSpan().SequenceEqual(p_b);
+
+        private static bool SameData(GeoAttribute<float> p_a, GeoAttribute<float> p_b) =>
+            p_a == null ? p_b == null : p_b != null && p_a.Arity == p_b.Arity && p_a.AsSpan().SequenceEqual(p_b.AsSpan());
+
+        /// <summary>
+        /// True when both attributes are absent, or when each element's xyz of <paramref name="p_a"/>,
+        /// rotated by <paramref name="p_rot"/>, lies within the tolerance of <paramref name="p_b"/>'s,
+        /// and any further component (a tangent's handedness) is equal.
+        /// </summary>
+        private static bool RotatedMatch(GeoAttribute<float> p_a, GeoAttribute<float> p_b, Matrix4x4 p_rot, float p_toleranceSq)
+        {
+            if (p_a == null || p_b == null) return p_a == p_b;
+            if (p_a.Count != p_b.Count || p_a.Arity != p_b.Arity || p_a.Arity < 3) return false;
+            ReadOnlySpan<float> l_a = p_a.AsSpan(), l_b = p_b.AsSpan();
+            for (int i = 0; i < l_a.Length; i += p_a.Arity)
+            {
+                Vector3 l_rotated = Vector3.TransformNormal(new Vector3(l_a[i], l_a[i + 1], l_a[i + 2]), p_rot);
+                if ((l_rotated - new Vector3(l_b[i], l_b[i + 1], l_b[i + 2])).LengthSquared() > p_toleranceSq) return false;
+                for (int c = 3; c < p_a.Arity; c++)
+                    if (l_a[i + c] != l_b[i + c]) return false;
+            }
             return true;
         }
     }

@@ -12,6 +12,11 @@ namespace EvteTix.Unity
     public static class SceneMaterialMergeUtils
     {
         /// <summary>
+        /// CIEDE2000 delta-E of 1, about the smallest base-colour difference the eye can tell.
+        /// </summary>
+        private const double PERCEPTUAL_TOLERANCE = 1.0;
+
+        /// <summary>
         /// Merge materials that are visually similar (within perceptual tolerance).
         /// </summary>
         /// <param name="p_root">Root GameObject to merge materials on.</param>
@@ -36,7 +41,7 @@ namespace EvteTix.Unity
             CollectAllNodes(l_geoNode, l_allNodes);
 
             // Merge similar materials
-            p_result = MaterialMerger.Merge(l_allNodes, 0d);
+            p_result = MaterialMerger.Merge(l_allNodes, PERCEPTUAL_TOLERANCE);
 
             Debug.Log($"[EvteTix] Merge Materials: {p_result.MaterialCountBefore} -> {p_result.MaterialCountAfter} materials");
 

@@ -167,18 +167,21 @@ namespace EvteTix.Unity.Tests
         }
 
         [Fact]
-        public void Material_merge_joins_two_equal_materials()
+        public void Material_merge_joins_equal_and_near_colour_materials()
         {
             var l_root = new GameObject("root");
             Scenes.WithMesh("a", Scenes.Cube(), Scenes.Standard(Color.red, "r1"), l_root.transform);
             Scenes.WithMesh("b", Scenes.Cube(), Scenes.Standard(Color.red, "r2"), l_root.transform);
+            Scenes.WithMesh("c", Scenes.Cube(), Scenes.Standard(new Color(0.999f, 0, 0), "r3"), l_root.transform);
 
             GameObject l_result = SceneMaterialMergeUtils.MergeMaterials(l_root, out MaterialMergeResult l_merge);
 
-            Assert.Equal(2, l_merge.MaterialCountBefore);
+            Assert.Equal(3, l_merge.MaterialCountBefore);
             Assert.Equal(1, l_merge.MaterialCountAfter);
             Assert.Same(l_result.transform.GetChild(0).GetComponent<MeshRenderer>().sharedMaterial,
                         l_result.transform.GetChild(1).GetComponent<MeshRenderer>().sharedMaterial);
+            Assert.Same(l_result.transform.GetChild(0).GetComponent<MeshRenderer>().sharedMaterial,
+                        l_result.transform.GetChild(2).GetComponent<MeshRenderer>().sharedMaterial);
         }
 
         [Fact]

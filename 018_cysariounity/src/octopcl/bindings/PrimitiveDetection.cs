@@ -208,11 +208,11 @@ namespace cysario.unity.octopcl.bindings
                     vertices[j][2] = vertex[2];
                     v_pos++;
                 }
-                mesh.vertices = vertices;
                 // The default 16-bit index format cannot address this many vertices, so 32-bit
-                // indices are used instead.
+                // indices are set before the vertices, which Unity would otherwise reject.
                 if (vertices.Length >= 65534)
                     mesh.indexFormat = IndexFormat.UInt32;
+                mesh.vertices = vertices;
 
                 // Triangles
                 int[] triangles = new int[(nb_triangles[i])*3];

@@ -254,9 +254,9 @@ namespace cysario.unity.octopcl.bindings
                     vertices[j][2] = vertex[2];
                     v_pos++;
                 }
-                mesh.vertices = vertices;
                 if (vertices.Length >= 65534)
                     mesh.indexFormat = IndexFormat.UInt32;
+                mesh.vertices = vertices;
 
                 // Triangles
                 int triangles_nb = nb_triangles[i+primitive_meshes->nb_planes];

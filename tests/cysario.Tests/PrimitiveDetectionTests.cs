@@ -58,5 +58,26 @@ namespace cysario.Tests
             Assert.Null(GameObject.Find("planes"));
             Assert.Null(GameObject.Find("cylinders"));
         }
+
+        [Fact]
+        public void AFlatRimOfMoreThan65535CornersGivesAPlaneMeshWithAllOfThem()
+        {
+            // Points on whole units (exact as floats) round the rim of a flat disc, each a corner of its
+            // outline: the sums of the coprime steps of length up to 186, taken in order of direction.
+            var steps = (from a in Enumerable.Range(-186, 373) from b in Enumerable.Range(-186, 373)
+                         where a * a + b * b <= 186 * 186 && Gcd(a, b) == 1 orderby Math.Atan2(b, a) select new Vector3(a, 0, b)).ToList();
+            var tree = new GameObject("rim").AddComponent<OctopclTree>();
+            Vector3 corner = Vector3.zero;
+            foreach (Vector3 step in steps) tree.points.Add(corner += step);
+            var detection = tree.gameObject.AddComponent<OctopclPrimitiveDetection>();
+            detection.pointcloud = tree;
+
+            detection.Extract();
+
+            Assert.True(steps.Count > 65535);
+            Assert.Equal(steps.Count, GameObject.Find("planes").transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertexCount);
+        }
+
+        static int Gcd(int a, int b) => b == 0 ? Math.Abs(a) : Gcd(b, a % b);
     }
 }

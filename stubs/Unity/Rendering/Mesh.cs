@@ -24,7 +24,16 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
         public int vertexCount => m_Vertices.Length;
-        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        // As in Unity, more than 65535 vertices under 16-bit indices are refused with an error and the mesh keeps its old ones.
+        public Vector3[] vertices
+        {
+            get => (Vector3[])m_Vertices.Clone();
+            set
+            {
+                if (indexFormat == IndexFormat.UInt16 && value != null && value.Length > 65535) { Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65000 vertices."); return; }
+                m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone();
+            }
+        }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = value == null ? new Vector4[0] : (Vector4[])value.Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }

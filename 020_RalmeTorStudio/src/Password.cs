@@ -28,19 +28,51 @@ namespace RalmeTor.Studio
             return 0 == comparer.Compare(hashOfInput, hash);
         }
 
+        private const int Iterations = 10000;
+
+        /// <summary>
+        /// A salted PBKDF2 (HMAC-SHA256) hash, written as "salt:key" in base64, so that equal
+        /// inputs give different hashes.
+        /// </summary>
         public static string GetHash(string input)
         {
-            using (MD5 md5Hash = MD5.Create())
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
             {
-                return GetMd5Hash(md5Hash, input);
+                rng.GetBytes(salt);
+            }
+            return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(DeriveKey(input, salt));
+        }
+
+        /// <summary>
+        /// Checks a "salt:key" hash from GetHash; any other value is taken as the unsalted MD5 hex
+        /// hash that earlier settings files hold.
+        /// </summary>
+        public static bool Verify(string input, string hash)
+        {
+            string[] parts = hash?.Split(':');
+            if (parts == null || parts.Length != 2)
+            {
+                using (MD5 md5Hash = MD5.Create())
+                {
+                    return VerifyMd5Hash(md5Hash, input, hash);
+                }
+            }
+            try
+            {
+                return Convert.ToBase64String(DeriveKey(input, Convert.FromBase64String(parts[0]))) == parts[1];
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException)
+            {
+                return false;
             }
         }
 
-        public static bool Verify(string input, string hash)
+        private static byte[] DeriveKey(string input, byte[] salt)
         {
-            using (MD5 md5Hash = MD5.Create())
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(input, salt, Iterations, HashAlgorithmName.SHA256))
             {
-                return VerifyMd5Hash(md5Hash, input, hash);
+                return kdf.GetBytes(32);
             }
         }
     }

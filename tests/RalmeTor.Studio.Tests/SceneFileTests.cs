@@ -172,6 +172,45 @@ namespace RalmeTor.Studio.Tests
             Assert.Contains(objects.sceneObjects.GetComponentsInChildren<Transform>(), t => t.name == "OldPart");
         }
 
+        // A 7.1 scene file of one part with a mesh collider, then two settings records for it as the 7.1 mesh collider
+        // serializer writes them (dilation 0.25, then 0.5): it loads, the part with the second one's dilation
+        [Fact]
+        public void AnOldSceneWithTwoMeshColliderSettingsLoadsTheSecond()
+        {
+            Start(Mode.PREPARATION);
+            var serializer = new SerializerV7.XdeMeshColliderSerializer();
+            var source = new GameObject("Source").AddComponent<XdeMeshCollider>();
+            var b = new byte[256];
+            int o = xde_types.xde_float.serialize(b, 7.1f, 0);
+            foreach (int i in new[] { 0, 1 }) // object: version, id, tag, name, static, active
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, "OldPart", o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += xde_types.xde_int.serialize(b, 0, o); // its transform
+            o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
+            o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
+            foreach (int i in new[] { 1, 20, 0, 0 }) // one component: the mesh collider, of no content; no child
+                o += xde_types.xde_int.serialize(b, i, o);
+            foreach (double dilation in new[] { 0.25, 0.5 })
+            {
+                source.dilation = dilation;
+                foreach (int i in new[] { 0, 1, 20, serializer.Size(source) }) // setting: version, object, component, size
+                    o += xde_types.xde_int.serialize(b, i, o);
+                o += serializer.Serialize(b, source, o);
+            }
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            UnityEngine.Object.Destroy(source.gameObject);
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var part = objects.sceneObjects.GetComponentsInChildren<Transform>().Single(t => t.name == "OldPart");
+            Assert.Equal(0.5, part.GetComponent<XdeMeshCollider>().dilation);
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {

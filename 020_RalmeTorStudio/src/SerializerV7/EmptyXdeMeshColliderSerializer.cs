@@ -63,6 +63,8 @@ namespace RalmeTor.Studio.SerializerV7
       ms_size += xde_types.xde_bool.size(ref comp.removeIsolatedVertices);
       ms_size += xde_types.xde_bool.size(ref comp.removeZeroLengthEdges);
       ms_size += xde_types.xde_bool.size(ref comp.watertightOptimization);
+      double _unityContactOffset = 0; // Unity contactOffset do not exist anymore
+      ms_size += xde_types.xde_double.size(ref _unityContactOffset);
 
       return ms_size;
     }
@@ -81,6 +83,8 @@ namespace RalmeTor.Studio.SerializerV7
       offset += xde_types.xde_bool.serialize(dest, comp.removeIsolatedVertices, offset);
       offset += xde_types.xde_bool.serialize(dest, comp.removeZeroLengthEdges, offset);
       offset += xde_types.xde_bool.serialize(dest, comp.watertightOptimization, offset);
+      // Version 0 ends with the former Unity contactOffset, written as 0 for DeserializeV0.
+      offset += xde_types.xde_double.serialize(dest, 0.0, offset);
 
       return offset - tStart;
     }
@@ -123,8 +127,7 @@ namespace RalmeTor.Studio.SerializerV7
       offset += xde_types.xde_bool.deserialize(src, ref comp.removeIsolatedVertices, offset);
       offset += xde_types.xde_bool.deserialize(src, ref comp.removeZeroLengthEdges, offset);
       offset += xde_types.xde_bool.deserialize(src, ref comp.watertightOptimization, offset);
-      // Reads a trailing double that Serialize never writes, so each record is read as 8 bytes
-      // longer than it was written.
+      // Version 0 ends with a trailing double, which Serialize writes as 0.
       double _unityContactOffset = 0; // Unity contactOffset do not exist anymore
       offset += xde_types.xde_double.deserialize(src, ref _unityContactOffset, offset);
 

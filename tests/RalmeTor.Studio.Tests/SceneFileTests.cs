@@ -211,6 +211,51 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal(0.5, part.GetComponent<XdeMeshCollider>().dilation);
         }
 
+        // A 7.1 scene file of a UI panel holding a label anchored and pivoted at its lower left corner, the label's settings
+        // record as the 7.1 rect serializer writes it: the label loads where it was, on the panel's corner
+        [Fact]
+        public void AnOldSceneWithAnAnchoredLabelLoadsItInPlace()
+        {
+            Start(Mode.PREPARATION);
+            var panel = new GameObject("Panel", typeof(RectTransform)).transform;
+            var label = (RectTransform)new GameObject("Label", typeof(RectTransform)).transform;
+            label.SetParent(panel);
+            label.anchorMin = label.anchorMax = label.pivot = Vector2.zero;
+            label.sizeDelta = new Vector2(30, 10);
+            label.anchoredPosition = new Vector2(10, 20);
+            var b = new byte[512];
+            int o = xde_types.xde_float.serialize(b, 7.1f, 0);
+            foreach (var (id, name, children) in new[] { (1, "OldPanel", 1), (2, "OldLabel", 0) })
+            {
+                foreach (int i in new[] { 0, id }) // object: version, id, tag, name, static, active
+                    o += xde_types.xde_int.serialize(b, i, o);
+                o += xde_types.xde_string.serialize(b, "Untagged", o);
+                o += xde_types.xde_string.serialize(b, name, o);
+                o += xde_types.xde_bool.serialize(b, false, o);
+                o += xde_types.xde_bool.serialize(b, true, o);
+                o += xde_types.xde_int.serialize(b, 0, o); // its transform
+                o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
+                o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
+                o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
+                foreach (int i in new[] { 1, 24, 0, children }) // one component: the rect, of no content; children
+                    o += xde_types.xde_int.serialize(b, i, o);
+            }
+            var serializer = new SerializerV7.RectTransformSerializer();
+            foreach (int i in new[] { 0, 2, 24, serializer.Size(label) }) // setting: version, object, component, size
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += serializer.Serialize(b, label, o);
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            Vector3 position = label.position;
+            Assert.Equal(new Vector3(-40, -30, 0), position);
+            UnityEngine.Object.Destroy(panel.gameObject);
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var loaded = (RectTransform)objects.sceneObjects.GetComponentsInChildren<Transform>().Single(t => t.name == "OldLabel");
+            Assert.Equal((position, Vector2.zero, new Vector2(30, 10)), (loaded.position, loaded.anchorMin, loaded.sizeDelta));
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {

@@ -86,13 +86,13 @@ namespace RalmeTor.Studio.SerializerV7
             offset += xde_vector2f.deserialize(src, ref sizeDelta, offset);
             offset += xde_quaternionf.deserialize(src, ref rotation, offset);
 
-            // Position is set before the anchors, pivot and size, the same order it was read in.
-            rectTransform.position = pos;
+            // Position is set after the anchors, pivot and size, which would move it again.
             rectTransform.localScale = localScale;
             rectTransform.anchorMin = anchorMin;
             rectTransform.anchorMax = anchorMax;
             rectTransform.pivot = pivot;
             rectTransform.sizeDelta = sizeDelta;
+            rectTransform.position = pos;
             rectTransform.rotation = rotation;
 
             return (offset - startOffset);

@@ -83,6 +83,28 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal("Collision Monitor group1, FIXED", Groups().Split('|')[1].Trim());
         }
 
+        // A UI panel in the scene holding a label anchored and pivoted at its lower left corner, saved, deleted and loaded
+        // back: the label is where it was, on the panel's corner, with its anchors
+        [Fact]
+        public void ALoadedAnchoredLabelIsWhereItWasSaved()
+        {
+            Start(Mode.PREPARATION);
+            var panel = new GameObject("Panel", typeof(RectTransform)).transform;
+            panel.SetParent(Objects.sceneObjects.transform);
+            var label = (RectTransform)new GameObject("Label", typeof(RectTransform)).transform;
+            label.SetParent(panel);
+            label.anchorMin = label.anchorMax = label.pivot = Vector2.zero;
+            label.anchoredPosition = new Vector2(10, 20);
+            Vector3 position = label.position;
+
+            var popup = Save(Path.Combine(Dir, "label.xbf"));
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
+            Load(popup, Path.Combine(Dir, "label.xbf"));
+
+            var loaded = (RectTransform)Objects.sceneObjects.transform.Find("Panel/Label");
+            Assert.Equal((position, Vector2.zero), (loaded.position, loaded.anchorMin));
+        }
+
         // PhysicsEnginePopup: a minimum of Gauss-Seidel iterations typed above the maximum; the scene saved and loaded back
         // -> the loaded solver settings are checked as the older formats' readers check them (the minimum set back to 10)
         [Fact]

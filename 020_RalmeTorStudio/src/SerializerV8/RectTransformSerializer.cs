@@ -92,15 +92,14 @@ namespace RalmeTor.Studio.SerializerV8
 		}
 		
 		/// <summary>
-		/// Assigns position and rotation in world space, then scale in local space, matching what
-		/// Serialize wrote.
+		/// Assigns rotation in world space, scale in local space, the anchors, pivot and size, then
+		/// the world position, reading the fields in the order Serialize wrote them.
 		/// </summary>
 		static int DeserializeV0(byte[] src, RectTransform comp, int offset)
 		{
 			int beginOffset = offset;
 			Vector3 worldCorners = Vector3.zero;
 			offset += xde_types.xde_vector3f.deserialize(src, ref worldCorners, offset);
-			comp.transform.position = worldCorners;
 
 			Quaternion rotation = Quaternion.identity;
 			offset += xde_types.xde_quaternionf.deserialize(src, ref rotation, offset);
@@ -126,6 +125,8 @@ namespace RalmeTor.Studio.SerializerV8
 			Vector2 sizeDelta = Vector2.zero;
 			offset += xde_types.xde_vector2f.deserialize(src, ref sizeDelta, offset);
 			comp.sizeDelta = sizeDelta;
+			// Set last: the anchors and pivot would move it again.
+			comp.transform.position = worldCorners;
 
 			return offset - beginOffset;
 		}

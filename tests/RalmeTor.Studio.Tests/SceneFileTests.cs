@@ -256,6 +256,52 @@ namespace RalmeTor.Studio.Tests
             Assert.Equal((position, Vector2.zero, new Vector2(30, 10)), (loaded.position, loaded.anchorMin, loaded.sizeDelta));
         }
 
+        // A 4.0 scene file of a mobile part in a collision monitor's first group (CollisionMonitorPopup), with the records of
+        // the monitor's rules and of the part's body as the 4.0 serializers write them: the loaded part is in that group
+        [Fact]
+        public void AnOldSceneKeepsAPartInItsCollisionMonitorsGroup()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var monitors = Open<CollisionMonitorPopup>("PreparationMenu");
+            Click(monitors, "None/CreateButton");
+            ClickInView(new Vector3(0, 0, -0.05f));
+            Click(monitors, "Valid/Target/Valid/AddTargets1Button");
+            Click(monitors, "CloseButton");
+            var body = objects.sceneObjects.GetComponentInChildren<XdeRigidBody>();
+            var rules = Find<RalmeTor.Core.Collision.XdeAdditionalRules>();
+            Assert.Contains(rules.rules[0].groups[0], body.collisionGroups);
+            var b = new byte[1024];
+            int o = xde_types.xde_float.serialize(b, 4.0f, 0);
+            foreach (var (go, type, children) in new[] { (body.gameObject, 5, 1), (rules.gameObject, 11, 0) })
+            {
+                o += xde_types.xde_int.serialize(b, go.GetInstanceID(), o); // object: id, tag, name, static, active, transform
+                o += xde_types.xde_string.serialize(b, "Untagged", o);
+                o += xde_types.xde_string.serialize(b, go.name, o);
+                o += xde_types.xde_bool.serialize(b, false, o);
+                o += xde_types.xde_bool.serialize(b, true, o);
+                o += SerializerV4.TransformSerializer.Serialize(b, go.transform, o);
+                foreach (int i in new[] { 1, type, children }) // one component; children
+                    o += xde_types.xde_int.serialize(b, i, o);
+            }
+            foreach (int i in new[] { rules.gameObject.GetInstanceID(), 11 }) // settings: object, component
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += new SerializerV4.XdeAdditionalRulesSerializer().Serialize(b, rules, o);
+            foreach (int i in new[] { body.gameObject.GetInstanceID(), 5 })
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += new SerializerV4.XdeRigidBodySerializer().Serialize(b, body, o);
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var loadedRules = objects.sceneObjects.GetComponentsInChildren<RalmeTor.Core.Collision.XdeAdditionalRules>().Single(r => r != rules);
+            var loadedBody = objects.sceneObjects.GetComponentsInChildren<XdeRigidBody>().Single(r => r != body);
+            Assert.Contains(loadedRules.rules[0].groups[0], loadedBody.collisionGroups);
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {

@@ -708,8 +708,9 @@ namespace RalmeTor.Studio.SerializerV4
             {
                 if (rb.collisionGroups[i] == null) continue;
                 int id = -1;
-                size += xde_int.size(ref id);
                 int cgrpId = cRules.rules[0].GetGroupIndex(rb.collisionGroups[i]);
+                GroupOfAdditionalRules(rb.collisionGroups[i], ref id, ref cgrpId);
+                size += xde_int.size(ref id);
                 size += xde_int.size(ref cgrpId);
             }
 
@@ -737,12 +738,31 @@ namespace RalmeTor.Studio.SerializerV4
             {
                 if (rb.collisionGroups[i] == null) continue;
                 int id = -1;
-                offset += xde_int.serialize(dest, id, offset);
                 int cgrpId = cRules.rules[0].GetGroupIndex(rb.collisionGroups[i]);
+                GroupOfAdditionalRules(rb.collisionGroups[i], ref id, ref cgrpId);
+                offset += xde_int.serialize(dest, id, offset);
                 offset += xde_int.serialize(dest, cgrpId, offset);
             }
 
             return offset - startOffset;
+        }
+
+        /// <summary>
+        /// A group missing from the scene rules is written, as Deserialize reads it, by the id of
+        /// the object whose additional rules hold it and its index in those rules.
+        /// </summary>
+        private static void GroupOfAdditionalRules(Core.Collision.XdeCollisionGroup group, ref int id, ref int cgrpId)
+        {
+            if (cgrpId >= 0) return;
+            foreach (var aRules in Object.FindObjectsOfType<Core.Collision.XdeAdditionalRules>())
+            {
+                if (aRules.rules.Count > 0 && aRules.rules[0].GetGroupIndex(group) >= 0)
+                {
+                    id = aRules.gameObject.GetInstanceID();
+                    cgrpId = aRules.rules[0].GetGroupIndex(group);
+                    return;
+                }
+            }
         }
 
         public override int Deserialize(byte[] src, Core.XdeRigidBody rb, int offset)

@@ -275,23 +275,10 @@ namespace RalmeTor.Studio.Tests
             Assert.Contains(rules.rules[0].groups[0], body.collisionGroups);
             var b = new byte[1024];
             int o = xde_types.xde_float.serialize(b, 4.0f, 0);
-            foreach (var (go, type, children) in new[] { (body.gameObject, 5, 1), (rules.gameObject, 11, 0) })
-            {
-                o += xde_types.xde_int.serialize(b, go.GetInstanceID(), o); // object: id, tag, name, static, active, transform
-                o += xde_types.xde_string.serialize(b, "Untagged", o);
-                o += xde_types.xde_string.serialize(b, go.name, o);
-                o += xde_types.xde_bool.serialize(b, false, o);
-                o += xde_types.xde_bool.serialize(b, true, o);
-                o += SerializerV4.TransformSerializer.Serialize(b, go.transform, o);
-                foreach (int i in new[] { 1, type, children }) // one component; children
-                    o += xde_types.xde_int.serialize(b, i, o);
-            }
-            foreach (int i in new[] { rules.gameObject.GetInstanceID(), 11 }) // settings: object, component
-                o += xde_types.xde_int.serialize(b, i, o);
-            o += new SerializerV4.XdeAdditionalRulesSerializer().Serialize(b, rules, o);
-            foreach (int i in new[] { body.gameObject.GetInstanceID(), 5 })
-                o += xde_types.xde_int.serialize(b, i, o);
-            o += new SerializerV4.XdeRigidBodySerializer().Serialize(b, body, o);
+            o += OldObject(b, o, body.gameObject, 5, 1);
+            o += OldObject(b, o, rules.gameObject, 11, 0);
+            o += OldSetting(b, o, rules, 11, new SerializerV4.XdeAdditionalRulesSerializer());
+            o += OldSetting(b, o, body, 5, new SerializerV4.XdeRigidBodySerializer());
             File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
             StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
 
@@ -300,6 +287,58 @@ namespace RalmeTor.Studio.Tests
             var loadedRules = objects.sceneObjects.GetComponentsInChildren<RalmeTor.Core.Collision.XdeAdditionalRules>().Single(r => r != rules);
             var loadedBody = objects.sceneObjects.GetComponentsInChildren<XdeRigidBody>().Single(r => r != body);
             Assert.Contains(loadedRules.rules[0].groups[0], loadedBody.collisionGroups);
+        }
+
+        // A 4.0 scene file of an assembly scenario of two placings, the second depending on the first, with the scenario's
+        // record as the 4.0 scenario serializer writes it: it loads with both steps, the second still depending on the first
+        [Fact]
+        public void AnOldSceneKeepsItsScenariosStepsAndTheirOrder()
+        {
+            Start(Mode.PREPARATION);
+            var scenario = new GameObject("Scenario").AddComponent<RalmeTor.Assembly.XdeAsbScenario>();
+            scenario.setStepsFromHierarchy = false;
+            var first = new GameObject("First").AddComponent<RalmeTor.Assembly.XdeAsbPlacing>();
+            var second = new GameObject("Second").AddComponent<RalmeTor.Assembly.XdeAsbPlacing>();
+            second.dependencies.Add(first);
+            scenario.steps.AddRange(new RalmeTor.Assembly.XdeAsbStep[] { first, second });
+            var b = new byte[1024];
+            int o = xde_types.xde_float.serialize(b, 4.0f, 0);
+            o += OldObject(b, o, scenario.gameObject, 15, 2);
+            o += OldObject(b, o, first.gameObject, 14, 0);
+            o += OldObject(b, o, second.gameObject, 14, 0);
+            o += OldSetting(b, o, scenario, 15, new SerializerV4.XdeAsbScenarioSerializer());
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var loaded = objects.sceneObjects.GetComponentInChildren<RalmeTor.Assembly.XdeAsbScenario>();
+            Assert.Equal(new[] { "First", "Second" }, loaded.steps.Select(s => s.name));
+            Assert.Same(loaded.steps[0], loaded.steps[1].dependencies.Single());
+        }
+
+        /// <summary>An object of a 4.0 scene file: its id (the instance id), tag, name, static, active, transform, one component and its children's count.</summary>
+        static int OldObject(byte[] b, int o, GameObject go, int component, int children)
+        {
+            int start = o;
+            o += xde_types.xde_int.serialize(b, go.GetInstanceID(), o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, go.name, o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += SerializerV4.TransformSerializer.Serialize(b, go.transform, o);
+            foreach (int i in new[] { 1, component, children })
+                o += xde_types.xde_int.serialize(b, i, o);
+            return o - start;
+        }
+
+        /// <summary>A settings record of a 4.0 scene file: the object's id, the component, then what the serializer writes.</summary>
+        static int OldSetting<T>(byte[] b, int o, T comp, int component, SerializerV8.ComponentSerializer<T> serializer) where T : Component
+        {
+            int start = o;
+            o += xde_types.xde_int.serialize(b, comp.gameObject.GetInstanceID(), o);
+            o += xde_types.xde_int.serialize(b, component, o);
+            return o + serializer.Serialize(b, comp, o) - start;
         }
 
         [Fact]

@@ -10,8 +10,7 @@ using RalmeTor.Core.Joint;
 namespace RalmeTor.Studio.SerializerV4
 {
     /// <summary>
-    /// Size and Serialize cover only the setStepsFromHierarchy flag; Deserialize reads that flag
-    /// followed by step depths.
+    /// Writes the setStepsFromHierarchy flag followed by the step depths Deserialize reads.
     /// </summary>
     public class XdeAsbScenarioSerializer : ComponentSerializer<XdeAsbScenario>
     {
@@ -22,7 +21,21 @@ namespace RalmeTor.Studio.SerializerV4
             // version 0.5.0
             {
                 size += xde_bool.size(ref scenario.setStepsFromHierarchy);
-
+                List<List<XdeAsbStep>> allSteps = Depths(scenario);
+                int numberStepsDepths = allSteps.Count;
+                size += xde_int.size(ref numberStepsDepths);
+                foreach (List<XdeAsbStep> steps in allSteps)
+                {
+                    string depthName = "";
+                    size += xde_string.size(ref depthName);
+                    int numberSteps = steps.Count;
+                    size += xde_int.size(ref numberSteps);
+                    foreach (XdeAsbStep step in steps)
+                    {
+                        int id = step != null ? step.gameObject.GetInstanceID() : -1;
+                        size += xde_int.size(ref id);
+                    }
+                }
             }
 
             return size;
@@ -34,10 +47,47 @@ namespace RalmeTor.Studio.SerializerV4
             // version 0.5.0
             {
                 offset += xde_bool.serialize(dest, scenario.setStepsFromHierarchy, offset);
-
+                List<List<XdeAsbStep>> allSteps = Depths(scenario);
+                offset += xde_int.serialize(dest, allSteps.Count, offset);
+                foreach (List<XdeAsbStep> steps in allSteps)
+                {
+                    offset += xde_string.serialize(dest, "", offset);
+                    offset += xde_int.serialize(dest, steps.Count, offset);
+                    foreach (XdeAsbStep step in steps)
+                    {
+                        offset += xde_int.serialize(dest, step != null ? step.gameObject.GetInstanceID() : -1, offset);
+                    }
+                }
             }
 
             return offset - startoffset;
+        }
+
+        /// <summary>
+        /// The steps by depth: a step goes one depth below the deepest of its dependencies among
+        /// the steps before it, as Deserialize makes each step depend on the depth above it.
+        /// </summary>
+        private static List<List<XdeAsbStep>> Depths(XdeAsbScenario scenario)
+        {
+            List<List<XdeAsbStep>> allSteps = new List<List<XdeAsbStep>>();
+            Dictionary<XdeAsbStep, int> depths = new Dictionary<XdeAsbStep, int>();
+            foreach (XdeAsbStep step in scenario.steps)
+            {
+                int depth = 0;
+                if (step != null)
+                {
+                    foreach (XdeAsbStep dependency in step.dependencies)
+                    {
+                        if (dependency != null && depths.TryGetValue(dependency, out int d))
+                            depth = Mathf.Max(depth, d + 1);
+                    }
+                    depths[step] = depth;
+                }
+                if (depth == allSteps.Count)
+                    allSteps.Add(new List<XdeAsbStep>());
+                allSteps[depth].Add(step);
+            }
+            return allSteps;
         }
         public override int Create(byte[] src, UnityEngine.GameObject value, int offset)
         {

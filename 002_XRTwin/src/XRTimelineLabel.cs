@@ -35,15 +35,12 @@ namespace XRTwin
             // Materializes the sequence once, so the count in TrimOrCreateLabels and the indexing
             // in RedistributeFields read the same items.
             IEnumerable<TimelineActivity> l_activities = p_activities as TimelineActivity[] ?? p_activities.ToArray();
-            // Fields are rewritten only when the label count changed; with an unchanged count,
-            // edited activity data is not copied into the labels.
-            bool l_hasRedistribute = TrimOrCreateLabels(l_activities);
-            if (l_hasRedistribute)
-            {
-                RedistributeFields(l_activities, p_recordToTimeline);
-            }
+            // Fields are rewritten on every call, so changed activity data reaches the labels
+            // even when the label count is unchanged.
+            TrimOrCreateLabels(l_activities);
+            RedistributeFields(l_activities, p_recordToTimeline);
 
-            // Runs on every call, so labels are repositioned even when nothing was redistributed.
+            // Places every label from the start and duration just written.
             PlaceLabels();        
         }
 

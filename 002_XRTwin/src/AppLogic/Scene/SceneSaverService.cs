@@ -14,7 +14,7 @@ namespace XRTwin.AppLogic.Scene
 {
     /// <summary>
     /// Saves a project as two files, the data model and the scene objects, each first moved to a
-    /// ".bak" copy, and restores both copies if the scene save fails.
+    /// ".bak" copy, and restores both copies if the scene or the data save fails.
     /// </summary>
     public class SceneSaverService
     {
@@ -37,6 +37,8 @@ namespace XRTwin.AppLogic.Scene
         private bool m_hasSavedXrdata;
 
         private bool m_xrSceneSucceeded;
+
+        private bool m_xrDataSucceeded;
 
         private float m_dataModelProgress;
 
@@ -90,6 +92,7 @@ namespace XRTwin.AppLogic.Scene
             // When the data model is skipped it counts as already saved, so only the scene
             // completion is awaited.
             m_hasSavedXrdata = !p_saveDataModel;
+            m_xrDataSucceeded = !p_saveDataModel;
             m_hasSavedXrScene = false;
             m_currentProjectId = p_project.Guid;
             m_currentScenePath = p_project.ScenePath;
@@ -169,6 +172,7 @@ namespace XRTwin.AppLogic.Scene
 
         private void OnSavingXrdataEnd(object p_sender, TaskCompletedEventArgs p_event)
         {
+            m_xrDataSucceeded = p_event.State == TaskState.Success;
             m_hasSavedXrdata = true;
             if (m_hasSavedXrdata && m_hasSavedXrScene)
             {
@@ -190,8 +194,8 @@ namespace XRTwin.AppLogic.Scene
         {
             string xrDataBackupFile = m_currentDataPath + ".bak";
             string text = m_currentScenePath + ".bak";
-            // Only the scene result decides the outcome; the data task's result is not checked.
-            if (!m_xrSceneSucceeded)
+            // A failed or cancelled data task fails the save as a failed scene save does.
+            if (!m_xrSceneSucceeded || !m_xrDataSucceeded)
             {
                 if (m_savingSceneProgress != null)
                 {

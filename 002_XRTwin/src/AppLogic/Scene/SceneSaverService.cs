@@ -210,8 +210,9 @@ namespace XRTwin.AppLogic.Scene
                 UnityEngine.Debug.Log("[" + GetType().Name + "] Scene backup file (" + text + ") restored");
                 m_warningManager.OpenWarningDialog(m_application.IconLibrary.FetchDialog("warning").icon, "Save error", "Your project has been restored to the last saved version.\nYou will be redirected to the project launcher", "Please contact support@vendor.example for assistance.");
                 m_application.SwitchMode(XRApplicationMode.LAUNCHER);
-                // On failure IsWorking stays true and the paths are kept.
+                // On failure the paths are kept; IsWorking is cleared so later saves are not refused.
                 m_application.LockApplication(this, value: false);
+                IsWorking = false;
             }
             else
             {

@@ -249,7 +249,7 @@ namespace XRTwin
         
         /// <summary>
         /// The save button stays disabled from SceneSaving until SceneSaved, which blocks a second
-        /// save while one is running.
+        /// save while one is running; a failed save ends in the launcher, which enables it again.
         /// </summary>
         private void OnSceneSaving()
         {
@@ -329,6 +329,7 @@ namespace XRTwin
         {
             m_application.NavigationController.Configuration.Reset();
             ((MainWindow)m_application.WindowManager).LoadLauncher();
+            m_controllerCache.topBar.SaveButton.interactable = true;
         }
 
         private void OnDesignEntered()

@@ -182,18 +182,7 @@ namespace RalmeTor.Studio.Tests
             var source = new GameObject("Source").AddComponent<XdeMeshCollider>();
             var b = new byte[256];
             int o = xde_types.xde_float.serialize(b, 7.1f, 0);
-            foreach (int i in new[] { 0, 1 }) // object: version, id, tag, name, static, active
-                o += xde_types.xde_int.serialize(b, i, o);
-            o += xde_types.xde_string.serialize(b, "Untagged", o);
-            o += xde_types.xde_string.serialize(b, "OldPart", o);
-            o += xde_types.xde_bool.serialize(b, false, o);
-            o += xde_types.xde_bool.serialize(b, true, o);
-            o += xde_types.xde_int.serialize(b, 0, o); // its transform
-            o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
-            o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
-            o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
-            foreach (int i in new[] { 1, 20, 0, 0 }) // one component: the mesh collider, of no content; no child
-                o += xde_types.xde_int.serialize(b, i, o);
+            o += Old71Object(b, o, 1, "OldPart", 20, 0); // the mesh collider, no child
             foreach (double dilation in new[] { 0.25, 0.5 })
             {
                 source.dilation = dilation;
@@ -225,21 +214,8 @@ namespace RalmeTor.Studio.Tests
             label.anchoredPosition = new Vector2(10, 20);
             var b = new byte[512];
             int o = xde_types.xde_float.serialize(b, 7.1f, 0);
-            foreach (var (id, name, children) in new[] { (1, "OldPanel", 1), (2, "OldLabel", 0) })
-            {
-                foreach (int i in new[] { 0, id }) // object: version, id, tag, name, static, active
-                    o += xde_types.xde_int.serialize(b, i, o);
-                o += xde_types.xde_string.serialize(b, "Untagged", o);
-                o += xde_types.xde_string.serialize(b, name, o);
-                o += xde_types.xde_bool.serialize(b, false, o);
-                o += xde_types.xde_bool.serialize(b, true, o);
-                o += xde_types.xde_int.serialize(b, 0, o); // its transform
-                o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
-                o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
-                o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
-                foreach (int i in new[] { 1, 24, 0, children }) // one component: the rect, of no content; children
-                    o += xde_types.xde_int.serialize(b, i, o);
-            }
+            o += Old71Object(b, o, 1, "OldPanel", 24, 1); // the rect, one child
+            o += Old71Object(b, o, 2, "OldLabel", 24, 0);
             var serializer = new SerializerV7.RectTransformSerializer();
             foreach (int i in new[] { 0, 2, 24, serializer.Size(label) }) // setting: version, object, component, size
                 o += xde_types.xde_int.serialize(b, i, o);
@@ -315,6 +291,25 @@ namespace RalmeTor.Studio.Tests
             var loaded = objects.sceneObjects.GetComponentInChildren<RalmeTor.Assembly.XdeAsbScenario>();
             Assert.Equal(new[] { "First", "Second" }, loaded.steps.Select(s => s.name));
             Assert.Same(loaded.steps[0], loaded.steps[1].dependencies.Single());
+        }
+
+        /// <summary>An object of a 7.1 scene file: version, id, tag, name, static, active, transform at the origin, one component of no content and its children's count.</summary>
+        static int Old71Object(byte[] b, int o, int id, string name, int component, int children)
+        {
+            int start = o;
+            foreach (int i in new[] { 0, id })
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, name, o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += xde_types.xde_int.serialize(b, 0, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
+            o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
+            foreach (int i in new[] { 1, component, 0, children })
+                o += xde_types.xde_int.serialize(b, i, o);
+            return o - start;
         }
 
         /// <summary>An object of a 4.0 scene file: its id (the instance id), tag, name, static, active, transform, one component and its children's count.</summary>

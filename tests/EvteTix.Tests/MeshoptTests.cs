@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using EvteTix.GeoCore;
 using EvteTix.IO;
 using Xunit;
@@ -107,6 +108,30 @@ namespace EvteTix.Tests
             GeoNode l_back = Assert.Single(GlbImporter.Import(l_path));
             for (int i = 0; i < 2; i++)
                 Assert.Equal(l_root.Children[i].Mesh!.Colors0!.AsSpan().ToArray(), l_back.Children[i].Mesh!.Colors0!.AsSpan().ToArray());
+        }
+
+        [DllImport("meshoptimizer")] private static extern nuint meshopt_encodeVertexBuffer(byte[] buffer, nuint bufferSize, float[] vertices, nuint vertexCount, nuint vertexSize);
+
+        [Fact]
+        public void Meshopt_import_reads_position_and_normal_interleaved_in_one_compressed_view()
+        {
+            // Three vertices, each position then normal: one view of stride 24, NORMAL at byte offset 12.
+            float[] l_pos = { 5, 0, 0, 6, 0, 0, 5, 1, 0 }, l_normals = { 0, 0, 1, 0, 1, 0, 1, 0, 0 };
+            float[] l_vertices = Enumerable.Range(0, 18).Select(k => (k % 6 < 3 ? l_pos : l_normals)[k / 6 * 3 + k % 3]).ToArray();
+            var l_buffer = new byte[1024];
+            int l_n = (int)meshopt_encodeVertexBuffer(l_buffer, (nuint)l_buffer.Length, l_vertices, 3, 24);
+            string l_path = Path.Combine(m_dir, "interleaved.gltf");
+            File.WriteAllText(l_path, ("{'asset':{'version':'2.0'},'extensionsUsed':['EXT_meshopt_compression'],'extensionsRequired':['EXT_meshopt_compression']," +
+                $"'buffers':[{{'byteLength':{l_n},'uri':'data:application/octet-stream;base64,{Convert.ToBase64String(l_buffer, 0, l_n)}'}}," +
+                "{'byteLength':72,'extensions':{'EXT_meshopt_compression':{'fallback':true}}}]," +
+                $"'bufferViews':[{{'buffer':1,'byteLength':72,'byteStride':24,'extensions':{{'EXT_meshopt_compression':{{'buffer':0,'byteLength':{l_n},'byteStride':24,'count':3,'mode':'ATTRIBUTES'}}}}}}]," +
+                "'accessors':[{'bufferView':0,'componentType':5126,'count':3,'type':'VEC3'},{'bufferView':0,'byteOffset':12,'componentType':5126,'count':3,'type':'VEC3'}]," +
+                "'meshes':[{'primitives':[{'attributes':{'POSITION':0,'NORMAL':1}}]}],'nodes':[{'name':'tri','mesh':0}],'scenes':[{'nodes':[0]}],'scene':0}").Replace('\'', '"'));
+
+            GeoMesh l_back = Assert.Single(GlbImporter.Import(l_path)).Mesh!;
+
+            Assert.Equal(l_pos, l_back.Positions!.AsSpan().ToArray());
+            Assert.Equal(l_normals, l_back.Normals!.AsSpan().ToArray());
         }
     }
 }

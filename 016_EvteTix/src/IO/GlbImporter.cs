@@ -458,17 +458,28 @@ namespace EvteTix.IO
                     return;
                 }
 
-                // Otherwise the decompressed data is raw float bytes
-                int byteCount = (int)floatCount * 4;
+                // Otherwise the decompressed data holds float elements at the view's stride (other
+                // attributes may be interleaved between them); a stride below one element (a stream
+                // encoded in single floats) means the elements are packed
+                var elemCount = (int)CgltfNative.cgltf_wrapper_accessor_count(acc);
+                var compCount = (int)floatCount / elemCount;
                 int byteOffset = info.AccessorByteOffset;
-                if (byteOffset < 0 || (long)byteOffset + byteCount > decompData.Length)
+                int floatStride = Math.Max(info.Stride / 4, compCount);
+                long floatNeeded = byteOffset + ((long)(elemCount - 1) * floatStride + compCount) * 4;
+                if (byteOffset < 0 || floatNeeded > decompData.Length)
                     throw new InvalidOperationException(
-                        $"Meshopt decompressed vertex data too small: need {byteOffset + byteCount} bytes " +
+                        $"Meshopt decompressed vertex data too small: need {floatNeeded} bytes " +
                         $"(offset={byteOffset}), got {decompData.Length}.");
-                fixed (byte* src = decompData)
+                fixed (byte* srcBytes = decompData)
                 {
-                    Buffer.MemoryCopy(src + byteOffset, (byte*)output,
-                        byteCount, byteCount);
+                    float* src = (float*)(srcBytes + byteOffset);
+                    for (int i = 0; i < elemCount; i++)
+                    {
+                        for (int j = 0; j < compCount; j++)
+                        {
+                            output[i * compCount + j] = src[i * floatStride + j];
+                        }
+                    }
                 }
             }
             else

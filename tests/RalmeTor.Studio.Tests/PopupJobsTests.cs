@@ -201,6 +201,21 @@ namespace RalmeTor.Studio.Tests
             Assert.False(outline.enabled);
         }
 
+        // PhysicsEnginePopup: a typed timestep reaches the scene; text that does not parse, in it or in the Gauss-Seidel
+        // minimum, keeps the scene's value
+        [Fact]
+        public void PhysicsEnginePopupKeepsTheSolverSettingsOnBadText()
+        {
+            Start(Mode.PREPARATION);
+            var scene = Find<XdeScene>();
+            var physics = Open<PhysicsEnginePopup>("PreparationMenu");
+            Type(physics, "Timestep/Value", "0.002");
+            Type(physics, "Timestep/Value", "0.00.1");
+            int iterations = scene.gaussSeidelMinIter;
+            Type(physics, "Gauss Seidel/MinValue", "ten");
+            Assert.Equal((0.002, iterations), (scene.timeStep, scene.gaussSeidelMinIter));
+        }
+
         // LayersPopup shows the scene rule's groups; a click on a pair's cell turns collide into
         // interfere, a second into none (LayerPairForwarder -> XdeCollisionRuleSet.SetInteractionMode);
         // the typed arrow size reaches the contacts display
@@ -284,6 +299,29 @@ namespace RalmeTor.Studio.Tests
             Host.Step();
             Assert.Null(objects.sceneObjects.GetComponentInChildren<XdeAsbManipulatorTargetAccordingScenario>());
             Assert.True(popup.transform.Find("Manipulator/Valid/Target").gameObject.activeSelf);
+        }
+
+        // ManipulationPopup in Preparation: two keyboard manipulators, their startup toggles clicked off, and between them a
+        // force-feedback one (attached at startup, no startup panel); scrolled from the third to the first, the toggle shows off
+        [Fact]
+        public void ManipulatorStartupToggleShowsTheScrolledManipulatorsValue()
+        {
+            Start(Mode.PREPARATION);
+            var popup = Open<ManipulationPopup>("PreparationMenu");
+            var toggle = popup.transform.Find("Manipulator/Valid/AttachAtStartup/Toggle").GetComponent<Toggle>();
+            Click(popup, "Manipulator/None/KeyboardButton");
+            Click(popup, "Manipulator/Valid/AttachAtStartup/Toggle");
+            Click(popup, "Manipulator/ScrollUpButton");
+            Click(popup, "Manipulator/None/VirtuoseButton");
+            Assert.False(popup.transform.Find("Manipulator/Valid/AttachAtStartup").gameObject.activeSelf);
+            Click(popup, "Manipulator/ScrollUpButton");
+            Click(popup, "Manipulator/None/KeyboardButton");
+            Click(popup, "Manipulator/Valid/AttachAtStartup/Toggle");
+            Assert.False(toggle.isOn);
+            Click(popup, "Manipulator/ScrollDownButton");
+            Click(popup, "Manipulator/ScrollDownButton");
+            Assert.Equal("1", Text(popup, "Manipulator/Id").text);
+            Assert.False(toggle.isOn);
         }
 
         // VideoPlayerPopup: a loaded video played, paused, resumed and stopped with the buttons of the panel its state shows

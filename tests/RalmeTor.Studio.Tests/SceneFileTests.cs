@@ -172,6 +172,170 @@ namespace RalmeTor.Studio.Tests
             Assert.Contains(objects.sceneObjects.GetComponentsInChildren<Transform>(), t => t.name == "OldPart");
         }
 
+        // A 7.1 scene file of one part with a mesh collider, then two settings records for it as the 7.1 mesh collider
+        // serializer writes them (dilation 0.25, then 0.5): it loads, the part with the second one's dilation
+        [Fact]
+        public void AnOldSceneWithTwoMeshColliderSettingsLoadsTheSecond()
+        {
+            Start(Mode.PREPARATION);
+            var serializer = new SerializerV7.XdeMeshColliderSerializer();
+            var source = new GameObject("Source").AddComponent<XdeMeshCollider>();
+            var b = new byte[256];
+            int o = xde_types.xde_float.serialize(b, 7.1f, 0);
+            o += Old71Object(b, o, 1, "OldPart", 20, 0); // the mesh collider, no child
+            foreach (double dilation in new[] { 0.25, 0.5 })
+            {
+                source.dilation = dilation;
+                foreach (int i in new[] { 0, 1, 20, serializer.Size(source) }) // setting: version, object, component, size
+                    o += xde_types.xde_int.serialize(b, i, o);
+                o += serializer.Serialize(b, source, o);
+            }
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            UnityEngine.Object.Destroy(source.gameObject);
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var part = objects.sceneObjects.GetComponentsInChildren<Transform>().Single(t => t.name == "OldPart");
+            Assert.Equal(0.5, part.GetComponent<XdeMeshCollider>().dilation);
+        }
+
+        // A 7.1 scene file of a UI panel holding a label anchored and pivoted at its lower left corner, the label's settings
+        // record as the 7.1 rect serializer writes it: the label loads where it was, on the panel's corner
+        [Fact]
+        public void AnOldSceneWithAnAnchoredLabelLoadsItInPlace()
+        {
+            Start(Mode.PREPARATION);
+            var panel = new GameObject("Panel", typeof(RectTransform)).transform;
+            var label = (RectTransform)new GameObject("Label", typeof(RectTransform)).transform;
+            label.SetParent(panel);
+            label.anchorMin = label.anchorMax = label.pivot = Vector2.zero;
+            label.sizeDelta = new Vector2(30, 10);
+            label.anchoredPosition = new Vector2(10, 20);
+            var b = new byte[512];
+            int o = xde_types.xde_float.serialize(b, 7.1f, 0);
+            o += Old71Object(b, o, 1, "OldPanel", 24, 1); // the rect, one child
+            o += Old71Object(b, o, 2, "OldLabel", 24, 0);
+            var serializer = new SerializerV7.RectTransformSerializer();
+            foreach (int i in new[] { 0, 2, 24, serializer.Size(label) }) // setting: version, object, component, size
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += serializer.Serialize(b, label, o);
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            Vector3 position = label.position;
+            Assert.Equal(new Vector3(-40, -30, 0), position);
+            UnityEngine.Object.Destroy(panel.gameObject);
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var loaded = (RectTransform)objects.sceneObjects.GetComponentsInChildren<Transform>().Single(t => t.name == "OldLabel");
+            Assert.Equal((position, Vector2.zero, new Vector2(30, 10)), (loaded.position, loaded.anchorMin, loaded.sizeDelta));
+        }
+
+        // A 4.0 scene file of a mobile part in a collision monitor's first group (CollisionMonitorPopup), with the records of
+        // the monitor's rules and of the part's body as the 4.0 serializers write them: the loaded part is in that group
+        [Fact]
+        public void AnOldSceneKeepsAPartInItsCollisionMonitorsGroup()
+        {
+            Start(Mode.PREPARATION);
+            var objects = Find<ObjectManager>();
+            Primitive(PrimitiveType.Cube);
+            Physicalize(KinematicsManager.PartType.MOBILE);
+            var monitors = Open<CollisionMonitorPopup>("PreparationMenu");
+            Click(monitors, "None/CreateButton");
+            ClickInView(new Vector3(0, 0, -0.05f));
+            Click(monitors, "Valid/Target/Valid/AddTargets1Button");
+            Click(monitors, "CloseButton");
+            var body = objects.sceneObjects.GetComponentInChildren<XdeRigidBody>();
+            var rules = Find<RalmeTor.Core.Collision.XdeAdditionalRules>();
+            Assert.Contains(rules.rules[0].groups[0], body.collisionGroups);
+            var b = new byte[1024];
+            int o = xde_types.xde_float.serialize(b, 4.0f, 0);
+            o += OldObject(b, o, body.gameObject, 5, 1);
+            o += OldObject(b, o, rules.gameObject, 11, 0);
+            o += OldSetting(b, o, rules, 11, new SerializerV4.XdeAdditionalRulesSerializer());
+            o += OldSetting(b, o, body, 5, new SerializerV4.XdeRigidBodySerializer());
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            StudioScenes.Click("GUI/MainMenu/DeleteAllButton");
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var loadedRules = objects.sceneObjects.GetComponentsInChildren<RalmeTor.Core.Collision.XdeAdditionalRules>().Single(r => r != rules);
+            var loadedBody = objects.sceneObjects.GetComponentsInChildren<XdeRigidBody>().Single(r => r != body);
+            Assert.Contains(loadedRules.rules[0].groups[0], loadedBody.collisionGroups);
+        }
+
+        // A 4.0 scene file of an assembly scenario of two placings, the second depending on the first, with the scenario's
+        // record as the 4.0 scenario serializer writes it: it loads with both steps, the second still depending on the first
+        [Fact]
+        public void AnOldSceneKeepsItsScenariosStepsAndTheirOrder()
+        {
+            Start(Mode.PREPARATION);
+            var scenario = new GameObject("Scenario").AddComponent<RalmeTor.Assembly.XdeAsbScenario>();
+            scenario.setStepsFromHierarchy = false;
+            var first = new GameObject("First").AddComponent<RalmeTor.Assembly.XdeAsbPlacing>();
+            var second = new GameObject("Second").AddComponent<RalmeTor.Assembly.XdeAsbPlacing>();
+            second.dependencies.Add(first);
+            scenario.steps.AddRange(new RalmeTor.Assembly.XdeAsbStep[] { first, second });
+            var b = new byte[1024];
+            int o = xde_types.xde_float.serialize(b, 4.0f, 0);
+            o += OldObject(b, o, scenario.gameObject, 15, 2);
+            o += OldObject(b, o, first.gameObject, 14, 0);
+            o += OldObject(b, o, second.gameObject, 14, 0);
+            o += OldSetting(b, o, scenario, 15, new SerializerV4.XdeAsbScenarioSerializer());
+            File.WriteAllBytes(Path.Combine(Dir, "old.xbf"), b.Take(o).ToArray());
+            var objects = Find<ObjectManager>();
+
+            Load(Open<SceneLoaderPopup>("MainMenu"), Path.Combine(Dir, "old.xbf"));
+
+            var loaded = objects.sceneObjects.GetComponentInChildren<RalmeTor.Assembly.XdeAsbScenario>();
+            Assert.Equal(new[] { "First", "Second" }, loaded.steps.Select(s => s.name));
+            Assert.Same(loaded.steps[0], loaded.steps[1].dependencies.Single());
+        }
+
+        /// <summary>An object of a 7.1 scene file: version, id, tag, name, static, active, transform at the origin, one component of no content and its children's count.</summary>
+        static int Old71Object(byte[] b, int o, int id, string name, int component, int children)
+        {
+            int start = o;
+            foreach (int i in new[] { 0, id })
+                o += xde_types.xde_int.serialize(b, i, o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, name, o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += xde_types.xde_int.serialize(b, 0, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.zero, o);
+            o += xde_types.xde_quaternionf.serialize(b, Quaternion.identity, o);
+            o += xde_types.xde_vector3f.serialize(b, Vector3.one, o);
+            foreach (int i in new[] { 1, component, 0, children })
+                o += xde_types.xde_int.serialize(b, i, o);
+            return o - start;
+        }
+
+        /// <summary>An object of a 4.0 scene file: its id (the instance id), tag, name, static, active, transform, one component and its children's count.</summary>
+        static int OldObject(byte[] b, int o, GameObject go, int component, int children)
+        {
+            int start = o;
+            o += xde_types.xde_int.serialize(b, go.GetInstanceID(), o);
+            o += xde_types.xde_string.serialize(b, "Untagged", o);
+            o += xde_types.xde_string.serialize(b, go.name, o);
+            o += xde_types.xde_bool.serialize(b, false, o);
+            o += xde_types.xde_bool.serialize(b, true, o);
+            o += SerializerV4.TransformSerializer.Serialize(b, go.transform, o);
+            foreach (int i in new[] { 1, component, children })
+                o += xde_types.xde_int.serialize(b, i, o);
+            return o - start;
+        }
+
+        /// <summary>A settings record of a 4.0 scene file: the object's id, the component, then what the serializer writes.</summary>
+        static int OldSetting<T>(byte[] b, int o, T comp, int component, SerializerV8.ComponentSerializer<T> serializer) where T : Component
+        {
+            int start = o;
+            o += xde_types.xde_int.serialize(b, comp.gameObject.GetInstanceID(), o);
+            o += xde_types.xde_int.serialize(b, component, o);
+            return o + serializer.Serialize(b, comp, o) - start;
+        }
+
         [Fact]
         public void AFileThatIsNotASceneIsRefused()
         {

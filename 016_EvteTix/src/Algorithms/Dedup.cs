@@ -363,7 +363,7 @@ public static class Dedup
         return result;
     }
 
-    private static bool AttributesEqual(GeoAttribute<float> a, GeoAttribute<float> b)
+    internal static bool AttributesEqual(GeoAttribute<float> a, GeoAttribute<float> b)
     {
         // Attributes on the same backing count as equal before shape or contents are checked.
         if (ReferenceEquals(a.Backing, b.Backing)) return true;
@@ -373,7 +373,7 @@ public static class Dedup
         return MemoryMarshal.AsBytes(a.AsSpan()).SequenceEqual(MemoryMarshal.AsBytes(b.AsSpan()));
     }
 
-    private static bool IndicesEqual(int[] a, int[] b)
+    internal static bool IndicesEqual(int[] a, int[] b)
     {
         if (ReferenceEquals(a, b)) return true;
         // The length check is left to SequenceEqual, which returns false when the spans differ in

@@ -681,10 +681,10 @@ namespace EvteTix.Algorithms
         }
 
         private static bool SameData(int[] p_a, int[] p_b) =>
-            p_a == null ? p_b == null : p_b != null && p_a.AsSpan().SequenceEqual(p_b);
+            p_a == null ? p_b == null : p_b != null && Dedup.IndicesEqual(p_a, p_b);
 
         private static bool SameData(GeoAttribute<float> p_a, GeoAttribute<float> p_b) =>
-            p_a == null ? p_b == null : p_b != null && p_a.Arity == p_b.Arity && p_a.AsSpan().SequenceEqual(p_b.AsSpan());
+            p_a == null ? p_b == null : p_b != null && Dedup.AttributesEqual(p_a, p_b);
 
         /// <summary>
         /// True when both attributes are absent, or when each element's xyz of <paramref name="p_a"/>,

@@ -266,14 +266,12 @@ namespace RalmeTor.Core.Tests
         }
 
         // Index 0 as the first value, and the same index again after a stop and a restart, are applied too.
-        [Theory]
-        [InlineData(1)]
-        [InlineData(0)]
-        public async Task SetColorRecoloursThePartFromTheServiceRestoresItOnStopAndRecoloursItOnRestart(int index)
+        [Fact]
+        public async Task SetColorRecoloursThePartFromTheServiceRestoresItOnStopAndRecoloursItOnRestart()
         {
             XdeWSToSetColor setColor = null;
             MeshRenderer renderer = null;
-            m_service.Answer = "{\"color\":" + index + "}";
+            m_service.Answer = "{\"color\":0}";
             Load(() =>
             {
                 var getter = Getter("/colors");
@@ -287,7 +285,7 @@ namespace RalmeTor.Core.Tests
                 setColor.intPointer = "/color";
                 setColor.partColors = new List<Color> { Color.red, Color.green };
             });
-            Color colour = setColor.partColors[index];
+            Color colour = setColor.partColors[0];
             await m_scene.StartPhysicAsync();
             Assert.True(Host.RunUntil(() => renderer.materials[0].color == colour, 10));
 

@@ -56,6 +56,7 @@ namespace XRTwin
 
         private bool m_created = false;
         private Transform? m_preview = null;
+        private Transform? m_window = null;
 
         private Material? m_screenMaterial = null;
         private Material? m_previousMaterial = null;
@@ -77,11 +78,11 @@ namespace XRTwin
                 {
                     m_camera.fieldOfView = m_fieldOfView;
                 }
-                else if (m_preview != null)
+                else if (m_window != null)
                 {
-                    // In PHYSICAL mode the value goes to every camera under the preview, so both
+                    // In PHYSICAL mode the value goes to every camera under the window, so both
                     // eyes of a stereo prefab stay matched.
-                    Camera[] cams = m_preview.GetComponentsInChildren<Camera>();
+                    Camera[] cams = m_window.GetComponentsInChildren<Camera>();
                     foreach (Camera c in cams)
                     {
                         c.fieldOfView = m_fieldOfView;
@@ -218,9 +219,9 @@ namespace XRTwin
                 Debug.LogError("sceneManager not found");
             }
 
-            m_preview = m_container.InstantiatePrefab(m_prefab).transform;
+            m_window = m_container.InstantiatePrefab(m_prefab).transform;
 
-            var winCam = m_preview.GetComponent<XdeStereo.XdeZMQOpenGlWindow>();
+            var winCam = m_window.GetComponent<XdeStereo.XdeZMQOpenGlWindow>();
             string path = "XDE/Stereo";
 
             // A single window component on the root means mono; otherwise each child window gets
@@ -236,7 +237,7 @@ namespace XRTwin
             }
             else
             {
-                var wins = m_preview.GetComponentsInChildren<XdeStereo.XdeZMQOpenGlWindow>();
+                var wins = m_window.GetComponentsInChildren<XdeStereo.XdeZMQOpenGlWindow>();
                 foreach (var win in wins)
                 {
                     win.width = m_width / 2;
@@ -254,9 +255,9 @@ namespace XRTwin
 
             // Parenting and zeroing the local pose makes the windows follow this object's position
             // and rotation.
-            m_preview.SetParent(transform);
-            m_preview.localPosition = Vector3.zero;
-            m_preview.localRotation = Quaternion.identity;
+            m_window.SetParent(transform);
+            m_window.localPosition = Vector3.zero;
+            m_window.localRotation = Quaternion.identity;
         }
 
         [XdeRPC]
@@ -266,11 +267,11 @@ namespace XRTwin
             {
                 return;
             }
-            if (m_preview != null)
+            if (m_window != null)
             {
-                Destroy(m_preview.gameObject);
+                Destroy(m_window.gameObject);
             }
-            m_preview = null;
+            m_window = null;
             m_created = false;
         }
 

@@ -308,8 +308,9 @@ namespace XRTwin
         }
 
         /// <summary>
-        /// Only VIRTUAL mode swaps materials. A null argument just restores the current preview's
-        /// saved material.
+        /// Only VIRTUAL mode swaps materials; PHYSICAL mode only saves a new screen's own material,
+        /// which the Type setter and a later restore put back. A null argument just restores the
+        /// current preview's saved material.
         /// </summary>
         private void SetMaterial(Transform? p_transform = null)
         {
@@ -336,6 +337,10 @@ namespace XRTwin
                         mr.sharedMaterial = m_previousMaterial;
                     }
                 }
+            }
+            else if (p_transform != null && p_transform.TryGetComponent<MeshRenderer>(out var mrKept))
+            {
+                m_previousMaterial = mrKept.sharedMaterial;
             }
         }
 

@@ -27,6 +27,7 @@ namespace XRTwin
         private RawImage m_image;
         private CommandBuffer m_cmdBuffer;
         private float m_lastPollTime;
+        private bool m_resizePending;
         private int m_screenWidth;
         private int m_screenHeight;
         public RawImage Image { get { return m_image; } }
@@ -54,6 +55,14 @@ namespace XRTwin
         {
             // Copy camera is independant of selection, so update its enable state when this object is activated
             m_camera.enabled = m_isCopying;
+        }
+
+        /// <summary>
+        /// Rechecks a resize that TryResize dropped inside POLLING_STEP, as no later event may come.
+        /// </summary>
+        private void Update()
+        {
+            if (m_resizePending) TryResize(null);
         }
 
         /// <summary>
@@ -142,8 +151,8 @@ namespace XRTwin
         }
 
         /// <summary>
-        /// Ignores calls while not copying, and ignores calls within POLLING_STEP of the last
-        /// check; a resize inside that window is picked up by the next event after it.
+        /// Ignores calls while not copying, and defers calls within POLLING_STEP of the last
+        /// check; Update rechecks a deferred call once that window has passed.
         /// </summary>
         public void TryResize(RectTransform p_rt)
         {
@@ -153,6 +162,7 @@ namespace XRTwin
             if (Time.time > m_lastPollTime + POLLING_STEP)
             {
                 m_lastPollTime = Time.time;
+                m_resizePending = false;
 
                 if (Screen.width != m_screenWidth || Screen.height != m_screenHeight)
                 {
@@ -162,6 +172,7 @@ namespace XRTwin
                     CreateCommandBuffer(true);
                 }
             }
+            else m_resizePending = true;
         }
     }
 }

@@ -370,6 +370,10 @@ namespace XRTwin
         /// </summary>
         private void RemoveErgoPuppet()
         {
+            // While the simulation runs, the puppet StartSimulation activated leaves the XDE scene
+            // first, so the scene holds no destroyed object.
+            if (m_xdeScene.SimulationState != SIMULATION_STATE.STOPPED)
+                m_xdeScene.DeactivateGameObject(m_puppet);
             // Destroy immediately to not trigger OnHumanTrackeSelected that would update undesired parameters (e.g. reset default pose change)
             DestroyImmediate(m_puppet);
             // DestroyImmediate does not clear the field, and every other check relies on m_puppet

@@ -152,7 +152,8 @@ namespace RalmeTor.Studio
 					// If we're not forcing replay mode in Simulation, start record instead
 					zedPrefab = zedRecordPrefab;
 					base.Instantiate();
-					status = ZedStatus.IDLE;
+					if(zedRig != null)
+						status = ZedStatus.IDLE;
 				}
 			}
 
